@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+
+namespace Brabefen.Cloud.Core.Server.Utilities
+{
+	public static class NameValueCollectionExtensions
+	{
+		public static Dictionary<string, string> ToDictionary(this NameValueCollection nameValueCollection)
+		{
+			return nameValueCollection.AllKeys.ToDictionary(k => k, k => nameValueCollection[k]);
+		}
+	}
+}

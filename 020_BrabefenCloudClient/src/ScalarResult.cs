@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Brabefen.Cloud.Client
+{
+    internal class ScalarResult<T>
+    {
+        [JsonProperty("value")]
+        public T Value { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Brabefen.Cloud.Metrics
+{
+	public enum MetricType
+	{
+		Unknown,
+		PointInTime,
+		Cumulative,
+		Attribute,
+		Event
+	}
+}

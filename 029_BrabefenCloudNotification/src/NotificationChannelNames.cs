@@ -1,0 +1,7 @@
+namespace Brabefen.Cloud.Notification
+{
+    public enum NotificationChannelNames
+    {
+        Email
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brabefen.ContentAnalysis.Common
+{
+    public enum AnalystStatus
+    {
+        Tie,
+        First,
+        Behind
+    }
+}

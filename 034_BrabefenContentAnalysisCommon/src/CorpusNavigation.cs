@@ -1,0 +1,8 @@
+namespace Brabefen.ContentAnalysis.Common
+{
+    public enum CorpusNavigation
+    {
+        Previous,
+        Next
+    }
+}

@@ -1,0 +1,12 @@
+namespace Brabefen.ContentAnalysis.Common.Entities
+{
+    public class ProfileSubQuestionInfo
+    {
+        public int? SubQuestionId { get; set; }
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public int Weight { get; set; }
+        public int? Visibility { get; set; }
+        public int? ProfileId { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum FilterOption
+    {
+        Equal,
+        NotEqual,
+        NotNull,
+        IsNull
+    }
+}

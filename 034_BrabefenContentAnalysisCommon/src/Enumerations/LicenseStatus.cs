@@ -1,0 +1,11 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum LicenseStatus
+    {
+        Valid,
+        Disabled,
+        Trial,
+        NoLicense,
+        Error
+    }
+}

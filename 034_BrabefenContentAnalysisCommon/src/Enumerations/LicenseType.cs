@@ -1,0 +1,8 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum LicenseType
+    {
+        ContentlyLicense,
+        LegacyLicense
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum ModelTypes
+    {
+        FA = 1,
+        HMM = 2,
+        NN = 3,
+        Regex = 4
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum ProfileModificationType
+    {
+        Creation = 1,
+        Change = 2,
+        Revert = 3
+    }
+}

@@ -1,0 +1,8 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum ProfileVisibility
+    {
+        Private = 1,
+        Internal = 2
+    }
+}

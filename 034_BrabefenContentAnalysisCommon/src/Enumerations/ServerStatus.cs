@@ -1,0 +1,11 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum ServerStatus
+    {
+        InActive = 0,
+        Active = 1,
+        Paused = 2,
+        Dead = 3,
+        NeedsToRestart = 5
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brabefen.ContentAnalysis.Common.Enumerations
+{
+    public enum SystemHealthStatus
+    {
+        Error,
+        Good,
+        Warning
+    }
+}

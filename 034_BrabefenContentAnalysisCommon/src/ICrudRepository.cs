@@ -1,0 +1,14 @@
+using Brabefen.Cloud.Core.Server.Interfaces;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Brabefen.ContentAnalysis.Common
+{
+    public interface ICrudRepository<T>
+    {
+        Task<IEnumerable<T>> GetsAsync(IQueryOptions queryOptions, CancellationToken ct);
+
+        Task<int> CountAsync(IQueryOptions queryOptions, CancellationToken ct);
+    }
+}

@@ -1,0 +1,10 @@
+using Brabefen.ContentAnalysis.Common.Entities;
+using System.Collections.Generic;
+
+namespace Brabefen.ContentAnalysis.Common
+{
+    public interface IFileTypeData
+    {
+        List<FileTypeInfo> GetSupportedFileTypes();
+    }
+}

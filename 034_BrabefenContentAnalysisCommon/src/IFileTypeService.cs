@@ -1,0 +1,7 @@
+namespace Brabefen.ContentAnalysis.Common
+{
+    public interface IFileTypeService
+    {
+        bool IsSupportedFileType(string extension);
+    }
+}

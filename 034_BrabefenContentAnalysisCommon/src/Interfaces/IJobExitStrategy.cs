@@ -1,0 +1,9 @@
+using System;
+
+namespace Brabefen.ContentAnalysis.Common.Interfaces
+{
+    public interface IJobExitStrategy : IDisposable
+    {
+        void ThrowOnAbortOrSuspend();
+    }
+}

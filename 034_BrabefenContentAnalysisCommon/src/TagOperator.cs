@@ -1,0 +1,9 @@
+namespace Brabefen.ContentAnalysis.Common
+{
+    public enum TagOperator
+    {
+        None,
+        OR,
+        AND
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brabefen.ContentAnalysis.Common
+{
+    public enum ThresholdName
+    {
+        None = 1,
+        Mild = 2,
+        Moderate = 3,
+        Severe = 4
+    }
+}

@@ -1,0 +1,8 @@
+namespace Brabefen.ContentAnalysis.Common
+{
+    public enum UserType
+    {
+        ADAuthentication = 1,
+        DirectAuthentication = 2
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace UpgradeObjects.Internal;
+
+[Serializable]
+public abstract class UpgradeInternalPBMember
+{
+    public int Id { get; set; }
+}

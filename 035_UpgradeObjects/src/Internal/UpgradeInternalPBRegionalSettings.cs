@@ -1,0 +1,20 @@
+using System;
+
+namespace UpgradeObjects.Internal;
+
+[Serializable]
+public sealed class UpgradeInternalPBRegionalSettings
+{
+    public short AdjustHijriDays { get; set; }
+    public short AlternateCalendarType { get; set; }
+    public short CalendarType { get; set; }
+    public short Collation { get; set; }
+    public uint FirstDayOfWeek { get; set; }
+    public short FirstWeekOfYear { get; set; }
+    public uint LocaleId { get; set; }
+    public bool ShowWeeks { get; set; }
+    public bool Time24 { get; set; }
+    public short WorkDayEndHour { get; set; }
+    public short WorkDayStartHour { get; set; }
+    public short WorkDays { get; set; }
+}

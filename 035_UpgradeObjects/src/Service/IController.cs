@@ -1,0 +1,6 @@
+namespace UpgradeObjects.Service;
+
+public interface IController : IServiceBase
+{
+    void AnnounceExportServicePort(int port);
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace UpgradeObjects.Service;
+
+public interface IServiceBase
+{
+    Version GetVersion();
+}

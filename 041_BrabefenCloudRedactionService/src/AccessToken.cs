@@ -1,0 +1,18 @@
+using System;
+using Brabefen.Cloud.Client;
+
+namespace Brabefen.Cloud.RedactionService
+{
+    public class AccessToken : IAccessToken
+    {
+        public DateTime Expiry { get; set; }
+        public string RefreshToken { get; set; }
+        public string Token { get; set; }
+        public string ClientId { get; set; }
+
+        public bool IsExpired()
+        {
+            return DateTime.UtcNow >= Expiry;
+        }
+    }
+}

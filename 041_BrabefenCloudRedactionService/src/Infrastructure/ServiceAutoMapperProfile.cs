@@ -1,0 +1,13 @@
+using AutoMapper;
+using Brabefen.Cloud.Redaction.Contracts.Settings;
+using Brabefen.Cloud.RedactionService.Models;
+
+namespace Brabefen.Cloud.RedactionService.Infrastructure
+{
+    public class ServiceAutoMapperProfile : Profile
+    {
+        public ServiceAutoMapperProfile()
+        {
+        }
+    }
+}

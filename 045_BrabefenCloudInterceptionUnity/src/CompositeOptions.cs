@@ -1,0 +1,36 @@
+namespace Brabefen.Cloud.Interception.Unity
+{
+	/// <summary>
+	/// Denote what to do with errors thrown by the instances
+	/// </summary>
+	public enum ErrorStrategy
+	{
+		/// <summary>
+		/// Let the errors propagate to the caller
+		/// </summary>
+		None,
+		/// <summary>
+		/// Swallow the exception stack and move onto next instance
+		/// </summary>
+		ContinueOnError
+	}
+
+	/// <summary>
+	/// Denote what strategy to use for return values
+	/// </summary>
+	public enum ReturnValueOption
+	{
+		/// <summary>
+		/// Indicator for no return value, to be used with methods that return nothing
+		/// </summary>
+		NoReturnValue,
+		/// <summary>
+		/// Takes the first return value that is non default
+		/// </summary>
+		TakeFirstNonDefault,
+		/// <summary>
+		/// Takes the last return value that is non default
+		/// </summary>
+		TakeLastNonDefault
+	}
+}

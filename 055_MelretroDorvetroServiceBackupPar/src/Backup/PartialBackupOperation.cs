@@ -1,0 +1,153 @@
+using System;
+using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using Melretro.IO;
+using Melretro.Dorvetro.Service.Backup.Partial.BackupCore;
+using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.Partial;
+using Melretro.Dorvetro.Shared.Service.Communication;
+using Melretro.Dorvetro.Shared.Service.Management;
+using Melretro.Dorvetro.Shared.Service.Restore;
+using Melretro.Dorvetro.Shared.SPWrappers.Live;
+using Melretro.Dorvetro.Shared.SPWrappers.Live.Basic;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
+{
+    internal sealed class PartialBackupOperation : PartialOperation
+    {
+        private readonly InternalPartialBackupOperationConfig backupConfig;
+
+        /// <summary>
+        /// Create the partial backup operation object
+        /// </summary>
+        internal PartialBackupOperation(InternalPartialBackupOperationConfig backupOperationConfig) :
+            base(backupOperationConfig)
+        {
+            backupConfig = backupOperationConfig;
+        }
+
+        internal override void Execute()
+        {
+            try
+            {
+                if (String.IsNullOrEmpty(Thread.CurrentThread.Name))
+                {
+                    Thread.CurrentThread.Name = backupConfig.OperationGuid.ToString();
+                }
+                backupConfig.StartDate = OperationStartTime = DateTime.UtcNow;
+
+                ValidateBackupOperationConfig();
+
+                GenerateBackupSetDirectoryName();
+
+                LogOperationStart();
+
+                SendStartStatus();
+
+                using (PartialBackupEngine backupEngine = new PartialBackupEngine(this))
+                {
+                    backupEngine.ConstructIndex();
+
+                    StartProgressStatusMonitor();
+
+                    backupEngine.BackupSelectedObjects();
+
+                    StopProgressStatusMonitor();
+
+                    backupConfig.EndDate = OperationEndTime = DateTime.UtcNow;
+
+                    if (OperationMessages.Count == 0 || !OperationMessage.WarningsExist(OperationMessages))
+                    {
+                        StatusCode = OperationStatusCode.Success;
+                    }
+                    else
+                    {
+                        StatusCode = OperationStatusCode.SuccessWithWarnings;
+                    }
+                    OperationSuccess = true;
+
+                    BuildOperationSuccessOutput();
+
+                    // write backup set metadata file
+                    backupEngine.WriteBackupSetMetadata();
+                }
+
+                LogOperationSuccess();
+
+                SendSuccessfulEndStatus();
+            }
+            catch (Exception ex)
+            {
+                HandleOperationException(ex);
+            }
+            finally
+            {
+                StopProgressStatusMonitor();
+                ContentSPProtectionProvider.Instance.OnOperationCompleted(this);
+            }
+        }
+
+        protected override void LogOperationStart()
+        {
+            StringBuilder eventText = new StringBuilder();
+            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupStarted, backupConfig.BackupSetName, backupConfig.BackupSetDirectory);
+
+            Logger.Instance.Info(eventText.ToString());
+        }
+
+        protected override void LogOperationSuccess()
+        {
+            StringBuilder eventText = new StringBuilder();
+            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupSuccess, backupConfig.BackupSetName);
+            
+            Logger.Instance.Info(eventText.ToString());
+        }
+
+        protected override void LogOperationError(string errorText)
+        {
+            StringBuilder eventText = new StringBuilder();
+            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupError, backupConfig.BackupSetName, errorText);
+            Output = eventText.ToString();
+            Logger.Instance.Info(eventText.ToString());
+        }
+
+        /// <summary>
+        /// Build output string from operation datas
+        /// </summary>
+        private void BuildOperationSuccessOutput()
+        {
+            bool IsOperationSuccessWithWarnings = OperationMessages.Count > 0;
+            StringBuilder output = new StringBuilder();
+            if (IsOperationSuccessWithWarnings)
+            {
+                output.AppendFormat(LocalizedStrings.EventLogPartialBackupWarning, backupConfig.BackupSetName);
+            }
+            else
+            {
+                output.AppendFormat(LocalizedStrings.EventLogPartialBackupSuccess, backupConfig.BackupSetName);
+            }
+
+            if (OperationMessages.Count > 0)
+            {
+                output.AppendLine();
+                output.AppendLine();
+                foreach (OperationMessage warning in OperationMessages)
+                {
+                    output.AppendLine(warning.MessageText);
+                }
+            }
+            Output = output.ToString();
+        }
+
+        #region Configuration Validation
+
+        private void ValidateBackupOperationConfig()
+        {
+            ValidateOperationConfig(backupConfig);
+        }
+
+        #endregion
+    }
+}

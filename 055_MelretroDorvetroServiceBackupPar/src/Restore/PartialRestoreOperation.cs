@@ -1,0 +1,276 @@
+using System;
+using System.ServiceProcess;
+using System.Text;
+
+using Melretro.Dorvetro.Service.Interfaces;
+using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.Partial;
+using Melretro.Dorvetro.Shared.Service.Backup;
+
+using Microsoft.SharePoint;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
+{
+    internal sealed class PartialRestoreOperation : PartialOperation
+    {
+        #region Readonly Fields
+        private readonly InternalPartialRestoreOperationConfig restoreConfig;
+        #endregion
+
+        #region Instance Fields
+        private bool restoredCheckedOutFiles;
+        #endregion
+
+        #region Properties
+        public bool RestoredCheckedOutFiles
+        {
+            get { return restoredCheckedOutFiles; }
+            set { restoredCheckedOutFiles = value; }
+        }
+        #endregion
+
+        internal PartialRestoreOperation(InternalPartialRestoreOperationConfig restoreConfig)
+            : base(restoreConfig)
+        {
+            this.restoreConfig = restoreConfig;
+        }
+
+        internal override void Execute()
+        {
+            try
+            {
+                if (String.IsNullOrEmpty(System.Threading.Thread.CurrentThread.Name))
+                {
+                    System.Threading.Thread.CurrentThread.Name = restoreConfig.OperationGuid.ToString();
+                }
+
+                OperationStartTime = DateTime.UtcNow;
+
+                ValidateRestoreOperationConfig();
+
+                LogOperationStart();
+
+                SendStartStatus();
+
+                StartProgressStatusMonitor();
+
+                using (PartialRestoreEngine restoreEngine = new PartialRestoreEngine(this))
+                {
+                    restoreEngine.RestoreSelectedObjects();
+
+                    StopProgressStatusMonitor();
+
+                    OperationEndTime = DateTime.UtcNow;
+
+                    if (OperationMessages.Count == 0 || !OperationMessage.WarningsExist(OperationMessages))
+                    {
+                        StatusCode = OperationStatusCode.Success;
+                    }
+                    else
+                    {
+                        StatusCode = OperationStatusCode.Warning;
+                    }
+
+                    OperationSuccess = true;
+                }
+
+                BuildOperationSuccessOutput();
+
+                LogOperationSuccess();
+
+                SendSuccessfulEndStatus();
+            }
+            catch (Exception ex)
+            {
+                HandleOperationException(ex);
+            }
+            finally
+            {
+                StopProgressStatusMonitor();
+
+                // Notify SP protection provider
+                ContentSPProtectionProvider.Instance.OnOperationCompleted(this);
+            }
+        }
+
+        protected override void LogOperationStart()
+        {
+            StringBuilder logBuilder = new StringBuilder();
+
+            if (restoreConfig.RestoreType == PartialRestoreType.InPlace)
+            {
+                if (restoreConfig.Overwrite)
+                {
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedInPlaceFull, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory);
+                }
+                else
+                {
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedInPlaceQuick, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory);
+                }
+            }
+            else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
+            {
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedOutOfPlace, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory, restoreConfig.TargetParentObjectName);
+            }
+            else
+            {
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedLocal, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory);
+            }
+
+            Logger.Instance.Info(logBuilder.ToString());
+        }
+
+        protected override void LogOperationSuccess()
+        {
+            StringBuilder logBuilder = new StringBuilder();
+
+            if (restoreConfig.RestoreType == PartialRestoreType.InPlace)
+            {
+                if (restoreConfig.Overwrite)
+                {
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceFull, restoreConfig.BackupSetName);
+                }
+                else
+                {
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceQuick, restoreConfig.BackupSetName);
+                }
+            }
+            else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
+            {
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName);
+            }
+            else
+            {
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessLocal, restoreConfig.BackupSetName);
+            }
+
+            Logger.Instance.Info(logBuilder.ToString());
+        }
+
+        protected override void LogOperationError(string errorText)
+        {
+            StringBuilder logBuilder = new StringBuilder();
+
+            if (restoreConfig.RestoreType == PartialRestoreType.InPlace)
+            {
+                if (restoreConfig.Overwrite)
+                {
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorInPlaceFull, restoreConfig.BackupSetName, errorText);
+                }
+                else
+                {
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorInPlaceQuick, restoreConfig.BackupSetName, errorText);
+                }
+            }
+            else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
+            {
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName, errorText);
+            }
+            else
+            {
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorLocal, restoreConfig.BackupSetName, errorText);
+            }
+
+            Output = logBuilder.ToString();
+
+            Logger.Instance.Info(logBuilder.ToString());
+        }
+
+        private void BuildOperationSuccessOutput()
+        {
+            bool hadWarnings = OperationMessages.Count > 0;
+
+            StringBuilder outputBuilder = new StringBuilder();
+
+            if (restoreConfig.RestoreType == PartialRestoreType.InPlace)
+            {
+                if (restoreConfig.Overwrite)
+                {
+                    if (hadWarnings)
+                    {
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningInPlaceFull, restoreConfig.BackupSetName);
+                    }
+                    else
+                    {
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceFull, restoreConfig.BackupSetName);
+                    }
+                }
+                else
+                {
+                    if (hadWarnings)
+                    {
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningInPlaceQuick, restoreConfig.BackupSetName);
+                    }
+                    else
+                    {
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceQuick, restoreConfig.BackupSetName);
+                    }
+                }
+            }
+            else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
+            {
+                if (hadWarnings)
+                {
+                    outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName);
+                }
+                else
+                {
+                    outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName);
+                }
+            }
+            else
+            {
+                outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessLocal, restoreConfig.BackupSetName);
+            }
+
+            if (RestoredCheckedOutFiles)
+            {
+                outputBuilder.AppendLine();
+                outputBuilder.Append(LocalizedStrings.OperationOutput_RestoredCheckedOutFiles);
+            }
+
+
+            if (restoreConfig.TargetObjectUrls != null && restoreConfig.TargetObjectUrls.Count > 0)
+            {
+                outputBuilder.AppendLine();
+
+                foreach (string targetObjectUrl in restoreConfig.TargetObjectUrls)
+                {
+                    outputBuilder.AppendLine();
+                    outputBuilder.AppendFormat("Restore Target: {0}", targetObjectUrl);
+                }
+            }
+            if (OperationMessages.Count > 0)
+            {
+                outputBuilder.AppendLine();
+                outputBuilder.AppendLine();
+
+                foreach (OperationMessage operationMessage in OperationMessages)
+                {
+                    outputBuilder.AppendLine(operationMessage.MessageText);
+                }
+            }
+
+            Output = outputBuilder.ToString();
+        }
+
+        private void ValidateRestoreOperationConfig()
+        {
+            // basic validation for all operation configs
+            ValidateOperationConfig(restoreConfig);
+            
+            if (restoreConfig.SearchResults != null)
+            {
+                // make sure that all of the search results have the same BackupSetGuid
+                Guid searchResultBackupSetGuid = restoreConfig.SearchResults[0].BackupSetGuid;
+                foreach (SearchResult result in restoreConfig.SearchResults)
+                {
+                    if (!result.BackupSetGuid.Equals(searchResultBackupSetGuid))
+                    {
+                        throw new PBException(LocalizedStrings.Exception_SearchResultsNotSameBackupSet);
+                    }
+                }
+            }
+        }
+    }
+}

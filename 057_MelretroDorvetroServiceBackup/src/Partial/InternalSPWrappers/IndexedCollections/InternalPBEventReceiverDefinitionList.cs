@@ -1,0 +1,18 @@
+using System;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
+{
+    [Serializable()]
+    public sealed class InternalPBEventReceiverDefinitionList
+        : InternalPBSerializedObjectList<InternalPBEventReceiverDefinition>
+    {
+        internal InternalPBEventReceiverDefinitionList()
+        {
+        }
+
+        internal InternalPBEventReceiverDefinitionList(Int32 count)
+            : base(count)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
+{
+    [Serializable()]
+    public sealed class InternalPBFeatureList
+        : InternalPBSerializedObjectList<InternalPBFeature>
+    {
+        internal InternalPBFeatureList()
+        {
+        }
+
+        internal InternalPBFeatureList(Int32 count)
+            : base(count)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
+{
+    [Serializable()]
+    public sealed class InternalPBFieldList
+        : InternalPBSerializedObjectList<InternalPBField>
+    {
+        internal InternalPBFieldList()
+        {
+        }
+
+        internal InternalPBFieldList(Int32 count)
+            : base(count)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
+{
+    [Serializable()]
+    public sealed class InternalPBFolderList
+        : InternalPBSerializedObjectList<InternalPBFolder>
+    {
+        internal InternalPBFolderList()
+        {
+        }
+
+        internal InternalPBFolderList(Int32 count)
+            : base(count)
+        {
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
+{
+    [Serializable()]
+    public abstract class InternalPBIndexedList<T>
+        : PBIndexedList <T>
+    {
+        protected InternalPBIndexedList()
+        {
+        }
+
+        protected InternalPBIndexedList(Int32 count)
+            : base(count)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
+{
+    [Serializable()]
+    public sealed class InternalPBWebList
+        : InternalPBSerializedObjectList<InternalPBWeb>
+    {
+        internal InternalPBWebList()
+        {
+        }
+
+        internal InternalPBWebList(Int32 count)
+            : base(count)
+        {
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using Melretro.Dorvetro.Service.Backup.Partial.Compression;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
+{
+    [Serializable]
+    public sealed class InternalPBListItemLocator : InternalPBSerializedObject, IArchivableObject
+    {
+        /// <summary>
+        ///     Ordinal Identifier of this item
+        /// </summary>
+        private readonly int ordinalId;
+
+        /// <summary>
+        ///     Obtains or sets the coordinates of the compressed file
+        /// </summary>
+        public CompressedObjectCoordinates FileCoordinates { get; set; }
+
+        public long Length { get; set; }
+
+        internal int OrdinalId
+        {
+            get { return ordinalId; }
+        }
+
+        /// <summary>
+        ///     <para>
+        ///         Parameterized constructor. Initializes a new instance of the class
+        ///         <see cref="InternalPBListItemLocator" />
+        ///         using the specified arguments.
+        ///     </para>
+        /// </summary>
+        /// <param name="id">Identifier of the object being handled by this instance</param>
+        /// <param name="ordinalId">Ordinal Identifier of this item</param>
+        /// <param name="name">Name of the file, including extensions, that this instance is managing</param>
+        /// <param name="fileCoordinates">Coordinates of the compressed file inside the Point-Backup archive</param>
+        /// <param name="length">Lenght in bytes, specifying the size of the compressed file inside the Point-Backup archive</param>
+        internal InternalPBListItemLocator(Guid id, int ordinalId, string name, CompressedObjectCoordinates fileCoordinates,
+                                           long length)
+            : base(id, name)
+        {
+            this.ordinalId = ordinalId;
+            FileCoordinates = fileCoordinates;
+            Length = length;
+        }
+
+        #region Explicit Interface Implementations
+
+        string IArchivableObject.Name
+        {
+            get { return Name; }
+            set { Name = value; }
+        }
+
+        #endregion Explicit Interface Implementations
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using Melretro.Dorvetro.Shared.SPWrappers;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
+{
+	[Serializable]
+    public abstract class InternalPBSerializedObject : PBSerializedObject
+    {
+        protected InternalPBSerializedObject(Guid id) : this(id, null, null)
+        { }
+
+		protected InternalPBSerializedObject(Guid id, string name) : this(id, name, null)
+        { }
+
+        protected InternalPBSerializedObject(Guid id, string name, string displayName) : base(id, name, displayName)
+        { }
+    }
+}

@@ -1,0 +1,62 @@
+using Melretro.Dorvetro.Shared;
+using Microsoft.SharePoint;
+using System;
+using UpgradeObjects.Internal;
+
+namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
+{
+	[Serializable]
+	public sealed class InternalPBUser : InternalPBMember
+	{
+		// Fields
+
+		private readonly string email;
+
+		private readonly string loginName;
+
+		private readonly string name;
+
+		private readonly string sid;
+
+		private readonly string notes;
+
+		private readonly bool isSiteAdmin;
+
+		// Properties
+
+		internal string Sid { get { return this.sid; } }
+
+		internal string LoginName { get { return this.loginName; } }
+
+		internal string Name { get { return this.name; } }
+
+		internal string Email { get { return this.email; } }
+
+		internal string Notes { get { return this.notes; } }
+
+		internal bool IsSiteAdmin { get { return this.isSiteAdmin; } }
+
+		public InternalPBUser(UpgradeInternalPBUser user)
+			: base(user)
+		{
+			this.sid = user.Sid;
+			this.loginName = user.LoginName;
+			this.name = user.Name;
+			this.email = user.Email;
+			this.notes = user.Notes;
+			this.isSiteAdmin = user.IsSiteAdmin;
+		}
+
+		internal InternalPBUser(SPUser user)
+			: base(user)
+		{
+			Logger.Instance.Debug(string.Format("Backup: User {0}", user.LoginName));
+			this.sid = user.Sid;
+			this.loginName = user.LoginName;
+			this.name = user.Name;
+			this.email = user.Email;
+			this.notes = user.Notes;
+			this.isSiteAdmin = user.IsSiteAdmin;
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace Brabefen.Cloud.Client
+{
+    public enum ResponseCompletionOption
+    {
+        HeadersRead,
+        BodyRead
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Xml.Linq;
+using Brabefen.ContentAnalysis.Utility;
+
+namespace Brabefen.ContentAnalysis.Data.Export
+{
+    /// <summary>
+    /// This class contains the methods to export Regex model data from database to CSV files 
+    /// </summary>
+    public class RegexExport : ExportBase
+    {
+        /// <summary>
+        /// This method calls the methods that exports each of the Regex table data to CSV file
+        /// </summary>
+        public override XElement Export()
+        {
+            Logger.Instance.Info(String.Format("Export All Data started for Regex Model with Version Number {0}", ModelVersionNumber));
+            var modelElement = Utility.XmlUtility.CreateElement("Model", "Type", ModelType.ToString());
+            IDataReader dataReader = null;
+            try
+            {
+                ModelData objModelData = new ModelData();
+                dataReader = objModelData.GetEntireRegexModel(Common.Enumerations.ModelTypes.Regex);
+                if (dataReader != null)
+                {
+                    var fileName = ExportToCSVFile(dataReader);
+                    modelElement.Add(Utility.XmlUtility.CreateElement("FileName", Path.GetFileName(fileName)));
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error(ex);
+                //Consume Exception
+            }
+            finally
+            {
+                if (dataReader != null)
+                {
+                    dataReader.Close();
+                    dataReader.Dispose();
+                }
+            }
+            Logger.Instance.Info(String.Format("Export All Data ended for Regex Model with Version Number {0}", ModelVersionNumber));
+            return modelElement;
+        }
+
+        /// <summary>
+        /// This method creates a CSV file for each of the Regex table data
+        /// </summary>
+        /// <param name="dataReader">A pointer that gives access to the data read from the DB</param>
+        private String ExportToCSVFile(IDataReader dataReader)
+        {
+            var fileName = GenerateFileName();
+            WriteCsvFile(dataReader, fileName);
+            return fileName;
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
+using Brabefen.Cloud.EntityStorage;
+using Brabefen.ContentAnalysis.Common;
+using Brabefen.ContentAnalysis.Common.Models;
+
+namespace Brabefen.ContentAnalysis.Data
+{
+    public class LogRepository : ILogRepository
+    {
+        private readonly IAsyncEntityStorageProvider<LogsInfo> _entityStorage;
+
+        public LogRepository(IAsyncEntityStorageProvider<LogsInfo> entityStorage)
+        {
+            Guard.ArgumentNotNull(entityStorage, nameof(entityStorage));
+
+            _entityStorage = entityStorage;
+        }
+
+        public async Task<IEnumerable<LogsInfo>> GetsAsync(IQueryOptions queryOptions, CancellationToken ct)
+        {
+            return await _entityStorage.ExecuteQueryAsync(queryOptions, ct).ConfigureAwait(false);
+        }
+
+        public async Task<int> CountAsync(IQueryOptions queryOptions, CancellationToken ct)
+        {
+            return await _entityStorage.CountAsync(queryOptions, ct).ConfigureAwait(false);
+        }
+    }
+}

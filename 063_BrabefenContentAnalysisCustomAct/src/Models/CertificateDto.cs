@@ -1,0 +1,9 @@
+namespace Brabefen.ContentAnalysis.CustomActions.Models
+{
+    public class CertificateDto
+    {
+        public string CertificateName { get; set; }
+
+        public string Thumbprint { get; set; }
+    }
+}

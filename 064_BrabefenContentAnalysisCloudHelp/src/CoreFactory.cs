@@ -1,0 +1,108 @@
+using Microsoft.Practices.Unity;
+using System;
+using System.Net.Http;
+using Brabefen.Cloud.Core.Client;
+using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Models;
+using Brabefen.Cloud.Core.Web;
+using Brabefen.Cloud.Core.Licensing.Client;
+using Brabefen.Cloud.Core.Licensing.Interfaces;
+using Brabefen.Cloud.Client;
+using Brabefen.ContentAnalysis.Utility;
+using Brabefen.Cloud.Metric.Client;
+using Brabefen.Cloud.Client.Jobs;
+using Brabefen.Cloud.Core.Server;
+using Brabefen.Cloud.Client.Extensions;
+using Brabefen.Cloud.Core.Client.Extensions;
+using Microsoft.Practices.Unity.Configuration;
+using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Core.Server.Repositories;
+
+namespace Brabefen.ContentAnalysis.CloudHelper
+{
+    public class CoreFactory
+    {
+        private ICoreServiceFactory _factory;
+        private static object _lock = new object();
+        private static CoreFactory _instance;
+        private IUnityContainer _container;
+        private CoreFactory() { }
+        public static CoreFactory Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    lock (_lock)
+                    {
+                        if (_instance == null)
+                        {
+                            _instance = new CoreFactory();
+                        }
+                    }
+                }
+                return _instance;
+            }
+        }
+        public void SetCoreFactory(IUnityContainer container)
+        {
+            _container = container;
+            _factory = container.Resolve<ICoreServiceFactory>();
+        }
+
+        public ICoreServiceFactory GetCoreFactory()
+        {
+            return _factory;
+        }
+        
+        public ICoreServiceFactory GetCoreFactory(UserContext userContext)
+        {
+            var newChildContributon = _container.CreateChildContainer();
+            var faux = new Cloud.Core.Server.Utilities.FauxUserContextProvider
+            {
+                AccessToken = userContext.AccessToken,
+                AccessTokenExpiryUtc = userContext.AccessTokenExpiryUtc,
+                ClientId = userContext.ClientId,
+                CorrelationId = string.Empty,
+                CurrentTenant = userContext.CurrentTenant,
+                RefreshToken = userContext.RefreshToken,
+                SessionId = userContext.SessionId,
+                UserId = userContext.UserId,
+                UserName = userContext.UserName,
+                UserRoles = userContext.UserRoles
+            };
+            newChildContributon.RegisterInstance<IUserContextProvider>(faux);
+            var faux1 = new Cloud.Core.Server.Utilities.FauxTenantProvider(userContext.CurrentTenant);
+            newChildContributon.RegisterInstance<ITenantProvider>(faux1);
+            ConfigureChildContainer(newChildContributon);
+            return newChildContributon.Resolve<ICoreServiceFactory>();
+        }
+        private void ConfigureChildContainer(IUnityContainer containerUserContext)
+        {
+            try
+            {
+
+                var coreFactory1 = new CoreServiceFactory(containerUserContext);
+                containerUserContext.RegisterInstance<ICoreServiceFactory>(coreFactory1);
+                containerUserContext
+                .RegisterType(typeof(IEntityRepository<>), typeof(SimpleEntityRepository<>));
+                containerUserContext.RegisterType(typeof(IRequestHandler), typeof(TokenAwareRequestHandler),
+                    new InjectionFactory((c, t, s) =>
+                    {
+                        var serviceCatalog = containerUserContext.Resolve<IServiceCatalogProvider>().GetService("IdentityService");
+                        var userContext = containerUserContext.Resolve<IUserContextProvider>();
+                        return new TokenAwareRequestHandler(
+                            new AuthenticationServiceClient(new AuthenticationClientOptions(new Uri(serviceCatalog.Url), userContext.ClientId)
+                            {
+                                UserContext = userContext
+                            }), null);
+                    }));
+            }
+            catch (Exception ex)
+            {
+                throw new Exception($"An error occurred while configuring child containers. Error {ex}");
+            }
+           
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brabefen.Cloud.Scm.Common.Entities
+{
+    public class CustomExpressionsInfo
+    {
+        public int ExpressionId { get; set; }
+        public string ExpressionName { get; set; }
+        public string SearchTermName { get; set; }
+        public string Result { get; set; }
+    }
+}

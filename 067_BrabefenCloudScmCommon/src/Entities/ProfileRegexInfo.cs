@@ -1,0 +1,15 @@
+namespace Brabefen.Cloud.Scm.Common.Entities
+{
+    public class ProfileRegexInfo
+    {
+        public int RegexId { get; set; }
+
+        public string Name { get; set; }
+
+        public string RegularExpression { get; set; }
+
+        public int? Visibility { get; set; }
+
+        public string CreatedBy { get; set; }
+    }
+}

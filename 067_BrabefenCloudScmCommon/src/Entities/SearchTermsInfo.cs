@@ -1,0 +1,13 @@
+namespace Brabefen.Cloud.Scm.Common.Entities
+{
+    public class SearchTermsInfo
+    {
+        public int FilesUploaded { get; set; }
+        public int FilesProcessed { get; set; }
+        public int None { get; set; }
+        public int Mild { get; set; }
+        public int Moderate { get; set; }
+        public int Severe { get; set; }
+        public int RegexCheckMatches { get; set; }
+    }
+}

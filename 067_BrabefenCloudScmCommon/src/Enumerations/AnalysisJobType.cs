@@ -1,0 +1,9 @@
+namespace Brabefen.Cloud.Scm.Common.Enumerations
+{
+    public enum AnalysisJobType
+    {
+        SingleFile = 1,
+
+        MultipleFiles = 2
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brabefen.Cloud.Scm.Common.Enumerations
+{
+    public enum AppMode
+    {
+        Cloud = 1,
+
+        OnPrem = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brabefen.Cloud.Scm.Common.Enumerations
+{
+    public enum JobCode
+    {
+        BatchUpload = 12,
+    }
+}

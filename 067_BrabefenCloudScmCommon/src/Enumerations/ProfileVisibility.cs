@@ -1,0 +1,9 @@
+namespace Brabefen.Cloud.Scm.Common.Enumerations
+{
+    public enum ProfileVisibility 
+    {
+        Private = 1,
+
+        Internal = 2
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using Brabefen.Cloud.Client;
+
+namespace Brabefen.ContentAnalysis.CloudAuthentication
+{
+		
+	public class AccessToken : IAccessToken
+	{
+		public DateTime Expiry { get; set; }
+		public string RefreshToken { get; set; }
+		public string Token { get; set; }
+		public string ClientId { get; set; }
+
+		public bool IsExpired()
+		{
+			throw new NotSupportedException();
+		}
+	}
+}

@@ -1,0 +1,22 @@
+using System;
+using Microsoft.Practices.Unity;
+
+namespace Brabefen.ContentAnalysis.CloudAuthentication
+{
+    public static class UnityConfig
+    {
+        public static IUnityContainer GetConfiguredContainer()
+        {
+            return container.Value;
+        }
+
+        #region Unity Container
+        private static Lazy<IUnityContainer> container =
+            new Lazy<IUnityContainer>(() =>
+            {
+                var container = new UnityContainer();
+                return container;
+            });
+        #endregion
+    }
+}

@@ -1,0 +1,192 @@
+using Brabefen.Cloud.Core.Interfaces;
+using Brabefen.Cloud.Core.Server.Interfaces;
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+
+namespace Brabefen.Cloud.Platform.ExchangeOnline
+{
+    public class ExchangeOnlineFilterVisitor : IPlatformFilterVisitor
+    {
+        private struct Conditions
+        {
+            internal const string And = "And";
+            internal const string Or = "Or";
+        }
+
+        private StringBuilder _sbWhereClause = new StringBuilder();
+        private StringBuilder _sbOrderByClause = new StringBuilder();
+
+        struct ExchangeOnlineFields
+        {
+            internal const string ModifiedAt = "lastModifiedDateTime";
+        }
+
+        #region IPlatformFilterVisitor
+
+        public string FilterWhereClause => _sbWhereClause.ToString();
+
+        public string FilterOrderByClause => _sbOrderByClause.ToString();
+
+        public ExchangeOnlineFilterVisitor()
+        {
+        }
+
+        public bool ParseWhereString(IFilterExpression where)
+        {
+            if (where == null || where.Children.Count() == 0)
+            {
+                return false;
+            }
+
+            BuildFilterString(_sbWhereClause, where);
+
+            return true;
+        }
+        #endregion
+
+        #region Private methods
+
+        private void BuildFilterString(StringBuilder sb, IFilterExpression filter)
+        {
+            if(filter == null)
+            {
+                return;
+            }
+
+            if(filter is Core.Server.Storage.AndFilterExpression)
+            {
+                BuildConditionString(sb, filter, Conditions.And);
+            }
+            else if (filter is Core.Server.Storage.OrFilterExpression)
+            {
+                BuildConditionString(sb, filter, Conditions.Or);
+            }
+            else if (filter is Core.Server.Storage.IOperationExpression)
+            {
+                var opExp = filter as Core.Server.Storage.IOperationExpression;
+                var compExp = filter as Core.Server.Storage.CompositeFilterExpression;
+                BuildOperandString(sb, opExp.Operand, compExp);
+            }
+            else if (filter is Core.Server.Storage.PropertyNameNode)
+            {
+                sb.Append(ParseLValue(filter));
+            }
+            else if (filter is Core.Server.Storage.ValueNode)
+            {
+                sb.Append(ParseRValue(filter));
+            }
+        }
+
+        private void BuildConditionString(StringBuilder sb, IFilterExpression filter, string condition)
+        {
+            int childrenCount = filter.Children.Count();
+            if(childrenCount == 0)
+            {
+                throw new ArgumentOutOfRangeException("Filter '{0}' condition has no children.", condition);
+            }
+
+            var children = filter.Children.ToList();
+            int i = 0;
+
+            if (childrenCount % 2 != 0)
+            {
+                BuildFilterString(sb, children[i++]);
+                sb.Append(string.Format(" {0} ", condition));
+            }
+
+            do
+            {
+                BuildFilterString(sb, children[i++]);
+                sb.Append(string.Format(" {0} ", condition));
+                BuildFilterString(sb, children[i++]);
+                if (i < childrenCount)
+                {
+                    sb.Append(string.Format(" {0} ", condition));
+                }
+            } while (i < childrenCount);
+            
+        }
+
+        private void BuildOperandString(StringBuilder sb, Core.Server.Storage.FilterOperand filterOperand, Core.Server.Storage.CompositeFilterExpression filter)
+        {
+            string op = "";
+            string name = ParseLValue(filter.Left);
+            string value = ParseRValue(filter.Right);
+
+            switch (filterOperand)
+            {
+                case Core.Server.Storage.FilterOperand.Eq:
+                    op = "Eq";
+                    break;
+                case Core.Server.Storage.FilterOperand.Ne:
+                    op = "Ne";
+                    break;
+                case Core.Server.Storage.FilterOperand.Gt:
+                    op = "Gt";
+                    break;
+                case Core.Server.Storage.FilterOperand.Ge:
+                    op = "Ge";
+                    break;
+                case Core.Server.Storage.FilterOperand.Lt:
+                    op = "Lt";
+                    break;
+                case Core.Server.Storage.FilterOperand.Le:
+                    op = "Le";
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException("Filter - unexpected filterOperand encountered.");
+            }
+            sb.Append(string.Format("{0} {1} {2}", name, op, value));
+        }
+
+        private string ParseLValue(IFilterExpression condition)
+        {
+            string field = string.Empty;
+            if (condition is Core.Server.Storage.PropertyNameNode)
+            {
+                var propNode = condition as Core.Server.Storage.PropertyNameNode;
+                if (propNode != null && !string.IsNullOrWhiteSpace(propNode.PropertyName))
+                {
+                    field = GetFieldNameFromProperty(propNode.PropertyName);
+                }
+            }
+            return field;
+        }
+
+        private string ParseRValue(IFilterExpression condition)
+        {
+            string val = string.Empty;
+            if (condition is Core.Server.Storage.ValueNode)
+            {
+                var valNode = condition as Core.Server.Storage.ValueNode;
+                if (valNode != null && valNode.Value != null)
+                {
+                    if (DateTime.TryParseExact(valNode.Value.ToString(), "o", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
+                    {
+                        val = date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                    }
+                    else
+                    {
+                        val = valNode.Value.ToString();
+                    }
+                }
+            }
+            return val;
+        }
+
+        private string GetFieldNameFromProperty(string propertyName)
+        { 
+            if (propertyName == "ModifiedAt")
+            {
+                return ExchangeOnlineFields.ModifiedAt;
+            }
+
+            return propertyName;
+        }
+
+        #endregion
+    }
+
+}

@@ -1,0 +1,8 @@
+namespace Brabefen.Cloud.Core.Interfaces.Constants
+{
+   public enum PlatformResourceDeletionType
+   {
+      Soft,
+      Hard
+   }
+}

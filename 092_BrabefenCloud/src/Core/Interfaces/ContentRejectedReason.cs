@@ -1,0 +1,16 @@
+/*
+ * Numbered explicitly from 1, so the default value 0 matches no reason; Unknown is 6.
+ */
+namespace Brabefen.Cloud.Core.Interfaces
+{
+    public enum ContentRejectedReason
+    {
+        BlockedFileExtension = 1,
+        PathTooDeep = 2,
+        FileNameTooLong = 3,
+        PathContainsUnsupportedCharacters = 4,
+        AlreadyExists = 5,
+        Unknown = 6,
+        FileNameTooShort = 7
+    }
+}

@@ -1,0 +1,10 @@
+/*
+ * Produces a sanitized name for a location; the rules are left to each implementer.
+ */
+namespace Brabefen.Cloud.Core.Interfaces
+{
+    public interface ISanitize
+    {
+        string GetSanitizedName(ILocation location);
+    }
+}

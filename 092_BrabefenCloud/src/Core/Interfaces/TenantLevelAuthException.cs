@@ -1,0 +1,12 @@
+/*
+ * Conflict that carries no message and is identified by its type alone.
+ */
+using Brabefen.Cloud.Platform.Contracts;
+
+namespace Brabefen.Cloud.Core.Interfaces
+{
+    public class TenantLevelAuthException : CloudConfictException
+    {
+        public TenantLevelAuthException() : base () { }
+    }
+}

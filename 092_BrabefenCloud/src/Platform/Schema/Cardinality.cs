@@ -1,0 +1,8 @@
+namespace Brabefen.Cloud.Platform.Schema
+{
+    public enum Cardinality
+    {
+        Single,
+        Multi
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brabefen.Cloud.Platform.Schema
+{
+    public enum Updatability
+    {
+        OnCreate,
+        ReadOnly,
+        ReadWrite
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brabefen.Cloud.Platform.Schema
+{
+    public enum ValueChoiceType
+    {
+        None,
+        FixedChoice,
+        Lookup,
+        Taxonomy
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brabefen.Cloud.Platform
+{
+    public static class WellKnownResourceIds
+    {
+        public const string ROOT_ID = "mx:root";
+    }
+}

@@ -1,0 +1,46 @@
+using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Marshalling;
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Brabefen.Cloud.Messaging.Marshalling
+{
+    /// <summary/>
+    public class DefaultFromStreamMapper<T>
+         : IMapper<Stream, T>
+    {
+        private IMarshallingPipelineFactory _marshallingFactory;
+
+        /// <summary/>
+		public DefaultFromStreamMapper(IMarshallingPipelineFactory marshallingFactory)
+        {
+            _marshallingFactory = marshallingFactory;
+        }
+
+        /// <summary/>
+		public virtual T MapFrom(Stream instance)
+        {
+            return this.MapFrom(instance, null);
+        }
+
+        /// <summary/>
+		public virtual T MapFrom(Stream source, Func<T> creator)
+        {
+            var marshallingType = source.ConsumeMarshallingDescriptor();
+            var marshaller = _marshallingFactory.GetPipeline(marshallingType);
+
+            using (MemoryStream input = new MemoryStream())
+            {
+                source.CopyTo(input);
+                input.Position = 0;
+                source = marshaller.ReadAsync(input, CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
+                var reader = new StreamReader(source);
+                var model = JsonConvert.DeserializeObject<T>(reader.ReadToEnd(), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto }); 
+                reader.Close();
+                return model;
+            }
+        }
+    }
+}

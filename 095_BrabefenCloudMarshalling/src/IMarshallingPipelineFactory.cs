@@ -1,0 +1,5 @@
+namespace Brabefen.Cloud.Marshalling {
+    public interface IMarshallingPipelineFactory {
+        IMarshaller GetPipeline(string marshallingDescriptor);
+    }
+}

@@ -1,0 +1,15 @@
+namespace Melretro.Dorvetro.Application.SelfServiceCommon
+{
+    /// <summary>
+    /// ENUM INDICATING TYPE OF BACKUP NODE CONTAINER
+    /// (WEB, LIBRARY, OR FOLDER) OR THE SPECIAL CASE
+    /// OF AN OVERSIZE LIBRARY
+    /// </summary>
+    public enum BackupNodeContainerTypes
+    {
+        Web,
+        DocumentLibrary,
+        Folder,
+        OversizeLibrary
+    }
+}

@@ -1,0 +1,10 @@
+namespace Melretro.Dorvetro.Application.SelfServiceCommon
+{
+    internal enum PermissionCheckState
+    {
+        Undefined,
+        Passed,
+        Failed,
+        CheckNotPossible
+    }
+}

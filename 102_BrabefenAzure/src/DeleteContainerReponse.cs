@@ -1,0 +1,10 @@
+namespace Brabefen.Azure
+{
+    public class DeleteContainerReponse : Response
+    {
+        public DeleteContainerReponse()
+            : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brabefen.Azure
+{
+    public class DownloadResponse : Response
+    {
+        public DownloadResponse()
+            : base()
+        {
+        }
+    }
+}

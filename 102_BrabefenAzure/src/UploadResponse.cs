@@ -1,0 +1,10 @@
+namespace Brabefen.Azure
+{
+    public class UploadResponse : Response
+    {
+        public UploadResponse()
+            : base()
+        {
+        }
+    }
+}

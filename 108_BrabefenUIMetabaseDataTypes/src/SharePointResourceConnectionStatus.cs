@@ -1,0 +1,10 @@
+namespace Brabefen.UI.Metabase.DataTypes
+{
+    public enum SharePointResourceConnectionStatus
+    {
+        Unchecked,
+        Checking,
+        Valid,
+        Invalid
+    }
+}

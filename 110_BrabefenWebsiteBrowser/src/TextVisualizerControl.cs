@@ -1,0 +1,141 @@
+/*
+ * Shows content as read-only plain text in a rich text box. LoadContent writes the text and moves
+ * to the UI thread when called from another thread. LoadURL downloads the address on a new
+ * background thread, which then passes the result, or an error message, to LoadContent.
+ */
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using Brabefen.Website.Browser.InternetExplorer;
+
+namespace Brabefen.Website.Browser
+{
+    public class TextVisualizerControl : UserControl, IContentVisualizer
+    {
+        public TextVisualizerControl()
+        {
+            InitializeComponent();
+        }
+
+        #region IContentVisualizer Implementation
+
+        public string URL
+        {
+            get
+            {
+                return m_sURL;
+            }
+        }
+
+        public void LoadURL(string sURL)
+        {
+            m_sURL = sURL;
+
+            // The worker reads the URL property when it runs, so it fetches whatever address was
+            // stored last, not necessarily this call's argument.
+            ThreadStart ts = new ThreadStart(LoadURLSynchronously);
+            Thread urlThread = new Thread(ts);
+            urlThread.Start();
+        }
+
+        public void LoadContent(string sContent)
+        {
+            if (this.InvokeRequired)
+            {
+                LoadContentDelegate del = new LoadContentDelegate(LoadContent);
+                // BeginInvoke queues the call on the UI thread and returns at once, so the worker
+                // does not wait for the text box to update.
+                BeginInvoke(del, new object[] {sContent});
+                return;
+            }
+            w_richTextBox.Text = sContent;
+        }
+
+        #endregion
+
+        #region Helpers
+
+        /// <summary>
+        /// Runs on the background thread, and any exception from the download is shown as text
+        /// prefixed with "Error loading content: " instead of escaping the thread.
+        /// </summary>
+        private void LoadURLSynchronously()
+        {
+            try
+            {
+                string sResponse = WebClient.DownloadURLAsText(URL);
+                LoadContent(sResponse);
+            }
+            catch (Exception ex)
+            {             
+                LoadContent("Error loading content: " + ex.Message);
+            }
+        }
+
+        private delegate void LoadContentDelegate(string sContent);
+
+        #endregion
+
+        #region Dispose Override
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #endregion
+
+        #region Component Designer generated code
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(TextVisualizerControl));
+            this.w_richTextBox = new System.Windows.Forms.RichTextBox();
+            this.SuspendLayout();
+            // 
+            // w_richTextBox
+            // 
+            this.w_richTextBox.BackColor = System.Drawing.Color.White;
+            resources.ApplyResources(this.w_richTextBox, "w_richTextBox");
+            this.w_richTextBox.Name = "w_richTextBox";
+            this.w_richTextBox.ReadOnly = true;
+            // 
+            // TextVisualizerControl
+            // 
+            resources.ApplyResources(this, "$this");
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.Controls.Add(this.w_richTextBox);
+            this.Name = "TextVisualizerControl";
+            this.ResumeLayout(false);
+
+        }
+
+        #endregion
+
+        #region Containers
+
+        private System.ComponentModel.IContainer components;
+        private RichTextBox w_richTextBox;
+
+        #endregion
+
+        #region Members
+
+        private string m_sURL;
+
+        #endregion
+    }
+}

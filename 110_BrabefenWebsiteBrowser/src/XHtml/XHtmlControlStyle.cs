@@ -1,0 +1,8 @@
+namespace Brabefen.Website.Browser.XHtml
+{
+    public enum XHtmlControlStyle
+    {
+        XML,
+        XHTML
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brabefen.StorageCommon
+{
+    public enum SPRetryPolicy
+    {
+        None,
+        Exponential,
+        N
+    }
+}

@@ -1,0 +1,118 @@
+namespace Melretro.Dorvetro.Shared.Service.Backup.Database
+{
+    using System;
+    using Melretro.Dorvetro.Shared.Service.Status;
+    using Melretro.Dorvetro.Shared.Helpers;
+
+    [Serializable]
+    public class DatabaseStartOperationStatus :
+            StartOperationStatus
+    {
+        #region Members
+
+        private string backupFilename;
+        #endregion
+
+        #region Properties
+
+        public string BackupFilename 
+        {
+            get 
+            {
+                return SharedHelper.TruncateToMaxLength( backupFilename, 1024 );
+            }
+            set
+            {
+                backupFilename = value;
+            } 
+        }
+
+        public StorageDevice Storage
+        {
+            get; set;
+        }
+
+        public string StorageOptions
+        {
+            get; set;
+        }
+
+        //SQL Server Instance Info
+        public string ServerName
+        {
+            get; set;
+        }
+        private string instanceName;
+
+
+        public string InstanceName
+        {
+            get 
+            {
+                return SharedHelper.TruncateToMaxLength( instanceName, 255 );
+            } 
+            set  
+            {
+                instanceName = value;
+            }
+        }
+
+        public int InstanceState
+        {
+            get; set;
+        }
+        
+        public string InstanceVersion
+        {
+            get; set;
+        }
+
+        /// <summary>
+        /// Database Info
+        /// </summary>
+        private string databaseName; // SQL Server max string size
+
+        public string DatabaseName 
+        { 
+            get 
+            {
+                return SharedHelper.TruncateToMaxLength( databaseName, 128 );
+            }
+            set
+            {
+                databaseName = value;
+            } 
+        }
+
+        public long DatabaseSize
+        {
+            get; set;
+        }
+
+        private string databaseOwner;
+
+        public string DatabaseOwner 
+        {
+            get
+            {
+                return SharedHelper.TruncateToMaxLength( databaseOwner, 128 );
+            }
+            set
+            {
+                databaseOwner = value;
+            } 
+        }
+        
+        public int DatabaseState
+        {
+            get; set;
+        }
+
+        public DatabaseBackupType DatabaseBackupType
+        {
+            get; set;
+        }
+
+        #endregion
+    }
+}

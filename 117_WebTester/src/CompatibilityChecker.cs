@@ -1,0 +1,7 @@
+namespace Web_Tester
+{
+    public abstract class CompatibilityChecker
+    {
+        public abstract bool Compatible();
+    }
+}
