@@ -3,6 +3,7 @@ namespace Brabefen.Cloud.Client
     public enum ResponseCompletionOption
     {
         HeadersRead,
-        BodyRead
+        BodyRead,
+        ResponseContentRead = BodyRead
     }
 }

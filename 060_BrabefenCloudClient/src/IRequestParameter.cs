@@ -1,0 +1,6 @@
+namespace Brabefen.Cloud.Client
+{
+    public interface IRequestParameter
+    {
+    }
+}
