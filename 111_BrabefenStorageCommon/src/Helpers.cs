@@ -30,7 +30,7 @@ namespace Brabefen.StorageCommon
 		public static V GetNoEmptyValue<K,V>(IDictionary<K,V> data, K key)
 		{
 			V value;
-			if (!data.TryGetValue(key, out value))
+			if (!data.TryGetValue(key, out value) || string.IsNullOrEmpty(Convert.ToString(value)))
 			{
 				throw new MissingConnectionParameterError(key.ToString());
 			}

@@ -63,7 +63,7 @@ namespace Brabefen.AmazonAdapter
         /// </summary>
         internal AmazonStorage()
         {
-            _ConnectionStatus = ConnectionStatus.Disconnected;
+            _ConnectionStatus = ConnectionStatus.None;
         }
 
         #endregion
@@ -82,7 +82,7 @@ namespace Brabefen.AmazonAdapter
         {
             AmazonConnectionData amazonConnectionData = connectionData as AmazonConnectionData;
 
-            _ConnectionStatus = ConnectionStatus.Connecting;
+            _ConnectionStatus = ConnectionStatus.Fail;   // stays so unless Connect ends well
 
             string host = amazonConnectionData.Host;
             string port = amazonConnectionData.Port;
@@ -94,12 +94,11 @@ namespace Brabefen.AmazonAdapter
 
             AmazonS3Config config = new AmazonS3Config();
             config.UseHttp = !useSsl;
-            config.ServiceURL = host ?? config.ServiceURL;
-
             if (port != null)
             {
                 host += ":" + int.Parse(port);
             }
+            config.ServiceURL = host ?? config.ServiceURL;
 
             if (!string.IsNullOrEmpty(proxy))
             {
@@ -125,7 +124,7 @@ namespace Brabefen.AmazonAdapter
             _AmazonClient.Dispose();
             _Bucket = null;
             _AmazonClient = null;
-            _ConnectionStatus = ConnectionStatus.Closing;
+            _ConnectionStatus = ConnectionStatus.Closed;
         }
 
         /// <summary>
