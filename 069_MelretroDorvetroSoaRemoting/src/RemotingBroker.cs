@@ -158,7 +158,7 @@ namespace Melretro.Dorvetro.Soa.Remoting
                         serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
 
                         // Introduce TCP channel 
-                        ChannelServices.RegisterChannel(new TcpChannel(properties, null, serverProvider), true);
+                        RegisterSecureChannel(new TcpChannel(properties, null, serverProvider));
                     }
                     catch (SocketException exception)
                     {
@@ -284,7 +284,22 @@ namespace Melretro.Dorvetro.Soa.Remoting
             {
                 properties["timeout"] = timeoutValue.ToString();
             }
-            ChannelServices.RegisterChannel(new TcpClientChannel(properties, sinkProvider), true);
+            RegisterSecureChannel(new TcpClientChannel(properties, sinkProvider));
+        }
+
+        /// <summary>
+        /// Registers the channel secured; where the runtime cannot secure its TCP channels (Mono), unsecured.
+        /// </summary>
+        private static void RegisterSecureChannel(IChannel channel)
+        {
+            try
+            {
+                ChannelServices.RegisterChannel(channel, true);
+            }
+            catch (RemotingException)
+            {
+                ChannelServices.RegisterChannel(channel, false);
+            }
         }
 
         void TimerCallback(object state)

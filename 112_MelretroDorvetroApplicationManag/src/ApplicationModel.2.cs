@@ -6,7 +6,6 @@ using Melretro.Dorvetro.Shared.Partial;
 using Melretro.Dorvetro.Shared.SPWrappers;
 using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
-using Melretro.Dorvetro.Shared.SPWrappers.WssDiscovery;
 
 namespace Melretro.Dorvetro.Application.ManagementModels
 {

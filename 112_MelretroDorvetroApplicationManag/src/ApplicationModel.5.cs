@@ -15,7 +15,6 @@ using Melretro.Dorvetro.Shared.Service.Management;
 using Melretro.Dorvetro.Shared.Service.SearchConditions;
 using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
 using Melretro.Dorvetro.Shared.SQL;
-using Melretro.Dorvetro.Shared.SQL.Restore;
 
 namespace Melretro.Dorvetro.Application.ManagementModels
 {

@@ -1,5 +1,4 @@
 using Melretro.Dorvetro.Application;
-using Melretro.Dorvetro.Application.AdvancedSettings;
 using Melretro.Dorvetro.Application.ManagementModels;
 using Melretro.Dorvetro.Shared.Service;
 using Melretro.Dorvetro.Shared;

@@ -332,7 +332,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             }
             else
             {
-                if (ApplicationModel.Instance.NavigationMode == BackupRestoreMode.VSS)
+                if (ApplicationModel.Instance.NavigationMode == NavigationMode.FullFarm)
                 {
                     return this.SubmitVssRestore();
                 }

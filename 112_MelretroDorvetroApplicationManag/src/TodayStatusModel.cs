@@ -9,7 +9,6 @@ using Melretro.Dorvetro.Shared;
 using System.Collections;
 using Melretro.Dorvetro.Shared.SPWrappers;
 using Melretro.Dorvetro.Shared.Service.Backup.Partial;
-using Melretro.Dorvetro.Shared.Service.Backup.Object_Trees;
 
 namespace Melretro.Dorvetro.Application.ManagementModels
 {

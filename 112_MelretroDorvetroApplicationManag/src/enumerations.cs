@@ -8,6 +8,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
   {
     FullOnly = 0,
     FullPlusDiffs = 1,
+    FullAndDifferential = FullPlusDiffs,
     CopyOnly = 2,
   }
 
@@ -30,7 +31,12 @@ namespace Melretro.Dorvetro.Application.ManagementModels
   {
     FullFarm=0,
     Granular,
-    Configuration
+    Configuration,
+    // modes of earlier consoles that some of the models still test for
+    Traditional,
+    Central,
+    Standard,
+    Files
   }
   public enum PreferencesPage
   {
@@ -80,6 +86,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
     BackupServiceRegistered,
     ValidLicenseFound,
     Connected,
-    RequireManagementServiceUpgrade
+    RequireManagementServiceUpgrade,
+    RemoteConnectionFailure
   }
 }

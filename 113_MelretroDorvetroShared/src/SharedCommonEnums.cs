@@ -6,7 +6,11 @@ namespace Melretro.Dorvetro.Shared
     public enum StorageDevice
     {
         Disk = 0,
-        Tape = 1
+        Tape = 1,
+        RemoteFileSystem = 2,
+        SharedFolder = 3,
+        TAPE = Tape,
+        Tsm = 4
     }
 
     [Serializable]

@@ -129,7 +129,7 @@ namespace UpgradeObjects.Service
                     sinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
                     try
                     {
-                        ChannelServices.RegisterChannel(new TcpChannel(serverProperties, null, sinkProvider), true);
+                        RegisterSecureChannel(new TcpChannel(serverProperties, null, sinkProvider));
                     }
                     catch (SocketException e)
                     {
@@ -153,10 +153,7 @@ namespace UpgradeObjects.Service
 
             if (!_CustomErrorsOff)
             {
-                Assembly a = Assembly.GetAssembly(typeof(RemotingConfiguration));
-                FieldInfo fi = a.GetType("System.Runtime.Remoting.RemotingConfigHandler").GetField("_errorMode", BindingFlags.NonPublic | BindingFlags.Static);
-                FieldInfo fi2 = a.GetType("System.Runtime.Remoting.CustomErrorsModes").GetField("Off");
-                fi.SetValue(null, fi2.GetValue(null));
+                RemotingConfiguration.CustomErrorsMode = CustomErrorsModes.Off;
                 _CustomErrorsOff = true;
             }
         }
@@ -407,7 +404,22 @@ namespace UpgradeObjects.Service
             clientChannelProps["protectionLevel"] = ProtectionLevel.EncryptAndSign;
             clientChannelProps["tokenImpersonationLevel"] = System.Security.Principal.TokenImpersonationLevel.Impersonation;
 
-            ChannelServices.RegisterChannel(new TcpClientChannel(clientChannelProps, csp), true);
+            RegisterSecureChannel(new TcpClientChannel(clientChannelProps, csp));
+        }
+
+        /// <summary>
+        /// Registers the channel secured; where the runtime cannot secure its TCP channels (Mono), unsecured.
+        /// </summary>
+        private static void RegisterSecureChannel(IChannel channel)
+        {
+            try
+            {
+                ChannelServices.RegisterChannel(channel, true);
+            }
+            catch (RemotingException)
+            {
+                ChannelServices.RegisterChannel(channel, false);
+            }
         }
 
         ///<summary>

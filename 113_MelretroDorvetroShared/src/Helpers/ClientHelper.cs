@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Melretro.IO;
-using Melretro.Dorvetro.Shared.Registry;
 using Melretro.Dorvetro.Shared.Service.Management;
 using Melretro.Dorvetro.Shared.Service.Management.Alerting;
 using Melretro.Dorvetro.Shared.Service.Management.Schedule;
@@ -477,7 +476,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
          var sb = new StringBuilder();
 
-         foreach( var webApp in webAppTree )
+         foreach( LivePBWebApplication webApp in webAppTree )
          {
             sb.AppendLine( "Web Application: " + webApp.Name );
 
@@ -487,7 +486,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
                return sb.ToString();
             }
 
-            foreach( var site in webApp.Sites )
+            foreach( LivePBSite site in webApp.Sites )
             {
                var selectedSite = false;
                var subWebList = new List<string>();
@@ -528,7 +527,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             return;
          }
 
-         foreach( var web in parentWeb.Webs )
+         foreach( LivePBWeb web in parentWeb.Webs )
          {
             if( web.Selected == true )
             {

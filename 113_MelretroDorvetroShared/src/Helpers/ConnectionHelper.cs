@@ -107,7 +107,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
                     }
                     catch (Exception ex)
                     {
-                        TracerX.Logger.Instance.Error("A problem ocurred reviewing the version of SharePoint Backup Repository.", ex);
+                        Shared.Logger.Instance.Error("A problem ocurred reviewing the version of SharePoint Backup Repository.", ex);
                     }
                     sqlConnection.Close();
                 }

@@ -8,6 +8,10 @@ namespace Melretro.Dorvetro.Shared.Helpers
 	{
 		public enum FeatureName
 		{
+			GetFarmSizeDetails = 1,
+			GetFarmVersion,
+			NameBasedSearch,
+			HierarchySearch,
 			Usage_Service_Operations_GranularBackupAll = 10,
 			Usage_Service_Operations_GranularBackup_Schedule_RunNow,
 			Usage_Service_Operations_GranularBackup_Schedule_Daily,

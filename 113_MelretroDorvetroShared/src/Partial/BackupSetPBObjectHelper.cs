@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Melretro.Dorvetro.Shared.SPWrappers;
 using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
-using Melretro.Dorvetro.Shared.Logger;
 using Melretro.Dorvetro.CommonInfoStore;
 
 namespace Melretro.Dorvetro.Shared.Partial

@@ -19,13 +19,14 @@ using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Util;
+using Lucene.Net.Index;
 
 namespace Melretro.Dorvetro.Shared.Partial
 {
     /// <summary>
-    /// Owns one read-only IndexSearcher per backup set through the MultiSearcher, so instances must
+    /// Owns one index reader per backup set through one combined reader, so instances must
     /// be disposed to close them.
     /// </summary>
     public sealed class BackupSetSearcher : IDisposable
@@ -42,7 +43,7 @@ namespace Melretro.Dorvetro.Shared.Partial
         /// the backupSetGuid stored field.
         /// </summary>
         private readonly PartialBackupSetList backupSets;
-        private readonly MultiSearcher searcher;
+        private readonly IndexSearcher searcher;
         private readonly QueryParser queryParser;
         /// <summary>
         /// Read by the list and web walkers to decide whether folders under a web or list are
@@ -71,7 +72,7 @@ namespace Melretro.Dorvetro.Shared.Partial
         private bool m_searchLimitExceeded;
 
         /// <summary>
-        /// Builds one read-only IndexSearcher per backup set, in list order, and combines them so
+        /// Opens one index reader per backup set, in list order, and combines them so
         /// that one query covers every set.
         /// </summary>
         public BackupSetSearcher(PartialBackupSetList backupSets)
@@ -84,22 +85,22 @@ namespace Melretro.Dorvetro.Shared.Partial
 
             this.backupSets = backupSets;
 
-            var innerSearchers = new IndexSearcher[backupSets.Count];
+            var innerSearchers = new IndexReader[backupSets.Count];
             for (int i = 0; i < backupSets.Count; i++)
             {
                 PartialBackupSet backupSetVersion = backupSets[i];
                 // The Index property is cast to a Lucene Directory, so each backup set must expose
-                // its index that way; the second argument opens it read-only.
-                innerSearchers[i] = new IndexSearcher((Lucene.Net.Store.Directory)backupSetVersion.Index, true);
+                // its index that way; a directory reader only reads.
+                innerSearchers[i] = DirectoryReader.Open((Lucene.Net.Store.Directory)backupSetVersion.Index);
             }
-            searcher = new MultiSearcher(innerSearchers);
+            searcher = new IndexSearcher(new MultiReader(innerSearchers));
 
             // Unqualified terms go to the indexed name field, and the parser and analyzer follow
-            // the version 2.3 compatibility rules.
-            queryParser = new QueryParser(Lucene.Net.Util.Version.LUCENE_23, "name", new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_23));
+            // the version 4.8 rules of the Lucene.Net package in use.
+            queryParser = new QueryParser(LuceneVersion.LUCENE_48, "name", new StandardAnalyzer(LuceneVersion.LUCENE_48));
             // Needed because PreProcessSearchQuery puts a '*' in front of unquoted tokens, which
             // the parser rejects by default.
-            queryParser.SetAllowLeadingWildcard(true);
+            queryParser.AllowLeadingWildcard = true;
         }
 
         public SearchObjectFilter ObjectFilter
@@ -138,24 +139,24 @@ namespace Melretro.Dorvetro.Shared.Partial
             {
                 // The clause limit is a static, process-wide setting; raising it keeps wide
                 // wildcard patterns that expand into many boolean clauses from failing.
-                BooleanQuery.SetMaxClauseCount(int.MaxValue); // unlimited. MAX_SEARCH_HITS will limit the search results.
+                BooleanQuery.MaxClauseCount = int.MaxValue; // unlimited. MAX_SEARCH_HITS will limit the search results.
                 m_searchLimitExceeded = false;
                 Query query = queryParser.Parse(queryString);
                 Logger.Instance.Debug(string.Format("Searching backup sets with query: {0}", query));
                 // No filter is applied; at most MAX_SEARCH_HITS top-scoring documents come back,
                 // while totalHits still counts every match.
                 TopDocs results = searcher.Search(query, null, MAX_SEARCH_HITS);
-                Logger.Instance.Debug(string.Format("Found {0} hits:", results.totalHits));
+                Logger.Instance.Debug(string.Format("Found {0} hits:", results.TotalHits));
 
                 // Put all the results into a list
-                var hits = new List<Document>(results.totalHits);
-                foreach (ScoreDoc scoreDoc in results.scoreDocs)
+                var hits = new List<Document>(results.TotalHits);
+                foreach (ScoreDoc scoreDoc in results.ScoreDocs)
                 {
 #pragma warning disable 612,618
-                    // Doc numbers from a MultiSearcher are global across all inner indexes, so the
-                    // document is loaded through the MultiSearcher and not through an inner
-                    // searcher.
-                    Document doc = searcher.Doc(scoreDoc.doc);
+                    // Doc numbers of the combined reader are global across all inner indexes, so the
+                    // document is loaded through the combined searcher and not through an inner
+                    // reader.
+                    Document doc = searcher.Doc(scoreDoc.Doc);
 #pragma warning restore 612,618
                     hits.Add(doc);
                 }
@@ -257,7 +258,7 @@ namespace Melretro.Dorvetro.Shared.Partial
                 // and any other exceptions pass through unchanged.
                 throw new PBException(SharedResources.Exception_BackupSetSearcher_ParseError, pe);
             }
-            catch (BooleanQuery.TooManyClauses tmc)
+            catch (BooleanQuery.TooManyClausesException tmc)
             {
                 throw new PBException(SharedResources.Exception_BackupSetSearcher_TooManyClauses, tmc);
             }
@@ -292,14 +293,14 @@ namespace Melretro.Dorvetro.Shared.Partial
                 Query query = queryParser.Parse(queryString);
                 Logger.Instance.Debug(string.Format("Searching for backup sets with a match for query: {0}", query));
                 TopDocs results = searcher.Search(query, null, MAX_SEARCH_HITS);
-                Logger.Instance.Debug(string.Format("Found {0} hits:", results.totalHits));
+                Logger.Instance.Debug(string.Format("Found {0} hits:", results.TotalHits));
 
                 // Put all the results into a list
-                var hits = new List<Document>(results.totalHits);
-                foreach (ScoreDoc scoreDoc in results.scoreDocs)
+                var hits = new List<Document>(results.TotalHits);
+                foreach (ScoreDoc scoreDoc in results.ScoreDocs)
                 {
 #pragma warning disable 612,618
-                    Document doc = searcher.Doc(scoreDoc.doc);
+                    Document doc = searcher.Doc(scoreDoc.Doc);
 #pragma warning restore 612,618
                     hits.Add(doc);
                 }
@@ -332,7 +333,7 @@ namespace Melretro.Dorvetro.Shared.Partial
             {
                 throw new PBException(SharedResources.Exception_BackupSetSearcher_ParseError, pe);
             }
-            catch (BooleanQuery.TooManyClauses tmc)
+            catch (BooleanQuery.TooManyClausesException tmc)
             {
                 throw new PBException(SharedResources.Exception_BackupSetSearcher_TooManyClauses, tmc);
             }
@@ -1042,9 +1043,9 @@ namespace Melretro.Dorvetro.Shared.Partial
                     // Dispose managed objects:
                     if (searcher != null)
                     {
-                        // Closing the MultiSearcher also closes the per-backup-set IndexSearchers
+                        // Disposing the combined reader also closes the per-backup-set readers
                         // created in the constructor.
-                        searcher.Close();
+                        searcher.IndexReader.Dispose();
                     }
                 }
 

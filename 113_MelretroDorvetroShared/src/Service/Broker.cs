@@ -98,11 +98,11 @@ namespace Melretro.Dorvetro.Shared.Service
 
             Assembly providerAssembly = null;
 
-            // First tries the provider file next to the entry executable. Any failure, including a
-            // null entry assembly in hosts without one, falls through to loading by name.
+            // First tries the provider file next to the entry executable, or next to this assembly in
+            // hosts without an entry assembly. Any failure falls through to loading by name.
             try
             {
-                var entryLocation = Assembly.GetEntryAssembly().Location;
+                var entryLocation = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location;
                 providerAssembly = Assembly.LoadFile(Path.Combine(Path.GetDirectoryName(entryLocation), assemblyFileName));
             }
             catch { }

@@ -118,7 +118,7 @@ namespace Melretro.Dorvetro.Shared.VSS
         }
 
 
-        public static string GetDisplayName(VssComponent vssComponent)
+        public static string GetDisplayName(this VssComponent vssComponent)
         {
             if(vssComponent != null)
             {
@@ -160,7 +160,7 @@ namespace Melretro.Dorvetro.Shared.VSS
             return String.Empty;
         }
         
-        public static VssComponentCategory GetComponentCategory(VssComponent vssComponent)
+        public static VssComponentCategory GetComponentCategory(this VssComponent vssComponent)
         {
             if (vssComponent != null)
             {

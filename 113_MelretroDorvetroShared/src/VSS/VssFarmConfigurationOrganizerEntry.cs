@@ -19,7 +19,7 @@ namespace Melretro.Dorvetro.Shared.VSS
         /// The four values are stored as given, with no checks, and every property stays writable
         /// afterwards.
         /// </summary>
-        public VssFarmConfigurationOrganizerEntry(string fileName, string friendlyName, string categoryName, string subCategoryName)
+        public VssFarmConfigurationOrganizerEntry(string fileName, string friendlyName, string categoryName, string subCategoryName = null)
         {
             FileName = fileName;
             FriendlyName = friendlyName;

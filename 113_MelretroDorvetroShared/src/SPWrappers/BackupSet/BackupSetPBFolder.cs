@@ -60,7 +60,7 @@ namespace Melretro.Dorvetro.Shared.SPWrappers.BackupSet
         // This method checks if folder may have been changed between full backups. If yes - we need to run incremental backup another time.
         public Boolean IsFolderChanged()
         {
-            if (ChangeType != PBChangeType.NoChange) return true;
+            if (ChangeType != DifferentialChangeType.NoChange) return true;
             if (SubFolders.Count > 0) return true;
             if (Files.Count > 0) return true;
             return false;

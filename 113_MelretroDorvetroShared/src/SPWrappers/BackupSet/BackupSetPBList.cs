@@ -70,7 +70,7 @@ namespace Melretro.Dorvetro.Shared.SPWrappers.BackupSet
         // This method checks if List may have been changed between full backups. If yes - we need to run incremental backup another time.
         public Boolean IsListChanged()
         {
-            if (ChangeType != PBChangeType.NoChange) return true;
+            if (ChangeType != DifferentialChangeType.NoChange) return true;
             if ((listItemFolders.Count > 0) || (items.Count > 0)) return true;
             return false;
         }

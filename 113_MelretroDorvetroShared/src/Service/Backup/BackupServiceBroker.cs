@@ -29,16 +29,16 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
             this.uris = uris;
         }
 
-        public Shared.BackupServiceConfig GetBackupServiceConfig()
+        public BackupServiceConfig GetBackupServiceConfig()
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.GetBackupServiceConfig();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -46,12 +46,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.GroomLogs( numberOfLogsToRetain);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -59,12 +59,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
 {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.DeleteMountedDatabase(encryptedSqlConnection, encryptedSqlDatabaseName);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -72,25 +72,25 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.GetFarmId();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
-        public bool SetBackupServiceConfig(Shared.BackupServiceConfig serviceConfig)
+        public bool SetBackupServiceConfig(BackupServiceConfig serviceConfig)
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.SetBackupServiceConfig( serviceConfig);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -98,12 +98,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.UpdateFarmId( farmId);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -111,12 +111,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.IsBackupServiceRegisteredWithMultipleFarms();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -124,12 +124,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.IsServiceBusy();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -137,12 +137,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.IsAllowedForMultipleExecutions(requestId);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -150,12 +150,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.IsOperationExecuting(operationGuid);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -163,12 +163,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.AbortOperation(operationGuid);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -176,12 +176,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.NotifyOperationCompletion( operationGuid, successful);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -189,25 +189,25 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.GetDirectoryFreeSpace(storageOptions,  path, out freeBytesAvailable, out totalBytes, out totalFreeBytes);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
-        public void SubmitOperation(Shared.OperationConfig operationConfig)
+        public void SubmitOperation(OperationConfig operationConfig)
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 this.service.SubmitOperation(operationConfig);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -215,12 +215,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris, 600);
                 return service.ImportBackupSets( storageOptions, backupSetRoot, managementServiceName, managementServiceTcpPort);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -228,12 +228,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.GetVersion();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -241,12 +241,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris);
                 return this.service.ArchiveServiceDebugLogs();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 

@@ -35,12 +35,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetContentDatabases(sqlServerName, sqlUserName, sqlUserPassword);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -48,12 +48,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetSQLBackupSets( backupSetFilter, selectedSqlServers);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -61,12 +61,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.BuildBackupSetsFromSQLFiles( bakFilesPath,  connectionString,  backupsetPreferences, onlyCheckPassword);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -74,12 +74,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.RebuildSqlBackupSet( backupSet);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -87,12 +87,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.TestContentDBSqlConnection( sqlConnectionDataProvider);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -100,12 +100,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetSQLServers();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -113,12 +113,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetFarmBuildVersion();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -126,12 +126,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetFarmId();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -139,12 +139,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.IsLocalFarmMoss();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -152,12 +152,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetLiveServers();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -165,12 +165,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetServerNetBiosName(serverName);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -178,12 +178,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetSQLServerInformation(sqlCredentials);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -191,12 +191,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetDBServersNetBiosNames(servers);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -204,12 +204,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetHNSCRestoreRestricctions(hostNamedUrl);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -221,12 +221,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetAllLiveServers();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -238,12 +238,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetLiveWebApplications(username);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -256,12 +256,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetLiveWebApplication(webServiceId, webApplicationId, username);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -275,12 +275,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetLiveWeb(siteId, webId, username);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -294,12 +294,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetLiveDocumentLibraries(siteId, webId, username);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -312,12 +312,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.IsUserSPFarmAdmin(username);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -332,12 +332,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.IsUserFullControlByPolicy( webAppId, webAppName, username);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -345,12 +345,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetFileData( restoreConfig, out output, out fileBytes);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -358,38 +358,38 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetPartialBackupSets( partialBackupSetRequests);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
-        public PBCompressedObject GetPartialBackupSetCompressedObject(Partial.PartialBackupSetRequest backupSetRequest, Guid objectGuid, string objectFileName)
+        public PBCompressedObject GetPartialBackupSetCompressedObject(Shared.Partial.PartialBackupSetRequest backupSetRequest, Guid objectGuid, string objectFileName)
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetPartialBackupSetCompressedObject( backupSetRequest, objectGuid, objectFileName);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
-        public List<PartialBackupSetObjectInfo> GetPartialBackupSetCompressedObjectGuids(Partial.PartialBackupSetRequest backupSetRequest)
+        public List<PartialBackupSetObjectInfo> GetPartialBackupSetCompressedObjectGuids(Shared.Partial.PartialBackupSetRequest backupSetRequest)
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetPartialBackupSetCompressedObjectGuids( backupSetRequest);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -397,12 +397,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.DeletePartialBackupSet(partialBackupSetRequest, isGroomingProcess);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -410,12 +410,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 this.service.OpenBackupSetDirectory(storageOptions, backupSetDirectory);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -423,12 +423,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.IsBackupSetAvailable(storageOptions, backupSetDirectory);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -436,12 +436,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 this.service.UpgradeBackupSetDirectory(backupSetRoot, backupSetGuid);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -449,12 +449,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 return this.service.DetectSharePointSolution(solution);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -462,12 +462,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 this.service.DeploySharePointSolution(solution, siteCollectionUrls);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -475,12 +475,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 this.service.RepairSharePointSolution(solution);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -488,12 +488,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 this.service.RemoveSharePointSolution(solution);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -501,12 +501,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 return this.service.GetFarmProperties(farmPropertyKeys);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -514,12 +514,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 this.service.SaveFarmProperties(farmProperties);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -527,12 +527,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
                 this.service.RemoveFarmProperties(farmPropertyKeys);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -540,12 +540,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.RetrieveFarmGeneralInfo();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -558,12 +558,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.RetrieveDatabasesSize(selectedDatabases);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -571,12 +571,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.Ping();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -584,12 +584,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.DiscoverFarmId(machineName);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -597,12 +597,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetFarmSizeDetailsBck();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -610,12 +610,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.ValidateDomainUsers(usersList);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -623,12 +623,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetApplicationServiceComponents(serverName);
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
 
@@ -637,12 +637,12 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Remote.Broker.GetServiceInstance<IContentBackupService>(uris);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris);
                 return this.service.GetVersion();
             }
             finally
             {
-                Shared.Remote.Broker.CleanUpRemoteChannel(service);
+                Shared.Service.Broker.CleanUpRemoteChannel(service);
             }
         }
     }

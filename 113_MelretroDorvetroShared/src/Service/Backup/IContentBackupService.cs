@@ -10,13 +10,14 @@ using Melretro.Dorvetro.Shared.SQL;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using Melretro.IO;
 
 namespace Melretro.Dorvetro.Shared.Service.Backup
 {
     [ServiceContract]
     [ServiceKnownType(typeof(BackupSet))]
     [ServiceKnownType(typeof(Melretro.Dorvetro.Shared.SQL.SqlConnectionBuilder))]
-    [ServiceKnownType(typeof(Melretro.Dorvetro.Shared.ContentDB.SqlCredentials))]
+    [ServiceKnownType(typeof(Melretro.Dorvetro.Shared.SQL.SqlCredentials))]
     public interface IContentBackupService : IServiceBase
     {
         [OperationContract]

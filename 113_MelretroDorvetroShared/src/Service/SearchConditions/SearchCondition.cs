@@ -7,7 +7,7 @@ namespace Melretro.Dorvetro.Shared.Service.SearchConditions
 {
     [Serializable]
     [KnownType("GetServiceModelKnownTypes")]
-    public abstract class SearchCondition
+    public abstract class SearchCondition : ISearchCondition
     {
         public ConditionOperator Operator { get; set; }
         public object Value { get; set; }

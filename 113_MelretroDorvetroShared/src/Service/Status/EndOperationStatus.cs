@@ -59,6 +59,9 @@ namespace Melretro.Dorvetro.Shared.Service.Status
             set { operationMessages = value; }
         }
 
+        protected EndOperationStatus() { }
+
+
         protected EndOperationStatus(Guid operationGuid) : base(operationGuid)
         {
             StatusCode = OperationStatusCode.Success;

@@ -34,6 +34,9 @@ namespace Melretro.Dorvetro.Shared.Service.Status
             get { return operationGuid; }
         }
 
+        protected OperationStatus() { }
+
+
         protected OperationStatus(Guid operationGuid)
         {
             this.operationGuid = operationGuid;

@@ -9,6 +9,8 @@ namespace Melretro.Dorvetro.Shared.Service.Status
     [Serializable]
     public abstract class ProgressOperationStatus : OperationStatus
     {
+        protected ProgressOperationStatus() { }
+
         protected ProgressOperationStatus(Guid operationGuid) : base(operationGuid)
         {
             StatusCode = OperationStatusCode.Processing;

@@ -18,6 +18,9 @@ namespace Melretro.Dorvetro.Shared.Service.Status
             set { queuedTime = value; }
         }
 
+        protected QueueOperationStatus() { }
+
+
         protected QueueOperationStatus(Guid operationGuid) : base(operationGuid, null)
         {
             StatusCode = OperationStatusCode.Queued;

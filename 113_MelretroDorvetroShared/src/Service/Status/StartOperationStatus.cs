@@ -27,6 +27,8 @@ namespace Melretro.Dorvetro.Shared.Service.Status
         /// <summary>
         /// A null directory name is accepted, and the queued status passes null.
         /// </summary>
+        protected StartOperationStatus() { }
+
         protected StartOperationStatus(Guid operationGuid, string backupSetDirectoryName) : base(operationGuid)
         {
             StatusCode = OperationStatusCode.Processing;

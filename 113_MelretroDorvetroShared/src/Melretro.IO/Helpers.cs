@@ -1,0 +1,22 @@
+// Melretro.IO's storage helpers (declared nowhere in the first commit): listings through a storage session.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Melretro.IO
+{
+    public static class Helpers
+    {
+        /// <summary>Names (not paths) of the directories directly under the directory.</summary>
+        public static List<string> GetSubdirectories(StorageSession storageSession, string directory)
+        {
+            return Directory.GetDirectories(directory).Select(Path.GetFileName).ToList();
+        }
+
+        /// <summary>Names (not paths) of the files directly in the directory.</summary>
+        public static List<string> GetFilesInDirectory(StorageSession storageSession, string directory)
+        {
+            return Directory.GetFiles(directory).Select(Path.GetFileName).ToList();
+        }
+    }
+}

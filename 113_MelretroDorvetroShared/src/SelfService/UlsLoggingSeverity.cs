@@ -1,0 +1,14 @@
+using System;
+
+namespace Melretro.Dorvetro.Shared.SelfService
+{
+    /// <summary>Severity of the self-service pages' ULS log entries (the members of the self-service part's copy).</summary>
+    public enum UlsLoggingSeverity
+    {
+        Undefined,
+        Exception,
+        Critical,
+        Warning,
+        Informational
+    }
+}

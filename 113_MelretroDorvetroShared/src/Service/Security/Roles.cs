@@ -1,0 +1,8 @@
+// The roles the management service's contract names (aliased in IManagementServiceConsole); declared nowhere
+// in the first commit. No caller reads a member yet.
+namespace Melretro.Dorvetro.Shared.Service.Security
+{
+    public static class Roles
+    {
+    }
+}
