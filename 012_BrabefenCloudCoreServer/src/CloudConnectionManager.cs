@@ -2,6 +2,7 @@ namespace Brabefen.Cloud.Core.Server
 {
 	using System.Collections.Generic;
 	using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 	using System;
 	using Interfaces.Utilities;
 

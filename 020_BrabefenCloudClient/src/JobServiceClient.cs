@@ -11,14 +11,13 @@ using System.Xml;
 using Brabefen.Cloud.Client.Interfaces;
 using Brabefen.Cloud.Client.JobService.Interfaces;
 using Brabefen.Cloud.Client.JobService.Models;
-using Brabefen.Cloud.Client.JobServices.Models;
+using Brabefen.Cloud.Client.JobService.Models;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Core.Web.Extensions;
-using Brabefen.Cloud.Core.Web.Models;
 using Brabefen.Cloud.Core.Web.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -127,9 +126,9 @@ namespace Brabefen.Cloud.Client
 		private void _retryPolicy_OnIsTransient(object sender, OnIsTransientEventArgs e)
 		{
 			var nonRetryableCodes = new HttpStatusCode[] { HttpStatusCode.BadRequest, HttpStatusCode.NotFound, HttpStatusCode.Forbidden };
-			if (e.Exception is ResponseException)
+			if (e.Exception is Core.Server.Interfaces.ResponseException)
 			{
-				var response = ((ResponseException)e.Exception).Response;
+				var response = ((Core.Server.Interfaces.ResponseException)e.Exception).Response;
 				e.Result = !nonRetryableCodes.Contains(response.StatusCode);
 			}
 			else if(e.Exception.IsSocketException())
@@ -356,7 +355,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, ct).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find JobDefinition with Id={jobDefinitionId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find JobDefinition with Id={jobDefinitionId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 			return JsonConvert.DeserializeObject<JobDefinitionDTO>(response.ContentString).id;
@@ -484,7 +483,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find job with Id={jobId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find job with Id={jobId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -742,7 +741,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find job with Id={jobId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find job with Id={jobId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -760,7 +759,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find job with Id={jobId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find job with Id={jobId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -773,7 +772,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, ct).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find JobDefinition with Id={jobDefinitionId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find JobDefinition with Id={jobDefinitionId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -791,7 +790,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find job with Id={jobId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find job with Id={jobId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -804,7 +803,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, ct).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find JobDefinition with Id={jobDefinitionId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find JobDefinition with Id={jobDefinitionId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -841,7 +840,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, ct).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find job with Id={jobDefinitionId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find job with Id={jobDefinitionId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -949,7 +948,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<Stream>(request, _retry, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find job with Id={jobId}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find job with Id={jobId}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 			return response.ResponseObject;
@@ -964,7 +963,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retry, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Unable to find schedule with Id={scheduleDTO.Id}", new ResponseException(response));
+				throw new NotFoundException($"Unable to find schedule with Id={scheduleDTO.Id}", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -1042,7 +1041,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retryWithTimeout, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Job definition {definitionId} was not found", new ResponseException(response));
+				throw new NotFoundException($"Job definition {definitionId} was not found", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 		}
@@ -1073,7 +1072,7 @@ namespace Brabefen.Cloud.Client
 			var response = await _handler.ExecuteAsync<string>(request, _retryWithTimeout, cancellationToken).ConfigureAwait(false);
 			if (response.StatusCode == HttpStatusCode.NotFound)
 			{
-				throw new NotFoundException($"Job {jobId} was not found", new ResponseException(response));
+				throw new NotFoundException($"Job {jobId} was not found", new Core.Server.Interfaces.ResponseException(response));
 			}
 			response.ThrowOnError();
 

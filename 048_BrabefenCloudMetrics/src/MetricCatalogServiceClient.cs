@@ -107,9 +107,9 @@ namespace Brabefen.Cloud.Metrics
         private void _retryPolicy_OnIsTransient(object sender, OnIsTransientEventArgs e)
         {
             var notAvailableStatusCodes = new[] { HttpStatusCode.Conflict, HttpStatusCode.BadRequest, HttpStatusCode.NotFound, HttpStatusCode.Forbidden };
-            if (e.Exception is ResponseException)
+            if (e.Exception is Core.Server.Interfaces.ResponseException)
             {
-                var response = ((ResponseException)e.Exception).Response;
+                var response = ((Core.Server.Interfaces.ResponseException)e.Exception).Response;
                 e.Result = !notAvailableStatusCodes.Contains(response.StatusCode);
             }
             else if (e.Exception.IsSocketException() || e.Exception.IsConnectionException())

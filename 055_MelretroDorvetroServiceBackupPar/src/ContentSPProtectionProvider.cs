@@ -310,7 +310,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             listCacheThread.Start();
         }
 
-        private static void StopListItemCacheMonitor()
+        internal static void StopListItemCacheMonitor()
         {
             ListItemTableCache.Instance.Stop();
         }

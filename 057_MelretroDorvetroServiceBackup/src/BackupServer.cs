@@ -183,6 +183,16 @@ namespace Melretro.Dorvetro.Service.Backup
             private set { lock (this) isContentProtectionProvider = value; }
         }
 
+        /// <summary>The SharePoint version of this server's farm, as the content provider found it.</summary>
+        internal SharePointVersion SharePointVersion
+        {
+            get
+            {
+                SharePointVersion version;
+                return SpVersionByFarm.TryGetValue(FarmId, out version) ? version : SharePointVersion.Unknown;
+            }
+        }
+
         internal Guid FarmId
         {
             get
@@ -479,8 +489,17 @@ namespace Melretro.Dorvetro.Service.Backup
         // will get the services installed in startup
         private void GetServicesInstalled()
         {
-            // get services running
-            ServiceController[] serviceControllers = ServiceController.GetServices();
+            // get services running; a host without a service control manager (Mono) lists none
+            ServiceController[] serviceControllers;
+            try
+            {
+                serviceControllers = ServiceController.GetServices();
+            }
+            catch (NotImplementedException ex)
+            {
+                Logger.Instance.Warn("The installed services cannot be listed on this host.", ex);
+                return;
+            }
             // Each controller is disposed once its service name has been recorded.
             foreach (ServiceController serviceController in serviceControllers)
             {

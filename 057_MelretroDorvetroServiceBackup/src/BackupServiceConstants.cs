@@ -6,6 +6,8 @@ namespace Melretro.Dorvetro.Service.Backup
     {
         // files suffixes
         internal const string FileSuffix_CompressedFileDataArchive = ".pba";
+        /// <summary>Start time in a backup set's directory name.</summary>
+        internal const string BackupSetDateFormat = "yyyyMMdd-HHmmss";
         internal const string FileSuffix_CompressedObjectArchive = ".pbo";
         internal const string FileSuffix_BackupSetMetadata = ".pbmd";
 

@@ -116,9 +116,10 @@ namespace Melretro.Dorvetro.Service.Backup
                     int offsetInHours = offset.Hours;
 
                     ManagementServiceHeartbeatInfo managementServiceHeartbeatInfo = new ManagementServiceHeartbeatInfo(Environment.MachineName, BackupServer.Instance.ServiceConfig.BackupServiceTcpPort, offsetInHours, managementServiceInfo.Capabilities, ServerIdentifierManager.Instance.GetServerIdentifiers(), BackupServer.Instance.FarmId, BackupServer.ServiceCurrentVersion.ToString());
-                    managementServiceHeartbeatInfo.DefaultServiceConfig = GetPersistentServiceProperties();
+                    // The management service contract (PBShared) carries no default settings with a heartbeat:
+                    // managementServiceHeartbeatInfo.DefaultServiceConfig = GetPersistentServiceProperties();
                     // Send heartbeat pulse
-                    Melretro.Dorvetro.Shared.Service.Management.ServiceConfiguration serviceConfiguration = managementServiceInfo.ManagementService.BackupServiceHeartbeat(managementServiceHeartbeatInfo);
+                    RefreshIntervals serviceConfiguration = managementServiceInfo.ManagementService.BackupServiceHeartbeat(managementServiceHeartbeatInfo);
                     if (serviceConfiguration != null)
                     {
                         // update parameters from the management service

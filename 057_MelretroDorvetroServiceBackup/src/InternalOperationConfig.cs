@@ -12,7 +12,7 @@ using Melretro.Dorvetro.Shared;
 namespace Melretro.Dorvetro.Service.Backup
 {
     /// <summary>Provides functionality to store operation configuration.</summary>
-    public abstract class InternalOperationConfig : OperationConfig
+    public abstract class InternalOperationConfig : OperationConfig, IBackupSetInfo
     {
         /// <summary>
         /// The fields passed to the base constructor are copied there. The four fields assigned
@@ -78,7 +78,9 @@ namespace Melretro.Dorvetro.Service.Backup
         /// Each subclass compares itself with another operation's config to decide whether the two
         /// may run at the same time.
         /// </summary>
-        public abstract bool CanBeExecutedInParallel(OperationConfig anotherOp);
+        // OperationConfig (PBShared) declares it virtual, with the rule for configs that keep none of their
+        // own (the VSS ones): operations of other requests may run side by side.
+        // public abstract bool CanBeExecutedInParallel(OperationConfig anotherOp);
         #endregion
     }
 }

@@ -73,7 +73,7 @@ namespace Melretro.Dorvetro.Service.Backup
             // Client-specific validation
 
             // The path must exist
-            if (operationConfig.StorageOptions.StorageType == StorageDevice.Directory)
+            if (operationConfig.StorageOptions.StorageType == StorageDevice.Disk)
             {
                 if (!Directory.Exists(operationConfig.RequestBackupSetRoot))
                 {
@@ -85,7 +85,7 @@ namespace Melretro.Dorvetro.Service.Backup
 
                 operationConfig.BackupSetDirectoryIsNetwork = Melretro.IO.File.Helpers.IsNetworkFile(operationConfig.RequestBackupSetRoot);
             }
-            else if (operationConfig.StorageOptions.StorageType == StorageDevice.Cloud)
+            else if (operationConfig.StorageOptions.StorageType != StorageDevice.Disk) // storage that is no directory
             {
                 operationConfig.BytesPerSector = 512;
             }
@@ -174,7 +174,7 @@ namespace Melretro.Dorvetro.Service.Backup
 
         protected internal virtual void GenerateBackupSetDirectoryName()
         {
-            var backupSetStartTimeString = this.OperationStartTime.ToString(SharedConstants.BackupSetDateFormat);
+            var backupSetStartTimeString = this.OperationStartTime.ToString(BackupServiceConstants.BackupSetDateFormat);
             this.operationConfig.BackupSetDirectoryName = String.Format("{0}-{1}", this.operationConfig.BackupSetName, backupSetStartTimeString);
         }
 

@@ -54,6 +54,14 @@ namespace Melretro.Dorvetro.Service.Backup
         }
 
         /// <summary>
+        /// True while any operation is executing.
+        /// </summary>
+        internal bool IsBusy
+        {
+            get { lock (queueLock) return executingOperations.Count > 0; }
+        }
+
+        /// <summary>
         /// Returns true if the backup service is currently working on the maximum number of concurrent operations.
         /// </summary>
         /// <returns></returns>

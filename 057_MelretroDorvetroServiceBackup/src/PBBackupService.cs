@@ -266,6 +266,9 @@ namespace Melretro.Dorvetro.Service.Backup
 
             BackupServiceConfig config = new BackupServiceConfig();
             config.ReadValues();
+            // The management services are the configured ones; the manager learns them from the settings.
+            BackupServer.Instance.ServiceConfig = config;
+            ManagementServiceManager.Instance.Initialize();
 
             ManagementServiceInfo[] managementServicesInfo = ManagementServiceManager.Instance.GetAllServices();
             foreach (ManagementServiceInfo info in managementServicesInfo)

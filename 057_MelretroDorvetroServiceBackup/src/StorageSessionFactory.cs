@@ -16,11 +16,11 @@ namespace Melretro.Dorvetro.Service.Backup
         {
             switch (storageOptions.StorageType)
             {
-                case StorageDevice.LocalFileSystem:
-                case StorageDevice.MicrosoftAzure:
-                case StorageDevice.ViewPoint:
+                case StorageDevice.Disk:
+                case StorageDevice.RemoteFileSystem:
+                case StorageDevice.SharedFolder:
                     return StorageSession.InitializeStorageSession(storageOptions);
-                case StorageDevice.IbmTsm:
+                case StorageDevice.Tsm:
                     // IbmTsm sessions need TsmStorageOptions. The client options file path from
                     // the service settings is written into the caller's options object before
                     // opening, and only this branch passes persistentTsmSession on; IbmTsm with

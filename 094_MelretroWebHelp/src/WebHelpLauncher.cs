@@ -262,7 +262,8 @@ namespace Melretro.WebHelp
 
                 using (Mutex mutex = new Mutex(true, GetApplicationIdentifier(settings), out createdNew))
                 {
-                    if (createdNew)
+                    // Mono keeps named mutexes inside one process: there, a first instance is found by handing it the topic over IPC.
+                    if (createdNew && !TryForwardToRunningInstance(settings, Topic))
                     {
                         Application.EnableVisualStyles();
                         Application.SetCompatibleTextRenderingDefault(false);
@@ -302,6 +303,27 @@ namespace Melretro.WebHelp
 
                     MessageBox.Show(message.ToString(), "Brabefen Web Help", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
+            }
+        }
+
+        // True when an instance that already runs took the topic over IPC.
+        private static bool TryForwardToRunningInstance(WebHelpSettings settings, string topic)
+        {
+            IpcChannel loChannel = new IpcChannel();
+            ChannelServices.RegisterChannel(loChannel, false);
+            try
+            {
+                IWebHelp work = (IWebHelp)Activator.GetObject(typeof(IWebHelp), string.Format("ipc://{0}/IWebHelp", GetApplicationIdentifier(settings)));
+                work.ShowWebHelp(string.IsNullOrEmpty(topic) ? settings.DefaultTopic : topic);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            finally
+            {
+                ChannelServices.UnregisterChannel(loChannel);
             }
         }
 

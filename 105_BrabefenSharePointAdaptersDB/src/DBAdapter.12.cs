@@ -15,7 +15,6 @@ using Brabefen.SharePoint.Adapters;
 using Brabefen.SharePoint.Adapters.DB;
 using Brabefen.Utilities;
 using Brabefen.SharePoint.Adapters.Expert;
-using Brabefen.SharePoint.Adapters.Utils;
 using Brabefen.Actions;
 
 namespace Brabefen.SharePoint.Adapters.DB

@@ -222,7 +222,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                     string innerText = null;
                     if (base.SharePointVersion.IsSharePoint2003)
                     {
-                        string str = row["tp_Fields"] is byte[] ? this.DecompressToXmlString((byte[])row["tp_Fields"]) : row["tp_Fields"].ToString();
+                        string str = row["tp_Fields"] is byte[] ? DecompressToXmlString((byte[])row["tp_Fields"]) : row["tp_Fields"].ToString();
                         int index = str.IndexOf('<');
                         if (index >= 0)
                         {

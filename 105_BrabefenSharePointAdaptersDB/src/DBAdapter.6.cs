@@ -779,6 +779,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			using (SqlCommand cmd = GetSqlCommand(oldVersionSqlCommand, conn))
 			using (SqlDataAdapter dAdapter = new SqlDataAdapter(cmd))
 			{
+				cmd.Parameters.AddRange(VersionQueryParameters());
 				dAdapter.Fill(dtVersions);
 			}
 
@@ -786,6 +787,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			using (SqlCommand cmd = GetSqlCommand(currentVersionSqlCommand, conn))
 			using (SqlDataAdapter dAdapter = new SqlDataAdapter(cmd))
 			{
+				cmd.Parameters.AddRange(VersionQueryParameters());
 				dAdapter.Fill(dtVersionsCurrent);
 			}
 		}
@@ -813,6 +815,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			using (SqlCommand cmd = GetSqlCommand(finalResult.ToString(), conn))
 			using (SqlDataAdapter dAdapter = new SqlDataAdapter(cmd))
 			{
+				cmd.Parameters.AddRange(VersionQueryParameters());
 				dAdapter.Fill(dtVersions);
 			}
 
@@ -833,6 +836,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 					using (SqlCommand cmd = GetSqlCommand(finalResult.ToString(), conn))
 					using (SqlDataAdapter dAdapter = new SqlDataAdapter(cmd))
 					{
+						cmd.Parameters.AddRange(VersionQueryParameters());
 						dAdapter.Fill(dtVersionsCurrent);
 					}
 

@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 
 using Brabefen;
 using Brabefen.Actions;
-using Brabefen.Credentials;
 using Brabefen.DataStructures.Generic;
 using Brabefen.ListUtils;
 using Brabefen.Rules;

@@ -23,12 +23,12 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// anywhere, including any Error.
         /// </summary>
         private void OnGetLanguagesAndWebTemplatesOperationCompleted(object arg) {
-            if ((this.GetLanguagesAndWebTemplatesCompleted != null)) {
+            if ((this.ax != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
                 // Results, Error, Cancelled and UserState pass through unchanged, so the typed
                 // arguments can expose the response array and the token the caller supplied when
                 // starting the call.
-                this.GetLanguagesAndWebTemplatesCompleted(this, new GetLanguagesAndWebTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.ax(this, new GetLanguagesAndWebTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -77,9 +77,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// only when a handler is attached, so unobserved failures leave no trace.
         /// </summary>
         private void OnGetSiteQuotaTemplatesOperationCompleted(object arg) {
-            if ((this.GetSiteQuotaTemplatesCompleted != null)) {
+            if ((this.ay != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.GetSiteQuotaTemplatesCompleted(this, new GetSiteQuotaTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.ay(this, new GetSiteQuotaTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -130,9 +130,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// the returned string or the Error from those arguments.
         /// </summary>
         private void OnAddSiteCollectionOperationCompleted(object arg) {
-            if ((this.AddSiteCollectionCompleted != null)) {
+            if ((this.az != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.AddSiteCollectionCompleted(this, new AddSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.az(this, new AddSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -174,9 +174,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Cancelled reach the handler through the typed arguments.
         /// </summary>
         private void OnUpdateSiteCollectionSettingsOperationCompleted(object arg) {
-            if ((this.UpdateSiteCollectionSettingsCompleted != null)) {
+            if ((this.ba != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.UpdateSiteCollectionSettingsCompleted(this, new UpdateSiteCollectionSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.ba(this, new UpdateSiteCollectionSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -218,9 +218,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// attached, the outcome is not surfaced.
         /// </summary>
         private void OnDeleteSiteCollectionOperationCompleted(object arg) {
-            if ((this.DeleteSiteCollectionCompleted != null)) {
+            if ((this.bb != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.DeleteSiteCollectionCompleted(this, new DeleteSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bb(this, new DeleteSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -268,9 +268,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// cancellation flag and token.
         /// </summary>
         private void OnAddDocumentTemplatetoContentTypeOperationCompleted(object arg) {
-            if ((this.AddDocumentTemplatetoContentTypeCompleted != null)) {
+            if ((this.bc != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.AddDocumentTemplatetoContentTypeCompleted(this, new AddDocumentTemplatetoContentTypeCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bc(this, new AddDocumentTemplatetoContentTypeCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -305,9 +305,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Dispatches to UpdateWebNavigationStructureCompleted subscribers, if any.
         /// </summary>
         private void OnUpdateWebNavigationStructureOperationCompleted(object arg) {
-            if ((this.UpdateWebNavigationStructureCompleted != null)) {
+            if ((this.bd != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.UpdateWebNavigationStructureCompleted(this, new UpdateWebNavigationStructureCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bd(this, new UpdateWebNavigationStructureCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -344,9 +344,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Raises SetDocumentParsingCompleted when a handler is attached.
         /// </summary>
         private void OnSetDocumentParsingOperationCompleted(object arg) {
-            if ((this.SetDocumentParsingCompleted != null)) {
+            if ((this.be != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.SetDocumentParsingCompleted(this, new SetDocumentParsingCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.be(this, new SetDocumentParsingCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -385,9 +385,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Forwards the completion of ModifyWebNavigationSettings to its event subscribers.
         /// </summary>
         private void OnModifyWebNavigationSettingsOperationCompleted(object arg) {
-            if ((this.ModifyWebNavigationSettingsCompleted != null)) {
+            if ((this.bf != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.ModifyWebNavigationSettingsCompleted(this, new ModifyWebNavigationSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bf(this, new ModifyWebNavigationSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -434,9 +434,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// both response values are available to the handler.
         /// </summary>
         private void OnGetUserProfilesOperationCompleted(object arg) {
-            if ((this.GetUserProfilesCompleted != null)) {
+            if ((this.bg != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.GetUserProfilesCompleted(this, new GetUserProfilesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bg(this, new GetUserProfilesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -469,9 +469,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Dispatches to GetAudiencesCompleted when subscribed.
         /// </summary>
         private void OnGetAudiencesOperationCompleted(object arg) {
-            if ((this.GetAudiencesCompleted != null)) {
+            if ((this.bh != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.GetAudiencesCompleted(this, new GetAudiencesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bh(this, new GetAudiencesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -514,9 +514,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Raises SetUserProfileCompleted with the completion data.
         /// </summary>
         private void OnSetUserProfileOperationCompleted(object arg) {
-            if ((this.SetUserProfileCompleted != null)) {
+            if ((this.bi != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.SetUserProfileCompleted(this, new SetUserProfileCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bi(this, new SetUserProfileCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -553,9 +553,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Forwards the completion to AddOrUpdateAudienceCompleted subscribers.
         /// </summary>
         private void OnAddOrUpdateAudienceOperationCompleted(object arg) {
-            if ((this.AddOrUpdateAudienceCompleted != null)) {
+            if ((this.bj != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.AddOrUpdateAudienceCompleted(this, new AddOrUpdateAudienceCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.bj(this, new AddOrUpdateAudienceCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         

@@ -183,16 +183,16 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
             VssComponentHelper.ConfirmVssServicesAreStarted();
 
             //validate sharepoint tracing service
-            if (!Service.BackupServiceHelper.IsServiceStarted("SPTraceV4"))
+            if (!global::Melretro.Dorvetro.Service.Backup.Service.BackupServiceHelper.IsServiceStarted("SPTraceV4"))
                 throw new PBException(string.Format("The SharePoint Tracing service must be started on this server ({0}) before VSS operations can run.", Environment.MachineName));
 
             if (this is Backup.VssBackupOperation)
             {
                 //validate sharepoint foundation search and sharepoint server search
-                if (!Service.BackupServiceHelper.IsServiceStarted("SPSearch4"))
+                if (!global::Melretro.Dorvetro.Service.Backup.Service.BackupServiceHelper.IsServiceStarted("SPSearch4"))
                     throw new PBException(string.Format("The SharePoint Foundation Search service must be started on this server ({0}) before VSS operations can run.", Environment.MachineName));
 
-                if (!Service.BackupServiceHelper.IsServiceStarted("OSearch14"))
+                if (!global::Melretro.Dorvetro.Service.Backup.Service.BackupServiceHelper.IsServiceStarted("OSearch14"))
                     throw new PBException(string.Format("The SharePoint Server Search service must be started on this server ({0}) before VSS operations can run.", Environment.MachineName));
             }
         }

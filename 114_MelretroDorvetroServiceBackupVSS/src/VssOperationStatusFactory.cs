@@ -34,7 +34,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
                     return new VssSubmitOperationsOperationStatus(operationConfig.OperationGuid);
 
                 default:
-                    throw new PBException(LocalizedStrings.Exception_InvalidBackupStatusType);
+                    throw new PBException(global::Melretro.Dorvetro.Service.Backup.LocalizedStrings.Exception_InvalidBackupStatusType);
             }
         }
     }

@@ -25,6 +25,7 @@ using Melretro.Dorvetro.Shared.SPWrappers.Live;
 using Melretro.Dorvetro.Shared.VSS;
 using Melretro.Dorvetro.Shared.VSS.ApplicationService;
 using Microsoft.Win32;
+using ServiceHelper = Melretro.Dorvetro.Shared.Helpers.ServiceHelper;
 
 namespace Melretro.Dorvetro.Service.Backup.VSS
 {

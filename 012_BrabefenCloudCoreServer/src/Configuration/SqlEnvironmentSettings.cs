@@ -5,7 +5,6 @@ using System.Linq;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Models.Mappers;
 using Brabefen.Cloud.Core.Server.Storage;
-using Brabefen.Cloud.Core.Server.Storage.Retry;
 using Brabefen.Cloud.Core.Server.Utilities;
 
 namespace Brabefen.Cloud.Core.Server.Configuration

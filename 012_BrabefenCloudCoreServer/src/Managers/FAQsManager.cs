@@ -76,7 +76,7 @@ namespace Brabefen.Cloud.Core.Server.Managers
             try
             {
                 IEntityRepository<FAQ> repository = ConfigureFAQRepository();
-                EqualFilterExpression filterExpression = FilterBuilder.IsEqual("Id", id);
+                IFilterExpression filterExpression = FilterBuilder.IsEqual("Id", id);
                 faq = repository.FindWhere(filterExpression).SingleOrDefault();
             }
             catch (Exception exception1)

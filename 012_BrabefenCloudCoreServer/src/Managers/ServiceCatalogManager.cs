@@ -2,6 +2,7 @@ using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Storage;
 using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

@@ -3,6 +3,7 @@ using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Storage;
 using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using System;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
@@ -130,7 +131,7 @@ namespace Brabefen.Cloud.Core.Server.Managers
             var authClient = GetAuthClientForSession(session);
             
             //Request from the client
-            Brabefen.Cloud.Core.Interfaces.IAccessToken token = await authClient.RefreshAsync(session.RefreshToken).ConfigureAwait(false);
+            IAccessToken token = await authClient.RefreshAsync(session.RefreshToken).ConfigureAwait(false);
 
             //If successful, update the session local copy and store it back to the database
             session.AccessToken = token.Token;

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using Brabefen.Cloud.Core.Server.Compute.Tracking;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Storage;
-using Brabefen.Cloud.Core.Server.Utilities.Helpers;
 
 namespace Brabefen.Cloud.Core.Server.Models
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 
 namespace Brabefen.Cloud.Core.Server.Storage
 {

@@ -294,9 +294,9 @@ namespace Brabefen.Cloud.Core.Server.Storage
             Guid traceInstanceId = this._logger.TraceIn(this._queueName);
             try
             {
-                if (this._provider.queueExists(Brabefen.Cloud.Core.Server.Utilities.Cloud.GetSafeContainerName(this._queueName)))
+                if (this._provider.queueExists(this._queueName))
                 {
-                    MessageQueue queue = this._provider.getQueueReference(Brabefen.Cloud.Core.Server.Utilities.Cloud.GetSafeContainerName(this._queueName));
+                    MessageQueue queue = this._provider.getQueueReference(this._queueName);
 
                     _retry.Execute(() => { queue.Purge(); });
                 }

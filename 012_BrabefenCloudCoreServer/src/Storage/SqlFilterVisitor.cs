@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Brabefen.Cloud.Core.Server.Attributes;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Utilities;
 using System.Reflection;

@@ -1,4 +1,5 @@
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 
 namespace Brabefen.Cloud.Core.Server.Utilities
 {

@@ -182,10 +182,10 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                         throw new InvalidOperationException("The address for 'MetricService' could not be found in the service catalog.");
                     }
 
-                    return MetricServiceFactory.CreateAppClient(
-                        new Uri(service.Url),
-                        Guid.Empty,
-                        _container.Resolve<IRequestHandler>());
+                    var userContextProvider = _container.Resolve<IUserContextProvider>();
+                    var tokenProvider = new AuthenticationServiceClient(userContextProvider.ClientId, new Uri(catalog.GetService("IdentityService").Url), userContextProvider);
+                    return new MetricServiceClient(new MetricClientOptions(new Uri(service.Url), tokenProvider, _container.Resolve<ITenantProvider>())
+                        { InnerHandler = _container.Resolve<IRequestHandler>() });
                 }));
 
             #endregion

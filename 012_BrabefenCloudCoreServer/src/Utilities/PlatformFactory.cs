@@ -5,6 +5,7 @@ using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Platform.Contracts;
 using Brabefen.Cloud.Platform.Kernel;
+using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 
 namespace Brabefen.Cloud.Core.Server.Utilities
 {

@@ -36,7 +36,7 @@ namespace Melretro.Dorvetro.Service.Backup.Service
 
         public void DeleteMountedDatabase(string encryptedSqlConnection, string encryptedSqlDatabaseName)
         {
-            SQLHelper.DeleteMountedDatabase(encryptedSqlConnection , encryptedSqlDatabaseName, false);
+            SQLHelper.DeleteMountedDatabase(encryptedSqlConnection , encryptedSqlDatabaseName);
         }
 
         public BackupServiceConfig GetBackupServiceConfig()
@@ -47,7 +47,7 @@ namespace Melretro.Dorvetro.Service.Backup.Service
             }
         }
 
-        internal void SyncIntervalValues(ServiceConfiguration serviceConfiguration)
+        internal void SyncIntervalValues(RefreshIntervals serviceConfiguration)
         {
             BackupServiceConfig currConfig = GetBackupServiceConfig();
             bool updated = currConfig.SyncValues(serviceConfiguration);
@@ -101,6 +101,21 @@ namespace Melretro.Dorvetro.Service.Backup.Service
             }
 
             return false;
+        }
+
+        public void UpdateFarmId(Guid farmId)
+        {
+            BackupServer.Instance.FarmId = farmId;
+        }
+
+        public Guid GetFarmId()
+        {
+            return BackupServer.Instance.FarmId;
+        }
+
+        public bool IsServiceBusy()
+        {
+            return OperationManager.Instance.IsBusy;
         }
 
         public bool IsAllowedForMultipleExecutions(Guid requestId)
@@ -174,12 +189,9 @@ namespace Melretro.Dorvetro.Service.Backup.Service
                 totalBytes = 0;
                 totalFreeBytes = 0;
 
-                if (storageOptions == null || storageOptions.StorageType == StorageDevice.Unkonwn)
+                if (storageOptions == null || storageOptions.StorageType == StorageDevice.Disk)
                 {
                     Melretro.IO.File.Helpers.GetFreeSpaceEx(path, out freeBytesAvailable, out totalBytes, out totalFreeBytes);
-                }
-                else if (storageOptions.StorageType == StorageDevice.BlobStorage)
-                {
                 }
             }
             catch (Exception e)
@@ -269,11 +281,12 @@ namespace Melretro.Dorvetro.Service.Backup.Service
                 {
                     SharedHelper.OpenBackupSetDirectory(storageSession, backupSetRoot);
 
-                    if (storageOptions.StorageType == StorageDevice.BlobStorage && String.IsNullOrEmpty(backupSetRoot))
-                    {
-                        char fullPathSplitter = Path.DirectorySeparatorChar;
-                        backupSetRoot = fullPathSplitter.ToString();
-                    }
+                    // PBShared's StorageDevice has no blob storage, where an empty root meant the container's root:
+                    // if (storageOptions.StorageType == StorageDevice.BlobStorage && String.IsNullOrEmpty(backupSetRoot))
+                    // {
+                    //     char fullPathSplitter = Path.DirectorySeparatorChar;
+                    //     backupSetRoot = fullPathSplitter.ToString();
+                    // }
 
                     backupSetDirs = Melretro.IO.Helpers.GetSubdirectories(storageSession, backupSetRoot);
                     String pathFormated = String.Format("VssBackupMetadata{0}.pb", "_Full");

@@ -123,12 +123,10 @@ namespace Melretro.Dorvetro.Service.Backup.Service
 
                     SPFarmInformation farmInfo = serviceInfo.ManagementService.GetFarmInfoForBackupService(thisServerName);
 
-                    if (farmInfo.SPVersionByFarm != null && farmInfo.SPVersionByFarm.Any())
+                    // PBShared's SPFarmInformation names one farm and its version.
+                    if (farmInfo != null && farmInfo.FarmId != Guid.Empty)
                     {
-                        foreach (KeyValuePair<Guid, SharePointVersion> kp in farmInfo.SPVersionByFarm)
-                        {
-                            BackupServer.Instance.SpVersionByFarm[kp.Key] = kp.Value;
-                        }
+                        BackupServer.Instance.SpVersionByFarm[farmInfo.FarmId] = farmInfo.SharePointVersion;
                         break;
                     }
                     else

@@ -127,7 +127,7 @@ namespace Melretro.Dorvetro.Service.Backup.Status
 
                     // With SendStatus off, the batch has already been dequeued and is neither sent
                     // nor cached.
-                    if (((ServiceConfig)BackupServer.Instance.ServiceConfig).SendStatus)
+                    if (BackupServer.Instance.ServiceConfig.SendStatus)
                     {
                         lock (sendStatusLock)
                         {
@@ -185,7 +185,7 @@ namespace Melretro.Dorvetro.Service.Backup.Status
         /// </summary>
         internal bool CheckForCachedStatuses()
         {
-            if (((ServiceConfig)BackupServer.Instance.ServiceConfig).SendStatus)
+            if (BackupServer.Instance.ServiceConfig.SendStatus)
             {
                 // Check to see if there are any previously cached statuses.
                 if (statusCacher.CacheFileExists())
@@ -316,7 +316,7 @@ namespace Melretro.Dorvetro.Service.Backup.Status
                 {
                     // The whole list goes in one call, and true is returned only when that call
                     // does not throw.
-                    managementServiceInfo.ManagementService.ReceiveStatus(statuses);
+                    managementServiceInfo.ManagementService.ReceiveStatus(statuses, BackupServer.Instance.FarmId);
                     return true;
                 }
                 catch (RepositoryNotAvailableException)

@@ -5,6 +5,7 @@ using Melretro.Dorvetro.Shared.ContentDB;
 using Melretro.Dorvetro.Shared.ContentDB.RestoreModels;
 using Melretro.Dorvetro.Shared.Encryption;
 using Melretro.Dorvetro.Shared.Service;
+using Melretro.Dorvetro.Shared.Log;
 using Brabefen;
 using Brabefen.SharePoint.Actions.Migration;
 using Brabefen.SharePoint.Options.Migration;

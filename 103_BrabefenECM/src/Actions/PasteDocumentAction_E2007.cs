@@ -13,7 +13,30 @@ namespace Brabefen.ECM.Actions
 {
     public abstract class ThrottledHealthScoreIncrementalAction<T> : Brabefen.Actions.Incremental.IncrementalAction<T> where T : ActionOptions
     {
+        private Brabefen.Actions.Blocker.IActionBlocker _healthScoreBlocker;
 
+        protected override void RunBeforeAction(IXMLAbleList source, IXMLAbleList target)
+        {
+            bool sourceSupported = source != null && source.Count > 0 && source[0] is SPNode && Brabefen.SharePoint.Actions.Migration.HealthScore.HealthScoreUtils.SupportsServerHealthMonitor(source);
+            bool targetSupported = target != null && target.Count > 0 && target[0] is SPNode && Brabefen.SharePoint.Actions.Migration.HealthScore.HealthScoreUtils.SupportsServerHealthMonitor(target);
+            if (!sourceSupported && !targetSupported)
+            {
+                LogItem healthScoreLog = Brabefen.SharePoint.Actions.Migration.HealthScore.HealthScoreUtils.CreateHealthScoreCheckSkippedLogItem();
+                FireOperationStarted(healthScoreLog);
+                FireOperationFinished(healthScoreLog);
+                return;
+            }
+            _healthScoreBlocker = Brabefen.SharePoint.Actions.Migration.HealthScore.HealthScoreUtils.CreateSiteHealthScoreBlocker(new ActionContext(source, target));
+            ActionBlockers.Add(_healthScoreBlocker);
+        }
+
+        protected override void RunAfterAction(IXMLAbleList source, IXMLAbleList target)
+        {
+            if (_healthScoreBlocker == null)
+                return;
+            ActionBlockers.Remove(_healthScoreBlocker);
+            _healthScoreBlocker = null;
+        }
     }
 
 

@@ -6,6 +6,27 @@ namespace Melretro.IO.File
 {
     public static partial class Helpers
     {
+        public static bool DirectoryExists(string path)
+        {
+            return Directory.Exists(path);
+        }
+
+        public static void CreateDirectory(string path)
+        {
+            Directory.CreateDirectory(path);
+        }
+
+        public static void DeleteDirectory(string path, bool recursive)
+        {
+            if (Directory.Exists(path))
+                Directory.Delete(path, recursive);
+        }
+
+        public static bool PathIsUNC(string path)
+        {
+            return !string.IsNullOrEmpty(path) && path.StartsWith(@"\\");
+        }
+
         /// <summary>The logical sector size of the volume: 512 bytes, which every volume this runs on reports.</summary>
         public static void GetVolumeDetails(string rootPath, out int bytesPerSector)
         {

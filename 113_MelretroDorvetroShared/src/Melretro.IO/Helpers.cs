@@ -13,6 +13,14 @@ namespace Melretro.IO
             return Directory.GetDirectories(directory).Select(Path.GetFileName).ToList();
         }
 
+        /// <summary>Copies a file out of storage as it is (no decompression), replacing the destination.</summary>
+        public static void SimpleFileCopyRestore(StorageSession storageSession, string sourceFilePath, string destinationFilePath, int bufferSize)
+        {
+            using (Stream source = storageSession.ConstructReadStream(sourceFilePath))
+            using (Stream destination = System.IO.File.Create(destinationFilePath))
+                source.CopyTo(destination, bufferSize > 0 ? bufferSize : 81920);
+        }
+
         /// <summary>Names (not paths) of the files directly in the directory.</summary>
         public static List<string> GetFilesInDirectory(StorageSession storageSession, string directory)
         {

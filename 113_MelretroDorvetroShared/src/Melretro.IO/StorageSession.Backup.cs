@@ -1,6 +1,7 @@
 // More of Melretro.IO's StorageSession (declared nowhere in the first commit): what the backup service calls.
 // Sessions here open a file system; other storage kinds are refused.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Melretro.Dorvetro.Shared;
 
@@ -36,6 +37,45 @@ namespace Melretro.IO
         public void Close()
         {
             Dispose();
+        }
+
+        public bool FileExists(string path)
+        {
+            return System.IO.File.Exists(path);
+        }
+
+        public void DeleteFile(string path)
+        {
+            System.IO.File.Delete(path);
+        }
+
+        public Stream ConstructReadStream(string path)
+        {
+            return System.IO.File.OpenRead(path);
+        }
+
+        /// <summary>A new file, gzip-compressed as it is written when compressData is set.</summary>
+        public Stream ConstructWriteStream(string path, bool compressData)
+        {
+            Stream file = System.IO.File.Create(path);
+            return compressData ? new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionMode.Compress) : file;
+        }
+
+        /// <summary>A file of a backup set, named relative to the set's directory.</summary>
+        public Stream ConstructReadStream(IBackupSetInfo backupSetInfo, string fileName)
+        {
+            return ConstructReadStream(Path.Combine(backupSetInfo.BackupSetDirectory, fileName));
+        }
+
+        /// <summary>Names (not paths) of the files directly in the directory.</summary>
+        public List<string> GetFilesInDirectory(string directory)
+        {
+            return Helpers.GetFilesInDirectory(this, directory);
+        }
+
+        public List<string> GetSubdirectories(string directory)
+        {
+            return Helpers.GetSubdirectories(this, directory);
         }
     }
 }

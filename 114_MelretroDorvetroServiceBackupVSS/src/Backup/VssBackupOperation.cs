@@ -253,7 +253,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup
             {
                 if (StatusCode == OperationStatusCode.Success)
                 {
-                    sb.AppendFormat(LocalizedStrings.EventLogVssBackupSuccessfullAdditionalInformation, backupConfig.BackupFileName);
+                    sb.AppendFormat(LocalizedStrings.EventLogVssBackupSuccessfullAdditionalInformation, (OperationEndTime - OperationStartTime).Hours, (OperationEndTime - OperationStartTime).Minutes, (OperationEndTime - OperationStartTime).Seconds, backupConfig.UncompressedBytes);
                 }
                 else
                 {
@@ -285,7 +285,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup
         {
             ValidateOperationConfig( backupConfig );
 
-            if ( OperationConfig.StorageOptions.StorageType == StorageDevice.Network &&
+            if ( OperationConfig.StorageOptions.StorageType == StorageDevice.SharedFolder &&
                  !Melretro.IO.File.Helpers.PathIsUNC( backupConfig.RequestBackupSetRoot ) )
             {
                 throw new PBException(

@@ -1,4 +1,6 @@
 using Alphaleonis.Win32.Vss;
+using VssBackupType = Alphaleonis.Win32.Vss.VssBackupType;
+using VssComponentType = Melretro.Dorvetro.Shared.VssComponentType;
 using Melretro.Dorvetro.Service.Backup.Service;
 using Melretro.Dorvetro.Service.Backup.VSS.ApplicationService;
 using Melretro.Dorvetro.Service.Backup.VSS.ContentDatabases;

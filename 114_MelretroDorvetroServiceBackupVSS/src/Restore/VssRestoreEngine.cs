@@ -6,6 +6,8 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using Alphaleonis.Win32.Vss;
+using VssBackupType = Melretro.Dorvetro.Shared.VssBackupType;
+using VssRestoreType = Alphaleonis.Win32.Vss.VssRestoreType;
 using Melretro.IO;
 using Melretro.Dorvetro.Service.Backup.VSS.File;
 using Melretro.Dorvetro.Service.Backup.VSS.Helpers;

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Web.Services.Protocols;
 using WebServiceRequestManager;
 using Web_Tester.Utilities;
+using Brabefen.Website.Browser.InternetExplorer;
 
 namespace Web_Tester.Tests
 {
@@ -119,35 +120,6 @@ namespace Web_Tester.Tests
         public override string Name
         {
             get { return "Document item fetching test"; }
-        }
-
-        public class CookieAwareWebClient : WebClient
-        {
-            HttpWebRequest myRequest;
-
-            public CookieContainer CookieContainer
-            {
-                get { return m_container; }
-                set { m_container = value; }
-            }
-            CookieContainer m_container = new CookieContainer();
-
-            protected override WebRequest GetWebRequest(Uri address)
-            {
-                myRequest = (HttpWebRequest)base.GetWebRequest(address);
-                myRequest.CookieContainer = CookieContainer;
-                return myRequest;
-            }
-
-            protected override WebResponse GetWebResponse(WebRequest request)
-            {
-                return myRequest.GetResponse();
-            }
-
-            protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
-            {
-                return myRequest.EndGetResponse(result);
-            }
         }
     }
 }

@@ -1,6 +1,5 @@
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
-using Brabefen.Cloud.Core.Server.Models.Attributes;
 using Brabefen.Cloud.Core.Server.Storage;
 using Newtonsoft.Json;
 using System;

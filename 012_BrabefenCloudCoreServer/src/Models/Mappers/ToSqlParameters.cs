@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Collections;
-using Brabefen.Cloud.Core.Interfaces.Enumerations;
 using Newtonsoft.Json;
 
 namespace Brabefen.Cloud.Core.Server.Models.Mappers

@@ -342,6 +342,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 		}
 	}
 
+#if OLD_PARTIAL_RESTORE_OPERATION // an older copy: 055's Restore/PartialRestoreOperation.cs is the one built
 	internal sealed class PartialRestoreOperation : PartialOperation {
 		readonly InternalPartialRestoreOperationConfig restoreConfig;
 		readonly PartialRestoreEngine restoreEngine;
@@ -422,4 +423,5 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 			}
 		}
 	}
+#endif
 }

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 using Brabefen.Cloud.Core.Web;
 using Newtonsoft.Json;
 using Brabefen.Cloud.Core.Web.Extensions;

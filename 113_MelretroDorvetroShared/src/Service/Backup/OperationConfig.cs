@@ -5,7 +5,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
 {
     /// <summary>
     /// What the backup service adds to an operation: the backup set's name and description, the backup server
-    /// that runs it, and a constructor taking each setting one by one (used to copy a received configuration).
+    /// that runs it, its times and sizes, and a constructor taking each setting one by one (used to copy a received configuration).
     /// </summary>
     public abstract partial class OperationConfig
     {
@@ -38,5 +38,14 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         public string BackupSetName { get; set; }
         public string BackupSetDescription { get; set; }
         public Guid BackupServerId { get; set; }
+
+        // What the operation did, as its backup set's metadata records it.
+        public DateTime QueuedDate { get; set; }
+        public DateTime EndDate { get; set; }
+        public long CompressedBytes { get; set; }
+        public long UncompressedBytes { get; set; }
+        public long TotalUncompressedBytes { get; set; }
+        public string ResultText { get; set; }
+        public bool ChangesDuringBackup { get; set; }
     }
 }

@@ -44,7 +44,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup.PowerShell
                     using (var runspacePool = PowerShellHelper.CreateSharePointRunspacePool(minThreads, maxThreads))
                     {
                         var pipelineProducer = new PipelineProducer(pipelineQueue, runspacePool);
-                        pipelineConsumer = new PipelineConsumer(pipelineQueue, storageSession, backupConfig.BackupSetDirectory, backupConfig.CompressionLevel != WriteCompression.None, operationMessages);
+                        pipelineConsumer = new PipelineConsumer(pipelineQueue, storageSession, backupConfig.BackupSetDirectory, backupConfig.CompressionLevel != CompressionLevel.None, operationMessages);
 
                         var pipelineConsumerQueueThread = new Thread(pipelineConsumer.ProcessPowerShellQueue)
                                                             {

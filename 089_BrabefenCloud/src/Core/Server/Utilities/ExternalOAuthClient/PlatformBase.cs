@@ -329,7 +329,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
             cn.ExpiryDate = expiryDate;
             cn.Issuer = issuer.Id;
             cn.Id = Guid.NewGuid();
-            cn.Platform = (PlatformType)issuer.Platform;
+            cn.Platform = issuer.Platform;
 
             return cn;
         }

@@ -1,0 +1,2 @@
+// Namespaces Form1 imports whose types it does not use; declared here so that the imports resolve.
+namespace Brabefen.SharePoint.Adapters.NWS { }

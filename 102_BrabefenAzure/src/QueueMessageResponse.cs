@@ -1,0 +1,6 @@
+namespace Brabefen.Azure
+{
+    public class QueueMessageResponse
+    {
+    }
+}

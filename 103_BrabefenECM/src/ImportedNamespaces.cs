@@ -1,0 +1,2 @@
+// Namespaces the interfaces import whose types it does not use; declared here so that the imports resolve.
+namespace Brabefen.DataStructures.Generic { }

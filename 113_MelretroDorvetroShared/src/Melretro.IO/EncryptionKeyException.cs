@@ -1,0 +1,13 @@
+// Melretro.IO's error for a backup set that cannot be read with the key given (declared nowhere in the first commit).
+using System;
+using System.Runtime.Serialization;
+
+namespace Melretro.IO
+{
+    [Serializable]
+    public class EncryptionKeyException : Exception
+    {
+        public EncryptionKeyException(string message) : base(message) { }
+        protected EncryptionKeyException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+}

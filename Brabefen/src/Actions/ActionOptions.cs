@@ -1,0 +1,7 @@
+namespace Brabefen.Actions
+{
+    /// <summary>Base of every action's settings.</summary>
+    public class ActionOptions
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Brabefen.SharePoint.Adapters
+{
+    public enum ExternalizationSupport
+    {
+        None,
+        Supported
+    }
+}

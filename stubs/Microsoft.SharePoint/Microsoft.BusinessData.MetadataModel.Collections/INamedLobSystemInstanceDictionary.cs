@@ -1,0 +1,10 @@
+// Plain stand-in for SharePoint's server object model (BCS part): an in-memory catalog set up by the calling code or a test.
+using System.Collections.Generic;
+
+namespace Microsoft.BusinessData.MetadataModel.Collections
+{
+    /// <summary>LOB system instances by name, in the order they were added.</summary>
+    public interface INamedLobSystemInstanceDictionary : IList<KeyValuePair<string, ILobSystemInstance>>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+// Plain stand-in for SharePoint's server object model (BCS part): an in-memory catalog set up by the calling code or a test.
+using System.Collections.Generic;
+
+namespace Microsoft.BusinessData.MetadataModel.Collections
+{
+    public interface INamespacedEntityDictionaryDictionary : IDictionary<string, INamedEntityDictionary>
+    {
+    }
+}

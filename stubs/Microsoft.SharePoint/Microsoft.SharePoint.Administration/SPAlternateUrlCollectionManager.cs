@@ -1,0 +1,9 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System.Collections.Generic;
+
+namespace Microsoft.SharePoint.Administration
+{
+    public class SPAlternateUrlCollectionManager : List<SPAlternateUrlCollection>
+    {
+    }
+}

@@ -1,0 +1,17 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System.Collections.Generic;
+
+namespace Microsoft.SharePoint.Administration
+{
+    /// <summary>The content web service: holds the farm's web applications.</summary>
+    public class SPWebService : SPService
+    {
+        /// <summary>The local farm's content service, or null without a farm.</summary>
+        public static SPWebService ContentService
+        {
+            get { return SPFarm.Local == null ? null : SPFarm.Local.Services.GetValue<SPWebService>(string.Empty); }
+        }
+
+        public List<SPWebApplication> WebApplications { get; } = new List<SPWebApplication>();
+    }
+}

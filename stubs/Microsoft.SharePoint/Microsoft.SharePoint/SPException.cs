@@ -1,0 +1,13 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System;
+using System.Collections.Generic;
+
+namespace Microsoft.SharePoint
+{
+    public class SPException : Exception
+    {
+        public SPException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Linq;
+using Melretro.Dorvetro.Service.Management;
+using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.Encryption;
+using Melretro.Dorvetro.Shared.Service;
+using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.Partial;
+using Melretro.Dorvetro.Shared.Service.Management;
+using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
+using Melretro.Dorvetro.Shared.SPWrappers.Live;
+using Melretro.IO;
+using Xunit;
+
+namespace Backup.Tests
+{
+    /// <summary>The service exe running in console mode, as README starts it, reporting to the management-service stand-in.</summary>
+    public sealed class RunningService : IDisposable
+    {
+        internal static readonly int ManagementPort = ServiceHost.FreePort();
+
+        static RunningService()
+        {
+            Broker.RegisterService<ManagementServiceAgent, IManagementServiceAgent>(new Uri(Broker.GetBaseAddressForProvider("127.0.0.1", ManagementPort)));
+        }
+
+        public RunningService()
+        {
+            // The host's part: the Windows VSS service's keys, which the VSS provider's start-up grants access under.
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\VSS\VssAccessControl").Dispose();
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\VSS\Diag").Dispose();
+            Host = new ServiceHost(ManagementPort);
+            Host.StartConsole();
+            Service = BackupServiceBroker.GetProxy(Host.Endpoint);
+        }
+
+        internal ServiceHost Host { get; private set; }
+        internal IBackupService Service { get; private set; }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<RunningService> { }
+
+    [Collection("service")]
+    public class ServiceTests
+    {
+        private readonly RunningService running;
+
+        public ServiceTests(RunningService running)
+        {
+            this.running = running;
+        }
+
+        /// <summary>Job 1.</summary>
+        [Fact]
+        public void ConsoleModeServesIBackupServiceThroughTheBrokerAndHeartbeats()
+        {
+            Assert.Equal(running.Host.Port, running.Service.GetBackupServiceConfig().BackupServiceTcpPort);
+            ServiceHost.WaitFor(() => ManagementServiceAgent.Heartbeats.Any(h => h.TcpPort == running.Host.Port), 60, "no heartbeat reached the management service");
+        }
+
+        /// <summary>Job 1: the verbs, each in a process of its own.</summary>
+        [Fact]
+        public void VerbsConfigureTheServiceAndSuspendItAtTheManagementService()
+        {
+            using (var host = new ServiceHost(RunningService.ManagementPort))
+            {
+                host.Run("Configure", "-managementservice", "127.0.0.1", "-backupserviceport", "7601", "-maxnumworkflowhistorylistitems", "50");
+                Assert.Equal("7601", host.Setting("backupServiceTcpPort"));
+                Assert.Equal("50", host.Setting("maxNumWorkflowHistoryListItems"));
+                // A port that is no number stops Configure before anything is written.
+                host.Run("Configure", "-managementservice", "elsewhere", "-backupserviceport", "none");
+                Assert.Equal("127.0.0.1", host.Setting("managementService"));
+
+                host.Run("SuspendBackupService");
+                Assert.Contains(Environment.MachineName, ManagementServiceAgent.SuspendedServers);
+
+                Assert.Equal(0, host.Run("UninstallTimerJobs"));
+            }
+        }
+
+        /// <summary>Job 2: IBackupService's operations, through the broker.</summary>
+        [Fact]
+        public void BackupServiceOperationsAnswerThroughTheBroker()
+        {
+            IBackupService service = running.Service;
+            BackupServiceConfig config = service.GetBackupServiceConfig();
+            config.MaxNumberConcurrentOperations = 2;
+            service.SetBackupServiceConfig(config);
+            Assert.Equal(2, service.GetBackupServiceConfig().MaxNumberConcurrentOperations);
+            Assert.Equal("2", running.Host.Setting("maxNumberConcurrentOperations"));
+
+            Guid farmId = Guid.NewGuid();
+            service.UpdateFarmId(farmId);
+            Assert.Equal(farmId, service.GetFarmId());
+            Assert.False(service.IsServiceBusy());
+            Assert.False(service.IsOperationExecuting(Guid.NewGuid()));
+            Assert.Throws<PBException>(() => service.AbortOperation(Guid.NewGuid()));
+            service.NotifyOperationCompletion(Guid.NewGuid(), true);
+
+            ulong free, total, totalFree;
+            service.GetDirectoryFreeSpace(new DiskStorageOptions(), running.Host.Folder, out free, out total, out totalFree);
+            Assert.True(total > 0 && free <= total);
+            service.GroomLogs(1);
+            using (MemoryStream logs = service.ArchiveServiceDebugLogs())
+                Assert.True(logs.Length > 0);
+            // No SQL Server listens there: the service logs the failure and goes on.
+            service.DeleteMountedDatabase(EncryptionHelper.QuickEncrypt("Data Source=127.0.0.1," + ServiceHost.FreePort() + ";User ID=sa;Password=x;Connect Timeout=2"), EncryptionHelper.QuickEncrypt("MountedCdb"));
+        }
+
+        /// <summary>Job 2: unlicensed (the management service holds no licence), the service takes no work.</summary>
+        [Fact]
+        public void SubmitOperationAndImportBackupSetsAnswerWithTheLicenceError()
+        {
+            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full,
+                new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+            var operation = new PartialBackupOperationConfig(request, "127.0.0.1", RunningService.ManagementPort);
+
+            Assert.Throws<LicensingException>(() => running.Service.SubmitOperation(operation));
+            Assert.Throws<LicensingException>(() => running.Service.ImportBackupSets(new DiskStorageOptions(), running.Host.Folder, "127.0.0.1", RunningService.ManagementPort));
+        }
+    }
+}

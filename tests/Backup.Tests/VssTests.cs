@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Alphaleonis.Win32.Vss;
+using Melretro.Dorvetro.Service.Backup;
+using Melretro.Dorvetro.Service.Backup.VSS;
+using Melretro.Dorvetro.Service.Backup.VSS.Backup;
+using Melretro.Dorvetro.Service.Backup.VSS.Restore;
+using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.VSS;
+using Melretro.Dorvetro.Shared.Service.Management;
+using Melretro.Dorvetro.Shared.VSS;
+using Melretro.IO;
+using Xunit;
+using BackupServer = Melretro.Dorvetro.Service.Backup.BackupServer;
+using VssBackupType = Melretro.Dorvetro.Shared.VssBackupType;
+using VssRestoreType = Melretro.Dorvetro.Shared.VssRestoreType;
+using VssComponentType = Melretro.Dorvetro.Shared.VssComponentType;
+
+namespace Backup.Tests
+{
+    [Collection("service")]
+    public class VssTests : IDisposable
+    {
+        private readonly RunningService running;
+        private readonly List<string> backupRoots = new List<string>();
+
+        public VssTests(RunningService running)
+        {
+            this.running = running;
+        }
+
+        public void Dispose()
+        {
+            foreach (string root in backupRoots)
+                Directory.Delete(root, true);
+        }
+
+        /// <summary>Job 3: the service loaded PBVSSBackup.dll by file name and started it, which serves IVssBackupService.</summary>
+        [Fact]
+        public void VssProviderLoadedByFileNameServesIVssBackupService()
+        {
+            IVssBackupService vss = VssBackupServiceBroker.GetProxy(running.Host.Endpoint);
+            Assert.Empty(vss.GetVssBackupSets(new List<VssBackupSetRequest>()));
+        }
+
+        /// <summary>Job 4: a VSS backup of a writer's component snapshots it through VSS and the service lists the set.</summary>
+        [Fact]
+        public void VssBackupSnapshotsTheComponentAndTheServiceListsTheBackupSet()
+        {
+            SharePointWriter.AddComponent("FARMSQL", "WSS_Content_Farm");
+            InternalVssBackupOperationConfig config = BackupConfig("WSS_Content_Farm");
+            int snapshots = VssHost.SnapshotSetCount;
+
+            using (var engine = new VssBackupEngine(new VssBackupOperation(config)))
+            {
+                engine.CurrentBackupType = VssBackupType.Full;
+                engine.Backup();
+                engine.WriteVssBackupSetMetadata();
+            }
+
+            Assert.Equal(snapshots + 1, VssHost.SnapshotSetCount);
+            var request = new VssBackupSetRequest(config.OperationBackupSetGuid, new DiskStorageOptions(), config.RequestBackupSetRoot, config.BackupSetDirectoryName);
+            VssBackupSet set = VssBackupServiceBroker.GetProxy(running.Host.Endpoint).GetVssBackupSets(new List<VssBackupSetRequest> { request }).Single();
+            Assert.Equal("WSS_Content_Farm", set.VssComponents.Single().Name);
+        }
+
+        /// <summary>Job 4: an in-place VSS restore of a backed-up component goes through VSS to the component's writer.</summary>
+        [Fact]
+        public void VssRestoreBringsTheComponentBackThroughItsWriter()
+        {
+            VssHostWriter writer = SharePointWriter.AddComponent("FARMSQL", "WSS_Content_Restored");
+            InternalVssBackupOperationConfig backup = BackupConfig("WSS_Content_Restored");
+            using (var engine = new VssBackupEngine(new VssBackupOperation(backup)))
+            {
+                engine.CurrentBackupType = VssBackupType.Full;
+                engine.Backup();
+                engine.WriteVssBackupSetMetadata();
+            }
+
+            var request = new VssRestoreRequestConfig(VssBackupType.Full, VssRestoreType.InPlaceFull, new DiskStorageOptions(), backup.RequestBackupSetRoot,
+                backup.BackupSetDirectoryName, backup.OperationBackupSetGuid, "restore", RequestSourceType.Management, true, Guid.Empty);
+            foreach (VssComponent component in backup.Components)
+                request.Components.Add(component);
+            var restore = new InternalVssRestoreOperationConfig(new VssRestoreOperationConfig(request, "127.0.0.1", RunningService.ManagementPort));
+            using (var engine = new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreEngine(new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreOperation(restore)))
+                engine.Restore();
+
+            Assert.Contains("WSS_Content_Restored", writer.RestoredComponents);
+        }
+
+        /// <summary>A selected component that no writer reports any more stops the backup before a snapshot is taken.</summary>
+        [Fact]
+        public void VssBackupOfAComponentNoWriterReportsFailsBeforeTheSnapshot()
+        {
+            InternalVssBackupOperationConfig config = BackupConfig("WSS_Content_Gone");
+            int snapshots = VssHost.SnapshotSetCount;
+
+            using (var engine = new VssBackupEngine(new VssBackupOperation(config)))
+                Assert.Throws<PBException>(() => engine.Backup());
+
+            Assert.Equal(snapshots, VssHost.SnapshotSetCount);
+        }
+
+        /// <summary>The SharePoint VSS writer registered on this machine.</summary>
+        private static readonly VssHostWriter SharePointWriter = VssHost.AddWriter(SharedConstants.WriterIdSPVSSWriter, "SharePoint Services Writer");
+
+        /// <summary>The host's part: the service's settings, and the VSS provider loaded as the service loads it.</summary>
+        private InternalVssBackupOperationConfig BackupConfig(string componentName)
+        {
+            if (BackupServer.Instance.ServiceConfig == null)
+            {
+                Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
+                BackupServer.Instance.ServiceConfig = new BackupServiceConfig();
+            }
+            var providers = (IDictionary<SPProtectionProviderType, ISPProtectionProvider>)typeof(SPProtectionProviderManager)
+                .GetField("providers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (providers)
+                if (!providers.ContainsKey(SPProtectionProviderType.Vss))
+                    providers.Add(SPProtectionProviderType.Vss, VssSPProtectionProvider.Instance);
+
+            string root = Path.Combine(Path.GetTempPath(), "vss-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            backupRoots.Add(root);
+            var request = new VssBackupRequestConfig(new DiskStorageOptions(), root, "backup", RequestSourceType.Management, VssBackupType.Full, null, Guid.Empty);
+            request.Components.Add(new VssWriterComponent("FARMSQL", SharedConstants.WriterIdSPVSSWriter, componentName, "Content database",
+                VssComponentType.ContentDB, true, true) { Selected = true });
+            return new InternalVssBackupOperationConfig(new VssBackupOperationConfig(request, "127.0.0.1", RunningService.ManagementPort)) { BackupSetName = "farm" };
+        }
+    }
+}

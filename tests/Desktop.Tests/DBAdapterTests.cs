@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using Brabefen.Permissions;
+using Brabefen.SharePoint.Adapters;
+using Brabefen.SharePoint.Adapters.DB;
+using Brabefen.Utilities;
+using Xunit;
+
+namespace Desktop.Tests
+{
+    // Job 4: the content-database adapter builds its SQL from the given text and parameters. SQL Server itself is
+    // not on this machine, so the tests stop where the SQL has been built.
+    public class DBAdapterTests
+    {
+        const string Fields = "<Fields><Field Name='Title' ColName='nvarchar1' Type='Text' /><Field Name='Owner' ColName='int1' Type='User' /></Fields>";
+
+        static DBAdapter Adapter(string version) =>
+            new DBAdapter("127.0.0.1", "WSS_Content", new Credentials()) { SharePointVersion = new SharePointVersion(version) };
+
+        [Fact]
+        public void ListItemQueryUsesGivenListFolderAndFields()
+        {
+            Dictionary<string, string> columns; List<string> multi; Dictionary<string, string> taxonomy;
+            string sql = Adapter("14.0.0.0").BuildListItemsQuery("6d1f0b1e-1111-2222-3333-444455556666", "1,2", Fields, "sites/a/Shared Documents/O'Brien",
+                ListType.DocumentLibrary, false, ListItemQueryType.ItemsOnly, out columns, out multi, out taxonomy);
+            Assert.Contains("6d1f0b1e-1111-2222-3333-444455556666", sql);
+            Assert.Contains("N'sites/a/Shared Documents/O''Brien'", sql); // the folder's quote is escaped
+            Assert.Contains("nvarchar1", sql);
+            Assert.Contains("SELECT tp_Login FROM UserInfo WHERE tp_SiteID=@SiteID", sql); // user fields resolve to logins
+            Assert.Contains("@BaseTemplate", sql);
+        }
+
+        [Fact]
+        public void ConnectionStringFollowsTheLogin()
+        {
+            var integrated = Adapter("14.0.0.0");
+            Assert.Contains("Integrated Security=true;server=127.0.0.1;database=WSS_Content", integrated.ConnectionString);
+            var sqlLogin = new DBAdapter("127.0.0.1", "WSS_Content", new Credentials("sa", "pw".ToSecureString(), false) { IsDefault = false });
+            Assert.Contains("user id=sa;password=pw;server=127.0.0.1;database=WSS_Content", sqlLogin.ConnectionString);
+            var noPassword = new DBAdapter("127.0.0.1", "WSS_Content", new Credentials("sa", null, false) { IsDefault = false });
+            Assert.Equal("A password is required", Assert.Throws<UnauthorizedAccessException>(() => noPassword.CheckConnection(false)).Message);
+        }
+    }
+}

@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Xml;
+using Brabefen.Actions;
+using Brabefen.ECM.Actions;
+using Brabefen.ECM.Interfaces;
+using Brabefen.Explorer;
+using Brabefen.Permissions;
+using Brabefen.Reporting.Actions;
+using Brabefen.SharePoint;
+using Brabefen.SharePoint.Adapters;
+using Brabefen.SharePoint.Adapters.OM;
+using Microsoft.SharePoint;
+using Xunit;
+
+namespace Desktop.Tests
+{
+    public class DesktopTests
+    {
+        static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        static void Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
+
+        // Job 1: Run Adapter Test invokes the chosen reader method on the connection and shows its XML.
+        [Fact]
+        public void AdapterTesterRunsReaderMethod()
+        {
+            var web = Farm.Site("http://127.0.0.1:1/sites/tester");
+            Farm.List(web, "Tasks", SPBaseType.GenericList, "Title");
+            using (var form = new AdapterTester.Form1())
+            {
+                form.Connection = new Brabefen.SharePoint.SPWeb(new OMAdapter("http://127.0.0.1:1/sites/tester", new Credentials()));
+                var tests = (ComboBox)Field(form, "w_cbTests");
+                Assert.Contains("GetLists", tests.Items.Cast<string>());
+                tests.SelectedItem = "GetLists";
+                Call(form, "w_btnRun_Click", null, EventArgs.Empty);
+                Assert.Contains("Title=\"Tasks\"", ((RichTextBox)Field(form, "w_rtbOutput")).Text);
+            }
+        }
+
+        // Job 2: the field tester connects both sites, copies the item field by field and lists the field the target lacks.
+        [Fact]
+        public void FieldTesterReportsFailingField()
+        {
+            var web = Farm.Site("http://127.0.0.1:1/sites/fields");
+            var source = Farm.List(web, "Source", SPBaseType.GenericList, "Title", "Color", "Size");
+            Farm.List(web, "Target", SPBaseType.GenericList, "Title", "Size");
+            var item = source.Items.Add();
+            item["Title"] = "Pen"; item["Color"] = "Red"; item["Size"] = "S";
+            item.Update();
+            using (var form = new FieldTester.MainForm())
+            {
+                ((TextBox)Field(form, "tbSourceSite")).Text = "http://127.0.0.1:1/sites/fields";
+                ((TextBox)Field(form, "tbTargetSite")).Text = "http://127.0.0.1:1/sites/fields";
+                Call(form, "ConnectToSourceWeb");
+                Call(form, "ConnectToTargetWeb");
+                ((ComboBox)Field(form, "cbTargetList")).SelectedItem = "Target";
+                Assert.Equal("Pen", ((ComboBox)Field(form, "cbSourceItem")).Text);
+                form.RunTest();
+                string results = ((RichTextBox)Field(form, "rtbResults")).Text;
+                                Assert.Contains("Base copy passed.", results);
+                Assert.Contains("Field copy failed for field: Color", results);
+                Assert.Contains("Field copy passed for field: Size", results);
+                Assert.Equal(4, web.Lists["Target"].Items.Count); // the base copy, then ID, Title and Size
+            }
+        }
+
+        class Document : IDocumentDefinition
+        {
+            public Node Source { get; set; }
+            public string Xml { get; set; }
+            public byte[] Content { get; set; }
+        }
+
+        class PasteOne : PasteDocumentAction<ActionOptions>
+        {
+            public Document Doc;
+            protected override void RunAction(IXMLAbleList source, IXMLAbleList target) =>
+                PasteFile(Doc, (Brabefen.SharePoint.SPFolder)target[0], false, false, false, false, this, AddDocumentMode.Comprehensive);
+        }
+
+        // Job 5 (103): a paste waits while the target server's health score is high, then writes the document.
+        [Fact]
+        public void PasteDocumentWaitsForHealthScore()
+        {
+            int port = SoapProxyTests.FreePort();
+            string url = "http://127.0.0.1:" + port + "/sites/docs";
+            var web = Farm.Site(url);
+            Farm.List(web, "Documents", SPBaseType.DocumentLibrary, "Title");
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            int requests = 0;
+            var server = Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var ctx = listener.GetContext();
+                        ctx.Response.Headers["X-SharePointHealthScore"] = Interlocked.Increment(ref requests) <= 3 ? "10" : "0";
+                        ctx.Response.Close();
+                    }
+                    catch (HttpListenerException) { return; }
+                }
+            });
+            try
+            {
+                var target = new Brabefen.SharePoint.SPWeb(new OMAdapter(url, new Credentials())).Lists["Documents"];
+                var action = new PasteOne { Doc = new Document { Source = target, Xml = "<ListItem FileLeafRef='a.txt' Title='A' />", Content = new byte[] { 1, 2, 3 } } };
+                action.BlockerPollInterval = TimeSpan.FromMilliseconds(20);
+                LogItem finished = null;
+                action.OperationFinished += log => finished = log;
+                action.Run(new NodeCollection(), new NodeCollection { target });
+                Assert.True(requests >= 4, "the paste went on while the server reported score 10");
+                Assert.Equal(ActionOperationStatus.Completed, finished.Status);
+                Assert.Equal(3, finished.LicenseDataUsed);
+                var file = web.Lists["Documents"].RootFolder.Files.Single();
+                Assert.Equal(new byte[] { 1, 2, 3 }, file.OpenBinary());
+                Assert.Equal("A", file.Item["Title"]);
+            }
+            finally { listener.Close(); }
+        }
+
+        class Leaf : Brabefen.Explorer.ListItem
+        {
+            [ReportProperty] public string Owner { get; set; }
+        }
+
+        class Root : Folder, Brabefen.Reporting.IReportableNode
+        {
+            [ReportProperty] public string Kind => "library";
+            public Leaf[] Items;
+            public override System.Collections.Generic.IEnumerable<Brabefen.Explorer.ListItem> GetItems() => Items;
+        }
+
+        [Name("Owners")]
+        class OwnerReport : ReportAction<ReportOptions>
+        {
+            public string Path;
+            public int Rows;
+            protected override string RunGenerate(IXMLAbleList source, Brabefen.Reporting.Data.DatabaseCeTable target, Brabefen.Reporting.Office.OfficeDocPackage report)
+            {
+                var section = new Brabefen.Reporting.Office.Section();
+                foreach (Brabefen.Reporting.Data.DatabaseCeRow row in target.Rows)
+                {
+                    Rows++;
+                    section.Add(new Brabefen.Reporting.Office.TextRun(row.RowName, true, false, false, true));
+                }
+                report.Document.AddDocComponent(section);
+                report.Save(Path);
+                return Path;
+            }
+        }
+
+        // Job 5 (104): a report over a node tree extracts each node into the report database and writes a .docx.
+        [Fact]
+        public void ReportActionWritesDocx()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "report" + Guid.NewGuid().ToString("N"));
+            Brabefen.Reporting.Settings.ReportDatabase = System.IO.Path.Combine(dir, "Reports.sdf");
+            var root = new Root { Name = "Library", Items = new[] { new Leaf { Name = "one.txt", Owner = "ann" }, new Leaf { Name = "two.txt", Owner = "bob" } } };
+            foreach (var leaf in root.Items) leaf.Parent = root;
+            var action = new OwnerReport { Path = System.IO.Path.Combine(dir, "owners.docx") };
+            action.Run(null, new NodeCollection { root });
+            Assert.Equal(3, action.Rows);
+            using (var zip = ZipFile.OpenRead(action.Path))
+            {
+                var doc = new XmlDocument();
+                using (var s = zip.GetEntry("word/document.xml").Open()) doc.Load(s);
+                Assert.Contains("two.txt", doc.InnerText);
+                foreach (var part in new[] { "[Content_Types].xml", "_rels/.rels", "word/_rels/document.xml.rels", "word/fontTable.xml" })
+                    using (var s = zip.GetEntry(part).Open()) new XmlDocument().Load(s);
+            }
+            Directory.Delete(dir, true);
+        }
+    }
+}
