@@ -18,7 +18,7 @@ namespace Brabefen.SharePoint.Adapters.DB
         [ThreadStatic]
         private static object[] s_versionQueryValues;
 
-        /// <summary>The server's databases as Databases/Database elements (Server, Database, AdapterType="DB").</summary>
+        /// <summary>The server's databases as Databases/Database elements (AdapterType="DB", Server, Database, Url="/").</summary>
         public string GetSQLDatabaseList()
         {
             StringWriter text = new StringWriter();
@@ -36,6 +36,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                         xml.WriteAttributeString("AdapterType", "DB");
                         xml.WriteAttributeString("Server", m_sServer);
                         xml.WriteAttributeString("Database", reader.GetString(0));
+                        xml.WriteAttributeString("Url", "/");
                         if (!CredentialsAreDefault)
                             xml.WriteAttributeString("UserName", Credentials.UserName);
                         xml.WriteEndElement();

@@ -30,6 +30,22 @@ namespace Desktop.Tests
             Assert.Contains("@BaseTemplate", sql);
         }
 
+        // What Create Database Connection does with the database list: each Database becomes a server node whose
+        // database adapter keeps server, database and user through a clone.
+        [Fact]
+        public void DatabaseListBecomesServerNodes()
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<ConnectionCollection><Connection NodeType='" + typeof(Brabefen.SharePoint.SPServer).AssemblyQualifiedName +
+                "' AdapterType='DB' Server='127.0.0.1' Database='WSS_Content' Url='/' UserName='sa' Password='secret' /></ConnectionCollection>");
+            var node = (Brabefen.SharePoint.SPServer)new Brabefen.Explorer.ConnectionCollection(doc.DocumentElement)[0];
+            Assert.Contains("user id=sa;password=secret;server=127.0.0.1", ((DBAdapter)node.Adapter).ConnectionString);
+            var clone = (Brabefen.SharePoint.SPConnection)node.Clone(); // an unsaved password stays behind, as Form1 expects
+            var adapter = Assert.IsType<DBAdapter>(clone.Adapter);
+            Assert.Equal("WSS_Content", adapter.Database);
+            Assert.Contains("user id=sa;password=;server=127.0.0.1", adapter.ConnectionString);
+        }
+
         [Fact]
         public void ConnectionStringFollowsTheLogin()
         {

@@ -27,7 +27,7 @@ namespace Desktop.Tests
         static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         static void Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
 
-        // Job 1: Run Adapter Test invokes the chosen reader method on the connection and shows its XML.
+        // Job 1: a SharePoint connection made by the connect dialog; Run Adapter Test invokes the chosen reader method on it and shows its XML.
         [Fact]
         public void AdapterTesterRunsReaderMethod()
         {
@@ -35,7 +35,10 @@ namespace Desktop.Tests
             Farm.List(web, "Tasks", SPBaseType.GenericList, "Title");
             using (var form = new AdapterTester.Form1())
             {
-                form.Connection = new Brabefen.SharePoint.SPWeb(new OMAdapter("http://127.0.0.1:1/sites/tester", new Credentials()));
+                var dialog = new Brabefen.SharePoint.UI.WinForms.Administration.ConnectToSharePointDialog { SiteUrl = "http://127.0.0.1:1/sites/tester" };
+                Call(dialog, "Connect"); // what OK does
+                form.Connection = dialog.ConnectionNode;
+                Assert.Equal("127.0.0.1/sites/tester", ((TextBox)Field(form, "w_tbConnection")).Text);
                 var tests = (ComboBox)Field(form, "w_cbTests");
                 Assert.Contains("GetLists", tests.Items.Cast<string>());
                 tests.SelectedItem = "GetLists";

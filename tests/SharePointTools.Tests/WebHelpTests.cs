@@ -113,7 +113,7 @@ namespace SharePointTools.Tests
                 {
                     Thread.Sleep(100);
                     Form box;
-                    try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible); }
+                    try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Brabefen Web Help"); }
                     catch (InvalidOperationException) { continue; }
                     if (box == null) continue;
                     box.Invoke((MethodInvoker)(() =>

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Security;
 using System.Xml;
@@ -21,7 +22,7 @@ namespace Brabefen.Permissions
             SavePassword = savePassword;
         }
 
-        /// <summary>Reads UserName (none: default credentials) and a Password saved encrypted for the current user.</summary>
+        /// <summary>Reads UserName (none: default credentials) and a Password, saved encrypted for the current user or given in plain text.</summary>
         public Credentials(XmlNode xmlNode) : this()
         {
             XmlAttribute user = xmlNode.Attributes["UserName"];
@@ -32,8 +33,16 @@ namespace Brabefen.Permissions
                 UserName = user.Value;
                 if (password != null && password.Value.Length > 0)
                 {
-                    Password = Cryptography.DecryptText(password.Value, Cryptography.ProtectionScope.CurrentUser, null);
-                    SavePassword = true;
+                    try
+                    {
+                        Password = Cryptography.DecryptText(password.Value, Cryptography.ProtectionScope.CurrentUser, null);
+                        SavePassword = true;
+                    }
+                    catch (Exception e) when (e is FormatException || e is System.Security.Cryptography.CryptographicException)
+                    {
+                        // A password that was not to be saved is kept in plain text for this session only.
+                        Password = password.Value.ToSecureString();
+                    }
                 }
             }
         }

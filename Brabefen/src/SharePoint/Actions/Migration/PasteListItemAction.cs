@@ -44,7 +44,7 @@ namespace Brabefen.SharePoint.Actions.Migration
                     if (existing != null && !ShouldReplace(item, existing))
                     {
                         log.Status = ActionOperationStatus.Skipped;
-                        log.Information = "Already at the target.";
+                        log.Information = "Target already exists";
                         if (SharePointOptions.LogSkippedItems)
                             FireOperationFinished(log);
                         continue;
