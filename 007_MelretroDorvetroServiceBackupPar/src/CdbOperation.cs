@@ -4,6 +4,7 @@ using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Service.Status;
 using Melretro.Dorvetro.Service.Backup.Status;
 using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.Partial;
 using InternalConfigurationStrings = Melretro.Dorvetro.Service.Backup.Properties.InternalConfigurationStrings;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial

@@ -22,10 +22,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             get { return SPProtectionProviderManager.GetProtectionProvider(SPProtectionProviderType.Main); }
         }
 
-        // The list item cache belongs to the content provider; stopping it there serves both providers.
+        // The list item cache belongs to the content provider, whose Stop stops its monitor; that serves both providers.
         private static void StopListItemCacheMonitor()
         {
-            ContentSPProtectionProvider.StopListItemCacheMonitor();
+            ContentProvider.Stop();
         }
 
         public void ImportBackupSet(StorageOptions storageOptions, string backupSetRoot, string subDirectory, string managementServiceName)

@@ -69,6 +69,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Backup status is an invalid type in this context (Backup Status Type = {0}).
+        /// </summary>
+        internal static string Exception_InvalidBackupStatusType {
+            get {
+                return ResourceManager.GetString("Exception_InvalidBackupStatusType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to {0} - ERROR - CDB Mounting error (0x{1}). Please check network connectivity to the farm and SQL server (and possibly SharePoint server), permissions, or the footprint of the content database after backup done using this server. &quot;{2}&quot;. 
         ///
         ///Name: {3}

@@ -25,6 +25,7 @@ namespace Melretro.Dorvetro.Service.ShieldedActiveDirectory { }
 namespace Melretro.Dorvetro.Service.Status { }
 namespace Melretro.Dorvetro.Shared.Accounts { }
 namespace Melretro.Dorvetro.Shared.Enumerations { }
+namespace Melretro.Dorvetro.Shared.Exceptions { }
 namespace Melretro.Dorvetro.Shared.IO { }
 namespace Melretro.Dorvetro.Shared.SPWrappers.BackupObjects { }
 namespace Melretro.Dorvetro.Shared.SPWrappers.Base { }

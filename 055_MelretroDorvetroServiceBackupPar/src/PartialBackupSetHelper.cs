@@ -101,7 +101,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
               throw new NotSupportedException();
             }
 
-            RAMDirectory ramDir = new RAMDirectory(FSDirectory.Open(new DirectoryInfo(indexTempPath)));
+            RAMDirectory ramDir = new RAMDirectory(FSDirectory.Open(new DirectoryInfo(indexTempPath)), IOContext.DEFAULT);
             partialBackupSet.Index = ramDir;
 
             result.Add(partialBackupSet);

@@ -20,11 +20,11 @@ namespace Melretro.Dorvetro.Shared
 
         public int Count { get { return List.Count; } }
 
-        public void Add(T item) { List.Add(item); }
+        public virtual void Add(T item) { List.Add(item); }
 
         public void Insert(int index, T item) { List.Insert(index, item); }
 
-        public bool Remove(T item) { return List.Remove(item); }
+        public virtual bool Remove(T item) { return List.Remove(item); }
 
         public virtual void RemoveAt(int index) { List.RemoveAt(index); }
 

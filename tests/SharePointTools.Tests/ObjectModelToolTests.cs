@@ -41,18 +41,24 @@ namespace SharePointTools.Tests
             return (T)root.Controls.Find(name, true).Single();
         }
 
-        /// <summary>Waits for a message box of the tool's worker thread and presses its first button.</summary>
-        internal static void AnswerMessageBox(Func<bool> done)
+        /// <summary>Waits until the output says DONE!, then presses OK on the worker's closing "Done!" box.</summary>
+        private static void WaitForDone()
         {
             var deadline = DateTime.Now.AddSeconds(30);
-            while (!done())
+            Form box = null;
+            while (box == null)
             {
-                Assert.True(DateTime.Now < deadline, "timed out");
+                Assert.True(DateTime.Now < deadline, "timed out: " + BCSSetupTester.OutputWriter.Instance.Content);
                 Application.DoEvents();
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Controls.OfType<Button>().Any(b => b.Text.Replace("&", "") == "OK") && !(f is BCSSetupTester.MainForm));
-                if (box != null) box.Invoke((MethodInvoker)(() => box.Controls.OfType<Button>().First().PerformClick()));
                 Thread.Sleep(50);
+                if (!BCSSetupTester.OutputWriter.Instance.Content.Contains("DONE!")) continue;
+                try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !(f is BCSSetupTester.MainForm)); }
+                catch (InvalidOperationException) { }
             }
+            box.Invoke((MethodInvoker)(() => box.Controls.OfType<Button>().First().PerformClick()));
+            // let the worker leave its message loop before the window goes
+            while (Application.OpenForms.Cast<Form>().Contains(box) && DateTime.Now < deadline) Thread.Sleep(50);
+            Thread.Sleep(200);
         }
 
         // ---- 002 BCSSetupTester
@@ -83,7 +89,7 @@ namespace SharePointTools.Tests
                 types.SelectedIndex = 0;
                 Find<TextBox>(form, "textBoxValueID").Text = valueId;
                 Find<Button>(form, "buttonTest").PerformClick();
-                AnswerMessageBox(() => BCSSetupTester.OutputWriter.Instance.Content.Contains("DONE!") || BCSSetupTester.OutputWriter.Instance.Content.Contains("ERROR"));
+                WaitForDone();
                 return BCSSetupTester.OutputWriter.Instance.Content;
             }
         }

@@ -43,7 +43,7 @@ namespace SharePointTools.Tests
             File.Delete(Path.Combine(Path.GetTempPath(), "Demo_" + m_id + "_WebHelp_2_1"));  // Mono's IPC socket
         }
 
-        /// <summary>Answers every proxied request with 200 and records its request line.</summary>
+        /// <summary>Answers every proxied request with 200 (404 for a "missing" topic) and records its request line.</summary>
         private void Proxy()
         {
             try
@@ -57,7 +57,8 @@ namespace SharePointTools.Tests
                         string line = reader.ReadLine();
                         while (!string.IsNullOrEmpty(reader.ReadLine())) { }
                         lock (m_requests) m_requests.Add(line);
-                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
+                        string status = line.Contains("/missing") ? "404 Not Found" : "200 OK";
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok");
                         stream.Write(answer, 0, answer.Length);
                     }
                 }
@@ -101,6 +102,56 @@ namespace SharePointTools.Tests
             Process second = Start("-topic backup");
             Assert.True(second.WaitForExit(30000));
             WaitForRequest("GET http://www.melretro.example/help/2.1/backup.htm");
+        }
+
+        private sealed class PumpedContext : SynchronizationContext
+        {
+            private readonly Queue<Action> m_work = new Queue<Action>();
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                lock (m_work) m_work.Enqueue(() => d(state));
+            }
+
+            public void Run()
+            {
+                Action next = null;
+                while (true)
+                {
+                    lock (m_work) next = m_work.Count > 0 ? m_work.Dequeue() : null;
+                    if (next == null) return;
+                    next();
+                }
+            }
+        }
+
+        [Fact]
+        public void AMissingTopicFallsBackOfflineThenShowsTheErrorPanel()
+        {
+            IWebProxy systemProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)m_proxy.LocalEndpoint).Port);
+            // the settings are read relative to the running program's folder
+            string up = string.Concat(Enumerable.Repeat("../", Application.ExecutablePath.Count(c => c == '/')));
+            var settings = Melretro.WebHelp.WebHelpSettings.GetSettings(up + m_dir.TrimStart('/') + "/WebHelp.ini");
+            var context = new PumpedContext();
+            using (var main = new Melretro.WebHelp.Main(settings, "missing"))
+            {
+                // plays Application.Run's part: the window's background worker reports back on this thread
+                SynchronizationContext.SetSynchronizationContext(context);
+                main.Show();
+                Control error = main.Controls["navError"];
+                var deadline = DateTime.Now.AddSeconds(30);
+                while (!error.Visible && DateTime.Now < deadline)
+                {
+                    Application.DoEvents();
+                    context.Run();
+                }
+                Assert.True(error.Visible, main.Text + " | " + string.Join(" | ", m_requests));
+                Assert.Equal("Brabefen Demo " + m_id + " Help (Offline)", main.Text);
+                WaitForRequest("GET http://www.melretro.example/help/2.1/missing.htm");
+                main.Close();
+            }
+            WebRequest.DefaultWebProxy = systemProxy;
         }
 
         [Fact]

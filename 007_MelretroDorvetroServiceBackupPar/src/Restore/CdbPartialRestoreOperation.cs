@@ -2,6 +2,7 @@ using System;
 using Melretro.Dorvetro.Framework.Restore;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.Partial;
 using Melretro.Dorvetro.Shared.Service.Status;
 using Melretro.Dorvetro.Service.Backup.Status;
 using PBException = Melretro.Dorvetro.Shared.PBException;

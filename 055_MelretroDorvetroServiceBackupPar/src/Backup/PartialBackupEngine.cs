@@ -15,7 +15,7 @@ using Lucene.Net.Store;
 using Lucene.Net.Util;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Version = Lucene.Net.Util.Version;
+using Version = Lucene.Net.Util.LuceneVersion;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 {
@@ -158,12 +158,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 					}
 				}
 
-				indexWriter.Optimize();
+				indexWriter.ForceMerge(1);
 			}
 			finally
 			{
 				// Dispose index writter
-				indexWriter.Close();
+				indexWriter.Dispose();
 
 				// Copy the indexes to Tsm
 				if (BackupConfig.StorageOptions.StorageType == StorageDevice.Tsm)
@@ -204,19 +204,18 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 			// Create index writer
 			indexWriter = new Lucene.Net.Index.IndexWriter(
 				FSDirectory.Open(indexSearchDirInfo),
-				new StandardAnalyzer(Version.LUCENE_23), true,
-				Lucene.Net.Index.IndexWriter.MaxFieldLength.UNLIMITED);
+				new Lucene.Net.Index.IndexWriterConfig(Version.LUCENE_48, new StandardAnalyzer(Version.LUCENE_48)) { OpenMode = Lucene.Net.Index.OpenMode.CREATE });
 
 			// Set max buffered docs
 			if (BackupServer.Instance.ServiceConfig.IndexMaxBufferedDocs != 0)
 			{
-				indexWriter.SetMaxBufferedDocs(BackupServer.Instance.ServiceConfig.IndexMaxBufferedDocs);
+				indexWriter.Config.MaxBufferedDocs = BackupServer.Instance.ServiceConfig.IndexMaxBufferedDocs;
 			}
 
 			// Set RAM buffer size
 			if (BackupServer.Instance.ServiceConfig.IndexRamBufferSizeMB != 16)
 			{
-				indexWriter.SetRAMBufferSizeMB(BackupServer.Instance.ServiceConfig.IndexRamBufferSizeMB);
+				indexWriter.Config.RAMBufferSizeMB = BackupServer.Instance.ServiceConfig.IndexRamBufferSizeMB;
 			}
 		}
 

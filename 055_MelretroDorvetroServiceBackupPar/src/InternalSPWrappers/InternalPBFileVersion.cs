@@ -30,7 +30,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             Created = fileVersion.Created;
         }
 
-        public IO.Stream GetFileBinaryStream(DecompressionInputStream fileDataStream)
+        public System.IO.Stream GetFileBinaryStream(DecompressionInputStream fileDataStream)
         {
             return CompressedFileHelper.GetObjectOrDataStream(this, fileDataStream);
         }

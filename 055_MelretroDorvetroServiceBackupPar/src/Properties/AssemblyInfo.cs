@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
 
-// The content-database provider shares this provider's strings and list item cache.
+// The content-database provider shares this provider's strings.
 [assembly: InternalsVisibleTo("PBCdbBackup")]
 [assembly: InternalsVisibleTo("Backup.Tests")]

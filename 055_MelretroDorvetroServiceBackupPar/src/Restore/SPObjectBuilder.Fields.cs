@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Melretro.Dorvetro.Shared.Service.Backup;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 {

@@ -19,6 +19,12 @@ namespace Microsoft.SharePoint.Administration
         public Version BuildVersion { get; private set; }
         public SPServiceCollection Services { get; private set; }
         public SPAlternateUrlCollectionManager AlternateUrlCollections { get; private set; }
+        public System.Collections.Hashtable Properties { get; } = new System.Collections.Hashtable();
+        public SPSolutionCollection Solutions { get; } = new SPSolutionCollection();
+        public SPTimerService TimerService { get; } = new SPTimerService();
+
+        /// <summary>Commits the farm's changes; this in-memory farm holds them at once.</summary>
+        public void Update() { }
 
         /// <summary>The site collection whose URL is the longest prefix of the given URL, or null.</summary>
         internal SPSite FindSite(string url)

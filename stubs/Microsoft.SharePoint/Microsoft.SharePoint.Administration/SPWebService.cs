@@ -13,5 +13,14 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public List<SPWebApplication> WebApplications { get; } = new List<SPWebApplication>();
+
+        /// <summary>The local farm's central administration service (named WSS_Administration), or null.</summary>
+        public static SPWebService AdministrationService
+        {
+            get { return SPFarm.Local == null ? null : SPFarm.Local.Services.GetValue<SPWebService>("WSS_Administration"); }
+        }
+
+        /// <summary>The farm-scoped features.</summary>
+        public SPFeatureCollection Features { get; } = new SPFeatureCollection();
     }
 }

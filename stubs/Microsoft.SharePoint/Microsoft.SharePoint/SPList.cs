@@ -6,6 +6,9 @@ namespace Microsoft.SharePoint
         public SPList(string title) { Title = title; }
 
         public string Title { get; set; }
+
+        /// <summary>Commits the list's changes; this in-memory list holds them at once.</summary>
+        public void Update() { }
         public SPContentTypeCollection ContentTypes { get; } = new SPContentTypeCollection();
 
         // Added for the desktop framework's object-model adapter.

@@ -52,6 +52,15 @@ namespace Microsoft.SharePoint
             return new SPWeb(m_rootWeb);
         }
 
+        /// <summary>The site collection's features, kept with its root web's data.</summary>
+        public SPFeatureCollection Features { get { return SiteFeatures.GetValue(m_rootWeb, w => new SPFeatureCollection()); } }
+
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SPWeb, SPFeatureCollection> SiteFeatures =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<SPWeb, SPFeatureCollection>();
+
+        /// <summary>The farm's major version (14, 15): every site collection here runs in the farm's own mode.</summary>
+        public int CompatibilityLevel { get { return SPFarm.Local.BuildVersion.Major; } }
+
         public void Close() { }
 
         public void Dispose() { }

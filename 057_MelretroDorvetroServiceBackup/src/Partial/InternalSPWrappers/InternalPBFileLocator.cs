@@ -47,6 +47,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             Length = length;
         }
 
+        public System.IO.Stream GetFileBinaryStream(DecompressionInputStream fileDataStream)
+        {
+            return CompressedFileHelper.GetObjectOrDataStream(this, fileDataStream);
+        }
+
         #region Explicit Interface Implementations
 
         string IArchivableObject.Name

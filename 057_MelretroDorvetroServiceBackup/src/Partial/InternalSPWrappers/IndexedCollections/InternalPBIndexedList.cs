@@ -1,4 +1,5 @@
 using System;
+using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections

@@ -1,0 +1,8 @@
+// Namespaces the content-database provider's files open with `using` that no file of the first commit declared.
+namespace Melretro.Dorvetro.Framework.Clr { }
+namespace Melretro.Dorvetro.Framework.Utilities { }
+namespace Melretro.Dorvetro.Service.Backup.Partial.Providers { }
+namespace Melretro.Dorvetro.Service.Backup.Partial.Service { }
+namespace Melretro.Dorvetro.Service.Backup.VSS.Vssapi { }
+namespace Melretro.Dorvetro.Shared.SPWrappers.XML { }
+namespace Melretro.Dorvetro.Shared.SPWrappers.Live.Admin { }

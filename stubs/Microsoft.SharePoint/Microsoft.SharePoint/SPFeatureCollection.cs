@@ -1,0 +1,44 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System;
+using System.Collections.Generic;
+
+namespace Microsoft.SharePoint
+{
+    /// <summary>The features activated at one scope (farm or site collection).</summary>
+    public class SPFeatureCollection
+    {
+        private readonly Dictionary<Guid, SPFeature> m_features = new Dictionary<Guid, SPFeature>();
+
+        /// <summary>The activated feature, or null.</summary>
+        public SPFeature this[Guid featureId]
+        {
+            get { SPFeature feature; lock (m_features) return m_features.TryGetValue(featureId, out feature) ? feature : null; }
+        }
+
+        /// <summary>Activates the feature; an active one throws unless <paramref name="force"/> is set.</summary>
+        public SPFeature Add(Guid featureId, bool force)
+        {
+            lock (m_features)
+            {
+                if (m_features.ContainsKey(featureId) && !force)
+                    throw new InvalidOperationException("Feature " + featureId + " is already activated.");
+                return m_features[featureId] = new SPFeature(featureId);
+            }
+        }
+
+        /// <summary>Deactivates the feature; one that is not active throws.</summary>
+        public void Remove(Guid featureId)
+        {
+            lock (m_features)
+                if (!m_features.Remove(featureId))
+                    throw new ArgumentException("Feature " + featureId + " is not activated.");
+        }
+    }
+
+    public class SPFeature
+    {
+        internal SPFeature(Guid definitionId) { DefinitionId = definitionId; }
+
+        public Guid DefinitionId { get; private set; }
+    }
+}
