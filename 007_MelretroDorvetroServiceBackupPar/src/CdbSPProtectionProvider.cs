@@ -176,6 +176,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                         break;
                     }
 
+                    // The initial start has been attempted: the service's start-up need not wait for a management service.
+                    (initialStartAttemptedSignal as ManualResetEvent).Set();
+
                     // Otherwise, take a brief rest.  If all management
                     // services are already initialized, rest longer.
                     var restTime = 10;

@@ -10,7 +10,6 @@ namespace Brabefen.Jobs { }
 namespace Brabefen.Jobs.Actions { }
 namespace Brabefen.Jobs.Options { }
 namespace Brabefen.Licensing { }
-namespace Brabefen.Logger { }
 namespace Brabefen.Permissions { }
 namespace Brabefen.SharePoint { }
 namespace Brabefen.SharePoint.Actions { }
@@ -19,7 +18,6 @@ namespace Brabefen.SharePoint.Actions.Migration { }
 namespace Brabefen.SharePoint.Adapters { }
 namespace Brabefen.SharePoint.Adapters.Explorer { }
 namespace Brabefen.SharePoint.Adapters.OM { }
-namespace Brabefen.SharePoint.Adapters.UnattachedDb { }
 namespace Brabefen.SharePoint.Options { }
 namespace Brabefen.SharePoint.Options.Migration { }
 namespace Melretro.Dorvetro.Framework.Restore { }

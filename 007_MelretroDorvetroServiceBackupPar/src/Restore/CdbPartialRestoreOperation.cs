@@ -39,7 +39,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 
                 OperationEndTime = DateTime.UtcNow;
                 OperationSuccess = true;
-                StatusCode = OperationMessage.WarningsExist(OperationMessages) ? OperationStatusCode.SuccessWithWarnings : OperationStatusCode.Success;
+                StatusCode = OperationMessage.ErrorsExist(OperationMessages) ? OperationStatusCode.CompleteButFailed
+                    : OperationMessage.WarningsExist(OperationMessages) ? OperationStatusCode.SuccessWithWarnings : OperationStatusCode.Success;
                 Output = string.Format("Partial restore from mounted content database {0} completed.", restoreConfig.MountedDataBaseName);
                 SendEndStatus();
             }

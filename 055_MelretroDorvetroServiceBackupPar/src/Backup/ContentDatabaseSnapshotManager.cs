@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Administration.Backup;
 using Melretro.Dorvetro.Shared;

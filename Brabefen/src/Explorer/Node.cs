@@ -35,6 +35,55 @@ namespace Brabefen.Explorer
             get { return null; }
         }
 
+        /// <summary>The connection node this node is reached through (itself for a connection).</summary>
+        public virtual Connection Connection
+        {
+            get
+            {
+                Node node = this;
+                while (node != null && !(node is Connection))
+                    node = node.Parent;
+                return (Connection)node;
+            }
+        }
+
+        /// <summary>The XML that rebuilds the node (connections only; null for others).</summary>
+        public virtual string XML
+        {
+            get { return null; }
+        }
+
+        /// <summary>Drops the children read so far, so that the next read goes to the source again.</summary>
+        public virtual void ReleaseChildren()
+        {
+        }
+
+        /// <summary>Reads the children from the source now.</summary>
+        public virtual void FetchChildren()
+        {
+            if (Children != null)
+                Children.GetEnumerator().MoveNext();
+        }
+
+        /// <summary>The node below this one at a '/'-separated path of child names or URLs; null if there is none.</summary>
+        public virtual Node GetNodeByPath(string path)
+        {
+            string[] parts = (path ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
+                return this;
+            for (int i = parts.Length; i > 0 && Children != null; i--)
+            {
+                string head = string.Join("/", parts, 0, i);
+                foreach (Node child in Children)
+                {
+                    if (string.Equals(child.Name, head, StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals((child.Url ?? "").Trim('/'), head, StringComparison.OrdinalIgnoreCase))
+                        return child.GetNodeByPath(string.Join("/", parts, i, parts.Length - i));
+                }
+            }
+            return null;
+        }
+
         public virtual void Dispose()
         {
         }

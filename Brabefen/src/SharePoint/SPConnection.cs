@@ -38,7 +38,7 @@ namespace Brabefen.SharePoint
         }
 
         /// <summary>The Connection element that rebuilds this node (see ExplorerNode.CreateNode).</summary>
-        public string XML
+        public override string XML
         {
             get
             {

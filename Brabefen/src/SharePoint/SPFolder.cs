@@ -56,5 +56,13 @@ namespace Brabefen.SharePoint
         {
             return Items.Cast<ListItem>();
         }
+
+        /// <summary>The folder's items; refresh reads them from the source again.</summary>
+        public IEnumerable<ListItem> GetItems(bool refresh)
+        {
+            if (refresh)
+                m_items = null;
+            return GetItems();
+        }
     }
 }

@@ -60,6 +60,24 @@ namespace Brabefen.SharePoint
         {
             get { return Lists.Cast<Node>(); }
         }
+
+        public override void ReleaseChildren()
+        {
+            m_lists = null;
+            m_webXml = null;
+        }
+
+        /// <summary>The node at an absolute or server-relative URL inside this site; null if there is none.</summary>
+        public Node GetNodeByUrl(string url)
+        {
+            foreach (string prefix in new[] { DisplayUrl ?? "", ServerRelativeUrl ?? "" })
+            {
+                string root = prefix.TrimEnd('/');
+                if (root.Length > 0 && (url ?? "").StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
+                    return GetNodeByPath(url.Substring(root.Length));
+            }
+            return null;
+        }
     }
 
     internal static class XmlAttributeReader

@@ -10,6 +10,13 @@ namespace Microsoft.SharePoint.Administration
 
         public string Name { get; private set; }
 
+        // Added for the content-database restore (074).
+        /// <summary>The web application the database is attached to (set when it is added to its ContentDatabases).</summary>
+        public SPWebApplication WebApplication { get; internal set; }
+
+        /// <summary>Site collections created through this database are stored in it.</summary>
+        public SPSiteCollection Sites { get { return new SPSiteCollection(WebApplication, this); } }
+
         /// <summary>Schema version of the database; null means it was created by this farm.</summary>
         public Version SchemaVersion { get; set; }
 

@@ -34,5 +34,8 @@ namespace Microsoft.SharePoint.Administration
                             && (url.Length == s.Url.TrimEnd('/').Length || url[s.Url.TrimEnd('/').Length] == '/'))
                 .OrderByDescending(s => s.Url.Length).FirstOrDefault();
         }
+    
+        // Added for the content backup provider.
+        public Guid Id { get; } = Guid.NewGuid();
     }
 }

@@ -12,6 +12,25 @@ namespace Microsoft.SharePoint.Administration
 
         internal SPSiteCollection(SPWebApplication webApplication) { m_webApplication = webApplication; }
 
+        // Added for the content-database restore (074): the view of one content database's site collections.
+        private readonly SPContentDatabase m_contentDatabase;
+
+        internal SPSiteCollection(SPWebApplication webApplication, SPContentDatabase contentDatabase) : this(webApplication) { m_contentDatabase = contentDatabase; }
+
+        /// <summary>Creates a site collection in the web application (in this view's content database) with the given owner.</summary>
+        public SPSite Add(string siteUrl, string ownerLogin, string ownerEmail)
+        {
+            var site = m_webApplication.Sites.Add(siteUrl);
+            if (m_contentDatabase != null)
+                site.ContentDatabase = m_contentDatabase;
+            if (!string.IsNullOrEmpty(ownerLogin))
+            {
+                site.Owner = new SPUser(site.RootWeb.SiteUsers.Count + 1, ownerLogin, ownerLogin) { Email = ownerEmail, IsSiteAdmin = true };
+                site.RootWeb.SiteUsers.Add(site.Owner);
+            }
+            return site;
+        }
+
         public int Count { get { return m_sites.Count; } }
 
         /// <summary>Creates a site collection with an empty root web and content database WSS_Content.</summary>

@@ -11,5 +11,9 @@ namespace Microsoft.SharePoint.Administration
 
         public string Name { get; set; }
         public SPSiteCollection Sites { get; private set; }
+
+        // Added for the content-database restore (074).
+        private SPContentDatabaseCollection m_contentDatabases;
+        public SPContentDatabaseCollection ContentDatabases { get { return m_contentDatabases ?? (m_contentDatabases = new SPContentDatabaseCollection(this)); } }
     }
 }

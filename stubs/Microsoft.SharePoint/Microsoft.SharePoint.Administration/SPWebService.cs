@@ -12,7 +12,7 @@ namespace Microsoft.SharePoint.Administration
             get { return SPFarm.Local == null ? null : SPFarm.Local.Services.GetValue<SPWebService>(string.Empty); }
         }
 
-        public List<SPWebApplication> WebApplications { get; } = new List<SPWebApplication>();
+        public SPWebApplicationCollection WebApplications { get; } = new SPWebApplicationCollection();
 
         /// <summary>The local farm's central administration service (named WSS_Administration), or null.</summary>
         public static SPWebService AdministrationService
@@ -22,5 +22,8 @@ namespace Microsoft.SharePoint.Administration
 
         /// <summary>The farm-scoped features.</summary>
         public SPFeatureCollection Features { get; } = new SPFeatureCollection();
+    
+        // Added for the content backup provider.
+        public System.Collections.Generic.List<SPQuotaTemplate> QuotaTemplates { get; } = new System.Collections.Generic.List<SPQuotaTemplate>();
     }
 }

@@ -5,8 +5,13 @@ using System.Collections.Generic;
 namespace Microsoft.SharePoint
 {
     /// <summary>The features activated at one scope (farm or site collection).</summary>
-    public class SPFeatureCollection
+    public class SPFeatureCollection : IEnumerable<SPFeature>
     {
+        // Added for the content backup provider.
+        public int Count { get { lock (m_features) return m_features.Count; } }
+        public IEnumerator<SPFeature> GetEnumerator() { lock (m_features) return new List<SPFeature>(m_features.Values).GetEnumerator(); }
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
+
         private readonly Dictionary<Guid, SPFeature> m_features = new Dictionary<Guid, SPFeature>();
 
         /// <summary>The activated feature, or null.</summary>
@@ -40,5 +45,11 @@ namespace Microsoft.SharePoint
         internal SPFeature(Guid definitionId) { DefinitionId = definitionId; }
 
         public Guid DefinitionId { get; private set; }
+        public SPFeatureDefinition Definition { get; set; }
+    }
+
+    public class SPFeatureDefinition
+    {
+        public string Name { get; set; }
     }
 }

@@ -12,5 +12,8 @@ namespace Microsoft.SharePoint
             Add(field);
             return field.InternalName;
         }
+    
+        // Added for the content backup provider.
+        public SPWeb Web { get; set; }
     }
 }

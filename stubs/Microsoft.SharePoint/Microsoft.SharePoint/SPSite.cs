@@ -64,5 +64,21 @@ namespace Microsoft.SharePoint
         public void Close() { }
 
         public void Dispose() { }
+
+        // Added for the content-database restore (074).
+        /// <summary>The site's path on its web application.</summary>
+        public string ServerRelativeUrl { get { Uri uri; return Uri.TryCreate(Url, UriKind.Absolute, out uri) ? uri.AbsolutePath : Url; } }
+    
+        // Added for the content backup provider.
+        public SPUser Owner { get; set; }
+        public SPUser SecondaryContact { get; set; }
+            public Guid ID { get; } = Guid.NewGuid();
+        public SPQuota Quota { get; set; } = new SPQuota();
+        public SPUser SystemAccount { get; set; } = new SPUser(1073741823, "SHAREPOINT\\system", "System Account");
+        public bool HostHeaderIsSiteName { get; set; }
+        public string PortalName { get; set; }
+        public string PortalUrl { get; set; }
+        public bool SyndicationEnabled { get; set; }
+        public Microsoft.SharePoint.Administration.SPUrlZone Zone { get; set; }
     }
 }

@@ -3,7 +3,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public class SPUser
+    public class SPUser : SPPrincipal
     {
         public SPUser(int id, string loginName, string name)
         {
@@ -12,9 +12,6 @@ namespace Microsoft.SharePoint
             Name = name;
         }
 
-        public int ID { get; private set; }
-        public string LoginName { get; private set; }
-        public string Name { get; set; }
         public string Email { get; set; }
 
         public string Xml { get { return ToXml().ToString(SaveOptions.DisableFormatting); } }
@@ -24,5 +21,10 @@ namespace Microsoft.SharePoint
             return new XElement("User", new XAttribute("ID", ID), new XAttribute("Name", Name ?? string.Empty),
                 new XAttribute("LoginName", LoginName), new XAttribute("Email", Email ?? string.Empty));
         }
+    
+        // Added for the content backup provider.
+        public string Sid { get; set; }
+        public string Notes { get; set; }
+        public bool IsSiteAdmin { get; set; }
     }
 }

@@ -11,5 +11,13 @@ namespace Microsoft.SharePoint
         {
             get { return new XElement("Users", this.Select(u => u.ToXml())).ToString(SaveOptions.DisableFormatting); }
         }
+    
+        // Added for the content backup provider.
+        public SPUser GetByID(int id)
+        {
+            SPUser user = Find(u => u.ID == id);
+            if (user == null) throw new SPException("User cannot be found.");
+            return user;
+        }
     }
 }

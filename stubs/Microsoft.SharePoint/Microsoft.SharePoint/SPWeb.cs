@@ -54,5 +54,24 @@ namespace Microsoft.SharePoint
 
         /// <summary>Releases the request object.</summary>
         public void Dispose() { m_Request = null; }
+    
+        // Added for the content backup provider.
+        public enum WebAnonymousState { Disabled = 0, Enabled = 1, On = 2 }
+        public bool HasUniqueRoleAssignments { get; set; }
+        public SPRoleAssignmentCollection RoleAssignments { get; } = new SPRoleAssignmentCollection();
+        public SPUserCollection SiteAdministrators { get; } = new SPUserCollection();
+            public string ServerRelativeUrl { get { return new Uri(m_url).AbsolutePath; } }
+        public SPGroupCollection Groups { get; } = new SPGroupCollection();
+            /// <summary>The same for every object opened on this web (they share its lists).</summary>
+        public Guid ID { get { return WebIds.GetValue(Lists, l => new object[] { Guid.NewGuid() })[0] is Guid id ? id : Guid.Empty; } }
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SPListCollection, object[]> WebIds = new System.Runtime.CompilerServices.ConditionalWeakTable<SPListCollection, object[]>();
+        public short Configuration { get; set; }
+        public string Description { get; set; }
+        public System.Globalization.CultureInfo Locale { get; set; } = System.Globalization.CultureInfo.GetCultureInfo(1033);
+        public string WebTemplate { get; set; } = "STS";
+        public bool IsRootWeb { get { return Site == null || Site.RootWeb == null || Site.RootWeb.m_url == m_url; } }
+        public string Name { get { return ServerRelativeUrl.TrimEnd('/').Substring(ServerRelativeUrl.TrimEnd('/').LastIndexOf('/') + 1); } }
+        public Guid ParentWebId { get; set; }
+        public System.Collections.Generic.List<SPWeb> Webs { get; } = new System.Collections.Generic.List<SPWeb>();
     }
 }

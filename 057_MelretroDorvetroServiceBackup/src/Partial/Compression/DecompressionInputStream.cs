@@ -2,12 +2,11 @@ using System;
 using System.IO;
 using Melretro.Dorvetro.Service.Backup.Partial.Restore;
 using Melretro.Dorvetro.Shared;
-using Melretro.Dorvetro.Service.Backup.Database.Compression;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 {
 	/// <summary>Decompressed input stream for partial backups</summary>
-	public sealed class DecompressionInputStream : CompressionBaseStream
+	internal sealed class DecompressionInputStream : CompressionBaseStream
 	{
 		#region instance members
 		// the stream used to store the compressed buffer 
@@ -26,8 +25,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 		#endregion
 
 		#region  constructor
-        internal DecompressionInputStream(PartialRestoreEngine restoreEngine, Stream baseStream)
-			: base(restoreEngine, baseStream)
+        internal DecompressionInputStream(PartialEngineBase restoreEngine, Melretro.IO.StorageSession storageSession, Stream baseStream, bool isTemporaryCopy)
+			: base(restoreEngine, storageSession, baseStream)
 		{
             compressedBuffer = new byte[3 * WriteBlockSize];
             compressedStream = new MemoryStream(compressedBuffer, 0, compressedBuffer.Length, true, true);

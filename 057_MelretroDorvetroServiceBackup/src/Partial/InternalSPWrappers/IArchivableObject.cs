@@ -5,7 +5,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
     /// <summary>
     /// This type defines the support required for archiving a file or filestream.
     /// </summary>
-    public interface IArchivableObject
+    internal interface IArchivableObject
     {
         /// <summary>
         /// The 'File name' of the archivable entity. Archivable entities should free up agility to people implementing this interface.It can be a file or an object which resonates like a full fledged file

@@ -7,7 +7,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBAlert : InternalPBSerializedObject
+    internal sealed class InternalPBAlert : InternalPBSerializedObject
     {
         #region Properties
         internal String Title

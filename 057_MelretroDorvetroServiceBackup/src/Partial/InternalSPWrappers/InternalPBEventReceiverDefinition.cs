@@ -5,7 +5,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBEventReceiverDefinition : InternalPBSerializedObject
+    internal sealed class InternalPBEventReceiverDefinition : InternalPBSerializedObject
     {
         private readonly string assembly;
         private readonly string eventClass;

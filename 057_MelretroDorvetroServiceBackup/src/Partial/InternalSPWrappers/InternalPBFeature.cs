@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-	public sealed class InternalPBFeature : InternalPBSerializedObject
+	internal sealed class InternalPBFeature : InternalPBSerializedObject
 	{
 		public InternalPBFeature(Guid definitionId, string name)
 			: base(definitionId, name)

@@ -8,7 +8,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 	/// Wraps <see cref="SPField"/> making it serializable, posssible to change it and apply it to other sites/lists.
 	/// </summary>
 	[Serializable]
-	public sealed class InternalPBField : InternalPBSerializedObject
+	internal sealed class InternalPBField : InternalPBSerializedObject
 	{
 		private readonly string aggregationFunction;
 		private readonly bool? allowDeletion;

@@ -10,7 +10,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 	/// <see cref="SPFieldUser"/>
 	/// </summary>
 	[Serializable]
-	public sealed class InternalPBFieldUserValue : InternalPBSerializedObject
+	internal sealed class InternalPBFieldUserValue : InternalPBSerializedObject
 	{
 		private readonly string originalValue;
 		private readonly string principalName;

@@ -12,7 +12,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-	public sealed class InternalPBFile : InternalPBSerializedObject, IArchivableObject
+	internal sealed class InternalPBFile : InternalPBSerializedObject, IArchivableObject
 	{
 		// Fields
 

@@ -4,7 +4,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.Compression;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBFileLocator : InternalPBSerializedObject, IArchivableObject
+    internal sealed class InternalPBFileLocator : InternalPBSerializedObject, IArchivableObject
     {
         /// <summary>
         ///     Path to the parent web of this object

@@ -12,7 +12,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBFolder: InternalPBSerializedObject
+    internal sealed class InternalPBFolder: InternalPBSerializedObject
     {
 
 		#region Instance variables

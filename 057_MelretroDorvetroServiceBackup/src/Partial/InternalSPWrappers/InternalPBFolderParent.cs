@@ -4,7 +4,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.Compression;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public abstract class InternalPBFolderParent : InternalPBSerializedObject
+    internal abstract class InternalPBFolderParent : InternalPBSerializedObject
     {
         [NonSerialized]
         private DecompressionInputStream fileObjectStream;

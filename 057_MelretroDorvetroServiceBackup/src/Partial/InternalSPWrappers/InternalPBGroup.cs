@@ -7,7 +7,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-	public sealed class InternalPBGroup : InternalPBMember
+	internal sealed class InternalPBGroup : InternalPBMember
 	{
 		// Fields
 

@@ -5,7 +5,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollect
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public abstract class InternalPBItem : InternalPBSerializedObject
+    internal abstract class InternalPBItem : InternalPBSerializedObject
     {
         #region Fields
 

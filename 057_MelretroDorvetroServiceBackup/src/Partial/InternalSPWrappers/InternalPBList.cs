@@ -19,7 +19,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
     ///  Only pertinent data is retrieved from the SPList.
     /// </summary>
     [Serializable]
-    public class InternalPBList : InternalPBFolderParent
+    internal class InternalPBList : InternalPBFolderParent
     {
         private readonly Guid alertTemplate;
         private readonly bool allowDeletion;

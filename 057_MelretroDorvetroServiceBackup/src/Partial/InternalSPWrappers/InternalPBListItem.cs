@@ -17,7 +17,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 	/// and posssible to change item ID before applying it to other lists, thus allowing items duplication inside a list.
 	/// </summary>
 	[Serializable]
-	public sealed class InternalPBListItem : InternalPBSerializedObject
+	internal sealed class InternalPBListItem : InternalPBSerializedObject
 	{
 		private readonly int ordinalId;
 		private readonly SPFileSystemObjectType fileSystemObjectType;

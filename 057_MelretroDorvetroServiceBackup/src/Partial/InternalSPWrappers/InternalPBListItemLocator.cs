@@ -4,7 +4,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.Compression;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBListItemLocator : InternalPBSerializedObject, IArchivableObject
+    internal sealed class InternalPBListItemLocator : InternalPBSerializedObject, IArchivableObject
     {
         /// <summary>
         ///     Ordinal Identifier of this item

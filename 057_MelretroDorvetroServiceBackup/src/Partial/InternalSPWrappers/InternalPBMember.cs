@@ -10,7 +10,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
     ///     Only pertinent data is retrieved from the SPMember.
     /// </summary>
     [Serializable]
-    public abstract class InternalPBMember
+    internal abstract class InternalPBMember
     {
         private readonly int id;
 

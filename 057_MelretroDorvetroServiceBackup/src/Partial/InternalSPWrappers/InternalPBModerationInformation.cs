@@ -8,7 +8,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 	/// and posssible to change it and apply it to other sites/lists.
 	/// </summary>
 	[Serializable]
-	public sealed class InternalPBModerationInformation
+	internal sealed class InternalPBModerationInformation
 	{
 		private readonly string comment;
 		private readonly SPModerationStatusType status;

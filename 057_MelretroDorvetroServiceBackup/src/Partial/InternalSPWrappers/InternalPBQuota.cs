@@ -6,7 +6,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-	public sealed class InternalPBQuota
+	internal sealed class InternalPBQuota
 	{
 		// Fields
 

@@ -5,7 +5,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBRegionalSettings
+    internal sealed class InternalPBRegionalSettings
     {
         private readonly short adjustHijriDays;
         private readonly short alternateCalendarType;

@@ -6,7 +6,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBRoleAssignment
+    internal sealed class InternalPBRoleAssignment
     {
         private readonly InternalPBMember member;
         private readonly Guid parent;

@@ -6,7 +6,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBRoleDefinition
+    internal sealed class InternalPBRoleDefinition
     {
         #region Properties
         internal Int32 Id

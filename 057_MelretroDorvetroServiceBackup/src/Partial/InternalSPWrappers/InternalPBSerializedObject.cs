@@ -4,7 +4,7 @@ using Melretro.Dorvetro.Shared.SPWrappers;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-    public abstract class InternalPBSerializedObject : PBSerializedObject
+    internal abstract class InternalPBSerializedObject : PBSerializedObject
     {
         protected InternalPBSerializedObject(Guid id) : this(id, null, null)
         { }

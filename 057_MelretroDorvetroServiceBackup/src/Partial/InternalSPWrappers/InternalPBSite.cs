@@ -11,7 +11,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollect
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-    public sealed class InternalPBSite : InternalPBSerializedObject
+    internal sealed class InternalPBSite : InternalPBSerializedObject
     {
         readonly InternalPBFeatureList features;
         readonly bool hostHeaderIsSiteName;

@@ -6,7 +6,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
 	[Serializable]
-	public sealed class InternalPBUser : InternalPBMember
+	internal sealed class InternalPBUser : InternalPBMember
 	{
 		// Fields
 

@@ -8,7 +8,7 @@ using UpgradeObjects.Internal;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    public sealed class InternalPBView : InternalPBSerializedObject
+    internal sealed class InternalPBView : InternalPBSerializedObject
     {
         #region Members
 

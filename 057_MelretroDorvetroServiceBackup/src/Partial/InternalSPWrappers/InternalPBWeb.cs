@@ -15,7 +15,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 using Melretro.Dorvetro.Service.Backup.Partial.Backup;
 
     [Serializable]
-    public sealed class InternalPBWeb : InternalPBFolderParent
+    internal sealed class InternalPBWeb : InternalPBFolderParent
     {
         #region Readonly properties
         private readonly List<Guid> webs = new List<Guid>();

@@ -90,7 +90,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 			}
 		}
 		
-		internal override void RestoreWebSite(Guid pbWebId) {
+		internal override void RestoreWebSite(Guid pbWebId, bool pbWebSelected) {
 			if(spWeb == null)
 				throw new PBException("Target web site has not been found");
 			RestoreWebSite(pbWebId, spWeb);
@@ -189,7 +189,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 			}
 		}
 
-		protected override void RecurseFolder(SPObjectBuilder spBuilder, SPFolder spFolder, BackupSetPBFolder pbFolder, InternalPBWeb internalPBWeb, InternalPBList internalPBList, InternalPBFolder internalPBFolder) {
+		protected override void RecurseFolder(SPObjectBuilder spBuilder, SPFolder spFolder, BackupSetPBFolder pbFolder, InternalPBList internalPBList, InternalPBFolder internalPBFolder, InternalPBWeb internalPBWeb, InternalPBList diffInternalPBList, InternalPBFolder diffInternalPBFolder) {
 			SPFolder targetSPFolder;
 
 			if(targetPBWeb.Selected == true)
@@ -225,7 +225,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 
 					RestoreFolder(spBuilder, targetSPFolder, internalSubPBFolder);
 				} else
-					RecurseFolder(spBuilder, spFolder, subFolder, internalPBWeb, internalPBList, internalSubPBFolder);
+					RecurseFolder(spBuilder, spFolder, subFolder, internalPBList, internalSubPBFolder, internalPBWeb, null, null);
 			}
 		}
 		
@@ -321,7 +321,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 					if(restoreTopLevelObject is BackupSetPBWeb) {
 						var pbWeb = (BackupSetPBWeb)restoreTopLevelObject;
 						if(pbWeb.Selected == true) {
-							restoreOp.RestoreWebSite(pbWeb.Id);
+							restoreOp.RestoreWebSite(pbWeb.Id, true);
 						} else {
 							restoreOp.RecurseWebSite(pbWeb);
 						}

@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBAlertList
+    internal sealed class InternalPBAlertList
         : InternalPBSerializedObjectList<InternalPBAlert>
     {
         internal InternalPBAlertList()

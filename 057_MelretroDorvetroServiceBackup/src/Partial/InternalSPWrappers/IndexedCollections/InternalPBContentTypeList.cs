@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBContentTypeList
+    internal sealed class InternalPBContentTypeList
         : List<InternalPBContentType>
     {
         private readonly Dictionary<String, InternalPBContentType> indexedByContentTypeId;

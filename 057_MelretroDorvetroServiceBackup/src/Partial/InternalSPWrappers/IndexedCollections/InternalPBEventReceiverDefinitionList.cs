@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBEventReceiverDefinitionList
+    internal sealed class InternalPBEventReceiverDefinitionList
         : InternalPBSerializedObjectList<InternalPBEventReceiverDefinition>
     {
         internal InternalPBEventReceiverDefinitionList()

@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBFeatureList
+    internal sealed class InternalPBFeatureList
         : InternalPBSerializedObjectList<InternalPBFeature>
     {
         internal InternalPBFeatureList()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBFieldLinkList
+    internal sealed class InternalPBFieldLinkList
         : InternalPBSerializedObjectList<InternalPBFieldLink>
     {
         private readonly Dictionary<String, InternalPBFieldLink> indexedByName;

@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBFieldList
+    internal sealed class InternalPBFieldList
         : InternalPBSerializedObjectList<InternalPBField>
     {
         internal InternalPBFieldList()

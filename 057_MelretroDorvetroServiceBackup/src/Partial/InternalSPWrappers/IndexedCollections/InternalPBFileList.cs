@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable]
-    public sealed class InternalPBFileList : InternalPBSerializedObjectList<InternalPBFile>
+    internal sealed class InternalPBFileList : InternalPBSerializedObjectList<InternalPBFile>
     {
         #region Fields
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBFileLocatorList
+    internal sealed class InternalPBFileLocatorList
         : InternalPBSerializedObjectList<InternalPBFileLocator>
     {
         private readonly Dictionary<String, InternalPBFileLocator> indexedByUrl;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBFileVersionList
+    internal sealed class InternalPBFileVersionList
         : InternalPBIndexedList<InternalPBFileVersion>
     {
         private readonly Dictionary<String, InternalPBFileVersion> indexedByVersionLabel;

@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBFolderList
+    internal sealed class InternalPBFolderList
         : InternalPBSerializedObjectList<InternalPBFolder>
     {
         internal InternalPBFolderList()

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBGroupList
+    internal sealed class InternalPBGroupList
         : InternalPBMemberList
     {
         private readonly Dictionary<String, InternalPBGroup> indexedByName;

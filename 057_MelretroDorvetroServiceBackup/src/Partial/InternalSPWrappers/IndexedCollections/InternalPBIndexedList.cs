@@ -5,7 +5,7 @@ using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public abstract class InternalPBIndexedList<T>
+    internal abstract class InternalPBIndexedList<T>
         : PBIndexedList <T>
     {
         protected InternalPBIndexedList()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable]
-    public sealed class InternalPBListItemList : InternalPBIndexedList<InternalPBListItem>
+    internal sealed class InternalPBListItemList : InternalPBIndexedList<InternalPBListItem>
     {
         #region Fields
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public abstract class InternalPBMemberList
+    internal abstract class InternalPBMemberList
         : InternalPBIndexedList<InternalPBMember>
     {
         private readonly Dictionary<Int32, InternalPBMember> indexedById;

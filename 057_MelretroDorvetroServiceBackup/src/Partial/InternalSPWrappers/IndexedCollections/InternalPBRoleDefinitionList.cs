@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBRoleDefinitionList
+    internal sealed class InternalPBRoleDefinitionList
         : InternalPBIndexedList<InternalPBRoleDefinition>
     {
         private readonly Dictionary<Int32, InternalPBRoleDefinition> indexedById;

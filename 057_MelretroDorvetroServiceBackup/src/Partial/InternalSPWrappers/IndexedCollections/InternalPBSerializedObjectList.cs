@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public abstract class InternalPBSerializedObjectList<T>
+    internal abstract class InternalPBSerializedObjectList<T>
         : InternalPBIndexedList<InternalPBSerializedObject>
         where T : InternalPBSerializedObject
     {

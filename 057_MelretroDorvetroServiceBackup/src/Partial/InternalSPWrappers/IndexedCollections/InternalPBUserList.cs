@@ -5,7 +5,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollect
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBUserList
+    internal sealed class InternalPBUserList
         : InternalPBMemberList
     {
         private readonly Dictionary<String, InternalPBUser> indexedBySid;

@@ -3,7 +3,7 @@ using System;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
     [Serializable()]
-    public sealed class InternalPBWebList
+    internal sealed class InternalPBWebList
         : InternalPBSerializedObjectList<InternalPBWeb>
     {
         internal InternalPBWebList()

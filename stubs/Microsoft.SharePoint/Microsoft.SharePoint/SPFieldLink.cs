@@ -1,0 +1,23 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System;
+
+namespace Microsoft.SharePoint
+{
+    public class SPFieldLink
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string DisplayName { get; set; }
+        public string AggregationFunction { get; set; }
+        public string Customization { get; set; }
+        public bool Hidden { get; set; }
+        public string PIAttribute { get; set; }
+        public string PITarget { get; set; }
+        public string PrimaryPIAttribute { get; set; }
+        public string PrimaryPITarget { get; set; }
+        public bool ReadOnly { get; set; }
+        public bool Required { get; set; }
+        public bool ShowInDisplayForm { get; set; }
+        public string XPath { get; set; }
+    }
+}

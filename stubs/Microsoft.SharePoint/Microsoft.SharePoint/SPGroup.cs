@@ -1,0 +1,16 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+namespace Microsoft.SharePoint
+{
+    public class SPGroup : SPPrincipal
+    {
+        public SPGroup(int id, string name) { ID = id; Name = name; LoginName = name; }
+        public string Description { get; set; }
+        public SPPrincipal Owner { get; set; }
+        public SPUserCollection Users { get; } = new SPUserCollection();
+        public bool AllowMembersEditMembership { get; set; }
+        public bool AllowRequestToJoinLeave { get; set; }
+        public bool AutoAcceptRequestToJoinLeave { get; set; }
+        public bool OnlyAllowMembersViewMembership { get; set; }
+        public string RequestToJoinLeaveEmailSetting { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+namespace Microsoft.SharePoint
+{
+    public class SPItem
+    {
+        public int ID { get; set; }
+        public SPFieldCollection Fields { get; } = new SPFieldCollection();
+    }
+}

@@ -1,0 +1,11 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+namespace Microsoft.SharePoint
+{
+    public class SPQuota
+    {
+        public ushort QuotaID { get; set; }
+        public int InvitedUserMaximumLevel { get; set; }
+        public long StorageMaximumLevel { get; set; }
+        public long StorageWarningLevel { get; set; }
+    }
+}
