@@ -189,23 +189,7 @@ namespace Brabefen.SharePoint.Adapters.DB
             using (SqlConnection connection = new SqlConnection(ConnectionString))
             using (SqlCommand command = GetSqlCommand(sql.ToString(), connection))
             {
-                command.Parameters.Add(new SqlParameter("WebId", WebID));
-                command.Parameters.Add(new SqlParameter("SiteId", SiteID));
-                command.Parameters.Add(new SqlParameter("SearchTerm", sSearchTerm));
-                if (parameters.ListID != null)
-                    command.Parameters.Add(new SqlParameter("ListId", parameters.ListID));
-                if (parameters.CreatedBy != null)
-                    command.Parameters.Add(new SqlParameter("CreatedBy", parameters.CreatedBy));
-                if (parameters.ModifiedBy != null)
-                    command.Parameters.Add(new SqlParameter("ModifiedBy", parameters.ModifiedBy));
-                if (parameters.CreatedBefore != DateTime.MinValue)
-                    command.Parameters.Add(new SqlParameter("CreatedBefore", parameters.CreatedBefore));
-                if (parameters.CreatedAfter != DateTime.MinValue)
-                    command.Parameters.Add(new SqlParameter("CreatedAfter", parameters.CreatedAfter));
-                if (parameters.ModifiedBefore != DateTime.MinValue)
-                    command.Parameters.Add(new SqlParameter("ModifiedBefore", parameters.ModifiedBefore));
-                if (parameters.ModifiedAfter != DateTime.MinValue)
-                    command.Parameters.Add(new SqlParameter("ModifiedAfter", parameters.ModifiedAfter));
+                AddSearchParameters(command, sSearchTerm, parameters);
                 using (SqlDataAdapter adapter = new SqlDataAdapter(command))
                     adapter.Fill(results);
             }
@@ -216,6 +200,28 @@ namespace Brabefen.SharePoint.Adapters.DB
                     WriteDataRowColumn(row, column, column.ColumnName, xmlWriter);
                 xmlWriter.WriteEndElement();
             }
+        }
+
+        /// <summary>The values of a document search's parameters; the optional ones only where the search filters on them.</summary>
+        private void AddSearchParameters(SqlCommand command, string sSearchTerm, SPSearchParameters parameters)
+        {
+            command.Parameters.Add(new SqlParameter("WebId", WebID));
+            command.Parameters.Add(new SqlParameter("SiteId", SiteID));
+            command.Parameters.Add(new SqlParameter("SearchTerm", sSearchTerm));
+            if (parameters.ListID != null)
+                command.Parameters.Add(new SqlParameter("ListId", parameters.ListID));
+            if (parameters.CreatedBy != null)
+                command.Parameters.Add(new SqlParameter("CreatedBy", parameters.CreatedBy));
+            if (parameters.ModifiedBy != null)
+                command.Parameters.Add(new SqlParameter("ModifiedBy", parameters.ModifiedBy));
+            if (parameters.CreatedBefore != DateTime.MinValue)
+                command.Parameters.Add(new SqlParameter("CreatedBefore", parameters.CreatedBefore));
+            if (parameters.CreatedAfter != DateTime.MinValue)
+                command.Parameters.Add(new SqlParameter("CreatedAfter", parameters.CreatedAfter));
+            if (parameters.ModifiedBefore != DateTime.MinValue)
+                command.Parameters.Add(new SqlParameter("ModifiedBefore", parameters.ModifiedBefore));
+            if (parameters.ModifiedAfter != DateTime.MinValue)
+                command.Parameters.Add(new SqlParameter("ModifiedAfter", parameters.ModifiedAfter));
         }
 
         /// <summary>The WebTemplate element of WebTemplates.xml in the template folder for "template#configuration", or null.</summary>

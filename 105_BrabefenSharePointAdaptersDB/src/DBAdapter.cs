@@ -523,27 +523,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 
 						sqlCommand = GetSqlCommand(sQuery, sqlConnection);
 
-						sqlCommand.Parameters.Add(new SqlParameter("WebId", WebID));
-						sqlCommand.Parameters.Add(new SqlParameter("SearchTerm", sSearchTerm));
-						sqlCommand.Parameters.Add(new SqlParameter("SiteId", SiteID));
-						if (parameters.CreatedBy != null)
-							sqlCommand.Parameters.Add(new SqlParameter("CreatedBy", parameters.CreatedBy));
-						if (parameters.ModifiedBy != null)
-							sqlCommand.Parameters.Add(new SqlParameter("ModifiedBy", parameters.ModifiedBy));
-						if (parameters.ListID != null)
-							sqlCommand.Parameters.Add(new SqlParameter("ListId", parameters.ListID));
-
-						if (parameters.CreatedBefore != DateTime.MinValue)
-							sqlCommand.Parameters.Add(new SqlParameter("CreatedBefore", parameters.CreatedBefore));
-
-						if (parameters.CreatedAfter != DateTime.MinValue)
-							sqlCommand.Parameters.Add(new SqlParameter("CreatedAfter", parameters.CreatedAfter));
-
-						if (parameters.ModifiedBefore != DateTime.MinValue)
-							sqlCommand.Parameters.Add(new SqlParameter("ModifiedBefore", parameters.ModifiedBefore));
-
-						if (parameters.ModifiedAfter != DateTime.MinValue)
-							sqlCommand.Parameters.Add(new SqlParameter("ModifiedAfter", parameters.ModifiedAfter));
+						AddSearchParameters(sqlCommand, sSearchTerm, parameters);
 
 						sqlDataAdapter = new SqlDataAdapter(sqlCommand);
 						sqlDataAdapter.Fill(dr);
