@@ -10,7 +10,7 @@ passed=0; failed=0; rc=0
 for dll in tests/*/bin/Release/*.Tests.dll; do
   [ -f "$dll" ] || continue
   log=$(mktemp)
-  timeout 1200 xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none 2>&1 | tee "$log"
+  timeout 600 xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none 2>&1 | tee "$log"
   [ "${PIPESTATUS[0]}" -eq 0 ] || rc=1
   total=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$log" | tail -1)
   if [ -z "$total" ]; then rc=1; continue; fi
