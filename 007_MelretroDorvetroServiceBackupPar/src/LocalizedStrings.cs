@@ -60,11 +60,92 @@ namespace Melretro.Dorvetro.Service.Backup.Partial {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Error getting the NetBIOS name of server &quot;{0}&quot;..
+        /// </summary>
+        internal static string Error_GettingNetBiosName {
+            get {
+                return ResourceManager.GetString("Error_GettingNetBiosName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to {0} - Linking... &quot;{1}&quot; to &quot;{2}&quot; successful.
         /// </summary>
         internal static string EventLogCdbLinkSuccess {
             get {
                 return ResourceManager.GetString("EventLogCdbLinkSuccess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not back up service application &quot;{0}&quot; to &quot;{1}&quot;..
+        /// </summary>
+        internal static string Exception_BackingupServiceApplication {
+            get {
+                return ResourceManager.GetString("Exception_BackingupServiceApplication", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not delete the backup set directory &quot;{0}&quot;..
+        /// </summary>
+        internal static string Exception_CouldNotDeleteBackupSetDirectory {
+            get {
+                return ResourceManager.GetString("Exception_CouldNotDeleteBackupSetDirectory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not delete the backup set &quot;{0}&quot; from cloud storage..
+        /// </summary>
+        internal static string Exception_CouldNotDeleteBackupSetDirectoryCloud {
+            get {
+                return ResourceManager.GetString("Exception_CouldNotDeleteBackupSetDirectoryCloud", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not delete the backup set &quot;{0}&quot; from TSM storage..
+        /// </summary>
+        internal static string Exception_CouldNotDeleteBackupSetDirectoryTsm {
+            get {
+                return ResourceManager.GetString("Exception_CouldNotDeleteBackupSetDirectoryTsm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not read the catalog file &quot;{0}&quot;..
+        /// </summary>
+        internal static string Exception_CouldNotReadCatalogFile {
+            get {
+                return ResourceManager.GetString("Exception_CouldNotReadCatalogFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not read the metadata file &quot;{0}&quot;..
+        /// </summary>
+        internal static string Exception_CouldNotReadMetadataFile {
+            get {
+                return ResourceManager.GetString("Exception_CouldNotReadMetadataFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not restore the proxy of service application &quot;{0}&quot;..
+        /// </summary>
+        internal static string Exception_GettingServiceProxy {
+            get {
+                return ResourceManager.GetString("Exception_GettingServiceProxy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The import directory contains backup sets made by an older version, which cannot be imported..
+        /// </summary>
+        internal static string Exception_ImportDirectoryContainsOldBackupSets {
+            get {
+                return ResourceManager.GetString("Exception_ImportDirectoryContainsOldBackupSets", resourceCulture);
             }
         }
         
@@ -580,6 +661,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Could not restore service application &quot;{0}&quot; from &quot;{1}&quot;..
+        /// </summary>
+        internal static string Exception_RestoringServiceApplication {
+            get {
+                return ResourceManager.GetString("Exception_RestoringServiceApplication", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Search query results contain items from backups of two different backup sets..
         /// </summary>
         internal static string Exception_SearchResultsNotSameBackupSet {
@@ -648,6 +738,33 @@ namespace Melretro.Dorvetro.Service.Backup.Partial {
         internal static string Exception_TargetListNotSelected {
             get {
                 return ResourceManager.GetString("Exception_TargetListNotSelected", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Could not discover third-party databases: {0}.
+        /// </summary>
+        internal static string Exception_ThirdParty_Databases {
+            get {
+                return ResourceManager.GetString("Exception_ThirdParty_Databases", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to back up service application &quot;{0}&quot;: {1}.
+        /// </summary>
+        internal static string Exception_UnableToBackupServiceApp {
+            get {
+                return ResourceManager.GetString("Exception_UnableToBackupServiceApp", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to restore service application &quot;{0}&quot;: {1}.
+        /// </summary>
+        internal static string Exception_UnableToRestoreServiceApp {
+            get {
+                return ResourceManager.GetString("Exception_UnableToRestoreServiceApp", resourceCulture);
             }
         }
         
@@ -774,6 +891,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial {
         internal static string UnexpectedError {
             get {
                 return ResourceManager.GetString("UnexpectedError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unable to retrieve the NetBIOS name of server &quot;{0}&quot;; the server name is used instead..
+        /// </summary>
+        internal static string Warning_UnableToRetriveNetBiosName {
+            get {
+                return ResourceManager.GetString("Warning_UnableToRetriveNetBiosName", resourceCulture);
             }
         }
     }

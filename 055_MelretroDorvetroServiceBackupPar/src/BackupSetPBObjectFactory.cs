@@ -44,7 +44,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         {
             BackupSetPBWeb backupPBWeb = new BackupSetPBWeb(
                 internalPBWeb.Id,
-                internalPBWeb.ParentWebId,
+                internalPBWeb.ParentWeb,
                 internalPBWeb.Site,
                 internalPBWeb.Name,
                 internalPBWeb.Title,
@@ -82,7 +82,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         {
             BackupSetPBWeb backupPBWeb = new BackupSetPBWeb(
                internalPBWeb.Id,
-               internalPBWeb.ParentWebId,
+               internalPBWeb.ParentWeb,
                internalPBWeb.Site,
                internalPBWeb.Name,
                internalPBWeb.Title,
@@ -491,6 +491,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 pbWeb.Users.Add(pbUser);
             }
 
+            // A web that inherits its permission levels or role assignments has none of its own (as AddRoleAssignmentsToList).
+            if (internalPBWeb.HasUniqueRoleDefinitions)
             foreach (InternalPBRoleDefinition internalPBrd in internalPBWeb.RoleDefinitions)
             {
                 PBRoleDefinition pbrd = new BackupSetPBRoleDefinition(internalPBrd.Id, 
@@ -498,10 +500,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                                                       internalPBrd.Name,
                                                                       internalPBrd.Description,
                                                                       internalPBrd.Order,
-                                                                      internalPBrd.RoleType);
+                                                                      (PBRoleType)internalPBrd.RoleType);
                 pbWeb.RoleDefinitions.Add(pbrd);
             }
 
+            if (internalPBWeb.HasUniqueRoleAssignments)
             foreach (InternalPBRoleAssignment pbRoleAssignment in internalPBWeb.RoleAssignments)
             {
                 PBRoleAssignment pbra = null;
@@ -548,7 +551,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                                                               internalPBRoleDefinition.Name,
                                                                               internalPBRoleDefinition.Description,
                                                                               internalPBRoleDefinition.Order, 
-                                                                              internalPBRoleDefinition.RoleType);
+                                                                              (PBRoleType)internalPBRoleDefinition.RoleType);
                         if (pbWeb.RoleDefinitions.Contains(pbrd))
                         {
                             pbra.RoleDefinitionBindings.Add(pbWeb.RoleDefinitions[pbrd.Id]);
@@ -613,7 +616,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                         internalPBRoleDefinition.Name,
                         internalPBRoleDefinition.Description, 
                         internalPBRoleDefinition.Order,
-                        internalPBRoleDefinition.RoleType);
+                        (PBRoleType)internalPBRoleDefinition.RoleType);
 
                     if (backupSetPBWeb.RoleDefinitions.Contains(roleDefinition))
                     {

@@ -306,13 +306,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
         private static void StartListItemCacheMonitor()
         {
-            var listCacheThread = new Thread(ListItemTableCache.Instance.Start) { Name = "Monitor list item cache thread", IsBackground = true };
+            var listCacheThread = new Thread(Restore.ListItemTableCache.Instance.Start) { Name = "Monitor list item cache thread", IsBackground = true };
             listCacheThread.Start();
         }
 
         internal static void StopListItemCacheMonitor()
         {
-            ListItemTableCache.Instance.Stop();
+            Restore.ListItemTableCache.Instance.Stop();
         }
 
         static readonly string RestoreLogFile = "sprestore.log";
@@ -429,7 +429,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             try
             {
                 string logFilePath = Path.Combine(spRequest.BackupSetLocation, RestoreLogFile);
-                if (Helpers.FileExists(logFilePath))
+                if (Melretro.IO.File.Helpers.FileExists(logFilePath))
                 {
                     string content = File.ReadAllText(logFilePath);
                     Logger.Instance.Verbose(string.Format("ServiceApplication Restore Logs '{0}'", serviceApplicationName));

@@ -17,6 +17,7 @@ using Brabefen.SharePointDiscoverTools;
 using Microsoft.SharePoint.Taxonomy;
 using Melretro.Dorvetro.Shared.Helpers;
 using Melretro.Dorvetro.Shared.ContentDB;
+using Melretro.Dorvetro.Shared.SQL;
 using System.Collections;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial
@@ -89,10 +90,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         {
             try
             {
-                var connectionString = WmiHelper.GetRegistryStringValue(Environment.MachineName, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\15.0\Secure\ConfigDB", "dsn");
+                var connectionString = WmiHelper.GetRegistryStringValue(Environment.MachineName, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\15.0\Secure\ConfigDB", "dsn", null);
                 if (connectionString == null)
                 {
-                    connectionString = WmiHelper.GetRegistryStringValue(Environment.MachineName, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\14.0\Secure\ConfigDB", "dsn");
+                    connectionString = WmiHelper.GetRegistryStringValue(Environment.MachineName, RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Shared Tools\Web Server Extensions\14.0\Secure\ConfigDB", "dsn", null);
                 }
                 return connectionString;
             }
@@ -185,7 +186,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
                     processedServersId.Add(database.Server.Id);
 
-                    SharedHelper.CheckIfDBIsClusteredAndAddNodes(database.DatabaseConnectionString, database.Server.Id, servers);
+                    SharedHelper.CheckIfDBIsClusteredAndAddNodes(database.DatabaseConnectionString, database.Server.Id, servers, null);
                 }
                 catch (Exception e)
                 {
@@ -496,7 +497,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                         serverInformation.ServerName,
                                         serverInformation.DisplayName,
                                         serverInformation.NetbiosName,
-                                        spServer.Role,
+                                        ToPBServerRole(spServer.Role),
                                         spServer.Farm.Id
                                     )
             {
@@ -519,6 +520,17 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             }
 
             return pbServer;
+        }
+
+        /// <summary>The role of a SharePoint server as the shared layer names it.</summary>
+        internal static PBServerRole ToPBServerRole(SPServerRole role)
+        {
+            switch (role)
+            {
+                case SPServerRole.WebFrontEnd: return PBServerRole.WebFrontEnd;
+                case SPServerRole.Application: return PBServerRole.SPapplication;
+                default: return PBServerRole.Single;
+            }
         }
 
         internal static LivePBServiceInstance ConstructLivePBServiceInstance(SPServiceInstance spServiceInstance)
@@ -771,7 +783,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                                             spRoleDefinition.Name,
                                                             spRoleDefinition.Description,
                                                             spRoleDefinition.Order,
-                                                            spRoleDefinition.Type);
+                                                            (PBRoleType)spRoleDefinition.Type);
 
                     pbWeb.RoleDefinitions.Add(pbRoleDefinition);
                 }
@@ -874,7 +886,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                                                     spRoleDefinition.Name,
                                                                     spRoleDefinition.Description,
                                                                     spRoleDefinition.Order,
-                                                                    spRoleDefinition.Type);
+                                                                    (PBRoleType)spRoleDefinition.Type);
 
                             if (pbWeb.RoleDefinitions.Contains(pbRoleDefinition))
                             {
@@ -965,7 +977,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                                                     spRoleDefinition.Name,
                                                                     spRoleDefinition.Description,
                                                                     spRoleDefinition.Order,
-                                                                    spRoleDefinition.Type);
+                                                                    (PBRoleType)spRoleDefinition.Type);
 
 
                             if (livePBWeb.RoleDefinitions.Contains(pbRoleDefinition))
@@ -1057,7 +1069,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                                                                     spRoleDefinition.Name,
                                                                     spRoleDefinition.Description,
                                                                     spRoleDefinition.Order,
-                                                                    spRoleDefinition.Type);
+                                                                    (PBRoleType)spRoleDefinition.Type);
 
                             if (livePBWeb.RoleDefinitions.Contains(pbRoleDefinition))
                             {

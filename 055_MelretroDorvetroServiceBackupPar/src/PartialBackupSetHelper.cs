@@ -66,7 +66,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
               {
                 using (var metadataStream = storageSession.ConstructReadStream(Path.Combine(req.BackupSetDirectory, fullPath)))
                 {
-                  var metadata = metadataStream.Convert<Backup.PartialBackupSetMetadata>();
+                  var metadata = SharedHelper.Convert<Backup.PartialBackupSetMetadata>(metadataStream);
 
                   foreach (SPWrappers.Live.LivePBWebApplication operationDatum in metadata.OperationData)
                     partialBackupSet.OperationData.Add(operationDatum);
@@ -82,7 +82,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
               indexTempPath = Path.Combine(partialBackupSet.BackupSetDirectory, "indexes");
             }
-            else if (partialBackupSet.StorageOptions.StorageType == StorageDevice.TSM)
+            else if (partialBackupSet.StorageOptions.StorageType == StorageDevice.Tsm)
             {
               string indexDirName = Path.Combine(partialBackupSet.BackupSetDirectoryName, "indexes");
               indexTempPath = Path.Combine(BackupServer.Instance.ServiceConfig.SpFileRestoreTempFileDirectory, indexDirName);
@@ -248,7 +248,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                   caution = string.Format(LocalizedStrings.Exception_CouldNotDeleteBackupSetDirectory, partialBackupSetRequest.BackupSetDirectory);
                   break;
                 }
-              case StorageDevice.TSM:
+              case StorageDevice.Tsm:
                 {
                   caution = string.Format(LocalizedStrings.Exception_CouldNotDeleteBackupSetDirectoryTsm, partialBackupSetRequest.BackupSetDirectory);
                   break;
@@ -402,7 +402,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
           {
             try
             {
-              pbObject = gzip.Convert<InternalPBSerializedObject>();
+              pbObject = SharedHelper.Convert<InternalPBSerializedObject>(gzip);
               using (var curStream = new MemoryStream())
               {
                 var curBf = new BinaryFormatter();
@@ -416,7 +416,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             }
           }
         }
-        else if (restoreEngine.OperationConfig.StorageOptions.StorageType == StorageDevice.TSM)
+        else if (restoreEngine.OperationConfig.StorageOptions.StorageType == StorageDevice.Tsm)
         {
           using (var ms = new MemoryStream())
           {
@@ -433,7 +433,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
               try
               {
-                pbObject = gzip.Convert<InternalPBSerializedObject>();
+                pbObject = SharedHelper.Convert<InternalPBSerializedObject>(gzip);
                 using (var curStream = new MemoryStream())
                 {
                   var curBf = new BinaryFormatter();
@@ -506,7 +506,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
           catalogBytes = new byte[catalogStream.Length];
           catalogStream.Read(catalogBytes, 0, catalogBytes.Length);
         }
-        else if (storageSession.StorageType == StorageDevice.TSM)
+        else if (storageSession.StorageType == StorageDevice.Tsm)
         {
           using (var ms = new MemoryStream())
           {
@@ -547,7 +547,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       {
         try
         {
-          return metadataStream.Convert<Backup.PartialBackupSetMetadata>();
+          return SharedHelper.Convert<Backup.PartialBackupSetMetadata>(metadataStream);
         }
         catch (SerializationException ex)
         {
@@ -559,6 +559,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
     #endregion
 
     #region Helpers
+    /// <summary>Copies a local file into storage as it is (no compression), replacing the destination: the counterpart of SimpleFileCopyRestore.</summary>
+    internal static void SimpleFileCopyBackup(StorageSession storageSession, string sourceFilePath, string destinationFilePath, int bufferSize)
+    {
+      using (Stream source = System.IO.File.OpenRead(sourceFilePath))
+      using (Stream destination = storageSession.ConstructWriteStream(destinationFilePath, false))
+        source.CopyTo(destination, bufferSize > 0 ? bufferSize : 81920);
+    }
+
     private static void CopyIndexesFromTsm(StorageSession storageSession, string directoryPath)
     {
       string localDirectoryPath = Path.Combine(BackupServer.Instance.ServiceConfig.SpFileRestoreTempFileDirectory, directoryPath);
@@ -578,7 +586,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       {
         Stopwatch stopWatch = new Stopwatch();
         stopWatch.Start();
-        storageSession.SimpleFileCopyRestore(Path.Combine(remoteDirectoryPath, fileInDirectory),
+        Melretro.IO.Helpers.SimpleFileCopyRestore(storageSession, Path.Combine(remoteDirectoryPath, fileInDirectory),
                                              Path.Combine(localDirectoryPath, fileInDirectory),
                                              BackupServer.Instance.ServiceConfig.FileCopierBufferSize);
         stopWatch.Stop();

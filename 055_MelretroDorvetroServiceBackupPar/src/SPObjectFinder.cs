@@ -79,6 +79,17 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         }
 
         /// <summary>
+        /// Gets the SharePoint web application by its ID.
+        /// </summary>
+        /// <param name="webAppId">The GUID of the web application.</param>
+        /// <returns>The SharePoint web application</returns>
+        internal static SPWebApplication GetSPWebApplication(Guid webAppId)
+        {
+            // No name is passed, so only the ID can match.
+            return GetSPWebApplication(webAppId, null);
+        }
+
+        /// <summary>
         /// Gets the IIS path roots of all web applications in the farm.
         /// </summary>
         /// <returns>The paths pointing to all the path roots for all web applications in the farm.</returns>

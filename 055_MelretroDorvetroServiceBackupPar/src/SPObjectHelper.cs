@@ -549,6 +549,25 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             return true;
         }
 
+        internal static bool IsListValidForBackup(UpgradeObjects.Internal.UpgradeInternalPBList spList, bool isRootWeb, bool checkHidden)
+        {
+            if (checkHidden && spList.Hidden)
+            {
+                return false;
+            }
+
+            if (isRootWeb && !string.IsNullOrEmpty(spList.Title))
+            {
+                if (spList.Title.Equals("User Information List") ||
+                    spList.Title.Equals("Converted Forms"))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
         internal static bool IsListValidForBackup(SPList spList, bool checkHidden)
         {
             //Need to be sure to only filter out lists based on SPList.Hidden if specified to do so.
@@ -735,7 +754,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
                 if (database.Status == SPObjectStatus.Offline || database.Status == SPObjectStatus.Disabled)
                 {
-                    livePBDatabases.Add(new LivePBDatabase(database.Id, database.Name, database.DisplayName, new LivePBServer(database.Server.Id, database.Server.Name, database.Server.DisplayName, database.Server.Address, database.Server.Role, database.Farm.Id), database.Farm.Id));
+                    livePBDatabases.Add(new LivePBDatabase(database.Id, database.Name, database.DisplayName, new LivePBServer(database.Server.Id, database.Server.Name, database.Server.DisplayName, database.Server.Address, LivePBObjectFactory.ToPBServerRole(database.Server.Role), database.Farm.Id), database.Farm.Id));
                 }
             }
 

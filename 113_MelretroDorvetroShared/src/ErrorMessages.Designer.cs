@@ -1389,5 +1389,14 @@ namespace Melretro.Dorvetro.Shared {
                 return ResourceManager.GetString("_SharedFolderUpdateMessage", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User {0} does not have sufficient permissions on site {1}..
+        /// </summary>
+        public static string INSUFFICIENT_PERMISSIONS_EXCEPTION {
+            get {
+                return ResourceManager.GetString("INSUFFICIENT_PERMISSIONS_EXCEPTION", resourceCulture);
+            }
+        }
     }
 }

@@ -341,6 +341,14 @@ namespace Melretro.Dorvetro.Shared
         }
 
         /// <summary>
+        /// Check if the verbose level has been set
+        /// </summary>
+        public bool IsLogTraceLevelVerbose()
+        {
+            return this.log.IsVerboseEnabled;
+        }
+
+        /// <summary>
         /// Write to log file enables on verbose level. 
         /// This function should NOT be called multiple times from the same [CATCH] block.
         /// Use re-throw instead!

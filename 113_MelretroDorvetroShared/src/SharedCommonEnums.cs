@@ -10,7 +10,10 @@ namespace Melretro.Dorvetro.Shared
         RemoteFileSystem = 2,
         SharedFolder = 3,
         TAPE = Tape,
-        Tsm = 4
+        Tsm = 4,
+        NetworkShare = 5,
+        S3 = 6,
+        Azure = 7
     }
 
     [Serializable]

@@ -283,7 +283,14 @@ namespace Melretro.Dorvetro.Shared
     [Serializable]
     public enum PBObjectStatus
     {
-        Unknown
+        Unknown,
+        // the states of a SharePoint object, by the names SharePoint gives them
+        Online,
+        Disabled,
+        Offline,
+        Unprovisioning,
+        Provisioning,
+        Upgrading
     }
 
     [Serializable]

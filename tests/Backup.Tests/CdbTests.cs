@@ -33,9 +33,9 @@ namespace Backup.Tests
         {
             IContentDatabaseService cdb = ContentDatabaseServiceBroker.GetProxy(running.Host.Endpoint);
             SpContentTree farm = cdb.GetWebApplicationsTree();
-            // The service's process has no SharePoint farm: the tree is an empty farm.
+            // The service's farm is the one the fixture's SharePointFarm.xml describes: the tree is the farm with its web application.
             Assert.True(farm.Root.IsFarm);
-            Assert.Empty(farm.Root.SubNodes);
+            Assert.Equal("SharePoint - " + new Uri(RunningService.FarmUrl).Port, farm.Root.SubNodes.Single().DisplayName);
         }
 
         /// <summary>

@@ -31,9 +31,18 @@ namespace Backup.Tests
             Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\VSS\VssAccessControl").Dispose();
             Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\services\VSS\Diag").Dispose();
             Host = new ServiceHost(ManagementPort);
+            // The host's part: this server's SharePoint farm, which the SharePoint stand-in reads from beside the service.
+            File.WriteAllText(Path.Combine(Host.Folder, "SharePointFarm.xml"), Farm);
             Host.StartConsole();
+            // The providers start one after another once the service listens; the content database provider is the last.
+            ServiceHost.WaitFor(() => { try { return ContentDatabaseServiceBroker.GetProxy(Host.Endpoint).GetVersion() != null; } catch (BrokerInstanceCreateException) { return false; } },
+                90, "the protection providers did not start");
             Service = BackupServiceBroker.GetProxy(Host.Endpoint);
         }
+
+        internal static readonly string FarmUrl = "http://127.0.0.1:" + ServiceHost.FreePort();
+        internal static readonly string Farm = "<Farm BuildVersion='15.0.4569.1000'><WebApplication Url='" + FarmUrl + "/'>"
+            + "<Site Url='" + FarmUrl + "/' Title='Home' /><Site Url='" + FarmUrl + "/sites/team' Title='Team' /></WebApplication></Farm>";
 
         internal ServiceHost Host { get; private set; }
         internal IBackupService Service { get; private set; }

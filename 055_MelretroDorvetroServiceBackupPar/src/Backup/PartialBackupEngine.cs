@@ -74,6 +74,16 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 			get { return indexWriter; }
 		}
 
+		/// <summary>
+		/// The export service that hands out the objects of an older backup set being upgraded (the upgrade path
+		/// of the wrappers reads file data through it); null for a backup of live SharePoint.
+		/// </summary>
+		internal UpgradeObjects.Service.IBackupSetExport ExportService { get; set; }
+
+		internal string RequestBackupSetRoot => backupConfig.RequestBackupSetRoot;
+
+		internal Guid RequestBackupSetGuid => backupConfig.RequestBackupSetGuid;
+
 		#endregion
 
 		#region Methods
@@ -185,7 +195,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 
 		internal void ConstructIndex()
 		{
-			if (BackupConfig.StorageOptions.StorageType == StorageDevice.FileSystem)
+			if (BackupConfig.StorageOptions.StorageType == StorageDevice.Disk)
 			{
 				luceneIndexDirectory = Path.Combine(BackupConfig.BackupSetDirectory, "indexes");
 			}
@@ -716,7 +726,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 
 			foreach (FileInfo file in files)
 			{
-				Helpers.SimpleFileCopyBackup(StorageSession, file.FullName, Path.Combine(tsmPath, file.Name),
+				PartialBackupSetHelper.SimpleFileCopyBackup(StorageSession, file.FullName, Path.Combine(tsmPath, file.Name),
 				                             BackupServer.Instance.ServiceConfig.FileCopierBufferSize);
 			}
 

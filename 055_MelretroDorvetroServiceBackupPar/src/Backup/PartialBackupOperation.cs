@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -92,7 +93,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
         protected override void LogOperationStart()
         {
             StringBuilder eventText = new StringBuilder();
-            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupStarted, backupConfig.BackupSetName, backupConfig.BackupSetDirectory);
+            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupStarted, EventLogArgs());
 
             Logger.Instance.Info(eventText.ToString());
         }
@@ -100,7 +101,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
         protected override void LogOperationSuccess()
         {
             StringBuilder eventText = new StringBuilder();
-            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupSuccess, backupConfig.BackupSetName);
+            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupSuccess, EventLogArgs(backupConfig.OperationBackupSetGuid));
             
             Logger.Instance.Info(eventText.ToString());
         }
@@ -108,9 +109,17 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
         protected override void LogOperationError(string errorText)
         {
             StringBuilder eventText = new StringBuilder();
-            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupError, backupConfig.BackupSetName, errorText);
+            eventText.AppendFormat(LocalizedStrings.EventLogPartialBackupError, EventLogArgs(backupConfig.OperationBackupSetGuid, errorText));
             Output = eventText.ToString();
             Logger.Instance.Info(eventText.ToString());
+        }
+
+        /// <summary>
+        /// The event texts' values: the time, the given ones, then the backup set's name, its directory, the action and the backup type.
+        /// </summary>
+        private object[] EventLogArgs(params object[] values)
+        {
+            return new object[] { DateTime.Now }.Concat(values).Concat(new object[] { backupConfig.BackupSetName, backupConfig.BackupSetDirectory, backupConfig.OperationType, backupConfig.PartialBackupType }).ToArray();
         }
 
         /// <summary>
@@ -122,11 +131,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
             StringBuilder output = new StringBuilder();
             if (IsOperationSuccessWithWarnings)
             {
-                output.AppendFormat(LocalizedStrings.EventLogPartialBackupWarning, backupConfig.BackupSetName);
+                output.AppendFormat(LocalizedStrings.EventLogPartialBackupWarning, EventLogArgs(backupConfig.OperationBackupSetGuid, OperationMessages.Count));
             }
             else
             {
-                output.AppendFormat(LocalizedStrings.EventLogPartialBackupSuccess, backupConfig.BackupSetName);
+                output.AppendFormat(LocalizedStrings.EventLogPartialBackupSuccess, EventLogArgs(backupConfig.OperationBackupSetGuid));
             }
 
             if (OperationMessages.Count > 0)

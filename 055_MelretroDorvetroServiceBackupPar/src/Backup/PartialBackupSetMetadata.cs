@@ -110,13 +110,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
         /// <param name="operation">Partial backup operation that was executed</param>
         internal PartialBackupSetMetadata(PartialBackupOperation operation)
         {
-            InternalPartialBackupOperationConfig backupOperationConfig = operation.OperationConfig;
+            InternalPartialBackupOperationConfig backupOperationConfig = (InternalPartialBackupOperationConfig)operation.OperationConfig;
 
             OperationGuid = backupOperationConfig.OperationGuid;
             Name = backupOperationConfig.BackupSetName;
             Description = backupOperationConfig.BackupSetDescription;
             StartDate = backupOperationConfig.StartDate.GetValueOrDefault(DateTime.UtcNow);
-            EndDate = backupOperationConfig.EndDate.GetValueOrDefault(DateTime.UtcNow);
+            EndDate = backupOperationConfig.EndDate;
             OperationStatus = operation.StatusCode;
             OperationData = backupOperationConfig.ObjectTrees;
             UserName = backupOperationConfig.Username;
@@ -155,7 +155,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
                                                                      DiffLockType = LockType
                                                                  };
             PartialBackupOperationConfig backupOperationConfig =
-                new PartialBackupOperationConfig(backupRequestConfig, null)
+                new PartialBackupOperationConfig(backupRequestConfig, null, 0)
                     {
                         FarmId = farmId,
                         OperationGuid = OperationGuid,

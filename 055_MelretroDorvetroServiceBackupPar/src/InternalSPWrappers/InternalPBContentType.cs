@@ -78,6 +78,66 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
       get; private set;
     }
 
+    /// <summary>Constructor for upgrading 1.2 and 1.5 format to 2.0</summary>
+    internal InternalPBContentType( UpgradeObjects.Internal.UpgradeInternalPBContentType contentType, InternalPBWeb pbParentWeb ) :
+      base( Guid.NewGuid(), contentType.Name )
+    {
+      this.ContentTypeId = contentType.Id.ToString();
+      this.Description = contentType.Description;
+      this.DisplayFormTemplateName = contentType.DisplayFormTemplateName;
+      this.DisplayFormUrl = contentType.DisplayFormUrl;
+      this.DocumentTemplate = contentType.DocumentTemplate;
+      this.DocumentTemplateUrl = contentType.DocumentTemplateUrl;
+      this.EditFormTemplateName = contentType.EditFormTemplateName;
+      this.EditFormUrl = contentType.EditFormUrl;
+      this.Group = contentType.Group;
+      this.Hidden = contentType.Hidden;
+      this.NewDocumentControl = contentType.NewDocumentControl;
+      this.NewFormTemplateName = contentType.NewFormTemplateName;
+      this.NewFormUrl = contentType.NewFormUrl;
+      this.ParentContentTypeId = contentType.ParentContentTypeId;
+      this.ParentContentTypeName = contentType.ParentContentTypeName;
+      this.ParentListGuid = contentType.ParentListGuid;
+      this.ReadOnly = contentType.ReadOnly;
+      this.RequireClientRenderingOnNew = contentType.RequireClientRenderingOnNew;
+      this.Sealed = contentType.Sealed;
+
+      this.EventReceivers = new InternalPBEventReceiverDefinitionList();
+      if ( contentType.EventReceivers != null )
+      {
+        foreach ( UpgradeObjects.Internal.UpgradeInternalPBEventReceiverDefinition eventReceiver in contentType.EventReceivers )
+        {
+          this.EventReceivers.Add( new InternalPBEventReceiverDefinition( eventReceiver ) );
+        }
+      }
+
+      this.Fields = new InternalPBFieldList( contentType.Fields.Count );
+      foreach ( UpgradeObjects.Internal.UpgradeInternalPBField field in contentType.Fields )
+      {
+        if ( !this.Fields.ContainsKey( field.Id ) )
+        {
+          this.Fields.Add( pbParentWeb.Fields.ContainsKey( field.Id ) ? pbParentWeb.Fields[ field.Id ] : new InternalPBField( field ) );
+        }
+      }
+
+      this.FieldLinks = new InternalPBFieldLinkList( contentType.FieldLinks.Count );
+      foreach ( UpgradeObjects.Internal.UpgradeInternalPBFieldLink fieldLink in contentType.FieldLinks )
+      {
+        if ( !this.FieldLinks.ContainsKey( fieldLink.Id ) )
+        {
+          this.FieldLinks.Add( new InternalPBFieldLink( fieldLink ) );
+        }
+      }
+
+      this.WorkflowAssociations = new InternalPBWorkflowAssociationList( contentType.WorkflowAssociations.Count );
+      foreach ( UpgradeObjects.Internal.UpgradeInternalPBWorkflowAssociation workflowAssociation in contentType.WorkflowAssociations )
+      {
+        this.WorkflowAssociations.Add( new InternalPBWorkflowAssociation( workflowAssociation ) );
+      }
+
+      this.XmlDocuments = new List<string>( contentType.XmlDocuments );
+    }
+
     internal InternalPBContentType( SPContentType spContentType, InternalPBWeb pbParentWeb ) :
       base( Guid.NewGuid(), spContentType.Name )
     {

@@ -71,6 +71,21 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         /// based on the specified SPFieldLink.
         /// </summary>
         /// <param name="spFieldLink"></param>
+        /// <summary>Constructor for upgrading 1.2 and 1.5 format to 2.0</summary>
+        internal InternalPBFieldLink(UpgradeObjects.Internal.UpgradeInternalPBFieldLink fieldLink) : base(fieldLink.Id, fieldLink.Name, fieldLink.DisplayName)
+        {
+            AggregationFunction = fieldLink.AggregationFunction;
+            Customization = fieldLink.Customization;
+            Hidden = fieldLink.Hidden;
+            PIAttribute = fieldLink.PIAttribute;
+            PITarget = fieldLink.PITarget;
+            PrimaryPIAttribute = fieldLink.PrimaryPIAttribute;
+            PrimaryPITarget = fieldLink.PrimaryPITarget;
+            ReadOnly = fieldLink.ReadOnly;
+            Required = fieldLink.Required;
+            XPath = fieldLink.XPath;
+        }
+
         internal InternalPBFieldLink(SPFieldLink spFieldLink) : base(spFieldLink.Id, spFieldLink.Name, spFieldLink.DisplayName)
         {
             AggregationFunction = spFieldLink.AggregationFunction;

@@ -4,6 +4,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.Compression;
 using System.IO;
 using IO = System.IO;
 using Microsoft.SharePoint;
+using UpgradeObjects.Internal;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
@@ -20,6 +21,16 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         public string Name { get; set; }
         public DateTime Created { get; set; }
         #endregion IArchivableObject Members
+        /// <summary>Constructor for upgrading 1.2 and 1.5 format to 2.0</summary>
+        internal InternalPBFileVersion(UpgradeInternalPBFileVersion fileVersion)
+        {
+            WebRelativeUrl = fileVersion.WebRelativeUrl;
+            Properties = fileVersion.Properties;
+            VersionLabel = fileVersion.VersionLabel;
+            CheckInComment = fileVersion.CheckInComment;
+            Name = fileVersion.Name;
+        }
+
         internal InternalPBFileVersion(SPFileVersion fileVersion)
         {
             WebRelativeUrl = fileVersion.Url;

@@ -14,6 +14,32 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         public InternalPBNavigationNodeCollection QuickLaunch { get; private set; }
         public InternalPBNavigationNodeCollection TopNavigationBar { get; private set; }
 
+        /// <summary>Constructor for upgrading 1.2 and 1.5 format to 2.0</summary>
+        internal InternalPBNavigation(UpgradeObjects.Internal.UpgradeInternalPBNavigation navigation)
+            : base(navigation.Id)
+        {
+            this.UseShared = navigation.UseShared;
+            this.Home = navigation.Home != null ? new InternalPBNavigationNode(navigation.Home) : null;
+
+            this.QuickLaunch = new InternalPBNavigationNodeCollection(navigation.QuickLaunch != null ? navigation.QuickLaunch.Count : 0);
+            if (navigation.QuickLaunch != null)
+            {
+                foreach (UpgradeObjects.Internal.UpgradeInternalPBNavigationNode node in navigation.QuickLaunch)
+                {
+                    this.QuickLaunch.Add(new InternalPBNavigationNode(node));
+                }
+            }
+
+            this.TopNavigationBar = new InternalPBNavigationNodeCollection(navigation.TopNavigationBar != null ? navigation.TopNavigationBar.Count : 0);
+            if (navigation.TopNavigationBar != null)
+            {
+                foreach (UpgradeObjects.Internal.UpgradeInternalPBNavigationNode node in navigation.TopNavigationBar)
+                {
+                    this.TopNavigationBar.Add(new InternalPBNavigationNode(node));
+                }
+            }
+        }
+
         internal InternalPBNavigation(SPNavigation navigation)
             : base(Guid.NewGuid())
         {

@@ -19,6 +19,27 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 
         public InternalPBNavigationNodeCollection Children { get; private set; }
 
+        /// <summary>Constructor for upgrading 1.2 and 1.5 format to 2.0</summary>
+        internal InternalPBNavigationNode(UpgradeObjects.Internal.UpgradeInternalPBNavigationNode node)
+            : base(node.Id)
+        {
+            this.NodeId = node.NodeId;
+            this.Title = node.Title;
+            this.Url = node.Url;
+            this.IsExternal = node.IsExternal;
+            if (!string.IsNullOrEmpty(node.RelativeUrl))
+            {
+                this.RelativeUrl = node.RelativeUrl;
+            }
+            this.IsVisible = node.IsVisible;
+
+            this.Children = new InternalPBNavigationNodeCollection(node.Children.Count);
+            foreach (UpgradeObjects.Internal.UpgradeInternalPBNavigationNode child in node.Children)
+            {
+                this.Children.Add(new InternalPBNavigationNode(child));
+            }
+        }
+
         internal InternalPBNavigationNode(SPNavigationNode node)
             : base(Guid.NewGuid())
         {

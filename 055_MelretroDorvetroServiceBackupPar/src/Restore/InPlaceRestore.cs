@@ -261,7 +261,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 					// Populate the permissions of items first since the item relationships like hierarchy and lookup fields
 					// will be set in the context of current permission (which vary from one user to another)
 					spBuilder.PopulateSPListDependentObjects(ref targetList, internalRootPBList, internalDiffPBList, internalPBWeb, overwrite, listItemTable);
-					spBuilder.PopulateSPListItemDependentObjects(ref targetList, internalRootPBList, overwrite, listItemTable, internalPBWeb);
+					spBuilder.PopulateSPListItemDependentObjects(ref targetList, internalRootPBList, overwrite, listItemTable, null, internalPBWeb);
 					spBuilder.AddWebPartsToFolderFiles(targetList.RootFolder, internalRootPBList.RootFolder, internalRootPBList, internalPBWeb, overwrite);
 
 					// Create quick launch nodes for the list

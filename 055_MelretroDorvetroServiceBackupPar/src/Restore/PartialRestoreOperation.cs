@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceProcess;
 using System.Text;
 
@@ -101,20 +102,20 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             {
                 if (restoreConfig.Overwrite)
                 {
-                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedInPlaceFull, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory);
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedInPlaceFull, EventLogArgs());
                 }
                 else
                 {
-                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedInPlaceQuick, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory);
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedInPlaceQuick, EventLogArgs());
                 }
             }
             else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
             {
-                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedOutOfPlace, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory, restoreConfig.TargetParentObjectName);
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedOutOfPlace, EventLogArgs());
             }
             else
             {
-                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedLocal, restoreConfig.BackupSetName, restoreConfig.BackupSetDirectory);
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreStartedLocal, EventLogArgs());
             }
 
             Logger.Instance.Info(logBuilder.ToString());
@@ -128,20 +129,20 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             {
                 if (restoreConfig.Overwrite)
                 {
-                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceFull, restoreConfig.BackupSetName);
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceFull, EventLogArgs(restoreConfig.RequestBackupSetGuid));
                 }
                 else
                 {
-                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceQuick, restoreConfig.BackupSetName);
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceQuick, EventLogArgs(restoreConfig.RequestBackupSetGuid));
                 }
             }
             else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
             {
-                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName);
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessOutOfPlace, EventLogArgs(restoreConfig.RequestBackupSetGuid));
             }
             else
             {
-                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessLocal, restoreConfig.BackupSetName);
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessLocal, EventLogArgs(restoreConfig.RequestBackupSetGuid));
             }
 
             Logger.Instance.Info(logBuilder.ToString());
@@ -155,25 +156,34 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             {
                 if (restoreConfig.Overwrite)
                 {
-                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorInPlaceFull, restoreConfig.BackupSetName, errorText);
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorInPlaceFull, EventLogArgs(restoreConfig.RequestBackupSetGuid, errorText));
                 }
                 else
                 {
-                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorInPlaceQuick, restoreConfig.BackupSetName, errorText);
+                    logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorInPlaceQuick, EventLogArgs(restoreConfig.RequestBackupSetGuid, errorText));
                 }
             }
             else if (restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
             {
-                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName, errorText);
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorOutOfPlace, EventLogArgs(restoreConfig.RequestBackupSetGuid, errorText));
             }
             else
             {
-                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorLocal, restoreConfig.BackupSetName, errorText);
+                logBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreErrorLocal, EventLogArgs(restoreConfig.RequestBackupSetGuid, errorText).Concat(new object[] { errorText }).ToArray());
             }
 
             Output = logBuilder.ToString();
 
             Logger.Instance.Info(logBuilder.ToString());
+        }
+
+        /// <summary>
+        /// The event texts' values: the time, the given ones, then the backup set's name, the restore's target, the action and the restore type.
+        /// </summary>
+        private object[] EventLogArgs(params object[] values)
+        {
+            object target = restoreConfig.RestoreType == PartialRestoreType.OutOfPlace ? restoreConfig.TargetParentObjectName : restoreConfig.BackupSetDirectory;
+            return new object[] { DateTime.Now }.Concat(values).Concat(new object[] { restoreConfig.BackupSetName, target, restoreConfig.OperationType, restoreConfig.RestoreType }).ToArray();
         }
 
         private void BuildOperationSuccessOutput()
@@ -188,22 +198,22 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 {
                     if (hadWarnings)
                     {
-                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningInPlaceFull, restoreConfig.BackupSetName);
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningInPlaceFull, EventLogArgs(restoreConfig.RequestBackupSetGuid, OperationMessages.Count));
                     }
                     else
                     {
-                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceFull, restoreConfig.BackupSetName);
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceFull, EventLogArgs(restoreConfig.RequestBackupSetGuid));
                     }
                 }
                 else
                 {
                     if (hadWarnings)
                     {
-                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningInPlaceQuick, restoreConfig.BackupSetName);
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningInPlaceQuick, EventLogArgs(restoreConfig.RequestBackupSetGuid, OperationMessages.Count));
                     }
                     else
                     {
-                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceQuick, restoreConfig.BackupSetName);
+                        outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessInPlaceQuick, EventLogArgs(restoreConfig.RequestBackupSetGuid));
                     }
                 }
             }
@@ -211,16 +221,16 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             {
                 if (hadWarnings)
                 {
-                    outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName);
+                    outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreWarningOutOfPlace, EventLogArgs(restoreConfig.RequestBackupSetGuid, OperationMessages.Count));
                 }
                 else
                 {
-                    outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessOutOfPlace, restoreConfig.BackupSetName, restoreConfig.TargetParentObjectName);
+                    outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessOutOfPlace, EventLogArgs(restoreConfig.RequestBackupSetGuid));
                 }
             }
             else
             {
-                outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessLocal, restoreConfig.BackupSetName);
+                outputBuilder.AppendFormat(LocalizedStrings.EventLogPartialRestoreSuccessLocal, EventLogArgs(restoreConfig.RequestBackupSetGuid));
             }
 
             if (RestoredCheckedOutFiles)

@@ -16,7 +16,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 	/// Acts as the base class for the different types of restore possible, both
 	/// SharePoint native and non-native.
 	/// </summary>
-	internal abstract class RestoreTypeBase
+	internal abstract class RestoreTypeBase : IDisposable
 	{
 		#region Member Variables
 
@@ -562,6 +562,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 		#endregion
 
 		#region Support Methods
+
+		/// <summary>
+		/// Releases the site collection and web this restore opened (held by SPDisposableObjectWrapper).
+		/// </summary>
+		public void Dispose()
+		{
+			SPDisposableObjectWrapper.Instance.DisposeSPObjects();
+		}
 
 		/// <summary>
 		/// Validate that the target site collection is not locked else throw a 

@@ -97,7 +97,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
             }
 
             if (internalPBView.ContentType != null) {
-                SPContentType contentTypeForView = SPObjectFinder.GetSPContentTypeByName(spView.ParentList.ContentTypes, internalPBView.ContentType.Name, false);
+                SPContentType contentTypeForView = SPObjectFinder.GetSPContentTypeByName(spView.ParentList.ContentTypes, internalPBView.ContentType.Name, false, null);
                 if (contentTypeForView != null) {
                     spView.ContentTypeId = contentTypeForView.Id;
                 }

@@ -102,7 +102,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                 using (var userSolution = SPDisposableObjectWrapper.Instance.SPSite.Solutions.Add(((SPItem)spItem).ID))
                                 {
                                     // deploy any related feature
-                                    foreach (var pbFeature in pbSite.Features)
+                                    foreach (InternalPBFeature pbFeature in pbSite.Features)
                                     {
                                         if (pbFeature.SolutionId.Equals(pbSolution.Id))
                                         {
@@ -126,7 +126,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             #endregion
             #region populate site collection features
             // http://en.share-gate.com/blog/how-to-get-back-lost-features-sharepoint-restore
-            foreach (var pbFeature in pbSite.Features)
+            foreach (InternalPBFeature pbFeature in pbSite.Features)
             {
                 ActivateFeature(pbFeature, pbSite.Features);
             }

@@ -114,7 +114,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                     {
                                         continue;
                                     }
-                                    CatalogFileContents catalogFile = PartialBackupSetHelper.ReadCompressedCatalogFile(restoreEngine.StorageSession, backupSetDirectory, destListGuid);
+                                    Melretro.Dorvetro.Shared.Partial.PBCompressedObject catalogFile = PartialBackupSetHelper.ReadCompressedCatalogFile(restoreEngine.StorageSession, backupSetDirectory, destListGuid);
                                     PBList list = catalogFile.UncompressObject(null) as PBList;
                                     if (list != null)
                                     {

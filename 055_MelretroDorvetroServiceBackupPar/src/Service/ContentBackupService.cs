@@ -295,7 +295,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Service
 	        var sender = HeartbeatManager.Instance.GetSender(restoreConfig.ManagementServiceName);
 	        if (!sender.IsLicensed)
 	        {
-				throw new LicensingException(Backup.LocalizedStrings.Exception_BackupServiceNotLicensed);
+				throw new LicensingException(Melretro.Dorvetro.Service.Backup.LocalizedStrings.Exception_BackupServiceNotLicensed);
             }
 
             try
@@ -434,7 +434,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Service
 				var upgradeUtilityFileName = Path.Combine(upgradeUtilityDirectory, "UpgradeBackupSets.exe");
                 if (!File.Exists(upgradeUtilityFileName))
                 {
-					throw new PBException(string.Format(Backup.LocalizedStrings.Exception_UpgradeBackupSetUtilityNotInstalled, Dns.GetHostName()));
+					throw new PBException(string.Format(Melretro.Dorvetro.Service.Backup.LocalizedStrings.Exception_UpgradeBackupSetUtilityNotInstalled, Dns.GetHostName()));
                 }
 
                 var arguments = string.Format("-backupsetroot {0} -backupsetguid {1}", QuoteArgument(backupSetRoot), backupSetGuid);
@@ -461,7 +461,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Service
                 //Check exit code
                 if (process.ExitCode != 0)
                 {
-					throw new PBException(string.Format(Backup.LocalizedStrings.Exception_UpgradeBackupSetFailed, backupSetGuid, error));
+					throw new PBException(string.Format(Melretro.Dorvetro.Service.Backup.LocalizedStrings.Exception_UpgradeBackupSetFailed, backupSetGuid, error));
                 }
             }
             catch (Exception e)

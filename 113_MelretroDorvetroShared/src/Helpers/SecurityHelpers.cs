@@ -1,5 +1,6 @@
 // Account helpers the service and shared helpers call; declared nowhere in the first commit.
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
@@ -44,6 +45,36 @@ namespace Melretro.Dorvetro.Shared.Helpers
             {
                 return false;
             }
+        }
+
+        /// <summary>For each account of the list, whether the directory knows it.</summary>
+        public static IDictionary<string, bool> ValidateDomainUsers(IList<string> usersList)
+        {
+            var result = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+            foreach (var user in usersList ?? new List<string>())
+            {
+                result[user] = IsUserValidInAD(user);
+            }
+            return result;
+        }
+
+        /// <summary>Whether the account is a member (directly or through nested groups) of the group "DOMAIN\group".</summary>
+        public static bool IsUserMemberOfGroup(string username, string group)
+        {
+            var groupSid = (SecurityIdentifier)new NTAccount(group).Translate(typeof(SecurityIdentifier));
+            var current = WindowsIdentity.GetCurrent();
+            bool isCurrentUser = string.Equals(current.Name, username, StringComparison.OrdinalIgnoreCase);
+            using (var identity = isCurrentUser ? current : new WindowsIdentity(ToUserPrincipalName(username)))
+            {
+                return new WindowsPrincipal(identity).IsInRole(groupSid);
+            }
+        }
+
+        /// <summary>"DOMAIN\user" gives "user@DOMAIN"; other forms are kept.</summary>
+        private static string ToUserPrincipalName(string username)
+        {
+            int slash = username.IndexOf('\\');
+            return slash < 0 ? username : username.Substring(slash + 1) + "@" + username.Substring(0, slash);
         }
     }
 

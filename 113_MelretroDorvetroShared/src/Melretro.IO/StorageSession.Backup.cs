@@ -54,11 +54,22 @@ namespace Melretro.IO
             return System.IO.File.OpenRead(path);
         }
 
-        /// <summary>A new file, gzip-compressed as it is written when compressData is set.</summary>
+        /// <summary>A new file. compressData says that the caller writes compressed data (its callers gzip it themselves):
+        /// on local disk the bytes are stored as they come.</summary>
         public Stream ConstructWriteStream(string path, bool compressData)
         {
-            Stream file = System.IO.File.Create(path);
-            return compressData ? new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionMode.Compress) : file;
+            return System.IO.File.Create(path);
+        }
+
+        /// <summary>
+        /// A new file of a backup set, named relative to the set's directory. noBuffering writes through the system
+        /// cache; compressData as in <see cref="ConstructWriteStream(string, bool)"/>; bufferSizeKb is the stream's buffer.
+        /// </summary>
+        public Stream ConstructWriteStream(IBackupSetInfo backupSetInfo, string fileName, bool noBuffering, bool compressData, int bufferSizeKb)
+        {
+            string path = Path.Combine(backupSetInfo.BackupSetDirectory, fileName);
+            return new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, Math.Max(1, bufferSizeKb) * 1024,
+                                  noBuffering ? FileOptions.WriteThrough : FileOptions.None);
         }
 
         /// <summary>A file of a backup set, named relative to the set's directory.</summary>

@@ -25,5 +25,10 @@ namespace Melretro.Dorvetro.Shared.Partial
             : base(backupSetGuid, storageOptions, backupSetRoot, backupSetDirectoryName)
         {
         }
+
+        /// <summary>
+        /// Who asked for the operation on the backup set: a user name, or the name of the automated job (grooming).
+        /// </summary>
+        public string Username { get; set; } = string.Empty;
     }
 }

@@ -619,6 +619,34 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
             }
         }
 
+        /// <summary>
+        /// Removes a mounted content database from the SQL server of the connection string: detached (its files kept)
+        /// when <paramref name="detachMountedDatabase"/> is set, otherwise dropped together with its files.
+        /// </summary>
+        public static void DeleteMountedDatabase(string sqlConnectionString, string dbName, bool detachMountedDatabase)
+        {
+            var sqlConnectionInfo = new SqlConnectionStringBuilder(sqlConnectionString);
+            if (!detachMountedDatabase)
+            {
+                DeleteMountedDatabase(sqlConnectionInfo.DataSource, dbName, sqlConnectionInfo.UserID, sqlConnectionInfo.Password);
+                return;
+            }
+            try
+            {
+                using (SqlConnection sqlConnection = SharedHelper.BackupSQLConnection(sqlConnectionInfo.DataSource, sqlConnectionInfo.UserID, sqlConnectionInfo.Password, null))
+                {
+                    Logger.Instance.Debug(string.Format("Detach mounted content database: {0}\\{1}", sqlConnectionInfo.DataSource, dbName));
+                    new SqlCommand(string.Format("IF EXISTS (SELECT name FROM master.dbo.sysdatabases WHERE name = N'{0}') " +
+                      "BEGIN ALTER DATABASE [{1}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE; EXEC master.dbo.sp_detach_db @dbname = N'{0}'; END",
+                      EscapeSqlLiteral(dbName), EscapeSqlIdentifier(dbName)), sqlConnection).ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Warn(string.Format("Cannot detach mounted content database: {0}\\{1}", sqlConnectionInfo.DataSource, dbName), ex);
+            }
+        }
+
         public static void DeleteMountedDatabase(string sqlServerName, string dbName, string dbUserName,
                                                  string dbUserPassword)
         {

@@ -8,6 +8,8 @@ namespace Microsoft.SharePoint.Administration.Backup
         public string IndividualItem { get; set; }
         public bool IsVerbose { get; set; }
         public int UpdateProgress { get; set; }
+        public bool ConfigurationOnly { get; set; }
+        public int BackupThreads { get; set; } = 1;
 
         public static SPBackupRestoreSettings GetBackupSettings(string directory, string backupMethod)
         {

@@ -4,10 +4,30 @@ using System.Linq;
 
 namespace Microsoft.SharePoint.Administration
 {
-    /// <summary>The farm: null until code or a test creates one and sets <see cref="Local"/>.</summary>
+    /// <summary>The farm: null until code or a test creates one and sets <see cref="Local"/>, or a host's farm description file gives one.</summary>
     public class SPFarm
     {
-        public static SPFarm Local { get; set; }
+        private static SPFarm s_local;
+        private static bool s_localSet;
+        private static readonly object s_localLock = new object();
+
+        /// <summary>The farm set by code; while none was set, the one SharePointFarm.xml beside the process describes (see SPFarmDescription), or null.</summary>
+        public static SPFarm Local
+        {
+            get
+            {
+                lock (s_localLock)
+                {
+                    if (s_local == null && !s_localSet)
+                    {
+                        s_localSet = true; // while the file is read, the farm being built is not yet the local one
+                        try { s_local = SPFarmDescription.Load(); } finally { s_localSet = s_local != null; }
+                    }
+                    return s_local;
+                }
+            }
+            set { lock (s_localLock) { s_local = value; s_localSet = true; } }
+        }
 
         public SPFarm(Version buildVersion)
         {
@@ -37,5 +57,25 @@ namespace Microsoft.SharePoint.Administration
     
         // Added for the content backup provider.
         public Guid Id { get; } = Guid.NewGuid();
+
+        internal System.Collections.Generic.List<SPServer> ServerList { get; } = new System.Collections.Generic.List<SPServer>();
+        public SPServerCollection Servers { get { return new SPServerCollection(this); } }
+
+        /// <summary>The logins (DOMAIN\user) of the farm administrators; the account that set up the farm is one.</summary>
+        public System.Collections.Generic.List<string> Administrators { get; } = new System.Collections.Generic.List<string> { CurrentLogin };
+
+        /// <summary>Whether the account this process runs as is one of the farm administrators.</summary>
+        public bool CurrentUserIsAdministrator() { return Administrators.Contains(CurrentLogin, StringComparer.OrdinalIgnoreCase); }
+
+        /// <summary>The site collections of all web applications of the farm's web services.</summary>
+        internal System.Collections.Generic.IEnumerable<SPSite> AllSites
+        {
+            get { return Services.OfType<SPWebService>().SelectMany(s => s.WebApplications).SelectMany(a => a.Sites); }
+        }
+
+        /// <summary>The farm's change log, oldest first (see SPChangeLog).</summary>
+        internal System.Collections.Generic.List<SPChange> ChangeLog { get; } = new System.Collections.Generic.List<SPChange>();
+
+        private static string CurrentLogin { get { return Environment.UserDomainName + "\\" + Environment.UserName; } }
     }
 }

@@ -3,6 +3,6 @@ namespace Microsoft.SharePoint.Administration
 {
     public enum SPPolicyRoleType
     {
-        FullControl
+        None, FullRead, DenyWrite, DenyAll, FullControl
     }
 }

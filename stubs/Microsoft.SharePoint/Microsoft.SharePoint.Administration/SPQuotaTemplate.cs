@@ -1,9 +1,9 @@
 // Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
 namespace Microsoft.SharePoint.Administration
 {
-    public class SPQuotaTemplate
+    /// <summary>A named quota of the farm; a new one gets its id when added to the QuotaTemplates.</summary>
+    public class SPQuotaTemplate : SPQuota
     {
-        public ushort QuotaID { get; set; }
         public string Name { get; set; }
     }
 }

@@ -3,6 +3,6 @@ namespace Microsoft.SharePoint.Administration
 {
     public enum SPServerRole
     {
-        Invalid, WebFrontEnd
+        Invalid, WebFrontEnd, Application, SingleServer
     }
 }

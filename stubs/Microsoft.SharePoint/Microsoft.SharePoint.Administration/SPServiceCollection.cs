@@ -17,10 +17,10 @@ namespace Microsoft.SharePoint.Administration
             base.InsertItem(index, item);
         }
 
-        /// <summary>The first service of type T with the given name; an empty name matches any. Null when none.</summary>
+        /// <summary>The first service of type T with the given name; an empty name matches any (an unnamed one first). Null when none.</summary>
         public T GetValue<T>(string name) where T : SPService
         {
-            return this.OfType<T>().FirstOrDefault(s => string.IsNullOrEmpty(name) || s.Name == name);
+            return this.OfType<T>().OrderBy(s => s.Name == name ? 0 : 1).FirstOrDefault(s => string.IsNullOrEmpty(name) || s.Name == name);
         }
     }
 }

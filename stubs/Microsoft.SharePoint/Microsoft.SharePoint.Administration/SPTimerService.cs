@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Microsoft.SharePoint.Administration
 {
     /// <summary>The farm's timer service: holds the job definitions; nothing runs them here.</summary>
-    public class SPTimerService
+    public class SPTimerService : SPService
     {
         public SPTimerService() { JobDefinitions = new List<SPJobDefinition>(); }
 

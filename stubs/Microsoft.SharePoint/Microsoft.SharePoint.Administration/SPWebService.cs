@@ -12,7 +12,9 @@ namespace Microsoft.SharePoint.Administration
             get { return SPFarm.Local == null ? null : SPFarm.Local.Services.GetValue<SPWebService>(string.Empty); }
         }
 
-        public SPWebApplicationCollection WebApplications { get; } = new SPWebApplicationCollection();
+        public SPWebService() { WebApplications = new SPWebApplicationCollection(this); }
+
+        public SPWebApplicationCollection WebApplications { get; private set; }
 
         /// <summary>The local farm's central administration service (named WSS_Administration), or null.</summary>
         public static SPWebService AdministrationService
@@ -24,6 +26,6 @@ namespace Microsoft.SharePoint.Administration
         public SPFeatureCollection Features { get; } = new SPFeatureCollection();
     
         // Added for the content backup provider.
-        public System.Collections.Generic.List<SPQuotaTemplate> QuotaTemplates { get; } = new System.Collections.Generic.List<SPQuotaTemplate>();
+        public SPQuotaTemplateCollection QuotaTemplates { get; } = new SPQuotaTemplateCollection();
     }
 }

@@ -6,4 +6,11 @@ namespace Microsoft.SharePoint.Workflow
         public System.Guid Id { get; set; }
             public string Name { get; set; }
     }
+
+    /// <summary>The workflow templates available on a web.</summary>
+    public class SPWorkflowTemplateCollection : System.Collections.Generic.List<SPWorkflowTemplate>
+    {
+        /// <summary>The template with this ID, or null.</summary>
+        public SPWorkflowTemplate this[System.Guid id] { get { return Find(t => t.Id == id); } }
+    }
 }

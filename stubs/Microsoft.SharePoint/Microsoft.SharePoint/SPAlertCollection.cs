@@ -3,5 +3,7 @@ namespace Microsoft.SharePoint
 {
     public class SPAlertCollection : System.Collections.Generic.List<SPAlert>
     {
+        /// <summary>A new alert of this collection; <see cref="SPAlert.Update"/> stores it.</summary>
+        public SPAlert Add() { return new SPAlert(this); }
     }
 }

@@ -1,7 +1,13 @@
 // Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System;
+
 namespace Microsoft.SharePoint
 {
+    /// <summary>A change of a list view.</summary>
     public class SPChangeView : SPChange
     {
+        public Guid Id { get; internal set; }
+        public Guid ListId { get { return InListId; } }
+        public Guid WebId { get { return InWebId; } }
     }
 }

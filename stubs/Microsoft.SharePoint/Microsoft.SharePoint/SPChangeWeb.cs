@@ -1,7 +1,11 @@
 // Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+using System;
+
 namespace Microsoft.SharePoint
 {
+    /// <summary>A change of a web.</summary>
     public class SPChangeWeb : SPChange
     {
+        public Guid Id { get; internal set; }
     }
 }

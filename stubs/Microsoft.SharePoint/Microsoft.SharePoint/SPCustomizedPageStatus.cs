@@ -3,6 +3,6 @@ namespace Microsoft.SharePoint
 {
     public enum SPCustomizedPageStatus
     {
-        Customized
+        None = 0, Uncustomized = 1, Customized = 2
     }
 }

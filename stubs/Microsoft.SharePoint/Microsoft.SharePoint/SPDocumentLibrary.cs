@@ -3,6 +3,10 @@ namespace Microsoft.SharePoint
 {
     public class SPDocumentLibrary : SPList
     {
-        public SPDocumentLibrary(string title) : base(title) { }
+        public SPDocumentLibrary(string title) : base(title) { BaseType = SPBaseType.DocumentLibrary; }
+
+        // Added for the content backup provider.
+        /// <summary>Web-relative URL of the library's document template.</summary>
+        public string DocumentTemplateUrl { get; set; }
     }
 }

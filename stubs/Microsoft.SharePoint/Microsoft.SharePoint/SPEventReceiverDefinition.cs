@@ -25,5 +25,8 @@ namespace Microsoft.SharePoint
         public SPEventHostType ParentHostType { get; set; }
         public int SequenceNumber { get; set; }
         public SPEventReceiverType Type { get; set; }
+
+        // Added for the content backup provider.
+        public string Url { get; set; }
     }
 }

@@ -9,5 +9,12 @@ namespace Microsoft.SharePoint
         public SPException(string message) : base(message)
         {
         }
+
+        // Added for the content backup provider.
+        public SPException() { }
+        public SPException(string message, Exception innerException) : base(message, innerException) { }
+
+        /// <summary>The error text of the (here absent) native layer: the message.</summary>
+        public string NativeErrorMessage { get { return Message; } }
     }
 }

@@ -31,6 +31,11 @@ namespace Microsoft.SharePoint
             }
         }
 
+        /// <summary>Activates the feature; the stand-in keeps no definitions, so the definition's scope does not matter.</summary>
+        public SPFeature Add(Guid featureId, bool force, SPFeatureDefinitionScope featdefScope) { return Add(featureId, force); }
+
+        public SPFeature Add(Guid featureId) { return Add(featureId, false); }
+
         /// <summary>Deactivates the feature; one that is not active throws.</summary>
         public void Remove(Guid featureId)
         {
@@ -46,10 +51,31 @@ namespace Microsoft.SharePoint
 
         public Guid DefinitionId { get; private set; }
         public SPFeatureDefinition Definition { get; set; }
+        public SPFeatureDefinitionScope FeatureDefinitionScope { get; set; } = SPFeatureDefinitionScope.Farm;
+    }
+
+    /// <summary>A feature that must be active before the one that depends on it.</summary>
+    public class SPFeatureDependency
+    {
+        public SPFeatureDependency(Guid featureId) { FeatureId = featureId; }
+        public Guid FeatureId { get; private set; }
+    }
+
+    public class SPFeatureDependencyCollection : List<SPFeatureDependency>
+    {
+    }
+
+    /// <summary>Where a feature's definition is installed: in the farm, or in a site collection's sandboxed solutions.</summary>
+    public enum SPFeatureDefinitionScope
+    {
+        None = 0, Farm = 1, Site = 2, Web = 3
     }
 
     public class SPFeatureDefinition
     {
         public string Name { get; set; }
+        /// <summary>The sandboxed solution that installed the definition; Guid.Empty for a farm feature.</summary>
+        public Guid SolutionId { get; set; }
+        public SPFeatureDependencyCollection ActivationDependencies { get; } = new SPFeatureDependencyCollection();
     }
 }

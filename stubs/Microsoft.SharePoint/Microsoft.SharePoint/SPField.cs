@@ -17,19 +17,29 @@ namespace Microsoft.SharePoint
         }
 
         public string InternalName { get { return (string)m_schema.Attribute("Name"); } }
-        public string Group { get { return (string)m_schema.Attribute("Group"); } }
+        public string Group { get { return (string)m_schema.Attribute("Group"); } set { SetAttr("Group", value); } }
         public bool Hidden { get { return string.Equals((string)m_schema.Attribute("Hidden"), "TRUE", System.StringComparison.OrdinalIgnoreCase); } }
     
         // Added for the content backup provider: attributes of the schema XML.
         private string Attr(string name) { return (string)m_schema.Attribute(name); }
         private bool Flag(string name) { return string.Equals(Attr(name), "TRUE", System.StringComparison.OrdinalIgnoreCase); }
         public System.Guid Id { get { string id = Attr("ID"); return id == null ? System.Guid.Empty : new System.Guid(id); } }
-        public string Title { get { return Attr("DisplayName") ?? InternalName; } }
+        public string Title { get { return Attr("DisplayName") ?? InternalName; } set { SetAttr("DisplayName", value); } }
         public string StaticName { get { return Attr("StaticName") ?? InternalName; } }
-        public SPFieldType Type { get { SPFieldType t; return System.Enum.TryParse(Attr("Type"), out t) ? t : default(SPFieldType); } }
+        /// <summary>The Type attribute; a multi-value type ("LookupMulti", "UserMulti") is of its single-value type.</summary>
+        public SPFieldType Type
+        {
+            get
+            {
+                string type = TypeAsString ?? string.Empty;
+                if (type.EndsWith("Multi", System.StringComparison.Ordinal) && type != "MultiChoice") type = type.Substring(0, type.Length - 5);
+                SPFieldType t;
+                return System.Enum.TryParse(type, out t) ? t : default(SPFieldType);
+            }
+        }
         public string Description { get { return Attr("Description"); } }
-        public string DefaultValue { get { return (string)m_schema.Element("Default"); } }
-        public string DefaultFormula { get { return (string)m_schema.Element("DefaultFormula"); } }
+        public string DefaultValue { get { return (string)m_schema.Element("Default"); } set { SetElement("Default", value); } }
+        public string DefaultFormula { get { return (string)m_schema.Element("DefaultFormula"); } set { SetElement("DefaultFormula", value); } }
         public string AggregationFunction { get { return Attr("Aggregation"); } }
         public string Direction { get { return Attr("Direction"); } }
         public string DisplaySize { get { return Attr("DisplaySize"); } }
@@ -43,9 +53,9 @@ namespace Microsoft.SharePoint
         public string XPath { get { return Attr("XPath"); } }
         public bool Indexed { get { return Flag("Indexed"); } }
         public bool NoCrawl { get { return Flag("NoCrawl"); } }
-        public bool PushChangesToLists { get { return Flag("PushChangesToLists"); } }
+        public bool PushChangesToLists { get { return Flag("PushChangesToLists"); } set { SetAttr("PushChangesToLists", value ? "TRUE" : "FALSE"); } }
         public bool ReadOnlyField { get { return Flag("ReadOnly"); } }
-        public bool Required { get { return Flag("Required"); } }
+        public bool Required { get { return Flag("Required"); } set { SetAttr("Required", value ? "TRUE" : "FALSE"); } }
         public bool Sealed { get { return Flag("Sealed"); } }
         public bool? AllowDeletion { get { return Attr("AllowDeletion") == null ? (bool?)null : Flag("AllowDeletion"); } }
         public bool ShowInDisplayForm { get { return Attr("ShowInDisplayForm") == null || Flag("ShowInDisplayForm"); } }
@@ -54,5 +64,32 @@ namespace Microsoft.SharePoint
         public bool ShowInNewForm { get { return Attr("ShowInNewForm") == null || Flag("ShowInNewForm"); } }
         public bool ShowInVersionHistory { get { return Attr("ShowInVersionHistory") == null || Flag("ShowInVersionHistory"); } }
         public bool ShowInViewForms { get { return Attr("ShowInViewForms") == null || Flag("ShowInViewForms"); } }
+        public bool EnforceUniqueValues { get { return Flag("EnforceUniqueValues"); } set { SetAttr("EnforceUniqueValues", value ? "TRUE" : "FALSE"); } }
+        public string TypeAsString { get { return Attr("Type"); } }
+        public SPFieldTypeDefinition FieldTypeDefinition { get { return new SPFieldTypeDefinition(TypeAsString); } }
+
+        /// <summary>The list whose columns hold this field; null for a site column.</summary>
+        public SPList ParentList { get; internal set; }
+
+        /// <summary>Commits the field's changes; this in-memory field holds them at once.</summary>
+        public void Update() { }
+        public void Update(bool pushChangesToLists) { }
+
+        internal XElement Schema { get { return m_schema; } }
+        private void SetAttr(string name, string value) { m_schema.SetAttributeValue(name, value); }
+        private void SetElement(string name, string value) { m_schema.SetElementValue(name, value); }
+
+        /// <summary>A field of the class its schema's Type asks for (lookup, user, taxonomy...).</summary>
+        internal static SPField Create(string schemaXml)
+        {
+            string type = (string)XElement.Parse(schemaXml).Attribute("Type");
+            switch (type)
+            {
+                case "Lookup": case "LookupMulti": return new SPFieldLookup(schemaXml);
+                case "User": case "UserMulti": return new SPFieldUser(schemaXml);
+                case "TaxonomyFieldType": case "TaxonomyFieldTypeMulti": return new Taxonomy.TaxonomyField(schemaXml);
+                default: return new SPField(schemaXml);
+            }
+        }
     }
 }

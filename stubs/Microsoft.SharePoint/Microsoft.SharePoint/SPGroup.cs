@@ -12,5 +12,15 @@ namespace Microsoft.SharePoint
         public bool AutoAcceptRequestToJoinLeave { get; set; }
         public bool OnlyAllowMembersViewMembership { get; set; }
         public string RequestToJoinLeaveEmailSetting { get; set; }
+
+        /// <summary>Adds the user to the group unless it is a member already.</summary>
+        public void AddUser(SPUser user)
+        {
+            if (user == null) throw new System.ArgumentNullException("user");
+            lock (Users) if (!Users.Exists(u => u.ID == user.ID)) Users.Add(user);
+        }
+
+        /// <summary>Commits the group's changes; this in-memory group holds them at once.</summary>
+        public void Update() { }
     }
 }

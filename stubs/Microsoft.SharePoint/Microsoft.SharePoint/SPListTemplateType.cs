@@ -3,6 +3,8 @@ namespace Microsoft.SharePoint
 {
     public enum SPListTemplateType
     {
-        Tasks = 107, DiscussionBoard = 108, MasterPageCatalog = 116, SolutionCatalog = 121, WorkflowHistory = 140, Meetings = 200, Agenda = 201, MeetingUser = 202, MeetingObjective = 207
+        GenericList = 100, DocumentLibrary = 101, Survey = 102, Links = 103, Announcements = 104, Contacts = 105, Events = 106,
+        Tasks = 107, DiscussionBoard = 108, PictureLibrary = 109, MasterPageCatalog = 116, WebPageLibrary = 119, SolutionCatalog = 121,
+        WorkflowHistory = 140, Meetings = 200, Agenda = 201, MeetingUser = 202, MeetingObjective = 207, IssueTracking = 1100
     }
 }

@@ -3,6 +3,7 @@ namespace Microsoft.SharePoint
 {
     public enum SPModerationStatusType
     {
-        None
+        None,
+        Approved = 0, Denied = 1, Pending = 2, Draft = 3, Scheduled = 4
     }
 }

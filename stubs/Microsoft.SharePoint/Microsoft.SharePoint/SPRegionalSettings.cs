@@ -15,5 +15,10 @@ namespace Microsoft.SharePoint
         public short WorkDayEndHour { get; set; }
         public short WorkDayStartHour { get; set; }
         public short WorkDays { get; set; }
+
+        /// <summary>The farm's language packs: English (1033) unless the calling code or a test adds others.</summary>
+        public static SPLanguageCollection GlobalInstalledLanguages { get; } = new SPLanguageCollection { new SPLanguage(1033) };
+        /// <summary>The language the farm was installed in: the first installed language.</summary>
+        public static SPLanguage GlobalServerLanguage { get { return GlobalInstalledLanguages[0]; } }
     }
 }

@@ -6,5 +6,8 @@ namespace Microsoft.SharePoint
         public SPRoleAssignment(SPPrincipal member) { Member = member; }
         public SPPrincipal Member { get; private set; }
         public SPRoleDefinitionBindingCollection RoleDefinitionBindings { get; } = new SPRoleDefinitionBindingCollection();
+
+        /// <summary>Commits the changed bindings; the assignment held by its collection holds them at once.</summary>
+        public void Update() { }
     }
 }

@@ -3,5 +3,7 @@ namespace Microsoft.SharePoint
 {
     public class SPRoleDefinitionBindingCollection : System.Collections.Generic.List<SPRoleDefinition>
     {
+        /// <summary>Removes every permission level from the assignment.</summary>
+        public void RemoveAll() { Clear(); }
     }
 }

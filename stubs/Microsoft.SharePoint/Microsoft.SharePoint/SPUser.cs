@@ -26,5 +26,9 @@ namespace Microsoft.SharePoint
         public string Sid { get; set; }
         public string Notes { get; set; }
         public bool IsSiteAdmin { get; set; }
+        public bool IsDomainGroup { get; set; }
+
+        /// <summary>Commits the user's changes; this in-memory user holds them at once.</summary>
+        public void Update() { }
     }
 }

@@ -13,6 +13,18 @@ namespace Microsoft.SharePoint
         }
     
         // Added for the content backup provider.
+        /// <summary>The user with this login name.</summary>
+        /// <exception cref="SPException">No user has the login name.</exception>
+        public SPUser this[string loginName]
+        {
+            get
+            {
+                SPUser user = Find(u => string.Equals(u.LoginName, loginName, System.StringComparison.OrdinalIgnoreCase));
+                if (user == null) throw new SPException("User cannot be found.");
+                return user;
+            }
+        }
+
         public SPUser GetByID(int id)
         {
             SPUser user = Find(u => u.ID == id);

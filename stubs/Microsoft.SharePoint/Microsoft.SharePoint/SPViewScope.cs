@@ -3,6 +3,6 @@ namespace Microsoft.SharePoint
 {
     public enum SPViewScope
     {
-        None
+        Default = 0, Recursive = 1, RecursiveAll = 2, FilesOnly = 3
     }
 }

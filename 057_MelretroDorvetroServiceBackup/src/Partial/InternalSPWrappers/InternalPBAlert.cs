@@ -192,8 +192,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             properties = alert.Properties;
         }
 
+        internal SPAlertDeliveryChannels DeliveryChannels { get; private set; }
+
         internal InternalPBAlert(SPAlert alert) : base(alert.ID, alert.Title)
         {
+            DeliveryChannels = alert.DeliveryChannels;
             Melretro.Dorvetro.Shared.Logger.Instance.Debug(String.Format("Backup: Alert {0}", base.Name));
 
             alertFrequency = alert.AlertFrequency;

@@ -149,6 +149,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         ///     of the <see cref="InternalPBEventReceiverDefinition" /> class using the specified arguments
         /// </summary>
         /// <param name="eventReceiverDefinition">Event receiver being backed up</param>
+        /// <summary>The url of a remote event receiver (empty for receivers in an assembly).</summary>
+        internal string Url { get; private set; }
+
         internal InternalPBEventReceiverDefinition(SPEventReceiverDefinition eventReceiverDefinition)
             :
                 base(eventReceiverDefinition.Id == Guid.Empty ? Guid.NewGuid() : eventReceiverDefinition.Id,
@@ -156,6 +159,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         {
             assembly = eventReceiverDefinition.Assembly;
             eventClass = eventReceiverDefinition.Class;
+            Url = eventReceiverDefinition.Url;
             contextCollectionId = eventReceiverDefinition.ContextCollectionId;
             contextEventType = eventReceiverDefinition.ContextEventType;
             contextId = eventReceiverDefinition.ContextId;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using Microsoft.SharePoint;
 using UpgradeObjects.Internal;
 
@@ -252,9 +253,49 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			xpath = field.Xpath;
 		}
 
+		/// <summary>The lookup list of a lookup field (Guid.Empty for other fields, or where the list is not in the same site).</summary>
+		internal Guid LookupListId { get; private set; }
+
+		internal string LookupListTitle { get; private set; }
+
+		internal bool LookupFieldAllowMultipleValues { get; private set; }
+
+		/// <summary>Settings restored on an existing field: DefaultFormula, DefaultValue, EnforceUniqueValues, Group,
+		/// PushChangesToLists, Required.</summary>
+		internal Hashtable Properties { get; private set; }
+
 		internal InternalPBField(SPField field)
 			: base(field.Id, field.InternalName, field.Title)
 		{
+			Properties = new Hashtable
+			{
+				{ "DefaultFormula", field.DefaultFormula },
+				{ "DefaultValue", field.DefaultValue },
+				{ "EnforceUniqueValues", field.EnforceUniqueValues },
+				{ "Group", field.Group },
+				{ "PushChangesToLists", field.PushChangesToLists },
+				{ "Required", field.Required }
+			};
+
+			SPFieldLookup lookupField = field as SPFieldLookup;
+			if (lookupField != null)
+			{
+				Guid lookupListId;
+				if (Guid.TryParse(lookupField.LookupList, out lookupListId))
+				{
+					LookupListId = lookupListId;
+					try
+					{
+						LookupListTitle = lookupField.ParentList != null ? lookupField.ParentList.ParentWeb.Lists[lookupListId].Title : null;
+					}
+					catch (Exception)
+					{
+						// the lookup list lies in another web, or no longer exists
+					}
+				}
+				LookupFieldAllowMultipleValues = lookupField.AllowMultipleValues;
+			}
+
 			aggregationFunction = field.AggregationFunction;
 			allowDeletion = field.AllowDeletion;
 			defaultFormula = field.DefaultFormula;

@@ -40,7 +40,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			get { return isGroup; }
 		}
 
-		internal InternalPBFieldUserValue(string value, SPFieldCollection fields, IList<string> operationMessages)
+		internal InternalPBFieldUserValue(string value, SPFieldCollection fields, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
 			: base(Guid.NewGuid())
 		{
 			originalValue = value;
@@ -74,7 +74,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			if (principalName == null)
 			{
 				String message = String.Format("Unable to resolve User field value '{0}' to a valid user or group.", value);
-				operationMessages.Add(message);
+				lock (operationMessages) operationMessages.Add(new Melretro.Dorvetro.Shared.Service.Backup.OperationMessage(0, message, Melretro.Dorvetro.Shared.OperationMessageLevel.Warning));
 				Logger.Instance.Debug(message);
 			}
 		}

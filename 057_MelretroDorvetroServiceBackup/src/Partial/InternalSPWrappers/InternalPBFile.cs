@@ -78,6 +78,48 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			get { return this.listItemUniqueId; }
 		}
 
+		/// <summary>The web parts of a web part page (null for other files).</summary>
+		internal InternalPBWebPartList WebParts { get; private set; }
+
+		/// <summary>
+		/// Exports the shared web parts of a web part page (.aspx) with their zones.
+		/// </summary>
+		private static InternalPBWebPartList GetWebParts(SPFile spFile)
+		{
+			if (!spFile.Name.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase))
+				return null;
+
+			try
+			{
+				using (var webPartManager = SPObjectHelper.GetLimitedWebPartManager(spFile, false))
+				{
+					var webParts = new InternalPBWebPartList(webPartManager.WebParts.Count);
+					foreach (System.Web.UI.WebControls.WebParts.WebPart webPart in webPartManager.WebParts)
+					{
+						// SharePoint names a web part "g_" and its storage key with underscores for dashes
+						Guid storageKey;
+						if (webPart.ID == null || !Guid.TryParse(webPart.ID.Replace("g_", string.Empty).Replace('_', '-'), out storageKey))
+							storageKey = Guid.NewGuid();
+
+						using (var exportXml = new StringWriter())
+						{
+							using (var writer = System.Xml.XmlWriter.Create(exportXml))
+							{
+								webPartManager.ExportWebPart(webPart, writer);
+							}
+							webParts.Add(new InternalPBWebPart(storageKey, webPart.Title, exportXml.ToString(), webPartManager.GetZoneID(webPart), webPart.ZoneIndex));
+						}
+					}
+					return webParts;
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.Instance.Debug(string.Format("Could not back up the web parts of file {0} because of: {1}", spFile.Url, ex.Message), ex);
+				return null;
+			}
+		}
+
 		public InternalPBFile(PartialBackupEngine engine, Guid webGuid, UpgradeInternalPBFile spFile, CompressionOutputStream compressedFileDataStream)
 			: base(spFile.Id, spFile.Name)
 		{
@@ -107,7 +149,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			this.WriteFileDataToArchive(engine, webGuid, spFile, compressedFileDataStream);
 		}
 
-		internal InternalPBFile(SPFile spFile, Guid parentFolder, CompressionOutputStream compressedFileDataStream, IList<string> operationMessages)
+		internal InternalPBFile(SPFile spFile, Guid parentFolder, CompressionOutputStream compressedFileDataStream, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
 			: base(spFile.UniqueId, spFile.Name)
 		{
 			Logger.Instance.Debug(string.Format("Backup: File {0} ({1}) in folder {2}", this.Name, spFile.Url, spFile.ParentFolder.Name));
@@ -138,6 +180,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 				// Some files do not allow event receivers
 			}
 
+			this.WebParts = GetWebParts(spFile);
+			this.listItemUniqueId = spFile.InDocumentLibrary && spFile.Item != null ? spFile.Item.UniqueId : Guid.Empty;
 			this.WriteFileDataToArchive(spFile, compressedFileDataStream, operationMessages);
 		}
 
@@ -166,7 +210,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			}
 		}
 
-		private void WriteFileDataToArchive(SPFile spFile, CompressionOutputStream compressedFileDataStream, IList<string> operationMessages)
+		private void WriteFileDataToArchive(SPFile spFile, CompressionOutputStream compressedFileDataStream, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
 		{
 			if (spFile.Exists && spFile.CustomizedPageStatus != SPCustomizedPageStatus.Customized && spFile.Length > 0L)
 			{
@@ -181,7 +225,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 				catch (Exception exception)
 				{
 					string message = string.Format("An error occurred opening file binary stream {0} for backup; file binary stream will be empty for this file", spFile.Url);
-					operationMessages.Add(message);
+					lock (operationMessages) operationMessages.Add(new Melretro.Dorvetro.Shared.Service.Backup.OperationMessage(0, message, Melretro.Dorvetro.Shared.OperationMessageLevel.Warning));
 					Logger.Instance.Debug(message, exception);
 					return;
 				}
@@ -204,7 +248,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 							if (!version.Url.StartsWith("_catalogs/masterpage") && version.VersionLabel == "V1.0")
 							{
 								string message = string.Format("An error occurred opening file binary stream {0} (version label {1}) for backup; file binary stream will be empty for this file", spFile.Url, internalVersion.VersionLabel);
-								operationMessages.Add(message);
+								lock (operationMessages) operationMessages.Add(new Melretro.Dorvetro.Shared.Service.Backup.OperationMessage(0, message, Melretro.Dorvetro.Shared.OperationMessageLevel.Warning));
 								Logger.Instance.Debug(message, exception);
 							}
 						}

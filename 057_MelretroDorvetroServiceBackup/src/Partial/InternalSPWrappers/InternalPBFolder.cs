@@ -57,6 +57,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			get { return parentFolder; }
 		}
 
+		internal Guid? ParentFolderId
+		{
+			get { return parentFolder; }
+		}
+
+		/// <summary>Unique id of the folder's own list item (Guid.Empty for folders outside lists and root folders).</summary>
+		internal Guid ListItemUniqueId { get; private set; }
+
         internal Guid ParentListId
         {
             get { return parentListId; }
@@ -173,7 +181,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             }
         }
 
-        internal InternalPBFolder(SPFolder folder, Guid? parentFolder, Guid parentWebId, CompressionOutputStream compressedFileObjectStream, CompressionOutputStream compressedFileDataStream, InternalPBFileLocatorList parentFileLocators, InternalPBFolderParent parentObject, bool recurseWebRootFolder, IList<string> operationMessages)
+        internal InternalPBFolder(SPFolder folder, Guid? parentFolder, Guid parentWebId, CompressionOutputStream compressedFileObjectStream, CompressionOutputStream compressedFileDataStream, InternalPBFileLocatorList parentFileLocators, InternalPBFolderParent parentObject, bool recurseWebRootFolder, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages, Dictionary<Guid, SPChangeFile> changeFiles = null)
             : base(folder.UniqueId, folder.Name)
         {
             Logger.Instance.Debug(String.Format("Backup: Folder {0} ({1})", Name, folder.Url));
@@ -203,6 +211,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			fileLocators = new Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections.InternalPBFileLocatorList(files.Count);
 			foreach(SPFile file in files)
 			{
+                // a differential backup archives only the files that changed since the full backup
+                if (changeFiles != null && !changeFiles.ContainsKey(file.UniqueId))
+                    continue;
+
                 InternalPBFile objectToSave = new InternalPBFile(file, Id, compressedFileDataStream, operationMessages);
 
                 using (MemoryStream fileObjectStream = new MemoryStream())
@@ -239,14 +251,19 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 				
 				if(recurseWebRootFolder && !isListFolder)
 				{
-					this.subFolders.Add(new InternalPBFolder(subFolder, this.Id, parentWebId, compressedFileObjectStream, compressedFileDataStream, parentFileLocators, parentObject, true, operationMessages));
+					this.subFolders.Add(new InternalPBFolder(subFolder, this.Id, parentWebId, compressedFileObjectStream, compressedFileDataStream, parentFileLocators, parentObject, true, operationMessages, changeFiles));
 				}
 				
 				if(!recurseWebRootFolder && isListFolder)
 				{
-					this.subFolders.Add(new InternalPBFolder(subFolder, this.Id, parentWebId, compressedFileObjectStream, compressedFileDataStream, parentFileLocators, parentObject, false, operationMessages));
+					this.subFolders.Add(new InternalPBFolder(subFolder, this.Id, parentWebId, compressedFileObjectStream, compressedFileDataStream, parentFileLocators, parentObject, false, operationMessages, changeFiles));
 				}
 			}
+
+            if (folder.ParentListId != Guid.Empty && folder.Item != null)
+            {
+                ListItemUniqueId = folder.Item.UniqueId;
+            }
 
             if (folder.ParentListId != Guid.Empty)
             {

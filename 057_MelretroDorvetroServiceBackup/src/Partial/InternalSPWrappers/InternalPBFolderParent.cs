@@ -4,7 +4,7 @@ using Melretro.Dorvetro.Service.Backup.Partial.Compression;
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 {
     [Serializable]
-    internal abstract class InternalPBFolderParent : InternalPBSerializedObject
+    internal abstract class InternalPBFolderParent : InternalPBSerializedObject, IDisposable
     {
         [NonSerialized]
         private DecompressionInputStream fileObjectStream;
@@ -22,6 +22,24 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         {
             get { return fileDataStream; }
             set { fileDataStream = value; }
+        }
+
+        /// <summary>
+        ///     Closes the file object and file data archives opened for this catalog object.
+        /// </summary>
+        public void Dispose()
+        {
+            if (fileObjectStream != null)
+            {
+                fileObjectStream.Dispose();
+                fileObjectStream = null;
+            }
+
+            if (fileDataStream != null)
+            {
+                fileDataStream.Dispose();
+                fileDataStream = null;
+            }
         }
 
         /// <summary>

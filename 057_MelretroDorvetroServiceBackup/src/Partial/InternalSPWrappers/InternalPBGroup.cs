@@ -34,6 +34,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			get { return this.name; }
 		}
 
+		/// <summary>What a differential backup found happened to the group since the full backup.</summary>
+		internal DifferentialChangeType ChangeType { get; set; }
+
 		internal bool? AllowMembersEditMembership
 		{
 			get { return this.allowMembersEditMembership; }

@@ -397,6 +397,59 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             }
         }
 
+        internal bool IsDocumentLibrary
+        {
+            get { return baseType == SPBaseType.DocumentLibrary; }
+        }
+
+        /// <summary>Slide libraries (template 2100) keep their slides as documents with list items of their own.</summary>
+        internal bool IsSlideLibrary
+        {
+            get { return (int)baseTemplate == 2100; }
+        }
+
+        /// <summary>The highest ordinal id (SPListItem.ID) among the list's archived items and folders.</summary>
+        internal int HighestListItemOrdinalId { get; private set; }
+
+        /// <summary>False when a differential backup found no change of the list, its fields, content types, views,
+        /// folders, files or items.</summary>
+        private bool listChanged = true;
+
+        internal bool IsListChanged()
+        {
+            return listChanged;
+        }
+
+        /// <summary>
+        /// Whether the web depends on this list even when the list itself did not change: the web's solution gallery,
+        /// the target of one of the web's lookup fields, or the task or history list of a workflow of the web's content types.
+        /// </summary>
+        internal bool IsListReferenced(InternalPBWeb internalPBWeb)
+        {
+            if (internalPBWeb.SolutionsGalleryListId == Id)
+                return true;
+
+            foreach (InternalPBField field in internalPBWeb.Fields)
+            {
+                if (field.LookupListId == Id)
+                    return true;
+            }
+
+            foreach (InternalPBContentType contentType in internalPBWeb.ContentTypes)
+            {
+                if (contentType.WorkflowAssociations == null)
+                    continue;
+
+                foreach (InternalPBWorkflowAssociation workflowAssociation in contentType.WorkflowAssociations)
+                {
+                    if (workflowAssociation.TaskListId == Id || workflowAssociation.HistoryListId == Id)
+                        return true;
+                }
+            }
+
+            return false;
+        }
+
         public InternalPBList(UpgradeInternalPBList list, InternalPBWeb pbParentWeb)
             : base(list.Id, list.Title, list.Description)
         {
@@ -487,7 +540,20 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
                 workflowAssociations.Add(new InternalPBWorkflowAssociation(internalWorkflowAssociation));
         }
 
-        internal InternalPBList(PartialBackupEngine backupEngine, SPList list, InternalPBWeb pbParentWeb, IList<String> operationMessages)
+        /// <summary>
+        /// The list as a differential backup finds it, with the changes of its fields, content types and views since the full backup.
+        /// </summary>
+        internal InternalPBList(PartialBackupEngine backupEngine, DifferentialChangeType listChangeType, SPList list, InternalPBWeb pbParentWeb,
+            Dictionary<Guid, SPChangeField> changeFields, Dictionary<SPContentTypeId, SPChangeContentType> changeContentTypes, Dictionary<Guid, SPChangeView> changeViews)
+            : this(backupEngine, list, pbParentWeb)
+        {
+            ChangeType = listChangeType;
+            listChanged = (listChangeType != DifferentialChangeType.None && listChangeType != DifferentialChangeType.NoChange
+                           && listChangeType != DifferentialChangeType.NoChanges)
+                          || changeFields.Count > 0 || changeContentTypes.Count > 0 || changeViews.Count > 0;
+        }
+
+        internal InternalPBList(PartialBackupEngine backupEngine, SPList list, InternalPBWeb pbParentWeb)
             : base(list.ID, list.Title, list.Description)
         {
             Logger.Instance.Debug(string.Format("Backup: List {0} in web site {1}", Name, pbParentWeb.Name));
@@ -588,7 +654,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
                 workflowAssociations.Add(new InternalPBWorkflowAssociation(spWorkflowAssociation));
         }
 
-        internal void ProcessFolderAndListItemHierarchy(PartialBackupEngine backupEngine, UpgradeInternalPBList list, UpgradeInternalPBFolder internalRootFolder, InternalPBWeb pbParentWeb, IList<String> operationMessages)
+        internal void ProcessFolderAndListItemHierarchy(PartialBackupEngine backupEngine, UpgradeInternalPBList list, UpgradeInternalPBFolder internalRootFolder, InternalPBWeb pbParentWeb, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
         {
             CompressionOutputStream compressedFileObjectStream = CompressedFileHelper.InitializeFileObjectStream(backupEngine, Id);
             CompressionOutputStream compressedFileDataStream = CompressedFileHelper.InitializeFileDataStream(backupEngine, Id);
@@ -624,16 +690,86 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             }
         }
 
-        private InternalPBListItemLocator WriteListItemObject(CompressionOutputStream compressedFileObjectStream, UpgradeInternalPBListItem spListItem, InternalPBWeb pbParentWeb, IList<String> operationMessages)
+        /// <summary>
+        /// Archives the list's folders, files, list item folders and list items.
+        /// </summary>
+        internal void ProcessFolderAndListItemHierarchy(PartialBackupEngine backupEngine, SPList list, InternalPBWeb pbParentWeb)
         {
-            InternalPBListItem pbListItem = new InternalPBListItem(spListItem, this, pbParentWeb);
+            ProcessFolderAndListItemHierarchy(backupEngine, list, pbParentWeb, null, null, null, null);
+        }
+
+        /// <summary>
+        /// Archives the list's folders; with the changes of a differential backup (not null), only the files, list item
+        /// folders and list items that changed since the full backup.
+        /// </summary>
+        internal void ProcessFolderAndListItemHierarchy(PartialBackupEngine backupEngine, SPList list, InternalPBWeb pbParentWeb,
+            Dictionary<Guid, SPChangeFolder> listChangeFolders, Dictionary<Guid, SPChangeFolder> webChangeFolders,
+            Dictionary<Guid, SPChangeFile> changeFiles, InternalPBChangeItemList changeItems)
+        {
+            bool differential = changeItems != null;
+            if (differential && (changeItems.Count > 0 || (changeFiles != null && changeFiles.Count > 0)
+                                 || (listChangeFolders != null && listChangeFolders.Count > 0)))
+            {
+                listChanged = true;
+            }
+
+            CompressionOutputStream compressedFileObjectStream = CompressedFileHelper.InitializeFileObjectStream(backupEngine, Id);
+            CompressionOutputStream compressedFileDataStream = CompressedFileHelper.InitializeFileDataStream(backupEngine, Id);
+            using (compressedFileObjectStream)
+            using (compressedFileDataStream)
+            {
+                rootFolder = new InternalPBFolder(list.RootFolder, null, pbParentWeb.Id, compressedFileObjectStream, compressedFileDataStream, fileLocators,
+                                                  this, false, backupEngine.OperationMessages, differential ? changeFiles ?? new Dictionary<Guid, SPChangeFile>() : null);
+
+                SPListItemCollection spFolders = list.Folders;
+                listItemFolderLocators = new InternalPBListItemLocatorList(spFolders.Count);
+                foreach (SPListItem spFolder in spFolders)
+                {
+                    if (differential && !changeItems.ContainsKey(spFolder.UniqueId) && !changeItems.ContainsKey(spFolder.Url)
+                        && !(listChangeFolders != null && spFolder.Folder != null && listChangeFolders.ContainsKey(spFolder.Folder.UniqueId))
+                        && !(webChangeFolders != null && spFolder.Folder != null && webChangeFolders.ContainsKey(spFolder.Folder.UniqueId)))
+                        continue;
+                    listItemFolderLocators.Add(WriteListItemObject(compressedFileObjectStream, spFolder, pbParentWeb, backupEngine.OperationMessages));
+                }
+
+                SPListItemCollection spListItems = list.Items;
+                listItemLocators = new InternalPBListItemLocatorList(spListItems.Count);
+                foreach (SPListItem spListItem in spListItems)
+                {
+                    if (spListItem.MissingRequiredFields)
+                        continue;
+                    if (differential && !changeItems.ContainsKey(spListItem.UniqueId) && !changeItems.ContainsKey(spListItem.Url))
+                        continue;
+                    listItemLocators.Add(WriteListItemObject(compressedFileObjectStream, spListItem, pbParentWeb, backupEngine.OperationMessages));
+                }
+
+                compressedFileObjectStream.Flush();
+                compressedFileDataStream.Flush();
+            }
+        }
+
+        private InternalPBListItemLocator WriteListItemObject(CompressionOutputStream compressedFileObjectStream, SPListItem spListItem, InternalPBWeb pbParentWeb, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
+        {
+            return WriteListItemObject(compressedFileObjectStream, new InternalPBListItem(spListItem, this, pbParentWeb, operationMessages));
+        }
+
+        private InternalPBListItemLocator WriteListItemObject(CompressionOutputStream compressedFileObjectStream, UpgradeInternalPBListItem spListItem, InternalPBWeb pbParentWeb, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
+        {
+            return WriteListItemObject(compressedFileObjectStream, new InternalPBListItem(spListItem, this, pbParentWeb));
+        }
+
+        private InternalPBListItemLocator WriteListItemObject(CompressionOutputStream compressedFileObjectStream, InternalPBListItem pbListItem)
+        {
+            if (pbListItem.OrdinalId > HighestListItemOrdinalId)
+                HighestListItemOrdinalId = pbListItem.OrdinalId;
+
             using (MemoryStream internalListItemStream = new MemoryStream())
             {
                 BinaryFormatter internalListItemFormatter = new BinaryFormatter();
                 internalListItemFormatter.Serialize(internalListItemStream, pbListItem);
                 internalListItemStream.Seek(0, SeekOrigin.Begin);
                 CompressedObjectCoordinates listItemCoordinates = new CompressedObjectCoordinates(compressedFileObjectStream.CurrentWriteBlock, compressedFileObjectStream.CurrentWriteBlockPosition);
-                InternalPBListItemLocator pbListItemLocator = new InternalPBListItemLocator(pbListItem.Id, pbListItem.OrdinalId, pbListItem.Name, listItemCoordinates, internalListItemStream.Length);
+                InternalPBListItemLocator pbListItemLocator = new InternalPBListItemLocator(pbListItem, listItemCoordinates, internalListItemStream.Length);
                 do
                 {
                     compressedFileObjectStream.Write(internalListItemStream);
@@ -666,6 +802,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             else
                 listItemLocator = listItemLocators[listItemUniqueId];
             return GetInternalPBListItemObject(listItemLocator);
+        }
+
+        /// <summary>The archived list item (not a folder) with this ordinal id.</summary>
+        internal InternalPBListItem GetInternalPBListItemObject(int listItemOrdinalId)
+        {
+            return GetInternalPBListItemObject(listItemOrdinalId, false);
         }
 
         internal InternalPBListItem GetInternalPBListItemObject(int listItemOrdinalId, bool listItemIsFolder)

@@ -86,6 +86,34 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			get { return webRelativeFolderUrl; }
 		}
 
+		/// <summary>The item's earlier versions, oldest first (empty where the list keeps no versions).</summary>
+		internal List<InternalPBListItemVersion> Versions { get; private set; }
+
+		/// <summary>Whether the item has values in lookup fields (restored after all items of the list exist).</summary>
+		internal bool HasLookupFields { get; private set; }
+
+		/// <summary>The workflows that ran on the item (null where none).</summary>
+		internal InternalPBWorkflowList Workflows { get; private set; }
+
+		/// <summary>
+		/// Whether a field's values are left out of the backup (and so out of the restore): read-only and computed
+		/// fields, except the ones that carry who made the item and when, its content type, and workflow data.
+		/// </summary>
+		internal static bool ShouldSkipField(SPField field, InternalPBList internalPBList)
+		{
+			return !(!field.ReadOnlyField
+					&& field.Type != SPFieldType.Computed
+					|| (field.Id == SPBuiltInFieldId.Author
+						|| field.Id == SPBuiltInFieldId.Editor
+						|| field.Id == SPBuiltInFieldId.Created
+						|| field.Id == SPBuiltInFieldId.Modified
+						|| field.Id == SPBuiltInFieldId.DiscussionLastUpdated
+						|| field.Id == SPBuiltInFieldId.ContentType
+						|| field.Id == SPBuiltInFieldId.InstanceID
+						|| IsFieldRelatedToWorkflow(field, internalPBList)
+						|| field.Id == SPBuiltInFieldId.Title));
+		}
+
 
 		internal InternalPBListItem(UpgradeInternalPBListItem item, InternalPBList internalPBList, InternalPBWeb pbParentWeb)
 			: base(item.Id, item.Name, item.DisplayName)
@@ -116,13 +144,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 				}
 			}
 
+			Versions = new List<InternalPBListItemVersion>();
+
 			if (internalPBList.EnableAttachments)
 			{
 				attachments = item.Attachments;
 			}
 		}
 
-		internal InternalPBListItem(SPListItem item, InternalPBList internalPBList, InternalPBWeb pbParentWeb, IList<string> operationMessages)
+		internal InternalPBListItem(SPListItem item, InternalPBList internalPBList, InternalPBWeb pbParentWeb, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
 			: base(item.UniqueId, item.Name, item.DisplayName)
 		{
 			Logger.Instance.Debug(String.Format("Backup: List item {0} in list {1}", Name, item.ParentList.Title));
@@ -158,21 +188,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			fieldValues = new Hashtable(fields.Count);
 			foreach (SPField field in fields)
 			{
-				if (!field.ReadOnlyField
-					&& field.Type != SPFieldType.Computed
-					|| (field.Id == SPBuiltInFieldId.Author
-						|| field.Id == SPBuiltInFieldId.Editor
-						|| field.Id == SPBuiltInFieldId.Created
-						|| field.Id == SPBuiltInFieldId.Modified
-						|| field.Id == SPBuiltInFieldId.DiscussionLastUpdated
-						|| field.Id == SPBuiltInFieldId.ContentType
-						|| field.Id == SPBuiltInFieldId.InstanceID
-						|| IsFieldRelatedToWorkflow(field, internalPBList)
-						|| field.Id == SPBuiltInFieldId.Title))
+				if (!ShouldSkipField(field, internalPBList))
 				{
 					try
 					{
 						Object temp = item[field.Id];
+						if (field.Type == SPFieldType.Lookup && temp != null)
+						{
+							HasLookupFields = true;
+						}
 						if (field.Type == SPFieldType.User && item[field.Id] != null)
 						{
 							String[] userValues = item[field.Id].ToString().Split(new[] { ";#" }, StringSplitOptions.None);
@@ -236,6 +260,43 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 				foreach (SPRoleAssignment roleAssignment in roleAssignmentsCollection)
 				{
 					RoleAssignments.Add(new InternalPBRoleAssignment(roleAssignment, Id, pbParentWeb));
+				}
+			}
+
+			Versions = new List<InternalPBListItemVersion>();
+			if (internalPBList.EnableVersioning)
+			{
+				// SharePoint lists the versions newest (current) first
+				foreach (var version in item.Versions)
+				{
+					if (version.IsCurrentVersion)
+						continue;
+
+					Hashtable versionValues = new Hashtable();
+					foreach (SPField field in fields)
+					{
+						if (fieldValues.ContainsKey(field.Id) && !(fieldValues[field.Id] is IList) && !(fieldValues[field.Id] is IDictionary))
+						{
+							try
+							{
+								versionValues[field.Id] = version[field.InternalName];
+							}
+							catch (ArgumentException)
+							{
+								// the field did not exist yet in this version
+							}
+						}
+					}
+					Versions.Insert(0, new InternalPBListItemVersion(version.VersionLabel, version.Created, versionValues));
+				}
+			}
+
+			if (item.Workflows.Count > 0)
+			{
+				Workflows = new InternalPBWorkflowList(item.Workflows.Count);
+				foreach (Microsoft.SharePoint.Workflow.SPWorkflow spWorkflow in item.Workflows)
+				{
+					Workflows.Add(new InternalPBWorkflow(spWorkflow));
 				}
 			}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Melretro.Dorvetro.Service.Backup.Partial.Compression;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
@@ -21,6 +22,24 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         internal int OrdinalId
         {
             get { return ordinalId; }
+        }
+
+        internal string WebRelativeUrl { get; private set; }
+
+        internal bool HasUniqueRoleAssignments { get; private set; }
+
+        internal List<InternalPBRoleAssignment> RoleAssignments { get; private set; }
+
+        /// <summary>
+        ///     Locates an archived list item, and keeps what the lightweight catalog needs of it: its url and its permissions.
+        /// </summary>
+        internal InternalPBListItemLocator(InternalPBListItem listItem, CompressedObjectCoordinates fileCoordinates, long length)
+            : this(listItem.Id, listItem.OrdinalId, listItem.Name, fileCoordinates, length)
+        {
+            DisplayName = listItem.DisplayName;
+            WebRelativeUrl = listItem.WebRelativeUrl;
+            HasUniqueRoleAssignments = listItem.HasUniqueRoleAssignments;
+            RoleAssignments = listItem.RoleAssignments;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         readonly string portalName;
         readonly string portalUrl;
         readonly InternalPBQuota quota;
-        readonly Guid rootWeb;
+        Guid rootWeb;
         readonly InternalPBUser secondaryContact;
         readonly bool syndicationEnabled;
         readonly InternalPBUser systemAccount;
@@ -39,6 +39,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 		internal Guid RootWeb
         {
             get { return rootWeb; }
+            set { rootWeb = value; }
         }
 
 		readonly List<Guid> allWebs = new List<Guid>();
@@ -131,6 +132,31 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             get { return description; }
         }
 
+        internal uint Language { get; private set; }
+        internal int CompatibilityLevel { get; private set; }
+        internal List<InternalPBUserSolution> UserSolutions { get; private set; }
+        internal SPAdministrationSiteType AdministrationSiteType { get; private set; }
+        internal bool AllowDesigner { get; private set; }
+        internal ScriptSafeExternalEmbedding AllowExternalEmbedding { get; private set; }
+        internal bool AllowMasterPageEditing { get; private set; }
+        internal bool AllowRevertFromTemplate { get; private set; }
+        internal bool AllowSelfServiceUpgrade { get; private set; }
+        internal bool AllowSelfServiceUpgradeEvaluation { get; private set; }
+        internal bool Archived { get; private set; }
+        internal string AuditLogTrimmingCallout { get; private set; }
+        internal int AuditLogTrimmingRetention { get; private set; }
+        internal string FileNotFoundUrl { get; private set; }
+        internal bool HideSystemStatusBar { get; private set; }
+        internal bool InheritAllowSelfServiceUpgradeEvaluationSetting { get; private set; }
+        internal bool InheritAllowSelfServiceUpgradeSetting { get; private set; }
+        internal bool NeedsUpgrade { get; private set; }
+        internal string OutgoingEmailAddress { get; private set; }
+        internal bool ShareByEmailEnabled { get; private set; }
+        internal bool ShareByLinkEnabled { get; private set; }
+        internal bool ShowUrlStructure { get; private set; }
+        internal bool TrimAuditLog { get; private set; }
+        internal bool UserDefinedWorkflowsEnabled { get; private set; }
+
         ///<summary> 
         ///	Constructor for upgrading 1.2 and 1.5 format to 2.0 
         ///</summary>
@@ -159,7 +185,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             this.syndicationEnabled = site.SyndicationEnabled;
             this.zone = (SPUrlZone)(site.Zone);
             this.webApplication = site.WebApplication;
+            this.Language = site.Locale;
+            this.CompatibilityLevel = 14;
+            this.UserSolutions = new List<InternalPBUserSolution>();
         }
+
+        /// <summary>The site collection the backup is working on (SPDisposableObjectWrapper's SPSite).</summary>
+        internal InternalPBSite() : this(SPDisposableObjectWrapper.Instance.SPSite) { }
 
         internal InternalPBSite(SPSite site): base(site.ID, site.Url)
         {
@@ -178,15 +210,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
                 if(site.SecondaryContact!=null)
                     this.secondaryContact = new InternalPBUser(site.SecondaryContact);
                 
+                this.Language = rootWeb.Language;
+
                 SPFeatureCollection features = site.Features;
                 this.features = new Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections.InternalPBFeatureList(features.Count);
                 
                 foreach (SPFeature feature in features)
                 {
-                    if(feature.Definition != null)
-                        this.features.Add(new InternalPBFeature(feature.DefinitionId, feature.Definition.Name));
-                    else
-                        this.features.Add(new InternalPBFeature(feature.DefinitionId, null));
+                    this.features.Add(new InternalPBFeature(feature));
                 }
                 this.hostHeaderIsSiteName = site.HostHeaderIsSiteName;
                 this.portalName = site.PortalName;
@@ -197,6 +228,32 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
                 this.zone = site.Zone;               
                 this.webApplication = site.WebApplication.Id;
             }
+
+            this.CompatibilityLevel = site.CompatibilityLevel;
+            this.UserSolutions = new List<InternalPBUserSolution>();
+            foreach (SPUserSolution solution in site.Solutions)
+                this.UserSolutions.Add(new InternalPBUserSolution(solution.SolutionId, solution.Name));
+            this.AdministrationSiteType = site.AdministrationSiteType;
+            this.AllowDesigner = site.AllowDesigner;
+            this.AllowExternalEmbedding = site.AllowExternalEmbedding;
+            this.AllowMasterPageEditing = site.AllowMasterPageEditing;
+            this.AllowRevertFromTemplate = site.AllowRevertFromTemplate;
+            this.AllowSelfServiceUpgrade = site.AllowSelfServiceUpgrade;
+            this.AllowSelfServiceUpgradeEvaluation = site.AllowSelfServiceUpgradeEvaluation;
+            this.Archived = site.Archived;
+            this.AuditLogTrimmingCallout = site.AuditLogTrimmingCallout;
+            this.AuditLogTrimmingRetention = site.AuditLogTrimmingRetention;
+            this.FileNotFoundUrl = site.FileNotFoundUrl;
+            this.HideSystemStatusBar = site.HideSystemStatusBar;
+            this.InheritAllowSelfServiceUpgradeEvaluationSetting = site.InheritAllowSelfServiceUpgradeEvaluationSetting;
+            this.InheritAllowSelfServiceUpgradeSetting = site.InheritAllowSelfServiceUpgradeSetting;
+            this.NeedsUpgrade = site.NeedsUpgrade;
+            this.OutgoingEmailAddress = site.OutgoingEmailAddress;
+            this.ShareByEmailEnabled = site.ShareByEmailEnabled;
+            this.ShareByLinkEnabled = site.ShareByLinkEnabled;
+            this.ShowUrlStructure = site.ShowURLStructure;
+            this.TrimAuditLog = site.TrimAuditLog;
+            this.UserDefinedWorkflowsEnabled = site.UserDefinedWorkflowsEnabled;
         }
     }
 }

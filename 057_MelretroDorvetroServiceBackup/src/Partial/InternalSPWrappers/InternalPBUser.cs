@@ -36,6 +36,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 
 		internal bool IsSiteAdmin { get { return this.isSiteAdmin; } }
 
+		/// <summary>Whether the user is a domain group (e.g. an Active Directory security group) rather than a person.</summary>
+		internal bool IsDomainGroup { get; private set; }
+
 		public InternalPBUser(UpgradeInternalPBUser user)
 			: base(user)
 		{
@@ -57,6 +60,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 			this.email = user.Email;
 			this.notes = user.Notes;
 			this.isSiteAdmin = user.IsSiteAdmin;
+			this.IsDomainGroup = user.IsDomainGroup;
 		}
 	}
 }

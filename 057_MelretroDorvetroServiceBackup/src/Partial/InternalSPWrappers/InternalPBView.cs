@@ -304,9 +304,36 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
         ///     of the <see cref="InternalPBView" /> class using the specified arguments
         /// </summary>
         /// <param name="spView">View being backed up</param>
+        internal string CalendarSettings { get; private set; }
+        internal string InlineEdit { get; private set; }
+        internal string Joins { get; private set; }
+        internal string Method { get; private set; }
+        internal int MobileItemLimit { get; private set; }
+        internal string MobileSimpleViewField { get; private set; }
+        internal string ParameterBindings { get; private set; }
+        internal string ProjectedFields { get; private set; }
+        internal bool TabularView { get; private set; }
+        internal string Xsl { get; private set; }
+        internal string XslLink { get; private set; }
+        internal string Js { get; private set; }
+        internal string JsLink { get; private set; }
+
         internal InternalPBView(SPView spView, InternalPBContentTypeList internalPBContentTypeList)
             : base(spView.ID, spView.Title)
         {
+            CalendarSettings = spView.CalendarSettings;
+            InlineEdit = spView.InlineEdit;
+            Joins = spView.Joins;
+            Method = spView.Method;
+            MobileItemLimit = spView.MobileItemLimit;
+            MobileSimpleViewField = spView.MobileSimpleViewField;
+            ParameterBindings = spView.ParameterBindings;
+            ProjectedFields = spView.ProjectedFields;
+            TabularView = spView.TabularView;
+            Xsl = spView.Xsl;
+            XslLink = spView.XslLink;
+            Js = spView.JS;
+            JsLink = spView.JSLink;
             Logger.Instance.Debug(string.Format("Backup: View {0} of list {1}", Name, spView.ParentList.Title));
 
             aggregations = spView.Aggregations;

@@ -11,7 +11,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
     using IndexedCollections;
 
     using Shared = Melretro.Dorvetro.Shared;
-    using ISE = Melretro.Dorvetro.Service.Backup.Partial.InternalSharepointExtractors;
 using Melretro.Dorvetro.Service.Backup.Partial.Backup;
 
     [Serializable]
@@ -501,6 +500,47 @@ using Melretro.Dorvetro.Service.Backup.Partial.Backup;
 
         #endregion Readonly properties
 
+        /// <summary>Number of subwebs below this web, at any depth.</summary>
+        internal int AllSubwebsCount { get; set; }
+
+        /// <summary>The web's solution gallery (Guid.Empty where the web has none, or it needs no backup).</summary>
+        internal Guid SolutionsGalleryListId { get; set; }
+
+        /// <summary>False when a differential backup found no change of the web's own settings, lists, fields,
+        /// alerts, content types, users or groups.</summary>
+        private bool webChanged = true;
+
+        internal bool IsWebChanged()
+        {
+            return this.webChanged;
+        }
+
+        /// <summary>The absolute URL of the web's parent: the parent web, or for a site collection's root web the
+        /// address of its web application.</summary>
+        internal string GetAbsoluteParentUrl()
+        {
+            Uri uri = new Uri(this.absoluteUrl.TrimEnd('/'));
+            string path = uri.AbsolutePath.TrimEnd('/');
+            if (this.isRootWeb || path.Length == 0)
+            {
+                return uri.GetLeftPart(UriPartial.Authority);
+            }
+            return uri.GetLeftPart(UriPartial.Authority) + path.Substring(0, path.LastIndexOf('/'));
+        }
+
+        private static int CountSubwebs(SPWeb web)
+        {
+            int count = 0;
+            foreach (SPWeb childWeb in web.Webs)
+            {
+                using (childWeb)
+                {
+                    count += 1 + CountSubwebs(childWeb);
+                }
+            }
+            return count;
+        }
+
         internal string GetSubwebUrl()
         {
             return serverRelativeUrl.Substring(serverRelativeUrl.LastIndexOf("/") + 1);
@@ -797,11 +837,35 @@ using Melretro.Dorvetro.Service.Backup.Partial.Backup;
             {
                 this.webs.Add(childId);
             }
+            this.AllSubwebsCount = this.webs.Count;
         }
 
-        internal InternalPBWeb(PartialBackupEngine backupEngine, SPWeb web, IList<string> operationMessages) : this(backupEngine, web, null, operationMessages) { }
+        /// <summary>
+        /// The web the backup is working on (SPDisposableObjectWrapper's SPWeb), below its parent web's catalog.
+        /// </summary>
+        internal InternalPBWeb(InternalPBWeb pbParentWeb, IList<Shared.Service.Backup.OperationMessage> operationMessages)
+            : this(null, SPDisposableObjectWrapper.Instance.SPWeb, pbParentWeb, operationMessages) { }
 
-        internal InternalPBWeb(PartialBackupEngine backupEngine, SPWeb web, InternalPBWeb pbParentWeb, IList<string> operationMessages)
+        /// <summary>
+        /// The web the differential backup is working on, with what changed in it since the full backup.
+        /// </summary>
+        internal InternalPBWeb(Shared.DifferentialChangeType webChangeType, InternalPBWeb pbParentWeb, Dictionary<Guid, SPChangeList> changeLists,
+            Dictionary<Guid, SPChangeField> changeFields, Dictionary<Guid, SPChangeAlert> changeAlerts,
+            Dictionary<SPContentTypeId, SPChangeContentType> changeContentTypes, Dictionary<int, SPChangeUser> changeUsers,
+            Dictionary<int, SPChangeGroup> changeGroups, IEnumerable<int> siteDeletedUsers, IEnumerable<int> siteDeletedGroups)
+            : this(pbParentWeb, null)
+        {
+            this.ChangeType = webChangeType;
+            this.webChanged = (webChangeType != Shared.DifferentialChangeType.None && webChangeType != Shared.DifferentialChangeType.NoChange
+                               && webChangeType != Shared.DifferentialChangeType.NoChanges)
+                              || changeLists.Count > 0 || changeFields.Count > 0 || changeAlerts.Count > 0 || changeContentTypes.Count > 0
+                              || changeUsers.Count > 0 || changeGroups.Count > 0
+                              || System.Linq.Enumerable.Any(siteDeletedUsers) || System.Linq.Enumerable.Any(siteDeletedGroups);
+        }
+
+        internal InternalPBWeb(PartialBackupEngine backupEngine, SPWeb web, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages) : this(backupEngine, web, null, operationMessages) { }
+
+        internal InternalPBWeb(PartialBackupEngine backupEngine, SPWeb web, InternalPBWeb pbParentWeb, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
             : base(web.ID, web.Name)
         {
             Shared.Logger.Instance.Debug(string.Format("Backup: Web site {0}", this.Name));
@@ -1074,6 +1138,10 @@ using Melretro.Dorvetro.Service.Backup.Partial.Backup;
                 {
                     this.lists.Add(list.ID);
                 }
+                if (list.BaseTemplate == SPListTemplateType.SolutionCatalog)
+                {
+                    this.SolutionsGalleryListId = list.ID;
+                }
             }
 
             stopWatch.Stop();
@@ -1085,12 +1153,13 @@ using Melretro.Dorvetro.Service.Backup.Partial.Backup;
                 using (childWeb)
                 {
                     this.webs.Add(childWeb.ID);
+                    this.AllSubwebsCount += 1 + CountSubwebs(childWeb);
                 }
             }           
         }
         #endregion Constructors
 
-        internal void ProcessFolderHierarchy(PartialBackupEngine backupEngine, UpgradeObjects.Internal.UpgradeInternalPBWeb spWeb, IList<string> operationMessages)
+        internal void ProcessFolderHierarchy(PartialBackupEngine backupEngine, UpgradeObjects.Internal.UpgradeInternalPBWeb spWeb, IList<Melretro.Dorvetro.Shared.Service.Backup.OperationMessage> operationMessages)
         {
             CompressionOutputStream folderObjectStream = CompressedFileHelper.InitializeFileObjectStream(backupEngine, this.Id);
             CompressionOutputStream folderDataStream = CompressedFileHelper.InitializeFileDataStream(backupEngine, this.Id);
@@ -1100,6 +1169,35 @@ using Melretro.Dorvetro.Service.Backup.Partial.Backup;
                 using (folderDataStream)
                 {
                     rootFolder = new InternalPBFolder(backupEngine, spWeb.RootFolder, folderObjectStream, folderDataStream, fileLocators, this, true);
+                    folderObjectStream.Flush();
+                    folderDataStream.Flush();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Archives the folders and files of the web (SPDisposableObjectWrapper's SPWeb) that lie outside its lists.
+        /// </summary>
+        internal void ProcessFolderHierarchy(PartialBackupEngine backupEngine)
+        {
+            this.ProcessFolderHierarchy(backupEngine, (Dictionary<Guid, SPChangeFolder>)null, null);
+        }
+
+        /// <summary>
+        /// Archives the folders of the web that lie outside its lists; with the changes of a differential backup, only
+        /// the files that changed since the full backup.
+        /// </summary>
+        internal void ProcessFolderHierarchy(PartialBackupEngine backupEngine, Dictionary<Guid, SPChangeFolder> changeFolders, Dictionary<Guid, SPChangeFile> changeFiles)
+        {
+            CompressionOutputStream folderObjectStream = CompressedFileHelper.InitializeFileObjectStream(backupEngine, this.Id);
+            CompressionOutputStream folderDataStream = CompressedFileHelper.InitializeFileDataStream(backupEngine, this.Id);
+
+            using (folderObjectStream)
+            {
+                using (folderDataStream)
+                {
+                    rootFolder = new InternalPBFolder(SPDisposableObjectWrapper.Instance.SPWeb.RootFolder, null, this.Id, folderObjectStream, folderDataStream,
+                                                      fileLocators, this, true, backupEngine.OperationMessages, changeFiles);
                     folderObjectStream.Flush();
                     folderDataStream.Flush();
                 }

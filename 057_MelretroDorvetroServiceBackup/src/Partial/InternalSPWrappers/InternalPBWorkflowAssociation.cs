@@ -109,8 +109,17 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
             TaskListTitle = workflow.TaskListTitle;
         }
 
+        internal Guid TaskListId { get; private set; }
+
+        internal Guid HistoryListId { get; private set; }
+
+        internal DateTime Created { get; private set; }
+
         internal InternalPBWorkflowAssociation(SPWorkflowAssociation spWorkflow) : base(spWorkflow.Id, spWorkflow.Name)
         {
+            TaskListId = spWorkflow.TaskListId;
+            HistoryListId = spWorkflow.HistoryListId;
+            Created = spWorkflow.Created;
             Melretro.Dorvetro.Shared.Logger.Instance.Debug(
 				String.Format("Backup: Workflow association to workflow {0}", base.Name));
 

@@ -27,6 +27,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
         internal string TargetParentObjectName { get; set; }
         internal bool Overwrite { get; set; }
 
+        /// <summary>The differential backup set restored on top of this (full) backup set, or null.</summary>
+        internal string RelatedDifferentialBackupSetDirectory { get; private set; }
+        internal bool HasRelatedDifferential { get { return !string.IsNullOrEmpty(RelatedDifferentialBackupSetDirectory); } }
+
         // FileBytes is used in the case of "Download" operation, which is simply
         // a 'Restore' operation with RestoreType of 'LocalFile' (restores the 
         // file(s) into memory, rather than containing the file(s) to a SharePoint
@@ -56,6 +60,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             searchResults = restoreConfig.SearchResults;
             targetParentTree = restoreConfig.TargetParentTree;
             Overwrite = restoreConfig.Overwrite;
+            RelatedDifferentialBackupSetDirectory = restoreConfig.RelatedDifferentialBackupSetDirectory;
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
 using System.Threading;
@@ -12,6 +14,7 @@ using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Workflow;
 using Microsoft.Win32;
 
+using Melretro.Dorvetro.Service.Backup.Partial.Backup;
 using Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Partial;
@@ -24,6 +27,16 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 	internal sealed class OutOfPlaceRestore : RestoreTypeBase {
 		readonly LivePBWeb targetPBWeb;
 		readonly LivePBList targetPBList;
+
+		// the target site collection and web, held (and disposed) by SPDisposableObjectWrapper as in the other restore types
+		SPSite spSite {
+			get { return SPDisposableObjectWrapper.Instance.SPSite; }
+			set { SPDisposableObjectWrapper.Instance.SPSite = value; }
+		}
+		SPWeb spWeb {
+			get { return SPDisposableObjectWrapper.Instance.SPWeb; }
+			set { SPDisposableObjectWrapper.Instance.SPWeb = value; }
+		}
 		
 		internal OutOfPlaceRestore(PartialRestoreEngine restoreEngine)
 			: base(restoreEngine) {
@@ -54,7 +67,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 		}
 		
 		internal override void RestoreSiteCollection(BackupSetPBSite pbSite) {
-			var spWebApp = SPObjectFinder.GetSPWebApplication(RestoreConfig.TargetParentTree.Id);
+			var spWebApp = SPObjectFinder.GetSPWebApplication(RestoreConfig.TargetParentTree.Id, RestoreConfig.TargetParentTree.Name);
 			RestoreConfig.TargetParentObjectName = spWebApp.Name;
 
 			Uri siteUrl = null;
@@ -69,21 +82,23 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 			using(var spBuilder = new SPObjectBuilder(RestoreEngine)) {
 				var internalPBSite = (InternalPBSite)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, RestoreConfig.BackupSetDirectory, pbSite.Id);
 				var internalPBWeb = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, pbSite.RootWeb);
-				SPSite siteCollection = spSite = SPObjectBuilder.CreateSPSite(spWebApp, internalPBSite);
+				spBuilder.CreateSPSite(spWebApp, internalPBSite);
+				SPSite siteCollection = spSite;
 
 				try {
-					spBuilder.PopulateSPSite(spSite, internalPBSite, true);
-					spBuilder.PopulateSPWeb(spSite.RootWeb, internalPBWeb, true, listItemTable);
+					spBuilder.PopulateSPSite(internalPBSite, true, listItemTable);
+					spWeb = spSite.RootWeb;
+					spBuilder.PopulateSPWeb(internalPBWeb, null, true, listItemTable);
 
 					foreach(Guid pbWebId in internalPBWeb.Webs) {
 						RestoreWebSite(pbWebId, spSite.RootWeb);
 					}
 
 					spSite.RootWeb.Navigation.UseShared = internalPBWeb.Navigation.UseShared;
-					spBuilder.PopulateSPNavigationNode(spSite.RootWeb.Navigation.Home, internalPBWeb.Navigation.Home);
-					spBuilder.PopulateSPNavigationNodeCollection(spSite.RootWeb.Navigation.QuickLaunch, internalPBWeb.Navigation.QuickLaunch);
+					spBuilder.PopulateSPNavigationNode(spSite.RootWeb.Navigation.Home, internalPBWeb.Navigation.Home, internalPBWeb);
+					spBuilder.PopulateSPNavigationNodeCollection(spSite.RootWeb.Navigation.QuickLaunch, internalPBWeb.Navigation.QuickLaunch, internalPBWeb);
 					if(!internalPBWeb.Navigation.UseShared)
-						spBuilder.PopulateSPNavigationNodeCollection(spSite.RootWeb.Navigation.TopNavigationBar, internalPBWeb.Navigation.TopNavigationBar);
+						spBuilder.PopulateSPNavigationNodeCollection(spSite.RootWeb.Navigation.TopNavigationBar, internalPBWeb.Navigation.TopNavigationBar, internalPBWeb);
 				} finally {
 					if(siteCollection != null) siteCollection.Dispose();
 				}
@@ -116,12 +131,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 					throw new PBException(string.Format(BackupServiceResources.Exception_WebSiteExists, currPBWeb.ServerRelativeUrl));
 				}
 
-				using(SPWeb newSPWeb = SPObjectBuilder.CreateSPWeb(targetSPWeb, currPBWeb)) {
-					spBuilder.PopulateSPWeb(newSPWeb, currPBWeb, true, listItemTable);
-
-					foreach(Guid subWebId in currPBWeb.Webs) {
-						RestoreWebSite(subWebId, newSPWeb);
-					}
+				spBuilder.CreateSPWeb(targetSPWeb, currPBWeb);
+				string newWebUrl = spWeb.ServerRelativeUrl;
+				spBuilder.PopulateSPWeb(currPBWeb, null, true, listItemTable);
+				foreach(Guid subWebId in currPBWeb.Webs) {
+					RestoreWebSite(subWebId, spWeb);
+					// restoring the subweb made it the current web: reopen this one
+					spWeb = spSite.OpenWeb(newWebUrl);
+				}
+				using(SPWeb newSPWeb = spWeb) {
 
 					// copying a template site's starter content doesn't create correct quicklaunch & topLevelNav, so delete these and then copy from backup
 					if(newSPWeb.Navigation.QuickLaunch != null)
@@ -132,18 +150,18 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 							newSPWeb.Navigation.TopNavigationBar.Delete(newSPWeb.Navigation.TopNavigationBar[0]);
 
 					newSPWeb.Navigation.UseShared = currPBWeb.Navigation.UseShared;
-					spBuilder.PopulateSPNavigationNode(newSPWeb.Navigation.Home, currPBWeb.Navigation.Home);
-					spBuilder.PopulateSPNavigationNodeCollection(newSPWeb.Navigation.QuickLaunch, currPBWeb.Navigation.QuickLaunch);
+					spBuilder.PopulateSPNavigationNode(newSPWeb.Navigation.Home, currPBWeb.Navigation.Home, currPBWeb);
+					spBuilder.PopulateSPNavigationNodeCollection(newSPWeb.Navigation.QuickLaunch, currPBWeb.Navigation.QuickLaunch, currPBWeb);
 					if(!currPBWeb.Navigation.UseShared)
-						spBuilder.PopulateSPNavigationNodeCollection(newSPWeb.Navigation.TopNavigationBar, currPBWeb.Navigation.TopNavigationBar);
+						spBuilder.PopulateSPNavigationNodeCollection(newSPWeb.Navigation.TopNavigationBar, currPBWeb.Navigation.TopNavigationBar, currPBWeb);
 				}
 			}
 		}
 		
 		internal override void RecurseWebSite(BackupSetPBWeb pbWeb) {
 			using(var spBuilder = new SPObjectBuilder(RestoreEngine)) {
-				var pbWeb2 = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, RestoreConfig.BackupSetDirectory, pbWeb.Id);
-				RecurseWebSiteObjects(spBuilder, pbWeb, pbWeb2);
+				var pbWeb2 = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, pbWeb.Id);
+				RecurseWebSiteObjects(spBuilder, pbWeb, pbWeb2, null);
 			}
 		}
 
@@ -158,13 +176,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 					RestoreConfig.TargetParentObjectName = spWeb.Name;
 				}
 
-				SPList targetList = SPObjectFinder.GetSPList(spWeb, internalPBList);
+				SPList targetList = SPObjectFinder.GetSPList(null, internalPBList.Id, internalPBList.Title);
 				if(targetList == null) {
 					// list doesn't exist, create it + populate its SP props
-					targetList = SPObjectBuilder.CreateSPList(spWeb, internalPBList);
+					targetList = spBuilder.CreateSPList(internalPBList, internalPBList.Title);
 					if(targetList == null) // binary backup of list: no SP props or SP objects to restore
 						return;
-					spBuilder.PopulateSPList(targetList, internalPBList, internalPBWeb, true);
+					spBuilder.PopulateSPList(targetList, internalPBList, null, true);
 				} else {
 					// cannot overwrite hidden lists
 					if(targetList.Hidden) {
@@ -176,7 +194,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 				}
 
 				// populate the SP list items
-				spBuilder.PopulateSPListDependentObjects(targetList, internalPBList, internalPBWeb, true, listItemTable);
+				spBuilder.PopulateSPListDependentObjects(ref targetList, internalPBList, null, internalPBWeb, true, listItemTable);
 			}
 		}
 
@@ -185,7 +203,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 				var internalPBList = (InternalPBList)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, pbList.Id);
 				var internalPBWeb = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, internalPBList.ParentWeb);
 
-				RecurseListObjects(spBuilder, pbList, internalPBWeb, internalPBList);
+				RecurseListObjects(spBuilder, pbList, internalPBList, internalPBWeb, null, null);
 			}
 		}
 
@@ -211,8 +229,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 					continue;
 				RestoreConfig.TargetParentObjectName = targetSPFolder.Name;
 
-				var internalPBFile = internalPBFolder.GetInternalPBFileObject(pbFile.Id);
-				RestoreFile(spBuilder, targetSPFolder, internalPBFile, internalPBFolder.FileDataStream);
+				var internalPBFileLocator = internalPBFolder.FileLocators[pbFile.Id];
+				RestoreFile(spBuilder, targetSPFolder, internalPBList, internalPBFolder, internalPBFileLocator, internalPBWeb);
 			}
 			foreach(BackupSetPBFolder subFolder in pbFolder.SubFolders) {
 				var internalSubPBFolder = internalPBFolder.SubFolders[subFolder.Id];
@@ -223,16 +241,16 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 					else
 						RestoreConfig.TargetParentObjectName = targetSPFolder.Name;
 
-					RestoreFolder(spBuilder, targetSPFolder, internalSubPBFolder);
+					RestoreFolder(spBuilder, targetSPFolder, internalSubPBFolder, internalPBList, internalPBWeb, null, diffInternalPBList);
 				} else
 					RecurseFolder(spBuilder, spFolder, subFolder, internalPBList, internalSubPBFolder, internalPBWeb, null, null);
 			}
 		}
 		
 		protected override SPList GetTargetSPList(BackupSetPBList unused) {
-			foreach(var list in targetPBWeb.Lists) {
+			foreach(LivePBList list in targetPBWeb.Lists) {
 				if(list.Selected == true || list.RootFolder != null) {
-					SPList targetList = SPObjectFinder.GetSPList(spWeb, list);
+					SPList targetList = SPObjectFinder.GetSPList(null, list.Id, list.Name);
 					if(targetList == null)
 						throw new PBException(string.Format(BackupServiceResources.Exception_ListDoesNotExist, list.Name));
 					RestoreConfig.TargetParentObjectName = targetList.Title;
@@ -254,16 +272,16 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 		static LivePBWeb FindTargetWebWithSelectedObject(LivePBWeb web) {
 			if(web.Selected == true || web.RootFolder != null)
 				return web;
-			foreach(var list in web.Lists) {
+			foreach(LivePBList list in web.Lists) {
 				if(list.Selected == true || list.RootFolder != null)
 					return web;
 			}
-			foreach(var subWeb in web.Webs)
+			foreach(LivePBWeb subWeb in web.Webs)
 				return FindTargetWebWithSelectedObject(subWeb);
 			return null;
 		}
 		static LivePBList FindTargetListWithSelectedObject(LivePBWeb web) {
-			foreach(var list in web.Lists) {
+			foreach(LivePBList list in web.Lists) {
 				if(list.Selected == true || list.RootFolder != null || list.ListItemFolders != null || list.Items != null)
 					return list;
 			}
@@ -274,7 +292,22 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 	internal sealed class PartialRestoreEngine : PartialEngineBase {
 		readonly InternalPartialRestoreOperationConfig restoreConfig;
 		readonly PBSerializedObjectList<PBSerializedObject> topLevelObjects;
+		PartialBackupSetMetadata backupSetMetadata;
 		internal InternalPartialRestoreOperationConfig RestoreConfig { get { return restoreConfig; } }
+
+		/// <summary>The metadata of the backup set being restored, read from the backup set directory on first use.</summary>
+		internal PartialBackupSetMetadata BackupSetMetadata {
+			get {
+				if(backupSetMetadata == null) {
+					string metadataFile = StorageSession.GetFilesInDirectory(restoreConfig.BackupSetDirectory)
+						.FirstOrDefault(f => f.EndsWith(".pbmd", StringComparison.OrdinalIgnoreCase));
+					if(metadataFile == null)
+						throw new PBException(string.Format(LocalizedStrings.Exception_CouldNotReadMetadataFile, restoreConfig.BackupSetDirectory));
+					backupSetMetadata = PartialBackupSetHelper.ReadMetadataFile(StorageSession, Path.Combine(restoreConfig.BackupSetDirectory, metadataFile));
+				}
+				return backupSetMetadata;
+			}
+		}
 
 		internal PartialRestoreEngine(PartialRestoreOperation restoreOperation)
 			: base(restoreOperation) {
@@ -297,15 +330,17 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 		}
 
 		internal void RestoreSelectedObjects() {
+			// item remappings of an earlier restore from the same backup set, so that lookups to items restored then resolve
+			ListItemRemappingTable listItemTable = ListItemTableCache.Instance.GetListItemTable(restoreConfig.RequestBackupSetGuid) ?? new ListItemRemappingTable();
 			foreach(PBSerializedObject restoreTopLevelObject in topLevelObjects) {
 				BackupSetPBObjectHelper.PruneTopLevelObject(restoreTopLevelObject);
 
 				RestoreTypeBase restoreOp;
 				if(restoreConfig.RestoreType == PartialRestoreType.InPlace)
-					restoreOp = new InPlaceRestore(this);
-				else if(restoreConfig.RestoreType == PartialRestoreType.NewLocation)
+					restoreOp = new InPlaceRestore(this, listItemTable);
+				else if(restoreConfig.RestoreType == PartialRestoreType.NewLocation || restoreConfig.RestoreType == PartialRestoreType.OutOfPlace)
 					restoreOp = new OutOfPlaceRestore(this);
-				else if(restoreConfig.RestoreType == PartialRestoreType.WriteFilesToLocal)
+				else if(restoreConfig.RestoreType == PartialRestoreType.WriteFilesToLocal || restoreConfig.RestoreType == PartialRestoreType.LocalFile)
 					restoreOp = new LocalFileRestore(this);
 				else
 					throw new PBException("Unsupported partial restore type");
@@ -339,6 +374,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 					throw new PBException("Invalid top-level object");
 				} // using
 			} // foreach
+			ListItemTableCache.Instance.AddListItemTable(restoreConfig.RequestBackupSetGuid, listItemTable);
 		}
 	}
 

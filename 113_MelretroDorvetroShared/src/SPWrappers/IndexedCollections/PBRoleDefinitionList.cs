@@ -1,9 +1,29 @@
 using System;
+using System.Collections.Generic;
 
 namespace Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections
 {
    [Serializable]
    public sealed class PBRoleDefinitionList : PBIndexedList<PBRoleDefinition>
    {
+      /// <summary>The role definition with the given SharePoint id (an id, not a position in the list).</summary>
+      public new PBRoleDefinition this[int id]
+      {
+         get
+         {
+            var item = List.Find(x => x.Id == id);
+            if (item == null)
+            {
+               throw new KeyNotFoundException(string.Format("No role definition with id {0} in the list.", id));
+            }
+            return item;
+         }
+      }
+
+      /// <summary>Whether the list holds a role definition with the same id.</summary>
+      public bool Contains(PBRoleDefinition item)
+      {
+         return item != null && List.Exists(x => x.Id == item.Id);
+      }
    }
 }

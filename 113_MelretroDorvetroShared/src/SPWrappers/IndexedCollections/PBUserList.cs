@@ -1,9 +1,29 @@
 using System;
+using System.Collections.Generic;
 
 namespace Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections
 {
    [Serializable]
    public sealed class PBUserList : PBIndexedList<PBUser>
    {
+      /// <summary>The user with the given SharePoint id (an id, not a position in the list).</summary>
+      public new PBUser this[int id]
+      {
+         get
+         {
+            var item = List.Find(x => x.Id == id);
+            if (item == null)
+            {
+               throw new KeyNotFoundException(string.Format("No user with id {0} in the list.", id));
+            }
+            return item;
+         }
+      }
+
+      /// <summary>Whether the list holds a user with the same id.</summary>
+      public bool Contains(PBUser item)
+      {
+         return item != null && List.Exists(x => x.Id == item.Id);
+      }
    }
 }

@@ -32,6 +32,12 @@ namespace Melretro.Dorvetro.Shared.SPWrappers.Live
          this.nonLocalizedObjectTypeName = nonLocalizedObjectTypeName;
       }
 
+      /// <summary>With the status by its SharePoint name; a name not known here gives Unknown.</summary>
+      public LivePBServiceInstance(Guid id, string name, string displayName, string typeName, string status, string nonLocalizedObjectTypeName)
+         : this(id, name, displayName, typeName, Enum.TryParse(status, out PBObjectStatus known) ? known : PBObjectStatus.Unknown, nonLocalizedObjectTypeName)
+      {
+      }
+
       public override string ToString()
       {
          StringBuilder sb = new StringBuilder();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections
 {
@@ -9,10 +10,42 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCol
     {
         private readonly Dictionary<Int32, InternalPBListItemLocator> indexedByOrdinalId;
 
+        [NonSerialized]
+        private PartialEngineBase engine;
+
+        /// <summary>The engine (restore) working with the locators read from a catalog.</summary>
+        internal PartialEngineBase Engine
+        {
+            get { return engine; }
+            set { engine = value; }
+        }
+
+        /// <summary>
+        ///     Makes the locators read from a catalog ready for use: the ordinal id index holds every locator.
+        /// </summary>
+        internal void Initialize()
+        {
+            foreach (InternalPBListItemLocator item in this)
+            {
+                this.indexedByOrdinalId[item.OrdinalId] = item;
+            }
+        }
+
         public InternalPBListItemLocator this[Int32 id]
         {
             get { return indexedByOrdinalId[id]; }
             set { indexedByOrdinalId[id] = value; }
+        }
+
+        /// <summary>Finds an item by its web relative url.</summary>
+        public InternalPBListItemLocator this[String webRelativeUrl]
+        {
+            get { return List.Cast<InternalPBListItemLocator>().FirstOrDefault(item => item.WebRelativeUrl == webRelativeUrl); }
+        }
+
+        public Boolean ContainsKey(String webRelativeUrl)
+        {
+            return this[webRelativeUrl] != null;
         }
 
         public void Add(InternalPBListItemLocator item)

@@ -20,6 +20,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCol
             get { return (T)base[index]; }
         }
 
+        /// <summary>Enumerates the items as <typeparamref name="T"/>.</summary>
+        public new IEnumerator<T> GetEnumerator()
+        {
+            foreach (InternalPBSerializedObject item in List)
+                yield return (T)item;
+        }
+
         public void Add(T item)
         {
             base.Add(item);

@@ -1,0 +1,8 @@
+// Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
+namespace Microsoft.SharePoint
+{
+    public enum SPFileLevel : byte
+    {
+        Published = 1, Draft = 2, Checkout = 255
+    }
+}

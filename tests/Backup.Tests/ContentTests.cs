@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Melretro.Dorvetro.Service.Backup;
+using Melretro.Dorvetro.Service.Backup.Partial;
+using Melretro.Dorvetro.Service.Backup.Partial.Service;
+using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.Partial;
+using Melretro.Dorvetro.Shared.Partial;
+using Melretro.Dorvetro.Shared.Service.Management;
+using Melretro.Dorvetro.Shared.SPWrappers;
+using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
+using Melretro.Dorvetro.Shared.SPWrappers.Live;
+using Melretro.IO;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+using BackupServer = Melretro.Dorvetro.Service.Backup.BackupServer;
+
+namespace Backup.Tests
+{
+    public class ContentTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "pbcontent-" + Guid.NewGuid().ToString("N"));
+        private static readonly string User = Environment.UserDomainName + "\\" + Environment.UserName;
+
+        public ContentTests()
+        {
+            Directory.CreateDirectory(root);
+            if (BackupServer.Instance.ServiceConfig == null)
+            {
+                Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
+                BackupServer.Instance.ServiceConfig = new BackupServiceConfig();
+            }
+        }
+
+        public void Dispose()
+        {
+            SPFarm.Local = null;
+            try { Directory.Delete(root, true); } catch (IOException) { }
+        }
+
+        /// <summary>Runs the operation of the config in this process through the content provider, as the service does behind its licence check.</summary>
+        private static Operation Execute(OperationConfig config)
+        {
+            var providers = (IDictionary<SPProtectionProviderType, ISPProtectionProvider>)typeof(SPProtectionProviderManager)
+                .GetField("providers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lock (providers)
+                if (!providers.ContainsKey(SPProtectionProviderType.Main))
+                    providers.Add(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
+            ContentSPProtectionProvider.Instance.SetProviderConfiguration(BackupServer.Instance.ServiceConfig, User);
+            bool sendStatus = BackupServer.Instance.ServiceConfig.SendStatus;
+            BackupServer.Instance.ServiceConfig.SendStatus = false;
+            try
+            {
+                Operation operation = SPProtectionProviderManager.GetProtectionProvider(SPProtectionProviderType.Main).CreateOperation(config);
+                operation.Execute();
+                return operation;
+            }
+            finally
+            {
+                BackupServer.Instance.ServiceConfig.SendStatus = sendStatus;
+            }
+        }
+
+        /// <summary>The farm: a web application on 127.0.0.1 holding a team site of the tester, with a library holding a file and a list holding an item.</summary>
+        private static SPWeb Site()
+        {
+            SPFarm.Local = new SPFarm(new Version(15, 0, 0, 0));
+            var service = new SPWebService();
+            SPFarm.Local.Services.Add(service);
+            var application = new SPWebApplication("SharePoint - 80");
+            service.WebApplications.Add(application);
+            SPFarm.Local.AlternateUrlCollections.Add(new SPAlternateUrlCollection(application.Name) { new SPAlternateUrl("http://127.0.0.1:" + ServiceHost.FreePort()) });
+            SPWeb web = application.Sites.Add("/sites/team", "Team", "", 1033, 15, "STS#0", User, "Tester", "tester@example.com", null, null, null).RootWeb;
+            web.Lists[web.Lists.Add("Documents", "", SPListTemplateType.DocumentLibrary)].RootFolder.Files.Add("plan.txt", Bytes);
+            SPList tasks = web.Lists[web.Lists.Add("Tasks", "to do", SPListTemplateType.GenericList)];
+            tasks.Fields.AddFieldAsXml("<Field Name='Owner' DisplayName='Owner' Type='Text' />");
+            SPListItem task = tasks.Items.Add();
+            task["Owner"] = "ann";
+            task.Update();
+            return web;
+        }
+
+        private static readonly byte[] Bytes = { 1, 2, 3, 4, 5 };
+
+        /// <summary>A full backup of the site collection, selected in the tree of its web application as the console shows it.</summary>
+        private PartialBackupSetRequest Backup(SPWeb web)
+        {
+            LivePBWebApplication tree = ContentBackupService.Instance.GetLiveWebApplication(web.Site.WebApplication.WebService.Id, web.Site.WebApplication.Id, User);
+            tree.Sites.Single().Selected = true;
+            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication> { tree }, PartialBackupType.Full,
+                new DiskStorageOptions(), root, User, RequestSourceType.Management, SPFarm.Local.Id);
+            Operation backup = Execute(new PartialBackupOperationConfig(request, "127.0.0.1", 0));
+            Assert.True(backup.StatusCode == OperationStatusCode.Success, backup.Output);
+            return new PartialBackupSetRequest(backup.OperationConfig.OperationBackupSetGuid, new DiskStorageOptions(), root, backup.OperationConfig.BackupSetDirectoryName);
+        }
+
+        /// <summary>The object's catalog as the console reads it from the backup set, to select in it what to restore.</summary>
+        private static PBSerializedObject Catalog(PartialBackupSetRequest backupSet, Guid id)
+        {
+            return ContentBackupService.Instance.GetPartialBackupSetCompressedObject(backupSet, id, null).UncompressObject(null);
+        }
+
+        /// <summary>An in-place restore of the catalog's selected objects, overwriting what is there.</summary>
+        private Operation Restore(PartialBackupSetRequest backupSet, PBSerializedObject catalog)
+        {
+            var request = new PartialRestoreRequestConfig(PartialRestoreType.InPlace, PartialBackupType.Full, true, new PBSerializedObjectList<PBSerializedObject> { catalog },
+                backupSet.BackupSetGuid, new DiskStorageOptions(), root, backupSet.BackupSetDirectoryName, User, RequestSourceType.Wizard, SPFarm.Local.Id);
+            return Execute(new PartialRestoreOperationConfig(request, "127.0.0.1", 0));
+        }
+
+        /// <summary>Issue 7 job 2: a full backup of a site collection, then an in-place restore that brings back the list and the file deleted since.</summary>
+        [Fact]
+        public void SiteBackupThenInPlaceRestoreBringsBackTheDeletedListAndFile()
+        {
+            SPWeb web = Site();
+            PartialBackupSetRequest backupSet = Backup(web);
+            Assert.Single(Directory.GetFiles(backupSet.BackupSetDirectory, "*.pbmd"));
+            Assert.Contains(Path.Combine(backupSet.BackupSetDirectory, web.Lists["Tasks"].ID + ".pbcl"), Directory.GetFiles(backupSet.BackupSetDirectory));
+
+            web.Lists.Delete(web.Lists["Tasks"].ID);
+            web.Lists["Documents"].RootFolder.Files.Delete("plan.txt");
+            Assert.False(web.GetFile("Documents/plan.txt").Exists);
+            PBSerializedObject site = Catalog(backupSet, web.Site.ID);
+            site.Selected = true;
+            Operation restore = Restore(backupSet, site);
+            Assert.True(restore.StatusCode == OperationStatusCode.Success, restore.Output);
+
+            SPList tasks = web.Lists["Tasks"];
+            Assert.Equal("to do", tasks.Description);
+            Assert.Equal("ann", tasks.Items.Cast<SPListItem>().Single()["Owner"]);
+            Assert.Equal(Bytes, web.GetFile("Documents/plan.txt").OpenBinary());
+        }
+
+        /// <summary>A subweb that inherits its permission levels and role assignments, as most do, is backed up and, deleted, restored in place.</summary>
+        [Fact]
+        public void InheritingSubwebIsBackedUpAndRestoredInPlace()
+        {
+            SPWeb web = Site();
+            SPWeb sub = web.Webs.Add("projects", "Projects", "", 1033, "STS#0", false, false);
+            sub.Lists[sub.Lists.Add("Notes", "notes", SPListTemplateType.GenericList)].Items.Add().Update();
+            PartialBackupSetRequest backupSet = Backup(web);
+            Guid subId = sub.ID;
+            web.Webs.RemoveAll(w => w.ID == subId);
+            Assert.False(web.Site.OpenWeb("projects").Exists);
+            PBSerializedObject catalog = Catalog(backupSet, subId);
+            catalog.Selected = true;
+            Operation restore = Restore(backupSet, catalog);
+            Assert.True(restore.StatusCode == OperationStatusCode.Success, restore.Output);
+            SPWeb back = web.Site.OpenWeb("projects");
+            Assert.Equal("Projects", back.Title);
+            Assert.Single(back.Lists["Notes"].Items.Cast<SPListItem>());
+        }
+    }
+}
