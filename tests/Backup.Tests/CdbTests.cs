@@ -46,16 +46,7 @@ namespace Backup.Tests
         [Fact]
         public void CdbPartialRestoreReachesTheMountedDatabaseAndReportsTheElementItCouldNotRestore()
         {
-            if (BackupServer.Instance.ServiceConfig == null)
-            {
-                Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
-                BackupServer.Instance.ServiceConfig = new BackupServiceConfig();
-            }
-            var providers = (IDictionary<SPProtectionProviderType, ISPProtectionProvider>)typeof(SPProtectionProviderManager)
-                .GetField("providers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            lock (providers)
-                if (!providers.ContainsKey(SPProtectionProviderType.CdbPartialRestore))
-                    providers.Add(SPProtectionProviderType.CdbPartialRestore, CdbSPProtectionProvider.Instance);
+            InProcessService.UseProvider(SPProtectionProviderType.CdbPartialRestore, CdbSPProtectionProvider.Instance);
             Brabefen.SharePoint.Adapters.AdapterConfigurationVariables.SQLQueryTimeoutTime = 2;
 
             var item = new SpContentNode("http://127.0.0.1:1/sites/mounted/Shared Documents/plan.docx", "plan.docx", true, SpContentType.ListItem)

@@ -30,11 +30,7 @@ namespace Backup.Tests
         public ContentTests()
         {
             Directory.CreateDirectory(root);
-            if (BackupServer.Instance.ServiceConfig == null)
-            {
-                Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
-                BackupServer.Instance.ServiceConfig = new BackupServiceConfig();
-            }
+            InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
         }
 
         public void Dispose()
@@ -46,11 +42,6 @@ namespace Backup.Tests
         /// <summary>Runs the operation of the config in this process through the content provider, as the service does behind its licence check.</summary>
         private static Operation Execute(OperationConfig config)
         {
-            var providers = (IDictionary<SPProtectionProviderType, ISPProtectionProvider>)typeof(SPProtectionProviderManager)
-                .GetField("providers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            lock (providers)
-                if (!providers.ContainsKey(SPProtectionProviderType.Main))
-                    providers.Add(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
             ContentSPProtectionProvider.Instance.SetProviderConfiguration(BackupServer.Instance.ServiceConfig, User);
             bool sendStatus = BackupServer.Instance.ServiceConfig.SendStatus;
             BackupServer.Instance.ServiceConfig.SendStatus = false;

@@ -117,4 +117,27 @@ namespace Backup.Tests
             if (!condition) throw new TimeoutException(failure);
         }
     }
+
+    /// <summary>
+    /// The service's part for a test that runs a provider's operation in this process: the service's settings, and the
+    /// provider registered as the service loads it.
+    /// </summary>
+    internal static class InProcessService
+    {
+        internal static void UseProvider(Melretro.Dorvetro.Service.Backup.SPProtectionProviderType type, Melretro.Dorvetro.Service.Backup.ISPProtectionProvider provider)
+        {
+            var server = Melretro.Dorvetro.Service.Backup.BackupServer.Instance;
+            if (server.ServiceConfig == null)
+            {
+                Melretro.Dorvetro.Shared.Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
+                server.ServiceConfig = new Melretro.Dorvetro.Shared.Service.Backup.BackupServiceConfig();
+            }
+            var providers = (System.Collections.Generic.IDictionary<Melretro.Dorvetro.Service.Backup.SPProtectionProviderType, Melretro.Dorvetro.Service.Backup.ISPProtectionProvider>)
+                typeof(Melretro.Dorvetro.Service.Backup.SPProtectionProviderManager)
+                .GetField("providers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            lock (providers)
+                if (!providers.ContainsKey(type))
+                    providers.Add(type, provider);
+        }
+    }
 }

@@ -84,16 +84,7 @@ namespace Backup.Tests
         [Fact]
         public void OlderObjectsBecomeTodaysObjectsWithTheirValuesAndFileBytes()
         {
-            if (BackupServer.Instance.ServiceConfig == null)
-            {
-                Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
-                BackupServer.Instance.ServiceConfig = new BackupServiceConfig();
-            }
-            var providers = (IDictionary<SPProtectionProviderType, ISPProtectionProvider>)typeof(SPProtectionProviderManager)
-                .GetField("providers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            lock (providers)
-                if (!providers.ContainsKey(SPProtectionProviderType.Main))
-                    providers.Add(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
+            InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
             ContentSPProtectionProvider.Instance.SetProviderConfiguration(BackupServer.Instance.ServiceConfig, "tester");
 
             var admin = new UpgradeInternalPBUser { Id = 1, Sid = "S-1-5-21-1", LoginName = @"corp\admin", Name = "Admin" };

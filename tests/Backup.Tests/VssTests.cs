@@ -111,16 +111,7 @@ namespace Backup.Tests
         /// <summary>The host's part: the service's settings, and the VSS provider loaded as the service loads it.</summary>
         private InternalVssBackupOperationConfig BackupConfig(string componentName)
         {
-            if (BackupServer.Instance.ServiceConfig == null)
-            {
-                Logger.Instance.InitializeWithoutAppConfig("Backup.Tests", Path.GetTempPath(), false);
-                BackupServer.Instance.ServiceConfig = new BackupServiceConfig();
-            }
-            var providers = (IDictionary<SPProtectionProviderType, ISPProtectionProvider>)typeof(SPProtectionProviderManager)
-                .GetField("providers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            lock (providers)
-                if (!providers.ContainsKey(SPProtectionProviderType.Vss))
-                    providers.Add(SPProtectionProviderType.Vss, VssSPProtectionProvider.Instance);
+            InProcessService.UseProvider(SPProtectionProviderType.Vss, VssSPProtectionProvider.Instance);
 
             string root = Path.Combine(Path.GetTempPath(), "vss-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
