@@ -18,6 +18,17 @@ namespace Melretro.Dorvetro.Shared
 
         public T this[int index] { get { return List[index]; } }
 
+        /// <summary>The first item that matches; a KeyNotFoundException with the message when none does.</summary>
+        protected T Find(Predicate<T> match, string notFoundMessage)
+        {
+            int index = List.FindIndex(match);
+            if (index < 0)
+            {
+                throw new KeyNotFoundException(notFoundMessage);
+            }
+            return List[index];
+        }
+
         public int Count { get { return List.Count; } }
 
         public virtual void Add(T item) { List.Add(item); }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections
 {
@@ -9,15 +8,7 @@ namespace Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections
       /// <summary>The group with the given SharePoint id (an id, not a position in the list).</summary>
       public new PBGroup this[int id]
       {
-         get
-         {
-            var item = List.Find(x => x.Id == id);
-            if (item == null)
-            {
-               throw new KeyNotFoundException(string.Format("No group with id {0} in the list.", id));
-            }
-            return item;
-         }
+         get { return Find(x => x.Id == id, "No group with id " + id + " in the list."); }
       }
 
       /// <summary>Whether the list holds a group with the same id.</summary>
