@@ -8,6 +8,7 @@ using Brabefen.ContentAnalysis.ResultsService.Client.Contracts;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Web;
 using System.Net;

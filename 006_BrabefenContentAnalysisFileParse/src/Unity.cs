@@ -49,8 +49,8 @@ namespace Brabefen.ContentAnalysis.FileParser.Unity
             var fileMap = new ExeConfigurationFileMap();
 
             // Since the host process path is not the parser library path, hence need to set CodeBase
-            string strRoot = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
-            fileMap.ExeConfigFilename = strRoot + "\\unity.config";
+            string strRoot = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            fileMap.ExeConfigFilename = Path.Combine(strRoot, "unity.config");
 
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
             UnityConfigurationSection section = (UnityConfigurationSection)config.GetSection("unity");          

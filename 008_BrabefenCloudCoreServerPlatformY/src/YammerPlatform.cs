@@ -1,14 +1,8 @@
 using Brabefen.Cloud.Core.Interfaces.Constants;
-using Brabefen.Cloud.Core.Interfaces.ManagedServices;
 using Brabefen.Cloud.Core.Server.Interfaces;
-using Brabefen.Cloud.Core.Server.Interfaces.LogEvents;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
-using Brabefen.Cloud.Core.Server.Platform.Yammer.Constants;
-using Brabefen.Cloud.Core.Server.Platform.Yammer.Exceptions;
-using Brabefen.Cloud.Core.Server.Platform.Yammer.LogEvents;
 using Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient;
 using Brabefen.Cloud.Metrics;
-using Brabefen.Cloud.Platform.Contracts.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -9,7 +9,6 @@ using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Server.Models;
-using Brabefen.Cloud.Core.Server.Platform.Yammer.DataContracts;
 using Brabefen.Cloud.Core.Server.Platform.Yammer.Mappers;
 using Brabefen.Cloud.Core.Server.Utilities;
 using Brabefen.Cloud.Core.Web;
@@ -97,7 +96,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
             CloudConnectionIssuer iss = _factory.GetConnectionManager().FindIssuerByName(PlatformType.Yammer.ToString()) as CloudConnectionIssuer;
 
             _cn = cn;
-            _requestConfig = new RequestConfig(new Uri("https://www.yammer.com"))
+            _requestConfig = new RequestConfig(new Uri(_config.GetSetting("YammerApiUri") ?? "https://www.yammer.com"))
             {
                 AccessToken = _cn.AccessToken,
                 ClientId = iss.RegisteredClientId,
@@ -154,7 +153,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
                         break;                
                 }
             }
-            catch (ResponseException<ILocation> ex)
+            catch (ResponseException<CloudComment> ex)
             {
                 //this exception needs to be parsed, since we know the type of object 
                 _logger.TraceError(ex);
@@ -288,7 +287,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
             throw new NotImplementedException();
         }
 
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             var results = new List<ILocation>();
 
@@ -300,6 +299,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
                             .Method(HttpMethod.Get);
 
                 var rsp = await _handler.ExecuteAsync<List<CloudComment>>(request, _retry).ConfigureAwait(false);
+                rsp.ThrowOnError();
                 rsp = rsp.ParseResults(_commentsMapper);
 
                 results.AddRange(rsp.ResponseObject);
@@ -313,7 +313,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
             throw new NotImplementedException();
         }
 
-        public Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "")
+        public Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             throw new NotImplementedException();
         }
@@ -354,6 +354,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
         public Task<ILocation> RequestQuotaInfoAsync(string id)
         {
             throw new NotImplementedException();
+        }
+
+        public Task<IResource> FetchRootAsync(System.Threading.CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
+        }
+
+        public Task<IEnumerable<Brabefen.Cloud.Platform.Schema.IResourceTypeDefinition>> GetTypesAsync(ILocation location, System.Threading.CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
         }
 
         public async Task<PlatformCapabilityStatus> HasCapabilityAsync(ILocation location, PlatformCapabilities capability)

@@ -3,7 +3,6 @@ using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Platform.Contracts;
 using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
-using Brabefen.Cloud.Core.Server.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Models;
 using System.Collections.Generic;
 using Brabefen.Cloud.Core.Server.Utilities;
@@ -19,7 +18,6 @@ using System.IO;
 using Brabefen.Cloud.Platform.Kernel;
 using System.Linq;
 using System.Threading;
-using Brabefen.Cloud.Core.Server.Utilities.Extensions;
 using Brabefen.Cloud.Metrics;
 using System.Net.Http;
 using System.Text;
@@ -30,9 +28,7 @@ using System;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Platform.Contracts;
-using Brabefen.Cloud.Core.Server.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
-using Brabefen.Cloud.Core.Server.Utilities.Extensions;
 using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Core.Web.Extensions;
 using Brabefen.Cloud.Metrics;
@@ -316,8 +312,8 @@ _retry.OnIsTransient += IsTransient;
             var requestList = entries.Select(x => new { method = HttpMethod.Delete.Method, url = GetBatchRequestUrlFromEntity(x) });
 
             String batchRequestString = _factory.GetJsonSerializer().ToJson(new { batchRequests = requestList });
-            IRequest request = new Web.Request(_requestApiConfig.GetUri("Batch")).Authorization(_connection.AccessToken).Method(HttpMethod.Post)
-                .Content(new StringContent(batchRequestString, UnicodeEncoding.UTF8, "application/json"));
+            IRequest request = new Web.Request(_requestApiConfig.GetUri("Batch")).Authorization(_connection.AccessToken).Method(HttpMethod.Post);
+            request.Content = new StringContent(batchRequestString, UnicodeEncoding.UTF8, "application/json");
 
             IResponse<ILocation> response = await _handler.ExecuteAsync<ILocation>(request, _retry).ConfigureAwait(false);
             if (response.Status == ResponseStatus.Success && response.StatusCode == HttpStatusCode.OK)
@@ -400,7 +396,7 @@ _retry.OnIsTransient += IsTransient;
         }
 
         /// <inheritdoc />
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, Int32 limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, Int32 limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             IList<ILocation> results = null;
 
@@ -464,7 +460,7 @@ _retry.OnIsTransient += IsTransient;
         }
 
         /// <inheritdoc />
-        public Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, Int32 pageSize = -1, String continuationToken = "")
+        public Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, Int32 pageSize = -1, String continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             throw new NotImplementedException();
         }
@@ -490,6 +486,16 @@ _retry.OnIsTransient += IsTransient;
         public Task<ILocation> RequestQuotaInfoAsync(String id)
         {
             throw new NotImplementedException();
+        }
+
+        public Task<IResource> FetchRootAsync(CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
+        }
+
+        public Task<IEnumerable<Brabefen.Cloud.Platform.Schema.IResourceTypeDefinition>> GetTypesAsync(ILocation location, CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
         }
 
         /// <inheritdoc />
@@ -624,8 +630,8 @@ _retry.OnIsTransient += IsTransient;
 
             string content = new JavaScriptSerializer().Serialize(new { Name = name, DeveloperName = developerName, AccessType = "Public", Type = "Document" });
 
-            IRequest request = new Web.Request(_requestApiConfig.GetUri("DocumentFolder")).Authorization(_connection.AccessToken).Method(HttpMethod.Post)
-                .Content(new StringContent(content, UnicodeEncoding.UTF8, "application/json"));
+            IRequest request = new Web.Request(_requestApiConfig.GetUri("DocumentFolder")).Authorization(_connection.AccessToken).Method(HttpMethod.Post);
+            request.Content = new StringContent(content, UnicodeEncoding.UTF8, "application/json");
 
             IResponse<ILocation> createResult = await _handler.ExecuteAsync<ILocation>(request, _retry).ConfigureAwait(false);
 
@@ -850,8 +856,8 @@ _retry.OnIsTransient += IsTransient;
                     formData.Add(fileContent, "Body", fileSystemEntry.Name);
                 }
                 fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse("application/octet-stream");
-                IRequest request = new Web.Request(new Uri(postRequestUri)).Authorization(_requestApiConfig.AccessToken).Method(HttpMethod.Post)
-                    .Content(formData);
+                IRequest request = new Web.Request(new Uri(postRequestUri)).Authorization(_requestApiConfig.AccessToken).Method(HttpMethod.Post);
+                request.Content = formData;
 
                 //SF-85 - TEMP FIX to keep uploads alive.  Changed the timeout to 60 minutes.
                 request.Timeout = TimeSpan.FromMinutes(60);

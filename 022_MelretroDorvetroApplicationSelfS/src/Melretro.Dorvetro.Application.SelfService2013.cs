@@ -3,6 +3,7 @@ using Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using System;
+using Properties = Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
 
 namespace Melretro.Dorvetro.Application.SelfService2013
 {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using System.Net;
 using System.Net.Http;

@@ -1,6 +1,7 @@
 using System;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 
 namespace Brabefen.Cloud.Notification

@@ -107,7 +107,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
         #region Constructors
 
         public GermanyDriverLicenseNumber()
-            : base(_regexCollection, mayBeKeyword: false)
+            : base(_regexCollection, isStripSpecialChars: false)
         {
         }
 

@@ -16,7 +16,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
         #region Constructors
 
         public GermanyPassportNumber()
-            : base(_regexCollection, mayBeKeyword: false)
+            : base(_regexCollection, isStripSpecialChars: false)
         {
         }
 

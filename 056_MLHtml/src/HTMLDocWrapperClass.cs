@@ -1,45 +1,64 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using MLHtml.Server;
 
 
 #pragma warning disable 1591
 
 namespace MLHtml
 {
+    // The native COM server is Windows-only: this coclass hands its calls to the stand-in in stubs/MLHtml.Server.
     [Guid("D4D1A40E-CC8F-4FF9-80A5-BD9A0B22F23D")]
     [ClassInterface(ClassInterfaceType.None)]
-    [ComImport]
     [TypeLibType(TypeLibTypeFlags.FCanCreate)]
     public class HTMLDocWrapperClass : IHTMLDocWrapper, HTMLDocWrapper
     {
-        //
-        // Instance methods for HTMLDocWrapperClass
-        //
-        [DispId(1610743821)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void Initialize([In, MarshalAs(UnmanagedType.IUnknown)] object pHTMLDocument, [In, MarshalAs(UnmanagedType.BStr)] string bsSourceURL);
+        private Page m_page;
 
-        [DispId(1610743822)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        [return: MarshalAs(UnmanagedType.IDispatch)]
-        public virtual extern object SelectSingleNode([In, MarshalAs(UnmanagedType.BStr)] string bsXPath);
+        public HTMLDocWrapperClass()
+        {
+        }
 
-        [DispId(1610743823)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void HighlightNode([In, MarshalAs(UnmanagedType.IDispatch)] object pNode);
+        internal HTMLDocWrapperClass(Page page)
+        {
+            m_page = page;
+        }
 
-        [DispId(1610743824)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void ClearHighlightedNodes();
+        public virtual XHTMLOptions XHTMLOptions { get; set; } = XHTMLOptions.XHTML_Default;
 
-        [DispId(1610743825)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        public virtual extern void HighlightPath([In, MarshalAs(UnmanagedType.BStr)] string bsPath);
+        public virtual string XHTML => m_page?.ToXhtml((XHTMLOptions & XHTMLOptions.XHTMLOptionsAbsoluteURIs) != 0, (XHTMLOptions & XHTMLOptions.XHTMLOptionsUseEntityNames) != 0);
 
-        [DispId(0x00000001)]
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        [return: MarshalAs(UnmanagedType.BStr)]
-        public virtual extern string GetNodePath([In, MarshalAs(UnmanagedType.IUnknown)] object pHTMLDOMNode);
+        public virtual void Initialize(object pHTMLDocument, string bsSourceURL)
+        {
+            m_page = Page.FromDocument(pHTMLDocument, bsSourceURL);
+        }
+
+        public virtual object SelectSingleNode(string bsXPath)
+        {
+            return m_page?.SelectSingleNode(bsXPath);
+        }
+
+        public virtual void HighlightNode(object pNode)
+        {
+            var node = Page.NodeOf(pNode);
+            if (node != null) m_page?.Highlighted.Add(node);
+        }
+
+        public virtual void ClearHighlightedNodes()
+        {
+            m_page?.Highlighted.Clear();
+        }
+
+        public virtual void HighlightPath(string bsPath)
+        {
+            var nodes = m_page?.Document.DocumentNode.SelectNodes(bsPath);
+            if (nodes != null) m_page.Highlighted.AddRange(nodes);
+        }
+
+        public virtual string GetNodePath(object pHTMLDOMNode)
+        {
+            var node = Page.NodeOf(pHTMLDOMNode);
+            return node == null ? "" : Page.GetNodePath(node);
+        }
     }
 }

@@ -37,5 +37,15 @@ namespace MLHtml
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		[return: MarshalAs(UnmanagedType.BStr)]
 		string GetNodePath([In, MarshalAs(UnmanagedType.IUnknown)] object pHTMLDOMNode);
+
+		string XHTML { get; }
+		XHTMLOptions XHTMLOptions { get; set; }
+	}
+
+	[Guid("5503D47E-DFFE-4A92-BEFB-28FE6423C228")]
+	[CoClass(typeof(HTMLDocWrapperClass))]
+	[ComImport]
+	public interface HTMLDocWrapper : IHTMLDocWrapper
+	{
 	}
 }

@@ -30,4 +30,19 @@ namespace MLHtml
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		void Remove([In] int iIndex);
 	}
+
+	[Guid("CA22A686-03CF-42AA-9A25-7E29D4849CA3")]
+	[CoClass(typeof(URLListClass))]
+	[ComImport]
+	public interface URLList : IURLList
+	{
+	}
+
+	[Guid("6C1B2D1E-5E0B-4B8C-9E63-0F1D8C7A3B21")]
+	[TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable)]
+	[ComImport]
+	public interface URL
+	{
+		string Href { get; set; }
+	}
 }

@@ -41,6 +41,16 @@ namespace MLHtml
 		WebClient_SILENT = 1073741824,
 		WebClient_OFFLINEIFNOTCONNECTED = -2147483648,
 		WebClient_DEFAULT_OPTIONS = 8064,
+		WebClientDoRedirect = 1,
+		WebClientAlwaysRecreateTracker = 2,
+		WebClientRecreateOnException = 4,
+		WebClientStripBeginEndHTMLComments = 8,
+		DownloadImages = 16,
+		WebClientProgressVisible = 1048576,
+		DownloadObjects = 2097152,
+		DownloadEmbeds = 4194304,
+		DownloadCSS = 8388608,
+		WebClientSilentMode = 1073741824,
 	}
 	
 	[Guid("D4DA663B-C730-4798-939F-0614786D2F2F")]
@@ -63,5 +73,23 @@ namespace MLHtml
 		[DispId(0x00000001)]
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		void LoadHtml([In, MarshalAs(UnmanagedType.BStr)] string bsHtml);
+
+		WebClientOptions Flags { get; set; }
+		bool DownloadNonHtml { get; set; }
+		string UserName { get; set; }
+		string Password { get; set; }
+		string Error { get; }
+		string ContentType { get; }
+		int ContentLength { get; }
+		int HTTPStatusCode { get; }
+		string ResolvedURL { get; }
+		HTMLDocWrapper HTMLDocument { get; }
+	}
+
+	[Guid("D4DA663B-C730-4798-939F-0614786D2F2F")]
+	[CoClass(typeof(WebClientClass))]
+	[ComImport]
+	public interface WebClient : IWebClient, IWebClientEvent_Event
+	{
 	}
 }

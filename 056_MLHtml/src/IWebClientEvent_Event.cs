@@ -10,4 +10,13 @@ namespace MLHtml
 
     [global::System.Runtime.InteropServices.ComVisible(false)]
     public delegate void IWebClientEvent_StopLoadingEventHandler();
+
+    [global::System.Runtime.InteropServices.ComEventInterface(typeof(IWebClientEvent), typeof(IWebClientEvent_SinkHelper))]
+    [global::System.Runtime.InteropServices.ComVisible(false)]
+    public interface IWebClientEvent_Event
+    {
+        event IWebClientEvent_StartLoadingEventHandler StartLoading;
+        event IWebClientEvent_ProgressEventHandler Progress;
+        event IWebClientEvent_StopLoadingEventHandler StopLoading;
+    }
 }

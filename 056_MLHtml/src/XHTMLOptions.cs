@@ -14,5 +14,7 @@ namespace MLHtml
 		XHTML_FullyQualifyUrls = 2,
 		XHTML_OutputDocEnvelope = 4,
 		XHTML_Default = 7,
+		XHTMLOptionsAbsoluteURIs = 2,
+		XHTMLOptionsUseEntityNames = 8,
 	}
 }

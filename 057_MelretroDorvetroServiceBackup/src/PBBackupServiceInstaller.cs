@@ -87,9 +87,9 @@ namespace Melretro.Dorvetro.Service.Backup
             this.BackupServiceProcessInstaller.Username = null;
 
             // BackupServiceInstaller
-            this.BackupServiceInstaller.DisplayName = SharedResources.BackupServiceDisplayName;
-            this.BackupServiceInstaller.ServiceName = SharedResources.BackupServiceName;
-            this.BackupServiceInstaller.Description = SharedResources.BackupServiceDisplayName;
+            this.BackupServiceInstaller.DisplayName = SharedConstants.BackupServiceDisplayName;
+            this.BackupServiceInstaller.ServiceName = SharedConstants.BackupServiceName;
+            this.BackupServiceInstaller.Description = SharedConstants.BackupServiceDisplayName;
             this.BackupServiceInstaller.StartType = ServiceStartMode.Manual;
 
             // Add installers.

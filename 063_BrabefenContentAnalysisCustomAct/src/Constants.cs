@@ -5,7 +5,6 @@ namespace Brabefen.ContentAnalysis.CustomActions
     public static class Constants
     {
         #region Constant Members
-        public const string BrabefenPath = @"C:\Brabefen";
         public const string Mode = "ScmOnPrem";
         public const string DeploymentScripts = "Deployment Scripts";
         public const string DefaultCertificateValue = "---Select---";
@@ -13,6 +12,9 @@ namespace Brabefen.ContentAnalysis.CustomActions
         #endregion
 
         #region Properties
+        /// <summary>The product folder: appSetting BrabefenPath, else C:\Brabefen.</summary>
+        public static string BrabefenPath => System.Configuration.ConfigurationManager.AppSettings["BrabefenPath"] ?? @"C:\Brabefen";
+
         public static string ScmPowerShell => Utility.JoinPath(BrabefenPath, DeploymentScripts, "ContentAnalysis");
 
         public static string CorePowerShell => Utility.JoinPath(BrabefenPath, DeploymentScripts, "Core");

@@ -17,7 +17,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
 
                 string sourcePath = session["CONFIGFILELOCATION"];
                 sourcePath = Path.Combine(sourcePath, "PowerShellPackage");
-                Utility.CopyFiles(sourcePath, "C:\\Brabefen");
+                Utility.CopyFiles(sourcePath, Constants.BrabefenPath);
 
                 Logger.Instance.Info("Copying files completed.");
 

@@ -66,7 +66,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
         {
             try
             {
-                string logFile = JoinPath("C:\\Brabefen", $"Installer.log");
+                string logFile = JoinPath(Constants.BrabefenPath, $"Installer.log");
                 if (File.Exists(logFile))
                     File.Delete(logFile);
             }

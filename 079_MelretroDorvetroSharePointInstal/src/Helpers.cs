@@ -480,11 +480,18 @@ namespace Melretro.Dorvetro.SharePoint.Installer
                 return;
             }
 
-            var service = new ServiceController(serviceName);
-            if (service.Status != ServiceControllerStatus.Running)
+            if (ServiceStatus(serviceName) != ServiceControllerStatus.Running)
             {
                 throw new ApplicationException(string.Format(Properties.Resources.EX_ADMIN_SERVICE_IS_NOT_RUNNING, serviceName));
             }
+        }
+
+        /// <summary>The status of the Windows service; Mono's ServiceController has no service manager on Linux, where the
+        /// farm's administration and timer services run in the process that holds the farm.</summary>
+        private static ServiceControllerStatus ServiceStatus(string serviceName)
+        {
+            try { return new ServiceController(serviceName).Status; }
+            catch (NotImplementedException) { return ServiceControllerStatus.Running; }
         }
 
         internal static void CheckSharePointTimerService()
@@ -518,8 +525,7 @@ namespace Melretro.Dorvetro.SharePoint.Installer
                 return;
             }
 
-            var service = new ServiceController(serviceName);
-            if (service.Status != ServiceControllerStatus.Running)
+            if (ServiceStatus(serviceName) != ServiceControllerStatus.Running)
             {
                 throw new ApplicationException(string.Format(
                     Properties.Resources.EX_TIME_SERVICE_IS_NOT_RUNNING, serviceName));

@@ -97,7 +97,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
         /// <inheritdoc />
         public override string GetUserToImpersonate(CloudUser loc)
         {
-            return ((PlatformSecurityPrincipal)loc).Id;
+            return loc.Id;
         }
 
         #region Properties

@@ -12,8 +12,6 @@ using Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers;
 using Brabefen.Cloud.Core.Server.Platform.DropBox.Models;
 using Brabefen.Cloud.Core.Server.Storage;
 using Brabefen.Cloud.Core.Server.Utilities;
-using Brabefen.Cloud.Core.Utils;
-using Brabefen.Cloud.Core.Validation;
 using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Core.Web.Extensions;
 using Brabefen.Cloud.Metrics;
@@ -56,6 +54,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             {"MetadataContinue", "2/files/list_folder/continue"},
             {"MetadataSingleFile", "2/files/get_metadata"},
             {"FileDelete", "2/files/delete_v2"},
+            {"PermanentlyDelete", "2/files/permanently_delete"},
             {"CreateFolder", "2/files/create_folder_v2"},
             {"FileCopy", "2/files/copy_v2"},
             {"Search", "2/files/search"},
@@ -269,8 +268,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                     string postContent = JsonConvert.SerializeObject(new { path = String.Format("{0}/{1}", parent.Id, toCreate.Name), autorename = false });
                     IRequest request = new Request(_requestApiConfig.GetUri("CreateFolder"))
                                         .Authorization(_cloudConnection.AccessToken)
-                                        .Method(HttpMethod.Post)
-                                        .Content(new StringContent(postContent, System.Text.Encoding.UTF8, "application/json"));
+                                        .Method(HttpMethod.Post);
+                    request.Content = new StringContent(postContent, System.Text.Encoding.UTF8, "application/json");
                     CheckAndAddHeader(request);
                     request.Timeout = _requestTimeOut;
                     IResponse<ILocation> response = await _handler.ExecuteAsync<ILocation>(request, _retry).ConfigureAwait(false);
@@ -331,8 +330,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
                     IRequest request = new Request(_requestApiConfig.GetUri("RenameFolderOrFile"))
                                             .Authorization(_cloudConnection.AccessToken)
-                                            .Method(HttpMethod.Post)
-                                            .Content(new StringContent(postContent, System.Text.Encoding.UTF8, "application/json"));
+                                            .Method(HttpMethod.Post);
+                    request.Content = new StringContent(postContent, System.Text.Encoding.UTF8, "application/json");
                     CheckAndAddHeader(request);
                     request.Timeout = _requestTimeOut;
                     IResponse<ILocation> response = await _handler.ExecuteAsync<ILocation>(request, _retry).ConfigureAwait(false);
@@ -408,8 +407,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                 string postContent = JsonConvert.SerializeObject(new { from_path = resource.Id, to_path = newParent.Id });
                 IRequest request = new Request(_requestApiConfig.GetUri("FileCopy"))
                                     .Authorization(_cloudConnection.AccessToken)
-                                    .Method(HttpMethod.Post)
-                                    .Content(new StringContent(postContent, System.Text.Encoding.UTF8, "application/json"));
+                                    .Method(HttpMethod.Post);
+                request.Content = new StringContent(postContent, System.Text.Encoding.UTF8, "application/json");
                 CheckAndAddHeader(request);
                 request.Timeout = _requestTimeOut;
                 IResponse<ILocation> response = await _handler.ExecuteAsync<ILocation>(request, _retry).ConfigureAwait(false);
@@ -554,7 +553,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
         #region Enumerate/Search
 
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, Int32 limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, Int32 limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             if (container == null)
             {
@@ -666,7 +665,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
         // INFO: Resources can be Folder or File.
         public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1,
-            string continuationToken = "")
+            string continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             if (container == null)
             {
@@ -977,8 +976,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             string content = JsonConvert.SerializeObject(postContent);
             IRequest request = new Request(uri)
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"))
                                 .Method(HttpMethod.Post);
+            request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
             request.ContentType = "application/json";
             CheckAndAddHeader(request);
             return request;
@@ -1066,8 +1065,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             string content = JsonConvert.SerializeObject(new { path = folderPath, query = searchText });
             IRequest request = new Request(uri)
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Method(HttpMethod.Post)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"));
+                                .Method(HttpMethod.Post);
+            request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
 
             CheckAndAddHeader(request);
 
@@ -1116,8 +1115,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             string content = JsonConvert.SerializeObject(new { path = fileVersion.ParentId, limit = limit });
             IRequest request = new Request(new Uri(_requestApiConfig.GetUri("Revisions").ToString()))
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"))
                                 .Method(HttpMethod.Post);
+            request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
             CheckAndAddHeader(request);
 
             request.Timeout = _requestTimeOut;
@@ -1143,8 +1142,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             string content = JsonConvert.SerializeObject(new { path = folderPath });
             IRequest request = new Request(uri)
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"))
                                 .Method(HttpMethod.Post);
+            request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
             CheckAndAddHeader(request);
 
             request.Timeout = _requestTimeOut;
@@ -1198,8 +1197,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                 string content = "{ \"members\": [{ \".tag\": \"email\", \"email\": \"" + (string)id.ToString() + "\" }] }";
                 IRequest request = new Request(uri1)
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"))
                                 .Method(HttpMethod.Post);
+                request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
                 request.Timeout = _requestTimeOut;
                 if (!string.IsNullOrEmpty(_asUser))
                 {
@@ -1229,8 +1228,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             string content = JsonConvert.SerializeObject(new { limit = 1000, include_removed = true });
             IRequest request = new Request(new Uri(_requestApiConfig.GetUri("Members").ToString()))
                                 .Method(HttpMethod.Post)
-                                .Authorization(_requestApiConfig.AccessToken)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"));
+                                .Authorization(_requestApiConfig.AccessToken);
+            request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
 
             request.ContentType = "application/json";
             request.Timeout = _requestTimeOut;
@@ -1323,8 +1322,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
                     IRequest request = new Request(url)
                         .Authorization(_cloudConnection.AccessToken)
-                        .Content(content)
                         .Method(HttpMethod.Post);
+                    request.Content = content;
 
                     request.ContentType = "application/octet-stream";
                     request.HttpHeaders.Add("Dropbox-API-Arg", apiArg);
@@ -1360,8 +1359,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
                         IRequest request = new Request(url)
                             .Authorization(_cloudConnection.AccessToken)
-                            .Content(new StreamContent(memStream))
                             .Method(HttpMethod.Post);
+                        request.Content = new StreamContent(memStream);
 
                         request.HttpHeaders.Add("Dropbox-API-Arg", apiArg);
                         request.ContentType = "application/octet-stream";
@@ -1441,8 +1440,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
                 IRequest request = new Request(new Uri(url))
                     .Authorization(_cloudConnection.AccessToken)
-                    .Content(streamContent)
                     .Method(HttpMethod.Post);
+                request.Content = streamContent;
 
                 request.HttpHeaders.Add("Dropbox-API-Arg", apiArg);
                 request.ContentType = "application/octet-stream";
@@ -1504,8 +1503,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
             IRequest request3 = new Request(uri2)
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Content(new StringContent(""))
                                 .Method(HttpMethod.Post);
+            request3.Content = new StringContent("");
             request3.ContentType = "application/octet-stream";
             request3.HttpHeaders.Add("Dropbox-API-Arg", contentHeader);
             CheckAndAddHeader(request3);
@@ -1530,8 +1529,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             string content = JsonConvert.SerializeObject(new { path = entry.Id });
             IRequest request = new Request(_requestApiConfig.GetUri("FileDelete"))
                                 .Authorization(_cloudConnection.AccessToken)
-                                .Method(HttpMethod.Post)
-                                .Content(new StringContent(content, System.Text.Encoding.UTF8, "application/json"));
+                                .Method(HttpMethod.Post);
+            request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
             CheckAndAddHeader(request);
 
             request.Timeout = _requestTimeOut;

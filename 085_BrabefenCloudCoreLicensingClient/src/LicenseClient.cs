@@ -255,11 +255,11 @@ namespace Brabefen.Cloud.Core.Licensing.Client
             // with a tenant, read from the cache and filter out manifests owned by other tenants
             if (tenant != null)
             {
-                return _appManifestCache.Where(ci => ci.OwningTenantOnly == false || ci.OwningTenant.ToLower() == tenant.ToLower()).Select(ci => ci.AppManifest).ToList();
+                return _appManifestCache.Where(ci => ci.OwningTenantOnly == false || ci.OwningTenant.ToLower() == tenant.ToLower()).Select(ci => ci.AppManifest).ToList<IAppManifest>();
             }
             else
             {
-                return results.Select(ci => ci.AppManifest).ToList();
+                return results.Select(ci => ci.AppManifest).ToList<IAppManifest>();
             }
         }
 

@@ -103,7 +103,7 @@ namespace Brabefen.Cloud.Core.Licensing.Client
             
             RequestConfig requestConfig = new RequestConfig(licenseRoot) { AccessToken = "auto-fill", ThumbPrint = null };
 
-            return new LicenseClient(requestConfig, handler, logger: logger, userContext: userContext);
+            return new LicenseClient(requestConfig, handler, logger: logger, userContextProvider: userContext);
         }
   }
 }

@@ -9,6 +9,8 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
     {
         Undetermined,
         Empty,
-        Full
+        Full,
+        HasBackedUpChildren = Full,
+        NoBackedUpChildren = Empty
     }
 }

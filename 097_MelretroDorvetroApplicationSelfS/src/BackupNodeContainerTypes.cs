@@ -8,6 +8,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
     public enum BackupNodeContainerTypes
     {
         Web,
+        Site = Web,
         DocumentLibrary,
         Folder,
         OversizeLibrary

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
+using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.ContentDB;
 
 namespace Melretro.Dorvetro.Application.SelfServiceCommon

@@ -1,8 +1,10 @@
+using Melretro.Dorvetro.Shared.SelfService;
+
 namespace Melretro.Dorvetro.Application.SelfServiceCommon
 {
     public interface IUlsTraceLogger
     {
-        void WriteLog(string category, string message, UlsLoggingSeverity severity);
+        void WriteLog(string category, string message, UlsLoggingSeverity severity = UlsLoggingSeverity.Verbose);
 
         void WriteLog(string category, string message, UlsLoggingSeverity severity, string productName);
 

@@ -5,6 +5,7 @@ using Melretro.Dorvetro.Shared.Partial;
 using Melretro.Dorvetro.Shared.Service.Backup;
 using Melretro.Dorvetro.Shared.Service.Management;
 using Melretro.Dorvetro.Shared.Service.SearchConditions;
+using Melretro.Dorvetro.Shared.SPWrappers;
 using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 using Melretro.Dorvetro.Shared.SPWrappers.Live;
@@ -22,6 +23,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.UI;
 using System.Xml.Serialization;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfServiceCommon
 {
@@ -1079,7 +1081,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
 
                 // Get top-level object (file); require CompressedObject isCompressed == true
 
-                PBSerializedObject compressedTopLevel = AppModel.GetPartialBackupSetCompressedObject(backupSetGuid, backupSetRoot, topLevelObjectGuid);
+                PBCompressedObject compressedTopLevel = AppModel.GetPartialBackupSetCompressedObject(backupSetGuid, backupSetRoot, topLevelObjectGuid);
                 PBSerializedObject realizedObject = compressedTopLevel.UncompressObject(((SPPrincipal)ActAsUser).LoginName);
 
                 checkPointTime = DateTime.Now;

@@ -11,6 +11,26 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
         TopLevelObjectGuid,
         IsOversize,
         Metadata,
-        SpNodeUrl
+        SpNodeUrl,
+        NodeUrl,
+        ObjectGuid,
+        ItemId,
+        ContentType,
+        FileName,
+        Name,
+        Size,
+        Oversize,
+        BackupNode,
+        RepositoryConnectionString,
+        RepositoryBackupEventGuid,
+        CvServIdIn,
+        ServidOut,
+        BACKUP_JOB_ID,
+        BACKUP_JOB_RUN_SEQUENCE,
+        FILENAME,
+        FILENAME_IS_TOO_LONG,
+        SOURCE_URL,
+        STORAGE_ID,
+        TARGET_URL
     }
 }

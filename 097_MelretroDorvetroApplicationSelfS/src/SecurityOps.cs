@@ -4,12 +4,10 @@ using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
 using Melretro.Dorvetro.Shared.SPWrappers;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 using Microsoft.SharePoint;
-using Melretro.Dorvetro.Shared.Converters;
 using Microsoft.SharePoint.Utilities;
 using System.Linq;
-using Melretro.Dorvetro.Application.Framework.ProxyTalk;
-using Melretro.Dorvetro.Application.SelfServiceCommon.SecurityTrimmingUI;
 using Melretro.IO;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfServiceCommon
 {

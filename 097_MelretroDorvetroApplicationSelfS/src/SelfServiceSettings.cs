@@ -1,7 +1,6 @@
 using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Melretro.Dorvetro.Shared.MgmtSvc;
 using Melretro.Dorvetro.Shared.SelfService;
 
 

@@ -7,7 +7,6 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using Melretro.Dorvetro.Shared.MgmtSvc;
 
 
 namespace Melretro.Dorvetro.Application.SelfServiceCommon

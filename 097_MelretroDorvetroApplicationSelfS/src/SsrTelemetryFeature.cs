@@ -9,6 +9,10 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
     {
         NameBasedSearch,
         HierarchySearch,
+        FullTextSearch = NameBasedSearch,
+        SelfServiceSearch = NameBasedSearch,
+        BrowseHierarchical = HierarchySearch,
+        SelfServiceBrowse = HierarchySearch,
         Unsupported         // always leave this entry last
     }
 }

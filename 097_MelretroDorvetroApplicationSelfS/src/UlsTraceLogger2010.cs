@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfServiceCommon
 {

@@ -2,6 +2,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Client {
     using Brabefen.Cloud.Core.Server.Constants;
     using Brabefen.Cloud.Core.Server.Interfaces;
     using Brabefen.Cloud.Core.Server.Interfaces.Client;
+    using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
     using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
     using Brabefen.Cloud.Core.Web;
     using Brabefen.Cloud.Core.Web.Extensions;
@@ -107,7 +108,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Client {
                 Method = method,
                 Content = content,
                 Authorization = _callContext.AccessToken,
-                Timeout = timeout ?? _requestTimeout,
+                Timeout = timeout ?? _requestTimeout ?? TimeSpan.FromMinutes(1),
                 SessionId = _callContext.SessionId
             };
             return request;

@@ -1,5 +1,6 @@
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using System;
 

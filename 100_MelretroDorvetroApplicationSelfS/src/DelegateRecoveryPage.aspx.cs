@@ -17,6 +17,7 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 using Melretro.Dorvetro.Application.SelfServiceCommon;
 using Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfService
 {

@@ -27,6 +27,18 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             return GetManagementService().GetPartialBackupSetCompressedObject(backupSetGuid, objectGuid);
         }
 
+        /// <summary>Whether the management service has finished a granular search submitted with SubmitSearchOperation.</summary>
+        public bool IsGranularSearchFinished(Guid granularSearchId, Guid farmId)
+        {
+            return GetManagementService().IsSearchOperationCompleted(granularSearchId, farmId);
+        }
+
+        /// <summary>The result tree of a finished granular search.</summary>
+        public Melretro.Dorvetro.Shared.ContentDB.SpContentTree GetGranularSearchResult(Guid granularSearchId, Guid farmId)
+        {
+            return GetManagementService().GetSearchResult(granularSearchId, farmId);
+        }
+
         public OperationConfig GetOperationConfig(Guid operationGuid)
         {
             Logger.Instance.Debug(string.Format("GetOperationConfig({0})", operationGuid));

@@ -184,6 +184,9 @@ namespace Melretro.Dorvetro.Shared.Service.Management
 
         public int HeartbeatIntervalInSeconds { get; set; } = SharedConstants.HeartbeatIntervalDefault;
 
+        /// <summary>Whether usage telemetry is sent (appSetting TelemetryOptIn).</summary>
+        public bool TelemetryOptIn { get; set; }
+
         /// <summary>Where new backup sets go unless a backup server names its own root.</summary>
         public string BackupSetFolderLocation { get; set; }
 
@@ -194,6 +197,9 @@ namespace Melretro.Dorvetro.Shared.Service.Management
             var setting = config.AppSettings.Settings[SharedConstants.AppSettings_HeartbeatInterval];
             if (setting != null && int.TryParse(setting.Value, out seconds) && seconds > 0)
                 HeartbeatIntervalInSeconds = seconds;
+            bool optIn;
+            setting = config.AppSettings.Settings[SharedConstants.AppSettings_TelemetryOptIn];
+            TelemetryOptIn = setting != null && bool.TryParse(setting.Value, out optIn) && optIn;
         }
 
         public override void WriteValues()

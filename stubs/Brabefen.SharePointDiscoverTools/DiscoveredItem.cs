@@ -1,3 +1,4 @@
+// Plain stand-in for the farm-discovery library Brabefen.SharePointDiscoverTools (not in this tree, not served): the members the content backup provider (055) calls.
 namespace Brabefen.SharePointDiscoverTools
 {
     /// <summary>A database or SQL server found by a discover strategy outside the SharePoint object model.</summary>

@@ -46,7 +46,7 @@ namespace SharePointServices
             }
             catch (SoapFault fault)
             {
-                var faultXml = new XElement(SoapEnv + "Envelope", new XElement(SoapEnv + "Body", new XElement(SoapEnv + "Fault",
+                var faultXml = new XElement(SoapEnv + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", SoapEnv), new XElement(SoapEnv + "Body", new XElement(SoapEnv + "Fault",
                     new XElement("faultcode", "soap:Server"),
                     new XElement("faultstring", "Exception of type 'Microsoft.SharePoint.SoapServer.SoapServerException' was thrown."),
                     new XElement("detail", new XElement(Sp + "errorstring", fault.Message)))));

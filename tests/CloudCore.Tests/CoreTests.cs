@@ -106,6 +106,15 @@ namespace CloudCore.Tests
             Assert.NotNull(service.Created);
         }
 
+        [Fact]
+        public void SqlTableStorage_PassesTheChecksOfItsRepositories()
+        {
+            var store = new SqlTableStorage<JobMessage>("core", "SqlStorage", new ToSqlParameters<JobMessage>(), _core.Factory);
+            foreach (var check in new[] { StorageCapabilities.Create, StorageCapabilities.Read, StorageCapabilities.Update,
+                                          StorageCapabilities.UpdatePropertiesSubset, StorageCapabilities.Delete, StorageCapabilities.Count })
+                Assert.True(store.HasCapability(check), check.ToString());
+        }
+
         public class Note : ITenantDataEntity
         {
             [JsonKey] public string Id { get; set; }

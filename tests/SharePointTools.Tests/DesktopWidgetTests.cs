@@ -118,6 +118,7 @@ namespace SharePointTools.Tests
                 Assert.StartsWith("Service Url: " + server.Url + "/_vti_bin/WebPartPages.asmx\r\nPageUrl: " + server.Url + "/default.aspx", output.Text);
                 Assert.Contains("<property name=\"Title\" type=\"string\">Calendar</property>", output.Text);
                 string fetched = output.Text;
+                Assert.Null(output.ContextMenu); // a right click opens the options menu, not Mono's own edit menu
 
                 string file = Path.Combine(Path.GetTempPath(), "webparts-" + Guid.NewGuid().ToString("N") + ".txt");
                 AnswerFileDialog(file);

@@ -42,7 +42,7 @@ namespace SharePointTools.Tests
         }
 
         /// <summary>Waits until the output says DONE!, then presses OK on the worker's closing "Done!" box.</summary>
-        private static void WaitForDone()
+        internal static void WaitForDone()
         {
             var deadline = DateTime.Now.AddSeconds(30);
             Form box = null;

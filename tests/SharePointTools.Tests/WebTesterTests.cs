@@ -124,6 +124,14 @@ namespace SharePointTools.Tests
         }
 
         [Fact]
+        public void DocumentFetchReportsTheServersFaultForAMissingFile()
+        {
+            var log = Run("Document item fetching test", m_server.Url + "/Shared Documents/missing.txt");
+            Assert.Contains(log, l => l.Contains("The file ") && l.Contains("does not exist"));
+            Assert.Contains("Consider entering the web address field differently, as web services are failing on retrieving data from the given URL.", log);
+        }
+
+        [Fact]
         public void GetReferencedPrincipalsQueriesTheUserFields()
         {
             var log = Run("Get Referenced Principals Test", m_server.Url, d => Pick(d, "Tasks"));

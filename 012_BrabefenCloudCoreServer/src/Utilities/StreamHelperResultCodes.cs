@@ -4,6 +4,11 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 	{
 		OK = 0,
 		Aborted = 1,
-		InvalidParameter = 2
+		InvalidParameter = 2,
+		// the names the platform connectors use
+		TransferNormal = OK,
+		AbortedManually = Aborted,
+		OperationAborted = Aborted,
+		TransferAbortedManually = Aborted,
 	}
 }

@@ -1,4 +1,3 @@
-using Brabefen.ContentAnalysis.Common.Settings;
 using System.ComponentModel.DataAnnotations;
 
 namespace Brabefen.ContentAnalysis.Common.ViewModels

@@ -1,4 +1,3 @@
-using Brabefen.ContentAnalysis.Common.Settings;
 
 namespace Brabefen.ContentAnalysis.Common.ViewModels
 {

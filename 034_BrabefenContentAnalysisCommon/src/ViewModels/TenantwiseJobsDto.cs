@@ -1,5 +1,4 @@
 using Brabefen.ContentAnalysis.Common.Models;
-using Brabefen.ContentAnalysis.Common.Settings;
 using System;
 
 namespace Brabefen.ContentAnalysis.Common.ViewModels

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Brabefen.Cloud.Core.OData.Extensions
 {
@@ -15,7 +15,7 @@ namespace Brabefen.Cloud.Core.OData.Extensions
         /// <param name="serviceRoot">The service root.</param>
         /// <param name="odataPath">The OData path URI string.</param>
         /// <param name="requestContainer">The DI dependency injection container for the request.</param>
-        /// <returns>The <see cref="T:System.Web.OData.Routing.ODataPath" /> from the uri.</returns>
+        /// <returns>The <see cref="T:Microsoft.AspNet.OData.Routing.ODataPath" /> from the uri.</returns>
         public override ODataPath Parse(string serviceRoot, string odataPath, IServiceProvider requestContainer)
         {
             //Measure of safety prevent expensive parsing when path does not contain an escaped quote

@@ -7,7 +7,7 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using System.Web.Script.Serialization;
 using Brabefen.Cloud.Core.Web.Providers;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Brabefen.Cloud.Core.Server.Interfaces;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData.Query;
 using Brabefen.Cloud.Core.Server.Storage;
 using Microsoft.OData.UriParser;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
@@ -245,7 +245,7 @@ namespace Brabefen.Cloud.Core.OData.Utilities
                 var propertyInfo = genericArgType.GetProperty(propName);
                 if (propertyInfo != null)
                 {
-                    if (Attribute.IsDefined(propertyInfo, typeof(StorageIgnore), true))
+                    if (Attribute.IsDefined(propertyInfo, typeof(StorageIgnoreAttribute), true))
                     {
                         return true;
                     }

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Brabefen.Cloud.Core.Server.Infrastructure;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Models.Mappers;
 using Brabefen.Cloud.HierarchicalStorage.BusinessLayer.Interfaces;

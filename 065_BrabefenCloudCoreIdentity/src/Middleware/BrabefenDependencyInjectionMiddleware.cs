@@ -93,9 +93,9 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             IUnityContainer unityContainer = await _options.RequestScopedContainerFactory();
 
             //Detail: Hierarchical manager is critical for MVC Container requests since there is instantiation contention otherwise
-            unityContainer.RegisterInstance<ITenantProvider>(new OwinContextTenantProvider(), new HierarchicalLifetimeManager());
+            unityContainer.RegisterInstance<ITenantProvider>(new ClaimsTenantProvider(), new HierarchicalLifetimeManager());
 
-            unityContainer.RegisterInstance<IUserContextProvider>(new OwinClaimsUserContextProvider(), new HierarchicalLifetimeManager());
+            unityContainer.RegisterInstance<IUserContextProvider>(new ClaimsUserContextProvider(), new HierarchicalLifetimeManager());
             // The container is stored before the ready flag is set.
             context.Set(REQUEST_CONTAINER_KEY, unityContainer);
 

@@ -1,3 +1,4 @@
+using Brabefen.Cloud.Client;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;

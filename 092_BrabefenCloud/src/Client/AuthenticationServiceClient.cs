@@ -37,7 +37,34 @@ namespace Brabefen.Cloud.Client
             SessionManager = new UserContextSessions(this);
         }
 
+        public AuthenticationServiceClient(string clientId, Uri identityServiceUri, IUserContextProvider userContext, string thumbPrint, IRequestHandler handler)
+            : this(clientId, identityServiceUri, thumbPrint, userContext)
+        {
+            _handler = handler ?? new RequestHandler();
+        }
+
+        /// <summary>A client that sends its requests through <paramref name="handler"/> (an app session's handler, for example).</summary>
+        internal AuthenticationServiceClient(string clientId, Uri identityServiceUri, string thumbPrint, IRequestHandler handler)
+            : this(clientId, identityServiceUri, thumbPrint, (IUserContextProvider)null)
+        {
+            _handler = handler ?? new RequestHandler();
+        }
+
         public Guid SessionId => _userContext?.SessionId ?? Guid.Empty;
+
+        /// <summary>The app that owns <paramref name="apiKey"/>, or null when the key is empty or unknown.</summary>
+        public async Task<ApplicationDTO> GetAppFromApiKeyAsync(string apiKey)
+        {
+            if (string.IsNullOrEmpty(apiKey))
+                return null;
+            var request = new Request(new Uri(Root + "/api/v1.0/Applications?$filter=" + Uri.EscapeDataString("ApiKey eq '" + apiKey.Replace("'", "''") + "'")))
+                { Method = HttpMethod.Get, ThumbPrint = _thumbPrint };
+            var response = await _handler.ExecuteAsync<string>(request).ConfigureAwait(false);
+            if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                return null;
+            response.ThrowOnError();
+            return JObject.Parse(response.ContentString)["value"]?.ToObject<List<ApplicationDTO>>().FirstOrDefault();
+        }
 
         public IClientSessionManager SessionManager { get; }
 

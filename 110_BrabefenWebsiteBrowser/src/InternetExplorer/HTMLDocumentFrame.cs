@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Brabefen.Website.Browser.XHtml;
 using MLHtml;
+using mshtml;
 using System.Xml;
 using System.Runtime.InteropServices.ComTypes;
 
@@ -210,7 +211,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
 				// dropped before the new one is stored.
 				if(m_htmlDocumentWrapper != null)
 				{
-					Marshal.ReleaseComObject(m_htmlDocumentWrapper);
+					XHtmlUtilities.ReleaseComObject(m_htmlDocumentWrapper);
 					m_htmlDocumentWrapper = null;
 				}
 

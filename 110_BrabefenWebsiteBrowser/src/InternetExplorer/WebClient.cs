@@ -75,7 +75,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
                 }
 
                 string content = pDocWrapper.XHTML;
-                System.Runtime.InteropServices.Marshal.ReleaseComObject( pDocWrapper );
+                XHtml.XHtmlUtilities.ReleaseComObject( pDocWrapper );
 
                 XmlDocument oXMLDoc = new XmlDocument();
                 try
@@ -154,7 +154,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
                 return;
             }
 
-            System.Runtime.InteropServices.Marshal.ReleaseComObject( m_webClient );
+            XHtml.XHtmlUtilities.ReleaseComObject( m_webClient );
             m_webClient = null;
         }
 
@@ -210,7 +210,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
 
                     if ( oWebClient != null )
                     {
-                        Marshal.ReleaseComObject( oWebClient );
+                        XHtml.XHtmlUtilities.ReleaseComObject( oWebClient );
                         oWebClient = null;
                     }
                 }
@@ -386,7 +386,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
 
             fsSource.Close();
             File.Delete( sTempFile );
-            System.Runtime.InteropServices.Marshal.ReleaseComObject( webClient );
+            XHtml.XHtmlUtilities.ReleaseComObject( webClient );
 
             return pBytes;
         }    

@@ -17,6 +17,7 @@ namespace Brabefen.Website.Browser.XHtml
 	using System.Xml;
 	using System.Threading;
 	using MLHtml;
+	using mshtml;
 
 	using Brabefen.Website.Browser.InternetExplorer;
 	using Brabefen.UI.WinForms;
@@ -348,7 +349,7 @@ namespace Brabefen.Website.Browser.XHtml
 			try 
 			{
 				// Download it as text
-				string strXML = WebClient.DownloadURLAsText(URL);
+				string strXML = InternetExplorer.WebClient.DownloadURLAsText(URL);
 
 				// Load it into xhtml contorl
 				LoadXmlContent(strXML);
@@ -681,7 +682,7 @@ namespace Brabefen.Website.Browser.XHtml
 			HTMLDocWrapper wrapper = new HTMLDocWrapperClass();
 			((IHTMLDocWrapper)wrapper).Initialize(w_webBrowserControl.WebBrowser.Document2,"");
 			string sXML = ((IHTMLDocWrapper)wrapper).XHTML;
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(wrapper);
+			XHtmlUtilities.ReleaseComObject(wrapper);
 			LoadXmlContent(sXML);
 		}
 		

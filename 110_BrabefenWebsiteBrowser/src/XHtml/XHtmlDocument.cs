@@ -3,6 +3,7 @@ using System.Collections;
 using System.Text;
 using System.Xml;
 using Brabefen.Website.Browser.InternetExplorer;
+using mshtml;
 
 namespace Brabefen.Website.Browser.XHtml
 {

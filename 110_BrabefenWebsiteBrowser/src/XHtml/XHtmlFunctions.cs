@@ -42,7 +42,7 @@ namespace Brabefen.Website.Browser.XHtml
             if (!String.IsNullOrEmpty(webClient.Error))
             {
                 String sMsg = webClient.Error;
-                Marshal.ReleaseComObject(webClient);
+                XHtmlUtilities.ReleaseComObject(webClient);
                 throw new Exception(sMsg);
             }
 
@@ -52,8 +52,8 @@ namespace Brabefen.Website.Browser.XHtml
             xhtml = XHtmlUtilities.StripAsciiControls(htmlDoc.XHTML);
 
             // get rid of lingering MarshalByRef objects...
-            Marshal.ReleaseComObject(htmlDoc);
-            Marshal.ReleaseComObject(webClient);
+            XHtmlUtilities.ReleaseComObject(htmlDoc);
+            XHtmlUtilities.ReleaseComObject(webClient);
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.PreserveWhitespace = bPreserveWhitespace;
@@ -77,7 +77,7 @@ namespace Brabefen.Website.Browser.XHtml
 
             if (!String.IsNullOrEmpty(sError))
             {
-                Marshal.ReleaseComObject(webClient);
+                XHtmlUtilities.ReleaseComObject(webClient);
                 throw (new Exception(sError));
             }
 
@@ -86,8 +86,8 @@ namespace Brabefen.Website.Browser.XHtml
             string xhtml = htmlDoc.XHTML;
 
             // get rid of lingering MarshalByRef objects...
-            Marshal.ReleaseComObject(htmlDoc);
-            Marshal.ReleaseComObject(webClient);
+            XHtmlUtilities.ReleaseComObject(htmlDoc);
+            XHtmlUtilities.ReleaseComObject(webClient);
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(xhtml);
@@ -109,7 +109,7 @@ namespace Brabefen.Website.Browser.XHtml
 
             if (!String.IsNullOrEmpty(sError))
             {
-                Marshal.ReleaseComObject(webClient);
+                XHtmlUtilities.ReleaseComObject(webClient);
                 throw (new Exception(sError));
             }
 
@@ -118,8 +118,8 @@ namespace Brabefen.Website.Browser.XHtml
             string xhtml = htmlDoc.XHTML;
 
             // get rid of lingering MarshalByRef objects...
-            Marshal.ReleaseComObject(htmlDoc);
-            Marshal.ReleaseComObject(webClient);
+            XHtmlUtilities.ReleaseComObject(htmlDoc);
+            XHtmlUtilities.ReleaseComObject(webClient);
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(xhtml);
@@ -144,7 +144,7 @@ namespace Brabefen.Website.Browser.XHtml
             if (!String.IsNullOrEmpty(webClient.Error))
             {
                 String sError = webClient.Error;
-                Marshal.ReleaseComObject(webClient);
+                XHtmlUtilities.ReleaseComObject(webClient);
                 throw (new Exception(sError));
             }
 
@@ -153,8 +153,8 @@ namespace Brabefen.Website.Browser.XHtml
             string xhtml = htmlDoc.XHTML;
 
             // get rid of lingering MarshalByRef objects...
-            Marshal.ReleaseComObject(htmlDoc);
-            Marshal.ReleaseComObject(webClient);
+            XHtmlUtilities.ReleaseComObject(htmlDoc);
+            XHtmlUtilities.ReleaseComObject(webClient);
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(xhtml);
@@ -189,8 +189,8 @@ namespace Brabefen.Website.Browser.XHtml
             string xhtml = htmlDoc.XHTML;
 
             // get rid of lingering MarshalByRef objects...
-            Marshal.ReleaseComObject(htmlDoc);
-            Marshal.ReleaseComObject(webClient);
+            XHtmlUtilities.ReleaseComObject(htmlDoc);
+            XHtmlUtilities.ReleaseComObject(webClient);
 
            // Pass back the XHTML
            return xhtml;
@@ -206,7 +206,7 @@ namespace Brabefen.Website.Browser.XHtml
             String sError = webClient.Error.ToString();
             if (!String.IsNullOrEmpty(sError))
             {
-                Marshal.ReleaseComObject(webClient);    // make sure it gets cleaned up
+                XHtmlUtilities.ReleaseComObject(webClient);    // make sure it gets cleaned up
                 throw new Exception(sError);
             }
 
@@ -217,8 +217,8 @@ namespace Brabefen.Website.Browser.XHtml
             string xhtml = htmlDoc.XHTML;
 
             // get rid of lingering MarshalByRef objects...
-            Marshal.ReleaseComObject(htmlDoc);
-            Marshal.ReleaseComObject(webClient);
+            XHtmlUtilities.ReleaseComObject(htmlDoc);
+            XHtmlUtilities.ReleaseComObject(webClient);
 
             // Pass back the XHTML
             return xhtml;

@@ -8,6 +8,13 @@ namespace Brabefen.Website.Browser.XHtml
      */
     public static class XHtmlUtilities
     {
+        // Releases a COM object; the MLHtml stand-in's objects (stubs/MLHtml.Server) are managed and need no release.
+        public static void ReleaseComObject(object o)
+        {
+            if (o != null && System.Runtime.InteropServices.Marshal.IsComObject(o))
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
+        }
+
         /*
          * Replace the non printable ascii control characters, and their numeric character references, with '-'.
          * These cause the parsing of the XML document to fail when read via an Xml Reader.

@@ -3,6 +3,7 @@ using System.Xml;
 using System.Runtime.InteropServices;
 using Brabefen.Website.Browser.InternetExplorer;
 using MLHtml;
+using mshtml;
 
 namespace Brabefen.Website.Browser.XHtml
 {
@@ -36,7 +37,7 @@ namespace Brabefen.Website.Browser.XHtml
 			HTMLDocWrapperClass wrapper = new HTMLDocWrapperClass();
 			string strNodePath = ((IHTMLDocWrapper)wrapper).GetNodePath(node);
 			
-            Marshal.ReleaseComObject(wrapper); //manually release so that the interop doesn't break.
+            XHtmlUtilities.ReleaseComObject(wrapper); //manually release so that the interop doesn't break.
 			return strNodePath;
         }
 

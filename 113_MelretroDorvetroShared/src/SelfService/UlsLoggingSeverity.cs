@@ -9,6 +9,21 @@ namespace Melretro.Dorvetro.Shared.SelfService
         Exception,
         Critical,
         Warning,
-        Informational
+        Informational,
+        Off = Undefined,
+        Error = Exception,
+        ERROR = Exception,
+        Unexpected = Exception,
+        Fail = Exception,
+        CRITICAL = Critical,
+        Warn = Warning,
+        WARN = Warning,
+        WARNING = Warning,
+        Medium = Warning,
+        INFO = Informational,
+        Verbose = Informational,
+        Debug = Informational,
+        DEBUG = Informational,
+        Trace = Informational
     }
 }

@@ -88,6 +88,8 @@ namespace TestWebParts
         public Form1()
         {
             InitializeComponent();
+            // Mono's text box brings its own edit menu, which would open instead of the options menu set above
+            output.ContextMenu = null;
             m_credentials = CredentialCache.DefaultCredentials;
             
         }

@@ -113,7 +113,7 @@ namespace Brabefen.SharePoint
         internal SPField(XmlNode fieldXml)
         {
             Name = fieldXml.GetAttributeValue("Name");
-            DisplayName = fieldXml.GetAttributeValue("DisplayName");
+            DisplayName = fieldXml.GetAttributeValue("DisplayName") ?? Name;
             Type = fieldXml.GetAttributeValue("Type");
         }
 

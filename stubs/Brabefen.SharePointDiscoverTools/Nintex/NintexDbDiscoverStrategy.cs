@@ -1,3 +1,4 @@
+// Plain stand-in for the farm-discovery library Brabefen.SharePointDiscoverTools (not in this tree, not served): the members the content backup provider (055) calls.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

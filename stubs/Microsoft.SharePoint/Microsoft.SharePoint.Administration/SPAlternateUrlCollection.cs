@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Microsoft.SharePoint.Administration
 {
     /// <summary>The alternate URLs of one web application, under its name.</summary>
-    public class SPAlternateUrlCollection : List<SPAlternateUrl>
+    public partial class SPAlternateUrlCollection : List<SPAlternateUrl>
     {
         public SPAlternateUrlCollection(string name) { Name = name; }
 

@@ -13,7 +13,7 @@ namespace Microsoft.SharePoint.Administration
 
         public void WriteTrace(uint id, SPDiagnosticsCategory category, TraceSeverity severity, string output, params object[] data)
         {
-            Trace.WriteLine(string.Format("{0} {1} {2}: {3}", id, category.Name, severity, data == null || data.Length == 0 ? output : string.Format(output, data)));
+            Trace.WriteLine(string.Format("{0} {1}{2} {3}: {4}", id, category.Area == null ? "" : category.Area.Name + "/", category.Name, severity, data == null || data.Length == 0 ? output : string.Format(output, data)));
         }
     }
 
@@ -23,6 +23,17 @@ namespace Microsoft.SharePoint.Administration
         {
             Name = name;
         }
+
+        public string Name { get; private set; }
+
+        /// <summary>The product area the category belongs to.</summary>
+        public SPDiagnosticsArea Area { get; set; }
+    }
+
+    /// <summary>A product's area of trace categories.</summary>
+    public class SPDiagnosticsArea
+    {
+        public SPDiagnosticsArea(string name, System.Collections.Generic.IEnumerable<SPDiagnosticsCategory> categories) { Name = name; }
 
         public string Name { get; private set; }
     }

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Microsoft.SharePoint.Administration
 {
     /// <summary>The farm: null until code or a test creates one and sets <see cref="Local"/>, or a host's farm description file gives one.</summary>
-    public class SPFarm
+    public partial class SPFarm
     {
         private static SPFarm s_local;
         private static bool s_localSet;
@@ -56,7 +56,7 @@ namespace Microsoft.SharePoint.Administration
         }
     
         // Added for the content backup provider.
-        public Guid Id { get; } = Guid.NewGuid();
+        public Guid Id { get; internal set; } = Guid.NewGuid();
 
         internal System.Collections.Generic.List<SPServer> ServerList { get; } = new System.Collections.Generic.List<SPServer>();
         public SPServerCollection Servers { get { return new SPServerCollection(this); } }

@@ -22,6 +22,12 @@ namespace Microsoft.SharePoint.Administration
         public SPJobLockType LockType { get; private set; }
         public SPSchedule Schedule { get; set; }
 
+        /// <summary>The service (or web application) the job was provisioned on.</summary>
+        public SPPersistedObject Parent { get { return Service; } }
+
+        /// <summary>Saves the definition; ensure (create when missing) is what <see cref="Update()"/> does here.</summary>
+        public void Update(bool ensure) { Update(); }
+
         /// <summary>Saves the definition: registers it in its timer service (the local farm's when none was given).</summary>
         public override void Update()
         {

@@ -48,7 +48,7 @@ namespace Microsoft.SharePoint.Administration
 
         public void Retract(DateTime jobTime, Collection<SPWebApplication> webApplications)
         {
-            foreach (SPWebApplication webApplication in new Collection<SPWebApplication>(webApplications))
+            foreach (SPWebApplication webApplication in new System.Collections.Generic.List<SPWebApplication>(webApplications))
                 DeployedWebApplications.Remove(webApplication);
             Finish(DeployedWebApplications.Count > 0, SPSolutionOperationResult.RetractionSucceeded, "retracted");
         }

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint.Administration
 {
-    public class SPWebApplication : SPPersistedObject
+    public partial class SPWebApplication : SPPersistedObject
     {
         public SPWebApplication(string name)
         {

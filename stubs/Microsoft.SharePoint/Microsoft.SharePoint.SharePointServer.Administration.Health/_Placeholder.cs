@@ -1,3 +1,4 @@
+// Plain stand-in for SharePoint's server object model: keeps the namespace Microsoft.SharePoint.SharePointServer.Administration.Health that callers import while they call none of its types.
 namespace Microsoft.SharePoint.SharePointServer.Administration.Health
 {
     // placeholder until the called types are written here; delete then

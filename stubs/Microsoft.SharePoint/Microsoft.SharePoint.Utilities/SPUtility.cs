@@ -1,7 +1,7 @@
 // Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
 namespace Microsoft.SharePoint.Utilities
 {
-    public static class SPUtility
+    public static partial class SPUtility
     {
     }
 }

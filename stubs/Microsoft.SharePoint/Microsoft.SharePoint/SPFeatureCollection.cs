@@ -52,6 +52,8 @@ namespace Microsoft.SharePoint
         public Guid DefinitionId { get; private set; }
         public SPFeatureDefinition Definition { get; set; }
         public SPFeatureDefinitionScope FeatureDefinitionScope { get; set; } = SPFeatureDefinitionScope.Farm;
+        /// <summary>The site collection, web, web application or farm the feature is activated on (set by the host that activates it).</summary>
+        public object Parent { get; set; }
     }
 
     /// <summary>A feature that must be active before the one that depends on it.</summary>

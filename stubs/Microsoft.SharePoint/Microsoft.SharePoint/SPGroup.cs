@@ -1,7 +1,7 @@
 // Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
 namespace Microsoft.SharePoint
 {
-    public class SPGroup : SPPrincipal
+    public partial class SPGroup : SPPrincipal
     {
         public SPGroup(int id, string name) { ID = id; Name = name; LoginName = name; }
         public string Description { get; set; }

@@ -9,7 +9,7 @@ namespace Microsoft.SharePoint
 {
     /// <summary>A list: its settings as stored values, its items (folders included) kept in memory, its folder tree
     /// under RootFolder.</summary>
-    public class SPList : ISecurableObject
+    public partial class SPList : ISecurableObject
     {
         public SPList(string title) { Title = title; ContentTypes = new SPContentTypeCollection(this); Fields = new SPFieldCollection(this); }
 

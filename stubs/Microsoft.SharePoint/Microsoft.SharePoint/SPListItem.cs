@@ -7,7 +7,7 @@ namespace Microsoft.SharePoint
 {
     /// <summary>A list item: field values by internal name. Setting a field the list lacks throws, as SharePoint does;
     /// Update stores a new item in its list.</summary>
-    public class SPListItem : SPItem, ISecurableObject
+    public partial class SPListItem : SPItem, ISecurableObject
     {
         private readonly Dictionary<string, object> m_values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private int m_id;
@@ -101,7 +101,7 @@ namespace Microsoft.SharePoint
             {
                 if (!ParentList.Fields.Exists(f => string.Equals(f.InternalName, fieldName, StringComparison.OrdinalIgnoreCase)))
                     throw new ArgumentException(string.Format("Column '{0}' does not exist. It may have been deleted by another user.", fieldName));
-                m_values[fieldName] = value;
+                m_values[fieldName] = value is SPPrincipal ? ((SPPrincipal)value).ID + ";#" + ((SPPrincipal)value).Name : value; // a user field keeps "id;#name"
             }
         }
 

@@ -10,7 +10,7 @@ using Microsoft.SharePoint.Administration;
 namespace Microsoft.SharePoint
 {
     /// <summary>A site collection. The public constructor opens one that the local farm holds.</summary>
-    public class SPSite : IDisposable
+    public partial class SPSite : IDisposable
     {
         private SPWeb m_rootWeb;
 

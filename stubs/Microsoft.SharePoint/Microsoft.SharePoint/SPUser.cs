@@ -3,7 +3,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public class SPUser : SPPrincipal
+    public partial class SPUser : SPPrincipal
     {
         public SPUser(int id, string loginName, string name)
         {

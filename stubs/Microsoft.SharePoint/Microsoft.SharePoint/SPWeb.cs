@@ -6,7 +6,7 @@ namespace Microsoft.SharePoint
 {
     /// <summary>A web. Objects opened on the same web share its lists, fields, users and permissions;
     /// each keeps its own request object, created on first access to <see cref="Url"/>.</summary>
-    public class SPWeb : IDisposable, ISecurableObject
+    public partial class SPWeb : IDisposable, ISecurableObject
     {
         private object m_Request;
         private readonly string m_url;

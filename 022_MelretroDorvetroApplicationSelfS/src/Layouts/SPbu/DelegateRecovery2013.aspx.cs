@@ -12,6 +12,7 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Melretro.Dorvetro.Application.SelfServiceCommon;
 using Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
 {

@@ -12,6 +12,7 @@ using Microsoft.SharePoint.Utilities;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Application.SelfServiceCommon;
 using Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
 {
@@ -208,11 +209,11 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
                 // Prepend prefix for hosted image URLs
                 string gradientUrl = SPUtility.GetServerRelativeUrlFromPrefixedUrl(Globals.GetRelativePath(
                     FileResources.THREADABORT_GRADIENT_RELATIVE_URL));
-                string imageUrl = SPUtility.GetServerRelativeUrlFromPrefixedUrl(Globals.GetRelativePath(
+                string threadAbortImageUrl = SPUtility.GetServerRelativeUrlFromPrefixedUrl(Globals.GetRelativePath(
                     FileResources.THREADABORT_IMAGE_RELATIVE_URL));
 
                 sb.Replace("[[ERROR_GRADIENT_URL]]", gradientUrl);
-                sb.Replace("[[ERROR_IMAGE_URL]]", imageUrl);
+                sb.Replace("[[ERROR_IMAGE_URL]]", threadAbortImageUrl);
 
                 // tracking GUID value
                 sb.Replace("[[LOG_MARKER]]", LOG_MARKER);

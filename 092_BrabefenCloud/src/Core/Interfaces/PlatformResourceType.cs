@@ -75,6 +75,20 @@ namespace Brabefen.Cloud.Core.Interfaces
         FakePlatformFile,
         FakePlatformFolder,
         FakePlatformUser,
-        FakePlatformVersion
+        FakePlatformVersion,
+        // kinds the platform connectors name (appended, so earlier values stay)
+        ListItem,
+        Reply,
+        File,
+        Folder,
+        Document,
+        User,
+        UnknownFile,
+        VirtualFolder,
+        Team,
+        DropBoxFile,
+        DropBoxFolder,
+        DropBoxUser,
+        DropBoxFileVerion,
     }
 }

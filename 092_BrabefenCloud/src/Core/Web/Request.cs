@@ -25,6 +25,8 @@ namespace Brabefen.Cloud.Core.Web
         public IDictionary<string, string> Headers { get; } = new Dictionary<string, string>();
         public IDictionary<string, string> Parameters { get; } = new Dictionary<string, string>();
         public IDictionary<string, string> ContentParameters { get; } = new Dictionary<string, string>();
+        public IDictionary<string, string> HttpHeaders => Headers;
+        public bool AutoDetectContentType { get; set; } = true;
     }
 
     /// <summary>Fluent setters of a request.</summary>
@@ -49,6 +51,7 @@ namespace Brabefen.Cloud.Core.Web
         public string AccessToken { get; set; }
         public string RefreshToken { get; set; }
         public string ClientId { get; set; }
+        public string ClientSecret { get; set; }
         public Guid SessionId { get; set; }
         public string ThumbPrint { get; set; }
     }

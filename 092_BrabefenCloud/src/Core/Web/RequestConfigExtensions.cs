@@ -12,6 +12,11 @@ namespace Brabefen.Cloud.Core.Web
                 config.ApiUris[pair.Key] = pair.Value;
         }
 
+        public static void AddApiUri(this IRequestConfig config, string key, string path)
+        {
+            config.ApiUris[key] = path;
+        }
+
         /// <summary>The address of a named API path, its {0}.. placeholders filled from args when given.</summary>
         public static Uri GetUri(this IRequestConfig config, string key, params object[] args)
         {

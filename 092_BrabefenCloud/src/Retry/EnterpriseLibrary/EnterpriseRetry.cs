@@ -94,7 +94,7 @@ namespace Brabefen.Cloud.Retry.EnterpriseLibrary
                 var delay = throttled.IsThrottled
                     ? Min(_maxThrottleBackoff, _minThrottleBackoff + TimeSpan.FromTicks(_deltaThrottleBackoff.Ticks * attempt))
                     : _initialInterval + TimeSpan.FromTicks(_increment.Ticks * attempt);
-                var overrideDelay = new OnOverrideDelayEventArgs(failure, attempt + 1, delay);
+                var overrideDelay = new OnOverrideDelayEventArgs(failure, attempt + 1, delay) { IsThrottled = throttled.IsThrottled };
                 OnOverrideDelay?.Invoke(this, overrideDelay);
                 delay = overrideDelay.ComputedDelay;
 

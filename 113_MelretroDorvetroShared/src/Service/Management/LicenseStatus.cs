@@ -1,5 +1,6 @@
 namespace Melretro.Dorvetro.Shared.Service.Management
 {
+    [System.Serializable]
     public class LicenseStatus
     {
 		public int MinimumDaysToExpiration { get; set; }

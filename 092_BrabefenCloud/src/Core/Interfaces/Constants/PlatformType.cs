@@ -29,5 +29,6 @@ namespace Brabefen.Cloud.Core.Interfaces.Constants
         Exchange = 23,
         Outlook = 24,
         o365 = 25,
+        DropBox = 26,
     }
 }

@@ -22,6 +22,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
     public interface IAppLocalSessionManager
     {
         void StoreSession(ApplicationSession session);
+        ApplicationSession FindSessionById(Guid sessionId);
         void EndInteractiveSession(Guid sessionId);
         ApplicationSession CreateNewSession(Guid sessionId, string accessToken, string refreshToken, string appName, DateTime? expiry);
         Task<ApplicationSession> RefreshSessionAsync(Guid sessionId);

@@ -21,6 +21,8 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         IFilterExpression OrderBy { get; set; }
         int Top { get; set; }
         int Skip { get; set; }
+        /// <summary>Free text a platform search looks for.</summary>
+        string SearchExpression { get; set; }
         IEnumerable<IExpandQueryOptions> Expand { get; }
         void AddExpandQueryOptions(IExpandQueryOptions expand);
     }
@@ -40,17 +42,18 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         Delete = 1 << 3,
         Count = 1 << 4,
         UpdatePropertiesSubset = 1 << 5,
-        PartialUpdate = 1 << 6,
-        Projection = 1 << 7,
-        Expansion = 1 << 8,
-        PartitionByTenant = 1 << 9,
-        PartitionByEnvironment = 1 << 10,
-        DeleteByQuery = 1 << 11,
-        Searching = 1 << 12,
-        Paging = 1 << 13,
-        BulkUpdate = 1 << 14,
-        IsolatedReads = 1 << 15,
-        IsolatedModification = 1 << 16,
+        // The wider capabilities hold the basic ones they rest on: a store declares the wider ones.
+        PartialUpdate = 1 << 6 | Update | UpdatePropertiesSubset,
+        Projection = 1 << 7 | Read,
+        Expansion = 1 << 8 | Read,
+        PartitionByTenant = 1 << 9 | Create | Read | Update | Delete,
+        PartitionByEnvironment = 1 << 10 | Create | Read | Update | Delete,
+        DeleteByQuery = 1 << 11 | Delete | Count,
+        Searching = 1 << 12 | Read | Count,
+        Paging = 1 << 13 | Read | Count,
+        BulkUpdate = 1 << 14 | Update,
+        IsolatedReads = 1 << 15 | Read,
+        IsolatedModification = 1 << 16 | Create | Update | Delete,
         Addition = Create,
         Deletion = Delete,
         Write = Update,

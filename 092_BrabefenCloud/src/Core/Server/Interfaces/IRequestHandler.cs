@@ -22,6 +22,10 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         IDictionary<string, string> Headers { get; }
         IDictionary<string, string> Parameters { get; }
         IDictionary<string, string> ContentParameters { get; }
+        /// <summary>The headers under the name the platform connectors use (the same dictionary as Headers).</summary>
+        IDictionary<string, string> HttpHeaders { get; }
+        /// <summary>False when the request must go without a content type of its own choosing (the connectors' body-less RPC calls).</summary>
+        bool AutoDetectContentType { get; set; }
     }
 
     /// <summary>The base address, API paths and credentials a client calls a service with.</summary>

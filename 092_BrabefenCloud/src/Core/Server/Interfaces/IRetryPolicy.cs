@@ -78,6 +78,8 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         public Exception Exception { get; }
         public int RetryCount { get; }
         public TimeSpan ComputedDelay { get; set; }
+        /// <summary>True when the failure was judged a throttling answer (OnIsThrottled).</summary>
+        public bool IsThrottled { get; set; }
     }
 
     public class RetryExhaustedException : OperationCanceledException

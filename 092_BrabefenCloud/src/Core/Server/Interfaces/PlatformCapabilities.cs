@@ -269,13 +269,49 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         /// <summary>
         /// Cloud platform capability that specifies whether or not trashed items can be read by the cloud platform.
         /// </summary>
-        ReadTrashedItems
+        ReadTrashedItems,
+
+        // the capability tables of the platform connectors (008 Yammer ...)
+        Projects, Gigabytes, GigabytesPerProject, Meetings, Sites, Subsites, DocumentLibraries, DocumentLibrariesPerProject,
+        DocumentLibrariesPerSite, DocumentLibrariesPerSubsite, List, ListsPerDocumentLibrary, ListsPerProject, ListsPerSite,
+        ListsPerSubsite, IgnoresPublicCertificate, All, DistributionLists, DistributionListsPerProject, Users, UsersPerProject,
+        PermissionsPerProject, Email, MigrationTasks, ScheduledTasks, AbortTasks, EnableTextExtraction, VersionHistory, Metadata,
+        MetadataPerProject, Groups, GroupsPerProject, Teams, Channels, Conversations, ConversationsPerGroup, Calendars, Contacts,
+        Notes, Archiving, Retention, CanCrawl, IsCloudNative,
+        // (018 Salesforce)
+        AnalysisAuthenticationIsGlobal, AnalysisCrossPlatformMigration, AnalysisIsSupported, AnalysisOneToMany,
+        AnalysisPostMigrationAnalysisIsSupported, AnalysisProvidesClipboardReports, AnalysisProvidesCSVReports,
+        AnalysisProvidesHTMLReports, AnalysisProvidesPDFReports, AnalysisProvidesReportScheduling, AnalysisProvidesXLSReports,
+        AnalysisSupportsMultitenancy, AnalysisTargetCleaningOnly, AnalysisWellDefinedPermissions, ContentIsWellDefined,
+        ContentRemoveRetentionPoliciesBeforeContentRemoval, ContentSupportsEmptyContainers, ContentSupportsInPlaceRecords,
+        ContentSupportsLegalHolds, ContentSupportsRetentionPolicies, ContentSupportsZippedUploads, CopySupportsAutomap,
+        CopySupportsCopyWorkflows, CopySupportsPreserveVersions, CopySupportsTransformation, DedupeIsSupported,
+        DedupeSupportsAdvancedMappingOption, DedupeSupportsNestedContainers, DedupeSupportsZeroByteFiles, DedupeUsesTermCaching,
+        DelegatedAdminSupportsDeanonymizedFederatedIdentity, DelegatedAdminSupportsEditDistributionGroups,
+        DelegatedAdminSupportsLightEditUsers, DelegatedAdminSupportsRetryingRestore, DelegatedAdminSupportsSetPermissionHistory,
+        DelegatedAdminSupportsSetSiteStatus, DelegatedAdminSupportsTasks, DelegatedAdminWellDefinedPermissionInheritance,
+        JobCleanerIsSupported, JobIsScoped, MatrixRemoveBeforeMatrixGenerationSupported, MatrixSupportsInPlaceRecords,
+        MatrixIsSupported, CreateFolder, CreateFile,
+        // (081 Dropbox)
+        Container, Versioning, Moderation, Copy, SecurityPrincipals, SecurityPrincipalWildcardSearch, SecurityDescriptor,
+        SecurityDescriptorPrincipalSearch, CanResetPassword, CanSearchByEmail, CanCreateUsers, CanChargeForOverage, CanSetQuotaForUser,
+        ProvidesCreationTime, ProvidesDeletionTime, ProvidesModificationTime, ProvidesLastAccessTime, ProvidesItemCount,
+        ProvidesTotalSizeBytes, ProvidesAvailableSpaceBytes, CanRetrieveSecurity, UsesMigrationSubscriptions, CanSetSecurity,
+        UsesUploadScanning, CanRetrieveDetailedSecurity, CanSetDetailedSecurity, IsMigrationSecurityTarget, IsMigrationSecuritySource,
+        CanMigrateVersions, CanMigrateMetadata, CanMigrateFolders, CanMigrateFiles, CanMigrateSharing, CanListUsers, CanListGroups,
+        CanRetrieveUsage, CanRetrieveQuota, CanMigrateItemHistory, CanImpersonate, CanEnumerateContent,
+        UsesDynamicMigrationSubscriptions, UsesStandardMigrationSubscriptions, UsesComparisonBasedMigrationSubscriptions,
+        UsesIncrementalItemDeltaComparison, UsesAutomaticResumption, UsesDynamicSearchScope, CanUploadByTar, CanUploadByZip,
+        CanSearchByName, CanSearch, CanMigrateLibrarySettings,
     }
 
     public enum PlatformCapabilityStatus
     {
         Unknown,
         Yes,
-        No
+        No,
+        // the names the platform connectors answer with
+        Supported = Yes,
+        NotSupported = No,
     }
 }

@@ -13,6 +13,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         public IFilterExpression OrderBy { get; set; }
         public int Top { get; set; }
         public int Skip { get; set; }
+        public string SearchExpression { get; set; }
         public IFilterExpression NavigationProperty { get; set; }
         public IEnumerable<IExpandQueryOptions> Expand => _expand;
         public void AddExpandQueryOptions(IExpandQueryOptions expand) => _expand.Add(expand);
@@ -24,7 +25,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         /// <summary>No filter: every entity.</summary>
         public static readonly IFilterExpression FindAll = null;
 
-        public static IFilterExpression Property(string name) => new PropertyNameNode(name);
+        public static PropertyNameNode Property(string name) => new PropertyNameNode(name);
 
         public static IFilterExpression IsEqual(string property, object value) => Compare(property, FilterOperand.Equals, value);
         public static IFilterExpression IsNotEqual(string property, object value) => Compare(property, FilterOperand.NotEquals, value);

@@ -82,7 +82,7 @@ namespace Brabefen.SharePoint.Adapters.OM
 
         public string GetSubWebs()
         {
-            return new XElement("Webs").ToString();
+            return InWeb(web => new XElement("Webs", web.Webs.Select(w => new XElement("Web", new XAttribute("Title", w.Title), new XAttribute("Url", w.Url)))).ToString());
         }
 
         public string GetLists()

@@ -18,6 +18,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
         [DataMember] public string Type { get; set; }
         [DataMember] public string AppId { get; set; }
         [DataMember] public string AppVersion { get; set; }
+        [DataMember] public string ServiceVersion { get; set; }
         [DataMember] public string Tenant { get; set; }
         [DataMember] public DateTime? Created { get; set; }
         [DataMember] public DateTime? LastModified { get; set; }

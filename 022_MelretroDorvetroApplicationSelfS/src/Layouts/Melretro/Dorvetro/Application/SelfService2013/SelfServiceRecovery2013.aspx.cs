@@ -17,7 +17,7 @@ using Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
 using Melretro.Dorvetro.Application.ManagementModels;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.ContentDB;
-using UlsLog = Melretro.Dorvetro.Application.SelfServiceCommon.UlsOps.Log;
+using Melretro.Dorvetro.Shared.SelfService;
 
 namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.Melretro.Dorvetro.Application.SelfService2013
 {
@@ -26,6 +26,8 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.Melretro.Dorvetr
 	/// </summary>
 	public class SelfServiceRecovery2013 : LayoutsPageBase
 	{
+		private static IUlsTraceLogger UlsLog { get { return UlsOps.Log; } }
+
 		#region Page controls.
 
 		protected System.Web.UI.WebControls.Panel AppropriateAccessPanel;
@@ -614,7 +616,7 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.Melretro.Dorvetr
 		{
 			//Display list items
 			string tvLstItem = SPUtility.GetServerRelativeUrlFromPrefixedUrl(Globals.GetRelativePath(FileResources.TREEVIEW_IMAGE_WEB_RELATIVE_URL));
-			SpContentNode[] spContentNodeList = ApplicationModel.Instance.LoadNode(new LoadSpNodeOptions(spContentNode, metadata), farmId);
+			SpContentNode[] spContentNodeList = ApplicationModel.Instance.LoadNode(new LoadSpNodeOptions(spContentNode, metadata), farmId).ToArray();
 			foreach (SpContentNode spContentNodeItem in spContentNodeList)
 			{
 				if (spContentNodeItem.SpType == SpContentType.Workflow || spContentNodeItem.SpType == SpContentType.Form || spContentNodeItem.Icon == ImageType.ImgaccChecklistDisabled || spContentNodeItem.Icon == ImageType.ImgappIconProjectAlert)
@@ -630,7 +632,7 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.Melretro.Dorvetr
 		{
 			string tvFolderPath = SPUtility.GetServerRelativeUrlFromPrefixedUrl(Globals.GetRelativePath(FileResources.TREEVIEW_IMAGE_FOLDER_RELATIVE_URL));
 			
-			SpContentNode[] spContentNodeList = ApplicationModel.Instance.LoadNode(new LoadSpNodeOptions(spContentNode, metadata), farmId);	
+			SpContentNode[] spContentNodeList = ApplicationModel.Instance.LoadNode(new LoadSpNodeOptions(spContentNode, metadata), farmId).ToArray();	
 			foreach (SpContentNode spContentNodeItem in spContentNodeList)
 			{
 				if (spContentNodeItem.Icon == ImageType.ImgfldrDown || spContentNodeItem.Icon == ImageType.Imgfolder)
@@ -652,7 +654,7 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.Melretro.Dorvetr
 		{
 			string tvSitePath = SPUtility.GetServerRelativeUrlFromPrefixedUrl(Globals.GetRelativePath(FileResources.TREEVIEW_IMAGE_SITE_RELATIVE_URL));
 
-			SpContentNode[] spContentNodeList = ApplicationModel.Instance.LoadNode(new LoadSpNodeOptions(spContentNode), farmId); ;
+			SpContentNode[] spContentNodeList = ApplicationModel.Instance.LoadNode(new LoadSpNodeOptions(spContentNode), farmId).ToArray(); ;
 			foreach (SpContentNode spContentNodeItem in spContentNodeList)
 			{
 				if (spContentNodeItem.Icon == ImageType.ImgwebConstruction || spContentNodeItem.Icon == ImageType.Imgweb)
