@@ -157,6 +157,22 @@ namespace Brabefen.Cloud.FileStorage.Azure
         /// </summary>
         /// <param name="oldPath">The old path.</param>
         /// <param name="newPath">The new path.</param>
+        [Obsolete("RenameFolder is deprecated, please use RenameFolderAsync instead.")]
+        public void RenameFolder(string oldPath, string newPath)
+        {
+            RenameFolderAsync(oldPath, newPath, CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
+        }
+
+        public async Task RenameFolderAsync(string oldPath, string newPath, CancellationToken cancellationToken)
+        {
+            Guard.ArgumentNotNullOrEmptyString(oldPath, nameof(oldPath));
+            Guard.ArgumentNotNullOrEmptyString(newPath, nameof(newPath));
+
+            await this.EnsureContainerAsync(cancellationToken).ConfigureAwait(false);
+
+            await this._azureBlobService.RenameFolderAsync(oldPath, newPath, cancellationToken).ConfigureAwait(false);
+        }
+
         [Obsolete("RenameFile is deprecated, please use RenameFileAsync instead.")]
         public void RenameFile(string oldPath, string newPath)
         {

@@ -36,8 +36,8 @@ namespace Brabefen.Cloud.Redaction.Unity
         static void LoadUnityContainer()
         {
             var fileMap = new ExeConfigurationFileMap();
-            string uri = (new System.Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase))).LocalPath;
-            fileMap.ExeConfigFilename = uri + "\\unity.config";
+            string uri = Path.GetDirectoryName(new System.Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            fileMap.ExeConfigFilename = Path.Combine(uri, "unity.config");
 
             var section = (UnityConfigurationSection)ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None).GetSection(UnityConfigurationSection.SectionName);
             _container = new UnityContainer().LoadConfiguration(section);

@@ -7,6 +7,7 @@ using System.Threading;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Instrumentation;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Constants = Brabefen.Cloud.Core.Server.Constants;
 
 namespace Brabefen.Cloud.RedactionService
 {

@@ -12,7 +12,12 @@ namespace Brabefen.Cloud.Interception.Unity
 		/// <summary>
 		/// Swallow the exception stack and move onto next instance
 		/// </summary>
-		ContinueOnError
+		ContinueOnError,
+		ReportImmediately = None,
+		FailOnException = None,
+		FailAll = None,
+		FailAny = None,
+		ContinueWithOtherConfigurationManagers = ContinueOnError
 	}
 
 	/// <summary>
@@ -31,6 +36,11 @@ namespace Brabefen.Cloud.Interception.Unity
 		/// <summary>
 		/// Takes the last return value that is non default
 		/// </summary>
-		TakeLastNonDefault
+		TakeLastNonDefault,
+		NonNull = TakeFirstNonDefault,
+		GetNonNullFirst = TakeFirstNonDefault,
+		FirstNonDefaultValueOnly = TakeFirstNonDefault,
+		First = TakeFirstNonDefault,
+		PreferShorted = TakeFirstNonDefault
 	}
 }

@@ -233,7 +233,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         {
             if (e.IsThrottled)
             {
-                e.ComputedDelay = TimeSpan.FromSeconds(ExponentialDelay(e.RetryNumber, 300));
+                e.ComputedDelay = TimeSpan.FromSeconds(ExponentialDelay(e.RetryCount, 300));
             }
         }
 
@@ -427,7 +427,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
             await RenewAccessTokenIfNeededAsync().ConfigureAwait(false);
 
-            this._requestApiConfig = new RequestConfig(new Uri(" https://www.googleapis.com/"))
+            this._requestApiConfig = new RequestConfig(new Uri(System.Configuration.ConfigurationManager.AppSettings["GoogleApiUri"] ?? "https://www.googleapis.com/"))
             {
                 AccessToken = this._connection.AccessToken,
                 ClientId = connectionIssuer.RegisteredClientId,
@@ -496,7 +496,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         ///
         /// <exception cref="ResponseException{T}">
         /// </exception>
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             IList<ILocation> results = null;
             try
@@ -564,7 +564,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         /// <returns>
         /// list of IListItems in a container
         /// </returns>
-        public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "")
+        public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             bool retrieveOnlyTrashedItems = false;
 
@@ -1372,6 +1372,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             throw new NotImplementedException(string.Format("MapToCloudRole is not supported in '{0}' platform", this.PlatformType));
         }
 
+        public Task<IResource> FetchRootAsync(CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
+        }
+
+        public Task<IEnumerable<Brabefen.Cloud.Platform.Schema.IResourceTypeDefinition>> GetTypesAsync(ILocation location, CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
+        }
+
         #region Private methods
 
         /// <summary>
@@ -1654,7 +1664,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 };
 
                 request.HttpHeaders["X-Upload-Content-Type"] = MimeTypeProvider.GetMimeType(fileExtension);
-                request.HttpHeaders["Host"] = "www.googleapis.com";
+                request.HttpHeaders["Host"] = this._requestApiConfig.BaseUri.Authority;
 
                 var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
                 this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
@@ -2258,7 +2268,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             var uri = new Uri(string.Format(this._requestApiConfig.GetUri("Messages").ToString(), username));
             string nextPageToken = null;
 
-            Request request;
+            IRequest request;
             if (string.IsNullOrEmpty(continuationToken))
             {
                 request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(uri), HttpMethod.Get), "maxResults", maxResults.ToString()), "includeSpamTrash", "true"), this._requestApiConfig.AccessToken);
@@ -2427,7 +2437,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 var response = await this._handler.ExecuteAsync<HttpResponseMessage>(request).ConfigureAwait(false);
                 this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
 
-                if (!response.StatusCode.Equals(HttpStatusCode.NoContent))
+                if (!response.StatusCode.Equals(HttpStatusCode.OK))
                 {
                     return false;
                 }

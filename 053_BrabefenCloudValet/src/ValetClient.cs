@@ -11,6 +11,7 @@ using System.Web.Script.Serialization;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Core.Web.Extensions;

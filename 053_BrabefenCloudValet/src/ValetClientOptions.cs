@@ -1,6 +1,7 @@
 using System;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
+using ITokenProvider = Brabefen.Cloud.Client.ITokenProvider;
 
 namespace Brabefen.Cloud.Valet
 {

@@ -110,7 +110,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteDataReader(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteDataReader(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteDataReader(storedProcedure, parameterValues);
@@ -123,7 +123,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteDataReaderUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteDataReaderUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteDataReaderUsingCommand(storedProcedure, parameterValues);
@@ -138,7 +138,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteScalar(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteScalar(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteScalar(storedProcedure, parameterValues);
@@ -151,7 +151,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteScalarUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteScalarUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteScalarUsingCommand(storedProcedure, parameterValues);
@@ -161,7 +161,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                _retryPolicy.Execute(() => ExecuteUpsertRecordUsingDataTables(storedProcedure, tableParameterCollection, parameterCollection), CreateParamDic(storedProcedure, tableParameterCollection, parameterCollection));
+                _retryPolicy.Execute(_ => ExecuteUpsertRecordUsingDataTables(storedProcedure, tableParameterCollection, parameterCollection), CreateParamDic(storedProcedure, tableParameterCollection, parameterCollection));
             }
             else
             {
@@ -181,7 +181,7 @@ namespace Brabefen.ContentAnalysis.Data
 
             if (_retryPolicy != null)
             {
-                _retryPolicy.Execute(() => ExecuteUpsertRecordUsingDataTables(storedProcedure, tableParameterCollection, parameterCollection), CreateParamDic(storedProcedure, tableParameterCollection, parameterCollection));
+                _retryPolicy.Execute(_ => ExecuteUpsertRecordUsingDataTables(storedProcedure, tableParameterCollection, parameterCollection), CreateParamDic(storedProcedure, tableParameterCollection, parameterCollection));
             }
             else
             {
@@ -199,7 +199,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteNonQuery(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteNonQuery(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteNonQuery(storedProcedure, parameterValues);
@@ -212,7 +212,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteNonQueryUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteNonQueryUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteNonQueryUsingCommand(storedProcedure, parameterValues);
@@ -228,7 +228,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                _retryPolicy.Execute(() => ExecuteNonQuery(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                _retryPolicy.Execute(_ => ExecuteNonQuery(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
             else
             {
@@ -244,7 +244,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                _retryPolicy.Execute(() => ExecuteNonQueryUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                _retryPolicy.Execute(_ => ExecuteNonQueryUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
             else
             {
@@ -261,7 +261,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteScalar(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteScalar(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteScalar(storedProcedure, parameterValues);
@@ -274,7 +274,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteScalarUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteScalarUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteScalarUsingCommand(storedProcedure, parameterValues);
@@ -292,7 +292,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteDataReaderUsingDataTable(storedProcedure, tableParameter, tableParaName, parameterCollection), CreateParamDic(storedProcedure, tableParameter, tableParaName, parameterCollection));
+                return _retryPolicy.Execute(_ => ExecuteDataReaderUsingDataTable(storedProcedure, tableParameter, tableParaName, parameterCollection), CreateParamDic(storedProcedure, tableParameter, tableParaName, parameterCollection));
             }
 
             return ExecuteDataReaderUsingDataTable(storedProcedure, tableParameter, tableParaName, parameterCollection);
@@ -302,7 +302,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (_retryPolicy != null)
             {
-                return _retryPolicy.Execute(() => ExecuteNonQueryUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
+                return _retryPolicy.Execute(_ => ExecuteNonQueryUsingCommand(storedProcedure, parameterValues), CreateParamDic(storedProcedure, parameterValues));
             }
 
             return ExecuteNonQueryUsingCommand(storedProcedure, parameterValues);

@@ -368,7 +368,7 @@ namespace Brabefen.ContentAnalysis.Data
 
             foreach (ModelInfo info in modelTypeList)
             {
-                if (modelType == ModelTypes.FieldAnalysis)
+                if (modelType == ModelTypes.FA)
                 {
                     if (info.Active)
                     {
@@ -383,7 +383,7 @@ namespace Brabefen.ContentAnalysis.Data
                         TrainedModel.faWordList.Remove(info.ModelID);
                     }
                 }
-                else if (modelType == ModelTypes.NeuralNetworkPersonalized)
+                else if (modelType == ModelTypes.NN)
                 {
                     if (info.Active)
                     {
@@ -488,7 +488,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (SettingHelper.IsOnPremMode())
             {
-                return models.Where(x => x.ModelTypeID == ModelTypes.FieldAnalysis || x.ModelTypeID == ModelTypes.Hidden).ToList();
+                return models.Where(x => x.ModelTypeID == ModelTypes.FA || x.ModelTypeID == ModelTypes.HMM).ToList();
             }
 
             return models;

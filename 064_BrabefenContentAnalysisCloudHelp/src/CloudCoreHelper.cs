@@ -474,7 +474,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                 Recipient = toAddress,
                 Scope = NotificationScope.Tenant,
                 EventData = emailPlaceholders,
-                Channel = NotificationChannelNames.EMail
+                Channel = NotificationChannelNames.Email
             };
             var factoryService = GetCoreServiceFactory();
             var notificationClient = factoryService.Resolve<INotificationClient>();
@@ -550,7 +550,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                     SettingHelper.GetSettingValue("Password")
                 };
 
-            if (string.IsNullOrEmpty(licenseType) || licenseType.Equals(LicenseType.Free.ConvertToString()))
+            if (string.IsNullOrEmpty(licenseType) || licenseType.Equals(Cloud.Core.Licensing.Interfaces.LicenseType.Free.ConvertToString()))
             {
                 if (settingValues.All(item => !string.IsNullOrEmpty(item)))
                 {
@@ -625,7 +625,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
             else
             {
                 seekableStream = new TempStream(4 * 1024 * 1024);
-                StreamHelper.CopyStreamDataAsync(this, stream, seekableStream, null, CancellationToken.None).GetAwaiter().GetResult();
+                Cloud.Streams.StreamHelper.CopyStreamDataAsync(this, stream, seekableStream, null, CancellationToken.None).GetAwaiter().GetResult();
             }
 
             if (seekableStream.Position != 0)
@@ -722,7 +722,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
 
                 var licenseClient = LicenseClientFactory.CreateClient(new Uri(licenseServiceUri), authClient, traceEventProvider);
                 var licenseResult = licenseClient.GetUserAppLicense(appId).Result;
-                if (licenseResult.LicenseStatus.Equals(Cloud.Core.Licensing.Client.Models.AppLicenseStatus.LicenseDisabled))
+                if (licenseResult.LicenseStatus.Equals(Cloud.Core.Licensing.Client.Models.AppLicenseStatus.Disabled))
                 {
                     return true;
                 }

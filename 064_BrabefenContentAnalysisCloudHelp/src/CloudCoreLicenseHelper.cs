@@ -89,7 +89,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
 
                     userAppLicense = LicenseClientFactory.CreateClient(new Uri(licenseServiceUri), authClient, tracerProvider).GetUserAppLicense(appId).Result;
 
-                    if (userAppLicense != null && !userAppLicense.LicenseStatus.Equals(AppLicenseStatus.None))
+                    if (userAppLicense != null && !userAppLicense.LicenseStatus.Equals(AppLicenseStatus.NoLicense))
                     {
                         Logger.Instance.Info("Retrieve license information from the license service successfully.");
 

@@ -1,6 +1,5 @@
 using Brabefen.Cloud.Client;
 using Brabefen.Cloud.Client.Interfaces;
-using Brabefen.Cloud.Client.Jobs.Contracts;
 using Brabefen.Cloud.Client.Models;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Client;
@@ -17,7 +16,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Brabefen.Cloud.Core.Client.Helper;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.ContentAnalysis.Common.Enumerations;
 

@@ -2,7 +2,6 @@ using Brabefen.Cloud.Core.Server.Interfaces.Client;
 using Brabefen.Cloud.Core.Web;
 using Brabefen.ContentAnalysis.Utility;
 using System;
-using Brabefen.Cloud.Core.Client.Utilities;
 using ExtensionMethods = Brabefen.ContentAnalysis.Utility.ExtensionMethods;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,6 @@
 using Microsoft.Practices.Unity;
 using System;
 using System.Net.Http;
-using Brabefen.Cloud.Core.Client;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Web;
@@ -10,10 +9,7 @@ using Brabefen.Cloud.Core.Licensing.Interfaces;
 using Brabefen.Cloud.Client;
 using Brabefen.ContentAnalysis.Utility;
 using Brabefen.Cloud.Metric.Client;
-using Brabefen.Cloud.Client.Jobs;
 using Brabefen.Cloud.Core.Server;
-using Brabefen.Cloud.Client.Extensions;
-using Brabefen.Cloud.Core.Client.Extensions;
 using Microsoft.Practices.Unity.Configuration;
 using Brabefen.Cloud.Core.Server.Utilities;
 using Brabefen.Cloud.Core.Server.Repositories;

@@ -2,6 +2,7 @@ using Microsoft.Azure.KeyVault;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Microsoft.Azure.KeyVault.Models;
@@ -28,7 +29,7 @@ namespace Brabefen.Cloud.Core.AzureKeyVault
 			if (String.IsNullOrWhiteSpace(clientId)) throw new ArgumentNullException(nameof(clientId));
 			if (String.IsNullOrWhiteSpace(clientSecret)) throw new ArgumentNullException(nameof(clientSecret));
 
-			var azureKeyVaultUri = $"https://{vaultName}.vault.azure.net";
+			var azureKeyVaultUri = GetVaultUri(vaultName);
 
 			// instance the credentials that will be used to authenticate agains the key vault
 			_clientCredential = new ClientCredential(clientId, clientSecret);
@@ -80,7 +81,7 @@ namespace Brabefen.Cloud.Core.AzureKeyVault
 			if (String.IsNullOrWhiteSpace(clientId)) throw new ArgumentNullException(nameof(clientId));
 			if (String.IsNullOrWhiteSpace(clientSecret)) throw new ArgumentNullException(nameof(clientSecret));
 
-			var azureKeyVaultUri = $"https://{vaultName}.vault.azure.net";
+			var azureKeyVaultUri = GetVaultUri(vaultName);
 
 			// instance the credentials that will be used to authenticate agains the key vault
 			_clientCredential = new ClientCredential(clientId, clientSecret);
@@ -129,6 +130,14 @@ namespace Brabefen.Cloud.Core.AzureKeyVault
             return result;
 
 		}
+
+        /// <summary>
+        /// The vault's address: appSetting KeyVaultUriFormat ({0} = vault name), by default https://{0}.vault.azure.net
+        /// </summary>
+        private static string GetVaultUri(string vaultName)
+        {
+            return string.Format(ConfigurationManager.AppSettings["KeyVaultUriFormat"] ?? "https://{0}.vault.azure.net", vaultName).TrimEnd('/');
+        }
 
         /// <summary>
         /// Required by the KeyVaultClient instance

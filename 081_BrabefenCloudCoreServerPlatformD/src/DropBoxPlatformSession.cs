@@ -159,7 +159,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             CloudConnectionIssuer issuer = _connectionIssuerRepository.FindIssuerById(cn.Issuer) as CloudConnectionIssuer;
             _cloudConnection = cn;
             _asUser = asUser;
-            _requestApiConfig = new RequestConfig(new Uri("https://api.dropboxapi.com/"))
+            _requestApiConfig = new RequestConfig(new Uri(System.Configuration.ConfigurationManager.AppSettings["DropboxApiUri"] ?? "https://api.dropboxapi.com/"))
             {
                 AccessToken = _cloudConnection.AccessToken,
                 ClientId = issuer.RegisteredClientId,
@@ -170,7 +170,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                 _requestApiConfig.AddApiUri(uri.Key, uri.Value);
             }
 
-            _requestContentConfig = new RequestConfig(new Uri("https://content.dropboxapi.com/"))
+            _requestContentConfig = new RequestConfig(new Uri(System.Configuration.ConfigurationManager.AppSettings["DropboxContentUri"] ?? "https://content.dropboxapi.com/"))
             {
                 AccessToken = _cloudConnection.AccessToken,
                 ClientId = issuer.RegisteredClientId,

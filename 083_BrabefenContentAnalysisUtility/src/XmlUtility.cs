@@ -37,11 +37,11 @@ namespace Brabefen.ContentAnalysis.Utility
                 parentElement.Add(item);
             }
         }
-        public static XElement GetChildNode(XElement manifestDocument, string elementName)
+        public static XElement GetChildNode(this XElement manifestDocument, string elementName)
         {
             return manifestDocument.Descendants(elementName).Select(field => field).SingleOrDefault();
         }
-        public static XElement GetChildNode(XElement manifestDocument, string elementName, string attributeName, string attributeValue)
+        public static XElement GetChildNode(this XElement manifestDocument, string elementName, string attributeName, string attributeValue)
         {
             return manifestDocument.Descendants(elementName).Where(field => field.Attribute(attributeName).Value.Equals(attributeValue, System.StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
         }

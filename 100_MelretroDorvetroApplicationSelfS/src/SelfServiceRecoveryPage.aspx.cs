@@ -236,7 +236,7 @@ namespace Melretro.Dorvetro.Application.SelfService
 				    UlsOps.Log.WriteLog(LOG_CATEGORY, String.Format("resultsTable returned during node selection for user {0} on site collection {1} contains {2} rows", LOG_SITE_USER, LOG_SITE_URL, resultsTable.Rows.Count.ToString()));
 
 					BrowseContentsDataTablePersisted = resultsTable;
-					BrowseContentsSortExpressionPersisted = ResultsDataColumns.FileName.ToString();
+					BrowseContentsSortExpressionPersisted = ResultsDataColumns.ItemName.ToString();
 					BrowseContentsSortDirectionPersisted = SortDirection.Ascending;
 					BrowseContentsPageIndexPersisted = 0;
 
@@ -666,7 +666,7 @@ namespace Melretro.Dorvetro.Application.SelfService
                         UlsOps.Log.WriteLog(LOG_CATEGORY, String.Format("resultsTable returned during search for user {0} on site collection {1} contains {2} rows", LOG_SITE_USER, LOG_SITE_URL, resultsTable.Rows.Count.ToString()));
 
                         SearchResultsDataTablePersisted = resultsTable;
-                        SearchResultsSortExpressionPersisted = ResultsDataColumns.FileName.ToString();
+                        SearchResultsSortExpressionPersisted = ResultsDataColumns.ItemName.ToString();
                         SearchResultsSortDirectionPersisted = SortDirection.Ascending;
                         SearchResultsPageIndexPersisted = 0;
 

@@ -32,13 +32,14 @@ namespace Aspose.Cells
         public bool ExportColumnName { get; set; }
     }
 
-    public class Workbook : IDisposable
+    public partial class Workbook : IDisposable
     {
         public Workbook(Stream stream)
         {
             var copy = new MemoryStream();
             stream.CopyTo(copy);
             copy.Position = 0;
+            _package = copy.ToArray();
             try
             {
                 using (var doc = SpreadsheetDocument.Open(copy, false))
@@ -82,7 +83,7 @@ namespace Aspose.Cells
         public List<Pivot.PivotTable> PivotTables { get; } = new List<Pivot.PivotTable>();
     }
 
-    public class Cells
+    public partial class Cells
     {
         private List<List<object>> _grid = new List<List<object>>();
         private readonly List<int[]> _merged = new List<int[]>();
@@ -106,14 +107,14 @@ namespace Aspose.Cells
             }
         }
 
-        private static (int, int) Address(string reference)
+        internal static (int, int) Address(string reference)
         {
             var m = Regex.Match(reference ?? "A1", @"^([A-Z]+)(\d+)$");
             var col = m.Groups[1].Value.Aggregate(0, (a, ch) => a * 26 + ch - 'A' + 1) - 1;
             return (int.Parse(m.Groups[2].Value) - 1, col);
         }
 
-        private void Set(int row, int col, object value)
+        internal void Set(int row, int col, object value)
         {
             while (_grid.Count <= row) _grid.Add(new List<object>());
             while (_grid[row].Count <= col) _grid[row].Add(null);
@@ -158,7 +159,7 @@ namespace Aspose.Cells
         }
     }
 
-    public class Cell
+    public partial class Cell
     {
         private readonly Cells _cells;
         private readonly int _row, _column;
@@ -170,7 +171,7 @@ namespace Aspose.Cells
             _column = column;
         }
 
-        public object Value => _cells.Get(_row, _column);
+        public object Value { get => _cells.Get(_row, _column); set => _cells.Set(_row, _column, value); }
         public bool IsMerged => _cells.MergedArea(_row, _column) != null;
 
         public Range GetMergedRange()

@@ -22,7 +22,7 @@ namespace Aspose.Pdf
         public InvalidPasswordException(string message, Exception inner) : base(message, inner) { }
     }
 
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         private readonly PdfDocument _document;
 
@@ -58,7 +58,7 @@ namespace Aspose.Pdf
         public void Dispose() => _document.Dispose();
     }
 
-    public class Page : IDisposable
+    public partial class Page : IDisposable
     {
         internal UglyToad.PdfPig.Content.Page Content { get; private set; }
 
@@ -88,7 +88,7 @@ namespace Aspose.Pdf.Forms
             Value = value;
         }
         public string PartialName { get; }
-        public string Value { get; }
+        public string Value { get; set; }
     }
 }
 
@@ -107,24 +107,29 @@ namespace Aspose.Pdf.Text
         public string Text { get; }
     }
 
-    public class TextFragment
+    public partial class TextFragment
     {
         public TextFragment(string text)
         {
-            Text = text;
+            _text = text;
             Segments = new List<TextSegment> { new TextSegment(text) };
         }
-        public string Text { get; }
+        public string Text { get => _line == null ? _text : _line.Text.Substring(_index, _length); set => SetText(value); }
         public List<TextSegment> Segments { get; }
     }
 
-    public class TextFragmentAbsorber
+    public partial class TextFragmentAbsorber
     {
         public TextExtractionOptions ExtractionOptions { get; } = new TextExtractionOptions();
         public List<TextFragment> TextFragments { get; } = new List<TextFragment>();
 
         internal void Visit(Page page)
         {
+            if (_regex != null)
+            {
+                AddMatches(page);
+                return;
+            }
             foreach (var line in page.Content.GetWords()
                 .GroupBy(w => Math.Round(w.BoundingBox.Bottom))
                 .OrderByDescending(g => g.Key))

@@ -29,16 +29,16 @@ namespace Aspose.Slides
         public PptxUnsupportedFormatException(string message, Exception inner) : base(message, inner) { }
     }
 
-    public interface ISlide { }
+    public partial interface ISlide { }
     public interface IShape { }
-    public interface IAutoShape : IShape { }
+    public partial interface IAutoShape : IShape { }
     public interface IGroupShape : IShape { }
     public interface ITable : IShape { }
-    public interface IParagraph { }
+    public partial interface IParagraph { }
     public interface IShapeCollection : IEnumerable<IShape> { }
     public interface IParagraphCollection : IEnumerable<IParagraph> { }
 
-    public class Presentation : IDisposable
+    public partial class Presentation : IDisposable
     {
         public Presentation(Stream stream)
         {
@@ -50,7 +50,7 @@ namespace Aspose.Slides
             copy.Position = 0;
             try
             {
-                using (var doc = PresentationDocument.Open(copy, false))
+                var doc = _document = PresentationDocument.Open(copy, true);
                 {
                     var part = doc.PresentationPart;
                     Slides = (part?.Presentation?.SlideIdList?.Elements<P.SlideId>() ?? Enumerable.Empty<P.SlideId>())
@@ -66,7 +66,7 @@ namespace Aspose.Slides
 
         public List<ISlide> Slides { get; }
 
-        public void Dispose() { }
+        public void Dispose() => _document?.Dispose();
     }
 
     public class Slide : ISlide
@@ -96,7 +96,7 @@ namespace Aspose.Slides
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class AutoShape : IAutoShape
+    public partial class AutoShape : IAutoShape
     {
         internal AutoShape(P.Shape shape)
         {
@@ -111,18 +111,18 @@ namespace Aspose.Slides
         public IShapeCollection Shapes { get; }
     }
 
-    public class TextFrame
+    public partial class TextFrame
     {
         internal TextFrame(OpenXmlElement body)
         {
             Paragraphs = new ParagraphCollection(body.Elements<A.Paragraph>().Select(p => (IParagraph)new Paragraph(
-                string.Concat(p.ChildElements.Select(c => c is A.Break ? "\n" : c.InnerText)))).ToList());
+                string.Concat(p.ChildElements.Select(c => c is A.Break ? "\n" : c.InnerText))) { Portions = Portion.Of(p) }).ToList());
         }
         public IParagraphCollection Paragraphs { get; }
         public string Text => string.Join("\r", Paragraphs.Cast<Paragraph>().Select(p => p.Text));
     }
 
-    public class Paragraph : IParagraph
+    public partial class Paragraph : IParagraph
     {
         public Paragraph(string text) { Text = text; }
         public string Text { get; }
@@ -145,7 +145,7 @@ namespace Aspose.Slides
         public List<Row> Rows { get; }
     }
 
-    public class Row : IEnumerable<Cell>
+    public class Row : IEnumerable<Cell>, IRow
     {
         private readonly List<Cell> _cells;
         internal Row(List<Cell> cells) { _cells = cells; }
@@ -153,7 +153,7 @@ namespace Aspose.Slides
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Cell
+    public partial class Cell
     {
         internal Cell(OpenXmlElement body) { TextFrame = body == null ? null : new TextFrame(body); }
         public TextFrame TextFrame { get; }

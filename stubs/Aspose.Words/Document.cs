@@ -27,7 +27,7 @@ namespace Aspose.Words
         public UnsupportedFileFormatException(string message, Exception inner) : base(message, inner) { }
     }
 
-    public class Document
+    public partial class Document
     {
         private readonly List<Section> _sections = new List<Section>();
 
@@ -39,6 +39,7 @@ namespace Aspose.Words
             if (copy.Length >= 8 && copy.ReadByte() == 0xD0 && copy.ReadByte() == 0xCF)
                 throw new UnsupportedFileFormatException("The document is encrypted or in the binary .doc format, which this stand-in does not read.", null);
             copy.Position = 0;
+            if (LoadText(copy)) return;
             try
             {
                 using (var doc = WordprocessingDocument.Open(copy, false))

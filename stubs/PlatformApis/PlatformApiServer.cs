@@ -1,5 +1,5 @@
 // Stand-in for the cloud platforms' web APIs: an HttpListener on 127.0.0.1 that hands each request to the API
-// named by the first path segment (/yammer/..., /salesforce/...), with the OAuth token endpoints they share.
+// named by the first path segment (/yammer/..., /salesforce/..., /dropbox/..., /google/...), with the OAuth token endpoints they share.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +27,8 @@ namespace PlatformApis
             {
                 { "yammer", new YammerApi(this).Handle },
                 { "salesforce", new SalesforceApi(this).Handle },
+                { "dropbox", new DropboxApi(this).Handle },
+                { "google", new GoogleApi(this).Handle },
             };
         }
 
@@ -63,6 +65,8 @@ namespace PlatformApis
             {
                 ctx.Response.StatusCode = reply.Status;
                 ctx.Response.ContentType = reply.ContentType;
+                foreach (var header in reply.Headers)
+                    ctx.Response.AddHeader(header.Key, header.Value);
                 ctx.Response.ContentLength64 = reply.Body.Length;
                 ctx.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
                 ctx.Response.Close();
@@ -90,8 +94,10 @@ namespace PlatformApis
         {
             var auth = call.Request.Headers["Authorization"] ?? "";
             var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth.Substring(7).Trim() : auth.Trim();
-            return token.Length > 0 && Lines(api, "access_tokens").Contains(token);
+            return IsAuthorized(api, token);
         }
+
+        public bool IsAuthorized(string api, string token) => token.Length > 0 && Lines(api, "access_tokens").Contains(token);
 
         /// <summary>A path under the data folder of one API, its folder made.</summary>
         public string Store(string api, params string[] parts)
@@ -136,7 +142,7 @@ namespace PlatformApis
         public NameValueCollection Form => Parse(Text);
 
         // not HttpUtility: under Mono, System.Web's encoder swaps the process's configuration for a web one
-        private static NameValueCollection Parse(string text)
+        public static NameValueCollection Parse(string text)
         {
             var values = new NameValueCollection();
             foreach (var pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
@@ -155,6 +161,7 @@ namespace PlatformApis
         public int Status = 200;
         public string ContentType = "application/json";
         public byte[] Body = new byte[0];
+        public Dictionary<string, string> Headers = new Dictionary<string, string>();
 
         public static Reply Json(object value, int status = 200)
             => new Reply { Status = status, Body = Encoding.UTF8.GetBytes(value is string s ? s : JsonConvert.SerializeObject(value)) };

@@ -49,6 +49,7 @@ namespace CloudCore.Tests
         public Task DeprovisionServiceBusNamespaceAsync(string busId) { Calls.Add("deprovision " + busId); return Task.CompletedTask; }
         public Task<string> EnsureServiceBusNamespaceAsync(string busId, bool forceRemoteCheck) { Calls.Add("ensure " + busId); return Task.FromResult(busId); }
         public Task<bool> ServiceBusNamespaceExistsAsync(string busId, bool forceRemoteCheck) { Calls.Add("exists " + busId); return Task.FromResult(true); }
+        public Task<SasDTO> GetStorageAccountSasAsync(string accountName, long lifespanInSeconds, System.Threading.CancellationToken cancellationToken) => throw new NotSupportedException();
     }
 
     class SmtpSettings : IMailSettings

@@ -13,6 +13,7 @@ namespace ContentAnalysis.Tests
             SettingHelper.Properties["LogLevel"] = "ALL";
             SettingHelper.Properties["RegexTimeout"] = "1000";
             SettingHelper.Properties["Mode"] = "OnPrem";
+            SettingHelper.Properties["SqlRetryAttempts"] = "0";
         }
 
         public static void Load() { }

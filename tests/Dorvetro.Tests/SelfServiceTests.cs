@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
@@ -9,6 +11,15 @@ using Melretro.Dorvetro.Application.SelfServiceCommon.Properties;
 using Melretro.Dorvetro.Service.Management;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.ContentDB;
+using Melretro.Dorvetro.Shared.Helpers;
+using Melretro.Dorvetro.Shared.Partial;
+using Melretro.Dorvetro.Shared.Service.Backup;
+using Melretro.Dorvetro.Shared.Service.Backup.Partial;
+using Melretro.Dorvetro.Shared.SPWrappers;
+using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
+using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
+using Melretro.Dorvetro.Shared.SPWrappers.Live;
+using Melretro.IO;
 using Melretro.Dorvetro.Shared.Service;
 using Melretro.Dorvetro.Shared.Service.Management;
 using Microsoft.SharePoint;
@@ -16,6 +27,10 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using SelfServiceHost;
+using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Index;
+using RAMDirectory = Lucene.Net.Store.RAMDirectory;
+using Lucene.Net.Util;
 using Xunit;
 using SSR2010 = Melretro.Dorvetro.Application.SelfService;
 using SSR2013 = Melretro.Dorvetro.Application.SelfService2013;
@@ -32,6 +47,8 @@ namespace Dorvetro.Tests
         }
 
         public void Mount(SpContentNode root) { ManagementServiceConsole.MountContent(root); }
+
+        public void Hold(OperationConfig operation, PartialBackupSet backupSet, Dictionary<Guid, byte[]> files) { ManagementServiceConsole.HoldBackup(operation, backupSet, files); }
     }
 
     /// <summary>The management service stand-in on a free port for the whole test run: the pages read its port once per process.</summary>
@@ -52,6 +69,30 @@ namespace Dorvetro.Tests
         public void Mount(SpContentNode root)
         {
             ((ManagementStandInHost)Server.Value.Item1.CreateInstanceAndUnwrap(typeof(ManagementStandInHost).Assembly.FullName, typeof(ManagementStandInHost).FullName)).Mount(root);
+        }
+
+        private ManagementStandInHost Host()
+        {
+            return (ManagementStandInHost)Server.Value.Item1.CreateInstanceAndUnwrap(typeof(ManagementStandInHost).Assembly.FullName, typeof(ManagementStandInHost).FullName);
+        }
+
+        /// <summary>Records a finished backup of the farm, queued days ago, whose backup set holds the library of the site's root web
+        /// (compressed as backup sets store it, and in the set's search index as the backup engine writes it) and the files' data.</summary>
+        public Guid Backup(int daysAgo, SPSite site, BackupSetPBList library, Dictionary<Guid, byte[]> files)
+        {
+            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full, new DiskStorageOptions(), @"C:\Backups", "admin", RequestSourceType.Management, SPFarm.Local.Id);
+            var operation = new PartialBackupOperationConfig(request, "127.0.0.1", Port)
+            {
+                RequestBackupSetGuid = Guid.NewGuid(), RequestType = RequestType.Backup, StatusCode = OperationStatusCode.Complete, QueuedDate = DateTime.UtcNow.AddDays(-daysAgo)
+            };
+            var compressed = new MemoryStream();
+            using (var gzip = new GZipStream(compressed, CompressionMode.Compress)) { byte[] data = SharedHelper.Convert(library); gzip.Write(data, 0, data.Length); }
+            var backupSet = new PartialBackupSet(operation.RequestBackupSetGuid, operation.StorageOptions, operation.RequestBackupSetRoot, operation.BackupSetDirectoryName) { Index = new RAMDirectory() };
+            backupSet.CompressedBackupSetObjects[library.Id] = new PBCompressedObject(library.Id, compressed.ToArray());
+            using (var index = new IndexWriter(backupSet.Index, new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48))))
+                library.AddIndexDocuments(index, backupSet.BackupSetGuid, null, string.Format("BackupSetPBSite:{0},BackupSetPBWeb:{1}", site.ID, site.RootWeb.ID), site.RootWeb.Url);
+            Host().Hold(operation, backupSet, files);
+            return operation.RequestBackupSetGuid;
         }
 
         public void Dispose()
@@ -297,5 +338,121 @@ namespace Dorvetro.Tests
             show = n => n.Text + (n.ChildNodes.Count == 0 ? "" : "(" + string.Join(",", n.ChildNodes.Cast<TreeNode>().Select(show)) + ")");
             Assert.Equal("Team(HR(Approval,Documents(Leave form,Plans)))", show(root));
         }
-    }
+    
+        /// <summary>The site's document library holding one file, as backed up; the file's own role assignments, when given, let only that user read it.</summary>
+        private static BackupSetPBList Library(SPSite site, out BackupSetPBFile file, string reader = null)
+        {
+            SPList live = site.RootWeb.Lists[site.RootWeb.Lists.Add("Documents", "", SPListTemplateType.DocumentLibrary)];
+            SPFile liveFile = live.RootFolder.Files.Add("plan.txt", System.Text.Encoding.ASCII.GetBytes("plan of the week"));
+            var library = new BackupSetPBList(live.ID, "Documents", "", "Documents", false, site.RootWeb.ID, 101, false);
+            library.RootFolder = new BackupSetPBFolder(live.RootFolder.UniqueId, site.RootWeb.ID, library.Id, null, library.Id, "Documents", "Documents");
+            file = new BackupSetPBFile(liveFile.UniqueId, library.RootFolder.Id, "plan.txt", liveFile.Item.UniqueId, reader != null, 16);
+            if (reader != null)
+            {
+                var assignment = new BackupSetPBRoleAssignment(new BackupSetPBUser(7, reader, reader, "", false, false));
+                assignment.RoleDefinitionBindings.Add(new BackupSetPBRoleDefinition(1073741826, (int)Read, "Read", "", 1, PBRoleType.Reader));
+                file.RoleAssignments.Add(assignment);
+            }
+            library.RootFolder.Files.Add(file);
+            return library;
+        }
+
+        [Fact]
+        public void RecoveryPage2010ListsTheBackedUpSitesListsAndFoldersAsATree()
+        {
+            var siteCollection = new SpContentNode("sc10", "Team", true, SpContentType.SiteCollection, ImageType.SiteCollection);
+            var web = new SpContentNode("hr10", "HR", true, SpContentType.Web, ImageType.Site);
+            var library = new SpContentNode("docs10", "Documents", true, SpContentType.DocLib, ImageType.DocumentLibrary);
+            var folder = new SpContentNode("plans10", "Plans", true, SpContentType.Folder, ImageType.DocLibFolder);
+            folder.AddNode(new SpContentNode("drafts10", "Drafts", true, SpContentType.Folder, ImageType.Folder));
+            folder.AddNode(new SpContentNode("file10", "notes.txt", true, SpContentType.File));
+            web.AddNode(library);
+            web.AddNode(folder);
+            web.AddNode(new SpContentNode("tasks10", "Tasks", true, SpContentType.List, ImageType.List));
+            siteCollection.AddNode(web);
+            m_management.Mount(siteCollection);
+
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SharePointHost.AddUser(site, "corp\\ann", Read);
+            Globals.UpdateSelfServiceRecoveryDelegations(site, new[] { new RecoveryUserListItem { RecoveryUser = site.RootWeb.EnsureUser("corp\\ann"), RecoveryGranter = site.Owner } }.ToList());
+            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            var page = SharePointHost.NewPage<SSR2010.SelfServiceRecoveryPage>();
+            SharePointHost.Run(page);
+
+            var root = new TreeNode("Team");
+            page.IterateSites(root, siteCollection, null, Guid.Empty);
+            Func<TreeNode, string> show = null;
+            show = n => n.Text + (n.ChildNodes.Count == 0 ? "" : "(" + string.Join(",", n.ChildNodes.Cast<TreeNode>().Select(show)) + ")");
+            Assert.Equal("Team(HR(Documents,Tasks,Plans(Drafts)))", show(root));
+        }
+
+        [Fact]
+        public void RecoveryRequestBringsBackTheFileFromTheBackupSetOfTheDateRange()
+        {
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SharePointHost.AddUser(site, "corp\\ann", Read);
+            BackupSetPBFile file;
+            BackupSetPBList library = Library(site, out file);
+            Guid backupSet = m_management.Backup(3, site, library, new Dictionary<Guid, byte[]> { { file.Id, System.Text.Encoding.ASCII.GetBytes("plan of the week") } });
+
+            foreach (int daysBack in new[] { 7, 1 })
+            {
+                var output = new StringWriter();
+                SharePointHost.Request(site, "corp\\ann", "dorvetro/downloadfilepage.aspx", null, output);
+                var download = SharePointHost.NewPage<SSR2010.SelfServiceDownloaderPage>();
+                SharePointHost.Run(download);
+                SharePointHost.Call(download, "DownloadFileForRecovery", "plan.txt", file.Id, library.Id, backupSet, DateTime.Today.AddDays(-daysBack), DateTime.Today.AddDays(1));
+                if (daysBack == 7) Assert.EndsWith("plan of the week", output.ToString());
+                else Assert.Equal(SPHttpUtility.HtmlEncode(Resources.MSG_DOWNLOAD_FILE_NULL), ((Label)download.FindControl("ExceptionMessageLabel")).Text);
+            }
+        }
+
+        [Fact]
+        public void SecurityTrimmingShowsABackedUpFileOnlyToUsersWithRightsOnIt()
+        {
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SPUser ann = SharePointHost.AddUser(site, "corp\\ann", Read);
+            SPUser bob = SharePointHost.AddUser(site, "corp\\bob", Read);
+            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            BackupSetPBFile file;
+            BackupSetPBList library = Library(site, out file, "corp\\ann");
+            Type securityOps = typeof(Globals).Assembly.GetType("Melretro.Dorvetro.Application.SelfServiceCommon.SecurityOps");
+            Type summary = typeof(Globals).Assembly.GetType("Melretro.Dorvetro.Application.SelfServiceCommon.SecurityCheckTrackingSummary");
+            Func<SPUser, bool> exposed = user => (bool)securityOps.GetMethod("AreFileContentsExposed").Invoke(null,
+                new[] { file, library, Guid.NewGuid(), user, Activator.CreateInstance(summary, user, site) });
+            Assert.True(exposed(ann));
+            Assert.False(exposed(bob));
+        }
+
+        [Fact]
+        public void RecoveryPage2010SearchFindsTheFilesBackedUpInTheDateRange()
+        {
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SharePointHost.AddUser(site, "corp\\ann", Read);
+            Globals.UpdateSelfServiceRecoveryDelegations(site, new[] { new RecoveryUserListItem { RecoveryUser = site.RootWeb.EnsureUser("corp\\ann"), RecoveryGranter = site.Owner } }.ToList());
+            BackupSetPBFile file;
+            BackupSetPBList library = Library(site, out file, "corp\\ann");
+            m_management.Backup(3, site, library, new Dictionary<Guid, byte[]>());
+            library.RootFolder.Files.Single().Name = "plan-2019.txt";
+            m_management.Backup(60, site, library, new Dictionary<Guid, byte[]>());
+
+            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            var page = SharePointHost.NewPage<SSR2010.SelfServiceRecoveryPage>();
+            SharePointHost.Run(page);
+            var dates = (DropDownList)page.FindControl("DateFilterDropDown");
+            foreach (string range in Globals.RECOVERY_DATE_RANGE_SELECTIONS) dates.Items.Add(range);
+            dates.Text = Globals.RECOVERY_DATE_RANGE_SELECTIONS[1];
+            SharePointHost.Call(page, "DateFilterDropDown_SelectedIndexChanged", page, EventArgs.Empty);
+            ((TextBox)page.FindControl("SearchCriteriaTextBox")).Text = "plan";
+            SharePointHost.Call(page, "SearchButton_Click", page, EventArgs.Empty);
+
+            var results = (GridView)page.FindControl("SearchResultsGrid");
+            Assert.True(results.Visible, ((TextBox)page.FindControl("ExceptionDetailTextbox")).Text);
+            Assert.Equal(new[] { "plan.txt" }, results.Rows.Cast<GridViewRow>().Select(r => r.Cells[1].Text));
+        }
+}
 }

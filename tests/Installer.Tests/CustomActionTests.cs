@@ -135,14 +135,35 @@ namespace Installer.Tests
             Assert.Equal("db01", analysis["SQL_SERVER_NAME"]); // another component starts from the common properties
         }
 
+        // a self-signed certificate "CN=installer-test", valid until 2100
+        private const string Certificate =
+            "MIICEDCCAXmgAwIBAgIUHFLpsMKRLKHhrfx6uiS2oSQA++owDQYJKoZIhvcNAQELBQAwGTEXMBUGA1UEAwwOaW5zdGFsbGVyLXRl" +
+            "c3QwIBcNMjYxMjE4MTk0MjIzWhgPMjEwMDExMjAxOTQyMjNaMBkxFzAVBgNVBAMMDmluc3RhbGxlci10ZXN0MIGfMA0GCSqGSIb3" +
+            "DQEBAQUAA4GNADCBiQKBgQDC3V0w34unnOxP5cJVd22gIauAKaHGgVBBeLooYf1WB137rcIFwmvJqt+WefiOyDnZlKh4hapNiCzi" +
+            "3NKIISC2poSmakpOetJY5oUhlkx1bCzlHjRmU56lXZLo4T2PooXdItUa8fvrUKfBe9NZz0Z4raMbSHhEwX2ssX38BKar7wIDAQAB" +
+            "o1MwUTAdBgNVHQ4EFgQUXEctNKHboqt5hTCLp5gri8zSM5EwHwYDVR0jBBgwFoAUXEctNKHboqt5hTCLp5gri8zSM5EwDwYDVR0T" +
+            "AQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQB2O3rKse2eFU5q9ZIwry1Q+WX1IcGedAbj3qFwiDiMwZOt9eKU+hnY+HCcjzkA" +
+            "hlM25xI/daF1V3ZPh2bntCPI5OZ9vJ9qUYRIGJZwQN5egU1ZZI+vDowxrYShC4RqGMnn05KreKez757pyOzfhfFmCwSiZ1zxh1Tg" +
+            "c4JkUwCcVA==";
+
         [Fact]
         public void BindCertificatesFillsTheComboBoxTableFromTheMachineStores()
         {
-            Session session = NewSession();
-            Assert.Equal(ActionResult.Success, ValidationAction.BindCertificates(session));
-            var rows = session.Database.Tables["ComboBox"].Rows;
-            Assert.Equal(new object[] { "SSL_CERTIFICATE_THUMBPRINT", 1, "---Select---", "---Select---" }, rows[0]);
-            Assert.Equal(Enumerable.Range(1, rows.Count), rows.Select(r => (int)r[1]));
+            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(Certificate));
+            var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My,
+                System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
+            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+            store.Add(certificate);
+            try
+            {
+                Session session = NewSession();
+                Assert.Equal(ActionResult.Success, ValidationAction.BindCertificates(session));
+                var rows = session.Database.Tables["ComboBox"].Rows;
+                Assert.Equal(new object[] { "SSL_CERTIFICATE_THUMBPRINT", 1, "---Select---", "---Select---" }, rows[0]);
+                Assert.Contains(rows, r => r[2].Equals(certificate.Thumbprint) && r[3].Equals("CN=installer-test"));
+                Assert.Equal(Enumerable.Range(1, rows.Count), rows.Select(r => (int)r[1]));
+            }
+            finally { store.Remove(certificate); store.Close(); }
         }
 
         [Fact]

@@ -28,8 +28,7 @@ namespace Platforms.Tests
         public PlatformFixture()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            foreach (var folder in new[] { "apidata" })
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            if (Directory.Exists("apidata")) Directory.Delete("apidata", true);
             var discovery = ConfigurationManager.AppSettings["DiscoveryServiceUrl"];
             _discovery.Prefixes.Add(discovery);
             _discovery.Start();
@@ -41,9 +40,12 @@ namespace Platforms.Tests
             // the connectors' metrics are sent for this tenant
             Container.RegisterInstance<ITenantProvider>(new FauxTenantProvider("core"));
             var log = Factory.GetTraceManager().EntityStorageComponent;
-            Container.RegisterInstance<ICloudConnectionManager>(new CloudConnectionManager(Factory,
+            var connections = new CloudConnectionManager(Factory,
                 new CloudConnectionIssuerRepository(new SimpleEntityRepository<CloudConnectionIssuer>(new CloudCore.Tests.MemoryStorage<CloudConnectionIssuer>(), log)),
-                new CloudConnectionRepository(new SimpleEntityRepository<CloudConnection>(new CloudCore.Tests.MemoryStorage<CloudConnection>(), log))));
+                new CloudConnectionRepository(new SimpleEntityRepository<CloudConnection>(new CloudCore.Tests.MemoryStorage<CloudConnection>(), log)));
+            Container.RegisterInstance<ICloudConnectionManager>(connections);
+            Container.RegisterInstance<ICloudConnectionRepository>(connections);
+            Container.RegisterInstance<ICloudConnectionIssuerRepository>(connections);
         }
 
         public ICoreServiceFactory Factory => Container.Resolve<ICoreServiceFactory>();
@@ -80,6 +82,7 @@ namespace Platforms.Tests
         {
             Apis.Dispose();
             try { _discovery.Stop(); _discovery.Close(); } catch { }
+            try { Directory.Delete(Apis.DataFolder, true); } catch (IOException) { }
         }
     }
 

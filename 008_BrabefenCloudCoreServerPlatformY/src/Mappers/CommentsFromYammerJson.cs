@@ -36,8 +36,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer.Mappers
 
         #region Interface Implementation
 
-        public override List<CloudComment> MapFrom(JsonString input, Func<List<CloudComment>> creator) => MapFrom(input);
-
         public override List<CloudComment> MapFrom(JsonString input)
         {
             List<CloudComment> comments   = new List<CloudComment>();

@@ -12,8 +12,8 @@ using System.Web.Http.Dependencies;
 using System.Web.Http.ExceptionHandling;
 using System.Web.Http.Filters;
 using System.Web.Http.Description;
-using System.Web.OData.Extensions;
-using System.Web.OData.Formatter;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Formatter;
 using Brabefen.Cloud.Core.Identity.Middleware;
 using Microsoft.Owin.Cors;
 using Microsoft.Owin.Security;
@@ -30,7 +30,7 @@ using Brabefen.Cloud.Core.Server.WebApi;
 using Swashbuckle.Swagger;
 using Swashbuckle.Application;
 using System.Web.Http.Routing;
-using System.Web.OData.Formatter.Deserialization;
+using Microsoft.AspNet.OData.Formatter.Deserialization;
 using Swashbuckle.OData;
 using System.Net.Http.Headers;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
@@ -92,6 +92,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.App_Start
         [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling")]
         public void Configuration(IAppBuilder app)
         {
+            new Microsoft.Owin.BuilderProperties.AppProperties(app.Properties).OnAppDisposing.Register(UnityWebApiActivator.Shutdown);
             if (AppSettings.IsOnPremMode())
             {
                 ConfigurationOnPrem(app);

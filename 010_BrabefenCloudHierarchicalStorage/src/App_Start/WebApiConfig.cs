@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Net.Http.Formatting;
 using System.Web.Http;
-using System.Web.OData.Builder;
-using System.Web.OData.Extensions;
+using Microsoft.AspNet.OData.Builder;
+using Microsoft.AspNet.OData.Extensions;
 using Brabefen.Cloud.HierarchicalStorage.Service.Models;
 
 namespace Brabefen.Cloud.HierarchicalStorage.Service.App_Start

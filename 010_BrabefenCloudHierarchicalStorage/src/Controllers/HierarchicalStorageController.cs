@@ -8,15 +8,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 using AutoMapper;
 using Brabefen.Cloud.Audit.Client;
 using Brabefen.Cloud.Core.Client.Helper;
 using Brabefen.Cloud.Core.OData;
 using Brabefen.Cloud.Core.Server.Interfaces;
-using Brabefen.Cloud.Core.Server.Interfaces.Component;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
+using Brabefen.Cloud.Core.Server.WebApi;
 using Brabefen.Cloud.HierarchicalStorage.BusinessLayer.Commands;
 using Brabefen.Cloud.HierarchicalStorage.BusinessLayer.Enumerations;
 using Brabefen.Cloud.HierarchicalStorage.BusinessLayer.Interfaces;
@@ -125,7 +125,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Controllers
                 {
                     using (var fileStream = File.OpenRead(provider.FileData[0].LocalFileName))
                     {
-                        var success = await _hierarchicalStorageService.SaveFileAsync(filePath, fileStream, cancellationToken);
+                        await _hierarchicalStorageService.SaveFileAsync(filePath, fileStream, cancellationToken);
 
                         fileStream.Seek(0, SeekOrigin.Begin);
                         fileSize = fileStream.Length;
@@ -159,7 +159,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Controllers
                     jobId = tenantJobId;
                 }
                 var isAzureStorageProvider = await IsAzureFileStorageProviderEnabledAsync();
-                var storageType = isAzureStorageProvider ? HierarchicalStorageType.Azure : HierarchicalStorageType.FileSystem;
+                var storageType = isAzureStorageProvider ? HierarchicalStorageType.Azure : HierarchicalStorageType.UNC;
                 var storage = new HierarchicalStorageDto
                 {
                     Id = storageId,
@@ -213,7 +213,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Controllers
         [ODataErrorFilter(exceptionMessage: "Unable to read file from hierarchical storage.")]
         public async Task<HttpResponseMessage> GetFileAsync([FromODataUri] Guid hierarchicalStorageId, CancellationToken cancellationToken)
         {
-            var hierarchicalStorage = await _hierarchicalStorageService.GetAsync(hierarchicalStorageId, cancellationToken);
+            var hierarchicalStorage = await _hierarchicalStorageService.GetByIdAsync(hierarchicalStorageId, cancellationToken);
             var fileStream = await _hierarchicalStorageService.GetFileAsync(hierarchicalStorage.LocationId, cancellationToken);
             var response = new HttpResponseMessage(HttpStatusCode.OK)
             {

@@ -2,6 +2,7 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
 {
     public enum ModelTypes
     {
+        None = 0,
         FA = 1,
         HMM = 2,
         NN = 3,

@@ -3,15 +3,13 @@ namespace Brabefen.Cloud.RedactionService.App_Start
     using System.Net.Http;
     using System.Web.Http.ExceptionHandling;
     using System.Web.Http.Filters;
-    using System.Web.OData.Formatter;
+    using Microsoft.AspNet.OData.Formatter;
     using Brabefen.Cloud.Core.Identity.Middleware;
     using Brabefen.Cloud.Core.Server;
-    using Brabefen.Cloud.Core.Server.Entities;
     using Brabefen.Cloud.Core.Server.Interfaces;
     using Brabefen.Cloud.Core.Server.MessageHandlers;
     using Brabefen.Cloud.Core.Server.Utilities;
     using Brabefen.Cloud.Core.Server.WebApi;
-    using Brabefen.Cloud.Core.Server.WebApi.Filters;
     using Microsoft.Practices.Unity;
     using Microsoft.Practices.Unity.WebApi;
     using Owin;
@@ -26,7 +24,7 @@ namespace Brabefen.Cloud.RedactionService.App_Start
     using System.Web;
     using System.Web.Configuration;
     using System.Web.Http;
-    using System.Web.OData.Extensions;
+    using Microsoft.AspNet.OData.Extensions;
     using Microsoft.Owin.Cors;
     using Microsoft.Owin.Security;
     using Pysco68.Owin.Authentication.Ntlm;

@@ -5,8 +5,8 @@ namespace Brabefen.Cloud.RedactionService.App_Start
     using System.Linq;
     using System.Net.Http.Headers;
     using System.Web.Http;
-    using System.Web.OData.Builder;
-    using System.Web.OData.Extensions;
+    using Microsoft.AspNet.OData.Builder;
+    using Microsoft.AspNet.OData.Extensions;
 
     /// <summary>
     /// All API methods are configured inside of Register

@@ -11,15 +11,18 @@ namespace Brabefen.Cloud.RedactionService.Controllers
     using System.Threading;
     using System.Threading.Tasks;
     using System.Web.Http;
-    using System.Web.OData;
-    using System.Web.OData.Routing;
+    using Microsoft.AspNet.OData;
+    using Microsoft.AspNet.OData.Routing;
     using Brabefen.Cloud.Core.Server.Interfaces;
     using Brabefen.Cloud.Core.Server.Utilities;
-    using Brabefen.Cloud.Core.Web.Streams;
+    using TempStream = Brabefen.Cloud.Streams.TempStream;
     using Brabefen.Cloud.HierarchicalStorage.Client.Contracts;
     using Brabefen.ContentAnalysis.ResultsService.Client.Contracts;
     using Brabefen.Cloud.RedactionService.Models;
+    using Brabefen.Cloud.Redaction.Contracts;
     using Brabefen.Cloud.Redaction.Contracts.Interfaces;
+    using Brabefen.Cloud.Redaction.Unity;
+    using System.Net.Http.Headers;
     using System.Security.Claims;
     using Brabefen.Cloud.Audit.Client;
 
@@ -52,6 +55,63 @@ namespace Brabefen.Cloud.RedactionService.Controllers
             _resultServiceClient = resultServiceClient;
             _auditServiceClient = auditServiceClient;
             _userContextProvider = userContextProvider;
+        }
+
+        /// <summary>
+        /// Redacts the words of the wishlist in the file stored for the given file id and returns the redacted file.
+        /// </summary>
+        /// <param name="parameters">The file id and the redaction options</param>
+        /// <param name="cancellationToken">The cancellation token</param>
+        [HttpPost]
+        [ODataRoute("Redaction")]
+        public async Task<HttpResponseMessage> Post([FromBody] RedactionDto parameters, CancellationToken cancellationToken)
+        {
+            await AuditRedactionAsync(parameters.FileId, WellKnownAuditAction.RedactionStarted, WellKnownAuditId.RedactionStarted, cancellationToken);
+
+            var invalidResponse = await ValidateParametersAsync(parameters, cancellationToken);
+            if (invalidResponse != null)
+            {
+                return invalidResponse;
+            }
+
+            var fileInfo = await _resultServiceClient.GetRetentionInfoAsync(parameters.FileId, cancellationToken);
+            var extension = (fileInfo?.FileType ?? string.Empty).TrimStart('.');
+            var options = new RedactionCommandOptions(parameters.Wishlist, parameters.Color, parameters.Character, parameters.CanCleanAuthorship, parameters.CanRedactChildFiles);
+            var command = CommandResolver.GetCommand(extension, options, _logger, cancellationToken);
+            if (command == null)
+            {
+                return await InvalidRequestParametersAsync(parameters.FileId, HttpStatusCode.BadRequest, $"Unsupported file type '{extension}'", cancellationToken);
+            }
+
+            var redactedStream = new TempStream(4194304);
+            try
+            {
+                using (var fileStream = WrapToSeekableStream(await _hierarchicalStorageServiceClient.GetFileAsync(fileInfo.StorageId, cancellationToken)))
+                {
+                    command.Redaction(fileStream, redactedStream);
+                }
+            }
+            catch (PasswordProtectedException)
+            {
+                redactedStream.Dispose();
+                return await InvalidRequestParametersAsync(parameters.FileId, HttpStatusCode.BadRequest, "The file is password protected", cancellationToken);
+            }
+            catch (Exception exception)
+            {
+                redactedStream.Dispose();
+                _logger.TraceError(exception);
+                await AuditRedactionAsync(parameters.FileId, WellKnownAuditAction.RedactionCompletedWithError, WellKnownAuditId.RedactionCompletedWithError, cancellationToken);
+                throw;
+            }
+
+            await AuditRedactionAsync(parameters.FileId, WellKnownAuditAction.RedactionCompleted, WellKnownAuditId.RedactionCompleted, cancellationToken);
+
+            redactedStream.Seek(0, SeekOrigin.Begin);
+            var response = Request.CreateResponse(HttpStatusCode.OK);
+            response.Content = new StreamContent(redactedStream);
+            response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = $"{parameters.FileId}.{extension}" };
+            return response;
         }
 
         private async Task<HttpResponseMessage> ValidateParametersAsync(RedactionDto parameters, CancellationToken cancellationToken)

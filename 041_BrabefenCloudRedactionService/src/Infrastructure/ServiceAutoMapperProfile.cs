@@ -1,5 +1,4 @@
 using AutoMapper;
-using Brabefen.Cloud.Redaction.Contracts.Settings;
 using Brabefen.Cloud.RedactionService.Models;
 
 namespace Brabefen.Cloud.RedactionService.Infrastructure

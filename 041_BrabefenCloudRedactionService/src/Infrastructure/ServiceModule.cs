@@ -138,7 +138,7 @@ namespace Brabefen.Cloud.RedactionService.Infrastructure
             {
                 UserContext = userContext,
                 RetryPolicy = GetAuthRetryPolicy(retryFactory),
-                RequestHandler = AppSettings.IsOnPremMode() ? new RequestHandler(true) : new RequestHandler()
+                InnerHandler = AppSettings.IsOnPremMode() ? new RequestHandler(true) : new RequestHandler()
             };
 
             IAuthenticationServiceClient tokenHelper = new AuthenticationServiceClient(opts);
@@ -166,7 +166,7 @@ namespace Brabefen.Cloud.RedactionService.Infrastructure
             {
                 UserContext = userContext,
                 RetryPolicy = GetAuthRetryPolicy(retryFactory),
-                RequestHandler = AppSettings.IsOnPremMode() ? new RequestHandler(true) : new RequestHandler()
+                InnerHandler = AppSettings.IsOnPremMode() ? new RequestHandler(true) : new RequestHandler()
             };
 
             IAuthenticationServiceClient tokenHelper = new AuthenticationServiceClient(opts);

@@ -113,7 +113,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             List<ModelInfo> modelFAList = GetModelsInfo(modelList, ModelTypes.FA);
             List<ModelInfo> modelHMMList = GetModelsInfo(modelList, ModelTypes.HMM);
             List<ModelInfo> modelNNList = GetModelsInfo(modelList, ModelTypes.NN);
-            List<ModelInfo> modelRegexList = GetModelsInfo(modelList, ModelTypes.REGEX);
+            List<ModelInfo> modelRegexList = GetModelsInfo(modelList, ModelTypes.Regex);
 
             modelList.Clear();
 
@@ -263,7 +263,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
         {
             List<ModelInfo> modelInfo;
 
-            if (modelType == ModelTypes.REGEX)
+            if (modelType == ModelTypes.Regex)
             {
                 modelInfo = (from p in modelList
                     join r in _modelRegexCollection

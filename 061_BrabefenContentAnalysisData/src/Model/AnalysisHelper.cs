@@ -24,10 +24,10 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 var matched = false;
                 switch ((TagOperator)tag.Operator)
                 {
-                    case TagOperator.Or:
+                    case TagOperator.OR:
                         matched = tag.SearchTerms.Any(s => detectedContentTypes.Contains(s.SubQuestionID));
                         break;
-                    case TagOperator.And:
+                    case TagOperator.AND:
                         matched = tag.SearchTerms.All(s => detectedContentTypes.Contains(s.SubQuestionID));
                         break;
                     default:

@@ -256,7 +256,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                     var wordsInXmlFormat = ConvertWordsToXml(updatedContent, out uniqueWordsCount);
                     if (!string.IsNullOrEmpty(wordsInXmlFormat))
                     {
-                        double? result = GetFAResult(ModelID, wordsInXmlFormat, uniqueWordsCount);
+                        double result = GetFAResult(ModelID, wordsInXmlFormat, uniqueWordsCount);
                         contentItem.ModelResult = result;
                     }
 

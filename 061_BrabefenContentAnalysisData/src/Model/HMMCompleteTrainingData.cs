@@ -124,7 +124,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             var modelId = DatabaseInstance.GetValue("proc_HMM_CheckFA", ModelID, 1).ConvertToInt32();
             if (modelId != 0)
             {
-                var obj = new FACompleteTrainingData(modelId, ModelTypes.FundamentalAnalysis, ServerActivity);
+                var obj = new FACompleteTrainingData(modelId, ModelTypes.FA, ServerActivity);
                 obj.TrainModel();
             }
         }
@@ -201,7 +201,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                         CalculateAlphaValue(sentence, _hmmAlpha, _hmmAlphaNormalization, _hmmStates,
                             _hmmStateInitialProbabilities, _hmmStateTransitions, _hmmStateSymbolDistributions);
                         CalculateAlphaSum(sentence);
-                        CalculateBetaValue(sentence.Reverse().ToArray());
+                        CalculateBetaValue(Enumerable.Reverse(sentence).ToArray());
                         CalculateGammaValue(sentence);
                         GenerateKsiMatrix(sentence.Length);
                         CalculateKsiValue(sentence);

@@ -134,7 +134,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             {
                 _nnTrainingBookmark = new NnTrainingBookmarkDto
                 {
-                    TrainingStage = ModelTrainingStage.StartedTraining
+                    TrainingStage = ModelTrainingStage.Started
                 };
                
                 _jobBookmarkInfo = new JobBookmarkInfo
@@ -150,7 +150,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 if (!string.IsNullOrWhiteSpace(_jobBookmarkInfo.BookmarkState))
                 {
                     _nnTrainingBookmark = JsonConvert.DeserializeObject<NnTrainingBookmarkDto>(_jobBookmarkInfo.BookmarkState);
-                    if (_nnTrainingBookmark.TrainingStage >= ModelTrainingStage.TrainingStarted)
+                    if (_nnTrainingBookmark.TrainingStage >= ModelTrainingStage.TrainingInprogress)
                     {
                         _isResume = true;
                     }
@@ -241,14 +241,14 @@ namespace Brabefen.ContentAnalysis.Data.Model
                     Logger.Instance.Info($"JobId:{_iJob.JobID}, Model ID:{ModelID}, NN Complete Training - Save Model is done.");
                 }
                 Logger.Instance.Info($"JobId:{_iJob.JobID}, Model ID:{ModelID}, NN Complete Training - Training is {(_isResume ? "resumed" : "started")} on Training Set.");
-				if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.TrainingStarted)
+				if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.TrainingInprogress)
                 {
-                    SaveBookmarkState(ModelTrainingStage.TrainingStarted);
+                    SaveBookmarkState(ModelTrainingStage.TrainingInprogress);
                 }
-                if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.TrainingProcessed)
+                if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.EpochCompleted)
                 {
                     EpochCountLoop();
-                    SaveBookmarkState(ModelTrainingStage.TrainingProcessed);
+                    SaveBookmarkState(ModelTrainingStage.EpochCompleted);
                 }
                 if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.TrainingCompleted)
                 {
@@ -907,9 +907,9 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 int iteration = 0;
                 var noOfLayers = _nnLayerNeuronsInfo.Count;
                 TestingSetContents = GetAnalyzedTestingContents(testedItemId);
-                if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.TestingStarted)
+                if (_nnTrainingBookmark.TrainingStage < ModelTrainingStage.TestingInprogress)
                 {
-                    SaveBookmarkState(ModelTrainingStage.TestingStarted);
+                    SaveBookmarkState(ModelTrainingStage.TestingInprogress);
                 }
                 foreach (var corpus in TestingSetContents)
                 {

@@ -22,5 +22,8 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         public static IAppBuilder UseBrabefenVersion(this IAppBuilder app, BrabefenVersionOptions options)
             => app.Use<BrabefenVersionMiddleware<BrabefenVersionOptions>>(options);
+
+        public static IAppBuilder UseBrabefenUsageData(this IAppBuilder app, BrabefenUsageOptions options)
+            => app.Use<BrabefenUsageMiddleware<BrabefenUsageOptions>>(options);
     }
 }

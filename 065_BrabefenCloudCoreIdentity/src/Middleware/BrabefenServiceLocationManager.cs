@@ -1,7 +1,7 @@
 /*
  * Keeps the service catalog in a static list shared by all requests and reloads it at most every
  * 15 minutes, only when the per-request container is enabled. The reload reads from the catalog
- * provider of the current HttpContext's OWIN context, not from the context passed in.
+ * provider of the context passed in.
  */
 namespace Brabefen.Cloud.Core.Identity.Middleware
 {
@@ -37,7 +37,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
                 {
                     try
                     {
-                        UpdateCache(sqlStorageKey);
+                        UpdateCache(context, sqlStorageKey);
                     }
                     finally
                     {
@@ -55,11 +55,11 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         /// <summary>
         /// Updates the cache with new catalogs to match state of db
         /// </summary>
-        private static void UpdateCache(string sqlStorageKey)
+        private static void UpdateCache(IOwinContext context, string sqlStorageKey)
         {
             // The static reference is replaced with a new list, so a caller holding the old list
             // keeps a complete one.
-            _cache = HttpContext.Current.GetOwinContext().GetCoreServiceFactory().GetServiceCatalogProvider().GetServiceCatalog(true).ToList();
+            _cache = context.GetCoreServiceFactory().GetServiceCatalogProvider().GetServiceCatalog(true).ToList();
         }
     }
 }

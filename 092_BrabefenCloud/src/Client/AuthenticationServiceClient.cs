@@ -22,6 +22,8 @@ namespace Brabefen.Cloud.Client
         private readonly string _thumbPrint;
         private readonly IUserContextProvider _userContext;
         private readonly IRequestHandler _handler = new RequestHandler();
+        private readonly IRetryPolicy _retryPolicy;
+        private TokenValue _appToken;
 
         public AuthenticationServiceClient(string clientId, Uri identityServiceUri, IUserContextProvider userContext)
             : this(clientId, identityServiceUri, null, userContext)
@@ -43,11 +45,30 @@ namespace Brabefen.Cloud.Client
             _handler = handler ?? new RequestHandler();
         }
 
-        /// <summary>A client that sends its requests through <paramref name="handler"/> (an app session's handler, for example).</summary>
-        internal AuthenticationServiceClient(string clientId, Uri identityServiceUri, string thumbPrint, IRequestHandler handler)
-            : this(clientId, identityServiceUri, thumbPrint, (IUserContextProvider)null)
+        public AuthenticationServiceClient(AuthenticationClientOptions options)
+            : this(options.ClientId, options.IdentityServiceUri, options.UserContext, options.ThumbPrint, options.InnerHandler)
         {
-            _handler = handler ?? new RequestHandler();
+            _retryPolicy = options.RetryPolicy;
+        }
+
+        /// <summary>Signs in with a user name and password (the password grant); without a user context this token is the one handed out.</summary>
+        public async Task<IAccessToken> AuthenticateAsync(string userName, string password)
+        {
+            var request = new Request(new Uri(Root + "/token")) { Method = HttpMethod.Post, ThumbPrint = _thumbPrint }
+                .ContentParam("grant_type", "password")
+                .ContentParam("username", userName)
+                .ContentParam("password", password)
+                .ContentParam("client_id", _clientId);
+            var response = await _handler.ExecuteAsync<string>(request, _retryPolicy).ConfigureAwait(false);
+            response.ThrowOnError();
+            var json = JObject.Parse(response.ContentString);
+            return _appToken = new TokenValue
+            {
+                Token = (string)json["access_token"],
+                RefreshToken = (string)json["refresh_token"],
+                ClientId = _clientId,
+                Expiry = DateTime.UtcNow.AddSeconds((double?)json["expires_in"] ?? 3600),
+            };
         }
 
         public Guid SessionId => _userContext?.SessionId ?? Guid.Empty;
@@ -70,6 +91,9 @@ namespace Brabefen.Cloud.Client
 
         public async Task<IAccessToken> RetrieveTokenAsync(CancellationToken cancellationToken)
         {
+            if (_userContext == null && _appToken != null)
+                return _appToken.Expiry > DateTime.UtcNow || string.IsNullOrEmpty(_appToken.RefreshToken)
+                    ? _appToken : _appToken = (TokenValue)await RefreshAsync(_appToken.RefreshToken).ConfigureAwait(false);
             if (_userContext == null)
                 throw new InvalidOperationException("No user context to take an access token from.");
             var token = FromContext();

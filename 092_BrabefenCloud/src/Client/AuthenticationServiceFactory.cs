@@ -20,7 +20,7 @@ namespace Brabefen.Cloud.Client
             IRequestHandler handler = new RequestHandler();
             if (sessionMgr != null)
                 handler = new AppSessionAwareRequestHandler(handler, sessionId, sessionMgr);
-            return new AuthenticationServiceClient(clientId, serviceUrl, thumbPrint, handler);
+            return new AuthenticationServiceClient(clientId, serviceUrl, null, thumbPrint, handler);
         }
     }
 }

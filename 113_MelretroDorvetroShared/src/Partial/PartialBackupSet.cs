@@ -48,7 +48,40 @@ namespace Melretro.Dorvetro.Shared.Partial
         /// assigns one.
         /// </summary>
         [DataMember]
-        public RAMDirectory Index { get; set; }
+        public RAMDirectory Index { get { return index; } set { index = value; } }
+
+        /// <summary>
+        /// The RAMDirectory of the Lucene.Net package in use is not serializable: the index travels
+        /// as the contents of its files.
+        /// </summary>
+        [NonSerialized]
+        private RAMDirectory index;
+        private string[] indexFileNames;
+        private byte[][] indexFiles;
+
+        [OnSerializing]
+        private void SaveIndexFiles(StreamingContext context)
+        {
+            indexFileNames = index == null ? null : index.ListAll();
+            indexFiles = indexFileNames == null ? null : new byte[indexFileNames.Length][];
+            for (int i = 0; indexFiles != null && i < indexFiles.Length; i++)
+                using (IndexInput input = index.OpenInput(indexFileNames[i], IOContext.READ_ONCE))
+                {
+                    indexFiles[i] = new byte[input.Length];
+                    input.ReadBytes(indexFiles[i], 0, indexFiles[i].Length);
+                }
+        }
+
+        [OnDeserialized]
+        private void LoadIndexFiles(StreamingContext context)
+        {
+            if (indexFiles == null) return;
+            index = new RAMDirectory();
+            for (int i = 0; i < indexFiles.Length; i++)
+                using (IndexOutput output = index.CreateOutput(indexFileNames[i], IOContext.DEFAULT)) output.WriteBytes(indexFiles[i], indexFiles[i].Length);
+            indexFileNames = null;
+            indexFiles = null;
+        }
 
         /// <summary>
         /// This tree uses the same web application list type that AreDifferentObjectsSelected

@@ -18,38 +18,21 @@ namespace Microsoft.SharePoint.Administration
     /// <code>
     /// &lt;Farm BuildVersion="14.0.7015.1000" Id="{5d7c0c55-7a7e-4c4f-9a40-1f2e3d4c5b6a}"&gt;
     ///   &lt;WebApplication Url="http://127.0.0.1:8080/" Name="SharePoint - 8080"&gt;
-    ///     &lt;Site Url="http://127.0.0.1:8080/sites/team" Title="Team"&gt;
-    ///       &lt;User ID="7" LoginName="LAB\ann" Name="Ann" Email="ann@lab" IsSiteAdmin="TRUE" /&gt;
-    ///       &lt;Group ID="3" Name="Team Members"&gt;&lt;Member LoginName="LAB\ann" /&gt;&lt;/Group&gt;
-    ///       &lt;RoleDefinition ID="1073741829" Name="Full Control" Type="Administrator" BasePermissions="9223372036854775807" /&gt;
-    ///       &lt;RoleAssignment Member="LAB\ann" Role="Full Control" /&gt;
-    ///       &lt;Field Type="Lookup" Name="Customer" List="" /&gt;
-    ///       &lt;List Title="Tasks" Template="100"&gt;
-    ///         &lt;Field Type="Text" Name="Title" /&gt;&lt;ContentType ID="0x01" Name="Item" /&gt;
-    ///         &lt;Item Title="First" /&gt;&lt;Folder Name="Old"&gt;&lt;Item Title="Second" /&gt;&lt;/Folder&gt;
-    ///       &lt;/List&gt;
-    ///       &lt;List Title="Documents" Template="101"&gt;&lt;Field Type="Text" Name="Title" /&gt;&lt;File Name="a.txt" Title="A"&gt;text&lt;/File&gt;&lt;/List&gt;
-    ///       &lt;Web Url="projects" Title="Projects" /&gt;
-    ///     &lt;/Site&gt;
+    ///     &lt;Site Url="http://127.0.0.1:8080/sites/team" Title="Team"&gt; (users, groups, lists... as below) &lt;/Site&gt;
     ///   &lt;/WebApplication&gt;
-    ///   &lt;BdcService&gt;
-    ///     &lt;LobSystem Name="CrmDb"&gt;&lt;LobSystemInstance Name="CrmDbInstance" /&gt;
-    ///       &lt;Entity Namespace="Lab.Crm" Name="Customer"&gt;
-    ///         &lt;Identifier Name="Id" Type="System.Int32" /&gt;&lt;Column Name="Name" /&gt;
-    ///         &lt;MethodInstance Name="ReadList" Type="Finder"&gt;&lt;WildcardFilter Name="Name" Field="Name" /&gt;&lt;LimitFilter Name="Limit" Value="100" /&gt;&lt;/MethodInstance&gt;
-    ///         &lt;MethodInstance Name="ReadItem" Type="SpecificFinder" /&gt;
-    ///         &lt;Row Id="1" Name="alpha" /&gt;
-    ///       &lt;/Entity&gt;
-    ///     &lt;/LobSystem&gt;
-    ///   &lt;/BdcService&gt;
+    ///   &lt;BdcService&gt; &lt;LobSystem Name="CrmDb"&gt; &lt;LobSystemInstance Name="CrmDbInstance" /&gt; &lt;Entity ...&gt; &lt;/LobSystem&gt; &lt;/BdcService&gt;
     /// &lt;/Farm&gt;
     /// </code>
+    /// (the sample stubs/Microsoft.SharePoint/SharePointFarm.xml holds every element).
     /// The farm has this machine as its one server and one content web service; a web application (named
     /// "SharePoint - port" unless a Name is given) has its URL as its default-zone alternate URL; a site collection has a
     /// root web of the title. A Site or Web element holds the web's users and groups (the site collection's), permission
     /// levels, role assignments (also given as the web's permissions), site columns (Field: its schema), content types,
     /// lists and subwebs; a List its columns, content types, folders, items (attributes: field values) and files (text:
-    /// content). A farm without an Id gets a new one at each start.
+    /// content), each element's attributes as the object model names them. An Entity has its Identifier and Column
+    /// elements (Name, Type: a .NET type name, System.String by default), MethodInstance elements (Name, Type: Finder or
+    /// SpecificFinder) with WildcardFilter/ComparisonFilter (Name, Field, Operator, Value) and LimitFilter (Name, Value)
+    /// elements, and Row elements (attributes: column values). A farm without an Id gets a new one at each start.
     /// </summary>
     internal static class SPFarmDescription
     {

@@ -8,6 +8,6 @@ namespace Brabefen.Cloud.Core.Interfaces
     {
         public ODataPropertyBag() : base(StringComparer.OrdinalIgnoreCase) { }
 
-        public ODataPropertyBag(IDictionary<string, T> values) : base(values, StringComparer.OrdinalIgnoreCase) { }
+        public ODataPropertyBag(IDictionary<string, T> values) : base(values ?? new Dictionary<string, T>(), StringComparer.OrdinalIgnoreCase) { }
     }
 }

@@ -90,5 +90,15 @@ namespace Brabefen.Cloud.Core.Interfaces
         DropBoxFolder,
         DropBoxUser,
         DropBoxFileVerion,
+        GoogleFile,
+        GoogleFolder,
+        GoogleUserRoot,
+        Comment,
+        FileVersion,
+        Mailbox,
+        Attachment,
+        EmailMessage,
+        Parent,
+        Location,
     }
 }

@@ -46,6 +46,10 @@ namespace Brabefen.Cloud.Core.Web
     {
         private readonly ITokenProvider _tokenProvider;
 
+        public TokenAwareRequestHandler(ITokenProvider tokenProvider) : this(tokenProvider, new RequestHandler())
+        {
+        }
+
         public TokenAwareRequestHandler(ITokenProvider tokenProvider, IRequestHandler inner) : base(inner)
         {
             _tokenProvider = tokenProvider ?? throw new ArgumentNullException(nameof(tokenProvider));

@@ -37,6 +37,9 @@ namespace Brabefen.Cloud.Core.Web
         public static IRequest Header(this IRequest request, string name, string value) { request.Headers[name] = value; return request; }
         public static IRequest Param(this IRequest request, string name, string value) { request.Parameters[name] = value; return request; }
         public static IRequest ContentParam(this IRequest request, string name, string value) { request.ContentParameters[name] = value; return request; }
+        public static IRequest Content(this IRequest request, HttpContent content) { request.Content = content; return request; }
+        public static Request<T> Method<T>(this Request<T> request, HttpMethod method) where T : class { request.Method = method; return request; }
+        public static Request<T> Authorization<T>(this Request<T> request, string accessToken) where T : class { request.Authorization = accessToken; return request; }
     }
 
     public class RequestConfig : IRequestConfig

@@ -41,6 +41,16 @@ namespace Brabefen.Cloud.Core.Web
     {
         public event OnAuthorizeHandler OnAuthorize;
 
+        private readonly bool _useDefaultCredentials;
+
+        public RequestHandler() { }
+
+        /// <summary>With <paramref name="useDefaultCredentials"/> requests sign in as the process's Windows user (on-premises services).</summary>
+        public RequestHandler(bool useDefaultCredentials)
+        {
+            _useDefaultCredentials = useDefaultCredentials;
+        }
+
         public Task<IResponse<T>> ExecuteAsync<T>(IRequest request) where T : class
         {
             return ExecuteAsync<T>(request, CancellationToken.None);
@@ -68,7 +78,7 @@ namespace Brabefen.Cloud.Core.Web
                 await retryPolicy.ExecuteAsync(async () =>
                 {
                     OnAuthorize?.Invoke(this, new OnAuthorizeEventArgs(request));
-                    response = await SendAsync<T>(request, body, bodyHeaders, cancellationToken).ConfigureAwait(false);
+                    response = await SendAsync<T>(request, body, bodyHeaders, _useDefaultCredentials, cancellationToken).ConfigureAwait(false);
                     response.CurrentRetryNumber = retryPolicy.CurrentRetryNumber;
                     response.ThrowOnError();
                 }).ConfigureAwait(false);
@@ -84,7 +94,7 @@ namespace Brabefen.Cloud.Core.Web
 
         private static async Task<IResponse<T>> SendAsync<T>(IRequest request, byte[] body,
             System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.IEnumerable<string>>> bodyHeaders,
-            CancellationToken cancellationToken) where T : class
+            bool useDefaultCredentials, CancellationToken cancellationToken) where T : class
         {
             var uri = request.Uri;
             if (request.Parameters.Count > 0)
@@ -92,7 +102,7 @@ namespace Brabefen.Cloud.Core.Web
                 var query = string.Join("&", request.Parameters.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value ?? "")));
                 uri = new Uri(uri + (string.IsNullOrEmpty(uri.Query) ? "?" : "&") + query);
             }
-            using (var client = new HttpClient { Timeout = request.Timeout > TimeSpan.Zero ? request.Timeout : TimeSpan.FromMinutes(1) })
+            using (var client = new HttpClient(new HttpClientHandler { UseDefaultCredentials = useDefaultCredentials }) { Timeout = request.Timeout > TimeSpan.Zero ? request.Timeout : TimeSpan.FromMinutes(1) })
             using (var message = new HttpRequestMessage(request.Method ?? HttpMethod.Get, uri))
             {
                 if (!string.IsNullOrEmpty(request.Authorization))

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Brabefen.Cloud.Valet.Contracts
@@ -11,5 +12,6 @@ namespace Brabefen.Cloud.Valet.Contracts
         Task DeprovisionServiceBusNamespaceAsync(string busId);
         Task<string> EnsureServiceBusNamespaceAsync(string busId, bool forceRemoteCheck);
         Task<bool> ServiceBusNamespaceExistsAsync(string busId, bool forceRemoteCheck);
+        Task<SasDTO> GetStorageAccountSasAsync(string accountName, long lifespanInSeconds, CancellationToken cancellationToken);
     }
 }

@@ -30,5 +30,6 @@ namespace Brabefen.Cloud.Core.Interfaces.Constants
         Outlook = 24,
         o365 = 25,
         DropBox = 26,
+        GooglePlatform = 27,
     }
 }

@@ -31,6 +31,8 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
     {
         Equals, NotEquals, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, StringContains, IsNull, IsNotNull,
         Equal, NotEqual, GreaterThanEqualTo, LessThanEqualTo, Contains,
+        // the value is one of the property's values (050 Google: 'id' in parents)
+        In,
     }
 
     public enum FilterFunction { StringToLower, StringToUpper, IndexOf }

@@ -303,6 +303,8 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         UsesDynamicMigrationSubscriptions, UsesStandardMigrationSubscriptions, UsesComparisonBasedMigrationSubscriptions,
         UsesIncrementalItemDeltaComparison, UsesAutomaticResumption, UsesDynamicSearchScope, CanUploadByTar, CanUploadByZip,
         CanSearchByName, CanSearch, CanMigrateLibrarySettings,
+        // (050 Google)
+        HasSecurityDescriptor, SupportsGroups,
     }
 
     public enum PlatformCapabilityStatus
@@ -313,5 +315,6 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         // the names the platform connectors answer with
         Supported = Yes,
         NotSupported = No,
+        Unsupported = No,
     }
 }

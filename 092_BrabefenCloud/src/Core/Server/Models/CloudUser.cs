@@ -21,6 +21,7 @@ namespace Brabefen.Cloud.Core.Server.Models
         [DataMember] public string Role { get; set; }
         [DataMember] public string Status { get; set; }
         [DataMember] public bool IsActive { get; set; }
+        [DataMember] public DateTime? Created { get; set; }
         [DataMember] public bool IsAdmin { get; set; }
         [DataMember] public long TotalAllocation { get; set; }
         [DataMember] public long UsedAllocation { get; set; }

@@ -33,6 +33,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         public static IFilterExpression IsGreaterThanOrEqual(string property, object value) => Compare(property, FilterOperand.GreaterThanOrEqual, value);
         public static IFilterExpression IsLike(string property, string value) => Compare(property, FilterOperand.StringContains, "%" + value + "%");
         public static IFilterExpression Contains(string property, string value) => IsLike(property, value);
+        public static IFilterExpression In(string property, object value) => Compare(property, FilterOperand.In, value);
         public static IFilterExpression IsNotNull(string property) => new CompositeFilterExpression(new PropertyNameNode(property), FilterOperand.IsNotNull, null);
 
         public static IFilterExpression And(IFilterExpression first, IFilterExpression second, params IFilterExpression[] more)

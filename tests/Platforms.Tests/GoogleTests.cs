@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Brabefen.Cloud.Core.Interfaces;
+using Brabefen.Cloud.Core.Interfaces.Constants;
+using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Models;
+using Brabefen.Cloud.Core.Server.Platform.Google;
+using Xunit;
+
+namespace Platforms.Tests
+{
+    [Collection("platforms")]
+    public class GoogleTests
+    {
+        private readonly PlatformFixture _fx;
+        public GoogleTests(PlatformFixture fx) { _fx = fx; }
+
+        private static Task<ILocation> Upload(IPlatformSession session, string name, string parentId, string text)
+            => session.UploadResourceContentAsync(new CloudFile { Name = name, Filename = name, ParentId = parentId }, new MemoryStream(Encoding.UTF8.GetBytes(text)), null, null);
+
+        private static async Task<string> Download(IPlatformSession session, string id)
+        {
+            var file = (CloudFile)await session.RequestResourceAsync(id, PlatformResourceType.GoogleFile);
+            var back = new MemoryStream();
+            await session.DownloadResourceContentAsync(file, back, null, null);
+            return Encoding.UTF8.GetString(back.ToArray());
+        }
+
+        [Fact]
+        public async Task Google_DriveFoldersFilesPagingRenameDeleteSearchAndQuota()
+        {
+            var platform = (GooglePlatform)_fx.GetPlatform(PlatformType.GooglePlatform);
+            var issuer = _fx.AddIssuer(PlatformType.GooglePlatform, "google/oauth2/v4/token");
+            var session = await platform.CreateSessionAsync(await platform.ClaimAccessToken(issuer, "code1"));
+
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "Reports" }, null);
+            Assert.Equal("Reports", folder.Name);
+            var ids = new Dictionary<string, string>();
+            foreach (var name in new[] { "a.txt", "b.txt", "c.txt" })
+                ids[name] = (await Upload(session, name, folder.Id, "text of " + name)).Id;
+
+            var page = await session.EnumerateResourceWithContinuationAsync(new CloudFolder { Id = folder.Id }, 2);
+            Assert.Equal(new[] { "a.txt", "b.txt" }, page.Resources.Select(l => l.Name));
+            var rest = await session.EnumerateResourceWithContinuationAsync(new CloudFolder { Id = folder.Id }, 2, page.ContinuationToken);
+            Assert.Equal(new[] { "c.txt" }, rest.Resources.Select(l => l.Name));
+            Assert.True(string.IsNullOrEmpty(rest.ContinuationToken));
+            Assert.Equal("text of a.txt", await Download(session, ids["a.txt"]));
+
+            var a = await session.RequestResourceAsync(ids["a.txt"], PlatformResourceType.GoogleFile);
+            a.Name = "renamed.txt";
+            Assert.Equal("renamed.txt", (await session.UpdateResourceAsync(a, folder)).Name);
+            // a file of the same name in the folder is written over in place
+            Assert.Equal(ids["a.txt"], (await Upload(session, "renamed.txt", folder.Id, "new text")).Id);
+            Assert.Equal("new text", await Download(session, ids["a.txt"]));
+
+            var found = await session.SearchResourceAsync("b.t");
+            Assert.Equal(new[] { ids["b.txt"] }, found.Select(l => l.Id));
+            Assert.Equal(new[] { folder.Id }, ((CloudFile)found[0]).ParentReference);
+
+            Assert.True(await session.DeleteResourceAsync(new CloudFile { Id = ids["b.txt"] }, PlatformResourceDeletionType.SoftDelete));
+            Assert.True(await session.DeleteResourceAsync(new CloudFile { Id = ids["c.txt"] }, PlatformResourceDeletionType.HardDelete));
+            Assert.Equal(new[] { "renamed.txt" }, (await session.EnumerateResourceAsync(new CloudFolder { Id = folder.Id })).Select(l => l.Name));
+            await Assert.ThrowsAsync<ResourceNotFoundException>(() => session.RequestResourceAsync(ids["b.txt"], PlatformResourceType.GoogleFile));
+
+            var quota = (CloudUser)await session.RequestQuotaInfoAsync("me");
+            Assert.Equal("standin@example.test", quota.Login);
+            Assert.True(quota.UsedAllocation > 0 && quota.RemainingAllocation < quota.TotalAllocation);
+        }
+
+        [Fact]
+        public async Task Google_ImpersonatedSessionRefreshesTheTokenDeletesInABatchAndAnswersCapabilities()
+        {
+            var platform = (GooglePlatform)_fx.GetPlatform(PlatformType.GooglePlatform);
+            var issuer = _fx.AddIssuer(PlatformType.GooglePlatform, "google/oauth2/v4/token");
+            var cn = await platform.ClaimAccessToken(issuer, "code2");
+            _fx.Factory.GetConnectionManager().AddConnection(cn);
+            var claimed = cn.AccessToken;
+            var session = await platform.CreateImpersonatedSessionAsync(cn, "user@example.test");
+            Assert.NotEqual(claimed, _fx.Factory.GetConnectionManager().FindConnectionById(cn.Id).AccessToken);
+
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "Batch" }, null);
+            var files = new List<ILocation> { await Upload(session, "x.txt", folder.Id, "x"), await Upload(session, "y.txt", folder.Id, "y") };
+            var deleted = await session.DeleteResourceAsync(files);
+            Assert.All(deleted, l => Assert.True(l.IsDeleted));
+            Assert.Empty(await session.EnumerateResourceAsync(new CloudFolder { Id = folder.Id }));
+
+            Assert.Equal(PlatformCapabilityStatus.Unsupported, await session.HasCapabilityAsync(null, PlatformCapabilities.SupportsGroups));
+            Assert.True(platform.HasCapability(PlatformCapabilities.CanImpersonate));
+            Assert.False(platform.HasCapability(PlatformCapabilities.CanSetSecurity));
+        }
+    }
+}
