@@ -16,7 +16,7 @@ start)
     sed -e "s#@PORT@#$port#g" -e "s#@STATE@#$state#g" -e "s#@SITE@#$site#g" "$here/nginx.conf.in" > "$state/nginx.conf"
     # fastcgi on a free 127.0.0.1 port (nginx's workers run as another user than a root caller: no unix socket)
     fport=$(( port % 20000 + 40000 ))
-    while (exec 3<>/dev/tcp/127.0.0.1/$fport) 2>/dev/null; do fport=$((fport + 1)); done
+    while [ "$fport" = "$port" ] || (exec 3<>/dev/tcp/127.0.0.1/$fport) 2>/dev/null; do fport=$((fport + 1)); done
     sed -i "s#@FASTCGI@#127.0.0.1:$fport#" "$state/nginx.conf"
     MONO_IOMAP=all setsid fastcgi-mono-server4 --applications=/:"$site" --socket=tcp:127.0.0.1:$fport \
         --printlog --loglevels=Standard > "$state/fastcgi.log" 2>&1 < /dev/null &

@@ -21,7 +21,7 @@ namespace Brabefen.Cloud.Core
         }
 
         /// <summary>An exception that ends the request with <paramref name="statusCode"/> and an OData error body.</summary>
-        public static HttpResponseException AsODataException(string message, Exception exception, HttpStatusCode statusCode)
+        public static HttpResponseException AsODataException(this string message, Exception exception, HttpStatusCode statusCode)
         {
             var error = CreateODataError(((int)statusCode).ToString(), message, exception?.Message);
             return new HttpResponseException(new HttpResponseMessage(statusCode)

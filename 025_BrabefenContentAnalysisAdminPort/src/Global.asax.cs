@@ -13,6 +13,8 @@ namespace Brabefen.ContentAnalysis.Admin.Portal
         protected void Application_Start(object sender, EventArgs e)
         {            
             SettingManager.LoadSettingsValue();
+            UnityWebActivator.Start();
+            UnityWebApiActivator.Start();
             RouteConfig.RegisterRoutes(RouteTable.Routes);
         }
     }

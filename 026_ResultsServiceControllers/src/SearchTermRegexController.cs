@@ -10,7 +10,7 @@ using System.Web.Http;
 using ResultsService.Helper;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.ContentAnalysis.Utility;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using Brabefen.Cloud.Core;
 
 namespace ResultsService.Controllers

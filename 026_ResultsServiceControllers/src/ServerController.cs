@@ -13,8 +13,8 @@ using System.Net;
 using System.Net.Http;
 using System.ServiceProcess;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 
 namespace ResultsService.Controllers
 {

@@ -1,8 +1,8 @@
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Query;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
+using Microsoft.AspNet.OData.Routing;
 using Brabefen.ContentAnalysis.Common;
 using Brabefen.ContentAnalysis.Common.ViewModels;
 using Brabefen.ContentAnalysis.CloudHelper;

@@ -40,7 +40,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
                 var container = new Container();
                 container.Name = c.Element("Name").Value;
                 container.LastModified = Convert.ToDateTime(c.Element("Properties").Element("Last-Modified").Value);
-                foreach (var m in c.Element("Metadata").Elements())
+                foreach (var m in c.Elements("Metadata").Elements())
                 {
                     container.Metadata.Add(m.Name.LocalName, m.Value);
                 }
@@ -76,7 +76,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             blob.LastModified = Convert.ToDateTime(props.Element("Last-Modified").Value);
             blob.ContentType = props.Element("Content-Type").Value;
             blob.BlobType = ParseBlobType(props.Element("BlobType").Value);
-            foreach (var m in input.Element("Metadata").Elements())
+            foreach (var m in input.Elements("Metadata").Elements())
             {
                 blob.Metadata.Add(m.Name.LocalName, m.Value);
             }

@@ -19,7 +19,7 @@ using System.Web;
 
 namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
 {
-    public class AzureStoragePlatformSession : IPlatformSession
+    public partial class AzureStoragePlatformSession : IPlatformSession
     {
         #region private members
 
@@ -256,11 +256,17 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             switch (entry.ResourceType)
             {
                 case PlatformResourceType.Folder:
+                case PlatformResourceType.Container:
                     await DeleteContainerAsync(entry).ConfigureAwait(false);
                     break;
                 case PlatformResourceType.FolderPrefix:
+                case PlatformResourceType.VirtualFolder:
                     await DeleteFolderContentsAsync(entry).ConfigureAwait(false);
                     break;
+                // the types CloudModelFactory gives containers, prefixes and blobs
+                case PlatformResourceType.BlockBlob:
+                case PlatformResourceType.PageBlob:
+                case PlatformResourceType.AppendBlob:
                 case PlatformResourceType.SimpleFile:
                 case PlatformResourceType.FolderChildFile:
                 case PlatformResourceType.ContainerChildFile:
@@ -302,7 +308,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
                 continuationToken = children.ContinuationToken;
                 foreach (var child in children.Resources)
                 {
-                    if (child.ResourceType == PlatformResourceType.FolderPrefix)
+                    if (child.ResourceType == PlatformResourceType.FolderPrefix || child.ResourceType == PlatformResourceType.VirtualFolder)
                     {
                         await DeleteFolderContentsAsync(child).ConfigureAwait(false);
                     }
@@ -353,13 +359,13 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             }
         }
 
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             var resources = await EnumerateResourceWithContinuationAsync(container, limit).ConfigureAwait(false);
             return resources.Resources;
         }
 
-        public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "")
+        public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             IContinuableList<ILocation> result = null;
             if (container == null)
@@ -622,7 +628,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             var parts = id.Split('/');
             for (int i = 0; i < parts.Length; i++)
             {
-                parts[i] = HttpUtility.UrlEncode(parts[i]).Replace("+", " ");
+                parts[i] = System.Net.WebUtility.UrlEncode(parts[i]).Replace("+", " ");
             }
             resourceUrl.Append(string.Join("/", parts));
 
@@ -659,7 +665,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
 
         public void Dispose()
         {
-            _metricClient?.Dispose();
+            (_metricClient as IDisposable)?.Dispose();
             Close();
         }
 

@@ -482,7 +482,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         /// </returns>
         private async Task UploadBlobBlock(Uri blobUri, string accessToken, string blockId, byte[] contentBytes)
         {
-            var uri = new Uri($"{blobUri}?comp=block&blockid={HttpUtility.UrlEncode(blockId)}");
+            var uri = new Uri($"{blobUri}?comp=block&blockid={WebUtility.UrlEncode(blockId)}");
 
             using (var ms = new MemoryStream(contentBytes))
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -125,9 +126,9 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             cannonicalizedResource += request.Uri.AbsolutePath;
 
             //Retrieve all query parameters on the resource URI, including the comp parameter if it exists.
-            var queryCollection = HttpUtility.ParseQueryString(request.Uri.Query);
-            var parameterMapping = queryCollection.ToDictionary()
-                                                  .Select(x => new KeyValuePair<string, string>(x.Key.ToLower(), x.Value))
+            var parameterMapping = request.Uri.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
+                                                  .Select(p => p.Split(new[] { '=' }, 2))
+                                                  .Select(x => new KeyValuePair<string, string>(WebUtility.UrlDecode(x[0]).ToLower(), x.Length > 1 ? WebUtility.UrlDecode(x[1]) : ""))
                                                   .OrderBy(x => x.Key);
 
             //If the request URI addresses a component of the resource

@@ -14,6 +14,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             var absoluteUri = requestUri.AbsolutePath;
             //ignore any preceding forward slashes
             absoluteUri = absoluteUri.TrimStart('/');
+            var accountPath = StorageAccount.IsPathStyle(requestUri) ? StorageAccount.Name(requestUri) + "/" : string.Empty;
+            absoluteUri = absoluteUri.Substring(accountPath.Length);
 
             //1. container is the first part in the uri
             if (absoluteUri.IndexOf("/") != -1)
@@ -36,7 +38,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             }
 
             //3. the account endpoint is the left part of the address
-            StrorageAccountEndpoint = new Uri(string.Format("{0}", requestUri.GetLeftPart(UriPartial.Authority)));
+            StrorageAccountEndpoint = new Uri(string.Format("{0}/{1}", requestUri.GetLeftPart(UriPartial.Authority), accountPath));
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Core.Web.Extensions;
 
 namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
@@ -12,7 +13,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         public static IRequest Authorization(this IRequest request, string accessToken)
         {
             var uri = request.Uri;
-            var account = uri.Host.Substring(0, uri.Host.IndexOf("."));
+            var account = StorageAccount.Name(uri);
             request.Header("x-ms-date", DateTime.UtcNow.ToString("r"))
                    .Header("x-ms-version", X_MS_VERSION)
                    .Header("Authorization", AzureTokenHelper.AuthHeader(request, accessToken, account));

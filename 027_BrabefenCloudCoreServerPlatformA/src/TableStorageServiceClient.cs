@@ -33,7 +33,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
     /// <returns>The deserialized entity</returns>
     public async Task<TEntity> GetEntityAsync<TEntity>(Uri tableServiceUri, string partitionKey, string rowKey, string accessToken)
     {
-      var account = tableServiceUri.Host.Substring(0, tableServiceUri.Host.IndexOf("."));
+      var account = StorageAccount.Name(tableServiceUri);
       var tableName = ((TableEntityAttribute)
                         typeof(TEntity)
                           .GetCustomAttributes(false)

@@ -45,6 +45,7 @@ namespace Brabefen.ContentAnalysis.SupportService
                 if (!this._srvManager.IsLicenseValid())
                 {
                     Stop();
+                    return;
                 }
                 //Load Model Objects in Memory
                 Task.Run(() => this.LoadModelsInMemory());

@@ -1,6 +1,7 @@
 namespace Brabefen.ContentAnalysis.BusinessLogic
 {
     using System;
+    using System.Threading;
     using System.Threading.Tasks;
 
     using Brabefen.Cloud.Core.Server.Interfaces;
@@ -52,7 +53,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                     CloudCoreHelper serviceClient = new CloudCoreHelper();
                     using (var fileStream = serviceClient.GetSeekableStreamFromStorageLocation(fileQueueInfo.FileLocation, storageProvider))
                     {
-                        await StreamHelper.CopyStreamDataAsync(this, fileStream, sourceStream).ConfigureAwait(false);
+                        await StreamHelper.CopyStreamDataAsync(this, fileStream, sourceStream, null, CancellationToken.None).ConfigureAwait(false);
                     }
 
                     sourceStream.Seek(0, System.IO.SeekOrigin.Begin);
@@ -64,7 +65,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                         Retention = fileRetentionInfo.FileRetention
                     };
 
-                    await _hierarchicalStorageServiceClient.SaveFileAsync(fileData).ConfigureAwait(false);
+                    await _hierarchicalStorageServiceClient.SaveFileAsync(fileData, CancellationToken.None).ConfigureAwait(false);
                 }
             });
         }

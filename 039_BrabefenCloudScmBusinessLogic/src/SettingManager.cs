@@ -3,6 +3,7 @@ using System.Linq;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Data;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.BusinessLogic
 {
@@ -28,7 +29,7 @@ namespace Brabefen.Cloud.Scm.BusinessLogic
                         keyValueMap.Add(setting.KeyName, setting.KeyValue);
                     }
                 }
-                SettingHelper.Properties = keyValueMap;
+                SettingHelper.Properties = new System.Collections.Concurrent.ConcurrentDictionary<string, string>(keyValueMap);
             }
         }
 

@@ -3,6 +3,7 @@ using Brabefen.Cloud.Scm.Common.Entities;
 using System.Data;
 using System.Data.SqlClient;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Data
 {

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Data;
 using Brabefen.Cloud.Scm.Common;
+using Enumerations = Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Data
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Data
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using Brabefen.Cloud.Scm.Common.Entities;
 
 namespace Brabefen.Cloud.Scm.Data

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Brabefen.Cloud.Scm.Common;
+using Enumerations = Brabefen.Cloud.Scm.Common.Enumerations;
 
 namespace Brabefen.Cloud.Scm.Data
 {

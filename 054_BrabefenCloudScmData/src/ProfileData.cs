@@ -5,6 +5,7 @@ using System.Linq;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 namespace Brabefen.Cloud.Scm.Data
 {
     public class ProfileData

@@ -1,6 +1,7 @@
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,6 +1,7 @@
 using System.Web;
 using System.Web.Optimization;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal
 {

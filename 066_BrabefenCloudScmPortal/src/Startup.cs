@@ -32,6 +32,7 @@ using Brabefen.Cloud.Retry.EnterpriseLibrary;
 using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Portal.App_Start;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using Brabefen.Cloud.Telemetry;
 using Microsoft.Owin.Cors;
 using Microsoft.Owin.Diagnostics;

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using Brabefen.ContentAnalysis.Common.Contracts;
 using Brabefen.ContentAnalysis.Common.Entities;
 using Brabefen.ContentAnalysis.Common.Enumerations;
 using Brabefen.ContentAnalysis.Data;
@@ -79,7 +78,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
 
         public bool IsServerPaused()
         {
-            return Active == (int)ServerStatus.PAUSED;
+            return Active == (int)ServerStatus.Paused;
         }
         #endregion
 
@@ -87,7 +86,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
 
         private void InitializeServer()
         {
-            Active = (int)ServerStatus.ACTIVE;
+            Active = (int)ServerStatus.Active;
             IPAddress = GetHostIPAddress();
             HostName = Environment.MachineName;
         }
@@ -155,7 +154,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
             }
             else
             {
-                Active = (int)ServerStatus.ACTIVE;
+                Active = (int)ServerStatus.Active;
                 IPAddress = GetHostIPAddress();
                 HostName = Environment.MachineName;
             }

@@ -3,7 +3,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Brabefen.ContentAnalysis.Common.Contracts;
 using Brabefen.ContentAnalysis.Common.Entities;
 using Brabefen.ContentAnalysis.Data;
 using Brabefen.ContentAnalysis.Utility;

@@ -290,7 +290,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
         /// </summary>
         public void OnStopMessage()
         {
-            Logger.Instance.Info($"Server: {_iServer.ServerId}, IP Address: {_iServer.IPAddress} is stopped.");
+            Logger.Instance.Info($"Server: {_iServer?.ServerId}, IP Address: {_iServer?.IPAddress} is stopped.");
         }
 
         /// <summary>
@@ -449,7 +449,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
                 {
                     if (job.State != JobState.Failed && job.State != JobState.InvalidGrant)
                     {
-                        job.State = JobState.Completed;
+                        job.State = JobState.Success;
                     }
 
                     Logger.Instance.Debug($"JobId:{job.JobID}, Delete Server Activity from finally with status {job.State.ToString()}");
@@ -485,7 +485,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
         /// </summary>
         private void ResetServer()
         {
-            switch (_iServer.Active)
+            switch ((ServerStatus)_iServer.Active)
             {
                 case ServerStatus.NotInitialized:
                 case ServerStatus.Paused:
@@ -647,11 +647,11 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
         {
             // Dispose all the instances created by the constructor of this class
             _settingSrv?.Dispose();
-            _waitHandler.Close();
+            _waitHandler?.Close();
 
             _cancellationTokenProgressCheck?.CancelToken();
 
-            _iServer.Dispose();
+            _iServer?.Dispose();
 
             // To not change this code.
             Dispose(true);

@@ -6,7 +6,7 @@ using Brabefen.ContentAnalysis.Common.Enumerations;
 
 namespace Brabefen.ContentAnalysis.Utility
 {
-    public static class ProfileHelper
+    public static partial class ProfileHelper
     {
         public static List<ProfileInfo> FilterProfileData(List<ProfileInfo> data, string username)
         {

@@ -72,5 +72,9 @@ namespace Brabefen.Cloud.Scm.Utility
         public const string LegacyLicenseServiceUri = "LegacyLicenseServiceUri";
 
         public const string LicenseType = "LicenseType";
+
+        public const string MediumRiskScoreStart = "MediumRiskScoreStart";
+
+        public const string MediumRiskScoreEnd = "MediumRiskScoreEnd";
     }
 }

@@ -1,5 +1,5 @@
 // Stands in for Enterprise Library Data Access: Database, DatabaseFactory, DatabaseProviderFactory and
-// Sql.SqlDatabase, with the members 061 and 054 call. Stored-procedure commands take their values by position:
+// Sql.SqlDatabase (GenericDatabase for another provider), with the members 061 and 054 call. Stored-procedure commands take their values by position:
 // the procedure's parameters are read from SQL Server (SqlCommandBuilder.DeriveParameters, once per procedure)
 // and the values assigned in order, as Enterprise Library does. Without a transaction each call opens its own
 // connection; a reader closes it when it is closed. The default database is the connection string named by the
@@ -169,7 +169,23 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                     .ConnectionStrings.ConnectionStrings.Cast<ConnectionStringSettings>().Where(c => c.ElementInformation.IsPresent).ToList();
             var settings = own.LastOrDefault(c => c.Name == name) ?? own.LastOrDefault()
                 ?? throw new InvalidOperationException("No connection string is configured.");
+            if (!string.IsNullOrEmpty(settings.ProviderName) && settings.ProviderName != "System.Data.SqlClient")
+                return new GenericDatabase(settings.ConnectionString, DbProviderFactories.GetFactory(settings.ProviderName));
             return new Sql.SqlDatabase(settings.ConnectionString);
+        }
+    }
+
+    /// <summary>A database of another ADO.NET provider (the connection string's providerName); parameters are read by the
+    /// provider's command builder, through its static DeriveParameters(command), as SqlCommandBuilder has it.</summary>
+    public class GenericDatabase : Database
+    {
+        public GenericDatabase(string connectionString, DbProviderFactory factory) : base(connectionString, factory) { }
+
+        protected override void DeriveParameters(DbCommand discoveryCommand)
+        {
+            var method = DbProviderFactory.CreateCommandBuilder()?.GetType().GetMethod("DeriveParameters", new[] { discoveryCommand.GetType() })
+                ?? throw new NotSupportedException("The provider cannot derive stored procedure parameters.");
+            method.Invoke(null, new object[] { discoveryCommand });
         }
     }
 

@@ -5,17 +5,25 @@ using System.Web.Http.Dependencies;
 
 namespace Microsoft.Practices.Unity.WebApi
 {
-    /// <summary>Resolves Web API services and controllers from a Unity container; each request scope is a child container.</summary>
+    /// <summary>Resolves Web API services and controllers from a Unity container; a request scope resolves from the same
+    /// container and leaves it undisposed (as the library's UnityDependencyResolver; per-request child containers are its
+    /// hierarchical resolver's), so instances registered with a HierarchicalLifetimeManager stay visible to controllers.</summary>
     public class UnityDependencyResolver : IDependencyResolver
     {
         private readonly IUnityContainer _container;
+        private readonly bool _ownsContainer = true;
 
         public UnityDependencyResolver(IUnityContainer container)
         {
             _container = container ?? throw new ArgumentNullException(nameof(container));
         }
 
-        public IDependencyScope BeginScope() => new UnityDependencyResolver(_container.CreateChildContainer());
+        private UnityDependencyResolver(IUnityContainer container, bool ownsContainer) : this(container)
+        {
+            _ownsContainer = ownsContainer;
+        }
+
+        public IDependencyScope BeginScope() => new UnityDependencyResolver(_container, false);
 
         public object GetService(Type serviceType)
         {
@@ -46,6 +54,10 @@ namespace Microsoft.Practices.Unity.WebApi
             }
         }
 
-        public void Dispose() => _container.Dispose();
+        public void Dispose()
+        {
+            if (_ownsContainer)
+                _container.Dispose();
+        }
     }
 }

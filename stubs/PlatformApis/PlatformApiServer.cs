@@ -1,5 +1,5 @@
 // Stand-in for the cloud platforms' web APIs: an HttpListener on 127.0.0.1 that hands each request to the API
-// named by the first path segment (/yammer/..., /salesforce/..., /dropbox/..., /google/...), with the OAuth token endpoints they share.
+// named by the first path segment (/yammer/..., /salesforce/..., /dropbox/..., /google/..., /box/...), with the OAuth token endpoints they share.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,6 +29,7 @@ namespace PlatformApis
                 { "salesforce", new SalesforceApi(this).Handle },
                 { "dropbox", new DropboxApi(this).Handle },
                 { "google", new GoogleApi(this).Handle },
+                { "box", new BoxApi(this).Handle },
             };
         }
 

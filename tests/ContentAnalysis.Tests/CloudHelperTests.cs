@@ -15,10 +15,11 @@ namespace ContentAnalysis.Tests
 {
     public class CloudHelperTests
     {
+        private readonly UnityContainer container = new UnityContainer();
+
         public CloudHelperTests()
         {
             Settings.Load();
-            var container = new UnityContainer();
             container.RegisterType<IConfigurationManager, LocalConfigurationManager>(new InjectionConstructor());
             container.RegisterType<ITraceEventProvider, Brabefen.Cloud.Core.Server.Instrumentation.ComponentTraceEventProvider>();
             container.RegisterType<ITraceManager, TraceManager>(new ContainerControlledLifetimeManager());
@@ -45,6 +46,26 @@ namespace ContentAnalysis.Tests
             using (var reader = new StreamReader(helper.GetMemoryStreamFromStorageLocation(tenant, Path.Combine("out", "b.txt"))))
                 Assert.Equal("second words", reader.ReadToEnd());
             Assert.ThrowsAny<Exception>(() => helper.ExtractArchiveFile(archive, tenant, "wrong"));
+        }
+    
+        [Fact]
+        public void MailNotificationIsRaisedThroughTheNotificationClient()
+        {
+            using (var service = new CloudCore.Tests.TestHttpServer((req, body) => (200, "")))
+            {
+                var user = new FauxUserContextProvider { AccessToken = "token-1", AccessTokenExpiryUtc = DateTime.UtcNow.AddHours(1), ClientId = "ca" };
+                var auth = new Brabefen.Cloud.Client.AuthenticationServiceClient("ca", service.Uri, user);
+                container.RegisterInstance<Brabefen.Cloud.Notification.INotificationClient>(new Brabefen.Cloud.Notification.NotificationClient(
+                    new Brabefen.Cloud.Notification.NotificationClientOptions(service.Uri, auth)));
+
+                new CloudCoreHelper().SendMailNotification("ann@example.com", "JobCompleted",
+                    new System.Collections.Generic.Dictionary<string, object> { { "JobName", "Nightly" } }).Wait();
+
+                Assert.True(service.Requests.TryDequeue(out var request));
+                Assert.StartsWith("POST /api/v1.0/NotificationEvent.Raise", request);
+                Assert.Contains("ann@example.com", request);
+                Assert.Contains("Nightly", request);
+            }
         }
     }
 }

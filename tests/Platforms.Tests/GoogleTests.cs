@@ -6,8 +6,10 @@ using System.Threading.Tasks;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Server.Platform.Google;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Platforms.Tests
@@ -68,6 +70,59 @@ namespace Platforms.Tests
             var quota = (CloudUser)await session.RequestQuotaInfoAsync("me");
             Assert.Equal("standin@example.test", quota.Login);
             Assert.True(quota.UsedAllocation > 0 && quota.RemainingAllocation < quota.TotalAllocation);
+        }
+
+        private void AddUser(string email, string fullName, bool suspended)
+            => File.WriteAllText(_fx.Apis.Store("google", "directory", email + ".json"), new JObject
+            {
+                ["kind"] = "admin#directory#user", ["id"] = email.GetHashCode().ToString(), ["primaryEmail"] = email, ["isAdmin"] = email.StartsWith("admin"),
+                ["name"] = new JObject { ["givenName"] = fullName.Split(' ')[0], ["familyName"] = fullName.Split(' ')[1], ["fullName"] = fullName },
+                ["isDelegatedAdmin"] = false, ["isMailboxSetup"] = true, ["suspended"] = suspended, ["creationTime"] = "2024-05-01T10:00:00.000Z",
+            }.ToString());
+
+        private void AddMessage(string user, string id, string subject, params string[] attachmentIds)
+            => File.WriteAllText(_fx.Apis.Store("google", "gmail", user, id + ".json"), new JObject
+            {
+                ["id"] = id, ["threadId"] = id, ["labelIds"] = new JArray("INBOX", "UNREAD"), ["sizeEstimate"] = 2048,
+                ["payload"] = new JObject
+                {
+                    ["headers"] = new JArray(new JObject { ["name"] = "Subject", ["value"] = subject }, new JObject { ["name"] = "From", ["value"] = "ann@example.test" },
+                        new JObject { ["name"] = "Received", ["value"] = "by 10.0.0.1; Tue, 3 Dec 2024 10:15:00 +0000" }),
+                    ["parts"] = new JArray(attachmentIds.Select(a => new JObject { ["body"] = new JObject { ["attachmentId"] = a, ["size"] = 1370 } })),
+                },
+            }.ToString());
+
+        [Fact]
+        public async Task Google_DirectoryUsersMailboxesLabelsAndMessagesWithContinuation()
+        {
+            AddUser("admin@example.test", "Ada Admin", false);
+            AddUser("ann@example.test", "Ann Active", false);
+            AddUser("sam@example.test", "Sam Suspended", true);
+            AddUser("out@elsewhere.test", "Oda Outside", false);
+            AddMessage("ann@example.test", "m1", "First", "att1");
+            AddMessage("ann@example.test", "m2", "Second");
+
+            var platform = (GooglePlatform)_fx.GetPlatform(PlatformType.GooglePlatform);
+            var issuer = _fx.AddIssuer(PlatformType.GooglePlatform, "google/oauth2/v4/token");
+            var cn = await platform.ClaimAccessToken(issuer, "code3");
+            cn.TenantScoped = true;
+            cn.Properties = new Dictionary<string, string> { { "AdminUser", "admin@example.test" } };
+            var session = await platform.CreateSessionAsync(cn);
+
+            Assert.Equal(new[] { "admin@example.test", "ann@example.test" }, (await session.EnumerateUsersAsync()).Select(u => ((CloudUser)u).Login));
+            var mailboxes = await session.EnumerateResourceAsync(new CloudFolder { ResourceType = PlatformResourceType.GoogleUserRoot });
+            Assert.Equal(new[] { "admin@example.test", "ann@example.test", "sam@example.test" }, mailboxes.Select(m => ((CloudMailbox)m).Email));
+            var labels = await session.EnumerateResourceAsync(mailboxes[1]);
+            var inbox = (CloudEWSFolder)labels.Single(l => l.Id == "INBOX");
+            Assert.Equal(new[] { 2, 2 }, new[] { inbox.TotalCount, inbox.UnreadCount });
+
+            var page = await session.EnumerateResourceWithContinuationAsync(inbox, 1);
+            Assert.Equal(new[] { "m1", "att1" }, page.Resources.Select(l => l.Id));
+            Assert.Equal("First", ((CloudEmailMessage)page.Resources[0]).Subject);
+            Assert.Equal("m1", ((CloudAttachment)page.Resources[1]).ParentId);
+            var rest = await session.EnumerateResourceWithContinuationAsync(inbox, 1, page.ContinuationToken);
+            Assert.Equal(new[] { "m2" }, rest.Resources.Select(l => l.Id));
+            Assert.True(string.IsNullOrEmpty(rest.ContinuationToken));
         }
 
         [Fact]

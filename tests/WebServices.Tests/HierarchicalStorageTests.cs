@@ -25,7 +25,7 @@ namespace WebServices.Tests
 {
     public class HierarchicalStorageTests
     {
-        private class Tenant : IUserContextProvider
+        internal class Tenant : IUserContextProvider
         {
             public bool ContextIsKnown() => true;
             public string CurrentTenant => "TestTenant";

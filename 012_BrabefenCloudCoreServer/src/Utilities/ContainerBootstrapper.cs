@@ -8,14 +8,14 @@ namespace Brabefen.Cloud.Core.Server.Utilities
     using Models;
     using Instrumentation;
     using Models.Mappers;
-    using Cloud.AppInsights;
+    using Brabefen.Cloud.AppInsights;
     using Microsoft.Practices.Unity.Configuration;
     using System.Configuration;
     using Retry.EnterpriseLibrary;
     using Platform.Contracts;
     using Core.Web;
-    using Cloud.Client;
-    using Cloud.Metrics;
+    using Brabefen.Cloud.Client;
+    using Brabefen.Cloud.Metrics;
 
     /// <summary>
     /// This class registers the services needed by the API in the IOC Container

@@ -13,9 +13,9 @@ namespace Brabefen.ContentAnalysis.BusinessLogic.Helper
                     return GetLastMonthDates();
                 case DatesInterval.LastWeek:
                     return GetLastWeekDates();
-                case DatesInterval.CurrentMonth:
+                case DatesInterval.ThisMonth:
                     return GetCurrentMonthDates();
-                case DatesInterval.CurrentWeek:
+                case DatesInterval.ThisWeek:
                     return GetCurrentWeekDates();
                 default:
                     return GetDefaultDates();

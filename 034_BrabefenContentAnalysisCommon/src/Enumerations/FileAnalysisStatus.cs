@@ -13,6 +13,14 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         [Description("COMPLETED")]
         Success = 3,
         [Description("COMPLETED")]
-        Failed = 4
+        Failed = 4,
+        [Description("COMPLETED")]
+        PartiallyProcessed = 5,
+        Queue = Created,
+        InProcess = Running,
+        AnalysisInProgress = Running,
+        Processed = Success,
+        AnalysisDone = Success,
+        Error = Failed
     }
 }

@@ -16,6 +16,7 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         BatchUpload = 12,
         CorpusDirectoryUpload = 13,
         CorpusFileUpload = 14,
-        DiscoverManifest = 15
+        DiscoverManifest = 15,
+        MetaProfile = 16
     }
 }

@@ -11,6 +11,8 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         Suspending,
         Suspended,
         Aborting,
-        Aborted
+        Aborted,
+        Starting,
+        InvalidGrant
     }
 }

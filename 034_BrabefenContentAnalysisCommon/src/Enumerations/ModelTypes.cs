@@ -6,6 +6,7 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         FA = 1,
         HMM = 2,
         NN = 3,
-        Regex = 4
+        Regex = 4,
+        NameDictionary = 5
     }
 }

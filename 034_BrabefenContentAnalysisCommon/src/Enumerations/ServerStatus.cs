@@ -6,6 +6,9 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         Active = 1,
         Paused = 2,
         Dead = 3,
-        NeedsToRestart = 5
+        NeedsToRestart = 5,
+        NotInitialized = 6,
+        Reloading = 7,
+        Free = 8
     }
 }

@@ -38,7 +38,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Unity
             configFileMap.ExeConfigFilename = directory + @"\Unity\ServiceUnity.config";
             var section = (UnityConfigurationSection)ConfigurationManager.OpenMappedExeConfiguration(configFileMap,  ConfigurationUserLevel.None).GetSection("unity");
             var newContainer = new UnityContainer();
-            _container = section.LoadConfiguration(newContainer);
+            _container = newContainer.LoadConfiguration(section);
         }
     }
 }

@@ -12,6 +12,7 @@ using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.RESTApi;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {

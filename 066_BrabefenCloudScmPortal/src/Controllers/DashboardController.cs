@@ -9,6 +9,7 @@ using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Data;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {
@@ -105,8 +106,8 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
         {
             return SettingHelper.GetSettingCollection(new[]
             {
-                SettingsData.MediumRiskScoreStart,
-                SettingsData.MediumRiskScoreEnd
+                SystemSettingKey.MediumRiskScoreStart,
+                SystemSettingKey.MediumRiskScoreEnd
             });
         }
 

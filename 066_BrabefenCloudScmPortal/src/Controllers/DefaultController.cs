@@ -1,6 +1,7 @@
 using System.Web.Mvc;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {

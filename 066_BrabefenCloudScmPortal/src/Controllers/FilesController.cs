@@ -1,14 +1,15 @@
 using System;
 using System.Net;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 using Brabefen.Cloud.Core;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Data;
 using Brabefen.Cloud.Scm.Portal.Models;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {

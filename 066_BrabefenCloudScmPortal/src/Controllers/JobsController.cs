@@ -4,11 +4,10 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
+using Microsoft.AspNet.OData.Query;
 using Brabefen.Cloud.Core;
-using Brabefen.Cloud.Core.Models;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.OData.Utilities;
 
@@ -19,6 +18,7 @@ using Brabefen.Cloud.Scm.Data.Models;
 using Brabefen.Cloud.Scm.Portal.Controllers.ViewModels;
 using Brabefen.Cloud.Scm.Portal.Models;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using Microsoft.Data.OData;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
@@ -39,7 +39,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
             try
             {
-                IQueryOptions queryOptions = options.GetQueryOptions();
+                IQueryOptions queryOptions = ODataHelper.GetQueryOptions(options);
                 AnalysisJobManager jobManager = new AnalysisJobManager(_factory);
                 var jobs = jobManager.GetAnalysisJobs(queryOptions);
                 if (jobs != null && jobs.Any())

@@ -9,10 +9,11 @@ using System.Net;
 using System.Web.Http;
 using System.Web.Http.Description;
 using Brabefen.Cloud.Scm.BusinessLogic;
-using System.Web.OData;
-using System.Web.OData.Routing;
-using Brabefen.Cloud.Scm.Portal.Models;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
+using ModelRegexDto = Brabefen.ContentAnalysis.Common.ViewModels.ModelRegexDto;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using Brabefen.Cloud.Scm.Common.Entities;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers

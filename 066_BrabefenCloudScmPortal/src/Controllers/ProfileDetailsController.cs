@@ -7,6 +7,8 @@ using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Portal.Helper;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
+using Brabefen.ContentAnalysis.CloudHelper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -176,7 +178,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                     profileList = ProfileHelper.FilterProfileData(profileList, userContext.UserName);
                 }
 
-                profileList = profileList.ApplyProfileSuffix();
+                profileList = ProfileHelper.ApplyProfileSuffix(profileList);
                 //null these values because we dont want show it to the User
                 profileList.ForEach((x => { x.Visibility = null; x.CreatedBy = null;}));
 
@@ -217,7 +219,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                     regexList = ProfileHelper.FilterRegexs(regexList, userContext.UserName);
                 }
 
-                regexList = regexList.ApplyRegexSuffix();
+                regexList = ProfileHelper.ApplyRegexSuffix(regexList);
                 return Request.CreateResponse(regexList);
             }
             catch (Exception e)
@@ -293,7 +295,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             ProfileInfo profileInfo = new ProfileInfo();
             profileInfo.TenantId = _factory.GetUserContextProvider().CurrentTenant;
             profileInfo.UserName = _factory.GetUserContextProvider().UserName;
-            profileInfo.ModificationType = ProfileModificationType.ProfileFallBack;
+            profileInfo.ModificationType = ProfileModificationType.Revert;
             profileInfo.ProfileHistoryId = profileHistoryId;
             ProfileService profileService = new ProfileService();
             profileService.RevertProfile(profileInfo);
@@ -327,7 +329,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                     profileList = ProfileHelper.FilterProfileData(profileList, userContext.UserName);
                 }
 
-                profileList = profileList.ApplyProfileSuffix();
+                profileList = ProfileHelper.ApplyProfileSuffix(profileList);
 
                 var serialized = JsonConvert.SerializeObject(
                     profileList,

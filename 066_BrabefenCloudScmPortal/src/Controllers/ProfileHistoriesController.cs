@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 
 using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Common.Entities;
-using Brabefen.Cloud.Scm.Portal.Models;
+using Profile = Brabefen.ContentAnalysis.Common.ViewModels.ProfileDto;
+using ProfileHistory = Brabefen.ContentAnalysis.Common.ViewModels.ProfileHistoryDto;
 using Microsoft.Data.OData;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {
@@ -42,7 +44,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 			{
 				ProfileId = profileInfo.ProfileId.ConvertToInt32(),
 				ProfileHistoryId = profileInfo.ProfileHistoryId.ConvertToInt32(),
-				ModificationDate = profileInfo.ModifyDate.ConvertToDateTimeFormat(),
+				ModificationDate = profileInfo.ModifyDate,
 				ModificationType = profileInfo.ModificationType.ToString(),
 				Profile = profileInfo.Title,
 				UserName = profileInfo.UserName

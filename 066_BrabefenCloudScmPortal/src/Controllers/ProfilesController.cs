@@ -9,13 +9,13 @@ using Brabefen.Cloud.Core;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Common.Entities;
-using Brabefen.Cloud.Scm.Data.Enumerations;
-using Brabefen.Cloud.Scm.Portal.Common;
+using Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Portal.Helper;
-using Brabefen.Cloud.Scm.Portal.Models;
+using Profile = Brabefen.ContentAnalysis.Common.ViewModels.ProfileDto;
 using Brabefen.Cloud.Scm.Utility;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Brabefen.ContentAnalysis.Utility;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 using Microsoft.Data.OData;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers

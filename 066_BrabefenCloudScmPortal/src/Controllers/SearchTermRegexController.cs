@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Principal;
 using System.Web.Http;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using Brabefen.Cloud.Core;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Interfaces;
@@ -14,8 +14,9 @@ using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Portal.Helper;
-using Brabefen.Cloud.Scm.Portal.Models;
+using SearchTermRegex = Brabefen.ContentAnalysis.Common.ViewModels.SearchTermRegexDto;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using Microsoft.Practices.Unity.Configuration;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
@@ -90,7 +91,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 SearchTermRegexId = searchTermInfo.SubQuestionId,
                 Title = searchTermInfo.Title,
                 Description = searchTermInfo.SubQuestionDesc,
-                SearchTermRegexType = SearchTermRegexType.Term.GetEnumDescription()
+                SearchTermRegexType = EnumHelper.GetEnumDescription(SearchTermRegexType.Term)
             };
         }
 

@@ -5,16 +5,17 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Description;
-using System.Web.OData;
-using System.Web.OData.Query;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
+using Microsoft.AspNet.OData.Routing;
 using Brabefen.Cloud.Core;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Portal.Helper;
-using Brabefen.Cloud.Scm.Portal.Models;
+using SubQuestion = Brabefen.ContentAnalysis.Common.ViewModels.SubQuestionDto;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {

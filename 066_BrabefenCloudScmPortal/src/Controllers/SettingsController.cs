@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using Brabefen.Cloud.Core;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Interfaces;
@@ -13,8 +13,10 @@ using Brabefen.Cloud.Interception.Unity;
 using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Portal.Helper;
-using Brabefen.Cloud.Scm.Portal.Models;
+using Setting = Brabefen.ContentAnalysis.Common.ViewModels.SettingDto;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
+using Brabefen.ContentAnalysis.CloudHelper;
 using Microsoft.Data.OData;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers

@@ -12,6 +12,7 @@ using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Scm.Portal.Controllers.ViewModels;
 using Brabefen.Cloud.Scm.Portal.Helper;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 using Brabefen.CloudHelper;
 using Microsoft.OData;
 using Newtonsoft.Json;

@@ -1,5 +1,6 @@
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Scm.BusinessLogic;
+using Brabefen.ContentAnalysis.CloudHelper;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Portal.Helper;
 using System;

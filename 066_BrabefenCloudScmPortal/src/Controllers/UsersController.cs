@@ -7,8 +7,8 @@ using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.RESTApi;
-using Brabefen.Cloud.Scm.Portal.Models;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers

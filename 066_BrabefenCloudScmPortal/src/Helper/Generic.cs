@@ -11,6 +11,7 @@ using Brabefen.Cloud.Scm.BusinessLogic;
 using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Data;
 using Brabefen.Cloud.Scm.Utility;
+using Brabefen.ContentAnalysis.Utility;
 
 namespace Brabefen.Cloud.Scm.Portal.Helper
 {
@@ -54,7 +55,7 @@ namespace Brabefen.Cloud.Scm.Portal.Helper
 
 		internal static string GetRemainingTrialDays()
 		{
-			var installationDateString = SettingHelper.GetSettingValue(SettingsData.AnalysisServiceInstallationDate);
+			var installationDateString = SettingHelper.GetSettingValue(SystemSettingKey.AnalysisServiceInstallationDate);
 			if (!string.IsNullOrEmpty(installationDateString))
 			{
 				const int trialPeriodDays = 30;

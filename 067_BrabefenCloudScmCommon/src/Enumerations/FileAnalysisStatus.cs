@@ -13,6 +13,11 @@ namespace Brabefen.Cloud.Scm.Common.Enumerations
         [Description("COMPLETED")]
         Success = 3,
         [Description("COMPLETED")]
-        Failed = 4
+        Failed = 4,
+        Invalid = Failed,
+        UploadInProgress = Created,
+        UploadCompletedAndAnalysisPending = Queued,
+        AnalysisInitiated = Running,
+        AnalysisCompleted = Success
     }
 }

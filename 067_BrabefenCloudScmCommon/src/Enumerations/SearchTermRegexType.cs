@@ -5,6 +5,8 @@ namespace Brabefen.Cloud.Scm.Common.Enumerations
     {
         [Description("Search Term")]
         SearchTerm = 0,
-        Regex = 1
+        Regex = 1,
+        Term = SearchTerm,
+        RegularExpression = Regex
     }
 }

@@ -6,7 +6,7 @@ using Box.V2.Models;
 
 namespace Brabefen.Cloud.Core.Server.Models.Mappers
 {
-    internal class CommentFromBoxEntity : MapperBase<BoxComment, CloudComment>, IMapper<BoxComment, CloudComment>
+    internal class CommentFromBoxEntity : MapperBase2<BoxComment, CloudComment>, IMapper<BoxComment, CloudComment>
     {
         public CommentFromBoxEntity() : base()
         {

@@ -8,7 +8,7 @@ using Brabefen.Cloud.Core.Server.Platform.Box.Mappers;
 
 namespace Brabefen.Cloud.Core.Server.Models.Mappers
 {
-    internal class FileFromBoxEntity : MapperBase<BoxItem, CloudFile>, IMapper<BoxItem, CloudFile>
+    internal class FileFromBoxEntity : MapperBase2<BoxItem, CloudFile>, IMapper<BoxItem, CloudFile>
     {
         public FileFromBoxEntity() : base()
         {

@@ -8,7 +8,7 @@ using Brabefen.Cloud.Core.Server.Models;
 
 namespace Brabefen.Cloud.Core.Server.Models.Mappers
 {
-    internal class FileVersionFromBoxEntity : MapperBase<BoxFileVersion, CloudFileVersion>, IMapper<BoxFileVersion, CloudFileVersion>
+    internal class FileVersionFromBoxEntity : MapperBase2<BoxFileVersion, CloudFileVersion>, IMapper<BoxFileVersion, CloudFileVersion>
     {
         public FileVersionFromBoxEntity() : base()
         {

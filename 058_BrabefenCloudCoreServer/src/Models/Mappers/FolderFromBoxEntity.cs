@@ -7,7 +7,7 @@ using Brabefen.Cloud.Core.Server.Platform.Box.Mappers;
 
 namespace Brabefen.Cloud.Core.Server.Models.Mappers
 {
-    internal class FolderFromBoxEntity : MapperBase<BoxItem, CloudFolder>, IMapper<BoxItem, CloudFolder>
+    internal class FolderFromBoxEntity : MapperBase2<BoxItem, CloudFolder>, IMapper<BoxItem, CloudFolder>
     {
         public FolderFromBoxEntity() : base()
         {

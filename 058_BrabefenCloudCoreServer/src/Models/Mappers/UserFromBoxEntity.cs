@@ -6,7 +6,7 @@ using Box.V2.Models;
 
 namespace Brabefen.Cloud.Core.Server.Models.Mappers
 {
-    internal class UserFromBoxEntity : MapperBase<BoxUser, CloudUser>, IMapper<BoxUser, CloudUser>
+    internal class UserFromBoxEntity : MapperBase2<BoxUser, CloudUser>, IMapper<BoxUser, CloudUser>
     {
         public UserFromBoxEntity() : base()
         {

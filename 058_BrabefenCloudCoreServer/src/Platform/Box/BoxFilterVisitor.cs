@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Brabefen.Cloud.Core.Interfaces;
+using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Storage;
 using IInternalFilterExpression = Brabefen.Cloud.Core.Server.Interfaces.IFilterExpression;
 using System.Text;

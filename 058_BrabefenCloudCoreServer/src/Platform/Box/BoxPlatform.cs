@@ -14,12 +14,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
 {
     public class BoxPlatform : PlatformBase
     {
-        private Metrics.IMetricServiceClient _metricClient;
+        private IMetricServiceClient _metricClient;
         private readonly IRetryFactory _retryFactory;
         private readonly IConfigurationManager _configManager;
         private readonly IRequestHandler _handler;
 
-        public BoxPlatform(ICoreServiceFactory factory, Metrics.IMetricServiceClient metricClient) : this(factory.GetRetryFactory(), factory.GetTraceEventProvider("PlatformComponent"), factory.GetConnectionManager(), factory.GetConnectionManager(), factory.GetConfigurationManager(), metricClient, new ThrottledRequestHandler<RequestHandler>(new RequestHandler(), 10, 1))
+        public BoxPlatform(ICoreServiceFactory factory, IMetricServiceClient metricClient) : this(factory.GetRetryFactory(), factory.GetTraceEventProvider("PlatformComponent"), factory.GetConnectionManager(), factory.GetConnectionManager(), factory.GetConfigurationManager(), metricClient, new ThrottledRequestHandler<RequestHandler>(new RequestHandler(), 10, 1))
         {
         }
 
@@ -59,7 +59,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                {PlatformCapabilities.SupportsUserAvatar, false }
         };
 
-        public BoxPlatform(IRetryFactory retryFactory, ITraceEventProvider logger, ICloudConnectionRepository connectionManager, ICloudConnectionIssuerRepository issuerManager, IConfigurationManager configManager, Metrics.IMetricServiceClient metricClient, IRequestHandler handler) : base(logger, connectionManager, issuerManager)
+        public BoxPlatform(IRetryFactory retryFactory, ITraceEventProvider logger, ICloudConnectionRepository connectionManager, ICloudConnectionIssuerRepository issuerManager, IConfigurationManager configManager, IMetricServiceClient metricClient, IRequestHandler handler) : base(logger, connectionManager, issuerManager)
         {
             _retryFactory = retryFactory;
             _metricClient = metricClient;

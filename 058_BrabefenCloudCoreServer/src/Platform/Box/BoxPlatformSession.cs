@@ -14,10 +14,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
     using Brabefen.Cloud.Core.Server.Utilities;
     using Brabefen.Cloud.Core.Web;
     using Brabefen.Cloud.Core.Web.Extensions;
-    using Brabefen.Cloud.Core.Web.Streams;
+    using Brabefen.Cloud.Client.Streams;
     using Brabefen.Cloud.Platform.Box.Contracts;
     using Brabefen.Cloud.Platform.Contracts;
     using Brabefen.Cloud.Platform.Kernel;
+    using Brabefen.Cloud.Metrics;
     using System;
     using System.Collections.Generic;
     using System.Collections.Specialized;
@@ -55,7 +56,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
 
         private string _asUser;
 
-        private Brabefen.Cloud.Metrics.IMetricServiceClient _metricClient;
+        private IMetricServiceClient _metricClient;
 
         private IMapper<JsonString, List<ILocation>> _locationsMapper = null;
 
@@ -134,7 +135,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
 
         #region Constructors
         public BoxPlatformSession(IPlatform boxPlatform, IRetryFactory retryFactory, ICloudConnectionRepository connectionManager,
-            ICloudConnectionIssuerRepository issuerManager, IConfigurationManager configManager, global::Brabefen.Cloud.Metrics.IMetricServiceClient metricClient, IRequestHandler handler, ITraceEventProvider logger)
+            ICloudConnectionIssuerRepository issuerManager, IConfigurationManager configManager, IMetricServiceClient metricClient, IRequestHandler handler, ITraceEventProvider logger)
         {
             Guard.ArgumentNotNull(boxPlatform, "boxPlatform");
 
@@ -204,7 +205,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
         /// <param name="factory">The core service factory</param>
         /// <param name="metricClient">The metric service client</param>
         /// <param name="platformFactory">The platform factory</param>
-        public BoxPlatformSession(ICoreServiceFactory factory, global::Brabefen.Cloud.Metrics.IMetricServiceClient metricClient, IPlatformFactory platformFactory) : 
+        public BoxPlatformSession(ICoreServiceFactory factory, IMetricServiceClient metricClient, IPlatformFactory platformFactory) : 
             this(platformFactory.GetPlatform(PlatformType.Box), 
                 factory.GetRetryFactory(), 
                 factory.GetConnectionManager(),
@@ -216,7 +217,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
         { }
 
         public BoxPlatformSession(ICoreServiceFactory factory,
-            global::Brabefen.Cloud.Metrics.IMetricServiceClient metricClient, global::Box.V2.Request.IRequestHandler requestHandler, IPlatformFactory platformFactory)
+            IMetricServiceClient metricClient, global::Box.V2.Request.IRequestHandler requestHandler, IPlatformFactory platformFactory)
            : this(platformFactory.GetPlatform(PlatformType.Box),
                  factory.GetRetryFactory(),
                  factory.GetConnectionManager(),
@@ -414,7 +415,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                 }
             }
             
-            this._requestConfig = new RequestConfig(new Uri("https://api.box.com/"))
+            this._requestConfig = new RequestConfig(this.ApiUri)
             {
                 AccessToken = this._cn.AccessToken,
             };
@@ -431,6 +432,9 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
 
             return true;
         }
+
+        /// <summary>The Box API host (setting BoxApiUri, else Box's own).</summary>
+        private Uri ApiUri => new Uri(this._configManager.GetSetting("BoxApiUri") ?? "https://api.box.com/");
 
         private void InitBoxClient(ICloudConnection cn, ICloudConnectionIssuer connectionIssuer, string asUser)
         {
@@ -453,15 +457,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                         null
                     )
                 ), asUser);
+            config.BoxApiHostUri = this.ApiUri;
 
             _asUser = asUser;
             _authRepository = new DbAuthRepository(config, service, converter, _connectionRepository, cn, this._retryFactory);
             _authRepository.SessionAuthenticated += BoxTokenRefreshed;
 
             _boxClient = new global::Box.V2.BoxClient(config, converter, _boxHandler, service, _authRepository);
-            this._restPermissionClient = new BoxPermissionRestClient(asUser, this._handler, this._retry);
-            this._restUserClient = new BoxUserRestClient(asUser, this._handler, this._retry);
-            this._restFileClient = new BoxFileRestClient(asUser, this._handler, this._retry);
+            this._restPermissionClient = new BoxPermissionRestClient(asUser, this._handler, this._retry, this.ApiUri);
+            this._restUserClient = new BoxUserRestClient(asUser, this._handler, this._retry, this.ApiUri);
+            this._restFileClient = new BoxFileRestClient(asUser, this._handler, this._retry, this.ApiUri);
         }
 
         private void CheckAndAddHeader(IRequest request)
@@ -487,7 +492,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
         /// </summary>
         /// <param name="container">The cloud location container in which to qnumerate, null signifies enumeration from a root container</param>
         /// <returns>IList of CloudLocation objects</returns>
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             Guard.ArgumentNotNull(this._boxClient, "_client");
             IList<ILocation> results = null;
@@ -599,7 +604,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
         /// <summary>
         /// Extends the enumerate method for Folders only and provides continuation token and a page size.
         /// </summary>
-        public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "")
+        public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
             Guard.ArgumentNotNull(this._boxClient, "_client");
             var callToken = _logger.TraceIn();
@@ -1540,6 +1545,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                 _logger.TraceOut(callToken);
             }
             return result;
+        }
+
+        public Task<IResource> FetchRootAsync(CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
+        }
+
+        public Task<IEnumerable<Brabefen.Cloud.Platform.Schema.IResourceTypeDefinition>> GetTypesAsync(ILocation location, CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
         }
 
         /// <summary>

@@ -11,6 +11,8 @@ namespace Brabefen.Cloud.Core.Interfaces
         PathContainsUnsupportedCharacters = 4,
         AlreadyExists = 5,
         Unknown = 6,
-        FileNameTooShort = 7
+        FileNameTooShort = 7,
+        InvalidName = 8,
+        InvalidNameLength = 9
     }
 }

@@ -100,5 +100,7 @@ namespace Brabefen.Cloud.Core.Interfaces
         EmailMessage,
         Parent,
         Location,
+        // (027 Azure Storage)
+        FolderPrefix, SimpleFile, FolderChildFile, ContainerChildFile, Container, BlockBlob, PageBlob, AppendBlob, None,
     }
 }

@@ -16,6 +16,8 @@ namespace Brabefen.Cloud.Core.Interfaces
         /// <summary>
         /// Throw the content in case of rejection of content.
         /// </summary>
-        Throw = 3
+        Throw = 3,
+        Skip = 4,
+        Handled = 5
     }
 }

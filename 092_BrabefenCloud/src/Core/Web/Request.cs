@@ -36,6 +36,8 @@ namespace Brabefen.Cloud.Core.Web
         public static IRequest Authorization(this IRequest request, string accessToken) { request.Authorization = accessToken; return request; }
         public static IRequest Header(this IRequest request, string name, string value) { request.Headers[name] = value; return request; }
         public static IRequest Param(this IRequest request, string name, string value) { request.Parameters[name] = value; return request; }
+        /// <summary>A list parameter, its values separated by commas (as in <c>fields=id,name</c>).</summary>
+        public static IRequest Param(this IRequest request, string name, System.Collections.Generic.IEnumerable<string> values) => request.Param(name, string.Join(",", values));
         public static IRequest ContentParam(this IRequest request, string name, string value) { request.ContentParameters[name] = value; return request; }
         public static IRequest Content(this IRequest request, HttpContent content) { request.Content = content; return request; }
         public static Request<T> Method<T>(this Request<T> request, HttpMethod method) where T : class { request.Method = method; return request; }

@@ -107,8 +107,8 @@ namespace Brabefen.Cloud.Core.Web
             {
                 if (!string.IsNullOrEmpty(request.Authorization))
                     message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", request.Authorization);
-                foreach (var header in request.Headers)
-                    message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                // content headers (Content-Type, Content-Length...) go on the body, an empty one if a PUT/POST... has none
+                var contentHeaders = request.Headers.Where(header => !message.Headers.TryAddWithoutValidation(header.Key, header.Value)).ToList();
                 if (body != null)
                 {
                     message.Content = new ByteArrayContent(body);
@@ -118,6 +118,13 @@ namespace Brabefen.Cloud.Core.Web
                 else if (request.ContentParameters.Count > 0)
                 {
                     message.Content = new FormUrlEncodedContent(request.ContentParameters);
+                }
+                if (message.Content == null && contentHeaders.Count > 0 && message.Method != HttpMethod.Get && message.Method != HttpMethod.Head)
+                    message.Content = new ByteArrayContent(new byte[0]);
+                foreach (var header in contentHeaders.Where(h => message.Content != null))
+                {
+                    message.Content.Headers.Remove(header.Key);
+                    message.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
                 }
                 if (message.Content != null && !string.IsNullOrEmpty(request.ContentType))
                     message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(request.ContentType);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
-using Brabefen.Cloud.Core.Server.Interfaces.Mappers;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Server.Models.Mappers;
 using Brabefen.Cloud.Core.Server.Storage;

@@ -61,10 +61,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box.RestClient
             "modified_at"
         };
 
-        public BoxFileRestClient(string impersonatedUser, IRequestHandler handler, IRetryPolicy retry)
+        public BoxFileRestClient(string impersonatedUser, IRequestHandler handler, IRetryPolicy retry, System.Uri apiUri = null)
             : base(impersonatedUser, handler, retry)
         {
-            _requestConfig = new RequestConfig(new System.Uri("https://api.box.com/"));
+            _requestConfig = new RequestConfig(apiUri ?? new System.Uri("https://api.box.com/"));
             foreach (var item in Box_REST_URIS)
             {
                 _requestConfig.AddApiUri(item.Key, item.Value);

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Web;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
-using Brabefen.Cloud.Core.Server.Interfaces.Mappers;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Web;
@@ -25,10 +24,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box.RestClient
             { "Groups", "2.0/groups?name=\"{0}\"" }
         };
 
-        public BoxPermissionRestClient(string impersonatedUser, IRequestHandler handler, IRetryPolicy retry)
+        public BoxPermissionRestClient(string impersonatedUser, IRequestHandler handler, IRetryPolicy retry, System.Uri apiUri = null)
             : base(impersonatedUser, handler, retry)
         {
-            _requestConfig = new RequestConfig(new System.Uri("https://api.box.com/"));
+            _requestConfig = new RequestConfig(apiUri ?? new System.Uri("https://api.box.com/"));
             foreach (var item in Box_REST_URIS)
             {
                 _requestConfig.AddApiUri(item.Key, item.Value);

@@ -38,10 +38,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box.RestClient
             "max_upload_size",
         };
 
-        public BoxUserRestClient(string impersonatedUser, IRequestHandler handler, IRetryPolicy retry)
+        public BoxUserRestClient(string impersonatedUser, IRequestHandler handler, IRetryPolicy retry, System.Uri apiUri = null)
             : base(impersonatedUser, handler, retry)
         {
-            _requestConfig = new RequestConfig(new System.Uri("https://api.box.com/"));
+            _requestConfig = new RequestConfig(apiUri ?? new System.Uri("https://api.box.com/"));
             foreach (var item in Box_REST_URIS)
             {
                 _requestConfig.AddApiUri(item.Key, item.Value);

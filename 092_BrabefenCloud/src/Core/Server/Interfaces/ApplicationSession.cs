@@ -100,5 +100,15 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
     {
         public long BytesTransferred { get; set; }
         public long TotalBytes { get; set; }
+        // the progress a connector reports while it copies a file's content (058)
+        public Brabefen.Cloud.Core.Interfaces.ILocation FileSystemEntry { get; set; }
+        public long CurrentBytes { get; set; }
+        public object CustomContext { get; set; }
+        public int PercentageProgress { get; set; }
+        public long TransferRateTotal { get; set; }
+        public long TransferRateCurrent { get; set; }
+        public TimeSpan OpenTransferTime { get; set; }
+        /// <summary>Set by the handler to stop the transfer.</summary>
+        public bool Cancel { get; set; }
     }
 }

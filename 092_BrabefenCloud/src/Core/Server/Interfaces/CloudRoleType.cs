@@ -21,6 +21,8 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         // same as owner in almost all platform with exception of sharepoint
         CoOwner,
         //complete access, read/write/delete and can add people
-        Owner
+        Owner,
+        // Box's collaboration roles (058)
+        owner, coowner, editor, viewer_uploader, uploader, viewer, previewer, error
     }
 }

@@ -305,6 +305,23 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         CanSearchByName, CanSearch, CanMigrateLibrarySettings,
         // (050 Google)
         HasSecurityDescriptor, SupportsGroups,
+        // (027 Azure Storage)
+        AssetsDocMappingStatistics, CanClassifyNodes, CanCreateUser, CanCreateUserGroups, CanIgnoreNodeNotFound,
+        CanOpenWizard, CanRollCredential, CanTruncateNodes, CrossEnvironment, DocMappingMigrationStatistics,
+        HasAppPermissions, HasAzureStorageAccount, HasBucket, HasCloudPickles, HasDateTimePolicy, HasDisplayVersion,
+        HasFiles, HasFolders, HasLibraries, HasLists, HasPermissions, HasProjectSite, HasRecycleBin, HasSharingSettings,
+        HasSiteCollections, HasSourceStorageConstraints, HasSpecializedColumns, HasTargetStorageConstraints, HasUserMapping,
+        HasVersioning, HasWeb, IndividualFileRestore, IsAuthenticatedUsingUpn, ParentDeleteWithChildren, RestoresOnly,
+        SupportsBulkCreateWeb, SupportsDeltaMigration, SupportsMetadataMatching, SupportsMetadataProps,
+        SupportsPassthroughMigration, SupportsSameSiteMigrationJobs, SupportsScheduling, SupportsServerContainers,
+        SupportsStaging, SupportsStagingMachine,
+        // (058 Box; HasRead and HasWrite are asked for together as flags)
+        SupportsReading, SupportsCreating, SupportsUpdating, SupportsMoving, SupportsCopying, SupportsDeleting, SupportsCheckIn,
+        SupportsCheckOut, SupportsCrossPlatformLinks, SupportsCrossPlatformSharing, SupportsManagingCrossPlatformSharing, SupportsTags,
+        SupportsApiBatching, SupportsExternalUsers, SupportsVersioning, SupportsMetadata, SupportsListManagement, SupportsFolders,
+        SupportsListEnumeration, SupportsRemoteBlobStorage, SupportsCloudMigration, SupportsMigration, SupportsReader, SupportsWriter,
+        SupportsLco, SupportsMcmObjectLocking, SupportsUserMapping, SupportsGroupMapping, SupportsFileSharing, SupportsDirectorySharing,
+        SupportsUserAvatar, HasRead = 1 << 24, HasWrite = 1 << 25,
     }
 
     public enum PlatformCapabilityStatus
@@ -316,5 +333,6 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         Supported = Yes,
         NotSupported = No,
         Unsupported = No,
+        Implicit,
     }
 }

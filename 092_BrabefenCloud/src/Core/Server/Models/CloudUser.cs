@@ -6,22 +6,19 @@ using Brabefen.Cloud.Core.Interfaces.Constants;
 
 namespace Brabefen.Cloud.Core.Server.Models
 {
-    /// <summary>A user account of a cloud platform.</summary>
+    /// <summary>A user account of a cloud platform (a security principal: Id, Name, Login and Email are the principal's).</summary>
     [DataContract]
-    public class CloudUser : ILocation
+    public class CloudUser : Interfaces.Models.PlatformSecurityPrincipal, ILocation
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
-        [DataMember] public string Id { get; set; }
         [DataMember] public string ResourceTypeId { get; set; }
-        [DataMember] public string Name { get; set; }
-        [DataMember] public string Login { get; set; }
-        [DataMember] public string Email { get; set; }
         [DataMember] public string Title { get; set; }
         [DataMember] public string Role { get; set; }
         [DataMember] public string Status { get; set; }
         [DataMember] public bool IsActive { get; set; }
         [DataMember] public DateTime? Created { get; set; }
+        [DataMember] public DateTime? LastModified { get; set; }
         [DataMember] public bool IsAdmin { get; set; }
         [DataMember] public long TotalAllocation { get; set; }
         [DataMember] public long UsedAllocation { get; set; }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Brabefen.ContentAnalysis.Admin.Portal.MvcApplication" Language="C#" %>

@@ -1,0 +1,136 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Brabefen.Cloud.Core.Interfaces;
+using Brabefen.Cloud.Core.Interfaces.Constants;
+using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Models;
+using Brabefen.Cloud.Core.Server.Platform.AzureStorage;
+using Brabefen.Cloud.Platform.Kernel;
+using Xunit;
+
+namespace Platforms.Tests
+{
+    /// <summary>Azurite's blob service (tests/Cloud.Tests/azurite, installed by `npm ci --prefix tests/Cloud.Tests/azurite`) on the
+    /// 127.0.0.1 port of App.config's AzureBlobEndpointFormat, with its own temporary folder; stopped after the tests.</summary>
+    public sealed class AzuriteFixture : IDisposable
+    {
+        private readonly Process _node;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "azurite-platforms-" + Guid.NewGuid().ToString("N"));
+        public readonly string ResourceUri = string.Format(ConfigurationManager.AppSettings["AzureBlobEndpointFormat"], "devstoreaccount1");
+
+        public AzuriteFixture()
+        {
+            var port = new Uri(ResourceUri).Port;
+            var main = FindMain(AppDomain.CurrentDomain.BaseDirectory);
+            Directory.CreateDirectory(_dir);
+            _node = Process.Start(new ProcessStartInfo("node", $"\"{main}\" --blobHost 127.0.0.1 --blobPort {port} --location \"{_dir}\" --silent --skipApiVersionCheck") { UseShellExecute = false });
+            for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
+            {
+                try { using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, port); return; } }
+                catch (SocketException) when (DateTime.UtcNow < until && !_node.HasExited) { }
+            }
+        }
+
+        private static string FindMain(string dir)
+        {
+            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
+            {
+                var p = Path.Combine(d.FullName, "Cloud.Tests", "azurite", "node_modules", "azurite", "dist", "src", "blob", "main.js");
+                if (File.Exists(p)) return p;
+            }
+            throw new FileNotFoundException("azurite is not installed: run `npm ci --prefix tests/Cloud.Tests/azurite`");
+        }
+
+        public void Dispose()
+        {
+            try { if (!_node.HasExited) { _node.Kill(); _node.WaitForExit(5000); } } catch (InvalidOperationException) { }
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+    }
+
+    [Collection("platforms")]
+    public class AzureStorageTests : IClassFixture<AzuriteFixture>
+    {
+        // Azurite's well-known development account key
+        private const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+        private readonly PlatformFixture _fx;
+        private readonly AzuriteFixture _azurite;
+        public AzureStorageTests(PlatformFixture fx, AzuriteFixture azurite) { _fx = fx; _azurite = azurite; }
+
+        private async Task<IPlatformSession> OpenAsync(AzureStoragePlatform platform)
+        {
+            var cn = new CloudConnection { Platform = PlatformType.AzureStorage, ResourceUri = _azurite.ResourceUri, AccessToken = Key };
+            return await platform.CreateSessionAsync(await platform.ClaimAccessToken(null, null, null, cn));
+        }
+
+        [Fact]
+        public async Task AzureStorage_ContainersBlobsPagingChunkedUploadDownloadAndDelete()
+        {
+            var platform = (AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage);
+            var session = await OpenAsync(platform);
+
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "Reports" }, new CloudFolder());
+            Assert.Equal("reports", folder.Id);
+            await session.CreateResourceAsync(new CloudFolder { Name = "archive" }, new CloudFolder());
+            var containers = await session.EnumerateResourceWithContinuationAsync(null, 1);
+            var archive = containers.Resources.Single();
+            Assert.Equal("archive", archive.Id);
+            Assert.Equal(new[] { "reports" }, (await session.EnumerateResourceWithContinuationAsync(null, 1, containers.ContinuationToken)).Resources.Select(l => l.Id));
+
+            foreach (var name in new[] { "a.txt", "b.txt", "c.txt" })
+                await session.UploadResourceContentAsync(new CloudFile { Name = name, ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("text of " + name)), null, null);
+            var page = await session.EnumerateResourceWithContinuationAsync(folder, 2);
+            Assert.Equal(new[] { "reports/a.txt", "reports/b.txt" }, page.Resources.Select(l => l.Id));
+            var rest = await session.EnumerateResourceWithContinuationAsync(folder, 2, page.ContinuationToken);
+            Assert.Equal(new[] { "reports/c.txt" }, rest.Resources.Select(l => l.Id));
+            Assert.True(string.IsNullOrEmpty(rest.ContinuationToken));
+
+            var a = (CloudFile)await session.RequestResourceAsync("reports/a.txt", PlatformResourceType.SimpleFile);
+            var back = new MemoryStream();
+            await session.DownloadResourceContentAsync(a, back, null, null);
+            Assert.Equal("text of a.txt", Encoding.UTF8.GetString(back.ToArray()));
+
+            // uploading to a file that has an id takes a snapshot: a version of the file
+            await session.UploadResourceContentAsync(a, new MemoryStream(new byte[1]), null, null);
+            var version = (CloudFileVersion)Assert.Single(await session.EnumerateResourceAsync(new CloudFileVersion { ParentId = a.Id }));
+            Assert.StartsWith("reports/a.txt?snapshot=", version.Id);
+            Assert.True(await session.DeleteResourceAsync(version));
+            Assert.Empty(await session.EnumerateResourceAsync(new CloudFileVersion { ParentId = a.Id }));
+
+            // over 4 MB: put as blocks and committed as a block list
+            var big = Enumerable.Range(0, 5 * 1024 * 1024 + 17).Select(i => (byte)(i * 31)).ToArray();
+            var bigFile = await session.UploadResourceContentAsync(new CloudFile { Name = "big.bin", ParentId = folder.Id }, new MemoryStream(big), null, null);
+            back = new MemoryStream();
+            await session.DownloadResourceContentAsync((CloudFile)bigFile, back, null, null);
+            Assert.Equal(big, back.ToArray());
+
+            Assert.True(await session.DeleteResourceAsync(page.Resources[1]));
+            Assert.Equal(new[] { "reports/a.txt", "reports/big.bin", "reports/c.txt" }, (await session.EnumerateResourceAsync(folder)).Select(l => l.Id));
+            await Assert.ThrowsAsync<NotSupportedException>(() => session.DeleteResourceAsync(a, PlatformResourceDeletionType.Soft));
+            Assert.True(await session.DeleteResourceAsync(archive));
+            Assert.Equal(new[] { "reports" }, (await session.EnumerateResourceAsync()).Select(l => l.Id));
+        }
+
+        [Fact]
+        public async Task AzureStorage_AnswersCapabilitiesAndRefusesAKeyThatIsNoKey()
+        {
+            var platform = (AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage);
+            var session = await OpenAsync(platform);
+            Assert.Equal(PlatformCapabilityStatus.Implicit, await session.HasCapabilityAsync(null, PlatformCapabilities.AssetsDocMappingStatistics));
+            Assert.Equal(PlatformCapabilityStatus.NotSupported, await session.HasCapabilityAsync(null, PlatformCapabilities.Copy));
+            Assert.True(platform.HasCapability(PlatformCapabilities.CrossEnvironment));
+            Assert.False(platform.HasCapability(PlatformCapabilities.SupportsSameSiteMigrationJobs));
+
+            var wrong = new CloudConnection { Platform = PlatformType.AzureStorage, ResourceUri = _azurite.ResourceUri, AccessToken = "not a key" };
+            await Assert.ThrowsAsync<ApplicationException>(() => platform.ClaimAccessToken(null, null, null, wrong));
+        }
+    }
+}
