@@ -253,7 +253,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         private void SubmitQueue(JobQueueInfo jobQueueInfo, FileQueueInfo fileQueueInfo)
         {
             var customFields = new Dictionary<string, string>();
-            customFields.Add(CustomFields.FileId.ToString(), ExtensionMethods.ConvertToString(fileQueueInfo.FileId));
+            customFields.Add(CustomFields.FileID.ToString(), ExtensionMethods.ConvertToString(fileQueueInfo.FileId));
             customFields.Add(CustomFields.ProfileId.ToString(), ExtensionMethods.ConvertToString(fileQueueInfo.ProfileId));
             if (!string.IsNullOrWhiteSpace(fileQueueInfo.FileLocation))
                 customFields.Add(CustomFields.FileLocation.ToString(), fileQueueInfo.FileLocation);
@@ -262,13 +262,13 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             if (!string.IsNullOrWhiteSpace(jobQueueInfo.ReplyQueue))
                 customFields.Add(CustomFields.ReplyQueue.ToString(), jobQueueInfo.ReplyQueue);
             if (fileQueueInfo.ParentFileId != null && fileQueueInfo.ParentFileId != default(int))
-                customFields.Add(CustomFields.ParentFileId.ToString(), ExtensionMethods.ConvertToString(fileQueueInfo.ParentFileId));
+                customFields.Add(CustomFields.ParentFileID.ToString(), ExtensionMethods.ConvertToString(fileQueueInfo.ParentFileId));
             if (!string.IsNullOrEmpty(jobQueueInfo.UserContext))
                 customFields.Add(CustomFields.UserContext.ToString(), jobQueueInfo.UserContext);
 
 			var jobsInfo = new JobsInfo
 			{
-				Code = JobCode.JobForFileAnalysis,
+				Code = JobCode.FileAnalysis,
 				CustomFields = CustomFieldsHelper.AssignCustomFieldsValue(customFields),
 				LeaseExpiryDate = jobQueueInfo.LeaseExpiryDate,
 				ControllingJobId = fileQueueInfo.ControllingJobId,

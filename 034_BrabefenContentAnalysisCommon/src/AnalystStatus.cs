@@ -4,6 +4,9 @@ namespace Brabefen.ContentAnalysis.Common
     {
         Tie,
         First,
-        Behind
+        Behind,
+        TieRank = Tie,
+        Leading = First,
+        Trailing = Behind
     }
 }

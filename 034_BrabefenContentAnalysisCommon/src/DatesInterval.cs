@@ -14,6 +14,7 @@ namespace Brabefen.ContentAnalysis.Common
         // ThisMonth Enum
         ThisMonth,
         // ThisWeek Enum
-        ThisWeek
+        ThisWeek,
+        Daily
     }
 }

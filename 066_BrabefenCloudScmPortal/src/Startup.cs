@@ -334,7 +334,7 @@ namespace Brabefen.Cloud.Scm.Portal
          _container.RegisterInstance<IConfigurationManager>(
           new ApplicationConfigurationManager(
             coreFactory,
-            configKeyToUse: null));
+            sqlConfigKey: null));
          var repoLogger = _container.Resolve<ITraceManager>().EntityStorageComponent;
 
          // setup CloudConnectionRepository
@@ -649,7 +649,7 @@ namespace Brabefen.Cloud.Scm.Portal
          var requestTokenHandler = new TokenAwareRequestHandler(authTask.GetAwaiter().GetResult());
 
          ITraceEventProvider traceEventProvider = traceManager.ConfigurationComponent;
-         var serviceConfigurationManager = new EnvSettingsServiceConfigurationManager(new EnvironmentSettingsServiceClient(requestConfig, requestHandler: requestTokenHandler, logger: traceEventProvider));
+         var serviceConfigurationManager = new EnvSettingsServiceConfigurationManager(new EnvironmentSettingsServiceClient(requestConfig, customHandler: requestTokenHandler, logger: traceEventProvider));
 
          // NOTE: Compiler cannot derrive the type, so we specify it.  This gets around a recent change to
          // the Interception.Unity library.

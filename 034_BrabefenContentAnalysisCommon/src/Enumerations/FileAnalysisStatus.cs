@@ -16,11 +16,17 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         Failed = 4,
         [Description("COMPLETED")]
         PartiallyProcessed = 5,
+        [Description("IN QUEUE")]
         Queue = Created,
+        [Description("PROCESSING")]
         InProcess = Running,
+        [Description("PROCESSING")]
         AnalysisInProgress = Running,
+        [Description("COMPLETED")]
         Processed = Success,
+        [Description("COMPLETED")]
         AnalysisDone = Success,
+        [Description("COMPLETED")]
         Error = Failed
     }
 }

@@ -9,6 +9,8 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         NeedsToRestart = 5,
         NotInitialized = 6,
         Reloading = 7,
-        Free = 8
+        Free = 8,
+        NeedUpdate = 4,
+        Stopped = InActive
     }
 }

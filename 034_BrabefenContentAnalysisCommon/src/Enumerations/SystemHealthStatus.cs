@@ -4,6 +4,9 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
     {
         Error,
         Good,
-        Warning
+        Warning,
+        Stable = Good,
+        Operational = Good,
+        Danger = Error
     }
 }

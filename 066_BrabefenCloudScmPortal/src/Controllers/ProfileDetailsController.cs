@@ -64,7 +64,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 }
                 
                return Request.CreateResponse(HttpStatusCode.BadRequest,
-                        WebErrorHandling.CreateODataError(((int)Error.InvalidProfile).ToString(), "Invalid Profile"));
+                        WebErrorHandling.CreateODataError(((int)Error.InvalidProfile).ToString(), "Invalid Profile", null));
             }
             catch (Exception e)
             {
@@ -126,7 +126,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                     !Generic.IsProfileAccessible(_factory, profileInfo.ProfileId))
                 {
                     return Request.CreateResponse(HttpStatusCode.BadRequest,
-                        WebErrorHandling.CreateODataError(((int) Error.InvalidProfile).ToString(), "Invalid Profile"));
+                        WebErrorHandling.CreateODataError(((int) Error.InvalidProfile).ToString(), "Invalid Profile", null));
                 }
                 var userContext = _factory.GetUserContextProvider();
 
@@ -276,7 +276,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             {
                 Logger.Instance.Error(e);
                 return Request.CreateResponse(HttpStatusCode.InternalServerError,
-                    WebErrorHandling.CreateODataError(((int)Error.InvalidProfile).ToString(), e, HttpStatusCode.InternalServerError));
+                    WebErrorHandling.CreateODataError(((int)Error.InvalidProfile).ToString(), "Invalid Profile", e.Message));
             }
         }
 
