@@ -18,44 +18,10 @@ using Xunit;
 
 namespace Cloud.Tests
 {
-    /// <summary>Starts Azurite's blob service (azurite/, installed by `npm ci --prefix tests/Cloud.Tests/azurite`) on
-    /// 127.0.0.1:48731, the endpoint App.config's AzureBlobEndpointFormat names, and stops it.</summary>
-    public sealed class AzuriteFixture : IDisposable
-    {
-        public const int Port = 48731;
-        readonly Process _node;
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "azurite-" + Guid.NewGuid().ToString("N"));
+    /// <summary>Azurite on 127.0.0.1:48731, the endpoint App.config's AzureBlobEndpointFormat names.</summary>
+    public sealed class Azurite : AzuriteFixture { public Azurite() : base(48731) { } }
 
-        public AzuriteFixture()
-        {
-            var main = FindMain(AppDomain.CurrentDomain.BaseDirectory);
-            Directory.CreateDirectory(_dir);
-            _node = Process.Start(new ProcessStartInfo("node", $"\"{main}\" --blobHost 127.0.0.1 --blobPort {Port} --location \"{_dir}\" --silent --skipApiVersionCheck") { UseShellExecute = false });
-            for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-            {
-                try { using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, Port); return; } }
-                catch (SocketException) when (DateTime.UtcNow < until && !_node.HasExited) { }
-            }
-        }
-
-        static string FindMain(string dir)
-        {
-            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
-            {
-                var p = Path.Combine(d.FullName, "azurite", "node_modules", "azurite", "dist", "src", "blob", "main.js");
-                if (File.Exists(p)) return p;
-            }
-            throw new FileNotFoundException("azurite is not installed: run `npm ci --prefix tests/Cloud.Tests/azurite`");
-        }
-
-        public void Dispose()
-        {
-            try { if (!_node.HasExited) { _node.Kill(); _node.WaitForExit(5000); } } catch (InvalidOperationException) { }
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
-    }
-
-    public class AzureStorageTests : IClassFixture<AzuriteFixture>
+    public class AzureStorageTests : IClassFixture<Azurite>
     {
         const string Account = "devstoreaccount1";
         // Azurite's well-known development account key

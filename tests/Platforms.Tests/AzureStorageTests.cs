@@ -18,42 +18,12 @@ using Xunit;
 
 namespace Platforms.Tests
 {
-    /// <summary>Azurite's blob service (tests/Cloud.Tests/azurite, installed by `npm ci --prefix tests/Cloud.Tests/azurite`) on the
-    /// 127.0.0.1 port of App.config's AzureBlobEndpointFormat, with its own temporary folder; stopped after the tests.</summary>
-    public sealed class AzuriteFixture : IDisposable
+    /// <summary>Azurite on the 127.0.0.1 port of App.config's AzureBlobEndpointFormat.</summary>
+    public sealed class AzuriteFixture : Cloud.Tests.AzuriteFixture
     {
-        private readonly Process _node;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "azurite-platforms-" + Guid.NewGuid().ToString("N"));
-        public readonly string ResourceUri = string.Format(ConfigurationManager.AppSettings["AzureBlobEndpointFormat"], "devstoreaccount1");
-
-        public AzuriteFixture()
-        {
-            var port = new Uri(ResourceUri).Port;
-            var main = FindMain(AppDomain.CurrentDomain.BaseDirectory);
-            Directory.CreateDirectory(_dir);
-            _node = Process.Start(new ProcessStartInfo("node", $"\"{main}\" --blobHost 127.0.0.1 --blobPort {port} --location \"{_dir}\" --silent --skipApiVersionCheck") { UseShellExecute = false });
-            for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-            {
-                try { using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, port); return; } }
-                catch (SocketException) when (DateTime.UtcNow < until && !_node.HasExited) { }
-            }
-        }
-
-        private static string FindMain(string dir)
-        {
-            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
-            {
-                var p = Path.Combine(d.FullName, "Cloud.Tests", "azurite", "node_modules", "azurite", "dist", "src", "blob", "main.js");
-                if (File.Exists(p)) return p;
-            }
-            throw new FileNotFoundException("azurite is not installed: run `npm ci --prefix tests/Cloud.Tests/azurite`");
-        }
-
-        public void Dispose()
-        {
-            try { if (!_node.HasExited) { _node.Kill(); _node.WaitForExit(5000); } } catch (InvalidOperationException) { }
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
+        static readonly string Endpoint = string.Format(ConfigurationManager.AppSettings["AzureBlobEndpointFormat"], "devstoreaccount1");
+        public readonly string ResourceUri = Endpoint;
+        public AzuriteFixture() : base(new Uri(Endpoint).Port) { }
     }
 
     [Collection("platforms")]

@@ -27,30 +27,7 @@ namespace WebServices.Tests
     /// on 127.0.0.1:48732 (App.config's AzureBlobEndpointFormat), installed by `npm ci --prefix tests/Cloud.Tests/azurite`.</summary>
     public class AzureStorageTests : IClassFixture<AzureStorageTests.Azurite>
     {
-        public sealed class Azurite : IDisposable
-        {
-            private readonly Process _node;
-            private readonly string _dir = Path.Combine(Path.GetTempPath(), "azurite-" + Guid.NewGuid().ToString("N"));
-
-            public Azurite()
-            {
-                var main = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Azurite).Assembly.Location),
-                    "../../../Cloud.Tests/azurite/node_modules/azurite/dist/src/blob/main.js"));
-                Directory.CreateDirectory(_dir);
-                _node = Process.Start(new ProcessStartInfo("node", $"\"{main}\" --blobHost 127.0.0.1 --blobPort 48732 --location \"{_dir}\" --silent --skipApiVersionCheck") { UseShellExecute = false });
-                for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(100))
-                {
-                    try { using (var c = new TcpClient()) { c.Connect("127.0.0.1", 48732); return; } }
-                    catch (SocketException) when (DateTime.UtcNow < until && !_node.HasExited) { }
-                }
-            }
-
-            public void Dispose()
-            {
-                if (!_node.HasExited) { _node.Kill(); _node.WaitForExit(5000); }
-                try { Directory.Delete(_dir, true); } catch (IOException) { }
-            }
-        }
+        public sealed class Azurite : Cloud.Tests.AzuriteFixture { public Azurite() : base(48732) { } }
 
         private const string Account = "devstoreaccount1";
 
