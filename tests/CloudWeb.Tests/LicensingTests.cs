@@ -36,10 +36,8 @@ namespace CloudWeb.Tests
             }, c => { c.RegisterInstance(catalog.Object); c.RegisterInstance(config.Object); });
         }
 
-        // A refusal answers 403 or redirects only where the service's Web.config denies anonymous users the path
-        // (UrlAuthorizationModule); Mono reads that from the ASP.NET host's Web.config, not from a test's config, so
-        // here (machine defaults: anonymous users may open every path) refused requests go on, as the code sets out,
-        // and the tests stop at the licence service's answer.
+        // A refusal answers 403 or redirects only where the service's Web.config denies anonymous users the path;
+        // outside the ASP.NET host every path is open, so refused requests go on here (refusals: HostedTests).
         [Fact]
         public async Task LicenceServiceIsAskedForTheAppWithTheUsersToken()
         {

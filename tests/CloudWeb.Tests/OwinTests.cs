@@ -167,6 +167,22 @@ namespace CloudWeb.Tests
         }
 
         [Fact]
+        public async Task TokenAnswersTheAccessTokenOfTheSignInCookie()
+        {
+            using (var host = Host(app =>
+            {
+                // as the cookie identity validator hands on a signed-in user's access token
+                app.Use((ctx, next) => { if (ctx.Request.Headers["Cookie"] != null) ctx.Environment["mx-access-token-from-cookie"] = "cookie-token"; return next(); });
+                app.UseBrabefenAuth(new BrabefenAuthOptions(app)).Run(ctx => ctx.Response.WriteAsync("next"));
+            }))
+            {
+                var signedIn = new HttpRequestMessage(HttpMethod.Get, "auth/token") { Headers = { { "Cookie", ".AspNet.Application=x" } } };
+                Assert.Equal("{\"access_token\":\"cookie-token\"}", await (await host.Client.SendAsync(signedIn)).Content.ReadAsStringAsync());
+                Assert.Equal("", await host.Client.GetStringAsync("auth/token"));
+            }
+        }
+
+        [Fact]
         public async Task VersionAnswersTheBuildOfTheServiceLibrary()
         {
             // Outside the ASP.NET host the application path is empty: the library is read from bin/ of the working folder.
