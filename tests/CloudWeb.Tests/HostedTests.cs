@@ -6,10 +6,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Brabefen.Cloud.Core.Identity.Managers;
 using Brabefen.Cloud.Core.Identity.Middleware;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
@@ -41,6 +43,8 @@ namespace CloudWeb.Tests
                 Thread.CurrentPrincipal = ctx.Request.User = new ClaimsPrincipal(new ClaimsIdentity(claims, "Application"));
                 return next();
             });
+            app.Map("/claims", claims => claims.Use<ClaimsTransformationMiddleware>(new AccessTokenClaimAggregator(null))
+                .Run(ctx => ctx.Response.WriteAsync(string.Join(";", ctx.Authentication.User.Claims.Select(c => c.Type + "=" + c.Value)))));
             app.UseBrabefenAppPermissions(new BrabefenAppPermissionsOptions(app) { DoAppPermissionsCheck = true, AppId = AppId, HomePageUrl = "/home" });
             app.Run(ctx => ctx.Response.WriteAsync("app"));
         }
@@ -129,6 +133,16 @@ namespace CloudWeb.Tests
                 Assert.NotEmpty(_site.LicenceCalls);
                 Assert.All(_site.LicenceCalls, c => Assert.Contains(HostedSite.AppId.ToString() + " Bearer user-token", c));
             }
+        }
+
+        [Fact]
+        public async Task ClaimsTransformationAddsTheBearerTokenToTheUser()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "claims");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "token-1");
+            var claims = await (await _site.Client.SendAsync(request)).Content.ReadAsStringAsync();
+            Assert.Contains("tenancy=contoso", claims);
+            Assert.Contains("accessToken=token-1", claims);
         }
     }
 }
