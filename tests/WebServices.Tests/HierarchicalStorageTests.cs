@@ -13,8 +13,6 @@ using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Storage;
 using Brabefen.Cloud.HierarchicalStorage.BusinessLayer.Infrastructure;
 using Brabefen.Cloud.HierarchicalStorage.BusinessLayer.Services;
-using Brabefen.Cloud.HierarchicalStorage.Client;
-using Brabefen.Cloud.HierarchicalStorage.Client.Contracts;
 using Brabefen.Cloud.HierarchicalStorage.DataLayer.Repositories;
 using Brabefen.Cloud.Marshalling;
 using Brabefen.Cloud.Client;
@@ -42,7 +40,7 @@ namespace WebServices.Tests
             public DateTime AccessTokenExpiryUtc => DateTime.MaxValue;
         }
 
-        private class StaticToken : ITokenProvider, IAccessToken
+        internal class StaticToken : ITokenProvider, IAccessToken
         {
             public DateTime Expiry { get; set; } = DateTime.MaxValue;
             public string RefreshToken { get; set; }
@@ -74,66 +72,6 @@ namespace WebServices.Tests
             (await service.GetFileAsync(path, CancellationToken.None)).CopyTo(read);
             Assert.Equal(content, read.ToArray());
         }
-        /// <summary>098 against a listener that reads the request as the service's controller does (form fields by name,
-        /// one file) and answers as it does.</summary>
-        [Fact]
-        public async Task Client_SavesFileAsMultipartForm_AndGetsItBack()
-        {
-            var port = FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            byte[] stored = null;
-            System.Collections.Generic.Dictionary<string, string> form = null;
-            var server = Task.Run(async () =>
-            {
-                for (int i = 0; i < 2; i++)
-                {
-                    var context = await listener.GetContextAsync();
-                    var response = context.Response;
-                    byte[] body;
-                    Assert.Equal("Bearer token", context.Request.Headers["Authorization"]);
-                    if (context.Request.HttpMethod == "POST" && context.Request.Url.AbsolutePath == "/api/v1.0/HierarchicalStorage")
-                    {
-                        var content = new StreamContent(context.Request.InputStream);
-                        content.Headers.TryAddWithoutValidation("Content-Type", context.Request.ContentType);
-                        var parts = await content.ReadAsMultipartAsync();
-                        form = parts.Contents.Where(p => p.Headers.ContentDisposition.FileName == null)
-                            .ToDictionary(p => p.Headers.ContentDisposition.Name.Trim('"'), p => p.ReadAsStringAsync().Result);
-                        stored = await parts.Contents.Single(p => p.Headers.ContentDisposition.FileName != null).ReadAsByteArrayAsync();
-                        body = System.Text.Encoding.UTF8.GetBytes("{\"@odata.context\":\"x\",\"Id\":\"" + form["StorageId"] + "\",\"FileSize\":" + stored.Length + "}");
-                        response.ContentType = "application/json";
-                    }
-                    else
-                        body = context.Request.Url.AbsolutePath.EndsWith("(" + form?["StorageId"] + ")") ? stored : new byte[0];
-                    response.OutputStream.Write(body, 0, body.Length);
-                    response.Close();
-                }
-            });
-            try
-            {
-                var client = new HierarchicalStorageServiceClient(new HierarchicalStorageServiceClientOptions(new Uri($"http://127.0.0.1:{port}"), new StaticToken()) { DefaultFolderName = "Jobs" });
-                var content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
-                var id = Guid.NewGuid();
-                var jobId = Guid.NewGuid();
-
-                var saved = await client.SaveFileAsync(new SavedFile("a.bin", new MemoryStream(content)) { StorageId = id, JobId = jobId }, CancellationToken.None);
-                var read = new MemoryStream();
-                (await client.GetFileAsync(id, CancellationToken.None)).CopyTo(read);
-
-                Assert.Equal(id, saved.Id);
-                Assert.Equal(content.Length, saved.FileSize);
-                Assert.Equal("Jobs", form["DefaultFolderName"]);
-                Assert.Equal(jobId.ToString(), form["JobId"]);
-                Assert.Equal(content, read.ToArray());
-                await server;
-            }
-            finally
-            {
-                listener.Close();
-            }
-        }
-
         internal static int FreePort()
         {
             var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);

@@ -1,24 +1,42 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using Brabefen.Cloud.HierarchicalStorage.Client;
+using Brabefen.Cloud.HierarchicalStorage.Client.Contracts;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace WebServices.Tests
 {
     /// <summary>The Hierarchical Storage Service as README starts it: webhost/webhost.sh (nginx -> fastcgi-mono-server4) on
-    /// 010's folder, with a discovery service on 127.0.0.1:47821 (its Web.config's DiscoveryServiceUrl).</summary>
+    /// 010's site (its bin/ and Web.config, with the ConnectionString's port changed), a discovery service on
+    /// 127.0.0.1:47821 (its Web.config's DiscoveryServiceUrl) and the SQL Server stand-in on a free port with 049's schema.</summary>
     public sealed class HierarchicalStorageHost : IDisposable
     {
         private readonly HttpListener _discovery = new HttpListener();
         private readonly string _root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(HierarchicalStorageHost).Assembly.Location), "../../../.."));
         private readonly int _port = HierarchicalStorageTests.FreePort();
+        private readonly string _site = Path.Combine(Path.GetTempPath(), "WebServices.Tests", "site-" + Guid.NewGuid().ToString("N"));
+        private readonly Process _sqlServer;
 
         public HierarchicalStorageHost()
         {
+            var sqlPort = HierarchicalStorageTests.FreePort();
+            _sqlServer = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{_site}.db\" 049_BrabefenCloudHierarchicalStorage/Schema/HierarchicalStorage.sql")
+                { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.StartsWith("SQL Server stand-in on", _sqlServer.StandardOutput.ReadLine());
+            var site = Path.Combine(_root, "010_BrabefenCloudHierarchicalStorage");
+            Directory.CreateDirectory(Path.Combine(_site, "bin"));
+            foreach (var file in Directory.GetFiles(Path.Combine(site, "bin")))
+                File.Copy(file, Path.Combine(_site, "bin", Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(_site, "Web.config"), Regex.Replace(File.ReadAllText(Path.Combine(site, "Web.config")), @"Server=127\.0\.0\.1,\d+", "Server=127.0.0.1," + sqlPort));
             _discovery.Prefixes.Add("http://127.0.0.1:47821/");
             _discovery.Start();
             Task.Run(async () =>
@@ -31,7 +49,7 @@ namespace WebServices.Tests
                     context.Response.Close();
                 }
             });
-            Assert.Equal(0, WebHost("start 010_BrabefenCloudHierarchicalStorage " + _port));
+            Assert.Equal(0, WebHost($"start \"{_site}\" {_port}"));
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/"), Timeout = TimeSpan.FromSeconds(20) };
         }
 
@@ -50,6 +68,10 @@ namespace WebServices.Tests
         {
             WebHost("stop " + _port);
             _discovery.Close();
+            _sqlServer.Kill();
+            _sqlServer.WaitForExit();
+            Directory.Delete(_site, true);
+            File.Delete(_site + ".db");
         }
     }
 
@@ -60,6 +82,45 @@ namespace WebServices.Tests
         public WebHostTests(HierarchicalStorageHost host)
         {
             _client = host.Client;
+        }
+
+        [Fact]
+        public async Task Upload_StoresFileAndRecord_DownloadStreamsTheSameBytes()
+        {
+            var id = Guid.NewGuid();
+            var jobId = Guid.NewGuid();
+            var content = Enumerable.Range(0, 100000).Select(i => (byte)(i * 31 % 251)).ToArray();
+            var form = new MultipartFormDataContent { { new ByteArrayContent(content), "File", "a.bin" }, { new StringContent("Jobs"), "DefaultFolderName" },
+                { new StringContent(id.ToString()), "StorageId" }, { new StringContent(jobId.ToString()), "JobId" }, { new StringContent("2030-01-02T03:04:05Z"), "Retention" } };
+
+            var saved = await _client.PostAsync("api/v1.0/HierarchicalStorage", form);
+            var record = JObject.Parse(await saved.Content.ReadAsStringAsync());
+            var read = await _client.GetAsync($"api/v1.0/HierarchicalStorage({id})");
+
+            Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+            Assert.Equal(id, (Guid)record["Id"]);
+            Assert.Equal(jobId, (Guid)record["JobId"]);
+            Assert.Equal(content.Length, (long)record["FileSize"]);
+            Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Utc), ((DateTime)record["Retention"]).ToUniversalTime());
+            Assert.Equal($"Jobs/{DateTime.UtcNow.Year}/{DateTime.UtcNow.Month}/{DateTime.UtcNow.Day}/{id}", (string)record["LocationId"]);
+            Assert.Equal(HttpStatusCode.OK, read.StatusCode);
+            Assert.Equal(content, await read.Content.ReadAsByteArrayAsync());
+        }
+
+        [Fact]
+        public async Task Client_SavesFileAndGetsItBack()
+        {
+            var client = new HierarchicalStorageServiceClient(new HierarchicalStorageServiceClientOptions(_client.BaseAddress, new HierarchicalStorageTests.StaticToken()) { DefaultFolderName = "Jobs" });
+            var content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            var id = Guid.NewGuid();
+
+            var saved = await client.SaveFileAsync(new SavedFile("a.bin", new MemoryStream(content)) { StorageId = id }, CancellationToken.None);
+            var read = new MemoryStream();
+            (await client.GetFileAsync(id, CancellationToken.None)).CopyTo(read);
+
+            Assert.Equal(id, saved.Id);
+            Assert.Equal(content.Length, saved.FileSize);
+            Assert.Equal(content, read.ToArray());
         }
 
         [Fact]

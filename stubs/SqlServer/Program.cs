@@ -1,0 +1,510 @@
+// Stands in for Microsoft SQL Server, which is not on this machine: a TDS 7.4 listener on 127.0.0.1 that
+// System.Data.SqlClient logs in to (no encryption, any user) and that runs SQL batches and sp_executesql calls on one
+// SQLite database file (Mono.Data.Sqlite), with the few rewrites the T-SQL of 012's SqlTableStorage needs. The scripts
+// named after the file run when the database file is new (e.g. 049_BrabefenCloudHierarchicalStorage/Schema/*.sql).
+//   mono SqlServerStandIn.exe <port> <database file> [script.sql ...]
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Mono.Data.Sqlite;
+
+namespace SqlServerStandIn
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("usage: SqlServerStandIn.exe <port> <database file> [script.sql ...]");
+                Environment.Exit(2);
+            }
+            var file = Path.GetFullPath(args[1]);
+            var isNew = !File.Exists(file);
+            SqliteFunction.RegisterFunction(typeof(CharIndex));
+            var db = new SqliteConnection("Data Source=" + file);
+            db.Open();
+            if (isNew)
+            {
+                foreach (var script in args.Skip(2))
+                {
+                    Sql.Execute(db, File.ReadAllText(script), new Dictionary<string, object>());
+                }
+            }
+            var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
+            listener.Start();
+            Console.WriteLine("SQL Server stand-in on 127.0.0.1," + args[0] + " (" + file + ")");
+            while (true)
+            {
+                var client = listener.AcceptTcpClient();
+                new Thread(() => new Session(client, db).Run()) { IsBackground = true }.Start();
+            }
+        }
+    }
+
+    /// <summary>T-SQL's CHARINDEX(find, in), which SqlFilterVisitor writes for IndexOf.</summary>
+    [SqliteFunction(Name = "CHARINDEX", Arguments = 2, FuncType = FunctionType.Scalar)]
+    public class CharIndex : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            return args[0] is DBNull || args[1] is DBNull ? (object)DBNull.Value : Convert.ToString(args[1]).IndexOf(Convert.ToString(args[0]), StringComparison.OrdinalIgnoreCase) + 1;
+        }
+    }
+
+    internal class Result
+    {
+        public string[] Names;
+        public Type[] Types;
+        public List<object[]> Rows;
+        public int Count;
+        public bool HasCount;
+    }
+
+    internal static class Sql
+    {
+        private static readonly Regex InsertOutput = new Regex(@"^\s*DECLARE\s+(@\w+)\s+table\s*\(.*?\);\s*INSERT\s+INTO\s+(\S+)\s*(\(.*?\))\s*OUTPUT\s+(.*?)\s+INTO\s+\1\s+VALUES\s*(\(.*\))\s*;\s*SELECT\s+\*\s+FROM\s+\1\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex DeleteLoop = new Regex(@"\bwhile\b.*?\bdelete\s+top\s*\(\s*\d+\s*\)\s*(from\s+.*?);.*\bselect\s+@\w+\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+
+        /// <summary>The T-SQL forms 012's SqlTableStorage sends, in SQLite's terms (SQLite reads [names], @parameters,
+        /// ROW_NUMBER() OVER(..) and the rest as they are).</summary>
+        internal static string Rewrite(string sql)
+        {
+            var m = InsertOutput.Match(sql);
+            if (m.Success)
+            {
+                var table = m.Groups[2].Value;
+                sql = "INSERT INTO " + table + " " + m.Groups[3].Value + " VALUES " + m.Groups[5].Value + "; SELECT "
+                    + Regex.Replace(m.Groups[4].Value, @"\bInserted\.", "", RegexOptions.IgnoreCase) + " FROM " + table + " WHERE rowid = last_insert_rowid()";
+            }
+            m = DeleteLoop.Match(sql);
+            if (m.Success)
+            {
+                sql = "DELETE " + m.Groups[1].Value + "; SELECT changes()";
+            }
+            sql = Regex.Replace(sql, @"@@ROWCOUNT", "changes()", RegexOptions.IgnoreCase);
+            return Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
+        }
+
+        private static IEnumerable<string> Split(string sql)
+        {
+            int start = 0;
+            char quote = '\0';
+            for (int i = 0; i < sql.Length; i++)
+            {
+                char c = sql[i];
+                if (quote != '\0') { if (c == quote) quote = '\0'; }
+                else if (c == '\'' || c == '"') quote = c;
+                else if (c == '[') quote = ']';
+                else if (c == ';') { yield return sql.Substring(start, i - start); start = i + 1; }
+            }
+            yield return sql.Substring(start);
+        }
+
+        internal static List<Result> Execute(SqliteConnection db, string sql, Dictionary<string, object> parameters)
+        {
+            var results = new List<Result>();
+            foreach (var statement in Split(Rewrite(sql)).Select(s => s.Trim()).Where(s => s.Length > 0))
+            {
+                if (Regex.IsMatch(statement, @"^SET\s", RegexOptions.IgnoreCase))
+                {
+                    results.Add(new Result());
+                    continue;
+                }
+                using (var command = db.CreateCommand())
+                {
+                    command.CommandText = statement;
+                    foreach (var p in parameters.Where(p => Regex.IsMatch(statement, Regex.Escape(p.Key) + @"\b", RegexOptions.IgnoreCase)))
+                    {
+                        command.Parameters.AddWithValue(p.Key, p.Value);
+                    }
+                    using (var reader = command.ExecuteReader())
+                    {
+                        var result = new Result { Count = Math.Max(reader.RecordsAffected, 0), HasCount = reader.RecordsAffected >= 0 || reader.FieldCount > 0 };
+                        if (reader.FieldCount > 0)
+                        {
+                            result.Names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
+                            result.Types = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).ToArray();
+                            result.Rows = new List<object[]>();
+                            while (reader.Read())
+                            {
+                                var row = new object[reader.FieldCount];
+                                reader.GetValues(row);
+                                result.Rows.Add(row);
+                            }
+                            for (int i = 0; i < result.Types.Length; i++)
+                            {
+                                result.Types[i] = Tds.Kind(result.Types[i] != typeof(object) ? result.Types[i] : result.Rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull))?.GetType());
+                            }
+                            result.Count = result.Rows.Count;
+                        }
+                        results.Add(result);
+                    }
+                }
+            }
+            return results;
+        }
+    }
+
+    internal static class Tds
+    {
+        private static readonly DateTime Epoch = new DateTime(1900, 1, 1);
+        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        private const double SqlTick = TimeSpan.TicksPerSecond / 300.0;
+
+        /// <summary>The column kinds sent back: uniqueidentifier, int, bigint, bit, datetime, float, varbinary(max), nvarchar(max).</summary>
+        internal static Type Kind(Type t)
+        {
+            if (t == typeof(Guid) || t == typeof(long) || t == typeof(bool) || t == typeof(DateTime) || t == typeof(byte[])) return t;
+            if (t == typeof(int) || t == typeof(short) || t == typeof(byte)) return typeof(int);
+            if (t == typeof(double) || t == typeof(float) || t == typeof(decimal)) return typeof(double);
+            return typeof(string);
+        }
+
+        internal static void WriteTypeInfo(BinaryWriter w, Type t)
+        {
+            if (t == typeof(Guid)) w.Write(new byte[] { 0x24, 16 });
+            else if (t == typeof(int)) w.Write(new byte[] { 0x26, 4 });
+            else if (t == typeof(long)) w.Write(new byte[] { 0x26, 8 });
+            else if (t == typeof(bool)) w.Write(new byte[] { 0x68, 1 });
+            else if (t == typeof(DateTime)) w.Write(new byte[] { 0x6F, 8 });
+            else if (t == typeof(double)) w.Write(new byte[] { 0x6D, 8 });
+            else if (t == typeof(byte[])) { w.Write((byte)0xA5); w.Write((ushort)0xFFFF); }
+            else { w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(Collation); }
+        }
+
+        internal static void WriteValue(BinaryWriter w, Type t, object v)
+        {
+            bool plp = t == typeof(string) || t == typeof(byte[]);
+            if (v == null || v is DBNull)
+            {
+                if (plp) w.Write(ulong.MaxValue); else w.Write((byte)0);
+                return;
+            }
+            if (t == typeof(Guid)) { w.Write((byte)16); w.Write((v is Guid g ? g : v is byte[] b ? new Guid(b) : Guid.Parse(v.ToString())).ToByteArray()); }
+            else if (t == typeof(int)) { w.Write((byte)4); w.Write(Convert.ToInt32(v)); }
+            else if (t == typeof(long)) { w.Write((byte)8); w.Write(Convert.ToInt64(v)); }
+            else if (t == typeof(bool)) { w.Write((byte)1); w.Write(Convert.ToBoolean(v)); }
+            else if (t == typeof(double)) { w.Write((byte)8); w.Write(Convert.ToDouble(v, CultureInfo.InvariantCulture)); }
+            else if (t == typeof(DateTime))
+            {
+                var d = Convert.ToDateTime(v, CultureInfo.InvariantCulture);
+                w.Write((byte)8);
+                w.Write((d.Date - Epoch).Days);
+                w.Write((uint)Math.Min(Math.Round(d.TimeOfDay.Ticks / SqlTick), 300 * 86400 - 1));
+            }
+            else
+            {
+                var bytes = v as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(v, CultureInfo.InvariantCulture));
+                w.Write((ulong)bytes.Length);
+                if (bytes.Length > 0) { w.Write((uint)bytes.Length); w.Write(bytes); }
+                w.Write(0u);
+            }
+        }
+
+        /// <summary>A parameter value of an RPC call: TYPE_INFO, then the value.</summary>
+        internal static object ReadValue(BinaryReader r)
+        {
+            var type = r.ReadByte();
+            switch (type)
+            {
+                case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
+                {
+                    r.ReadByte();
+                    var b = r.ReadBytes(r.ReadByte());
+                    if (b.Length == 0) return DBNull.Value;
+                    switch (type)
+                    {
+                        case 0x24: return new Guid(b);
+                        case 0x68: return b[0] != 0;
+                        case 0x26: return b.Length == 1 ? b[0] : b.Length == 2 ? BitConverter.ToInt16(b, 0) : b.Length == 4 ? BitConverter.ToInt32(b, 0) : (object)BitConverter.ToInt64(b, 0);
+                        case 0x6D: return b.Length == 4 ? BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
+                        case 0x6E: return (b.Length == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4)) / 10000m;
+                        default: return b.Length == 4 ? Epoch.AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
+                            : Epoch.AddDays(BitConverter.ToInt32(b, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * SqlTick));
+                    }
+                }
+                case 0x6A: case 0x6C:
+                {
+                    r.ReadByte(); r.ReadByte();
+                    var scale = r.ReadByte();
+                    var b = r.ReadBytes(r.ReadByte());
+                    if (b.Length == 0) return DBNull.Value;
+                    var m = new byte[17];
+                    Array.Copy(b, 1, m, 0, b.Length - 1);
+                    return new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), b[0] == 0, scale);
+                }
+                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
+                {
+                    var max = r.ReadUInt16();
+                    bool unicode = type == 0xE7 || type == 0xEF, text = unicode || type == 0xA7 || type == 0xAF;
+                    if (text) r.ReadBytes(5);
+                    byte[] b;
+                    if (max == 0xFFFF)
+                    {
+                        if (r.ReadUInt64() == ulong.MaxValue) return DBNull.Value;
+                        var all = new MemoryStream();
+                        for (uint n; (n = r.ReadUInt32()) != 0;) all.Write(r.ReadBytes((int)n), 0, (int)n);
+                        b = all.ToArray();
+                    }
+                    else
+                    {
+                        var n = r.ReadUInt16();
+                        if (n == 0xFFFF) return DBNull.Value;
+                        b = r.ReadBytes(n);
+                    }
+                    return unicode ? Encoding.Unicode.GetString(b) : text ? (object)Encoding.GetEncoding(28591).GetString(b) : b;
+                }
+                default:
+                    throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
+            }
+        }
+    }
+
+    /// <summary>One client connection: PRELOGIN, LOGIN7, then SQL batches and RPC calls, each answered in one message.</summary>
+    internal class Session
+    {
+        private readonly TcpClient _client;
+        private readonly Stream _stream;
+        private readonly SqliteConnection _db;
+        private int _packetSize = 4096;
+
+        public Session(TcpClient client, SqliteConnection db)
+        {
+            _client = client;
+            _stream = client.GetStream();
+            _db = db;
+        }
+
+        public void Run()
+        {
+            using (_client)
+            {
+                try
+                {
+                    while (true)
+                    {
+                        byte type;
+                        var body = ReadMessage(out type);
+                        var w = new BinaryWriter(new MemoryStream());
+                        switch (type)
+                        {
+                            case 0x12: PreLogin(w); break;
+                            case 0x10: Login(w, body); break;
+                            case 0x01:
+                                var start = BitConverter.ToInt32(body, 0);
+                                Execute(w, Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false);
+                                break;
+                            case 0x03: Rpc(w, body); break;
+                            case 0x06: Done(w, 0xFD, 0x20, 0); break;
+                            default:
+                                Error(w, "Request type " + type + " is not supported.");
+                                Done(w, 0xFD, 2, 0);
+                                break;
+                        }
+                        Send(((MemoryStream)w.BaseStream).ToArray());
+                        if (type == 0x10) _packetSize = Math.Max(512, BitConverter.ToInt32(body, 8));
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is EndOfStreamException || e is SocketException || e is ObjectDisposedException)
+                {
+                }
+            }
+        }
+
+        private byte[] ReadExactly(int count)
+        {
+            var buffer = new byte[count];
+            for (int n = 0; n < count;)
+            {
+                int read = _stream.Read(buffer, n, count - n);
+                if (read <= 0) throw new EndOfStreamException();
+                n += read;
+            }
+            return buffer;
+        }
+
+        private byte[] ReadMessage(out byte type)
+        {
+            var message = new MemoryStream();
+            byte status;
+            do
+            {
+                var header = ReadExactly(8);
+                type = header[0];
+                status = header[1];
+                var body = ReadExactly(((header[2] << 8) | header[3]) - 8);
+                message.Write(body, 0, body.Length);
+            }
+            while ((status & 1) == 0);
+            return message.ToArray();
+        }
+
+        private void Send(byte[] data)
+        {
+            byte packet = 1;
+            int chunk = _packetSize - 8, offset = 0;
+            do
+            {
+                int n = Math.Min(chunk, data.Length - offset);
+                bool last = offset + n >= data.Length;
+                var header = new byte[] { 4, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, packet++, 0 };
+                _stream.Write(header, 0, 8);
+                _stream.Write(data, offset, n);
+                offset += n;
+            }
+            while (offset < data.Length);
+            _stream.Flush();
+        }
+
+        private static void PreLogin(BinaryWriter w)
+        {
+            // VERSION, ENCRYPTION (not supported), INSTOPT, MARS (off)
+            var options = new[] { new byte[] { 13, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, new byte[] { 0 } };
+            var ids = new byte[] { 0, 1, 2, 4 };
+            int offset = options.Length * 5 + 1;
+            for (int i = 0; i < options.Length; i++)
+            {
+                w.Write(new[] { ids[i], (byte)(offset >> 8), (byte)offset, (byte)0, (byte)options[i].Length });
+                offset += options[i].Length;
+            }
+            w.Write((byte)0xFF);
+            foreach (var o in options) w.Write(o);
+        }
+
+        private static void Login(BinaryWriter w, byte[] body)
+        {
+            var database = Encoding.Unicode.GetString(body, BitConverter.ToUInt16(body, 68), BitConverter.ToUInt16(body, 70) * 2);
+            EnvChange(w, 1, B(database.Length > 0 ? database : "master"), B("master"));
+            EnvChange(w, 7, new byte[] { 5, 0x09, 0x04, 0xD0, 0x00, 0x34 }, new byte[] { 0 });
+            EnvChange(w, 4, B(Math.Max(512, BitConverter.ToInt32(body, 8)).ToString()), B("4096"));
+            var ack = new MemoryStream();
+            ack.Write(new byte[] { 1, 0x74, 0, 0, 4 }, 0, 5);
+            var name = B("SQL Server stand-in");
+            ack.Write(name, 0, name.Length);
+            ack.Write(new byte[] { 13, 0, 0, 0 }, 0, 4);
+            w.Write((byte)0xAD);
+            w.Write((ushort)ack.Length);
+            w.Write(ack.ToArray());
+            Done(w, 0xFD, 0, 0);
+        }
+
+        private void Rpc(BinaryWriter w, byte[] body)
+        {
+            var r = new BinaryReader(new MemoryStream(body));
+            r.BaseStream.Position = BitConverter.ToInt32(body, 0);
+            var nameLength = r.ReadUInt16();
+            var proc = nameLength == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "") : Encoding.Unicode.GetString(r.ReadBytes(nameLength * 2));
+            r.ReadUInt16();
+            var values = new List<KeyValuePair<string, object>>();
+            while (r.BaseStream.Position < body.Length)
+            {
+                var name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
+                r.ReadByte();
+                values.Add(new KeyValuePair<string, object>(name, Tds.ReadValue(r)));
+            }
+            if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0)
+            {
+                Error(w, "Could not find stored procedure '" + proc + "'.");
+                Done(w, 0xFE, 2, 0);
+                return;
+            }
+            Execute(w, values[0].Value as string, values.Skip(2).ToDictionary(v => v.Key, v => v.Value), true);
+        }
+
+        private void Execute(BinaryWriter w, string sql, Dictionary<string, object> parameters, bool rpc)
+        {
+            List<Result> results;
+            try
+            {
+                lock (_db) results = Sql.Execute(_db, sql, parameters);
+            }
+            catch (Exception e)
+            {
+                Error(w, e.Message);
+                Done(w, rpc ? (byte)0xFE : (byte)0xFD, 2, 0);
+                return;
+            }
+            for (int i = 0; i < results.Count; i++)
+            {
+                var result = results[i];
+                if (result.Rows != null)
+                {
+                    w.Write((byte)0x81);
+                    w.Write((ushort)result.Names.Length);
+                    for (int c = 0; c < result.Names.Length; c++)
+                    {
+                        w.Write(0u);
+                        w.Write((ushort)1);
+                        Tds.WriteTypeInfo(w, result.Types[c]);
+                        w.Write(B(result.Names[c]));
+                    }
+                    foreach (var row in result.Rows)
+                    {
+                        w.Write((byte)0xD1);
+                        for (int c = 0; c < row.Length; c++) Tds.WriteValue(w, result.Types[c], row[c]);
+                    }
+                }
+                Done(w, rpc ? (byte)0xFF : (byte)0xFD, (ushort)((result.HasCount ? 0x10 : 0) | (rpc || i < results.Count - 1 ? 1 : 0)), result.Count);
+            }
+            if (rpc)
+            {
+                w.Write((byte)0x79);
+                w.Write(0);
+                Done(w, 0xFE, 0, 0);
+            }
+            else if (results.Count == 0)
+            {
+                Done(w, 0xFD, 0, 0);
+            }
+        }
+
+        private static byte[] B(string s)
+        {
+            var text = Encoding.Unicode.GetBytes(s);
+            var b = new byte[text.Length + 1];
+            b[0] = (byte)s.Length;
+            text.CopyTo(b, 1);
+            return b;
+        }
+
+        private static void EnvChange(BinaryWriter w, byte type, byte[] newValue, byte[] oldValue)
+        {
+            w.Write((byte)0xE3);
+            w.Write((ushort)(1 + newValue.Length + oldValue.Length));
+            w.Write(type);
+            w.Write(newValue);
+            w.Write(oldValue);
+        }
+
+        private static void Done(BinaryWriter w, byte token, ushort status, long count)
+        {
+            w.Write(token);
+            w.Write(status);
+            w.Write((ushort)0);
+            w.Write(count);
+        }
+
+        private static void Error(BinaryWriter w, string message)
+        {
+            var text = Encoding.Unicode.GetBytes(message.Length > 4000 ? message.Substring(0, 4000) : message);
+            w.Write((byte)0xAA);
+            w.Write((ushort)(4 + 1 + 1 + 2 + text.Length + 1 + 1 + 4));
+            w.Write(50000);
+            w.Write((byte)1);
+            w.Write((byte)16);
+            w.Write((ushort)(text.Length / 2));
+            w.Write(text);
+            w.Write((byte)0);
+            w.Write((byte)0);
+            w.Write(1);
+        }
+    }
+}
