@@ -10,6 +10,13 @@ namespace Brabefen.Cloud.Core
     /// <summary>Builds the OData error bodies that the web services answer with.</summary>
     public static class WebErrorHandling
     {
+        public enum TelemetryErrorCode
+        {
+            UserError,
+        }
+
+        public static ODataError CreateODataError(string errorCode, string message) => CreateODataError(errorCode, message, null);
+
         public static ODataError CreateODataError(string errorCode, string message, string detailedMessage)
         {
             return new ODataError

@@ -2,6 +2,7 @@ using Brabefen.Cloud.Core.OData;
 using Brabefen.Cloud.Core.OData.Utilities;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
+using Brabefen.Cloud.Core.Server.WebApi;
 using Brabefen.ContentAnalysis.Common;
 using Brabefen.ContentAnalysis.Common.ViewModels;
 using System.Threading;

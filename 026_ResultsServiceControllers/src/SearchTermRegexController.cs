@@ -86,7 +86,7 @@ namespace ResultsService.Controllers
 				SearchTermRegexId = searchTermInfo.SubQuestionID,
 				Title = searchTermInfo.Title,
 				Description = searchTermInfo.SubQuestionDesc,
-				SearchTermRegexType = Brabefen.ContentAnalysis.Common.Enumerations.SearchTermRegexType.SearchTerm.GetEnumDescription()
+				SearchTermRegexType = EnumHelper.GetEnumDescription(Brabefen.ContentAnalysis.Common.Enumerations.SearchTermRegexType.SearchTerm)
 			};
 
 			return searchTermRegexDto;

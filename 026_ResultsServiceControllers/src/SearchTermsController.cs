@@ -46,7 +46,7 @@ namespace ResultsService.Controllers
 				if (!userContext.IsUserInRole(SystemRoles.TenantAdmins) &&
 				!userContext.IsUserInRole(AppRoles.ScmAdmin))
 				{
-					tenantSearchTermList = tenantSearchTermList.FilterSearchTerms(userContext.UserName);
+					tenantSearchTermList = ProfileHelper.FilterSearchTerms(tenantSearchTermList, userContext.UserName);
 				}
 
 				if (searchTermsService.CheckDuplicateSubQuestion(searchTermInfo.Title, tenantSearchTermList))

@@ -11,7 +11,6 @@ using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.OData.Utilities;
 using System.Linq;
 using Brabefen.Cloud.Core.OData;
-using Brabefen.Cloud.Core.OData.ActionResults;
 using System;
 using System.Net;
 using Brabefen.ContentAnalysis.Common.Mapper;

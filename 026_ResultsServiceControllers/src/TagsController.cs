@@ -220,7 +220,7 @@ namespace ResultsService.Controllers
             {
                 ResponseHelper.ThrowError(string.Format("Request Content {0} is invalid.", "TagOperator"), HttpStatusCode.NotAcceptable);
             }
-            if (tagDto.SearchTerms != null && tagDto.SearchTerms.Count > 1 && tagDto.Operator == TagOperator.None)
+            if (tagDto.SearchTerms != null && tagDto.SearchTerms.Count > 1 && (TagOperator)tagDto.Operator == TagOperator.None)
             {
                 ResponseHelper.ThrowError(string.Format("Request Content {0} is invalid.", "TagOperator"), HttpStatusCode.NotAcceptable);
             }

@@ -80,7 +80,7 @@ namespace ResultsService.Controllers
             List<TenantJobsDto> tenantJobs = new List<TenantJobsDto>();
             IQueryOptions queryOptions = options.GetQueryOptions();
             List<Tuple<string, string, FilterOption>> searchCriteria = new List<Tuple<string, string, FilterOption>>();
-            Tuple<string, string, FilterOption> jobStatus = new Tuple<string, string, FilterOption>("PendingFilesCount", "0", FilterOption.Equals);
+            Tuple<string, string, FilterOption> jobStatus = new Tuple<string, string, FilterOption>("PendingFilesCount", "0", FilterOption.Equal);
             searchCriteria.Add(jobStatus);
             queryOptions = ResultServiceHelper.AddFilterCriteria(searchCriteria, queryOptions);
             IEnumerable<TenantJobsInfo> response = await _tenantJobsService.GetsAsync(queryOptions, ct);

@@ -15,10 +15,10 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         {
             var modelData = new ModelData();
             modelData.UpdateModel(modelType);
-            bool jobOption = modelData.CheckJobExistsForModel(JobCode.TrainingServiceCompleteTraining);
+            bool jobOption = modelData.CheckJobExistsForModel(JobCode.TrainFAComplete);
             if (!jobOption)
             {
-                jobOption = modelData.CheckJobExistsForModel(JobCode.TrainingServiceWordMatchCompleteTraining);
+                jobOption = modelData.CheckJobExistsForModel(JobCode.TrainHMMComplete);
                 if (!jobOption)
                 {
                     SubmitJob(modelData, modelType);
@@ -31,7 +31,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         {
             var modelData = new ModelData();
             modelData.UpdateModel(modelType);
-            bool jobOption = modelData.CheckJobExistsForModel(JobCode.TrainingServiceNNCompleteTraining);
+            bool jobOption = modelData.CheckJobExistsForModel(JobCode.TrainNNComplete);
             if (!jobOption)
             {
                 SubmitJob(modelData, modelType);
@@ -46,28 +46,28 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             foreach (int modelId in modelIds)
             {
                 var customFieldsInfo = new Dictionary<string, string>();
-                customFieldsInfo.Add(CustomFields.MODELID.ToString(), modelId.ToString());
+                customFieldsInfo.Add(CustomFields.ModelID.ToString(), modelId.ToString());
 
                 var job = new JobsInfo()
                 {
-                    CustomFields = customFieldsInfo.AssignCustomFieldsValue(),
+                    CustomFields = CustomFieldsHelper.AssignCustomFieldsValue(customFieldsInfo),
                     ScheduleDate = DateTime.UtcNow,
                     TenantJob = "Training",
                     Tenant = "Training"
                 };
-                if (modelType == ModelTypes.WordMatch)
+                if (modelType == ModelTypes.FA)
                 {
-                    job.Code = JobCode.TrainingServiceCompleteTraining;
+                    job.Code = JobCode.TrainFAComplete;
                     jobData.SubmitJob(job);
                 }
-                else if (modelType == ModelTypes.WordClassification)
+                else if (modelType == ModelTypes.HMM)
                 {
-                    job.Code = JobCode.TrainingServiceWordMatchCompleteTraining;
+                    job.Code = JobCode.TrainHMMComplete;
                     jobData.SubmitJob(job);
                 }
-                else if (modelType == ModelTypes.NeuralNetworkNLP)
+                else if (modelType == ModelTypes.NN)
                 {
-                    job.Code = JobCode.TrainingServiceNNCompleteTraining;
+                    job.Code = JobCode.TrainNNComplete;
                     jobData.SubmitJob(job);
                 }
             }

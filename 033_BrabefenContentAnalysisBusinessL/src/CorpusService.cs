@@ -45,16 +45,16 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                     if (parser.FileInformation != null && parser.FileInformation.ListOfParagraphs.Count > 0)
                     {
                         corpusItemSourceInfo = crpsMgr.AddCorpus(corpusItemSourceInfo.SourceId, parser.FileInformation.ListOfParagraphs);
-                        corpusItemSourceInfo.FileUploadStatus =  corpusItemSourceInfo.ParagraphsImported == 0 ? (int)ContentAnalysis.Common.Enumerations.FileFormatErrorDetail.Exception : (int)ContentAnalysis.Common.Enumerations.FileFormatErrorDetail.Success;
+                        corpusItemSourceInfo.FileUploadStatus =  corpusItemSourceInfo.ParagraphsImported == 0 ? (int)ContentAnalysis.Common.FileUploadStatus.Exception : (int)ContentAnalysis.Common.FileUploadStatus.Success;
                     }
                     else
                     {
-                        corpusItemSourceInfo.FileUploadStatus = (int)ContentAnalysis.Common.Enumerations.FileFormatErrorDetail.BlankFile;
+                        corpusItemSourceInfo.FileUploadStatus = (int)ContentAnalysis.Common.FileUploadStatus.BlankFile;
                     }
                 }
                 else
                 {
-                    corpusItemSourceInfo.FileUploadStatus = (int)ContentAnalysis.Common.Enumerations.FileFormatErrorDetail.PasswordProtected;
+                    corpusItemSourceInfo.FileUploadStatus = (int)ContentAnalysis.Common.FileUploadStatus.PasswordProtected;
                 }
                 if (parser.IsSubFileSupported)
                 {
@@ -68,7 +68,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             }
             else
             {
-                corpusItemSourceInfo.FileUploadStatus = (int)ContentAnalysis.Common.Enumerations.FileFormatErrorDetail.UnSupportedFileFormat;
+                corpusItemSourceInfo.FileUploadStatus = (int)ContentAnalysis.Common.FileUploadStatus.InvalidExtension;
             }
             crpsMgr.UpdateCorpusItemSource(corpusItemSourceInfo);
         }
@@ -95,13 +95,13 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         public void SubmitJob(int importId, int corpusItemSourceId, string storageFilePath, string extention, string userContext)
         {
             Dictionary<string, string> fields = new Dictionary<string, string>();
-            fields.Add(CustomFields.StorageFilePath.ToString(), storageFilePath);
-            fields.Add(CustomFields.ImportId.ToString(), importId.ToString());
-            fields.Add(CustomFields.CorpusItemSourceId.ToString(), corpusItemSourceId.ToString());
+            fields.Add(CustomFields.FileLocation.ToString(), storageFilePath);
+            fields.Add(CustomFields.ImportID.ToString(), importId.ToString());
+            fields.Add(CustomFields.CorpusSourceId.ToString(), corpusItemSourceId.ToString());
             fields.Add(CustomFields.FileExtension.ToString(), extention);
             fields.Add(CustomFields.UserContext.ToString(), userContext);
             SupportJobService supportJobService = new SupportJobService();
-            supportJobService.SubmitJob(JobCode.Corpus, fields);
+            supportJobService.SubmitJob(JobCode.CorpusFileUpload, fields);
         }
 
     }

@@ -115,6 +115,22 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         }
 
         /// <summary>
+        ///     Exports the model types, models, questions, replacements, word vectors and all the models as the manifest of the version
+        /// </summary>
+        /// <param name="modelVersionNumber">Model version number</param>
+        /// <returns>The manifest's root element</returns>
+        public XElement ExportAllData(int modelVersionNumber)
+        {
+            var rootElement = XmlUtility.CreateElement("Manifest", "Version", modelVersionNumber.ToString());
+            rootElement.AddChildNodes(new[]
+            {
+                this.ExportModelType(modelVersionNumber), this.ExportModel(modelVersionNumber), this.ExportQuestions(modelVersionNumber),
+                this.ExportReplacements(modelVersionNumber), new NNWordToVectorExport { ModelVersionNumber = modelVersionNumber }.Export()
+            });
+            return this.ExportAllModels(modelVersionNumber, rootElement);
+        }
+
+        /// <summary>
         /// This method exports all the models available in the model repository in parallel
         /// </summary>
         /// <param name="modelVersionNumber">Model version number</param>

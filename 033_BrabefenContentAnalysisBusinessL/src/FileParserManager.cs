@@ -4,6 +4,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
     using System.Collections.Generic;
     using System.IO;
 
+    using Brabefen.ContentAnalysis.CloudHelper;
     using Brabefen.ContentAnalysis.Common;
     using Brabefen.ContentAnalysis.Common.Entities;
     using Brabefen.ContentAnalysis.FileParser.Unity;
@@ -71,10 +72,13 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         {
             FileUploadStatus result;
 
+            var coreServiceFactory = CoreFactory.Instance.GetCoreFactory();
             var parser = CommandManager.GetFileParser(
                 fileExtension,
                 this._noOfWordsPerParagraph,
-                this._overLappingWordsInParagraph);
+                this._overLappingWordsInParagraph,
+                coreServiceFactory.GetTraceEventProvider("WebAppComponent"),
+                coreServiceFactory.GetFileStorageProvider(SettingHelper.GetSettingValue("TenantOfAdminUser")));
 
             CorpusManager objCorpus = new CorpusManager();
 
@@ -92,12 +96,12 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                             parser.FileInformation.ListOfParagraphs);
 
                         corpusItemSourceInfo.FileUploadStatus = corpusItemSourceInfo.ParagraphsImported == 0
-                                                                    ? (int)Common.FileUploadStatus.ParagraphsEmpty
+                                                                    ? (int)Common.FileUploadStatus.Exception
                                                                     : (int)Common.FileUploadStatus.Success;
                     }
                     else
                     {
-                        corpusItemSourceInfo.FileUploadStatus = (int)Common.FileUploadStatus.ParagraphsNotFound;
+                        corpusItemSourceInfo.FileUploadStatus = (int)Common.FileUploadStatus.BlankFile;
                     }
 
                     result = FileUploadStatus.Success;
@@ -126,8 +130,8 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             }
             else
             {
-                result = FileUploadStatus.UnSupportedFormat;
-                corpusItemSourceInfo.FileUploadStatus = (int)FileUploadStatus.UnSupportedFormat;
+                result = FileUploadStatus.InvalidExtension;
+                corpusItemSourceInfo.FileUploadStatus = (int)FileUploadStatus.InvalidExtension;
             }
 
             objCorpus.UpdateCorpusItemSource(corpusItemSourceInfo);
@@ -195,7 +199,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
-                corpusItemSource.FileUploadStatus = (int)FileUploadStatus.Failed;
+                corpusItemSource.FileUploadStatus = (int)FileUploadStatus.Exception;
                 objCorpus.UpdateCorpusItemSource(corpusItemSource);
             }
 

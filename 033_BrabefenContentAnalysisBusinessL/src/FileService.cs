@@ -76,15 +76,15 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             if (jobQueueID != 0)
             {
                 var jobData = new JobsData();
-                var customFields = new Dictionary<string, string> { { CustomFields.JobQueueID.ToString(), jobQueueID.ConvertToString() } };
+                var customFields = new Dictionary<string, string> { { CustomFields.ImportID.ToString(), jobQueueID.ConvertToString() } };
 
                 var jobInfo = new JobsInfo
                  {
-                     Code = JobCode.FileExtraction,
+                     Code = JobCode.FileFolderUpload,
                      CustomFields = CustomFieldsHelper.AssignCustomFieldsValue(customFields),
                      ScheduleDate = DateTime.UtcNow,
-                     TenantJob = JobCode.FileExtraction.ToString(),
-                     Tenant = JobCode.FileExtraction.ToString()
+                     TenantJob = JobCode.FileFolderUpload.ToString(),
+                     Tenant = JobCode.FileFolderUpload.ToString()
                  };
 
                 jobData.SubmitJob(jobInfo, connectionString);
@@ -192,7 +192,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             }
 
             int importId = 0;
-            importInfo.UploadType = isFolder ? (int)WorkbenchUploadType.Folder : (int)WorkbenchUploadType.File;
+            importInfo.UploadType = isFolder ? (int)Common.FileUploadedType.Folder : (int)Common.FileUploadedType.File;
             importId = tempImportData.ImportSource(connectionString, importInfo);
             if (importId == 0)
             {
@@ -275,10 +275,13 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             fileInfo.FileName = Path.GetFileName(filePath);
             string fileExtention = Path.GetExtension(filePath);
             fileExtention = string.IsNullOrEmpty(fileExtention) ? fileExtention : fileExtention.Substring(1);
+            var coreServiceFactory = CloudHelper.CoreFactory.Instance.GetCoreFactory();
             if (CommandManager.GetFileParser(
                 fileExtention,
                 this._noOfWordsPerParagraph,
-                   this._overLappingWordsInParagraph) == null)
+                   this._overLappingWordsInParagraph,
+                   coreServiceFactory.GetTraceEventProvider("WebAppComponent"),
+                   coreServiceFactory.GetFileStorageProvider(SettingHelper.GetSettingValue("TenantOfAdminUser"))) == null)
             {
                 fileInfo.Stream = new byte[0];
             }

@@ -44,14 +44,14 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 this._maxFileSizeSupported = maxFileSizeSupported * 1073741824L;
 
                 var customFieldsList = CustomFieldsHelper.GetCustomFieldsValue(this.CustomFieldsValue);
-                if (customFieldsList.ContainsKey(CustomFields.FolderPath.ToString()))
+                if (customFieldsList.ContainsKey(CustomFields.FolderLocation.ToString()))
                 {
-                    this._fileFolderPath = customFieldsList[CustomFields.FolderPath.ToString()].ConvertToString();
+                    this._fileFolderPath = customFieldsList[CustomFields.FolderLocation.ToString()].ConvertToString();
                 }
 
-                if (customFieldsList.ContainsKey(CustomFields.ProfileID.ToString()))
+                if (customFieldsList.ContainsKey(CustomFields.ProfileId.ToString()))
                 {
-                    profileId = customFieldsList[CustomFields.ProfileID.ToString()].ConvertToString();
+                    profileId = customFieldsList[CustomFields.ProfileId.ToString()].ConvertToString();
                 }
                 else
                 {
@@ -59,9 +59,9 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                     return;
                 }
 
-                if (customFieldsList.ContainsKey(CustomFields.CoreJobId.ToString()))
+                if (customFieldsList.ContainsKey(CustomFields.CoreJobID.ToString()))
                 {
-                    tenantJobId = customFieldsList[CustomFields.CoreJobId.ToString()].ConvertToString();
+                    tenantJobId = customFieldsList[CustomFields.CoreJobID.ToString()].ConvertToString();
                 }
                 else
                 {
@@ -95,7 +95,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
 
                 var profileDetail = JsonConvert.DeserializeObject<UserContext>(userContext);
 
-                var caJobId = this.EnsureCAJob(profileDetail.CurrentTenant, AnalysisJobType.AnalysisJob.ConvertToInt32(), tenantJobId);
+                var caJobId = this.EnsureCAJob(profileDetail.CurrentTenant, AnalysisJobType.MultipleFiles.ConvertToInt32(), tenantJobId);
 
                 if (caJobId.Equals(Guid.Empty))
                 {

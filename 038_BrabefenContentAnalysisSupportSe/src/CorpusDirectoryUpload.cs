@@ -25,7 +25,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
         public override void ExecuteJob()
         {
             this.ValidateInput();
-            CloudCoreHelper.GetTenantInfo(this._userContext, out this._tenant, out this._userName);
+            CloudCoreHelper.GetTenantInfo(this._userContext, ref this._tenant, ref this._userName);
             var importId = this.AddCorpusImportSource();
             this.SendFileForCorpus(importId);
         }
@@ -72,7 +72,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 try
                 {
                     var corpusSourcePath = string.Empty;
-                    var corpusSourceID = corpusService.AddCorpusItemSource(importId, fileLocation, this._tenant, this._userName, out corpusSourcePath);
+                    var corpusSourceID = corpusService.AddCorpusItemSource(importId, fileLocation, this._tenant, this._userName, ref corpusSourcePath);
 
                     var uploadStorageLocation = Path.Combine(storageFolder, Guid.NewGuid().ToString("n"));
                     var fileContent = File.ReadAllBytes(fileLocation);

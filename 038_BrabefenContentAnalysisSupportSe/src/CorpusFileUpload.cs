@@ -25,7 +25,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
         public override void ExecuteJob()
         {
             this.ValidateInput();
-            CloudCoreHelper.GetTenantInfo(this._userContext, out this._tenant, out this._userName);
+            CloudCoreHelper.GetTenantInfo(this._userContext, ref this._tenant, ref this._userName);
             var cloudProvider = new CloudCoreHelper();
             using (var memoryStream = cloudProvider.GetMemoryStreamFromStorageLocation(this._tenant, this._storageLocation))
             {

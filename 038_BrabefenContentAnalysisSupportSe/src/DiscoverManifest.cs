@@ -71,22 +71,23 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 this.CustomFieldsValue,
                 CustomFields.CAJobId.ConvertToString(),
                 CustomFields.ProfileId.ConvertToString(),
-                CustomFields.JobId.ConvertToString(),
+                CustomFields.JobID.ConvertToString(),
                 CustomFields.FileLocation.ToString(),
-                CustomFields.JobCorrelationId.ToString(),
-                CustomFields.JobReplyQueue.ToString(),
+                CustomFields.CorrelationID.ToString(),
+                CustomFields.ReplyQueue.ToString(),
                 CustomFields.UserContext.ConvertToString());
 
             this._caJobId = importSource[CustomFields.CAJobId.ConvertToString()].ConvertToGuid();
             this._userContext = importSource[CustomFields.UserContext.ConvertToString()].ConvertToString();
             this._userDetail = JsonConvert.DeserializeObject<UserContext>(this._userContext);
             this._profileId = importSource[CustomFields.ProfileId.ConvertToString()].ConvertToInt32();
-            this._tenantJobId = importSource[CustomFields.JobId.ConvertToString()].ConvertToString();
+            this._tenantJobId = importSource[CustomFields.JobID.ConvertToString()].ConvertToString();
             this._manifestFileLocation = importSource[CustomFields.FileLocation.ConvertToString()].ConvertToString();
-            this._correlationId = importSource[CustomFields.JobCorrelationId.ConvertToString()].ConvertToString();
-            this._replyQueue = importSource[CustomFields.JobReplyQueue.ConvertToString()].ConvertToString();
-            this._impersonateUserId = importSource[CustomFields.ImpersonateUserId.ConvertToString()].ConvertToString();
-            this._connectionId = importSource[CustomFields.ConnectionId.ConvertToString()].ConvertToString();
+            this._correlationId = importSource[CustomFields.CorrelationID.ConvertToString()].ConvertToString();
+            this._replyQueue = importSource[CustomFields.ReplyQueue.ConvertToString()].ConvertToString();
+            var optionalFields = CustomFieldsHelper.GetCustomFieldsValue(this.CustomFieldsValue);
+            this._impersonateUserId = optionalFields.ContainsKey(CustomFields.ImpersonateUserId.ConvertToString()) ? optionalFields[CustomFields.ImpersonateUserId.ConvertToString()] : null;
+            this._connectionId = optionalFields.ContainsKey(CustomFields.ConnectionId.ConvertToString()) ? optionalFields[CustomFields.ConnectionId.ConvertToString()] : null;
         }
 
         private XDocument RetrieveManifestFile()
@@ -120,7 +121,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             var jobQueueInfo = new JobQueueInfo
             {
                 Tenant = this._userDetail.CurrentTenant,
-                JobType = AnalysisJobType.Analysis,
+                JobType = AnalysisJobType.MultipleFiles,
                 TenantJobId = this._tenantJobId,
                 CorrelationId = this._correlationId,
                 ReplyQueue = this._replyQueue,

@@ -56,9 +56,9 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             }
 
             int fileId = 0;
-            if (customFieldsList.ContainsKey(CustomFields.FileId.ToString()))
+            if (customFieldsList.ContainsKey(CustomFields.FileID.ToString()))
             {
-                fileId = customFieldsList[CustomFields.FileId.ToString()].ConvertToInt32();
+                fileId = customFieldsList[CustomFields.FileID.ToString()].ConvertToInt32();
             }
 
             if (fileId == 0)
@@ -92,7 +92,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 //Update the file to 'Analysis is In Progress' status
                 fileAnalysis.UpdateFileStatus(fileId, FileAnalysisStatus.AnalysisInProgress, string.Empty);
 
-                var profileId = customFieldsList[CustomFields.ProfileID.ToString()].ConvertToInt32();
+                var profileId = customFieldsList[CustomFields.ProfileId.ToString()].ConvertToInt32();
                 if (profileId == 0)
                 {
                     errorMessage = "Invalid profile ID";
@@ -117,7 +117,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                         return;
                     }
 
-                    var fileId1 = customFieldsList[CustomFields.JobsFileId.ToString()].ToString();
+                    var fileId1 = customFieldsList[CustomFields.FileLocation.ToString()].ToString();
                     using (Stream stream = cloudCoreHelper.GetStreamFromStorageLocation(fileInfo.TenantID, fileId1))
                     {
                         MemoryUsageHelper.LogUsage(string.Format("JobId:{0}, File Id: {1}, Loaded file in memory either from storage or database", this.JobID, fileId));
@@ -246,7 +246,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             if (SettingHelper.IsOnPremMode() || subscriptionId > 0)
             {
                 CloudCoreHelper cloudCoreHelper = new CloudCoreHelper();
-                var fileId = customFieldsList[CustomFields.JobsFileId.ToString()].ConvertToString();
+                var fileId = customFieldsList[CustomFields.FileLocation.ToString()].ConvertToString();
                 var userContext = customFieldsList[CustomFields.UserContext.ToString()].ConvertToString();
                 cloudCoreHelper.DeleteFileFromStorageLocation(fileId, userContext);
             }

@@ -33,11 +33,11 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 }
 
                 Dictionary<string, string> customFieldsList = CustomFieldsHelper.GetCustomFieldsValue(this.CustomFieldsValue);
-                if (customFieldsList.ContainsKey(CustomFields.TmpImportId.ToString()))
+                if (customFieldsList.ContainsKey(CustomFields.ImportID.ToString()))
                 {
                     FileService fileService = new FileService();
 
-                    int importID = customFieldsList[CustomFields.TmpImportId.ToString()].ConvertToInt32();
+                    int importID = customFieldsList[CustomFields.ImportID.ToString()].ConvertToInt32();
                     if (importID != 0)
                     {
                         TmpImportInfo tmpImportInfo = fileService.GetImportInfo(importID);

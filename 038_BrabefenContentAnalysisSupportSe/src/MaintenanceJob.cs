@@ -1,7 +1,5 @@
 namespace Brabefen.ContentAnalysis.SupportService.Jobs
 {
-    using Brabefen.Cloud.Core.Server.Authentication;
-    using Brabefen.Cloud.Core.Server.Helper;
     using Brabefen.ContentAnalysis.BusinessLogic;
     using Brabefen.ContentAnalysis.Common.Entities;
     using Brabefen.ContentAnalysis.Common.Enumerations;
@@ -187,9 +185,9 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             {
                 foreach (JobsInfo orphanJob in orphanJobList)
                 {
-                    if (orphanJob.Code == JobCode.ContentAnalysis)
+                    if (orphanJob.Code == JobCode.FileAnalysis)
                     {
-                        int fileId = CustomFieldsHelper.GetCustomFieldsValue(orphanJob.CustomFields)[CustomFields.FileId.ToString()].ConvertToInt32();
+                        int fileId = CustomFieldsHelper.GetCustomFieldsValue(orphanJob.CustomFields)[CustomFields.FileID.ToString()].ConvertToInt32();
 
                         _maintenanceService.UpdateFileStatusForOrphanJobs(fileId);
                     }
@@ -287,17 +285,17 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
 
                             if (response == null || response.IsSuccessStatusCode == false)
                             {
-                                serviceObj.ServiceHealth = (int)ServiceHealth.ServiceInactive;
+                                serviceObj.ServiceHealth = (int)ServiceHealthType.ServiceInactive;
                                 string errorMessage = $"HealthCheck: Service Name: {serviceObj.ServiceName}, ";
                                 errorMessage += response == null ? "Response object is null" : response.ToString();
                                 Logger.Instance.Error(new Exception(errorMessage));
                                 continue;
                             }
-                            serviceObj.ServiceHealth = (int)ServiceHealth.ServiceActive;
+                            serviceObj.ServiceHealth = (int)ServiceHealthType.ServiceActive;
                         }
                         catch (Exception ex)
                         {
-                            serviceObj.ServiceHealth = (int)ServiceHealth.ServiceInactive;
+                            serviceObj.ServiceHealth = (int)ServiceHealthType.ServiceInactive;
                             Logger.Instance.Error(new Exception("HealthCheck: Issue with CheckWebServiceStatus : Service Name : " + serviceObj.ServiceName, ex));
                         }
                     }

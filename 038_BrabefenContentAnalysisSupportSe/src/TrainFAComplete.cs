@@ -21,9 +21,9 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             try
             {
                 Dictionary<string, string> customFieldsValue = CustomFieldsHelper.GetCustomFieldsValue(CustomFieldsValue);
-                if (customFieldsValue.ContainsKey(CustomFields.MODELID.ToString()))
+                if (customFieldsValue.ContainsKey(CustomFields.ModelID.ToString()))
                 {
-                    int modelID = customFieldsValue[CustomFields.MODELID.ToString()].ConvertToInt32();
+                    int modelID = customFieldsValue[CustomFields.ModelID.ToString()].ConvertToInt32();
                     if (modelID != 0)
                     {
                         FrequencyAnalysisTrainingService Training = new FrequencyAnalysisTrainingService();

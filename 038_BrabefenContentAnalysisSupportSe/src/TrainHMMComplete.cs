@@ -22,9 +22,9 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             try
             {
                 Dictionary<string, string> customFieldsValue = CustomFieldsHelper.GetCustomFieldsValue(CustomFieldsValue);
-                if (customFieldsValue.ContainsKey(CustomFields.MODELID.ToString()))
+                if (customFieldsValue.ContainsKey(CustomFields.ModelID.ToString()))
                 {
-                    int modelID = customFieldsValue[CustomFields.MODELID.ToString()].ConvertToInt32();
+                    int modelID = customFieldsValue[CustomFields.ModelID.ToString()].ConvertToInt32();
                     if (modelID != 0)
                     {
                         HMMTrainingService Training = new HMMTrainingService();

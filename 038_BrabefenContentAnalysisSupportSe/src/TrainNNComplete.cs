@@ -19,13 +19,13 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 _exitStrategy = new JobExitStrategy(JobID);
 
                 var customFieldsValue = CustomFieldsHelper.GetCustomFieldsValue(CustomFieldsValue);
-                if (customFieldsValue.ContainsKey(CustomFields.MODELID.ToString()))
+                if (customFieldsValue.ContainsKey(CustomFields.ModelID.ToString()))
                 {
-                    var modelId = customFieldsValue[CustomFields.MODELID.ToString()].ConvertToInt32();
+                    var modelId = customFieldsValue[CustomFields.ModelID.ToString()].ConvertToInt32();
                     if (modelId != 0)
                     {
                         SettingManager.LoadSettingsValue();
-                        var modelTraining = new NNCompleteTrainingData(modelId, ModelTypes.NeuralNetwork, ServerActivity, this, _exitStrategy, BookmarkManager);
+                        var modelTraining = new NNCompleteTrainingData(modelId, ModelTypes.NN, ServerActivity, this, _exitStrategy, BookmarkManager);
                         modelTraining.TrainModel();
                     }
                     else

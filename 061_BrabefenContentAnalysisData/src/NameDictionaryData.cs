@@ -13,7 +13,7 @@ namespace Brabefen.ContentAnalysis.Data
         {
             if (modelTypeList == null || !modelTypeList.Active)
             {
-                TrainedModel.Instance.NameDictionary.Clear();
+                TrainedModel.Instance.NameDictionary?.Clear();
                 return;
             }
 

@@ -590,10 +590,8 @@ namespace Brabefen.Cloud.Scm.Portal
                   throw new System.InvalidOperationException("The address for 'MetricService' could not be found in the service catalog.");
                }
 
-               return MetricServiceFactory.CreateAppClient(
-                  new Uri(metricService.Url),
-                  WellKnownAppIds.Core,
-                  _container.Resolve<IRequestHandler>());
+               var tokens = new AuthenticationServiceClient(new AuthenticationClientOptions(new Uri(catalog.GetService("IdentityService").Url), cfg.GetSetting("SystemClientId")) { UserContext = _container.Resolve<IUserContextProvider>() });
+               return new MetricServiceClient(new MetricClientOptions(new Uri(metricService.Url), tokens, _container.Resolve<ITenantProvider>()) { InnerHandler = _container.Resolve<IRequestHandler>() });
             }));
 
          // register the config notification method

@@ -35,6 +35,12 @@ namespace Brabefen.Cloud.Scm.Portal
             builder.EntitySet<FileDto>("Files");
             builder.EntitySet<AnalysisJobDto>("Jobs");
             builder.EntityType<Job>();
+            // the controllers' Scm names of the DTOs joined to 034's (their key routes are named after them: GetProfileHistory, GetSetting)
+            builder.EntityType<ProfileDto>().Name = "Profile";
+            builder.EntityType<ProfileHistoryDto>().Name = "ProfileHistory";
+            builder.EntityType<SubQuestionDto>().Name = "SubQuestion";
+            builder.EntityType<SearchTermRegexDto>().Name = "SearchTermRegex";
+            builder.EntityType<SettingDto>().Name = "Setting";
 
             ActionConfiguration changeMappingAction = builder.EntityType<ModelRegexDto>().Collection.Action("PostModelRegex");
             changeMappingAction.Parameter<int>("SearchTermId");

@@ -172,7 +172,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
                     command.IsDeleted = job.IsDeleted;
                     command.LeaseExpiryDate = job.LeaseExpiryDate;
 
-                    if (job.Code.Equals(JobCode.MetaProfile))
+                    if (job.Code.Equals(JobCode.TrainNNComplete))
                     {
                         command.BookmarkManager = _container.Resolve<IJobBookmarkService>();
                     }

@@ -9,6 +9,9 @@ namespace Brabefen.ContentAnalysis.Utility
         public const string AppName = "MCS.CA.Admin";
 
         public static readonly Guid AdminCenterAppId = new Guid("00000000-0000-0000-0000-000000000000");
+
+        /// <summary>The app's id, from the setting "AppId".</summary>
+        public static Guid AppId => Guid.TryParse(SettingHelper.GetSettingValue("AppId"), out var id) ? id : Guid.Empty;
     }
 
     public struct WellKnownAuditId

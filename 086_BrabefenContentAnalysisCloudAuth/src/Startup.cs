@@ -16,7 +16,6 @@ using System.Web.Http.Routing;
 using System.Web.Mvc;
 using System.Net.Http.Headers;
 using Brabefen.Cloud.Client;
-using Brabefen.Cloud.Client.Contracts.Models;
 using Brabefen.Cloud.Core.Identity.Middleware;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Compute;
@@ -51,7 +50,6 @@ using Brabefen.Cloud.Interception.Unity;
 using Brabefen.Cloud.EnvironmentSettings;
 using Brabefen.Cloud.Metrics;
 using Brabefen.Cloud.Authorization.Client;
-using Brabefen.Cloud.Authorization.Client.Contracts;
 using Microsoft.Owin.Cors;
 using Microsoft.Owin.Security;
 using Owin;
@@ -145,7 +143,7 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
                    .RegisterType<ILogService, LogService>()
                    .RegisterType<IRetentionService<FileRetentionInfo>, RetentionService<FileRetentionInfo>>()
                    .RegisterType<IRetentionService<FileRetentionViewInfo>, RetentionService<FileRetentionViewInfo>>()
-                   .RegisterType<IFileSubmitService, FileSubmitService>()
+                   .RegisterType<IFileSubmitService, BusinessLogic.FileSubmitService>()
                    .RegisterType<ITenantFilesService, TenantFilesService>()
                    .RegisterType<ICrudService<SeverityDetailInfo>, CrudService<SeverityDetailInfo>>()
                    .RegisterType<ICrudService<TenantJobsInfo>, CrudService<TenantJobsInfo>>()
@@ -305,6 +303,10 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
 
             _container.RegisterType(typeof(IAuditServiceClient), typeof(AuditServiceClient), new InjectionFactory(c =>
                 GetAuditServiceClient(c.Resolve<IServiceCatalogProvider>(), c.Resolve<IUserContextProvider>())));
+
+            // the journal service registered for both modes takes a job-service client
+            _container.RegisterType(typeof(IJobServiceClient), typeof(JobServiceClient), new InjectionFactory(c =>
+                GetJobServiceClient(c.Resolve<IUserContextProvider>(), c.Resolve<IServiceCatalogProvider>(), c.Resolve<IRetryFactory>(), c.Resolve<ITraceEventProvider>(new ParameterOverride("sourceName", "WebAppComponent")))));
 
             _container.RegisterType(typeof(IHierarchicalStorageServiceClient),
                                     typeof(HierarchicalStorageServiceClient), new InjectionFactory(c =>
@@ -701,7 +703,7 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
                                                   {
                                                       UserContext = userContext,
                                                       RetryPolicy = GetAuthRetryPolicy(retryFactory),
-                                                      RequestHandler = SettingHelper.IsOnPremMode()
+                                                      InnerHandler = SettingHelper.IsOnPremMode()
                                                           ? new RequestHandler(true)
                                                           : (IRequestHandler) new RequestHandler()
                                                   });

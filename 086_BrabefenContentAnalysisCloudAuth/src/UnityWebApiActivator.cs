@@ -2,6 +2,9 @@ using System.Web.Http;
 using Microsoft.Practices.Unity.WebApi;
 using WebActivatorEx;
 
+[assembly: PreApplicationStartMethod(typeof(Brabefen.ContentAnalysis.CloudAuthentication.UnityWebApiActivator), "Start")]
+[assembly: ApplicationShutdownMethod(typeof(Brabefen.ContentAnalysis.CloudAuthentication.UnityWebApiActivator), "Shutdown")]
+
 namespace Brabefen.ContentAnalysis.CloudAuthentication
 {
     /// <summary>Provides the bootstrapping for integrating Unity with WebApi when it is hosted in ASP.NET</summary>

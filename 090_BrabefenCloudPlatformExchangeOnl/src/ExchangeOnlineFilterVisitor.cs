@@ -44,6 +44,18 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
 
             return true;
         }
+
+        public bool ParseOrderByString(IFilterExpression orderBy)
+        {
+            var orders = orderBy?.Children.OfType<OrderExpression>().ToList();
+            if (orders == null || orders.Count == 0)
+            {
+                return false;
+            }
+
+            _sbOrderByClause.Append(string.Join(",", orders.Select(o => GetFieldNameFromProperty(o.PropertyName) + " " + ((DirectionNode)o.Right).Direction.ToString().ToLowerInvariant())));
+            return true;
+        }
         #endregion
 
         #region Private methods
@@ -55,25 +67,25 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
                 return;
             }
 
-            if(filter is Core.Server.Storage.AndFilterExpression)
+            if(filter is AndFilterExpression)
             {
                 BuildConditionString(sb, filter, Conditions.And);
             }
-            else if (filter is Core.Server.Storage.OrFilterExpression)
+            else if (filter is OrFilterExpression)
             {
                 BuildConditionString(sb, filter, Conditions.Or);
             }
-            else if (filter is Core.Server.Storage.IOperationExpression)
+            else if (filter is IOperationExpression)
             {
-                var opExp = filter as Core.Server.Storage.IOperationExpression;
-                var compExp = filter as Core.Server.Storage.CompositeFilterExpression;
+                var opExp = filter as IOperationExpression;
+                var compExp = filter as CompositeFilterExpression;
                 BuildOperandString(sb, opExp.Operand, compExp);
             }
-            else if (filter is Core.Server.Storage.PropertyNameNode)
+            else if (filter is PropertyNameNode)
             {
                 sb.Append(ParseLValue(filter));
             }
-            else if (filter is Core.Server.Storage.ValueNode)
+            else if (filter is ValueNode)
             {
                 sb.Append(ParseRValue(filter));
             }
@@ -109,7 +121,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             
         }
 
-        private void BuildOperandString(StringBuilder sb, Core.Server.Storage.FilterOperand filterOperand, Core.Server.Storage.CompositeFilterExpression filter)
+        private void BuildOperandString(StringBuilder sb, FilterOperand filterOperand, CompositeFilterExpression filter)
         {
             string op = "";
             string name = ParseLValue(filter.Left);
@@ -117,22 +129,22 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
 
             switch (filterOperand)
             {
-                case Core.Server.Storage.FilterOperand.Eq:
+                case FilterOperand.Equals:
                     op = "Eq";
                     break;
-                case Core.Server.Storage.FilterOperand.Ne:
+                case FilterOperand.NotEquals:
                     op = "Ne";
                     break;
-                case Core.Server.Storage.FilterOperand.Gt:
+                case FilterOperand.GreaterThan:
                     op = "Gt";
                     break;
-                case Core.Server.Storage.FilterOperand.Ge:
+                case FilterOperand.GreaterThanOrEqual:
                     op = "Ge";
                     break;
-                case Core.Server.Storage.FilterOperand.Lt:
+                case FilterOperand.LessThan:
                     op = "Lt";
                     break;
-                case Core.Server.Storage.FilterOperand.Le:
+                case FilterOperand.LessThanOrEqual:
                     op = "Le";
                     break;
                 default:
@@ -144,9 +156,9 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
         private string ParseLValue(IFilterExpression condition)
         {
             string field = string.Empty;
-            if (condition is Core.Server.Storage.PropertyNameNode)
+            if (condition is PropertyNameNode)
             {
-                var propNode = condition as Core.Server.Storage.PropertyNameNode;
+                var propNode = condition as PropertyNameNode;
                 if (propNode != null && !string.IsNullOrWhiteSpace(propNode.PropertyName))
                 {
                     field = GetFieldNameFromProperty(propNode.PropertyName);
@@ -158,9 +170,9 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
         private string ParseRValue(IFilterExpression condition)
         {
             string val = string.Empty;
-            if (condition is Core.Server.Storage.ValueNode)
+            if (condition is ValueNode)
             {
-                var valNode = condition as Core.Server.Storage.ValueNode;
+                var valNode = condition as ValueNode;
                 if (valNode != null && valNode.Value != null)
                 {
                     if (DateTime.TryParseExact(valNode.Value.ToString(), "o", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))

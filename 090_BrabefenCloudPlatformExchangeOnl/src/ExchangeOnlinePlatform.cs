@@ -110,13 +110,18 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
                 currentAuthUri = issuer.AuthorizeUri.ToLower().Replace("common", currentConnection.Properties["TenantId"]);
             }
 
-            var ar = new AuthenticationContext(currentAuthUri).AcquireToken(currentConnection.ResourceUri, cc);
+            var ar = new AuthenticationContext(currentAuthUri, false).AcquireToken(currentConnection.ResourceUri, cc);
             currentConnection.AccessToken = ar.AccessToken;
             currentConnection.ExpiryDate = ar.ExpiresOn.UtcDateTime;
             AddGraphAccessToken(issuer, currentConnection);
             AddOutlookAccessToken(issuer, currentConnection);
 
             return Task.FromResult(currentConnection);
+        }
+
+        public Task<ICloudConnection> RefreshAccessTokenAsync(ICloudConnection currentToken, System.Threading.CancellationToken cancellationToken)
+        {
+            return RefreshAccessTokenAsync(currentToken);
         }
 
         public override PlatformType PlatformType => PlatformType.ExchangeOnline;
@@ -158,7 +163,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             var ac = new AuthenticationContext(currentAuthUri, false);
             var ar = await ac.AcquireTokenByAuthorizationCodeAsync(authCode, new Uri(issuer.RegisteredRedirectUri), cc);
             currentConnection.AccessToken = ar.AccessToken;
-            currentConnection.RefreshToken = ar.RefreshToken;
+            currentConnection.RefreshToken = ac.RefreshTokenOf(ar);
             currentConnection.ExpiryDate = ar.ExpiresOn.UtcDateTime;
             currentConnection.Issuer = issuer.Id;
             AddGraphAccessToken(issuer, currentConnection);

@@ -21,7 +21,7 @@ using Brabefen.Cloud.Platform.ExchangeOnline.Mappers;
 using Brabefen.Cloud.Platform.Schema;
 using Microsoft.Exchange.WebServices.Data;
 using Brabefen.Cloud.Core.Web.Extensions;
-using Brabefen.Cloud.Core.Web.Streams;
+using Brabefen.Cloud.Client.Streams;
 using Task = System.Threading.Tasks.Task;
 
 namespace Brabefen.Cloud.Platform.ExchangeOnline
@@ -170,7 +170,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             await RenewAccessTokenIfNeededAsync().ConfigureAwait(false);
             var issuer = _connectionIssuer.FindIssuerById(cn.Issuer);
 
-            _requestConfig = new RequestConfig(new Uri(GRAPH_API_URL))
+            _requestConfig = new RequestConfig(new Uri(System.Configuration.ConfigurationManager.AppSettings["ExchangeGraphApiUri"] ?? GRAPH_API_URL))
             {
                 AccessToken = _cn.Properties[Constants.GraphToken],
                 RefreshToken = _cn.RefreshToken,
@@ -193,7 +193,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             }
         }
 
-        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1)
+        public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1, string relation = WellKnownRelations.CHILDREN)
         {
             IList<ILocation> results = null;
 
@@ -258,7 +258,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
         }
 
         public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(
-            ILocation container = null, int pageSize = -1, string continuationToken = "")
+            ILocation container = null, int pageSize = -1, string continuationToken = "", string relation = WellKnownRelations.CHILDREN)
         {
             IContinuableList<ILocation> results;
             try
@@ -709,6 +709,11 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
 
         public void Close()
         {
+        }
+
+        public Task<IResource> FetchRootAsync(CancellationToken cancellationToken)
+        {
+            throw new PlatformNotSupportedException();
         }
 
         public Task<IEnumerable<IResourceTypeDefinition>> GetTypesAsync(ILocation location,
@@ -1388,7 +1393,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
         private void InitializeExchangeService()
         {
             _exchangeService = new ExchangeService(ExchangeVersion.Exchange2013);
-            _exchangeService.Url = new Uri(EXCHANGE_SERVICE_URL);
+            _exchangeService.Url = new Uri(System.Configuration.ConfigurationManager.AppSettings["ExchangeServiceUri"] ?? EXCHANGE_SERVICE_URL);
 
             _exchangeService.TraceEnabled = true;
             _exchangeService.TraceFlags = TraceFlags.All;

@@ -6,6 +6,7 @@ using Brabefen.SharePoint;
 using Brabefen.SharePoint.Adapters;
 using Brabefen.Utilities;
 using Brabefen.Office365;
+using Field = Brabefen.Office365.Field;
 using Brabefen.ECM.Actions;
 using Brabefen.ECM.Interfaces;
 

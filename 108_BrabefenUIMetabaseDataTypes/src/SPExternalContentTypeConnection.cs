@@ -140,7 +140,7 @@ namespace Brabefen.UI.Metabase.DataTypes
                         XmlNode nodeConnection = XmlUtility.StringToXmlNode(this.m_sConnectionXml);
                         m_web = new SPWeb(nodeConnection);
                     }
-                    if (m_web == null || m_web.Status == ConnectionStatus.Unavailable)
+                    if (m_web == null || m_web.Status == Brabefen.Explorer.ConnectionStatus.Unavailable)
                     {
                         throw new SharePointResourceUnavailableException("Unable to connect to parent web.");
                     }
@@ -149,9 +149,9 @@ namespace Brabefen.UI.Metabase.DataTypes
                     {
                         throw new SharePointResourceUnavailableException("External Content Type could not be found");
                     }
-
-                    this.ConnectionStatus = SharePointResourceConnectionStatus.Valid;
                 }
+
+                this.ConnectionStatus = SharePointResourceConnectionStatus.Valid;
             }
             catch (Exception)
             {

@@ -206,8 +206,8 @@ namespace Brabefen.UI.Metabase.DataTypes
     {
       if (pd is RecordPropertyDescriptor)
         return ((RecordPropertyDescriptor)pd).Configuration[sConfigurationKey];
-      if (pd is Explorer.NodePropertyDescriptor)
-        return ((Explorer.NodePropertyDescriptor)pd).GetConfigurationValue(sConfigurationKey);
+      if (pd is Brabefen.Explorer.NodePropertyDescriptor)
+        return ((Brabefen.Explorer.NodePropertyDescriptor)pd).GetConfigurationValue(sConfigurationKey);
       return null;
     }
 

@@ -23,8 +23,8 @@ namespace Brabefen.UI.Metabase.DataTypes
     [DisplayName("SharePoint Taxonomy")]
     [Editor(typeof(SharePointTaxonomyValueUITypeEditor), typeof(UITypeEditor))]
     [TypeConverter(typeof(SharePointDataValueTypeConverter))]
-    [SmartDataTypeConfigurationDialogAttribute(typeof(SharePointTaxonomyValueConnectionDialog))]
-    [SmartDataTypeDataGridViewCellTypeAttribute(typeof(DataGridViewTaxonomyCell))]
+    [SmartDataTypeConfigurationDialog(typeof(SharePointTaxonomyValueConnectionDialog))]
+    [SmartDataTypeDataGridViewCellType(typeof(DataGridViewTaxonomyCell))]
     public class SharePointTaxonomyValue : ISmartDataType, IMetabaseDataType, IComparable<ISmartDataType>, IEquatable<ISmartDataType>, ICloneable, IXmlableV3, IComparable<SharePointTaxonomyValue>, IComparable, IEquatable<SharePointTaxonomyValue>, IAsyncLoadingObject
     {
         #region XML Names

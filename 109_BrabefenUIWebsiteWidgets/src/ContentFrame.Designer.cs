@@ -43,7 +43,7 @@ namespace Brabefen.UI.Website.Widgets
             resources.ApplyResources(this.w_contentVisualizerControl, "w_contentVisualizerControl");
             this.w_contentVisualizerControl.Name = "w_contentVisualizerControl";
             this.w_contentVisualizerControl.ShowXHtmlViewChanger = false;
-            this.w_contentVisualizerControl.VisualizeMode = VisualizeMode.Browser;
+            this.w_contentVisualizerControl.VisualizeMode = VisualizeMode.Rendered;
             // 
             // w_contentFrameTarget
             // 
@@ -51,7 +51,7 @@ namespace Brabefen.UI.Website.Widgets
             this.w_contentFrameTarget.FrameNumber = 1;
             this.w_contentFrameTarget.Name = "w_contentFrameTarget";
             this.w_contentFrameTarget.ViewingProperty = null;
-            this.w_contentFrameTarget.VisualizeMode = VisualizeMode.Browser;
+            this.w_contentFrameTarget.VisualizeMode = VisualizeMode.Rendered;
             this.w_contentFrameTarget.Workspace = null;
             this.w_contentFrameTarget.VisualizeModeChanged += new ContentFrameTarget.VisualizeModeChangedHandler(this.On_contentFrameTarget_VisualizeModeChanged);
             // 

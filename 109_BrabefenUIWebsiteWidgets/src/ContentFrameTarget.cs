@@ -55,7 +55,7 @@ namespace Brabefen.UI.Website.Widgets
         /// UpdateUI re-syncs the four mode menu checks to this value, but only once a
         /// ViewingProperty exists.
         /// </summary>
-        private VisualizeMode m_iVisualizeMode = VisualizeMode.Browser;
+        private VisualizeMode m_iVisualizeMode = VisualizeMode.Rendered;
         /// <summary>
         /// These delegate instances are stored so that -= in the Workspace setter removes exactly
         /// what += added.
@@ -225,7 +225,7 @@ namespace Brabefen.UI.Website.Widgets
         }
         #endregion
 
-        public Metabase.Workspace Workspace
+        public Brabefen.Metabase.Workspace Workspace
         {
             get { return m_workspace; }
             set
@@ -250,11 +250,11 @@ namespace Brabefen.UI.Website.Widgets
 
                 if (m_workspace != null)
                 {
-                    m_settingsChangedHandler = new Metabase.Workspace.SettingsChangedHandler(this.On_workspace_SettingsChanged);
+                    m_settingsChangedHandler = new Brabefen.Metabase.Workspace.SettingsChangedHandler(this.On_workspace_SettingsChanged);
                     m_workspace.SettingsChanged += m_settingsChangedHandler;
                     m_currentIndexChangedHandler = new EventHandler(On_workspace_CurrentIndexChanged);
                     m_workspace.Records.ListView.CurrentIndexChanged += m_currentIndexChangedHandler;
-                    m_propertiesChangedHandler = new Metabase.Workspace.PropertiesChangedHandler(On_workspace_PropertiesChanged);
+                    m_propertiesChangedHandler = new Brabefen.Metabase.Workspace.PropertiesChangedHandler(On_workspace_PropertiesChanged);
                     m_workspace.PropertiesChanged += m_propertiesChangedHandler;
                 }
 
@@ -365,9 +365,9 @@ namespace Brabefen.UI.Website.Widgets
                 }
 
                 w_mnuText.Checked = (VisualizeMode == VisualizeMode.Text);
-                w_mnuXHTML.Checked = (VisualizeMode == VisualizeMode.XHTML);
-                w_mnuBrowser.Checked = (VisualizeMode == VisualizeMode.Browser);
-                w_mnuXML.Checked = (VisualizeMode == VisualizeMode.XML);
+                w_mnuXHTML.Checked = (VisualizeMode == VisualizeMode.XHtml);
+                w_mnuBrowser.Checked = (VisualizeMode == VisualizeMode.Rendered);
+                w_mnuXML.Checked = (VisualizeMode == VisualizeMode.Xml);
 
                 // The label is the prefix plus the text of the checked mode item, for example
                 // "Visualise as: " followed by w_mnuXML's resource text.
@@ -375,9 +375,9 @@ namespace Brabefen.UI.Website.Widgets
                 switch (VisualizeMode)
                 {
                     case VisualizeMode.Text: w_toolStripDropDownVisualize.Text += w_mnuText.Text; break;
-                    case VisualizeMode.XHTML: w_toolStripDropDownVisualize.Text += w_mnuXHTML.Text; break;
-                    case VisualizeMode.Browser: w_toolStripDropDownVisualize.Text += w_mnuBrowser.Text; break;
-                    case VisualizeMode.XML: w_toolStripDropDownVisualize.Text += w_mnuXML.Text; break;
+                    case VisualizeMode.XHtml: w_toolStripDropDownVisualize.Text += w_mnuXHTML.Text; break;
+                    case VisualizeMode.Rendered: w_toolStripDropDownVisualize.Text += w_mnuBrowser.Text; break;
+                    case VisualizeMode.Xml: w_toolStripDropDownVisualize.Text += w_mnuXML.Text; break;
                     default: break;
                 }
             }
@@ -477,17 +477,17 @@ namespace Brabefen.UI.Website.Widgets
 
         private void On_mnuBrowser_Click(object sender, EventArgs e)
         {
-            VisualizeMode = VisualizeMode.Browser;
+            VisualizeMode = VisualizeMode.Rendered;
         }
 
         private void On_mnuXHTML_Click(object sender, EventArgs e)
         {
-            VisualizeMode = VisualizeMode.XHTML;
+            VisualizeMode = VisualizeMode.XHtml;
         }
 
         private void On_mnuXML_Click(object sender, EventArgs e)
         {
-            VisualizeMode = VisualizeMode.XML;
+            VisualizeMode = VisualizeMode.Xml;
         }
         #endregion
 

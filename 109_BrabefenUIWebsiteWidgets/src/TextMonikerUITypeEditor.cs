@@ -12,7 +12,7 @@ namespace Brabefen.UI.Website.Widgets
             System.IServiceProvider provider,
             object value)
         {
-            List<Brabefen.Metabase.DataTypes.TextMoniker> monikerList = GetTextMonikerList(context, value);
+            List<Brabefen.Metabase.TextMoniker> monikerList = GetTextMonikerList(context, value);
 
             TextMonikerEditor uiEditor = new TextMonikerEditor(monikerList);
             uiEditor.ShowDialog();

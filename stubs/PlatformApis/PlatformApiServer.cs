@@ -1,5 +1,5 @@
 // Stand-in for the cloud platforms' web APIs: an HttpListener on 127.0.0.1 that hands each request to the API
-// named by the first path segment (/yammer/..., /salesforce/..., /dropbox/..., /google/..., /box/...), with the OAuth token endpoints they share.
+// named by the first path segment (/yammer/..., /salesforce/..., /dropbox/..., /google/..., /box/..., /exchange/..., /sharepoint/..., /odgraph/...), with the OAuth token endpoints they share.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,7 +30,20 @@ namespace PlatformApis
                 { "dropbox", new DropboxApi(this).Handle },
                 { "google", new GoogleApi(this).Handle },
                 { "box", new BoxApi(this).Handle },
+                { "sharepoint", new SharePointApi(this).Handle },
+                { "odgraph", new GraphApi(this).Handle },
+                { "exchange", new ExchangeApi(this).Handle },
+                { "adfs", new ExchangeApi(this).Login },
             };
+        }
+
+        private TlsEndpoint _tls;
+
+        /// <summary>Also answers on an https prefix (before Start), e.g. the sign-in authority https://127.0.0.1:PORT/adfs.</summary>
+        public void AddTlsPrefix(string prefix)
+        {
+            _tls = new TlsEndpoint(new Uri(prefix).Port);
+            _listener.Prefixes.Add(prefix.EndsWith("/") ? prefix : prefix + "/");
         }
 
         public void Start()
@@ -117,6 +130,7 @@ namespace PlatformApis
         public void Dispose()
         {
             try { _listener.Stop(); _listener.Close(); } catch { }
+            _tls?.Dispose();
         }
     }
 

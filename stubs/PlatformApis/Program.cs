@@ -9,11 +9,13 @@ namespace PlatformApis
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: PlatformApis.exe http://127.0.0.1:PORT/ DATA_FOLDER");
+                Console.Error.WriteLine("usage: PlatformApis.exe http://127.0.0.1:PORT/ DATA_FOLDER [https://127.0.0.1:TLSPORT/]");
                 return 1;
             }
             using (var server = new PlatformApiServer(args[0], args[1]))
             {
+                if (args.Length > 2)
+                    server.AddTlsPrefix(args[2]);
                 server.Start();
                 Console.WriteLine("Platform APIs on " + args[0] + " (Enter stops)");
                 Console.ReadLine();

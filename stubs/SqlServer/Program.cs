@@ -2,9 +2,13 @@
 // System.Data.SqlClient logs in to (no encryption, any user) and that runs SQL batches and sp_executesql calls on one
 // SQLite database file (Mono.Data.Sqlite), with the few rewrites the T-SQL of 012's SqlTableStorage needs. The scripts
 // named after the file run when the database file is new (e.g. 049_BrabefenCloudHierarchicalStorage/Schema/*.sql).
+// Stored procedures: a script's CREATE PROCEDURE is kept in the file (table sys_procedures); an RPC call of it runs its
+// body with the parameters, and SqlCommandBuilder.DeriveParameters (sp_procedure_params_100_managed) is answered from
+// its parameter list. A transaction holds the database for its session until COMMIT or ROLLBACK.
 //   mono SqlServerStandIn.exe <port> <database file> [script.sql ...]
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -31,6 +35,7 @@ namespace SqlServerStandIn
             SqliteFunction.RegisterFunction(typeof(CharIndex));
             var db = new SqliteConnection("Data Source=" + file);
             db.Open();
+            Sql.Execute(db, "CREATE TABLE IF NOT EXISTS sys_procedures (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", new Dictionary<string, object>());
             if (isNew)
             {
                 foreach (var script in args.Skip(2))
@@ -71,6 +76,8 @@ namespace SqlServerStandIn
     internal static class Sql
     {
         private static readonly Regex InsertOutput = new Regex(@"^\s*DECLARE\s+(@\w+)\s+table\s*\(.*?\);\s*INSERT\s+INTO\s+(\S+)\s*(\(.*?\))\s*OUTPUT\s+(.*?)\s+INTO\s+\1\s+VALUES\s*(\(.*\))\s*;\s*SELECT\s+\*\s+FROM\s+\1\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex CreateProcedure = new Regex(@"^\s*(?:CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+PROC(?:EDURE)?\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(.*?)\bAS\b(?:\s*BEGIN\b(.*)\bEND\s*;?\s*$|(.*))", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex Parameter = new Regex(@"(@\w+)\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(?:\s*\(\s*(max|\d+)\s*(?:,\s*(\d+)\s*)?\))?(?:\s*=\s*('[^']*'|[^\s,)]+))?(\s+OUT(?:PUT)?\b)?", RegexOptions.IgnoreCase);
         private static readonly Regex DeleteLoop = new Regex(@"\bwhile\b.*?\bdelete\s+top\s*\(\s*\d+\s*\)\s*(from\s+.*?);.*\bselect\s+@\w+\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         /// <summary>The T-SQL forms 012's SqlTableStorage sends, in SQLite's terms (SQLite reads [names], @parameters,
@@ -90,6 +97,7 @@ namespace SqlServerStandIn
                 sql = "DELETE " + m.Groups[1].Value + "; SELECT changes()";
             }
             sql = Regex.Replace(sql, @"@@ROWCOUNT", "changes()", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\b(?:big)?int\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)", "INTEGER", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
         }
 
@@ -111,8 +119,18 @@ namespace SqlServerStandIn
         internal static List<Result> Execute(SqliteConnection db, string sql, Dictionary<string, object> parameters)
         {
             var results = new List<Result>();
-            foreach (var statement in Split(Rewrite(sql)).Select(s => s.Trim()).Where(s => s.Length > 0))
+            sql = Regex.Replace(sql, @"('(?:[^']|'')*')|--[^\n]*", m => m.Groups[1].Value);
+            foreach (var statement in Regex.Split(sql, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+                .SelectMany(chunk => CreateProcedure.IsMatch(chunk) ? new[] { chunk } : Split(Rewrite(chunk))).Select(s => s.Trim()).Where(s => s.Length > 0))
             {
+                var procedure = CreateProcedure.Match(statement);
+                if (procedure.Success)
+                {
+                    Execute(db, "INSERT OR REPLACE INTO sys_procedures VALUES (@name, @parameters, @body)", new Dictionary<string, object>
+                        { ["@name"] = procedure.Groups[1].Value, ["@parameters"] = procedure.Groups[2].Value, ["@body"] = procedure.Groups[3].Value + procedure.Groups[4].Value });
+                    results.Add(new Result());
+                    continue;
+                }
                 if (Regex.IsMatch(statement, @"^SET\s", RegexOptions.IgnoreCase))
                 {
                     results.Add(new Result());
@@ -121,9 +139,10 @@ namespace SqlServerStandIn
                 using (var command = db.CreateCommand())
                 {
                     command.CommandText = statement;
-                    foreach (var p in parameters.Where(p => Regex.IsMatch(statement, Regex.Escape(p.Key) + @"\b", RegexOptions.IgnoreCase)))
+                    foreach (var p in parameters)
                     {
-                        command.Parameters.AddWithValue(p.Key, p.Value);
+                        var used = Regex.Match(statement, Regex.Escape(p.Key) + @"\b", RegexOptions.IgnoreCase);
+                        if (used.Success) command.Parameters.AddWithValue(used.Value, p.Value);
                     }
                     using (var reader = command.ExecuteReader())
                     {
@@ -151,6 +170,43 @@ namespace SqlServerStandIn
             }
             return results;
         }
+
+        /// <summary>The declared parameters of a stored procedure (name, type, size, scale, default, output), null if there is none.</summary>
+        private static List<Match> Parameters(SqliteConnection db, string procedure, out string body)
+        {
+            body = null;
+            var found = Execute(db, "SELECT parameters, body FROM sys_procedures WHERE name = @name", new Dictionary<string, object> { ["@name"] = procedure });
+            if (found[0].Rows.Count == 0) return null;
+            body = (string)found[0].Rows[0][1];
+            return Parameter.Matches((string)found[0].Rows[0][0]).Cast<Match>().ToList();
+        }
+
+        /// <summary>Runs a stored procedure's body with the values given by name (the others take their default, else NULL).</summary>
+        internal static List<Result> Call(SqliteConnection db, string procedure, List<KeyValuePair<string, object>> values)
+        {
+            var declared = Parameters(db, procedure, out var body) ?? throw new InvalidOperationException("Could not find stored procedure '" + procedure + "'.");
+            return Execute(db, body, declared.ToDictionary(p => p.Groups[1].Value, p => values.Where(v => v.Key.Equals(p.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
+                .Select(v => v.Value).DefaultIfEmpty(p.Groups[5].Success && !p.Groups[5].Value.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? p.Groups[5].Value.Trim('\'') : (object)DBNull.Value).First()));
+        }
+
+        /// <summary>sp_procedure_params_100_managed, as SqlCommandBuilder.DeriveParameters reads it: one row per parameter.</summary>
+        internal static Result DeriveParameters(SqliteConnection db, string procedure)
+        {
+            var result = new Result { Names = new[] { "PARAMETER_NAME", "PARAMETER_TYPE", "MANAGED_DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH", "NUMERIC_PRECISION", "NUMERIC_SCALE", "TYPE_CATALOG_NAME", "TYPE_SCHEMA_NAME", "TYPE_NAME", "SS_DATETIME_PRECISION" },
+                Types = new[] { typeof(string), typeof(short), typeof(short), typeof(int), typeof(short), typeof(short), typeof(string), typeof(string), typeof(string), typeof(short) }, Rows = new List<object[]>(), HasCount = true };
+            foreach (var p in Parameters(db, procedure, out _) ?? new List<Match>())
+            {
+                var type = p.Groups[2].Value.Equals("numeric", StringComparison.OrdinalIgnoreCase) ? SqlDbType.Decimal : Enum.TryParse(p.Groups[2].Value, true, out SqlDbType t) ? t : SqlDbType.Structured;
+                var text = type == SqlDbType.NVarChar || type == SqlDbType.VarChar || type == SqlDbType.NChar || type == SqlDbType.Char || type == SqlDbType.VarBinary || type == SqlDbType.Binary;
+                result.Rows.Add(new object[] { p.Groups[1].Value, (short)(p.Groups[6].Success ? 2 : 1), (short)type,
+                    text ? (p.Groups[3].Value.Equals("max", StringComparison.OrdinalIgnoreCase) ? 0 : p.Groups[3].Success ? int.Parse(p.Groups[3].Value) : 1) : (object)DBNull.Value,
+                    type == SqlDbType.Decimal ? (short)(p.Groups[3].Success ? int.Parse(p.Groups[3].Value) : 18) : (object)DBNull.Value,
+                    type == SqlDbType.Decimal ? (short)(p.Groups[4].Success ? int.Parse(p.Groups[4].Value) : 0) : (object)DBNull.Value,
+                    type == SqlDbType.Structured ? "ContentAnalysis" : null, type == SqlDbType.Structured ? "dbo" : null, type == SqlDbType.Structured ? p.Groups[2].Value : null, (short)7 });
+            }
+            result.Count = result.Rows.Count;
+            return result;
+        }
     }
 
     internal static class Tds
@@ -159,11 +215,11 @@ namespace SqlServerStandIn
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private const double SqlTick = TimeSpan.TicksPerSecond / 300.0;
 
-        /// <summary>The column kinds sent back: uniqueidentifier, int, bigint, bit, datetime, float, varbinary(max), nvarchar(max).</summary>
+        /// <summary>The column kinds sent back: uniqueidentifier, smallint, int, bigint, bit, datetime, float, varbinary(max), nvarchar(max).</summary>
         internal static Type Kind(Type t)
         {
-            if (t == typeof(Guid) || t == typeof(long) || t == typeof(bool) || t == typeof(DateTime) || t == typeof(byte[])) return t;
-            if (t == typeof(int) || t == typeof(short) || t == typeof(byte)) return typeof(int);
+            if (t == typeof(Guid) || t == typeof(long) || t == typeof(short) || t == typeof(bool) || t == typeof(DateTime) || t == typeof(byte[])) return t;
+            if (t == typeof(int) || t == typeof(byte)) return typeof(int);
             if (t == typeof(double) || t == typeof(float) || t == typeof(decimal)) return typeof(double);
             return typeof(string);
         }
@@ -173,6 +229,7 @@ namespace SqlServerStandIn
             if (t == typeof(Guid)) w.Write(new byte[] { 0x24, 16 });
             else if (t == typeof(int)) w.Write(new byte[] { 0x26, 4 });
             else if (t == typeof(long)) w.Write(new byte[] { 0x26, 8 });
+            else if (t == typeof(short)) w.Write(new byte[] { 0x26, 2 });
             else if (t == typeof(bool)) w.Write(new byte[] { 0x68, 1 });
             else if (t == typeof(DateTime)) w.Write(new byte[] { 0x6F, 8 });
             else if (t == typeof(double)) w.Write(new byte[] { 0x6D, 8 });
@@ -191,6 +248,7 @@ namespace SqlServerStandIn
             if (t == typeof(Guid)) { w.Write((byte)16); w.Write((v is Guid g ? g : v is byte[] b ? new Guid(b) : Guid.Parse(v.ToString())).ToByteArray()); }
             else if (t == typeof(int)) { w.Write((byte)4); w.Write(Convert.ToInt32(v)); }
             else if (t == typeof(long)) { w.Write((byte)8); w.Write(Convert.ToInt64(v)); }
+            else if (t == typeof(short)) { w.Write((byte)2); w.Write(Convert.ToInt16(v)); }
             else if (t == typeof(bool)) { w.Write((byte)1); w.Write(Convert.ToBoolean(v)); }
             else if (t == typeof(double)) { w.Write((byte)8); w.Write(Convert.ToDouble(v, CultureInfo.InvariantCulture)); }
             else if (t == typeof(DateTime))
@@ -268,13 +326,14 @@ namespace SqlServerStandIn
         }
     }
 
-    /// <summary>One client connection: PRELOGIN, LOGIN7, then SQL batches and RPC calls, each answered in one message.</summary>
+    /// <summary>One client connection: PRELOGIN, LOGIN7, then SQL batches, RPC calls and transaction requests, each answered in one message.</summary>
     internal class Session
     {
         private readonly TcpClient _client;
         private readonly Stream _stream;
         private readonly SqliteConnection _db;
         private int _packetSize = 4096;
+        private bool _transaction;
 
         public Session(TcpClient client, SqliteConnection db)
         {
@@ -303,6 +362,7 @@ namespace SqlServerStandIn
                                 Execute(w, Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false);
                                 break;
                             case 0x03: Rpc(w, body); break;
+                            case 0x0E: Transaction(w, body); break;
                             case 0x06: Done(w, 0xFD, 0x20, 0); break;
                             default:
                                 Error(w, "Request type " + type + " is not supported.");
@@ -316,7 +376,40 @@ namespace SqlServerStandIn
                 catch (Exception e) when (e is IOException || e is EndOfStreamException || e is SocketException || e is ObjectDisposedException)
                 {
                 }
+                finally
+                {
+                    if (_transaction) Sql.Execute(_db, "ROLLBACK", new Dictionary<string, object>());
+                    if (_transaction) Monitor.Exit(_db);
+                }
             }
+        }
+
+        /// <summary>Transaction manager requests: BEGIN holds the database for this session (the others wait) until COMMIT or
+        /// ROLLBACK, or until the session ends, which rolls back.</summary>
+        private void Transaction(BinaryWriter w, byte[] body)
+        {
+            var request = BitConverter.ToUInt16(body, BitConverter.ToInt32(body, 0));
+            var descriptor = new byte[] { 8, 1, 0, 0, 0, 0, 0, 0, 0 };
+            if (request == 5 && !_transaction)
+            {
+                if (!Monitor.TryEnter(_db, TimeSpan.FromSeconds(30)))
+                {
+                    Error(w, "Lock request time out period exceeded.");
+                    Done(w, 0xFD, 2, 0);
+                    return;
+                }
+                _transaction = true;
+                Sql.Execute(_db, "BEGIN", new Dictionary<string, object>());
+                EnvChange(w, 8, descriptor, new byte[] { 0 });
+            }
+            else if ((request == 7 || request == 8) && _transaction)
+            {
+                Sql.Execute(_db, request == 7 ? "COMMIT" : "ROLLBACK", new Dictionary<string, object>());
+                _transaction = false;
+                Monitor.Exit(_db);
+                EnvChange(w, (byte)(request == 7 ? 9 : 10), new byte[] { 0 }, descriptor);
+            }
+            Done(w, 0xFD, 0, 0);
         }
 
         private byte[] ReadExactly(int count)
@@ -410,21 +503,27 @@ namespace SqlServerStandIn
                 r.ReadByte();
                 values.Add(new KeyValuePair<string, object>(name, Tds.ReadValue(r)));
             }
-            if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0)
-            {
-                Error(w, "Could not find stored procedure '" + proc + "'.");
-                Done(w, 0xFE, 2, 0);
-                return;
-            }
-            Execute(w, values[0].Value as string, values.Skip(2).ToDictionary(v => v.Key, v => v.Value), true);
+            proc = Regex.Match(proc, @"\[?(\w+)\]?$").Groups[1].Value;
+            if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && values.Count > 0)
+                Execute(w, () => Sql.Execute(_db, values[0].Value as string, values.Skip(2).ToDictionary(v => v.Key, v => v.Value)), true);
+            else if (proc.Equals("sp_procedure_params_100_managed", StringComparison.OrdinalIgnoreCase))
+                Execute(w, () => new List<Result> { Sql.DeriveParameters(_db, values.First(v => v.Key == "@procedure_name").Value as string) }, true);
+            else
+                Execute(w, () => Sql.Call(_db, proc, values), true);
         }
 
         private void Execute(BinaryWriter w, string sql, Dictionary<string, object> parameters, bool rpc)
         {
+            Execute(w, () => Sql.Execute(_db, sql, parameters), rpc);
+        }
+
+        private void Execute(BinaryWriter w, Func<List<Result>> run, bool rpc)
+        {
             List<Result> results;
             try
             {
-                lock (_db) results = Sql.Execute(_db, sql, parameters);
+                if (!Monitor.TryEnter(_db, TimeSpan.FromSeconds(30))) throw new TimeoutException("Lock request time out period exceeded.");
+                try { results = run(); } finally { Monitor.Exit(_db); }
             }
             catch (Exception e)
             {

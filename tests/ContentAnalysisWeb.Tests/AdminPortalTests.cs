@@ -32,6 +32,7 @@ namespace ContentAnalysisWeb.Tests
 
         public AdminPortalHost()
         {
+            Ports.KeepAppConfig();
             var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(AdminPortalHost).Assembly.Location), "../../../.."));
             AppDomain.CurrentDomain.SetData(".appPath", Path.Combine(root, "025_BrabefenContentAnalysisAdminPort") + "/");
             AppDomain.CurrentDomain.SetData(".appVPath", "/");

@@ -34,6 +34,7 @@ namespace Platforms.Tests
             _discovery.Start();
             Task.Run(() => AnswerDiscovery(discovery));
             Apis = new PlatformApiServer(ConfigurationManager.AppSettings["PlatformApisUri"], "apidata");
+            Apis.AddTlsPrefix(ConfigurationManager.AppSettings["PlatformApisTlsUri"]);
             Apis.Start();
 
             ContainerBootstrapper.ConfigureTestContainer(Container);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Linq;
 
 namespace ScmPortal.Tests
 {
@@ -53,8 +54,20 @@ namespace ScmPortal.Tests
         public override void Open() => _state = ConnectionState.Open;
         public override void Close() => _state = ConnectionState.Closed;
         public override void ChangeDatabase(string databaseName) { }
-        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => throw new NotSupportedException();
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => new RecordingTransaction(this, isolationLevel);
         protected override DbCommand CreateDbCommand() => new RecordingCommand { Connection = this };
+    }
+
+    /// <summary>A transaction on the recording connection: the commands are recorded as they run; commit and rollback end it.</summary>
+    public sealed class RecordingTransaction : DbTransaction
+    {
+        private readonly DbConnection _connection;
+        private readonly IsolationLevel _isolationLevel;
+        public RecordingTransaction(DbConnection connection, IsolationLevel isolationLevel) { _connection = connection; _isolationLevel = isolationLevel; }
+        public override IsolationLevel IsolationLevel => _isolationLevel;
+        protected override DbConnection DbConnection => _connection;
+        public override void Commit() { }
+        public override void Rollback() { }
     }
 
     public sealed class RecordingCommand : DbCommand
@@ -77,7 +90,18 @@ namespace ScmPortal.Tests
         {
             if (Connection?.State != ConnectionState.Open) throw new InvalidOperationException("The connection is not open.");
             RecordingFactory.Executed.Add(this);
-            return RecordingFactory.Results.Count > 0 ? RecordingFactory.Results.Dequeue() : null;
+            return RecordingFactory.Results.Count > 0 ? RecordingFactory.Results.Dequeue() : SettingsOf(Connection.ConnectionString);
+        }
+
+        /// <summary>A site hosted for a test (another process) names its Settings table's rows in its connection string.</summary>
+        private object SettingsOf(string connectionString)
+        {
+            var settings = connectionString.Split(';').Select(s => s.Split(new[] { '=' }, 2)).ToList();
+            if (CommandText != "proc_GetSettings" || !settings.Any(s => s[0] == "Mode")) return null;
+            var table = new DataTable();
+            foreach (var column in new[] { "SettingID", "KeyName", "KeyValue", "Remarks" }) table.Columns.Add(column);
+            foreach (var setting in settings) table.Rows.Add(table.Rows.Count + 1, setting[0], setting[1], "");
+            return table;
         }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace SupportService.Tests
 {
+    [Collection("service")]
     public class LicenceTests
     {
         internal static void LoadSettings()
@@ -19,6 +20,12 @@ namespace SupportService.Tests
                 ["ClientId"] = "ca", ["BrabefenTokenUri"] = "http://127.0.0.1:1/Token", ["LicenseServiceUri"] = "http://127.0.0.1:1/",
                 ["UserName"] = "", ["Password"] = "", ["AnalysisServiceInstallationDate"] = "", ["LicenseDTO"] = ""
             };
+            // the runner's test domain has no entry assembly, so the logger asks System.Web for a site name, and Mono's System.Web then
+            // answers ConfigurationManager from web configuration: keep the test's App.config (mono-service runs with an entry assembly)
+            var system = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var own = system.GetValue(null);
+            Logger.Instance.Info("Tests started.");
+            system.SetValue(null, own);
         }
 
         [Fact]
@@ -39,7 +46,9 @@ namespace SupportService.Tests
             using (var manager = new Brabefen.ContentAnalysis.SupportService.BusinessLogic.ServiceManager())
             {
                 Assert.False(manager.IsLicenseValid());
-                Assert.ThrowsAny<System.Data.SqlClient.SqlException>(() => manager.CheckDataInconsistency());
+                RecordingFactory.Answers["proc_WS_CheckDataInconsistency"] = _ => true;
+                manager.CheckDataInconsistency();
+                Assert.Single(RecordingFactory.Of("proc_WS_CheckDataDuplicacy"));
             }
         }
     }

@@ -10,5 +10,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 		AbortedManually = Aborted,
 		OperationAborted = Aborted,
 		TransferAbortedManually = Aborted,
+		// (088 OneDrive / SharePoint Online)
+		SourceStreamNotExists = 3,
 	}
 }

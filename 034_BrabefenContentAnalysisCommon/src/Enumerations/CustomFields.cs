@@ -18,6 +18,10 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         CorpusSourceId,
         FileExtension,
         ConnectionId,
-        ImpersonateUserId
+        ImpersonateUserId,
+        CAJobId,
+        SubscriptionId,
+        JobExchange,
+        JobExchangeTopic
     }
 }

@@ -16,7 +16,6 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         BatchUpload = 12,
         CorpusDirectoryUpload = 13,
         CorpusFileUpload = 14,
-        DiscoverManifest = 15,
-        MetaProfile = 16
+        DiscoverManifest = 15
     }
 }

@@ -13,6 +13,10 @@ namespace Brabefen.ContentAnalysis.Common.Enumerations
         Aborting,
         Aborted,
         Starting,
-        InvalidGrant
+        InvalidGrant,
+        // the states a suspend/resume request asks for (026 TenantJobs PostSuspendResume): the support service suspends a
+        // job found Suspending and picks a resumed one up from the queue
+        Suspend = Suspending,
+        Resume = Queued
     }
 }

@@ -1,3 +1,4 @@
+using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Storage;
 using System;
 
@@ -7,7 +8,7 @@ namespace Brabefen.ContentAnalysis.Common.Models
     /// Application log row written by proc_InsertLog
     /// </summary>
     [SqlTable("Logs")]
-    public class LogsInfo
+    public class LogsInfo : ITenantDataEntity
     {
         [SqlKey]
         public int LogId { get; set; }
@@ -18,5 +19,11 @@ namespace Brabefen.ContentAnalysis.Common.Models
         public string Exception { get; set; }
         public string InnerException { get; set; }
         public string LockHost { get; set; }
+        [StorageIgnore]
+        public string Tenant { get; set; }
+        [StorageIgnore]
+        public DateTime? Created { get; set; }
+        [StorageIgnore]
+        public DateTime? LastModified { get; set; }
     }
 }

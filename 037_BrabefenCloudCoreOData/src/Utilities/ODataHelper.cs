@@ -49,7 +49,7 @@ namespace Brabefen.Cloud.Core.OData.Utilities
         /// <summary>
         /// Translate ODataQueryOptions(WebApi) into a IQueryOptions(Storage)
         /// </summary>
-        public static IQueryOptions GetQueryOptions(ODataQueryOptions options)
+        public static IQueryOptions GetQueryOptions(this ODataQueryOptions options)
         {
             Guard.ArgumentNotNull(options, "options");
 

@@ -34,8 +34,8 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Unity
         private static void LoadUnityContainer()
         {
             var configFileMap = new ExeConfigurationFileMap();
-            var directory = new Uri(Path.GetDirectoryName( Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
-            configFileMap.ExeConfigFilename = directory + @"\Unity\ServiceUnity.config";
+            var directory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            configFileMap.ExeConfigFilename = Path.Combine(directory, "Unity", "ServiceUnity.config");
             var section = (UnityConfigurationSection)ConfigurationManager.OpenMappedExeConfiguration(configFileMap,  ConfigurationUserLevel.None).GetSection("unity");
             var newContainer = new UnityContainer();
             _container = newContainer.LoadConfiguration(section);

@@ -21,7 +21,7 @@ namespace Brabefen.ContentAnalysis.Data.Export
             IDataReader dataReader = null;
             try
             {
-                var modelIDs = RetrieveModelByType(Common.Enumerations.ModelTypes.NeuralNetworkWordToVec);
+                var modelIDs = RetrieveModelByType(Common.Enumerations.ModelTypes.NN);
                 if (modelIDs != null && modelIDs.Count > 0)
                 {
                     ModelData objWord2VecData = new ModelData();

@@ -28,6 +28,11 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
     /// </summary>
     public class SourceContentException : System.Exception
     {
+        public enum ErrorCode
+        {
+            FailedToGetContent,
+        }
+
         /// <summary>
         /// The error message
         /// </summary>
@@ -115,7 +120,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 {
                     foreach (Scm.Common.Entities.CustomExpressionsInfo cx in cxs)
                     {
-                        dtos.Add(CustomExpressionDto.FromCustomExpression(cx));
+                        dtos.Add(CustomExpressionDto.FromCustomExpression(new ContentAnalysis.Common.Models.CustomExpressionsInfo { ExpressionId = cx.ExpressionId, ExpressionName = cx.ExpressionName, SearchTermName = cx.SearchTermName, Result = cx.Result }));
                     }
                 }
 

@@ -5,7 +5,7 @@ using Brabefen.Cloud.Core;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.PlatformExtensions;
-using Brabefen.Cloud.Core.Server.Assets;
+using Brabefen.Cloud.Core.Server.WebApi;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Models;
@@ -26,6 +26,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
+using ScheduleState = Brabefen.Cloud.Client.JobService.Models.ScheduleState;
+using ScheduleType = Brabefen.Cloud.Client.JobService.Models.ScheduleType;
 
 namespace Brabefen.Cloud.Scm.Portal.Controllers
 {

@@ -24,7 +24,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
 
         #region Constructors 
 
-        public OneDrivePlatform(ICoreServiceFactory factory, IMetricServiceClient metricClient) : this(factory.GetRetryFactory(), factory.GetTraceEventProvider("PlatformComponent"), (ICloudConnectionRepository)factory.GetConnectionManager(), (ICloudConnectionIssuerRepository)factory.GetConnectionManager(), factory.GetConfigurationManager(), metricClient, new Web.RequestHandler())
+        public OneDrivePlatform(ICoreServiceFactory factory, IMetricServiceClient metricClient) : this(factory.GetRetryFactory(), factory.GetTraceEventProvider("PlatformComponent"), (ICloudConnectionRepository)factory.GetConnectionManager(), (ICloudConnectionIssuerRepository)factory.GetConnectionManager(), factory.GetConfigurationManager(), metricClient, new Brabefen.Cloud.Core.Web.RequestHandler())
         { }
         
         protected IReadOnlyDictionary<PlatformCapabilities, bool> _capabilities = new Dictionary<PlatformCapabilities, bool>() {
@@ -55,7 +55,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
             {(PlatformCapabilities)24, true},
             {(PlatformCapabilities)25, true},
             {(PlatformCapabilities)26, true},
-            {(PlatformCapabilities)27, true},
             {(PlatformCapabilities)28, true},
             {(PlatformCapabilities)29, true},
             {(PlatformCapabilities)30, true},
@@ -87,7 +86,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
         #endregion 
         #region properties 
 
-        public override Brabefen.Cloud.Core.Interfaces.Constants.PlatformType PlatformType => Brabefen.Cloud.Core.Interfaces.Constants.PlatformType.SP_ONLINE;
+        public override Brabefen.Cloud.Core.Interfaces.Constants.PlatformType PlatformType => Brabefen.Cloud.Core.Interfaces.Constants.PlatformType.OneDrive;
         public override IReadOnlyDictionary<PlatformCapabilities, bool> Capabilities => _capabilities;
         #endregion
 

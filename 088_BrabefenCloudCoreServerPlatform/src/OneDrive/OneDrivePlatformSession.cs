@@ -9,7 +9,6 @@ using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Server.Models;
-using Brabefen.Cloud.Core.Server.Models.Utilities;
 using Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers;
 using Brabefen.Cloud.Core.Server.Platform.SharePoint.Common;
 using Brabefen.Cloud.Core.Server.Storage;
@@ -84,7 +83,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
 
             _locationMapper = new ILocationFromOneDriveJson();
 
-            _requestConfig = new RequestConfig(new Uri(GRAPH_API_BASE_URI))
+            _requestConfig = new RequestConfig(new Uri(System.Configuration.ConfigurationManager.AppSettings["GraphApiUri"] ?? GRAPH_API_BASE_URI))
             {
                 AccessToken = _cn.Properties[PlatformConstants.GraphToken],
                 RefreshToken = _cn.RefreshToken,

@@ -87,9 +87,9 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint
             }
         }
 
-        public override IReadOnlyDictionary<PlatformCapabilities, bool> Capabilities => PlatformCapabilitiesConfig;
+        public override IReadOnlyDictionary<PlatformCapabilities, bool> Capabilities => _capabilities;
 
-        public override Constants.PlatformType PlatformType => Constants.PlatformType.OneDrive;
+        public override Brabefen.Cloud.Core.Interfaces.Constants.PlatformType PlatformType => Brabefen.Cloud.Core.Interfaces.Constants.PlatformType.SharePointOnline;
 
         
     }

@@ -37,7 +37,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint
             _platformSecurityPrincipalMapper = new PlatformSecurityPrincipalFromRoleAssignment();
         }
 
-        public override Constants.PlatformType PlatformType => Constants.PlatformType.OneDrive;
+        public override Brabefen.Cloud.Core.Interfaces.Constants.PlatformType PlatformType => Brabefen.Cloud.Core.Interfaces.Constants.PlatformType.SharePointOnline;
 
         public override async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1)
         {
@@ -344,14 +344,22 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint
         private Microsoft.SharePoint.Client.WebCollection GetSitesFromWeb(Microsoft.SharePoint.Client.Web web)
         {
             Microsoft.SharePoint.Client.WebCollection webs = web.Webs;
-            _retry.Execute(() => OperationScope.Current.ClientContext.Load(webs, iDocWebs => iDocWebs.Include(w => w.Created, w => w.Title, w => w.Id, w => w.LastItemModifiedDate, w => w.ServerRelativeUrl, w => w.Url)));
+            _retry.Execute(() =>
+            {
+                OperationScope.Current.ClientContext.Load(webs, iDocWebs => iDocWebs.Include(w => w.Created, w => w.Title, w => w.Id, w => w.LastItemModifiedDate, w => w.ServerRelativeUrl, w => w.Url));
+                OperationScope.Current.ClientContext.ExecuteQuery();
+            });
             return webs;
         }
 
         private Microsoft.SharePoint.Client.ListCollection GetDocLibsFromWeb(Microsoft.SharePoint.Client.Web web)
         {
             Microsoft.SharePoint.Client.ListCollection webLists = web.Lists;
-            _retry.Execute(() => OperationScope.Current.ClientContext.Load(webLists, iDocLists => iDocLists.Include(l => l.BaseType, l => l.BaseTemplate, l => l.Id,l => l.Description, l => l.LastItemModifiedDate, l => l.Title, l => l.RootFolder.ServerRelativeUrl, l => l.Hidden)));
+            _retry.Execute(() =>
+            {
+                OperationScope.Current.ClientContext.Load(webLists, iDocLists => iDocLists.Include(l => l.BaseType, l => l.BaseTemplate, l => l.Id,l => l.Description, l => l.LastItemModifiedDate, l => l.Title, l => l.RootFolder.ServerRelativeUrl, l => l.Hidden));
+                OperationScope.Current.ClientContext.ExecuteQuery();
+            });
 
             return webLists;
         }

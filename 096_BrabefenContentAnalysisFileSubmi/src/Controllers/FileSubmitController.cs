@@ -233,8 +233,8 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
 
             var customMessageFields = new Dictionary<string, string>
                                       {
-                                          { CustomFields.CAJobID.ToString(), caJobId.ConvertToString() },
-                                          {CustomFields.Profile.ToString(), profileId }
+                                          { CustomFields.CAJobId.ToString(), caJobId.ConvertToString() },
+                                          {CustomFields.ProfileId.ToString(), profileId }
                                       };
             if (!string.IsNullOrWhiteSpace(jobId))
             {
@@ -242,11 +242,11 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
             }
             if (!string.IsNullOrWhiteSpace(manifestFileLocation))
             {
-                customMessageFields.Add(CustomFields.ManifestFileLocation.ToString(), manifestFileLocation);
+                customMessageFields.Add(CustomFields.FileLocation.ToString(), manifestFileLocation);
             }
             if (!string.IsNullOrWhiteSpace(correlationId))
             {
-                customMessageFields.Add(CustomFields.CorrelationId.ToString(), correlationId);
+                customMessageFields.Add(CustomFields.CorrelationID.ToString(), correlationId);
             }
             if (!string.IsNullOrWhiteSpace(replyQueue))
             {
@@ -259,18 +259,18 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
 
             if (requestProperties.ContainsKey("ConnectionID"))
             {
-                customMessageFields.Add(CustomFields.ConnectionID.ToString(), requestProperties["ConnectionID"].ConvertToString());
+                customMessageFields.Add(CustomFields.ConnectionId.ToString(), requestProperties["ConnectionID"].ConvertToString());
             }
 
             if (requestProperties.ContainsKey("ImpersonateUserID"))
             {
-                customMessageFields.Add(CustomFields.ImpersonateUserID.ToString(), requestProperties["ImpersonateUserID"].ConvertToString());
+                customMessageFields.Add(CustomFields.ImpersonateUserId.ToString(), requestProperties["ImpersonateUserID"].ConvertToString());
             }
             DateTime? expirationTime = requestProperties.ContainsKey("LeaseExpiry") ?
                     requestProperties["LeaseExpiry"].ConvertToDateTime() :
                     DateTime.UtcNow.AddHours(2);
 
-            analysisService.SubmitJob(JobCode.SingleSearchSiteScanCraw, customMessageFields, expirationTime, caJobId.ConvertToString(), tenantName, corejobId);
+            analysisService.SubmitJob(JobCode.DiscoverManifest, customMessageFields, expirationTime, caJobId.ConvertToString(), tenantName, corejobId);
         }
 
         private FileQueueInfo GetFileQueueInfo(string fileName, IDictionary<string, string> requestProperties)
@@ -295,7 +295,7 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
             var jobInfo = new JobQueueInfo
             {
                 Tenant = _userContext.CurrentTenant,
-                JobType = AnalysisJobType.File,
+                JobType = AnalysisJobType.SingleFile,
                 CorrelationId = originalMessage.CorrelationId,
                 ReplyQueue = originalMessage.ReplyQueue,
                 UserContext = JsonConvert.SerializeObject(_userContext),

@@ -336,7 +336,7 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
             return new JobQueueInfo
             {
                 Tenant = userContext.CurrentTenant,
-                JobType = AnalysisJobType.File,
+                JobType = AnalysisJobType.SingleFile,
                 TenantJobId = fileParaCollection["JobID"].ConvertToString(),
                 CorrelationId = string.Empty,
                 ReplyQueue = string.Empty,

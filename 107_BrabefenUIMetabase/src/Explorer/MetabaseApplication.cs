@@ -51,7 +51,7 @@ namespace Brabefen.UI.Metabase.Explorer
                 // selected tab, falls through to null.
                 if (w_tabsMetabaseExplorer.SelectedTab == w_tabPageExplorerView)
                 { 
-                    return base.w_explorerControl.SelectedObjects; 
+                    return this.w_explorerControl.SelectedObjects; 
                 }
                 else if (w_tabsMetabaseExplorer.SelectedTab == w_tabPageMetabaseItemsView)
                 {
@@ -59,7 +59,7 @@ namespace Brabefen.UI.Metabase.Explorer
                 }
                 else if (w_tabsMetabaseExplorer.SelectedTab == w_tabPageItemsView)
                 {
-                    return base.w_itemsView.SelectedObjects;
+                    return this.w_itemsView.SelectedObjects;
                 }
 
                 return null;
@@ -93,7 +93,7 @@ namespace Brabefen.UI.Metabase.Explorer
             // work is not done twice.
             if (this.InvokeRequired)
             {
-                Action<ListItemCollection> invoker = new Action<ListItemCollection>(w_itemsView_SelectedListItemsChanged);
+                System.Action<ListItemCollection> invoker = new System.Action<ListItemCollection>(w_itemsView_SelectedListItemsChanged);
                 this.Invoke(invoker, items);
                 return;
             }
@@ -619,7 +619,7 @@ namespace Brabefen.UI.Metabase.Explorer
             try
             {
                 w_itemsView.SetStatus(ItemCollectionViewStatus.Fetching);
-                items = folder.GetItems();                
+                items = new ListItemCollection(folder as List, folder, new List<Node>(folder.GetItems()));                
             }
             catch (Exception exc)
             {
@@ -970,7 +970,7 @@ node)
                         // A List shows its own items, a ListItem shows itself as a one-row
                         // collection, and any other node empties the metabase items view. This
                         // data source is set while either items tab is showing.
-                        this.w_itemsViewControlMetabase.DataSource = ((Folder)((List)node.Node)).GetItems();
+                        this.w_itemsViewControlMetabase.DataSource = ((List)node.Node).GetItems();
                     }
                     else if (node.Node is ListItem)
                     {

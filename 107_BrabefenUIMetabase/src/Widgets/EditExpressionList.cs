@@ -84,7 +84,7 @@ namespace Brabefen.UI.Metabase.Widgets
             w_listViewFilters.Size = new Size(390, 110);
             w_listViewFilters.TabIndex = 4;
             w_listViewFilters.UseCompatibleStateImageBehavior = false;
-            w_listViewFilters.View = View.Details;
+            w_listViewFilters.View = System.Windows.Forms.View.Details;
             w_columnFilter.Width = 300;
 
             w_comboCondition.DisplayMember = "Name";

@@ -22,7 +22,7 @@ namespace Brabefen.UI.Metabase.Widgets
 		public TreeNodeComparer(SortableTreeView.SortType sortType)
 		{
 			m_sortType = sortType;
-			if (sortType == SortableTreeView.SortType.ByName)
+			if (sortType == SortableTreeView.SortType.Alphabetic)
 			{
 				m_sortProp1 = TypeDescriptor.GetProperties(typeof(SortableTreeNode))["Text"];
 				m_sortDir1 = SortableTreeView.SortDirection.Ascending;

@@ -28,7 +28,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Actions
     [NameAttribute("Refresh Taxonomy Data")]
     // TargetType: The target object type for the action (the action won't show on a target treeview if the target objects from the target treeview are not the type specified here)
     [TargetTypeAttribute(typeof(Node))]
-    public class RefreshTaxonomyAction : Action
+    public class RefreshTaxonomyAction : Brabefen.Actions.Action
     {
         /// <summary>
         /// Returns whether or not to show the action for the given parameters.

@@ -20,7 +20,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Actions
     [UsesStickySettingsAttribute(true)]
     [LaunchAsJobAttribute(true)]
     [SupportsThreeStateConfigurationAttribute(true)]
-    public class ValidateTaxonomyValuesAction : Action<ValidateTaxonomyValuesOptions>
+    public class ValidateTaxonomyValuesAction : Brabefen.Actions.Action<ValidateTaxonomyValuesOptions>
     {
         /// <summary>
         /// Returns whether or not to show the action for the given parameters.

@@ -150,7 +150,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             if (bcsValue == null)
                 return;
 
-            SharePointExternalContentType exContentType = bcsValue.ExternalContentType;
+            Brabefen.SharePoint.BCS.SPExternalContentType exContentType = bcsValue.ExternalContentType;
         }
         private void On_SPBcsValue_FinishedLoading(object sender, EventArgs args)
         {

@@ -151,7 +151,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             if (taxVal == null)
                 return;
 
-            SharePointTaxonomyTermSet termSet = taxVal.TermSet;
+            Brabefen.SharePoint.Taxonomy.SPTermSet termSet = taxVal.TermSet;
         }
         private void On_SPTaxonomyValue_FinishedLoading(object sender, EventArgs args)
         {

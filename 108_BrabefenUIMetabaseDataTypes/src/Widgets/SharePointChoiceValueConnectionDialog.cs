@@ -238,7 +238,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 }
                 else if (targetSPList != null)
                 {
-                    AddChoiceColumnsIntoColumnDropDownControl(targetSPList.Fields);                    
+                    AddChoiceColumnsIntoColumnDropDownControl(targetSPList.FieldCollection);                    
                 }
                 // With no matches the dialog warns the user and still refreshes enabling, which
                 // disables the column box and OK.

@@ -113,7 +113,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 		/// <summary>
 		/// If the connection reports a refresh, the whole cache is dropped so stale choices are not
 		/// reused. Connect is tried only while the field is unresolved and its status is Checking
-		/// or Disconnected. The second SpField check then shows whether connecting resolved the
+		/// or Unchecked. The second SpField check then shows whether connecting resolved the
 		/// field.
 		/// </summary>
 		private void ConnectAndLoadChoiceData()
@@ -134,7 +134,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 			{
 				SharePointResourceConnectionStatus oStatus = SPFieldConnectionManager.Instance.GetSPFieldStatus(fieldID);
 				if (oStatus == SharePointResourceConnectionStatus.Checking
-					|| oStatus == SharePointResourceConnectionStatus.Disconnected)
+					|| oStatus == SharePointResourceConnectionStatus.Unchecked)
 				{
 					connection.Connect(false);
 				}

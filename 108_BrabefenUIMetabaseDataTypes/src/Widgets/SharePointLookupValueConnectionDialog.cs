@@ -285,7 +285,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 }
                 else if (list != null)
                 {
-                    AddLookupColumnsIntoColumnDropDownControl(list.Fields, list.ParentWeb);
+                    AddLookupColumnsIntoColumnDropDownControl(list.FieldCollection, list.ParentWeb);
                 }
 
                 if (w_cmbSpColumn.Items.Count > 0)

@@ -157,9 +157,9 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 			{
 				Guid gFieldId = _value.FieldId;
 				SharePointResourceConnectionStatus spStatus = SPFieldConnectionManager.Instance.GetSPFieldStatus(gFieldId);
-				// Connect is only attempted while the status is Checking or Unknown; any other
+				// Connect is only attempted while the status is Checking or Unchecked; any other
 				// status goes straight to the SpField check below.
-				if (spStatus == SharePointResourceConnectionStatus.Checking || spStatus == SharePointResourceConnectionStatus.Unknown)
+				if (spStatus == SharePointResourceConnectionStatus.Checking || spStatus == SharePointResourceConnectionStatus.Unchecked)
 				{
 					SPFieldConnection gConnection = SPFieldConnectionManager.Instance.GetConnection(gFieldId);
 					gConnection.Connect(false);

@@ -233,10 +233,10 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             {
                 Guid termSetId = m_value.TermSetID;
                 SharePointResourceConnectionStatus status = SPTermSetConnectionManager.Instance.GetTermSetStatus(termSetId);
-                // A connection is attempted only while the status is Checking or Unknow. TermSet
+                // A connection is attempted only while the status is Checking or Unchecked. TermSet
                 // is checked again afterwards to see whether connecting resolved it.
                 if (status == SharePointResourceConnectionStatus.Checking ||
-                    status == SharePointResourceConnectionStatus.Unknow)
+                    status == SharePointResourceConnectionStatus.Unchecked)
                 {
                     SPTermSetConnection spTermSetConnection = SPTermSetConnectionManager.Instance.GetConnection(termSetId);
                     spTermSetConnection.Connect(false);

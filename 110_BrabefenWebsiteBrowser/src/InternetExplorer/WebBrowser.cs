@@ -82,6 +82,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
 
         public void Navigate(string url)
         {
+            url = url ?? "about:blank";
             if (!RaiseBeforeNavigate(url))
                 return;
             m_history.RemoveRange(m_historyIndex + 1, m_history.Count - m_historyIndex - 1);

@@ -80,6 +80,42 @@ namespace Brabefen.Actions
                 handler(operation);
         }
 
+        public event ActionOperationEventHandler OperationUpdated;
+
+        public void FireOperationUpdated(LogItem operation)
+        {
+            var handler = OperationUpdated;
+            if (handler != null)
+                handler(operation);
+        }
+
+        /// <summary>Whether the action is offered for these selections.</summary>
+        public virtual bool AppliesTo(IXMLAbleList sourceSelections, IXMLAbleList targetSelections)
+        {
+            return true;
+        }
+
+        /// <summary>Asks for the options before a run: through the action's IActionConfig class, if it has one.</summary>
+        public virtual ConfigurationResult Configure(ref IXMLAbleList source, ref IXMLAbleList target)
+        {
+            IActionConfig config = ActionConfigAttribute.CreateConfig(GetType());
+            return config == null ? ConfigurationResult.OK : config.Configure(new ActionConfigContext(this, new ActionContext(source, target)));
+        }
+
+        /// <summary>Whether there are target nodes and each stands for a record of a Metabase workspace.</summary>
+        protected bool CheckNodeMetabaseConnectionExist(IXMLAbleList sourceSelections, IXMLAbleList targetSelections)
+        {
+            if (targetSelections == null || targetSelections.Count == 0)
+                return false;
+            foreach (object selection in targetSelections)
+            {
+                Brabefen.Explorer.ExplorerNode node = selection as Brabefen.Explorer.ExplorerNode;
+                if (node == null || node.Record == null)
+                    return false;
+            }
+            return true;
+        }
+
         public void FireOperationFinished(LogItem operation)
         {
             var handler = OperationFinished;

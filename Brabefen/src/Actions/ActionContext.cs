@@ -11,5 +11,17 @@ namespace Brabefen.Actions
 
         public IXMLAbleList Source { get; private set; }
         public IXMLAbleList Target { get; private set; }
+
+        public IXMLAbleList Sources
+        {
+            get { return Source; }
+            set { Source = value; }
+        }
+
+        public IXMLAbleList Targets
+        {
+            get { return Target; }
+            set { Target = value; }
+        }
     }
 }

@@ -11,5 +11,8 @@ namespace Brabefen.Explorer
     /// <summary>Marks a folder that is a whole list.</summary>
     public interface List
     {
+        bool EnableVersioning { get; }
+        FieldCollection Fields { get; }
+        ListItemCollection GetItems();
     }
 }

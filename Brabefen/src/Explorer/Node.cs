@@ -47,6 +47,49 @@ namespace Brabefen.Explorer
             }
         }
 
+        /// <summary>Whether the node's source can be reached.</summary>
+        public virtual ConnectionStatus Status
+        {
+            get { return ConnectionStatus.Connected; }
+        }
+
+        /// <summary>The Metabase record this node stands for, or null.</summary>
+        public virtual Brabefen.Metabase.Record Record
+        {
+            get { return this as Brabefen.Metabase.Record; }
+        }
+
+        /// <summary>The node's columns: its public browsable properties, as platform properties.</summary>
+        public virtual System.ComponentModel.PropertyDescriptorCollection GetProperties()
+        {
+            var properties = new System.ComponentModel.PropertyDescriptorCollection(null);
+            foreach (System.ComponentModel.PropertyDescriptor property in System.ComponentModel.TypeDescriptor.GetProperties(this, true))
+                properties.Add(new NodePropertyDescriptor(property, MetabasePDTarget.PLATFORM_SPECIFIC));
+            return properties;
+        }
+
+        /// <summary>An address a browser can show for the node, or null.</summary>
+        public virtual string LinkableUrl
+        {
+            get { return null; }
+        }
+
+        /// <summary>Where the node sits, to find it again in an explorer tree.</summary>
+        public Location Location
+        {
+            get { return new Location(Path); }
+        }
+
+        /// <summary>Raised when the node's children were read again or changed.</summary>
+        public event NodeChildrenChangedHandler ChildrenChanged;
+
+        protected void FireChildrenChanged()
+        {
+            NodeChildrenChangedHandler handler = ChildrenChanged;
+            if (handler != null)
+                handler();
+        }
+
         /// <summary>The XML that rebuilds the node (connections only; null for others).</summary>
         public virtual string XML
         {

@@ -14,6 +14,23 @@ namespace Brabefen.Explorer
         {
         }
 
+        /// <summary>Raised by AddNode and RemoveNode.</summary>
+        public event System.ComponentModel.CollectionChangeEventHandler OnCollectionChanged;
+
+        public void AddNode(Node node)
+        {
+            Add(node);
+            if (OnCollectionChanged != null)
+                OnCollectionChanged(this, new System.ComponentModel.CollectionChangeEventArgs(System.ComponentModel.CollectionChangeAction.Add, node));
+        }
+
+        public void RemoveNode(Node node)
+        {
+            Remove(node);
+            if (OnCollectionChanged != null)
+                OnCollectionChanged(this, new System.ComponentModel.CollectionChangeEventArgs(System.ComponentModel.CollectionChangeAction.Remove, node));
+        }
+
         object IXMLAbleList.this[int index]
         {
             get { return this[index]; }

@@ -52,6 +52,48 @@ namespace Brabefen.SharePoint
             }
         }
 
+        /// <summary>When the connection last dropped what it had read (see ReleaseChildren).</summary>
+        public DateTime LastRefreshTimestamp { get; protected set; } = DateTime.Now;
+
+        private ConnectionStatus? m_status;
+
+        /// <summary>Whether the adapter reaches its server: checked once, Unavailable when the server does not answer.</summary>
+        public override ConnectionStatus Status
+        {
+            get
+            {
+                if (m_status == null)
+                {
+                    try
+                    {
+                        Adapter.CheckConnection();
+                        m_status = ConnectionStatus.Connected;
+                    }
+                    catch (System.Net.WebException)
+                    {
+                        m_status = ConnectionStatus.Unavailable;
+                    }
+                    catch (Exception)
+                    {
+                        m_status = ConnectionStatus.Invalid;
+                    }
+                }
+                return m_status.Value;
+            }
+        }
+
+        /// <summary>The node at an absolute or server-relative URL inside this connection; null if there is none.</summary>
+        public Node GetNodeByUrl(string url)
+        {
+            foreach (string prefix in new[] { DisplayUrl ?? "", ServerRelativeUrl ?? "" })
+            {
+                string root = prefix.TrimEnd('/');
+                if (root.Length > 0 && (url ?? "").StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
+                    return GetNodeByPath(url.Substring(root.Length));
+            }
+            return null;
+        }
+
         public object Clone()
         {
             XmlDocument doc = new XmlDocument();
@@ -61,7 +103,7 @@ namespace Brabefen.SharePoint
     }
 
     /// <summary>A SQL server or database holding SharePoint content; its child is the top site.</summary>
-    public class SPServer : SPConnection
+    public class SPServer : SPBaseServer
     {
         public SPServer(SharePointAdapter adapter) : base(adapter)
         {

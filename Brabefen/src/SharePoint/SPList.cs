@@ -50,7 +50,7 @@ namespace Brabefen.SharePoint
     }
 
     /// <summary>A list or document library; it is also its own root folder.</summary>
-    public class SPList : SPFolder, List
+    public partial class SPList : SPFolder, List
     {
         private readonly XmlNode m_listXml;
         private List<SPField> m_fields;
@@ -105,19 +105,40 @@ namespace Brabefen.SharePoint
                 return m_fields;
             }
         }
+
+        bool List.EnableVersioning
+        {
+            get { return m_listXml.GetAttributeValue("EnableVersioning") == "True"; }
+        }
+
+        Explorer.FieldCollection List.Fields
+        {
+            get
+            {
+                Explorer.FieldCollection fields = new Explorer.FieldCollection();
+                fields.AddRange(Fields.Select(f => new Field(f.Name, f.DisplayName, typeof(string))));
+                return fields;
+            }
+        }
+
+        ListItemCollection List.GetItems()
+        {
+            return new ListItemCollection(this, this, GetItems().Cast<Node>().ToList());
+        }
     }
 
     /// <summary>A list field (column).</summary>
-    public class SPField
+    public partial class SPField : Field
     {
-        internal SPField(XmlNode fieldXml)
+        internal SPField(XmlNode fieldXml) : base(fieldXml.GetAttributeValue("Name"), fieldXml.GetAttributeValue("DisplayName") ?? fieldXml.GetAttributeValue("Name"), typeof(string))
         {
+            FieldXML = fieldXml;
             Name = fieldXml.GetAttributeValue("Name");
             DisplayName = fieldXml.GetAttributeValue("DisplayName") ?? Name;
             Type = fieldXml.GetAttributeValue("Type");
         }
 
-        internal SPField(string name)
+        internal SPField(string name) : base(name, name, typeof(string))
         {
             Name = name;
             DisplayName = name;

@@ -7,7 +7,7 @@ using Brabefen.SharePoint.Adapters;
 namespace Brabefen.SharePoint
 {
     /// <summary>A SharePoint site, read through its adapter.</summary>
-    public class SPWeb : SPConnection
+    public partial class SPWeb : SPConnection
     {
         private XmlNode m_webXml;
         private SPListCollection m_lists;
@@ -65,18 +65,7 @@ namespace Brabefen.SharePoint
         {
             m_lists = null;
             m_webXml = null;
-        }
-
-        /// <summary>The node at an absolute or server-relative URL inside this site; null if there is none.</summary>
-        public Node GetNodeByUrl(string url)
-        {
-            foreach (string prefix in new[] { DisplayUrl ?? "", ServerRelativeUrl ?? "" })
-            {
-                string root = prefix.TrimEnd('/');
-                if (root.Length > 0 && (url ?? "").StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
-                    return GetNodeByPath(url.Substring(root.Length));
-            }
-            return null;
+            ReleaseMetadata();
         }
     }
 

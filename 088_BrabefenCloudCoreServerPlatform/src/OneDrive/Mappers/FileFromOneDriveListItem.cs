@@ -2,7 +2,6 @@ using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Models;
-using Brabefen.Cloud.Core.Server.Platform.OneDrive.Helpers.Converters;
 using Brabefen.Cloud.Core.Server.Platform.SharePoint.Common;
 using Microsoft.SharePoint.Client;
 using System;

@@ -8,14 +8,14 @@ using Brabefen.Cloud.Core.Server.Platform.SharePoint.Common;
 
 namespace Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers
 {
-    public class FolderFromSharePointWeb : SharePointCommonMapperBase<Web, CloudFolder>, IMapper<Microsoft.SharePoint.Client.Web, CloudFolder>
+    public class FolderFromSharePointWeb : SharePointCommonMapperBase<Microsoft.SharePoint.Client.Web, CloudFolder>, IMapper<Microsoft.SharePoint.Client.Web, CloudFolder>
     {
         public FolderFromSharePointWeb(PlatformType platformType, PlatformResourceType platformResourceType)
             : base(platformType, platformResourceType)
         {
             
         }
-        public override CloudFolder MapFrom(Web input, Func<CloudFolder> creator)
+        public override CloudFolder MapFrom(Microsoft.SharePoint.Client.Web input, Func<CloudFolder> creator)
         {
             var folder = new CloudFolder
                 {

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using OneDriveSDK;
 using System;
 using System.Collections.Generic;
 

@@ -22,7 +22,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 			if (OperationScope.Current != null && obj != null && !string.IsNullOrEmpty(obj.Id))
 			{
 				string serverRelativeUrl;
-				if (obj.Platform.Equals(PlatformType.ODB2013OD4B))
+				if (obj.Platform.Equals(PlatformType.OneDrive))
 				{
 					serverRelativeUrl = new Uri($"{OperationScope.Current.ClientContext.Url.TrimEnd('/')}/Documents").LocalPath;
 				}
@@ -41,7 +41,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 		public static List<string> GetParentReferenceForTrashed(this ILocation obj, string Id)
 		{
 			string serverRelativeUrl;
-			if (obj.Platform.Equals(PlatformType.ODB2013OD4B))
+			if (obj.Platform.Equals(PlatformType.OneDrive))
 			{
 				serverRelativeUrl = new Uri($"{OperationScope.Current.ClientContext.Url.TrimEnd('/')}/Documents").LocalPath;
 			}
@@ -66,7 +66,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 					parentId = "/" + parentId;
 				}
 				string serverRelativeUrl;
-				if (obj.Platform.Equals(PlatformType.ODB2013OD4B))
+				if (obj.Platform.Equals(PlatformType.OneDrive))
 				{
 					serverRelativeUrl = new Uri($"{OperationScope.Current.ClientContext.Url.TrimEnd('/')}/Documents").LocalPath;
 				}
@@ -85,7 +85,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 		/// </summary>
 		/// <param name="relativeUrl"></param>
 		/// <returns></returns>
-		public static string RemoveTrailingSlashFromUrl(string relativeUrl)
+		public static string RemoveTrailingSlashFromUrl(this string relativeUrl)
 		{
 			if (!string.IsNullOrEmpty(relativeUrl) && relativeUrl.EndsWith("/"))
 				return relativeUrl.TrimEnd('/');

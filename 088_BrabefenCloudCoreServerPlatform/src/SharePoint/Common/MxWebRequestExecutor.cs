@@ -1,6 +1,6 @@
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
-using Brabefen.Cloud.Core.Web.Streams;
+using Brabefen.Cloud.Client.Streams;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;

@@ -263,7 +263,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                     .Replace("common", connection.Properties["TenantId"]);
             }
 
-            AuthenticationContext authContext = new AuthenticationContext(authorityUri);
+            AuthenticationContext authContext = new AuthenticationContext(authorityUri, false);
 
             Task<AuthenticationResult> accessTokenTask = authContext.AcquireTokenAsync(DISCOVERY_URI, credential);
             Task<string> csomTokenTask = AddCSOMAccessTokenAsync(issuer, connection);
@@ -300,7 +300,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 new Uri(issuer.RegisteredRedirectUri), credential).ConfigureAwait(false);
 
             currentConnection.AccessToken = authResult.AccessToken;
-            currentConnection.RefreshToken = authResult.RefreshToken;
+            currentConnection.RefreshToken = authContext.RefreshTokenOf(authResult);
             currentConnection.ExpiryDate = authResult.ExpiresOn.UtcDateTime;
             currentConnection.Issuer = issuer.Id;
 
@@ -330,7 +330,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             List<string> tenantAccessList = new List<string>();
             RequestHandler handler = new RequestHandler();
 
-            IRequest checkRequest = new Request(new Uri(DISCOVERY_SERVICE_URI))
+            IRequest checkRequest = new Request(new Uri(System.Configuration.ConfigurationManager.AppSettings["O365DiscoveryServiceUri"] ?? DISCOVERY_SERVICE_URI))
                 .Method(HttpMethod.Get)
                 .Authorization(connection.AccessToken);
 

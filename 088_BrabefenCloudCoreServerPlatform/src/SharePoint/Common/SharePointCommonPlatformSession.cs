@@ -20,7 +20,7 @@ using Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers;
 using Brabefen.Cloud.Core.Server.Storage;
 using Brabefen.Cloud.Core.Server.Utilities;
 using Brabefen.Cloud.Core.Web;
-using Brabefen.Cloud.Core.Web.Streams;
+using Brabefen.Cloud.Client.Streams;
 using Brabefen.Cloud.Metrics;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.UserProfiles;
@@ -36,7 +36,7 @@ using Utility = Microsoft.SharePoint.Client.Utilities.Utility;
 
 namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 {
-    public abstract class SharePointCommonPlatformSession : IPlatformSession, IDisposable
+    public abstract partial class SharePointCommonPlatformSession : IPlatformSession, IDisposable
     {
         #region Error Declaration
 

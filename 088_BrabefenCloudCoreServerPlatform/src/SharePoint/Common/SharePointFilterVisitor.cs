@@ -149,9 +149,9 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 case FilterOperand.LessThanOrEqual:
                     operandString = "<Leq>" + conditionString + "</Leq>";
                     break;
-                case FilterOperand.Like:
+                case FilterOperand.StringContains:
                     {
-                        operandString = "<Contains>" + conditionString + "</Contains>";
+                        operandString = "<Contains>" + conditionString.Replace(">%", ">").Replace("%<", "<") + "</Contains>";
                         break;
                     }
                 default:
@@ -211,23 +211,23 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
         {
             switch (propertyName)
             {
-                case nameof(CloudItem.ItemName):
+                case PlatformQueryOptions.ItemName:
                     return SPFields.Name;
-                case nameof(CloudItem.FileExt):
+                case PlatformQueryOptions.FileExt:
                     return SPFields.FileType;
-                case nameof(CloudItem.ItemType):
+                case PlatformQueryOptions.ItemType:
                     return SPFields.ItemType;
-                case nameof(CloudItem.CreatedAt):
+                case PlatformQueryOptions.CreatedAt:
                     return SPFields.CreatedAt;
-                case nameof(CloudItem.ModifiedAt):
+                case PlatformQueryOptions.ModifiedAt:
                     return SPFields.ModifiedAt;
-                case nameof(CloudItem.Size):
+                case PlatformQueryOptions.Size:
                     return SPFields.Size;
-                case nameof(CloudItem.CreatedBy):
+                case PlatformQueryOptions.CreatedBy:
                     return SPFields.CreatedBy;
-                case nameof(CloudItem.ModifiedBy):
+                case PlatformQueryOptions.ModifiedBy:
                     return SPFields.ModifiedBy;
-                case nameof(CloudItem.ContainerId):
+                case PlatformQueryOptions.ContainerId:
                     return SPFields.FileDirRef;
                 default:
                     return propertyName;

@@ -13,6 +13,10 @@ namespace Brabefen.Cloud.Core.Interfaces
         Unknown = 6,
         FileNameTooShort = 7,
         InvalidName = 8,
-        InvalidNameLength = 9
+        InvalidNameLength = 9,
+        // (088 OneDrive / SharePoint Online)
+        NameTooLong = 10,
+        TypeBlocked = 11,
+        Other = 12
     }
 }

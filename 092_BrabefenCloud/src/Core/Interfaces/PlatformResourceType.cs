@@ -102,5 +102,11 @@ namespace Brabefen.Cloud.Core.Interfaces
         Location,
         // (027 Azure Storage)
         FolderPrefix, SimpleFile, FolderChildFile, ContainerChildFile, Container, BlockBlob, PageBlob, AppendBlob, None,
+        // (066 Scm portal job routes)
+        MAPILocation, SharePointGroup,
+        // (090 Exchange Online)
+        ExchangeOnlineUser, ExchangeOnlineMailbox, ExchangeOnlineFolder, ExchangeOnlineMessage, MailFolder, MailItem, ManagedMailFolder,
+        // (088 OneDrive / SharePoint Online)
+        OneDriveWeb, OneDriveLibrary, DocumentVersion, Directory, Website, Library, FolderFromSharePointWeb, FolderFromSharePointList,
     }
 }

@@ -18,6 +18,9 @@ namespace Brabefen.Cloud.Core.Interfaces
         /// </summary>
         Throw = 3,
         Skip = 4,
-        Handled = 5
+        Handled = 5,
+        // (088 OneDrive / SharePoint Online)
+        Ignore = 6,
+        Abort = 7
     }
 }

@@ -9,6 +9,11 @@ namespace Brabefen.UI.WinForms
         {
             return MessageBox.Show(text, caption, buttons, icon);
         }
+
+        public static DialogResult Show(string text)
+        {
+            return MessageBox.Show(text);
+        }
     }
 
     /// <summary>A fixed dialog with a table of rows over an OK and a Cancel button.</summary>

@@ -14,6 +14,12 @@ namespace Brabefen.Cloud.Core.Interfaces.Constants
         CloudGroup = 6,
         CloudEmailMessage = 7,
         CloudAttachment = 8,
-        CloudMailbox = 9
+        CloudMailbox = 9,
+        // the names the Scm portal's job routes use
+        File = CloudFile,
+        Folder = CloudFolder,
+        SecurityPrincipal = CloudUser,
+        SystemAccount = 10,
+        StagingFile = 11
     }
 }

@@ -23,6 +23,8 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         //complete access, read/write/delete and can add people
         Owner,
         // Box's collaboration roles (058)
-        owner, coowner, editor, viewer_uploader, uploader, viewer, previewer, error
+        owner, coowner, editor, viewer_uploader, uploader, viewer, previewer, error,
+        // SharePoint's permission levels (088)
+        FullControl, MinimumOfDesign, Edit, MinimumOfContribute, Read, ViewOnly
     }
 }

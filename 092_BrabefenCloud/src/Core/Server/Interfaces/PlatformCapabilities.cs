@@ -322,6 +322,28 @@ namespace Brabefen.Cloud.Core.Server.Interfaces
         SupportsListEnumeration, SupportsRemoteBlobStorage, SupportsCloudMigration, SupportsMigration, SupportsReader, SupportsWriter,
         SupportsLco, SupportsMcmObjectLocking, SupportsUserMapping, SupportsGroupMapping, SupportsFileSharing, SupportsDirectorySharing,
         SupportsUserAvatar, HasRead = 1 << 24, HasWrite = 1 << 25,
+        // (090 Exchange Online)
+        Cancel, CreateClockCopyJob, CreateClockJob, CreateClockMigJob, CreateContinuousCopyJob, CreateContinuousJob, CreateContinuousMigJob,
+        GetApplicationSites, GetCloudInfo, GetCloudUsage, GetSessionSites, GetSiteApplications, GetSiteApplicationsWithMigrated,
+        GetSiteCollections, GetSingleSite, GetSingleWebApplication, GetSiteComponents, GetUsersByPermission, GetWebApplicationSites,
+        GetWebApplications, HasRemoteSolution, IsCloudMigrationAware, SetCredentials, SetWellKnownConnectionName, ExternalOAuthClient,
+        PlatformEventNotification, ImpersonationLogin, LoadUsers, SetUserPassword, SetUserPolicy, GetSharingInfo, Impersonate,
+        AddTransferSetting, SaveTransferSetting, DeleteTransferSetting, GetTransferSettings, SupportTransferSettings,
+        CreateListWithTemplate, SupportCloudUpload, GetAppliedFeaturesBySite, EnableFeatureOnSite, UserEnumeration, Impersonation,
+        // (088 OneDrive / SharePoint Online; none may take the numbers its table names by value: 12, 21-35)
+        Authenticate, CopyOnlyModifiedItems, CopyPermissions, CopyPermissionsOvewrite, CreateContainers, CreateLinks, Delete,
+        DirectCopyBetweenSameVendor, DownloadList, Export, GetAllUsersAndGroupsForTenant, GetContainerContent, GetContainers,
+        GetContainers_WithCustomFieldsLoaded, GetContainers_WithPermissionsLoaded, GetDeltaSinceLastDownload, GetGroupsByContainer,
+        GetGroupsBySite, ReceiveCloudEvents, Rename, Search, SearchWithResults, ReplaceUserNames, DownloadItem, Upload, CheckAgentExists,
+        GetContainerDetail, GetSecurityDescriptorForSite, GetSecurityDescriptorForContainer, CanBackup, CanConnectToSite,
+        CanConnectToMultipleSites, CanCreateOrg, CanCreateSite, CanDeleteSite, CanExportItem, CanGetAclList, CanGetAclOf,
+        CanGetExportRecordOf, CanGetItemPropertiesEx, CanGetItems, CanGetItems2, CanGetItemVersions, CanGetItemViewProperties,
+        CanGetItemXml, CanGetListContentTypes, CanGetLists, CanGetListItems, CanGetListItemVersions, CanGetListViewItems,
+        CanGetListViewXml, CanGetOrg, CanGetOrgUsers, CanGetSite, CanGetSiteGroupsEx, CanGetSites, CanGetSubsites,
+        CanGetSystemUserInfoList, CanGetSystemUserInfoListUsers, CanGetUpdates, CanGetUpdatesEx, CanGetUserRoleAssignments, CanGetUsers,
+        CanHaveSourceAuthentication, CanImportItem, CanManageGroups, CanManagePermissions, CanOpenArchive, IsLargeListMappingSupported,
+        IsPrivateVersionMigrationSupported, IsSourcePasswordSettingIsHidden, IsSourceHttpsSettingRequired,
+        IsSourceUseWindowsAuthenticationSettingIsHide,
     }
 
     public enum PlatformCapabilityStatus

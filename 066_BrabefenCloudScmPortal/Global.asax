@@ -1,0 +1,1 @@
+<%@ Application Inherits="Brabefen.Cloud.Scm.Portal.MvcApplication" Language="C#" %>

@@ -1,0 +1,9 @@
+namespace Brabefen.Explorer
+{
+    public enum ConnectionStatus
+    {
+        Connected,
+        Invalid,
+        Unavailable
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Windows.Forms;
+using Brabefen.Actions;
+
+namespace Brabefen.UI.WinForms.Actions
+{
+    /// <summary>Offers actions as menu items; a click configures the action (its IActionConfig, if any) and runs it on the hosting control's selection.</summary>
+    public class ActionPaletteControl : UserControl
+    {
+        public HasSelectableObjects HostingControl { get; set; }
+
+        public void AddMenus(ToolStripItemCollection items, ActionCollection actions, bool runOnSelection)
+        {
+            foreach (Brabefen.Actions.Action action in actions)
+            {
+                NameAttribute name = (NameAttribute)Attribute.GetCustomAttribute(action.GetType(), typeof(NameAttribute));
+                Brabefen.Actions.Action current = action;
+                ToolStripMenuItem item = new ToolStripMenuItem(name == null ? action.GetType().Name : name.Name) { Tag = action };
+                if (runOnSelection)
+                    item.Click += (s, e) => RunAction(current);
+                items.Add(item);
+            }
+        }
+
+        /// <summary>Runs the action on the hosting control's selection once its configuration (if any) says OK.</summary>
+        public void RunAction(Brabefen.Actions.Action action)
+        {
+            IXMLAbleList target = HostingControl == null ? new XMLAbleList() : HostingControl.SelectedObjects ?? new XMLAbleList();
+            ActionContext context = new ActionContext(new XMLAbleList(), target);
+            IActionConfig config = ActionConfigAttribute.CreateConfig(action.GetType());
+            if (config != null && config.Configure(new ActionConfigContext(action, context)) != ConfigurationResult.OK)
+                return;
+            action.Run(context.Sources, context.Targets);
+        }
+    }
+}

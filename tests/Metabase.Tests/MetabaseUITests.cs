@@ -1,0 +1,183 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Brabefen.Actions;
+using Brabefen.Explorer;
+using Brabefen.Metabase;
+using Brabefen.Metabase.Actions;
+using Brabefen.Metabase.Data;
+using Brabefen.Metabase.Options;
+using Brabefen.UI.Metabase.Actions;
+using Brabefen.UI.Metabase.Explorer;
+using Brabefen.UI.Metabase.Widgets;
+using Xunit;
+using Record = Brabefen.Metabase.Record;
+
+namespace Metabase.Tests
+{
+    public class MetabaseUITests
+    {
+        static T Field<T>(object o, string name)
+        {
+            Type type = o.GetType();
+            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
+                type = type.BaseType;
+            return (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        static Workspace MakeWorkspace()
+        {
+            var workspace = new Workspace("Pages");
+            workspace.AddProperty(new RecordPropertyDescriptor("Title", typeof(string), null));
+            workspace.AddProperty(new RecordPropertyDescriptor("Body", typeof(string), null));
+            workspace.AddProperty(new RecordPropertyDescriptor("Heading", typeof(string), null));
+            foreach (var title in new[] { "Alpha", "Beta", "Gamma" })
+            {
+                Record record = workspace.AddRecord();
+                record["Title"] = title;
+                record["Body"] = "<div><h1>" + title + " page</h1><p>text</p></div>";
+            }
+            return workspace;
+        }
+
+        static void PumpUntil(Func<bool> done)
+        {
+            DateTime giveUp = DateTime.UtcNow.AddSeconds(10);
+            while (!done() && DateTime.UtcNow < giveUp)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.True(done());
+        }
+
+        // Runs the action's configuration; when its dialog opens, fill drives it like a user would.
+        static ConfigurationResult Configure(IActionConfig config, Brabefen.Actions.Action action, Workspace workspace, System.Action<Form> fill)
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+                if (dialog == null)
+                    return;
+                timer.Stop();
+                fill(dialog);
+            };
+            timer.Start();
+            var context = new ActionContext(new XMLAbleList(), new NodeCollection(workspace.Records));
+            return config.Configure(new ActionConfigContext(action, context));
+        }
+
+        class App : MetabaseApplication
+        {
+            public TabControl Tabs => w_tabsMetabaseExplorer;
+            public MetabaseItemsViewControlFull Items => w_itemsViewControlMetabase;
+        }
+
+        class ItemsView : MetabaseItemsViewControlFull
+        {
+            public MetabaseItemCollectionView Grid => MetabaseItemsView;
+        }
+
+        // Job 1: choosing a workspace in the explorer tree brings up its Items View tab holding the workspace's records.
+        [Fact]
+        public void MetabaseApplication_ShowsWorkspaceRecordsInItemsView()
+        {
+            Workspace workspace = MakeWorkspace();
+            using (var form = new Form { Width = 900, Height = 600 })
+            using (var app = new App { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(app);
+                app.DataSource = new NodeCollection { workspace };
+                form.Show();
+                app.NavigateToLocation(workspace.Location);
+                Assert.Same(workspace, app.SelectedNode.Node);
+                TabPage itemsView = app.Tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Items View");
+                app.Tabs.SelectedTab = itemsView;
+                Assert.Same(workspace.Records, app.Items.DataSource);
+                var count = Field<ToolStripStatusLabel>(app.Items, "w_tsslItemCount");
+                PumpUntil(() => count.Text.EndsWith("/3 Items Selected"));
+            }
+        }
+
+        // Job 1: the items view shows the workspace's columns, filters its rows and finds a record.
+        [Fact]
+        public void ItemsView_ColumnsFilterAndFind()
+        {
+            Workspace workspace = MakeWorkspace();
+            using (var form = new Form { Width = 900, Height = 600 })
+            using (var view = new ItemsView { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                view.DataSource = workspace.Records;
+                var count = Field<ToolStripStatusLabel>(view, "w_tsslItemCount");
+                PumpUntil(() => count.Text.EndsWith("/3 Items Selected"));
+                Assert.Equal(new[] { "Title", "Body", "Heading" }, view.Grid.Columns.Cast<DataGridViewColumn>().Select(c => c.DataPropertyName));
+
+                PropertyDescriptor title = workspace.GetProperties()["Title"];
+                var filter = new PropertyFilterExpression(title, "et", PropertyFilterOperand.DoesNotContain);
+                view.Grid.AddFilter(filter);
+                Assert.Equal(2, view.Grid.RowsDisplayed);
+                view.Grid.RemoveFilter(filter);
+                Assert.Equal(3, view.Grid.RowsDisplayed);
+
+                var find = new FindDialog { DataSource = view.Grid };
+                view.Grid.CurrentIndex = 0;
+                find.FindNext(new FindDialog.FindSettings("gam", "Title", PropertyFilterOperand.ContainsSubstring));
+                Assert.Equal(2, view.Grid.CurrentIndex);
+            }
+        }
+
+        // Job 1: the find-and-replace dialog fills the action's options, which then replace the text in each record.
+        [Fact]
+        public void FindAndReplaceDialog_ConfiguresAction()
+        {
+            Workspace workspace = MakeWorkspace();
+            var action = new FindAndReplaceAction();
+            ConfigurationResult result = Configure(new FindAndReplaceConfig(), action, workspace, dialog =>
+            {
+                Field<ComboBox>(dialog, "w_comboField").SelectedItem = "Title";
+                Field<ComboBox>(dialog, "w_cmbOperand").SelectedItem = "Starts with";
+                Field<ComboBox>(dialog, "w_cmbFindValue").Text = "Al";
+                Field<ComboBox>(dialog, "w_cmbReplaceValue").Text = "Be";
+                Field<Button>(dialog, "w_btnOk").PerformClick();
+            });
+            Assert.Equal(ConfigurationResult.OK, result);
+            FindAndReplaceOptions options = action.ActionOptions;
+            Assert.Equal("Title", options.Property);
+            Assert.Equal(PropertyFilterOperand.StartsWith, options.FilterOperand);
+            action.Run(new XMLAbleList(), new NodeCollection(workspace.Records));
+            Assert.Equal(new object[] { "Bepha", "Beta", "Gamma" }, workspace.Records.Cast<Record>().Select(r => r["Title"]));
+        }
+
+        // Job 1: the extract-content dialog sets the source, XPath and target column; the action then fills the column.
+        [Fact]
+        public void ExtractContentDialog_ConfiguresAction()
+        {
+            Workspace workspace = MakeWorkspace();
+            foreach (RecordPropertyDescriptor property in workspace.GetProperties())
+                property.SetCategory("Extracted Content");
+            var action = new ExtractContentAction();
+            ConfigurationResult result = Configure(new ExtractContentConfig(), action, workspace, dialog =>
+            {
+                var tab = dialog.Controls.OfType<TabControl>().Single().TabPages[0].Controls.OfType<ExtractContentTab>().Single();
+                var source = Field<ComboBox>(tab, "w_comboSourceFile");
+                source.SelectedItem = source.Items.Cast<PropertyDescriptor>().Single(p => p.Name == "Body");
+                var target = Field<ComboBox>(tab, "w_comboField");
+                target.SelectedItem = target.Items.Cast<PropertyDescriptor>().Single(p => p.Name == "Heading");
+                Field<CheckBox>(tab, "w_radioLogicXPath").Checked = true;
+                Field<ComboBox>(tab, "w_comboFindValue").Text = "//h1";
+                ((Button)dialog.AcceptButton).PerformClick();
+            });
+            Assert.Equal(ConfigurationResult.OK, result);
+            ExtractContentOptions options = action.ActionOptions;
+            Assert.Equal(ExtractContentOptions.SearchLogic.XPath, options.Logic);
+            Assert.Equal("Heading", options.TargetProperty);
+            action.Run(new XMLAbleList(), new NodeCollection(workspace.Records));
+            Assert.Equal(new object[] { "Alpha page", "Beta page", "Gamma page" }, workspace.Records.Cast<Record>().Select(r => r["Heading"]));
+        }
+    }
+}

@@ -1,0 +1,100 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Brabefen.Explorer;
+using Brabefen.Metabase;
+using Brabefen.Metabase.DataTypes;
+using Brabefen.Metabase.Options;
+using Brabefen.UI.Website.Widgets;
+using Brabefen.UI.WinForms.Jobs;
+using Brabefen.Website.Actions;
+using Xunit;
+using Record = Brabefen.Metabase.Record;
+
+namespace MetabaseDataTypes.Tests
+{
+    public class WebsiteWidgetTests
+    {
+        /// <summary>Serves a page whose heading is its path on 127.0.0.1, on a free port.</summary>
+        private static HttpListener ServePages(out string baseUrl)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            baseUrl = "http://127.0.0.1:" + port + "/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(baseUrl);
+            listener.Start();
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        byte[] page = Encoding.UTF8.GetBytes("<html><body><h1>Page " + context.Request.Url.AbsolutePath.Trim('/') + "</h1><p>text</p></body></html>");
+                        context.Response.ContentType = "text/html";
+                        context.Response.OutputStream.Write(page, 0, page.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                }
+            });
+            return listener;
+        }
+
+        [Fact]
+        public void ContentFrameExtractsAnXPathOfEachPageToAColumnAsAJob()
+        {
+            string baseUrl;
+            using (HttpListener server = ServePages(out baseUrl))
+            using (Form form = new Form())
+            {
+                Workspace workspace = new Workspace("Site " + Guid.NewGuid());
+                PropertyDescriptor address = workspace.AddProperty("Address", typeof(Url), "Web", "Address", "", true, false, true);
+                PropertyDescriptor heading = workspace.AddProperty("Heading", typeof(string), "Extracted Content", "Heading", "", true, false, true);
+                Record[] records = new[] { "a", "b" }.Select(page =>
+                {
+                    Record record = workspace.AddRecord();
+                    address.SetValue(record, new Url(baseUrl + page));
+                    return record;
+                }).ToArray();
+
+                workspace.CommitChanges();
+                workspace.BrowserViewFrame1Property = address;
+                workspace.Records.ListView.CurrentIndex = 0;
+                ContentFrame frame = new ContentFrame { Dock = DockStyle.Fill };
+                form.Controls.Add(frame);
+                form.Show();
+                frame.Workspace = workspace;
+                frame.CurrentListItems = new ListItemCollection(workspace.Records, workspace, records.Cast<Node>().ToList());
+                ExtractContentFromUrlAction action = new ExtractContentFromUrlAction();
+                action.ActionOptions = new ExtractContentOptions
+                {
+                    SourceProperty = "Address", TargetProperty = "Heading", SearchHtml = true,
+                    Logic = ExtractContentOptions.SearchLogic.Custom, SearchExpression = "//h1", Detail = ExtractContentOptions.ReturnDetail.ContentOnly
+                };
+
+                typeof(ContentFrame).GetMethod("ExtractContentToColumn", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(frame, new object[] { action });
+
+                JobStatusDialog status = Application.OpenForms.OfType<JobStatusDialog>().Single();
+                for (int i = 0; i < 100 && records.Any(r => heading.GetValue(r) == null); i++)
+                    Thread.Sleep(100);
+                Application.DoEvents();
+                Assert.Contains(status.Operations, o => o.EndsWith("(Completed)"));
+                status.Close();
+                Assert.Equal(new[] { "Page a", "Page b" }, records.Select(r => heading.GetValue(r)));
+            }
+        }
+    }
+}

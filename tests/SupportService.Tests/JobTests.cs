@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Brabefen.ContentAnalysis.Common.Enumerations;
+using Brabefen.ContentAnalysis.SupportService.BusinessLogic;
+using Brabefen.ContentAnalysis.Utility;
+using Xunit;
+using Db = SupportService.Tests.RecordingFactory;
+
+namespace SupportService.Tests
+{
+    /// <summary>Each job as the service runs it: the database hands it out (proc_SS_GetJob), ServiceManager resolves it through
+    /// 038's JobManager and runs it on the thread pool. The service's licence check is not part of these runs (LicenceTests).</summary>
+    [Collection("service")]
+    public class JobTests
+    {
+        static JobTests()
+        {
+            foreach (var procedure in ("proc_SS_GetJob:3 proc_SS_UpdateJobState:2 proc_SS_UpdateJobDate:3 proc_SS_InsertJobHistory:3 " +
+                "proc_SS_UpsertServer:3 proc_SS_UpdateHeartBeat:1 proc_SS_GetServer:1 proc_SS_InsertServersActivity:3 proc_SS_DeleteServersActivity:2 " +
+                "proc_SS_UpdateServersActivityHeartBeat:4 proc_SS_GetActivityById:1 proc_SS_CheckMaintenanceJob:2 proc_SS_UpdateServerStatus:2 " +
+                "proc_SS_UpdateAllServerStatus:1 proc_SS_UpdateServerTenantDetail:3 proc_SS_GetJobStatus:1 proc_SS_IsDeletedJob:1 " +
+                "proc_FA_CleanModelData:1 proc_Model_SplitAllAnalyzedCorpusItems:2 proc_Model_GetTrainingItem:3 proc_FA_GenerateModelStats:3 proc_FA_CalculateRatio:1 " +
+                "proc_Model_GetTestingItems:2 proc_Model_UpdateTestRecords:2 proc_Model_UpdateThreshold:1 proc_FA_GetWellKnownWords:1 proc_Model_GetProfileRegex:1 " +
+                "proc_Model_GetFalsePositiveFalseNegative:3 proc_FA_Analysis:3 proc_FA_RebuildIndex:0 proc_HMM_CleanModelData:1 proc_HMM_CheckFA:2 " +
+                "proc_HMM_InsertCalculatedValues:5 proc_HMM_InsertInitialStates:3 proc_NN_CheckModelExists:1 proc_NN_CleanModelData:2 proc_WS_UpdateFileStatus:3 " +
+                "proc_WS_GetFileData:2 proc_GetProfileList:1 proc_WS_UpdateLastFileAnalysedEndDate:2 proc_WS_DeleteJobsByJobID:2 proc_WS_InsertJob:3 " +
+                "proc_WS_InsertFile:10 proc_SS_SubmitJob:8 proc_SS_GetImportInfo:1 proc_SS_GetImportFilesInfo:3 proc_SS_DeleteTmpImportData:1 " +
+                "proc_InsertCorpus:2 proc_InsertCorpusImports:4 proc_InsertCorpusItemSource:5 proc_UpdateCorpusImports:1 proc_UpdateCorpusItemSource:4 " +
+                "proc_WS_GetProfileModels:1 proc_WS_GetProfileSearchTerms:1 proc_Model_GetModelData:1 proc_SS_UpdateFileStatusForOrphanJobs:1 proc_HMM_GetModel:1 proc_WS_InsertFileRegex:2 proc_HMM_UpdateModel:2 proc_GetProfileQuestions:1 proc_Model_UpdateVersionInformation:2 proc_WS_CalculateRegexMatchCount:1 proc_WS_CalculateThresholdCount:1 " +
+                "proc_WS_CalculateHighRiskSearchTermsCount:1 proc_WS_CalculateFilesCount:1 proc_SS_UpsertSystemHealthStatus:2 proc_WS_UpdateFileScore:3").Split(' '))
+                Db.Procedures[procedure.Split(':')[0]] = int.Parse(procedure.Split(':')[1]);
+        }
+
+        public JobTests()
+        {
+            LicenceTests.LoadSettings();
+            foreach (var setting in ("NoOfWordsPerParagraph=50 OverLappingWordsInParagraph=25 MaxParallelThreads=1 TenantOfAdminUser=admins " +
+                "SecretKeyForEncryption=models ModelTrainingServerLimit=1 SCMTokenUri= ScmService= ParagraphsForHeartbeatUpdate=100 FunctionExecutionTimeout=5 " +
+                "RegexTimeout=1000 TrainingSetBatchSize=1000 IsDebug=false SymbolDistributionBatchSize=1000 NumberOfVectorValuesForEachWord=10 " +
+                "NumberOfFilesToProcces=100 NNTrainingBatchSize=100 HMMTrainingBatchSize=100 FATrainingBatchSize=1000 GradientClippingThreshold=5 " +
+                "GlobalQueueLength=100 EpochCountLoop=1 CorpusWordLength=100 CanCollectMatches=false TrainingRateDecay=0.9 TrainingRate=0.1 " +
+                "SpectralRadiusIterationCount=1 ResultServiceURL=http://127.0.0.1:1/results NumberOfTopRankingWords=10 NumberOfOutputNeurons=2 " +
+                "NumberOfNeuronsInHiddenLayer=4 NumberOfInputNeurons=10 NumberOfHiddenLayers=1 NumberOfFilesInBatch=10 NoOfHMMState=2 NNInitializeNewModel=true " +
+                "ModelServiceURL=http://127.0.0.1:1/models MaxHMMRandomNumber=100 MaxFileSizeSupported=1 LicenseValidatedOn= LicenseType= LicenseRevalidationPeriod=1 " +
+                "LastGlobalQueueLength=0 IsSpectralRadiusEnable=false IsAllHiddenLayersConnectedToOutputNeurons=false HiddenNeuronTurnOffPercentage=0 " +
+                "HealthNotification=false DeadSeverDuration=5 CopyFileScore=false BatchUploadSize=10 MemoryUsageLog=false").Split(' '))
+                SettingHelper.Properties[setting.Split('=')[0]] = setting.Split('=')[1];
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            Db.Reset();
+            Db.Answers["proc_SS_UpsertServer"] = _ => 7;
+            Db.Answers["proc_SS_InsertServersActivity"] = _ => true;
+        }
+
+        internal const string UserContext = "{\"CurrentTenant\":\"t1\",\"UserName\":\"ann\"}";
+
+        /// <summary>Puts a file into the tenant's file storage (FileSystemStorageRoot) and returns its storage path.</summary>
+        internal static string Store(string path, byte[] content, string tenant = "t1")
+        {
+            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Storage", tenant, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, content);
+            return path;
+        }
+
+        internal static byte[] Words(string text, int count = 80) =>
+            System.Text.Encoding.UTF8.GetBytes(string.Join(" ", Enumerable.Range(0, count).Select(i => i % 10 == 0 ? text : "word" + i)));
+
+        /// <summary>Hands the job out once and runs the dispatch loop until the job has ended; returns the states the job went through.</summary>
+        internal static string Run(JobCode code, string tenantJob, params (CustomFields Field, object Value)[] fields)
+        {
+            var jobId = Guid.NewGuid();
+            var customFields = CustomFieldsHelper.AssignCustomFieldsValue(fields.ToDictionary(f => f.Field.ToString(), f => Convert.ToString(f.Value)));
+            int handedOut = 0;
+            Db.Answers["proc_SS_GetJob"] = _ => Interlocked.Exchange(ref handedOut, 1) == 1 ? null : Db.Table("JobID,Code,CustomFields,IsDeleted,TenantJob,CoreJobId,LeaseExpiryDate",
+                new object[] { jobId, (int)code, customFields, false, tenantJob, Guid.NewGuid(), DateTime.UtcNow.AddMinutes(5) });
+            Db.Answers["proc_GetDefaultSearchTerms"] = _ => Db.Table("SubQuestionID,SubQuestionDesc,Title", new object[] { 1, "Person names", "Name" });
+            using (var manager = new ServiceManager())
+            {
+                manager.LoadModelsInMemory();
+                manager.InitiateJobsThread();
+                Task.Run(() => manager.Execute());
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (!Db.Of("proc_SS_UpdateJobDate").Any(v => jobId.Equals(v[0]) && false.Equals(v[2])) && DateTime.UtcNow < until) Thread.Sleep(50);
+            }
+            Assert.Empty(Db.Unknown);
+            return string.Join(" ", Db.Of("proc_SS_UpdateJobState").Where(v => jobId.Equals(v[0])).Select(v => (JobState)Convert.ToInt32(v[1])));
+        }
+
+        internal static Func<object[], object> Once(object answer)
+        {
+            int given = 0;
+            return _ => Interlocked.Exchange(ref given, 1) == 0 ? answer : null;
+        }
+
+        internal static readonly Func<object[], object> TrainingItems = v => Convert.ToInt32(v[1]) != 0 ? null : Db.Table("ItemID,ItemText,ItemAnswer,TrainedItemID",
+            new object[] { 1, "card number leaked", 1, 1 }, new object[] { 2, "lunch menu today", 0, 2 });
+
+        internal static IEnumerable<string> Texts(string procedure) => Db.Of(procedure).SelectMany(v => v)
+            .SelectMany(v => v is System.Data.DataTable t ? t.Rows.Cast<System.Data.DataRow>().SelectMany(r => r.ItemArray) : new[] { v }).Select(Convert.ToString);
+
+        [Fact]
+        public void TrainFACompleteCountsTheWordsOfTheModelsTrainingItems()
+        {
+            Db.Answers["proc_Model_GetTrainingItem"] = TrainingItems;
+            Assert.Equal("Starting Running Success", Run(JobCode.TrainFAComplete, "Training", (CustomFields.ModelID, 5)));
+            Assert.Equal(5, Db.Of("proc_FA_CleanModelData").Single()[0]);
+            Assert.Contains("leaked", Texts("proc_FA_GenerateWordList"));
+        }
+
+        [Fact]
+        public void TrainHMMCompleteCleansAndTrainsTheModelOfTheJob()
+        {
+            Db.Answers["proc_Model_GetTrainingItem"] = TrainingItems;
+            Assert.Equal("Starting Running Success", Run(JobCode.TrainHMMComplete, "Training", (CustomFields.ModelID, 6)));
+            Assert.Equal(6, Db.Of("proc_HMM_CleanModelData").Single()[0]);
+        }
+
+        [Fact]
+        public void TrainNNCompleteKeepsItsBookmarkInTheSqlTableStore()
+        {
+            // the training's bookmark lives in the SQL table store (SqlTableStorage over SqlClient, 5 retries): no SQL Server here
+            Assert.Equal("Starting Running Failed", Run(JobCode.TrainNNComplete, "Training", (CustomFields.ModelID, 7)));
+            Assert.Contains(Texts("proc_SS_InsertJobHistory"), t => t.Contains("canceled"));
+        }
+
+        [Fact]
+        public void FileAnalysisParsesTheStoredFileAndMarksItAnalysed()
+        {
+            var location = Store(Path.Combine("in", "a.txt"), Words("ann@example.com"));
+            var tenantJob = Guid.NewGuid();
+            Db.Answers["proc_GetProfileList"] = _ => Db.Table("ProfileID,Title,Visibility,CreatedBy", new object[] { 3, "PII", 1, "ann" });
+            Db.Answers["proc_WS_GetFileData"] = _ => Db.Table("FileID,FileType,FileStream,TenantID,TenantJobID,FileName", new object[] { 11, "txt", null, "t1", tenantJob.ToString(), "a.txt" });
+            Assert.Equal("Starting Running Success", Run(JobCode.FileAnalysis, tenantJob.ToString(),
+                (CustomFields.FileID, 11), (CustomFields.ProfileId, 3), (CustomFields.FileLocation, location), (CustomFields.UserContext, UserContext)));
+            Assert.Equal(new object[] { "Running", "Success" }, Db.Of("proc_WS_UpdateFileStatus").Select(v => ((FileAnalysisStatus)Convert.ToInt32(v[1])).ToString()));
+            Assert.False(File.Exists(Path.Combine("Storage", "t1", location)));
+        }
+
+        [Fact]
+        public void DiscoverManifestSubmitsEachCloudFileOfTheManifestForAnalysis()
+        {
+            const string models = "http://schemas.datacontract.org/2004/07/Brabefen.Cloud.Core.Server.Models";
+            var manifest = $@"<ArrayOfEntity xmlns:i=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:d2p1=""http://schemas.datacontract.org/2004/07/Brabefen.Cloud.Core.Server.Interfaces"">
+              <d2p1:Entity i:type=""d3p1:CloudFile"" xmlns:d3p1=""{models}""><d3p1:Id>f1</d3p1:Id><d3p1:Name>a.txt</d3p1:Name><d3p1:WorkingStoragePath>in/a.txt</d3p1:WorkingStoragePath></d2p1:Entity>
+              <d2p1:Entity i:type=""d3p1:CloudFolder"" xmlns:d3p1=""{models}""><d3p1:Id>d1</d3p1:Id><d3p1:Name>in</d3p1:Name><d3p1:WorkingStoragePath>in</d3p1:WorkingStoragePath></d2p1:Entity>
+              <d2p1:Entity i:type=""d3p1:CloudFile"" xmlns:d3p1=""{models}""><d3p1:Id>f2</d3p1:Id><d3p1:Name>b.txt</d3p1:Name><d3p1:WorkingStoragePath>in/b.txt</d3p1:WorkingStoragePath></d2p1:Entity>
+              </ArrayOfEntity>";
+            var location = Store(Path.Combine("manifests", "m.xml"), System.Text.Encoding.UTF8.GetBytes(manifest));
+            Db.Answers["proc_WS_InsertFile"] = _ => Db.Table("JobID,FileID", new object[] { Guid.NewGuid(), 21 });
+            Assert.Equal("Starting Running Success", Run(JobCode.DiscoverManifest, "tj1", (CustomFields.CAJobId, Guid.NewGuid()), (CustomFields.ProfileId, 3),
+                (CustomFields.JobID, "tj1"), (CustomFields.FileLocation, location), (CustomFields.CorrelationID, "c1"), (CustomFields.ReplyQueue, "rq"), (CustomFields.UserContext, UserContext)));
+            Assert.Equal(new[] { "a.txt", "b.txt" }, Db.Of("proc_WS_InsertFile").Select(v => v[0]));
+            Assert.Equal(2, Texts("proc_SS_SubmitJob").Count(t => t.Contains("in/a.txt") || t.Contains("in/b.txt")));
+        }
+
+        [Fact]
+        public void BatchUploadSendsTheFilesOfTheFolderToTheFileUploadService()
+        {
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "batch" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllBytes(Path.Combine(folder, "a.txt"), Words("first"));
+            File.WriteAllBytes(Path.Combine(folder, "sub", "b.txt"), Words("second"));
+            Db.Answers["proc_WS_InsertJob"] = _ => Guid.NewGuid();
+            using (var service = new CloudCore.Tests.TestHttpServer((request, body) => (200, "[]")))
+            {
+                SettingHelper.Properties["FileUploadServiceUri"] = service.Uri.ToString().TrimEnd('/');
+                Assert.Equal("Starting Running Success", Run(JobCode.BatchUpload, "tj2", (CustomFields.FolderLocation, folder.Replace('/', '\\')), (CustomFields.ProfileId, 3),
+                    (CustomFields.CoreJobID, "tj2"), (CustomFields.UserContext, UserContext)));
+                var upload = Assert.Single(service.Requests);
+                Assert.Contains("Manifest.txt", upload);
+                Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(upload, "[0-9a-f]{32}[.]txt").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).Distinct().Count());
+            }
+        }
+
+        [Fact]
+        public void FileFolderUploadParsesTheImportedFilesIntoTheCorpus()
+        {
+            Db.Answers["proc_SS_GetImportInfo"] = _ => Db.Table("SourceName,UploadType,TotalFiles", new object[] { "docs", 1, 1 });
+            Db.Answers["proc_SS_GetImportFilesInfo"] = Once(Db.Table("FileID,FileName,Stream", new object[] { 31, "a.txt", Words("corpus") }));
+            Db.Answers["proc_InsertCorpusImports"] = _ => 41;
+            Db.Answers["proc_InsertCorpusItemSource"] = _ => 51;
+            Db.Answers["proc_InsertCorpus"] = _ => 1;
+            Assert.Equal("Starting Running Success", Run(JobCode.FileFolderUpload, "FileFolderUpload", (CustomFields.ImportID, 9)));
+            Assert.Equal(3, Db.Of("proc_InsertCorpus").Count(v => 51.Equals(v[0])));
+            Assert.Equal(9, Db.Of("proc_SS_DeleteTmpImportData").Single()[0]);
+        }
+
+        [Fact]
+        public void CorpusDirectoryUploadParsesEachFileOfTheFolderIntoTheCorpus()
+        {
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "corpus" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "a.txt"), Words("first"));
+            File.WriteAllBytes(Path.Combine(folder, "b.txt"), Words("second", 40));
+            Db.Answers["proc_InsertCorpusImports"] = _ => 42;
+            Db.Answers["proc_InsertCorpusItemSource"] = v => v[0].Equals("a.txt") ? 61 : 62;
+            Db.Answers["proc_InsertCorpus"] = _ => 1;
+            Assert.Equal("Starting Running Success", Run(JobCode.CorpusDirectoryUpload, "Corpus", (CustomFields.FolderLocation, folder.Replace('/', '\\')), (CustomFields.UserContext, UserContext)));
+            Assert.Equal(new[] { 61, 61, 61, 62 }, Db.Of("proc_InsertCorpus").Select(v => Convert.ToInt32(v[0])).OrderBy(i => i));
+            Assert.Equal(42, Db.Of("proc_UpdateCorpusImports").Single()[0]);
+        }
+
+        [Fact]
+        public void CorpusFileUploadParsesTheStoredFileIntoTheCorpusAndDeletesIt()
+        {
+            var location = Store(Path.Combine("Corpus", "43", "f1"), Words("corpus"));
+            Db.Answers["proc_InsertCorpus"] = _ => 1;
+            Assert.Equal("Starting Running Success", Run(JobCode.CorpusFileUpload, "Corpus", (CustomFields.ImportID, 43), (CustomFields.CorpusSourceId, 63),
+                (CustomFields.FileLocation, location), (CustomFields.FileExtension, "txt"), (CustomFields.UserContext, UserContext)));
+            Assert.Equal(3, Db.Of("proc_InsertCorpus").Count(v => 63.Equals(v[0])));
+            Assert.False(File.Exists(Path.Combine("Storage", "t1", location)));
+        }
+
+        [Fact]
+        public void ExportModelsWritesTheManifestAndItsFilesIntoAnEncryptedArchive()
+        {
+            var folder = Path.Combine("Storage", "admins", "ContentAnalysisModels", "1");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Db.Answers["proc_Model_GetAllModelTypes"] = _ => Db.Table("ModelTypeID,Name,LastTrainingDate", new object[] { 4, "Regex", DateTime.UtcNow });
+            // the model version is kept in the vectors database (SQL Server): the export starts at version 1 and stops when it records the new version
+            Assert.Equal("Starting Running Failed", Run(JobCode.ExportModels, "Export"));
+            var archive = Assert.Single(Directory.GetFiles(folder, "*.zip"));
+            using (var zip = Ionic.Zip.ZipFile.Read(archive))
+            {
+                zip.Password = "models_1";
+                var manifest = new MemoryStream();
+                zip["Manifest.xml"].Extract(manifest);
+                var root = System.Xml.Linq.XElement.Parse(System.Text.Encoding.UTF8.GetString(manifest.ToArray()).TrimStart('\uFEFF'));
+                Assert.Equal("1", root.Attribute("Version").Value);
+                Assert.Equal(new[] { "ModelType", "Models", "Questions", "Replacements", "WordToVector", "Model" }, root.Elements().Select(e => e.Name.LocalName));
+                Assert.All(root.Descendants("FileName"), f => Assert.NotNull(zip[f.Value]));
+            }
+        }
+
+        [Fact]
+        public void ImportModelsDownloadsAndExtractsTheNewVersionThenFillsTheStagingTables()
+        {
+            var folder = Path.Combine("Storage", "admins", "ContentAnalysisModels", "2");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            var archive = new MemoryStream();
+            using (var zip = new Ionic.Zip.ZipFile { Password = "models_2", Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256 })
+            {
+                zip.AddEntry("Manifest.xml", "<Manifest Version=\"2\"><ModelType><FileName>types.csv</FileName></ModelType></Manifest>");
+                zip.AddEntry("types.csv", "ModelTypeID\u2563ModelTypeName\n4\u2563Regex\n");
+                zip.Save(archive);
+            }
+            var listener = new System.Net.HttpListener();
+            var port = CloudCore.Tests.TestHttpServer.FreePort();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    var path = context.Request.Url.AbsolutePath;
+                    var body = path == "/token" ? System.Text.Encoding.UTF8.GetBytes("{\"access_token\":\"t\"}")
+                        : path == "/models/GetVersionNumber" ? System.Text.Encoding.UTF8.GetBytes("2") : archive.ToArray();
+                    if (path == "/models/GetFileLocation") context.Response.AddHeader("Content-Disposition", "attachment; filename=models.zip");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                SettingHelper.Properties["BrabefenTokenUri"] = $"http://127.0.0.1:{port}/Token";
+                SettingHelper.Properties["ModelServiceURL"] = $"http://127.0.0.1:{port}/models";
+                // the staging tables are filled by SqlBulkCopy, which needs SQL Server itself
+                Assert.Equal("Starting Running Failed", Run(JobCode.ImportModels, "Import"));
+                Assert.True(File.Exists(Path.Combine(folder, "types.csv")));
+                Assert.Single(Db.Of("proc_Import_CreateStagingTables"));
+                Assert.Single(Db.Of("proc_Import_DropStagingTables"));
+            }
+            finally { listener.Close(); }
+        }
+
+        [Fact]
+        public void MaintenanceJobSetsTheFilesOfOrphanAnalysisJobsBack()
+        {
+            Db.Answers["proc_SS_CheckOrphanJobs"] = _ => Db.Table("TmpJobID,TmpCode,TmpCustomFields",
+                new object[] { Guid.NewGuid(), (int)JobCode.FileAnalysis, CustomFieldsHelper.AssignCustomFieldsValue(new Dictionary<string, string> { ["FileID"] = "71" }) });
+            // behind the licence check: the licence was validated a moment ago, so the job does not revalidate it
+            SettingHelper.Properties["LicenseValidatedOn"] = DateTime.UtcNow.ToString("o");
+            Assert.Equal("Starting Running Success", Run(JobCode.MaintenanceJob, "Maintenance"));
+            Assert.Equal(71, Db.Of("proc_SS_UpdateFileStatusForOrphanJobs").Single()[0]);
+        }
+    }
+}
