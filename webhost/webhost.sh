@@ -26,7 +26,9 @@ start)
     for i in $(seq 150); do
         code=$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$port/" || true)
         kill -0 "$(cat "$state/fastcgi.pid")" 2>/dev/null || break
-        case "$code" in 000|502|503|504) sleep 0.2;; *) echo "http://127.0.0.1:$port/ up ($site)"; exit 0;; esac
+        # then a path no MVC page takes, so that the OWIN start runs now, as IIS runs it at application start
+        case "$code" in 000|502|503|504) sleep 0.2;; *) curl -s -o /dev/null "http://127.0.0.1:$port/webhost-start" || true
+            echo "http://127.0.0.1:$port/ up ($site)"; exit 0;; esac
     done
     echo "http://127.0.0.1:$port/ did not answer; see $state" >&2; exit 1;;
 stop)

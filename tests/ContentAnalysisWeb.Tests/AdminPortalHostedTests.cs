@@ -55,6 +55,8 @@ namespace ContentAnalysisWeb.Tests
                     var catalog = await client.GetStringAsync("api/service-discovery-onprem");
 
                     Assert.Contains("{\\\"name\\\":\\\"ContentAnalysisResultsService\\\", \\\"url\\\":\\\"http://127.0.0.1:8086/api/v1.0\\\"", catalog);
+                    Assert.Single(Regex.Matches(catalog, "serviceCatalog").Cast<Match>()); // the OWIN pipeline runs once a request
+                    Assert.Contains("<h1>CA Admin Portal</h1>", await client.GetStringAsync(""));
                 }
             }
             finally

@@ -11,7 +11,8 @@ namespace Brabefen.ContentAnalysis.Admin.Portal.App_Start
             routes.MapRoute(
                 name: "Default",
                 url: "{controller}/{action}/{id}",
-                defaults: new { controller = "Default", action = "Index", id = UrlParameter.Optional });
+                defaults: new { controller = "Default", action = "Index", id = UrlParameter.Optional },
+                constraints: new { controller = "Default" });
         }
     }
 }
