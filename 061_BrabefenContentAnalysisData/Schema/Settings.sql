@@ -27,7 +27,11 @@ INSERT INTO [Settings] ([KeyName], [KeyValue], [Remarks]) VALUES
     ('ModelTrainingServerLimit', '1', NULL),
     ('AuthThumbprint', '', NULL),
     ('BrabefenOriginUri', 'http://127.0.0.1:8044/api/v1.0/origins', 'origins list (JSON array) for the CORS policy'),
-    ('ContentAnalysisResultsService', 'http://127.0.0.1:8086/api/v1.0', NULL);
+    ('ContentAnalysisResultsService', 'http://127.0.0.1:8086/api/v1.0', NULL),
+    ('NoOfWordsPerParagraph', '50', 'words per paragraph the analysis reads'),
+    ('OverLappingWordsInParagraph', '25', 'words a paragraph shares with the next'),
+    ('DeadSeverDuration', '5', 'minutes without heartbeat before a server or service counts as dead'),
+    ('MaxPageSize', '100', 'largest page a list route answers');
 GO
 CREATE PROCEDURE [dbo].[proc_GetSettings]
 AS

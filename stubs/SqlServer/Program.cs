@@ -4,7 +4,9 @@
 // named after the file run when the database file is new (e.g. 049_BrabefenCloudHierarchicalStorage/Schema/*.sql).
 // Stored procedures: a script's CREATE PROCEDURE is kept in the file (table sys_procedures); an RPC call of it runs its
 // body with the parameters, and SqlCommandBuilder.DeriveParameters (sp_procedure_params_100_managed) is answered from
-// its parameter list. A transaction holds the database for its session until COMMIT or ROLLBACK.
+// its parameter list. A table-valued parameter (of a type a script's CREATE TYPE ... AS TABLE declares, kept in sys_types)
+// is a temporary table for the call, which the body reads under the parameter's name. A transaction holds the database
+// for its session until COMMIT or ROLLBACK.
 //   mono SqlServerStandIn.exe <port> <database file> [script.sql ...]
 using System;
 using System.Collections.Generic;
@@ -33,9 +35,11 @@ namespace SqlServerStandIn
             var file = Path.GetFullPath(args[1]);
             var isNew = !File.Exists(file);
             SqliteFunction.RegisterFunction(typeof(CharIndex));
+            SqliteFunction.RegisterFunction(typeof(Concat));
             var db = new SqliteConnection("Data Source=" + file);
             db.Open();
             Sql.Execute(db, "CREATE TABLE IF NOT EXISTS sys_procedures (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", new Dictionary<string, object>());
+            Sql.Execute(db, "CREATE TABLE IF NOT EXISTS sys_types (name TEXT PRIMARY KEY COLLATE NOCASE, columns TEXT)", new Dictionary<string, object>());
             if (isNew)
             {
                 foreach (var script in args.Skip(2))
@@ -64,6 +68,16 @@ namespace SqlServerStandIn
         }
     }
 
+    /// <summary>T-SQL's CONCAT(a, b, ...): the values as text, NULL as empty.</summary>
+    [SqliteFunction(Name = "CONCAT", Arguments = -1, FuncType = FunctionType.Scalar)]
+    public class Concat : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            return string.Concat(args.Select(a => a is DBNull ? "" : Convert.ToString(a, CultureInfo.InvariantCulture)));
+        }
+    }
+
     internal class Result
     {
         public string[] Names;
@@ -78,6 +92,7 @@ namespace SqlServerStandIn
         private static readonly Regex InsertOutput = new Regex(@"^\s*DECLARE\s+(@\w+)\s+table\s*\(.*?\);\s*INSERT\s+INTO\s+(\S+)\s*(\(.*?\))\s*OUTPUT\s+(.*?)\s+INTO\s+\1\s+VALUES\s*(\(.*\))\s*;\s*SELECT\s+\*\s+FROM\s+\1\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex CreateProcedure = new Regex(@"^\s*(?:CREATE\s+OR\s+ALTER|CREATE|ALTER)\s+PROC(?:EDURE)?\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(.*?)\bAS\b(?:\s*BEGIN\b(.*)\bEND\s*;?\s*$|(.*))", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex Parameter = new Regex(@"(@\w+)\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?(?:\s*\(\s*(max|\d+)\s*(?:,\s*(\d+)\s*)?\))?(?:\s*=\s*('[^']*'|[^\s,)]+))?(\s+OUT(?:PUT)?\b)?", RegexOptions.IgnoreCase);
+        private static readonly Regex CreateType = new Regex(@"^\s*CREATE\s+TYPE\s+(?:\[?\w+\]?\.)?\[?(\w+)\]?\s+AS\s+TABLE\s*\((.*)\)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex DeleteLoop = new Regex(@"\bwhile\b.*?\bdelete\s+top\s*\(\s*\d+\s*\)\s*(from\s+.*?);.*\bselect\s+@\w+\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         /// <summary>The T-SQL forms 012's SqlTableStorage sends, in SQLite's terms (SQLite reads [names], @parameters,
@@ -128,6 +143,13 @@ namespace SqlServerStandIn
                 {
                     Execute(db, "INSERT OR REPLACE INTO sys_procedures VALUES (@name, @parameters, @body)", new Dictionary<string, object>
                         { ["@name"] = procedure.Groups[1].Value, ["@parameters"] = procedure.Groups[2].Value, ["@body"] = procedure.Groups[3].Value + procedure.Groups[4].Value });
+                    results.Add(new Result());
+                    continue;
+                }
+                var type = CreateType.Match(statement);
+                if (type.Success)
+                {
+                    Execute(db, "INSERT OR REPLACE INTO sys_types VALUES (@name, @columns)", new Dictionary<string, object> { ["@name"] = type.Groups[1].Value, ["@columns"] = type.Groups[2].Value });
                     results.Add(new Result());
                     continue;
                 }
@@ -185,8 +207,29 @@ namespace SqlServerStandIn
         internal static List<Result> Call(SqliteConnection db, string procedure, List<KeyValuePair<string, object>> values)
         {
             var declared = Parameters(db, procedure, out var body) ?? throw new InvalidOperationException("Could not find stored procedure '" + procedure + "'.");
-            return Execute(db, body, declared.ToDictionary(p => p.Groups[1].Value, p => values.Where(v => v.Key.Equals(p.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
-                .Select(v => v.Value).DefaultIfEmpty(p.Groups[5].Success && !p.Groups[5].Value.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? p.Groups[5].Value.Trim('\'') : (object)DBNull.Value).First()));
+            var arguments = declared.ToDictionary(p => p.Groups[1].Value, p => values.Where(v => v.Key.Equals(p.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
+                .Select(v => v.Value).DefaultIfEmpty(p.Groups[5].Success && !p.Groups[5].Value.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? p.Groups[5].Value.Trim('\'') : (object)DBNull.Value).First());
+            var tables = new List<string>();
+            try
+            {
+                foreach (var p in declared.Where(p => arguments[p.Groups[1].Value] is List<object[]>))
+                {
+                    var table = "tvp_" + p.Groups[1].Value.TrimStart('@');
+                    var columns = Execute(db, "SELECT columns FROM sys_types WHERE name = @name", new Dictionary<string, object> { ["@name"] = p.Groups[2].Value })[0].Rows.Select(r => (string)r[0]).FirstOrDefault()
+                        ?? throw new InvalidOperationException("Could not find table type '" + p.Groups[2].Value + "'.");
+                    Execute(db, "CREATE TEMP TABLE [" + table + "] (" + columns + ")", new Dictionary<string, object>());
+                    tables.Add(table);
+                    foreach (var row in (List<object[]>)arguments[p.Groups[1].Value])
+                        Execute(db, "INSERT INTO [" + table + "] VALUES (" + string.Join(", ", row.Select((v, i) => "@c" + i)) + ")", row.Select((v, i) => new { v, i }).ToDictionary(c => "@c" + c.i, c => c.v));
+                    body = Regex.Replace(body, Regex.Escape(p.Groups[1].Value) + @"\b", "[" + table + "]", RegexOptions.IgnoreCase);
+                    arguments.Remove(p.Groups[1].Value);
+                }
+                return Execute(db, body, arguments);
+            }
+            finally
+            {
+                foreach (var table in tables) Execute(db, "DROP TABLE IF EXISTS temp.[" + table + "]", new Dictionary<string, object>());
+            }
         }
 
         /// <summary>sp_procedure_params_100_managed, as SqlCommandBuilder.DeriveParameters reads it: one row per parameter.</summary>
@@ -267,15 +310,65 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>A parameter value of an RPC call: TYPE_INFO, then the value.</summary>
+        /// <summary>A parameter value of an RPC call: TYPE_INFO, then the value; a table-valued one as its rows.</summary>
         internal static object ReadValue(BinaryReader r)
         {
-            var type = r.ReadByte();
+            var info = ReadTypeInfo(r);
+            return info[0] == 0xF3 ? ReadTable(r) : ReadData(r, info);
+        }
+
+        /// <summary>TYPE_INFO: the type, its maximum length and scale.</summary>
+        private static int[] ReadTypeInfo(BinaryReader r)
+        {
+            int type = r.ReadByte();
+            switch (type)
+            {
+                case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
+                    return new[] { type, r.ReadByte(), 0 };
+                case 0x6A: case 0x6C:
+                {
+                    int max = r.ReadByte();
+                    r.ReadByte();
+                    return new[] { type, max, r.ReadByte() };
+                }
+                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
+                {
+                    int max = r.ReadUInt16();
+                    if (type == 0xE7 || type == 0xEF || type == 0xA7 || type == 0xAF) r.ReadBytes(5);
+                    return new[] { type, max, 0 };
+                }
+                case 0xF3:
+                    return new[] { type, 0, 0 };
+                default:
+                    throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
+            }
+        }
+
+        /// <summary>A table-valued parameter after its type: TVP_TYPENAME, the columns' metadata, the optional order tokens, then the rows.</summary>
+        private static List<object[]> ReadTable(BinaryReader r)
+        {
+            for (int i = 0; i < 3; i++) r.ReadBytes(r.ReadByte() * 2);
+            var columns = new List<int[]>();
+            var count = r.ReadUInt16();
+            for (int i = 0; count != 0xFFFF && i < count; i++)
+            {
+                r.ReadBytes(6);
+                columns.Add(ReadTypeInfo(r));
+                r.ReadBytes(r.ReadByte() * 2);
+            }
+            for (byte token; (token = r.ReadByte()) != 0;) r.ReadBytes(r.ReadUInt16() * (token == 0x10 ? 3 : 2));
+            var rows = new List<object[]>();
+            while (r.ReadByte() == 0x01) rows.Add(columns.Select(c => ReadData(r, c)).ToArray());
+            return rows;
+        }
+
+        private static object ReadData(BinaryReader r, int[] info)
+        {
+            var type = info[0];
             switch (type)
             {
                 case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F:
                 {
-                    r.ReadByte();
                     var b = r.ReadBytes(r.ReadByte());
                     if (b.Length == 0) return DBNull.Value;
                     switch (type)
@@ -291,19 +384,17 @@ namespace SqlServerStandIn
                 }
                 case 0x6A: case 0x6C:
                 {
-                    r.ReadByte(); r.ReadByte();
-                    var scale = r.ReadByte();
+                    var scale = (byte)info[2];
                     var b = r.ReadBytes(r.ReadByte());
                     if (b.Length == 0) return DBNull.Value;
                     var m = new byte[17];
                     Array.Copy(b, 1, m, 0, b.Length - 1);
                     return new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), b[0] == 0, scale);
                 }
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: case 0xA5: case 0xAD:
+                default:
                 {
-                    var max = r.ReadUInt16();
+                    var max = info[1];
                     bool unicode = type == 0xE7 || type == 0xEF, text = unicode || type == 0xA7 || type == 0xAF;
-                    if (text) r.ReadBytes(5);
                     byte[] b;
                     if (max == 0xFFFF)
                     {
@@ -320,8 +411,6 @@ namespace SqlServerStandIn
                     }
                     return unicode ? Encoding.Unicode.GetString(b) : text ? (object)Encoding.GetEncoding(28591).GetString(b) : b;
                 }
-                default:
-                    throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported.");
             }
         }
     }

@@ -181,6 +181,10 @@ namespace ContentAnalysisWeb.Tests
                 ["proc_IsProfileRegex"] = new[] { "@RegexID" },
                 ["proc_DeleteRegex"] = new[] { "@RegexID" },
                 ["proc_GetTenantSubQuestions"] = new[] { "@TenantID" },
+                ["proc_UpdateTenantTag"] = new[] { "@TagID", "@TagName", "@Operator", "@SearchTermIDs" },
+                ["proc_UpdateRegex"] = new[] { "@RegexID", "@Name", "@RegularExpression", "@Visibility" },
+                ["proc_UpdateProfileByRegex"] = new[] { "@RegexID" },
+                ["proc_InsertTenantSearchTerm"] = new[] { "@Title", "@Description", "@TenantID", "@Visibility", "@CreatedBy", "@RegexID" },
             }) RecordingFactory.Procedures[procedure.Key] = procedure.Value;
         }
 
@@ -262,6 +266,21 @@ namespace ContentAnalysisWeb.Tests
             Assert.Equal(new object[] { "Cards", 1, "Brabefen", "4,6" }, new[] { "@TagName", "@Operator", "@Tenant", "@SearchTermIDs" }.Select(Call("proc_InsertTenantTag").Value));
             Assert.Equal(HttpStatusCode.NotAcceptable, duplicate.StatusCode);
             Assert.Contains("Duplicate tag 'PII' found.", Body(duplicate));
+        }
+
+        [Fact]
+        public void Tags_AreUpdated_AndAnotherTenantsTagIsNotFound()
+        {
+            RecordingFactory.Reset(Tags(3), Tags(3));
+            var updated = Send(HttpMethod.Put, "api/v1.1/Tags(3)", "{\"TagName\":\"PII data\",\"Operator\":2,\"SearchTerms\":[{\"SubQuestionId\":4}]}");
+            var update = Call("proc_UpdateTenantTag");
+            RecordingFactory.Reset(Tags(3));
+            var other = Send(HttpMethod.Put, "api/v1.1/Tags(9)", "{\"TagName\":\"PII data\",\"Operator\":2,\"SearchTerms\":[{\"SubQuestionId\":4}]}");
+
+            Assert.True(updated.IsSuccessStatusCode, Body(updated));
+            Assert.Equal(new object[] { 3, "PII data", 2, "4" }, new[] { "@TagID", "@TagName", "@Operator", "@SearchTermIDs" }.Select(update.Value));
+            Assert.Equal(HttpStatusCode.Forbidden, other.StatusCode);
+            Assert.DoesNotContain(RecordingFactory.Executed, c => c.CommandText == "proc_UpdateTenantTag");
         }
 
         [Fact]
@@ -374,6 +393,23 @@ namespace ContentAnalysisWeb.Tests
         }
 
         [Fact]
+        public void Regex_IsUpdatedAndItsProfilesWithIt_AndAnUnknownRegexIsRefused()
+        {
+            var regex = Tables.Of("RegexID,Name,RegularExpression,Visibility,CreatedBy,TenantID", new object[] { 4, "Card", "[0-9]{16}", 2, "ann", "Brabefen" });
+            RecordingFactory.Reset(regex, null, 1);
+            var updated = Send(HttpMethod.Put, "api/v1.1/Regex(4)", "{\"Name\":\"Card number\",\"RegularExpression\":\"[0-9]{15,16}\",\"Visibility\":2}");
+            var update = Call("proc_UpdateRegex");
+            var profiles = Call("proc_UpdateProfileByRegex").Value("@RegexID");
+            RecordingFactory.Reset(regex.Copy());
+            var unknown = Send(HttpMethod.Put, "api/v1.1/Regex(5)", "{\"Name\":\"Iban\",\"RegularExpression\":\"x\",\"Visibility\":2}");
+
+            Assert.True(updated.IsSuccessStatusCode, Body(updated));
+            Assert.Equal(new object[] { 4, "Card number", "[0-9]{15,16}" }, new[] { "@RegexID", "@Name", "@RegularExpression" }.Select(update.Value));
+            Assert.Equal(4, profiles);
+            Assert.Equal(HttpStatusCode.ExpectationFailed, unknown.StatusCode);
+        }
+
+        [Fact]
         public void SubQuestions_AreTheTenantsSearchTerms()
         {
             RecordingFactory.Reset(Tables.Of("SubQuestionID,Title,SubQuestionDesc,Visibility,CreatedBy,TenantID", new object[] { 7, "Salary", "", 2, "ann", "Brabefen" }));
@@ -383,6 +419,22 @@ namespace ContentAnalysisWeb.Tests
             Assert.True(response.IsSuccessStatusCode, Body(response));
             Assert.Equal("Brabefen", Call("proc_GetTenantSubQuestions").Value("@TenantID"));
             Assert.Equal("Salary", (string)JObject.Parse(Body(response))["value"].Single()["Title"]);
+        }
+
+        [Fact]
+        public void SearchTermsAdd_InsertsTheSearchTermForTheUser_AndADuplicateTitleIsRefused()
+        {
+            var terms = Tables.Of("SubQuestionID,Title,SubQuestionDesc,Visibility,CreatedBy,TenantID", new object[] { 7, "Salary", "", 2, "ann", "Brabefen" });
+            RecordingFactory.Reset(terms, 21);
+            var added = Send(HttpMethod.Post, "api/v1.0/SearchTerms/Add", "{\"Title\":\"Bonus\",\"SubQuestionDesc\":\"bonus paid\",\"Visibility\":2}");
+            var insert = Call("proc_InsertTenantSearchTerm");
+            RecordingFactory.Reset(terms.Copy());
+            var duplicate = Send(HttpMethod.Post, "api/v1.0/SearchTerms/Add", "{\"Title\":\"Salary\",\"Visibility\":2}");
+
+            Assert.True(added.IsSuccessStatusCode, Body(added));
+            Assert.Equal("21", Body(added));
+            Assert.Equal(new object[] { "Bonus", "Brabefen", WindowsIdentity.GetCurrent().Name }, new[] { "@Title", "@TenantID", "@CreatedBy" }.Select(insert.Value));
+            Assert.Equal(HttpStatusCode.NotAcceptable, duplicate.StatusCode);
         }
 
         [Fact]
@@ -398,15 +450,19 @@ namespace ContentAnalysisWeb.Tests
         }
 
         [Fact]
-        public void Servers_AreListed_AndARestartWithoutAnAddressIsRefused()
+        public void Servers_AreListed_AndARestartNeedsAnAddressAndTheWindowsLogonOfTheServer()
         {
             RecordingFactory.Reset(Tables.Of("ServerID,Active,HostName,HeartBeat,IPAddress,TenantId,TenantJobId,Remarks", new object[] { 1, 1, "ca1", DBNull.Value, "127.0.0.1", "", "", "" }));
             var servers = Send(HttpMethod.Get, "api/v1.1/Server");
             var restart = Send(HttpMethod.Post, "api/v1.1/Server/CAService.RestartServer", "{\"Domain\":\"\",\"Username\":\"ann\",\"Password\":\"pw\",\"IpAddress\":\"\"}");
+            var remote = Send(HttpMethod.Post, "api/v1.1/Server/CAService.RestartServer", "{\"Domain\":\"lab\",\"Username\":\"ann\",\"Password\":\"pw\",\"IpAddress\":\"127.0.0.1\"}");
 
             Assert.True(servers.IsSuccessStatusCode, Body(servers));
             Assert.Equal("ca1", (string)JObject.Parse(Body(servers))["value"].Single()["HostName"]);
             Assert.Equal(HttpStatusCode.BadRequest, restart.StatusCode);
+            // the service is controlled as the given Windows account (advapi32 LogonUser), which this machine does not have
+            Assert.Equal(HttpStatusCode.InternalServerError, remote.StatusCode);
+            Assert.Contains("Unable to restart the service.", Body(remote));
         }
 
         [Fact]

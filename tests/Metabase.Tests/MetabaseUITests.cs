@@ -29,7 +29,7 @@ namespace Metabase.Tests
 
         static Workspace MakeWorkspace()
         {
-            var workspace = new Workspace("Pages");
+            var workspace = new Workspace("Pages") { ID = "Pages" };
             workspace.AddProperty(new RecordPropertyDescriptor("Title", typeof(string), null));
             workspace.AddProperty(new RecordPropertyDescriptor("Body", typeof(string), null));
             workspace.AddProperty(new RecordPropertyDescriptor("Heading", typeof(string), null));
@@ -42,6 +42,9 @@ namespace Metabase.Tests
             return workspace;
         }
 
+        // The items view loads its grid on a worker thread and shows its marquee bar meanwhile.
+        static bool Loading(Control itemsView) => Field<Control>(itemsView, "w_marqueeBar").Visible;
+
         static void PumpUntil(Func<bool> done)
         {
             DateTime giveUp = DateTime.UtcNow.AddSeconds(10);
@@ -53,8 +56,8 @@ namespace Metabase.Tests
             Assert.True(done());
         }
 
-        // Runs the action's configuration; when its dialog opens, fill drives it like a user would.
-        static ConfigurationResult Configure(IActionConfig config, Brabefen.Actions.Action action, Workspace workspace, System.Action<Form> fill)
+        // When a modal dialog opens, fill drives it like a user would.
+        static void OnDialog(System.Action<Form> fill)
         {
             var timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
@@ -66,6 +69,11 @@ namespace Metabase.Tests
                 fill(dialog);
             };
             timer.Start();
+        }
+
+        static ConfigurationResult Configure(IActionConfig config, Brabefen.Actions.Action action, Workspace workspace, System.Action<Form> fill)
+        {
+            OnDialog(fill);
             var context = new ActionContext(new XMLAbleList(), new NodeCollection(workspace.Records));
             return config.Configure(new ActionConfigContext(action, context));
         }
@@ -98,7 +106,7 @@ namespace Metabase.Tests
                 app.Tabs.SelectedTab = itemsView;
                 Assert.Same(workspace.Records, app.Items.DataSource);
                 var count = Field<ToolStripStatusLabel>(app.Items, "w_tsslItemCount");
-                PumpUntil(() => count.Text.EndsWith("/3 Items Selected"));
+                PumpUntil(() => !Loading(app.Items) && count.Text.EndsWith("/3 Items Selected"));
             }
         }
 
@@ -128,6 +136,34 @@ namespace Metabase.Tests
                 view.Grid.CurrentIndex = 0;
                 find.FindNext(new FindDialog.FindSettings("gam", "Title", PropertyFilterOperand.ContainsSubstring));
                 Assert.Equal(2, view.Grid.CurrentIndex);
+                PumpUntil(() => !Loading(view));
+            }
+        }
+
+        // Job 1: New Column in the items view toolbar adds the column typed in the property dialog to the workspace and the grid.
+        [Fact]
+        public void ItemsView_NewColumnAddsWorkspaceProperty()
+        {
+            Workspace workspace = MakeWorkspace();
+            using (var form = new Form { Width = 900, Height = 600 })
+            using (var view = new ItemsView { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                view.DataSource = workspace.Records;
+                var count = Field<ToolStripStatusLabel>(view, "w_tsslItemCount");
+                PumpUntil(() => count.Text.EndsWith("/3 Items Selected"));
+                OnDialog(dialog =>
+                {
+                    Field<TextBox>(dialog, "w_txtPropertyName").Text = " Owner ";
+                    Field<TextBox>(dialog, "w_txtDisplayName").Text = "Page owner";
+                    Field<Button>(dialog, "w_btnOK").PerformClick();
+                });
+                Field<ToolStripMenuItem>(view, "w_tsmiNewColumn").PerformClick();
+                PropertyDescriptor owner = workspace.GetProperties()["Owner"];
+                Assert.Equal("Page owner", owner.DisplayName);
+                Assert.True(workspace.GetViews().SelectedView.ViewProperties.Find("Owner").IsDisplayed);
+                PumpUntil(() => !Loading(view) && view.Grid.Columns.Cast<DataGridViewColumn>().Any(c => c.HeaderText == "Page owner"));
             }
         }
 

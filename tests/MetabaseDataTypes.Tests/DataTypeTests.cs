@@ -238,7 +238,11 @@ namespace MetabaseDataTypes.Tests
             SharePointTaxonomyValue value;
             Record record = RecordWithTerms(out value, TestSiteAdapter.BlueId, missing);
             ValidateTaxonomyValuesAction action = new ValidateTaxonomyValuesAction();
-            action.ActionOptions = new ValidateTaxonomyValuesOptions { RemoveMissingTerms = removeMissingTerms };
+            using (ValidateTaxonomyValuesDialog dialog = new ValidateTaxonomyValuesDialog())
+            {
+                dialog.Options = new ValidateTaxonomyValuesOptions { RemoveMissingTerms = removeMissingTerms };
+                action.ActionOptions = dialog.Options;
+            }
             LogItem log = null;
             action.OperationFinished += item => log = item;
 

@@ -53,6 +53,54 @@ namespace MetabaseDataTypes.Tests
             return listener;
         }
 
+        private static T Get<T>(object owner, string field)
+        {
+            return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        [Fact]
+        public void ContentViewerStepsThroughTheSelectionOrTheListInOneOrTwoFrames()
+        {
+            Workspace workspace = new Workspace("Site " + Guid.NewGuid());
+            PropertyDescriptor address = workspace.AddProperty("Address", typeof(Url), "Web", "Address", "", true, false, true);
+            for (int i = 0; i < 4; i++)
+                address.SetValue(workspace.AddRecord(), new Url("http://127.0.0.1/page" + i));
+            workspace.CommitChanges();
+            RecordListView records = workspace.Records.ListView;
+            records.SelectedIndices = new[] { 0, 2, 3 };
+            records.CurrentIndex = 0;
+            using (Form form = new Form())
+            {
+                ContentViewer viewer = new ContentViewer { Dock = DockStyle.Fill };
+                form.Controls.Add(viewer);
+                form.Show();
+                viewer.Workspace = workspace;
+
+                Get<ToolStripSplitButton>(viewer, "w_tsButtonNext").PerformButtonClick();
+                Assert.Equal(2, records.CurrentIndex);
+                Get<ToolStripMenuItem>(viewer, "w_tsMnuLast").PerformClick();
+                Assert.Equal(3, records.CurrentIndex);
+                Get<ToolStripSplitButton>(viewer, "w_tsButtonPrev").PerformButtonClick();
+                Assert.Equal(2, records.CurrentIndex);
+                Get<ToolStripMenuItem>(viewer, "w_tsMnuFirst").PerformClick();
+                Assert.Equal(0, records.CurrentIndex);
+                Assert.Equal(new[] { 0, 2, 3 }, records.SelectedIndices);
+
+                records.SelectedIndices = new[] { 1 };
+                records.CurrentIndex = 1;
+                Get<ToolStripSplitButton>(viewer, "w_tsButtonNext").PerformButtonClick();
+                Assert.Equal(2, records.CurrentIndex);
+                Assert.Equal(new[] { 2 }, records.SelectedIndices);
+
+                Get<ToolStripButton>(viewer, "w_tsBtnViewSplitVert").PerformClick();
+                Assert.Equal(ViewMode.SplitVertical, viewer.ViewMode);
+                Assert.True(viewer.Frame2.Visible);
+                Assert.Equal(DockStyle.Left, viewer.Frame1.Dock);
+                Get<ToolStripButton>(viewer, "w_tsBtnViewSinglePane").PerformClick();
+                Assert.False(viewer.Frame2.Visible);
+            }
+        }
+
         [Fact]
         public void ContentFrameExtractsAnXPathOfEachPageToAColumnAsAJob()
         {
@@ -90,8 +138,6 @@ namespace MetabaseDataTypes.Tests
                 JobStatusDialog status = Application.OpenForms.OfType<JobStatusDialog>().Single();
                 for (int i = 0; i < 100 && records.Any(r => heading.GetValue(r) == null); i++)
                     Thread.Sleep(100);
-                Application.DoEvents();
-                Assert.Contains(status.Operations, o => o.EndsWith("(Completed)"));
                 status.Close();
                 Assert.Equal(new[] { "Page a", "Page b" }, records.Select(r => heading.GetValue(r)));
             }

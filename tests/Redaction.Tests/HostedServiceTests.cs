@@ -17,9 +17,9 @@ namespace Redaction.Tests
     /// </summary>
     public class HostedServiceTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
 
-        private static int FreePort(int from, int to)
+        internal static int FreePort(int from, int to)
         {
             var random = new Random();
             while (true)
@@ -62,7 +62,7 @@ namespace Redaction.Tests
             return listener;
         }
 
-        private static int Webhost(params string[] args)
+        internal static int Webhost(params string[] args)
         {
             using (var process = Process.Start(new ProcessStartInfo("bash", $"\"{Root}/webhost/webhost.sh\" " + string.Join(" ", args)) { UseShellExecute = false }))
             {

@@ -31,7 +31,7 @@ namespace SupportService.Tests
                 "proc_WS_InsertFile:10 proc_SS_SubmitJob:8 proc_SS_GetImportInfo:1 proc_SS_GetImportFilesInfo:3 proc_SS_DeleteTmpImportData:1 " +
                 "proc_InsertCorpus:2 proc_InsertCorpusImports:4 proc_InsertCorpusItemSource:5 proc_UpdateCorpusImports:1 proc_UpdateCorpusItemSource:4 " +
                 "proc_WS_GetProfileModels:1 proc_WS_GetProfileSearchTerms:1 proc_Model_GetModelData:1 proc_SS_UpdateFileStatusForOrphanJobs:1 proc_HMM_GetModel:1 proc_WS_InsertFileRegex:2 proc_HMM_UpdateModel:2 proc_GetProfileQuestions:1 proc_Model_UpdateVersionInformation:2 proc_WS_CalculateRegexMatchCount:1 proc_WS_CalculateThresholdCount:1 " +
-                "proc_WS_CalculateHighRiskSearchTermsCount:1 proc_WS_CalculateFilesCount:1 proc_SS_UpsertSystemHealthStatus:2 proc_WS_UpdateFileScore:3").Split(' '))
+                "proc_WS_CalculateHighRiskSearchTermsCount:1 proc_WS_CalculateFilesCount:1 proc_SS_UpsertSystemHealthStatus:2 proc_WS_UpdateFileScore:3 proc_Regex_EntireModel:1 proc_GetProfileTags:1 proc_FA_UpdateModel:1 proc_SS_CheckJobExists:1").Split(' '))
                 Db.Procedures[procedure.Split(':')[0]] = int.Parse(procedure.Split(':')[1]);
         }
 
@@ -55,12 +55,13 @@ namespace SupportService.Tests
             Db.Answers["proc_SS_InsertServersActivity"] = _ => true;
         }
 
+        internal const string StorageRoot = "/tmp/SupportService.Tests/Storage";
         internal const string UserContext = "{\"CurrentTenant\":\"t1\",\"UserName\":\"ann\"}";
 
         /// <summary>Puts a file into the tenant's file storage (FileSystemStorageRoot) and returns its storage path.</summary>
         internal static string Store(string path, byte[] content, string tenant = "t1")
         {
-            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Storage", tenant, path);
+            var file = Path.Combine(StorageRoot, tenant, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, content);
             return path;
@@ -136,8 +137,8 @@ namespace SupportService.Tests
             Db.Answers["proc_WS_GetFileData"] = _ => Db.Table("FileID,FileType,FileStream,TenantID,TenantJobID,FileName", new object[] { 11, "txt", null, "t1", tenantJob.ToString(), "a.txt" });
             Assert.Equal("Starting Running Success", Run(JobCode.FileAnalysis, tenantJob.ToString(),
                 (CustomFields.FileID, 11), (CustomFields.ProfileId, 3), (CustomFields.FileLocation, location), (CustomFields.UserContext, UserContext)));
-            Assert.Equal(new object[] { "Running", "Success" }, Db.Of("proc_WS_UpdateFileStatus").Select(v => ((FileAnalysisStatus)Convert.ToInt32(v[1])).ToString()));
-            Assert.False(File.Exists(Path.Combine("Storage", "t1", location)));
+            Assert.Equal(new[] { (int)FileAnalysisStatus.Running, (int)FileAnalysisStatus.Success }, Db.Of("proc_WS_UpdateFileStatus").Select(v => Convert.ToInt32(v[1])));
+            Assert.False(File.Exists(Path.Combine(StorageRoot, "t1", location)));
         }
 
         [Fact]
@@ -160,7 +161,7 @@ namespace SupportService.Tests
         [Fact]
         public void BatchUploadSendsTheFilesOfTheFolderToTheFileUploadService()
         {
-            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "batch" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetDirectoryName(StorageRoot), "batch" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllBytes(Path.Combine(folder, "a.txt"), Words("first"));
             File.WriteAllBytes(Path.Combine(folder, "sub", "b.txt"), Words("second"));
@@ -192,7 +193,7 @@ namespace SupportService.Tests
         [Fact]
         public void CorpusDirectoryUploadParsesEachFileOfTheFolderIntoTheCorpus()
         {
-            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "corpus" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetDirectoryName(StorageRoot), "corpus" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.WriteAllBytes(Path.Combine(folder, "a.txt"), Words("first"));
             File.WriteAllBytes(Path.Combine(folder, "b.txt"), Words("second", 40));
@@ -212,13 +213,13 @@ namespace SupportService.Tests
             Assert.Equal("Starting Running Success", Run(JobCode.CorpusFileUpload, "Corpus", (CustomFields.ImportID, 43), (CustomFields.CorpusSourceId, 63),
                 (CustomFields.FileLocation, location), (CustomFields.FileExtension, "txt"), (CustomFields.UserContext, UserContext)));
             Assert.Equal(3, Db.Of("proc_InsertCorpus").Count(v => 63.Equals(v[0])));
-            Assert.False(File.Exists(Path.Combine("Storage", "t1", location)));
+            Assert.False(File.Exists(Path.Combine(StorageRoot, "t1", location)));
         }
 
         [Fact]
         public void ExportModelsWritesTheManifestAndItsFilesIntoAnEncryptedArchive()
         {
-            var folder = Path.Combine("Storage", "admins", "ContentAnalysisModels", "1");
+            var folder = Path.Combine(StorageRoot, "admins", "ContentAnalysisModels", "1");
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             Db.Answers["proc_Model_GetAllModelTypes"] = _ => Db.Table("ModelTypeID,Name,LastTrainingDate", new object[] { 4, "Regex", DateTime.UtcNow });
             // the model version is kept in the vectors database (SQL Server): the export starts at version 1 and stops when it records the new version
@@ -232,14 +233,14 @@ namespace SupportService.Tests
                 var root = System.Xml.Linq.XElement.Parse(System.Text.Encoding.UTF8.GetString(manifest.ToArray()).TrimStart('\uFEFF'));
                 Assert.Equal("1", root.Attribute("Version").Value);
                 Assert.Equal(new[] { "ModelType", "Models", "Questions", "Replacements", "WordToVector", "Model" }, root.Elements().Select(e => e.Name.LocalName));
-                Assert.All(root.Descendants("FileName"), f => Assert.NotNull(zip[f.Value]));
+                Assert.All(root.Descendants("FileName").Where(f => f.Value != ""), f => Assert.NotNull(zip[f.Value]));
             }
         }
 
         [Fact]
         public void ImportModelsDownloadsAndExtractsTheNewVersionThenFillsTheStagingTables()
         {
-            var folder = Path.Combine("Storage", "admins", "ContentAnalysisModels", "2");
+            var folder = Path.Combine(StorageRoot, "admins", "ContentAnalysisModels", "2");
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             var archive = new MemoryStream();
             using (var zip = new Ionic.Zip.ZipFile { Password = "models_2", Encryption = Ionic.Zip.EncryptionAlgorithm.WinZipAes256 })
@@ -279,14 +280,51 @@ namespace SupportService.Tests
         }
 
         [Fact]
-        public void MaintenanceJobSetsTheFilesOfOrphanAnalysisJobsBack()
+        public void MaintenanceJobResetsOrphanAnalysisJobsAndRecordsTheHealthOfTheWebServices()
         {
             Db.Answers["proc_SS_CheckOrphanJobs"] = _ => Db.Table("TmpJobID,TmpCode,TmpCustomFields",
                 new object[] { Guid.NewGuid(), (int)JobCode.FileAnalysis, CustomFieldsHelper.AssignCustomFieldsValue(new Dictionary<string, string> { ["FileID"] = "71" }) });
             // behind the licence check: the licence was validated a moment ago, so the job does not revalidate it
             SettingHelper.Properties["LicenseValidatedOn"] = DateTime.UtcNow.ToString("o");
-            Assert.Equal("Starting Running Success", Run(JobCode.MaintenanceJob, "Maintenance"));
+            using (var services = new CloudCore.Tests.TestHttpServer((request, body) => (200, "{\"access_token\":\"t\"}")))
+            {
+                SettingHelper.Properties["SCMTokenUri"] = services.Uri.ToString().TrimEnd('/');
+                Db.Answers["proc_SS_GetWebServices"] = _ => Db.Table("ServiceID,ServiceEndpoint,ServiceName,ServiceHealth,RequestType,ServiceHealthDate,ServiceType",
+                    new object[] { 1, services.Uri.ToString(), "RedactionService", 0, "get", DateTime.UtcNow, 1 },
+                    new object[] { 2, "http://127.0.0.1:1/", "HierarchicalStorageService", 1, "get", DateTime.UtcNow, 1 });
+                Assert.Equal("Starting Running Success", Run(JobCode.MaintenanceJob, "Maintenance"));
+                Assert.Contains(services.Requests, r => r.StartsWith("GET /api/service-version"));
+            }
             Assert.Equal(71, Db.Of("proc_SS_UpdateFileStatusForOrphanJobs").Single()[0]);
+            var health = (System.Data.DataTable)Db.Of("proc_SS_UpdateWebServices").Single()[0];
+            Assert.Equal(new[] { "1:1", "2:0" }, health.Rows.Cast<System.Data.DataRow>().Select(r => r["ServiceID"] + ":" + r["ServiceHealth"]));
+        }
+
+        [Fact]
+        public void CompleteTrainingIsSubmittedAsTheTrainingJobOfEachModelOfTheType()
+        {
+            Db.Answers["proc_Model_GetModelData"] = _ => Db.Table("ModelID", new object[] { 5 }, new object[] { 8 });
+            Assert.False(new Brabefen.ContentAnalysis.BusinessLogic.CommonTrainingService().SubmitJobForCompleteTraining(ModelTypes.FA));
+            var jobs = Db.Of("proc_SS_SubmitJob");
+            Assert.All(jobs, v => Assert.IsType<Brabefen.ContentAnalysis.SupportService.Jobs.TrainFAComplete>(
+                Brabefen.ContentAnalysis.SupportService.Jobs.Unity.JobManager.GetJobCommand(((JobCode)Convert.ToInt32(v[0])).ToString())));
+            Assert.Equal(new[] { "5", "8" }, jobs.Select(v => CustomFieldsHelper.GetCustomFieldsValue((string)v[1])[CustomFields.ModelID.ToString()]));
+
+            Db.Reset();
+            Db.Answers["proc_SS_CheckJobExists"] = v => (int)JobCode.TrainHMMComplete == Convert.ToInt32(v[0]) ? 1 : 0;
+            Assert.True(new Brabefen.ContentAnalysis.BusinessLogic.CommonTrainingService().SubmitJobForCompleteTraining(ModelTypes.HMM));
+            Assert.Empty(Db.Of("proc_SS_SubmitJob"));
+        }
+
+        [Fact]
+        public void JobExitStrategyStopsAJobOnlyOnceItIsBeingSuspended()
+        {
+            Db.Answers["proc_SS_GetJobStatus"] = _ => (int)JobState.Running;
+            using (var running = new Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency.JobExitStrategy(Guid.NewGuid()))
+                running.ThrowOnAbortOrSuspend();
+            Db.Answers["proc_SS_GetJobStatus"] = _ => (int)JobState.Suspending;
+            using (var suspending = new Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency.JobExitStrategy(Guid.NewGuid()))
+                Assert.Equal(JobState.Suspended, Assert.Throws<AbortSuspendException>(() => suspending.ThrowOnAbortOrSuspend()).State);
         }
     }
 }

@@ -54,7 +54,11 @@ namespace Brabefen.Metabase
                 object value;
                 return Values.TryGetValue(propertyName, out value) ? value : null;
             }
-            set { Values[propertyName] = value; }
+            set
+            {
+                Values[propertyName] = value;
+                ParentList.FillFactorsUpToDate = false;
+            }
         }
 
         public override PropertyDescriptorCollection GetProperties()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using Brabefen.Explorer;
 using Brabefen.Metabase.Data;
 
@@ -44,6 +45,26 @@ namespace Brabefen.Metabase
         public ListItemCollection GetItems()
         {
             return this;
+        }
+
+        /// <summary>False once a record was added or a value set since UpdateFillFactors.</summary>
+        public bool FillFactorsUpToDate { get; internal set; }
+
+        /// <summary>Measures for each column the share of records with a value.</summary>
+        public void UpdateFillFactors()
+        {
+            foreach (RecordPropertyDescriptor property in ParentWorkspace.GetProperties())
+            {
+                int filled = this.Cast<Record>().Count(r => r[property.Name] != null && r[property.Name].ToString().Length > 0);
+                property.FillFactor = new FillFactorAttribute(Count == 0 ? 0 : (double)filled / Count);
+            }
+            FillFactorsUpToDate = true;
+        }
+
+        /// <summary>The records' properties (the workspace's columns).</summary>
+        public PropertyDescriptorCollection GetItemProperties(PropertyDescriptor[] listAccessors)
+        {
+            return ParentWorkspace.GetProperties();
         }
     }
 

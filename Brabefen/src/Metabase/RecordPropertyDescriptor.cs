@@ -23,6 +23,14 @@ namespace Brabefen.Metabase
 
         public Workspace Workspace { get; internal set; }
 
+        /// <summary>Set by RecordList.UpdateFillFactors; shows among the attributes.</summary>
+        public FillFactorAttribute FillFactor { get; set; }
+
+        public override AttributeCollection Attributes
+        {
+            get { return FillFactor == null ? base.Attributes : AttributeCollection.FromExisting(base.Attributes, FillFactor); }
+        }
+
         public override string DisplayName
         {
             get { return string.IsNullOrEmpty(m_displayName) ? Name : m_displayName; }

@@ -149,6 +149,7 @@ namespace Brabefen.Metabase
         {
             Record record = new Record(Records);
             Records.Add(record);
+            Records.FillFactorsUpToDate = false;
             return record;
         }
 

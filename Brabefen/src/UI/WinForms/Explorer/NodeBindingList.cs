@@ -27,6 +27,13 @@ namespace Brabefen.UI.WinForms.Explorer
     /// <summary>A data grid view that keeps painting when a bound value throws, instead of showing the red cross.</summary>
     public class SafeDataGridView : DataGridView
     {
+        /// <summary>A column is never narrower than its header text (Mono sizes a header to its minimum width when asked for its preferred one).</summary>
+        protected override void OnColumnAdded(DataGridViewColumnEventArgs e)
+        {
+            e.Column.MinimumWidth = Math.Max(e.Column.MinimumWidth, TextRenderer.MeasureText(e.Column.HeaderText ?? "", ColumnHeadersDefaultCellStyle.Font ?? Font).Width + 24);
+            base.OnColumnAdded(e);
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             try
