@@ -1,5 +1,6 @@
 -- Analysis jobs of the tenants with their file statistics (034 TenantJobsInfo, TenantwiseJobInfo, read through 012's
 -- SqlTableStorage from the views; 061 JobsData.InsertJob, SuspendResume).
+-- 061's DataLayerModule reads TenantJobsInfo (and TenantFilesInfo) in the core storage scope: their views' Tenant is 'core'.
 CREATE TABLE [TenantJobs] (
     [JobId] uniqueidentifier NOT NULL PRIMARY KEY,
     [TenantId] nvarchar(256) NOT NULL,
@@ -33,7 +34,7 @@ CREATE VIEW [vw_Tenant_Jobs] AS
         [ParentFilesCount], [ChildFilesCount], [RegexMatchCount], [HighRiskSearchTermsCount], [NoneCount], [MildCount], [ModerateCount],
         [SevereCount], [ErrorFilesCount], [UnableToReadCount], [PendingFilesCount], [SuccessFilesCount], [UnableToDetermineCount],
         [LastModifiedDate], [LastStatisticsModifiedDate], [TempLastStatisticsModifiedDate],
-        [TenantId] AS [Tenant], [CreatedDate] AS [Created], [LastModifiedDate] AS [LastModified]
+        'core' AS [Tenant], [CreatedDate] AS [Created], [LastModifiedDate] AS [LastModified]
     FROM [TenantJobs];
 GO
 -- Status: the JobState number (034).
@@ -44,4 +45,12 @@ GO
 CREATE PROCEDURE [dbo].[proc_SS_UpdateSuspendResumeJobs] @JobId uniqueidentifier, @Status int
 AS
     UPDATE [TenantJobs] SET [Status] = @Status, [LastModifiedDate] = CURRENT_TIMESTAMP WHERE [JobId] = @JobId;
+GO
+-- A job submitted by name (the tenant's job id); a name already submitted answers its job.
+CREATE PROCEDURE [dbo].[proc_WS_InsertJob] @TenantID nvarchar(256), @JobType int, @TenantJobID nvarchar(256)
+AS
+    INSERT INTO [TenantJobs] ([JobId], [TenantId], [JobType], [TenantJobId], [LastModifiedDate])
+        SELECT NEWID(), @TenantID, @JobType, @TenantJobID, CURRENT_TIMESTAMP
+        WHERE NOT EXISTS (SELECT 1 FROM [TenantJobs] WHERE [TenantId] = @TenantID AND [TenantJobId] = @TenantJobID);
+    SELECT [JobId] FROM [TenantJobs] WHERE [TenantId] = @TenantID AND [TenantJobId] = @TenantJobID;
 GO

@@ -1,5 +1,5 @@
 -- Settings of the content-analysis programs (061 SettingData, loaded by 033's SettingManager into SettingHelper.Properties).
--- Every key the start of the support service (032/072) and of the CA Admin Portal (025) reads has its row: a key that
+-- Every key the start of the support service (032/072), the CA Admin Portal (025) and the results service (086) reads has its row: a key that
 -- is missing fails the read. No licence, key or trial date is written: the licence check decides.
 CREATE TABLE [Settings] (
     [SettingID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,

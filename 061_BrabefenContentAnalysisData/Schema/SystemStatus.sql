@@ -29,8 +29,8 @@ AS
     INSERT INTO [SystemHealth] ([Health], [Message], [ModifyDate])
         SELECT @Health, @Message, CURRENT_TIMESTAMP WHERE NOT EXISTS (SELECT 1 FROM [SystemHealth]);
 GO
--- The files waiting for analysis in all jobs.
+-- The files of all jobs waiting for analysis (FileAnalysisStatus Created or Queued).
 CREATE PROCEDURE [dbo].[proc_WS_GetGlobalQueueLength]
 AS
-    SELECT COALESCE(SUM([PendingFilesCount]), 0) FROM [TenantJobs];
+    SELECT COUNT(*) FROM [TenantFiles] WHERE [AnalysisStatus] IN (0, 1);
 GO

@@ -1,11 +1,18 @@
-// Stands in for Pysco68.Owin.Authentication.Ntlm (not served by NuGet). NTLM sign-in is a Windows host service; the
-// middleware is passive (it only answers a challenge an action asks for), so the stand-in registers nothing.
+// Stands in for Pysco68.Owin.Authentication.Ntlm (not served by NuGet). NTLM sign-in of Windows users is a Windows host
+// service; here, plainly, a request that comes without a signed-in user is taken as the Windows user the host runs as.
+using System.Security.Principal;
+using System.Threading;
 using Owin;
 
 namespace Pysco68.Owin.Authentication.Ntlm
 {
     public static class NtlmAuthenticationExtensions
     {
-        public static IAppBuilder UseNtlmAuthentication(this IAppBuilder app) => app;
+        public static IAppBuilder UseNtlmAuthentication(this IAppBuilder app) => app.Use((context, next) =>
+        {
+            if (context.Request.User?.Identity?.IsAuthenticated != true)
+                Thread.CurrentPrincipal = context.Request.User = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+            return next();
+        });
     }
 }

@@ -6,7 +6,8 @@
 // body with the parameters, and SqlCommandBuilder.DeriveParameters (sp_procedure_params_100_managed) is answered from
 // its parameter list. A table-valued parameter (of a type a script's CREATE TYPE ... AS TABLE declares, kept in sys_types)
 // is a temporary table for the call, which the body reads under the parameter's name. A transaction holds the database
-// for its session until COMMIT or ROLLBACK.
+// for its session until COMMIT or ROLLBACK. SqlBulkCopy: its first query is answered from the table's columns, and the rows of
+// the bulk load message after INSERT BULK go into the table.
 //   mono SqlServerStandIn.exe <port> <database file> [script.sql ...]
 using System;
 using System.Collections.Generic;
@@ -36,6 +37,7 @@ namespace SqlServerStandIn
             var isNew = !File.Exists(file);
             SqliteFunction.RegisterFunction(typeof(CharIndex));
             SqliteFunction.RegisterFunction(typeof(Concat));
+            SqliteFunction.RegisterFunction(typeof(NewId));
             var db = new SqliteConnection("Data Source=" + file);
             db.Open();
             Sql.Execute(db, "CREATE TABLE IF NOT EXISTS sys_procedures (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", new Dictionary<string, object>());
@@ -75,6 +77,16 @@ namespace SqlServerStandIn
         public override object Invoke(object[] args)
         {
             return string.Concat(args.Select(a => a is DBNull ? "" : Convert.ToString(a, CultureInfo.InvariantCulture)));
+        }
+    }
+
+    /// <summary>T-SQL's NEWID(): a new GUID, stored as the GUID parameters are (16 bytes).</summary>
+    [SqliteFunction(Name = "NEWID", Arguments = 0, FuncType = FunctionType.Scalar)]
+    public class NewId : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            return Guid.NewGuid().ToByteArray();
         }
     }
 
@@ -318,7 +330,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>TYPE_INFO: the type, its maximum length and scale.</summary>
-        private static int[] ReadTypeInfo(BinaryReader r)
+        internal static int[] ReadTypeInfo(BinaryReader r)
         {
             int type = r.ReadByte();
             switch (type)
@@ -362,7 +374,7 @@ namespace SqlServerStandIn
             return rows;
         }
 
-        private static object ReadData(BinaryReader r, int[] info)
+        internal static object ReadData(BinaryReader r, int[] info)
         {
             var type = info[0];
             switch (type)
@@ -423,6 +435,7 @@ namespace SqlServerStandIn
         private readonly SqliteConnection _db;
         private int _packetSize = 4096;
         private bool _transaction;
+        private string _bulkTable;
 
         public Session(TcpClient client, SqliteConnection db)
         {
@@ -448,8 +461,10 @@ namespace SqlServerStandIn
                             case 0x10: Login(w, body); break;
                             case 0x01:
                                 var start = BitConverter.ToInt32(body, 0);
-                                Execute(w, Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false);
+                                if (!BulkBatch(w, Encoding.Unicode.GetString(body, start, body.Length - start)))
+                                    Execute(w, Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false);
                                 break;
+                            case 0x07: BulkLoad(w, body); break;
                             case 0x03: Rpc(w, body); break;
                             case 0x0E: Transaction(w, body); break;
                             case 0x06: Done(w, 0xFD, 0x20, 0); break;
@@ -471,6 +486,63 @@ namespace SqlServerStandIn
                     if (_transaction) Monitor.Exit(_db);
                 }
             }
+        }
+
+        /// <summary>SqlBulkCopy's batches: its first query (@@trancount, the destination's columns under FMTONLY, their collations: none),
+        /// then INSERT BULK, which names the table the next bulk load message goes to.</summary>
+        private bool BulkBatch(BinaryWriter w, string sql)
+        {
+            var m = Regex.Match(sql, @"^\s*select @@trancount; SET FMTONLY ON select \* from (.+?) SET FMTONLY OFF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (m.Success)
+            {
+                Execute(w, () =>
+                {
+                    var columns = Sql.Execute(_db, "SELECT name, type FROM pragma_table_info(@table)", new Dictionary<string, object> { ["@table"] = Regex.Replace(m.Groups[1].Value, @"^.*\.|[\[\]]", "") })[0].Rows;
+                    return new List<Result>
+                    {
+                        new Result { Names = new[] { "" }, Types = new[] { typeof(int) }, Rows = new List<object[]> { new object[] { _transaction ? 1 : 0 } }, Count = 1, HasCount = true },
+                        new Result { Names = columns.Select(c => (string)c[0]).ToArray(), Types = columns.Select(c => Declared((string)c[1])).ToArray(), Rows = new List<object[]>(), HasCount = true },
+                        new Result { Names = new[] { "colid", "name", "tds_collation", "collation_name" }, Types = new[] { typeof(int), typeof(string), typeof(byte[]), typeof(string) },
+                            Rows = columns.Select((c, i) => new object[] { i + 1, c[0], null, null }).ToList(), Count = columns.Count, HasCount = true }
+                    };
+                }, false);
+                return true;
+            }
+            m = Regex.Match(sql, @"^\s*insert\s+bulk\s+(\S+)", RegexOptions.IgnoreCase);
+            if (!m.Success) return false;
+            _bulkTable = m.Groups[1].Value;
+            Done(w, 0xFD, 0, 0);
+            return true;
+        }
+
+        private static Type Declared(string type)
+        {
+            type = type.ToLowerInvariant();
+            return Tds.Kind(type.StartsWith("uniqueidentifier") ? typeof(Guid) : type.StartsWith("bigint") ? typeof(long) : type.StartsWith("smallint") || type.StartsWith("tinyint") ? typeof(short)
+                : type.StartsWith("int") ? typeof(int) : type.StartsWith("bit") ? typeof(bool) : type.StartsWith("date") ? typeof(DateTime)
+                : type.StartsWith("float") || type.StartsWith("real") || type.StartsWith("decimal") || type.StartsWith("numeric") ? typeof(double) : type.Contains("binary") ? typeof(byte[]) : typeof(string));
+        }
+
+        /// <summary>A bulk load message (after INSERT BULK): COLMETADATA, then ROW tokens up to DONE; the rows go into the table.</summary>
+        private void BulkLoad(BinaryWriter w, byte[] body)
+        {
+            var r = new BinaryReader(new MemoryStream(body));
+            r.ReadByte();
+            var columns = new List<KeyValuePair<string, int[]>>();
+            for (int i = r.ReadUInt16(); i > 0; i--)
+            {
+                r.ReadBytes(6);
+                var info = Tds.ReadTypeInfo(r);
+                columns.Add(new KeyValuePair<string, int[]>(Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2)), info));
+            }
+            var rows = new List<object[]>();
+            while (r.ReadByte() == 0xD1) rows.Add(columns.Select(c => Tds.ReadData(r, c.Value)).ToArray());
+            var insert = "INSERT INTO " + _bulkTable + " (" + string.Join(", ", columns.Select(c => "[" + c.Key + "]")) + ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@c" + i)) + ")";
+            Execute(w, () =>
+            {
+                foreach (var row in rows) Sql.Execute(_db, insert, row.Select((v, i) => new { v, i }).ToDictionary(c => "@c" + c.i, c => c.v));
+                return new List<Result> { new Result { Count = rows.Count, HasCount = true } };
+            }, false);
         }
 
         /// <summary>Transaction manager requests: BEGIN holds the database for this session (the others wait) until COMMIT or
@@ -596,7 +668,8 @@ namespace SqlServerStandIn
             if (proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && values.Count > 0)
                 Execute(w, () => Sql.Execute(_db, values[0].Value as string, values.Skip(2).ToDictionary(v => v.Key, v => v.Value)), true);
             else if (proc.Equals("sp_procedure_params_100_managed", StringComparison.OrdinalIgnoreCase))
-                Execute(w, () => new List<Result> { Sql.DeriveParameters(_db, values.First(v => v.Key == "@procedure_name").Value as string) }, true);
+                // read on a connection of its own, without waiting: a session holding a transaction asks it through another
+                Execute(w, () => { using (var meta = new SqliteConnection(_db.ConnectionString)) { meta.Open(); return new List<Result> { Sql.DeriveParameters(meta, values.First(v => v.Key == "@procedure_name").Value as string) }; } }, true, false);
             else
                 Execute(w, () => Sql.Call(_db, proc, values), true);
         }
@@ -606,13 +679,14 @@ namespace SqlServerStandIn
             Execute(w, () => Sql.Execute(_db, sql, parameters), rpc);
         }
 
-        private void Execute(BinaryWriter w, Func<List<Result>> run, bool rpc)
+        private void Execute(BinaryWriter w, Func<List<Result>> run, bool rpc, bool locked = true)
         {
             List<Result> results;
             try
             {
-                if (!Monitor.TryEnter(_db, TimeSpan.FromSeconds(30))) throw new TimeoutException("Lock request time out period exceeded.");
-                try { results = run(); } finally { Monitor.Exit(_db); }
+                if (!locked) results = run();
+                else if (!Monitor.TryEnter(_db, TimeSpan.FromSeconds(30))) throw new TimeoutException("Lock request time out period exceeded.");
+                else try { results = run(); } finally { Monitor.Exit(_db); }
             }
             catch (Exception e)
             {

@@ -57,6 +57,8 @@ namespace ContentAnalysisWeb.Tests
                     Assert.Contains("{\\\"name\\\":\\\"ContentAnalysisResultsService\\\", \\\"url\\\":\\\"http://127.0.0.1:8086/api/v1.0\\\"", catalog);
                     Assert.Single(Regex.Matches(catalog, "serviceCatalog").Cast<Match>()); // the OWIN pipeline runs once a request
                     Assert.Contains("<h1>CA Admin Portal</h1>", await client.GetStringAsync(""));
+                    // signed in as the Windows user the host runs as (the NTLM sign-in stand-in)
+                    Assert.Contains($"\"UserName\": \"{System.Security.Principal.WindowsIdentity.GetCurrent().Name}\"", await client.GetStringAsync("api/v1.0/users/current"));
                 }
             }
             finally

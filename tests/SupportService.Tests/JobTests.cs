@@ -19,19 +19,25 @@ namespace SupportService.Tests
     {
         static JobTests()
         {
-            foreach (var procedure in ("proc_SS_GetJob:3 proc_SS_UpdateJobState:2 proc_SS_UpdateJobDate:3 proc_SS_InsertJobHistory:3 " +
-                "proc_SS_UpsertServer:3 proc_SS_UpdateHeartBeat:1 proc_SS_GetServer:1 proc_SS_InsertServersActivity:3 proc_SS_DeleteServersActivity:2 " +
+            foreach (var procedure in ("proc_SS_GetJob:3 proc_SS_UpdateJobState:2 proc_SS_UpdateJobDate:3 proc_SS_InsertJobHistory:3 proc_SS_UpsertServer:3 " +
+                "proc_SS_UpdateHeartBeat:1 proc_SS_GetServer:1 proc_SS_InsertServersActivity:3 proc_SS_DeleteServersActivity:2 " +
                 "proc_SS_UpdateServersActivityHeartBeat:4 proc_SS_GetActivityById:1 proc_SS_CheckMaintenanceJob:2 proc_SS_UpdateServerStatus:2 " +
                 "proc_SS_UpdateAllServerStatus:1 proc_SS_UpdateServerTenantDetail:3 proc_SS_GetJobStatus:1 proc_SS_IsDeletedJob:1 " +
-                "proc_FA_CleanModelData:1 proc_Model_SplitAllAnalyzedCorpusItems:2 proc_Model_GetTrainingItem:3 proc_FA_GenerateModelStats:3 proc_FA_CalculateRatio:1 " +
-                "proc_Model_GetTestingItems:2 proc_Model_UpdateTestRecords:2 proc_Model_UpdateThreshold:1 proc_FA_GetWellKnownWords:1 proc_Model_GetProfileRegex:1 " +
-                "proc_Model_GetFalsePositiveFalseNegative:3 proc_FA_Analysis:3 proc_FA_RebuildIndex:0 proc_HMM_CleanModelData:1 proc_HMM_CheckFA:2 " +
-                "proc_HMM_InsertCalculatedValues:5 proc_HMM_InsertInitialStates:3 proc_NN_CheckModelExists:1 proc_NN_CleanModelData:2 proc_WS_UpdateFileStatus:3 " +
-                "proc_WS_GetFileData:2 proc_GetProfileList:1 proc_WS_UpdateLastFileAnalysedEndDate:2 proc_WS_DeleteJobsByJobID:2 proc_WS_InsertJob:3 " +
-                "proc_WS_InsertFile:10 proc_SS_SubmitJob:8 proc_SS_GetImportInfo:1 proc_SS_GetImportFilesInfo:3 proc_SS_DeleteTmpImportData:1 " +
-                "proc_InsertCorpus:2 proc_InsertCorpusImports:4 proc_InsertCorpusItemSource:5 proc_UpdateCorpusImports:1 proc_UpdateCorpusItemSource:4 " +
-                "proc_WS_GetProfileModels:1 proc_WS_GetProfileSearchTerms:1 proc_Model_GetModelData:1 proc_SS_UpdateFileStatusForOrphanJobs:1 proc_HMM_GetModel:1 proc_WS_InsertFileRegex:2 proc_HMM_UpdateModel:2 proc_GetProfileQuestions:1 proc_Model_UpdateVersionInformation:2 proc_WS_CalculateRegexMatchCount:1 proc_WS_CalculateThresholdCount:1 " +
-                "proc_WS_CalculateHighRiskSearchTermsCount:1 proc_WS_CalculateFilesCount:1 proc_SS_UpsertSystemHealthStatus:2 proc_WS_UpdateFileScore:3 proc_Regex_EntireModel:1 proc_GetProfileTags:1 proc_FA_UpdateModel:1 proc_SS_CheckJobExists:1").Split(' '))
+                "proc_FA_CleanModelData:1 proc_Model_SplitAllAnalyzedCorpusItems:2 proc_Model_GetTrainingItem:3 proc_FA_GenerateModelStats:3 " +
+                "proc_FA_CalculateRatio:1 proc_Model_GetTestingItems:2 proc_Model_UpdateTestRecords:2 proc_Model_UpdateThreshold:1 " +
+                "proc_FA_GetWellKnownWords:1 proc_Model_GetProfileRegex:1 proc_Model_GetFalsePositiveFalseNegative:3 proc_FA_Analysis:3 " +
+                "proc_FA_RebuildIndex:0 proc_HMM_CleanModelData:1 proc_HMM_CheckFA:2 proc_HMM_InsertCalculatedValues:5 " +
+                "proc_HMM_InsertInitialStates:3 proc_NN_CheckModelExists:1 proc_NN_CleanModelData:2 proc_WS_UpdateFileStatus:3 " +
+                "proc_WS_GetFileData:2 proc_GetProfileList:1 proc_WS_UpdateLastFileAnalysedEndDate:2 proc_WS_DeleteJobsByJobID:2 " +
+                "proc_WS_InsertJob:3 proc_WS_InsertFile:10 proc_SS_SubmitJob:8 proc_SS_GetImportInfo:1 proc_SS_GetImportFilesInfo:3 " +
+                "proc_SS_DeleteTmpImportData:1 proc_InsertCorpus:2 proc_InsertCorpusImports:4 proc_InsertCorpusItemSource:5 " +
+                "proc_UpdateCorpusImports:1 proc_UpdateCorpusItemSource:4 proc_WS_GetProfileModels:1 proc_WS_GetProfileSearchTerms:1 " +
+                "proc_Model_GetModelData:1 proc_SS_UpdateFileStatusForOrphanJobs:1 proc_HMM_GetModel:1 proc_WS_InsertFileRegex:2 " +
+                "proc_HMM_UpdateModel:2 proc_GetProfileQuestions:1 proc_Model_UpdateVersionInformation:2 proc_WS_CalculateRegexMatchCount:1 " +
+                "proc_WS_CalculateThresholdCount:1 proc_WS_CalculateHighRiskSearchTermsCount:1 proc_WS_CalculateFilesCount:1 " +
+                "proc_SS_UpsertSystemHealthStatus:2 proc_WS_UpdateFileScore:3 proc_Regex_EntireModel:1 proc_GetProfileTags:1 proc_FA_UpdateModel:1 " +
+                "proc_SS_CheckJobExists:1 proc_NN_InitializeModel:7 proc_NN_GetModel:1 proc_NN_UpdateModel:3 proc_SS_CheckAnyJobRunning:1 " +
+                "proc_Import_DisableConstraints:0 proc_Import_EnableConstraints:0 proc_Import_CleanModelData:0 proc_Import_CopyDataFromStaging:0 proc_Import_RebuildIndexes:0 proc_Import_DisableIndexes:0").Split(' '))
                 Db.Procedures[procedure.Split(':')[0]] = int.Parse(procedure.Split(':')[1]);
         }
 
@@ -91,6 +97,52 @@ namespace SupportService.Tests
             return string.Join(" ", Db.Of("proc_SS_UpdateJobState").Where(v => jobId.Equals(v[0])).Select(v => (JobState)Convert.ToInt32(v[1])));
         }
 
+        /// <summary>Runs body with the connection strings (ConnectionString, ConnectionString_Vectors) pointed at the SQL Server stand-in on a free
+        /// port over a new database made by the given 061 schema scripts: plain SqlClient (SqlTableStorage, SqlBulkCopy, the vectors database)
+        /// goes there, the data layer's provider stays the recording one. body gets a query on that database.</summary>
+        internal static void WithSqlServer(Action<Func<string, object[][]>> body, params string[] scripts)
+        {
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+            var file = Path.Combine(Path.GetTempPath(), "SupportService.Tests", Guid.NewGuid().ToString("N") + ".db");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var port = CloudCore.Tests.TestHttpServer.FreePort();
+            var sql = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {port} \"{file}\" " +
+                string.Join(" ", scripts.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql"))) { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
+            var settings = new[] { "ConnectionString", "ConnectionString_Vectors" }.Select(n => System.Configuration.ConfigurationManager.ConnectionStrings[n]).ToArray();
+            var given = settings.Select(c => c.ConnectionString).ToArray();
+            var readOnly = typeof(System.Configuration.ConfigurationElement).GetField("readOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            try
+            {
+                Assert.StartsWith("SQL Server stand-in on", sql.StandardOutput.ReadLine());
+                foreach (var setting in settings)
+                {
+                    readOnly.SetValue(setting, false);
+                    setting.ConnectionString = System.Text.RegularExpressions.Regex.Replace(setting.ConnectionString, @"127\.0\.0\.1,\d+", "127.0.0.1," + port);
+                }
+                body(query =>
+                {
+                    using (var connection = new System.Data.SqlClient.SqlConnection(settings[0].ConnectionString))
+                    using (var command = new System.Data.SqlClient.SqlCommand(query, connection))
+                    {
+                        connection.Open();
+                        using (var reader = command.ExecuteReader())
+                        {
+                            var rows = new List<object[]>();
+                            while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue).ToArray());
+                            return rows.ToArray();
+                        }
+                    }
+                });
+            }
+            finally
+            {
+                for (int i = 0; i < settings.Length; i++) settings[i].ConnectionString = given[i];
+                sql.Kill();
+                sql.WaitForExit();
+                File.Delete(file);
+            }
+        }
+
         internal static Func<object[], object> Once(object answer)
         {
             int given = 0;
@@ -123,9 +175,15 @@ namespace SupportService.Tests
         [Fact]
         public void TrainNNCompleteKeepsItsBookmarkInTheSqlTableStore()
         {
-            // the training's bookmark lives in the SQL table store (SqlTableStorage over SqlClient, 5 retries): no SQL Server here
-            Assert.Equal("Starting Running Failed", Run(JobCode.TrainNNComplete, "Training", (CustomFields.ModelID, 7)));
-            Assert.Contains(Texts("proc_SS_InsertJobHistory"), t => t.Contains("canceled"));
+            WithSqlServer(query =>
+            {
+                Assert.Equal("Starting Running Success", Run(JobCode.TrainNNComplete, "Training", (CustomFields.ModelID, 7)));
+                var bookmark = Assert.Single(query("SELECT [Code], [BookmarkState] FROM [JobsBookmark]"));
+                Assert.Equal((int)JobCode.TrainNNComplete, bookmark[0]);
+                Assert.Equal((int)Brabefen.ContentAnalysis.Common.Enumerations.ModelTrainingStage.Completed,
+                    Newtonsoft.Json.Linq.JObject.Parse((string)bookmark[1]).Value<int>("TrainingStage"));
+                Assert.Equal(10, Convert.ToInt32(query("SELECT COUNT(*) FROM [NN-WordToVector] WHERE [Word] = '[[Unknown Word]]'").Single()[0]));
+            }, "JobsBookmark", "Vectors");
         }
 
         [Fact]
@@ -222,9 +280,15 @@ namespace SupportService.Tests
             var folder = Path.Combine(StorageRoot, "admins", "ContentAnalysisModels", "1");
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             Db.Answers["proc_Model_GetAllModelTypes"] = _ => Db.Table("ModelTypeID,Name,LastTrainingDate", new object[] { 4, "Regex", DateTime.UtcNow });
-            // the model version is kept in the vectors database (SQL Server): the export starts at version 1 and stops when it records the new version
-            Assert.Equal("Starting Running Failed", Run(JobCode.ExportModels, "Export"));
-            var archive = Assert.Single(Directory.GetFiles(folder, "*.zip"));
+            string archive = null;
+            WithSqlServer(query =>
+            {
+                Assert.Equal("Starting Running Success", Run(JobCode.ExportModels, "Export"));
+                archive = Assert.Single(Directory.GetFiles(folder, "*.zip"));
+                var version = Assert.Single(query("SELECT [VersionNumber], [FileLocation] FROM [ModelVersion]"));
+                Assert.Equal(1, Convert.ToInt32(version[0]));
+                Assert.EndsWith(Path.GetFileName(archive), (string)version[1]);
+            }, "Vectors");
             using (var zip = Ionic.Zip.ZipFile.Read(archive))
             {
                 zip.Password = "models_1";
@@ -270,11 +334,16 @@ namespace SupportService.Tests
             {
                 SettingHelper.Properties["BrabefenTokenUri"] = $"http://127.0.0.1:{port}/Token";
                 SettingHelper.Properties["ModelServiceURL"] = $"http://127.0.0.1:{port}/models";
-                // the staging tables are filled by SqlBulkCopy, which needs SQL Server itself
-                Assert.Equal("Starting Running Failed", Run(JobCode.ImportModels, "Import"));
-                Assert.True(File.Exists(Path.Combine(folder, "types.csv")));
-                Assert.Single(Db.Of("proc_Import_CreateStagingTables"));
-                Assert.Single(Db.Of("proc_Import_DropStagingTables"));
+                WithSqlServer(query =>
+                {
+                    Assert.Equal("Starting Running Success", Run(JobCode.ImportModels, "Import"));
+                    Assert.True(File.Exists(Path.Combine(folder, "types.csv")));
+                    Assert.Single(Db.Of("proc_Import_CreateStagingTables"));
+                    Assert.Equal(new object[] { 4, "Regex" }, Assert.Single(query("SELECT [ModelTypeID], [Name] FROM [CA-ModelTypes_Staging]")));
+                    Assert.Single(Db.Of("proc_Import_CopyDataFromStaging"));
+                    Assert.Single(Db.Of("proc_Import_DropStagingTables"));
+                    Assert.Equal(2, Convert.ToInt32(Assert.Single(query("SELECT [VersionNumber] FROM [ModelVersion]"))[0]));
+                }, "ImportStaging", "Vectors");
             }
             finally { listener.Close(); }
         }
