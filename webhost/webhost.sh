@@ -15,7 +15,8 @@ start)
     mkdir -p "$state"
     sed -e "s#@PORT@#$port#g" -e "s#@STATE@#$state#g" -e "s#@SITE@#$site#g" "$here/nginx.conf.in" > "$state/nginx.conf"
     # fastcgi on a free 127.0.0.1 port (nginx's workers run as another user than a root caller: no unix socket)
-    fport=$(( port % 20000 + 40000 ))
+    # (below Linux's ephemeral range, where a client socket of the same number could hold the port)
+    fport=$(( port % 10000 + 10000 ))
     while [ "$fport" = "$port" ] || (exec 3<>/dev/tcp/127.0.0.1/$fport) 2>/dev/null; do fport=$((fport + 1)); done
     sed -i "s#@FASTCGI@#127.0.0.1:$fport#" "$state/nginx.conf"
     MONO_IOMAP=all setsid fastcgi-mono-server4 --applications=/:"$site" --socket=tcp:127.0.0.1:$fport \
