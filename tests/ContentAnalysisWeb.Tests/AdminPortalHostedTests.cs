@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -40,13 +41,19 @@ namespace ContentAnalysisWeb.Tests
             int sqlPort = Ports.Free(), port = Ports.Free();
             File.WriteAllText(Path.Combine(site, "Web.config"), Regex.Replace(File.ReadAllText(Path.Combine(site, "Web.config")), @"Server=127\.0\.0\.1,\d+", "Server=127.0.0.1," + sqlPort));
             var originsUrl = $"http://127.0.0.1:{Ports.Free()}/";
-            File.WriteAllText(site + "-origins.sql", $"UPDATE [Settings] SET [KeyValue] = '{originsUrl}api/v1.0/origins' WHERE [KeyName] = 'BrabefenOriginUri';");
             var schema = string.Join(" ", new[] { "Settings", "Servers", "Logs" }.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql"));
-            var sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{site}.db\" {schema} \"{site}-origins.sql\"")
+            var sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{site}.db\" {schema}")
                 { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Assert.StartsWith("SQL Server stand-in on", sql.StandardOutput.ReadLine());
+                using (var cn = new SqlConnection($"Server=127.0.0.1,{sqlPort};User ID=sa;Password=;Connect Timeout=5"))
+                using (var command = new SqlCommand("UPDATE [Settings] SET [KeyValue] = @origins WHERE [KeyName] = 'BrabefenOriginUri'", cn))
+                {
+                    command.Parameters.AddWithValue("@origins", originsUrl + "api/v1.0/origins");
+                    cn.Open();
+                    command.ExecuteNonQuery();
+                }
                 using (WebApp.Start(originsUrl, app => app.Run(ctx => ctx.Response.WriteAsync($"[\"http://127.0.0.1:{port}\"]"))))
                 using (var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(30) })
                 {
@@ -68,7 +75,6 @@ namespace ContentAnalysisWeb.Tests
                 sql.WaitForExit();
                 Directory.Delete(site, true);
                 File.Delete(site + ".db");
-                File.Delete(site + "-origins.sql");
             }
         }
     }

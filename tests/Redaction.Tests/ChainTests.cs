@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -45,8 +46,6 @@ namespace Redaction.Tests
             var temp = Path.Combine(Path.GetTempPath(), "redaction-chain-" + redaction);
             Directory.CreateDirectory(temp);
             var storageId = Guid.NewGuid();
-            File.WriteAllText(Path.Combine(temp, "row.sql"), "INSERT INTO [Files] VALUES (7, 'plan.docx', 'docx'); " +
-                $"INSERT INTO [Files_Retention] ([FileId], [StorageId], [Tenant]) VALUES (7, '{storageId}', 'Brabefen');");
             File.WriteAllText(Path.Combine(temp, "catalog.json"), File.ReadAllText(Path.Combine(Root, "041_BrabefenCloudRedactionService/catalog.json"))
                 .Replace("127.0.0.1:8510/", $"127.0.0.1:{storage}/").Replace("127.0.0.1:8086/", $"127.0.0.1:{results}/"));
             Func<string, string> config = c => Regex.Replace(c, @"Server=127\.0\.0\.1,\d+", "Server=127.0.0.1," + sql)
@@ -55,7 +54,15 @@ namespace Redaction.Tests
             try
             {
                 processes.Add(Start($"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sql} \"{temp}/chain.db\" 049_BrabefenCloudHierarchicalStorage/Schema/HierarchicalStorage.sql " +
-                    string.Join(" ", new[] { "Settings", "Servers", "Logs", "Retention" }.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql")) + $" \"{temp}/row.sql\"", "SQL Server stand-in on"));
+                    string.Join(" ", new[] { "Settings", "Servers", "Logs", "Retention" }.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql")), "SQL Server stand-in on"));
+                using (var cn = new SqlConnection($"Server=127.0.0.1,{sql};User ID=sa;Password=;Connect Timeout=5"))
+                using (var command = new SqlCommand("INSERT INTO [Files] VALUES (7, 'plan.docx', 'docx'); " +
+                    "INSERT INTO [Files_Retention] ([FileId], [StorageId], [Tenant]) VALUES (7, @storageId, 'Brabefen')", cn))
+                {
+                    command.Parameters.AddWithValue("@storageId", storageId.ToString());
+                    cn.Open();
+                    command.ExecuteNonQuery();
+                }
                 processes.Add(Start($"stubs/DiscoveryService/bin/Release/DiscoveryService.exe http://127.0.0.1:{discovery}/ \"{temp}/catalog.json\"", "Discovery service on"));
                 Site("010_BrabefenCloudHierarchicalStorage", temp, storage, config);
                 Site("086_BrabefenContentAnalysisCloudAuth", temp, results, config);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -42,11 +43,18 @@ INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
             File.Copy(Path.Combine(site, "Views/Default/Index.aspx"), Path.Combine(_site, "Views/Default/Index.aspx"));
             var sqlPort = SqlPort = TestHost.FreePort();
             File.WriteAllText(Path.Combine(_site, "Web.config"), Regex.Replace(File.ReadAllText(Path.Combine(site, "Web.config")), @"Server=127\.0\.0\.1,\d+", "Server=127.0.0.1," + sqlPort));
-            File.WriteAllText(_site + ".sql", Seed + $"UPDATE [Settings] SET [KeyValue] = '{_origins.Uri}api/v1.0/origins' WHERE [KeyName] = 'BrabefenOriginUri';");
+            File.WriteAllText(_site + ".sql", Seed);
             var schema = string.Join(" ", new[] { "Settings", "Profiles", "Jobs", "SystemStatus" }.Select(s => $"054_BrabefenCloudScmData/Schema/{s}.sql"));
             _sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{_site}.db\" {schema} \"{_site}.sql\"")
                 { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true });
             Assert.StartsWith("SQL Server stand-in on", _sql.StandardOutput.ReadLine());
+            using (var cn = new SqlConnection($"Server=127.0.0.1,{sqlPort};User ID=sa;Password=;Connect Timeout=5"))
+            using (var update = new SqlCommand("UPDATE [Settings] SET [KeyValue] = @origins WHERE [KeyName] = 'BrabefenOriginUri'", cn))
+            {
+                update.Parameters.AddWithValue("@origins", _origins.Uri + "api/v1.0/origins");
+                cn.Open();
+                update.ExecuteNonQuery();
+            }
             Assert.Equal(0, WebHost($"start \"{_site}\" {_port}"));
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/"), Timeout = TimeSpan.FromSeconds(60) };
         }
