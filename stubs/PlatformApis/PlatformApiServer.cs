@@ -68,8 +68,10 @@ namespace PlatformApis
             try
             {
                 var call = new ApiCall(ctx.Request);
-                reply = _apis.TryGetValue(call.Segments.FirstOrDefault() ?? "", out var api)
-                    ? api(call) : Reply.Error(404, "no such API");
+                // one call at a time: the APIs keep their state in files that concurrent calls would share
+                lock (_apis)
+                    reply = _apis.TryGetValue(call.Segments.FirstOrDefault() ?? "", out var api)
+                        ? api(call) : Reply.Error(404, "no such API");
             }
             catch (Exception ex)
             {
