@@ -30,16 +30,10 @@ namespace Brabefen.Actions
         /// <summary>The configuration class for an action type among the loaded assemblies, or null.</summary>
         public static IActionConfig CreateConfig(Type actionType)
         {
-            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type[] types;
-                try { types = assembly.GetTypes(); }
-                catch (System.Reflection.ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
-                foreach (Type type in types)
-                    foreach (ActionConfigAttribute attribute in type.GetCustomAttributes(typeof(ActionConfigAttribute), false))
-                        if (attribute.ActionType == actionType && typeof(IActionConfig).IsAssignableFrom(type))
-                            return (IActionConfig)Activator.CreateInstance(type);
-            }
+            foreach (Type type in Utilities.LoadedTypes.All())
+                foreach (ActionConfigAttribute attribute in type.GetCustomAttributes(typeof(ActionConfigAttribute), false))
+                    if (attribute.ActionType == actionType && typeof(IActionConfig).IsAssignableFrom(type))
+                        return (IActionConfig)Activator.CreateInstance(type);
             return null;
         }
     }

@@ -11,15 +11,7 @@ namespace Brabefen.Metabase.DataTypes
         /// <summary>The smart data types (classes implementing ISmartDataType) of the loaded assemblies, in load order.</summary>
         public static Type[] LoadSmartDataTypes()
         {
-            List<Type> result = new List<Type>();
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type[] types;
-                try { types = assembly.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                result.AddRange(types.Where(t => t.IsClass && !t.IsAbstract && typeof(ISmartDataType).IsAssignableFrom(t)));
-            }
-            return result.ToArray();
+            return Utilities.LoadedTypes.All().Where(t => t.IsClass && !t.IsAbstract && typeof(ISmartDataType).IsAssignableFrom(t)).ToArray();
         }
 
         /// <summary>The type's DisplayName attribute, or its name.</summary>

@@ -289,8 +289,7 @@ namespace Brabefen.SharePoint.Adapters
                 {
                 }
             }
-            return AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+            return Utilities.LoadedTypes.All()
                 .FirstOrDefault(t => typeof(SharePointAdapter).IsAssignableFrom(t) && !t.IsAbstract &&
                     t.GetCustomAttributes(typeof(AdapterShortNameAttribute), false).Cast<AdapterShortNameAttribute>().Any(a => a.ShortName == shortName));
         }

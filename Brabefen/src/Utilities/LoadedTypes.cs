@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Brabefen.Utilities
+{
+    public static class LoadedTypes
+    {
+        /// <summary>The types of the assemblies loaded in this domain, in load order; types that fail to load are skipped.</summary>
+        public static IEnumerable<Type> All() => AppDomain.CurrentDomain.GetAssemblies().SelectMany(assembly =>
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+        });
+    }
+}
