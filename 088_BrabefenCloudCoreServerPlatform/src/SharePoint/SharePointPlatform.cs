@@ -87,8 +87,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint
             }
         }
 
-        public override IReadOnlyDictionary<PlatformCapabilities, bool> Capabilities => _capabilities;
-
         public override Brabefen.Cloud.Core.Interfaces.Constants.PlatformType PlatformType => Brabefen.Cloud.Core.Interfaces.Constants.PlatformType.SharePointOnline;
 
         

@@ -16,6 +16,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Script.Serialization;
+using Brabefen.Cloud.Platform.ExchangeOnline;
 
 namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 {
