@@ -23,6 +23,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
         private int m_historyIndex = -1;
         private HTMLDocumentFrame m_selectedFrame;
         private HTMLDocumentClass m_document;
+        private string m_text = "";
 
         public event SelectedDocumentFrameChangedHandler SelectedDocumentFrameChanged;
         public event HTMLEvent SelectionChangeEvent;
@@ -153,6 +154,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
         private void ShowDocument(string html, string url)
         {
             m_document = new HTMLDocumentClass(html, url);
+            m_text = m_document.body.innerText;
             RootDocumentFrame = new HTMLDocumentFrame(m_document);
             SelectedDocumentFrame = RootDocumentFrame;
             Busy = false;
@@ -165,8 +167,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            string text = m_document == null ? "" : m_document.body.innerText;
-            TextRenderer.DrawText(e.Graphics, text, Font, new Rectangle(4, 4, Width - 8, Height - 8), ForeColor, TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(e.Graphics, m_text, Font, new Rectangle(4, 4, Width - 8, Height - 8), ForeColor, TextFormatFlags.WordBreak);
         }
 
         private bool On_Frame_SelectionChange(HTMLDocumentFrame sender, IHTMLEventObj e) => SelectionChangeEvent?.Invoke(sender, e) ?? true;
