@@ -16,7 +16,6 @@ namespace PlatformApis
 {
     public class ExchangeApi
     {
-        private static readonly object Sync = new object();
         private static readonly string[] WellKnown = { "msgfolderroot", "inbox", "drafts", "deleteditems" };
         private readonly PlatformApiServer _server;
 
@@ -29,14 +28,11 @@ namespace PlatformApis
                 return Token(call);
             if (!_server.IsAuthorized("exchange", call))
                 return Reply.Json(new JObject { ["error"] = new JObject { ["code"] = "InvalidAuthenticationToken", ["message"] = "Access token is empty or invalid." } }.ToString(), 401);
-            lock (Sync)
-            {
-                if (path.Equals("EWS/Exchange.asmx", StringComparison.OrdinalIgnoreCase))
-                    return Ews(Load(call.Text));
-                if (path.StartsWith("graph/v1.0/"))
-                    return Graph(call, path.Substring("graph/v1.0/".Length));
-                return Reply.Error(404, "no such call");
-            }
+            if (path.Equals("EWS/Exchange.asmx", StringComparison.OrdinalIgnoreCase))
+                return Ews(Load(call.Text));
+            if (path.StartsWith("graph/v1.0/"))
+                return Graph(call, path.Substring("graph/v1.0/".Length));
+            return Reply.Error(404, "no such call");
         }
 
         /// <summary>The sign-in authority (/adfs/oauth2/...): authorize answers the redirect with a code for the asked resource,

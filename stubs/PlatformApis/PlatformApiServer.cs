@@ -23,6 +23,7 @@ namespace PlatformApis
             DataFolder = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(DataFolder);
             _listener.Prefixes.Add(prefix.EndsWith("/") ? prefix : prefix + "/");
+            var exchange = new ExchangeApi(this);
             _apis = new Dictionary<string, Func<ApiCall, Reply>>(StringComparer.OrdinalIgnoreCase)
             {
                 { "yammer", new YammerApi(this).Handle },
@@ -32,8 +33,8 @@ namespace PlatformApis
                 { "box", new BoxApi(this).Handle },
                 { "sharepoint", new SharePointApi(this).Handle },
                 { "odgraph", new GraphApi(this).Handle },
-                { "exchange", new ExchangeApi(this).Handle },
-                { "adfs", new ExchangeApi(this).Login },
+                { "exchange", exchange.Handle },
+                { "adfs", exchange.Login },
             };
         }
 
