@@ -231,8 +231,8 @@ namespace SqlServerStandIn
                         ?? throw new InvalidOperationException("Could not find table type '" + p.Groups[2].Value + "'.");
                     Execute(db, "CREATE TEMP TABLE [" + table + "] (" + columns + ")", new Dictionary<string, object>());
                     tables.Add(table);
-                    foreach (var row in (List<object[]>)arguments[p.Groups[1].Value])
-                        Execute(db, "INSERT INTO [" + table + "] VALUES (" + string.Join(", ", row.Select((v, i) => "@c" + i)) + ")", row.Select((v, i) => new { v, i }).ToDictionary(c => "@c" + c.i, c => c.v));
+                    var rows = (List<object[]>)arguments[p.Groups[1].Value];
+                    if (rows.Count > 0) InsertRows(db, "INSERT INTO [" + table + "] VALUES (" + string.Join(", ", rows[0].Select((v, i) => "@c" + i)) + ")", rows);
                     body = Regex.Replace(body, Regex.Escape(p.Groups[1].Value) + @"\b", "[" + table + "]", RegexOptions.IgnoreCase);
                     arguments.Remove(p.Groups[1].Value);
                 }
@@ -241,6 +241,21 @@ namespace SqlServerStandIn
             finally
             {
                 foreach (var table in tables) Execute(db, "DROP TABLE IF EXISTS temp.[" + table + "]", new Dictionary<string, object>());
+            }
+        }
+
+        /// <summary>Runs one INSERT (its values @c0, @c1, ...) for each row, on one command.</summary>
+        internal static void InsertRows(SqliteConnection db, string insert, List<object[]> rows)
+        {
+            using (var command = db.CreateCommand())
+            {
+                command.CommandText = insert;
+                foreach (var row in rows)
+                {
+                    command.Parameters.Clear();
+                    for (int i = 0; i < row.Length; i++) command.Parameters.AddWithValue("@c" + i, row[i]);
+                    command.ExecuteNonQuery();
+                }
             }
         }
 
@@ -461,8 +476,8 @@ namespace SqlServerStandIn
                             case 0x10: Login(w, body); break;
                             case 0x01:
                                 var start = BitConverter.ToInt32(body, 0);
-                                if (!BulkBatch(w, Encoding.Unicode.GetString(body, start, body.Length - start)))
-                                    Execute(w, Encoding.Unicode.GetString(body, start, body.Length - start), new Dictionary<string, object>(), false);
+                                var batch = Encoding.Unicode.GetString(body, start, body.Length - start);
+                                if (!BulkBatch(w, batch)) Execute(w, batch, new Dictionary<string, object>(), false);
                                 break;
                             case 0x07: BulkLoad(w, body); break;
                             case 0x03: Rpc(w, body); break;
@@ -540,7 +555,7 @@ namespace SqlServerStandIn
             var insert = "INSERT INTO " + _bulkTable + " (" + string.Join(", ", columns.Select(c => "[" + c.Key + "]")) + ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@c" + i)) + ")";
             Execute(w, () =>
             {
-                foreach (var row in rows) Sql.Execute(_db, insert, row.Select((v, i) => new { v, i }).ToDictionary(c => "@c" + c.i, c => c.v));
+                Sql.InsertRows(_db, insert, rows);
                 return new List<Result> { new Result { Count = rows.Count, HasCount = true } };
             }, false);
         }
