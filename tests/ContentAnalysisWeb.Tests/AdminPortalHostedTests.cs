@@ -17,22 +17,11 @@ namespace ContentAnalysisWeb.Tests
     /// policy, the Settings row BrabefenOriginUri pointing at it.</summary>
     public class AdminPortalHostedTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(AdminPortalHostedTests).Assembly.Location), "../../../.."));
-
-        private static int WebHost(string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("bash", "webhost/webhost.sh " + arguments) { WorkingDirectory = Root, UseShellExecute = false }))
-            {
-                process.WaitForExit(60000);
-                return process.ExitCode;
-            }
-        }
-
         [Fact]
         public async Task HostedPortal_TakesItsModeAndServiceAddressesFromTheSettingsTable()
         {
             var site = Path.Combine(Path.GetTempPath(), "ContentAnalysisWeb.Tests", "site-" + Guid.NewGuid().ToString("N"));
-            var source = Path.Combine(Root, "025_BrabefenContentAnalysisAdminPort");
+            var source = Path.Combine(WebHost.Root, "025_BrabefenContentAnalysisAdminPort");
             foreach (var file in new[] { "Global.asax", "Web.config" }.Concat(new[] { "bin", "Views" }.SelectMany(d => Directory.GetFiles(Path.Combine(source, d), "*", SearchOption.AllDirectories).Select(f => f.Substring(source.Length + 1)))))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(site, file)));
@@ -43,7 +32,7 @@ namespace ContentAnalysisWeb.Tests
             var originsUrl = $"http://127.0.0.1:{Ports.Free()}/";
             var schema = string.Join(" ", new[] { "Settings", "Servers", "Logs" }.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql"));
             var sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{site}.db\" {schema}")
-                { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true });
+                { WorkingDirectory = WebHost.Root, UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Assert.StartsWith("SQL Server stand-in on", sql.StandardOutput.ReadLine());
@@ -57,7 +46,7 @@ namespace ContentAnalysisWeb.Tests
                 using (WebApp.Start(originsUrl, app => app.Run(ctx => ctx.Response.WriteAsync($"[\"http://127.0.0.1:{port}\"]"))))
                 using (var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(30) })
                 {
-                    Assert.Equal(0, WebHost($"start \"{site}\" {port}"));
+                    Assert.Equal(0, WebHost.Run($"start \"{site}\" {port}"));
 
                     var catalog = await client.GetStringAsync("api/service-discovery-onprem");
 
@@ -70,7 +59,7 @@ namespace ContentAnalysisWeb.Tests
             }
             finally
             {
-                WebHost("stop " + port);
+                WebHost.Run("stop " + port);
                 sql.Kill();
                 sql.WaitForExit();
                 Directory.Delete(site, true);

@@ -19,17 +19,7 @@ namespace ContentAnalysisWeb.Tests
     /// copy of 086's site whose connection strings name that port, and an empty service catalogue on 127.0.0.1.</summary>
     public class ResultsServiceHostedTests
     {
-        private static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ResultsServiceHostedTests).Assembly.Location), "../../../.."));
         private static readonly string[] Schema = { "Settings", "Servers", "Logs", "Retention", "SearchTerms", "Regex", "Tags", "Profiles", "SystemStatus", "Jobs", "Results" };
-
-        private static int WebHost(string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("bash", "webhost/webhost.sh " + arguments) { WorkingDirectory = Root, UseShellExecute = false }))
-            {
-                process.WaitForExit(60000);
-                return process.ExitCode;
-            }
-        }
 
         private static async Task<JObject> Json(HttpResponseMessage response)
         {
@@ -44,7 +34,7 @@ namespace ContentAnalysisWeb.Tests
         public async Task HostedService_CreatesAndReadsTagsAndProfilesInTheDatabase()
         {
             var site = Path.Combine(Path.GetTempPath(), "ContentAnalysisWeb.Tests", "results-" + Guid.NewGuid().ToString("N"));
-            var source = Path.Combine(Root, "086_BrabefenContentAnalysisCloudAuth");
+            var source = Path.Combine(WebHost.Root, "086_BrabefenContentAnalysisCloudAuth");
             foreach (var file in new[] { "Global.asax", "Web.config" }.Concat(Directory.GetFiles(Path.Combine(source, "bin")).Select(f => "bin/" + Path.GetFileName(f))))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(site, file)));
@@ -57,14 +47,14 @@ namespace ContentAnalysisWeb.Tests
             File.WriteAllText(site + "-terms.sql", "INSERT INTO [SubQuestions] ([Title], [SubQuestionDesc], [TenantID]) VALUES ('Salary', 'pay slips', 'Brabefen');");
             var scripts = string.Join(" ", Schema.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql"));
             var sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{site}.db\" {scripts} \"{site}-terms.sql\"")
-                { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true });
+                { WorkingDirectory = WebHost.Root, UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Assert.StartsWith("SQL Server stand-in on", sql.StandardOutput.ReadLine());
                 using (WebApp.Start(catalogUrl, app => app.Run(ctx => ctx.Response.WriteAsync("{\"value\":[]}"))))
                 using (var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(30) })
                 {
-                    Assert.Equal(0, WebHost($"start \"{site}\" {port}"));
+                    Assert.Equal(0, WebHost.Run($"start \"{site}\" {port}"));
 
                     var termId = (int)(await Json(await client.GetAsync("api/v1.1/SubQuestions")))["value"].Single(t => (string)t["Title"] == "Salary")["SubQuestionId"];
                     var tagId = (int)(await Json(await client.PostAsync("api/v1.1/Tags", Body($"{{\"TagName\":\"Pay\",\"Operator\":0,\"SearchTerms\":[{{\"SubQuestionID\":{termId}}}]}}"))))["value"];
@@ -79,7 +69,7 @@ namespace ContentAnalysisWeb.Tests
             }
             finally
             {
-                WebHost("stop " + port);
+                WebHost.Run("stop " + port);
                 sql.Kill();
                 sql.WaitForExit();
                 Directory.Delete(site, true);

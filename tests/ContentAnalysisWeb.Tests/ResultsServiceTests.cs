@@ -572,7 +572,6 @@ namespace ContentAnalysisWeb.Tests
     /// rows, with a service catalogue on 127.0.0.1.</summary>
     public sealed class HostedResultsService : IDisposable
     {
-        private readonly string _root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(HostedResultsService).Assembly.Location), "../../../.."));
         private readonly string _site = Path.Combine(Path.GetTempPath(), "ca-results-site-" + Guid.NewGuid().ToString("N"));
         private readonly int _port = Ports.Free();
         private readonly IDisposable _catalog;
@@ -581,7 +580,7 @@ namespace ContentAnalysisWeb.Tests
         {
             var catalogUrl = $"http://127.0.0.1:{Ports.Free()}/";
             _catalog = WebApp.Start(catalogUrl, app => app.Run(ctx => ctx.Response.WriteAsync(Tables.Catalog)));
-            var site = Path.Combine(_root, "086_BrabefenContentAnalysisCloudAuth");
+            var site = Path.Combine(WebHost.Root, "086_BrabefenContentAnalysisCloudAuth");
             Directory.CreateDirectory(Path.Combine(_site, "bin"));
             foreach (var file in Directory.GetFiles(Path.Combine(site, "bin")))
                 File.Copy(file, Path.Combine(_site, "bin", Path.GetFileName(file)));
@@ -592,24 +591,15 @@ namespace ContentAnalysisWeb.Tests
             config = Regex.Replace(config, "key=\"DiscoveryServiceUrl\" value=\"[^\"]*\"", $"key=\"DiscoveryServiceUrl\" value=\"{catalogUrl}\"");
             config = config.Replace("</connectionStrings>", "</connectionStrings>\n  <system.data><DbProviderFactories><add name=\"Recording\" invariant=\"ContentAnalysisWeb.Tests.Recording\" description=\"test\" type=\"ScmPortal.Tests.RecordingFactory, ContentAnalysisWeb.Tests\" /></DbProviderFactories></system.data>");
             File.WriteAllText(Path.Combine(_site, "Web.config"), config);
-            Assert.Equal(0, WebHost($"start \"{_site}\" {_port}"));
+            Assert.Equal(0, WebHost.Run($"start \"{_site}\" {_port}"));
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/"), Timeout = TimeSpan.FromSeconds(60) };
         }
 
         public HttpClient Client { get; }
 
-        private int WebHost(string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("bash", "webhost/webhost.sh " + arguments) { WorkingDirectory = _root, UseShellExecute = false }))
-            {
-                process.WaitForExit(60000);
-                return process.ExitCode;
-            }
-        }
-
         public void Dispose()
         {
-            WebHost("stop " + _port);
+            WebHost.Run("stop " + _port);
             _catalog.Dispose();
             Directory.Delete(_site, true);
         }

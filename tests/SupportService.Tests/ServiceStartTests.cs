@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -16,15 +14,6 @@ namespace SupportService.Tests
     public class ServiceStartTests
     {
         private static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServiceStartTests).Assembly.Location), "../../../.."));
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static string Read(string file)
         {
@@ -42,7 +31,7 @@ namespace SupportService.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(dir + file.Substring(bin.Length)));
                 File.Copy(file, dir + file.Substring(bin.Length));
             }
-            var port = FreePort();
+            var port = CloudCore.Tests.TestHttpServer.FreePort();
             var config = Path.Combine(dir, "Brabefen.ContentAnalysis.SupportService.exe.config");
             File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), @"127\.0\.0\.1,\d+", "127.0.0.1," + port));
             var schema = string.Join(" ", new[] { "Settings", "Servers", "Logs" }.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql"));
