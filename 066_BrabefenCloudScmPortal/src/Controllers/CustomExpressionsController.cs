@@ -120,7 +120,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 {
                     foreach (Scm.Common.Entities.CustomExpressionsInfo cx in cxs)
                     {
-                        dtos.Add(CustomExpressionDto.FromCustomExpression(new ContentAnalysis.Common.Models.CustomExpressionsInfo { ExpressionId = cx.ExpressionId, ExpressionName = cx.ExpressionName, SearchTermName = cx.SearchTermName, Result = cx.Result }));
+                        dtos.Add(new CustomExpressionDto { ExpressionId = cx.ExpressionId, ExpressionName = cx.ExpressionName, SearchTermName = cx.SearchTermName, Result = cx.Result });
                     }
                 }
 
