@@ -78,7 +78,8 @@ namespace KeyVault
             using (new KeyVaultServer(prefix, secrets))
             {
                 Console.WriteLine($"Key Vault stand-in on {prefix} with {secrets.Count} secret(s); Enter stops.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null) // no input (started with & from a script): serve until killed
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
         }
     }

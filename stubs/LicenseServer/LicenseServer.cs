@@ -47,7 +47,8 @@ namespace LicenseServer
             using (new RefusingLicenseServer(prefix))
             {
                 Console.WriteLine("Licence service stand-in on " + prefix + " (refuses every request); Enter stops.");
-                Console.ReadLine();
+                if (Console.ReadLine() == null) // no input (started with & from a script): serve until killed
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
         }
     }

@@ -15,7 +15,8 @@ namespace Melretro.Dorvetro.Service.Management
             typeof(Broker).GetMethod("RegisterService").MakeGenericMethod(ManagementServiceConsole.Emit(), typeof(IManagementServiceConsole))
                 .Invoke(null, new object[] { new Uri(Broker.GetBaseAddressForProvider("127.0.0.1", port)) });
             Console.WriteLine("Management service stand-in on 127.0.0.1:{0}. Press Enter to exit...", port);
-            Console.ReadLine();
+            if (Console.ReadLine() == null) // no input (started with & from a script): serve until killed
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
     }
 }

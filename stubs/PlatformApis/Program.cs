@@ -18,7 +18,8 @@ namespace PlatformApis
                     server.AddTlsPrefix(args[2]);
                 server.Start();
                 Console.WriteLine("Platform APIs on " + args[0] + " (Enter stops)");
-                Console.ReadLine();
+                if (Console.ReadLine() == null) // no input (started with & from a script): serve until killed
+                    System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
             return 0;
         }

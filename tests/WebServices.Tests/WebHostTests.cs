@@ -29,11 +29,11 @@ namespace WebServices.Tests
         public HierarchicalStorageHost()
         {
             var sqlPort = HierarchicalStorageTests.FreePort();
+            Directory.CreateDirectory(Path.Combine(_site, "bin"));
             _sqlServer = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{_site}.db\" 049_BrabefenCloudHierarchicalStorage/Schema/HierarchicalStorage.sql")
                 { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true });
             Assert.StartsWith("SQL Server stand-in on", _sqlServer.StandardOutput.ReadLine());
             var site = Path.Combine(_root, "010_BrabefenCloudHierarchicalStorage");
-            Directory.CreateDirectory(Path.Combine(_site, "bin"));
             foreach (var file in Directory.GetFiles(Path.Combine(site, "bin")))
                 File.Copy(file, Path.Combine(_site, "bin", Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(_site, "Web.config"), Regex.Replace(File.ReadAllText(Path.Combine(site, "Web.config")), @"Server=127\.0\.0\.1,\d+", "Server=127.0.0.1," + sqlPort));
