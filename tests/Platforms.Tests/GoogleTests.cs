@@ -1,14 +1,21 @@
+using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Brabefen.Cloud.Core.Interfaces;
 using Brabefen.Cloud.Core.Interfaces.Constants;
+using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Server.Platform.Google;
+using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Platform.Contracts;
+using Microsoft.Practices.Unity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -145,6 +152,43 @@ namespace Platforms.Tests
             Assert.Equal(PlatformCapabilityStatus.Unsupported, await session.HasCapabilityAsync(null, PlatformCapabilities.SupportsGroups));
             Assert.True(platform.HasCapability(PlatformCapabilities.CanImpersonate));
             Assert.False(platform.HasCapability(PlatformCapabilities.CanSetSecurity));
+        }
+
+        [Fact]
+        public async Task Google_SessionOnAConnectionKeptInTheSqlServerStandIn()
+        {
+            // 012's schema on the stand-in; the core's own container keeps issuers and connections there (setting ConnectionsSqlStorage)
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+            var db = Path.Combine(Path.GetTempPath(), "Platforms.Tests-" + Guid.NewGuid().ToString("N") + ".db");
+            var sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe 47834 \"{db}\" 012_BrabefenCloudCoreServer/Schema/Connections.sql")
+                { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                Assert.StartsWith("SQL Server stand-in on", sql.StandardOutput.ReadLine());
+                var container = new UnityContainer();
+                ContainerBootstrapper.ConfigureTestContainer(container, "ConnectionsSqlStorage");
+                container.RegisterInstance<ITenantProvider>(new FauxTenantProvider("core"));
+                var connections = container.Resolve<ICoreServiceFactory>().GetConnectionManager();
+                var platform = (GooglePlatform)container.Resolve<IPlatformFactory>().GetPlatform(PlatformType.GooglePlatform);
+                var issuer = connections.AddIssuer(new CloudConnectionIssuer { Id = Guid.NewGuid(), Name = "Google", Platform = (int)PlatformType.GooglePlatform,
+                    RegisteredClientId = "client", RegisteredClientSecret = "secret", TokenUri = ConfigurationManager.AppSettings["PlatformApisUri"] + "google/oauth2/v4/token" });
+                var cn = await platform.ClaimAccessToken(issuer, "code4");
+                cn.ExpiryDate = DateTime.UtcNow.AddMinutes(-1);
+                connections.AddConnection(cn);
+
+                // the expired token is renewed at open: the session reads the connection and its issuer and writes the new token back
+                var session = await platform.CreateSessionAsync(connections.FindConnectionById(cn.Id));
+                var kept = connections.FindConnectionById(cn.Id);
+                Assert.NotEqual(cn.AccessToken, kept.AccessToken);
+                Assert.False(kept.IsExpired);
+                Assert.Equal("kept", await Download(session, (await Upload(session, "kept.txt", null, "kept")).Id));
+            }
+            finally
+            {
+                sql.Kill();
+                sql.WaitForExit();
+                File.Delete(db);
+            }
         }
     }
 }
