@@ -53,8 +53,8 @@ namespace Brabefen.ShareDorveTro.BootStrapper
 
         /// <summary>
         /// fullFilePath, when given, overrides the default location of the temp folder plus
-        /// fileName, but fileName is still used for the extension test in bw_DoWork. Returns at
-        /// once while the work runs on a thread-pool thread.
+        /// fileName, but fileName is still used for the extension test in bw_DoWork. The work runs on
+        /// a thread-pool thread; this returns when the progress window closes.
         /// </summary>
         public void SetupBackgroundWorker(string fileName, bool isSetupLaunch, string fullFilePath = null)
         {
@@ -67,8 +67,13 @@ namespace Brabefen.ShareDorveTro.BootStrapper
                           IsSetupLaunch = isSetupLaunch
                       };
             _bw.DoWork += bw_DoWork;
+            _bw.ProgressChanged += bw_ProgressChanged;
+            _bw.RunWorkerCompleted += bw_RunWorkerCompleted;
+            _progressForm = new ProgressForm();
             // The string becomes e.Argument, which bw_DoWork does not read.
             _bw.RunWorkerAsync("Do Install");
+            // A dialog, because the handlers close it by setting its DialogResult.
+            _progressForm.ShowDialog();
         }
 
         private void bw_DoWork(object sender, DoWorkEventArgs e)
@@ -214,7 +219,7 @@ namespace Brabefen.ShareDorveTro.BootStrapper
         private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             var worker = (BackgroundWorkerExt)sender;
-            _progressForm.SetPercent(e.ProgressPercentage);
+            _progressForm?.SetPercent(e.ProgressPercentage);
             if (e.ProgressPercentage == 100)
             {
                 if (worker.FileName.EndsWith(".exe") || worker.FileName.EndsWith(".msi"))
