@@ -25,9 +25,9 @@ namespace SelfServiceHost
                 SharePointHost.AddUser(site, "corp\\ann", SPBasePermissions.Open | SPBasePermissions.ViewPages | SPBasePermissions.ViewFormPages | SPBasePermissions.ViewListItems);
                 SPFeatureReceiver receiver = version == 14 ? (SPFeatureReceiver)new Melretro.Dorvetro.Application.SelfService.FeatureReceiverClass()
                                                            : new Melretro.Dorvetro.Application.SelfService2013.FeatureReceiverClass();
-                SPFeature feature = site.Features.Add(version == 14 ? Globals.RECOVERY_FEATURE_ID : Globals.RECOVERY_FEATURE_ID_2013);
-                feature.Parent = site;
-                var properties = new SPFeatureReceiverProperties { Feature = feature };
+                Guid featureId = version == 14 ? Globals.RECOVERY_FEATURE_ID : Globals.RECOVERY_FEATURE_ID_2013;
+                SharePointHost.DeploySolution(site);
+                var properties = new SPFeatureReceiverProperties { Definition = SPFarm.Local.FeatureDefinitions[featureId] };
 
                 receiver.FeatureInstalled(properties);
                 var job = SPFarm.Local.TimerService.JobDefinitions.OfType<UpdateLayoutsSitemapTimerJob>().Single();
@@ -36,7 +36,7 @@ namespace SelfServiceHost
                 job.RunNow();
                 Console.WriteLine("Timer job ran: layouts.sitemap {0} the self-service page", File.ReadAllText(sitemap).Contains("dorvetrorecoveryselfservice") ? "lists" : "does not list");
 
-                receiver.FeatureActivated(properties);
+                site.Features.Add(featureId); // makes the users list and runs the receiver's FeatureActivated
                 SPList users = Globals.findAndUpdatePermissionList(site.RootWeb.Lists, "no users list");
                 Console.WriteLine("Activated: \"{0}\" has its own permissions: {1}", users.Title, users.HasUniqueRoleAssignments);
 
@@ -68,8 +68,7 @@ namespace SelfServiceHost
                 SharePointHost.Run(downloadPage);
                 Console.WriteLine("Downloader page for corp\\ann: {0}", ((Label)downloadPage.FindControl("ExceptionMessageLabel")).Text);
 
-                receiver.FeatureDeactivating(properties);
-                site.Features.Remove(feature.DefinitionId);
+                site.Features.Remove(featureId); // runs the receiver's FeatureDeactivating
                 receiver.FeatureUninstalling(properties);
                 Console.WriteLine("Deactivated and uninstalled");
             }

@@ -1,4 +1,4 @@
-// Plays SharePoint's part for the self-service recovery code: the farm, the feature's users list, the requests that
+// Plays SharePoint's part for the self-service recovery code: the farm, the deployed solution, the requests that
 // carry a signed-in user to an application page, and the page life cycle that ASP.NET and the .aspx markup would run.
 using System;
 using System.IO;
@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
-using Melretro.Dorvetro.Application.SelfServiceCommon;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
@@ -18,9 +17,9 @@ namespace SelfServiceHost
     {
         public const string Admin = "corp\\admin";
 
-        /// <summary>A farm of this major version (14: SharePoint 2010, 15: 2013) with one web application on 127.0.0.1 holding a
-        /// team site whose administrator is <see cref="Admin"/>, the self-service users list the solution provisions, and the
-        /// management service's address in the farm's properties.</summary>
+        /// <summary>A farm of this major version (14: SharePoint 2010, 15: 2013) with its central administration service and one web
+        /// application on 127.0.0.1 holding a team site whose administrator is <see cref="Admin"/>, and the management service's
+        /// address in the farm's properties.</summary>
         public static SPSite NewFarm(int majorVersion, int managementPort)
         {
             SPFarm.Local = new SPFarm(new Version(majorVersion, 0, 0, 0));
@@ -28,16 +27,19 @@ namespace SelfServiceHost
             SPFarm.Local.Properties["ManagementServicePort"] = managementPort.ToString();
             var service = new SPWebService();
             SPFarm.Local.Services.Add(service);
+            SPFarm.Local.Services.Add(new SPWebService { Name = "WSS_Administration" });
             var application = new SPWebApplication("SharePoint - 80");
             service.WebApplications.Add(application);
             SPFarm.Local.AlternateUrlCollections.Add(new SPAlternateUrlCollection(application.Name) { new SPAlternateUrl("http://127.0.0.1:8080", SPUrlZone.Default) });
-            SPSite site = application.Sites.Add("/sites/team", "Team", "", 1033, majorVersion, "STS#0", Admin, "Admin", "admin@example.com", null, null, null);
-            string suffix = majorVersion >= 15 ? "2013" : "";
-            SPList users = site.RootWeb.Lists[site.RootWeb.Lists.Add(majorVersion >= 15 ? Globals.RECOVERY_USER_LIST_TITLE_2013 : Globals.DEPRECATED_USER_LIST_TITLE, "", SPListTemplateType.GenericList)];
-            users.Fields.AddFieldAsXml("<Field Name='Title' DisplayName='Title' Type='Text' />");
-            users.Fields.AddFieldAsXml("<Field Name='SPbuSelfServiceUser" + suffix + "' DisplayName='User' Type='User' />");
-            users.Fields.AddFieldAsXml("<Field Name='SPbuSelfServiceGranter" + suffix + "' DisplayName='Granter' Type='User' />");
-            return site;
+            return application.Sites.Add("/sites/team", "Team", "", 1033, majorVersion, "STS#0", Admin, "Admin", "admin@example.com", null, null, null);
+        }
+
+        /// <summary>Adds the farm version's self-service recovery solution (the .wsp beside this host) and deploys it to the site's web
+        /// application: its feature, which makes the users list when activated, is then installed in the farm.</summary>
+        public static void DeploySolution(SPSite site)
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, site.CompatibilityLevel >= 15 ? "BrabefenSSRSolution2013.wsp" : "BrabefenSSRSolution2010.wsp");
+            SPFarm.Local.Solutions.Add(file).Deploy(DateTime.Now, true, new System.Collections.ObjectModel.Collection<SPWebApplication> { site.WebApplication }, true);
         }
 
         /// <summary>A site user holding the permission level on the site's root web.</summary>

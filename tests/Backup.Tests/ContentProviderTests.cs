@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using Melretro.Dorvetro.Service.Management;
+using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Service.Backup;
 using Melretro.Dorvetro.Shared.SPWrappers.Live;
 using Xunit;
@@ -37,6 +40,25 @@ namespace Backup.Tests
             // The provider's tasks started: the live-servers task reported the farm's server, this machine.
             ServiceHost.WaitFor(() => { lock (ManagementServiceAgent.LiveServers) return ManagementServiceAgent.LiveServers.Any(s => s.Name == Environment.MachineName); },
                 60, "the farm's servers did not reach the management service");
+        }
+
+        /// <summary>Issue 31: the self-service recovery solution (its .wsp beside the provider) through the service on the farm from the
+        /// farm file, which has its central administration service: installed on both site collections (activation makes the users
+        /// list, which the feature's receiver needs), repaired and uninstalled.</summary>
+        [Fact]
+        public void SelfServiceRecoverySolutionInstallsRepairsAndUninstallsOnTheFarm()
+        {
+            foreach (string wsp in Directory.GetFiles(Path.GetDirectoryName(typeof(ContentProviderTests).Assembly.Location), "*.wsp"))
+                File.Copy(wsp, Path.Combine(running.Host.Folder, Path.GetFileName(wsp)), true);
+            IContentBackupService content = ContentBackupServiceBroker.GetProxy(running.Host.Endpoint);
+            Assert.False(content.DetectSharePointSolution(SharePointSolution.SelfServiceRecovery));
+            content.DeploySharePointSolution(SharePointSolution.SelfServiceRecovery, new List<string> { RunningService.FarmUrl + "/", RunningService.FarmUrl + "/sites/team" });
+            Assert.True(content.DetectSharePointSolution(SharePointSolution.SelfServiceRecovery));
+            content.RepairSharePointSolution(SharePointSolution.SelfServiceRecovery);
+            string urls = "MelretroSPbackup_Solution_9f220e9a-5c5d-4c90-b0bb-3def63f7971a_SiteCollectionUrls";
+            Assert.Equal(new[] { RunningService.FarmUrl, RunningService.FarmUrl + "/sites/team" }, (IEnumerable<string>)content.GetFarmProperties(new[] { urls })[urls]);
+            content.RemoveSharePointSolution(SharePointSolution.SelfServiceRecovery);
+            Assert.False(content.DetectSharePointSolution(SharePointSolution.SelfServiceRecovery));
         }
     }
 }

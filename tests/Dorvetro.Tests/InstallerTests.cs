@@ -15,20 +15,15 @@ namespace Dorvetro.Tests
     {
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), "wsp-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>A farm with its central administration service, and the solution files (their manifests) in a folder.</summary>
+        /// <summary>A farm, and the solution files (their manifests; the self-service ones the host's) in a folder.</summary>
         private SPSite Farm(int version)
         {
             SPSite site = SharePointHost.NewFarm(version, 7484);
-            SPFarm.Local.Services.Add(new SPWebService { Name = "WSS_Administration" });
             Directory.CreateDirectory(m_folder);
-            foreach (var solution in new[] { Tuple.Create(Constants.SelfServiceRecoverySolutionFile, Constants.SelfServiceRecoverySolutionId),
-                                             Tuple.Create(Constants.SelfServiceRecoverySolutionFile2013, Constants.SelfServiceRecoverySolutionId2013),
-                                             Tuple.Create(Constants.PowerShellExtensionsSolutionFile, Constants.PowerShellExtensionsSolutionId) })
-            {
-                string target = solution.Item2 == Constants.PowerShellExtensionsSolutionId ? "GlobalAssemblyCache" : "WebApplication";
-                File.WriteAllText(Path.Combine(m_folder, solution.Item1),
-                    "<Solution SolutionId='" + solution.Item2 + "'><Assemblies><Assembly Location='a.dll' DeploymentTarget='" + target + "'/></Assemblies></Solution>");
-            }
+            foreach (string file in new[] { Constants.SelfServiceRecoverySolutionFile, Constants.SelfServiceRecoverySolutionFile2013 })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(m_folder, file), true);
+            File.WriteAllText(Path.Combine(m_folder, Constants.PowerShellExtensionsSolutionFile),
+                "<Solution SolutionId='" + Constants.PowerShellExtensionsSolutionId + "'><Assemblies><Assembly Location='a.dll' DeploymentTarget='GlobalAssemblyCache'/></Assemblies></Solution>");
             return site;
         }
 
@@ -46,7 +41,7 @@ namespace Dorvetro.Tests
                 Assert.True(InstallActions.DetectSelfServiceRecovery());
                 Assert.Equal(new[] { site.WebApplication }, SPFarm.Local.Solutions[solutionId].DeployedWebApplications);
                 Assert.NotNull(site.Features[featureId]);
-                Assert.NotNull(site.RootWeb.Lists[version == 14 ? Constants.SelfServiceRecoveryUsersListTitle : Constants.SelfServiceRecoveryUsersListTitle2013]);
+                Assert.True(site.RootWeb.Lists[version == 14 ? Constants.SelfServiceRecoveryUsersListTitle : Constants.SelfServiceRecoveryUsersListTitle2013].HasUniqueRoleAssignments);
                 string urlsKey = string.Format(Constants.SiteCollectionUrlsFormat, solutionId.ToString("D"));
                 Assert.Equal(new[] { site.Url }, (IList<string>)SPFarm.Local.Properties[urlsKey]);
 

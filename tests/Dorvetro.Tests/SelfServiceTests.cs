@@ -114,14 +114,13 @@ namespace Dorvetro.Tests
             m_port = fixture.Port;
         }
 
-        /// <summary>A farm with the feature added to its site collection (activated through the receiver unless said not to).</summary>
-        private SPSite Farm(int version, out SPFeatureReceiverProperties properties, bool activate = true)
+        /// <summary>A farm with the feature added to its site collection: with the solution deployed (unless said not to), so that
+        /// activation makes the users list and runs the receiver.</summary>
+        private SPSite Farm(int version, out SPFeatureReceiverProperties properties, bool deployed = true)
         {
             SPSite site = SharePointHost.NewFarm(version, m_port);
-            SPFeature feature = site.Features.Add(version == 14 ? Globals.RECOVERY_FEATURE_ID : Globals.RECOVERY_FEATURE_ID_2013);
-            feature.Parent = site;
-            properties = new SPFeatureReceiverProperties { Feature = feature };
-            if (activate) (version == 14 ? (SPFeatureReceiver)new SSR2010.FeatureReceiverClass() : new SSR2013.FeatureReceiverClass()).FeatureActivated(properties);
+            if (deployed) SharePointHost.DeploySolution(site);
+            properties = new SPFeatureReceiverProperties { Feature = site.Features.Add(version == 14 ? Globals.RECOVERY_FEATURE_ID : Globals.RECOVERY_FEATURE_ID_2013) };
             return site;
         }
 
@@ -129,28 +128,26 @@ namespace Dorvetro.Tests
         public void FeatureReceiversDeployTheTimerJobAndSecureTheUsersList()
         {
             SPFeatureReceiverProperties properties;
-            SPSite site = Farm(14, out properties, false);
-            SharePointHost.AddUser(site, "corp\\ann", Read);
+            SPSite site = Farm(14, out properties);
             var receiver = new SSR2010.FeatureReceiverClass();
             receiver.FeatureInstalled(properties);
             var job = SPFarm.Local.TimerService.JobDefinitions.OfType<UpdateLayoutsSitemapTimerJob>().Single();
             Assert.Same(SPWebService.ContentService, job.Parent);
             Assert.IsType<SPOneTimeSchedule>(job.Schedule);
 
-            receiver.FeatureActivated(properties);
             SPList users = site.RootWeb.Lists[Globals.RECOVERY_USER_LIST_TITLE];
             Assert.True(users.HasUniqueRoleAssignments);
             Assert.Empty(users.RoleAssignments);
             Assert.DoesNotContain(site.RootWeb.Lists.Cast<SPList>(), l => l.Title == Globals.DEPRECATED_USER_LIST_TITLE);
 
-            site = Farm(15, out properties, false);
+            site = Farm(15, out properties);
             SharePointHost.AddUser(site, "corp\\ann", Read);
-            var receiver2013 = new SSR2013.FeatureReceiverClass();
-            receiver2013.FeatureDeactivating(properties);
             users = site.RootWeb.Lists[Globals.RECOVERY_USER_LIST_TITLE_2013];
+            users.ResetRoleInheritance();
+            site.Features.Remove(Globals.RECOVERY_FEATURE_ID_2013);
             Assert.True(users.HasUniqueRoleAssignments);
             Assert.Contains(users.RoleAssignments, a => a.Member.LoginName == "corp\\ann");
-            receiver2013.FeatureInstalled(properties);
+            new SSR2013.FeatureReceiverClass().FeatureInstalled(properties);
             Assert.Single(SPFarm.Local.TimerService.JobDefinitions.OfType<UpdateLayoutsSitemapTimerJob>());
         }
 
@@ -158,8 +155,7 @@ namespace Dorvetro.Tests
         public void FeatureActivationFailsWithoutTheUsersList()
         {
             SPFeatureReceiverProperties properties;
-            SPSite site = Farm(14, out properties, false);
-            site.RootWeb.Lists.Remove(site.RootWeb.Lists[Globals.DEPRECATED_USER_LIST_TITLE]);
+            Farm(14, out properties, false);
             var error = Assert.Throws<Exception>(() => new SSR2010.FeatureReceiverClass().FeatureActivated(properties));
             Assert.Equal(Resources.EX_FEATURE_ACTIVATION, error.Message);
         }

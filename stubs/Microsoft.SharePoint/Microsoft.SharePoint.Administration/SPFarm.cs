@@ -34,13 +34,15 @@ namespace Microsoft.SharePoint.Administration
             BuildVersion = buildVersion;
             Services = new SPServiceCollection(this);
             AlternateUrlCollections = new SPAlternateUrlCollectionManager();
+            Solutions = new SPSolutionCollection(this);
         }
 
         public Version BuildVersion { get; private set; }
         public SPServiceCollection Services { get; private set; }
         public SPAlternateUrlCollectionManager AlternateUrlCollections { get; private set; }
         public System.Collections.Hashtable Properties { get; } = new System.Collections.Hashtable();
-        public SPSolutionCollection Solutions { get; } = new SPSolutionCollection();
+        public SPSolutionCollection Solutions { get; private set; }
+        public SPFeatureDefinitionCollection FeatureDefinitions { get; } = new SPFeatureDefinitionCollection();
         public SPTimerService TimerService { get; } = new SPTimerService();
 
         /// <summary>Commits the farm's changes; this in-memory farm holds them at once.</summary>

@@ -24,7 +24,7 @@ namespace Microsoft.SharePoint.Administration
     /// &lt;/Farm&gt;
     /// </code>
     /// (the sample stubs/Microsoft.SharePoint/SharePointFarm.xml holds every element).
-    /// The farm has this machine as its one server and one content web service; a web application (named
+    /// The farm has this machine as its one server, one content web service and the central administration service; a web application (named
     /// "SharePoint - port" unless a Name is given) has its URL as its default-zone alternate URL; a site collection has a
     /// root web of the title. A Site or Web element holds the web's users and groups (the site collection's), permission
     /// levels, role assignments (also given as the web's permissions), site columns (Field: its schema), content types,
@@ -48,6 +48,7 @@ namespace Microsoft.SharePoint.Administration
             if (root.Attribute("Id") != null) farm.Id = new Guid((string)root.Attribute("Id"));
             var service = new SPWebService();
             farm.Services.Add(service);
+            farm.Services.Add(new SPWebService { Name = "WSS_Administration" }); // every farm has its central administration service
             // This machine is a server of the farm, running the farm's timer service.
             farm.TimerService.TypeName = "Microsoft SharePoint Foundation Timer";
             var server = new SPServer(Environment.MachineName);

@@ -6,7 +6,7 @@ namespace Microsoft.SharePoint.Administration
 {
     /// <summary>
     /// A farm solution. Deploying and retracting run at once here (no timer job stays pending), so JobExists is
-    /// false after each call and LastOperationResult tells how it went.
+    /// false after each call and LastOperationResult tells how it went. While deployed, its features are installed in the farm.
     /// </summary>
     public class SPSolution
     {
@@ -31,6 +31,7 @@ namespace Microsoft.SharePoint.Administration
         public SPRunningJobStatus JobStatus { get; private set; }
         public SPSolutionOperationResult LastOperationResult { get; private set; }
         public string LastOperationDetails { get; private set; }
+        internal System.Collections.Generic.List<SPFeatureDefinition> Features { get; } = new System.Collections.Generic.List<SPFeatureDefinition>();
 
         public void Deploy(DateTime jobTime, bool globalInstallWPPackDlls, Collection<SPWebApplication> webApplications, bool force)
         {
@@ -69,6 +70,9 @@ namespace Microsoft.SharePoint.Administration
         private void Finish(bool deployed, SPSolutionOperationResult result, string details)
         {
             Deployed = deployed;
+            foreach (SPFeatureDefinition feature in Features)
+                if (deployed) m_solutions.Farm.FeatureDefinitions.Add(feature);
+                else m_solutions.Farm.FeatureDefinitions.Remove(feature.Id);
             JobStatus = SPRunningJobStatus.Succeeded;
             LastOperationResult = result;
             LastOperationDetails = Name + ": " + details;

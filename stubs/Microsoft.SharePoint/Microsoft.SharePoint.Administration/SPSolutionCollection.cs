@@ -11,11 +11,16 @@ namespace Microsoft.SharePoint.Administration
     /// <summary>
     /// The farm's solution store. Here a solution file is read as its manifest, a plain XML file whose root
     /// element carries SolutionId (and an Assemblies/Assembly DeploymentTarget="WebApplication" for a solution
-    /// with web application resources); a real .wsp is a cabinet holding that manifest.
+    /// with web application resources, and its features as Feature elements, see SPFeatureDefinition); a real .wsp is a
+    /// cabinet holding that manifest.
     /// </summary>
     public class SPSolutionCollection : IEnumerable<SPSolution>
     {
         private readonly List<SPSolution> m_solutions = new List<SPSolution>();
+
+        internal SPSolutionCollection(SPFarm farm) { Farm = farm; }
+
+        internal SPFarm Farm { get; private set; }
 
         /// <summary>The solution with this id, or null.</summary>
         public SPSolution this[Guid id]
@@ -29,6 +34,12 @@ namespace Microsoft.SharePoint.Administration
             var id = new Guid((string)manifest.Attribute("SolutionId"));
             bool webApplicationResource = manifest.Descendants().Any(e => (string)e.Attribute("DeploymentTarget") == "WebApplication");
             var solution = new SPSolution(this, id, Path.GetFileName(filename).ToLowerInvariant(), webApplicationResource);
+            foreach (XElement feature in manifest.Descendants("Feature"))
+                solution.Features.Add(new SPFeatureDefinition
+                {
+                    Id = new Guid((string)feature.Attribute("Id")), Name = (string)feature.Attribute("Title"), Elements = feature,
+                    ReceiverAssembly = (string)feature.Attribute("ReceiverAssembly"), ReceiverClass = (string)feature.Attribute("ReceiverClass"),
+                });
             lock (m_solutions)
             {
                 if (this[id] != null) throw new InvalidOperationException("A solution with id " + id + " has already been added.");

@@ -1,6 +1,9 @@
 // Plain stand-in for SharePoint's server object model: an in-memory farm set up by the calling code or a test.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
@@ -13,6 +16,10 @@ namespace Microsoft.SharePoint
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         private readonly Dictionary<Guid, SPFeature> m_features = new Dictionary<Guid, SPFeature>();
+        private readonly object m_parent;
+
+        /// <summary>The features activated on the site collection given (null: on a web or the farm).</summary>
+        internal SPFeatureCollection(object parent = null) { m_parent = parent; }
 
         /// <summary>The activated feature, or null.</summary>
         public SPFeature this[Guid featureId]
@@ -20,28 +27,46 @@ namespace Microsoft.SharePoint
             get { SPFeature feature; lock (m_features) return m_features.TryGetValue(featureId, out feature) ? feature : null; }
         }
 
-        /// <summary>Activates the feature; an active one throws unless <paramref name="force"/> is set.</summary>
+        /// <summary>Activates the feature; an active one throws unless <paramref name="force"/> is set. A feature whose definition
+        /// the farm holds (installed by a deployed solution) is activated as SharePoint does: its list instances are made in
+        /// the site collection's root web, then its receiver's FeatureActivated runs.</summary>
         public SPFeature Add(Guid featureId, bool force)
         {
             lock (m_features)
-            {
                 if (m_features.ContainsKey(featureId) && !force)
                     throw new InvalidOperationException("Feature " + featureId + " is already activated.");
-                return m_features[featureId] = new SPFeature(featureId);
+            SPFeatureDefinition definition = SPFarm.Local == null ? null : SPFarm.Local.FeatureDefinitions[featureId];
+            var feature = new SPFeature(featureId) { Definition = definition, Parent = m_parent };
+            if (definition != null)
+            {
+                SPWeb web = m_parent is SPSite ? ((SPSite)m_parent).RootWeb : null;
+                foreach (XElement list in web == null ? new XElement[0] : definition.Elements.Descendants("ListInstance"))
+                {
+                    string url = ((string)list.Attribute("Url")).Trim('/');
+                    if (web.Lists.Cast<SPList>().Any(l => string.Equals(l.RootFolder.Url, url, StringComparison.OrdinalIgnoreCase))) continue;
+                    SPList spList = web.Lists[web.Lists.Add((string)list.Attribute("Title"), (string)list.Attribute("Description"), url,
+                        null, (int?)list.Attribute("TemplateType") ?? 100, "100")];
+                    foreach (XElement field in list.Elements("Field")) spList.Fields.AddFieldAsXml(field.ToString(SaveOptions.DisableFormatting));
+                }
+                SPFeatureReceiver receiver = definition.NewReceiver();
+                if (receiver != null) receiver.FeatureActivated(new SPFeatureReceiverProperties { Feature = feature, Definition = definition });
             }
+            lock (m_features) return m_features[featureId] = feature;
         }
 
-        /// <summary>Activates the feature; the stand-in keeps no definitions, so the definition's scope does not matter.</summary>
+        /// <summary>Activates the feature; the definition's scope does not matter here.</summary>
         public SPFeature Add(Guid featureId, bool force, SPFeatureDefinitionScope featdefScope) { return Add(featureId, force); }
 
         public SPFeature Add(Guid featureId) { return Add(featureId, false); }
 
-        /// <summary>Deactivates the feature; one that is not active throws.</summary>
+        /// <summary>Deactivates the feature (its receiver's FeatureDeactivating runs first); one that is not active throws.</summary>
         public void Remove(Guid featureId)
         {
-            lock (m_features)
-                if (!m_features.Remove(featureId))
-                    throw new ArgumentException("Feature " + featureId + " is not activated.");
+            SPFeature feature = this[featureId];
+            if (feature == null) throw new ArgumentException("Feature " + featureId + " is not activated.");
+            SPFeatureReceiver receiver = feature.Definition == null ? null : feature.Definition.NewReceiver();
+            if (receiver != null) receiver.FeatureDeactivating(new SPFeatureReceiverProperties { Feature = feature, Definition = feature.Definition });
+            lock (m_features) m_features.Remove(featureId);
         }
     }
 
@@ -73,9 +98,24 @@ namespace Microsoft.SharePoint
         None = 0, Farm = 1, Site = 2, Web = 3
     }
 
+    /// <summary>A feature's definition: a solution's manifest holds it as a Feature element (Id, Title, ReceiverAssembly,
+    /// ReceiverClass; its ListInstance elements, each with Title, Url, TemplateType and the list's Field elements).</summary>
     public class SPFeatureDefinition
     {
+        public Guid Id { get; set; }
         public string Name { get; set; }
+        public string ReceiverAssembly { get; set; }
+        public string ReceiverClass { get; set; }
+        /// <summary>The Feature element of the solution's manifest.</summary>
+        internal XElement Elements { get; set; }
+
+        /// <summary>A new instance of the feature's receiver class, or null for a feature without one.</summary>
+        internal SPFeatureReceiver NewReceiver()
+        {
+            if (string.IsNullOrEmpty(ReceiverClass)) return null;
+            return (SPFeatureReceiver)Activator.CreateInstance(Type.GetType(ReceiverClass + ", " + ReceiverAssembly, true));
+        }
+
         /// <summary>The sandboxed solution that installed the definition; Guid.Empty for a farm feature.</summary>
         public Guid SolutionId { get; set; }
         public SPFeatureDependencyCollection ActivationDependencies { get; } = new SPFeatureDependencyCollection();

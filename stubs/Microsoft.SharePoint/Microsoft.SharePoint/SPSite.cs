@@ -121,7 +121,7 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>The site collection's features, kept with its root web's data.</summary>
-        public SPFeatureCollection Features { get { return SiteFeatures.GetValue(m_rootWeb, w => new SPFeatureCollection()); } }
+        public SPFeatureCollection Features { get { return SiteFeatures.GetValue(m_rootWeb, w => new SPFeatureCollection(this)); } }
 
         private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<SPWeb, SPFeatureCollection> SiteFeatures =
             new System.Runtime.CompilerServices.ConditionalWeakTable<SPWeb, SPFeatureCollection>();
