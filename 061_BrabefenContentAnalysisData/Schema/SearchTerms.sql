@@ -41,3 +41,25 @@ CREATE PROCEDURE [dbo].[proc_IsTagSearchTerm] @SearchTermId int
 AS
     SELECT COUNT(*) FROM [TagSearchTerms] WHERE [SearchTermId] = @SearchTermId;
 GO
+-- The corpus's search terms: the default ones (061 QuestionsData; 025's corpus pages).
+CREATE PROCEDURE [dbo].[proc_GetCorpusAllSubQuestions]
+AS
+    SELECT [SubQuestionID], [Title], [SubQuestionDesc] FROM [SubQuestions] WHERE [TenantID] IS NULL ORDER BY [Title];
+GO
+CREATE PROCEDURE [dbo].[proc_GetCorpusSubQuestions] @SubQuestionID int
+AS
+    SELECT [SubQuestionID], [Title], [SubQuestionDesc] FROM [SubQuestions] WHERE [TenantID] IS NULL AND [SubQuestionID] = @SubQuestionID;
+GO
+-- A default search term added (@SubQuestionID 0) or changed.
+CREATE PROCEDURE [dbo].[proc_InsertCorpusSubQuestions] @Title nvarchar(256), @SubQuestionDesc nvarchar(max), @SubQuestionID int
+AS
+    UPDATE [SubQuestions] SET [Title] = @Title, [SubQuestionDesc] = @SubQuestionDesc WHERE [SubQuestionID] = @SubQuestionID AND [TenantID] IS NULL;
+    INSERT INTO [SubQuestions] ([Title], [SubQuestionDesc]) SELECT @Title, @SubQuestionDesc
+        WHERE NOT EXISTS (SELECT 1 FROM [SubQuestions] WHERE [SubQuestionID] = @SubQuestionID AND [TenantID] IS NULL);
+    SELECT 1;
+GO
+-- 1 when another default search term has the title.
+CREATE PROCEDURE [dbo].[proc_CheckDuplicateSubQuestions] @Title nvarchar(256), @SubQuestionID int
+AS
+    SELECT EXISTS (SELECT 1 FROM [SubQuestions] WHERE [TenantID] IS NULL AND [Title] = @Title AND [SubQuestionID] <> @SubQuestionID);
+GO

@@ -100,7 +100,10 @@ namespace SupportService.Tests
         /// <summary>Runs body with the connection strings (ConnectionString, ConnectionString_Vectors) pointed at the SQL Server stand-in on a free
         /// port over a new database made by the given 061 schema scripts: plain SqlClient (SqlTableStorage, SqlBulkCopy, the vectors database)
         /// goes there, the data layer's provider stays the recording one. body gets a query on that database.</summary>
-        internal static void WithSqlServer(Action<Func<string, object[][]>> body, params string[] scripts)
+        internal static void WithSqlServer(Action<Func<string, object[][]>> body, params string[] scripts) => WithSqlServer(body, false, scripts);
+
+        /// <summary>As above; dataLayer: the data layer's stored procedures go there too (the provider System.Data.SqlClient).</summary>
+        internal static void WithSqlServer(Action<Func<string, object[][]>> body, bool dataLayer, params string[] scripts)
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
             var file = Path.Combine(Path.GetTempPath(), "SupportService.Tests", Guid.NewGuid().ToString("N") + ".db");
@@ -110,6 +113,7 @@ namespace SupportService.Tests
                 string.Join(" ", scripts.Select(s => $"061_BrabefenContentAnalysisData/Schema/{s}.sql"))) { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
             var settings = new[] { "ConnectionString", "ConnectionString_Vectors" }.Select(n => System.Configuration.ConfigurationManager.ConnectionStrings[n]).ToArray();
             var given = settings.Select(c => c.ConnectionString).ToArray();
+            var provider = settings[0].ProviderName;
             var readOnly = typeof(System.Configuration.ConfigurationElement).GetField("readOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             try
             {
@@ -119,6 +123,7 @@ namespace SupportService.Tests
                     readOnly.SetValue(setting, false);
                     setting.ConnectionString = System.Text.RegularExpressions.Regex.Replace(setting.ConnectionString, @"127\.0\.0\.1,\d+", "127.0.0.1," + port);
                 }
+                if (dataLayer) settings[0].ProviderName = "System.Data.SqlClient";
                 body(query =>
                 {
                     using (var connection = new System.Data.SqlClient.SqlConnection(settings[0].ConnectionString))
@@ -137,6 +142,7 @@ namespace SupportService.Tests
             finally
             {
                 for (int i = 0; i < settings.Length; i++) settings[i].ConnectionString = given[i];
+                settings[0].ProviderName = provider;
                 sql.Kill();
                 sql.WaitForExit();
                 File.Delete(file);
@@ -186,16 +192,46 @@ namespace SupportService.Tests
             }, "JobsBookmark", "Vectors");
         }
 
+        /// <summary>The file submitted as the file-submit service does, then handed out and analysed by the dispatch loop, all on the SQL
+        /// Server stand-in with 061's schema. The profile weighs the search term "Secret" 5 (Mild from 5) and has one regular expression;
+        /// the FA model of the search term and the profile's regular expressions are answered by procedures the test makes (README).</summary>
         [Fact]
-        public void FileAnalysisParsesTheStoredFileAndMarksItAnalysed()
+        public void FileAnalysisScoresTheStoredFileByItsProfileInTheDatabase()
         {
-            var location = Store(Path.Combine("in", "a.txt"), Words("ann@example.com"));
-            var tenantJob = Guid.NewGuid();
-            Db.Answers["proc_GetProfileList"] = _ => Db.Table("ProfileID,Title,Visibility,CreatedBy", new object[] { 3, "PII", 1, "ann" });
-            Db.Answers["proc_WS_GetFileData"] = _ => Db.Table("FileID,FileType,FileStream,TenantID,TenantJobID,FileName", new object[] { 11, "txt", null, "t1", tenantJob.ToString(), "a.txt" });
-            Assert.Equal("Starting Running Success", Run(JobCode.FileAnalysis, tenantJob.ToString(),
-                (CustomFields.FileID, 11), (CustomFields.ProfileId, 3), (CustomFields.FileLocation, location), (CustomFields.UserContext, UserContext)));
-            Assert.Equal(new[] { (int)FileAnalysisStatus.Running, (int)FileAnalysisStatus.Success }, Db.Of("proc_WS_UpdateFileStatus").Select(v => Convert.ToInt32(v[1])));
+            var location = Store(Path.Combine("in", "b.txt"), System.Text.Encoding.UTF8.GetBytes("Please keep the password of ann@example.com safe today"));
+            SettingHelper.Properties["CanCollectMatches"] = "true";
+            WithSqlServer(query =>
+            {
+                foreach (var sql in new[] {
+                    "INSERT INTO [SubQuestions] ([Title]) VALUES ('Name'), ('Secret')",
+                    "INSERT INTO [Profiles] ([TenantID], [Title], [Visibility], [CreatedBy]) VALUES ('t1', 'PII', 1, 'ann')",
+                    "INSERT INTO [ProfileSubQuestions] VALUES (1, 2, 5)",
+                    "INSERT INTO [ProfileRegex] VALUES (1, 9, 'Email', '[a-z]+@example[.]com', 1)",
+                    "INSERT INTO [ProfileThresholds] VALUES (1, 'None', 0, 4), (1, 'Mild', 5, 9), (1, 'Severe', 10, NULL)",
+                    "INSERT INTO [Models] ([SubQuestionID], [ModelTypeID], [MinThreshold], [MaxThreshold], [ExpectedAccuracy]) VALUES (2, 1, 0.5, 1.1, 0.9)",
+                    "CREATE PROCEDURE [dbo].[proc_FA_GetModel] @ModelID int AS SELECT 'password' AS [Word], 5.0 AS [Ratio]",
+                    "CREATE PROCEDURE [dbo].[proc_Model_GetProfileRegex] @ProfileID int AS SELECT [RegexId] AS [RegexID], [RegularExpression] FROM [ProfileRegex] WHERE [ProfileID] = @ProfileID" })
+                    query(sql);
+                using (var manager = new ServiceManager())
+                {
+                    var factory = Brabefen.ContentAnalysis.CloudHelper.CoreFactory.Instance.GetCoreFactory();
+                    Assert.True(new Brabefen.ContentAnalysis.BusinessLogic.FileAnalysisService().SubmitFileForAnalysis(
+                        new Brabefen.ContentAnalysis.Common.Entities.JobQueueInfo { Tenant = "t1", TenantJobId = "Scan 1", UserContext = UserContext },
+                        new Brabefen.ContentAnalysis.Common.Entities.FileQueueInfo { FileName = "b.txt", TenantFileId = "f1", Username = "ann", ProfileId = 1, FileLocation = location },
+                        factory.GetFileStorageProvider("t1"), factory.GetTraceEventProvider("WebAppComponent")));
+                    manager.LoadModelsInMemory();
+                    manager.InitiateJobsThread();
+                    Task.Run(() => manager.Execute());
+                    var until = DateTime.UtcNow.AddSeconds(60);
+                    while (query("SELECT [EndDate] FROM [Jobs]").Single()[0] is DBNull && DateTime.UtcNow < until) Thread.Sleep(200);
+                }
+                Assert.Equal((int)JobState.Success, Convert.ToInt32(query("SELECT [State] FROM [Jobs]").Single()[0]));
+                Assert.Equal(new object[] { (int)FileAnalysisStatus.Success, 5, "Mild" }, query("SELECT [AnalysisStatus], [Score], [ScoreLevel] FROM [TenantFiles]").Single()
+                    .Select((v, i) => i < 2 ? Convert.ToInt32(v) : v));
+                Assert.Equal(new object[] { "Email", 1 }, query("SELECT [Name], [RegexMatchCount] FROM [FileRegexMatches]").Single());
+                Assert.Equal("Secret", query("SELECT [ContentType] FROM [FileContentTypes]").Single()[0]);
+                Assert.Equal(2, query("SELECT [Matches] FROM [FileMatches] WHERE [Matches] IS NOT NULL").Length);
+            }, true, "Settings", "Servers", "SearchTerms", "Regex", "Tags", "Profiles", "SystemStatus", "Jobs", "Results", "SupportJobs", "Models");
             Assert.False(File.Exists(Path.Combine(StorageRoot, "t1", location)));
         }
 
