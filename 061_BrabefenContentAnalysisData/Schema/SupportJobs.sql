@@ -26,6 +26,8 @@ CREATE TABLE [JobsHistory] (
     [Created] datetime NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 CREATE TYPE [dbo].[JobLeaseType] AS TABLE ([JobID] nvarchar(64), [LeaseExpiryDate] datetime);
+-- The maintenance job stands in the queue: nothing submits it, the service asks for it every 30 s (proc_SS_CheckMaintenanceJob).
+INSERT INTO [Jobs] ([JobID], [Code]) VALUES (NEWID(), 9);
 GO
 CREATE PROCEDURE [dbo].[proc_SS_SubmitJob] @Code int, @CustomFields nvarchar(max), @ScheduleDate datetime, @LeaseExpiryDate datetime,
     @ControllingJobID uniqueidentifier, @TenantJob nvarchar(256), @Tenant nvarchar(256), @CoreJobId uniqueidentifier
@@ -45,11 +47,11 @@ AS
     SELECT [JobID], [Code], [CustomFields], [IsDeleted], [TenantJob], [CoreJobId], [LeaseExpiryDate] FROM [Jobs]
         WHERE changes() > 0 AND [State] = 1 AND [ServerID] = @ServerID AND [LockHost] = @LockHost ORDER BY rowid DESC LIMIT 1;
 GO
--- The maintenance job (@Code) when it is due, for one server at a time.
+-- The maintenance job (@Code) whenever it is not running, for one server at a time.
 CREATE PROCEDURE [dbo].[proc_SS_CheckMaintenanceJob] @Code int, @LockHost nvarchar(256)
 AS
     UPDATE [Jobs] SET [State] = 1, [LockHost] = @LockHost WHERE [JobID] = (SELECT [JobID] FROM [Jobs]
-        WHERE [Code] = @Code AND [State] IN (0, 2) AND ([ScheduleDate] IS NULL OR datetime([ScheduleDate]) <= datetime('now'))
+        WHERE [Code] = @Code AND [State] NOT IN (1, 3, 6, 7, 10) AND ([ScheduleDate] IS NULL OR datetime([ScheduleDate]) <= datetime('now'))
             AND NOT EXISTS (SELECT 1 FROM [Jobs] WHERE [Code] = @Code AND [State] IN (1, 3, 10)) ORDER BY [CreatedDate] LIMIT 1);
     SELECT [JobID], [Code], [CustomFields], [IsDeleted], [TenantJob], [CoreJobId], [LeaseExpiryDate] FROM [Jobs]
         WHERE changes() > 0 AND [Code] = @Code AND [State] = 1 AND [LockHost] = @LockHost LIMIT 1;

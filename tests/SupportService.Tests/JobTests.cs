@@ -223,9 +223,9 @@ namespace SupportService.Tests
                     manager.InitiateJobsThread();
                     Task.Run(() => manager.Execute());
                     var until = DateTime.UtcNow.AddSeconds(60);
-                    while (query("SELECT [EndDate] FROM [Jobs]").Single()[0] is DBNull && DateTime.UtcNow < until) Thread.Sleep(200);
+                    while (query("SELECT [EndDate] FROM [Jobs] WHERE [Code] = 8").Single()[0] is DBNull && DateTime.UtcNow < until) Thread.Sleep(200);
                 }
-                Assert.Equal((int)JobState.Success, Convert.ToInt32(query("SELECT [State] FROM [Jobs]").Single()[0]));
+                Assert.Equal((int)JobState.Success, Convert.ToInt32(query("SELECT [State] FROM [Jobs] WHERE [Code] = 8").Single()[0]));
                 Assert.Equal(new object[] { (int)FileAnalysisStatus.Success, 5, "Mild" }, query("SELECT [AnalysisStatus], [Score], [ScoreLevel] FROM [TenantFiles]").Single()
                     .Select((v, i) => i < 2 ? Convert.ToInt32(v) : v));
                 Assert.Equal(new object[] { "Email", 1 }, query("SELECT [Name], [RegexMatchCount] FROM [FileRegexMatches]").Single());
