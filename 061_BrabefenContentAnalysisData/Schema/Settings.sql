@@ -1,7 +1,7 @@
 -- Settings of the content-analysis programs (061 SettingData, loaded by 033's SettingManager into SettingHelper.Properties).
 -- Every key the start of the support service (032/072), its jobs (038), the CA Admin Portal (025) and the results service (086) read
 -- has its row: a key that is missing fails the read (the model training rows give 061's defaults where it has them). No licence, key or
--- trial date is written: the licence check decides.
+-- trial date is written (nor LicenseType, LicenseRevalidationPeriod, SecretKeyForEncryption): the licence check decides.
 CREATE TABLE [Settings] (
     [SettingID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [KeyName] nvarchar(256) NOT NULL UNIQUE,
