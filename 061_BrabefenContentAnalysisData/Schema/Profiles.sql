@@ -228,3 +228,9 @@ AS
     INSERT INTO [ProfileHistoryTags] SELECT (SELECT MAX([ProfileHistoryID]) FROM [ProfileHistory]), [TagId] FROM [ProfileTags]
         WHERE [ProfileID] = (SELECT [ProfileID] FROM [ProfileHistory] WHERE [ProfileHistoryID] = (SELECT MAX([ProfileHistoryID]) FROM [ProfileHistory]));
 GO
+
+-- The profile's regular expressions, read for every file the FileAnalysis job analyses
+CREATE PROCEDURE [dbo].[proc_Model_GetProfileRegex] @ProfileID int
+AS
+    SELECT [RegexId] AS [RegexID], [RegularExpression] FROM [ProfileRegex] WHERE [ProfileID] = @ProfileID;
+GO

@@ -194,7 +194,7 @@ namespace SupportService.Tests
 
         /// <summary>The file submitted as the file-submit service does, then handed out and analysed by the dispatch loop, all on the SQL
         /// Server stand-in with 061's schema. The profile weighs the search term "Secret" 5 (Mild from 5) and has one regular expression;
-        /// the FA model of the search term and the profile's regular expressions are answered by procedures the test makes (README).</summary>
+        /// the FA model of the search term is answered by a procedure the test makes (README).</summary>
         [Fact]
         public void FileAnalysisScoresTheStoredFileByItsProfileInTheDatabase()
         {
@@ -209,8 +209,7 @@ namespace SupportService.Tests
                     "INSERT INTO [ProfileRegex] VALUES (1, 9, 'Email', '[a-z]+@example[.]com', 1)",
                     "INSERT INTO [ProfileThresholds] VALUES (1, 'None', 0, 4), (1, 'Mild', 5, 9), (1, 'Severe', 10, NULL)",
                     "INSERT INTO [Models] ([SubQuestionID], [ModelTypeID], [MinThreshold], [MaxThreshold], [ExpectedAccuracy]) VALUES (2, 1, 0.5, 1.1, 0.9)",
-                    "CREATE PROCEDURE [dbo].[proc_FA_GetModel] @ModelID int AS SELECT 'password' AS [Word], 5.0 AS [Ratio]",
-                    "CREATE PROCEDURE [dbo].[proc_Model_GetProfileRegex] @ProfileID int AS SELECT [RegexId] AS [RegexID], [RegularExpression] FROM [ProfileRegex] WHERE [ProfileID] = @ProfileID" })
+                    "CREATE PROCEDURE [dbo].[proc_FA_GetModel] @ModelID int AS SELECT 'password' AS [Word], 5.0 AS [Ratio]" })
                     query(sql);
                 using (var manager = new ServiceManager())
                 {
