@@ -26,6 +26,7 @@ namespace Backup.Tests
             foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             XDocument config = XDocument.Load(ConfigFile);
+            config.Root.Element("managementServiceInfo").Element("infos").RemoveNodes(); // as built: a run of the service in its bin/ adds its management service there
             foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
             {
                 string key = (string)add.Attribute("key");
