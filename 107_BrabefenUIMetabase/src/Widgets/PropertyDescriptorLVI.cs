@@ -5,7 +5,8 @@ using Brabefen.Metabase;
 
 namespace Brabefen.UI.Metabase.Widgets
 {
-    /// <summary>A property as a row of a property list (name, type, category, shown); the property is its Tag.</summary>
+    /// <summary>A property as a row of a property list, in PropertyManagerDialog's columns (name, display name, description,
+    /// category, type, user defined, read only, displayed, can display); the property is its Tag.</summary>
     public class PropertyDescriptorLVI : ListViewItem
     {
         private bool m_isDisplayed = true;
@@ -14,12 +15,11 @@ namespace Brabefen.UI.Metabase.Widgets
         public PropertyDescriptorLVI(ListView listView, PropertyDescriptor property)
         {
             if (listView.Columns.Count == 0)
-                foreach (string column in new[] { "Name", "Type", "Category", "Displayed" })
+                foreach (string column in new[] { "Name", "Display Name", "Description", "Category", "Type", "Is User Defined", "Is Read Only", "Is Displayed", "Can Display" })
                     listView.Columns.Add(column, 120);
             Tag = property;
-            SubItems.Add("");
-            SubItems.Add("");
-            SubItems.Add("");
+            for (int i = 1; i < 9; i++)
+                SubItems.Add("");
             Refresh();
         }
 
@@ -62,10 +62,15 @@ namespace Brabefen.UI.Metabase.Widgets
         public void Refresh()
         {
             PropertyDescriptor property = (PropertyDescriptor)Tag;
-            Text = property.DisplayName;
-            SubItems[1].Text = property.PropertyType == null ? "" : property.PropertyType.Name;
-            SubItems[2].Text = property.Category;
-            SubItems[3].Text = IsDisplayed ? "Yes" : "No";
+            Text = property.Name;
+            SubItems[1].Text = property.DisplayName;
+            SubItems[2].Text = property.Description;
+            SubItems[3].Text = property.Category;
+            SubItems[4].Text = property.PropertyType == null ? "" : property.PropertyType.Name;
+            SubItems[5].Text = IsCustomProperty ? "Yes" : "No";
+            SubItems[6].Text = property.IsReadOnly ? "Yes" : "No";
+            SubItems[7].Text = IsDisplayed ? "Yes" : "No";
+            SubItems[8].Text = m_canDisplay ? "Yes" : "No";
             ForeColor = IsDisplayed ? SystemColors.WindowText : SystemColors.GrayText;
         }
     }
