@@ -553,7 +553,9 @@ namespace Brabefen.UI.Website.Widgets
             // On every repaint, the address button is resized to the control width minus 175
             // pixels. For example, a width of 600 gives a button width of 425.
             int width = this.Width - 175;
-            w_toolStripButtonURL.Width = width;
+            // Mono lays out and repaints the strip on every width set, even an unchanged one.
+            if (w_toolStripButtonURL.Width != width)
+                w_toolStripButtonURL.Width = width;
         }
         #endregion
     }

@@ -702,7 +702,9 @@ namespace Brabefen.Website.Browser.XHtml
 			// which is raised to 200.
 			int width = this.Width - 350;
 			width = width < 200 ? 200 : width;
-			w_tsComboFindValue.Width = width;
+			// Mono lays out and repaints the strip on every width set, even an unchanged one.
+			if (w_tsComboFindValue.Width != width)
+				w_tsComboFindValue.Width = width;
 		}
 
         /// <summary>

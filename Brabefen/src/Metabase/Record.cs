@@ -6,7 +6,7 @@ using Brabefen.Explorer;
 namespace Brabefen.Metabase
 {
     /// <summary>One row of a workspace: a value for each of the workspace's properties.</summary>
-    public class Record : ListItem, ICustomTypeDescriptor
+    public class Record : Brabefen.Website.DocumentNode, ICustomTypeDescriptor
     {
         private static int s_nextId;
 
