@@ -253,5 +253,30 @@ namespace MetabaseDataTypes.Tests
             Assert.Contains((removeMissingTerms ? "CORRECTED: " : "WARNING: ") , log.Details);
             Assert.Contains(missing.ToString(), log.Details);
         }
+
+        // The action palette configures an action through the action's own Configure: Validate Taxonomy Values asks in its
+        // dialog, and a cancelled dialog runs nothing.
+        [Fact]
+        public void ActionPaletteRunsAnActionThroughItsOwnConfigure()
+        {
+            ValidateTaxonomyValuesAction action = new ValidateTaxonomyValuesAction();
+            bool ran = false;
+            action.OperationStarted += item => ran = true;
+            Form asked = null;
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                asked = Application.OpenForms.OfType<ValidateTaxonomyValuesDialog>().FirstOrDefault();
+                if (asked == null)
+                    return;
+                timer.Stop();
+                asked.Close();
+            };
+            timer.Start();
+            new Brabefen.UI.WinForms.Actions.ActionPaletteControl().RunAction(action);
+            timer.Stop();
+            Assert.NotNull(asked);
+            Assert.False(ran);
+        }
     }
 }

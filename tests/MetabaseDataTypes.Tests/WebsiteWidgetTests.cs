@@ -11,6 +11,7 @@ using Brabefen.Explorer;
 using Brabefen.Metabase;
 using Brabefen.Metabase.DataTypes;
 using Brabefen.Metabase.Options;
+using Brabefen.UI.Metabase.Explorer;
 using Brabefen.UI.Website.Widgets;
 using Brabefen.UI.WinForms.Jobs;
 using Brabefen.Website.Actions;
@@ -56,6 +57,55 @@ namespace MetabaseDataTypes.Tests
         private static T Get<T>(object owner, string field)
         {
             return (T)owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        class WebsiteApp : WebsiteApplicationControl
+        {
+            public TabControl Tabs => w_tabsMetabaseExplorer;
+            public MetabaseItemsViewControlFull Items => w_itemsViewControlMetabase;
+        }
+
+        static void PumpUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 500 && !done(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(done());
+        }
+
+        // Selecting a row of the Items View shows that record's page in the Content View tab.
+        [Fact]
+        public void WebsiteApplicationShowsTheSelectedRecordsPageInContentView()
+        {
+            string baseUrl;
+            using (HttpListener server = ServePages(out baseUrl))
+            using (Form form = new Form { Width = 900, Height = 600 })
+            using (WebsiteApp app = new WebsiteApp { Dock = DockStyle.Fill })
+            {
+                Workspace workspace = new Workspace("Site " + Guid.NewGuid());
+                PropertyDescriptor address = workspace.AddProperty("Address", typeof(Url), "Web", "Address", "", true, false, true);
+                foreach (string page in new[] { "a", "b" })
+                    address.SetValue(workspace.AddRecord(), new Url(baseUrl + page));
+                workspace.CommitChanges();
+                workspace.BrowserViewFrame1Property = address;
+                form.Controls.Add(app);
+                app.DataSource = new NodeCollection { workspace };
+                form.Show();
+                app.NavigateToLocation(workspace.Location);
+                app.Tabs.SelectedTab = app.Tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Items View");
+                object itemsView = typeof(MetabaseItemsViewControlFull).GetProperty("MetabaseItemsView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app.Items);
+                DataGridView grid = Get<DataGridView>(itemsView, "w_dataGridView");
+                PumpUntil(() => grid.Rows.Count == 2);
+
+                grid.CurrentCell = grid.Rows[1].Cells[0];
+                app.Tabs.SelectedTab = app.Tabs.TabPages.Cast<TabPage>().Single(p => p.Text == "Content View");
+                ContentViewer viewer = app.Tabs.SelectedTab.Controls.OfType<ContentViewer>().Single();
+                Brabefen.Website.Browser.ContentVisualizerControl shown = Get<Brabefen.Website.Browser.ContentVisualizerControl>(viewer.Frame1, "w_contentVisualizerControl");
+                Brabefen.Website.Browser.InternetExplorer.WebBrowserControl browser = Get<Brabefen.Website.Browser.InternetExplorer.WebBrowserControl>(shown, "w_webBrowserControl");
+                PumpUntil(() => shown.URL == baseUrl + "b" && browser.WebBrowser.Document2 != null && browser.WebBrowser.Document2.body.innerText.Contains("Page b"));
+            }
         }
 
         [Fact]

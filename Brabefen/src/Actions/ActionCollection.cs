@@ -4,7 +4,8 @@ using System.Linq;
 
 namespace Brabefen.Actions
 {
-    /// <summary>Actions a program offers; GetApplicableActions keeps those whose target type and cardinality fit a selection.</summary>
+    /// <summary>Actions a program offers; GetApplicableActions keeps those whose target type and cardinality fit a selection
+    /// and whose own AppliesTo agrees.</summary>
     public class ActionCollection : List<Action>
     {
         public ActionCollection()
@@ -17,7 +18,7 @@ namespace Brabefen.Actions
 
         public ActionCollection GetApplicableActions(IXMLAbleList source, IXMLAbleList target)
         {
-            return new ActionCollection(this.Where(a => AppliesTo(a.GetType(), target)));
+            return new ActionCollection(this.Where(a => AppliesTo(a.GetType(), target) && a.AppliesTo(source, target)));
         }
 
         public static bool AppliesTo(Type actionType, IXMLAbleList target)

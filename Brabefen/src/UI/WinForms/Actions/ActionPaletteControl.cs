@@ -4,7 +4,7 @@ using Brabefen.Actions;
 
 namespace Brabefen.UI.WinForms.Actions
 {
-    /// <summary>Offers actions as menu items; a click configures the action (its IActionConfig, if any) and runs it on the hosting control's selection.</summary>
+    /// <summary>Offers actions as menu items; a click configures the action (its own Configure) and runs it on the hosting control's selection.</summary>
     public class ActionPaletteControl : UserControl
     {
         public HasSelectableObjects HostingControl { get; set; }
@@ -25,12 +25,11 @@ namespace Brabefen.UI.WinForms.Actions
         /// <summary>Runs the action on the hosting control's selection once its configuration (if any) says OK.</summary>
         public void RunAction(Brabefen.Actions.Action action)
         {
+            IXMLAbleList source = new XMLAbleList();
             IXMLAbleList target = HostingControl == null ? new XMLAbleList() : HostingControl.SelectedObjects ?? new XMLAbleList();
-            ActionContext context = new ActionContext(new XMLAbleList(), target);
-            IActionConfig config = ActionConfigAttribute.CreateConfig(action.GetType());
-            if (config != null && config.Configure(new ActionConfigContext(action, context)) != ConfigurationResult.OK)
+            if (action.Configure(ref source, ref target) != ConfigurationResult.OK)
                 return;
-            action.Run(context.Sources, context.Targets);
+            action.Run(source, target);
         }
     }
 }
