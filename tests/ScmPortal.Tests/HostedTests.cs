@@ -11,6 +11,7 @@ using Brabefen.Cloud.Scm.Common.Entities;
 using Brabefen.Cloud.Scm.Common.Enumerations;
 using Brabefen.Cloud.Scm.Data;
 using CloudWeb.Tests;
+using ContentAnalysisWeb.Tests;
 using Owin;
 using Xunit;
 
@@ -26,7 +27,6 @@ INSERT INTO [FileAnalysisJobs] ([JobID], [TenantJobID], [TenantID], [CreatedDate
 INSERT INTO [Files] ([JobID], [TenantID], [TenantFileID], [AnalysisStatus], [Score], [ScoreLevel]) VALUES ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Brabefen', 'f-1', 3, 80, 'Severe'), ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Brabefen', 'f-2', 3, 0, 'None');
 INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
 
-        private readonly string _root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(HostedPortal).Assembly.Location), "../../../.."));
         private readonly string _site = Path.Combine(Path.GetTempPath(), "scm-site-" + Guid.NewGuid().ToString("N"));
         private readonly int _port = TestHost.FreePort();
         private readonly TestHost _origins = new TestHost(app => app.Run(ctx => ctx.Response.WriteAsync("[\"http://127.0.0.1:8066\"]")));
@@ -34,7 +34,7 @@ INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
 
         public HostedPortal()
         {
-            var site = Path.Combine(_root, "066_BrabefenCloudScmPortal");
+            var site = Path.Combine(WebHost.Root, "066_BrabefenCloudScmPortal");
             Directory.CreateDirectory(Path.Combine(_site, "bin"));
             Directory.CreateDirectory(Path.Combine(_site, "Views/Default"));
             foreach (var file in Directory.GetFiles(Path.Combine(site, "bin")))
@@ -46,7 +46,7 @@ INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
             File.WriteAllText(_site + ".sql", Seed);
             var schema = string.Join(" ", new[] { "Settings", "Profiles", "Jobs", "SystemStatus" }.Select(s => $"054_BrabefenCloudScmData/Schema/{s}.sql"));
             _sql = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{_site}.db\" {schema} \"{_site}.sql\"")
-                { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true });
+                { WorkingDirectory = WebHost.Root, UseShellExecute = false, RedirectStandardOutput = true });
             Assert.StartsWith("SQL Server stand-in on", _sql.StandardOutput.ReadLine());
             using (var cn = new SqlConnection($"Server=127.0.0.1,{sqlPort};User ID=sa;Password=;Connect Timeout=5"))
             using (var update = new SqlCommand("UPDATE [Settings] SET [KeyValue] = @origins WHERE [KeyName] = 'BrabefenOriginUri'", cn))
@@ -55,7 +55,7 @@ INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
                 cn.Open();
                 update.ExecuteNonQuery();
             }
-            Assert.Equal(0, WebHost($"start \"{_site}\" {_port}"));
+            Assert.Equal(0, WebHost.Run($"start \"{_site}\" {_port}"));
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/"), Timeout = TimeSpan.FromSeconds(60) };
         }
 
@@ -63,18 +63,9 @@ INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
 
         public int SqlPort { get; }
 
-        private int WebHost(string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("bash", "webhost/webhost.sh " + arguments) { WorkingDirectory = _root, UseShellExecute = false }))
-            {
-                process.WaitForExit(60000);
-                return process.ExitCode;
-            }
-        }
-
         public void Dispose()
         {
-            WebHost("stop " + _port);
+            WebHost.Run("stop " + _port);
             _origins.Dispose();
             _sql.Kill();
             _sql.WaitForExit();

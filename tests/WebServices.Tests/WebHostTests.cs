@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Brabefen.Cloud.HierarchicalStorage.Client;
 using Brabefen.Cloud.HierarchicalStorage.Client.Contracts;
+using ContentAnalysisWeb.Tests;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -21,7 +22,6 @@ namespace WebServices.Tests
     public sealed class HierarchicalStorageHost : IDisposable
     {
         private readonly HttpListener _discovery = new HttpListener();
-        private readonly string _root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(HierarchicalStorageHost).Assembly.Location), "../../../.."));
         private readonly int _port = HierarchicalStorageTests.FreePort();
         private readonly string _site = Path.Combine(Path.GetTempPath(), "WebServices.Tests", "site-" + Guid.NewGuid().ToString("N"));
         private readonly Process _sqlServer;
@@ -31,9 +31,9 @@ namespace WebServices.Tests
             var sqlPort = HierarchicalStorageTests.FreePort();
             Directory.CreateDirectory(Path.Combine(_site, "bin"));
             _sqlServer = Process.Start(new ProcessStartInfo("mono", $"stubs/SqlServer/bin/Release/SqlServerStandIn.exe {sqlPort} \"{_site}.db\" 049_BrabefenCloudHierarchicalStorage/Schema/HierarchicalStorage.sql")
-                { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true });
+                { WorkingDirectory = WebHost.Root, UseShellExecute = false, RedirectStandardOutput = true });
             Assert.StartsWith("SQL Server stand-in on", _sqlServer.StandardOutput.ReadLine());
-            var site = Path.Combine(_root, "010_BrabefenCloudHierarchicalStorage");
+            var site = Path.Combine(WebHost.Root, "010_BrabefenCloudHierarchicalStorage");
             foreach (var file in Directory.GetFiles(Path.Combine(site, "bin")))
                 File.Copy(file, Path.Combine(_site, "bin", Path.GetFileName(file)));
             File.WriteAllText(Path.Combine(_site, "Web.config"), Regex.Replace(File.ReadAllText(Path.Combine(site, "Web.config")), @"Server=127\.0\.0\.1,\d+", "Server=127.0.0.1," + sqlPort));
@@ -49,24 +49,15 @@ namespace WebServices.Tests
                     context.Response.Close();
                 }
             });
-            Assert.Equal(0, WebHost($"start \"{_site}\" {_port}"));
+            Assert.Equal(0, WebHost.Run($"start \"{_site}\" {_port}"));
             Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}/"), Timeout = TimeSpan.FromSeconds(20) };
         }
 
         public HttpClient Client { get; }
 
-        private int WebHost(string arguments)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("bash", "webhost/webhost.sh " + arguments) { WorkingDirectory = _root, UseShellExecute = false }))
-            {
-                process.WaitForExit(60000);
-                return process.ExitCode;
-            }
-        }
-
         public void Dispose()
         {
-            WebHost("stop " + _port);
+            WebHost.Run("stop " + _port);
             _discovery.Close();
             _sqlServer.Kill();
             _sqlServer.WaitForExit();
