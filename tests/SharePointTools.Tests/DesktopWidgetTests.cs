@@ -82,6 +82,9 @@ namespace SharePointTools.Tests
         /// <summary>Presses a file dialog's button with the given file name, from another thread, once the dialog shows.</summary>
         private static void AnswerFileDialog(string fileName)
         {
+            // Mono's file dialog opens in the folder it last closed in (kept in ~/.mono/mwf_config); one that an earlier run
+            // removed stops it at a message box: it starts where a new machine's dialog does
+            typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("RemoveClassValue").Invoke(null, new object[] { "FileDialog", "LastFolder" });
             new Thread(() =>
             {
                 for (int i = 0; i < 300; i++)
