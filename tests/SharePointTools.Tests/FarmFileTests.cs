@@ -112,6 +112,16 @@ namespace SharePointTools.Tests
             }
         }
 
+        [Fact]
+        public void AdapterLookupSkipsLoadedTypesThatNeedAFrameworkThisRuntimeLacks()
+        {
+            // the bootstrapper (068) loaded beside the tools: its progress window is WPF, which Mono lacks, so its types fail
+            // to load in full once a type test touches them; the lookup goes on to the adapters loaded after it
+            Assert.Equal("BootStrapperExecutionCode", typeof(Brabefen.ShareDorveTro.BootStrapper.BootStrapperExecutionCode).Name);
+            var e = Assert.Throws<ArgumentException>(() => Brabefen.SharePoint.Adapters.SharePointAdapter.Create("none"));
+            Assert.Equal("No SharePoint adapter named 'none' is installed.", e.Message);
+        }
+
         // ---- 002 BCSSetupTester
 
         [Fact]
