@@ -117,7 +117,7 @@ namespace SharePointTools.Tests
         {
             // the bootstrapper (068) loaded beside the tools: its progress window is WPF, which Mono lacks, so its types fail
             // to load in full once a type test touches them; the lookup goes on to the adapters loaded after it
-            Assert.Equal("BootStrapperExecutionCode", typeof(Brabefen.ShareDorveTro.BootStrapper.BootStrapperExecutionCode).Name);
+            Assert.Contains(typeof(Brabefen.ShareDorveTro.BootStrapper.BootStrapperExecutionCode).Assembly, AppDomain.CurrentDomain.GetAssemblies());
             var e = Assert.Throws<ArgumentException>(() => Brabefen.SharePoint.Adapters.SharePointAdapter.Create("none"));
             Assert.Equal("No SharePoint adapter named 'none' is installed.", e.Message);
         }
