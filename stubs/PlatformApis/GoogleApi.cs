@@ -38,10 +38,10 @@ namespace PlatformApis
             if (!_server.IsAuthorized("google", call))
                 return Error(401, "Invalid Credentials");
             lock (Sync)
-                return Drive(call.Method, path, call.Query, call.Text);
+                return Drive(call.Method, path, call.Query, call.Text, call.Body);
         }
 
-        private Reply Drive(string method, string path, NameValueCollection query, string body)
+        private Reply Drive(string method, string path, NameValueCollection query, string body, byte[] bytes)
         {
             var seg = path.Split('/');
             if (path == "drive/v2/about" && method == "GET")
@@ -78,13 +78,13 @@ namespace PlatformApis
                     return Error(404, "Upload session not found");
                 var meta = JObject.Parse(File.ReadAllText(pending));
                 File.Delete(pending);
-                return Reply.Json(Create((string)meta["title"], ParentOf(meta), "application/octet-stream", Encoding.UTF8.GetBytes(body)).ToString());
+                return Reply.Json(Create((string)meta["title"], ParentOf(meta), "application/octet-stream", bytes).ToString());
             }
             if (seg.Length == 5 && path.StartsWith("upload/drive/v2/files/") && method == "PUT")
             {
                 var item = Load(seg[4]);
                 if (item == null) return Error(404, "File not found: " + seg[4]);
-                return Reply.Json(Write(item, Encoding.UTF8.GetBytes(body)).ToString());
+                return Reply.Json(Write(item, bytes).ToString());
             }
             if (seg.Length < 4 || !path.StartsWith("drive/v2/files/"))
                 return Error(404, "Not Found");
@@ -227,7 +227,7 @@ namespace PlatformApis
                     var target = new Uri(new Uri("http://127.0.0.1/"), line.Groups[2].Value);
                     var segments = target.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).Skip(1);
                     if (!_server.IsAuthorized("google", token)) reply = Error(401, "Invalid Credentials");
-                    else lock (Sync) reply = Drive(line.Groups[1].Value, string.Join("/", segments), ApiCall.Parse(target.Query.TrimStart('?')), body);
+                    else lock (Sync) reply = Drive(line.Groups[1].Value, string.Join("/", segments), ApiCall.Parse(target.Query.TrimStart('?')), body, Encoding.UTF8.GetBytes(body));
                 }
                 answer.Append("--").Append(outBoundary).Append("\r\nContent-Type: application/http\r\nContent-ID: <response-").Append(id).Append(">\r\n\r\n")
                     .Append("HTTP/1.1 ").Append(reply.Status).Append(reply.Status < 300 ? " OK" : " Error").Append("\r\nContent-Type: ").Append(reply.ContentType)

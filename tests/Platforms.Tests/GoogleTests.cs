@@ -79,6 +79,26 @@ namespace Platforms.Tests
             Assert.True(quota.UsedAllocation > 0 && quota.RemainingAllocation < quota.TotalAllocation);
         }
 
+        [Fact]
+        public async Task Google_BinaryFileUploadedNewAndInPlaceComesBackByteForByte()
+        {
+            var platform = (GooglePlatform)_fx.GetPlatform(PlatformType.GooglePlatform);
+            var session = await platform.CreateSessionAsync(await platform.ClaimAccessToken(_fx.AddIssuer(PlatformType.GooglePlatform, "google/oauth2/v4/token"), "code5"));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "Binary" }, null);
+            var random = new Random(5);
+            // a new file goes up in a resumable session, a second one of the same name in place; both hold bytes that are not UTF-8
+            foreach (var size in new[] { 300 * 1024, 70 * 1024 + 3 })
+            {
+                var data = new byte[size];
+                random.NextBytes(data);
+                data[0] = 0xFF;
+                var id = (await session.UploadResourceContentAsync(new CloudFile { Name = "blob.bin", Filename = "blob.bin", ParentId = folder.Id }, new MemoryStream(data), null, null)).Id;
+                var back = new MemoryStream();
+                await session.DownloadResourceContentAsync((CloudFile)await session.RequestResourceAsync(id, PlatformResourceType.GoogleFile), back, null, null);
+                Assert.Equal(data, back.ToArray());
+            }
+        }
+
         private void AddUser(string email, string fullName, bool suspended)
             => File.WriteAllText(_fx.Apis.Store("google", "directory", email + ".json"), new JObject
             {
