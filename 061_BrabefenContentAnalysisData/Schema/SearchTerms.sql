@@ -8,6 +8,9 @@ CREATE TABLE [SubQuestions] (
     [CreatedBy] nvarchar(256) NULL,
     [RegexId] int NULL
 );
+-- The default search term the service's start (072 ServiceManager.LoadNameDictionary) and every file analysis
+-- (061 AnalysisHelper.EnsureNameDictionaryExists) read by its title: SearchTerms["name"] from proc_GetDefaultSearchTerms.
+INSERT INTO [SubQuestions] ([Title]) VALUES ('Name');
 GO
 CREATE PROCEDURE [dbo].[proc_GetDefaultSearchTerms]
 AS

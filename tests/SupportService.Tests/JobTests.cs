@@ -193,7 +193,8 @@ namespace SupportService.Tests
         }
 
         /// <summary>The file submitted as the file-submit service does, then handed out and analysed by the dispatch loop, all on the SQL
-        /// Server stand-in with 061's schema. The profile weighs the search term "Secret" 5 (Mild from 5) and has one regular expression;
+        /// Server stand-in with 061's schema (which holds the default search term "Name" the analysis reads). The profile weighs the
+        /// search term "Secret" 5 (Mild from 5) and has one regular expression;
         /// the FA model of the search term is answered by a procedure the test makes (README).</summary>
         [Fact]
         public void FileAnalysisScoresTheStoredFileByItsProfileInTheDatabase()
@@ -203,7 +204,7 @@ namespace SupportService.Tests
             WithSqlServer(query =>
             {
                 foreach (var sql in new[] {
-                    "INSERT INTO [SubQuestions] ([Title]) VALUES ('Name'), ('Secret')",
+                    "INSERT INTO [SubQuestions] ([Title]) VALUES ('Secret')",
                     "INSERT INTO [Profiles] ([TenantID], [Title], [Visibility], [CreatedBy]) VALUES ('t1', 'PII', 1, 'ann')",
                     "INSERT INTO [ProfileSubQuestions] VALUES (1, 2, 5)",
                     "INSERT INTO [ProfileRegex] VALUES (1, 9, 'Email', '[a-z]+@example[.]com', 1)",
