@@ -2,6 +2,8 @@
 // System.Data.SqlClient logs in to (no encryption, any user) and that runs SQL batches and sp_executesql calls on one
 // SQLite database file (Mono.Data.Sqlite), with the few rewrites the T-SQL of 012's SqlTableStorage needs. The scripts
 // named after the file run when the database file is new (e.g. 049_BrabefenCloudHierarchicalStorage/Schema/*.sql).
+// An IDENTITY key is SQLite's INTEGER key, which numbers the rows (a bigint one AUTOINCREMENT); its values go out as int
+// (bigint), as SQL Server sends them, from the table and from the views over it.
 // Stored procedures: a script's CREATE PROCEDURE is kept in the file (table sys_procedures); an RPC call of it runs its
 // body with the parameters, and SqlCommandBuilder.DeriveParameters (sp_procedure_params_100_managed) is answered from
 // its parameter list. A table-valued parameter (of a type a script's CREATE TYPE ... AS TABLE declares, kept in sys_types)
@@ -124,7 +126,8 @@ namespace SqlServerStandIn
                 sql = "DELETE " + m.Groups[1].Value + "; SELECT changes()";
             }
             sql = Regex.Replace(sql, @"@@ROWCOUNT", "changes()", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\b(?:big)?int\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)", "INTEGER", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bbigint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)([^,]*?\bPRIMARY\s+KEY)", "INTEGER$1 AUTOINCREMENT", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)", "INTEGER", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase);
         }
 
@@ -184,7 +187,9 @@ namespace SqlServerStandIn
                         if (reader.FieldCount > 0)
                         {
                             result.Names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
-                            result.Types = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).ToArray();
+                            // An IDENTITY key (SQLite's INTEGER, also through a view) goes out as int, a bigint one (AUTOINCREMENT) as bigint.
+                            var schema = Enumerable.Range(0, reader.FieldCount).Any(i => reader.GetDataTypeName(i) == "INTEGER") ? reader.GetSchemaTable() : null;
+                            result.Types = Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetDataTypeName(i) == "INTEGER" && !(bool)schema.Rows[i]["IsAutoIncrement"] ? typeof(int) : reader.GetFieldType(i)).ToArray();
                             result.Rows = new List<object[]>();
                             while (reader.Read())
                             {
