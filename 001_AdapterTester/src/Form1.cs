@@ -223,10 +223,13 @@ namespace AdapterTester
             hostNameDialog.CancelSkipButtonText = "Skip";
 
             hostNameDialog.ShowDialog();
-            // The Cancel button reads "Skip"; pressing it returns without making this connection
-            // current.
+            // The Cancel button reads "Skip"; pressing it makes this connection current without
+            // applying a host name.
             if (hostNameDialog.DialogResult == DialogResult.Cancel)
+            {
+              this.Connection = conn;
               return;
+            }
             string hostname = hostNameDialog.HostName;
             {
               Brabefen.SharePoint.UI.WinForms.Administration.NodePropertiesDialog properties = new Brabefen.SharePoint.UI.WinForms.Administration.NodePropertiesDialog();
@@ -347,7 +350,7 @@ namespace AdapterTester
           // A method with no parameters is invoked with a null argument array.
           output = methodInfo.Invoke(this.Connection.Adapter.Reader, null);
         }
-        w_rtbOutput.Text = output.ToString();
+        w_rtbOutput.Text = Convert.ToString(output);
       }
       catch (Exception ex)
       {
