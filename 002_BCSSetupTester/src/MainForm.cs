@@ -94,6 +94,10 @@ namespace BCSSetupTester
                     {
                         WriteExceptionToOutput(ex);                        
                     }
+                    finally
+                    {
+                        site.Dispose();
+                    }
                 }
             }
         }
@@ -186,11 +190,13 @@ namespace BCSSetupTester
             {
                 comboBoxExternalContentType.Items.Clear();
 
-                var site = GetSelectedSite();
-                var externalContentTypes = GetExternalContentTypes(site);
-                foreach (var externalContentType in externalContentTypes)
+                using (var site = GetSelectedSite())
                 {
-                    comboBoxExternalContentType.Items.Add(externalContentType);
+                    var externalContentTypes = GetExternalContentTypes(site);
+                    foreach (var externalContentType in externalContentTypes)
+                    {
+                        comboBoxExternalContentType.Items.Add(externalContentType);
+                    }
                 }
             }
             catch (Exception ex)
@@ -264,17 +270,18 @@ namespace BCSSetupTester
         /// <summary>
         /// Clears the output, then packs site, content type and optional identity into an object
         /// array for the ParameterizedThreadStart. A new worker starts only when there is no
-        /// previous thread or it is not in the Running state; otherwise the click just clears the
+        /// previous thread or it is no longer alive; otherwise the click just clears the
         /// output. Exceptions raised while preparing the run, such as an empty site selection, go
         /// to the output.
         /// </summary>
         private void buttonTest_Click(object sender, EventArgs e)
         {
+            SPSite site = null;
             try
             {
                 OutputWriter.ClearOutput();
 
-                var site = GetSelectedSite();
+                site = GetSelectedSite();
                 if(site == null)
                 {
                     OutputWriter.WriteOutput("ERROR: No Site Collection selected");                    
@@ -292,16 +299,24 @@ namespace BCSSetupTester
                 var sValueID = string.IsNullOrEmpty(textBoxValueID.Text) ? null : textBoxValueID.Text;
                 var args = new object[] {site, externalContentType, sValueID};
                 var paramThreadStart = new ParameterizedThreadStart(TestExternalContentType_Harness);
-                if (_thread == null || _thread.ThreadState != ThreadState.Running)
+                if (_thread == null || !_thread.IsAlive)
                 {
                     _thread = new Thread(paramThreadStart);
                     _thread.Start(args);
+                    site = null;
                 }
             }
             catch(Exception ex)
             {
                 WriteExceptionToOutput(ex);
                 
+            }
+            finally
+            {
+                if (site != null)
+                {
+                    site.Dispose();
+                }
             }
         }
 
@@ -330,12 +345,15 @@ namespace BCSSetupTester
                 {
                     throw new Exception("site is null");
                 }
-                if (ect == null)
+                using (site)
                 {
-                    throw new Exception("ect is null");
-                }
+                    if (ect == null)
+                    {
+                        throw new Exception("ect is null");
+                    }
 
-                TestExternalContentType(site, ect, sValueID);
+                    TestExternalContentType(site, ect, sValueID);
+                }
             }
             catch(Exception ex)
             {
@@ -616,8 +634,9 @@ namespace BCSSetupTester
         /// <summary>
         /// Resolves the entity by namespace and name from the catalog, then takes the first LOB
         /// system instance of its LOB system. Any exception, including from an empty instance
-        /// collection or an unknown entity, is swallowed. C# requires out parameters to be assigned
-        /// on every path, hence the null assignments in both the early return and the catch.
+        /// collection or an unknown entity, is written to the output and swallowed. C# requires out
+        /// parameters to be assigned on every path, hence the null assignments in both the early
+        /// return and the catch.
         /// </summary>
         private static void GetBcsExternalDataEntity(string sEntityNamespace, string sEntityName, SPSite site, out IEntity entity, out ILobSystemInstance lobSystemInstance)
         {
@@ -639,8 +658,9 @@ namespace BCSSetupTester
                 var kvp = lobSystemIntancePairsList[0];
                 lobSystemInstance = kvp.Value;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WriteExceptionToOutput(ex);
                 entity = null;
                 lobSystemInstance = null;
             }
