@@ -304,7 +304,7 @@ namespace FieldTester
         AddResultLine("\r\nRetrieving source item...");
 
         // Looks up the list and then the item by their display names; if the lookup throws, the
-        // exception leaves RunTest without WrapUp, but the finally block still re-enables the UI.
+        // run skips WrapUp, the catch block reports the error and the finally block re-enables the UI.
         SPListItem spliSource = (SPListItem)m_SourceWeb.Lists[m_sSourceList].Items[m_sSourceItem];
 
         AddResultLine("Source item retrieved successfully.");
@@ -475,6 +475,10 @@ namespace FieldTester
         // Status returns to Ready only inside WrapUp, so a run that throws before this point
         // leaves the status bar on Running Test.
         WrapUp();
+      }
+      catch (Exception exc)
+      {
+        AddResultLine("\r\nTest failed with error: " + (exc.InnerException == null ? exc.Message : exc.InnerException.Message));
       }
       finally
       {
@@ -711,6 +715,7 @@ namespace FieldTester
       }
 
       Thread t = new Thread(new ThreadStart(RunTest));
+      m_activeThread = t;
       t.Start();
     }
 
