@@ -63,7 +63,10 @@ namespace Brabefen.Cloud.EnvironmentSettings
             if (authClient != null && authClient.SessionManager != null)
                 innerHandler = new ClientSessionAwareRequestHandler(innerHandler, authClient.SessionManager);
             
-            return new EnvironmentSettingsServiceClient(new RequestConfig(serviceUrl) { AccessToken = "auto-fill", SessionId = authClient.SessionId, ThumbPrint = thumbPrint }, null, innerHandler, logger);
+            var requestConfig = new RequestConfig(serviceUrl) { AccessToken = "auto-fill", ThumbPrint = thumbPrint };
+            if (authClient != null)
+                requestConfig.SessionId = authClient.SessionId;
+            return new EnvironmentSettingsServiceClient(requestConfig, null, innerHandler, logger);
         }
 
         [Obsolete("Please use EnvironmentSettingsServiceClient(EnvironmentSettingsClientOptions options) constructor instead")]
