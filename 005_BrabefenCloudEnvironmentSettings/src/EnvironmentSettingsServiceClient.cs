@@ -140,7 +140,7 @@ namespace Brabefen.Cloud.EnvironmentSettings
                 return cached;
             }
 
-            var uri = new Uri(string.Format(_requestConfig.GetUri(SETTING_RESOURCE).ToString(), name));
+            var uri = new Uri(string.Format(_requestConfig.GetUri(SETTING_RESOURCE).ToString(), EscapeKey(name)));
             var request = await CreateRequestAsync(uri, HttpMethod.Get).ConfigureAwait(false);
             var response = await _handler.ExecuteAsync<Setting>(request, _retryPolicy, cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -164,7 +164,7 @@ namespace Brabefen.Cloud.EnvironmentSettings
         {
             Guard.ArgumentNotNull(command, nameof(command));
 
-            var uri = new Uri(string.Format(_requestConfig.GetUri(SETTING_RESOURCE).ToString(), command.Name));
+            var uri = new Uri(string.Format(_requestConfig.GetUri(SETTING_RESOURCE).ToString(), EscapeKey(command.Name)));
             var request = await CreateRequestAsync(uri, new HttpMethod("Patch")).ConfigureAwait(false);
             request.Content = new StringContent(
                 JsonConvert.SerializeObject(command),
@@ -217,7 +217,7 @@ namespace Brabefen.Cloud.EnvironmentSettings
         {
             Guard.ArgumentNotNullOrEmptyString(name, nameof(name));
 
-            var uri = new Uri(string.Format(_requestConfig.GetUri(SETTING_RESOURCE).ToString(), name));
+            var uri = new Uri(string.Format(_requestConfig.GetUri(SETTING_RESOURCE).ToString(), EscapeKey(name)));
             var request = await CreateRequestAsync(uri, HttpMethod.Delete).ConfigureAwait(false);
             var response = await _handler.ExecuteAsync<string>(request, _retryPolicy, cancellationToken).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -255,6 +255,11 @@ namespace Brabefen.Cloud.EnvironmentSettings
                 cached = cached.Where(s => s.Name != name).ToList();
                 _cache.Set(ALL_SETTINGS_CACHE_KEY, cached, AbsoluteCacheExpiration);
             }
+        }
+
+        private static string EscapeKey(string name)
+        {
+            return name == null ? null : Uri.EscapeDataString(name.Replace("'", "''"));
         }
 
         private ISetting GetCachedSetting(string name)
