@@ -104,6 +104,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             endStatus.StatusCode = StatusCode;
             endStatus.UncompressedBytes = operationConfig.UncompressedBytes;
             endStatus.CompressedBytes = operationConfig.CompressedBytes;
+            endStatus.EndTime = OperationEndTime;
             endStatus.ResultText = Output;
             endStatus.OperationMessages = OperationMessages;
 
