@@ -88,22 +88,25 @@ namespace Brabefen.ContentAnalysis.FileParserCommands
             try
             {
                 string storageFolder = Path.GetDirectoryName(fileLocation);
-                var attachments = MailMessage.Load(fileStream)?.Attachments;
-                foreach (var attachment in attachments ?? Enumerable.Empty<Attachment>())
+                using (var mailMessage = MailMessage.Load(fileStream))
                 {
-                    var attachmentName = attachment.Name;
-                    if (attachment.ContentType != null && attachment.ContentType.MediaType != null &&
-                        attachment.ContentType.MediaType.Equals("message/rfc822", StringComparison.OrdinalIgnoreCase))
+                    var attachments = mailMessage?.Attachments;
+                    foreach (var attachment in attachments ?? Enumerable.Empty<Attachment>())
                     {
-                        attachmentName += ".msg";
-                    }
+                        var attachmentName = attachment.Name;
+                        if (attachment.ContentType != null && attachment.ContentType.MediaType != null &&
+                            attachment.ContentType.MediaType.Equals("message/rfc822", StringComparison.OrdinalIgnoreCase))
+                        {
+                            attachmentName += ".msg";
+                        }
 
-                    string storageFilePath = Path.Combine(storageFolder, Guid.NewGuid().ToString("n"));
-                    using (var fileStreamToStore = _storageHelper.EnsureStorageFile(storageFilePath).OpenWrite())
-                    {
-                        attachment.ContentStream.CopyTo(fileStreamToStore);
+                        string storageFilePath = Path.Combine(storageFolder, Guid.NewGuid().ToString("n"));
+                        using (var fileStreamToStore = _storageHelper.EnsureStorageFile(storageFilePath).OpenWrite())
+                        {
+                            attachment.ContentStream.CopyTo(fileStreamToStore);
+                        }
+                        subFiles.Add(new Tuple<string, string>(attachmentName, storageFilePath));
                     }
-                    subFiles.Add(new Tuple<string, string>(attachmentName, storageFilePath));
                 }
             }
             catch (Exception ex)
