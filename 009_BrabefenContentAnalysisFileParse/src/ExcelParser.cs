@@ -27,7 +27,7 @@ namespace Brabefen.ContentAnalysis.FileParserCommands
                 ReadExcelFile(fileStream);
                 FileInformation.ListOfParagraphs = paragraphList;
             }
-            catch (CellsException ex)
+            catch (CellsException ex) when (ex.Code == ExceptionType.IncorrectPassword)
             {
                 _logger.TraceError(new Exception($"{FileParserErrorMsg}: {FileId}.", ex));
                 IsPasswordProtected = true;

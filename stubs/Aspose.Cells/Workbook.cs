@@ -1,7 +1,8 @@
 // Stands in for Aspose.Cells' Workbook, Worksheet, Cells, Cell, Range, ExportTableOptions, Pivot.PivotTable and
 // CellsException: an .xlsx is read through the Open XML SDK into a grid of cell values (shared strings resolved,
-// merged areas kept). Pivot tables are not read. The licence call only records the licence name (this stand-in
-// is no Aspose product).
+// merged areas kept). Pivot tables are not read. A file that can't be read throws CellsException with Code
+// IncorrectPassword when it is an encrypted .xlsx, else FileFormat. The licence call only records the licence name
+// (this stand-in is no Aspose product).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,9 +21,12 @@ namespace Aspose.Cells
         public void SetLicense(string licenseName) { Name = licenseName; }
     }
 
+    public enum ExceptionType { FileFormat, IncorrectPassword }
+
     public class CellsException : Exception
     {
-        public CellsException(string message, Exception inner) : base(message, inner) { }
+        public CellsException(ExceptionType code, string message, Exception inner) : base(message, inner) { Code = code; }
+        public ExceptionType Code { get; }
     }
 
     public class ExportTableOptions
@@ -51,7 +55,10 @@ namespace Aspose.Cells
             }
             catch (Exception ex) when (ex is OpenXmlPackageException || ex is FileFormatException || ex is InvalidDataException)
             {
-                throw new CellsException("The file is encrypted or not an Excel workbook.", ex);
+                // An encrypted .xlsx is an OLE compound file holding an "EncryptedPackage" stream.
+                var encrypted = _package.Length > 8 && BitConverter.ToUInt64(_package, 0) == 0xE11AB1A1E011CFD0 && System.Text.Encoding.Unicode.GetString(_package).Contains("EncryptedPackage");
+                throw new CellsException(encrypted ? ExceptionType.IncorrectPassword : ExceptionType.FileFormat,
+                    encrypted ? "The file is encrypted." : "The file is not an Excel workbook.", ex);
             }
         }
 
