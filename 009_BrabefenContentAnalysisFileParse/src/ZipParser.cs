@@ -30,6 +30,7 @@ namespace Brabefen.ContentAnalysis.FileParserCommands {
             }
             catch (Exception ex) {
                 _logger.TraceError(ex);
+                throw;
             }
             return subFilesList;
         }
@@ -42,6 +43,7 @@ namespace Brabefen.ContentAnalysis.FileParserCommands {
             }
             catch (Exception ex) {
                 _logger.TraceError(ex);
+                throw;
             }
             return subFilesList;
         }
