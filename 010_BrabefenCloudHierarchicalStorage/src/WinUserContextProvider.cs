@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Core.Server.Instrumentation;
@@ -43,7 +45,16 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service
             }
         }
 
-        public Guid UserId => Guid.NewGuid();
+        public Guid UserId
+        {
+            get
+            {
+                using (var md5 = MD5.Create())
+                {
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
+                }
+            }
+        }
 
         public Guid SessionId => Guid.Empty;
 
