@@ -30,9 +30,10 @@ namespace Brabefen.Cloud.FileStorage.Azure
         /// <returns></returns>
         public async Task<string> GetTokenAsync(string storageAccount, CancellationToken cancellationToken)
         {
-            if (this._sasTokenCache.Contains(storageAccount))
+            var cachedToken = this._sasTokenCache.Get(storageAccount) as string;
+            if (cachedToken != null)
             {
-                return this._sasTokenCache[storageAccount] as string;
+                return cachedToken;
             }
 
             await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -41,9 +42,10 @@ namespace Brabefen.Cloud.FileStorage.Azure
             {
                 // check the cache again in case another thread cached the token
                 // since the first check.
-                if (this._sasTokenCache.Contains(storageAccount))
+                cachedToken = this._sasTokenCache.Get(storageAccount) as string;
+                if (cachedToken != null)
                 {
-                    return this._sasTokenCache[storageAccount] as string;
+                    return cachedToken;
                 }
 
 
