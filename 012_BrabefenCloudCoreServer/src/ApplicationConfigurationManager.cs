@@ -138,7 +138,11 @@ namespace Brabefen.Cloud.Core.Server
 			bool result = false;
 			try
 			{
-                System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+				System.Configuration.Configuration config;
+				if (HttpContext.Current != null)
+					config = WebConfigurationManager.OpenWebConfiguration("~");
+				else
+					config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 				ConnectionStringSettingsCollection connectionStrings = config.ConnectionStrings.ConnectionStrings;
 				if (connectionStrings[key] != null)
 				{
@@ -455,7 +459,11 @@ namespace Brabefen.Cloud.Core.Server
 		{
 			// Attempt to save locally - this behavior should not change with profile or configuration source as a root methodology.  Configuration Initialization controls deployment of central configurations
 			bool result = false;
-			System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+			System.Configuration.Configuration config;
+			if (HttpContext.Current != null)
+				config = WebConfigurationManager.OpenWebConfiguration("~");
+			else
+				config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 			KeyValueConfigurationCollection commonSettings = config.AppSettings.Settings;
 			if (commonSettings[key] != null)
 			{
@@ -500,6 +508,7 @@ namespace Brabefen.Cloud.Core.Server
             // Execute
             _logger.TraceIn(key);
             bool result = false;
+            bool notified = false;
             try
             {
                 // Check app Config
@@ -510,11 +519,11 @@ namespace Brabefen.Cloud.Core.Server
                     result = SaveSqlEnvironmentSetting(key, value);
                 // Check ConnectionString
                 if ((!result) && (!string.IsNullOrWhiteSpace(GetConnectionString(key))))
-	                result = SaveConnectionString(key, value);
+	                notified = result = SaveConnectionString(key, value);
                 // Localize Setting (just in case)
                 if (!result) result = SaveSqlEnvironmentSetting(key, value);
                 // Return
-                if (result)
+                if (result && !notified)
                 {
                     OnSettingChanged(key);
                 }
