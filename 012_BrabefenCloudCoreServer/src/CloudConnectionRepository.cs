@@ -125,6 +125,8 @@ namespace Brabefen.Cloud.Core.Server
                 ownerOrShared = FilterBuilder.And(tenantMatch, filter);
             else if (notIncomplete != null)
                 ownerOrShared = FilterBuilder.And(tenantMatch, notIncomplete);
+            else
+                ownerOrShared = tenantMatch;
 
             ownerOrShared = FilterBuilder.And(ownerOrShared, owner);
 
@@ -177,6 +179,8 @@ namespace Brabefen.Cloud.Core.Server
                 else
                     userFilter.Where = FilterBuilder.IsEqual("Owner", userName);
             }
+
+            userFilter.Where = FilterBuilder.And(userFilter.Where, FilterBuilder.IsEqual("Tenant", tenant));
 
             return _connections.FindWhere(userFilter).Cast<ICloudConnection>().ToList();
         }
