@@ -123,7 +123,7 @@ namespace Brabefen.Cloud.Core.Server.Compute
 
                 int n = CachedEntryCount;
 
-                while (n > 0)
+                while (n-- > 0)
                 {
                     IJobJournalEntry outValue = null;
                     if (!_journalCache.TryDequeue(out outValue))
@@ -170,7 +170,7 @@ namespace Brabefen.Cloud.Core.Server.Compute
         {
             if (AutoFlush)
             {
-                if (!_flushing)
+                if (Monitor.TryEnter(_journalCache))
                 {
                     try
                     {
@@ -180,6 +180,7 @@ namespace Brabefen.Cloud.Core.Server.Compute
                     finally
                     {
                         _flushing = false;
+                        Monitor.Exit(_journalCache);
                     }
                 }
             }
@@ -195,6 +196,11 @@ namespace Brabefen.Cloud.Core.Server.Compute
             {
                 _timer.Dispose();
                 _timer = null;
+            }
+
+            lock (_journalCache)
+            {
+                Flush();
             }
         }
 
