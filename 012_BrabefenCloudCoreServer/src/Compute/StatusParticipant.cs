@@ -280,6 +280,8 @@ namespace Brabefen.Cloud.Core.Server.Compute
 
             Guard.ArgumentNotNull(metrics, "supplementals");
             _supplementals = metrics;
+            this.OnMilestoneCompleted += _supplementals.OnMilestoneCompleted;
+            this.OnMilestoneStarted += _supplementals.OnMilestoneStarted;
 
             _journal = new Journal(factory, statusExtension: this);
 
@@ -355,6 +357,7 @@ namespace Brabefen.Cloud.Core.Server.Compute
             this.SubmittedBy = (String)readWriteValues[xNS.GetName("SubmittedBy")];
             this.Tenant = (String)readWriteValues[xNS.GetName("Tenant")];
             this.JobStatus = (String)readWriteValues[xNS.GetName("JobStatus")];
+            this.StepStatus = (String)readWriteValues[xNS.GetName("StepStatus")];
             this.Message = (String)readWriteValues[xNS.GetName("Message")];
             this.Milestone = (String)readWriteValues[xNS.GetName("Milestone")];
             this.WaitReason = (String)readWriteValues[xNS.GetName("WaitReason")];
@@ -414,7 +417,7 @@ namespace Brabefen.Cloud.Core.Server.Compute
                 }
             }
 
-            UpdateJobMileStone(factory, name);
+            UpdateJobMileStone(factory, name, MilestoneProgress);
 
         }
 
@@ -508,6 +511,9 @@ namespace Brabefen.Cloud.Core.Server.Compute
 
                 if (value == null)
                 {
+                    this.OnMilestoneCompleted -= _supplementals.OnMilestoneCompleted;
+                    this.OnMilestoneStarted -= _supplementals.OnMilestoneStarted;
+                    _supplementals.Dispose();
                     _supplementals = new SupplementalsDefault();
                 }
                 else
