@@ -158,6 +158,7 @@ namespace Brabefen.Cloud.Core.Server.Compute.Tracking
                 if (properties == null)
                 {
                     properties = new Dictionary<string, string>();
+                    Data["PROPERTIES"] = properties;
                 }
                 return (IDictionary<string, string>) (properties);
             }
