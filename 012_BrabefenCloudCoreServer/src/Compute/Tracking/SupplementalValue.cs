@@ -37,7 +37,7 @@ namespace Brabefen.Cloud.Core.Server.Compute.Tracking
 
         public virtual void Add(ISupplementalValue toAdd)
         {
-            Guard.TypeIsAssignableFromType(typeof(T), toAdd.GetType(), "toAdd");
+            Guard.TypeIsAssignableFromType(typeof(T), toAdd.GetValue().GetType(), "toAdd");
 
             lock (valueLock)
             {
