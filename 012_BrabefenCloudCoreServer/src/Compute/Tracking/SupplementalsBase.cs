@@ -152,14 +152,14 @@ namespace Brabefen.Cloud.Core.Server.Compute.Tracking
             string rawPairs = reader.ReadToEnd();
             string asmbName = asmbNameLine;
             string typeName = typeNameLine;
-            Assembly asmb = Assembly.Load(asmbName);
+            Assembly asmb = null;
             try
             {
                 asmb = Assembly.Load(asmbName);
             }
             catch (Exception e)
             {
-                throw new SystemException(String.Format("Could not find the workflow extension\activity library '{0}' hosting the type of supplementals requested: {1}. Error was: {2}", asmbName, typeName, e.Message)); ;
+                throw new SystemException(String.Format("Could not find the workflow extension\\activity library '{0}' hosting the type of supplementals requested: {1}. Error was: {2}", asmbName, typeName, e.Message)); ;
             }
 
             SupplementalsBase suppInstance = null;
