@@ -50,6 +50,7 @@ namespace Brabefen.Cloud.Core.Server.Configuration
             }
             catch (Exception)
             {
+                throw;
             }
             return configSection == null || ConfigurationManager.ConnectionStrings[key] == null
                 ? null
