@@ -50,7 +50,7 @@ namespace Brabefen.Cloud.Core.Server.Configuration
             GetAllSettings();
         }
 
-        readonly static MemoryCache _cache = new MemoryCache("SqlConfigurationManager");
+        readonly MemoryCache _cache = new MemoryCache("SqlConfigurationManager");
         readonly object _locker = new object();
 
         private IDictionary<string, string> GetAllSettings()
@@ -152,13 +152,16 @@ namespace Brabefen.Cloud.Core.Server.Configuration
         {
             get
             {
-                IDictionary<string, string> entries = GetAllSettings();
-
-                if (!entries.ContainsKey(propertyName))
+                lock (_locker)
                 {
-                    return null;
+                    IDictionary<string, string> entries = GetAllSettings();
+
+                    if (!entries.ContainsKey(propertyName))
+                    {
+                        return null;
+                    }
+                    return entries[propertyName];
                 }
-                return entries[propertyName];
             }
         }
     }
