@@ -96,14 +96,18 @@ namespace Brabefen.Cloud.Core.Server.Configuration
                 resp = _repo.Create(new SqlEnvironmentSetting { Name = key, Value = value });
             }
 
-            Dictionary<string, string> entries = _sqlEnvSettings;
-            if (entries.ContainsKey(resp.Name))
+            lock (_sqlLoadLock)
             {
-                entries[resp.Name] = resp.Value;                    
-            }
-            else
-            {
-                entries.Add(resp.Name, resp.Value);                    
+                Dictionary<string, string> entries = new Dictionary<string, string>(_sqlEnvSettings);
+                if (entries.ContainsKey(resp.Name))
+                {
+                    entries[resp.Name] = resp.Value;
+                }
+                else
+                {
+                    entries.Add(resp.Name, resp.Value);
+                }
+                _sqlEnvSettings = entries;
             }
         }
 
