@@ -22,7 +22,7 @@ namespace Brabefen.Cloud.Core.Server.Instrumentation
             _inner = new TraceEventCache();
             _datetime = _inner.DateTime;
             _logicalStack = new Stack<object>(
-                _inner.LogicalOperationStack.Cast<object>()
+                _inner.LogicalOperationStack.Cast<object>().Reverse()
                 );
             _processId = _inner.ProcessId;
             _threadId = _inner.ThreadId;
