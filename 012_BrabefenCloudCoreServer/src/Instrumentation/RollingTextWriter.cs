@@ -127,9 +127,9 @@ namespace Brabefen.Cloud.Core.Server.Instrumentation
                 }
                 else
                 {
-                    var file = string.Format("{0}\\{1}-{2}{3}", Path.GetDirectoryName(_filePathTemplate),
+                    var file = string.Format("{0}{4}{1}-{2}{3}", Path.GetDirectoryName(_filePathTemplate),
                         Path.GetFileNameWithoutExtension(_filePathTemplate), DateTime.Now.ToString("yyyyMMdd-HHmmss"),
-                        Path.GetExtension(_filePathTemplate));
+                        Path.GetExtension(_filePathTemplate), Path.DirectorySeparatorChar);
                     ;
 
                     lock (_fileLock)
@@ -201,6 +201,8 @@ namespace Brabefen.Cloud.Core.Server.Instrumentation
             catch (Exception ex)
             {
                 Console.WriteLine($"Couldn't validate file expiration: {ex}");
+                try { _currentWriter?.Dispose(); } catch { }
+                _currentWriter = null;
             }
 
         }
@@ -225,18 +227,21 @@ namespace Brabefen.Cloud.Core.Server.Instrumentation
         {
             if (_currentWriter == null) return;
             _currentWriter.Close();
+            _currentWriter = null;
         }
 
         public void Dispose()
         {
             if (_currentWriter == null) return;
             _currentWriter.Dispose();
+            _currentWriter = null;
         }
 
         protected override void Dispose(bool disposing)
         {
             if (_currentWriter == null) return;
             _currentWriter.Dispose();
+            _currentWriter = null;
         }
 
         public override void Flush()
