@@ -180,7 +180,7 @@ namespace Brabefen.Cloud.Core.Server.Instrumentation
         [SuppressMessage("Microsoft.Design", "CA1031", Justification = "Generally, we don't trace config errors to bring down the app.")]
         private bool EnsureWriter()
         {
-            return (this.writer.Value as RollingTextWriter).Ensure();
+            return this.writer != null && (this.writer.Value as RollingTextWriter).Ensure();
         }
     }
 }
