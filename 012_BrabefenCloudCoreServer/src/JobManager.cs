@@ -800,9 +800,9 @@ namespace Brabefen.Cloud.Core.Server
                 WellKnownJobStates.Suspended
             };
             var results = new ConcurrentDictionary<string, int>();
-            Parallel.ForEach(statusList, async item =>
+            Parallel.ForEach(statusList, item =>
             {
-                var count = await GetJobCountByStatus(queryOptions, item).ConfigureAwait(false);
+                var count = GetJobCountByStatus(queryOptions, item).GetAwaiter().GetResult();
                 results.TryAdd(item, count);
             });
 
