@@ -39,7 +39,11 @@ namespace Brabefen.Cloud.Core.Server.Managers
         public Task<ServiceCatalog> GetAsync(string key)
         {
             var filter = FilterBuilder.IsEqual("Name", key);
-            var item = this._serviceCatalogRepos.FindWhere(filter).First();
+            var item = this._serviceCatalogRepos.FindWhere(filter).FirstOrDefault();
+            if (item == null)
+            {
+                return Task.FromResult<ServiceCatalog>(null);
+            }
             var incidentsFilter = FilterBuilder.IsEqual("ServiceName", item.Name);
             item.Incidents = (List<ServiceIncident>)this._serviceIncidentRepos.FindWhere(incidentsFilter);
             return Task.FromResult(item);
