@@ -150,7 +150,7 @@ namespace Brabefen.Cloud.Core.Server.Models
             }
 
             // backfill the from address with a default if the client did not provide one explicitly
-            var email = new Email(_to, string.IsNullOrEmpty(_from) ? DEFAULT_FROM_ADDRESS : _from, _subject, _body, _isBodyHtml, attachments);
+            var email = new Email(new List<string>(_to), string.IsNullOrEmpty(_from) ? DEFAULT_FROM_ADDRESS : _from, _subject, _body, _isBodyHtml, attachments);
             if (_cc != null)
             {
                 foreach (var ccAddress in _cc)
