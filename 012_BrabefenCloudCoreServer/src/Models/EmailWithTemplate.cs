@@ -151,9 +151,12 @@ namespace Brabefen.Cloud.Core.Server.Models
             
             string body = GetTemplateContent(htmlTemplateFilePath, _fileStorageProvider);
             body = ReplacePlaceHolders(_contentPlaceholders, body);
-            envelopeObj.Subject = ReplacePlaceHolders(_subjectPlaceholders, envelopeObj.Subject);
+            if (envelopeObj != null)
+            {
+                envelopeObj.Subject = ReplacePlaceHolders(_subjectPlaceholders, envelopeObj.Subject);
+            }
             
-            ret.Subject = envelopeObj.Subject;
+            ret.Subject = envelopeObj != null ? envelopeObj.Subject : null;
             ret.Body = body;
             ret.IsBodyHtml = true;
 
@@ -183,7 +186,7 @@ namespace Brabefen.Cloud.Core.Server.Models
 
             ret.From = String.IsNullOrEmpty(_from) ? DEFAULT_FROM_ADDRESS : _from;
             
-            if (envelopeObj.Attachments != null && envelopeObj.Attachments.Any())
+            if (envelopeObj != null && envelopeObj.Attachments != null && envelopeObj.Attachments.Any())
             {
                 foreach (string attachment in envelopeObj.Attachments)
                 {
@@ -385,7 +388,7 @@ namespace Brabefen.Cloud.Core.Server.Models
 
         private string ReplacePlaceHolders(Dictionary<string, string> placeholders, string body)
         {
-            if (placeholders != null)
+            if (placeholders != null && body != null)
             {
                 foreach (KeyValuePair<string, string> replace in placeholders)
                 {
