@@ -177,6 +177,12 @@ namespace Brabefen.Cloud.Core.Server.Models
             _userContext = new UserContext();
             this._viewModel = string.Empty;
             _submittedBy = string.Empty;
+            _description = null;
+            _state = null;
+            _created = null;
+            _modified = null;
+            _supplementals = null;
+            RunExclusive = false;
         }
 
         /// <summary>
