@@ -359,15 +359,15 @@ namespace Brabefen.Cloud.Core.Server.Models
 
         public bool CanBeSuspended()
         {
-            return Status.Equals("Running");
+            return string.Equals(Status, "Running");
         }
         public bool CanBeAborted()
         {
-            return Status.Equals("Queued") || Status.Equals("Running") || Status.Equals("Suspended");
+            return string.Equals(Status, "Queued") || string.Equals(Status, "Running") || string.Equals(Status, "Suspended");
         }
         public bool CanBeResumed()
         {
-            return Status.Equals("Suspended") || Status.Equals("Aborting") || Status.Equals("Stalled");
+            return string.Equals(Status, "Suspended") || string.Equals(Status, "Aborting") || string.Equals(Status, "Stalled");
         }
 
         /// <summary>
@@ -382,7 +382,8 @@ namespace Brabefen.Cloud.Core.Server.Models
             if (null == route || _routes.Contains(route))
                 ret = false;
 
-            _routes.Add(route);
+            if (ret)
+                _routes.Add(route);
 
             return ret;
         }
