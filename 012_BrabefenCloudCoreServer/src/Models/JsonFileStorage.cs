@@ -131,6 +131,11 @@ namespace Brabefen.Cloud.Core.Server.Models
             string fileName = GetCannonicalKeyValue(entity) + ".json";
             string filePath = Path.Combine(_filePath, fileName);
 
+            if (!Directory.Exists(_filePath))
+            {
+                Directory.CreateDirectory(_filePath);
+            }
+
             if (File.Exists(filePath))
             {
                 File.Delete(filePath);
@@ -236,7 +241,14 @@ namespace Brabefen.Cloud.Core.Server.Models
 
             if (foundKey && hasKeyData)
             {
-                return sb.ToString();
+                string key = sb.ToString();
+                if (key.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || key.IndexOf('\\') >= 0)
+                {
+                    throw new InvalidOperationException(
+                        @"JsonFileStorage.GetCannonicalKeyValue Failed: JsonKey values contain characters not allowed in a file name.");
+                }
+
+                return key;
             }
 
             throw new InvalidOperationException(
