@@ -107,7 +107,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
 			}
 			else if (typeof(TimeSpan).IsAssignableFrom(prop.PropertyType))
 			{
-				return TimeSpan.FromTicks((long) fieldValue);
+				return fieldValue == null ? TimeSpan.Zero : TimeSpan.FromTicks((long) fieldValue);
 			}
 			else
 			{
