@@ -69,7 +69,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
             }
             else
             {
-                return new NetDataContractSerializer();
+                return new DataContractSerializer(type);
             }
         }
 
