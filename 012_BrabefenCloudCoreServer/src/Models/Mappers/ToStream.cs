@@ -21,7 +21,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
 
         public virtual Stream MapFrom(T instance, Func<Stream> creator)
         {
-            var target = new MemoryStream();
+            var target = creator != null ? creator() : new MemoryStream();
             Guard.ArgumentNotNull(instance, "instance");
             Guard.ArgumentNotNull(target, "target");
 
