@@ -142,8 +142,8 @@ namespace Brabefen.Cloud.Core.Server.Models
 
             if (null == item || list.Contains(item))
                 ret = false;
-
-            list.Add(item);
+            else
+                list.Add(item);
 
             return ret;
         }
