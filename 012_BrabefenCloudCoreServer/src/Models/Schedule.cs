@@ -81,7 +81,7 @@ namespace Brabefen.Cloud.Core.Server.Models
             set 
             {
                 Guard.ArgumentNotNegativeValue(value, "BeginMinute");
-                Guard.ArgumentNotGreaterThan(value, 60, "BeginMinute");                
+                Guard.ArgumentNotGreaterThan(value, 59, "BeginMinute");                
 
                 _beginMinute = value; 
             }
@@ -203,7 +203,9 @@ namespace Brabefen.Cloud.Core.Server.Models
 
                     //datetimes end up coming in with Unspecified Kind (at least they definitely seem to come out that way.)
                     //so let's be a little leniant and just assume the UI put it in UTC time.
-                    value = System.DateTime.SpecifyKind(value.Value.ToUniversalTime(), System.DateTimeKind.Utc);
+                    value = value.Value.Kind == System.DateTimeKind.Unspecified
+                        ? System.DateTime.SpecifyKind(value.Value, System.DateTimeKind.Utc)
+                        : System.DateTime.SpecifyKind(value.Value.ToUniversalTime(), System.DateTimeKind.Utc);
 
                     BeginMinute = value.Value.Minute;
                     BeginHour = value.Value.Hour;
@@ -357,14 +359,14 @@ namespace Brabefen.Cloud.Core.Server.Models
             switch(this.ScheduleType)
             {
                 case ScheduleType.OneTime:
-                    return this.BeginDate.HasValue && (this.BeginDate.Value > DateTime.UtcNow) && (this.BeginDate.Value < DateTime.Now.AddDays( 14));
+                    return this.BeginDate.HasValue && (this.BeginDate.Value > DateTime.UtcNow) && (this.BeginDate.Value < DateTime.UtcNow.AddDays( 14));
                 case ScheduleType.Daily:
                 case ScheduleType.Weekly:
                 case ScheduleType.Monthly:                          
                 case ScheduleType.Minutes:    
                 case ScheduleType.Hours:
                 default:
-                    return this.BeginDate.HasValue && (this.BeginDate.Value < DateTime.Now.AddDays( 14));
+                    return this.BeginDate.HasValue && (this.BeginDate.Value < DateTime.UtcNow.AddDays( 14));
             }
         }
 
@@ -400,23 +402,25 @@ namespace Brabefen.Cloud.Core.Server.Models
 		private DateTime NextMinuteExecution()
 		{
 			var difference = LastExecuted.Value.Subtract(BeginDate.Value);
-			var started = Math.Floor(difference.TotalMinutes / EachXMinutes) + 1;
+			var eachXMinutes = Math.Max(EachXMinutes, EACH_X_MINUTES_LIMIT);
+			var started = Math.Floor(difference.TotalMinutes / eachXMinutes) + 1;
 
 			var nextOccurance = new DateTime(BeginDate.Value.Year, BeginDate.Value.Month, BeginDate.Value.Day,
 										BeginHour, BeginMinute, 0, DateTimeKind.Utc);
 
-			return nextOccurance.AddMinutes(started * EachXMinutes);
+			return nextOccurance.AddMinutes(started * eachXMinutes);
 		}
 
         private DateTime NextHourlyExecution()
         {
             var difference = LastExecuted.Value.Subtract(BeginDate.Value);
-            var started = Math.Floor(difference.TotalHours / EachXHours) + 1;
+            var eachXHours = Math.Max(EachXHours, EACH_X_HOURS_LIMIT);
+            var started = Math.Floor(difference.TotalHours / eachXHours) + 1;
 
             var nextOccurance = new DateTime(BeginDate.Value.Year, BeginDate.Value.Month, BeginDate.Value.Day,
                                         BeginHour, BeginMinute, 0, DateTimeKind.Utc);
 
-            return nextOccurance.AddHours(started * EachXHours);
+            return nextOccurance.AddHours(started * eachXHours);
         }
 
         private DateTime NextMonthlyExecution()
