@@ -58,7 +58,11 @@ namespace Brabefen.Cloud.Core.Server.Storage
         }
         public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
         {
-            return (long)this._fields.ElementAt(i).Value;
+            var data = (byte[])this._fields.ElementAt(i).Value;
+            if (buffer == null) return data.Length;
+            var count = (int)Math.Max(0, Math.Min(length, data.Length - fieldOffset));
+            if (count > 0) Array.Copy(data, fieldOffset, buffer, bufferoffset, count);
+            return count;
         }
         public char GetChar(int i)
         {
@@ -66,7 +70,11 @@ namespace Brabefen.Cloud.Core.Server.Storage
         }
         public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length)
         {
-            return (long)this._fields.ElementAt(i).Value;
+            var text = (string)this._fields.ElementAt(i).Value;
+            if (buffer == null) return text.Length;
+            var count = (int)Math.Max(0, Math.Min(length, text.Length - fieldoffset));
+            if (count > 0) text.CopyTo((int)fieldoffset, buffer, bufferoffset, count);
+            return count;
         }
 
         public int GetOrdinal(string name)
