@@ -221,7 +221,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         /// absolute paths cannot escape. For example, root C:\data\s and path "..\x" resolve to
         /// C:\data\x, which fails both tests and throws. A separator is added before the StartsWith
         /// test so that C:\data\s2 does not pass as being inside C:\data\s. The comparison ignores
-        /// case. A null or empty path means the root itself. The combined path is returned, not the
+        /// case only where '\' is the separator. A null or empty path means the root itself. The combined path is returned, not the
         /// resolved one.
         /// </summary>
         private string MapStorage(string path)
@@ -232,8 +232,9 @@ namespace Brabefen.Cloud.Core.Server.Storage
             var mapped = Path.Combine(_storagePath, path);
             var root = Path.GetFullPath(_storagePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var full = Path.GetFullPath(mapped);
-            if (!string.Equals(full, root, StringComparison.OrdinalIgnoreCase) &&
-                !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            var comparison = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            if (!string.Equals(full, root, comparison) &&
+                !full.StartsWith(root + Path.DirectorySeparatorChar, comparison))
             {
                 throw new ArgumentException($"Path {path} is outside of the storage root");
             }
@@ -562,19 +563,24 @@ namespace Brabefen.Cloud.Core.Server.Storage
         public void SaveStream(string path, Stream inputStream)
         {
             var outputStream = CreateFile(path).OpenWrite();
-            var buffer = new byte[8*1024];
-            
-            while (true)
+            try
             {
-                int size = inputStream.Read(buffer, 0, buffer.Length);
-                if (size <= 0)
-                    break;
-                outputStream.Write(buffer, 0, size);
-                outputStream.Flush();
+                var buffer = new byte[8*1024];
+            
+                while (true)
+                {
+                    int size = inputStream.Read(buffer, 0, buffer.Length);
+                    if (size <= 0)
+                        break;
+                    outputStream.Write(buffer, 0, size);
+                    outputStream.Flush();
+                }
             }
-
-            outputStream.Close();
-            outputStream.Dispose();
+            finally
+            {
+                outputStream.Close();
+                outputStream.Dispose();
+            }
         }
 
         public Task SaveStreamAsync(string path, Stream inputStream, CancellationToken cancellationToken)
