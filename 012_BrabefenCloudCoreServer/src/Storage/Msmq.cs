@@ -262,6 +262,8 @@ namespace Brabefen.Cloud.Core.Server.Storage
                         {
                             this._overflowStorage.DeleteFile(inflightMessage.LargeMessageMetadata.FullPath);
                         }
+
+                        rslt = 1;
                     }
                     catch
                     {
@@ -320,7 +322,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
             Guid traceInstanceId = this._logger.TraceIn(this._queueName);
             try
             {
-                string queueBlobStoragePath = Path.GetDirectoryName(LargeQueueMessageInfo.Create(this._queueName).FullPath);
+                string queueBlobStoragePath = Path.GetDirectoryName(LargeQueueMessageInfo.Create(_provider.getQueueShortName(this._queueName)).FullPath);
                 if (this._overflowStorage.FolderExists(queueBlobStoragePath))
                 {
                     this._overflowStorage.DeleteFolder(queueBlobStoragePath);
@@ -337,6 +339,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
             catch (Exception ex)
             {
                 this._logger.TraceError(ex);
+                throw;
             }
             finally
             {
@@ -397,13 +400,14 @@ namespace Brabefen.Cloud.Core.Server.Storage
             Guid traceInstanceId = this._logger.TraceIn(count, visibilityTimeout, this._queueName);
 
             IList<Tuple<Message, MessageQueueDistributedLeaseTransaction>> wrappers = null;
+            SafeMessageEnumerator enumerator = null;
    
 
             try
             {
                 List<Tuple<Message, MessageQueueDistributedLeaseTransaction>> receivedQueueMessageWrappers = new List<Tuple<Message, MessageQueueDistributedLeaseTransaction>>(count);
 
-                var enumerator = this._retry.Execute<SafeMessageEnumerator>(() =>
+                enumerator = this._retry.Execute<SafeMessageEnumerator>(() =>
                 {
                     return GetSafeEnumerator();
                 });
@@ -491,6 +495,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
                         catch (Exception exDeserMessage)
                         {
                             this._logger.TraceError(exDeserMessage);
+                            continue;
                         }
 
 
@@ -505,7 +510,11 @@ namespace Brabefen.Cloud.Core.Server.Storage
                             FromStream<T> subsequentMessageContentDeserializer = new FromStream<T>(() => { return (T)this._factory.Resolve<T>(); });
 
 
-                            T deserializedObjectFromStream = subsequentMessageContentDeserializer.MapFrom(overflowContentFile.OpenRead());
+                            T deserializedObjectFromStream;
+                            using (var overflowStream = overflowContentFile.OpenRead())
+                            {
+                                deserializedObjectFromStream = subsequentMessageContentDeserializer.MapFrom(overflowStream);
+                            }
                             if (deserializedObjectFromStream == null)
                             {
                                 continue;
@@ -542,6 +551,10 @@ namespace Brabefen.Cloud.Core.Server.Storage
             }
             finally
             {
+                if (enumerator != null)
+                {
+                    enumerator.Close();
+                }
                 this._logger.TraceOut(traceInstanceId);
             }
             return new T[0];
@@ -563,9 +576,15 @@ namespace Brabefen.Cloud.Core.Server.Storage
                 object pathName = null;
                 object formatName = _queue.FormatName;
 
-                managementComClass.Init(ref qlocation, ref pathName, ref formatName);
-                retVal = managementComClass.MessageCount;
-                Marshal.ReleaseComObject(managementComClass);
+                try
+                {
+                    managementComClass.Init(ref qlocation, ref pathName, ref formatName);
+                    retVal = managementComClass.MessageCount;
+                }
+                finally
+                {
+                    Marshal.ReleaseComObject(managementComClass);
+                }
 
                 return retVal;
             }
@@ -927,6 +946,11 @@ namespace Brabefen.Cloud.Core.Server.Storage
             public void Reset()
             {
                 throw new NotSupportedException();
+            }
+
+            public void Close()
+            {
+                this._inner.Close();
             }
 
             private Task OnBeforeRetryHandler(object sender, OnBeforeRetryEventArgs e)
