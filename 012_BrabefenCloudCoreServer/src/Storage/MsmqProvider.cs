@@ -196,8 +196,8 @@ namespace Brabefen.Cloud.Core.Server.Storage
         {
             _retry.Execute(() =>
             {
-                var deadLetter = this.getQueueReference(_deadLetterQueuePath);
-                deadLetter.Send(msg, MessageQueueTransactionType.Single);
+                using (var deadLetter = this.getQueueReference(_deadLetterQueuePath))
+                    deadLetter.Send(msg, MessageQueueTransactionType.Single);
             });
         }
 
