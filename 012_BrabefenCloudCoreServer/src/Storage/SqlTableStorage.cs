@@ -62,12 +62,13 @@ namespace Brabefen.Cloud.Core.Server.Storage
 			_logger = logger;
 			_tableName = GetTableName(typeof(T));
 			_retry = retryPolicy;
+			_retry.OnIsTransient -= _retry_OnIsTransient;
 			_retry.OnIsTransient += _retry_OnIsTransient;
 		}
 
-		void _retry_OnIsTransient(object sender, OnIsTransientEventArgs e)
+		static void _retry_OnIsTransient(object sender, OnIsTransientEventArgs e)
 		{
-			e.Result = e.Exception.GetType().IsAssignableFrom(typeof(SqlException));
+			e.Result = e.Exception is SqlException;
 		}
 
 		#region IEntityStorageProvider<T>
@@ -216,6 +217,13 @@ namespace Brabefen.Cloud.Core.Server.Storage
 					return "nvarchar(max)";
 				case "binary":
 					return "varbinary(max)";
+				case "varbinary":
+					return "varbinary(max)";
+				case "varchar":
+				case "char":
+					return "varchar(max)";
+				case "decimal":
+					return p.Precision > 0 ? string.Format("decimal({0},{1})", p.Precision, p.Scale) : p.SqlDbType.ToString();
 				default:
 					return p.SqlDbType.ToString();
 			}
@@ -297,6 +305,10 @@ namespace Brabefen.Cloud.Core.Server.Storage
 								var propertyNameNode = expandClause.NavigationProperty as PropertyNameNode;
 
 								var expandInfo = expandClauseCache.FirstOrDefault(info => info.Property == propertyNameNode.PropertyName);
+								if (expandInfo == null)
+								{
+									continue;
+								}
 								var key = entity.GetType().GetProperty(expandInfo.PrimaryKey).GetValue(entity);
 								expandQueryOptions.Where = FilterBuilder.And(FilterBuilder.IsEqual(expandInfo.ForeignKey, key), expandQueryOptions.Where);
 
