@@ -123,7 +123,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
                 foreach (var parameter in parameters)
                 {
                     var property = t.GetProperty(parameter.SourceColumn, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    if (property != null && ((property.GetCustomAttributes(typeof(SqlKeyAttribute), true).Length > 0) || (!string.IsNullOrEmpty(_storageScope) && property.Name == "Tenant")))
+                    if (property != null && ((property.GetCustomAttributes(typeof(SqlKeyAttribute), true).Length > 0) || (!string.IsNullOrEmpty(_storageScope) && _storageScope != "$$%%alltenants$$%%" && property.Name == "Tenant")))
                     {
                         //For each parameter that is also a key property on the datamodel, add it to the where clause
                         keyWhereClause.AppendFormat(keyColumnWhereClauseFormat, parameter.ParameterName.Replace("@", ""), parameter.ParameterName);
@@ -256,7 +256,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
                 foreach (var parameter in parameters)
                 {
                     var property = t.GetProperty(parameter.SourceColumn, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    if (property != null && ((property.GetCustomAttributes(typeof(SqlKeyAttribute), true).Length > 0) || (!string.IsNullOrEmpty(_storageScope) && property.Name == "Tenant")))
+                    if (property != null && ((property.GetCustomAttributes(typeof(SqlKeyAttribute), true).Length > 0) || (!string.IsNullOrEmpty(_storageScope) && _storageScope != "$$%%alltenants$$%%" && property.Name == "Tenant")))
                     {
                         //For each parameter that is also a key property on the datamodel, add it to the where clause
                         keyWhereClause.AppendFormat(keyColumnWhereClauseFormat, parameter.ParameterName.Replace("@", ""), parameter.ParameterName);
