@@ -37,7 +37,7 @@ namespace Brabefen.Cloud.Core.Server
 
         /// <summary>
         /// Maps each provider key string to the Guid under which its provider is stored in
-        /// traceProviderCache; writes happen under traceProviderCacheLock, reads do not take it.
+        /// traceProviderCache; writes and the lookups' reads happen under traceProviderCacheLock.
         /// </summary>
         private static readonly IDictionary<string, Guid> traceProviderGuidToSourceMap
         = new Dictionary<string, Guid>(InitialCacheSize);
@@ -101,7 +101,8 @@ namespace Brabefen.Cloud.Core.Server
             Guid providerId;
             // Reports only keys already registered through the indexer; unlike the indexer it
             // never creates a provider.
-            return traceProviderGuidToSourceMap.TryGetValue(key, out providerId);
+            lock (traceProviderCacheLock)
+                return traceProviderGuidToSourceMap.TryGetValue(key, out providerId);
         }
 
         /// <summary>
@@ -121,8 +122,10 @@ namespace Brabefen.Cloud.Core.Server
                 ITraceEventProvider provider = null;
 
                 Guid id;
-                // A key seen before resolves to its Guid and then to the cached provider without
-                // taking the lock.
+                // A key seen before resolves to its Guid and then to the cached provider under the
+                // lock.
+                lock (traceProviderCacheLock)
+                {
                 if (traceProviderGuidToSourceMap.TryGetValue(key, out id))
                 {
                     // in the absence of a Key-Tracking-overhead problem that will arise from using the untuitive Guid key, this access is completing our available information.
@@ -155,6 +158,7 @@ namespace Brabefen.Cloud.Core.Server
                                 traceProviderGuidToSourceMap.Add(key, id);
                         }
                     }
+                }
                 }
                 // Example: the first read of this["AuthMiddleware"] creates and caches a provider,
                 // and later reads return that same instance.
@@ -248,7 +252,11 @@ namespace Brabefen.Cloud.Core.Server
 
             // Producers only enqueue here; the commit happens later on the background thread, so
             // the caller does not wait for the write.
-            _bgQueue.Add(args);
+            try
+            {
+                _bgQueue?.Add(args);
+            }
+            catch (InvalidOperationException) { }
         }
 
         private void BackgroundThreadMain()
@@ -358,8 +366,7 @@ namespace Brabefen.Cloud.Core.Server
             if (_disposed)
                 return;
             // CompleteAdding lets the background thread finish the events already queued and then
-            // leave its loop; OnDispatchTraceEventHandler calls after this throw
-            // InvalidOperationException from Add.
+            // leave its loop; OnDispatchTraceEventHandler calls after this drop their event.
             if (_bgQueue != null)
                 _bgQueue.CompleteAdding();
             if (_thread != null)
