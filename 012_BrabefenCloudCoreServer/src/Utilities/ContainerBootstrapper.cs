@@ -160,9 +160,15 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                 new InjectionFactory((c, t, s) =>
                 {
                     var userContextProvider = _container.Resolve<IUserContextProvider>();
+                    var identityService = catalog.GetService("IdentityService");
+                    if (identityService == null)
+                    {
+                        throw new InvalidOperationException("The address for 'IdentityService' could not be found in the service catalog.");
+                    }
+
                     var member = new AuthenticationServiceClient(
                         userContextProvider.ClientId,
-                        new Uri(catalog.GetService("IdentityService").Url),
+                        new Uri(identityService.Url),
                         userContextProvider);
 
                     return new UserContextAwareRequestHandler(
@@ -183,7 +189,13 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                     }
 
                     var userContextProvider = _container.Resolve<IUserContextProvider>();
-                    var tokenProvider = new AuthenticationServiceClient(userContextProvider.ClientId, new Uri(catalog.GetService("IdentityService").Url), userContextProvider);
+                    var identityService = catalog.GetService("IdentityService");
+                    if (identityService == null)
+                    {
+                        throw new InvalidOperationException("The address for 'IdentityService' could not be found in the service catalog.");
+                    }
+
+                    var tokenProvider = new AuthenticationServiceClient(userContextProvider.ClientId, new Uri(identityService.Url), userContextProvider);
                     return new MetricServiceClient(new MetricClientOptions(new Uri(service.Url), tokenProvider, _container.Resolve<ITenantProvider>())
                         { InnerHandler = _container.Resolve<IRequestHandler>() });
                 }));
