@@ -194,11 +194,17 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 						try
 						{
 							var smtp = new SmtpClient(server, port);
-							var credential = new System.Net.NetworkCredential(sUsername, sPwd);
-							smtp.Credentials = credential;
-							smtp.EnableSsl = useSSL;
-							smtp.Send(message);
-							smtp.Dispose();
+							try
+							{
+								var credential = new System.Net.NetworkCredential(sUsername, sPwd);
+								smtp.Credentials = credential;
+								smtp.EnableSsl = useSSL;
+								smtp.Send(message);
+							}
+							finally
+							{
+								smtp.Dispose();
+							}
 						}
 						catch (Exception ex)
 						{
