@@ -80,6 +80,8 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                               $"The delegate passed to ForEachAsync has thrown {partitionExceptions.Count} unhandled (but non-terminating) exceptions. ",
                               partitionExceptions);
                         }
+
+                        linkedCts.Token.ThrowIfCancellationRequested();
                     }
                 }
                 , linkedCts.Token
@@ -117,6 +119,8 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                         tcs.SetException(aggregatedEx);
                         break;
                 }
+
+                linkedCts.Dispose();
             });
 
             return tcs.Task;
