@@ -276,11 +276,14 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                             if (_handlers != null & ownAHandler)
                             {
                                 this.Handlers.Release();
+                                ownAHandler = false;
                             }
                         }
 
                         if (msg != null)
                         {
+                            var owned = ownAHandler;
+                            var handlers = this.Handlers;
                             this.HandleMessageAsync(msg).ContinueWith(
                                 (handlerTask, m) =>
                                 {
@@ -304,13 +307,15 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                                             disposition = MessageDisposition.Abandon;
                                         }
 
+                                        if (this.ErrorPolicy == ErrorPolicy.AbandonAndThrowAndNotify) disposition = MessageDisposition.Abandon;
+
                                         if (this.ErrorPolicy == ErrorPolicy.Throw || this.ErrorPolicy == ErrorPolicy.AbandonAndThrow)
                                         {
-                                            if (_handlers != null & ownAHandler)
+                                            if (_handlers != null & owned)
                                             {
                                                 //N.b. Release any in-process delegations before these get unhandled.
-                                                this.Handlers.Release();
-                                                ownAHandler = false;
+                                                handlers.Release();
+                                                owned = false;
                                             }
                                             throw handledException;
                                         }
@@ -322,17 +327,17 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                                             RaiseError(handledException, message);
                                         }
 
-                                        if (_handlers != null & ownAHandler)
+                                        if (_handlers != null & owned)
                                         {
-                                            this.Handlers.Release();
+                                            handlers.Release();
                                         }
                                     }
                                     else
                                     {
                                         disposition = handlerTask.Result;
-                                        if (_handlers != null & ownAHandler)
+                                        if (_handlers != null & owned)
                                         {
-                                            this.Handlers.Release();
+                                            handlers.Release();
                                         }
                                     }
 
@@ -372,12 +377,14 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                 }
 
                 if (this.ErrorPolicy != ErrorPolicy.Ignore &&
-                    this.ErrorPolicy != ErrorPolicy.LogAndCancelWithLastError)
+                    this.ErrorPolicy != ErrorPolicy.LogAndCancelWithLastError &&
+                    this.ErrorPolicy != ErrorPolicy.LogAndNotify)
                 {
                     throw;
                 }
                 else
                 {
+                    if (this.ErrorPolicy == ErrorPolicy.LogAndNotify) RaiseError(ex, null);
                     if (this.ErrorPolicy == ErrorPolicy.LogAndCancelWithLastError)
                     {
                         _lastError = ex;
@@ -510,6 +517,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         /// </summary>
         public void Drain()
         {
+            this._polling = false;
             this._draining = true;
         }
 
