@@ -8,7 +8,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 	{
 		public static Dictionary<string, string> ToDictionary(this NameValueCollection nameValueCollection)
 		{
-			return nameValueCollection.AllKeys.ToDictionary(k => k, k => nameValueCollection[k]);
+			return nameValueCollection.AllKeys.Where(k => k != null).ToDictionary(k => k, k => nameValueCollection[k]);
 		}
 	}
 }
