@@ -2,7 +2,7 @@
  * Counts pulses over a trailing time window. Each Pulse enqueues a UTC timestamp, a one-second
  * timer drops timestamps older than the window from the head of the queue, and Rate is the number
  * of timestamps still queued. Start creates the queue and runs the timer, and pulses sent before
- * Start are dropped. The queue is shared between callers and the timer thread without a lock, and
+ * Start are dropped. The queue is shared between callers and the timer thread under a lock, and
  * exceptions from clashing access are swallowed on both sides.
  */
 using System;
@@ -29,6 +29,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         private TimeSpan _interval = new TimeSpan(0, 0, 1);
         private TimeSpan _duration = new TimeSpan(0, 0, 60);
         private bool _isLive;
+        private readonly object _queueLock = new object();
 
         public RateCounter()
             : this(new TimeSpan(0, 0, 60))
@@ -44,12 +45,13 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 
         private void _timer_Elapsed(object state)
         {
-            if (_pulseQueue == null) { throw new InvalidOperationException("RateCounter cannot handle timer event with a null _pulseQueue - have you called Start() first?"); }
+            if (_pulseQueue == null) { return; }
 
             try
             {
                 // Timestamps are enqueued in rising order, so the head is always the oldest and
                 // the loop can stop at the first one inside the window.
+                lock (_queueLock)
                 while (_pulseQueue.Count > 0)
                 {
                     if ((DateTime.UtcNow.Subtract(_pulseQueue.Peek()) > _duration))
@@ -67,10 +69,8 @@ namespace Brabefen.Cloud.Core.Server.Utilities
             }
             catch
             {
-                // we're getting some list changed during iteration exceptions here, BUT
-                // we're more okay with that than we are with locks, so we'll let the next iteration
+                // any exception here is swallowed, and we'll let the next iteration
                 // of this method just come in and "fix things up" with dequeues as soon as it can
-                // until our "lost race" with Pulse() is recovered
             }
         }
 
@@ -80,20 +80,20 @@ namespace Brabefen.Cloud.Core.Server.Utilities
             if (_pulseQueue == null) { return; }
             try
             {
-                _pulseQueue.Enqueue(DateTime.UtcNow);
+                lock (_queueLock) { _pulseQueue.Enqueue(DateTime.UtcNow); }
             }
             catch
             {
                 // Three enqueue attempts are made in total, and after that the pulse is lost.
                 try //see header comment in _timer_Elapsed for couple of times...
                 {
-                    _pulseQueue.Enqueue(DateTime.UtcNow);
+                    lock (_queueLock) { _pulseQueue.Enqueue(DateTime.UtcNow); }
                 }
                 catch
                 {
                     try
                     {
-                        _pulseQueue.Enqueue(DateTime.UtcNow);
+                        lock (_queueLock) { _pulseQueue.Enqueue(DateTime.UtcNow); }
                     }
                     catch
                     {
