@@ -134,9 +134,9 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                         AddSample();
                         qPerfCounter.Stop();
                         // check sample vs. duration - if taking a sample gets skewed return to duration time repeat by a loop
-                        for (int i = 1; i < qPerfCounter.DurationInSeconds(); i++)
+                        for (int i = 1; i < (int)Math.Floor(qPerfCounter.DurationInSeconds()); i++)
                         {
-                            // For a duration of 3.4 s, i runs 1, 2 and 3, adding three more copies
+                            // For a duration of 3.4 s, i runs 1 and 2, adding two more copies
                             // of the current value. A duration under 2 s adds none. The cap check
                             // is repeated so the queue never exceeds the window.
                             if (this._sampleQueue.Count >= (int)Math.Floor(this._duration.TotalSeconds))
@@ -201,6 +201,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
             // The mutex is disposed last, after the timer and sampler have been cleared.
             if (_samplerMutex != null)
             {
+                _samplerMutex.WaitOne();
                 _samplerMutex.Dispose();
                 _samplerMutex = null;
             }
