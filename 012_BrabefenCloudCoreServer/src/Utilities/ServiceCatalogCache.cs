@@ -121,13 +121,10 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         {
             List<ServiceCatalog> activeServices;
 
-            if (_serviceCatalog.Contains(SERVICE_CATALOG))
-            {
-                // The as-cast yields null if the entry vanished or holds another type, and the
-                // method then returns null.
-                activeServices = _serviceCatalog[SERVICE_CATALOG] as List<ServiceCatalog>;
-            }
-            else
+            // The entry is read once. The as-cast yields null if the entry is missing, has
+            // expired or holds another type, and the catalog is then fetched.
+            activeServices = _serviceCatalog[SERVICE_CATALOG] as List<ServiceCatalog>;
+            if (null == activeServices)
             {
                 activeServices = FetchServiceLocations();
             }
@@ -151,9 +148,10 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         /// </summary>
         private List<ServiceCatalog> FetchServiceLocations()
         {
-            if (_serviceCatalog.Contains(SERVICE_CATALOG))
+            var cachedServices = _serviceCatalog[SERVICE_CATALOG] as List<ServiceCatalog>;
+            if (null != cachedServices)
             {
-                return _serviceCatalog[SERVICE_CATALOG] as List<ServiceCatalog>;
+                return cachedServices;
             }
             else
             {
