@@ -85,7 +85,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                     // Utc and not shifted.
                     return new SqlParameter(string.Format("@{0}", key), System.Data.SqlDbType.DateTime) { Value = DateTime.SpecifyKind(dto.DateTime, DateTimeKind.Utc) };
                 }
-                return new SqlParameter(string.Format("@{0}", key), System.Data.SqlDbType.DateTime) { Value = dto.DateTime.ToUniversalTime() };
+                return new SqlParameter(string.Format("@{0}", key), System.Data.SqlDbType.DateTime) { Value = dto.UtcDateTime };
             }
             else if (value.GetType() == typeof(Decimal))
             {
