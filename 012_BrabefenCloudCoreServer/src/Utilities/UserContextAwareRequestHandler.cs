@@ -130,6 +130,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                 // instead of reusing the one from the failed attempt.
                 await retryPolicy.ExecuteAsync(async () =>
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     if (_authClient != null)
                     {
                         var accessToken = await _authClient.RetrieveTokenAsync().ConfigureAwait(false);
@@ -138,8 +139,8 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                         request.Authorization = accessToken.Token;
                     }
                     // Retries come only from the outer policy around this lambda, because the
-                    // inner handler is called with the single-argument overload.
-                    response = await _innerHandler.ExecuteAsync<T>(request).ConfigureAwait(false);
+                    // inner handler is called with the overload that takes no retry policy.
+                    response = await _innerHandler.ExecuteAsync<T>(request, cancellationToken).ConfigureAwait(false);
 
                     // Throwing on a failed response is what tells the retry policy to try again.
                     // Once the policy stops, the catch blocks below turn that failure into a
