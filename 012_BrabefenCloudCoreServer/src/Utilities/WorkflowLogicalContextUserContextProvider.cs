@@ -45,9 +45,9 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         {
             if (null == Request)
                 return false;
-            // Uses IsNullOrEmpty, while the UserName getter uses IsNullOrWhiteSpace. A name of "
-            // " therefore reports the context as known, yet reading UserName throws.
-            if (null == Request.UserContext || string.IsNullOrEmpty(Request.UserContext.UserName))
+            // Uses IsNullOrWhiteSpace, the same check as the UserName getter, so a context
+            // reported as known always has a readable UserName.
+            if (null == Request.UserContext || string.IsNullOrWhiteSpace(Request.UserContext.UserName))
                 return false;
             return true;
         }
