@@ -143,7 +143,7 @@ namespace Brabefen.Cloud.Core.Licensing
             set { this._adminCenterUrl = value; }
         }
         [DataMember(Name = "AppVersion")]
-        public String AppVersionString { get { return this._appVersion.ToString(); } set { this._appVersion = new Version(value); } }
+        public String AppVersionString { get { return this._appVersion == null ? null : this._appVersion.ToString(); } set { this._appVersion = value == null ? null : new Version(value); } }
         [IgnoreDataMember]
         public Version AppVersion
         {
