@@ -66,7 +66,11 @@ namespace Brabefen.Cloud.Audit
             }
 
             var callContext = new RequestConfig(serviceUrl) { AccessToken = "auto-fill",
-                SessionId = authClient.SessionId, ThumbPrint = thumbPrint};
+                ThumbPrint = thumbPrint};
+            if (authClient != null)
+            {
+                callContext.SessionId = authClient.SessionId;
+            }
 
             return new AuditServiceClient(callContext, appId, customHandler, logger);
         }
