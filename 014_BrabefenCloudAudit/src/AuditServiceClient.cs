@@ -133,9 +133,12 @@ namespace Brabefen.Cloud.Audit
             var callContext = new RequestConfig(serviceUrl)
             {
                 AccessToken = "auto-fill",
-                SessionId = authClient.SessionId,
                 ThumbPrint = thumbPrint
             };
+            if (authClient != null)
+            {
+                callContext.SessionId = authClient.SessionId;
+            }
 
             return new AuditServiceClient(callContext, appId, customHandler, logger);
         }
