@@ -29,7 +29,13 @@ namespace Brabefen.Cloud.Core.Server.WebApi
         //instead of constructing instances using those attributes directly.
         public IEnumerable<FilterInfo> GetFilters(HttpConfiguration configuration, HttpActionDescriptor actionDescriptor)
         {
-            Collection<IBrabefenFilterAttribute> attributes = actionDescriptor.GetCustomAttributes<IBrabefenFilterAttribute>(inherit: true);
+            Collection<IBrabefenFilterAttribute> actionAttributes = actionDescriptor.GetCustomAttributes<IBrabefenFilterAttribute>(inherit: true);
+            // A controller-level attribute applies unless the action has its own of the same filter type.
+            Collection<IBrabefenFilterAttribute> attributes = new Collection<IBrabefenFilterAttribute>(
+                actionDescriptor.ControllerDescriptor.GetCustomAttributes<IBrabefenFilterAttribute>(inherit: true)
+                    .Where(c => !actionAttributes.Any(a => a.FilterType == c.FilterType))
+                    .Concat(actionAttributes)
+                    .ToList());
             // Group attributes by type so we can process them by type (and not break AllowMultiple).
             var attributeSets = attributes.GroupBy(p => p.FilterType);
 
