@@ -717,7 +717,7 @@ _retry.OnIsTransient += IsTransient;
         private string GetDeveloperName(string input)
         {
             //Remove all Invalid Characters
-            input = Regex.Replace(input, "[^a-zA-Z0-9_]", "", RegexOptions.Compiled);
+            input = Regex.Replace(input, @"[^a-zA-Z0-9_\s]", "", RegexOptions.Compiled).Trim();
 
             //If the first letter is a digit, prepend "X"
             if (char.IsDigit(input.FirstOrDefault()))
@@ -831,6 +831,10 @@ _retry.OnIsTransient += IsTransient;
                 if (string.IsNullOrEmpty(fileSystemEntry.Extension))
                 {
                     extension = Path.GetExtension(fileSystemEntry.Name).TrimStart(new Char[] { '.' });
+                }
+                else
+                {
+                    extension = fileSystemEntry.Extension.TrimStart(new Char[] { '.' });
                 }
 
                 // SF-65 MultipartFormDataContent Item not fully converting to HttpContent with this POST request.
