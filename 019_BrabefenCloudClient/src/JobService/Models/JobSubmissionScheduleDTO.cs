@@ -24,7 +24,7 @@ namespace Brabefen.Cloud.Client.JobService.Models
             set
             {
                 Guard.ArgumentNotNegativeValue(value, "BeginMinute");
-                Guard.ArgumentNotGreaterThan(value, 60, "BeginMinute");
+                Guard.ArgumentNotGreaterThan(value, 59, "BeginMinute");
                 _beginMinute = value;
             }
         }
