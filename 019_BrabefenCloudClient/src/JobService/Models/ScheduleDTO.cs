@@ -27,7 +27,7 @@ namespace Brabefen.Cloud.Client.JobService.Models
             set
             {
                 Guard.ArgumentNotNegativeValue(value, nameof(BeginMinute));
-                Guard.ArgumentNotGreaterThan(value, 60, nameof(BeginMinute));
+                Guard.ArgumentNotGreaterThan(value, 59, nameof(BeginMinute));
                 _beginMinute = value;
             }
         }
