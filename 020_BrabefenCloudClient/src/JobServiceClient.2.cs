@@ -190,13 +190,20 @@ namespace Brabefen.Cloud.Client
         public static IJobServiceClient CreateClient(Uri serviceUrl, Guid appId, IAuthenticationServiceClient authClient, string thumbPrint = null, ITraceEventProvider logger = null)
         {
             IRequestHandler handler = new RequestHandler();
+            var callContext = new RequestConfig(serviceUrl) { ThumbPrint = thumbPrint };
+
+            if (authClient != null)
+            {
+                callContext.SessionId = authClient.SessionId;
+            }
 
             if (authClient != null && authClient.SessionManager != null)
             {
+                callContext.AccessToken = authClient.SessionManager.Get(authClient.SessionId).Token;
                 handler = new ClientSessionAwareRequestHandler(handler, authClient.SessionManager);
             }
 
-            return new JobServiceClient(new RequestConfig(serviceUrl) { AccessToken = authClient.SessionManager.Get(authClient.SessionId).Token, SessionId = authClient.SessionId, ThumbPrint = thumbPrint }, appId, handler, logger);
+            return new JobServiceClient(callContext, appId, handler, logger);
         }
 
         /// <summary>
