@@ -84,6 +84,7 @@ namespace Brabefen.Cloud.Client
 			if (options.Retry != null)
 			{
 				_retry = options.Retry;
+				_retryWithTimeout = options.Retry;
 			}
 			else if (options.RetryFactory != null)
 			{
@@ -341,6 +342,7 @@ namespace Brabefen.Cloud.Client
 			{
 				throw new NotFoundException($"Can't find JobDefinition with Id={jobDefinitionId}", new Core.Server.Interfaces.ResponseException(response));
 			}
+			response.ThrowOnError();
 
 			var scheduleCollection = JsonConvert.DeserializeObject<QueryResult<ScheduleDTO>>(response.ContentString);
 
