@@ -86,6 +86,11 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
                 // redirect to root web settings page
                 SPUtility.Redirect("settings.aspx", SPRedirectFlags.UseSource | SPRedirectFlags.RelativeToLayoutsPage, HttpContext.Current);
             }
+            catch (ThreadAbortException)
+            {
+                // the redirect ends the response by aborting the thread; let it proceed
+                throw;
+            }
             catch (Exception ex)
             {
                 DisplayBlockingIssue(Resources.MSG_EX_DELEGATE_RECOVERY_ON_OK, ex);
