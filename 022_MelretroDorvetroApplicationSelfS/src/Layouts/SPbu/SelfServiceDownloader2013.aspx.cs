@@ -272,8 +272,17 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
         private void DownloadFileForSSR(string nodeUrl, string fileName, string connectionString)
         {
             byte[] fileArray = _mgmtService.GetNodeBinaryContent(nodeUrl, connectionString);
+            uint maxFileSize = SelfServiceSettings.MaximumDownloadSize * 1024 * 1024;
 
-            if (fileArray != null)
+            if (fileArray == null)
+            {
+                DisplayBlockingIssue(Resources.MSG_DOWNLOAD_FILE_NULL);
+            }
+            else if (fileArray.Length > maxFileSize)
+            {
+                DisplayBlockingIssue(Resources.MSG_DOWNLOAD_FILE_TOO_LARGE);
+            }
+            else
             {
                 TransmiteContent(fileArray, fileName);
             }
