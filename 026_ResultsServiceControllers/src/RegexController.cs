@@ -124,7 +124,7 @@ namespace ResultsService.Controllers
                 if (regex == null)
                 {
                     errorMsg = "Not found.";
-                    throw Brabefen.Cloud.Core.WebErrorHandling.AsODataException(errorMsg, new Exception(errorMsg), HttpStatusCode.Forbidden);
+                    throw Brabefen.Cloud.Core.WebErrorHandling.AsODataException(errorMsg, new Exception(errorMsg), HttpStatusCode.NotFound);
                 }
 
                 return new SingleResult<RegexDto>(new List<RegexDto> { regex }.AsQueryable());
@@ -165,7 +165,7 @@ namespace ResultsService.Controllers
                 if (regex == null)
                 {
                     errorMsg = "Not found.";
-                    throw Brabefen.Cloud.Core.WebErrorHandling.AsODataException(errorMsg, new Exception(errorMsg), HttpStatusCode.Forbidden);
+                    throw Brabefen.Cloud.Core.WebErrorHandling.AsODataException(errorMsg, new Exception(errorMsg), HttpStatusCode.NotFound);
                 }
                 regexData.DeleteRegex(key);
                 var selfRegex = JsonConvert.SerializeObject(regex);
