@@ -193,8 +193,9 @@ namespace ResultsService.Controllers
 			{
 				var fileAnalysisService = new FileAnalysisService();
 				fileAnalysisService.DeleteJobsByJobIds(_userContext.CurrentTenant, tenantJobIds);
+				return Request.CreateResponse(HttpStatusCode.OK);
 			}
-			return Request.CreateResponse(HttpStatusCode.OK);
+			return Request.CreateResponse(HttpStatusCode.Forbidden);
 		}
 		private HttpResponseMessage PrepareForbiddenResponse()
 		{
