@@ -35,6 +35,11 @@ namespace ResultsService.Controllers
 		{
 			IUserContextProvider userContext = this._factory.GetUserContextProvider();
 
+			if (searchTermInfo == null)
+			{
+				return BadRequest("Search term details are required.");
+			}
+
 			searchTermInfo.CreatedBy = userContext.UserName;
 			QuestionsData questionsData = new QuestionsData();
 			SearchTermsService searchTermsService = new SearchTermsService();
