@@ -112,7 +112,7 @@ namespace ResultsService.Controllers
 
                 remoteMachineImpersonator = new Impersonator(username, domain, password);
 
-                ServiceController sc = new ServiceController(SettingHelper.GetSettingValue("AnalysisServiceName"), ipaddress);
+                using (ServiceController sc = new ServiceController(SettingHelper.GetSettingValue("AnalysisServiceName"), ipaddress))
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
                     // Start the service if the current status is stopped.
