@@ -55,7 +55,7 @@ namespace ResultsService.Controllers
             queryOptions = ResultServiceHelper.AddFilterCriteria(vTempCriteria, queryOptions);
             IEnumerable<SeverityDetailInfo> severities = await _severityReportService.GetsAsync(queryOptions, ct);
 
-            var totalCount = 0;
+            var totalCount = await _severityReportService.CountAsync(queryOptions, ct);
             var files = new List<SeverityDetailDto>();
             if (severities != null && severities.Any())
             {
@@ -64,8 +64,6 @@ namespace ResultsService.Controllers
                     file.EndDate = file.EndDate.ConvertToNullableUtcDateTime();
                     files.Add(new SeverityDetailDto(file));
                 }
-
-                totalCount = await _severityReportService.CountAsync(queryOptions, ct);
             }
 
             var pageResult = new PageResult<SeverityDetailDto>(files, null, totalCount);
