@@ -102,7 +102,7 @@ namespace ResultsService.Controllers
                 if (searchTerm == null)
                 {
                     strErrMsg = "Not found.";
-                    throw WebErrorHandling.AsODataException(strErrMsg, new Exception(strErrMsg), HttpStatusCode.Forbidden);
+                    throw WebErrorHandling.AsODataException(strErrMsg, new Exception(strErrMsg), HttpStatusCode.NotFound);
                 }
                 return new SingleResult<SubQuestionDto>(
                     new List<SubQuestionDto>() { searchTerm }.AsQueryable());
@@ -229,7 +229,7 @@ namespace ResultsService.Controllers
                 if (searchTerm == null)
                 {
                     strErrMsg = "Not found.";
-                    throw WebErrorHandling.AsODataException(strErrMsg, new Exception(strErrMsg), HttpStatusCode.Forbidden);
+                    throw WebErrorHandling.AsODataException(strErrMsg, new Exception(strErrMsg), HttpStatusCode.NotFound);
                 }
                 searchTermsCollection.DeleteSearchTerm(key);
                 //logging searchterm information
