@@ -58,8 +58,8 @@ namespace ResultsService.Controllers
                 {
                     tenantJobs.Add(new TenantJobsDto(tenantJob));
                 }
-                totalCount = await _tenantJobsService.CountAsync(queryOptions, ct);
             }
+            totalCount = await _tenantJobsService.CountAsync(queryOptions, ct);
 
             return Ok(new PageResult<TenantJobsDto>(
                       tenantJobs,
@@ -90,8 +90,8 @@ namespace ResultsService.Controllers
                 {
                     tenantJobs.Add(new TenantJobsDto(tenantJob));
                 }
-                totalCount = await _tenantJobsService.CountAsync(queryOptions, ct);
             }
+            totalCount = await _tenantJobsService.CountAsync(queryOptions, ct);
 
             return Ok(new PageResult<TenantJobsDto>(
                       tenantJobs,
@@ -106,6 +106,7 @@ namespace ResultsService.Controllers
         /// <param name="ct"></param>
         /// <returns></returns>
         [ODataRoute("TenantJobs/CAService.GetTenantWiseJobs")]
+        [BrabefenAuthorizationAttribute("1BCBFB38-0DD4-4A13-A4EF-A2C10885BC58")]
         [ODataErrorFilter("Unable to retrieve jobs.")]
         [HttpGet]
         public async Task<IHttpActionResult> GetTenantWiseJobs(ODataQueryOptions<TenantwiseJobsDto> options, CancellationToken ct)
@@ -126,10 +127,10 @@ namespace ResultsService.Controllers
                 {
                     tenantJobs.Add(new TenantwiseJobsDto(tenantJob));
                 }
-                int totalCount = await _tenantwiseJobService.CountAsync(queryOptions, ct);
-                double totalCountFraction = (double)totalCount / queryOptions.Top;
-                numberOfPages = (int)Math.Ceiling(totalCountFraction);
             }
+            int totalCount = await _tenantwiseJobService.CountAsync(queryOptions, ct);
+            double totalCountFraction = (double)totalCount / queryOptions.Top;
+            numberOfPages = (int)Math.Ceiling(totalCountFraction);
 
             return Ok(new PageResult<TenantwiseJobsDto>(
                       tenantJobs,
@@ -176,6 +177,9 @@ namespace ResultsService.Controllers
         [ODataErrorFilter("Error while submitting job.")]
         public async Task<IHttpActionResult> Post(ODataActionParameters parameters)
         {
+            if (parameters == null)
+                return new ForbiddenActionResult(Request, "Request Content is invalid.");
+
             string jobName = parameters["tenantJobId"].ConvertToString(); 
             if (string.IsNullOrEmpty(jobName))
             {
