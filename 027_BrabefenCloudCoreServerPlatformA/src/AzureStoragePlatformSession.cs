@@ -361,8 +361,15 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
 
         public async Task<IList<ILocation>> EnumerateResourceAsync(ILocation container = null, int limit = -1, string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
         {
-            var resources = await EnumerateResourceWithContinuationAsync(container, limit).ConfigureAwait(false);
-            return resources.Resources;
+            var result = new List<ILocation>();
+            string continuationToken = string.Empty;
+            do
+            {
+                var resources = await EnumerateResourceWithContinuationAsync(container, limit > 0 ? limit - result.Count : limit, continuationToken).ConfigureAwait(false);
+                result.AddRange(resources.Resources);
+                continuationToken = resources.ContinuationToken;
+            } while (!string.IsNullOrEmpty(continuationToken) && (limit <= 0 || result.Count < limit));
+            return result;
         }
 
         public async Task<IContinuableList<ILocation>> EnumerateResourceWithContinuationAsync(ILocation container = null, int pageSize = -1, string continuationToken = "", string relation = Brabefen.Cloud.Platform.WellKnownRelations.CHILDREN)
@@ -500,8 +507,18 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         private async Task<ILocation> GetContainerAsync(string id)
         {
             var resourceUri = new Uri(_cloudConnection.ResourceUri);
-            var collection = await _azureStorageServiceClient.EnumerateContainersAsync(resourceUri, _cloudConnection.AccessToken).ConfigureAwait(false);
-            return collection.Objects.OfType<Container>().Select(o => CloudModelFactory.CloudFolderFromContainer(o)).FirstOrDefault(f => f.Id == id);
+            string continuationToken = string.Empty;
+            do
+            {
+                var collection = await _azureStorageServiceClient.EnumerateContainersAsync(resourceUri, _cloudConnection.AccessToken, -1, continuationToken).ConfigureAwait(false);
+                var match = collection.Objects.OfType<Container>().Select(o => CloudModelFactory.CloudFolderFromContainer(o)).FirstOrDefault(f => f.Id == id);
+                if (match != null)
+                {
+                    return match;
+                }
+                continuationToken = collection.ContinuationToken;
+            } while (!string.IsNullOrEmpty(continuationToken));
+            return null;
         }
 
         private async Task<ILocation> GetBlobSnapshotAsync(string id)
@@ -532,7 +549,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         {
             Guard.ArgumentNotNullOrEmptyString(searchText, nameof(searchText));
             var lstResults = new System.Collections.Concurrent.ConcurrentDictionary<string, IList<ILocation>>();
-            var allBlobContainer = await EnumerateResourceAsync(container).ConfigureAwait(false);
+            var allBlobContainer = (await EnumerateResourceAsync(container).ConfigureAwait(false)).Where(l => l is CloudFolder).ToList();
             await allBlobContainer.ForEachAsync(new ParallelOptions() { MaxDegreeOfParallelism = 8 }, async blobContainer =>
             {
                 var blobs = await EnumerateResourceAsync(blobContainer).ConfigureAwait(false);
@@ -557,7 +574,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             var isNewVersionUpload = !string.IsNullOrEmpty(fileSystemEntry.Id);
             if (isNewVersionUpload)
             {
-                return await CreateSnaphotAsync(fileSystemEntry).ConfigureAwait(false);
+                await CreateSnaphotAsync(fileSystemEntry).ConfigureAwait(false);
             }
 
             try
