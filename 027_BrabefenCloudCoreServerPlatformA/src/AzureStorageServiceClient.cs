@@ -582,7 +582,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
                                             {
                                                 HttpStatusCode.Conflict,
                                                 HttpStatusCode.BadRequest,
-                                                HttpStatusCode.NotFound
+                                                HttpStatusCode.NotFound,
+                                                HttpStatusCode.Unauthorized,
+                                                HttpStatusCode.Forbidden,
+                                                HttpStatusCode.PreconditionFailed
                                             };
 
             if (e.Exception is ResponseException)
@@ -673,8 +676,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             if (response.StatusCode == HttpStatusCode.InternalServerError ||
                 response.StatusCode == HttpStatusCode.ServiceUnavailable)
             {
-                XElement errorElement =
-                    XDocument.Parse(response.ContentString).Descendants("Error").FirstOrDefault();
+                XElement errorElement = null;
+
+                try
+                {
+                    errorElement =
+                        XDocument.Parse(response.ContentString ?? string.Empty).Descendants("Error").FirstOrDefault();
+                }
+                catch (System.Xml.XmlException)
+                {
+                }
 
                 if (errorElement != null)
                 {
