@@ -93,7 +93,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         {
             var references = new List<string> { blob.ContainerName };
             //parse the Name
-            var parts = blob.Name.Split('/');
+            var parts = blob.Name.TrimEnd('/').Split('/');
             var parent = blob.ContainerName + "/";
             parts.Take(parts.Length - 1).ToList().ForEach(x =>
             {
