@@ -85,7 +85,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             }
             if (!string.IsNullOrEmpty(_delimiter)) { sb.Append($"&delimiter={_delimiter}"); }
             if (!string.IsNullOrEmpty(_prefix)) { sb.Append($"&prefix={Uri.EscapeDataString(_prefix)}"); }
-            if (!string.IsNullOrEmpty(_continuationToken)) { sb.AppendFormat("&marker={0}", _continuationToken); }
+            if (!string.IsNullOrEmpty(_continuationToken)) { sb.AppendFormat("&marker={0}", Uri.EscapeDataString(_continuationToken)); }
             sb.AppendFormat("&maxresults={0}", _limit);
             return new Uri(sb.ToString());
         }
