@@ -104,7 +104,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         sb.Append(string.Format("&prefix={0}", Uri.EscapeDataString(_prefix)));
 
       if (!string.IsNullOrEmpty(_continuationToken))
-        sb.AppendFormat("&marker={0}", _continuationToken);
+        sb.AppendFormat("&marker={0}", Uri.EscapeDataString(_continuationToken));
 
       sb.AppendFormat("&maxresults={0}", _limit);
             
