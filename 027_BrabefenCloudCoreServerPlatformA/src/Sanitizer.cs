@@ -27,7 +27,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         public static string SafeGetContainerName(string resourceName)
         {
             //1. remove whitespace
-            resourceName = Regex.Replace(resourceName, @"\s+", string.Empty, RegexOptions.Compiled);            
+            resourceName = Regex.Replace(resourceName, @"\s+", string.Empty, RegexOptions.Compiled).ToLowerInvariant();            
             //2. convert charas to dashes
             resourceName = Regex.Replace(resourceName, @"[^a-z0-9\-]", "-", RegexOptions.Compiled);
             //3. Use no more than one consecutive dash
