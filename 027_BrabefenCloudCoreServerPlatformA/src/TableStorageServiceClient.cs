@@ -40,7 +40,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
                           .OfType<TableEntityAttribute>()
                           .FirstOrDefault())
                           .TableName;
-      var resource = $"{tableName}(PartitionKey='{partitionKey}',RowKey='{rowKey}')";
+      var resource = $"{tableName}(PartitionKey='{EscapeKey(partitionKey)}',RowKey='{EscapeKey(rowKey)}')";
 
       var request = new Request(new Uri(tableServiceUri ,resource))
                       .Method(HttpMethod.Get)
@@ -57,5 +57,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
       response.ThrowOnError();
       return JsonConvert.DeserializeObject<TEntity>(response.ContentString);
     }
+
+    private static string EscapeKey(string key)
+      => Uri.EscapeDataString((key ?? string.Empty).Replace("'", "''"));
   }
 }
