@@ -48,14 +48,16 @@ namespace Brabefen.ContentAnalysis.SupportService
                     return;
                 }
                 //Load Model Objects in Memory
-                Task.Run(() => this.LoadModelsInMemory());
+                Task.Run(() => this.LoadModelsInMemory())
+                    .ContinueWith(t => Logger.Instance.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
 
                 // Execute maintenance job
                 this._srvManager.MaintenanceJob(this._cancellationTokenSource.Token);
                 // Check for data inconsistency
                 this._srvManager.CheckDataInconsistency();
                 // Run service manager
-                Task.Run(() => this._srvManager.Execute());
+                Task.Run(() => this._srvManager.Execute())
+                    .ContinueWith(t => Logger.Instance.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
