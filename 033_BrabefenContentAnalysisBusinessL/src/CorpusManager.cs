@@ -135,6 +135,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             catch (Exception ex )
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
         }
     }
