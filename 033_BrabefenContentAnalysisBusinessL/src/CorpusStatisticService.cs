@@ -28,9 +28,11 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                 {
                     if (!string.IsNullOrWhiteSpace(item.AnswerBy))
                     {
-                        var foundUserPrincipal = UserPrincipal.FindByIdentity(pcontext, item.AnswerBy);
-                        if (foundUserPrincipal != null)
-                            item.AnswerBy = foundUserPrincipal.DisplayName;
+                        using (var foundUserPrincipal = UserPrincipal.FindByIdentity(pcontext, item.AnswerBy))
+                        {
+                            if (foundUserPrincipal != null)
+                                item.AnswerBy = foundUserPrincipal.DisplayName;
+                        }
                     }
                 }
             }
