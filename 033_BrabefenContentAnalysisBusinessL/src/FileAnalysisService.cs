@@ -312,21 +312,40 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                     commandParser.ParseFile(fileStream);
                 };
                 var isEndInvoke = false;
+                Exception parseError = null;
                 var mre = new System.Threading.ManualResetEvent(false);
                 var thread = new System.Threading.Thread(() =>
                 {
-                    var x = action.BeginInvoke(null, null);
-                    action.EndInvoke(x);
-                    isEndInvoke = true;
-                    mre.Set();
+                    try
+                    {
+                        action();
+                        isEndInvoke = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        parseError = ex;
+                    }
+                    finally
+                    {
+                        mre.Set();
+                    }
                 });
                 var timeout = (int)TimeSpan.FromMinutes(SettingHelper.GetSettingValue("FunctionExecutionTimeout").ConvertToInt32())
                                 .TotalMilliseconds;
                 thread.Start();
-                mre.WaitOne(timeout);
+                if (mre.WaitOne(timeout))
+                {
+                    mre.Dispose();
+                }
+                if (parseError != null)
+                {
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(parseError).Throw();
+                }
                 if (thread.IsAlive && !isEndInvoke)
                 {
                     thread.Abort();
+                    thread.Join();
+                    mre.Dispose();
 
                     if (fileStream != null)
                     {
