@@ -215,6 +215,8 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                 {
                     MaxDegreeOfParallelism = Environment.ProcessorCount * this._defaultParallelThreads
                 };
+                try
+                {
                 if (Parallel.ForEach(
                 listOfFiles,
                 options,
@@ -238,10 +240,25 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                     tempImportData.RollbackTransaction();
                     importId = 0;
                 }
+                }
+                catch
+                {
+                    tempImportData.RollbackTransaction();
+                    throw;
+                }
             }
             else
             {
-                var fileInfo = this.FileInsertInfo(importId, fileFolderPath);
+                TmpImportFileInfo fileInfo;
+                try
+                {
+                    fileInfo = this.FileInsertInfo(importId, fileFolderPath);
+                }
+                catch
+                {
+                    tempImportData.RollbackTransaction();
+                    throw;
+                }
                 if (tempImportData.ImportTempFiles(fileInfo) != 0)
                 {
                     tempImportData.CommitTransaction();
@@ -250,6 +267,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                 else
                 {
                     tempImportData.RollbackTransaction();
+                    importId = 0;
                 }
             }
 
