@@ -116,7 +116,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                        };
 
                        fileRetentionInfo.Stored = DateTime.Now;
-                       _retentionService.UpdatePropertiesAsync(fileRetentionInfo, fieldsToUpdate, CancellationToken.None).GetAwaiter();
+                       _retentionService.UpdatePropertiesAsync(fileRetentionInfo, fieldsToUpdate, CancellationToken.None).GetAwaiter().GetResult();
                    }
                    catch (Exception ex)
                    {
