@@ -20,8 +20,8 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             if (String.IsNullOrEmpty(userName)) { return null; }
 
             using (PrincipalContext ctx = new PrincipalContext(ContextType.Domain))
+            using (UserPrincipal user = UserPrincipal.FindByIdentity(ctx, userName))
             {
-                UserPrincipal user = UserPrincipal.FindByIdentity(ctx, userName);
                 if (user == null) { return null; }
                 AuthorizedUserInfo authorizedUserInfo = new AuthorizedUserInfo();
                 authorizedUserInfo.Username = userName;
