@@ -126,7 +126,7 @@ namespace UpgradeObjects.Service
                             {"strictBinding", "false"}
                         },
                         null);
-                    sinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
+                    sinkProvider.TypeFilterLevel = TypeFilterLevel.Low;
                     try
                     {
                         RegisterSecureChannel(new TcpChannel(serverProperties, null, sinkProvider));
@@ -177,16 +177,17 @@ namespace UpgradeObjects.Service
                     bindingType.FullName));
             }
 
-            // if all of the passed in uris are in the failed list, then clear it
-            if (Array.TrueForAll(uris, delegate(Uri _RequiredUri) { return _FailedUris.ContainsKey(_RequiredUri); }))
+            Uri[] failed;
+            lock (_FailedUris)
             {
-                lock (_FailedUris)
+                // if all of the passed in uris are in the failed list, then clear it
+                if (Array.TrueForAll(uris, delegate(Uri _RequiredUri) { return _FailedUris.ContainsKey(_RequiredUri); }))
                 {
                     _FailedUris.Clear();
                 }
+                // find the required uris that are not in the failed list
+                failed = Array.FindAll(uris, delegate(Uri _RequiredUri) { return !_FailedUris.ContainsKey(_RequiredUri); });
             }
-            // find the required uris that are not in the failed list
-            Uri[] failed = Array.FindAll(uris, delegate(Uri _RequiredUri) { return !_FailedUris.ContainsKey(_RequiredUri); });
             foreach (Uri uri in failed)
             {
                 try
