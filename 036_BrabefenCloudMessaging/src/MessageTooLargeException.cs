@@ -10,7 +10,7 @@ namespace Brabefen.Cloud.Messaging
 
         public MessageTooLargeException(string msg) : this(msg, null) { }
 
-        public MessageTooLargeException(string msg, Exception inner)
+        public MessageTooLargeException(string msg, Exception inner) : base(msg, inner)
         {
             _msg = msg;
             _inner = inner;
