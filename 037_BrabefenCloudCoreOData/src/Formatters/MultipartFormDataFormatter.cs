@@ -35,7 +35,7 @@ namespace Brabefen.Cloud.Core.OData.Formatters
         /// </returns>
         public override bool CanReadType(Type type)
         {
-            return true;
+            return !type.IsAbstract && (type.IsValueType || type.GetConstructor(Type.EmptyTypes) != null);
         }
 
         /// <summary>
