@@ -264,10 +264,13 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             }
 
             // handle remaining batch items
-            batchCount++;
-            Logger.Instance.Info(string.Format("JobId:{0}, Batch Upload: Start sending batch {1} with {2} files ", this.JobID, batchCount, currentBatchFileList.Count));
-            batchCorrelationId = helper.SendFilesInBatch(currentBatchFileList, profileId, tenantJobId, userContext, caJobId, JobID);
-            Logger.Instance.Info(string.Format(@"JobId:{0}, Batch Upload: End sending batch {1} with {2} files. Batch CorrelationId: {3} ", JobID, batchCount, currentBatchFileList.Count, batchCorrelationId));
+            if (currentBatchFileList.Count > 0)
+            {
+                batchCount++;
+                Logger.Instance.Info(string.Format("JobId:{0}, Batch Upload: Start sending batch {1} with {2} files ", this.JobID, batchCount, currentBatchFileList.Count));
+                batchCorrelationId = helper.SendFilesInBatch(currentBatchFileList, profileId, tenantJobId, userContext, caJobId, JobID);
+                Logger.Instance.Info(string.Format(@"JobId:{0}, Batch Upload: End sending batch {1} with {2} files. Batch CorrelationId: {3} ", JobID, batchCount, currentBatchFileList.Count, batchCorrelationId));
+            }
         }
 
         /// <summary>
