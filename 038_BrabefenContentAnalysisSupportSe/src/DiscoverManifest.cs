@@ -61,7 +61,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
 
             if (fileNodesCollection.Any())
                 foreach (var fileNode in fileNodesCollection)
-                    if (fileNode.Attribute(XName.Get("type", "http://www.w3.org/2001/XMLSchema-instance")) != null && fileNode.Attribute(XName.Get("type", "http://www.w3.org/2001/XMLSchema-instance")).Value.IndexOf("p1:CloudFile", StringComparison.OrdinalIgnoreCase) > 0)
+                    if (fileNode.Attribute(XName.Get("type", "http://www.w3.org/2001/XMLSchema-instance")) != null && fileNode.Attribute(XName.Get("type", "http://www.w3.org/2001/XMLSchema-instance")).Value.IndexOf("p1:CloudFile", StringComparison.OrdinalIgnoreCase) >= 0)
                         this.SubmitAnalysisJob(fileNode, storageProvider, logger);
         }
 
