@@ -133,6 +133,12 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                 byte[] modelData = response.Content.ReadAsByteArrayAsync().Result;
                 service.WriteFileOnStorageLocation(modelData, archiveFilePath, tenant);
             }
+            else
+            {
+                var ex = new HttpRequestException(string.Format("Model Import - Not able to download model. Status code: {0}", (int)response.StatusCode));
+                Logger.Instance.Error(ex);
+                throw ex;
+            }
 
             return archiveFilePath;
         }
