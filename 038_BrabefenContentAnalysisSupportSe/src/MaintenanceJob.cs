@@ -589,7 +589,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             {
                 var fileCount = _maintenanceService.GetFileCountForMetricService();
                 var ccoreService = new CloudCoreHelper();
-                ccoreService.SendMetricReport(fileCount).GetAwaiter();
+                ccoreService.SendMetricReport(fileCount).GetAwaiter().GetResult();
             }
         }
 
