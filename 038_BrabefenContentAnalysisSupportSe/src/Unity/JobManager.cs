@@ -93,6 +93,12 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Unity
                 }
                 catch
                 {
+                    //Last attempt failed, pass the cause to the caller
+                    if (i >= 2)
+                    {
+                        throw;
+                    }
+
                     //Wait for sometime before retry
                     Thread.Sleep(new TimeSpan(0, 0, 2));
                     return GetJob(jobCode, i + 1);
