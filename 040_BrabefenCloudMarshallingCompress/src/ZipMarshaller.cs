@@ -64,9 +64,17 @@ namespace Brabefen.Cloud.Marshalling.Compression
             var current = content;
             // Without leaveOpen, disposing this GZipStream also disposes content, so the caller's
             // input stream is closed when this block ends.
-            using (var zipStream = new GZipStream(current, CompressionMode.Decompress))
+            try
             {
-                await zipStream.CopyToAsync(ret, BUFFERSIZE, token).ConfigureAwait(false);
+                using (var zipStream = new GZipStream(current, CompressionMode.Decompress))
+                {
+                    await zipStream.CopyToAsync(ret, BUFFERSIZE, token).ConfigureAwait(false);
+                }
+            }
+            catch
+            {
+                ret.Dispose();
+                throw;
             }
 
             // Rewinds so the decompressed bytes read from position zero; the provider's stream
