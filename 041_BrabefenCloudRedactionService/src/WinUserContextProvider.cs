@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text;
 using System.Security.Principal;
 using System.Threading;
 using Brabefen.Cloud.Core.Server;
@@ -48,7 +50,13 @@ namespace Brabefen.Cloud.RedactionService
 
         public Guid UserId
         {
-            get { return Guid.NewGuid(); }
+            get
+            {
+                using (var md5 = MD5.Create())
+                {
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
+                }
+            }
         }
 
         public Guid SessionId
@@ -70,7 +78,7 @@ namespace Brabefen.Cloud.RedactionService
 
         public bool IsUserInRole(Guid roleId)
         {
-            return true;
+            return UserRoles.Contains(roleId);
         }
 
         public string ClientId => "YOUR_CLIENT_ID";
