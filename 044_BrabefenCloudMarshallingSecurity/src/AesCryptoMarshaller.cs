@@ -39,24 +39,41 @@ namespace Brabefen.Cloud.Marshalling.Security
             Stream ret = await _streamProvider.GetStreamAsync(token).ConfigureAwait(continueOnCapturedContext: false);
             Stream from = content;
 
-            using (var myAes = new AesCryptoServiceProvider())
+            try
             {
-                myAes.KeySize = 256;
-
-                // assume the iv was prepended.
-                byte[] iv = new byte[myAes.BlockSize / 8];
-                from.Read(iv, 0, iv.Length);
-                myAes.IV = iv;
-
-                myAes.Key = _key;
-
-                using (CryptoStream crypto = new CryptoStream(from, myAes.CreateDecryptor(), CryptoStreamMode.Read))
+                using (var myAes = new AesCryptoServiceProvider())
                 {
-                    await crypto.CopyToAsync(ret, BUFFERSIZE, token).ConfigureAwait(continueOnCapturedContext: false);
-                    crypto.Close();
-                }
+                    myAes.KeySize = 256;
 
-                ret.Seek(0, SeekOrigin.Begin);
+                    // assume the iv was prepended.
+                    byte[] iv = new byte[myAes.BlockSize / 8];
+                    int ivRead = 0;
+                    while (ivRead < iv.Length)
+                    {
+                        int n = from.Read(iv, ivRead, iv.Length - ivRead);
+                        if (n == 0)
+                        {
+                            throw new EndOfStreamException("The content ended before the initialization vector was read.");
+                        }
+                        ivRead += n;
+                    }
+                    myAes.IV = iv;
+
+                    myAes.Key = _key;
+
+                    using (CryptoStream crypto = new CryptoStream(from, myAes.CreateDecryptor(), CryptoStreamMode.Read))
+                    {
+                        await crypto.CopyToAsync(ret, BUFFERSIZE, token).ConfigureAwait(continueOnCapturedContext: false);
+                        crypto.Close();
+                    }
+
+                    ret.Seek(0, SeekOrigin.Begin);
+                }
+            }
+            catch
+            {
+                ret.Dispose();
+                throw;
             }
             return ret;
         }
