@@ -44,6 +44,9 @@ namespace Brabefen.Cloud.Interception.Unity
 		{
 			MethodInfo method = invocation.GetConcreteMethod();
 
+			if (hasReturnValue)
+				invocation.ReturnValue = GetDefaultValue(method.ReturnType);
+
 			foreach (T instance in _instances)
 			{
 				try
