@@ -17,6 +17,7 @@ namespace Brabefen.Cloud.Authorization.Client
     readonly Uri _baseUri;
     IAccessToken _accessToken = null;
     readonly TimeSpan _defaultRequestTimeout;
+    readonly SemaphoreSlim _refreshLock = new SemaphoreSlim(1, 1);
 
     public AuthorizationServiceClient(AuthorizationClientOptions options)
     {
@@ -87,7 +88,16 @@ namespace Brabefen.Cloud.Authorization.Client
 
       if (_accessToken.IsExpired())
       {
-        await this.RefreshTokenAsync(_accessToken.RefreshToken, cancellationToken).ConfigureAwait(false);
+        await _refreshLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+          if (_accessToken.IsExpired())
+            await this.RefreshTokenAsync(_accessToken.RefreshToken, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+          _refreshLock.Release();
+        }
       }
 
       return _accessToken;
@@ -104,7 +114,7 @@ namespace Brabefen.Cloud.Authorization.Client
     {
       if (formUrlParams == null) throw new ArgumentNullException("formUrlParams");
 
-      var request = new HttpRequest(new Uri(_baseUri, "/Token"));
+      var request = new HttpRequest(new Uri(_baseUri.ToString().TrimEnd('/') + "/Token"));
       request.Method = RequestMethod.Post;
       request.Parameters.Add(new FormUriEncodedParameter(formUrlParams));
       request.Timeout = _defaultRequestTimeout;
