@@ -16,11 +16,14 @@ namespace Brabefen.Cloud.Metrics
         private readonly TimeSpan _cacheExpiration;
         private readonly IMetricCatalogServiceClient _client;
         private readonly ITraceEventProvider _logger;
-        private static ObjectCache _cache = new MemoryCache(MEMORY_CACHE_NAME);
+        private static readonly ObjectCache _defaultCache = new MemoryCache(MEMORY_CACHE_NAME);
+        private readonly ObjectCache _cache;
 
         public MetricCatalogClientCacheDecorator(IMetricCatalogServiceClient client, TimeSpan? cacheExpiration = null, ObjectCache cache = null, ITraceEventProvider logger = null)
         {
             Guard.ArgumentNotNull(client, nameof(client));
+
+            _cache = _defaultCache;
 
             if (cache != null)
             {
