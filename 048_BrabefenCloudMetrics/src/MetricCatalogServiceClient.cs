@@ -25,7 +25,7 @@ namespace Brabefen.Cloud.Metrics
 
             if(options.RetryFactory != null)
             { 
-                var hash = (options.RetryCount + options.InitialInterval.Milliseconds + options.Increment.Milliseconds).GetHashCode();
+                var hash = $"{options.RetryCount}_{options.InitialInterval.Ticks}_{options.Increment.Ticks}";
                 retryPolicy = options.RetryFactory.GetRetryPolicy("MetricCatalogServiceClient" + hash, options.RetryCount, options.InitialInterval, options.Increment, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(3));
                 retryPolicy.OnIsTransient += _retryPolicy_OnIsTransient;
             }
