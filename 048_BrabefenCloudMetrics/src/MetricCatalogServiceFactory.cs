@@ -83,7 +83,7 @@ namespace Brabefen.Cloud.Metrics
             {
                 httpHandler = new ClientSessionAwareRequestHandler(httpHandler, authClient.SessionManager);
             }
-            return new MetricCatalogServiceClient(new RequestConfig(serviceUrl) { AccessToken = "auto-fill", SessionId = authClient.SessionId, ThumbPrint = thumbPrint }, httpHandler, timeToUpdateCache, logger);
+            return new MetricCatalogServiceClient(new RequestConfig(serviceUrl) { AccessToken = "auto-fill", SessionId = authClient != null ? authClient.SessionId : Guid.Empty, ThumbPrint = thumbPrint }, httpHandler, timeToUpdateCache, logger);
         }
 
         /// <summary>
