@@ -306,7 +306,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             }
             catch (WebException ex)
             {
-                if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.BadRequest)
+                if (ex.Response is HttpWebResponse httpResponse && httpResponse.StatusCode == HttpStatusCode.BadRequest)
                 {
                     this._connection.Incomplete = true;
                     mgr.UpdateConnection(this._connection);
@@ -806,8 +806,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
             try
             {
-                toRename.Name = toRename.Name.Replace("\"", "\'");
-                var body = string.Format("{{\"title\": \"{0}\"}}", toRename.Name.Trim());
+                var body = new JavaScriptSerializer().Serialize(new { title = toRename.Name.Trim() });
 
                 var request = RequestExtensions.Content(RequestExtensions.Method(RequestExtensions.Authorization(new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files"), toRename.Id))), this._connection.AccessToken), new HttpMethod("PATCH")), new StringContent(body, Encoding.UTF8, "application/json"));
 
@@ -1439,7 +1438,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             string maxResults = limit.ToString();
             var listingUri = new Uri(this._requestApiConfig.GetUri("Files").ToString());
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(listingUri), HttpMethod.Get), "q", string.Format("'{0}' in parents and trashed = {1}", parentId, retrieveOnlyTrashedItems.ToString())), "maxResults", maxResults), this._requestApiConfig.AccessToken);
+            var request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Method(new Request(listingUri), HttpMethod.Get), "q", string.Format("'{0}' in parents and trashed = {1}", parentId, retrieveOnlyTrashedItems.ToString())), this._requestApiConfig.AccessToken);
+
+            if (limit >= 0)
+            {
+                RequestExtensions.Param(request, "maxResults", maxResults);
+            }
 
             if (!string.IsNullOrEmpty(continuationToken))
             {
@@ -1559,7 +1563,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 };
             }
 
-            var body = string.Format("{{\"title\": \"{0}\", \"parents\": [{{ \"id\": \"{1}\" }}], \"mimeType\": \"application/vnd.google-apps.folder\"}}", cloudFolder.Name.Trim(), parent.Id);
+            var body = new JavaScriptSerializer().Serialize(new { title = cloudFolder.Name.Trim(), parents = new[] { new { id = parent.Id } }, mimeType = "application/vnd.google-apps.folder" });
 
             var request = RequestExtensions.Content(RequestExtensions.Method(RequestExtensions.Authorization(new Request(this._requestApiConfig.GetUri("Files")), this._connection.AccessToken), HttpMethod.Post), new StringContent(body, Encoding.UTF8, "application/json"));
 
@@ -1847,7 +1851,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                     results.AddRange(response.ResponseObject);
                 }
 
-            } while (!string.IsNullOrEmpty(queryPageToken));
+            } while (!string.IsNullOrEmpty(queryPageToken) && (limit <= 0 || results.Count < limit));
+
+            if (limit > 0 && results.Count > limit)
+            {
+                results = results.Take(limit).ToList();
+            }
 
             results = await this.LinkParentReferences(results).ConfigureAwait(false);
 
@@ -1886,18 +1895,18 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         /// <returns></returns>
         private async Task<List<ILocation>> LinkParentReferences(List<ILocation> results)
         {
-            var hashTable = new System.Collections.Specialized.NameValueCollection();
+            var hashTable = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
             await results.ForEachAsync(this._platform.RecommendedParallelOptions, async x =>
             {
                 string parentId = x.Id;
 
                 while (parentId != null)
                 {
-                    var encodedId = hashTable[parentId];
-                    if (string.IsNullOrEmpty(encodedId))
+                    string encodedId;
+                    if (!hashTable.TryGetValue(parentId, out encodedId))
                     {
                         encodedId = await this.GetParentId(parentId).ConfigureAwait(false);
-                        hashTable.Add(parentId, encodedId);
+                        hashTable.TryAdd(parentId, encodedId);
                     }
 
                     parentId = hashTable[parentId];
