@@ -48,7 +48,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google.Mappers
 
             var data = javaScriptSerializer.Deserialize<Dictionary<string, object>>(input.ToString());
 
-            ArrayList contents = null;
+            ArrayList contents = new ArrayList();
 
             if (data.ContainsKey("items"))
             {
