@@ -66,7 +66,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google.Mappers
             if (data != null && data.Count > 0)
             {
                 var id = data[_fields[0]].ToString();
-                ArrayList labelIds = (ArrayList)data[_fields[14]];
+                ArrayList labelIds = data.ContainsKey(_fields[14]) ? (ArrayList)data[_fields[14]] : null;
                 List<string> attachmentIds = new List<string>();
                 Dictionary<string, object> payload = (Dictionary<string, object>)data[_fields[2]];
                 PayloadHeaders headers = GetPayloadHeaders((ArrayList)payload[_fields[9]]);
@@ -76,7 +76,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google.Mappers
                     Subject = headers.Subject,
                     Body = string.Empty,
                     Size = Convert.ToInt64(data[_fields[1]].ToString()),
-                    Labels = labelIds.Cast<string>().ToList(),
+                    Labels = labelIds != null ? labelIds.Cast<string>().ToList() : new List<string>(),
                     Created = headers.Received,
                     LastModified = headers.Received,
                     Received = headers.Received,
@@ -103,7 +103,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google.Mappers
                                 Id = body[_fields[7]].ToString(),
                                 ParentId = id,
                                 Size = body.ContainsKey(_fields[8]) && body[_fields[8]] != null ? Convert.ToInt64(Convert.ToInt64(body[_fields[8]]) / 1.37) : 0,
-                                AsOf = DateTime.Now,
+                                AsOf = DateTime.UtcNow,
                                 ResourceType = PlatformResourceType.Attachment,
                                 Platform = PlatformType.Google,
                             };
