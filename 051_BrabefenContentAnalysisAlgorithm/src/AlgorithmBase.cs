@@ -85,7 +85,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
                         var matchValue = ((Match)i).Value.Trim();
                         if (this.Validate(matchValue))
                         {
-                            string regexToValidate = "\\b" + matchValue + "\\b";
+                            string regexToValidate = "\\b" + Regex.Escape(matchValue) + "\\b";
                             replaceContent = this._regexService.ReplaceValueUsingRegex(replaceContent, regexToValidate, replaceValue);
                         }
                     }
