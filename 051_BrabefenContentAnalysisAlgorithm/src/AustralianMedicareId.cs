@@ -20,7 +20,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
             string contentTemp = content;
             try
             {
-                contentTemp = contentTemp.Replace(" ", string.Empty);
+                contentTemp = contentTemp.Replace(" ", string.Empty).Replace("-", string.Empty);
                 int checkSum = 0;
                 char[] charArray = contentTemp.ToCharArray().Take(1).ToArray();
                 char[] charArrayWithoutCheckDigit = contentTemp.ToCharArray().Take(8).ToArray();
