@@ -34,7 +34,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
                                        "dd MM yy",
                                        "M d yy",
                                        "d M yy",
-                                       "d mm yy",
+                                       "d MM yy",
                                        "dd M yy",
                                        "MM d yy",
                                        "M dd yy",
@@ -42,7 +42,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
                                        "yy dd MM",
                                        "yy M d",
                                        "yy d M",
-                                       "yy d mm",
+                                       "yy d MM",
                                        "yy dd M",
                                        "yy MM d",
                                        "yy M dd ",
@@ -85,7 +85,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
             "birthdate","birthday","date of birth","dob","d.o.b","bday","bdate","born","birth"
         };
         
-       private static readonly IEnumerable<string> _regexCollection = new[] { @"\b((\d{1,4}(nd|th|st|rd)?|(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)|(?:j(anuary|u(ne|ly))|february|ma(rch|y)|a(pril|ugust)|(((sept|nov|dec)em)|octo)ber))([,](?=[\s]))?([-\/.]| )(\d{1,2}(nd|th|st|rd)?|(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)|(?:j(anuary|u(ne|ly))|february|ma(rch|y)|a(pril|ugust)|(((sept|nov|dec)em)|octo)ber))([,](?=[\s]))?([-\/.]| )(\d{1,4}(nd|th|st|rd)?|(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)|(?:j(anuary|u(ne|ly))|february|ma(rch|y)|a(pril|ugust)|(((sept)|nov|dec)em)|octo)ber))|(\d{8})\b" };
+       private static readonly IEnumerable<string> _regexCollection = new[] { @"\b((\d{1,4}(nd|th|st|rd)?|(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)|(?:j(anuary|u(ne|ly))|february|ma(rch|y)|a(pril|ugust)|(((sept|nov|dec)em)|octo)ber))([,](?=[\s]))?([-\/.]| )(\d{1,2}(nd|th|st|rd)?|(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)|(?:j(anuary|u(ne|ly))|february|ma(rch|y)|a(pril|ugust)|(((sept|nov|dec)em)|octo)ber))([,](?=[\s]))?([-\/.]| )(\d{1,4}(nd|th|st|rd)?|(?:jan|feb|mar|apr|may|jun|jul|aug|sep|oct|nov|dec)|(?:j(anuary|u(ne|ly))|february|ma(rch|y)|a(pril|ugust)|(((sept|nov|dec)em)|octo)ber)))|(\d{8})\b" };
         
        public DateOfBirth()
             : base(_regexCollection, false)
