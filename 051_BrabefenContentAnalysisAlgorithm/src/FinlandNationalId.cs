@@ -9,7 +9,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
 {
     public class FinlandNationalId : AlgorithmBase
     {
-        private readonly IEnumerable<string> _keywords = new List<string> { "sosiaaliturvatunnus", "sotu henkilötunnus hetu", "personbeteckning", "personnummer" };
+        private readonly IEnumerable<string> _keywords = new List<string> { "sosiaaliturvatunnus", "sotu", "henkilötunnus", "hetu", "personbeteckning", "personnummer" };
         private readonly Dictionary<char, int> _characterDictionary = new Dictionary<char, int>
                                                                           {
                                                                               {'a',10},
