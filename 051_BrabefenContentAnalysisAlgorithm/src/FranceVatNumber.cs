@@ -64,7 +64,8 @@ namespace Brabefen.ContentAnalysis.Algorithms
 
         public override bool Validate(string content)
         {
-            string raw = content.ToLowerInvariant().Replace(" ", string.Empty).Replace("fr", string.Empty);
+            string raw = content.ToLowerInvariant().Replace(" ", string.Empty);
+            if (raw.StartsWith("fr", StringComparison.Ordinal)) raw = raw.Substring(2);
             var rawArray = raw.Take(2).ToArray();
             var numberRawArray = raw.Skip(2).Select(c => c.ConvertToInt32() - 48).ToArray();
             var numberRaw = string.Join("", numberRawArray).ConvertToInt32();
