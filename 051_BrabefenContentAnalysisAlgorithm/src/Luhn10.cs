@@ -34,7 +34,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
             string temp = content;
             try
             {
-                temp = temp.Replace(" ", string.Empty);
+                temp = temp.Replace(" ", string.Empty).Replace("-", string.Empty);
 
                 int sum = 0;
                 var digitArray = temp.ToCharArray();
