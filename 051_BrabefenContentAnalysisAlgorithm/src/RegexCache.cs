@@ -26,7 +26,8 @@ namespace Brabefen.ContentAnalysis.Algorithms
                 {
                     lock (_lock)
                     {
-                        _instance = new RegexCache();
+                        if (_instance == null)
+                            _instance = new RegexCache();
                     }
                 }
                 return _instance;
