@@ -139,14 +139,14 @@ namespace Brabefen.ContentAnalysis.Algorithms
             // Replaces single and double quotes with appropriate value
             // Includes ‘,’,‚ to be replaced by '
             //includes “,”,„ to be replaced by "
-            string strRegex = @"[‘|’|‚]";
+            string strRegex = @"[‘’‚]";
             string newValue = ReplaceValueUsingRegex(content, strRegex, "'");
 
-            strRegex = @"[“|”|„]";
+            strRegex = @"[“”„]";
             newValue = ReplaceValueUsingRegex(newValue, strRegex, "\"");
 
             // Replaces en and em dashes with a hyphen
-            strRegex = @"[–|—]";
+            strRegex = @"[–—]";
             newValue = ReplaceValueUsingRegex(newValue, strRegex, "-");
 
             // Includes ˆ to be replaced by ^
@@ -174,7 +174,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
         private string ReplaceUnicodeSpace(string content)
         {
             //Replace ˜ and Unicode 00A0 spaces with standard space
-            string strRegex = @"[˜|\u00A0]";
+            string strRegex = @"[˜\u00A0]";
             return ReplaceValueUsingRegex(content, strRegex, " ");
         }
 
