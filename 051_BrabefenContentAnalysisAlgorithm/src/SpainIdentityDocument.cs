@@ -111,7 +111,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
             {
                 return controlChar - '0' == controlDigit;
             }
-            if ("PQSW".Contains(controlChar2))
+            if ("PQSW".Contains(cifTypeKey))
             {
                 return controlChar == controlChar2;
             }
