@@ -9,7 +9,7 @@ namespace Brabefen.ContentAnalysis.Algorithms
     {
         private static readonly IEnumerable<string> _regexCollection = new string[]
         {
-            @"\b(([A-Za-z]){2}([ -.]?\d{2}){3}([ -.]?[A-Da-d])?)\b",
+            @"\b(([A-Za-z]){2}([ .-]?\d{2}){3}([ .-]?[A-Da-d])?)\b",
         };
 
         private readonly string[] _notAllowed = new string[] { "GB", "BG", "NK", "KN", "TN", "NT", "ZZ" };
