@@ -345,7 +345,7 @@ namespace Brabefen.Cloud.Valet
 			Guard.ArgumentNotZeroOrNegativeValue((int)lifespanInSeconds, nameof(lifespanInSeconds));
 			Guard.ArgumentNotNull(resource, nameof(resource));
 			Guard.ArgumentNotNull(permissions, nameof(permissions));
-			Regex regex = new Regex("[acdlrw]+");
+			Regex regex = new Regex("^[acdlrw]+$");
 			if(!regex.Match(permissions).Success)
 				throw new ArgumentException("Validation permission specified.", nameof(permissions));
 
@@ -378,7 +378,7 @@ namespace Brabefen.Cloud.Valet
 			Guard.ArgumentNotZeroOrNegativeValue((int)lifespanInSeconds, nameof(lifespanInSeconds));
 			Guard.ArgumentNotNull(queueName, nameof(queueName));
 			Guard.ArgumentNotNull(permissions, nameof(permissions));
-			Regex regex = new Regex("[raup]+");
+			Regex regex = new Regex("^[raup]+$");
 			if (!regex.Match(permissions).Success)
 				throw new ArgumentException("Validation permission specified.", nameof(permissions));
 
