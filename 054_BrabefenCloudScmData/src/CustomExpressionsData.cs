@@ -29,6 +29,7 @@ namespace Brabefen.Cloud.Scm.Data
 
             var dataReader = dbConnection.GetDataReaderUsingDataTable("proc_UploadCustomExpressions", dtCustomRegex, "@CustomRegexType", op);
 
+            using (dataReader)
             if (dataReader != null)
             {
                 while (dataReader.Read())
