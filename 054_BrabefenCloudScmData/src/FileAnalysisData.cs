@@ -24,6 +24,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch(Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
 
             return data.ConvertToInt32();
@@ -44,6 +45,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch(Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
 
             return data.ConvertToInt32();
