@@ -53,6 +53,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return jobInfoList;
         }
@@ -97,6 +98,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return jobInfo;
         }
