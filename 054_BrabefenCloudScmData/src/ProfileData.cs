@@ -118,6 +118,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return profileInfo;
         }
@@ -237,6 +238,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return profiles;
         }
@@ -331,6 +333,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
 
         }
@@ -427,6 +430,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
         }
 
@@ -606,6 +610,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return profiles;
         }
