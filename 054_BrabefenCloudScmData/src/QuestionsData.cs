@@ -35,6 +35,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return questionsInfo;
         }
