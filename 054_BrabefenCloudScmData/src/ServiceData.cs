@@ -38,6 +38,14 @@ namespace Brabefen.Cloud.Scm.Data
             {
                 Logger.Instance.Error(ex);
             }
+            finally
+            {
+                if (dataReader != null)
+                {
+                    dataReader.Close();
+                    dataReader.Dispose();
+                }
+            }
             return webServices;
         }
     }
