@@ -70,6 +70,7 @@ namespace Brabefen.Cloud.Scm.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
         }
     }
