@@ -143,6 +143,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
                 }
                 catch (Exception ex)
                 {
+                    try
+                    {
+                        snapshot.Delete();
+                    }
+                    catch (Exception deleteEx)
+                    {
+                        Logger.Instance.Warn(String.Format("Could not delete database snapshot {0} for content database {1} because of: {2}", snapshot.Name, contentDatabase.Name, deleteEx.Message));
+                    }
                     throw new PBException(String.Format("Could not create unattached content database from snapshot for content database {0} which contains site collection {1} because of: {2}", contentDatabase.Name, siteUrl, ex.Message), ex);
                 }
 
@@ -172,8 +180,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
         }
 
         /// <summary>
-        /// Deletes every cached snapshot. If one delete throws, the loop stops there, the remaining
-        /// snapshots are left in place and disposed stays false.
+        /// Deletes every cached snapshot. If a delete throws, the remaining snapshots are still
+        /// deleted, the first error is thrown afterwards and disposed stays false.
         /// </summary>
         private void Dispose(bool disposing)
         {
@@ -181,6 +189,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
             {
                 if (disposing)
                 {
+                    PBException firstError = null;
                     foreach (KeyValuePair<SPContentDatabase, UnattachedContentDatabaseSnapshotMapping> snapshotMapping in databaseSnapshots)
                     {
                         UnattachedContentDatabaseSnapshotMapping snapshotMappingValue = snapshotMapping.Value;
@@ -193,8 +202,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
                         {
                             // The message names the unattached content database, not the live one
                             // the snapshot was taken of.
-                            throw new PBException(String.Format("Could not delete database snapshot {0} for content database {1} because of: {2}", snapshotMappingValue.DatabaseSnapshot.Name, snapshotMappingValue.SnapshotContentDatabase.Name, ex.Message), ex);
+                            if (firstError == null)
+                            {
+                                firstError = new PBException(String.Format("Could not delete database snapshot {0} for content database {1} because of: {2}", snapshotMappingValue.DatabaseSnapshot.Name, snapshotMappingValue.SnapshotContentDatabase.Name, ex.Message), ex);
+                            }
                         }
+                    }
+                    if (firstError != null)
+                    {
+                        throw firstError;
                     }
                 }
 
