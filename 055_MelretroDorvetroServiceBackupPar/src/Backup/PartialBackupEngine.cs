@@ -316,6 +316,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 				}
 
 				bool wasSiteLocked = false;
+				SPSite snapshotSite = null;
 
 				try
 				{
@@ -326,18 +327,17 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 
 					if (BackupConfig.UseContentDatabaseSnapshots && snapshotManager.ContentDatabaseSupportsSnapshots(OperationMessages))
 					{
-						using (SPSite snapshotSite = snapshotManager.GetSPSiteFromSnapshot())
+						snapshotSite = snapshotManager.GetSPSiteFromSnapshot();
+						SPDisposableObjectWrapper.Instance.SPWeb = SPObjectFinder.GetSPWeb(pbWeb.Id, pbWeb.ServerRelativeUrl, snapshotSite);
+
+						//this accounts for the case when the site we're supposed to snapshot is actually a PWA site.
+						//this is okay since PWA sites are in fact unique (because we only support them if they are in their own
+						//content database).  PWA sites cannot be auto-backed up without providing an "exception" in the configuration settings.
+
+						if (SPDisposableObjectWrapper.Instance.SPWeb != null
+						    && !SPObjectHelper.IsWebSiteSupportedFromSnapshot(SPDisposableObjectWrapper.Instance.SPWeb.WebTemplate))
 						{
-							SPDisposableObjectWrapper.Instance.SPWeb = SPObjectFinder.GetSPWeb(pbWeb.Id, pbWeb.ServerRelativeUrl, snapshotSite);
-
-							//this accounts for the case when the site we're supposed to snapshot is actually a PWA site.
-							//this is okay since PWA sites are in fact unique (because we only support them if they are in their own
-							//content database).  PWA sites cannot be auto-backed up without providing an "exception" in the configuration settings.
-
-							if (!SPObjectHelper.IsWebSiteSupportedFromSnapshot(SPDisposableObjectWrapper.Instance.SPWeb.WebTemplate))
-							{
-								SPDisposableObjectWrapper.Instance.SPWeb = SPObjectFinder.GetSPWeb(pbWeb.Id, pbWeb.ServerRelativeUrl);
-							}
+							SPDisposableObjectWrapper.Instance.SPWeb = SPObjectFinder.GetSPWeb(pbWeb.Id, pbWeb.ServerRelativeUrl);
 						}
 					}
 					else
@@ -373,6 +373,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 					{
 						SPObjectHelper.UnlockSiteCollectionForBackup(BackupConfig.LockType, wasSiteLocked);
 					}
+
+					snapshotSite?.Dispose();
 				}
 			}
 			else
@@ -389,67 +391,74 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
 			//store start time
 			var startDateTime = DateTime.Now;
 
-			if (BackupConfig.UseContentDatabaseSnapshots && snapshotManager.ContentDatabaseSupportsSnapshots(OperationMessages))
+			SPSite snapshotSite = null;
+
+			try
 			{
-				using (SPSite snapshotSite = snapshotManager.GetSPSiteFromSnapshot())
+				if (BackupConfig.UseContentDatabaseSnapshots && snapshotManager.ContentDatabaseSupportsSnapshots(OperationMessages))
 				{
+					snapshotSite = snapshotManager.GetSPSiteFromSnapshot();
 					SPDisposableObjectWrapper.Instance.SPWeb = snapshotSite.RootWeb;
 				}
-			}
-			else
-			{
-				SPDisposableObjectWrapper.Instance.SPWeb = SPDisposableObjectWrapper.Instance.SPSite.RootWeb;
-			}
-
-			Logger.Instance.Verbose($"Constructing full catalog for site collection {SPDisposableObjectWrapper.Instance.SPSite.Url}...");
-			InternalPBSite internalPBSite = new InternalPBSite();
-
-			Logger.Instance.Verbose($"Constructing lightweight catalog for site collection {internalPBSite.Url}...");
-
-			BackupSetPBSite backupSetPBSite = BackupSetPBObjectFactory.ConstructBackupSetPBSite(
-				internalPBSite,
-				SPDisposableObjectWrapper.Instance.SPSite.RootWeb.ID,
-				SPDisposableObjectWrapper.Instance.SPSite.WebApplication.Id,
-				SPDisposableObjectWrapper.Instance.SPSite.WebApplication.Name,
-				SPDisposableObjectWrapper.Instance.SPSite.AllWebs.Count,
-				SPSecurityHelper.GetSiteAdmins(SPDisposableObjectWrapper.Instance.SPWeb));
-
-			// Need to call the method that increments the implicit sequence
-			string allParentIds = backupSetPBSite.AddParentId(null);
-
-			BackupWebSite(null, allParentIds);
-
-			internalPBSite.ChangeType = siteChangeType;
-
-			backupSetPBSite.ChangeType = internalPBSite.ChangeType;
-
-			if (internalPBSite.ChangeType == DifferentialChangeType.NoChanges && !anyWebHasChanges)
-			{
-				internalPBSite.ChangeType = DifferentialChangeType.NoneAndNoChildChanges;
-				backupSetPBSite.ChangeType = DifferentialChangeType.NoneAndNoChildChanges;
-			}
-
-			Logger.Instance.Verbose($"Writing full catalog to disk for site collection {internalPBSite.Url}...");
-			PartialBackupSetHelper.WriteCatalogFile(this, StorageSession, internalPBSite);
-
-			Logger.Instance.Verbose($"Writing lightweight catalog to disk for site collection {internalPBSite.Url}...");
-			PartialBackupSetHelper.WriteCatalogFile(this, StorageSession, backupSetPBSite);
-
-			Logger.Instance.Verbose($"Building search index for site collection {internalPBSite.Url}...");
-			backupSetPBSite.AddIndexDocuments(indexWriter, BackupConfig.OperationBackupSetGuid, null, allParentIds, null);
-
-			//now store the finish time in UTC.
-			if (BackupConfig.LockType != SiteCollectionLockType.NoLocking && !BackupConfig.ChangesDuringBackup)
-			{
-				if (DidSiteChangeDuringTimespan(startDateTime.ToUniversalTime(), DateTime.UtcNow))
+				else
 				{
-					BackupConfig.ChangesDuringBackup = true;
+					SPDisposableObjectWrapper.Instance.SPWeb = SPDisposableObjectWrapper.Instance.SPSite.RootWeb;
 				}
-			}
 
-			//reset value since "recursion" out of site collection.
-			anyWebHasChanges = false;
-			siteChangeType = DifferentialChangeType.NoChanges;
+				Logger.Instance.Verbose($"Constructing full catalog for site collection {SPDisposableObjectWrapper.Instance.SPSite.Url}...");
+				InternalPBSite internalPBSite = new InternalPBSite();
+
+				Logger.Instance.Verbose($"Constructing lightweight catalog for site collection {internalPBSite.Url}...");
+
+				BackupSetPBSite backupSetPBSite = BackupSetPBObjectFactory.ConstructBackupSetPBSite(
+					internalPBSite,
+					SPDisposableObjectWrapper.Instance.SPSite.RootWeb.ID,
+					SPDisposableObjectWrapper.Instance.SPSite.WebApplication.Id,
+					SPDisposableObjectWrapper.Instance.SPSite.WebApplication.Name,
+					SPDisposableObjectWrapper.Instance.SPSite.AllWebs.Count,
+					SPSecurityHelper.GetSiteAdmins(SPDisposableObjectWrapper.Instance.SPWeb));
+
+				// Need to call the method that increments the implicit sequence
+				string allParentIds = backupSetPBSite.AddParentId(null);
+
+				BackupWebSite(null, allParentIds);
+
+				internalPBSite.ChangeType = siteChangeType;
+
+				backupSetPBSite.ChangeType = internalPBSite.ChangeType;
+
+				if (internalPBSite.ChangeType == DifferentialChangeType.NoChanges && !anyWebHasChanges)
+				{
+					internalPBSite.ChangeType = DifferentialChangeType.NoneAndNoChildChanges;
+					backupSetPBSite.ChangeType = DifferentialChangeType.NoneAndNoChildChanges;
+				}
+
+				Logger.Instance.Verbose($"Writing full catalog to disk for site collection {internalPBSite.Url}...");
+				PartialBackupSetHelper.WriteCatalogFile(this, StorageSession, internalPBSite);
+
+				Logger.Instance.Verbose($"Writing lightweight catalog to disk for site collection {internalPBSite.Url}...");
+				PartialBackupSetHelper.WriteCatalogFile(this, StorageSession, backupSetPBSite);
+
+				Logger.Instance.Verbose($"Building search index for site collection {internalPBSite.Url}...");
+				backupSetPBSite.AddIndexDocuments(indexWriter, BackupConfig.OperationBackupSetGuid, null, allParentIds, null);
+
+				//now store the finish time in UTC.
+				if (BackupConfig.LockType != SiteCollectionLockType.NoLocking && !BackupConfig.ChangesDuringBackup)
+				{
+					if (DidSiteChangeDuringTimespan(startDateTime.ToUniversalTime(), DateTime.UtcNow))
+					{
+						BackupConfig.ChangesDuringBackup = true;
+					}
+				}
+
+				//reset value since "recursion" out of site collection.
+				anyWebHasChanges = false;
+				siteChangeType = DifferentialChangeType.NoChanges;
+			}
+			finally
+			{
+				snapshotSite?.Dispose();
+			}
 		}
 
 		/// <summary>
