@@ -120,6 +120,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             foreach (Guid webId in internalPBWeb.Webs)
                 backupPBWeb.Webs.Add(webId);
 
+            backupPBWeb.AllSubwebsCount = internalPBWeb.AllSubwebsCount;
+
             return backupPBWeb;
         }
 
@@ -289,6 +291,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
             foreach (InternalPBFileLocator internalPBFile in internalPBFolder.FileLocators)
             {
+                if (fileCounter >= 10000)
+                    break;
+
                 try
                 {
                     if (internalPBList != null && internalPBList.ListItemLocators.ContainsKey(internalPBFile.WebRelativeUrl))
