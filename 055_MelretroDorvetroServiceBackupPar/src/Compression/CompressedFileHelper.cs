@@ -85,16 +85,24 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 
             Stream fileStream = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
 
-            using (Stream networkStream = restoreEngine.StorageSession.ConstructReadStream(fileName))
+            try
             {
-                byte[] bufferArray = new byte[32768 * 2];
-                int streamBytes;
-                do
+                using (Stream networkStream = restoreEngine.StorageSession.ConstructReadStream(fileName))
                 {
-                    streamBytes = networkStream.Read(bufferArray, 0, bufferArray.Length);
-                    fileStream.Write(bufferArray, 0, streamBytes);
-                } while (streamBytes > 0);
+                    byte[] bufferArray = new byte[32768 * 2];
+                    int streamBytes;
+                    do
+                    {
+                        streamBytes = networkStream.Read(bufferArray, 0, bufferArray.Length);
+                        fileStream.Write(bufferArray, 0, streamBytes);
+                    } while (streamBytes > 0);
 
+                }
+            }
+            catch
+            {
+                fileStream.Dispose();
+                throw;
             }
             var inStream1 = new DecompressionInputStream(restoreEngine, null, fileStream, true);
             return inStream1;
@@ -130,9 +138,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             }
 
             string tempFilePath = null;
+            Stream stream = null;
             try
             {
-                Stream stream;
                 if (archivableObject.Length < ContentSPProtectionProvider.ProviderConfig.ServiceConfig.SpFileMemoryRestoreLimit)
                 {
                     try
@@ -159,7 +167,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                 {
                     tempFilePath = Path.Combine(ContentSPProtectionProvider.ProviderConfig.ServiceConfig.SpFileRestoreTempFileDirectory, "temp.pb");
                     Logger.Instance.Verbose(string.Format("Temporary restore file for large files: {0}", tempFilePath));
-                    stream = new FileStream(tempFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+                    stream = new FileStream(tempFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
                     stream.SetLength(archivableObject.Length);
                 }
 
@@ -189,6 +197,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             catch (Exception exception)
             {
                 Logger.Instance.Debug(string.Format("Could not read compressed data for archivable object {0} because of: {1}", archivableObject.Name, exception.Message), exception);
+                if (stream != null)
+                {
+                    stream.Dispose();
+                }
                 return new MemoryStream(0);
             }
             finally
