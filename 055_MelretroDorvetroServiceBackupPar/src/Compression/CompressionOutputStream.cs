@@ -119,7 +119,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 
                 byte[] filled = new byte[bytes];
                 compressedStream.Write(filled, 0, bytes);
-                compressedStream.Seek(bytes, SeekOrigin.Current);
+                compressedStream.Seek(endPosition + bytes, SeekOrigin.Begin);
 
                 endPosition += bytes;
             }
