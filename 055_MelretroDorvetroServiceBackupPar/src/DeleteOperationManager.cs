@@ -32,13 +32,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         {
             VerifyThreadName();
 
-            if (!_WorkerDeleteOperation.IsBusy)
+            lock (_QueueList)
             {
-                _WorkerDeleteOperation.RunWorkerAsync(items);
-            }
-            else
-            {
-                lock (_QueueList)
+                if (!_WorkerDeleteOperation.IsBusy)
+                {
+                    _WorkerDeleteOperation.RunWorkerAsync(items);
+                }
+                else
                 {
                     Logger.Instance.Debug(string.Format("Worker is busy, adding {0} items to queue list.", items.Count));
                     _QueueList.AddRange(items);
@@ -55,17 +55,24 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             var operationsToDelete = e.Argument as List<Melretro.Dorvetro.Shared.BackupSetRequest>;
             foreach (var toDelete in operationsToDelete)
             {
-                if (toDelete is Melretro.Dorvetro.Shared.Partial.PartialBackupSetRequest)
+                try
                 {
-                    var toDeletePartialBackup = toDelete as Melretro.Dorvetro.Shared.Partial.PartialBackupSetRequest;
-                    var isGroomingProccess = toDeletePartialBackup.Username.Equals(GROMMING_PROCESS_MSG);
-                    //isGroomingProccess == false we don't need check permition, because we can delete the backup set normaly.
-                    DeletePartialBackupSetOperation(toDeletePartialBackup, isGroomingProccess);
+                    if (toDelete is Melretro.Dorvetro.Shared.Partial.PartialBackupSetRequest)
+                    {
+                        var toDeletePartialBackup = toDelete as Melretro.Dorvetro.Shared.Partial.PartialBackupSetRequest;
+                        var isGroomingProccess = toDeletePartialBackup.Username.Equals(GROMMING_PROCESS_MSG);
+                        //isGroomingProccess == false we don't need check permition, because we can delete the backup set normaly.
+                        DeletePartialBackupSetOperation(toDeletePartialBackup, isGroomingProccess);
+                    }
+                    if (toDelete is MountBackupRequest)
+                    {
+                        var toDeleteMount = toDelete as MountBackupRequest;
+                        DeleteMountOperation(toDeleteMount);
+                    }
                 }
-                if (toDelete is MountBackupRequest)
+                catch (System.Exception ex)
                 {
-                    var toDeleteMount = toDelete as MountBackupRequest;
-                    DeleteMountOperation(toDeleteMount);
+                    Logger.Instance.Warn(string.Format("Deleting operation {0} failed: {1}", toDelete.BackupSetGuid, ex));
                 }
             }
         }
@@ -73,6 +80,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         void WorkerDeleteOperation_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             VerifyThreadName();
+
+            if (e.Error != null)
+            {
+                Logger.Instance.Warn(string.Format("Delete operation from disk failed: {0}", e.Error));
+            }
 
             List<BackupSetRequest> continueList = new List<BackupSetRequest>();
             lock (_QueueList)
