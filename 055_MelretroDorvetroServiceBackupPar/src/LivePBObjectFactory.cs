@@ -73,6 +73,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             catch (Exception e)
             {
                 Logger.Instance.Verbose(e.Message);
+                throw new PBException($"Could not read the pairing value for host named site '{hostNamedUrl}'", e);
             }
 
             if (result != 0)
