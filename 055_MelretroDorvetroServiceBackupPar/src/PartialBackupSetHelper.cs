@@ -280,7 +280,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         }
       }
 
-      return DeleteBackupSetMessage.BackupSetDeletedWithDeletionError;
+      return DeleteBackupSetMessage.BackupSetDeleted;
     }
 
     internal static void ImportBackupSet(StorageOptions storageOptions, string backupSetRoot, string subDirectory, string managementServiceName)
@@ -355,13 +355,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       string catalogFile = Path.Combine(backupEngine.OperationConfig.BackupSetDirectory, string.Concat(pbObject.Id, ext));
       using (Stream fileStream = storageSession.ConstructWriteStream(catalogFile, true))
       using (var ms = new MemoryStream())
-      using (var gzip = new GZipStream(fileStream, CompressionMode.Compress, false))
+      using (var gzip = new GZipStream(fileStream, CompressionMode.Compress, true))
       {
         var bf = new BinaryFormatter();
         bf.Serialize(ms, pbObject);
         backupEngine.OperationConfig.UncompressedBytes += ms.Position;
         ms.WriteTo(gzip);
-        gzip.Flush();
+        gzip.Close();
         backupEngine.OperationConfig.CompressedBytes += fileStream.Length;
       }
     }
@@ -426,7 +426,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
               bytesRead = fileStream.Read(buf, 0, buf.Length);
               ms.Write(buf, 0, bytesRead);
-            } while (bytesRead >= buf.Length);
+            } while (bytesRead > 0);
             ms.Seek(0, SeekOrigin.Begin);
 
             using (var gzip = new GZipStream(ms, CompressionMode.Decompress, false))
@@ -518,7 +518,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
               bytesRead = catalogStream.Read(buf, 0, buf.Length);
               ms.Write(buf, 0, bytesRead);
-            } while (bytesRead >= buf.Length);
+            } while (bytesRead > 0);
 
             Logger.Instance.Verbose(string.Format("ReadCompressedCatalogFile: Read {0} bytes from TSM.", ms.Position));
 
@@ -536,7 +536,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         stopWatch.Stop();
         Logger.Instance.Verbose(string.Format("ReadCompressedCatalogFile: Time to retrieve compressed catalog {0} from TSM: {1} ms", catalogFilename, stopWatch.ElapsedMilliseconds));
 
-        PBCompressedObject catalogFileObject = new PBCompressedObject(new Guid(Path.GetFileNameWithoutExtension(catalogFilename)), catalogBytes);
+        Guid objectId;
+        if (!Guid.TryParse(Path.GetFileNameWithoutExtension(catalogFilename), out objectId))
+        {
+          // not named GUID.pbcl: the object's ID is read from the catalog itself
+          objectId = new PBCompressedObject(Guid.Empty, catalogBytes).UncompressObject(null).Id;
+        }
+
+        PBCompressedObject catalogFileObject = new PBCompressedObject(objectId, catalogBytes);
         return catalogFileObject;
       }
     }
