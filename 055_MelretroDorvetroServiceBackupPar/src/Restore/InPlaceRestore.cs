@@ -351,9 +351,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 				if (internalPBFolder.SubFolders.ContainsKey(subPBFolder.Id))
 				{
 					InternalPBFolder diffSubInternalPBFolder = internalPBFolder.SubFolders[subPBFolder.Id];
+					InternalPBFolder subDiffInternalPBFolder = (diffInternalPBFolder != null && diffInternalPBFolder.SubFolders.ContainsKey(subPBFolder.Id)) ? diffInternalPBFolder.SubFolders[subPBFolder.Id] : null;
 					if (subPBFolder.Selected == true)
 					{
-						RestoreFolder(spBuilder, spFolder, diffSubInternalPBFolder, internalPBList, internalPBWeb, diffInternalPBFolder, diffInternalPBList);
+						RestoreFolder(spBuilder, spFolder, diffSubInternalPBFolder, internalPBList, internalPBWeb, subDiffInternalPBFolder, diffInternalPBList);
 					}
 					else
 					{
@@ -361,10 +362,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 
 						if (spSubFolder == null)
 						{
-							return;
+							continue;
 						}
 						RecurseFolder(spBuilder, spSubFolder, subPBFolder, internalPBList, diffSubInternalPBFolder,
-							internalPBWeb, diffInternalPBList, diffInternalPBFolder);
+							internalPBWeb, diffInternalPBList, subDiffInternalPBFolder);
 					}
 				}
 			}
