@@ -51,6 +51,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             using (SPObjectBuilder spBuilder = new SPObjectBuilder(RestoreEngine))
             {
                 InternalPBWeb sourceInternalPBWeb = null;
+                InternalPBWeb diffInternalPBWeb = null;
 
                 try
                 {
@@ -59,7 +60,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                     InternalPBFolder diffInternalPBFolder = null;
 
                     if (RestoreConfig.HasRelatedDifferential && PartialBackupSetHelper.CatalogFileExists(RestoreEngine.StorageSession, RestoreConfig.RelatedDifferentialBackupSetDirectory, pbWeb.Id))
-                        diffInternalPBFolder = ((InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.RelatedDifferentialBackupSetDirectory, pbWeb.Id)).RootFolder;
+                    {
+                        diffInternalPBWeb = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.RelatedDifferentialBackupSetDirectory, pbWeb.Id);
+                        diffInternalPBFolder = diffInternalPBWeb.RootFolder;
+                    }
 
                     RecurseFolder(spBuilder, null, pbWeb.RootFolder, null, sourceInternalPBWeb.RootFolder, sourceInternalPBWeb, null, diffInternalPBFolder);
                     RestoreConfig.ProcessedWebs++;
@@ -68,6 +72,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 {
                     if (sourceInternalPBWeb != null)
                         sourceInternalPBWeb.Dispose();
+                    if (diffInternalPBWeb != null)
+                        diffInternalPBWeb.Dispose();
                 }
             }
         }
@@ -165,7 +171,14 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                 RestoreConfig.FileBytes = new byte[fileStream.Length];
                             }
 
-                            fileStream.Read(RestoreConfig.FileBytes, 0, RestoreConfig.FileBytes.Length);
+                            int offset = 0;
+                            while (offset < RestoreConfig.FileBytes.Length)
+                            {
+                                int read = fileStream.Read(RestoreConfig.FileBytes, offset, RestoreConfig.FileBytes.Length - offset);
+                                if (read == 0)
+                                    break;
+                                offset += read;
+                            }
                             return;
                         }
                         catch (System.InsufficientMemoryException)
