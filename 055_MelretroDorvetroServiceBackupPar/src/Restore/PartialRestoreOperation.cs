@@ -188,7 +188,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 
         private void BuildOperationSuccessOutput()
         {
-            bool hadWarnings = OperationMessages.Count > 0;
+            bool hadWarnings = OperationMessages.Count > 0 && OperationMessage.WarningsExist(OperationMessages);
 
             StringBuilder outputBuilder = new StringBuilder();
 
@@ -269,7 +269,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             // basic validation for all operation configs
             ValidateOperationConfig(restoreConfig);
             
-            if (restoreConfig.SearchResults != null)
+            if (restoreConfig.SearchResults != null && restoreConfig.SearchResults.Count > 0)
             {
                 // make sure that all of the search results have the same BackupSetGuid
                 Guid searchResultBackupSetGuid = restoreConfig.SearchResults[0].BackupSetGuid;
