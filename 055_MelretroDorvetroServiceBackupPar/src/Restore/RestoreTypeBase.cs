@@ -250,7 +250,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 					  = internalPBList.ListItemFolderLocators[internalPBFolder.ListItemUniqueId];
 					InternalPBListItem internalPBListItem
 					  = internalPBList.GetInternalPBListItemObject(internalPBListItemLocator.Id, true);
-					spFolder = spBuilder.TryToCreateSPListItem(spList, internalPBList, internalPBListItem).Folder;
+					SPListItem spListItem = spBuilder.TryToCreateSPListItem(spList, internalPBList, internalPBListItem);
+					if (spListItem == null)
+					{
+						return;
+					}
+					spFolder = spListItem.Folder;
 				}
 				else
 				{
@@ -303,9 +308,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 				}
 
 				InternalPBFolder diffInternalPBFolder = null;
-				if (diffInternalPBWeb != null)
+				if (diffInternalPBList != null)
 				{
-					diffInternalPBFolder = diffInternalPBWeb.RootFolder;
+					diffInternalPBFolder = diffInternalPBList.RootFolder;
 				}
 
 				// Find the folders contained in this list.
