@@ -201,8 +201,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                     break;
                                 }
 
-                                spListItem.Attachments.Delete(attachmentInSPSite);
-
                                 Logger.Instance.Verbose(string.Format("Adding attachment {0} to list item {1}", attachedFile.Name, pbListItem.Name));
 
                                 try
@@ -210,8 +208,13 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                     using (Stream fileStream = attachedFile.GetFileBinaryStream(internalPBList.FileDataStream))
                                     {
                                         var attachmentData = new byte[fileStream.Length];
-                                        fileStream.Read(attachmentData, 0, attachmentData.Length);
+                                        int offset = 0, read;
+                                        while (offset < attachmentData.Length && (read = fileStream.Read(attachmentData, offset, attachmentData.Length - offset)) > 0)
+                                        {
+                                            offset += read;
+                                        }
 
+                                        spListItem.Attachments.Delete(attachmentInSPSite);
                                         spListItem.Attachments.Add(attachedFile.Name, attachmentData);
                                     }
 
@@ -247,7 +250,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                             try
                             {
                                 var attachmentData = new byte[fileStream.Length];
-                                fileStream.Read(attachmentData, 0, attachmentData.Length);
+                                int offset = 0, read;
+                                while (offset < attachmentData.Length && (read = fileStream.Read(attachmentData, offset, attachmentData.Length - offset)) > 0)
+                                {
+                                    offset += read;
+                                }
 
                                 spListItem.Attachments.Add(attachedFile.Name, attachmentData);
 
