@@ -25,6 +25,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 
         #region group
 
+        private readonly HashSet<string> groupsBeingAdded = new HashSet<string>();
+
         private bool AddOrUpdateSPGroup(InternalPBGroup group, out bool newGroupAdded) {
             Logger.Instance.Verbose(string.Format("Attempting to add group {0} to web site {1}", group.Name, SPDisposableObjectWrapper.Instance.SPWeb.Name));
             newGroupAdded = false;
@@ -41,6 +43,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
                         return false;
                     }
                 } catch {
+                    if (group.ChangeType == DifferentialChangeType.Delete) {
+                        return false;
+                    }
                 }
 
                 if (spGroup == null) {
@@ -81,10 +86,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
                                 spMember = SPDisposableObjectWrapper.Instance.SPWeb.SiteGroups[groupOwner.Name];
                             } catch {
                             }
-                            if (spMember == null) {
+                            if (spMember == null && !groupsBeingAdded.Contains(groupOwner.Name)) {
                                 // group owner doesn't exist; need to add it to the web
                                 bool newGroupWasAdded;
-                                AddOrUpdateSPGroup(groupOwner, out newGroupWasAdded);
+                                groupsBeingAdded.Add(group.Name);
+                                try {
+                                    AddOrUpdateSPGroup(groupOwner, out newGroupWasAdded);
+                                } finally {
+                                    groupsBeingAdded.Remove(group.Name);
+                                }
 
                                 try {
                                     // either the group was added or it already existed
