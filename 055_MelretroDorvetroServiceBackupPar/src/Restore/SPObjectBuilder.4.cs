@@ -537,7 +537,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
                     internalPBSite.Title,
                     internalPBSite.Description,
                     internalPBSite.Language,
-                    internalPBSite.CompatibilityLevel,
+                    site2013CompatibilityLevel,
                     internalPBSite.WebTemplateName,
                     ContentSPProtectionProvider.ProviderConfig.ServiceUsername,
                     ContentSPProtectionProvider.ProviderConfig.ServiceUsername,
