@@ -151,18 +151,21 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             if (pbSite.Quota.QuotaId != 0)
             {
                 SPQuotaTemplate spQuotaTemplate = SPWebService.ContentService.QuotaTemplates[pbSite.Quota.QuotaTemplateName];
-                if (spQuotaTemplate == null) spQuotaTemplate = new SPQuotaTemplate { Name = pbSite.Quota.QuotaTemplateName };
+                bool isNewQuotaTemplate = spQuotaTemplate == null;
+                if (isNewQuotaTemplate) spQuotaTemplate = new SPQuotaTemplate { Name = pbSite.Quota.QuotaTemplateName };
                 spQuotaTemplate.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
                 spQuotaTemplate.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
                 spQuotaTemplate.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
-                SPWebService.ContentService.QuotaTemplates.Add(spQuotaTemplate);
+                if (isNewQuotaTemplate) SPWebService.ContentService.QuotaTemplates.Add(spQuotaTemplate);
                 SPDisposableObjectWrapper.Instance.SPSite.Quota = spQuotaTemplate;
             }
             else
             {
-                SPDisposableObjectWrapper.Instance.SPSite.Quota.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
-                SPDisposableObjectWrapper.Instance.SPSite.Quota.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
-                SPDisposableObjectWrapper.Instance.SPSite.Quota.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
+                SPQuota spQuota = SPDisposableObjectWrapper.Instance.SPSite.Quota;
+                spQuota.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
+                spQuota.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
+                spQuota.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
+                SPDisposableObjectWrapper.Instance.SPSite.Quota = spQuota;
             }
 
             // Site collection (SPSite) properties
@@ -203,7 +206,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                     foreach (Guid activationDependencyId in feature.ActivationDependencies)
                     {
                         // If deactivated
-                        if (SPDisposableObjectWrapper.Instance.SPWeb.Features[activationDependencyId] == null)
+                        if (SPDisposableObjectWrapper.Instance.SPSite.Features[activationDependencyId] == null)
                         {
                             // get feature of id
                             InternalPBFeature activationDependencyFeature = internalPBFeatureList[activationDependencyId];
