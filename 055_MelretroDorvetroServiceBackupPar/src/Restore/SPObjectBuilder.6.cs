@@ -183,7 +183,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                         historyListContainer = (InternalPBList)PartialBackupSetHelper.ReadFullCatalogFile(restoreEngine, this, restoreEngine.RestoreConfig.BackupSetDirectory,
                                                                                                                      internalPBWorkflow.HistoryListId);
                     }
-                    catch { }
+                    catch (Exception exception)
+                    {
+                        Logger.Instance.Debug(string.Format("Could not read the catalog file of workflow history list {0}; cannot restore field values of history items",
+                                                            internalPBWorkflow.HistoryListId), exception);
+                    }
 
                     if (historyListContainer != null)
                     {
