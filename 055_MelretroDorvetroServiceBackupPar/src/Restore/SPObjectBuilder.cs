@@ -723,7 +723,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             }
             // Task items that belong to a workflow instance are skipped
             if (internalPBList.BaseTemplate == SPListTemplateType.Tasks
-                && internalPBListItem.FieldValues.ContainsKey(SPBuiltInFieldId.WorkflowInstanceID))
+                && internalPBListItem.FieldValues.ContainsKey(SPBuiltInFieldId.WorkflowInstanceID)
+                && internalPBListItem.FieldValues[SPBuiltInFieldId.WorkflowInstanceID] != null)
             {
                 return false;
             }
