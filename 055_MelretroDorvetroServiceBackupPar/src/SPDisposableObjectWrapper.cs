@@ -42,6 +42,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         private SPWeb spWeb;
 
         /// <summary>
+        /// The snapshot site the current web was last reopened from
+        /// </summary>
+        private SPSite spSnapshotSite;
+
+        /// <summary>
         /// Flag used to determined if this instance was disposed
         /// </summary>
         private bool disposed;
@@ -136,11 +141,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 }
 
                 // Only dispose of the existing value if it's not null !
-                if (spWeb != null && spWeb.Exists)
+                if (spWeb != null)
                 {
-                    // Reached only when the old web is non-null and still reports Exists. A web
-                    // that no longer exists is replaced without a Dispose call.
-                    Logger.Instance.Verbose(string.Format("Disposing of SPWeb: {0} ({1})", spWeb.Name, spWeb.ServerRelativeUrl));
+                    // Reached whenever the old web is non-null, including a web that no longer
+                    // exists (whose name is not read).
+                    if (spWeb.Exists)
+                        Logger.Instance.Verbose(string.Format("Disposing of SPWeb: {0} ({1})", spWeb.Name, spWeb.ServerRelativeUrl));
                     spWeb.Dispose();
                 }
 
@@ -249,17 +255,21 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             
             spWeb.Dispose();
 
+            if (spSnapshotSite != null)
+            {
+                spSnapshotSite.Dispose();
+                spSnapshotSite = null;
+            }
+
             // Reopening from the snapshot needs both a manager and a template that SPObjectHelper
             // accepts. For example, with a manager but an unsupported template, the web is
             // reopened from the live spSite.
             if (snapshotManager != null && SPObjectHelper.IsWebSiteSupportedFromSnapshot(webTemplate))
             {
-                // The snapshot site is disposed when the using block ends, right after the web is
-                // opened from it.
-                using (SPSite snapshotSite = snapshotManager.GetSPSiteFromSnapshot())
-                {
-                    spWeb = snapshotSite.OpenWeb(id);
-                }
+                // The snapshot site is kept open while the web is in use and disposed on the
+                // next recycle or release.
+                spSnapshotSite = snapshotManager.GetSPSiteFromSnapshot();
+                spWeb = spSnapshotSite.OpenWeb(id);
             }
             else
             {
@@ -354,6 +364,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     // Nulling the fields lets the setters and later calls skip the released
                     // objects instead of disposing them again.
                     spWeb = null;
+                }
+
+                if (spSnapshotSite != null)
+                {
+                    spSnapshotSite.Dispose();
+                    spSnapshotSite = null;
                 }
 
                 if (spSite != null)
