@@ -271,6 +271,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 }
                 
                 isMossInstalled = false;
+                using (regKey)
                 if (regKey != null)
                 {
                     string buildVersion = regKey.GetValue("BuildVersion").ToString();
@@ -278,7 +279,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     if (!string.IsNullOrEmpty(buildVersion) && !string.IsNullOrEmpty(templatePath))
                     {
                         Version version = new Version(buildVersion);
-                        if (version.Major == 12 || version.Major == 14)
+                        if (version.Major == 12 || version.Major == 14 || version.Major == 15 || version.Major == 16)
                         {
                             isMossInstalled = true;
                         }
