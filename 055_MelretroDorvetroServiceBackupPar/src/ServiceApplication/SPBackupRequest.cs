@@ -39,6 +39,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
                 spBackupObjectCollection = getServiceApplication(m_RequestId, serviceApplicationFullName);
                 if (spBackupObjectCollection.Count == 0)
                 {
+                    SPBackupRestoreConsole.Abort(m_RequestId);
                     throw new SPException(SPResource.GetString("BackupItemNotFound", new object[] { serviceApplicationFullName }));
                 }
 
@@ -52,6 +53,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
             
             if (!SPBackupRestoreConsole.SetActive(m_RequestId))
             {
+                SPBackupRestoreConsole.Abort(m_RequestId);
                 throw new SPException(SPResource.GetString("BackupRestoreRunning", new object[0]));
             }
         }
