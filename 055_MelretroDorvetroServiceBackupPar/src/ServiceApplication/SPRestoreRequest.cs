@@ -53,6 +53,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
       }
       if ( items.Count == 0 )
       {
+        SPBackupRestoreConsole.Abort( m_RequestId );
         throw new SPException( SPResource.GetString( "BackupObjectNotFound", new object[] { serviceApplicationName } ) );
       }
 
@@ -69,6 +70,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
       SPBackupRestoreConsole.SetOnlyBackupRestoreItem( m_RequestId, m_RestoreObject );
       if ( SPBackupRestoreConsole.SetActive( m_RequestId ) == false )
       {
+        SPBackupRestoreConsole.Abort( m_RequestId );
         throw new SPException( SPResource.GetString( "BackupRestoreRunning", new object[] { } ) );
       }
     }
@@ -155,6 +157,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
     /// </summary>
     public override void Run( )
     {
+      SPRestore restore = null;
+      IDictionary nodesList = null;
 
       try
       {
@@ -162,7 +166,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
         // This prevents connection errors while restoring the service
         SqlConnection.ClearAllPools();
 
-        SPRestore restore = this.SPObjectsFactory.CreateRestore();
+        restore = this.SPObjectsFactory.CreateRestore();
         restore.SetOnlyItem( m_RestoreObject );
 
         SPConfigurationDatabase db = this.SPObjectsFactory.CreateConfigurationDatabase();
@@ -185,7 +189,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
         // Pre-Restore preparation
         restore.OnPreOperation();
 
-        IDictionary nodesList = restore.BackupList;
+        nodesList = restore.BackupList;
         UpdateConfigurationDatabaseFlag( nodesList, "true" );
 
         restore.OnOperation();
@@ -207,6 +211,22 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
       catch ( Exception ex )
       {
         Logger.Instance.Error( ex );
+        try
+        {
+          if ( nodesList != null )
+          {
+            UpdateConfigurationDatabaseFlag( nodesList, "false" );
+          }
+          if ( restore != null )
+          {
+            restore.Stop( );
+          }
+          SPBackupRestoreConsole.Abort( m_RequestId );
+        }
+        catch ( Exception cleanupEx )
+        {
+          Logger.Instance.Error( cleanupEx );
+        }
         throw new PBException(
           string.Format( LocalizedStrings.Exception_RestoringServiceApplication, m_RestoreSettings.IndividualItem, m_RestoreSettings.BackupDevice ), ex );
       }
