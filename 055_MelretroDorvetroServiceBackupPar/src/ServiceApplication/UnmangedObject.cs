@@ -23,9 +23,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.ServiceApplication
       return instance.GetType().GetProperty(name, flags).GetValue(instance, null);
     }
 
-    protected static object GetStaticProperty(Type type, string name, BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic)
+    protected static object GetStaticProperty(Type type, string name, BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static)
     {
-      return type.GetProperty(name, flags).GetGetMethod().Invoke(null, null);
+      return type.GetProperty(name, flags).GetGetMethod(true).Invoke(null, null);
     }
 
     protected static void SetProperty(string name, object instance, object value, BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance)
