@@ -215,7 +215,7 @@ namespace Melretro.Dorvetro.Service.Backup
 
         #region Methods
         /// <summary>
-        /// Holds the tasks added through AddAsyncTask. Only the finalizer disposes them.
+        /// Holds the tasks added through AddAsyncTask. Dispose() or the finalizer disposes them.
         /// </summary>
         private readonly List<AsyncTask> m_ContentProviderTask = new List<AsyncTask>();
         /// <summary>
@@ -323,13 +323,13 @@ namespace Melretro.Dorvetro.Service.Backup
 
             if (BackupOperationsQueue != null)
             {
-                // Waits 10,000 ms for the consumers. The queue is aborted and disposed only if the
-                // join times out.
+                // Waits 10,000 ms for the consumers. The queue is aborted only if the join times
+                // out, and disposed in either case.
                 if (!BackupOperationsQueue.Join(10 * 1000))
                 {
                     BackupOperationsQueue.Abort();
-                    BackupOperationsQueue.Dispose();
                 }
+                BackupOperationsQueue.Dispose();
             }
 
             _StopHandle.Dispose();
@@ -658,6 +658,7 @@ namespace Melretro.Dorvetro.Service.Backup
                     {
                         this.snapshotTaker.Dispose();
                     }
+                    m_ContentProviderTask.ForEach(t => t.Dispose());
                     if (contentProviderWaitHandle != null)
                     {
                         contentProviderWaitHandle.Close();
@@ -678,7 +679,7 @@ namespace Melretro.Dorvetro.Service.Backup
         #endregion
 
         /// <summary>
-        /// The async tasks are disposed only here, once the instance is finalized.
+        /// The async tasks are disposed here when Dispose() was not called first.
         /// </summary>
         ~BackupServer()
         {
