@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Security.Principal;
 using System.Threading;
 using Brabefen.Cloud.Core.Server;
@@ -49,7 +51,13 @@ namespace Brabefen.ContentAnalysis.Admin.Portal
 
         public Guid UserId
         {
-            get { return Guid.NewGuid(); }
+            get
+            {
+                using (var md5 = MD5.Create())
+                {
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
+                }
+            }
         }
 
         public Guid SessionId { get { return Guid.Empty;} }

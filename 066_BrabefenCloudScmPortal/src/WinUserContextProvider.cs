@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Security.Principal;
 using System.Threading;
 using Brabefen.Cloud.Core.Server.Constants;
@@ -21,7 +23,16 @@ namespace Brabefen.Cloud.Scm.Portal
         public string UserName => (Thread.CurrentPrincipal as WindowsPrincipal)?.Identity.Name
             ?? throw new Exception("User Unknown - Demand for user identity claim could not be satisfied.");
 
-        public Guid UserId => Guid.NewGuid();
+        public Guid UserId
+        {
+            get
+            {
+                using (var md5 = MD5.Create())
+                {
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
+                }
+            }
+        }
 
         public Guid SessionId => Guid.Empty;
 

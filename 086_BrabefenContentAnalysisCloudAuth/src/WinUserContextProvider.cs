@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text;
 using System.Security.Principal;
 using System.Resources;
 using System.Threading;
@@ -70,7 +72,10 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
         {
             get
             {
-                return Guid.NewGuid();
+                using (var md5 = MD5.Create())
+                {
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
+                }
             }
         }
 
