@@ -43,7 +43,7 @@ namespace Brabefen.ContentAnalysis.ResultsService.Client
             if (options.RetryFactory != null)
             {
                 var retryConfigName = "HierarchicalStorageServiceClient" +
-                    (options.RetryCount + options.RetryInitialInterval.Milliseconds + options.RetryIncrement.Milliseconds).GetHashCode();
+                    $"{options.RetryCount}_{options.RetryInitialInterval.Ticks}_{options.RetryIncrement.Ticks}";
 
                 _retryPolicy = options.RetryFactory.GetRetryPolicy(retryConfigName, options.RetryCount, options.RetryInitialInterval, options.RetryIncrement,
                                     TimeSpan.FromSeconds(1),

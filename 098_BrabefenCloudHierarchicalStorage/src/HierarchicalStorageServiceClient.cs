@@ -35,8 +35,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Client {
             _callContext = new RequestConfig(options.ServiceUrl);
             _callContext.AddApiUris(Api_Uris);
             if (options.RetryFactory != null) {
-                int hashCode = (options.RetryCount + options.RetryInitialInterval.Milliseconds +
-                  options.RetryIncrement.Milliseconds).GetHashCode();
+                var hashCode = $"{options.RetryCount}_{options.RetryInitialInterval.Ticks}_{options.RetryIncrement.Ticks}";
                 _retryPolicy = options.RetryFactory.GetRetryPolicy(
                   "HierarchicalStorageServiceClient" + hashCode,
                   options.RetryCount,
