@@ -60,8 +60,8 @@ namespace ResultsService.Controllers
                 {
                     jobs.Add(new AnalysisJobDetailDto(content));
                 }
-                totalCount = await _tenantFilesService.FilesResultCountAsync(queryOptions, ct);
             }
+            totalCount = await _tenantFilesService.FilesResultCountAsync(queryOptions, ct);
 
             var pageResult = new PageResult<AnalysisJobDetailDto>(jobs, null, totalCount);
 

@@ -63,8 +63,8 @@ namespace ResultsService.Controllers
                 {
                     files.Add(new TagResultDto(file));
                 }
-                totalCount = await _tagReportService.CountAsync(queryOptions, ct);
             }
+            totalCount = await _tagReportService.CountAsync(queryOptions, ct);
             return Ok(new PageResult<TagResultDto>(files.AsEnumerable(), null, totalCount));
         }
 

@@ -46,8 +46,8 @@ namespace ResultsService.Controllers
                 {
                     tenantFiles.Add(new TenantFilesDto(tenantFile));
                 }
-                totalCount = await _tenantFilesService.CountAsync(queryOptions, ct);
             }
+            totalCount = await _tenantFilesService.CountAsync(queryOptions, ct);
 
             return Ok(new PageResult<TenantFilesDto>(
                       tenantFiles,

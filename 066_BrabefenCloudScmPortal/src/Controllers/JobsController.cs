@@ -48,9 +48,9 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                     {
                         dtoJobs.Add(AnalysisJobDto.FromAnalysisJob(job));
                     }
-
-                    jobCount = jobManager.GetAnalysisJobsCount(queryOptions);
                 }
+
+                jobCount = jobManager.GetAnalysisJobsCount(queryOptions);
             }
             catch (Exception ex)
             {
