@@ -139,7 +139,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 if (result == null)
                 {
                     errMessage = "Not found.";
-                    throw WebErrorHandling.AsODataException(errMessage, new Exception(errMessage), HttpStatusCode.Forbidden);
+                    throw WebErrorHandling.AsODataException(errMessage, new Exception(errMessage), HttpStatusCode.NotFound);
                 }
 
                 List<RegexDto> regexList = new List<RegexDto>() { result };
@@ -187,7 +187,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 if (GetRegex(userContext, key) == null)
                 {
                     message = "Not found.";
-                    throw WebErrorHandling.AsODataException(message, new Exception(message), HttpStatusCode.Forbidden);
+                    throw WebErrorHandling.AsODataException(message, new Exception(message), HttpStatusCode.NotFound);
                 }
 
                 regexService.DeleteRegex(key);

@@ -83,7 +83,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 if (searchTerm == null)
                 {
                     errorMessage = "Not found.";
-                    throw WebErrorHandling.AsODataException(errorMessage, new Exception(errorMessage), HttpStatusCode.Forbidden);
+                    throw WebErrorHandling.AsODataException(errorMessage, new Exception(errorMessage), HttpStatusCode.NotFound);
                 }
                 return SingleResult.Create(new List<SubQuestion> { searchTerm }.AsQueryable());
             }
@@ -197,7 +197,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 if (GetSearchTerm(userContext, key) == null)
                 {
                     message = "Not found.";
-                    throw WebErrorHandling.AsODataException(message, new Exception(message), HttpStatusCode.Forbidden);
+                    throw WebErrorHandling.AsODataException(message, new Exception(message), HttpStatusCode.NotFound);
                 }
 
                 searchTermsService.DeleteSearchTerm(key);
