@@ -69,7 +69,7 @@ namespace Brabefen.Cloud.Valet
                 new ValetClient(new RequestConfig(serviceUrl)
                 {
                     AccessToken = "auto-fill",
-                    SessionId = authClient.SessionId,
+                    SessionId = authClient != null ? authClient.SessionId : Guid.Empty,
                     ThumbPrint = thumbPrint
                 }, handler, logger);
         }

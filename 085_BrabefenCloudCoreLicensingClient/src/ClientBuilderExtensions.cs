@@ -105,7 +105,7 @@ namespace Brabefen.Cloud.Core.Licensing.Client
                 new RequestConfig(serviceUrl)
                 {
                     AccessToken = "auto-fill",
-                    SessionId = authClient.SessionId,
+                    SessionId = authClient != null ? authClient.SessionId : Guid.Empty,
                     ThumbPrint = thumbPrint
                 }, handler, logger);
         }
