@@ -296,6 +296,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch(Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return true;
         }
