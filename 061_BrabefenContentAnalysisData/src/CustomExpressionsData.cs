@@ -20,6 +20,7 @@ namespace Brabefen.ContentAnalysis.Data
             escape.Add(new KeyValuePair<string, string>("@CreatedBy", username));
 
             IDataReader reader = dbCon.GetDataReaderUsingDataTable("proc_UploadCustomExpressions", dtCustomRegex, "@CustomRegexType", escape);
+            using (reader)
             if (reader != null)
             {
                 while (reader.Read())

@@ -260,6 +260,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return value.ConvertToInt32();
         }
@@ -327,6 +328,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return value.ConvertToInt32();
         }

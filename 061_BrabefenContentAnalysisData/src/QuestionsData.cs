@@ -165,6 +165,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             finally
             {

@@ -78,6 +78,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception exp)
             {
                 Logger.Instance.Error(exp);
+                throw;
             }
         }
 
