@@ -155,7 +155,7 @@ namespace Melretro.Dorvetro.Soa.Remoting
                         var serverProvider =
                             new BinaryServerFormatterSinkProvider(
                                 new Hashtable {{"includeVersions", "false"}, {"strictBinding", "false"}}, null);
-                        serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
+                        serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
 
                         // Introduce TCP channel 
                         RegisterSecureChannel(new TcpChannel(properties, null, serverProvider));
