@@ -45,7 +45,7 @@ namespace Brabefen.Cloud.Redaction.Commands
             }
             catch (Exception exception)
             {
-                if (exception is CellsException)
+                if (exception is CellsException cellsException && cellsException.Code == ExceptionType.IncorrectPassword)
                     throw new RedactionContract.PasswordProtectedException();
 
                 if (exception is RegexMatchTimeoutException)
