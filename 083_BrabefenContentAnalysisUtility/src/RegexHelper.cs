@@ -87,13 +87,13 @@ namespace Brabefen.ContentAnalysis.Utility
         }
         private static string ReplaceUnicode(string inputContent)
         {
-            var regularExpression = "[‘|’|‚]";
+            var regularExpression = "[‘’‚]";
             var result = ReplaceValueUsingRegex(inputContent, regularExpression, "'");
 
-            regularExpression = "[“|”|„]";
+            regularExpression = "[“”„]";
             result =ReplaceValueUsingRegex(result, regularExpression, "\"");
 
-            regularExpression = "[–|—]";
+            regularExpression = "[–—]";
             result = ReplaceValueUsingRegex(result, regularExpression, "-");
 
             regularExpression = "ˆ";
@@ -110,7 +110,7 @@ namespace Brabefen.ContentAnalysis.Utility
         }
         private static string ReplaceUnicodeSpace(string inputContent)
         {
-            var regularExpression = "[˜|\u00A0]";
+            var regularExpression = "[˜\u00A0]";
             var matches = ReplaceValueUsingRegex(inputContent, regularExpression, " ");
             return matches;
         }
