@@ -32,9 +32,10 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
         {
             var tcs = new TaskCompletionSource<string>(state);
             Task<string> getSig;
-            if (_cache.Contains(appliesTo))
+            var cached = (string)_cache.Get(appliesTo);
+            if (cached != null)
             {
-                getSig = Task.FromResult((string)_cache.Get(appliesTo));
+                getSig = Task.FromResult(cached);
             }
             else
             {
@@ -91,9 +92,10 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
         {
             var tcs = new TaskCompletionSource<string>(state);
             Task<string> getSig;
-            if (_cache.Contains(appliesTo))
+            var cached = (string)_cache.Get(appliesTo);
+            if (cached != null)
             {
-                getSig = Task.FromResult((string)_cache.Get(appliesTo));
+                getSig = Task.FromResult(cached);
             }
             else
             {
