@@ -76,6 +76,11 @@ namespace Melretro.Dorvetro.Application.SelfService
                                                   LOG_SITE_USER, LOG_SITE_URL, delegations.Count.ToString()), UlsLoggingSeverity.Debug);
                 SPUtility.Redirect("settings.aspx", SPRedirectFlags.CheckUrl | SPRedirectFlags.Static, System.Web.HttpContext.Current);
             }
+            catch (System.Threading.ThreadAbortException)
+            {
+                // the redirect ends the response by aborting the thread; let it proceed
+                throw;
+            }
             catch (Exception detail)
             {
                 DisplayBlockingIssue(Resources.MSG_EX_DELEGATE_RECOVERY_ON_OK, detail);

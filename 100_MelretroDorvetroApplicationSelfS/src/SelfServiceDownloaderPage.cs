@@ -296,7 +296,7 @@ namespace Melretro.Dorvetro.Application.SelfService
 
         /// <summary>
         /// Retrieve the file specified directly from the repository and send it to the page response pipeline.
-        /// Nothing is sent when no content is returned.
+        /// Missing or oversized files are reported on the page instead.
         /// </summary>
         /// <param name="nodeUrl">Url to the binary content.</param>
         /// <param name="fileName">Name to serve to the downloader.</param>
@@ -304,7 +304,16 @@ namespace Melretro.Dorvetro.Application.SelfService
         private void DownloadFileForSSR(String nodeUrl, String fileName, String connectionString)
         {
             byte[] content = _mgmtService.GetNodeBinaryContent(nodeUrl, connectionString);
-            if (content != null)
+            uint maxDownloadSize = SelfServiceSettings.MaximumDownloadSize * 1024 * 1024;
+            if (content == null)
+            {
+                DisplayBlockingIssue(SelfServiceCommon.Properties.Resources.MSG_DOWNLOAD_FILE_NULL);
+            }
+            else if (content.Length > maxDownloadSize)
+            {
+                DisplayBlockingIssue(SelfServiceCommon.Properties.Resources.MSG_DOWNLOAD_FILE_TOO_LARGE);
+            }
+            else
             {
                 TransmiteContent(content, fileName);
             }
