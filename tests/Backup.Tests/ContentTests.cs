@@ -12,6 +12,7 @@ using Melretro.Dorvetro.Shared.Service.Backup.Partial;
 using Melretro.Dorvetro.Shared.Partial;
 using Melretro.Dorvetro.Shared.Service.Management;
 using Melretro.Dorvetro.Shared.SPWrappers;
+using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 using Melretro.Dorvetro.Shared.SPWrappers.Live;
 using Melretro.IO;
@@ -145,6 +146,66 @@ namespace Backup.Tests
             SPWeb back = web.Site.OpenWeb("projects");
             Assert.Equal("Projects", back.Title);
             Assert.Single(back.Lists["Notes"].Items.Cast<SPListItem>());
+        }
+
+        /// <summary>Deleting a backup set removes its folder and reports it deleted, not deleted with an error.</summary>
+        [Fact]
+        public void DeletedBackupSetIsReportedDeleted()
+        {
+            PartialBackupSetRequest backupSet = Backup(Site());
+            Assert.Equal(DeleteBackupSetMessage.BackupSetDeleted, ContentBackupService.Instance.DeletePartialBackupSet(backupSet, false));
+            Assert.False(Directory.Exists(backupSet.BackupSetDirectory));
+        }
+
+        /// <summary>A catalog file not named by its object's ID (a copy in the backup set) is listed with the ID the catalog holds.</summary>
+        [Fact]
+        public void CatalogNotNamedByItsIdIsListedWithTheIdItHolds()
+        {
+            SPWeb web = Site();
+            PartialBackupSetRequest backupSet = Backup(web);
+            Guid tasksId = web.Lists["Tasks"].ID;
+            File.Copy(Path.Combine(backupSet.BackupSetDirectory, tasksId + ".pbcl"), Path.Combine(backupSet.BackupSetDirectory, "Tasks copy.pbcl"));
+            List<PartialBackupSetObjectInfo> listed = ContentBackupService.Instance.GetPartialBackupSetCompressedObjectGuids(backupSet);
+            Assert.Contains(listed, o => o.BackupSetFileName == "Tasks copy.pbcl" && o.ObjectGuid == tasksId);
+            Assert.Contains(listed, o => o.BackupSetFileName == tasksId + ".pbcl" && o.ObjectGuid == tasksId);
+        }
+
+        /// <summary>Files selected in two folders of a web, the first folder deleted since: the file of the second folder still comes back.</summary>
+        [Fact]
+        public void FileOfALaterFolderIsRestoredWhenAnEarlierFolderIsGone()
+        {
+            SPWeb web = Site();
+            web.RootFolder.SubFolders.Add("a").Files.Add("x.txt", Bytes);
+            web.RootFolder.SubFolders.Add("b").Files.Add("y.txt", Bytes);
+            PartialBackupSetRequest backupSet = Backup(web);
+            web.RootFolder.SubFolders.Delete("a");
+            web.GetFolder("b").Files.Delete("y.txt");
+            var catalog = (BackupSetPBWeb)Catalog(backupSet, web.ID);
+            foreach (BackupSetPBFolder folder in catalog.RootFolder.SubFolders.Cast<BackupSetPBFolder>().Where(f => f.Name == "a" || f.Name == "b"))
+                folder.Files.Single().Selected = true;
+            Operation restore = Restore(backupSet, catalog);
+            Assert.True(restore.StatusCode == OperationStatusCode.Success, restore.Output);
+            Assert.Equal(Bytes, web.GetFile("b/y.txt").OpenBinary());
+        }
+
+        /// <summary>A task list holds the workflow instance column, as every task list does, empty on an ordinary task: the deleted list comes back with its task.</summary>
+        [Fact]
+        public void OrdinaryTaskOfARestoredTaskListComesBack()
+        {
+            SPWeb web = Site();
+            SPList work = web.Lists[web.Lists.Add("Work", "", SPListTemplateType.Tasks)];
+            work.Fields.AddFieldAsXml("<Field ID='" + SPBuiltInFieldId.WorkflowInstanceID.ToString("B") + "' Name='WorkflowInstanceID' DisplayName='Workflow Instance ID' Type='Guid' />");
+            work.Fields.AddFieldAsXml("<Field Name='Owner' DisplayName='Owner' Type='Text' />");
+            SPListItem task = work.Items.Add();
+            task["Owner"] = "ann";
+            task.Update();
+            PartialBackupSetRequest backupSet = Backup(web);
+            web.Lists.Delete(work.ID);
+            PBSerializedObject catalog = Catalog(backupSet, work.ID);
+            catalog.Selected = true;
+            Operation restore = Restore(backupSet, catalog);
+            Assert.True(restore.StatusCode == OperationStatusCode.Success, restore.Output);
+            Assert.Equal("ann", web.Lists["Work"].Items.Cast<SPListItem>().Single()["Owner"]);
         }
     }
 }
