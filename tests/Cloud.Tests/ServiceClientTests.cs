@@ -113,6 +113,35 @@ namespace Cloud.Tests
             }
         }
 
+        class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 5));
+        }
+
+        [Fact]
+        public void Crypto_marshaller_reads_content_that_arrives_a_few_bytes_at_a_time()
+        {
+            var crypto = new AesCryptoMarshaller(new TempStreamProvider(), "0123456789abcdef0123456789abcdef");
+            var input = Encoding.UTF8.GetBytes("content that comes over the network in small pieces");
+            var written = new MemoryStream();
+            crypto.WriteAsync(new MemoryStream(input), Ct).Result.CopyTo(written);
+
+            var read = crypto.ReadAsync(new TrickleStream(written.ToArray()), Ct).Result;
+            Assert.Equal(input, new BinaryReader(read).ReadBytes(input.Length + 1));
+        }
+
+        [Fact]
+        public void AuthorizationServiceClient_asks_for_tokens_under_the_path_of_the_service()
+        {
+            using (var server = new TestHttpServer((req, body) => (200, "{\"access_token\":\"a1\",\"refresh_token\":\"r1\",\"expires_in\":\"3600\"}")))
+            {
+                var client = new AuthorizationServiceClient(new AuthorizationClientOptions(new Uri(server.Uri, "identity"), "client1") { RetryCount = 0 });
+                Assert.Equal("a1", client.GetTokenAsync("user", "pw", Ct).Result.Token);
+                Assert.StartsWith("POST /identity/Token ", Assert.Single(server.Requests));
+            }
+        }
+
         [Fact]
         public void AuthorizationServiceClient_gets_refreshes_and_caches_tokens()
         {

@@ -29,6 +29,11 @@ namespace Cloud.Tests
         Task PutAsync(string key);
     }
 
+    public interface ICounter
+    {
+        int Count(string key);
+    }
+
     public class TelemetryTests
     {
         class Store : IStore
@@ -81,6 +86,18 @@ namespace Cloud.Tests
             var strict = new CompositeBuilder<IStore>().For(a, c).WithErrorStrategy(ErrorStrategy.ReportImmediately).HandleReturnValues(ReturnValueOption.NonNull).Build();
             Assert.Throws<InvalidOperationException>(() => strict.Get("k"));
             Assert.Throws<InvalidOperationException>(() => new CompositeBuilder<IStore>().For(c).Build().Get("k"));
+        }
+
+        class Counter : ICounter
+        {
+            public int Count(string key) => 0;
+        }
+
+        [Fact]
+        public void CompositeBuilder_answers_the_default_of_a_value_type_when_every_instance_answers_it()
+        {
+            var composite = new CompositeBuilder<ICounter>().For(new Counter(), new Counter()).HandleReturnValues(ReturnValueOption.TakeFirstNonDefault).Build();
+            Assert.Equal(0, composite.Count("k"));
         }
 
         [Fact]
