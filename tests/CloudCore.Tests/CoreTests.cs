@@ -187,6 +187,22 @@ namespace CloudCore.Tests
         }
 
         [Fact]
+        public void TextWriterTraceListener_TracesAfterItWasClosedWithoutThrowing()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "trace-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var listener = new TextWriterTraceListenerBase(Path.Combine(folder, "core.log"));
+            listener.WriteLine("started");
+            listener.Close();
+
+            listener.WriteLine("after close");
+            listener.Flush();
+
+            Assert.Contains("started", File.ReadAllText(Directory.GetFiles(folder).Single()));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public async Task MessagePump_HandlesMessagesReportsErrorsAndPoisonMessages()
         {
             var queues = new MemoryQueueProvider();
@@ -216,6 +232,34 @@ namespace CloudCore.Tests
             Assert.Equal(new[] { "ok1", "ok2" }, handled);
             Assert.True(errors >= 1);
             Assert.Equal(0, queue.GetCount());
+        }
+
+        [Fact]
+        public async Task MessagePump_AbandonAndThrowAndNotifyKeepsAFailedMessageForItsRetries()
+        {
+            var queues = new MemoryQueueProvider();
+            queues.CreateQueue<string>("retry").Put("boom");
+            var poison = new TaskCompletionSource<string>();
+
+            using (var pump = new MessagePump<string>("retry", new CancellationTokenSource(), Log, queues))
+            {
+                pump.ErrorPolicy = ErrorPolicy.AbandonAndThrowAndNotify;
+                pump.OnMessage = m => throw new InvalidOperationException("bad message");
+                pump.OnPoisonMessage = m => poison.TrySetResult(m);
+                pump.Start();
+
+                Assert.Same(poison.Task, await Task.WhenAny(poison.Task, Task.Delay(20000)));
+            }
+            Assert.Equal("boom", poison.Task.Result);
+        }
+
+        [Fact]
+        public void Schedule_MinutesScheduleWithoutAnIntervalGivesItsNextRun()
+        {
+            var begin = DateTime.UtcNow.Date.AddDays(-1);
+            var schedule = new Schedule { BeginDate = begin, ScheduleType = ScheduleType.Minutes, LastExecuted = begin.AddMinutes(12) };
+
+            Assert.Equal(begin.AddMinutes(15), schedule.GetNextExecution());
         }
 
         [Fact]

@@ -156,6 +156,19 @@ namespace CloudCore.Tests
         }
 
         [Fact]
+        public void CloudConnectionRepository_KeepsSharedConnectionsToTheCallersTenant()
+        {
+            var owner = "ann-" + Guid.NewGuid().ToString("N");
+            var repository = new CloudConnectionRepository(new SimpleEntityRepository<CloudConnection>(new MemoryStorage<CloudConnection>(), Log));
+            repository.AddConnection(new CloudConnection { Id = Guid.NewGuid(), Owner = owner, Tenant = "contoso", Name = "mine" });
+            repository.AddConnection(new CloudConnection { Id = Guid.NewGuid(), Owner = owner, Tenant = "fabrikam", Name = "other tenant" });
+
+            var all = repository.GetUserConnectionsIncludeShared(owner, "contoso", new List<Guid>(), includeInactive: true, includeIncomplete: true);
+
+            Assert.Equal(new[] { "mine" }, all.Select(c => c.Name));
+        }
+
+        [Fact]
         public async Task AzureBusProvider_ProvisionsNamespacesThroughTheValet()
         {
             var valet = new RecordingValet();
