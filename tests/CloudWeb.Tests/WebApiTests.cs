@@ -33,6 +33,13 @@ namespace CloudWeb.Tests
         public string Fail() => throw new InvalidOperationException("boom");
     }
 
+    [BrabefenAuthorization("1BCBFB38-0DD4-4A13-A4EF-A2C10885BC58")]
+    public class AdminControllerTestController : ApiController
+    {
+        [HttpGet, Route("filters/admin-controller")]
+        public string Get() => "ok";
+    }
+
     /// <summary>Keeps entities of any type by their Id (the app sessions of SimpleAppSessionManager).</summary>
     public class MemoryRepository<T> : IEntityRepository<T> where T : class
     {
@@ -101,6 +108,15 @@ namespace CloudWeb.Tests
                 Assert.Equal(HttpStatusCode.OK, (await member.Client.GetAsync("filters/admin")).StatusCode);
             using (var other = Host(Factory(new[] { Guid.NewGuid() }).Object))
                 Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.GetAsync("filters/admin")).StatusCode);
+        }
+
+        [Fact]
+        public async Task RoleFilterOnTheControllerClassAnswersOthers403()
+        {
+            using (var member = Host(Factory(new[] { new Guid(AdminRole) }).Object))
+                Assert.Equal(HttpStatusCode.OK, (await member.Client.GetAsync("filters/admin-controller")).StatusCode);
+            using (var other = Host(Factory(new[] { Guid.NewGuid() }).Object))
+                Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.GetAsync("filters/admin-controller")).StatusCode);
         }
 
         [Fact]
