@@ -32,6 +32,18 @@ namespace ContentAnalysis.Tests
         }
 
         [Fact]
+        public void CardNumbersWrittenWithDashesAreFound()
+        {
+            Assert.Contains("4111-1111-1111-1111", Find("Luhn10", "card 4111-1111-1111-1111 ok"));
+        }
+
+        [Fact]
+        public void FinnishIdIsFoundNextToAnyOfItsKeywords()
+        {
+            Assert.Contains("131052-308t", Find("FinlandNationalId", "Hetu: 131052-308T"));
+        }
+
+        [Fact]
         public void ReplaceContentMasksOnlyValidMatches()
         {
             var luhn = AlgorithmHelper.GetAlgorithmObject("Luhn10");

@@ -78,5 +78,20 @@ namespace ContentAnalysis.Tests
             var attachment = Assert.Single(CommandManager.GetFileParser("eml", Log, storage).GetSubFileCollection(Documents.Eml("b", "note.txt", "note words"), "in/mail.eml"));
             Assert.Equal("note.txt", attachment.Item1);
         }
+
+        [Fact]
+        public void ASpreadsheetThatIsNoWorkbookIsNotCalledPasswordProtected()
+        {
+            var parser = CommandManager.GetFileParser("xlsx", Log, Storage());
+            parser.ParseFile(new MemoryStream(Encoding.ASCII.GetBytes("this is not a workbook")));
+            Assert.False(parser.IsPasswordProtected);
+        }
+
+        [Fact]
+        public void AnArchiveThatCannotBeReadIsAnErrorNotAnEmptyList()
+        {
+            var parser = CommandManager.GetFileParser("zip", Log, Storage());
+            Assert.ThrowsAny<ZipException>(() => parser.GetSubFileCollection(new MemoryStream(Encoding.ASCII.GetBytes("this is not an archive")), "in/archive.zip"));
+        }
     }
 }
