@@ -90,6 +90,38 @@ namespace Platforms.Tests
         }
 
         [Fact]
+        public async Task AzureStorage_UploadingToAFileThatHasAnIdStoresTheNewContent()
+        {
+            var session = await OpenAsync((AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "drafts" }, new CloudFolder());
+            try
+            {
+                var plan = (CloudFile)await session.UploadResourceContentAsync(new CloudFile { Name = "plan.txt", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("first draft")), null, null);
+                await session.UploadResourceContentAsync(plan, new MemoryStream(Encoding.UTF8.GetBytes("second draft")), null, null);
+                var back = new MemoryStream();
+                await session.DownloadResourceContentAsync(plan, back, null, null);
+                Assert.Equal("second draft", Encoding.UTF8.GetString(back.ToArray()));
+            }
+            finally { await session.DeleteResourceAsync(folder); }
+        }
+
+        [Fact]
+        public async Task AzureStorage_PagesPastAFileWhoseNameHoldsAnAmpersand()
+        {
+            var session = await OpenAsync((AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "minutes" }, new CloudFolder());
+            try
+            {
+                foreach (var name in new[] { "Q&A.txt", "Report.txt" })
+                    await session.UploadResourceContentAsync(new CloudFile { Name = name, ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes(name)), null, null);
+                var page = await session.EnumerateResourceWithContinuationAsync(folder, 1);
+                var next = await session.EnumerateResourceWithContinuationAsync(folder, 1, page.ContinuationToken);
+                Assert.Equal(new[] { "minutes/Q&A.txt", "minutes/Report.txt" }, page.Resources.Concat(next.Resources).Select(l => l.Id));
+            }
+            finally { await session.DeleteResourceAsync(folder); }
+        }
+
+        [Fact]
         public async Task AzureStorage_AnswersCapabilitiesAndRefusesAKeyThatIsNoKey()
         {
             var platform = (AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage);
