@@ -103,6 +103,16 @@ namespace ScmPortal.Tests
         }
 
         [Fact]
+        public void SettingUpdateThatFailsInTheDatabaseIsReported()
+        {
+            SettingHelper.Properties = new System.Collections.Concurrent.ConcurrentDictionary<string, string> { ["Log4NetAppender"] = "FileSystem", ["LogLevel"] = "ALL" };
+            RecordingFactory.Procedures["proc_UpdateSetting"] = new[] { "@SettingID", "@KeyValue" };
+            RecordingFactory.Reset(new DataException("database unavailable"));
+
+            Assert.Throws<DataException>(() => new SettingManager().UpdateSetting(new SettingInfo { SettingId = 3, KeyValue = "250" }));
+        }
+
+        [Fact]
         public void ProfileHistoryDetailsMarkPrivateSearchTermsAndRegexes()
         {
             RecordingFactory.Reset((object)new[]

@@ -8,7 +8,7 @@ using System.Linq;
 namespace ScmPortal.Tests
 {
     /// <summary>An ADO.NET provider standing in for SQL Server: it keeps each command the data layer runs (as SqlParameters)
-    /// and answers with the tables queued by the test. Stored procedures' parameter names come from Procedures.</summary>
+    /// and answers with the tables queued by the test (an exception queued is thrown). Stored procedures' parameter names come from Procedures.</summary>
     public sealed class RecordingFactory : DbProviderFactory
     {
         public static readonly RecordingFactory Instance = new RecordingFactory();
@@ -90,7 +90,8 @@ namespace ScmPortal.Tests
         {
             if (Connection?.State != ConnectionState.Open) throw new InvalidOperationException("The connection is not open.");
             RecordingFactory.Executed.Add(this);
-            return RecordingFactory.Results.Count > 0 ? RecordingFactory.Results.Dequeue() : SettingsOf(Connection.ConnectionString);
+            var result = RecordingFactory.Results.Count > 0 ? RecordingFactory.Results.Dequeue() : SettingsOf(Connection.ConnectionString);
+            return result is Exception failure ? throw failure : result;
         }
 
         /// <summary>A site hosted for a test (another process) names its Settings table's rows in its connection string.</summary>
