@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
-using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Text;
 using System.Threading;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Core.Server.Instrumentation;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Utilities;
 
 namespace Brabefen.Cloud.HierarchicalStorage.Service
 {
@@ -45,16 +44,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service
             }
         }
 
-        public Guid UserId
-        {
-            get
-            {
-                using (var md5 = MD5.Create())
-                {
-                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
-                }
-            }
-        }
+        public Guid UserId => WindowsUserIds.FromUserName(UserName);
 
         public Guid SessionId => Guid.Empty;
 

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Security.Principal;
 using System.Threading;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Instrumentation;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Utilities;
 
 namespace Brabefen.ContentAnalysis.Admin.Portal
 {
@@ -51,13 +50,7 @@ namespace Brabefen.ContentAnalysis.Admin.Portal
 
         public Guid UserId
         {
-            get
-            {
-                using (var md5 = MD5.Create())
-                {
-                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
-                }
-            }
+            get { return WindowsUserIds.FromUserName(UserName); }
         }
 
         public Guid SessionId { get { return Guid.Empty;} }

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Text;
 using System.Security.Principal;
 using System.Threading;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Instrumentation;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Utilities;
 using Constants = Brabefen.Cloud.Core.Server.Constants;
 
 namespace Brabefen.Cloud.RedactionService
@@ -50,13 +49,7 @@ namespace Brabefen.Cloud.RedactionService
 
         public Guid UserId
         {
-            get
-            {
-                using (var md5 = MD5.Create())
-                {
-                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
-                }
-            }
+            get { return WindowsUserIds.FromUserName(UserName); }
         }
 
         public Guid SessionId

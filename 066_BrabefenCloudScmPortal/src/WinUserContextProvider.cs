@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Security.Principal;
 using System.Threading;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Core.Server.Instrumentation;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Utilities;
 
 namespace Brabefen.Cloud.Scm.Portal
 {
@@ -23,16 +22,7 @@ namespace Brabefen.Cloud.Scm.Portal
         public string UserName => (Thread.CurrentPrincipal as WindowsPrincipal)?.Identity.Name
             ?? throw new Exception("User Unknown - Demand for user identity claim could not be satisfied.");
 
-        public Guid UserId
-        {
-            get
-            {
-                using (var md5 = MD5.Create())
-                {
-                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
-                }
-            }
-        }
+        public Guid UserId => WindowsUserIds.FromUserName(UserName);
 
         public Guid SessionId => Guid.Empty;
 

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
-using System.Security.Cryptography;
-using System.Text;
 using System.Security.Principal;
 using System.Resources;
 using System.Threading;
 using Brabefen.Cloud.Core.Server.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
+using Brabefen.Cloud.Core.Server.Utilities;
 using Brabefen.ContentAnalysis.Utility;
 using Brabefen.Cloud.Core.Server.Instrumentation;
 
@@ -72,10 +71,7 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
         {
             get
             {
-                using (var md5 = MD5.Create())
-                {
-                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(UserName.ToUpperInvariant())));
-                }
+                return WindowsUserIds.FromUserName(UserName);
             }
         }
 
