@@ -138,11 +138,7 @@ namespace Brabefen.Cloud.Core.Server
 			bool result = false;
 			try
 			{
-				System.Configuration.Configuration config;
-				if (HttpContext.Current != null)
-					config = WebConfigurationManager.OpenWebConfiguration("~");
-				else
-					config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+				System.Configuration.Configuration config = OpenLocalConfiguration();
 				ConnectionStringSettingsCollection connectionStrings = config.ConnectionStrings.ConnectionStrings;
 				if (connectionStrings[key] != null)
 				{
@@ -277,6 +273,16 @@ namespace Brabefen.Cloud.Core.Server
 		}
 
 		/// <summary>
+		/// Opens the local configuration file: Web.config in a web host, else the program's own.
+		/// </summary>
+		private static System.Configuration.Configuration OpenLocalConfiguration()
+		{
+			if (HttpContext.Current != null)
+				return WebConfigurationManager.OpenWebConfiguration("~");
+			return ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+		}
+
+		/// <summary>
 		/// Apply new configuration contents to Application Configuration
 		/// This API uses Statics to discover/deploy content.  It exists because  
 		/// .Net Config classes allow for setting Section "Handlers", but not 
@@ -296,12 +302,7 @@ namespace Brabefen.Cloud.Core.Server
 				return;
 			}
 
-			System.Configuration.Configuration localConfig;
-
-            if (HttpContext.Current != null)
-                localConfig = WebConfigurationManager.OpenWebConfiguration("~");
-            else
-                localConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+			System.Configuration.Configuration localConfig = OpenLocalConfiguration();
 
 			// Get Section
 			if (null == localConfig)
@@ -459,11 +460,7 @@ namespace Brabefen.Cloud.Core.Server
 		{
 			// Attempt to save locally - this behavior should not change with profile or configuration source as a root methodology.  Configuration Initialization controls deployment of central configurations
 			bool result = false;
-			System.Configuration.Configuration config;
-			if (HttpContext.Current != null)
-				config = WebConfigurationManager.OpenWebConfiguration("~");
-			else
-				config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+			System.Configuration.Configuration config = OpenLocalConfiguration();
 			KeyValueConfigurationCollection commonSettings = config.AppSettings.Settings;
 			if (commonSettings[key] != null)
 			{
