@@ -152,6 +152,17 @@ namespace Brabefen.Cloud.Core.Server.Utilities
             );
             _container.RegisterInstance(typeof(IServiceCatalogProvider), catalog);
 
+            // The address of a service in the catalog; a service the catalog lacks is an error.
+            Uri ServiceUri(string name)
+            {
+                var service = catalog.GetService(name);
+                if (service == null)
+                {
+                    throw new InvalidOperationException($"The address for '{name}' could not be found in the service catalog.");
+                }
+                return new Uri(service.Url);
+            }
+
             #region AppClients
 
             _container.RegisterType(
@@ -160,15 +171,9 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                 new InjectionFactory((c, t, s) =>
                 {
                     var userContextProvider = _container.Resolve<IUserContextProvider>();
-                    var identityService = catalog.GetService("IdentityService");
-                    if (identityService == null)
-                    {
-                        throw new InvalidOperationException("The address for 'IdentityService' could not be found in the service catalog.");
-                    }
-
                     var member = new AuthenticationServiceClient(
                         userContextProvider.ClientId,
-                        new Uri(identityService.Url),
+                        ServiceUri("IdentityService"),
                         userContextProvider);
 
                     return new UserContextAwareRequestHandler(
@@ -182,21 +187,10 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                 typeof(MetricServiceClient),
                 new InjectionFactory((c, t, s) =>
                 {
-                    var service = catalog.GetService("MetricService");
-                    if (service == null)
-                    {
-                        throw new InvalidOperationException("The address for 'MetricService' could not be found in the service catalog.");
-                    }
-
+                    var serviceUri = ServiceUri("MetricService");
                     var userContextProvider = _container.Resolve<IUserContextProvider>();
-                    var identityService = catalog.GetService("IdentityService");
-                    if (identityService == null)
-                    {
-                        throw new InvalidOperationException("The address for 'IdentityService' could not be found in the service catalog.");
-                    }
-
-                    var tokenProvider = new AuthenticationServiceClient(userContextProvider.ClientId, new Uri(identityService.Url), userContextProvider);
-                    return new MetricServiceClient(new MetricClientOptions(new Uri(service.Url), tokenProvider, _container.Resolve<ITenantProvider>())
+                    var tokenProvider = new AuthenticationServiceClient(userContextProvider.ClientId, ServiceUri("IdentityService"), userContextProvider);
+                    return new MetricServiceClient(new MetricClientOptions(serviceUri, tokenProvider, _container.Resolve<ITenantProvider>())
                         { InnerHandler = _container.Resolve<IRequestHandler>() });
                 }));
 
