@@ -119,15 +119,8 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         /// </summary>
         public List<ServiceCatalog> GetServiceCatalog(bool includeInactive)
         {
-            List<ServiceCatalog> activeServices;
-
-            // The entry is read once. The as-cast yields null if the entry is missing, has
-            // expired or holds another type, and the catalog is then fetched.
-            activeServices = _serviceCatalog[SERVICE_CATALOG] as List<ServiceCatalog>;
-            if (null == activeServices)
-            {
-                activeServices = FetchServiceLocations();
-            }
+            // FetchServiceLocations answers from the cache while the entry is there.
+            List<ServiceCatalog> activeServices = FetchServiceLocations();
 
             if (null != activeServices)
             {
@@ -143,8 +136,9 @@ namespace Brabefen.Cloud.Core.Server.Utilities
         #region Private Methods
 
         /// <summary>
-        /// Repeats the cache check, so a call from the constructor does not fetch while another
-        /// instance has already filled the entry.
+        /// Reads the cache entry once, so a call from the constructor does not fetch while another
+        /// instance has already filled the entry; the as-cast yields null if the entry is missing,
+        /// has expired or holds another type, and the catalog is then fetched.
         /// </summary>
         private List<ServiceCatalog> FetchServiceLocations()
         {
