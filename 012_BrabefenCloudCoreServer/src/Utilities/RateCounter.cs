@@ -84,22 +84,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
             }
             catch
             {
-                // Three enqueue attempts are made in total, and after that the pulse is lost.
-                try //see header comment in _timer_Elapsed for couple of times...
-                {
-                    lock (_queueLock) { _pulseQueue.Enqueue(DateTime.UtcNow); }
-                }
-                catch
-                {
-                    try
-                    {
-                        lock (_queueLock) { _pulseQueue.Enqueue(DateTime.UtcNow); }
-                    }
-                    catch
-                    {
-                        // nom nom nom (ignored)
-                    }
-                }
+                // nom nom nom (ignored)
             }
         }
 
