@@ -249,14 +249,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 
                             try
                             {
-                                var attachmentData = new byte[fileStream.Length];
-                                int offset = 0, read;
-                                while (offset < attachmentData.Length && (read = fileStream.Read(attachmentData, offset, attachmentData.Length - offset)) > 0)
-                                {
-                                    offset += read;
-                                }
-
-                                spListItem.Attachments.Add(attachedFile.Name, attachmentData);
+                                spListItem.Attachments.Add(attachedFile.Name, ReadAll(fileStream));
 
                                 ListItemUpdate(spListItem, pbListItem.Id, pbListItem.OrdinalId);
                             }
