@@ -76,11 +76,12 @@ namespace Melretro.Dorvetro.Service.Backup.Database.ADO
             using (SqlCommand command = dbConn.CreateCommand())
             {
                 command.CommandType = System.Data.CommandType.Text;
-                command.CommandText = "USE master SELECT @@version";
+                command.CommandText = "USE master SELECT CAST(LEFT(CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128)), CHARINDEX('.', CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(128))) - 1) AS int)";
                 command.CommandTimeout = BackupServer.Instance.ServiceConfig.SqlQueryTimeout;
 
                 using (SqlDataReader reader = command.ExecuteReader())
                 {
+                    reader.Read();
                     versionNumber = reader.GetInt32(0);
                 }
             }
@@ -148,7 +149,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.ADO
             }
         }
 
-        /// <returns>database size in bytes.</returns>        
+        /// <returns>database size in kilobytes.</returns>        
         private static long GetDatabaseSize(SqlConnection dbConn, string databaseName)
         {
             double rawSize;
