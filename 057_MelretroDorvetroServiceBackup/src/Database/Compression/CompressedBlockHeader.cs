@@ -59,27 +59,41 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
             var bytes1 = new byte[LastBlockIndicatorBytesLength];
             var bytes4 = new byte[UncompressedDataLengthBytesLength];
 
-            readStream.Read(bytes1, 0, LastBlockIndicatorBytesLength);
+            ReadFully(readStream, bytes1, LastBlockIndicatorBytesLength);
             lastBlock = BitConverter.ToBoolean(bytes1, 0);
 
-            readStream.Read(bytes1, 0, VirtualDeviceNumberBytesLength);
+            ReadFully(readStream, bytes1, VirtualDeviceNumberBytesLength);
             vdNumber = bytes1[0];
             
-            readStream.Read(bytes1, 0, CompressionLevelBytesLength);
-            readStream.Read(bytes1, 0, EncryptionTypeBytesLength);
+            ReadFully(readStream, bytes1, CompressionLevelBytesLength);
+            ReadFully(readStream, bytes1, EncryptionTypeBytesLength);
 
-            readStream.Read(bytes4, 0, UncompressedDataLengthBytesLength);
+            ReadFully(readStream, bytes4, UncompressedDataLengthBytesLength);
             uncompressedDataLength = BitConverter.ToInt32(bytes4, 0);
             if (uncompressedDataLength > vdiMaxTransferSize)
             {
                 throw new PBException("Compressed block header has invalid uncompressed data length; backup is corrupted");
             }
 
-            readStream.Read(bytes4, 0, CompressedDataLengthBytesLength);
+            ReadFully(readStream, bytes4, CompressedDataLengthBytesLength);
             compressedDataLength = BitConverter.ToInt32(bytes4, 0);
 
-            readStream.Read(bytes4, 0, EncryptedDataLengthBytesLength);
+            ReadFully(readStream, bytes4, EncryptedDataLengthBytesLength);
             encryptedDataLength = BitConverter.ToInt32(bytes4, 0);
+        }
+
+        private static void ReadFully(Stream readStream, byte[] buffer, int count)
+        {
+            var offset = 0;
+            while (offset < count)
+            {
+                var read = readStream.Read(buffer, offset, count - offset);
+                if (read <= 0)
+                {
+                    throw new PBException("Compressed block header is truncated; backup is corrupted");
+                }
+                offset += read;
+            }
         }
 
         internal static void ReadBlockFooter(Stream readStream)
