@@ -136,6 +136,17 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 				throw new ObjectDisposedException(GetType().ToString());
 			}
 
+			// flush a cache that the previous block pushed past BackupCacheSize, so the last
+			// block's header stays in the cache until FlushCacheLastTime marks it
+			if (!BaseStreamIsMultithreaded)
+			{
+				while (writeCacheStream.Position > OperationConfig.BackupCacheSize)
+				{
+					// flush the cache
+					PrepareToFlushCache();
+				}
+			}
+
 			// This is the position at which the header of the block below will start.
 			BlockHeaderOffset = (int)writeCacheStream.Position;
 			
@@ -175,8 +186,9 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 			CompressedBlockHeader.WriteBlockFooter(writeCacheStream, 0);
 			
 			// In the multithreaded case the cache holds exactly one block (header, data, footer),
-			// which is written whole and then rewound. In the other case, the loop calls
-			// PrepareToFlushCache while the position is still past BackupCacheSize. After one
+			// which is written whole and then rewound. In the other case, the loop at the start of
+			// the next Write (or in FlushCacheLastTime) calls PrepareToFlushCache while the
+			// position is still past BackupCacheSize. After one
 			// compaction the position is endPosition - BackupCacheSize, so the loop usually runs
 			// once.
 			if (BaseStreamIsMultithreaded)
@@ -188,15 +200,6 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 				
 				// reset cache stream for next Write command
 				writeCacheStream.Seek(0, SeekOrigin.Begin);
-			}
-			else
-			{
-				// not multithreaded vd base stream
-				while  (writeCacheStream.Position > OperationConfig.BackupCacheSize)
-				{
-					// flush the cache
-					PrepareToFlushCache();
-				}
 			}
 			
 			// update counters
@@ -264,8 +267,9 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 		
 		/// <summary>
 		/// Seeks back to the last block's header, marks it as the last block through
-		/// UpdateLastBlock, and returns to the end. Everything up to endPosition is then flushed on
-		/// the calling thread. A failure is stored in flushCacheException before it is rethrown.
+		/// UpdateLastBlock, and returns to the end. Any overflow past BackupCacheSize is flushed as
+		/// in Write, and the rest up to endPosition is then flushed on the calling thread. A
+		/// failure is stored in flushCacheException before it is rethrown.
 		/// </summary>
 		private void FlushCacheLastTime()
 		{
@@ -277,12 +281,6 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 			
 			// always on local thread when we're ending
 			
-			// wait if needed
-			if (asyncFlushCache)
-			{
-				WaitForAsynchronousFlushCache();
-			}
-			
 			// write the last block header (overwrite previous block header, expand if need be)
 			// to position of last header, write as last block
 			int endPosition = (int)writeCacheStream.Position;
@@ -291,6 +289,19 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 
 			// set position back to end of data
 			writeCacheStream.Seek(endPosition, SeekOrigin.Begin);
+
+			// flush what the last block pushed past BackupCacheSize
+			while (writeCacheStream.Position > OperationConfig.BackupCacheSize)
+			{
+				PrepareToFlushCache();
+			}
+
+			// wait if needed
+			if (asyncFlushCache)
+			{
+				WaitForAsynchronousFlushCache();
+			}
+			endPosition = (int)writeCacheStream.Position;
 
 			// flush out cache
 			flushCacheStream = writeCacheStream;
