@@ -129,7 +129,8 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 			{
 				// copy it into the buffer
 				retReadLength = decompressedStream.Read(
-					uncompressedBuffer, 0, uncompressedBufferLength);
+					uncompressedBuffer, uncompressedBufferOffset,
+					Math.Min(decompressedStreamDataEnd, uncompressedBufferLength));
 			}
 
 			int remainingDecompressedByteCount = (int)(decompressedStreamDataEnd - decompressedStream.Position);
