@@ -158,7 +158,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 			outputBufferLength = outputBuffer.Length;
 			
 			// NRV_*_compress requires pointers for the lengths
-			outputBufferLength = outputBuffer.Length;
+			outputBufferLength = outputBuffer.Length - outputBufferOffset;
 			// The native routine expects a 64-bit length it can overwrite, so the int is widened
 			// into a local whose address can be taken.
 			long ol = outputBufferLength;
