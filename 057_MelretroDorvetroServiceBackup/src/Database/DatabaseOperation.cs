@@ -232,7 +232,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database
 				result = string.Format("{0:0.00%}", doubleresult);
 				string tmpString;
 
-				FormatKBDiskSize(CompressedBytes, "f2", out tmpString);
+				FormatKBDiskSize(CompressedBytes / 1024m, "f2", out tmpString);
 
 
 				sb.Append(
@@ -319,6 +319,10 @@ namespace Melretro.Dorvetro.Service.Backup.Database
 				if (operationConfig.OperationType == OperationType.Backup)
 				{
 					InternalBackupServiceHelper.CreateBackupArchiveDirectory(operationConfig.BackupFilename);
+				}
+				else
+				{
+					throw;
 				}
 			}
 			// If we have gotten this far, then it should be a valid directory
