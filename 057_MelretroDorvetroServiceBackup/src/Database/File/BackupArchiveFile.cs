@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Melretro.Dorvetro.Service.Backup.Helpers;
 using Melretro.Dorvetro.Shared;
@@ -19,7 +21,36 @@ namespace Melretro.Dorvetro.Service.Backup.Database.File
 
         private readonly string filename;
 
-        private readonly BinaryFormatter binaryFormatter = new BinaryFormatter();
+        private readonly BinaryFormatter binaryFormatter = new BinaryFormatter { Binder = new BackupSetHeaderBinder() };
+
+        private sealed class BackupSetHeaderBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var name = new AssemblyName(assemblyName).Name;
+                Type type = null;
+                if (name == typeof(BackupSetHeader).Assembly.GetName().Name)
+                {
+                    type = typeof(BackupSetHeader).Assembly.GetType(typeName);
+                }
+                else if (name == typeof(object).Assembly.GetName().Name)
+                {
+                    type = typeof(object).Assembly.GetType(typeName);
+                    if (type != null && !(type.IsPrimitive || type.IsEnum || type == typeof(string) ||
+                                          type == typeof(Guid) || type == typeof(DateTime) ||
+                                          type == typeof(TimeSpan) || type == typeof(decimal) ||
+                                          type == typeof(System.Collections.ArrayList)))
+                    {
+                        type = null;
+                    }
+                }
+                if (type == null)
+                {
+                    throw new SerializationException("Unexpected type in backup set header: " + typeName);
+                }
+                return type;
+            }
+        }
 
         private BackupSetHeader backupSetHeader;
 
