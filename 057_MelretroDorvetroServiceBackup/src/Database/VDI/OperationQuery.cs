@@ -262,9 +262,9 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
         /// </summary>
         private static string EscapeInvalidChars(string theValue)
         {
-            // Doubles single quotes for the T-SQL literal and puts a backslash before each double
-            // quote. The callers pass only non-null values.
-            return theValue.Replace("'", "''").Replace("\"", "\\\"");
+            // Doubles single quotes for the T-SQL literal; double quotes need no escaping there.
+            // The callers pass only non-null values.
+            return theValue.Replace("'", "''");
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
         private static bool IsSqlExceptionAnError(SqlException sqle)
         {
             // Class is the exception's severity; 10 and below is treated as informational.
-            if(sqle.Class < 11)
+            if(sqle != null && sqle.Class < 11)
             {
                 return false;
             }
