@@ -130,57 +130,57 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
             /// <summary>
             /// Number of devices in the set. This value should be set by the client application before calling IClientVirtialDeviceSet::Create. The value returned from IClientVirtualDeviceSet2::GetConfiguration depends on whether there is a backup, restore or sqlvdi active.
             /// </summary>
-            internal ulong deviceCount;
+            internal uint deviceCount;
 
             /// <summary>
             /// One or more of the flags from the VDC_Features group.
             /// </summary>
-            internal ulong features;
+            internal uint features;
 
             /// <summary>
             /// Maximum number of bytes that an application will write before calling IClientVirtualDevice::GetCommand. A value of zero indicates no maximum.
             /// </summary>
-            internal ulong prefixZoneSize;
+            internal uint prefixZoneSize;
 
             /// <summary>
             /// Alignment (must be a power of two) for I/Os used during backup and restore operations. The client should not issue scatter-gather I/Os with a memory alignment smaller than this value.
             /// </summary>
-            internal ulong alignment;
+            internal uint alignment;
 
             /// <summary>
             /// Minimum number of bytes that a client must write between soft file marks. This allows the device to batch writes between file marks. A value of zero allows file marks to appear after every 64KB. Note that every write is followed by a hard file mark, which may only occur after a buffered write request is satisfied. The write request size and the file mark interval should be small enough to guarantee that every byte is eventually written in a timely manner.
             /// </summary>
-            internal ulong softFileMarkBlockSize;
+            internal uint softFileMarkBlockSize;
 
             /// <summary>
             /// Number of bytes the client should reserve before reaching end of media.
             /// </summary>
-            internal ulong EOMWarningSize;
+            internal uint EOMWarningSize;
 
             /// <summary>
             /// Communication timeout in MS since the client last called IClientVirtualDevice::GetCommand.
             /// </summary>
-            internal ulong serverTimeOut;
+            internal uint serverTimeOut;
             
             /// <summary>
             /// This field is not used and is always zero.
             /// </summary>
-            internal ulong blockSize;
+            internal uint blockSize;
             
             /// <summary>
             /// This field is not used and is always 4.
             /// </summary>
-            internal ulong maxIODepth;
+            internal uint maxIODepth;
             
             /// <summary>
             /// This field is not used and is always zero.
             /// </summary>
-            internal ulong maxTransferSize;
+            internal uint maxTransferSize;
             
             /// <summary>
             /// This field is not used and is always zero.
             /// </summary>
-            internal ulong bufferAreaSize;
+            internal uint bufferAreaSize;
             
             #endregion
         }
