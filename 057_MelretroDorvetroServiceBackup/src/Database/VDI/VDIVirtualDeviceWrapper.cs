@@ -254,6 +254,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
 
             // Every branch below sets completionCode before CompleteCommand is called.
             uint completionCode;
+            uint transferred = command->size;
             switch (command->commandCode)
             {
                 case (uint)VDCommands.VDC_Write:
@@ -288,9 +289,12 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
                     size = (int)command->size;
                     // Restore direction: size bytes of the managed buffer are copied into the
                     // server's buffer.
-                    compressionStream.Read(buffer, 0, size);
+                    int total = 0, read;
+                    while (total < size && (read = compressionStream.Read(buffer, total, size - total)) > 0)
+                        total += read;
 
-                    Marshal.Copy(buffer, 0, command->buffer, size);
+                    Marshal.Copy(buffer, 0, command->buffer, total);
+                    transferred = (uint)total;
 
                     completionCode = (uint)Win32Error.ERROR_SUCCESS;
                     retVal = TransferDeviceCode.Success;
@@ -312,7 +316,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
             }
 
             // Let SQL Server know that the command has been processed.
-            uint vdiErrorCode = virtualDevice.CompleteCommand(command, completionCode, command->size, 0);
+            uint vdiErrorCode = virtualDevice.CompleteCommand(command, completionCode, transferred, 0);
 
             // A zero completion status returns the result chosen above. Two statuses map to Abort
             // and Close, and any other status throws below.
