@@ -195,6 +195,7 @@ namespace Melretro.Dorvetro.Service.Backup
             lock (operationCompleteNotificationLock)
             {
                 operationCompleteNotifications.RemoveAll(o => o.OperationGuid == waitForOperationGuid);
+                operationCompleteNotification.WaitHandle.Dispose();
             }
             var successful = operationCompleteNotification.Successful;
 
