@@ -8,7 +8,7 @@ namespace Melretro.Dorvetro.Service.Backup
     /// Installs / uninstalls the backup service executable in the Windows Service Control Manager.
     /// </summary>
     [RunInstaller(true)]
-    internal sealed class PBBackupServiceInstaller : Installer
+    public sealed class PBBackupServiceInstaller : Installer
     {
         // -----------------------------------------------------------------------------------------
         // Private member variables.
@@ -32,7 +32,7 @@ namespace Melretro.Dorvetro.Service.Backup
         /// <summary>
         /// Default constructor.  Sets up the private member variables.
         /// </summary>
-        internal PBBackupServiceInstaller()
+        public PBBackupServiceInstaller()
         {
             this.InitializeComponent();
         }
