@@ -149,7 +149,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
             
             this.Output = messageBuilder.ToString();
 
-            Logger.Instance.Info(messageBuilder.ToString());
+            Logger.Instance.Error(messageBuilder.ToString());
         }
 
         #endregion
