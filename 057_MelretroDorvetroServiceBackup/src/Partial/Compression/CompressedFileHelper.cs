@@ -91,7 +91,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
         /// <returns>The DecompressionInputStream created.</returns>
         private static DecompressionInputStream InitializeDecompressedFileStream(PartialRestoreEngine restoreEngine, Guid parentObjectId, String fileSuffix)
         {
-            String archiveFilename = Path.Combine(String.Empty, parentObjectId + fileSuffix);
+            String archiveFilename = Path.Combine(restoreEngine.BackupSetDirectory, parentObjectId + fileSuffix);
             Logger.Instance.Debug(String.Format("Compressed object/data archive filename: {0}", archiveFilename));
 
             //make sure file being read exists
@@ -146,10 +146,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                 return new MemoryStream(0);
 
             String tempFileName = null;
+            Stream objectStream = null;
             try
             {
-                Stream objectStream;
-
                 //create the stream based on the file size
                 if (archivableObject.Length < BackupServer.Instance.ServiceConfig.SpFileMemoryRestoreLimit)
                 {
@@ -177,7 +176,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                     tempFileName = Path.Combine(
                         BackupServer.Instance.ServiceConfig.SpFileRestoreTempFileDirectory, "temp.pb");
                     Logger.Instance.Debug(String.Format("Temporary restore file for large files: {0}", tempFileName));
-                    objectStream = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+                    objectStream = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
                     objectStream.SetLength(archivableObject.Length);
                 }
 
@@ -204,6 +203,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             catch (Exception ex)
             {
                 Logger.Instance.Debug(String.Format("Could not read compressed data for archivable object {0} because of: {1}", archivableObject.Name, ex.Message), ex);
+                if (objectStream != null) objectStream.Dispose();
                 return new MemoryStream(0);
             }
             finally
