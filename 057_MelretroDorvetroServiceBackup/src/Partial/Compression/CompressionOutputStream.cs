@@ -101,12 +101,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
         {
             if (lastFlush)
             {
-                int padding = Engine.BytesPerSector - (endPosition % Engine.BytesPerSector);
+                int padding = (Engine.BytesPerSector - (endPosition % Engine.BytesPerSector)) % Engine.BytesPerSector;
 
                 compressedStream.Seek(endPosition, SeekOrigin.Begin);
                 byte[] trailingBlock = new byte[padding];
                 compressedStream.Write(trailingBlock, 0, padding);
-                compressedStream.Seek(padding, SeekOrigin.Current);
+                compressedStream.Seek(endPosition + padding, SeekOrigin.Begin);
 
                 endPosition += padding;
             }
