@@ -58,9 +58,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                 // seek to correct position
                 BaseStream.Seek(position, SeekOrigin.Begin);
 
-                BaseStream.Read(compressedStream.GetBuffer(), 0, WriteBlockSize);
-
-                compressedStreamDataEnd = WriteBlockSize;
+                compressedStreamDataEnd = ReadWriteBlock(0);
                 
                 currentWriteBlock = writeBlock;
             }
@@ -71,7 +69,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             {
                 // move a complete partial write block (includes the SPPartialWriteBlockHeader)
                 // into the unpack buffer
-                BaseStream.Read(compressedStream.GetBuffer(), compressedStreamDataEnd, WriteBlockSize);
+                ReadWriteBlock(compressedStreamDataEnd);
 
                 compressedStreamDataEnd += WriteBlockSize;
 
@@ -105,7 +103,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             {
                 // move a complete partial write block (includes the SPPartialWriteBlockHeader
                 // into the unpack buffer
-                BaseStream.Read(compressedStream.GetBuffer(), compressedStreamDataEnd, WriteBlockSize);
+                ReadWriteBlock(compressedStreamDataEnd);
 
                 compressedStreamDataEnd += WriteBlockSize;
 
@@ -138,6 +136,20 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 		#endregion
 
 		#region helper methods
+		/// <summary>
+		/// Reads one write block into the unpack buffer at the given offset, calling Read until the block
+		/// is full or the base stream ends, and returns the number of bytes read
+		/// </summary>
+        private int ReadWriteBlock(int offset)
+        {
+            int bytesRead = 0, n;
+            while (bytesRead < WriteBlockSize && (n = BaseStream.Read(compressedStream.GetBuffer(), offset + bytesRead, WriteBlockSize - bytesRead)) > 0)
+            {
+                bytesRead += n;
+            }
+            return bytesRead;
+        }
+
 		/// <summary>
 		/// Releases unmanaged and - optionally - managed resources
 		/// </summary>
