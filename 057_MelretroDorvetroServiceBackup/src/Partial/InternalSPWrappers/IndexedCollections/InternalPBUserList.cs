@@ -36,7 +36,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCol
         public Boolean Remove(InternalPBUser item)
         {
             if (!String.IsNullOrEmpty(item.Sid) && this.indexedBySid.ContainsKey(item.Sid)) { this.indexedBySid.Remove(item.Sid); }
-            if (this.indexedByLoginName.ContainsKey(item.LoginName)) { this.indexedByLoginName.Remove(item.LoginName); }
+            if (this.indexedByLoginName.ContainsKey(item.LoginName) && Object.ReferenceEquals(this.indexedByLoginName[item.LoginName], item)) { this.indexedByLoginName.Remove(item.LoginName); }
             return base.Remove(item);
         }
 
@@ -46,7 +46,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCol
             {
                 String sid = ((InternalPBUser)base.List[index]).Sid;
                 if (!String.IsNullOrEmpty(sid)) { this.indexedBySid.Remove(sid); }
-                this.indexedByLoginName.Remove(((InternalPBUser)base.List[index]).LoginName);
+                if (this.indexedByLoginName.ContainsKey(((InternalPBUser)base.List[index]).LoginName) && Object.ReferenceEquals(this.indexedByLoginName[((InternalPBUser)base.List[index]).LoginName], base.List[index])) { this.indexedByLoginName.Remove(((InternalPBUser)base.List[index]).LoginName); }
                 base.RemoveAt(index);
             }
         }
