@@ -245,7 +245,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 						}
 						catch (Exception exception)
 						{
-							if (!version.Url.StartsWith("_catalogs/masterpage") && version.VersionLabel == "V1.0")
+							if (!version.Url.StartsWith("_catalogs/masterpage"))
 							{
 								string message = string.Format("An error occurred opening file binary stream {0} (version label {1}) for backup; file binary stream will be empty for this file", spFile.Url, internalVersion.VersionLabel);
 								lock (operationMessages) operationMessages.Add(new Melretro.Dorvetro.Shared.Service.Backup.OperationMessage(0, message, Melretro.Dorvetro.Shared.OperationMessageLevel.Warning));
