@@ -79,14 +79,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 		{
 			this.name = group.Name;
 			this.allowMembersEditMembership = group.AllowMembersEditMembership;
-			this.allowMembersEditMembership = null;
 			this.allowRequestToJoinLeave = group.AllowRequestToJoinLeave;
-			this.allowRequestToJoinLeave = null;
 			this.autoAcceptRequestToJoinLeave = group.AutoAcceptRequestToJoinLeave;
-			this.autoAcceptRequestToJoinLeave = null;
 			this.description = group.Description;
 			this.onlyAllowMembersViewMembership = group.OnlyAllowMembersViewMembership;
-			this.onlyAllowMembersViewMembership = null;
 
 			if (group.Owner is UpgradeInternalPBUser)
 			{
