@@ -208,8 +208,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 									string sUserValue = string.Join(";#", userValues, i, 2);
 									filteredUserValues.Add(new InternalPBFieldUserValue(sUserValue, fields, operationMessages));
 								}
-								catch
+								catch (Exception exc)
 								{
+									Logger.Instance.Debug(String.Format("Could not save user value of field {0} on list item {1} in list {2} because of: {3}", field.Title, item.Name, item.ParentList.Title, exc.Message), exc);
 								}
 							}
 							fieldValues.Add(field.Id, filteredUserValues);
@@ -223,7 +224,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 								SPListItem lookupItem = null;
 								try
 								{
-									lookupItem = item.ParentList.Items.GetItemById(s.LookupId);
+									SPFieldLookup lookupField = (SPFieldLookup)field;
+									lookupItem = item.ParentList.ParentWeb.Lists[new Guid(lookupField.LookupList)].GetItemById(s.LookupId);
 								}
 								catch
 								{
