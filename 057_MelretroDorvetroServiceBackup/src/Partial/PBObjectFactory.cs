@@ -191,7 +191,18 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
                 secondaryContact = spSite.SecondaryContact.LoginName;
             }
-            PBSite pbSite = new PBSite(spSite.ID, spSite.WebApplication.Id, spSite.WebApplication.Name, spSite.Url, spSite.Owner.LoginName, secondaryContact);
+            string owner = null;
+            try
+            {
+                if (spSite.Owner != null)
+                {
+                    owner = spSite.Owner.LoginName;
+                }
+            }
+            catch
+            {
+            }
+            PBSite pbSite = new PBSite(spSite.ID, spSite.WebApplication.Id, spSite.WebApplication.Name, spSite.Url, owner, secondaryContact);
 
             using (SPWeb spWeb = spSite.RootWeb)
             {
