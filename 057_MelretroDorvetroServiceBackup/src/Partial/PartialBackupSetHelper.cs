@@ -199,7 +199,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       var bytes = new byte[fileLength];
       using (foo)
       {
-        foo.Read(bytes, 0, bytes.Length);
+        var offset = 0;
+        int read;
+        while (offset < bytes.Length && (read = foo.Read(bytes, offset, bytes.Length - offset)) > 0)
+        {
+          offset += read;
+        }
       }
 
       // DO NOT STREAM AND RETURN THE RESULTS! File will get closed
