@@ -240,7 +240,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
                 try
                 {
-                    spSite = new SPSite(siteUrl);
+                    SPSite urlSite = new SPSite(siteUrl);
+                    if (spSite != null)
+                    {
+                        spSite.Dispose();
+                    }
+                    spSite = urlSite;
                 }
                 catch (Exception)
                 {
@@ -274,7 +279,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
                 try
                 {
-                    spWeb = spSite.OpenWeb(webUrl);
+                    SPWeb urlWeb = spSite.OpenWeb(webUrl);
+                    if (spWeb != null)
+                    {
+                        spWeb.Dispose();
+                    }
+                    spWeb = urlWeb;
                 }
                 catch (FileNotFoundException)
                 {
@@ -679,7 +689,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     {
                         try
                         {
-                            spList = SPObjectFinder.GetSPList(spList.ParentWeb, spList.RootFolder.Url, spList.ID, spList.Title);
+                            spList = SPObjectFinder.GetSPList(spList.ParentWeb, spList.RootFolder.Url, spList.ID, spList.Title) ?? spList;
                             spList.ForceCheckout = true;
                             spList.Update();
                         }
@@ -717,6 +727,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
         internal static string GenerateServerRelativeListUrl(SPWeb spWeb, InternalPBList internalPBList)
         {
+            if (spWeb.ServerRelativeUrl == null || spWeb.ServerRelativeUrl.Equals("/"))
+            {
+                return spWeb.ServerRelativeUrl + internalPBList.RootFolderWebRelativeUrl;
+            }
             return spWeb.ServerRelativeUrl + "/" + internalPBList.RootFolderWebRelativeUrl;
         }
 
