@@ -203,7 +203,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 {
                     SPFolder spSubFolder = SPObjectFinder.GetSPFolder(spFolder, internalSubPBFolder);                    
                     if (spSubFolder == null)
-                        return;
+                        continue;
 
                     RecurseFolder(spBuilder, spSubFolder, subPBFolder, internalPBWeb, internalPBList, internalSubPBFolder);
                 }
