@@ -92,7 +92,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                             {
                                 RestoreConfig.FileBytes = new byte[fileInStream.Length];
                             }
-                            fileInStream.Read(RestoreConfig.FileBytes, 0, RestoreConfig.FileBytes.Length);
+                            int totalRead = 0;
+                            int bytesRead;
+                            while (totalRead < RestoreConfig.FileBytes.Length && (bytesRead = fileInStream.Read(RestoreConfig.FileBytes, totalRead, RestoreConfig.FileBytes.Length - totalRead)) > 0)
+                            {
+                                totalRead += bytesRead;
+                            }
                             return;
                         }
                         catch (System.InsufficientMemoryException)
