@@ -862,7 +862,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                 // key: InternalPBListItem.id; value: InternalPBListItem.Name
                                 if (listItemTable.ContainsKey(keyValuePair.Key))
                                 {
-                                    SPListItem spMappedListItem = spListItem.ParentList.Items[listItemTable[keyValuePair.Key]];
+                                    SPFieldLookup spFieldLookup = (SPFieldLookup)spField;
+                                    SPListItem spMappedListItem = spListItem.ParentList.ParentWeb.Lists[new Guid(spFieldLookup.LookupList)].GetItemByUniqueId(listItemTable[keyValuePair.Key]);
                                     newLookupValueCollection.Add(new SPFieldLookupValue(string.Format(@"{0};#{1}", spMappedListItem.ID, keyValuePair.Value)));
                                 }
                             }
@@ -1893,14 +1894,19 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                     spQuotaTemplate.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
                     spQuotaTemplate.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
                     spQuotaTemplate.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
-                    SPWebService.ContentService.QuotaTemplates.Add(spQuotaTemplate);
+                    if (SPWebService.ContentService.QuotaTemplates[spQuotaTemplate.Name] == null)
+                    {
+                        SPWebService.ContentService.QuotaTemplates.Add(spQuotaTemplate);
+                    }
                     spSite.Quota = spQuotaTemplate;
                 }
                 else
                 {
-                    spSite.Quota.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
-                    spSite.Quota.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
-                    spSite.Quota.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
+                    SPQuota spQuota = spSite.Quota;
+                    spQuota.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
+                    spQuota.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
+                    spQuota.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
+                    spSite.Quota = spQuota;
                 }
             }
         }
