@@ -149,13 +149,17 @@ namespace Melretro.Dorvetro.Service.Backup
                         provider = (ISPProtectionProvider)providerInstance;
                     }
 
+                    bool alreadyWired = providers.ContainsValue(provider);
                     providers.Add(providerType, provider);
 
                     ConfigureProvider(provider);
 
-                    // Events are wired only here, on first creation, so each cached provider's
-                    // handlers are attached once; later requests only reconfigure.
-                    WireProviderEvents(provider);
+                    // Events are wired only here, on first creation of a provider instance, so each
+                    // cached provider's handlers are attached once; later requests only reconfigure.
+                    if (!alreadyWired)
+                    {
+                        WireProviderEvents(provider);
+                    }
                 }
 
                 return provider;
