@@ -92,9 +92,11 @@ namespace Melretro.Dorvetro.Service.Backup.Service
                 {
                     operationConfig.StatusCode = OperationStatusCode.InProgress;
                     OperationReQueueList.Add(operationConfig.OperationGuid, 1);
+                    Enqueue(operationConfig);
                 }
 
-                operationConfig.StatusCode = OperationStatusCode.Error;
+                if (operationConfig.StatusCode != OperationStatusCode.InProgress)
+                    operationConfig.StatusCode = OperationStatusCode.Error;
 
                 Logger.Instance.Error(ex);
                 Logger.Instance.Verbose(ex.Message);
