@@ -157,6 +157,8 @@ namespace Melretro.Dorvetro.Service.Backup.Service
                     {
                         throw new PBException(string.Format(LocalizedStrings.Exception_InvalidOperationGuid, operationGuid));
                     }
+
+                    return;
                 }
 
                 OperationManager.Instance.AbortSingleOperation(o);
