@@ -49,6 +49,11 @@ namespace Bamboo.Prevalence
                 File.Move(temp, path);
             }
         }
+
+        /// <summary>Releases the engine's files (this stand-in keeps none open between calls).</summary>
+        public void HandsOff()
+        {
+        }
     }
 
     public class TransparentPrevalenceEngine : PrevalenceEngine

@@ -55,6 +55,7 @@ namespace Melretro.Dorvetro.Service.Backup.Status
             // folder keeps the loop repeating.
             while (true)
             {
+                prevalenceEngine = null;
                 try
                 {
                     prevalenceEngine = PrevalenceActivator.CreateTransparentEngine(typeof(StatusQueue), statusCache);
@@ -70,6 +71,10 @@ namespace Melretro.Dorvetro.Service.Backup.Status
                 catch (Exception ex)
                 {
                     Logger.Instance.Error(string.Format(SharedResources.Exception_CouldNotInitializeStatusQueue, ex.Message, statusCache), ex);
+                    if (prevalenceEngine != null)
+                    {
+                        prevalenceEngine.HandsOff();
+                    }
                     Directory.Delete(statusCache, true);
                     continue;
                 }
