@@ -247,9 +247,14 @@ namespace Melretro.Dorvetro.Service.Backup.Status
                                 statusCounter++;
                             }
 
-                            // An empty batch means no record is left to send, so the loop ends and
-                            // the file is deleted below.
-                            if (statusesToSend.Count == 0) { break; }
+                            // An empty batch at the end of the file means no record is left to
+                            // send, so the loop ends and the file is deleted below; otherwise the
+                            // next pass is read.
+                            if (statusesToSend.Count == 0)
+                            {
+                                if (fileStream.Position == fileStream.Length) { break; }
+                                continue;
+                            }
 
                             statusesToSend.TrimExcess();
                             if (SendStatuses(statusesToSend))
@@ -290,7 +295,7 @@ namespace Melretro.Dorvetro.Service.Backup.Status
                             Logger.Instance.Error(ex);
                             fileStream.Seek(0, SeekOrigin.End);
                             // try again later.
-                            break;
+                            return false;
                         }
 
                         // this should allow the management service to move on if we are still sending a bunch of statuses.
