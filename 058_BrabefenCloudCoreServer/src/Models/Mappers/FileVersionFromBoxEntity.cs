@@ -24,7 +24,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
                 LastModified = input.ModifiedAt,
                 DownloadUrl = string.Format(CultureInfo.InvariantCulture, "https://api.box.com/2.0/files/{0}/content", input.Id),
                 AsOf = DateTime.UtcNow,
-                Extension = IO.Path.GetExtension(input.Name),
+                Extension = IO.Path.GetExtension(input.Name)?.TrimStart('.'),
                 Size = input.Size.GetValueOrDefault(),
                 Platform = PlatformType.Box,
                 ResourceType = Brabefen.Cloud.Core.Interfaces.PlatformResourceType.FileVersion,
