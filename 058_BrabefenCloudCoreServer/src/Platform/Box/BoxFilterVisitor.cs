@@ -118,7 +118,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                 }
             }
 
-            sb.Append(string.Format("{0}{1}{2}", left, operand, right));
+            sb.Append(string.Format("{0}{1}{2}", left, operand, Uri.EscapeDataString(right)));
         }
 
         private static string BuildOperandStringOfDateOperation(FilterOperand filterOperand, ref string rValue)
@@ -178,7 +178,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                     DateTime val;
                     if (DateTime.TryParseExact(rvalcondition.Value.ToString(), "o", CultureInfo.InvariantCulture, DateTimeStyles.None, out val))
                     {
-                        rValue = val.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss-00:00");
+                        rValue = val.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss-00:00", CultureInfo.InvariantCulture);
                     }
                     else
                     {
