@@ -955,6 +955,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                                         Detail = Cloud.JsonPeek("message", boxEx.Message)
                                     };
                                 }
+                                else
+                                {
+                                    throw;
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -1510,6 +1514,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
             }
             finally
             {
+            if (tempSourceStream != null && !ReferenceEquals(tempSourceStream, sourceDataStream))
+            {
+                tempSourceStream.Dispose();
+            }
             _logger.TraceOut(callToken);
             }
         }
@@ -1763,6 +1771,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                 return CloudRoleType.viewer_uploader;
             }
 
+            if (platformRoleName.Equals("Uploader", StringComparison.InvariantCultureIgnoreCase))
+            {
+                return CloudRoleType.uploader;
+            }
+
             if (platformRoleName.Equals("Viewer", StringComparison.InvariantCultureIgnoreCase))
             {
                 return CloudRoleType.viewer;
@@ -1874,7 +1887,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
             if (boxUser == null || !boxUser.MaxUploadSize.HasValue || boxUser.MaxUploadSize <= 0)
             {
                 this._logger.TraceWarning($"Unable to retrieve maximum upload size for user {boxUser?.Name}");
-                return 0;
+                return null;
             }
 
             return boxUser.MaxUploadSize;
