@@ -25,7 +25,7 @@ namespace Brabefen.ContentAnalysis.Data
                 sqlConnection = string.IsNullOrEmpty(connectionString) ? new SqlConnection(_connectionString) : new SqlConnection(connectionString);                
                 sqlConnection.Open();
             }
-            if (sqlTransaction == null)
+            if (sqlTransaction == null || sqlTransaction.Connection != sqlConnection)
             {
                 sqlTransaction = sqlConnection.BeginTransaction();
             }
