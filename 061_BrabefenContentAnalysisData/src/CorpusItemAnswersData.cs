@@ -23,6 +23,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception exception)
             {
                 Logger.Instance.Error(exception);
+                throw;
             }
             finally
             {
