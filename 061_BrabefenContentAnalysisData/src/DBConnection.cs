@@ -354,7 +354,7 @@ namespace Brabefen.ContentAnalysis.Data
                 retryAttempts = 5;
             }
 
-            return Policy.Handle<Exception>()
+            return Policy.Handle<SqlException>(ex => !_isTransactionEnabled && (ex.Number == 1205 || ex.Number == -2 || ex.Class >= 20))
                     .WaitAndRetry(retryAttempts, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)),
                         (exception, timeSpan, retryAttempt, context) =>
                         {
