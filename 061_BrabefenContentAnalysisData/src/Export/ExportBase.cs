@@ -110,6 +110,7 @@ namespace Brabefen.ContentAnalysis.Data.Export
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             finally
             {
