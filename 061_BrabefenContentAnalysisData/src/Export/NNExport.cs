@@ -19,7 +19,7 @@ namespace Brabefen.ContentAnalysis.Data.Export
         {
             Logger.Instance.Info(String.Format("Export All Data started for NN Model with Version Number {0}", ModelVersionNumber));
             ModelData objModelData = new ModelData();
-            var modelIDs = RetrieveModelByType(Common.Enumerations.ModelTypes.HMM);
+            var modelIDs = RetrieveModelByType(ModelType);
             var dataElement = Utility.XmlUtility.CreateElement("Model", "Type", ModelType.ToString());
             ConcurrentBag<XElement> lstModelIDChildElement = new ConcurrentBag<XElement>();
             Parallel.ForEach(modelIDs, paralleOptions, (modelID, parallelState) =>
