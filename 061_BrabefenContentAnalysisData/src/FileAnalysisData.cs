@@ -302,6 +302,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception exception)
             {
                 Logger.Instance.Error(exception);
+                throw;
             }
         }
 
