@@ -24,6 +24,7 @@ namespace Brabefen.ContentAnalysis.Data.Import
             this.WaitTillRunningJobsComplete(serverActivity);
 
             DBConnection connection = new DBConnection(true);            
+            bool mergeFailed = false;
 
             try
             {                
@@ -42,6 +43,7 @@ namespace Brabefen.ContentAnalysis.Data.Import
             }
             catch (Exception ex)
             {
+                mergeFailed = true;
                 connection.RollbackTransaction();
                 Logger.Instance.Error(ex);
                 throw;
@@ -50,18 +52,31 @@ namespace Brabefen.ContentAnalysis.Data.Import
             {
                 connection.CloseConnection();
 
-                Logger.Instance.Info("Model Import - Rebuild index started.");
-                this.RebuildTableIndexes();
-                Logger.Instance.Info("Model Import - Rebuild index ended.");
+                try
+                {
+                    Logger.Instance.Info("Model Import - Rebuild index started.");
+                    this.RebuildTableIndexes();
+                    Logger.Instance.Info("Model Import - Rebuild index ended.");
 
-                Logger.Instance.Info("Model Import - Rebuild index started for Vectors.");
-                this.RebuildTableIndexes(ConfigurationManager.ConnectionStrings["ConnectionString_Vectors"].ConnectionString);
-                Logger.Instance.Info("Model Import - Rebuild index ended for Vectors.");
+                    Logger.Instance.Info("Model Import - Rebuild index started for Vectors.");
+                    this.RebuildTableIndexes(ConfigurationManager.ConnectionStrings["ConnectionString_Vectors"].ConnectionString);
+                    Logger.Instance.Info("Model Import - Rebuild index ended for Vectors.");
+                }
+                catch (Exception rebuildEx)
+                {
+                    Logger.Instance.Error(rebuildEx);
+                    if (!mergeFailed)
+                    {
+                        throw;
+                    }
+                }
+                finally
+                {
+                    server.UpdateAllServerStatus(ServerStatus.NeedsToRestart);
 
-                server.UpdateAllServerStatus(ServerStatus.NeedsToRestart);
-
-                serverActivity.UpdateRemarks("Model Import - Changed server status to 'NeedsToRestart'.");
-                Logger.Instance.Info("Model Import - Changed server status to 'NeedsToRestart'.");
+                    serverActivity.UpdateRemarks("Model Import - Changed server status to 'NeedsToRestart'.");
+                    Logger.Instance.Info("Model Import - Changed server status to 'NeedsToRestart'.");
+                }
             }
         }
 
