@@ -43,6 +43,8 @@ namespace Brabefen.ContentAnalysis.Data.Model
         private readonly AnalysisHelper _analysisHelper;
 
         private readonly bool _canCollectMatches;
+
+        private static readonly object _hmmModelLock = new object();
         #endregion
 
         #region Public Member Variable
@@ -199,9 +201,9 @@ namespace Brabefen.ContentAnalysis.Data.Model
                     });
                 }
                     
-                Interlocked.Add(ref iterationParagraphCount, 1);
-                if (iterationParagraphCount % _paragraphsForHeartbeatUpdate == 0)
-                    ServerActivity.UpdateRemarks(ParagraphPreprocessed, jobId, iterationParagraphCount,
+                int currentParagraphCount = Interlocked.Add(ref iterationParagraphCount, 1);
+                if (currentParagraphCount % _paragraphsForHeartbeatUpdate == 0)
+                    ServerActivity.UpdateRemarks(ParagraphPreprocessed, jobId, currentParagraphCount,
                         totalParagraphs, FileId);
             });
 
@@ -664,14 +666,15 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 {
                     iAlgo.ContentFileId = FileId;
 
+                    string algoText = text;
                     if (iAlgo.IsStripSpecialChars)
                     {
-                        text = _regexService.RemoveSquareBracket(text);
-                        text = _regexService.ReplaceNewLineWithSpace(text);
-                        text = _regexService.StripSpecialCharacter(text);
+                        algoText = _regexService.RemoveSquareBracket(algoText);
+                        algoText = _regexService.ReplaceNewLineWithSpace(algoText);
+                        algoText = _regexService.StripSpecialCharacter(algoText);
                     }
                    
-                    paraResultInfo.Determination = SetDetermination(text, fileMatchInfo, iAlgo);
+                    paraResultInfo.Determination = SetDetermination(algoText, fileMatchInfo, iAlgo);
 
                     if (iAlgo.RegexMatches != null && iAlgo.RegexMatches.Any())
                         result = String.Join(" ", iAlgo.RegexMatches);
@@ -750,11 +753,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 ? "Regex_" + fileMatchInfo.RegexId
                 : "Model_" + fileMatchInfo.SubQuestionId + "_" + fileMatchInfo.ModelTypeId;
 
-            if (!_fileMatchCollection.ContainsKey(key))
-            {
-                _fileMatchCollection.GetOrAdd(key, fileMatchInfo);
-            }
-            else
+            if (!ReferenceEquals(_fileMatchCollection.GetOrAdd(key, fileMatchInfo), fileMatchInfo))
             {
                 if (fileMatchInfo.ModelTypeId == 1 && fileMatchInfo.ModelTypeId.HasValue)
                 {
@@ -797,6 +796,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             if (modelInfo == null)
                 return paraResultInfo;
 
+            lock (_hmmModelLock)
             if (!TrainedModel.hmmStates.ContainsKey(modelInfo.ModelID))
             {
                 TrainedModel.hmmStates.Add(modelInfo.ModelID, new Dictionary<int, int>());
@@ -804,13 +804,24 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 TrainedModel.hmmStateTransitions.Add(modelInfo.ModelID, new Dictionary<int, Dictionary<int, double>>());
                 TrainedModel.hmmStateSymbolDistributions.Add(modelInfo.ModelID, new Dictionary<string, Dictionary<int, double>>());
 
-                RetriveHmmModel(
-                            modelInfo.ModelID,
-                            TrainedModel.hmmStates[modelInfo.ModelID],
-                            TrainedModel.hmmStateInitialProbabilities[modelInfo.ModelID],
-                            TrainedModel.hmmStateTransitions[modelInfo.ModelID],
-                            TrainedModel.hmmStateSymbolDistributions[modelInfo.ModelID]
-                        );
+                try
+                {
+                    RetriveHmmModel(
+                                modelInfo.ModelID,
+                                TrainedModel.hmmStates[modelInfo.ModelID],
+                                TrainedModel.hmmStateInitialProbabilities[modelInfo.ModelID],
+                                TrainedModel.hmmStateTransitions[modelInfo.ModelID],
+                                TrainedModel.hmmStateSymbolDistributions[modelInfo.ModelID]
+                            );
+                }
+                catch
+                {
+                    TrainedModel.hmmStates.Remove(modelInfo.ModelID);
+                    TrainedModel.hmmStateInitialProbabilities.Remove(modelInfo.ModelID);
+                    TrainedModel.hmmStateTransitions.Remove(modelInfo.ModelID);
+                    TrainedModel.hmmStateSymbolDistributions.Remove(modelInfo.ModelID);
+                    throw;
+                }
             }
 
             string[] paragraphWords = paragraphText.ToLowerInvariant()
