@@ -713,7 +713,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             {
                 var occurence = item.Key;
                 double noOfSymbol = item.Value.Count;
-                var noOfAnotherSymbol = 0d;
+                var noOfAnotherSymbol = unKnownWordsDic.ContainsKey(occurence + 1) ? unKnownWordsDic[occurence + 1].Count : 0d;
                 var unKnownDistributionValue = (occurence + 1) * noOfAnotherSymbol / noOfSymbol / totalUniqueWords;
                 if (occurence >= _totalOccurrence)
                 {
@@ -767,8 +767,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                         TestingSetContents[counter].ItemText = content;
                     foreach (var item in GetWordList(content))
                     {
-                        var value = splitWordList.GetOrAdd(item, 0);
-                        splitWordList[item] = value + 1;
+                        splitWordList.AddOrUpdate(item, 1, (key, value) => value + 1);
                     }
                 });
 
