@@ -405,7 +405,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                                 }
                                 else
                                 {
-                                    sumOf += nnLayerNeuronsInfo[nnNeuronLayer[neuronConnection.Key]][neuronConnection.Key].Output * nnNeuronConnection[toNeuronID][neuronConnection.Key].Weight;
+                                    sumOf += nnLayerNeuronsInfo[nnNeuronLayer[neuronConnection.Key]][neuronConnection.Key].Output * weight;
                                 }
                             }
 
