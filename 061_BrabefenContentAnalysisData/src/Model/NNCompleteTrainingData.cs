@@ -159,6 +159,13 @@ namespace Brabefen.ContentAnalysis.Data.Model
                         SaveBookmarkState(_nnTrainingBookmark.TrainingStage);
                     }
                 }
+                else
+                {
+                    _nnTrainingBookmark = new NnTrainingBookmarkDto
+                    {
+                        TrainingStage = ModelTrainingStage.Started
+                    };
+                }
             }
         }
         private void GetNNConfiguration()
@@ -362,6 +369,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             _nnTrainingBookmark.TrainingBatchCount = batchCount;
             _nnTrainingBookmark.EpochIterationCount = epochCount;
             _nnTrainingBookmark.TrainingItemId = trainedCorpusItemId;
+            _nnTrainingBookmark.TrainingRate = _trainingRate;
             SaveBookmarkState(_nnTrainingBookmark.TrainingStage);
             Logger.Instance.Info($"JobId:{_iJob.JobID}, Model ID:{ModelID}, NN Complete Training - EpochCount: {epochCount}, Save Model is done for batch {batchCount}.");
             ServerActivity.UpdateRemarks("JobId:{0}, Model ID:{1}, NN Complete Training - EpochCount: {2}, Save Model is done for batch {3}.", new object[] { _iJob.JobID, ModelID, epochCount, batchCount });
@@ -492,6 +500,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             catch (Exception e)
             {
                 Logger.Instance.Error(e);
+                throw;
             }
 
             return isModelExists;
@@ -637,17 +646,20 @@ namespace Brabefen.ContentAnalysis.Data.Model
             }
             if (isFailed)
             {
-                if (_nnSRMatrixIteration.ContainsKey(layerIndex))
+                lock (_nnSRMatrixIteration)
                 {
-                    _nnSRMatrixIteration[layerIndex] = _nnSRMatrixIteration[layerIndex] + 1;
-                    if (_nnSRMatrixIteration[layerIndex] > _spectralRadiusIterationCount)
+                    if (_nnSRMatrixIteration.ContainsKey(layerIndex))
                     {
-                        return isFailed;
+                        _nnSRMatrixIteration[layerIndex] = _nnSRMatrixIteration[layerIndex] + 1;
+                        if (_nnSRMatrixIteration[layerIndex] > _spectralRadiusIterationCount)
+                        {
+                            return isFailed;
+                        }
                     }
-                }
-                else
-                {
-                    _nnSRMatrixIteration.Add(layerIndex, 1);
+                    else
+                    {
+                        _nnSRMatrixIteration.Add(layerIndex, 1);
+                    }
                 }
                 isFailed = CheckSpectralRadiusForMatrix(noOfLayer, layerIndex);
             }
@@ -831,7 +843,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             if (_nnLayerNeuronsInfo[layer].Values.Count(p => p.Output > _thresholdValue) > 0)
             {
                 Logger.Instance.Info($"JobId:{_iJob.JobID}, Model ID:{ModelID} ItemID: {itemID} Layer: {layer} TimeStep: {timeStep}");
-                var outputTotal = _nnLayerNeuronsInfo[layer].Values.Sum(p => p.Output);
+                var outputTotal = Math.Sqrt(_nnLayerNeuronsInfo[layer].Values.Sum(p => p.Output * p.Output));
                 foreach (var neuron in _nnLayerNeuronsInfo[layer].Keys.ToList())
                 {
                     var normalizedOutput = _thresholdValue * _nnLayerNeuronsInfo[layer][neuron].Output / outputTotal;
@@ -866,7 +878,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 {
                     Parallel.ForEach(_nnNeuronConnection[toNeuronID].Keys.ToList(), _paralleOptions, (fromNeuronID, parallelStateInner) =>
                     {
-                        _nnNeuronConnection[toNeuronID][fromNeuronID].Weight = _nnNeuronConnection[toNeuronID][fromNeuronID].Weight / _denominatorValue;
+                        _nnNeuronConnection[toNeuronID][fromNeuronID].Weight = _nnNeuronConnection[toNeuronID][fromNeuronID].Weight * (1 - 1 / _denominatorValue);
                     });
                 });
             }
