@@ -252,6 +252,7 @@ namespace Brabefen.ContentAnalysis.Data.Model
             catch (Exception exc)
             {
                 Logger.Instance.Error(exc);
+                throw;
             }
             finally
             {
