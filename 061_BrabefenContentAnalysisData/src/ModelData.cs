@@ -23,6 +23,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
         }
 
@@ -62,6 +63,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             finally
             {
@@ -151,6 +153,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return modelList;
         }
@@ -288,8 +291,8 @@ namespace Brabefen.ContentAnalysis.Data
             {
                 DBConnection connection = new DBConnection(ConfigurationManager.ConnectionStrings["ConnectionString_Vectors"].ConnectionString);
 
-                IDataReader dsModels = connection.GetDataReaderUsingDataTable("proc_NN_GetAllWord2Vectors", words,
-                     words.TableName, null);
+                using (IDataReader dsModels = connection.GetDataReaderUsingDataTable("proc_NN_GetAllWord2Vectors", words,
+                     words.TableName, null))
 
                 if (dsModels != null)
                 {
@@ -375,7 +378,15 @@ namespace Brabefen.ContentAnalysis.Data
                         if (!TrainedModel.faWordList.ContainsKey(info.ModelID))
                         {
                             TrainedModel.faWordList.Add(info.ModelID, new Dictionary<string, double>());
-                            RetriveFAModel(info.ModelID, TrainedModel.faWordList[info.ModelID]);
+                            try
+                            {
+                                RetriveFAModel(info.ModelID, TrainedModel.faWordList[info.ModelID]);
+                            }
+                            catch
+                            {
+                                TrainedModel.faWordList.Remove(info.ModelID);
+                                throw;
+                            }
                         }
                     }
                     else
@@ -392,7 +403,17 @@ namespace Brabefen.ContentAnalysis.Data
                             TrainedModel.nnNeuronLayer.Add(info.ModelID, new Dictionary<int, int>());
                             TrainedModel.nnNeuronConnection.Add(info.ModelID, new Dictionary<int, Dictionary<int, NeuronConnectionInfo>>());
                             TrainedModel.nnLayerNeuronsInfo.Add(info.ModelID, new ConcurrentDictionary<int, ConcurrentDictionary<int, NeuronInfo>>());
-                            RetriveNNModel(info.ModelID, TrainedModel.nnLayerNeuronsInfo[info.ModelID], TrainedModel.nnNeuronConnection[info.ModelID], TrainedModel.nnNeuronLayer[info.ModelID]);
+                            try
+                            {
+                                RetriveNNModel(info.ModelID, TrainedModel.nnLayerNeuronsInfo[info.ModelID], TrainedModel.nnNeuronConnection[info.ModelID], TrainedModel.nnNeuronLayer[info.ModelID]);
+                            }
+                            catch
+                            {
+                                TrainedModel.nnNeuronLayer.Remove(info.ModelID);
+                                TrainedModel.nnNeuronConnection.Remove(info.ModelID);
+                                TrainedModel.nnLayerNeuronsInfo.Remove(info.ModelID);
+                                throw;
+                            }
                         }
                     }
                     else
