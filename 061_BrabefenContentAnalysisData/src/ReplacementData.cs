@@ -35,6 +35,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return result.ConvertToBoolean();
         }
