@@ -270,6 +270,7 @@ namespace Brabefen.ContentAnalysis.Data.SupportService
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
 
         }
