@@ -68,6 +68,7 @@ namespace Brabefen.ContentAnalysis.Data.SupportService
             catch (System.Exception exp)
             {
                 Logger.Instance.Error(exp);
+                throw;
             }
             return isTenantFileId;
         }
