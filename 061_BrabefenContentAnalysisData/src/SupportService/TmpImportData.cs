@@ -158,6 +158,7 @@ namespace Brabefen.ContentAnalysis.Data.SupportService
             catch (Exception exp)
             {
                 Logger.Instance.Error(exp);
+                throw;
             }
             finally
             {
