@@ -108,6 +108,10 @@ namespace Brabefen.ContentAnalysis.CustomActions
             {
                 Logger.Instance.Error(string.Format( "An error occured while getting certificate list from {0} store. Exception Details:  {1}",store.Name, ex.Message));
             }
+            finally
+            {
+                store.Close();
+            }
 
             return lstCertificate;
         }
