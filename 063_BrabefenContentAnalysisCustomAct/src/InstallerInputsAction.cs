@@ -287,7 +287,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
             string domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
             string hostName = Dns.GetHostName();
             domainName = string.Format(".{0}", domainName);
-            if (!hostName.EndsWith(domainName, StringComparison.OrdinalIgnoreCase))
+            if (domainName != "." && !hostName.EndsWith(domainName, StringComparison.OrdinalIgnoreCase))
             {
                 hostName += domainName;
             }
