@@ -18,20 +18,24 @@ namespace Brabefen.ContentAnalysis.CustomActions
 
         internal static void ResetProgress(Session session)
         {
-            Record progressData = new Record(4);
-            progressData[1] = "0";
-            progressData[2] = GetProgressbarStepsCount(session);
-            progressData[3] = "0";
-            progressData[4] = "0";
-            session.Message(InstallMessage.Progress, progressData);
+            using (Record progressData = new Record(4))
+            {
+                progressData[1] = "0";
+                progressData[2] = GetProgressbarStepsCount(session);
+                progressData[3] = "0";
+                progressData[4] = "0";
+                session.Message(InstallMessage.Progress, progressData);
+            }
         }
 
         internal static void IncrementProgress(Session session, int ticks)
         {
-            Record progressData = new Record(2);
-            progressData[1] = "2";
-            progressData[2] = ticks.ToString();
-            session.Message(InstallMessage.Progress, progressData);
+            using (Record progressData = new Record(2))
+            {
+                progressData[1] = "2";
+                progressData[2] = ticks.ToString();
+                session.Message(InstallMessage.Progress, progressData);
+            }
         }
 
         internal static string RemoveNewLine(this string text) => text.Replace("\r\n", string.Empty);
