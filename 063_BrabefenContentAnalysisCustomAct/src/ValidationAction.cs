@@ -128,7 +128,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
 
             if (string.IsNullOrEmpty(sessionData["SQL_SERVER_NAME"]) ||
                 string.IsNullOrEmpty(sessionData["SCM_WINDOW_ACCOUNT_PASSWORD"]) ||
-                string.IsNullOrEmpty(sessionData["SCM_SQL_USER_PASSWORD"])
+                (!isIntegratedSecurityHss && string.IsNullOrEmpty(sessionData["SCM_SQL_USER_PASSWORD"]))
             )
             {
                 sessionData["MSG"] = "All fields are required";
@@ -159,7 +159,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
                 {
                     if (isHssInstalled)
                     {
-                        if (string.IsNullOrEmpty(sessionData["SQL_SERVER_ADMIN_USER"])
+                        if ((!isIntegratedSecurityHss && string.IsNullOrEmpty(sessionData["SQL_SERVER_ADMIN_USER"]))
                         || string.IsNullOrEmpty(sessionData["HSS_SERVICE_MACHINE_NAME"])
                         || sessionData["HSS_SERVICE_MACHINE_NAME"].Equals(_machineName)
                         || string.IsNullOrEmpty(sessionData["HSS_SERVICE_PORT_NUMBER"])
