@@ -222,7 +222,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
         /// <returns></returns>
         public static async Task<List<JobsInfo>> ExtendJobLeaseDuration(List<JobsInfo> leaseCollection)
         {
-            IEnumerable<string> distinctTenantCollection = leaseCollection.Select(x => x.Tenant).Distinct();
+            IEnumerable<string> distinctTenantCollection = leaseCollection.Select(x => x.Tenant.ToLowerInvariant()).Distinct();
             List<JobsInfo> leaseExtendedJobs = new List<JobsInfo>();
             var cloudCoreHelper = new CloudCoreHelper();
             var coreServiceFactory = cloudCoreHelper.GetCoreServiceFactory();
