@@ -71,7 +71,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                 {
                     if (folder.GetLastUpdated() < deleteTime && folder.GetSize() == 0)
                     {
-                        fileStorageProvider.DeleteFolderAsync(folder.GetPath(), CancellationToken.None).GetAwaiter();
+                        fileStorageProvider.DeleteFolderAsync(folder.GetPath(), CancellationToken.None).GetAwaiter().GetResult();
                     }
                 }
                 catch { }
