@@ -107,6 +107,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
                             // This tells adal.js that his authorization request (most likely triggered by a 401 response from apis)
                             // has failed and it should not attempt to re-authorize.
                             context.OwinContext.Authentication.Challenge(new[] { "Application" });
+                            return;
                         }
 
                         //For UI, we should be treating the cookie as the authorization scheme. In the case of API gateway we want to override the authorization
@@ -179,7 +180,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
                 // The token is kept in the ticket's authentication properties, not among its
                 // claims.
-                if(ticket.Properties.Dictionary.ContainsKey("access_token"))
+                if(ticket != null && ticket.Properties.Dictionary.ContainsKey("access_token"))
                 {
                     authorizationToken = ticket.Properties.Dictionary["access_token"];
                 }
@@ -208,6 +209,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             catch (Exception e)
             {
                 var errorMessage = e.Message;
+                throw;
             }
 
             return null;
