@@ -17,6 +17,7 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 namespace Brabefen.Cloud.Core.Identity.Middleware
@@ -27,7 +28,8 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 		private const string NONCE = "nonce";
 
 		private readonly BrabefenAuthOptions _options;
-		private ITraceEventProvider _logger;
+		private readonly AsyncLocal<ITraceEventProvider> _requestLogger = new AsyncLocal<ITraceEventProvider>();
+		private ITraceEventProvider _logger { get { return _requestLogger.Value; } set { _requestLogger.Value = value; } }
 
 		/// <summary>
 		/// Constructor of the Middleware to injest configuration options
@@ -183,7 +185,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 						_logger.TraceError($"ImplementRedirect - {ex.Message}");
 						using (var writer = new StreamWriter(context.Response.Body))
 						{
-							writer.WriteLine("Sorry, you authenticated and we were't able to redirect you. <\br> Please navigate to the desired Url again manually.");
+							writer.WriteLine("Sorry, you authenticated and we were't able to redirect you. <br> Please navigate to the desired Url again manually.");
 							writer.Flush();
 						}
 						return true;
@@ -195,7 +197,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 					_logger.TraceError("ImplementRedirect - Response faild " + string.Format(" Error Was: {0}", ex.Message));
 					using (var writer = new StreamWriter(context.Response.Body))
 					{
-						writer.WriteLine("Sorry, there was a problem with authentication. <\br> Please try again or contact support to check system availability.");
+						writer.WriteLine("Sorry, there was a problem with authentication. <br> Please try again or contact support to check system availability.");
 						writer.Flush();
 					}
 					return true;
@@ -442,7 +444,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 			if (session != null)
 			{
 				session.AccessToken = tokenResponse["access_token"].ToString();
-				session.RefreshToken = tokenResponse["refresh_token"].ToString();
+				if (tokenResponse.ContainsKey("refresh_token")) session.RefreshToken = tokenResponse["refresh_token"].ToString();
 				session.AccessTokenExpiry = DateTime.UtcNow.AddSeconds((int)tokenResponse["expires_in"]);
 				_logger.TraceInfo($"Updating session with new tokens {session}");
 				appLocalSessionStore.StoreSession(session);
