@@ -9,7 +9,6 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
     public class BrabefenCacheMiddleware<TOptions> : OwinMiddleware where TOptions : BrabefenCacheOptions
     {
 		private readonly BrabefenCacheOptions _options;
-		private ITraceEventProvider _logger;
 
 		public BrabefenCacheMiddleware(OwinMiddleware next, TOptions options) : base(next)
         {
@@ -17,7 +16,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         }
         public override async Task Invoke(IOwinContext context)
         {
-			_logger = MiddlewareLoggerHelper.GetLogger(context, "CacheMiddleware");
+			ITraceEventProvider _logger = MiddlewareLoggerHelper.GetLogger(context, "CacheMiddleware");
 			_logger.TraceInfo("Invoking task");
 			
 			bool returned = ImplementCacheBehavior(context);
@@ -28,6 +27,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 		}
 		private bool ImplementCacheBehavior(IOwinContext context)
 		{
+			ITraceEventProvider _logger = MiddlewareLoggerHelper.GetLogger(context, "CacheMiddleware");
 			_logger.TraceInfo("Implementing Cache behavior");
 			if (context.Request.Uri.OriginalString.ToLower().Contains(_options.NoCachePath))
 			{
