@@ -15,7 +15,6 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         where TOptions : BrabefenCorrelationOptions
     {
         private readonly BrabefenCorrelationOptions _options;
-		private ITraceEventProvider _logger;
 
         public BrabefenCorrelationMiddleware(OwinMiddleware next, TOptions options) : base(next)
         {
@@ -24,7 +23,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         public override async Task Invoke(IOwinContext context)
         {
-			_logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
+			var _logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
 			_logger.TraceInfo("Invoking task");
             ImplementBeginCorrelationBehavior(context);
             await this.Next.Invoke(context);
@@ -33,6 +32,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         private void ImplementBeginCorrelationBehavior(IOwinContext context)
         {
+			var _logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
 			_logger.TraceInfo("Begin correlation behavior");
             //Get Header Correlation..
             const string SFSCorrelationKey = "x-mcs-correlation";
@@ -73,6 +73,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         private void ImplementCompleteCorrelationBehavior(IOwinContext context)
         {
+			var _logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
 			_logger.TraceInfo("Implement complete correlation behavior");
 			var correlationValue = InstrumentationUtility.GetCorrelationId();
 			if (context.IsDependencyContainerSupported())
