@@ -31,6 +31,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         private CorsPolicy _policy;
         private BrabefenCorsProviderOptions _options;
         private object _policyChangeLock = new object();
+        private static readonly object _originCacheLock = new object();
 
         public BrabefenCorsPolicyProvider(BrabefenCorsProviderOptions options)
         {
@@ -56,7 +57,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             if (context.IsDependencyContainerSupported())
             {
                 //Component re-use causes variable problem without this
-                if (_nextOriginUpdate <= DateTime.UtcNow || _originCache == null || _originCache.Count == 0)
+                if (_nextOriginUpdate <= DateTime.UtcNow || _originCache == null || _originCache.Count == 0 || _policy.Origins.Count == 0)
                 {
                     var logger = context.GetCoreServiceFactory().GetTraceEventProvider("IdentityComponent");
 
@@ -107,15 +108,25 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
                 return;
             }
 
-            // Clearing and refilling happen under one lock, so concurrent refreshes do not
-            // interleave.
+            // Building and swapping in the new policy happen under one lock, so concurrent
+            // refreshes do not interleave.
             lock (_policyChangeLock)
             {
-                _policy.Origins.Clear();
-                foreach (var origin in _originCache)
+                var newPolicy = new CorsPolicy
                 {
-                    _policy.Origins.Add(origin);
+                    AllowAnyMethod = true,
+                    AllowAnyHeader = true
+                };
+                string[] origins;
+                lock (_originCacheLock)
+                {
+                    origins = _originCache.ToArray();
                 }
+                foreach (var origin in origins)
+                {
+                    newPolicy.Origins.Add(origin);
+                }
+                _policy = newPolicy;
             }
         }
 
@@ -173,14 +184,17 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             string o; //This is our trash holder
             // ConcurrentBag has no Clear method here, so the shared bag is drained item by item
             // before refilling.
-            while (!_originCache.IsEmpty)
+            lock (_originCacheLock)
             {
-                _originCache.TryTake(out o);
-            }
+                while (!_originCache.IsEmpty)
+                {
+                    _originCache.TryTake(out o);
+                }
 
-            foreach (var origin in origins)
-            {
-                _originCache.Add(origin);
+                foreach (var origin in origins)
+                {
+                    _originCache.Add(origin);
+                }
             }
 
             return _originCache;
