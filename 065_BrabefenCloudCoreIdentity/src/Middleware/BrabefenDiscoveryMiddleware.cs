@@ -19,7 +19,6 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
     public class BrabefenDiscoveryMiddleware<TOptions> : OwinMiddleware where TOptions : BrabefenDiscoveryOptions
     {
         private readonly BrabefenDiscoveryOptions _options;
-        private ITraceEventProvider _logger;
 
         public BrabefenDiscoveryMiddleware(OwinMiddleware next, TOptions options) : base(next)
         {
@@ -29,7 +28,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         public override async Task Invoke(IOwinContext context)
         {
             // The logger is fetched from the request context on every call.
-            _logger = MiddlewareLoggerHelper.GetLogger(context, "DiscoveryMiddleware");
+            var _logger = MiddlewareLoggerHelper.GetLogger(context, "DiscoveryMiddleware");
 
             _logger.TraceInfo("Invoking task");
             var isHandled = await ImplementDiscoveryBehaviorAsync(context);
@@ -43,6 +42,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         private async Task<bool> ImplementDiscoveryBehaviorAsync(IOwinContext context)
         {
+            var _logger = MiddlewareLoggerHelper.GetLogger(context, "DiscoveryMiddleware");
             // Matches anywhere in the lowercased original URL, including the query string.
             // DiscoveryPath is stored lowercased, so the match ignores case.
             if (context.Request.Uri.OriginalString.ToLower().Contains(_options.DiscoveryPath))
@@ -70,7 +70,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
                         // Each active service adds one object followed by a comma, giving
                         // {"name":"A", ...},{"name":"B", ...}, with the trailing comma; inactive
                         // services are left out.
-                        sb.AppendFormat("{{\"name\":\"{0}\", \"url\":\"{1}\", \"version\":\"{2}\"}},", service.Name, service.Url, service.ServiceVersion);
+                        sb.AppendFormat("{{\"name\":\"{0}\", \"url\":\"{1}\", \"version\":\"{2}\"}},", EscapeJson(service.Name), EscapeJson(service.Url), EscapeJson(service.ServiceVersion));
                     }
                 }
 
@@ -92,6 +92,34 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             }
 
             return false;
+        }
+
+        private static string EscapeJson(object value)
+        {
+            var text = value?.ToString();
+            if (text == null)
+            {
+                return null;
+            }
+
+            var escaped = new StringBuilder(text.Length);
+            foreach (var c in text)
+            {
+                if (c == '"' || c == '\\')
+                {
+                    escaped.Append('\\').Append(c);
+                }
+                else if (c < ' ')
+                {
+                    escaped.AppendFormat("\\u{0:x4}", (int)c);
+                }
+                else
+                {
+                    escaped.Append(c);
+                }
+            }
+
+            return escaped.ToString();
         }
     }
 }
