@@ -4,8 +4,8 @@
  * not "oob". The origin list and its refresh deadline are static and so shared by all instances.
  * They are refreshed at most every 15 minutes, or whenever the list is empty, and only on requests
  * where the per-request container is enabled. Each refresh replaces the shared list from the
- * database and then copies it into this instance's policy under a lock; every request receives the
- * same policy object.
+ * database and then copies it into a new policy for this instance under a lock; requests receive the
+ * current policy object.
  */
 namespace Brabefen.Cloud.Core.Identity.Middleware
 {
@@ -30,6 +30,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         /// Static, so every instance and thread sees one origin list.
         /// </summary>
         private static ConcurrentBag<string> _originCache = new ConcurrentBag<string>();
+        private static readonly object _originCacheLock = new object();
         /// <summary>
         /// Starts at load time, so the first qualifying request always refreshes.
         /// </summary>
@@ -60,7 +61,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             if (context.IsDependencyContainerSupported())
             {
                 //Component re-use causes variable problem without this
-                if (_nextOriginUpdate <= DateTime.UtcNow || _originCache == null || _originCache.Count == 0)
+                if (_nextOriginUpdate <= DateTime.UtcNow || _originCache == null || _originCache.Count == 0 || _policy.Origins.Count == 0)
                 {
                     var logger = context.GetCoreServiceFactory().GetTraceEventProvider("IdentityComponent");
 
@@ -111,15 +112,23 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
                 return;
             }
 
-            // Clearing and refilling happen under one lock, so concurrent refreshes do not
-            // interleave their adds.
+            // A new policy is filled under one lock and then swapped in, so concurrent refreshes do not
+            // interleave their adds and readers never see a policy being changed.
             lock (_policyChangeLock)
             {
-                _policy.Origins.Clear();
-                foreach (var origin in _originCache)
+                var updated = new CorsPolicy
                 {
-                    _policy.Origins.Add(origin);
+                    AllowAnyMethod = true,
+                    AllowAnyHeader = true
+                };
+                lock (_originCacheLock)
+                {
+                    foreach (var origin in _originCache)
+                    {
+                        updated.Origins.Add(origin);
+                    }
                 }
+                _policy = updated;
             }
         }
 
@@ -149,16 +158,19 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
             // The shared bag is drained item by item, because ConcurrentBag has no Clear method on
             // this framework.
-            string o; //This is our trash holder
-            while (!_originCache.IsEmpty)
+            lock (_originCacheLock)
             {
-                _originCache.TryTake(out o);
-            }
+                string o; //This is our trash holder
+                while (!_originCache.IsEmpty)
+                {
+                    _originCache.TryTake(out o);
+                }
 
-            // Duplicate authorities from several applications are kept as separate entries.
-            foreach (var origin in cache)
-            {
-                _originCache.Add(origin);
+                // Duplicate authorities from several applications are kept as separate entries.
+                foreach (var origin in cache)
+                {
+                    _originCache.Add(origin);
+                }
             }
         }
     }
