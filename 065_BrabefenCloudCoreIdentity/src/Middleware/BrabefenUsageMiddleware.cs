@@ -39,7 +39,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         private async Task<bool> SubmitEvent(IOwinContext context)
         {
-            if (context.Request.Uri.OriginalString.ToLower().Contains(_options.UsagePath))
+            if (context.Request.Uri.AbsolutePath.TrimEnd('/').EndsWith(_options.UsagePath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
             {
               
                 if (context.Request.Method != "POST") return false;
