@@ -298,6 +298,12 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             profileInfo.ModificationType = ProfileModificationType.Revert;
             profileInfo.ProfileHistoryId = profileHistoryId;
             ProfileService profileService = new ProfileService();
+            ProfileInfo historyProfile = profileService.GetProfileHistoryDetails(profileHistoryId, profileInfo.TenantId);
+            if (historyProfile == null || !Generic.IsProfileAccessible(_factory, historyProfile.ProfileId))
+            {
+                return Request.CreateResponse(HttpStatusCode.BadRequest,
+                    WebErrorHandling.CreateODataError(((int)Error.InvalidProfile).ToString(), "Invalid Profile"));
+            }
             profileService.RevertProfile(profileInfo);
 
 
