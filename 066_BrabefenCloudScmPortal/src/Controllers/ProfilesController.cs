@@ -99,10 +99,20 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 		{
 			try
 			{
+				var userContext = _factory.GetUserContextProvider();
+				ProfileService profileService = new ProfileService();
+				if (!userContext.IsUserInRole(Core.Server.Constants.SystemRoles.TenantAdmins)
+					&& !userContext.IsUserInRole(AppRoles.ScmAdmin))
+				{
+					List<ProfileInfo> ownProfiles = ProfileHelper.FilterProfileData(profileService.GetProfiles(userContext.CurrentTenant), userContext.UserName);
+					if (ownProfiles == null || !ownProfiles.Any(p => p.ProfileId == key))
+					{
+						return NotFound();
+					}
+				}
 				ProfileInfo profileInfo = new ProfileInfo();
 				profileInfo.ProfileId = key;
-				profileInfo.TenantId = _factory.GetUserContextProvider().CurrentTenant;
-				ProfileService profileService = new ProfileService();
+				profileInfo.TenantId = userContext.CurrentTenant;
 				profileService.DeleteProfile(profileInfo);
 			}
 			catch (ODataException exception)
