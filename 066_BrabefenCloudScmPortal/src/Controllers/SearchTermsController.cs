@@ -138,6 +138,11 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 CloudCoreHelper.WriteAuditEntry(_auditClient, auditFacts, _factory, "SearchTerm", "SearchTerm", "Added", WellKnownAuditId.SearchTermAdded);
                 return Ok(searchTermId);
             }
+            catch (HttpResponseException hre)
+            {
+                Logger.Instance.Error(hre);
+                throw;
+            }
             catch (Exception ex)
             {
                 if (string.IsNullOrEmpty(errRespMsg))
