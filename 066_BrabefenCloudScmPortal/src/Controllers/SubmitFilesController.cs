@@ -263,7 +263,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             catch (Exception ex)
             {
                 tc.TraceError($"Error submitting job: {ex.Message}");
-                throw ex;
+                throw;
             }
             return Request.CreateResponse(HttpStatusCode.OK, scanJob);
         }
@@ -528,11 +528,11 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
         private Schedule ParseSchedule(ConnectorJobDto connectorJob)
         {
-            if (connectorJob.schedule.Schedule == "now")
+            if (string.Equals(connectorJob.schedule.Schedule, "now", StringComparison.CurrentCultureIgnoreCase))
             {
                 return null;
             }
-            else if (connectorJob.schedule.Schedule == "schedule")
+            else if (string.Equals(connectorJob.schedule.Schedule, "schedule", StringComparison.CurrentCultureIgnoreCase))
             {
                 var dto = connectorJob.schedule;
                 var localBeginDate = GetScheduleRunDateTime(dto);
