@@ -154,7 +154,9 @@ namespace Brabefen.Cloud.Scm.Portal
       [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
       private void ConfigurationCloud(IAppBuilder app)
       {
+#if DEBUG
          app.UseErrorPage(new ErrorPageOptions());
+#endif
 
          // hack for now...
          if (app.Properties.ContainsKey("host.AppMode")) app.Properties["host.AppMode"] = "development";
@@ -562,7 +564,7 @@ namespace Brabefen.Cloud.Scm.Portal
 
                return new TokenAwareRequestHandler(
                    new AuthenticationServiceClient(
-                      new AuthenticationClientOptions(new Uri(_container.Resolve<IServiceCatalogProvider>().GetService("IdentityService").Url), string.IsNullOrEmpty(userContext.ClientId) ? cfg.GetSetting("SystemClientId") : string.Empty)
+                      new AuthenticationClientOptions(new Uri(_container.Resolve<IServiceCatalogProvider>().GetService("IdentityService").Url), string.IsNullOrEmpty(userContext.ClientId) ? cfg.GetSetting("SystemClientId") : userContext.ClientId)
                       {
                          UserContext = userContext
                       }));
