@@ -514,7 +514,16 @@ namespace Brabefen.ShareDorveTro.BootStrapper
             /// </summary>
             private bool IsServiceInstalled(List<string> serviceNames)
             {
-                return ServiceController.GetServices().Any(s => serviceNames.Any(sn=>sn.Equals(s.ServiceName, StringComparison.CurrentCultureIgnoreCase )));
+                var services = ServiceController.GetServices();
+                try
+                {
+                    return services.Any(s => serviceNames.Any(sn=>sn.Equals(s.ServiceName, StringComparison.CurrentCultureIgnoreCase )));
+                }
+                finally
+                {
+                    foreach (var service in services)
+                        service.Dispose();
+                }
             }
             
 
@@ -566,7 +575,7 @@ namespace Brabefen.ShareDorveTro.BootStrapper
             {
                 try
                 {
-                    var vssService = new ServiceController("VSS");
+                    using (var vssService = new ServiceController("VSS"))
                     if (vssService.Status == ServiceControllerStatus.Running)
                     {
                         return SystemCheckResult.Success;
