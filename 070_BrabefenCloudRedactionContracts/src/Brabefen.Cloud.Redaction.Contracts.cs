@@ -132,7 +132,7 @@ namespace Brabefen.Cloud.Redaction.Contracts
         {
             get
             {
-                if (string.IsNullOrWhiteSpace(_replacementText))
+                if (string.IsNullOrWhiteSpace(_replacementText) || _replacementText[0] != this.Character)
                 {
                     _replacementText = new string(this.Character, RedactionCommandOptions.NumberOfCharactersInMask);
                 }
