@@ -109,6 +109,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             finally
             {
@@ -470,6 +471,13 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
                     }
 
                     Logger.Instance.Debug($"JobId:{job.JobID}, _runningThreads from {nameof(ExecuteJob)} completed = {currentRunningThreads}");
+                }
+                else
+                {
+                    if (Interlocked.Decrement(ref _runningThreads) < 0)
+                    {
+                        Interlocked.Exchange(ref _runningThreads, 0);
+                    }
                 }
 
                 job.ServerActivity.Dispose();
