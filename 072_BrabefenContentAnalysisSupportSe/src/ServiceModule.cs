@@ -183,8 +183,11 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
       {
         unitySection = (UnityConfigurationSection)System.Configuration.ConfigurationManager.GetSection(UnityConfigurationSection.SectionName);
       }
-      catch (Exception)
-      { }
+      catch (Exception ex)
+      {
+        Logger.Instance.Error(ex);
+        throw;
+      }
       if (unitySection != null && unitySection.Containers.Count > 0)
       {
         this.Container.LoadConfiguration();
@@ -275,7 +278,11 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
       {
         unitySection = (UnityConfigurationSection)System.Configuration.ConfigurationManager.GetSection(UnityConfigurationSection.SectionName);
       }
-      catch { }
+      catch (Exception ex)
+      {
+        traceManager.WorkerRoleComponent.TraceError(ex, true);
+        throw;
+      }
       if (unitySection != null && unitySection.Containers.Count > 0)
       {
         this.Container.LoadConfiguration();
