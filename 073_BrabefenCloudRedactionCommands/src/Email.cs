@@ -62,7 +62,10 @@ namespace Brabefen.Cloud.Redaction.Commands
                         SaveOptions saveOptions = _fileType.Equals("eml") ?
                                                   SaveOptions.CreateSaveOptions(MailMessageSaveType.EmlFormat) :
                                                   SaveOptions.CreateSaveOptions(MailMessageSaveType.OutlookMessageFormat);
-                        mapiMessage.Body = bodyContent;
+                        if (mapiMessage.BodyType == BodyContentType.Html && !string.IsNullOrEmpty(bodyContent))
+                            mapiMessage.SetBodyContent(bodyContent, BodyContentType.Html);
+                        else
+                            mapiMessage.Body = bodyContent;
                         mapiMessage.Save(outStream, saveOptions);
                     }
                 }

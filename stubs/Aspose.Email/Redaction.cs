@@ -99,18 +99,30 @@ namespace Aspose.Email.Mapi
 
         public static MapiMessage FromMailMessage(MailMessage message, MapiConversionOptions options) => new MapiMessage(message.Message);
 
-        public BodyContentType BodyType { get; }
-        public string BodyHtml { get; }
+        public BodyContentType BodyType { get; private set; }
+        public string BodyHtml { get; private set; }
+        /// <summary>The plain-text body.</summary>
         public string Body { get; set; }
         public MapiAttachmentCollection Attachments { get; }
 
-        /// <summary>Writes the message with its (set) body and attachments; an HTML message keeps Body as its HTML body.</summary>
+        /// <summary>Sets the body in the given format (empty content throws, as in the library); an HTML body replaces the
+        /// plain-text one, which this stand-in does not derive from it.</summary>
+        public void SetBodyContent(string content, BodyContentType contentType)
+        {
+            if (string.IsNullOrEmpty(content)) throw new ArgumentNullException(nameof(content));
+            if (contentType == BodyContentType.Rtf) throw new NotSupportedException("This stand-in sets no RTF body.");
+            BodyType = contentType;
+            BodyHtml = contentType == BodyContentType.Html ? content : null;
+            Body = contentType == BodyContentType.Html ? null : content;
+        }
+
+        /// <summary>Writes the message with its (set) bodies and attachments: the HTML body, and Body as the plain-text body.</summary>
         public void Save(Stream stream, SaveOptions options)
         {
             if (options.SaveType != MailMessageSaveType.EmlFormat) throw new NotSupportedException("This stand-in writes no Outlook .msg files.");
             var builder = new BodyBuilder();
-            if (BodyType == BodyContentType.Html) builder.HtmlBody = Body;
-            else builder.TextBody = Body;
+            if (BodyType == BodyContentType.Html) builder.HtmlBody = BodyHtml;
+            builder.TextBody = Body;
             foreach (var attachment in Attachments)
             {
                 if (attachment.BinaryData == null && attachment.ObjectData != null)
