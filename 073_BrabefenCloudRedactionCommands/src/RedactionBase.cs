@@ -54,6 +54,9 @@ namespace Brabefen.Cloud.Redaction.Commands
                     : escapedContent);                
             }
 
+            if (stringBuilder.Length == 0)
+                return "(?!)";// nothing to redact - pattern that never matches
+
             return $"(?i)({stringBuilder.ToString()})";// Adding (?i) to do ignoreCase in regex
         }
 
@@ -83,7 +86,7 @@ namespace Brabefen.Cloud.Redaction.Commands
             }
             catch(RegexMatchTimeoutException exception)
             {
-                var timeoutException = new RegexMatchTimeoutException($"{typeof(T).Name} Redact Content - Regex Timeout for '{regex}' for content '{content}'", exception);
+                var timeoutException = new RegexMatchTimeoutException($"{typeof(T).Name} Redact Content - Regex Timeout for '{regex}' for content of length {content.Length}", exception);
 
                 this.Logger?.TraceError(timeoutException);
                 throw timeoutException; // an unredacted block must never be written to the output
