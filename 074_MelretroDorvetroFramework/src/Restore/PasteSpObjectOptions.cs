@@ -458,9 +458,18 @@ namespace Melretro.Dorvetro.Framework.Restore
                 var pasteSiteOptions = action as PasteSiteCollectionAction;
                 var spWebApplication = SPFarm.Local.Services.GetValue<SPWebService>("").WebApplications[pasteSiteOptions.ActionOptions.WebApplicationName];
                 var site = spWebApplication.Sites.FirstOrDefault(
-                    s => string.Equals(s.ServerRelativeUrl, pasteSiteOptions.ActionOptions.URL, StringComparison.InvariantCultureIgnoreCase));
+                    s =>
+                    {
+                        var found = string.Equals(s.ServerRelativeUrl, pasteSiteOptions.ActionOptions.URL, StringComparison.InvariantCultureIgnoreCase);
+                        if (!found)
+                            s.Dispose();
+                        return found;
+                    });
                 if (site != null)
+                {
+                    site.Dispose();
                     return;
+                }
                 try
                 {
                     foreach (SPContentDatabase contentDatabase in spWebApplication.ContentDatabases)
@@ -482,8 +491,15 @@ namespace Melretro.Dorvetro.Framework.Restore
                         pasteSiteOptions.ActionOptions.ContentDatabaseName = spWebApplication.ContentDatabases[0].Name;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log.Instance.Error("A problem occurred creating the target site collection.", ex);
+                    throw;
+                }
+                finally
+                {
+                    if (site != null)
+                        site.Dispose();
                 }
             }
         }
