@@ -111,6 +111,7 @@ namespace Melretro.Dorvetro.Framework.Restore
             catch (Exception ex)
             {
                 Logger.Instance.Error("An error occurred running the job.", ex);
+                operationMessages.Add(new OperationMessage(0, string.Format("An error occurred running the job.{0}{1}", Environment.NewLine, ex.Message), OperationMessageLevel.Error));
             }
         }
 
