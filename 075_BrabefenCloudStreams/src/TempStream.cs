@@ -177,7 +177,7 @@ namespace Brabefen.Cloud.Streams
 
         protected override void Dispose(Boolean disposing)
         {
-            if (disposing != false)
+            if (disposing == false)
             {
                 return;
             }
