@@ -74,7 +74,7 @@ namespace Brabefen.Cloud.Client
                         break;
                     case "content-type":
                         if (message.Content == null) message.Content = new StringContent(String.Empty);
-                        message.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(header.Value);
+                        message.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(header.Value);
                         break;
                     default:
                         if (!message.Headers.Contains(header.Key))
@@ -88,7 +88,7 @@ namespace Brabefen.Cloud.Client
 
         private HttpContent BodyToHttpContent(IBodyParameter parameter)
         {
-            HttpContent content = new StringContent(String.Empty);
+            HttpContent content = null;
 
             StreamParameter streamParameter = parameter as StreamParameter;
             if (streamParameter != null) content = new StreamContent(streamParameter.Value);
