@@ -31,7 +31,7 @@ namespace Brabefen.Cloud.Client
             foreach (KeyValuePair<string, string> header in response.Headers)
             {
                 sb.AppendLine($"\t {header.Key}:");
-                foreach (char c in header.Value)
+                foreach (string c in new[] { header.Value })
                 {
                     sb.AppendLine($"\t\t {c}");
                 }
