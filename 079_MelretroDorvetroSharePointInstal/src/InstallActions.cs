@@ -97,6 +97,8 @@ namespace Melretro.Dorvetro.SharePoint.Installer
 			// defines the deployment scope
 			Helpers.GetSolutionTargets(siteCollectionUrls,
 				out targetWebApplications, out targetSiteCollections);
+			try
+			{
 
 			// saves the deployment scope for future references
 			Helpers.SaveSiteSetCollectionUrls(selfServiceRecoverySolutionId, siteCollectionUrls);
@@ -114,7 +116,11 @@ namespace Melretro.Dorvetro.SharePoint.Installer
 										null, featureIds);
 			renameSSRList(targetSiteCollections);
 
-			Helpers.DisposeSiteCollections(targetSiteCollections);
+			}
+			finally
+			{
+				Helpers.DisposeSiteCollections(targetSiteCollections);
+			}
 		}
 
         private static void renameSSRList(IList<SPSite> siteCollections)
