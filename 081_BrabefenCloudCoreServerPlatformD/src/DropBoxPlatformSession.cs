@@ -285,6 +285,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                             ExistingLocationId = String.Format("{0}/{1}", parent.Id, toCreate.Name)
                         };
                     }
+                    else
+                    {
+                        response.ThrowOnError();
+                    }
                     locationResult = response.ResponseObject;
                 }
                 if (toCreate is CloudFile)
@@ -1239,6 +1243,28 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             }
             IResponse<List<ILocation>> response = await _handler.ExecuteAsync<List<ILocation>>(request, _retry).ConfigureAwait(false);
             response.ResponseObject = _locationsMapper.MapFrom(new JsonString(response.ContentString));
+            if (response.Status == ResponseStatus.OK && response.ResponseObject != null)
+            {
+                Dictionary<string, object> page = JsonConvert.DeserializeObject<Dictionary<string, object>>(response.ContentString);
+                while (page != null && page.ContainsKey("has_more") && (bool)page["has_more"])
+                {
+                    string continueContent = JsonConvert.SerializeObject(new { cursor = page["cursor"].ToString() });
+                    IRequest continueRequest = new Request(new Uri(_requestApiConfig.GetUri("MembersContinue").ToString()))
+                                        .Method(HttpMethod.Post)
+                                        .Authorization(_requestApiConfig.AccessToken)
+                                        .Content(new StringContent(continueContent, System.Text.Encoding.UTF8, "application/json"));
+                    continueRequest.ContentType = "application/json";
+                    continueRequest.Timeout = _requestTimeOut;
+                    if (!string.IsNullOrEmpty(_asUser))
+                    {
+                        continueRequest.HttpHeaders.Add(AS_USER_HEADER, _asUser);
+                    }
+                    IResponse<List<ILocation>> continueResponse = await _handler.ExecuteAsync<List<ILocation>>(continueRequest, _retry).ConfigureAwait(false);
+                    continueResponse.ThrowOnError();
+                    response.ResponseObject.AddRange(_locationsMapper.MapFrom(new JsonString(continueResponse.ContentString)));
+                    page = JsonConvert.DeserializeObject<Dictionary<string, object>>(continueResponse.ContentString);
+                }
+            }
             return response;
         }
 
@@ -1343,7 +1369,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                     await PlatformHelper.LogMetricsDetailsAsync(_metricRetry, _metricClient, WellKnownMetricIds.FilesWritten, "FilesWritten", 1).ConfigureAwait(false);
                     
                     sessionId = startSessionId.ToString();
-                    chunkOffset = uploadStreamSize;
+                    chunkOffset = bytesRead;
                 }
 
                 // COMMAND APPEND API CALL
@@ -1351,6 +1377,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                 while (chunkOffset < targetDataStream.Length)
                 {
                     bytesRead = targetDataStream.Read(buffer, 0, uploadStreamSize);
+                    if (bytesRead == 0)
+                    {
+                        break;
+                    }
                     using (MemoryStream memStream = new MemoryStream(buffer, 0, bytesRead))
                     {
                         Uri url = new Uri(string.Format( _requestContentConfig.GetUri("ChunkedUploadAppend").ToString()));
@@ -1371,7 +1401,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
                         IResponse<Chunk> chunkUploadResp = await _handler.ExecuteAsync<Chunk>(request, _retry).ConfigureAwait(false);
                         chunkUploadResp.ThrowOnError();
 
-                        chunkOffset = chunkOffset + uploadStreamSize;
+                        chunkOffset = chunkOffset + bytesRead;
                     }
                 }
 
