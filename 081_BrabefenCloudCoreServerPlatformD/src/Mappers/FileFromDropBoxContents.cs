@@ -42,7 +42,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                 {
                     filename = path.Substring(path.LastIndexOf('/') + 1);
                 }
-                if (path.LastIndexOf('.') >= 0)
+                if (path.LastIndexOf('.') > path.LastIndexOf('/'))
                 {
                     extension = path.Substring(path.LastIndexOf('.') + 1);
                 }
