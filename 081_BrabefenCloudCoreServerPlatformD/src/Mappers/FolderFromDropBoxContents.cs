@@ -45,7 +45,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                     }
                     if (input.ContainsKey("entries"))
                     {
-                        count = input[_fields[2]].ToString();
+                        count = ((System.Collections.ICollection)input["entries"]).Count.ToString();
                     }
                     item = new CloudFolder()
                     {
@@ -59,7 +59,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                         IsDeleted = false
                     };
                     item.ParentReference = item.GetParentReference();
-                    item.ResourceUrl = string.Format("https://www.dropbox.com/home/{0}", item.Id);
+                    item.ResourceUrl = string.Format("https://www.dropbox.com/home/{0}", item.Id.TrimStart('/'));
                 }
                 return item;
             }
