@@ -49,7 +49,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
             else if (item.ContainsKey("metadata"))
             {
                 Dictionary<string, object> dictFolder = (Dictionary<string, object>)item["metadata"];
-                ret = _folderMapper.MapFrom(dictFolder);
+                if (dictFolder.ContainsKey(".tag") && dictFolder[".tag"].ToString() == "file")
+                    ret = _fileMapper.MapFrom(dictFolder);
+                else
+                    ret = _folderMapper.MapFrom(dictFolder);
             }
             else if (item.ContainsKey("name"))
             {
