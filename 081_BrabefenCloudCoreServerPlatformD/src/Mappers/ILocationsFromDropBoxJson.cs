@@ -43,7 +43,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                 {
                     entries = sr["members"] as ArrayList;
                 }
-                foreach (var dct in entries)
+                foreach (var dct in entries ?? new ArrayList())
                 {
                     retval.Add(ConvertDropBoxItem((Dictionary<string, object>)dct));
                 }
