@@ -61,19 +61,17 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                 {
                     adminField = roleFields[_fields[7]].ToString() == "member_only" ? false : true;
                 }
-                CloudUser retUser = new CloudUser()
-                {
-                    Id = profile.ContainsKey(_fields[2]) ? profile[_fields[2]].ToString() : null,
-                    IsContainer = false,
-                    Login = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null,
-                    Email = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null,
-                    Name = name,
-                    Platform = PlatformType.DropBox,
-                    ResourceType = PlatformResourceType.DropBoxUser,
-                    IsActive = activeField,
-                    Status = status,
-                    IsAdmin = adminField
-                };
+                CloudUser retUser = ret;
+                retUser.Id = profile.ContainsKey(_fields[2]) ? profile[_fields[2]].ToString() : null;
+                retUser.IsContainer = false;
+                retUser.Login = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null;
+                retUser.Email = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null;
+                retUser.Name = name;
+                retUser.Platform = PlatformType.DropBox;
+                retUser.ResourceType = PlatformResourceType.DropBoxUser;
+                retUser.IsActive = activeField;
+                retUser.Status = status;
+                retUser.IsAdmin = adminField;
                 ret = retUser;
             }
 
