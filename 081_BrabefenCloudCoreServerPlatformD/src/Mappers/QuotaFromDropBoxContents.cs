@@ -21,7 +21,18 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
 
         public CloudUser MapFrom(Dictionary<string, object> input)
         {
-            return MapFrom(input, delegate () { return new CloudUser(); });
+            return MapFrom(input, delegate ()
+            {
+                return new CloudUser()
+                {
+                    Id = string.Empty,
+                    IsContainer = false,
+                    Login = string.Empty,
+                    Name = string.Empty,
+                    Status = string.Empty,
+                    IsActive = false
+                };
+            });
         }
 
         public CloudUser MapFrom(Dictionary<string, object> input , Func<CloudUser> creator)
@@ -52,20 +63,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
 
                 }
             }
-            return new CloudUser()
-            {
-                Id = string.Empty,
-                IsContainer = false,
-                Login = string.Empty,
-                Name = string.Empty,
-                Platform = PlatformType.DropBox,
-                ResourceType = PlatformResourceType.DropBoxUser,
-                Status = string.Empty,
-                TotalAllocation = allocation,
-                RemainingAllocation = remaining,
-                UsedAllocation = totalUsed,
-                IsActive = false
-            };
+            ret.Platform = PlatformType.DropBox;
+            ret.ResourceType = PlatformResourceType.DropBoxUser;
+            ret.TotalAllocation = allocation;
+            ret.RemainingAllocation = remaining;
+            ret.UsedAllocation = totalUsed;
+            return ret;
         }
     }
 }
