@@ -27,7 +27,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
             {
                 entries = sr["entries"] as ArrayList;
             }
-            foreach (var load in entries)
+            foreach (var load in entries ?? new ArrayList())
             {
                 string path = ((Dictionary<string, object>)load)[PATH].ToString();
                 var parent = string.Empty;
@@ -41,7 +41,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                 {
                     name = path.Substring(path.LastIndexOf('/') + 1);
                 }
-                if (path.LastIndexOf('.') >= 0)
+                if (path.LastIndexOf('.') > path.LastIndexOf('/'))
                 {
                     extension = path.Substring(path.LastIndexOf('.') + 1);
                 }
