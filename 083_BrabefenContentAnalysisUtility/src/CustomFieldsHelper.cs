@@ -32,7 +32,7 @@ namespace Brabefen.ContentAnalysis.Utility
             var kvpStrings = customFieldsValue.Split(new string[] { _customFieldsSeperator }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var customField in kvpStrings)
             {
-                var split = customField.Split(new string[] { _customFieldsKeyValueSeperator }, StringSplitOptions.RemoveEmptyEntries);
+                var split = customField.Split(new string[] { _customFieldsKeyValueSeperator }, StringSplitOptions.None);
                 if (split.Length == 2 && !customFieldsDictionary.ContainsKey(split[0]))
                 {
                     customFieldsDictionary.Add(split[0], split[1]);
