@@ -8,6 +8,10 @@ namespace Brabefen.ContentAnalysis.Utility
         public static string GetEnumDescription(Enum value)
         {
             var fi = value.GetType().GetField(value.ToString());
+            if (fi == null)
+            {
+                return value.ToString();
+            }
             var attributes = (DescriptionAttribute[])fi.GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (attributes == null || attributes.Length == 0)
             {
