@@ -371,7 +371,7 @@ namespace Brabefen.ContentAnalysis.Utility
         {
             if (Uri.IsWellFormedUriString(url, UriKind.RelativeOrAbsolute))
             {
-                return new Uri(url);
+                return new Uri(url, UriKind.RelativeOrAbsolute);
             }
             return new Uri("");
         }
