@@ -17,7 +17,7 @@ namespace Brabefen.ContentAnalysis.Utility
                     var vals = item.Split(':');
                     if (vals.Length == 2)
                     {
-                        parameters.Add(vals[0].Trim(), vals[1].Trim());
+                        parameters[vals[0].Trim()] = vals[1].Trim();
                     }
                 }
             }
