@@ -93,6 +93,11 @@ namespace Brabefen.ContentAnalysis.Utility
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
             }
+            catch
+            {
+                UndoImpersonation();
+                throw;
+            }
 
             finally
             {
