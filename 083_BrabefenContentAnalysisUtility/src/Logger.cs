@@ -78,7 +78,7 @@ namespace Brabefen.ContentAnalysis.Utility
                     {
                         if (_instance == null)
                         {
-                            _instance = new Logger();
+                            var instance = new Logger();
                             //Configure Log4Net with the file system or the storage connection string
                             if (SettingHelper.GetSettingValue("Log4NetAppender").Equals("FileSystem", StringComparison.OrdinalIgnoreCase))
                             {
@@ -95,6 +95,7 @@ namespace Brabefen.ContentAnalysis.Utility
                                 var connectionString = adoNetConnectionString.ConnectionString;
                                 BrabefenAdoNetAppender.ConfigureWithDb(connectionString);
                             }
+                            _instance = instance;
                         }
                     }
                 }
@@ -125,11 +126,11 @@ namespace Brabefen.ContentAnalysis.Utility
             {
                 var innerException = GetInnerException(exception.InnerException);
 
-                log4net.GlobalContext.Properties["InnerException"] = innerException;
+                log4net.ThreadContext.Properties["InnerException"] = innerException;
 
                 log.Error(exception.Message, exception);
 
-                log4net.GlobalContext.Properties["InnerException"] = string.Empty;
+                log4net.ThreadContext.Properties["InnerException"] = string.Empty;
 
                 _trace?.TraceError(exception);
 
