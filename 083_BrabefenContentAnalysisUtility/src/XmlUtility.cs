@@ -43,7 +43,7 @@ namespace Brabefen.ContentAnalysis.Utility
         }
         public static XElement GetChildNode(this XElement manifestDocument, string elementName, string attributeName, string attributeValue)
         {
-            return manifestDocument.Descendants(elementName).Where(field => field.Attribute(attributeName).Value.Equals(attributeValue, System.StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
+            return manifestDocument.Descendants(elementName).Where(field => field.Attribute(attributeName) != null && field.Attribute(attributeName).Value.Equals(attributeValue, System.StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
         }
     }
 }
