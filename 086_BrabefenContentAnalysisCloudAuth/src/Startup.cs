@@ -408,7 +408,7 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
                                     new InjectionFactory((c, t, s) =>
                                     {
                                         var userContext = _container.Resolve<IUserContextProvider>();
-                                        return new TokenAwareRequestHandler(new AuthenticationServiceClient(new AuthenticationClientOptions(new Uri(_container.Resolve<IServiceCatalogProvider>().GetService("IdentityService").Url), string.IsNullOrEmpty(userContext.ClientId) ? cfg.GetSetting("SystemClientId") : string.Empty) { UserContext = userContext }));
+                                        return new TokenAwareRequestHandler(new AuthenticationServiceClient(new AuthenticationClientOptions(new Uri(_container.Resolve<IServiceCatalogProvider>().GetService("IdentityService").Url), string.IsNullOrEmpty(userContext.ClientId) ? cfg.GetSetting("SystemClientId") : userContext.ClientId) { UserContext = userContext }));
                                     }));
 
             _container.RegisterType(typeof(IHierarchicalStorageServiceClient),
