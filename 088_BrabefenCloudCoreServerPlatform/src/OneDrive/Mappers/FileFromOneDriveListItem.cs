@@ -29,7 +29,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers
                         if (input.ParentList.BaseType != BaseType.DocumentLibrary) break;
                         string file_name = property.Value.ToString();
                         file.Filename = property.Value.ToString();
-                        file.Extension = file_name.Substring(file_name.LastIndexOf(".") + 1);
+                        int dot_index = file_name.LastIndexOf(".");
+                        file.Extension = dot_index >= 0 ? file_name.Substring(dot_index) : string.Empty;
                         break;
                     case "Title":
                         if (input.ParentList.BaseType == BaseType.DocumentLibrary) break;
