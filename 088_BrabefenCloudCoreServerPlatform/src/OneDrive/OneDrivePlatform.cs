@@ -143,6 +143,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
                 var listTitle = "OneDrive " + currentConnection.ResourceUri.TrimEnd('/') + "/" + DEFAULT_LIST_NAME;
                 var errorMessage = String.Format(CONTRIBUTE_PERMISSIONS_ERR_MSG, listTitle);
                 BasePermissions perm = null;
+                Exception permissionError = null;
                 try
                 {
                     var SPlist = op.ClientContext.Web.Lists.GetByTitle(DEFAULT_LIST_NAME);
@@ -156,10 +157,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
                 catch (Exception ex)
                 {
                     _logger.TraceInfo(ex.Message);
+                    permissionError = ex;
                 }
                 if (!DoesUserHaveMinimalRequiredPermissions(perm))
                 {
-                    throw new Exception(errorMessage);
+                    throw new Exception(errorMessage, permissionError);
                 }
             }
         }
