@@ -248,24 +248,25 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
                     _retry.Execute(() =>
                     {
                         var web = OperationScope.Current.ClientContext.Web;
-                        recyclebinItems = web.GetRecycleBinItems(null, limit, false, RecycleBinOrderBy.DeletedDate, RecycleBinItemState.FirstStageRecycleBin);
+                        recyclebinItems = web.GetRecycleBinItems(null, pageNumber + limit, false, RecycleBinOrderBy.DeletedDate, RecycleBinItemState.FirstStageRecycleBin);
                         OperationScope.Current.ClientContext.Load(recyclebinItems);
                         OperationScope.Current.ClientContext.ExecuteQuery();
                     });
+                    var pageItems = recyclebinItems.Skip(pageNumber).ToList();
                     if (container != null)
                     {
-                        oneDriveItems = recyclebinItems.Where(x => (x.DirName).Equals(container.Id)).ToList();
+                        oneDriveItems = pageItems.Where(x => (x.DirName).Equals(container.Id)).ToList();
                     }
                     else
                     {
-                        oneDriveItems = recyclebinItems.ToList();
+                        oneDriveItems = pageItems;
                     }
                     foreach (var item in oneDriveItems)
                     {
                         toReturn.Add(MapToCore(item));
                     }
-                    pageNumber += recyclebinItems.Count;
-                    if (recyclebinItems.Count == limit)
+                    pageNumber += pageItems.Count;
+                    if (pageItems.Count == limit)
                     {
                         nextPageLink = (pageNumber).ToString();
                     }
@@ -345,6 +346,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
                     var uri = new Uri(BaseUrl);
                     _retry.Execute(() =>
                     {
+                        itemsToDelete.Clear();
                         foreach (var item in entries)
                         {
                             itemsToDelete.Add(scope.ClientContext.Web.GetListItemUsingPath(ResourcePath.FromDecodedUrl(new Uri(uri,item.Id).ToString())));
@@ -726,6 +728,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
             User tenantAdminUser = null;
             string tenantAdminUserName = string.Empty;
             string tenantAdminOwnerUrl = string.Empty;
+            string previousTargetUrl = this._targetUrl;
             this._targetUrl = personProperties.PersonalUrl;
             using (var ctx = this.GetSiteOperationScopeByResourceUrl(userLogin))
             {
@@ -739,7 +742,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
                 isTenantAdminOwner = tenantAdminUser.IsSiteAdmin;
             }
             tenantAdminOwnerUrl = this._targetUrl;
-            this._targetUrl = null;
+            this._targetUrl = previousTargetUrl;
             if (!isTenantAdminOwner)
             {
                 if (_cn.TenantScoped && _cn.Properties.ContainsKey(PlatformConstants.AddAsSiteCollectionAdmin) && _cn.Properties[PlatformConstants.AddAsSiteCollectionAdmin].ToLower() == "true")
