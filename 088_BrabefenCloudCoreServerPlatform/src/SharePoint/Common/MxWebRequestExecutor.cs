@@ -21,6 +21,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
         private HttpWebResponse m_webResponse;
         private ClientRuntimeContext m_context;
         private bool m_setupCredential;
+        private bool m_requestSent;
 
         public override HttpWebRequest WebRequest { get { return m_webRequest; } }
 
@@ -145,7 +146,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 m_setupCredential = true;
             }
 
-            _requestPayload = new NonClosingStreamWrapper(m_webRequest.GetRequestStream());
+            _requestPayload = new NonClosingStreamWrapper(new MemoryStream());
 
             return _requestPayload;
         }
@@ -155,12 +156,42 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             try
             {
                 _retry.Execute(() =>
-                    m_webResponse = (HttpWebResponse)m_webRequest.GetResponse());
+                    m_webResponse = SendRequest());
             }
             catch (WebException ex)
             {
                 m_webResponse = (HttpWebResponse)ex.Response;
             }
+        }
+
+        private HttpWebResponse SendRequest()
+        {
+            if (m_requestSent)
+            {
+                HttpWebRequest newWebRequest = (HttpWebRequest)System.Net.WebRequest.Create(m_webRequest.RequestUri);
+                newWebRequest.Timeout = m_webRequest.Timeout;
+                newWebRequest.Method = m_webRequest.Method;
+                newWebRequest.ContentType = m_webRequest.ContentType;
+                newWebRequest.KeepAlive = m_webRequest.KeepAlive;
+                newWebRequest.Accept = m_webRequest.Accept;
+                newWebRequest.UserAgent = m_webRequest.UserAgent;
+                newWebRequest.CookieContainer = m_webRequest.CookieContainer;
+                CopyHttpWebRequestHeaders(m_webRequest, newWebRequest);
+                ClientRuntimeContext.SetupRequestCredential(m_context, newWebRequest);
+                m_webRequest = newWebRequest;
+            }
+            m_requestSent = true;
+
+            if (_requestPayload != null)
+            {
+                byte[] body = ((MemoryStream)_requestPayload.BaseStream).ToArray();
+                using (Stream requestStream = m_webRequest.GetRequestStream())
+                {
+                    requestStream.Write(body, 0, body.Length);
+                }
+            }
+
+            return (HttpWebResponse)m_webRequest.GetResponse();
         }
 
         public override Stream GetResponseStream()
