@@ -75,7 +75,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
         internal void AddHeaders(object sender, WebRequestEventArgs e)
         {
             e.WebRequestExecutor.RequestHeaders["Authorization"] = "Bearer " + _accessToken;
-            e.WebRequestExecutor.RequestHeaders["UserAgent"] = _userAgentHeaderValue;
+            e.WebRequestExecutor.WebRequest.UserAgent = _userAgentHeaderValue;
         }
     }
 }
