@@ -449,6 +449,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             if (OperationScope.Current != null)
                 OperationScope.Current.SetAccessToken(_accessToken);
 
+            _handler.OnAuthorize -= Handler_OnAuthorize;
             _handler.OnAuthorize += Handler_OnAuthorize;
 
             return true;
@@ -611,7 +612,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                         var conflict = new AlreadyExistsConflictException
                         {
                             ExistingResourceType = resourceType,
-                            ExistingLocationId = string.Format("{0}/{1}", toRename.Id, toRename.Name)
+                            ExistingLocationId = string.Format("{0}/{1}", GetSafeDirectoryName(toRename.Id.TrimEnd('/')), toRename.Name)
                         };
 
                         throw conflict;
@@ -2227,7 +2228,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             int innerLimit = limit < 0 ? MAX_ROW_LIMIT : limit;
             do
             {
-                if (limit - result.Count < MAX_ROW_LIMIT)
+                if (limit >= 0 && limit - result.Count < MAX_ROW_LIMIT)
                 {
                     innerLimit = limit - result.Count;
                 }
@@ -2255,7 +2256,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 {
                     result.Add(MapToCore(item));
                 }
-            } while (itemPosition != null && result.Count < limit);
+            } while (itemPosition != null && (limit < 0 || result.Count < limit));
 
 
             return result;
@@ -2581,7 +2582,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 listStartItemId += MAX_ROW_LIMIT;
                 listEndItemId = listStartItemId + MAX_ROW_LIMIT;
                 ret = GetFirstItemIdFromList(lib, true);
-            } while (result.Count < limit && listStartItemId < ret);
+            } while (result.Count < limit && listStartItemId <= ret);
 
             return result;
         }
@@ -2623,6 +2624,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 processingQuery.Where =
                     FilterBuilder.And(startIdFilter,
                     FilterBuilder.And(endIdFilter, processingQuery.Where));
+            }
+            else
+            {
+                processingQuery.Where = FilterBuilder.And(startIdFilter, endIdFilter);
             }
 
             if (processingQuery.Where != null && visitor.ParseWhereString(processingQuery.Where))
@@ -2750,6 +2755,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 
             private int uploadTimeout = 3600000;
 
+            private Stream tempStream;
+
             private IConfigurationManager _configManager;
 
             public FileUpload(SharePointCommonPlatformSession plaformSession, IConfigurationManager configManager, CloudFile file,
@@ -2778,6 +2785,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 else
                 {
                     streamToUse = new TempStream(4 * 1024 * 1024);
+                    this.tempStream = streamToUse;
                     StreamHelper.CopyStreamData(this, stream, streamToUse, null);
                 }
 
@@ -2976,6 +2984,8 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             public void Dispose()
             {
                 this.stream = null;
+                this.tempStream?.Dispose();
+                this.tempStream = null;
             }
         }
 
