@@ -90,7 +90,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             var len = filter.Children.Count();
             if (len == 0)
             {
-                throw new ArgumentOutOfRangeException("Filter '{0}' condition has no children.", condition);
+                throw new ArgumentOutOfRangeException(nameof(filter), string.Format("Filter '{0}' condition has no children.", condition));
             }
             var list = filter.Children.ToList();
             switch (len)
@@ -106,21 +106,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                     break;
                 default:
                     //Divide and create the query in a conditional and binary tree.
-                    sb.Append("<" + condition + ">");
-                    int i = 0;
-                    if (len % 2 != 0)
-                    {
-                        this.BuildFilterString(sb, list[i++]);
-                    }
-                    do
+                    for (int j = 1; j < len; j++)
                     {
                         sb.Append("<" + condition + ">");
-                        this.BuildFilterString(sb, list[i++]);
-                        this.BuildFilterString(sb, list[i++]);
+                    }
+                    this.BuildFilterString(sb, list[0]);
+                    for (int i = 1; i < len; i++)
+                    {
+                        this.BuildFilterString(sb, list[i]);
                         sb.Append("</" + condition + ">");
                     }
-                    while (i < len);
-                    sb.Append("</" + condition + ">");
                     break;
             }
         }
