@@ -107,9 +107,9 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
 
             var postData = new StringBuilder();
             postData.Append("grant_type=refresh_token");
-            postData.AppendFormat("&refresh_token={0}", Brabefen.Cloud.Core.Utilities.ExternalOAuth.Security.DecryptMessage(currentConnection.RefreshToken));
-            postData.AppendFormat("&client_id={0}", issuer.RegisteredClientId);
-            postData.AppendFormat("&client_secret={0}", issuer.RegisteredClientSecret);
+            postData.AppendFormat("&refresh_token={0}", Uri.EscapeDataString(Brabefen.Cloud.Core.Utilities.ExternalOAuth.Security.DecryptMessage(currentConnection.RefreshToken)));
+            postData.AppendFormat("&client_id={0}", Uri.EscapeDataString(issuer.RegisteredClientId));
+            postData.AppendFormat("&client_secret={0}", Uri.EscapeDataString(issuer.RegisteredClientSecret));
 
             int encodedPostDataSize = Encoding.UTF8.GetByteCount(postData.ToString());
 
@@ -125,7 +125,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
                 sw.Close();
             }
 
-            using (WebResponse response = await request.GetResponseAsync())
+            using (WebResponse response = await GetResponseOrErrorAsync(request))
             {
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
@@ -144,6 +144,22 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
             _connectionManager.UpdateConnection(currentConnection);
 
             return currentConnection;
+        }
+
+        private static async Task<WebResponse> GetResponseOrErrorAsync(HttpWebRequest request)
+        {
+            try
+            {
+                return await request.GetResponseAsync();
+            }
+            catch (WebException ex)
+            {
+                if (ex.Response == null)
+                {
+                    throw;
+                }
+                return ex.Response;
+            }
         }
 
         private static void SetTokenFromResponse(ICloudConnection currentConnection, OAuthResponse tokenResponse)
@@ -200,12 +216,13 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
         /// </summary>
         public virtual async Task<ICloudConnection> ClaimAccessToken(ICloudConnectionIssuer issuer, string authCode, string resourceUri = null, ICloudConnection currentConnection = null)
         {
-            var tokenUri = issuer.TokenUri;
+            var tokenUri = String.Format(issuer.TokenUri, resourceUri);
             var parameters = new List<KeyValuePair<string, string>>() {
                 new KeyValuePair<string, string>("grant_type", "authorization_code"),
                 new KeyValuePair<string, string>("code", authCode),
                 new KeyValuePair<string, string>("client_id", issuer.RegisteredClientId),
                 new KeyValuePair<string, string>("client_secret", issuer.RegisteredClientSecret),
+                new KeyValuePair<string, string>("redirect_uri", issuer.RegisteredRedirectUri),
             };
             String json;
             using (var client = new HttpClient())
@@ -310,7 +327,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
             {
                 string exceptionMessage = String.Format("Token Response Error: {0} Detail: {1}",
                     resObj["error"],
-                    resObj["error_description"]);
+                    resObj.ContainsKey("error_description") ? resObj["error_description"] : string.Empty);
                 
                 throw new InvalidDataException(exceptionMessage);
             }
@@ -320,7 +337,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities.ExternalOAuthClient
             var expiryDate = new DateTime(2099, 1, 1, 0, 0, 0);
             if (resObj.ContainsKey("expires_in"))
             {
-                expiryDate = DateTime.Now.Add(TimeSpan.FromSeconds(int.Parse(resObj["expires_in"].ToString())));
+                expiryDate = DateTime.UtcNow.Add(TimeSpan.FromSeconds(int.Parse(resObj["expires_in"].ToString())));
             }
 
             var refreshToken = (resObj.ContainsKey("refresh_token") ? resObj["refresh_token"].ToString() : string.Empty);
