@@ -74,7 +74,7 @@ namespace Brabefen.Cloud.Core.Utilities.ExternalOAuth
             }
             catch
             {
-                retVal = plainMessage;
+                throw;
             }
             finally
             {
@@ -150,7 +150,7 @@ namespace Brabefen.Cloud.Core.Utilities.ExternalOAuth
             }
             catch
             {
-                retVal = encryptedBase64;
+                throw;
             }
             finally
             {
