@@ -66,7 +66,7 @@ namespace Brabefen.Cloud.Platform.Kernel
             {
                 throw new PlatformTimeoutException(e.Message, e);
             }
-            catch (OperationCanceledException e)
+            catch (OperationCanceledException e) when (!cancellationToken.IsCancellationRequested)
             {
                 throw new PlatformTimeoutException(e.Message, e);
             }
@@ -107,7 +107,7 @@ namespace Brabefen.Cloud.Platform.Kernel
             {
                 throw new PlatformTimeoutException(e.Message, e);
             }
-            catch (OperationCanceledException e)
+            catch (OperationCanceledException e) when (!cancellationToken.IsCancellationRequested)
             {
                 throw new PlatformTimeoutException(e.Message, e);
             }
