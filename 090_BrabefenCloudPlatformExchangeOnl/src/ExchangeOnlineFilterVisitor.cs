@@ -96,7 +96,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             int childrenCount = filter.Children.Count();
             if(childrenCount == 0)
             {
-                throw new ArgumentOutOfRangeException("Filter '{0}' condition has no children.", condition);
+                throw new ArgumentOutOfRangeException(nameof(filter), string.Format("Filter '{0}' condition has no children.", condition));
             }
 
             var children = filter.Children.ToList();
@@ -104,21 +104,38 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
 
             if (childrenCount % 2 != 0)
             {
-                BuildFilterString(sb, children[i++]);
-                sb.Append(string.Format(" {0} ", condition));
-            }
-
-            do
-            {
-                BuildFilterString(sb, children[i++]);
-                sb.Append(string.Format(" {0} ", condition));
-                BuildFilterString(sb, children[i++]);
+                BuildGroupString(sb, children[i++]);
                 if (i < childrenCount)
                 {
                     sb.Append(string.Format(" {0} ", condition));
                 }
-            } while (i < childrenCount);
+            }
+
+            while (i < childrenCount)
+            {
+                BuildGroupString(sb, children[i++]);
+                sb.Append(string.Format(" {0} ", condition));
+                BuildGroupString(sb, children[i++]);
+                if (i < childrenCount)
+                {
+                    sb.Append(string.Format(" {0} ", condition));
+                }
+            }
             
+        }
+
+        private void BuildGroupString(StringBuilder sb, IFilterExpression filter)
+        {
+            bool isGroup = filter is AndFilterExpression || filter is OrFilterExpression;
+            if (isGroup)
+            {
+                sb.Append("(");
+            }
+            BuildFilterString(sb, filter);
+            if (isGroup)
+            {
+                sb.Append(")");
+            }
         }
 
         private void BuildOperandString(StringBuilder sb, FilterOperand filterOperand, CompositeFilterExpression filter)
