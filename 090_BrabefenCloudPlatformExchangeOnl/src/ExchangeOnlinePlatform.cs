@@ -131,7 +131,10 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             StringBuilder requestParams = new StringBuilder(issuer.AuthorizeUri);
             requestParams.AppendFormat("?response_type={0}", "code+id_token");
             requestParams.AppendFormat("&client_id={0}", Uri.EscapeDataString(issuer.RegisteredClientId));
-            requestParams.AppendFormat("&resource={0}", Uri.EscapeDataString(resourceUri));
+            if (resourceUri != null)
+            {
+                requestParams.AppendFormat("&resource={0}", Uri.EscapeDataString(resourceUri));
+            }
             requestParams.AppendFormat("&redirect_uri={0}", Uri.EscapeDataString(issuer.RegisteredRedirectUri));
             requestParams.AppendFormat("&state={0}", UrlEncodeToUpper(state));
             requestParams.AppendFormat("&scope={0}", Uri.EscapeDataString(issuer.DefaultTokenScope));
