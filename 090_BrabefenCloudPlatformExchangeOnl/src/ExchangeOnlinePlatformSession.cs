@@ -276,7 +276,9 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
                     else
                     {
                         results = await EnumerateSubFoldersAsync(container.Id, pageSize, continuationToken).ConfigureAwait(false);
-                        var messagesInFolder = await EnumerateMessagesFromFolderAsync(container.Id, pageSize).ConfigureAwait(false);
+                        var messagesInFolder = string.IsNullOrEmpty(continuationToken)
+                            ? await EnumerateMessagesFromFolderAsync(container.Id, pageSize).ConfigureAwait(false)
+                            : null;
                         if (messagesInFolder != null)
                         {
                             if (results == null)
@@ -499,33 +501,35 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
 
             try
             {
-                _retry.Execute(() =>
+                byte[] mimeData = _retry.Execute(() =>
                 {
                     this._exchangeService.Credentials =
                         new OAuthCredentials(this._cn.Properties[Constants.OutlookToken]);
 
                     EmailMessage email = EmailMessage.Bind(this._exchangeService,
                         new ItemId(fileSystemEntry.Id.ToEWSId()), props);
-                    using (var m = new TempStream(4 * 1024 * 1024))
-                    {
-                        //We need to use a mime stream, since it has the full message data
-                        m.Write(email.MimeContent.Content, 0, email.MimeContent.Content.Length);
-
-                        if (m.CanSeek && m.Position != 0)
-                        {
-                            m.Seek(0, SeekOrigin.Begin);
-                        }
-
-                        var result = StreamHelper.CopyStreamData(this, m, targetDataStream,
-                            null,
-                            progressCallback, fileSystemEntry, progressContext);
-                        if (result.ResultCode == StreamHelperResultCodes.TransferAbortedManually)
-                        {
-                            //We have a canceled operation here
-                            throw new Exception("Platform Download Error - TransferAbortedManually");
-                        }
-                    }
+                    return email.MimeContent.Content;
                 });
+
+                using (var m = new TempStream(4 * 1024 * 1024))
+                {
+                    //We need to use a mime stream, since it has the full message data
+                    m.Write(mimeData, 0, mimeData.Length);
+
+                    if (m.CanSeek && m.Position != 0)
+                    {
+                        m.Seek(0, SeekOrigin.Begin);
+                    }
+
+                    var result = StreamHelper.CopyStreamData(this, m, targetDataStream,
+                        null,
+                        progressCallback, fileSystemEntry, progressContext);
+                    if (result.ResultCode == StreamHelperResultCodes.TransferAbortedManually)
+                    {
+                        //We have a canceled operation here
+                        throw new Exception("Platform Download Error - TransferAbortedManually");
+                    }
+                }
             }
             catch (ServiceResponseException ex)
             {
@@ -573,6 +577,11 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             string createdEmailId = null;
             try
             {
+                //We need to copy the data instead of sending the stream directly, because its possible that the
+                //Stream is used in multiple places. We have and error where the stream is already closed if we use this stream
+                var streamContent = new StreamContent(targetDataStream);
+                byte[] mimeContent = await streamContent.ReadAsByteArrayAsync().ConfigureAwait(false);
+
                 await _retry.Execute(async () =>
                 {
                     this._exchangeService.Credentials =
@@ -580,10 +589,6 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
                     // create Email Message
                     EmailMessage email = new EmailMessage(this._exchangeService);
 
-                    //We need to copy the data instead of sending the stream directly, because its possible that the
-                    //Stream is used in multiple places. We have and error where the stream is already closed if we use this stream
-                    var streamContent = new StreamContent(targetDataStream);
-                    byte[] mimeContent = await streamContent.ReadAsByteArrayAsync().ConfigureAwait(false);
                     email.MimeContent = new MimeContent("UTF-8", mimeContent);
 
                     //We need this to make sure we can preserve the flags in the file. This is needed because we need to be able to retrieve
