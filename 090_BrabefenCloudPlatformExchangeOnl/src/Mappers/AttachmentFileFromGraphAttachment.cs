@@ -27,7 +27,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline.Mappers
                 file.Id = Convert.ToString(input[ID]);
                 file.Name =Convert.ToString(input[NAME]);
                 file.Size = Convert.ToInt32(input[SIZE]);
-                file.LastModified = Convert.ToDateTime(input[LASTMODIFIEDDATETIME]);
+                file.LastModified = Convert.ToDateTime(input[LASTMODIFIEDDATETIME]).ToUniversalTime();
                 file.ResourceType = PlatformResourceType.File;
                 file.Platform = PlatformType.ExchangeOnline;
                 if (input.ContainsKey(CONTENTTYPE))
