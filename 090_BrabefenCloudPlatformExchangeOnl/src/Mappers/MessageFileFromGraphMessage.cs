@@ -181,7 +181,7 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline.Mappers
         {
             string emailAddress = string.Empty;
 
-            if (list.ContainsKey(EMAILADDRESS))
+            if (list != null && list.ContainsKey(EMAILADDRESS))
             {
                 var emailAddressObj = (Dictionary<string, object>)list[EMAILADDRESS];
                 if (emailAddressObj != null && emailAddressObj.ContainsKey(ADDRESS))
