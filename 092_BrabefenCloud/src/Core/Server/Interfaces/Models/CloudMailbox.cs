@@ -185,6 +185,10 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
 			Suspended = false;
 			Platform = PlatformType.Unknown;
 			IsDeleted = false;
+			ResourceTypeId = null;
+			AsOf = null;
+			ResourceType = default(PlatformResourceType);
+			ResourceUrl = null;
 		}
 
 		void Init()
