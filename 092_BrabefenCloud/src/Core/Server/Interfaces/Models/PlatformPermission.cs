@@ -21,7 +21,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
 
         public override int GetHashCode()
         {
-            return this.Name.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Name);
         }
 
         public override bool Equals(object obj)
