@@ -1,6 +1,6 @@
 /*
  * Lists the security principals that hold access to one location on one platform. Principals are
- * added by Id but removed by Name, both compared without case. A principal must therefore keep the
+ * added by Id but removed by Id and Name, all compared without case. A principal must therefore keep the
  * same Id and Name between the two calls to be found.
  */
 namespace Brabefen.Cloud.Core.Server.Interfaces.Models
@@ -55,9 +55,10 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
         {
             Guard.ArgumentNotNull(principal, "principal");
 
-            // Matched by Name here, not by Id. The first stored principal with that Name is
+            // Matched by both Id and Name here. Only the stored principal with that Id and Name is
             // removed.
-            var exisitingPrincipal = _principals.FirstOrDefault(r => r.Name.Equals(principal.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingPrincipal = _principals.FirstOrDefault(r => r.Id.Equals(principal.Id, System.StringComparison.CurrentCultureIgnoreCase)
+                && r.Name.Equals(principal.Name, System.StringComparison.CurrentCultureIgnoreCase));
             if (exisitingPrincipal != null)
             {
                 _principals.Remove(exisitingPrincipal);
