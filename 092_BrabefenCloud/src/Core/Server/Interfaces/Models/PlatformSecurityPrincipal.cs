@@ -69,7 +69,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
 
             // A role counts as present when any stored role has the same Name regardless of case;
             // the roles' permissions are not compared.
-            var exisitingRole = _roles.FirstOrDefault(r => r.Name.Equals(role.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingRole = _roles.FirstOrDefault(r => r.Name.Equals(role.Name, System.StringComparison.OrdinalIgnoreCase));
             if (exisitingRole == null)
             {
                 _roles.Add(role);
@@ -84,7 +84,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
         {
             Guard.ArgumentNotNull(role, "role");
 
-            var exisitingRole = _roles.FirstOrDefault(r => r.Name.Equals(role.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingRole = _roles.FirstOrDefault(r => r.Name.Equals(role.Name, System.StringComparison.OrdinalIgnoreCase));
             if (exisitingRole != null)
             {
                 // Removes the stored instance found by Name, not necessarily the one passed in.
@@ -102,7 +102,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
 
             // Direct permissions follow the same Name-based uniqueness as roles, kept in a
             // separate list.
-            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.OrdinalIgnoreCase));
             if (exisitingPermission == null)
             {
                 _permissions.Add(permission);
@@ -117,7 +117,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
         {
             Guard.ArgumentNotNull(permission, "permission");
 
-            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.OrdinalIgnoreCase));
             if (exisitingPermission != null)
             {
                 _permissions.Remove(exisitingPermission);
