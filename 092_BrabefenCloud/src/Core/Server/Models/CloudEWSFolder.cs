@@ -51,8 +51,8 @@ namespace Brabefen.Cloud.Core.Server.Models
 
         /// <summary>Parent identifier</summary>
         [DataMember]
-        [PlatformProperty("cntly.properties.name")]
-        public string ParentId { get { return Name; } set { Name = value; } }
+        [PlatformProperty("cntly.properties.parent_id")]
+        public string ParentId { get; set; }
 
         /// <summary>Size of this folder</summary>
         [DataMember]
