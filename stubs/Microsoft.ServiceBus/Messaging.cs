@@ -115,14 +115,14 @@ namespace Microsoft.ServiceBus
 
         public void Deliver(BrokeredMessage message) => _messages.Add(message);
 
-        /// <summary>Hands each message to the callback; an abandoned message comes again, up to MaxDeliveryCount times.</summary>
-        public void Pump(Func<BrokeredMessage, Task> callback)
+        /// <summary>Hands each message to the callback until the subscription or the client closes; an abandoned message comes again, up to MaxDeliveryCount times.</summary>
+        public void Pump(Func<BrokeredMessage, Task> callback, CancellationToken clientClosed)
         {
             Task.Run(async () =>
             {
                 try
                 {
-                    foreach (var message in _messages.GetConsumingEnumerable(_closed.Token))
+                    foreach (var message in _messages.GetConsumingEnumerable(CancellationTokenSource.CreateLinkedTokenSource(_closed.Token, clientClosed).Token))
                     {
                         message.DeliveryCount++;
                         try { await callback(message).ConfigureAwait(false); }
@@ -179,6 +179,8 @@ namespace Microsoft.ServiceBus.Messaging
             foreach (var sub in topic.Subscriptions.Values.Where(s => s.Filter.Match(message)))
                 sub.Deliver(message.Copy());
         }
+
+        public Task CloseAsync() => Task.CompletedTask;
     }
 
     public class SubscriptionClient
@@ -187,16 +189,21 @@ namespace Microsoft.ServiceBus.Messaging
         private readonly string _topicPath;
         private readonly string _name;
 
+        private readonly CancellationTokenSource _closed = new CancellationTokenSource();
+
         internal SubscriptionClient(InMemoryNamespace ns, string topicPath, string name) { _ns = ns; _topicPath = topicPath; _name = name; }
 
         public void OnMessageAsync(Func<BrokeredMessage, Task> callback)
         {
             _ns.AuthorizeAsync(_topicPath).ConfigureAwait(false).GetAwaiter().GetResult();
-            _ns.Topics[_topicPath].Subscriptions[_name].Pump(callback);
+            _ns.Topics[_topicPath].Subscriptions[_name].Pump(callback, _closed.Token);
         }
+
+        /// <summary>Stops this client's message pump.</summary>
+        public Task CloseAsync() { _closed.Cancel(); return Task.CompletedTask; }
     }
 
-    public class BrokeredMessage
+    public class BrokeredMessage : IDisposable
     {
         private readonly byte[] _body;
 
@@ -218,6 +225,7 @@ namespace Microsoft.ServiceBus.Messaging
 
         public Task CompleteAsync() { Completed = true; return Task.CompletedTask; }
         public Task AbandonAsync() { Abandoned = true; return Task.CompletedTask; }
+        public void Dispose() { }
 
         internal BrokeredMessage Copy()
         {

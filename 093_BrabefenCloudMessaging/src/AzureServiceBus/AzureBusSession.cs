@@ -26,6 +26,9 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
 
         private string _tenancy;
 
+        private readonly ConcurrentDictionary<string, ConcurrentBag<SubscriptionClient>> _subscriptionClients =
+            new ConcurrentDictionary<string, ConcurrentBag<SubscriptionClient>>();
+
         // bus-friendly descriptor for keeping track of the marshalling info
         private const string MarshallingDescriptorKey = "_mx:mk";
 
@@ -93,15 +96,24 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
 
             if (await _namespaceManager.TopicExistsAsync(topicPath).ConfigureAwait(false))
             {
-                var message = new BrokeredMessage(new DefaultToStreamMapper<T>(_marshallInto).MapFrom(payload));
+                using (var message = new BrokeredMessage(new DefaultToStreamMapper<T>(_marshallInto).MapFrom(payload)))
+                {
+                    // add the marshalling detail to the bus message... if it's missing we are going to have to reject it.
+                    message.Properties.Add(MarshallingDescriptorKey, _marshallInto.Descriptor);
 
-                // add the marshalling detail to the bus message... if it's missing we are going to have to reject it.
-                message.Properties.Add(MarshallingDescriptorKey, _marshallInto.Descriptor);
+                    // add the tenant thing to the message...
+                    message.Properties.Add(TenantKey, _tenancy);
 
-                // add the tenant thing to the message...
-                message.Properties.Add(TenantKey, _tenancy);
-
-                await _messagingFactory.CreateTopicClient(topicPath).SendAsync(message).ConfigureAwait(false);
+                    var topicClient = _messagingFactory.CreateTopicClient(topicPath);
+                    try
+                    {
+                        await topicClient.SendAsync(message).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        await topicClient.CloseAsync().ConfigureAwait(false);
+                    }
+                }
             }
             // otherwise the message is dropped
         }
@@ -189,8 +201,9 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
             // If we're not careful, we'll fail to deserialize (poor B...) but where that's not the case it will be
             // A LOT of undefined behavior.  (i.e. objects that are criticallyl different but have same properties and
             // can deserialize fine... etc.  Very dangerous to operate.
-            _messagingFactory
-                .CreateSubscriptionClient(topicPath, descriptor.Name)
+            var subscriptionClient = _messagingFactory.CreateSubscriptionClient(topicPath, descriptor.Name);
+            _subscriptionClients.GetOrAdd(topicPath + "/" + descriptor.Name?.ToLowerInvariant(), _ => new ConcurrentBag<SubscriptionClient>()).Add(subscriptionClient);
+            subscriptionClient
                 .OnMessageAsync(
                     async msg =>
                     {
@@ -233,6 +246,15 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
             subscriptionName = subscriptionName?.ToLowerInvariant();
             var topicPath = typeof(T).ToTopicPath();
 
+            ConcurrentBag<SubscriptionClient> clients;
+            if (_subscriptionClients.TryRemove(topicPath + "/" + subscriptionName, out clients))
+            {
+                foreach (var client in clients)
+                {
+                    await client.CloseAsync().ConfigureAwait(false);
+                }
+            }
+
             // get this subscriptino
             if (await _namespaceManager.SubscriptionExistsAsync(topicPath, subscriptionName).ConfigureAwait(false))
             {
@@ -241,7 +263,7 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
 
             // if zero left, delete the topic too
             var topicExists = await _namespaceManager.TopicExistsAsync(topicPath).ConfigureAwait(false);
-            var numberOfSubscriptionsRemaining = await _namespaceManager.GetSubscriptionsAsync(topicPath).ConfigureAwait(false);
+            var numberOfSubscriptionsRemaining = topicExists ? await _namespaceManager.GetSubscriptionsAsync(topicPath).ConfigureAwait(false) : Enumerable.Empty<SubscriptionDescription>();
             if (topicExists && (numberOfSubscriptionsRemaining.Count() == 0))
             {
                 await _namespaceManager.DeleteTopicAsync(topicPath).ConfigureAwait(false);
@@ -315,6 +337,10 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
 
             int startOfToken = labelIndex + tenantLabel.Length;
             int endOfToken = filter.IndexOf('\'', startOfToken);
+            while (endOfToken >= 0 && endOfToken + 1 < filter.Length && filter[endOfToken + 1] == '\'')
+            {
+                endOfToken = filter.IndexOf('\'', endOfToken + 2);
+            }
             if (endOfToken < 0)
             {
                 return string.Empty;
@@ -322,7 +348,7 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
 
             int length = endOfToken - startOfToken;
 
-            return filter.Substring(startOfToken, length);
+            return filter.Substring(startOfToken, length).Replace("''", "'");
         }
     }
 }
