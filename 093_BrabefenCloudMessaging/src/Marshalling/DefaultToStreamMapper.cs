@@ -40,7 +40,7 @@ namespace Brabefen.Cloud.Messaging.Marshalling
             {
                 json = JsonConvert.SerializeObject(instance, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, Formatting = Formatting.None });
 
-                using (var streamWriter = new StreamWriter(result, Encoding.Default, 512, true))
+                using (var streamWriter = new StreamWriter(result, new UTF8Encoding(false), 512, true))
                 {
                     streamWriter.Write(json);
                     streamWriter.Close();
