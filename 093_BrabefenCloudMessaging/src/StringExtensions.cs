@@ -21,7 +21,7 @@ namespace Brabefen.Cloud.Messaging
             RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
 
         /// <summary/>
-        private static readonly Regex containerNameDashRegex = new Regex(@"^([a-z]|\d){1}([a-z]|-|\d){1,61}([a-z]|\d){1}$",
+        private static readonly Regex containerNameDashRegex = new Regex(@"^(?!.*--)([a-z]|\d){1}([a-z]|-|\d){1,61}([a-z]|\d){1}$",
             RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
 
         /// <summary/>
