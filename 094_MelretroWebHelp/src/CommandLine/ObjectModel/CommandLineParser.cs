@@ -435,6 +435,8 @@ namespace Melretro.WebHelp.CommandLine.ObjectModel {
                 StringBuilder argBuilder = new StringBuilder();
                 //Flag if we are inside quotes
                 bool insideQuotes = false;
+                //Flag if the current argument contained quotes
+                bool hadQuotes = false;
                 //Track the number of existing backslashes
                 int backslashcount = 0;
                 //Iterate over the command line arg
@@ -453,6 +455,7 @@ namespace Melretro.WebHelp.CommandLine.ObjectModel {
                         if(backslashcount%2 == 0) {
                             argBuilder.Append(BACKSLASH, backslashcount/2);
                             insideQuotes = !insideQuotes;
+                            hadQuotes = true;
                         } else {
                             argBuilder.Append(BACKSLASH, backslashcount/2);
                             argBuilder.Append(DOUBLE_QUOTE);
@@ -476,6 +479,7 @@ namespace Melretro.WebHelp.CommandLine.ObjectModel {
                             args.Add(argBuilder.ToString());
                             //Reset the argBuilder
                             argBuilder.Length = 0;
+                            hadQuotes = false;
                             //Process any trailing whitespace
                             while(index+1 < commandString.Length && commandString[index+1] == WHITESPACE) {
                                 //If we hit this it's time to loop back around and add a new item to the args array
@@ -492,8 +496,8 @@ namespace Melretro.WebHelp.CommandLine.ObjectModel {
                 if(backslashcount > 0) {
                     argBuilder.Append(BACKSLASH, backslashcount);
                 }
-                //Make sure we only add the last arg if it's not empty
-                if(argBuilder.Length > 0 || insideQuotes) {
+                //Make sure we only add the last arg if it's not empty or was quoted
+                if(argBuilder.Length > 0 || insideQuotes || hadQuotes) {
                     //Parse any remaining argBuilder, since we are at the end
                     args.Add(argBuilder.ToString());
                 }
