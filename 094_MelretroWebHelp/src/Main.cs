@@ -71,6 +71,7 @@ namespace Melretro.WebHelp
             {
                 IDictionary loDict = new Hashtable();
                 loDict["portName"] = WebHelpLauncher.GetApplicationIdentifier(settings);
+                loDict["name"] = WebHelpLauncher.GetApplicationIdentifier(settings);
                 loDict["exclusiveAddressUse"] = false;
 
                 IpcChannel loChannel = new IpcChannel(loDict, null, null);
