@@ -17,7 +17,7 @@ namespace Melretro.WebHelp
             catch (Exception ex)
             {
                 Melretro.WebHelp.Logger.Error(ex.ToString());
-                return 0;
+                throw;
             }
         }
     }
