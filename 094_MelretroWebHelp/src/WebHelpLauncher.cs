@@ -95,6 +95,7 @@ namespace Melretro.WebHelp
 
                         using (Process loc = Process.Start(webexe, loArgs))
                         {
+                            loc.WaitForInputIdle();
                             helpWindowHandle = loc.MainWindowHandle;
                             return true;
                         }
@@ -177,6 +178,7 @@ namespace Melretro.WebHelp
 
                     using (Process loc = Process.Start(webexe, loArgs))
                     {
+                        loc.WaitForInputIdle();
                         helpWindowHandle = loc.MainWindowHandle;
                         return true;
                     }
@@ -276,7 +278,7 @@ namespace Melretro.WebHelp
                             IntPtr loHelpWindow;
 
                             //Always try to show (because "failIfOffline" = false)
-                            if (TryShowWebHelp(Topic, out loHelpWindow) && loHelpWindow != IntPtr.Zero)
+                            if ((string.IsNullOrEmpty(ConfigFile) ? TryShowWebHelp(Topic, out loHelpWindow) : TryShowWebHelp(ConfigFile, Topic, out loHelpWindow)) && loHelpWindow != IntPtr.Zero)
                             {
                                 Melretro.WebHelp.NativeMethods.SetForegroundWindow(loHelpWindow);
                             }
