@@ -128,7 +128,8 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
                 }
                 else
                 {
-                    _journalService.WriteJournalEntryAsync(_logger, corejobId, "Analysis", "Analysis", $"Error while submitting File '{fileInfo.FileId}' for analysis.", EntryType.Info);
+                    _journalService.WriteJournalEntryAsync(_logger, corejobId, "Analysis", "Analysis", $"Error while submitting File '{fileInfo.FileId}' for analysis.", EntryType.Error);
+                    return InternalServerError(new Exception($"Error while submitting File '{fileInfo.FileId}' for analysis."));
                 }
 
                 return Ok("Success");
