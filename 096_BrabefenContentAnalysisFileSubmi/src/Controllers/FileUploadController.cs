@@ -108,6 +108,7 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
                         }
                     }
                 }
+                File.Delete(manifestFilePath);
 
                 return Request.CreateResponse(HttpStatusCode.OK, "File is submitted to Workflow Queue");
             }
@@ -226,6 +227,8 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
                     {
                         //if one file in a batch is uploaded with an error then go for next file
                         FileStatusDto fileStatus = new FileStatusDto();
+                        fileParaCollection = null;
+                        userContext1 = null;
                         try
                         {
                             parameterLine = parameterLine.Replace("parameters=", string.Empty);
@@ -244,6 +247,10 @@ namespace Brabefen.ContentAnalysis.FileSubmitService.Controllers
                             }
 
                             string fileLocation = Path.Combine("FileUpload", correlationId, Convert.ToString(fileParaCollection["BatchFileName"]));
+                            if (!IsWithinFolder(storagePath, Path.Combine(storagePath, Convert.ToString(fileParaCollection["BatchFileName"]))))
+                            {
+                                throw new InvalidOperationException($"Batch file '{fileParaCollection["BatchFileName"]}' points outside of the batch folder.");
+                            }
 
 
                             fileParaCollection.Add("FileLocation", fileLocation);
