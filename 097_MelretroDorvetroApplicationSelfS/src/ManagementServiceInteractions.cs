@@ -298,11 +298,12 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                             // We could have documents from other site collections in backup set scope, but those entries are filtered out
                             // based on the 'context' site collection listing here.
 
-                            string parentContainerId = action.AllParentIds.Split(',')[0].Split(':')[1];
+                            string[] firstParentEntry = string.IsNullOrEmpty(action.AllParentIds) ? new string[0] : action.AllParentIds.Split(',')[0].Split(':');
+                            string parentContainerId = firstParentEntry.Length > 1 ? firstParentEntry[1] : null;
                             if (action.ParentPath != null && action.ParentIds != null)
                             {
                                 if (IsUrlMemberOfContextSiteCollection(action.ParentPath, currentSCComparisonList) ||
-                                    IsUrlMemberOfContextSiteCollection(parentContainerId, currentSCComparisonList))
+                                    (parentContainerId != null && IsUrlMemberOfContextSiteCollection(parentContainerId, currentSCComparisonList)))
                                 {
                                     // Build a work queue of child objects within the
                                     // indicated scope of the search result.
@@ -562,6 +563,8 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     string message = string.Format("Not able to recover the granular search result. Waiting for 5 seconds until the next attempt.");
                     UlsOps.Log.WriteLog(LOG_CATEGORY, message, UlsLoggingSeverity.Exception);
                     retries++;
+                    if (retries < 20)
+                        Thread.Sleep(5000);
                 }
             }
             return result;
@@ -607,8 +610,8 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     return false;
 
                 string hostNamedRegex = string.Format(
-                                             ".*?//{0}",
-                                             siteCollection.HostNamedSiteUrl);
+                                             "^.*?//{0}(?=[:/]|$)",
+                                             Regex.Escape(siteCollection.HostNamedSiteUrl));
                 UlsOps.Log.WriteLog(
                     "ManagementServiceInteractions:", 
                     string.Format(    "SSR - IsValidForSearch {0} {1}", 
@@ -1845,9 +1848,10 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
             {
                 UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format("Exception during get the binary content from node: {0} with details: {1}", nodeId, e.ToString()),
                                                     UlsLoggingSeverity.Exception);
+                _lastException = e;
             }
 
-            return new byte[0];
+            return null;
         }
 
         public Guid GetFarmId()
