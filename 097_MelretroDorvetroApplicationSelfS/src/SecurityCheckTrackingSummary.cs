@@ -32,7 +32,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                 {
                     using (var userInfoSite = new SPSite(associatedSite.ID, owner.UserToken))
                     {
-                        foreach (var siteGroup in associatedSite.RootWeb.SiteGroups)
+                        foreach (var siteGroup in userInfoSite.RootWeb.SiteGroups)
                         {
                             var group = (SPGroup) siteGroup;
                             if (group.ContainsCurrentUser)
