@@ -17,7 +17,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
     internal static class SecurityOps
     {
         private static readonly string LOG_CATEGORY = "SecurityOps";
-        private static readonly string LOG_SITE_URL = SPContext.Current.Site.Url.ToString();
+        private static string LOG_SITE_URL { get { return SPContext.Current.Site.Url.ToString(); } }
         
         /// <summary>
         /// This method ensures the caller of this method has access to a library.  Access is granted if the user can open the live library
@@ -576,7 +576,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                         //Open the parent web of the library.
                         using (SPWeb liveSPWeb = liveSPSite.OpenWeb(parentLibrary.ParentWeb))
                         {
-                            SPDocumentLibrary doclibraryToCheck = liveSPWeb.Lists[parentLibrary.Id] as SPDocumentLibrary;
+                            SPDocumentLibrary doclibraryToCheck = liveSPWeb.Lists.Cast<SPList>().FirstOrDefault(l => l.ID == parentLibrary.Id) as SPDocumentLibrary;
 
                             if (null != doclibraryToCheck)
                             {
@@ -659,7 +659,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                         //Open the parent web of the library.
                         using (SPWeb liveSPWeb = liveSPSite.OpenWeb(backupSetList.ParentWeb))
                         {
-                            SPDocumentLibrary doclibraryToCheck = liveSPWeb.Lists[backupSetList.Id] as SPDocumentLibrary;
+                            SPDocumentLibrary doclibraryToCheck = liveSPWeb.Lists.Cast<SPList>().FirstOrDefault(l => l.ID == backupSetList.Id) as SPDocumentLibrary;
 
                             //...test the lists permissions and return true or false upon pass/fail.
                             if (null != doclibraryToCheck)
