@@ -13,6 +13,7 @@ namespace Brabefen.Cloud.Metric.Client
 		private MetricAggregator _aggregator;
 		private readonly IMetricServiceClientImpl _client;
 		private readonly ITraceEventProvider _logger;
+		private readonly object _lock = new object();
 
 		public Guid MetricId { get; private set; }
 		public string TenantName { get; private set; }
@@ -38,18 +39,28 @@ namespace Brabefen.Cloud.Metric.Client
 
 		public void TrackValue(double value)
 		{
-			_aggregator?.TrackValue( value );
+			lock (_lock)
+			{
+				_aggregator?.TrackValue( value );
+			}
 		}
 
 		private async Task AggregatorLoopAsync()
 		{
-			while (!_isDisposed)
+			var running = true;
+			while (running)
 			{
 				try
 				{
 					await Task.Delay(_aggregationPeriod).ConfigureAwait(false);
 					var newAggregator = new MetricAggregator(DateTimeOffset.UtcNow);
-					var oldAggregator = Interlocked.Exchange(ref _aggregator, newAggregator);
+					MetricAggregator oldAggregator;
+					lock (_lock)
+					{
+						running = !_isDisposed;
+						oldAggregator = _aggregator;
+						_aggregator = running ? newAggregator : null;
+					}
 
 					if ((oldAggregator != null) && (oldAggregator.Count > 0))
 					{
@@ -65,8 +76,10 @@ namespace Brabefen.Cloud.Metric.Client
 
 		public void Dispose()
 		{
-			_isDisposed = true;
-			_aggregator = null;
+			lock (_lock)
+			{
+				_isDisposed = true;
+			}
 		}
 	}
 }
