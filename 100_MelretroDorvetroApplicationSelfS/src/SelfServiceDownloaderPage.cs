@@ -29,7 +29,7 @@ namespace Melretro.Dorvetro.Application.SelfService
 
         private readonly string LOG_SITE_URL = SPContext.Current.Site.Url.ToString();
 
-        private readonly string LOG_SITE_USER = SPContext.Current.Site.RootWeb.CurrentUser.LoginName;
+        private readonly string LOG_SITE_USER = SPContext.Current.Site.RootWeb.CurrentUser != null ? SPContext.Current.Site.RootWeb.CurrentUser.LoginName : "anonymous";
 
         ManagementServiceInteractions _mgmtService;
 
