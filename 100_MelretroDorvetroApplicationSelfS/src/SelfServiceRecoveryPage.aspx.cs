@@ -31,7 +31,7 @@ namespace Melretro.Dorvetro.Application.SelfService
         private readonly string LOG_CATEGORY = "SelfServiceRecoveryPage";
         private readonly string LOG_MARKER = System.Guid.NewGuid().ToString();
         private readonly string LOG_SITE_URL = SPContext.Current.Site.Url.ToString();
-        private readonly string LOG_SITE_USER = SPContext.Current.Site.RootWeb.CurrentUser.LoginName;
+        private readonly string LOG_SITE_USER = SPContext.Current.Site.RootWeb.CurrentUser != null ? SPContext.Current.Site.RootWeb.CurrentUser.LoginName : "anonymous";
 
         #endregion
 
@@ -455,6 +455,11 @@ namespace Melretro.Dorvetro.Application.SelfService
             try
             {
                 SPUtility.Redirect("settings.aspx", SPRedirectFlags.UseSource | SPRedirectFlags.RelativeToLayoutsPage, System.Web.HttpContext.Current);
+            }
+            catch (System.Threading.ThreadAbortException)
+            {
+                // the redirect ends the response by aborting the thread; let it proceed
+                throw;
             }
             catch (Exception ex)
             {
@@ -892,7 +897,7 @@ namespace Melretro.Dorvetro.Application.SelfService
 
                                 DateRangeFilter defaultRange = new DateRangeFilter();
                                 defaultRange.StartDate = DateTime.Now.AddMonths(1);
-                                defaultRange.EndDate = defaultRange.EndDate;
+                                defaultRange.EndDate = DateTime.Now.AddMonths(1);
                                 DateRangeFilterPersisted = defaultRange;
 
                                 AppropriateAccessPanel.Visible = true;
