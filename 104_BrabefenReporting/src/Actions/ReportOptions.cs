@@ -99,7 +99,7 @@ namespace Brabefen.Reporting.Actions
 			if (this._list && node is Explorer.List)
 				return true;
 
-			if (!this._list && this._folder && node is Explorer.Folder)
+			if (this._folder && node is Explorer.Folder)
 				return true;
 
 			if (this._listItem && node is Explorer.ListItem)
@@ -581,12 +581,15 @@ namespace Brabefen.Reporting.Actions
 							{
 								// instantiate the object asuming the first constructor was created for UI binding
 								System.Reflection.ConstructorInfo constructorInfo = constructors[0];
-								System.Collections.Generic.Stack<System.Reflection.ParameterInfo> paramInfos = new System.Collections.Generic.Stack<System.Reflection.ParameterInfo>(constructorInfo.GetParameters());
+								System.Reflection.ParameterInfo[] ctorParams = constructorInfo.GetParameters();
+								Array.Reverse(ctorParams);
+								System.Collections.Generic.Stack<System.Reflection.ParameterInfo> paramInfos = new System.Collections.Generic.Stack<System.Reflection.ParameterInfo>(ctorParams);
 								System.Collections.Generic.List<object> parameters = new System.Collections.Generic.List<object>();
 								while (paramInfos.Count > 0)
 								{
 									System.Reflection.ParameterInfo paramInfo = paramInfos.Pop();
-									parameters.Add(paramInfo.DefaultValue != null ? paramInfo.DefaultValue : null);
+									bool noDefault = paramInfo.DefaultValue is DBNull || paramInfo.DefaultValue is System.Reflection.Missing;
+									parameters.Add(!noDefault ? paramInfo.DefaultValue : (paramInfo.ParameterType.IsValueType ? Activator.CreateInstance(paramInfo.ParameterType) : null));
 								}
 								m_options = (T)Activator.CreateInstance(typeof(T), parameters.ToArray());
 							}
