@@ -504,7 +504,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         if (storageSession.StorageType == StorageDevice.Disk)
         {
           catalogBytes = new byte[catalogStream.Length];
-          catalogStream.Read(catalogBytes, 0, catalogBytes.Length);
+          int offset = 0, read;
+          while (offset < catalogBytes.Length && (read = catalogStream.Read(catalogBytes, offset, catalogBytes.Length - offset)) > 0)
+          {
+            offset += read;
+          }
         }
         else if (storageSession.StorageType == StorageDevice.Tsm)
         {

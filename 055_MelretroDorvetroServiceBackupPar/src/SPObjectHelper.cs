@@ -355,7 +355,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     {
                         //This can happen if the underlying List object has been changed since
                         //it was last read from the database - so we re-read the list from Database.
-                        spList = SPObjectFinder.GetSPList(spList.RootFolder.Url, spList.ID, spList.Title);
+                        spList = SPObjectFinder.GetSPList(spList.RootFolder.Url, spList.ID, spList.Title) ?? spList;
                         spList.ForceCheckout = true;
                         spList.Update();
                     }
@@ -416,7 +416,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     {
                         //This can happen if the underlying List object has been changed since
                         //it was last read from the database - so we re-read the list from Database.
-                        spList = SPObjectFinder.GetSPList(spList.RootFolder.Url, spList.ID, spList.Title);
+                        spList = SPObjectFinder.GetSPList(spList.RootFolder.Url, spList.ID, spList.Title) ?? spList;
                         spList.AllowMultiResponses = false;
                         spList.Update();
                     }
@@ -476,7 +476,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     {
                         //This can happen if the underlying List object has been changed since
                         //it was last read from the database - so we re-read the list from Database.
-                        spList = SPObjectFinder.GetSPList(spList.RootFolder.Url, spList.ID, spList.Title);
+                        spList = SPObjectFinder.GetSPList(spList.RootFolder.Url, spList.ID, spList.Title) ?? spList;
                         spList.ContentTypesEnabled = false;
                         spList.Update();
                     }
