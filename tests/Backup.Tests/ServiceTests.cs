@@ -1,17 +1,25 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using Melretro.Dorvetro.Service.Backup;
+using Melretro.Dorvetro.Service.Backup.Partial;
+using Melretro.Dorvetro.Service.Backup.Service;
+using Melretro.Dorvetro.Service.Backup.Status;
 using Melretro.Dorvetro.Service.Management;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Encryption;
 using Melretro.Dorvetro.Shared.Service;
 using Melretro.Dorvetro.Shared.Service.Backup;
 using Melretro.Dorvetro.Shared.Service.Backup.Partial;
+using Melretro.Dorvetro.Shared.Service.Backup.VSS;
 using Melretro.Dorvetro.Shared.Service.Management;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 using Melretro.Dorvetro.Shared.SPWrappers.Live;
 using Melretro.IO;
 using Xunit;
+using BackupServer = Melretro.Dorvetro.Service.Backup.BackupServer;
 
 namespace Backup.Tests
 {
@@ -94,6 +102,15 @@ namespace Backup.Tests
             }
         }
 
+        /// <summary>Job 1: install tooling creates each [RunInstaller(true)] installer of the exe through its public constructor.</summary>
+        [Fact]
+        public void InstallToolingCreatesTheServiceInstaller()
+        {
+            Type type = typeof(Melretro.Dorvetro.Service.Backup.PBBackupServiceInstaller);
+            Assert.True(type.IsPublic);
+            Assert.NotNull(Activator.CreateInstance(type));
+        }
+
         /// <summary>Job 2: IBackupService's operations, through the broker.</summary>
         [Fact]
         public void BackupServiceOperationsAnswerThroughTheBroker()
@@ -133,6 +150,67 @@ namespace Backup.Tests
 
             Assert.Throws<LicensingException>(() => running.Service.SubmitOperation(operation));
             Assert.Throws<LicensingException>(() => running.Service.ImportBackupSets(new DiskStorageOptions(), running.Host.Folder, "127.0.0.1", RunningService.ManagementPort));
+        }
+
+        /// <summary>Job 2: an operation still waiting in the queue is aborted by taking it out of the queue.</summary>
+        [Fact]
+        public void AbortingAQueuedOperationTakesItOutOfTheQueue()
+        {
+            InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
+            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full,
+                new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+            var operation = new PartialBackupOperationConfig(request, "127.0.0.1", RunningService.ManagementPort);
+            BackupServer.Instance.BackupOperationsQueue.Enqueue(operation);
+
+            BackupService.Instance.AbortOperation(operation.OperationGuid);
+            Assert.False(BackupServer.Instance.BackupOperationsQueue.Remove(operation.OperationGuid));
+        }
+
+        private sealed class OtherOperationConfig : OperationConfig
+        {
+            internal OtherOperationConfig(RequestConfigBase request) : base(request, "127.0.0.1", RunningService.ManagementPort) { }
+        }
+
+        /// <summary>Job 2: an operation that fails the first time it is processed is queued again for a retry.</summary>
+        [Fact]
+        public void AnOperationThatFailsTheFirstTimeIsQueuedAgain()
+        {
+            InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
+            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full,
+                new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+            var operation = new OtherOperationConfig(request);
+            var queue = new BackupOperationsQueue();
+
+            Assert.Throws<NotImplementedException>(() => queue.processItemWorker(operation));
+            Assert.Equal(OperationStatusCode.InProgress, operation.StatusCode);
+            Assert.True(queue.Remove(operation.OperationGuid));
+        }
+
+        /// <summary>Job 2: a flush of cached statuses reads on past a pass of records delivered earlier and sends the ones after it.</summary>
+        [Fact]
+        public void CachedStatusesAfterAPassOfDeliveredOnesAreSent()
+        {
+            InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
+            string folder = Path.Combine(running.Host.Folder, "statuscache-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var pending = new VssProgressOperationStatus(Guid.NewGuid(), 0, 0, 0);
+            using (FileStream file = File.Create(Path.Combine(folder, "DorvetroStatusCache-127.0.0.1.tmp")))
+            {
+                // An earlier flush delivered and marked the first 100 records; the 101st is still to send.
+                for (int i = 0; i < 100; i++)
+                {
+                    new BinaryFormatter().Serialize(file, true);
+                    new BinaryFormatter().Serialize(file, new VssProgressOperationStatus(Guid.NewGuid(), 0, 0, 0));
+                }
+                new BinaryFormatter().Serialize(file, false);
+                new BinaryFormatter().Serialize(file, pending);
+            }
+            var sender = new StatusSender(new ManagementServiceInfo("127.0.0.1", RunningService.ManagementPort, BackupServiceCapability.StorageManagement));
+            typeof(StatusSender).GetField("statusCacher", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(sender, new StatusCacher("127.0.0.1", RunningService.ManagementPort, folder));
+
+            Assert.True(sender.FlushCachedStatuses());
+            lock (ManagementServiceAgent.Statuses)
+                Assert.Contains(ManagementServiceAgent.Statuses, s => s.OperationGuid == pending.OperationGuid);
         }
     }
 }

@@ -167,5 +167,20 @@ namespace Backup.Tests
                 }
             }
         }
+
+        /// <summary>Issue 4 job 5: a group as an older version saved it keeps its membership settings.</summary>
+        [Fact]
+        public void OlderGroupKeepsItsMembershipSettings()
+        {
+            var group = new UpgradeInternalPBGroup
+            {
+                Id = 5, Name = "HR Members", Description = "HR", Users = new List<UpgradeInternalPBUser>(),
+                AllowMembersEditMembership = true, AllowRequestToJoinLeave = false, AutoAcceptRequestToJoinLeave = true, OnlyAllowMembersViewMembership = false,
+            };
+
+            var pbGroup = new InternalPBGroup(group, new Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections.InternalPBUserList(), new Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCollections.InternalPBGroupList());
+            Assert.Equal(new bool?[] { true, false, true, false },
+                new[] { pbGroup.AllowMembersEditMembership, pbGroup.AllowRequestToJoinLeave, pbGroup.AutoAcceptRequestToJoinLeave, pbGroup.OnlyAllowMembersViewMembership });
+        }
     }
 }
