@@ -328,7 +328,7 @@ namespace Brabefen.ContentAnalysis.Admin.Portal
                     var authClient =
                         new Brabefen.Cloud.Client.AuthenticationServiceClient(
                             new AuthenticationClientOptions(new Uri(container.Resolve<IServiceCatalogProvider>().GetService("IdentityService").Url),
-                                (string.IsNullOrEmpty(userContextProvider.ClientId) ? localConfigurationManager.GetSetting("SystemClientId") : string.Empty))
+                                (string.IsNullOrEmpty(userContextProvider.ClientId) ? localConfigurationManager.GetSetting("SystemClientId") : userContextProvider.ClientId))
                             {
                                 UserContext = userContextProvider
                             });
