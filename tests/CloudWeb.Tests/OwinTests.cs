@@ -226,6 +226,17 @@ namespace CloudWeb.Tests
         }
 
         [Fact]
+        public async Task UsageLeavesAPostToAnotherRouteThatNamesItsPath()
+        {
+            var telemetry = new Fake<Brabefen.Cloud.Telemetry.ITelemetryServiceClient>();
+            using (var host = Host(app => app.UseBrabefenUsageData(new BrabefenUsageOptions(app, telemetry.Object, Guid.NewGuid())).Run(ctx => ctx.Response.WriteAsync("next"))))
+            {
+                var other = await host.Client.PostAsync("api/reports?from=/api/usage", new StringContent("{}"));
+                Assert.Equal("next", await other.Content.ReadAsStringAsync());
+            }
+        }
+
+        [Fact]
         public async Task CorsPolicyAllowsTheOriginsTheIdentityServiceLists()
         {
             using (var origins = new TestHost(app => app.Run(ctx => ctx.Response.WriteAsync("[\"http://portal.test\"]"))))

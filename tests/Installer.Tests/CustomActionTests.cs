@@ -91,6 +91,15 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void ValidateOtherServiceInputsNeedsNoSqlCredentialsWithIntegratedSecurity()
+        {
+            var session = NewSession("SQL_SERVER_NAME", "db01", "SCM_WINDOW_ACCOUNT_PASSWORD", "pw", "SCM_WINDOW_ACCOUNT_USERNAME", "LAB\\scm",
+                "SQL_INTEGRATED_AUTH_REDACTION_HSS", "true", "PROTOCOL_REDACTION_HSS", "http", "INSTALL_HIERARCHICAL_STORAGE_SERVICE", "true",
+                "HSS_SERVICE_MACHINE_NAME", "hss.lab", "HSS_SERVICE_PORT_NUMBER", "8090", "HSS_STORAGE_LOCATION_PATH", "/srv/hss");
+            Assert.Equal("valid", Validate(ValidationAction.ValidateOtherServiceInputs, session));
+        }
+
+        [Fact]
         public void TestDatabaseConnectionReportsAServerItCannotReach()
         {
             // a port on 127.0.0.1 that closes each connection: no SQL Server answers there

@@ -41,6 +41,15 @@ namespace Platforms.Tests
         }
 
         [Fact]
+        public async Task Box_RolesMapToThePlatformAndBack()
+        {
+            var (platform, cn) = await ConnectAsync("code-roles");
+            var session = (BoxPlatformSession)await platform.CreateSessionAsync(cn);
+            foreach (var role in new[] { CloudRoleType.uploader, CloudRoleType.viewer_uploader, CloudRoleType.viewer })
+                Assert.Equal(role, session.MapToCloudRole(session.MapToPlatformRole(role)));
+        }
+
+        [Fact]
         public async Task Box_FoldersFilesPagingRenameCopyDeleteSearchQuotaAndEvents()
         {
             var (platform, cn) = await ConnectAsync("code1");

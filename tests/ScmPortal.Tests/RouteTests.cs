@@ -27,6 +27,7 @@ namespace ScmPortal.Tests
                 "proc_WS_GetSearchTermsReport:@TenantID,@SubQuestionID,@UserName", "proc_WS_GetSearchTermsRegexDetail:@FileID",
                 "proc_WS_GetFileContentTypes:@FileID", "proc_GetTenantRegex:@TenantID", "proc_WS_GetRegexModelsBySearchTerm:@SubQuestionID",
                 "proc_WS_GetFileDetails:@FileID", "proc_GetSettingDetail:@SettingID", "proc_InsertTenantSearchTerm:@Title,@SubQuestionDesc,@TenantID,@Visibility,@CreatedBy,@RegexID",
+                "proc_GetProfileHistoryDetail:@ProfileHistoryID,@TenantID",
             })
                 RecordingFactory.Procedures[procedure.Split(':')[0]] = procedure.Split(':')[1].Split(',');
         }
@@ -110,12 +111,20 @@ namespace ScmPortal.Tests
         [Fact]
         public void RevertRestoresTheHistoryEntryAsTheCaller()
         {
-            RecordingFactory.Reset();
+            RecordingFactory.Reset((object)new[] { Tables.Of("Title,Description,ProfileID,Visibility", new object[] { "Finance", "d", 5, 2 }) }, Visible());
             Get("api/v1.0/ProfileDetails/RevertProfile/17");
             var revert = Tables.Only("proc_RevertProfile");
             Assert.Equal(17, revert.Value("@ProfileHistoryID"));
             Assert.Equal(ProfileModificationType.Revert, revert.Value("@ModificationType"));
             Assert.Equal(WindowsIdentity.GetCurrent().Name, revert.Value("@UserName"));
+        }
+
+        [Fact]
+        public void RevertRefusesAHistoryEntryOfAProfileTheCallerCannotSee()
+        {
+            RecordingFactory.Reset((object)new[] { Tables.Of("Title,Description,ProfileID,Visibility", new object[] { "Payroll", "d", 6, 2 }) }, Visible());
+            Get("api/v1.0/ProfileDetails/RevertProfile/18", HttpStatusCode.BadRequest);
+            Assert.DoesNotContain(RecordingFactory.Executed, c => c.CommandText == "proc_RevertProfile");
         }
 
         [Fact]
@@ -165,7 +174,7 @@ namespace ScmPortal.Tests
             Assert.Equal("Passports", Tables.Only("proc_InsertTenantSearchTerm").Value("@Title"));
 
             RecordingFactory.Reset(SearchTerms());
-            Assert.Contains("Duplicate search term 'Cards'", Send(HttpMethod.Post, "api/v1.0/SearchTerms/Add", "{\"Title\":\"Cards\"}", HttpStatusCode.InternalServerError));
+            Assert.Contains("Duplicate search term 'Cards'", Send(HttpMethod.Post, "api/v1.0/SearchTerms/Add", "{\"Title\":\"Cards\"}", HttpStatusCode.NotAcceptable));
             Assert.DoesNotContain(RecordingFactory.Executed, c => c.CommandText == "proc_InsertTenantSearchTerm");
         }
     }
