@@ -517,6 +517,11 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.Melretro.Dorvetr
 			{
 				SPUtility.Redirect("settings.aspx", SPRedirectFlags.RelativeToLayoutsPage | SPRedirectFlags.CheckUrl, HttpContext.Current);
 			}
+			catch (ThreadAbortException)
+			{
+				// the redirect ends the response by aborting the thread; let it proceed
+				throw;
+			}
 			catch (Exception ex)
 			{
 				DisplayBlockingIssue(Resources.MSG_EX_CLICK_CANCEL, ex);
