@@ -424,6 +424,37 @@ namespace Dorvetro.Tests
         }
 
         [Fact]
+        public void SecurityTrimmingFallsBackToTheBackupWhenTheLiveLibraryIsGone()
+        {
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SPUser ann = SharePointHost.AddUser(site, "corp\\ann", Read);
+            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            BackupSetPBFile file;
+            BackupSetPBList library = Library(site, out file, "corp\\ann");
+            site.RootWeb.Lists.Delete(library.Id);
+            Type securityOps = typeof(Globals).Assembly.GetType("Melretro.Dorvetro.Application.SelfServiceCommon.SecurityOps");
+            Type summary = typeof(Globals).Assembly.GetType("Melretro.Dorvetro.Application.SelfServiceCommon.SecurityCheckTrackingSummary");
+            Assert.True((bool)securityOps.GetMethod("AreFileContentsExposed").Invoke(null,
+                new[] { file, library, Guid.NewGuid(), ann, Activator.CreateInstance(summary, ann, site) }));
+        }
+
+        [Fact]
+        public void SpreadsheetsAreServedWithAFullContentType()
+        {
+            Assert.Equal("application/vnd.ms-excel", Globals.GetContentType("plan.xlsx"));
+        }
+
+        [Fact]
+        public void DownloaderPage2010AsksAnAnonymousVisitorToSignIn()
+        {
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SharePointHost.Request(site, null, "dorvetro/downloadfilepage.aspx", "Name=a.txt", new StringWriter());
+            Assert.Throws<UnauthorizedAccessException>(() => SharePointHost.Run(SharePointHost.NewPage<SSR2010.SelfServiceDownloaderPage>()));
+        }
+
+        [Fact]
         public void RecoveryPage2010SearchFindsTheFilesBackedUpInTheDateRange()
         {
             SPFeatureReceiverProperties properties;
