@@ -231,6 +231,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch(Exception ex)
             {
                  Logger.Instance.Error(ex);
+                 throw;
             }
         }
 

@@ -33,6 +33,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             finally
             {
@@ -93,6 +94,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             finally
             {
@@ -133,6 +135,7 @@ namespace Brabefen.ContentAnalysis.Data
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                throw;
             }
             return result.ConvertToBoolean();
         }
