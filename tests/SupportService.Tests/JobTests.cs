@@ -178,6 +178,20 @@ namespace SupportService.Tests
             Assert.Equal(6, Db.Of("proc_HMM_CleanModelData").Single()[0]);
         }
 
+        /// <summary>A model of two states and no symbols yet: every word is unknown, the training words and "beta" once, "alpha" twice,
+        /// so the unknown word's probability (Good-Turing: 2 * words seen twice / words seen once / all words) is not 0.</summary>
+        [Fact]
+        public void TrainHMMCompleteGivesTheUnknownWordAProbability()
+        {
+            Db.Answers["proc_Model_GetTrainingItem"] = TrainingItems;
+            Db.Answers["proc_Model_GetTestingItems"] = Once(Db.Table("ItemID,ItemText,ItemAnswer,TestedItemID,ModelResult,ModelResult2", new object[] { 3, "alpha alpha beta", 1, 3, 0.0, 0.0 }));
+            Db.Answers["proc_HMM_GetModel"] = _ => Db.Table("StateID", new object[] { 1 }, new object[] { 2 });
+            Run(JobCode.TrainHMMComplete, "Training", (CustomFields.ModelID, 6));
+            var unknown = Db.Of("proc_HMM_InsertUnKnownSymbol").SelectMany(v => ((System.Data.DataTable)v[0]).Rows.Cast<System.Data.DataRow>()).ToArray();
+            Assert.NotEmpty(unknown);
+            Assert.All(unknown, r => Assert.True(Convert.ToDouble(r["Prob"]) > 0));
+        }
+
         [Fact]
         public void TrainNNCompleteKeepsItsBookmarkInTheSqlTableStore()
         {
@@ -338,6 +352,16 @@ namespace SupportService.Tests
         }
 
         [Fact]
+        public void NNExportExportsTheNeuralNetworkModels()
+        {
+            Db.Procedures["proc_Export_Models"] = 0;
+            Db.Procedures["proc_NN_EntireModel"] = 1;
+            Db.Answers["proc_Export_Models"] = _ => Db.Table("ModelID,ModelTypeID", new object[] { 11, (int)ModelTypes.HMM }, new object[] { 12, (int)ModelTypes.NN });
+            new Brabefen.ContentAnalysis.Data.Export.NNExport { ModelType = ModelTypes.NN, ModelVersionNumber = 1 }.Export();
+            Assert.Equal(new object[] { 12 }, Db.Of("proc_NN_EntireModel").Select(v => v[0]));
+        }
+
+        [Fact]
         public void ImportModelsDownloadsAndExtractsTheNewVersionThenFillsTheStagingTables()
         {
             var folder = Path.Combine(StorageRoot, "admins", "ContentAnalysisModels", "2");
@@ -419,6 +443,26 @@ namespace SupportService.Tests
             Db.Answers["proc_SS_CheckJobExists"] = v => (int)JobCode.TrainHMMComplete == Convert.ToInt32(v[0]) ? 1 : 0;
             Assert.True(new Brabefen.ContentAnalysis.BusinessLogic.CommonTrainingService().SubmitJobForCompleteTraining(ModelTypes.HMM));
             Assert.Empty(Db.Of("proc_SS_SubmitJob"));
+        }
+
+        /// <summary>Two jobs whose server activity is not recorded (MaxParallelThreads 2) give their slots back: the third job is fetched and runs.</summary>
+        [Fact]
+        public void AJobWhoseServerActivityIsNotRecordedGivesItsSlotBack()
+        {
+            var ids = new[] { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
+            int handedOut = -1;
+            Db.Answers["proc_SS_GetJob"] = _ => { int n = Interlocked.Increment(ref handedOut); return n >= ids.Length ? null : Db.Table("JobID,Code,CustomFields,IsDeleted,TenantJob,CoreJobId,LeaseExpiryDate",
+                new object[] { ids[n], (int)JobCode.TrainFAComplete, CustomFieldsHelper.AssignCustomFieldsValue(new Dictionary<string, string> { ["ModelID"] = "5" }), false, "Training", Guid.NewGuid(), DateTime.UtcNow.AddMinutes(5) }); };
+            Db.Answers["proc_SS_InsertServersActivity"] = v => ids[2].Equals(v[1]);
+            Db.Answers["proc_Model_GetTrainingItem"] = TrainingItems;
+            using (var manager = new ServiceManager())
+            {
+                manager.InitiateJobsThread();
+                Task.Run(() => manager.Execute());
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (!Db.Of("proc_SS_UpdateJobDate").Any(v => ids[2].Equals(v[0]) && false.Equals(v[2])) && DateTime.UtcNow < until) Thread.Sleep(50);
+            }
+            Assert.Contains(Db.Of("proc_SS_UpdateJobState"), v => ids[2].Equals(v[0]) && Convert.ToInt32(v[1]) == (int)JobState.Success);
         }
 
         [Fact]
