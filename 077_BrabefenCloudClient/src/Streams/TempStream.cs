@@ -115,7 +115,7 @@ namespace Brabefen.Cloud.Client.Streams
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) return;
+            if (!disposing) return;
             Close();
             if (_stream != null) _stream.Dispose();
         }

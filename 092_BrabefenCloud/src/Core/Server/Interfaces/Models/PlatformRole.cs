@@ -43,7 +43,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
         {
             Guard.ArgumentNotNull(permission, "permission");
 
-            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.OrdinalIgnoreCase));
             if (exisitingPermission == null)
             {
                 _permissions.Add(permission);
@@ -60,7 +60,7 @@ namespace Brabefen.Cloud.Core.Server.Interfaces.Models
         {
             Guard.ArgumentNotNull(permission, "permission");
 
-            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.CurrentCultureIgnoreCase));
+            var exisitingPermission = _permissions.FirstOrDefault(r => r.Name.Equals(permission.Name, System.StringComparison.OrdinalIgnoreCase));
             if (exisitingPermission != null)
             {
                 // Removes the stored entry found by Name, which may be a different instance from
