@@ -95,6 +95,32 @@ namespace Cloud.Tests
         }
 
         [Fact]
+        public void ExecuteAsync_sends_a_content_type_with_a_charset()
+        {
+            using (var server = new Server((200, null, null)))
+            {
+                var request = new HttpRequest(server.Uri).Method(RequestMethod.Post)
+                    .Parameter(new StringBodyParameter("hello", "text/plain; charset=utf-8"));
+
+                using (var response = new HttpRequestHandler().ExecuteAsync(request, Timeout()).Result)
+                {
+                    Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                }
+                Assert.Equal("text/plain; charset=utf-8", server.Seen[0].Request.ContentType);
+            }
+        }
+
+        [Fact]
+        public void Response_text_shows_each_header_value_whole()
+        {
+            using (var server = new Server((200, "X-Reply", "yes")))
+            using (var response = new HttpRequestHandler().ExecuteAsync(new HttpRequest(server.Uri), Timeout()).Result)
+            {
+                Assert.Contains("\t\t yes" + Environment.NewLine, response.ToString());
+            }
+        }
+
+        [Fact]
         public void ExecuteAsync_turns_a_failed_connection_into_RequestException()
         {
             Uri closed;

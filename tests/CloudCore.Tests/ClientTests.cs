@@ -136,6 +136,27 @@ namespace CloudCore.Tests
         }
 
         [Fact]
+        public async Task MetricServiceClient_SendsTheValuesStillAggregatedAtDispose()
+        {
+            var posted = new TaskCompletionSource<string>();
+            using (var server = new TestHttpServer((req, body) =>
+            {
+                if (req.HttpMethod == "POST") posted.TrySetResult(body);
+                return (201, "");
+            }))
+            {
+                using (var client = new MetricServiceClient(new MetricClientOptions(server.Uri, new StaticToken(), new StaticTenant())
+                    { MetricAggregationPeriod = TimeSpan.FromMilliseconds(200) }))
+                {
+                    await client.SendMetricAsync(Guid.NewGuid(), 4);
+                }
+
+                Assert.Same(posted.Task, await Task.WhenAny(posted.Task, Task.Delay(10000)));
+                Assert.Contains("\"Value\":4.0", posted.Task.Result);
+            }
+        }
+
+        [Fact]
         public async Task RequestHandler_RetriesTransientFailuresAndReturnsTheLastResponse()
         {
             var calls = 0;

@@ -212,5 +212,23 @@ namespace CloudCore.Tests
             await ((IConsumeMessages)contoso).UnsubscribeAsync<OrderPlaced>("billing");
             Assert.False(await ((IConsumeMessages)contoso).HasSubscriptionAsync<OrderPlaced>("billing"));
         }
+
+        public class AccountOpened { }
+
+        class Ignore : IAsyncMessageHandler<AccountOpened>
+        {
+            public Task HandleAsync(AccountOpened payload) => Task.CompletedTask;
+        }
+
+        [Fact]
+        public async Task AzureBusSession_EnumeratesATenantWithAnApostrophe()
+        {
+            var provider = new AzureBusProvider(new RecordingValet(), "test");
+            var session = (IConsumeMessages)await provider.GetBusSessionAsync("mcs", BusLayer.Domain, "o'neil");
+
+            await session.SubscribeAsync(new SubscriptionDescriptor<AccountOpened> { Name = "audit", Tenant = "o'neil" }, new Ignore());
+            Assert.Equal("o'neil", (await session.EnumerateSubscriptionsAsync<AccountOpened>()).Single().Tenant);
+            await session.UnsubscribeAsync<AccountOpened>("audit");
+        }
     }
 }
