@@ -58,6 +58,28 @@ namespace Platforms.Tests
         }
 
         [Fact]
+        public async Task Dropbox_AFileWithoutExtensionInADottedFolderHasNone()
+        {
+            var platform = (DropBoxPlatform)_fx.GetPlatform(PlatformType.DropBox);
+            var session = await platform.CreateSessionAsync(await platform.ClaimAccessToken(_fx.AddIssuer(PlatformType.DropBox, "dropbox/oauth2/token"), "code3"));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Filename = "v1.2" }, new CloudFolder());
+            await session.UploadResourceContentAsync(new CloudFile { Name = "README", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("read me")), null, null);
+            Assert.Equal("", ((CloudFile)await session.RequestResourceAsync("/v1.2/README", PlatformResourceType.File)).Extension);
+        }
+
+        [Fact]
+        public async Task Dropbox_ARenamedFileComesBackAsAFile()
+        {
+            var platform = (DropBoxPlatform)_fx.GetPlatform(PlatformType.DropBox);
+            var session = await platform.CreateSessionAsync(await platform.ClaimAccessToken(_fx.AddIssuer(PlatformType.DropBox, "dropbox/oauth2/token"), "code4"));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Filename = "Notes" }, new CloudFolder());
+            await session.UploadResourceContentAsync(new CloudFile { Name = "a.txt", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("a")), null, null);
+            var renamed = await session.UpdateResourceAsync(new CloudFile { Id = "/Notes/a.txt", Name = "moved.txt" }, folder);
+            Assert.IsType<CloudFile>(renamed);
+            Assert.False(renamed.IsContainer);
+        }
+
+        [Fact]
         public async Task Dropbox_OpensAnImpersonatedSessionAndAnswersCapabilities()
         {
             var platform = (DropBoxPlatform)_fx.GetPlatform(PlatformType.DropBox);

@@ -103,6 +103,14 @@ namespace Platforms.Tests
         }
 
         [Fact]
+        public void Exchange_FilterKeepsAnOrGroupInsideAnAndGroup()
+        {
+            var visitor = new ExchangeOnlineFilterVisitor();
+            Assert.True(visitor.ParseWhereString(FilterBuilder.And(FilterBuilder.IsEqual("subject", "a"), FilterBuilder.Or(FilterBuilder.IsEqual("subject", "b"), FilterBuilder.IsEqual("subject", "c")))));
+            Assert.Equal("subject Eq a And (subject Eq b Or subject Eq c)", visitor.FilterWhereClause);
+        }
+
+        [Fact]
         public async Task Exchange_TenantSessionRenewsItsTokenListsUsersAndImpersonatesMailboxes()
         {
             var users = Path.Combine(_fx.Apis.DataFolder, "exchange", "users");

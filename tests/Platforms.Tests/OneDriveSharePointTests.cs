@@ -116,6 +116,9 @@ namespace Platforms.Tests
             Assert.Equal("/sharepoint/personal/ann_example_test/Documents/Shared", shared.Id);
             Assert.Equal(new[] { "Shared" }, (await session.EnumerateResourceAsync()).Select(l => l.Name));
             Assert.Equal(PlatformCapabilityStatus.Supported, await session.HasCapabilityAsync(shared, PlatformCapabilities.GetSecurityDescriptorForContainer));
+            // the quota of a user leaves the session on ann's drive
+            Assert.NotNull(await session.RequestQuotaInfoAsync("ann@example.test"));
+            Assert.Equal(new[] { "Shared" }, (await session.EnumerateResourceAsync()).Select(l => l.Name));
         }
 
         [Fact]
