@@ -45,9 +45,9 @@ namespace Brabefen.ContentAnalysis.Utility
                 var timeSpan = new TimeSpan(0, 0, 0, 0, regexTimeout);
                 return Regex.Replace(inputContent, regularExpression, replaceValue, RegexOptions.None, timeSpan);
             }
-            catch
+            catch (RegexMatchTimeoutException timeoutException)
             {
-                var ex = new RegexMatchTimeoutException("Regex Timeout : " + replaceValue + " ::  for Paragraph : " + inputContent);
+                var ex = new RegexMatchTimeoutException("Regex Timeout : " + replaceValue + " ::  for Paragraph : " + inputContent, timeoutException);
                 Logger.Instance.Error(ex);
                 return inputContent;
             }
