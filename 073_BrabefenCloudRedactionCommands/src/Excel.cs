@@ -89,7 +89,7 @@ namespace Brabefen.Cloud.Redaction.Commands
                     }
                     catch (RegexMatchTimeoutException exception)
                     {
-                        var redactionException = new RegexMatchTimeoutException($"Excel Redaction - Regex Timeout for '{Regex}' for content '{cell.StringValue}'", exception);
+                        var redactionException = new RegexMatchTimeoutException($"Excel Redaction - Regex Timeout for '{Regex}' for content of length {cell.StringValue.Length}", exception);
 
                         // log the timeout and stop, so that no unredacted cell is saved
                         Logger?.TraceError(redactionException);
@@ -110,6 +110,8 @@ namespace Brabefen.Cloud.Redaction.Commands
 
             foreach (string wishList in RedactionOptions.WishlistToRedact)
             {
+                if (string.IsNullOrWhiteSpace(wishList)) continue;
+
                 workBook.Replace(wishList, RedactionOptions.ReplacementText, replaceOptions);
             }
         }
