@@ -259,7 +259,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
             var fileStorage = GetCoreServiceFactory().GetFileStorageProvider(tenancyOfAdminUser);                
             if (fileStorage.FileExistsAsync(filePath, CancellationToken.None).GetAwaiter().GetResult() && deleteIfExists)
             {
-                fileStorage.DeleteFileAsync(filePath, CancellationToken.None).GetAwaiter();
+                fileStorage.DeleteFileAsync(filePath, CancellationToken.None).GetAwaiter().GetResult();
                 return fileStorage.CreateFileAsync(filePath, CancellationToken.None).GetAwaiter().GetResult();
             }
             else if (fileStorage.FileExistsAsync(filePath, CancellationToken.None).GetAwaiter().GetResult() && !deleteIfExists)
@@ -334,7 +334,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
             var fileStorageProvider = GetCoreServiceFactory().GetFileStorageProvider(userContext.CurrentTenant);
             if (fileStorageProvider.FileExistsAsync(filePath, CancellationToken.None).GetAwaiter().GetResult())
             {
-                fileStorageProvider.DeleteFileAsync(filePath, CancellationToken.None).GetAwaiter();
+                fileStorageProvider.DeleteFileAsync(filePath, CancellationToken.None).GetAwaiter().GetResult();
             }
         }
 
