@@ -61,6 +61,18 @@ namespace ContentAnalysisWeb.Tests
         }
 
         [Fact]
+        public void FileSubmit_AnswersAnError_WhenTheFileCannotBeQueuedForAnalysis()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "Brabefen", "in"));
+            File.WriteAllText(Path.Combine(Root, "Brabefen", "in", "c.txt"), "Salary of cy is 3000.");
+            RecordingFactory.Reset(new Exception("the database is unavailable"));
+
+            var response = Post("api/v1.0/filesubmit", Json("{\"CorrelationId\":\"" + Guid.NewGuid() + "@1\",\"ExtendedProperties\":{\"FileName\":\"c.txt\",\"JobID\":\"J6\",\"Profile\":\"2\",\"FileID\":\"F6\",\"FileLocation\":\"in/c.txt\"}}"));
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        }
+
+        [Fact]
         public void DiscoverManifest_CreatesTheTenantJob_AndSubmitsTheManifestDiscoveryJob()
         {
             var caJob = Guid.NewGuid();
@@ -92,6 +104,23 @@ namespace ContentAnalysisWeb.Tests
             Assert.Equal("\"File is submitted to Workflow Queue\"", Body(response));
             Assert.Equal("F2", Call("proc_WS_InsertFile").Value("@TenantFileID"));
             Assert.Equal("Salary of ann is 1000.", File.ReadAllText(Path.Combine(Root, "Brabefen", "FileUpload", "up.txt")));
+        }
+
+        [Fact]
+        public void FileUpload_DeletesItsManifestOnceTheFileIsSubmitted()
+        {
+            RecordingFactory.Reset(Inserted(18));
+            var form = new MultipartFormDataContent
+            {
+                { new ByteArrayContent(Encoding.UTF8.GetBytes("Salary of cy is 3000.")), "file", "kept.txt" },
+                { new ByteArrayContent(Encoding.UTF8.GetBytes("parameters=FileName:kept.txt,JobID:J5,Profile:2,FileID:F5")), "manifest", "kept-manifest.txt" }
+            };
+
+            var response = Post("api/v1.1/fileupload", form);
+
+            Assert.True(response.IsSuccessStatusCode, Body(response));
+            Assert.True(File.Exists(Path.Combine(Root, "Brabefen", "FileUpload", "kept.txt")));
+            Assert.False(File.Exists(Path.Combine(Root, "Brabefen", "FileUpload", "kept-manifest.txt")));
         }
 
         [Fact]

@@ -115,6 +115,7 @@ namespace ContentAnalysisWeb.Tests
                 ["AnalysisServiceInstallationDate"] = string.Empty,
                 ["NoOfWordsPerParagraph"] = "50",
                 ["OverLappingWordsInParagraph"] = "25",
+                ["RegexTimeout"] = "1000",
                 ["DeadSeverDuration"] = "5",
                 ["MaxPageSize"] = "100",
                 ["IsHssEnabled"] = "false"

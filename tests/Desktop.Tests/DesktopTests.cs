@@ -183,5 +183,26 @@ namespace Desktop.Tests
             }
             Directory.Delete(dir, true);
         }
+
+        class PlainFolder : Folder
+        {
+            [ReportProperty] public string Kind => "folder";
+            public Leaf[] Items;
+            public override System.Collections.Generic.IEnumerable<Brabefen.Explorer.ListItem> GetItems() => Items;
+        }
+
+        // The default scope (lists and folders on) extracts a folder that is not a list, with its items.
+        [Fact]
+        public void ReportActionExtractsAFolderAndItsItemsUnderTheDefaultScope()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "report" + Guid.NewGuid().ToString("N"));
+            Brabefen.Reporting.Settings.ReportDatabase = System.IO.Path.Combine(dir, "Reports.sdf");
+            var folder = new PlainFolder { Name = "Folder", Items = new[] { new Leaf { Name = "one.txt", Owner = "ann" } } };
+            folder.Items[0].Parent = folder;
+            var action = new OwnerReport { Path = System.IO.Path.Combine(dir, "owners.docx") };
+            action.Run(null, new NodeCollection { folder });
+            Assert.Equal(2, action.Rows);
+            Directory.Delete(dir, true);
+        }
     }
 }

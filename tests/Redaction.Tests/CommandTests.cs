@@ -83,5 +83,31 @@ namespace Redaction.Tests
             Assert.DoesNotContain("secret", text);
             Assert.Contains("***** plan", text);
         }
+
+        [Fact]
+        public void Email_RedactsTheHtmlBody_OfAnHtmlMessage()
+        {
+            var body = new BodyBuilder { HtmlBody = "<html><body><p>my secret</p></body></html>" }.ToMessageBody();
+            var mail = new MemoryStream();
+            new MimeMessage(new[] { new MailboxAddress("a", "a@example.org") }, new[] { new MailboxAddress("b", "b@example.org") }, "Report", body).WriteTo(mail);
+
+            var message = MimeMessage.Load(new MemoryStream(Redact("eml", mail.ToArray(), Options())));
+
+            Assert.Contains("*****", message.HtmlBody);
+            Assert.DoesNotContain("secret", message.HtmlBody + message.TextBody);
+        }
+
+        [Theory]
+        [InlineData("txt")]
+        [InlineData("xlsx")]
+        public void Redaction_WithOnlyBlankWishlistEntries_LeavesTheTextAlone(string extension)
+        {
+            var options = new RedactionCommandOptions(new[] { "", " " }, null, null, false, false);
+
+            var text = Documents.Read(extension, Redact(extension, Documents.Make(extension, "The plan"), options));
+
+            Assert.Contains("The plan", text);
+            Assert.DoesNotContain("*****", text);
+        }
     }
 }
