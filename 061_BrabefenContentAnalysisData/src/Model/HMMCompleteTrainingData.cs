@@ -717,8 +717,6 @@ namespace Brabefen.ContentAnalysis.Data.Model
                 var unKnownDistributionValue = (occurence + 1) * noOfAnotherSymbol / noOfSymbol / totalUniqueWords;
                 if (occurence >= _totalOccurrence)
                 {
-                    if (unKnownWordsDic.ContainsKey(occurence + 1))
-                        noOfAnotherSymbol = unKnownWordsDic[occurence + 1].Count;
                     foreach (var unknownWord in item.Value)
                     {
                         AddUnknownSymbol(unknownWord.Key, unKnownDistributionValue, ref unknownSymbolDic);
