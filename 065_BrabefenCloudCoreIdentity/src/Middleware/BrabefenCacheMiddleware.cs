@@ -19,15 +19,14 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 			ITraceEventProvider _logger = MiddlewareLoggerHelper.GetLogger(context, "CacheMiddleware");
 			_logger.TraceInfo("Invoking task");
 			
-			bool returned = ImplementCacheBehavior(context);
+			bool returned = ImplementCacheBehavior(context, _logger);
 			if (!returned)
 			{
 				await Next.Invoke(context);
 			}
 		}
-		private bool ImplementCacheBehavior(IOwinContext context)
+		private bool ImplementCacheBehavior(IOwinContext context, ITraceEventProvider _logger)
 		{
-			ITraceEventProvider _logger = MiddlewareLoggerHelper.GetLogger(context, "CacheMiddleware");
 			_logger.TraceInfo("Implementing Cache behavior");
 			if (context.Request.Uri.OriginalString.ToLower().Contains(_options.NoCachePath))
 			{

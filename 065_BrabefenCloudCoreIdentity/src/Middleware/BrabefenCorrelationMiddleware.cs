@@ -25,14 +25,13 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
         {
 			var _logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
 			_logger.TraceInfo("Invoking task");
-            ImplementBeginCorrelationBehavior(context);
+            ImplementBeginCorrelationBehavior(context, _logger);
             await this.Next.Invoke(context);
-            ImplementCompleteCorrelationBehavior(context);
+            ImplementCompleteCorrelationBehavior(context, _logger);
         }
 
-        private void ImplementBeginCorrelationBehavior(IOwinContext context)
+        private void ImplementBeginCorrelationBehavior(IOwinContext context, ITraceEventProvider _logger)
         {
-			var _logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
 			_logger.TraceInfo("Begin correlation behavior");
             //Get Header Correlation..
             const string SFSCorrelationKey = "x-mcs-correlation";
@@ -71,9 +70,8 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             }
         }
 
-        private void ImplementCompleteCorrelationBehavior(IOwinContext context)
+        private void ImplementCompleteCorrelationBehavior(IOwinContext context, ITraceEventProvider _logger)
         {
-			var _logger = MiddlewareLoggerHelper.GetLogger(context, "CorrelationBehaviorMiddleware");
 			_logger.TraceInfo("Implement complete correlation behavior");
 			var correlationValue = InstrumentationUtility.GetCorrelationId();
 			if (context.IsDependencyContainerSupported())

@@ -31,7 +31,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             var _logger = MiddlewareLoggerHelper.GetLogger(context, "DiscoveryMiddleware");
 
             _logger.TraceInfo("Invoking task");
-            var isHandled = await ImplementDiscoveryBehaviorAsync(context);
+            var isHandled = await ImplementDiscoveryBehaviorAsync(context, _logger);
 
             // Only requests that were not answered here reach the next middleware.
             if (!isHandled)
@@ -40,9 +40,8 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             }
         }
 
-        private async Task<bool> ImplementDiscoveryBehaviorAsync(IOwinContext context)
+        private async Task<bool> ImplementDiscoveryBehaviorAsync(IOwinContext context, ITraceEventProvider _logger)
         {
-            var _logger = MiddlewareLoggerHelper.GetLogger(context, "DiscoveryMiddleware");
             // Matches anywhere in the lowercased original URL, including the query string.
             // DiscoveryPath is stored lowercased, so the match ignores case.
             if (context.Request.Uri.OriginalString.ToLower().Contains(_options.DiscoveryPath))
