@@ -7,6 +7,7 @@
 namespace Brabefen.Cloud.Core.Identity.Middleware
 {
     using Microsoft.Owin;
+    using Newtonsoft.Json;
     using Server.Interfaces;
     using System.Text;
     using System.Threading.Tasks;
@@ -69,7 +70,7 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
                         // Each active service adds one object followed by a comma, giving
                         // {"name":"A", ...},{"name":"B", ...}, with the trailing comma; inactive
                         // services are left out.
-                        sb.AppendFormat("{{\"name\":\"{0}\", \"url\":\"{1}\", \"version\":\"{2}\"}},", EscapeJson(service.Name), EscapeJson(service.Url), EscapeJson(service.ServiceVersion));
+                        sb.AppendFormat("{{\"name\":{0}, \"url\":{1}, \"version\":{2}}},", JsonConvert.ToString(service.Name), JsonConvert.ToString(service.Url), JsonConvert.ToString(service.ServiceVersion));
                     }
                 }
 
@@ -91,34 +92,6 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
             }
 
             return false;
-        }
-
-        private static string EscapeJson(object value)
-        {
-            var text = value?.ToString();
-            if (text == null)
-            {
-                return null;
-            }
-
-            var escaped = new StringBuilder(text.Length);
-            foreach (var c in text)
-            {
-                if (c == '"' || c == '\\')
-                {
-                    escaped.Append('\\').Append(c);
-                }
-                else if (c < ' ')
-                {
-                    escaped.AppendFormat("\\u{0:x4}", (int)c);
-                }
-                else
-                {
-                    escaped.Append(c);
-                }
-            }
-
-            return escaped.ToString();
         }
     }
 }
