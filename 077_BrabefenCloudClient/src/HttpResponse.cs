@@ -31,10 +31,7 @@ namespace Brabefen.Cloud.Client
             foreach (KeyValuePair<string, string> header in response.Headers)
             {
                 sb.AppendLine($"\t {header.Key}:");
-                foreach (string c in new[] { header.Value })
-                {
-                    sb.AppendLine($"\t\t {c}");
-                }
+                sb.AppendLine($"\t\t {header.Value}");
             }
             return sb.ToString();
         }
