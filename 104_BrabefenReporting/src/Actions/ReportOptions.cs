@@ -581,13 +581,9 @@ namespace Brabefen.Reporting.Actions
 							{
 								// instantiate the object asuming the first constructor was created for UI binding
 								System.Reflection.ConstructorInfo constructorInfo = constructors[0];
-								System.Reflection.ParameterInfo[] ctorParams = constructorInfo.GetParameters();
-								Array.Reverse(ctorParams);
-								System.Collections.Generic.Stack<System.Reflection.ParameterInfo> paramInfos = new System.Collections.Generic.Stack<System.Reflection.ParameterInfo>(ctorParams);
 								System.Collections.Generic.List<object> parameters = new System.Collections.Generic.List<object>();
-								while (paramInfos.Count > 0)
+								foreach (System.Reflection.ParameterInfo paramInfo in constructorInfo.GetParameters())
 								{
-									System.Reflection.ParameterInfo paramInfo = paramInfos.Pop();
 									bool noDefault = paramInfo.DefaultValue is DBNull || paramInfo.DefaultValue is System.Reflection.Missing;
 									parameters.Add(!noDefault ? paramInfo.DefaultValue : (paramInfo.ParameterType.IsValueType ? Activator.CreateInstance(paramInfo.ParameterType) : null));
 								}
