@@ -61,18 +61,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
                 {
                     adminField = roleFields[_fields[7]].ToString() == "member_only" ? false : true;
                 }
-                CloudUser retUser = ret;
-                retUser.Id = profile.ContainsKey(_fields[2]) ? profile[_fields[2]].ToString() : null;
-                retUser.IsContainer = false;
-                retUser.Login = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null;
-                retUser.Email = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null;
-                retUser.Name = name;
-                retUser.Platform = PlatformType.DropBox;
-                retUser.ResourceType = PlatformResourceType.DropBoxUser;
-                retUser.IsActive = activeField;
-                retUser.Status = status;
-                retUser.IsAdmin = adminField;
-                ret = retUser;
+                ret.Id = profile.ContainsKey(_fields[2]) ? profile[_fields[2]].ToString() : null;
+                ret.IsContainer = false;
+                ret.Login = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null;
+                ret.Email = profile.ContainsKey(_fields[3]) ? profile[_fields[3]].ToString() : null;
+                ret.Name = name;
+                ret.Platform = PlatformType.DropBox;
+                ret.ResourceType = PlatformResourceType.DropBoxUser;
+                ret.IsActive = activeField;
+                ret.Status = status;
+                ret.IsAdmin = adminField;
             }
 
             return ret;
