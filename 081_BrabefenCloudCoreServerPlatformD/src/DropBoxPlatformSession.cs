@@ -1229,8 +1229,25 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
         private async Task<IResponse<List<ILocation>>> FetchMembers()
         {
-            string content = JsonConvert.SerializeObject(new { limit = 1000, include_removed = true });
-            IRequest request = new Request(new Uri(_requestApiConfig.GetUri("Members").ToString()))
+            IResponse<List<ILocation>> response = await FetchMembersPage("Members", new { limit = 1000, include_removed = true }).ConfigureAwait(false);
+            if (response.Status == ResponseStatus.OK && response.ResponseObject != null)
+            {
+                Dictionary<string, object> page = JsonConvert.DeserializeObject<Dictionary<string, object>>(response.ContentString);
+                while (page != null && page.ContainsKey("has_more") && (bool)page["has_more"])
+                {
+                    IResponse<List<ILocation>> continueResponse = await FetchMembersPage("MembersContinue", new { cursor = page["cursor"].ToString() }).ConfigureAwait(false);
+                    continueResponse.ThrowOnError();
+                    response.ResponseObject.AddRange(continueResponse.ResponseObject);
+                    page = JsonConvert.DeserializeObject<Dictionary<string, object>>(continueResponse.ContentString);
+                }
+            }
+            return response;
+        }
+
+        private async Task<IResponse<List<ILocation>>> FetchMembersPage(string uriName, object body)
+        {
+            string content = JsonConvert.SerializeObject(body);
+            IRequest request = new Request(new Uri(_requestApiConfig.GetUri(uriName).ToString()))
                                 .Method(HttpMethod.Post)
                                 .Authorization(_requestApiConfig.AccessToken);
             request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
@@ -1243,28 +1260,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             }
             IResponse<List<ILocation>> response = await _handler.ExecuteAsync<List<ILocation>>(request, _retry).ConfigureAwait(false);
             response.ResponseObject = _locationsMapper.MapFrom(new JsonString(response.ContentString));
-            if (response.Status == ResponseStatus.OK && response.ResponseObject != null)
-            {
-                Dictionary<string, object> page = JsonConvert.DeserializeObject<Dictionary<string, object>>(response.ContentString);
-                while (page != null && page.ContainsKey("has_more") && (bool)page["has_more"])
-                {
-                    string continueContent = JsonConvert.SerializeObject(new { cursor = page["cursor"].ToString() });
-                    IRequest continueRequest = new Request(new Uri(_requestApiConfig.GetUri("MembersContinue").ToString()))
-                                        .Method(HttpMethod.Post)
-                                        .Authorization(_requestApiConfig.AccessToken)
-                                        .Content(new StringContent(continueContent, System.Text.Encoding.UTF8, "application/json"));
-                    continueRequest.ContentType = "application/json";
-                    continueRequest.Timeout = _requestTimeOut;
-                    if (!string.IsNullOrEmpty(_asUser))
-                    {
-                        continueRequest.HttpHeaders.Add(AS_USER_HEADER, _asUser);
-                    }
-                    IResponse<List<ILocation>> continueResponse = await _handler.ExecuteAsync<List<ILocation>>(continueRequest, _retry).ConfigureAwait(false);
-                    continueResponse.ThrowOnError();
-                    response.ResponseObject.AddRange(_locationsMapper.MapFrom(new JsonString(continueResponse.ContentString)));
-                    page = JsonConvert.DeserializeObject<Dictionary<string, object>>(continueResponse.ContentString);
-                }
-            }
             return response;
         }
 
