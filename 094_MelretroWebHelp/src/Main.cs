@@ -70,8 +70,9 @@ namespace Melretro.WebHelp
             try
             {
                 IDictionary loDict = new Hashtable();
-                loDict["portName"] = WebHelpLauncher.GetApplicationIdentifier(settings);
-                loDict["name"] = WebHelpLauncher.GetApplicationIdentifier(settings);
+                string applicationIdentifier = WebHelpLauncher.GetApplicationIdentifier(settings);
+                loDict["portName"] = applicationIdentifier;
+                loDict["name"] = applicationIdentifier;
                 loDict["exclusiveAddressUse"] = false;
 
                 IpcChannel loChannel = new IpcChannel(loDict, null, null);
