@@ -1,5 +1,5 @@
 // Stand-in for SQL Server Compact's SqlCeCommand and SqlCeDataAdapter: the SQL is handed to SQLite after the
-// few SQL Server Compact forms SQLite lacks are rewritten (IDENTITY columns, @@IDENTITY).
+// few SQL Server Compact forms SQLite lacks are rewritten (IDENTITY columns, @@IDENTITY, DROP INDEX table.index).
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -37,6 +37,7 @@ namespace System.Data.SqlServerCe
         internal static string Translate(string sql)
         {
             sql = Regex.Replace(sql, @"\bint\s+PRIMARY\s+KEY\s+IDENTITY(\s*\(\s*\d+\s*,\s*\d+\s*\))?", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bDROP\s+INDEX\s+(\[[^\]]*\]|\w+)\.", "DROP INDEX ", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"@@IDENTITY", "last_insert_rowid()", RegexOptions.IgnoreCase);
         }
     }

@@ -313,10 +313,6 @@ namespace Brabefen.Reporting.Data
                         {
                             child.Commit();
                         }
-                        catch (Exception)
-                        {
-                            // ignore
-                        }
                         finally
                         {
                             if (this._inserts.Contains(child))
@@ -334,10 +330,6 @@ namespace Brabefen.Reporting.Data
                         }
                     }                    
                 }
-            }
-            catch (Exception)
-            {
-                // ignore
             }
             finally
             {
@@ -535,13 +527,13 @@ namespace Brabefen.Reporting.Data
 
         protected override int DeleteObject()
         {
-            string commandText = @"DROP INDEX Cells_rowId";
+            string commandText = @"DROP INDEX [Cells].Cells_rowId";
             DatabaseGateway.Execute(this._connection, commandText, null);
 
-            commandText = @"DROP INDEX Rows_tableId";
+            commandText = @"DROP INDEX [Rows].Rows_tableId";
             DatabaseGateway.Execute(this._connection, commandText, null);
 
-            commandText = @"DROP INDEX Properties_tableId";
+            commandText = @"DROP INDEX [Properties].Properties_tableId";
             DatabaseGateway.Execute(this._connection, commandText, null);
 
             commandText = @"DROP TABLE [Cells]";
@@ -570,9 +562,15 @@ namespace Brabefen.Reporting.Data
 
         public void Dispose()
         {
-            this.Commit();
-            this._connection.Close();            
-            this._connection.Dispose();
+            try
+            {
+                this.Commit();
+            }
+            finally
+            {
+                this._connection.Close();
+                this._connection.Dispose();
+            }
         }
 
         #endregion
@@ -966,6 +964,10 @@ namespace Brabefen.Reporting.Data
 
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             parameters.Add("@tableId", this._internalId);
+
+            DatabaseGateway.Execute(this._connection, @"DELETE FROM [Cells] WHERE rowId IN (SELECT r.id FROM [Rows] r WHERE r.tableId=@tableId);", parameters);
+            DatabaseGateway.Execute(this._connection, @"DELETE FROM [Rows] WHERE tableId=@tableId;", parameters);
+            DatabaseGateway.Execute(this._connection, @"DELETE FROM [Properties] WHERE tableId=@tableId;", parameters);
 
             return DatabaseGateway.Execute(this._connection, commandText, parameters);
         }
