@@ -94,8 +94,9 @@ namespace Brabefen.Reporting.Office
             }
             set
             {
+                bool m_existed = m_dictionary.ContainsKey(key);
                 m_dictionary[key] = value;
-                FireDictionaryChangedEvent(key, value, ListChangedType.ItemChanged);
+                FireDictionaryChangedEvent(key, value, m_existed ? ListChangedType.ItemChanged : ListChangedType.ItemAdded);
             }
         }
 
