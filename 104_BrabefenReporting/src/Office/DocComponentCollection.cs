@@ -61,11 +61,24 @@ namespace Brabefen.Reporting.Office
         public void Insert(int index, IDocComponent item)
         {
             if(item != null)
+            {
+                m_data.Insert(index, item);
+                IList<OfficeDocPart> parts = item.GetParts();
+                int i = 0;
+                try
+                {
+                    for (i = 0; i < parts.Count; i++)
+                        FirePartChanged(parts[i], ChangeType.Added);
+                }
+                catch (DocRelationsException ex)
+                {
+                    for (i--; i >= 0; i--)
+                        FirePartChanged(parts[i], ChangeType.Removed);
+                    m_data.RemoveAt(index);
+                    throw ex;
+                }
                 item.PartChanged += On_Part_Changed;
-            m_data.Insert(index, item);
-            IList<OfficeDocPart> parts = item.GetParts();
-            foreach (OfficeDocPart part in parts)
-                FirePartChanged(part, ChangeType.Added);
+            }
         }
 
         /// <summary>
@@ -293,7 +306,8 @@ namespace Brabefen.Reporting.Office
         {
             if (iIndex < 0 || iIndex >= m_data.Count)
                 return false;
-            m_data.Remove(component);
+            if (!m_data.Remove(component))
+                return false;
             m_data.Insert(iIndex, component);
             return true;
         }
