@@ -87,7 +87,7 @@ namespace Brabefen.Reporting.Office
             if (changedType == ChangeType.Added)
             {
                 if (part is Image && ContainsDiffImageOfSameName((Image)part))
-                    new Exception("Two different images cannot have the same relative path");
+                    throw new DocRelationsException("Two different images cannot have the same relative path");
                 m_docRelation.AddRelation(part);
 
             }
@@ -234,7 +234,7 @@ namespace Brabefen.Reporting.Office
                     return false;
                 if (m_docComponents == null)
                     return iDoc.m_docComponents == null;
-                if (m_docComponents.Count != iDoc.m_docComponents.Count)
+                if (iDoc.m_docComponents == null || m_docComponents.Count != iDoc.m_docComponents.Count)
                     return false;
                 for (int i = 0; i < m_docComponents.Count; i++)
                     if (!m_docComponents[i].IsEqual(iDoc.m_docComponents[i]))
