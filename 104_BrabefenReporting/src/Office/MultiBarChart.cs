@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Data;
 using System.Reflection;
+using System.Security;
 
 namespace Brabefen.Reporting.Office
 {
@@ -14,6 +15,7 @@ namespace Brabefen.Reporting.Office
     {
         private int m_iVertAxes;
         private DataTable m_data;
+        private DataColumn[] m_vertAxes;
         private Dictionary<string, int[]> m_dictionary = new Dictionary<string, int[]>();
 
         /// <summary>
@@ -29,6 +31,7 @@ namespace Brabefen.Reporting.Office
         {
             m_sHorizTitle = horizAxis.ColumnName;
             m_iVertAxes = vertAxes.Length;
+            m_vertAxes = vertAxes;
             m_data = data;
 
             if (data.Rows != null)
@@ -93,7 +96,7 @@ namespace Brabefen.Reporting.Office
         {
             char chCol = IntToColChar(iSeries);
             string sCol = "Sheet1!$" + chCol + "$1";
-            string sSeriesData = m_data.Columns[iSeries].ColumnName;
+            string sSeriesData = SecurityElement.Escape(m_vertAxes[iSeries - 1].ColumnName);
 
             return @"<c:ser><c:idx val=""" + (iSeries-1) + @""" /><c:order val=""" + (iSeries-1) + @""" /><c:tx><c:strRef><c:f>" + sCol + @"</c:f><c:strCache><c:ptCount val=""1"" /><c:pt idx=""0""><c:v>" + sSeriesData + @"</c:v></c:pt></c:strCache></c:strRef></c:tx>" + Categories() + Values(iSeries) + @"</c:ser>";
         }
@@ -112,7 +115,7 @@ namespace Brabefen.Reporting.Office
                 m_sCat = @"<c:cat><c:strLit><c:ptCount val=""" + saKeys.Length + @""" />";
 
                 for (int i = 0; i < saKeys.Length; i++)
-                    m_sCat += @"<c:pt idx=""" + i + @"""><c:v>" + saKeys[i] + @"</c:v></c:pt>";
+                    m_sCat += @"<c:pt idx=""" + i + @"""><c:v>" + SecurityElement.Escape(saKeys[i]) + @"</c:v></c:pt>";
 
                 m_sCat += @"</c:strLit></c:cat>";
             }
@@ -181,7 +184,7 @@ namespace Brabefen.Reporting.Office
 
             if (BarChart != null && Last != null && m_dictionary != null)
             {
-                for (int i = 1; i < m_data.Columns.Count; i++)
+                for (int i = 1; i <= m_iVertAxes; i++)
                 {
                     string sXml = Series(i);
                     XmlTextReader reader = new XmlTextReader(new StringReader(sXml));
@@ -200,9 +203,8 @@ namespace Brabefen.Reporting.Office
         {
             #region Create xml node
             XmlDocument xdoc = new XmlDocument();
-            Stream oDocStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Brabefen.Reporting.OfficeDocModel.Resources.template.multibarChartRun.xml");
-
-            xdoc.Load(oDocStream);
+            using (Stream oDocStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Brabefen.Reporting.OfficeDocModel.Resources.template.multibarChartRun.xml"))
+                xdoc.Load(oDocStream);
             XmlNamespaceManager nsDoc = new XmlNamespaceManager(xdoc.NameTable);
             nsDoc.AddNamespace("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
             nsDoc.AddNamespace("c", CHART_NAMESPACE_URI);
