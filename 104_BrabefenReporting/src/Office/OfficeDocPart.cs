@@ -47,7 +47,7 @@ namespace Brabefen.Reporting.Office
 			}
 			set
 			{
-				this.m_xmlDoc = null;
+				this.m_xmlDoc = value;
 			}
 		}
 
