@@ -271,21 +271,18 @@ namespace Brabefen.SharePoint.Adapters.DB
                 sfullKey = rl.ToString() + this.SharePointVersion.ToString() + IsPortal2003Connection.ToString() +
                            sCustomTemplateLocation;
 
-                if (!s_listTemplates.ContainsKey(sfullKey))
+                lock (s_listTemplates)
                 {
-                    templateManager = new SPListTemplateResourceManager(rl, SharePointVersion, IsPortal2003Connection,
-                        m_sCustomTemplateLocation);
-                    listTemplateCollection = templateManager.GetListTemplates();
-                    lock (s_listTemplates)
+                    if (!s_listTemplates.ContainsKey(sfullKey))
                     {
-                        if (!s_listTemplates.ContainsKey(sfullKey))
-                        {
-                            s_listTemplates.Add(sfullKey, listTemplateCollection);
-                        }
+                        templateManager = new SPListTemplateResourceManager(rl, SharePointVersion, IsPortal2003Connection,
+                            m_sCustomTemplateLocation);
+                        listTemplateCollection = templateManager.GetListTemplates();
+                        s_listTemplates.Add(sfullKey, listTemplateCollection);
                     }
-                }
 
-                return s_listTemplates[sfullKey];
+                    return s_listTemplates[sfullKey];
+                }
             }
         }
 
@@ -362,20 +359,17 @@ namespace Brabefen.SharePoint.Adapters.DB
 
                 sfullKey = rl.ToString() + this.SharePointVersion.ToString() + sCustomTemplateLocation;
 
-                if (!s_webPartPageTemplates.ContainsKey(sfullKey))
+                lock (s_webPartPageTemplates)
                 {
-                    webPartPageTemplates = new WebPartTemplateResourceManager(rl, SharePointVersion,
-                        m_sCustomTemplateLocation);
-                    lock (s_webPartPageTemplates)
+                    if (!s_webPartPageTemplates.ContainsKey(sfullKey))
                     {
-                        if (!s_webPartPageTemplates.ContainsKey(sfullKey))
-                        {
-                            s_webPartPageTemplates.Add(sfullKey, webPartPageTemplates);
-                        }
+                        webPartPageTemplates = new WebPartTemplateResourceManager(rl, SharePointVersion,
+                            m_sCustomTemplateLocation);
+                        s_webPartPageTemplates.Add(sfullKey, webPartPageTemplates);
                     }
-                }
 
-                return s_webPartPageTemplates[sfullKey];
+                    return s_webPartPageTemplates[sfullKey];
+                }
             }
         }
 
@@ -404,20 +398,17 @@ namespace Brabefen.SharePoint.Adapters.DB
                     : m_sCustomTemplateLocation;
                 sfullKey = rl.ToString() + this.SharePointVersion.ToString() + sCustomTemplateLocation;
 
-                if (!s_contentTypeManager.ContainsKey(sfullKey))
+                lock (s_contentTypeManager)
                 {
-                    contentTypeManager = new ContentTypeResourceManager(rl, SharePointVersion,
-                        m_sCustomTemplateLocation);
-                    lock (s_contentTypeManager)
+                    if (!s_contentTypeManager.ContainsKey(sfullKey))
                     {
-                        if (!s_contentTypeManager.ContainsKey(sfullKey))
-                        {
-                            s_contentTypeManager.Add(sfullKey, contentTypeManager);
-                        }
+                        contentTypeManager = new ContentTypeResourceManager(rl, SharePointVersion,
+                            m_sCustomTemplateLocation);
+                        s_contentTypeManager.Add(sfullKey, contentTypeManager);
                     }
-                }
 
-                return s_contentTypeManager[sfullKey];
+                    return s_contentTypeManager[sfullKey];
+                }
             }
         }
 
@@ -473,7 +464,6 @@ namespace Brabefen.SharePoint.Adapters.DB
             if (bIncludeSiteCollectionSpecificProperties)
             {
                 m_sAdapterIdentity = adapter.m_sAdapterIdentity;
-                m_sConnectionString = null;
                 m_sWebID = adapter.m_sWebID;
                 m_sSiteID = adapter.m_sSiteID;
                 m_userMap = adapter.UserMap;
@@ -861,7 +851,7 @@ namespace Brabefen.SharePoint.Adapters.DB
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(aclCountBytes);
             int maxCount = BitConverter.ToInt32(aclCountBytes, 0);
-            while (i + 8 < aclBytes.Length && maxCount > users.Count)
+            while (i + 8 <= aclBytes.Length && maxCount > users.Count)
             {
                 for (int j = 3; j >= 0; j--)
                 {
@@ -1007,7 +997,10 @@ namespace Brabefen.SharePoint.Adapters.DB
             if (dtGroupDescription != null && dtGroupDescription.Rows.Count > 0)
             {
                 DataRow[] desc = dtGroupDescription.Select(string.Format("ID={0}", dr["ID"]));
-                return GetResourceName(Convert.ToString(desc[0][1]));
+                if (desc.Length > 0)
+                {
+                    return GetResourceName(Convert.ToString(desc[0][1]));
+                }
             }
             return GetResourceName(Convert.ToString(dr["Description"]));
         }
