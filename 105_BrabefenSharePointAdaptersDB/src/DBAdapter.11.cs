@@ -516,15 +516,15 @@ namespace Brabefen.SharePoint.Adapters.DB
 					try
 					{
 						string str3 = (row["tp_ID"] is DBNull ? null : row["tp_ID"].ToString());
-						this.DeserializeWebPartDataRow(row, str3, xmlTextWriter);
+						this.DeserializeWebPartDataRow(row, str3, xmlTextWriter1);
 						xmlTextWriter1.Flush();
 						xmlTextWriter1.Close();
+						xmlTextWriter.WriteRaw(stringWriter1.ToString());
 					}
 					catch (Exception exception)
 					{
 						operationReporting.LogError(exception, string.Format("Error occurred while retrieving web parts from page '{0}'", sWebPartPageServerRelativeUrl));
 					}
-					xmlTextWriter.WriteRaw(stringWriter1.ToString());
 				}
 				xmlTextWriter.WriteEndElement();
 				xmlTextWriter.Flush();
