@@ -678,9 +678,14 @@ namespace Brabefen.SharePoint.Adapters.DB
             using (SqlConnection sqlConnection = new SqlConnection(ConnectionString))
             {
                 sqlConnection.Open();
-                SqlCommand sqlCommand = GetSqlCommand("select FullUrl from webs where ID = @WebID", sqlConnection);
-                sqlCommand.Parameters.Add(new SqlParameter("WebID", sWebID));
-                (new SqlDataAdapter(sqlCommand)).Fill(dataTable);
+                using (SqlCommand sqlCommand = GetSqlCommand("select FullUrl from webs where ID = @WebID", sqlConnection))
+                {
+                    sqlCommand.Parameters.Add(new SqlParameter("WebID", sWebID));
+                    using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand))
+                    {
+                        sqlDataAdapter.Fill(dataTable);
+                    }
+                }
             }
             if (dataTable.Rows.Count != 1)
             {
