@@ -250,7 +250,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                 xmlWriter.WriteAttributeString("RequestAccessEmail", oUniqueRequestAccessEmail.ToString());
                 #endregion
 
-                long lMetaInfoFlags = DBNull.Value.Equals(dr["metainfo"]) ? 0 : Convert.ToInt64(dr["Flags"]);
+                long lMetaInfoFlags = Convert.ToInt64(dr["Flags"]);
 
                 if (this.SharePointVersion.IsSharePoint2007OrLater)
                 {
