@@ -353,7 +353,7 @@ namespace Brabefen.SharePoint.Adapters.DB
             DataTable table = new DataTable("DateTime");
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
-                using (SqlCommand command = this.GetSqlCommand("Select DATEDIFF(hh, GetUTCDate(), GetDate() ) + (DATEDIFF(mm, GetUTCDate(), GetDate()) / 60.0) as UtcOffset", connection))
+                using (SqlCommand command = this.GetSqlCommand("Select DATEDIFF(mi, GetUTCDate(), GetDate()) / 60.0 as UtcOffset", connection))
                 {
                     new SqlDataAdapter(command).Fill(table);
                     if (table.Rows.Count != 1)
