@@ -156,6 +156,7 @@ namespace Brabefen.SharePoint.Adapters.DB
             catch (Exception oEx)
             {
                 string sErr = oEx.Message;
+                throw;
             }
             finally
             {
