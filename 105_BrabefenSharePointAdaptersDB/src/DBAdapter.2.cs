@@ -265,7 +265,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 
             if (dr["StatusFieldName"] is System.DBNull)
             {
-                xmlWriter.WriteAttributeString("StatusFieldName", "");
+                xmlWriter.WriteAttributeString("StatusColumnName", "");
             }
             else
             {
@@ -716,6 +716,11 @@ namespace Brabefen.SharePoint.Adapters.DB
                     if (cmd2 != null)
                     {
                         cmd2.Dispose();
+                    }
+
+                    if (cmd3 != null)
+                    {
+                        cmd3.Dispose();
                     }
                 }
             }
