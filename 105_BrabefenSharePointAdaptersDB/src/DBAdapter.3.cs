@@ -315,10 +315,10 @@ namespace Brabefen.SharePoint.Adapters.DB
                                   Declare @binBlobNumber binary(8)
                                   Declare @charBlobNumber char(8)
                                           
-                                  Select @BlobNumber = 1 + 
+                                  Select @BlobNumber = 1 + IsNull(
                                   (Select top 1 blob_number from mssqlrbs_resources.rbs_internal_blobs 
                                   Where collection_id = @CollectionId and blob_store_id = @BlobStoreId
-                                  Order by blob_number desc)
+                                  Order by blob_number desc), 0)
                                           
                                   Select @binBlobNumber = @BlobNumber
                                   Select @charPartialRbsId = Convert(char(6), @PartialRbsId)
@@ -359,7 +359,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                     else
                         cmd.Parameters.Add(new SqlParameter("BlobRef", content));
                     int result = (int)cmd.ExecuteNonQuery();
-                    return (result == 1);
+                    return (result == 3);
                 }
             }
         }
