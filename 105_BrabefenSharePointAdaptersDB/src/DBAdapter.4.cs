@@ -103,7 +103,7 @@ namespace Brabefen.SharePoint.Adapters.DB {
                     cmd.Parameters.Add("@StatusFieldOrdinal", SqlDbType.Int);
                     cmd.Parameters["@StatusFieldOrdinal"].Value = Convert.ToInt32(workflow.Attributes["RowOrdinal"].Value);
                     cmd.Parameters.Add("@StatusField", SqlDbType.NVarChar, 64);
-                    cmd.Parameters["@StatusField"].Value = (workflow.Attributes["StatusColumnName"] != null) ? workflow.Attributes["StatusColumnName"].Value : DBNull.Value.ToString();
+                    cmd.Parameters["@StatusField"].Value = (workflow.Attributes["StatusColumnName"] != null) ? (object)workflow.Attributes["StatusColumnName"].Value : DBNull.Value;
 
                     #region SharePoint 2013
                     if (this.SharePointVersion.IsSharePoint2013OrLater)
@@ -166,7 +166,7 @@ namespace Brabefen.SharePoint.Adapters.DB {
                             {
                                 instanceData = Convert.FromBase64String(workflow.Attributes["InstanceData"].Value);
                             }
-                            executeCmd.Parameters.Add(new SqlParameter("InstanceData", instanceData));
+                            executeCmd.Parameters.Add("InstanceData", SqlDbType.VarBinary).Value = (object)instanceData ?? DBNull.Value;
                             executeCmd.Parameters.Add(new SqlParameter("StatusVersion", workflow.Attributes["StatusVersion"].Value));
                             executeCmd.Parameters.Add(new SqlParameter("Status1", workflow.Attributes["Status1"].Value));
                             executeCmd.Parameters.Add(new SqlParameter("Status2", workflow.Attributes["Status2"].Value));
@@ -352,7 +352,7 @@ namespace Brabefen.SharePoint.Adapters.DB {
                     }
                     if (ndEvent.Attributes["HostId"].Value == ndWorkflow.Attributes["ListId"].Value)
                     {
-                        ndEvent.Attributes["HostId"].Value = dtWorkflowData.Rows[0]["tp_ListId"].ToString();
+                        ndEvent.Attributes["HostId"].Value = dtWorkflowData.Rows[0][bIsWebWorkflow ? "tp_WebId" : "tp_ListId"].ToString();
                     }
                     ndEvent.Attributes["SiteId"].Value = dtWorkflowData.Rows[0]["tp_SiteId"].ToString();
                     ndEvent.Attributes["WebId"].Value = dtWorkflowData.Rows[0]["tp_WebId"].ToString();
