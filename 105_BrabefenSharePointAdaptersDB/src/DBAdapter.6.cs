@@ -551,7 +551,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			blobNumber = 0;
 			for (int i = 0; i < 8; i++)
 			{
-				blobNumber += rbsBlobId[i] << (8 * (7 - i));
+				blobNumber += (long)rbsBlobId[i] << (8 * (7 - i));
 			}
 			collectionId = 0;
 			for (int i = 0; i < 4; i++)
