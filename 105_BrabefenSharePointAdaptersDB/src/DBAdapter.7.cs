@@ -224,7 +224,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 				{
 					xml.WriteAttributeString("Editor", dr["ModifiedBy"].ToString());
 				}
-				if (dr["CreatedBy"].ToString() != null)
+				if (dr["CreatedBy"].ToString() != "")
 				{
 					xml.WriteAttributeString("Author", dr["CreatedBy"].ToString());
 				}
