@@ -357,6 +357,11 @@ namespace Brabefen.SharePoint.Adapters.DB
 						xmlWriter.WriteAttributeString("Owner", dtGroupRow["GroupOwnerName"].ToString());
 					}
 
+					while((dtMembers.Rows.Count > iMemberIndex) && (System.Convert.ToInt32(dtMembers.Rows[iMemberIndex]["GroupID"]) < System.Convert.ToInt32(dtGroupRow["ID"])))
+					{
+						iMemberIndex++;
+					}
+
 					while((dtMembers.Rows.Count > iMemberIndex) && (dtMembers.Rows[iMemberIndex]["GroupID"].ToString() == dtGroupRow["ID"].ToString()))
 					{
 						xmlWriter.WriteStartElement("Member");
