@@ -406,7 +406,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 						string sFrom = "Userdata U Join Lists L on L.tp_ID=U.tp_ListId " +
 										"join Docs D on L.tp_RootFolder=D.Id and " +
 										"L.tp_Id=D.ListId join UserInfo I on U.tp_Author=I.tp_Id and " +
-										"U.tp_SiteId=I.tp_SiteId join UserInfo I2 on U.tp_Author=I2.tp_Id and " +
+										"U.tp_SiteId=I.tp_SiteId join UserInfo I2 on U.tp_Editor=I2.tp_Id and " +
 										"U.tp_SiteId=I2.tp_SiteId left join Docs D2 on d2.SiteId=U.tp_SiteId and " +
 										"d2.ListId=U.tp_ListId and d2.DocLibRowId=U.tp_Id";
 
@@ -513,12 +513,12 @@ namespace Brabefen.SharePoint.Adapters.DB
 							inClause +
 							sbDateModifiers.ToString() + (parameters.Recursive ? "" : " and d.WebId=@WebId");
 
-						sQuery2 = sDeclaration + sQuery2 + sbDateModifiers.ToString();
+						sQuery2 = sDeclaration + sQuery2 + sbDateModifiers.ToString() + (parameters.Recursive ? "" : " and d.WebId=@WebId");
 
 						if (parameters.ListID != null)
 						{
 							sQuery += " and ListId=@ListId";
-							sQuery2 += " and ListId=@ListId";
+							sQuery2 += " and D.ListId=@ListId";
 						}
 
 						sqlCommand = GetSqlCommand(sQuery, sqlConnection);
