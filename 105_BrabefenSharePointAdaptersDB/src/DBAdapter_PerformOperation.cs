@@ -151,7 +151,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 				AddPredefinedString(94,@"http://schemas.microsoft.com/WebPart/v2/DataView");
 				AddPredefinedString(95,@"http://schemas.microsoft.com/WebPart/v2/ListForm");
 				AddPredefinedString(96,@"http://schemas.microsoft.com/WebPart/v2/ListView");
-				AddPredefinedString(97,@"http://schemas.microsoft.com/WebPart/v2/PivotViewx");
+				AddPredefinedString(97,@"http://schemas.microsoft.com/WebPart/v2/PivotView");
 				AddPredefinedString(98,@"http://schemas.microsoft.com/WebPart/v2/TitleBar");
 				AddPredefinedString(99,@"http://schemas.microsoft.com/WebPart/v2/SimpleForm");
 				AddPredefinedString(100,@"http://schemas.microsoft.com/WebPart/v2/Members");
