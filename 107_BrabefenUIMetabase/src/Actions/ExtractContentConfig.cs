@@ -36,7 +36,7 @@ namespace Brabefen.UI.Metabase.Actions
         public virtual ConfigurationResult Configure(ActionConfigContext context)
         {
             IXMLAbleList ixmlAbleLists = context.ActionContext.Targets;
-            ExtractContentDialog extractContentDialog = new ExtractContentDialog()
+            using (ExtractContentDialog extractContentDialog = new ExtractContentDialog()
             {
                 Text = "Extract Content from Property",
                 Options = context.GetActionOptions<ExtractContentOptions>(),
@@ -44,14 +44,16 @@ namespace Brabefen.UI.Metabase.Actions
                 SourceProperties = ((ExplorerNode)ixmlAbleLists[0]).GetProperties(),
                 TargetProperties = ExtractContentConfig.GetTargetProperties((ExplorerNode)ixmlAbleLists[0]),
                 RecursiveCheckboxVisible = RecursiveCheckboxVisible
-            };
-            extractContentDialog.ShowDialog();
-            if (extractContentDialog.ConfigurationResult == ConfigurationResult.Cancel)
+            })
             {
-                return ConfigurationResult.Cancel;
+                extractContentDialog.ShowDialog();
+                if (extractContentDialog.ConfigurationResult == ConfigurationResult.Cancel)
+                {
+                    return ConfigurationResult.Cancel;
+                }
+                this.m_options = extractContentDialog.Options;
+                return extractContentDialog.ConfigurationResult;
             }
-            this.m_options = extractContentDialog.Options;
-            return extractContentDialog.ConfigurationResult;
         }
 
         private static PropertyDescriptorCollection GetTargetProperties(ExplorerNode node)
