@@ -29,21 +29,23 @@ namespace Brabefen.UI.Metabase.Actions
                     "No writable properties", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return ConfigurationResult.Cancel;
             }
-            FindAndReplaceDialog findAndReplaceOptions = new FindAndReplaceDialog();
-            findAndReplaceOptions.Properties = descriptors;
-            if (findAndReplaceOptions.Properties == null || findAndReplaceOptions.Properties.Count <= 1)
+            using (FindAndReplaceDialog findAndReplaceOptions = new FindAndReplaceDialog())
             {
-                FlatXtraMessageBox.Show(
-                    "There are no writable properties available.  Please create a new custom property before continuing.",
-                    "No writable properties", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                return ConfigurationResult.Cancel;
+                findAndReplaceOptions.Properties = descriptors;
+                if (findAndReplaceOptions.Properties == null || findAndReplaceOptions.Properties.Count <= 1)
+                {
+                    FlatXtraMessageBox.Show(
+                        "There are no writable properties available.  Please create a new custom property before continuing.",
+                        "No writable properties", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    return ConfigurationResult.Cancel;
+                }
+                findAndReplaceOptions.Options = context.GetActionOptions<FindAndReplaceOptions>();
+                if (findAndReplaceOptions.ShowDialog() != DialogResult.OK)
+                {
+                    return ConfigurationResult.Cancel;
+                }
+                return ConfigurationResult.OK;
             }
-            findAndReplaceOptions.Options = context.GetActionOptions<FindAndReplaceOptions>();
-            if (findAndReplaceOptions.ShowDialog() != DialogResult.OK)
-            {
-                return ConfigurationResult.Cancel;
-            }
-            return ConfigurationResult.OK;
         }
     }
 }
