@@ -32,9 +32,11 @@ namespace Brabefen.UI.Metabase.Actions
             DialogResult dialogResult = mergeDuplicateColumnsDialog.ShowDialog();
             if (dialogResult != System.Windows.Forms.DialogResult.OK)
             {
+                mergeDuplicateColumnsDialog.Dispose();
                 return ConfigurationResult.Cancel;
             }
             context.ActionOptions = mergeDuplicateColumnsDialog.Options;
+            mergeDuplicateColumnsDialog.Dispose();
             return ConfigurationResult.OK;
         }
     }
