@@ -958,7 +958,10 @@ node)
                 m_previousItemsListNode = node.Node;
                 // The subscription moves whichever tab is showing; the ChildrenChanged handler
                 // itself decides whether to refresh.
-                m_previousItemsListNode.ChildrenChanged += new NodeChildrenChangedHandler(this.On_explorerControlMetabase_SelectedNode_ChildrenChanged);
+                if (m_previousItemsListNode != null)
+                {
+                    m_previousItemsListNode.ChildrenChanged += new NodeChildrenChangedHandler(this.On_explorerControlMetabase_SelectedNode_ChildrenChanged);
+                }
 
                 // Make sure we are actually on the tab page we want to update.
                 if ((this.w_tabsMetabaseExplorer.SelectedTab == this.w_tabPageItemsView) ||
@@ -983,10 +986,14 @@ node)
                     }
                 }
             }
-            catch (Exception)
-            { }
+            catch (Exception exc)
+            {
+                this.w_itemsViewControlMetabase.DataSource = null;
+                FlatXtraMessageBox.Show("Error fetching items: " + exc.Message,
+                    "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
 
-            // Cleared after the try, so a swallowed exception, such as one from GetItems, does not
+            // Cleared after the try, so an exception, such as one from GetItems, does not
             // leave later updates blocked by the guard.
             m_bUpdatingItemsList = false;
         }
@@ -1109,6 +1116,20 @@ node)
         {
             // Disposes the designer's component container, then lets the base control dispose its
             // child controls.
+            if (disposing)
+            {
+                if (m_previousItemsListNode != null)
+                {
+                    m_previousItemsListNode.ChildrenChanged -= new NodeChildrenChangedHandler(this.On_explorerControlMetabase_SelectedNode_ChildrenChanged);
+                    m_previousItemsListNode = null;
+                }
+
+                if (w_explorerControl != null && w_explorerControl.DataSource != null)
+                {
+                    w_explorerControl.DataSource.OnCollectionChanged -= DataSource_OnCollectionChanged;
+                }
+            }
+
             if (disposing && (components != null))
             {
                 components.Dispose();
