@@ -130,6 +130,7 @@ namespace Brabefen.UI.Metabase.Explorer
         private Brabefen.Metabase.Workspace m_activeWorkspace;
         private int m_autoRefreshInterval = -1;
         private Timer m_dataGridRefreshTimer;
+        private ContextMenuStrip m_columnHeaderMenu;
         private IContainer components;
         private SafeDataGridView w_dataGridView;
 
@@ -425,10 +426,10 @@ namespace Brabefen.UI.Metabase.Explorer
         /// </summary>
         public void UpdateUI()
         {
-            m_bUpdatingColumnWidths = true;
-
             // Don't update if not visible
             if (!Visible) return;
+
+            m_bUpdatingColumnWidths = true;
 
             int iFirstScrollRowIndex = ThreadSafeGetDataGridViewFirstDisplayedScrollingRowIndex();
             int iFirstScrollColumnIndex = ThreadSafeGetDataGridViewFirstDisplayedScrollingColumnIndex();
@@ -573,7 +574,7 @@ namespace Brabefen.UI.Metabase.Explorer
             if (selected != null)
             {
                 w_propertyGrid.DataSource = selected;
-                if (selected.Count >= 0)
+                if (selected.Count > 0)
                 {
                     FireSelectedItemChangedEvent(selected);
                 }
@@ -959,7 +960,7 @@ namespace Brabefen.UI.Metabase.Explorer
                 else
                 {
                     oDisplayState = new ColumnDisplayState(
-                        e.Column.GetPreferredWidth(DataGridViewAutoSizeColumnMode.ColumnHeader, true),
+                        e.Column.Width,
                         e.Column.Visible,
                         e.Column.DisplayIndex
                         );
@@ -1052,8 +1053,12 @@ namespace Brabefen.UI.Metabase.Explorer
 
                     m_iColumnHeader = e.ColumnIndex;
                     ContextMenuStrip oMenuStrip = w_dataGridView.Columns[e.ColumnIndex].HeaderCell.ContextMenuStrip;
-                    oMenuStrip = new ContextMenuStrip();
-                    oMenuStrip.Items.Add("Hide Column", null, On_ColumnHeaderHide_Clicked);
+                    if (m_columnHeaderMenu == null)
+                    {
+                        m_columnHeaderMenu = new ContextMenuStrip();
+                        m_columnHeaderMenu.Items.Add("Hide Column", null, On_ColumnHeaderHide_Clicked);
+                    }
+                    oMenuStrip = m_columnHeaderMenu;
                     oMenuStrip.Show((Control)sender, iWidth, e.Y);
                     break;
 
@@ -1276,6 +1281,8 @@ namespace Brabefen.UI.Metabase.Explorer
         private void ToXml()
         {
             XmlTextWriter oWriter = new XmlTextWriter(SettingsFile, System.Text.Encoding.UTF8);
+            try
+            {
             oWriter.WriteStartDocument(true);
             oWriter.WriteStartElement(XmlNames.SETTINGS);
 
@@ -1295,7 +1302,11 @@ namespace Brabefen.UI.Metabase.Explorer
 
             oWriter.WriteEndElement();
             oWriter.Flush();
-            oWriter.Close();
+            }
+            finally
+            {
+                oWriter.Close();
+            }
         }
 
         private void LoadSettings()
@@ -1384,7 +1395,23 @@ namespace Brabefen.UI.Metabase.Explorer
 
         protected override void Dispose(bool disposing)
         {
-            ToXml();
+            try
+            {
+                ToXml();
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+
+            if (disposing && m_dataGridRefreshTimer != null)
+            {
+                m_dataGridRefreshTimer.Stop();
+                m_dataGridRefreshTimer.Dispose();
+            }
+
+            if (disposing && m_columnHeaderMenu != null)
+            {
+                m_columnHeaderMenu.Dispose();
+            }
 
             if (disposing && (components != null))
             {
