@@ -434,10 +434,10 @@ namespace Brabefen.UI.Metabase.Explorer
 					{
 						Workspace workspace = firstNode.Record.ParentWorkspace;
 						RecordPropertyDescriptorList properties = (RecordPropertyDescriptorList)workspace.GetProperties();
-						PropertyEditDialog propertyEditDialog = new PropertyEditDialog(properties)
+						using (PropertyEditDialog propertyEditDialog = new PropertyEditDialog(properties)
 						{
 							Text = "Add Column"
-						};
+						})
 						if (propertyEditDialog.ShowDialog() == DialogResult.OK)
 						{
 							ExplorerNode node = this.m_metabaseItemsView.Nodes[0] as ExplorerNode;
@@ -472,7 +472,7 @@ namespace Brabefen.UI.Metabase.Explorer
 		private void On_btnManageProperties_Click(object sender, EventArgs e)
 		{
 			PropertyManagerDialog propertyManager = new PropertyManagerDialog();
-			if (this.m_metabaseItemsView.Nodes != null && this.m_metabaseItemsView.Nodes.Count != 0 && this.m_metabaseItemsView.Nodes[0] is ExplorerNode)
+			if (this.m_metabaseItemsView.Nodes != null && this.m_metabaseItemsView.Nodes.Count != 0 && this.m_metabaseItemsView.Nodes[0] is ExplorerNode && ((ExplorerNode)this.m_metabaseItemsView.Nodes[0]).Record != null)
 			{
 				ExplorerNode item = this.m_metabaseItemsView.Nodes[0] as ExplorerNode;
 				Workspace workspace = item.Record.ParentWorkspace;
@@ -501,6 +501,7 @@ namespace Brabefen.UI.Metabase.Explorer
 					this.DataSource = this.DataSource;
 				}
 			}
+			propertyManager.Dispose();
 		}
 
 		protected void On_ItemsViewSelectionChanged(ListItemCollection selectedItems)
@@ -533,6 +534,8 @@ namespace Brabefen.UI.Metabase.Explorer
 			findDialog.RecentSettings = settings;
 			findDialog.ShowDialog();
 			this.m_recentSearchSettings = findDialog.RecentSettings;
+			findDialog.Dispose();
+			this.w_tsmiFindNext.Enabled = (this.m_recentSearchSettings != null);
 		}
 
 		private void w_tsmiFindNext_Click(object sender, EventArgs e)
@@ -553,6 +556,7 @@ namespace Brabefen.UI.Metabase.Explorer
 			filterDialog.RecentSettings = this.m_recentFilterSettings;
 			filterDialog.ShowDialog();
 			this.m_recentFilterSettings = filterDialog.RecentSettings;
+			filterDialog.Dispose();
 			this.UpdateFilterMenu();
 		}
 
@@ -616,6 +620,10 @@ namespace Brabefen.UI.Metabase.Explorer
 
 		protected override void Dispose(bool disposing)
 		{
+			if (disposing && this.m_threadUpdateGridViewUI != null && this.m_threadUpdateGridViewUI.IsAlive)
+			{
+				this.m_threadUpdateGridViewUI.Abort();
+			}
 			if (disposing && this.components != null)
 			{
 				this.components.Dispose();
