@@ -264,6 +264,10 @@ namespace Brabefen.UI.Metabase.Widgets
 			if (Visible)
 				return;
 
+			// With no matches there is nothing to show, and UpdateLabels keeps the form hidden.
+			if (m_activeLabels == null || m_activeLabels.Length == 0)
+				return;
+
 			if (!m_bShown)
 				base.Show(m_owner);
 
@@ -318,6 +322,14 @@ namespace Brabefen.UI.Metabase.Widgets
 		private void UpdateLabels()
 		{
 			// Each rebuild starts from an empty panel with no loaded window.
+			if (m_activeLabels != null)
+			{
+				foreach (Label oldLabel in m_activeLabels)
+				{
+					w_labelToolTip.SetToolTip(oldLabel, null);
+					oldLabel.Dispose();
+				}
+			}
 			w_pSuggestionList.Controls.Clear();
 			m_iFirstAddedLabelIndex = -1;
 			m_iLastAddedLabelIndex = -1;
@@ -383,9 +395,13 @@ namespace Brabefen.UI.Metabase.Widgets
 
 			m_activeLabels = addedLabels.ToArray();
 
-			// With no matches the panel stays empty and the form keeps its previous height.
+			// With no matches the panel stays empty, the form keeps its previous height and is hidden.
 			if (m_activeLabels.Length == 0)
+			{
+				if (Visible)
+					Visible = false;
 				return;
+			}
 
 			// initially only add a certain number of labels
 			for (int i = Math.Max(0, m_iSelectedIndex - LABEL_BUFFER_MAX); i < m_activeLabels.Length && i < m_iSelectedIndex + LABEL_BUFFER_MAX; i++)
@@ -403,12 +419,12 @@ namespace Brabefen.UI.Metabase.Widgets
 			}
 
 			// resize form to the smaller of the two: 6 suggestions, or all suggestions
-            int visibleCount = Math.Min(6, m_autoCompleteSource.Count);
+            int visibleCount = Math.Min(6, m_activeLabels.Length);
 
             // Account for the one pixel border.
             int newHeight = 15 * visibleCount + 2;
-            // The height counts all source suggestions, not the matches: 20 entries with 3 matches
-            // still give 15*6+2 = 92 pixels.
+            // The height counts the shown matches: 20 entries with 3 matches give 15*3+2 = 47
+            // pixels.
             Height = newHeight;
 
 			// Besides recolouring, this may widen the loaded window around the selection.
