@@ -202,11 +202,19 @@ namespace Brabefen.UI.Metabase.Widgets
 
         protected override void Dispose(bool disposing)
         {
-            if (m_dlgSuggestions != null
-                && m_dlgSuggestions.Visible)
+            if (disposing
+                && m_dlgSuggestions != null
+                && !m_dlgSuggestions.IsDisposed)
             {
                 m_dlgSuggestions.Close();
+                m_dlgSuggestions.Dispose();
                 m_dlgSuggestions = null;
+            }
+
+            Form frmOwner = disposing ? FindForm() : null;
+            if (frmOwner != null)
+            {
+                frmOwner.Move -= new EventHandler(ParentForm_Move);
             }
 
             base.Dispose(disposing);
@@ -537,6 +545,7 @@ namespace Brabefen.UI.Metabase.Widgets
             Form frm = FindForm();
             if (frm != null)
             {
+                frm.Move -= new EventHandler(ParentForm_Move);
                 frm.Move += new EventHandler(ParentForm_Move);
             }
             this.Focus();
