@@ -171,6 +171,23 @@ namespace Brabefen.UI.Metabase.Widgets
                 // trigger, keeping the dialog open for correction.
                 this.DialogResult = DialogResult.None;
             }
+            else if (m_bCheckForValidXML)
+            {
+                try
+                {
+                    System.Xml.XmlConvert.VerifyXmlChars(w_txtName.Text);
+                }
+                catch (System.Xml.XmlException ex)
+                {
+                    Brabefen.UI.WinForms.FlatXtraMessageBox.Show(ex.Message,
+                        Brabefen.UI.Metabase.Properties.Resources.Invalid_Name,
+                        System.Windows.Forms.MessageBoxButtons.OK,
+                        System.Windows.Forms.MessageBoxIcon.Exclamation);
+
+                    w_txtName.Focus();
+                    this.DialogResult = DialogResult.None;
+                }
+            }
         }
 
 
