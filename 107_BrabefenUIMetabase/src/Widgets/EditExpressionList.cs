@@ -264,6 +264,7 @@ namespace Brabefen.UI.Metabase.Widgets
 
         private void LoadExpressionList()
         {
+            w_listViewFilters.Items.Clear();
             if (m_expressionList == null)
             {
                 return;
