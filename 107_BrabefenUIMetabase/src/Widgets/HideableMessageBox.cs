@@ -195,6 +195,7 @@ using System.Windows.Forms;
 						}
 					}
 				}
+				messageBoxForm.Dispose();
 			}
 			return dialogResult;
 		}
