@@ -85,5 +85,14 @@ namespace Brabefen.UI.Metabase.Widgets
             NodeType p = (NodeType) obj;
             return (p.Type == Type);
         }
+
+        /// <summary>
+        /// Override of the GetHashCode() method; consistent with Equals() by using this objects type.
+        /// </summary>
+        /// <returns>A hash code based on this objects type.</returns>
+        public override int GetHashCode()
+        {
+            return Type == null ? 0 : Type.GetHashCode();
+        }
     }
 }
