@@ -546,7 +546,8 @@ namespace Brabefen.UI.Metabase.Widgets
         private void ShowConfigurationDialog(Type smartDataType)
         {
             bool bReadOnly = !w_comboBoxType.Enabled;
-            SmartDataTypeConfigurationDialog dlg = SmartDataTypeUtils.GetConfigurationDialog(smartDataType);
+            using (SmartDataTypeConfigurationDialog dlg = SmartDataTypeUtils.GetConfigurationDialog(smartDataType))
+            {
             // The current dictionary is handed over so that existing settings show in the dialog;
             // only an OK result adopts the dictionary it returns.
             dlg.ReadOnly = bReadOnly;
@@ -554,6 +555,7 @@ namespace Brabefen.UI.Metabase.Widgets
             if (dlg.ShowDialog() != DialogResult.OK)
                 return;
             m_configurationValues = dlg.ConfigurationValues;
+            }
         }
 		
 		private bool IsFileShareEdition()
