@@ -285,10 +285,14 @@ namespace Brabefen.UI.Metabase.Widgets
 
                     ViewProperty view_property = viewProperties.Find(pd.Name);
 
-                    // A row is greyed only when the view has the property and marks it not
-                    // displayed. Properties with no view entry keep the default colour after a
-                    // rebuild, whatever their flag in the new-properties dictionary.
-                    if (view_property != null && !view_property.IsDisplayed)
+                    // A row is greyed when the view has the property and marks it not
+                    // displayed. Properties with no view entry are greyed when their flag in the
+                    // new-properties dictionary is false.
+                    RecordPropertyDescriptor new_pd = pd as RecordPropertyDescriptor;
+                    bool new_shown;
+                    if ((view_property != null && !view_property.IsDisplayed) ||
+                        (view_property == null && new_pd != null &&
+                         m_newProperties.TryGetValue(new_pd, out new_shown) && !new_shown))
                     {
                         lvi.ForeColor = System.Drawing.Color.Gray;
                     }
