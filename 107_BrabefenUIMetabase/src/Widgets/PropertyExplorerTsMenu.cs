@@ -198,9 +198,9 @@ namespace Brabefen.UI.Metabase.Widgets
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                System.Diagnostics.Trace.TraceError(ex.ToString());
             }
         }
 
