@@ -276,7 +276,7 @@ namespace Brabefen.UI.Metabase.Widgets
                 displayState = new MetabaseItemCollectionView.ColumnDisplayState(-1, bDisplayed, -1);
                 // The state is entered here, and because the key now exists, the block below
                 // assigns it again under that key.
-                MetabaseItemCollectionView.ColumnDisplayHash.Add(key, displayState);
+                MetabaseItemCollectionView.ColumnDisplayHash[key] = displayState;
             }
             else if (MetabaseItemCollectionView.ColumnDisplayHash.ContainsKey(key))
             {
