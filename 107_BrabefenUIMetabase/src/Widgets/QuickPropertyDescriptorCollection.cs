@@ -49,7 +49,7 @@ namespace Brabefen.UI.Metabase.Widgets
 		/// <returns>The sorted PropertyDescriptorCollection. If no names were provided,returns an empty PropertyDescriptorCollection.</returns>
 		public override PropertyDescriptorCollection Sort(string[] names, IComparer comparer)
 		{
-			return base.Sort(names, new QuickPropertyComparer());
+			return base.Sort(names, comparer);
 		}
 
 		/// <summary>
