@@ -16,7 +16,8 @@ namespace Brabefen.UI.Metabase.Widgets
             {
                 SortableTreeNode oNode1 = (SortableTreeNode)TreeNode.FromHandle(this, ptrHandle1);
                 SortableTreeNode oNode2 = (SortableTreeNode)TreeNode.FromHandle(this, ptrHandle2);
-                return this.m_comparer.Compare(oNode1, oNode2);
+                int iResult = this.m_comparer.Compare(oNode1, oNode2);
+                return lParamSort == IntPtr.Zero ? iResult : -iResult;
             }
             catch (Exception ex)
             {
@@ -36,7 +37,7 @@ namespace Brabefen.UI.Metabase.Widgets
                 Interop.TVSORTCB oTVSort = new Interop.TVSORTCB();
                 oTVSort.hParent = node.Handle;
                 oTVSort.lpfnCompare = new Interop.CompareNodesDelegate(this.CompareNodes);
-                oTVSort.lParam = IntPtr.Zero;
+                oTVSort.lParam = iDir == SortDirection.Descending ? new IntPtr(1) : IntPtr.Zero;
                 Interop.SendMessage(this.Handle, Interop.TVM_SORTCHILDRENCB, IntPtr.Zero, ref oTVSort);
                 if(bRecursive)
                 {
@@ -48,6 +49,7 @@ namespace Brabefen.UI.Metabase.Widgets
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
