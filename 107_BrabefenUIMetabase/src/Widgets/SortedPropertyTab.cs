@@ -33,7 +33,12 @@ namespace Brabefen.UI.Metabase.Widgets
 		{
 			get
 			{
-				return new Bitmap(DeserializeFromBase64Text( img));
+				if (bitmap == null)
+				{
+					using (Image image = DeserializeFromBase64Text( img))
+						bitmap = new Bitmap(image);
+				}
+				return bitmap;
 			}
 		}
 
@@ -64,7 +69,7 @@ namespace Brabefen.UI.Metabase.Widgets
 				props[i] = prop;
 				sortedList.Add(prop);
 			}
-			sortedList.Sort();
+			sortedList.Sort(new PropertyNameComparer());
 
 			ArrayList propNames = new ArrayList(sortedList.Count);
 			foreach(PropertyDescriptor prop in sortedList)
@@ -90,6 +95,8 @@ namespace Brabefen.UI.Metabase.Widgets
 		// Read by DeserializeFromBase64Text() [see below]
 		private string img = @"AAEAAAD/////AQAAAAAAAAAMAgAAAFRTeXN0ZW0uRHJhd2luZywgVmVyc2lvbj0xLjAuMzMwMC4wLCBDdWx0dXJlPW5ldXRyYWwsIFB1YmxpY0tleVRva2VuPWIwM2Y1ZjdmMTFkNTBhM2EFAQAAABVTeXN0ZW0uRHJhd2luZy5CaXRtYXABAAAABERhdGEHAgIAAAAJAwAAAA8DAAAA9gAAAAJCTfYAAAAAAAAANgAAACgAAAAIAAAACAAAAAEAGAAAAAAAAAAAAMQOAADEDgAAAAAAAAAAAAD///////////////////////////////////9ZgABZgADzPz/zPz/zPz9AgP//////////gAD/gAD/AAD/AAD/AACKyub///////+AAACAAAAAAP8AAP8AAP9AgP////////9ZgABZgABz13hz13hz13hAgP//////////gAD/gACA/wCA/wCA/wAA//////////+AAACAAAAAAP8AAP8AAP9AgP////////////////////////////////////8L";
 
+		private Bitmap bitmap;
+
 		private static Image DeserializeFromBase64Text(string text)
 		{
 			byte[] serializedIcon = Convert.FromBase64String(text);
@@ -112,6 +119,17 @@ namespace Brabefen.UI.Metabase.Widgets
 				if (typeName == typeof(Bitmap).FullName)
 					return typeof(Bitmap);
 				throw new SerializationException("Unexpected type in serialized image: " + typeName);
+			}
+		}
+
+		/// <summary>
+		/// Orders property descriptors by name.
+		/// </summary>
+		private sealed class PropertyNameComparer : IComparer
+		{
+			public int Compare(object x, object y)
+			{
+				return string.Compare(((PropertyDescriptor)x).Name, ((PropertyDescriptor)y).Name);
 			}
 		}
 	}
