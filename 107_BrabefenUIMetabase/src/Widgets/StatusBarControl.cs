@@ -63,6 +63,8 @@ namespace Brabefen.UI.Metabase.Widgets
 		/// </summary>
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+                Workspace = null;
             if (disposing && components != null)
             {
                 components.Dispose();
@@ -160,8 +162,7 @@ namespace Brabefen.UI.Metabase.Widgets
 
 				m_workspace = value;
 
-				if(m_workspace != null)
-					m_dataSource = m_workspace.Records.ListView;
+				m_dataSource = (m_workspace != null) ? m_workspace.Records.ListView : null;
 				
 				if (m_dataSource != null)
 				{
