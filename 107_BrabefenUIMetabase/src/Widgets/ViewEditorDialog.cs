@@ -312,6 +312,7 @@ namespace Brabefen.UI.Metabase.Widgets
 			if (View == null) return;
 			// Clearing before refilling means a call made after a reorder gives exactly one row
 			// per ViewProperty, in the collection's current order.
+			this.w_listView.ListViewItemSorter = null;
 			this.w_listView.Items.Clear();
 
 			foreach (ViewProperty iViewProperty in View.ViewProperties)
@@ -519,6 +520,21 @@ namespace Brabefen.UI.Metabase.Widgets
 			try
 			{
 				if (w_listView.SelectedItems.Count == 0) return;
+				// A column sort leaves rows out of collection order, so the list is rebuilt in
+				// collection order and the same properties are selected again.
+				if (w_listView.ListViewItemSorter != null)
+				{
+					List<ViewProperty> selectedProps = new List<ViewProperty>();
+					foreach (ListViewItem item in w_listView.SelectedItems)
+					{
+						selectedProps.Add((ViewProperty)item.Tag);
+					}
+					UpdateList();
+					foreach (ListViewItem item in w_listView.Items)
+					{
+						item.Selected = selectedProps.Contains((ViewProperty)item.Tag);
+					}
+				}
 				//Store the indexes of the first and last selected items
 				int topSelectedIndex = w_listView.SelectedItems[0].Index;
 				int bottomSelectedIndex = w_listView.SelectedItems[(w_listView.SelectedItems.Count - 1)].Index;
