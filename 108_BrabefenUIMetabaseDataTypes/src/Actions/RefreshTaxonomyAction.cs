@@ -53,30 +53,37 @@ namespace Brabefen.UI.Metabase.DataTypes.Actions
             Widgets.SharePointTaxonomyValueEditControl.ClearCache();
             
             // Reset fetch status for all SharePoint term collections in the fields.
-            Node curNode = target[0] as Node;
-            Record curRecord = curNode.Record;
-
-            // Get all available properties and sort out the SharePoint taxonomy
-            // value fields.
-            PropertyDescriptorCollection propDescCol = curRecord.GetProperties();
-            List<PropertyDescriptor> tvPropDescCol = new List<PropertyDescriptor>();
-            foreach(PropertyDescriptor propDesc in propDescCol)
+            foreach (object item in target)
             {
-                if (propDesc.PropertyType == typeof(SharePointTaxonomyValue))
+                Node curNode = item as Node;
+                if (curNode == null)
                 {
-                    if(!tvPropDescCol.Contains(propDesc))
+                    continue;
+                }
+                Record curRecord = curNode.Record;
+
+                // Get all available properties and sort out the SharePoint taxonomy
+                // value fields.
+                PropertyDescriptorCollection propDescCol = curRecord.GetProperties();
+                List<PropertyDescriptor> tvPropDescCol = new List<PropertyDescriptor>();
+                foreach(PropertyDescriptor propDesc in propDescCol)
+                {
+                    if (propDesc.PropertyType == typeof(SharePointTaxonomyValue))
                     {
-                        tvPropDescCol.Add(propDesc);
+                        if(!tvPropDescCol.Contains(propDesc))
+                        {
+                            tvPropDescCol.Add(propDesc);
+                        }
                     }
                 }
-            }
-            // Get the value for each field and clear the cache for the term sets.
-            foreach(PropertyDescriptor propDesc in tvPropDescCol)
-            {
-                SharePointTaxonomyValue tv = propDesc.GetValue(curRecord) as SharePointTaxonomyValue;
-                if (tv != null)
+                // Get the value for each field and clear the cache for the term sets.
+                foreach(PropertyDescriptor propDesc in tvPropDescCol)
                 {
-                    tv.ClearCache();
+                    SharePointTaxonomyValue tv = propDesc.GetValue(curRecord) as SharePointTaxonomyValue;
+                    if (tv != null)
+                    {
+                        tv.ClearCache();
+                    }
                 }
             }
         }
