@@ -35,17 +35,19 @@ namespace Brabefen.UI.Metabase.DataTypes.Actions
 
         public override ConfigurationResult Configure(ref IXMLAbleList source, ref IXMLAbleList target)
         {
-            ValidateTaxonomyValuesDialog dialog = new ValidateTaxonomyValuesDialog();
-            dialog.Context = new ActionContext(source, target);
-            dialog.Options = this.ActionOptions;
-            dialog.ShowDialog();
-            if (dialog.ConfigurationResult == ConfigurationResult.Abort)
+            using (ValidateTaxonomyValuesDialog dialog = new ValidateTaxonomyValuesDialog())
             {
-                return ConfigurationResult.Abort;
-            }
-            this.ActionOptions = dialog.Options;
+                dialog.Context = new ActionContext(source, target);
+                dialog.Options = this.ActionOptions;
+                dialog.ShowDialog();
+                if (dialog.ConfigurationResult == ConfigurationResult.Abort)
+                {
+                    return ConfigurationResult.Abort;
+                }
+                this.ActionOptions = dialog.Options;
 
-            return dialog.ConfigurationResult;
+                return dialog.ConfigurationResult;
+            }
         }
 
         /// <summary>
