@@ -109,9 +109,12 @@ namespace Brabefen.UI.Metabase.DataTypes
             get
             {
                 // Created on the first access and returned unchanged on every later one.
-                if (s_instance == null)
-                    s_instance = new SPExternalContentTypeConnectionManager();
-                return s_instance;
+                lock (s_lock)
+                {
+                    if (s_instance == null)
+                        s_instance = new SPExternalContentTypeConnectionManager();
+                    return s_instance;
+                }
             }
         }
         #endregion
@@ -129,8 +132,12 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             // Returns null only when the key was never added or has been cleared, since
             // AddConnection never stores a null connection.
-            if (m_hash.ContainsKey(identifier))
-                return m_hash[identifier];
+            lock (s_lock)
+            {
+                SPExternalContentTypeConnection connection;
+                if (m_hash.TryGetValue(identifier, out connection))
+                    return connection;
+            }
             return null;
         }
 
@@ -175,9 +182,10 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             // An unknown key reports Unchecked, the same as a stored entry whose fetch has not
             // begun, so this result alone can't tell the two apart.
-            if (!m_hash.ContainsKey(identifier))
+            SPExternalContentTypeConnection connection = GetConnection(identifier);
+            if (connection == null)
                 return SharePointResourceConnectionStatus.Unchecked;
-            return m_hash[identifier].ConnectionStatus;
+            return connection.ConnectionStatus;
         }
 
         /// <summary>
@@ -249,8 +257,11 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             // A missing key is ignored. A later AddConnection for the same key stores a new
             // connection and starts a new fetch.
-            if (m_hash.ContainsKey(identifier))
-                m_hash.Remove(identifier);
+            lock (s_lock)
+            {
+                if (m_hash.ContainsKey(identifier))
+                    m_hash.Remove(identifier);
+            }
         }
         #endregion
 
