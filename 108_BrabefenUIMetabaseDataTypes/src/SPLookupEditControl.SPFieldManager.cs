@@ -23,12 +23,15 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             get
             {
-                if (_instance == null)
+                lock (Lock)
                 {
-                    _instance = new SPFieldConnectionManager();
-                }
+                    if (_instance == null)
+                    {
+                        _instance = new SPFieldConnectionManager();
+                    }
 
-                return _instance;
+                    return _instance;
+                }
             }
         }
 
@@ -51,13 +54,16 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         public SPFieldConnection GetConnection(Guid guidField)
         {
-            if (_hashConnections.ContainsKey(guidField))
+            lock (Lock)
             {
-                SPFieldConnection conn = _hashConnections[guidField];
-                return conn;
-            }
+                if (_hashConnections.ContainsKey(guidField))
+                {
+                    SPFieldConnection conn = _hashConnections[guidField];
+                    return conn;
+                }
 
-            return null;
+                return null;
+            }
         }
 
         /// <summary>
@@ -175,12 +181,13 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             // An unregistered ID reads as Unchecked, the same as a registered connection that has
             // not been checked yet, so this value alone cannot tell the two apart.
-            if (!_hashConnections.ContainsKey(guidField))
+            SPFieldConnection conn = GetConnection(guidField);
+            if (conn == null)
             {
                 return SharePointResourceConnectionStatus.Unchecked;
             }
 
-            return _hashConnections[guidField].ConnectionStatus;
+            return conn.ConnectionStatus;
         }
 
         /// <summary>
@@ -237,9 +244,12 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         public void ClearFields(Guid guidField)
         {
-            if (_hashConnections.ContainsKey(guidField))
+            lock (Lock)
             {
-                _hashConnections.Remove(guidField);
+                if (_hashConnections.ContainsKey(guidField))
+                {
+                    _hashConnections.Remove(guidField);
+                }
             }
         }
         #endregion
