@@ -21,7 +21,7 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         private Dictionary<Guid, SPTermSetConnection> m_hashConnections = new Dictionary<Guid, SPTermSetConnection>(4);
         /// <summary>
-        /// Used only as the monitor for AddConnection's check-then-add.
+        /// Used as the monitor for every read and write of m_hashConnections.
         /// </summary>
         private static string s_lock = "";
         private static SPTermSetConnectionManager s_instance = null;
@@ -34,12 +34,15 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             get
             {
-                if (s_instance == null)
+                lock (s_lock)
                 {
-                    s_instance = new SPTermSetConnectionManager();
-                }
+                    if (s_instance == null)
+                    {
+                        s_instance = new SPTermSetConnectionManager();
+                    }
 
-                return s_instance;
+                    return s_instance;
+                }
             }
         }
         #endregion
@@ -49,14 +52,17 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         public SPTermSetConnection GetConnection(Guid guidTermSet)
         {
-            if (m_hashConnections.ContainsKey(guidTermSet))
+            lock (s_lock)
             {
-                SPTermSetConnection connection = m_hashConnections[guidTermSet];
-                return connection;
-            }
-            else
-            {
-                return null;
+                if (m_hashConnections.ContainsKey(guidTermSet))
+                {
+                    SPTermSetConnection connection = m_hashConnections[guidTermSet];
+                    return connection;
+                }
+                else
+                {
+                    return null;
+                }
             }
         }
 
@@ -102,12 +108,15 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         public SharePointResourceConnectionStatus GetTermSetStatus(Guid termSetId)
         {
-            if (!m_hashConnections.ContainsKey(termSetId))
+            lock (s_lock)
             {
-                return SharePointResourceConnectionStatus.Unchecked;
-            }
+                if (!m_hashConnections.ContainsKey(termSetId))
+                {
+                    return SharePointResourceConnectionStatus.Unchecked;
+                }
 
-            return m_hashConnections[termSetId].ConnectionStatus;           
+                return m_hashConnections[termSetId].ConnectionStatus;
+            }
         }
 
         public void AddConnection(SPTermSet spTermSet)
@@ -152,9 +161,12 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         public void ClearTermSet(Guid guidTermSetId)
         {
-            if (m_hashConnections.ContainsKey(guidTermSetId))
+            lock (s_lock)
             {
-                m_hashConnections.Remove(guidTermSetId);
+                if (m_hashConnections.ContainsKey(guidTermSetId))
+                {
+                    m_hashConnections.Remove(guidTermSetId);
+                }
             }
         }
         #endregion
