@@ -80,7 +80,7 @@ namespace Brabefen.UI.Metabase.DataTypes
       set
       {
         m_value = value;
-        m_sValueBdcIdentity = value == null ? string.Empty : value.BdcIdentity;
+        m_sValueBdcIdentity = value == null ? null : value.BdcIdentity;
       }
     }
 
@@ -188,8 +188,8 @@ namespace Brabefen.UI.Metabase.DataTypes
       SPExternalContentTypeConnection cm;
       GetExternalContentTypeConnectionFromPropertyDescriptor(propertyDescriptor, out cm);
 
-      sExternalContentTypeNamespace = cm.ECTNamespace;
-      sExternalContentTypeName = cm.ECTName;
+      sExternalContentTypeNamespace = cm == null ? null : cm.ECTNamespace;
+      sExternalContentTypeName = cm == null ? null : cm.ECTName;
     }
 
     private static void GetDisplayPropertyFromPropertyDescriptor(PropertyDescriptor propertyDescriptor, out string sDisplayProperty)
@@ -273,6 +273,7 @@ namespace Brabefen.UI.Metabase.DataTypes
     {
       if (node == null) return;
       var externalItemIdAttribute = node.Attributes[_XmlNames.EXTERNAL_ITEM_ID];
+      m_value = null;
       if (externalItemIdAttribute != null)
         m_sValueBdcIdentity = string.IsNullOrEmpty(externalItemIdAttribute.Value) ? null : externalItemIdAttribute.Value;
     }
@@ -375,7 +376,9 @@ namespace Brabefen.UI.Metabase.DataTypes
         string sVal = val.Substring(idx + 1, val.Length - (idx + 1));
         if (ExternalContentType != null)
         {
-          Value = ExternalContentType.GetExternalItems(FinderOperation)[sVal];
+          var col = ExternalContentType.GetExternalItems(FinderOperation);
+          if (col != null)
+            Value = col[sVal];
         }
       }
     }
