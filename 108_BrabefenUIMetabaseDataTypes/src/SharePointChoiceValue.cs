@@ -90,6 +90,9 @@ namespace Brabefen.UI.Metabase.DataTypes
                     throw new FormatException("This SharePointChoiceValue does not support multiple terms.");
 
                 m_sCachedDisplayString = null;
+                // Stored values that are still choices are synced first, so that the new ones replace them;
+                // values that can't be resolved (column offline, choice removed) are kept.
+                this.SyncValues();
                 m_values.Clear();
                 m_values.AddRange(value);
             }
@@ -389,9 +392,9 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             return new SharePointChoiceValue(m_parentProperty)
             {
-                m_offlineIds = m_offlineIds,
+                m_offlineIds = new List<string>(m_offlineIds),
                 m_fieldId = m_fieldId,
-                m_values = m_values,
+                m_values = new List<string>(m_values),
                 m_fillInValue = m_fillInValue,
                 m_sCachedDisplayString = m_sCachedDisplayString
             };
@@ -578,7 +581,7 @@ namespace Brabefen.UI.Metabase.DataTypes
                 // or if the fill-in is allowed and the value is the fill-in value
                 if (choices.Contains(val) || FillInAllowed && val == FillInValue)
                 {
-                    if (i > 0)
+                    if (value != String.Empty)
                     {
                         value += "; ";
                     }
