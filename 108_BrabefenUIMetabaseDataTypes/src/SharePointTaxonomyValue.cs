@@ -153,6 +153,9 @@ namespace Brabefen.UI.Metabase.DataTypes
                     throw new FormatException("This SharePointTaxonomyValue does not support multiple terms.");
                 }
                 m_sCachedDisplayString = null;
+                // Stored ids that resolve to terms are synced first, so that the new terms replace them;
+                // ids that can't be resolved (term set offline, term missing) are kept.
+                this.SyncValues();
                 m_values.Clear();
                 m_values.AddRange(value);
             }
@@ -494,9 +497,9 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             return new SharePointTaxonomyValue(m_parentProperty)
             {
-                m_offlineIds = this.m_offlineIds,
+                m_offlineIds = new List<string>(this.m_offlineIds),
                 m_termSetId = m_termSetId,
-                m_values = this.m_values,
+                m_values = new List<SPTerm>(this.m_values),
                 m_sCachedDisplayString = this.m_sCachedDisplayString
             };
         }
