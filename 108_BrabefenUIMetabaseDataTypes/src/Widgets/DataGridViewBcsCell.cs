@@ -49,7 +49,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             bool failed = false;
             try
             {
-                if(newValue.ExternalContentType != null)
+                if(newValue != null && newValue.ExternalContentType != null)
                     newValue.ExternalContentType.GetExternalItems(newValue.FinderOperation);
             }
             catch (Exception ex)
@@ -110,12 +110,14 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                         foreColor = Color.Gray;
                     printString = "Loading...";
                     TriggerExternalContentTypeFetch(bcsValue);
+                    bcsValue.FinishedLoading -= On_SPBcsValue_FinishedLoading;
                     bcsValue.FinishedLoading += On_SPBcsValue_FinishedLoading;
                     break;
                 case SharePointResourceConnectionStatus.Checking:
                     if ((cellState & DataGridViewElementStates.Selected) == 0)
                         foreColor = Color.Gray;
                     printString = "Loading...";
+                    bcsValue.FinishedLoading -= On_SPBcsValue_FinishedLoading;
                     bcsValue.FinishedLoading += On_SPBcsValue_FinishedLoading;
                     break;
                 case SharePointResourceConnectionStatus.Invalid:
@@ -128,14 +130,17 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                     break;
             }
 
-            StringFormat format = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            format.Alignment = StringAlignment.Near;
-            format.LineAlignment = StringAlignment.Center;
-            format.Trimming = StringTrimming.EllipsisCharacter;
+            using (StringFormat format = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap))
+            using (SolidBrush brush = new SolidBrush(foreColor))
+            {
+                format.Alignment = StringAlignment.Near;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
 
-            //Print it to the control
-            graphics.DrawString(printString, cellStyle.Font, new SolidBrush(foreColor),
-                new RectangleF(cellBounds.Left, cellBounds.Top, cellBounds.Width, cellBounds.Height), format);
+                //Print it to the control
+                graphics.DrawString(printString, cellStyle.Font, brush,
+                    new RectangleF(cellBounds.Left, cellBounds.Top, cellBounds.Width, cellBounds.Height), format);
+            }
         }
         private void TriggerExternalContentTypeFetch(SharePointBcsValue bcsValue)
         {
