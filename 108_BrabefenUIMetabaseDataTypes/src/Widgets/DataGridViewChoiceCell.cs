@@ -65,7 +65,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 
             try
             {
-                if (value.SpField != null)
+                if (value != null && value.SpField != null)
                     value.GetAllChoices();
             }
             catch (Exception ex)
@@ -137,6 +137,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 
                     strVal = "Loading...";
 
+                    cv.FinishedLoading -= On_SPChoiceFieldValue_FinishedLoading;
                     cv.FinishedLoading += On_SPChoiceFieldValue_FinishedLoading;
 
                     break;
@@ -146,6 +147,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 
                     strVal = "Loading...";
 
+                    cv.FinishedLoading -= On_SPChoiceFieldValue_FinishedLoading;
                     cv.FinishedLoading += On_SPChoiceFieldValue_FinishedLoading;
 
                     break;
@@ -160,13 +162,14 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                     break;
             }
 
-            var sf = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap)
+            using (var brush = new SolidBrush(foreClr))
+            using (var sf = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap)
             {
                 Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center,
                 Trimming = StringTrimming.EllipsisCharacter
-            };
+            })
             graphics.DrawString(strVal, cellStyle.Font,
-                                new SolidBrush(foreClr),
+                                brush,
                                 new RectangleF(cellBounds.Left, cellBounds.Top,
                                                cellBounds.Width, cellBounds.Height), sf);
         }
