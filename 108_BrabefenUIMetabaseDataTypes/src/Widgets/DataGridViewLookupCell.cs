@@ -59,7 +59,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             bool errorsWhileLoadingLookups = false;
             try
             {
-                if (spLookupValue.SpField != null)
+                if (spLookupValue != null && spLookupValue.SpField != null)
                 {
                     spLookupValue.GetAllLookupItems();
                 }
@@ -121,6 +121,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                         foreColor = Color.Gray;
                     }
                     str = "Loading...";
+                    value2.FinishedLoading -= On_SPLookupFieldValue_FinishedLoading;
                     value2.FinishedLoading += On_SPLookupFieldValue_FinishedLoading;
                     break;
                 case SharePointResourceConnectionStatus.Checking:
@@ -129,6 +130,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                         foreColor = Color.Gray;
                     }
                     str = "Loading...";
+                    value2.FinishedLoading -= new EventHandler(On_SPLookupFieldValue_FinishedLoading);
                     value2.FinishedLoading += new EventHandler(On_SPLookupFieldValue_FinishedLoading);
                     break;
                 case SharePointResourceConnectionStatus.Invalid:
@@ -144,11 +146,14 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                     break;
             }
 
-            StringFormat format = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            format.Alignment = StringAlignment.Near;
-            format.LineAlignment = StringAlignment.Center;
-            format.Trimming = StringTrimming.EllipsisCharacter;
-            graphics.DrawString(str, cellStyle.Font, new SolidBrush(foreColor), new RectangleF((float)cellBounds.Left, (float)cellBounds.Top, (float)cellBounds.Width, (float)cellBounds.Height), format);
+            using (StringFormat format = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap))
+            using (SolidBrush brush = new SolidBrush(foreColor))
+            {
+                format.Alignment = StringAlignment.Near;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
+                graphics.DrawString(str, cellStyle.Font, brush, new RectangleF((float)cellBounds.Left, (float)cellBounds.Top, (float)cellBounds.Width, (float)cellBounds.Height), format);
+            }
         }
 
         private void On_SPLookupFieldValue_FinishedLoading(object sender, EventArgs args)
