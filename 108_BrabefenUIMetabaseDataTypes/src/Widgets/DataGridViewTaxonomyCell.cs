@@ -51,7 +51,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             bool failed = false;
             try
             {
-                if (newValue.TermSet != null)
+                if (newValue != null && newValue.TermSet != null)
                     newValue.TermSet.GetAllTerms();
             }
             catch (Exception ex)
@@ -111,12 +111,14 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                         foreColor = Color.Gray;
                     printString = "Loading...";
                     TriggerTermSetFetch(taxValue);
+                    taxValue.FinishedLoading -= On_SPTaxonomyValue_FinishedLoading;
                     taxValue.FinishedLoading += On_SPTaxonomyValue_FinishedLoading;
                     break;
                 case SharePointResourceConnectionStatus.Checking:
                     if ((cellState & DataGridViewElementStates.Selected) == 0)
                         foreColor = Color.Gray;
                     printString = "Loading...";
+                    taxValue.FinishedLoading -= On_SPTaxonomyValue_FinishedLoading;
                     taxValue.FinishedLoading += On_SPTaxonomyValue_FinishedLoading;
                     break;
                 case SharePointResourceConnectionStatus.Invalid:
@@ -129,15 +131,18 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                     break;
             }
 
-            StringFormat format = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap);
-            format.Alignment = StringAlignment.Near;
-            format.LineAlignment = StringAlignment.Center;
-            format.Trimming = StringTrimming.EllipsisCharacter;
+            using (StringFormat format = new StringFormat(StringFormatFlags.FitBlackBox | StringFormatFlags.NoWrap))
+            using (SolidBrush brush = new SolidBrush(foreColor))
+            {
+                format.Alignment = StringAlignment.Near;
+                format.LineAlignment = StringAlignment.Center;
+                format.Trimming = StringTrimming.EllipsisCharacter;
 
 
-            //Format graphic object and print it to the control
-            graphics.DrawString(printString, cellStyle.Font, new SolidBrush(foreColor),
-                new RectangleF(cellBounds.Left, cellBounds.Top, cellBounds.Width, cellBounds.Height), format);
+                //Format graphic object and print it to the control
+                graphics.DrawString(printString, cellStyle.Font, brush,
+                    new RectangleF(cellBounds.Left, cellBounds.Top, cellBounds.Width, cellBounds.Height), format);
+            }
         }
         private void TriggerTermSetFetch(SharePointTaxonomyValue taxonomyValue)
         {
