@@ -72,7 +72,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 
         /// <summary>
         /// Read-only flag read only by UpdateUI, so it has no effect until UpdateUI next runs,
-        /// which happens in the constructor and after each selection change.
+        /// which happens in the constructor, when the flag is set and after each selection change.
         /// </summary>
         private bool m_bReadOnly;
 
@@ -360,7 +360,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
         public override Boolean ReadOnly
         {
             get { return m_bReadOnly; }
-            set { m_bReadOnly = value; }
+            set { m_bReadOnly = value; UpdateUI(); }
         }
 
         /// <summary>
