@@ -120,6 +120,10 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             set
             {
                 m_value = value;
+                if (m_value != null)
+                {
+                    this.Enabled = true;
+                }
 
                 // While disabled the value is stored but the text box is left untouched.
                 if (!this.Enabled)
