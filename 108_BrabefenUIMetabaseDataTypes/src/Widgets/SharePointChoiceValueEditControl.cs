@@ -120,7 +120,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 		{
 			if (_value == null)
 			{
-				Enabled = false;
+				w_tbValue.Enabled = false;
 				return;
 			}
 
@@ -225,6 +225,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 				w_tbValue.SelectedValues = new IAutoCompleteSuggestion[0];
 				return;
 			}
+			w_tbValue.Enabled = true;
 			List<IAutoCompleteSuggestion> selectedValues = new List<IAutoCompleteSuggestion>();
 			if (_value.Value != null)
 			{
