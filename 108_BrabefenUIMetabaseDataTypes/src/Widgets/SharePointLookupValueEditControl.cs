@@ -209,6 +209,11 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 		private void SetSharePointLookupValue(SharePointLookupValue value)
 		{
 			_value = value;
+            // A non-null value enables the control again for the new cell.
+            if (_value != null)
+            {
+                Enabled = true;
+            }
             // While disabled, only the reference is stored and the text box keeps its previous
             // selections.
             if (!Enabled)
