@@ -237,6 +237,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             // final state from the term set selection.
             w_bOk.Enabled = false;
 
+            if (store != null)
             foreach (SPTermGroup group in store.Groups)
             {
                 w_cmbGroup.Items.Add(new TermGroupWrapper(group));
@@ -255,6 +256,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
 
             w_cmbTermSet.Items.Clear();
             
+            if (group != null)
             foreach (SPTermSet termSet in group.TermSets)
             {
                 w_cmbTermSet.Items.Add(new TermSetWrapper(termSet));
@@ -315,6 +317,8 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 w_cmbTermSet.Enabled = (w_cmbGroup.SelectedIndex >= 0);
                 w_cbMultiValue.Enabled = true;
                 w_bOk.Enabled = (w_cmbTermSet.SelectedIndex >= 0);
+                w_bOk.Visible = true;
+                w_bCancel.Text = "Cancel";
             }
         }
 
