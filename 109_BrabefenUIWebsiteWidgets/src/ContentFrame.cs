@@ -316,7 +316,9 @@ namespace Brabefen.UI.Website.Widgets
 
             // The user can still edit the options here; the steps below run only after OK.
             ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            if (EXD.ShowDialog() != DialogResult.OK)
+            DialogResult exdResult = EXD.ShowDialog();
+            EXD.Dispose();
+            if (exdResult != DialogResult.OK)
             {
                 return;
             }
@@ -373,6 +375,7 @@ namespace Brabefen.UI.Website.Widgets
 
             if (create.ShowDialog() != DialogResult.OK)
             {
+                create.Dispose();
                 return;
             }
 
@@ -391,20 +394,27 @@ namespace Brabefen.UI.Website.Widgets
             }
 
             ExtractXPathDialog EXD = new ExtractXPathDialog(options);
+            DialogResult exdResult = EXD.ShowDialog();
+            EXD.Dispose();
 
-            if (EXD.ShowDialog() != DialogResult.OK)
+            if (exdResult != DialogResult.OK)
             {
+                create.Dispose();
                 return;
             }
 
             if (!this.ShowMultiItemWarning())
+            {
+                create.Dispose();
                 return;
+            }
             
             // The property is created only after every dialog is confirmed, so cancelling at any
             // step leaves the workspace schema unchanged.
             RecordPropertyDescriptor newProperty = this.Workspace.AddProperty(create.PropertyName, create.PropertyType, create.Category, create.PropertyName, "", false, false, false) as RecordPropertyDescriptor;
             newProperty.SetDisplayName(create.DisplayName);
             newProperty.SetDescription(create.Description);
+            create.Dispose();
             // Changes are committed before the menu rebuild so GetProperties already includes the
             // new property.
             this.Workspace.CommitChanges();
@@ -440,9 +450,9 @@ namespace Brabefen.UI.Website.Widgets
                 control = w_contentVisualizerControl.XmlControl;
             }
 
-            if (control.Document.MatchedNodes == null)
+            if (string.IsNullOrEmpty(control.XHtmlFindView.Document.Selection.Path))
             {
-                FlatXtraMessageBox.Show("The selected XPath does not match any nodes.",
+                FlatXtraMessageBox.Show("No node is selected.",
                     "Warning",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Warning);
@@ -463,7 +473,9 @@ namespace Brabefen.UI.Website.Widgets
             options.SearchExpression = control.XHtmlFindView.Document.Selection.Path;
 
             ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            if (EXD.ShowDialog() != DialogResult.OK)
+            DialogResult exdResult = EXD.ShowDialog();
+            EXD.Dispose();
+            if (exdResult != DialogResult.OK)
             {
                 return;
             }
@@ -495,9 +507,9 @@ namespace Brabefen.UI.Website.Widgets
                 control = w_contentVisualizerControl.XmlControl;
             }
 
-            if (control.Document.MatchedNodes == null)
+            if (string.IsNullOrEmpty(control.XHtmlFindView.Document.Selection.Path))
             {
-                FlatXtraMessageBox.Show("The selected XPath does not match any nodes.",
+                FlatXtraMessageBox.Show("No node is selected.",
                     "Warning",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Warning);
@@ -515,6 +527,7 @@ namespace Brabefen.UI.Website.Widgets
 
            if (result != DialogResult.OK)
            {
+                create.Dispose();
                 return;
            }
 
@@ -528,19 +541,26 @@ namespace Brabefen.UI.Website.Widgets
             options.SearchExpression = control.XHtmlFindView.Document.Selection.Path;
 
             ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            if (EXD.ShowDialog() != DialogResult.OK)
+            DialogResult exdResult = EXD.ShowDialog();
+            EXD.Dispose();
+            if (exdResult != DialogResult.OK)
             {
+                create.Dispose();
                 return;
             }
 
             if (!this.ShowMultiItemWarning())
+            {
+                create.Dispose();
                 return;
+            }
 
             // As in the highlighted variant, the schema changes only after every dialog has been
             // accepted.
             RecordPropertyDescriptor newProperty = this.Workspace.AddProperty(create.PropertyName, create.PropertyType, create.Category, create.PropertyName, "", false, false, false) as RecordPropertyDescriptor;
             newProperty.SetDisplayName(create.DisplayName);
             newProperty.SetDescription(create.Description);
+            create.Dispose();
             this.Workspace.CommitChanges();
 
             BuildExtractContentMenu(); //rebuild the menu to include the new property.
@@ -664,7 +684,9 @@ namespace Brabefen.UI.Website.Widgets
             }
             
             //add the right click menu options
+            this.w_contentVisualizerControl.XHtmlControl.RightClickMenu.Opening -= new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
             this.w_contentVisualizerControl.XHtmlControl.RightClickMenu.Opening += new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
+            this.w_contentVisualizerControl.XmlControl.RightClickMenu.Opening -= new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
             this.w_contentVisualizerControl.XmlControl.RightClickMenu.Opening += new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
 
 
@@ -834,11 +856,13 @@ namespace Brabefen.UI.Website.Widgets
 
                 ExtractContentMultipleItemsWarningDialog notify = new ExtractContentMultipleItemsWarningDialog("Multiple Items Selected", message);
                 DialogResult reslt = notify.ShowDialog();
+                bool hideWarning = notify.HideWarning;
+                notify.Dispose();
                 if (reslt != DialogResult.OK)
                     return false;
                 // Hiding the warning writes false into the stored defaults, so later calls return
                 // true without asking.
-                if (notify.HideWarning)
+                if (hideWarning)
                 {
                     action.ActionOptions.DisplayMultiItemWarning = false;
                     ActionOptionsProvider.UpdateDefaultOptionsXml(action);
