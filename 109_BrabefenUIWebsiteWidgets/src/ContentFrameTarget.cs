@@ -87,6 +87,12 @@ namespace Brabefen.UI.Website.Widgets
         {
             if (disposing)
             {
+                if (m_workspace != null)
+                {
+                    m_workspace.SettingsChanged -= m_settingsChangedHandler;
+                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+                    m_workspace.PropertiesChanged -= m_propertiesChangedHandler;
+                }
                 if (components != null)
                 {
                     components.Dispose();
@@ -166,14 +172,14 @@ namespace Brabefen.UI.Website.Widgets
             // 
             // w_mnuText
             // 
-            this.w_mnuText.Checked = true;
-            this.w_mnuText.CheckState = System.Windows.Forms.CheckState.Checked;
             this.w_mnuText.Name = "w_mnuText";
             resources.ApplyResources(this.w_mnuText, "w_mnuText");
             this.w_mnuText.Click += new System.EventHandler(this.On_mnuText_Click);
             // 
             // w_mnuBrowser
             // 
+            this.w_mnuBrowser.Checked = true;
+            this.w_mnuBrowser.CheckState = System.Windows.Forms.CheckState.Checked;
             this.w_mnuBrowser.Name = "w_mnuBrowser";
             resources.ApplyResources(this.w_mnuBrowser, "w_mnuBrowser");
             this.w_mnuBrowser.Click += new System.EventHandler(this.On_mnuBrowser_Click);
@@ -323,7 +329,7 @@ namespace Brabefen.UI.Website.Widgets
             {
                 // Any failure, such as a null ViewingProperty, no current record, or GetValue
                 // throwing, falls through to the empty string. That empty text then hides the
-                // button through its TextChanged handler.
+                // button in UpdateUI.
                 try
                 {
                     object oUrl = ViewingProperty.GetValue(Workspace.Records.ListView.CurrentObject);
@@ -352,16 +358,15 @@ namespace Brabefen.UI.Website.Widgets
                         item.Checked = (item.Tag == ViewingProperty);
 
                 // TextMoniker fields have no address, so the button is hidden for them. For Url
-                // fields, assigning Text fires TextChanged, which hides the button again if the
-                // value is empty.
+                // fields, the button is hidden while the value is empty.
                 if (ViewingProperty.PropertyType == typeof(TextMoniker))
                 {
                     w_toolStripButtonURL.Visible = false;
                 }
                 else
                 {
-                    w_toolStripButtonURL.Visible = true;
                     w_toolStripButtonURL.Text = URL;
+                    w_toolStripButtonURL.Visible = !string.IsNullOrEmpty(w_toolStripButtonURL.Text);
                 }
 
                 w_mnuText.Checked = (VisualizeMode == VisualizeMode.Text);
