@@ -144,10 +144,12 @@ namespace Brabefen.UI.Website.Widgets
         {
             set
             {
-                // Assigning the current value does nothing: no event is raised and the buttons are
-                // not refreshed.
+                // Assigning the current value raises no event; it only refreshes the buttons.
                 if (m_cmMode == value)
+                {
+                    UpdateUI();
                     return;
+                }
 
                 m_cmMode = value;
 
