@@ -92,7 +92,7 @@ namespace Brabefen.UI.Website.Widgets
                     }
                 }
             }
-            else
+            else if (w_cmbProperty.Items.Count > 0)
                 w_cmbProperty.SelectedIndex = 0;
 
             // Pairs the requested operand with its caption. For example, BeginsWith selects "Start
