@@ -179,6 +179,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
 			}
 			catch (Exception ex)
 			{
+				Debug.Write("Exception making HTML document selection: " + ex.Message);
 			}
 		}
 
