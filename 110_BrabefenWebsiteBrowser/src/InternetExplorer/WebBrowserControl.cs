@@ -621,7 +621,8 @@ namespace Brabefen.Website.Browser.InternetExplorer
 
         public void RefreshBrowser()
         {
-            w_webBrowser.Navigate(m_strLastURL);
+            object nLevel = (int)RefreshConstants.REFRESH_COMPLETELY;
+            w_webBrowser.Refresh2( ref nLevel );
         }
 
         public void LoadURL( string sURL )
