@@ -31,7 +31,11 @@ namespace Brabefen.Website.Browser
 
         public void LoadURL(string sURL)
         {
-            m_sURL = sURL;
+            lock (m_oLoadLock)
+            {
+                m_sURL = sURL;
+                m_iRequest++;
+            }
 
             // The worker reads the URL property when it runs, so it fetches whatever address was
             // stored last, not necessarily this call's argument.
@@ -42,12 +46,23 @@ namespace Brabefen.Website.Browser
 
         public void LoadContent(string sContent)
         {
+            if (this.IsDisposed)
+            {
+                return;
+            }
             if (this.InvokeRequired)
             {
                 LoadContentDelegate del = new LoadContentDelegate(LoadContent);
                 // BeginInvoke queues the call on the UI thread and returns at once, so the worker
                 // does not wait for the text box to update.
-                BeginInvoke(del, new object[] {sContent});
+                try
+                {
+                    BeginInvoke(del, new object[] {sContent});
+                }
+                catch (InvalidOperationException)
+                {
+                    // The control was disposed before the call could be queued.
+                }
                 return;
             }
             w_richTextBox.Text = sContent;
@@ -63,14 +78,32 @@ namespace Brabefen.Website.Browser
         /// </summary>
         private void LoadURLSynchronously()
         {
+            string sURL;
+            int iRequest;
+            lock (m_oLoadLock)
+            {
+                sURL = m_sURL;
+                iRequest = m_iRequest;
+            }
             try
             {
-                string sResponse = WebClient.DownloadURLAsText(URL);
-                LoadContent(sResponse);
+                string sResponse = WebClient.DownloadURLAsText(sURL);
+                LoadContentIfCurrent(iRequest, sResponse);
             }
             catch (Exception ex)
             {             
-                LoadContent("Error loading content: " + ex.Message);
+                LoadContentIfCurrent(iRequest, "Error loading content: " + ex.Message);
+            }
+        }
+
+        private void LoadContentIfCurrent(int iRequest, string sContent)
+        {
+            lock (m_oLoadLock)
+            {
+                if (iRequest == m_iRequest)
+                {
+                    LoadContent(sContent);
+                }
             }
         }
 
@@ -135,6 +168,8 @@ namespace Brabefen.Website.Browser
         #region Members
 
         private string m_sURL;
+        private int m_iRequest;
+        private readonly object m_oLoadLock = new object();
 
         #endregion
     }
