@@ -254,8 +254,8 @@ namespace Brabefen.Website.Browser.XHtml
 		}
 
 		/// <summary>
-		/// Any assignment, including XHTML, switches the view to tree-only XML mode and re-lays out
-		/// the panes.
+		/// Assigning XML switches the view to tree-only XML mode; any assignment re-lays out the
+		/// panes.
 		/// </summary>
 		public XHtmlControlStyle ControlStyle
 		{
@@ -263,7 +263,8 @@ namespace Brabefen.Website.Browser.XHtml
 			set
 			{
 				m_controlStyle = value;
-				ViewMode = ViewMode.XML;
+				if (value == XHtmlControlStyle.XML)
+					ViewMode = ViewMode.XML;
 				UpdateUI();
 			}
 		}
