@@ -53,6 +53,18 @@ namespace Brabefen.Website.Browser.XHtml
             // images.
             if (disposing && (components != null))
                 components.Dispose();
+
+            // Detach from the document so that it no longer holds or calls this control.
+            if (disposing && (m_xhtmlDoc != null))
+            {
+                m_xhtmlDoc.MatchedNodesChanged -= m_handlerMatchedNodesChanged;
+                m_handlerMatchedNodesChanged = null;
+
+                m_xhtmlDoc.SelectionChanged -= m_handlerSelectionChanged;
+                m_handlerSelectionChanged = null;
+
+                m_xhtmlDoc = null;
+            }
  
             base.Dispose(disposing);
         }
