@@ -100,7 +100,7 @@ namespace Brabefen.Website.Browser.XHtml
 				if (MatchedNodesChanged != null)
 					MatchedNodesChanged(oldMatchedNodes, m_matchedNodes);
 			
-				if (m_matchedNodes != null)
+				if (m_matchedNodes != null && m_matchedNodes.Count > 0)
 				{
 					Selection = new XHtmlSelection(this, m_matchedNodes[0], 0, "");
 				}
@@ -351,7 +351,7 @@ namespace Brabefen.Website.Browser.XHtml
 			// element nodes
 			else if (node.NodeType == XmlNodeType.Element)
 			{
-				bool bHasNewLine = node.HasChildNodes && (node.FirstChild.NodeType != XmlNodeType.CDATA || node.FirstChild.NextSibling != null);
+				bool bHasNewLine = node.HasChildNodes && ((node.FirstChild.NodeType != XmlNodeType.CDATA && node.FirstChild.NodeType != XmlNodeType.Text) || node.FirstChild.NextSibling != null);
 
 				// plain text
 				m_xmlTextBuilder.Append("<" + node.Name);
