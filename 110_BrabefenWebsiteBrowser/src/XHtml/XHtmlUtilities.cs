@@ -38,6 +38,8 @@ namespace Brabefen.Website.Browser.XHtml
                     case '\x6':
                     case '\x7':
                     case '\x8':
+                    case '\xB':
+                    case '\xC':
                     case '\xE':
                     case '\xF':
                     case '\x10':
@@ -64,7 +66,7 @@ namespace Brabefen.Website.Browser.XHtml
             }
             for (int i = '\x0'; i <= '\x1F'; i++)
             {
-                if ((i >= 14) || (i <= 8))
+                if ((i >= 14) || (i <= 8) || (i == 11) || (i == 12))
                 {
                     str.Replace("&#" + i + ";", "&#45;");
                 }
