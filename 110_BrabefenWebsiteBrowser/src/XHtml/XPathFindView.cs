@@ -60,7 +60,7 @@ namespace Brabefen.Website.Browser.XHtml
 		/// <summary>
 		/// Cached result of the current XPath, shared by the find buttons. It is refilled from the
 		/// document on every MatchedNodesChanged and cleared to null when a new Document is
-		/// assigned, which makes FindNode run the query itself.
+		/// assigned or the find text changes, which makes FindNode run the query itself.
 		/// </summary>
 		XmlNodeList m_foundNodes;
 		/// <summary>
@@ -253,6 +253,10 @@ namespace Brabefen.Website.Browser.XHtml
 			// highlights that text describes are kept.
 			if(w_tsComboFindValue.Focused && m_xhtmlDoc.MatchedNodes != null)			
 				ClearMatchedNodes();
+
+			// The cached match list belongs to the previous expression.
+			m_foundNodes = null;
+			m_foundIndex = -1;
 
 			UpdateUI();
 		}
@@ -599,7 +603,7 @@ namespace Brabefen.Website.Browser.XHtml
 			if(w_tsComboFindValue.Text != m_xhtmlDoc.HighlightedXPath  && !String.IsNullOrEmpty(m_xhtmlDoc.HighlightedXPath)) 
 				w_tsComboFindValue.Text = m_xhtmlDoc.HighlightedXPath;
 			//update the items list to add highlighted xpath
-            if (w_tsComboFindValue.Items.IndexOf(m_xhtmlDoc.HighlightedXPath) == -1 && !string.IsNullOrEmpty(m_xhtmlDoc.HighlightedXPath.Trim()))
+            if (m_xhtmlDoc.HighlightedXPath != null && !string.IsNullOrEmpty(m_xhtmlDoc.HighlightedXPath.Trim()) && w_tsComboFindValue.Items.IndexOf(m_xhtmlDoc.HighlightedXPath) == -1)
 				w_tsComboFindValue.Items.Insert(0, m_xhtmlDoc.HighlightedXPath);
 
 			// The caret is restored only while the user is editing, so typing is not disturbed
