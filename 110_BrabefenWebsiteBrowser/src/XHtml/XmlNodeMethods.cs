@@ -103,6 +103,19 @@ namespace Brabefen.Website.Browser.XHtml
             return pathValue.ToString();
         }
 
+        /// <summary>
+        /// Wraps a value as an xpath string literal, using concat() when it holds both quote kinds.
+        /// </summary>
+        private static string ToXPathLiteral(string value)
+        {
+            string s = value ?? "";
+            if (s.IndexOf('\'') < 0)
+                return "'" + s + "'";
+            if (s.IndexOf('"') < 0)
+                return "\"" + s + "\"";
+            return "concat('" + s.Replace("'", "',\"'\",'") + "')";
+        }
+
         public static XPathPair GetSelectedPath(XmlNode node, string strSelectedText, int iSelStart, int iSelLen)
         {
             if (node is XmlElement)
@@ -120,11 +133,11 @@ namespace Brabefen.Website.Browser.XHtml
                     if (strSelectedText == xAttr.Value.ToString() || iSelLen == 0)
                         return new XPathPair("\"" + xAttr.OwnerElement.Name + "\" nodes where \"" + xAttr.Name +
                             "\" attribute equals: \"" + xAttr.Value + "\"",
-                            "//" + xAttr.OwnerElement.Name + "[@" + xAttr.Name + "='" + xAttr.Value + "']");
+                            "//" + xAttr.OwnerElement.Name + "[@" + xAttr.Name + "=" + ToXPathLiteral(xAttr.Value) + "]");
                     else
                         return new XPathPair("\"" + xAttr.OwnerElement.Name + "\" nodes where \"" + xAttr.Name +
                             "\" attribute contains the text: \"" + strSelectedText + "\"",
-                            "//" + xAttr.OwnerElement.Name + "[contains(@" + xAttr.Name + ",'" + strSelectedText + "')]");
+                            "//" + xAttr.OwnerElement.Name + "[contains(@" + xAttr.Name + "," + ToXPathLiteral(strSelectedText) + ")]");
 
                 }
                 else
@@ -141,16 +154,16 @@ namespace Brabefen.Website.Browser.XHtml
                     if (iSelLen != 0)
                         return new XPathPair("\"" + node.ParentNode.Name + "\" nodes containing selected text: \"" +
                             strSelectedText + "\"",
-                            "//" + node.ParentNode.Name + "[contains(text(),'" + strSelectedText + "')]");
+                            "//" + node.ParentNode.Name + "[contains(text()," + ToXPathLiteral(strSelectedText) + ")]");
                     else
                         return new XPathPair("\"" + node.ParentNode.Name + "\" nodes containing selected text: \"" +
                             node.Value + "\"",
-                            "//" + node.ParentNode.Name + "[contains(text(),'" + node.Value + "')]"); //start selected or end selected
+                            "//" + node.ParentNode.Name + "[contains(text()," + ToXPathLiteral(node.Value) + ")]"); //start selected or end selected
                 }
                 else
                     return new XPathPair("\"" + node.ParentNode.Name + "\" nodes containing selected text: \"" +
                         node.Value + "\"",
-                        "//" + node.ParentNode.Name + "[contains(text(),'" + node.Value + "')]");
+                        "//" + node.ParentNode.Name + "[contains(text()," + ToXPathLiteral(node.Value) + ")]");
             }
 
             return new XPathPair("", "");
