@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Brabefen.StorageCommon.Exceptions;
@@ -45,7 +46,7 @@ namespace Brabefen.StorageCommon
 			{
 				return result;
 			}
-			if (!string.IsNullOrEmpty(value.ToString()) && !double.TryParse(value.ToString(), out result))
+			if (!string.IsNullOrEmpty(value.ToString()) && !double.TryParse(value.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
 			{
 				throw new NumericParameterValueError(key.ToString(), value);
 			}
