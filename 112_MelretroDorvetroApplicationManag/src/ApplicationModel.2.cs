@@ -293,7 +293,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             {
                 BackupSetPBListItem bspbListFolder = CloneBackupSetPBListItem(listItem);
                 bspbListFolder.ChangeType = DifferentialChangeType.Deleted;
-                backupSetList.Items.Add(bspbListFolder);
+                backupSetList.ListItemFolders.Add(bspbListFolder);
             }
 
             backupSetList.RootFolder = new BackupSetPBFolder(originalList.RootFolder.Id, originalList.RootFolder.ParentWeb, originalList.RootFolder.ParentList, originalList.RootFolder.ParentFolder, originalList.RootFolder.ContainingDocumentLibrary, originalList.RootFolder.Name, originalList.RootFolder.WebRelativeUrl);
