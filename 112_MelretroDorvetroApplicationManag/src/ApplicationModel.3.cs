@@ -78,7 +78,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             }
             catch (Exception ex)
             {
-                GetFriendlyException(ex);
+                throw GetFriendlyException(ex);
             }
 
             return exists;
