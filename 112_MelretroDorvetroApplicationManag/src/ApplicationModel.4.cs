@@ -202,7 +202,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             }
             catch (Exception exc)
             {
-                GetFriendlyException(exc);
+                throw GetFriendlyException(exc);
             }
 
             Logger.Instance.Debug($"   {results.Count} children operation(s) were found for {operationId}.");
