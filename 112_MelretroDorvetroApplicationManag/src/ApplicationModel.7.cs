@@ -388,7 +388,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                 Version sp2BuildVersion = new Version("12.0.0.6421");
                 isPreSP2 = sp2BuildVersion.CompareTo(farmBuildVersion) > 0;
             }
-            catch { }
+            catch (Exception ex) { Logger.Instance.Debug("Error getting farm build version. ", ex); }
 
             return isPreSP2;
         }
