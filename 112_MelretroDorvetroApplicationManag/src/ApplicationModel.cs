@@ -570,7 +570,10 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             {
                 Logger.Instance.Error(GetManagementServiceConnectionException(ex));
 
-                ActiveFarmConnection.Status = FarmConnectionStatus.NotConnected;
+                if (ActiveFarmConnection != null && managementService == ActiveFarmConnection.ManagementServiceEndpoint)
+                {
+                    ActiveFarmConnection.Status = FarmConnectionStatus.NotConnected;
+                }
                 areAllBackupServicesRunning = true;
             }
 
@@ -596,10 +599,10 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                 foreach (var farmConnection in FarmConnections.Values)
                 {
                     BackupServicesStatus backupServicesStatus = CheckHeartBeatForManagementService(
-                        farmConnection.ManagementServiceEndpoint, ActiveFarmConnection.ActiveFarm,
+                        farmConnection.ManagementServiceEndpoint, farmConnection.ActiveFarm,
                         NavigationMode == NavigationMode.FullFarm);
 
-                    if (backupServicesStatus != null)
+                    if (backupServicesStatus != null && farmConnection == ActiveFarmConnection)
                     {
                         backupServicesStatuses.Add(backupServicesStatus);
                     }
@@ -609,7 +612,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                         if (backupServicesStatus == null)
                         {
                             Logger.Instance.Warn(String.Format("The management service on '{0}' cannot be contacted.", farmConnection.ManagementServiceEndpoint.Authority));
-                            nonRunningServers.Add(farmConnection.ManagementServiceEndpoint.Authority, null);
+                            nonRunningServers[farmConnection.ManagementServiceEndpoint.Authority] = null;
                             farmConnection.Status = FarmConnectionStatus.NotConnected;
                             
                         }
@@ -619,7 +622,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                             if (backupServicesStatus.PrimaryBackupServerStatus == ServerStatus.Failed)
                             {
                                 areAllBackupServicesRunning = false;
-                                nonRunningServers.Add(farmConnection.ManagementServiceEndpoint.Authority, new List<string> { backupServicesStatus.PrimaryServerName });
+                                nonRunningServers[farmConnection.ManagementServiceEndpoint.Authority] = new List<string> { backupServicesStatus.PrimaryServerName };
                             }
                             foreach (KeyValuePair<Guid, IDictionary<string, ServerStatus>> status in backupServicesStatus.ServicesStatus)
                             {
