@@ -126,7 +126,8 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             }
             catch (Exception e)
             {
-                Logger.Instance.Debug(e);
+                Logger.Instance.Warn(e);
+                throw;
             }
         }
         #endregion
