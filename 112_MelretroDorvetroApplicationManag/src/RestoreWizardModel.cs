@@ -358,7 +358,10 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             CdbPartialRestoreRequestConfig content = null;
             try
             {
-                this.cdbRestoreModel.Overwrite = this.Overwrite;
+                if (this.cdbRestoreModel != null)
+                {
+                    this.cdbRestoreModel.Overwrite = this.Overwrite;
+                }
                 if (this.SpContentTrees == null || this.SpContentTrees.Count <= 0)
                 {
                     exception = new Exception("The source tree is empty, please select an element for the restore.");
@@ -401,6 +404,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                     if (this.cdbRestoreModel == null)
                     {
                         this.cdbRestoreModel = new BasicRestoreModel(sourceParent.Id, sourceParent.Id, this.TargetSpNode.Id, this.TargetSpNode.Id, this.SpContentMetadata.ServerName, this.SpContentMetadata.Database, restoreType);
+                        this.cdbRestoreModel.Overwrite = this.Overwrite;
                     }
 
                     if (this.restoreType == PartialRestoreType.Overwrite)
@@ -622,7 +626,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                                 content.RestoreStagingPath = String.Format("{0}{1}_{2}", targetNetworkPath, dbNamePrefix, dateTag);
                             }
 
-                            error = ApplicationModel.Instance.SubmitRequest(this.TargetFarmConnection, content);
+                            error = ApplicationModel.Instance.SubmitRequest(this.TargetFarmConnection, content) ?? error;
                         }
                     }
 
@@ -724,6 +728,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                 {
                         VssRestoreRequestConfig vssFullRequest = null;
                         Guid lastFullGuid = this.lastFullBackupSetId;
+                        Guid parentFullBackupSetId = this.lastFullBackupSetId;
                         string parentOperationDate = string.Empty;
 
                         //if the user is looking for the parent of the current component using a remapping rule the parent backup set must be different than the selection.
@@ -738,7 +743,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                             vssFullRequest.PrivateKey = operationConfig.PrivateKey;
                             lastFullGuid = operationConfig.OperationGuid;
                             parentOperationDate = operationConfig.StartDate.HasValue ? operationConfig.StartDate.Value.ToLocalTime().ToString() : string.Empty;
-                            this.lastFullBackupSetId = operationConfig.OperationBackupSetGuid;
+                            parentFullBackupSetId = operationConfig.OperationBackupSetGuid;
                             vssFullRequest.Name = operationConfig.BackupSetName;
                         }
                         else
@@ -758,7 +763,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                             vssFullRequest.Description = string.Format("Based on operation with id {0} that started at {1}." , lastFullGuid, parentOperationDate);
 
                             requests.Add(vssFullRequest);
-                            vssRequest.LastFullBackupSetId = this.lastFullBackupSetId;
+                            vssRequest.LastFullBackupSetId = parentFullBackupSetId;
                         }
                         else
                         {
@@ -916,8 +921,11 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                         if (compressed != null)
                         {
                             objectRoot = compressed.UncompressObject(hasFullControlPermission ? null : username);
-                            objectRoot.Selected = true;
-                            result = true;
+                            if (objectRoot != null)
+                            {
+                                objectRoot.Selected = true;
+                                result = true;
+                            }
                         }
                     }
                     else if (pbObject is BackupSetPBFolder)
