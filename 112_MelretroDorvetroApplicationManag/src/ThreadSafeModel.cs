@@ -39,6 +39,19 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                 properties.Add(propertyInfo[count].Name, new[] { value, new Object() });
             }
         }
+
+        /// <summary>
+        /// Gets the stored entry of given property name, or null when absent
+        /// </summary>
+        private object[] GetEntry(string propertyName)
+        {
+            lock (properties)
+            {
+                object[] entry;
+                properties.TryGetValue(propertyName, out entry);
+                return entry;
+            }
+        }
         #endregion
 
         #region Protected Methods
@@ -51,15 +64,16 @@ namespace Melretro.Dorvetro.Application.ManagementModels
         /// <returns>Value of the property in given type.Returns null on failure</returns>
         protected T GetProperty<T>(string propertyName)
         {
-            if (!properties.ContainsKey(propertyName))
+            object[] entry = GetEntry(propertyName);
+            if (entry == null)
                 return default(T);
 
-            object propertyLock = properties[propertyName][lockIndex];
+            object propertyLock = entry[lockIndex];
             Monitor.Enter(propertyLock);
             T result;
             try
             {
-                result = (T)properties[propertyName][valueIndex];
+                result = entry[valueIndex] == null ? default(T) : (T)entry[valueIndex];
             }
             finally
             {
@@ -77,15 +91,18 @@ namespace Melretro.Dorvetro.Application.ManagementModels
         /// <param name="value">New value of the property</param>
         protected void SetProperty<T>(string propertyName, T value)
         {
-            if (!properties.ContainsKey(propertyName))
+            object[] entry = GetEntry(propertyName);
+            if (entry == null)
             {
                 object[] toAdd = new object[] { value, new Object() };
-                object propertyLock = toAdd[lockIndex];
+                object propertyLock = properties;
                 Monitor.Enter(propertyLock);
                 try
                 {
                     if (!properties.ContainsKey(propertyName))
                         properties.Add(propertyName, toAdd);
+                    else
+                        properties[propertyName][valueIndex] = value;
                 }
                 finally
                 {
@@ -94,12 +111,12 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             }
             else
             {
-                object propertyLock = properties[propertyName][lockIndex];
+                object propertyLock = entry[lockIndex];
                 Monitor.Enter(propertyLock);
                 
                 try
                 {
-                    properties[propertyName][valueIndex] = value;
+                    entry[valueIndex] = value;
                 }
                 finally
                 {
