@@ -16,12 +16,6 @@ namespace Melretro.Dorvetro.Application.ManagementModels.Utility
     {
       if (handler != null)
       {
-        Delegate[] delegateList = handler.GetInvocationList();
-        foreach (Delegate currentDelegate in delegateList)
-        {
-          if(currentDelegate.Target == null)
-            return;
-        }
         handler(sender, eventArgs);
       }
     }
