@@ -22,7 +22,9 @@ namespace Melretro.Dorvetro.Shared
             if(credential == null)
                 throw new ArgumentNullException("credential");
 
-            username = String.Format("{0}\\{1}", credential.Domain, credential.UserName);
+            username = String.IsNullOrEmpty(credential.Domain)
+                ? credential.UserName
+                : String.Format("{0}\\{1}", credential.Domain, credential.UserName);
             password = credential.Password;
         }
 
