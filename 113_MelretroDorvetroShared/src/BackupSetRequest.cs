@@ -43,7 +43,7 @@ namespace Melretro.Dorvetro.Shared
                     if (string.IsNullOrEmpty(backupSetRoot)) throw new PBException("backupSetRoot is null");
                 }
 
-                return Path.Combine(backupSetRoot, backupSetDirectoryName);
+                return Path.Combine(backupSetRoot ?? string.Empty, backupSetDirectoryName);
             }
         }
 
