@@ -55,9 +55,9 @@ namespace Melretro.Dorvetro.Shared.ContentDB
                              select aam.Element("IncomingUrl").Value.ToString();
                 return result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return null;
+                throw new FormatException("The XML info could not be parsed.", ex);
             }
         }
     }
