@@ -21,9 +21,10 @@ namespace Melretro.Dorvetro.Shared.ContentDB
         {
             lock (_retainedGuids)
             {
+                _retainedGuids.Remove(newValue);
                 _retainedGuids.Add(newValue);
 
-                if (_retainedGuids.Count >= _cacheSize)
+                if (_retainedGuids.Count > _cacheSize)
                 {
                     var elementToBeRemovedKey = _retainedGuids[0];
                     _retainedGuids.RemoveAt(0);
