@@ -15,7 +15,10 @@ namespace Melretro.Dorvetro.Shared.ContentDB
 
         public bool TryGetValue(K key, out V value)
         {
-            return _collection.TryGetValue(key, out value);
+            lock (_collection)
+            {
+                return _collection.TryGetValue(key, out value);
+            }
         }
 
         public void Add(K key, V value)
