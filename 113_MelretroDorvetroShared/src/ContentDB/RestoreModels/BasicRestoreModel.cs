@@ -215,6 +215,7 @@ namespace Melretro.Dorvetro.Shared.ContentDB.RestoreModels
             CopyItemPermissions = true;
             RenameCurrentName = false;
             CopyMaxVersions = false;
+            NumVersions = 1;
             // These are set to false here, whereas InitializeDefaultWorkflowsOptions sets them to
             // true for site collection and web roots.
             CopyListOOBWorkflowAssociations = false;
