@@ -468,7 +468,7 @@ namespace Melretro.Dorvetro.Shared.ContentDB
                 if (node.IsWeb)
                 {
                     node.PruneDifferentTypeNodes(type);
-                    if (node.SubNodes.Any())
+                    if (node.SubNodes.Any() && !tempCollection.Contains(node))
                     {
                         tempCollection.Add(node);
                     }
@@ -614,21 +614,21 @@ namespace Melretro.Dorvetro.Shared.ContentDB
                 switch (_selectedType)
                 {
                     case SpContentType.Folder:
-                        spNode.LoadEnabled = ((spType != SpContentType.List) || (spType != SpContentType.Folder));
+                        spNode.LoadEnabled = ((spType != SpContentType.List) && (spType != SpContentType.Folder));
                         spNode.HostNamedSiteUrl = HostNamedUrl;
                         break;
                     case SpContentType.File:
                     case SpContentType.ListItem:
-                        spNode.LoadEnabled = ((spType != SpContentType.List) || (spType != SpContentType.Folder));
+                        spNode.LoadEnabled = ((spType != SpContentType.List) && (spType != SpContentType.Folder));
                         spNode.HostNamedSiteUrl = HostNamedUrl;
                         break;
 
                     case SpContentType.List:
-                        spNode.LoadEnabled = ((spType != SpContentType.SiteCollection) || (spType != SpContentType.Web));
+                        spNode.LoadEnabled = ((spType != SpContentType.SiteCollection) && (spType != SpContentType.Web));
                         spNode.HostNamedSiteUrl = HostNamedUrl;
                         break;
                     case SpContentType.Web:
-                        spNode.LoadEnabled = ((spType != SpContentType.SiteCollection) || (spType != SpContentType.Web));
+                        spNode.LoadEnabled = ((spType != SpContentType.SiteCollection) && (spType != SpContentType.Web));
                         spNode.HostNamedSiteUrl = HostNamedUrl;
                         break;
                     case SpContentType.SiteCollection:
