@@ -28,7 +28,12 @@ namespace Melretro.Dorvetro.Shared.ContentDB
 
         public string ToConnectionString()
         {
-            return string.Format("Server={0};Database={1};User Id={2};Password={3};", _serverName, _database, _userName, _password);
+            var connBuilder = new SqlConnectionStringBuilder();
+            connBuilder.DataSource = _serverName ?? string.Empty;
+            connBuilder.InitialCatalog = _database ?? string.Empty;
+            connBuilder.UserID = _userName ?? string.Empty;
+            connBuilder.Password = _password ?? string.Empty;
+            return connBuilder.ToString();
         }
 
         public string ServerName
