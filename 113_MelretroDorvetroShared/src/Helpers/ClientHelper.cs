@@ -483,7 +483,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             if( webApp.Selected == true )
             {
                sb.AppendLine( "Site collection: All site collections" );
-               return sb.ToString();
+               continue;
             }
 
             foreach( LivePBSite site in webApp.Sites )
