@@ -65,6 +65,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
                     } // for
                     //Wait until all threads have finished
                     finish.WaitOne();
+                    finish.Dispose();
 
                     if (throwException && exceptionHolder.HasValue)
                     {
