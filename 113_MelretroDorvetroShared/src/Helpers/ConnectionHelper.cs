@@ -62,7 +62,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
                             {
                                 Version version = new Version((string) sqlCommand.ExecuteScalar());
                                 Version productVersion = new Version(FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion);
-                                if (version == null || productVersion == null || (version.Major != productVersion.Major && version.Minor != productVersion.Minor))
+                                if (version == null || productVersion == null || (version.Major != productVersion.Major || version.Minor != productVersion.Minor))
                                 {
                                     throw new PBException(SharedResources.Exception_InvalidRepositoryVersion);
                                 }
