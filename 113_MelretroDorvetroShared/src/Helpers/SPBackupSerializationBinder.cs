@@ -38,9 +38,12 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             //CHECK THE CACHE FIRST
 
-            if (typeCache.TryGetValue(typeKey, out result))
+            lock (typeCache)
             {
-                return result;
+                if (typeCache.TryGetValue(typeKey, out result))
+                {
+                    return result;
+                }
             }
 
             // support backward compatibility of serialized files path:
@@ -53,19 +56,25 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             String typeKey2 = string.Format("{0}, {1}", typeName, assemblyName);
             bool checkKeysEquals = !typeKey2.Equals(typeKey);
-            if (checkKeysEquals && typeCache.TryGetValue(typeKey2, out result))
+            lock (typeCache)
             {
-                typeCache.Add(typeKey, result);
-                return result;
+                if (checkKeysEquals && typeCache.TryGetValue(typeKey2, out result))
+                {
+                    typeCache[typeKey] = result;
+                    return result;
+                }
             }
 
             //BIND AND CACHE THE RESULT
 
             result = Type.GetType(typeKey2);
-            typeCache.Add(typeKey, result);
-            if (checkKeysEquals)
+            lock (typeCache)
             {
-                typeCache.Add(typeKey2, result);
+                typeCache[typeKey] = result;
+                if (checkKeysEquals)
+                {
+                    typeCache[typeKey2] = result;
+                }
             }
             return result;
         }
