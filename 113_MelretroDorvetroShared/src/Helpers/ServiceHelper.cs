@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Linq;
+using System.Threading;
 
 using TracerX;
 
@@ -202,9 +203,19 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             IAsyncResult _async = _invoker.BeginInvoke(null, null);
             if (_async.AsyncWaitHandle.WaitOne(timeoutSeconds * 1000))
+            {
                 _invoker.EndInvoke(_async);
+                _async.AsyncWaitHandle.Close();
+            }
             else
+            {
+                ThreadPool.RegisterWaitForSingleObject(_async.AsyncWaitHandle, (state, timedOut) =>
+                    {
+                        _invoker.EndInvoke(_async);
+                        _async.AsyncWaitHandle.Close();
+                    }, null, Timeout.Infinite, true);
                 throw new PBException(string.Format("Couldn't retrieve service status from server {0} with a timeout of {1} seconds.", service.MachineName, timeoutSeconds));
+            }
 
             if (_exception != null)
                 throw new PBException(_exception.Message, _exception);
