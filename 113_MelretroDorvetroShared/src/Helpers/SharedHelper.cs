@@ -81,6 +81,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             catch (Exception exc)
             {
                 errorBuilder.Append(string.Format(Melretro.Dorvetro.Shared.SharedResources.Error_ExceptionValidatingUrl, exc));
+                isValid = false;
             }
 
             errors = errorBuilder.ToString();
@@ -240,7 +241,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             while (true)
             {
-                idxPattern = original.IndexOf(pattern, idxPattern + 1, comparisonType);
+                idxPattern = original.IndexOf(pattern, idxLast, comparisonType);
                 if (idxPattern < 0)
                 {
                     result.Append(original, idxLast, original.Length - idxLast);
@@ -334,7 +335,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             if(String.IsNullOrEmpty(dbUserName) || String.IsNullOrEmpty(dbUserPassword))
                 connectionString = string.Format("Server={0}; Trusted_Connection=True;", server);
             else
-                connectionString = string.Format("Server={0}; User Id={1}; Password='{2}';", server, dbUserName, dbUserPassword);
+                connectionString = string.Format("Server={0}; User Id={1}; Password='{2}';", server, dbUserName, dbUserPassword.Replace("'", "''"));
 
             if (!string.IsNullOrEmpty(dbName))
             connectionString += string.Format("database={0};", dbName);
@@ -403,8 +404,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
             }
 
             string primary = null;
-            var oldServerName = groupListener = ResolveAlwaysOnAlias(groupListener);
-            connectionString = Melretro.Dorvetro.Shared.Encryption.EncryptionHelper.QuickEncrypt(connectionString.Replace(groupListener, oldServerName));
+            var oldServerName = groupListener;
+            groupListener = ResolveAlwaysOnAlias(groupListener);
+            connectionString = Melretro.Dorvetro.Shared.Encryption.EncryptionHelper.QuickEncrypt(connectionString.Replace(oldServerName, groupListener));
             Logger.Instance.Verbose(string.Format("Resolving Primary Replica for {0}", oldServerName));
             try
             {
@@ -638,10 +640,11 @@ namespace Melretro.Dorvetro.Shared.Helpers
                                     replica.IsAlwaysOnNode = server.PrimaryReplica.Equals(replica.Name,
                                         StringComparison.InvariantCultureIgnoreCase);
                                 }
-                                else
+                                else if (replica == null)
                                 {
                                     LivePBServer pbAlwaysOnNode = CreateReplicaNode(server, nodeName, server.FarmId);
-                                    pbServers.Add(pbAlwaysOnNode);
+                                    if (pbAlwaysOnNode != null)
+                                        pbServers.Add(pbAlwaysOnNode);
                                 }
                             }
                         }
@@ -703,7 +706,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
                                             bool clusterAdded = false;
                                             if (!pbServers.Any(s => (s.Name.Equals(physicalName, StringComparison.InvariantCultureIgnoreCase))))
                                             {
-                                                clusterAdded = AddClusterNodes(virtualServer, physicalName, pbServers, null);
+                                                clusterAdded = AddClusterNodes(virtualServer, physicalName, pbServers, impersonationCredentials);
                                             }
 
                                             if (isClustered || clusterAdded)
@@ -755,11 +758,12 @@ namespace Melretro.Dorvetro.Shared.Helpers
             bool retVal = false;
             if (virtualServer != null && !string.IsNullOrEmpty(physicalMachine))
             {
+                WindowsImpersonationContext impersonationContext = null;
                 if (impersonationCredentials != null)
                 {
                     WindowsIdentity wi = AuthenticationHelper.GetCurrentIdentity(impersonationCredentials.Username,
                                                                     impersonationCredentials.Password);
-                    wi.Impersonate();
+                    impersonationContext = wi.Impersonate();
                 }
 
                 try
@@ -799,6 +803,14 @@ namespace Melretro.Dorvetro.Shared.Helpers
                 catch (Exception exc)
                 {
                     throw new PBException(string.Format("Could not get cluster nodes of {0} from {1} because of: {2}", virtualServer.Name, physicalMachine, exc.Message), exc);
+                }
+                finally
+                {
+                    if (impersonationContext != null)
+                    {
+                        impersonationContext.Undo();
+                        impersonationContext.Dispose();
+                    }
                 }
                 
             }
@@ -1250,7 +1262,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             var result = false;
             if (!string.IsNullOrEmpty(operationDescription) && operationDescription.Contains("(imported ") && operationDescription.EndsWith(")"))
             {
-                var components = operationDescription.Remove(operationDescription.Length - 1).Split("(imported ".ToCharArray());
+                var components = operationDescription.Remove(operationDescription.Length - 1).Split(new[] { "(imported " }, StringSplitOptions.None);
                 DateTime timeStamp;
                 if (DateTime.TryParse(components[components.Length - 1], out timeStamp))
                 {
@@ -1318,7 +1330,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             string [] suffix = {"B", "KB", "MB", "GB", "TB"};
             int i;
             double dblSByte = bytes;
-            for (i = 0; i < suffix.Length && bytes >= 1024; i++, bytes /= 1024)
+            for (i = 0; i < suffix.Length - 1 && bytes >= 1024; i++, bytes /= 1024)
             {
                 dblSByte = bytes / 1024.0;
             }
@@ -1485,7 +1497,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
             if (logicalPath != null && logicalPath.Contains(@"\"))
             {
                 normalizedLogicalPath = logicalPath.Trim('\\');
-                string[] logicalPathComponents = logicalPath.Split('\\');
+                string[] logicalPathComponents = normalizedLogicalPath.Split('\\');
                 int numberOfComponents = logicalPathComponents.Count();
                 if (numberOfComponents >= 2)
                 {
