@@ -290,7 +290,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				{
 					foreach (ManagementObject objWin32Directory in searcher.Get())
 					{
-						string version = objWin32Directory["Version"].ToString();
+						string version = Convert.ToString(objWin32Directory["Version"]);
 						version = version.Replace(", ", ".");
 						if (!string.IsNullOrEmpty(version))
 						{
@@ -331,7 +331,6 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				AddScopeAuthentication(scope, scopeAuthToken);
 
 				source = source.Replace("'", "''").Replace(@"\", @"\\");
-				destination = destination.Replace("'", "''").Replace(@"\", @"\\");
 				string query = string.Format("select * from CIM_DataFile where Name = '{0}'", source);
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
 				{
@@ -340,7 +339,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
 						return (uint)objWin32Directory.InvokeMethod("Copy", new object[] { destination });
 					}
 				}
-				return 0;
+				return 9;	// Invalid object: source file not found
 			}
 			catch (System.Runtime.InteropServices.COMException e)
 			{
@@ -644,8 +643,11 @@ namespace Melretro.Dorvetro.Shared.Helpers
 					DateTime timeOutPoint = DateTime.Now.Add(timeout);
 					while (true)
 					{
-						if (searcher.Get().Count == 0)	// Process is gone
-							return true;
+						using (ManagementObjectCollection results = searcher.Get())
+						{
+							if (results.Count == 0)	// Process is gone
+								return true;
+						}
 
 						if (DateTime.Now >= timeOutPoint)
 							return false;
