@@ -263,7 +263,7 @@ namespace Melretro.Dorvetro.Shared.Partial
 			}
 
 			//Attempt to select the root folder
-			if (SelectObjectInFolder(web.RootFolder, objectId))
+			if (web.RootFolder != null && SelectObjectInFolder(web.RootFolder, objectId))
 				return true;
 
 			//Attempt to select lists
@@ -373,7 +373,8 @@ namespace Melretro.Dorvetro.Shared.Partial
 		private static void UnselectObjectsInWeb(PBWeb web)
 		{
 			web.Selected = null;
-			UnselectObjectsInFolder(web.RootFolder);
+			if (web.RootFolder != null)
+				UnselectObjectsInFolder(web.RootFolder);
 
 			foreach (PBList list in web.Lists)
 			{
