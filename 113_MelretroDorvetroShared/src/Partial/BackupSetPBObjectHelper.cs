@@ -329,7 +329,7 @@ namespace Melretro.Dorvetro.Shared.Partial
                 return true;
             }
             
-            if (SelectObjectInFolder(web.RootFolder, objectId))
+            if (web.RootFolder != null && SelectObjectInFolder(web.RootFolder, objectId))
             {
                 return true;
             }
@@ -356,8 +356,8 @@ namespace Melretro.Dorvetro.Shared.Partial
             // has the actual pictures; need to check in this rootfolder if it is a document library.
             // same thing happens with site collections, but we were not showing those rootfolders, 
             // so we don't have to check or compare GUIDs from sitecollection rootfolders
-            Guid containingList = list.RootFolder.ContainingDocumentLibrary;
-            if (containingList.Equals(list.Id))
+            Guid containingList = list.RootFolder != null ? list.RootFolder.ContainingDocumentLibrary : Guid.Empty;
+            if (list.RootFolder != null && containingList.Equals(list.Id))
             {
                 if (SelectObjectInFolder(list.RootFolder, objectId))
                 {
@@ -498,6 +498,10 @@ namespace Melretro.Dorvetro.Shared.Partial
         /// <param name="folder">Folder to unmark.</param>
         private static void UnselectObjectsInFolder(BackupSetPBFolder folder)
         {
+            if (folder == null)
+            {
+                return;
+            }
             folder.Selected = null;
             foreach (BackupSetPBFile file in folder.Files)
             {
