@@ -319,7 +319,10 @@ namespace Melretro.Dorvetro.Shared.Partial
         {
             // A site's only child here is its root web, so clearing the site means clearing that
             // web tree.
-            RemoveWebChildObjects(site.RootWeb);
+            if(site.RootWeb != null)
+            {
+                RemoveWebChildObjects(site.RootWeb);
+            }
         }
 
         /// <summary>
@@ -522,6 +525,11 @@ namespace Melretro.Dorvetro.Shared.Partial
         /// <returns>True if the folder has the object as itself or one of its children; false otherwise</returns>
         private static bool SelectObjectInFolder(LivePBFolder folder, Guid objectId)
         {
+            if(folder == null)
+            {
+                return false;
+            }
+
             // Check if the folder resource id matches the object id we are search
             if(objectId.Equals(folder.Id))
             {
@@ -630,6 +638,11 @@ namespace Melretro.Dorvetro.Shared.Partial
         /// <param name="folder">The folder</param>
         private static void UnselectObjectsInFolder(LivePBFolder folder)
         {
+            if(folder == null)
+            {
+                return;
+            }
+
             // Folders are reset recursively through every level of subfolders.
             folder.Selected = null;
 
