@@ -100,7 +100,7 @@ namespace Melretro.Dorvetro.Shared.SPWrappers
             }
             catch (Exception e)
             {
-               Logger.Instance.Debug(String.Format("Could not add index document for object {0} with ID {1} because of: {2}", name, id, e.Message), e);
+               Logger.Instance.Warn(String.Format("Could not add index document for object {0} with ID {1} because of: {2}", name, id, e.Message), e);
             }
          }
       }
