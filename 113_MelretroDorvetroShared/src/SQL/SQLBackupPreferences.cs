@@ -127,7 +127,7 @@ namespace Melretro.Dorvetro.Shared.SQL
             get
             {
                 if (m_Dependency != null)
-                    return IsPasswordProtected || m_Dependency.IsPasswordProtected;
+                    return IsPasswordProtected || m_Dependency.RequirePasswordForRestore;
 
                 return IsPasswordProtected;
             }
@@ -141,7 +141,7 @@ namespace Melretro.Dorvetro.Shared.SQL
             get
             {
                 if (m_Dependency != null)
-                    return IsMediaPasswordProtected || m_Dependency.IsMediaPasswordProtected;
+                    return IsMediaPasswordProtected || m_Dependency.RequireMediaPasswordForRestore;
 
                 return IsMediaPasswordProtected;
             }
