@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Data.SqlClient;
 using System.Linq;
 using Melretro.Dorvetro.Shared.ContentDB;
@@ -121,7 +122,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                             var databaseDataName = (string)sqlDataReader["DatabaseName"];
                             DateTime backupDate = (DateTime) sqlDataReader["BackupStartDate"];
                             DateTime backupFinishTime = (DateTime) sqlDataReader["BackupFinishDate"];
-                            var type = (byte)sqlDataReader["BackupType"];
+                            var type = Convert.ToByte(sqlDataReader["BackupType"]);
 
                             var backupsetType = string.Empty;
                             switch (type)
@@ -143,7 +144,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                             var firstLsn = (decimal)sqlDataReader["FirstLSN"];
                             var lastLsn = (decimal)sqlDataReader["LastLSN"];
                             var checkPointLsn = (decimal)sqlDataReader["CheckpointLSN"];
-                            var backupSize = (decimal)(long)sqlDataReader["BackupSize"];
+                            var backupSize = Convert.ToDecimal(sqlDataReader["BackupSize"]);
                             var position = (short)sqlDataReader["Position"];
                             int backupPwType = -1;
 
@@ -188,8 +189,8 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
 
             // build the possible types of combinations available 
             backupSetPassType[backupsetSecurity.BuildBackupSetSecurityParams(3)] = 3; // BOTH
-            backupSetPassType[backupsetSecurity.BuildBackupSetSecurityParams(2)] = 2; // SQL BACKUP
-            backupSetPassType[backupsetSecurity.BuildBackupSetSecurityParams(1)] = 1; // MEDIA
+            backupSetPassType[backupsetSecurity.BuildBackupSetSecurityParams(2)] = 2; // MEDIA
+            backupSetPassType[backupsetSecurity.BuildBackupSetSecurityParams(1)] = 1; // SQL BACKUP
             backupSetPassType[string.Empty]                                       = 0; // NONE
 
             // iterate all backup files provided
@@ -199,6 +200,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                 {
                     Exception thrownPasswordException = null;
                     Exception thrownMediaException = null;
+                    Exception lastException = null;
                     string baseHeaderQuery = string.Format(SqlHeaderQuery, EscapeSqlLiteral(backupFile));
                     backupSetPasswordType[backupFile] = null;
 
@@ -241,7 +243,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                                 backupSetPasswordType[backupFile] = backupSetEntryResult;
                             }
                         }
-                        catch (SqlException sqle)
+                        catch (SqlException sqle) when (!IsMediaPasswordException(sqle))
                         {
                             throw new PBException(sqle.Message);
                         }
@@ -255,6 +257,10 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                             {
                                 throw new Exception(ErrorMessages._ErrorHigherSQLVersion);
                             }
+                            else
+                            {
+                                lastException = ex;
+                            }
                         }
                     }
 
@@ -266,7 +272,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                             throw thrownPasswordException;
                         }
 
-                        throw thrownMediaException;
+                        throw thrownMediaException ?? lastException;
                     }
                 }
             }
@@ -324,7 +330,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
         {
             // Check if the database is still available to recover from
             var builder = new BackupSetBuilder(backupSet.EncryptedSqlConnectionString);
-            var backupSetFilter = string.Format(RebuildBackupSetFilter, backupSet.FinishDate.ToString(), EscapeSqlLiteral(backupSet.DatabaseName),
+            var backupSetFilter = string.Format(RebuildBackupSetFilter, backupSet.FinishDate.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture), EscapeSqlLiteral(backupSet.DatabaseName),
                                                              backupSet.LsnData.DatabaseLsn, backupSet.Type);
             
             var resultList = BuildBackupSetsFromSQLInstance(string.Format(SqlBackupSetQuery, backupSetFilter), builder);
