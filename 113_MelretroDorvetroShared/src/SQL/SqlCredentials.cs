@@ -45,7 +45,7 @@ namespace Melretro.Dorvetro.Shared.SQL
             _UserName = userName;
 
             _Password = new SecureString();
-            password.ToList().ForEach(c => { _Password.AppendChar(c); });
+            (password ?? String.Empty).ToList().ForEach(c => { _Password.AppendChar(c); });
 
             usesSqlAuthentication = !String.IsNullOrEmpty(password);
         }
@@ -58,9 +58,16 @@ namespace Melretro.Dorvetro.Shared.SQL
             get
             {
                 IntPtr unmanagedString = Marshal.SecureStringToGlobalAllocUnicode(_Password);
-                SqlConnectionBuilder connection = new SqlConnectionBuilder(_SqlInstanceName, _UserName, Marshal.PtrToStringUni(unmanagedString));
+                try
+                {
+                    SqlConnectionBuilder connection = new SqlConnectionBuilder(_SqlInstanceName, _UserName, Marshal.PtrToStringUni(unmanagedString));
 
-                return (connection.EncryptedSqlConnection);
+                    return (connection.EncryptedSqlConnection);
+                }
+                finally
+                {
+                    Marshal.ZeroFreeGlobalAllocUnicode(unmanagedString);
+                }
             }
         }
 
