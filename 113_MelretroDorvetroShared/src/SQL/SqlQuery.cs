@@ -47,10 +47,19 @@ namespace Melretro.Dorvetro.Shared.SQL
         public SqlQuery(string sqlConnectionString, string query)
         {
             _SqlConnection = new SqlConnection(sqlConnectionString);
-            _SqlConnection.Open();
+            try
+            {
+                _SqlConnection.Open();
 
-            _SqlCommand = new SqlCommand(query, _SqlConnection);
-            _SqlDataReader = _SqlCommand.ExecuteReader();
+                _SqlCommand = new SqlCommand(query, _SqlConnection);
+                _SqlDataReader = _SqlCommand.ExecuteReader();
+            }
+            catch
+            {
+                DisposeResource(_SqlCommand);
+                DisposeResource(_SqlConnection);
+                throw;
+            }
         }
 
         /// <summary>
@@ -93,7 +102,17 @@ namespace Melretro.Dorvetro.Shared.SQL
         /// </summary>
         internal static string ConvertToString(SecureString password)
         {
-            return Marshal.PtrToStringUni(Marshal.SecureStringToGlobalAllocUnicode(password));
+            IntPtr unmanagedPassword = IntPtr.Zero;
+            try
+            {
+                unmanagedPassword = Marshal.SecureStringToGlobalAllocUnicode(password);
+                return Marshal.PtrToStringUni(unmanagedPassword);
+            }
+            finally
+            {
+                if (unmanagedPassword != IntPtr.Zero)
+                    Marshal.ZeroFreeGlobalAllocUnicode(unmanagedPassword);
+            }
         }
 
         /// <summary>
