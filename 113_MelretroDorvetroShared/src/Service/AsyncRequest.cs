@@ -67,13 +67,16 @@ namespace Melretro.Dorvetro.Shared.Service
                 // BeginInvoke runs PerformRequest on a thread-pool thread so the wait below can
                 // time out. EndInvoke rethrows any exception from PerformRequest, and the catch
                 // turns it into a failed status.
-                Action action = () => Result = PerformRequest();
+                Object value = null;
+                Action action = () => value = PerformRequest();
                 var asyncAction = action.BeginInvoke(null, null);
                 // With the default 600 seconds, a PerformRequest that takes 601 seconds reaches
                 // the else branch while the delegate keeps running in the background.
                 if (asyncAction.AsyncWaitHandle.WaitOne(_Timeout))
                 {
                     action.EndInvoke(asyncAction);
+                    Result = value;
+                    Status = AsyncRequestStatus.Completed;
                 }
                 else
                 {
@@ -82,10 +85,20 @@ namespace Melretro.Dorvetro.Shared.Service
                         _Timeout.TotalMilliseconds
                         );
 
+                    ThreadPool.RegisterWaitForSingleObject(asyncAction.AsyncWaitHandle, (state, timedOut) =>
+                    {
+                        try
+                        {
+                            action.EndInvoke(asyncAction);
+                        }
+                        catch (Exception lateException)
+                        {
+                            Logger.Instance.Verbose(lateException.Message);
+                        }
+                    }, null, Timeout.Infinite, true);
+
                     FailRequest(new PBException(message));
                 }
-
-                Status = AsyncRequestStatus.Completed;
             }
             catch (Exception exception)
             {
