@@ -1,7 +1,7 @@
 /*
  * Runs DoTask repeatedly on the calling thread. The first run happens immediately, then one run
  * follows every interval until the stop handle is signalled or the task is disposed. Dispose
- * closes the handle and sets the canceled flag that is checked before each run.
+ * sets the canceled flag that is checked before each run and signals the handle.
  */
 using System;
 using System.Threading;
@@ -10,7 +10,7 @@ namespace Melretro.Dorvetro.Shared.Service
 {
     public abstract class AsyncTask : IDisposable
     {
-        private readonly ManualResetEvent _StopHandle = new ManualResetEvent(false);
+        private readonly ManualResetEvent _StopHandle;
         private Sync<bool> _Canceled; 
 
         private readonly TimeSpan _Interval;
@@ -40,8 +40,8 @@ namespace Melretro.Dorvetro.Shared.Service
 
         public void Dispose()
         {
-            _StopHandle.Close();
             _Canceled = true;
+            _StopHandle.Set();
         }
     }
 }
