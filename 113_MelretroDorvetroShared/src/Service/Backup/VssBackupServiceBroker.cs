@@ -26,107 +26,115 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
 
         public IList<VssComponent> GetVssComponents()
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.GetVssComponents();
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.GetVssComponents();
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public VssBackupSetList GetVssBackupSets(IList<VssBackupSetRequest> backupSetRequests)
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.GetVssBackupSets(backupSetRequests);
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.GetVssBackupSets(backupSetRequests);
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public void RegisterSharepointVssWriter(string managementServiceName)
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                _service.RegisterSharepointVssWriter(managementServiceName);
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                service.RegisterSharepointVssWriter(managementServiceName);
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public List<string> GetFarmConfigFileList(StorageOptions storageOptions, string backupSetPath)
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.GetFarmConfigFileList(storageOptions, backupSetPath);
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.GetFarmConfigFileList(storageOptions, backupSetPath);
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public byte[] GetFarmConfigFile(StorageOptions storageOptions, string backupSetPath, string configFilename)
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.GetFarmConfigFile(storageOptions, backupSetPath, configFilename);
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.GetFarmConfigFile(storageOptions, backupSetPath, configFilename);
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public BackupEscalationInfo IsDiffEscalationRequired(VssBackupSetRequest backupSetRequest,
             IList<VssComponent> vssComponents)
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.IsDiffEscalationRequired(backupSetRequest, vssComponents);
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.IsDiffEscalationRequired(backupSetRequest, vssComponents);
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public bool DefineEscalationStatus(Guid farmId, Dictionary<string, FullBackupSet> escalationMapping,
             ref IList<VssComponent> components, Dictionary<Guid, StorageOptions> storageOptions)
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.DefineEscalationStatus(farmId, escalationMapping, ref components, storageOptions);
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.DefineEscalationStatus(farmId, escalationMapping, ref components, storageOptions);
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
 
         public Version GetVersion()
         {
+            IVssBackupService service = null;
             try
             {
-                _service = Broker.GetServiceInstance<IVssBackupService>(_uris);
-                return _service.GetVersion();
+                service = Broker.GetServiceInstance<IVssBackupService>(_uris);
+                return service.GetVersion();
             }
             finally
             {
-                Broker.CleanUpRemoteChannel(_service);
+                Broker.CleanUpRemoteChannel(service);
             }
         }
     }
