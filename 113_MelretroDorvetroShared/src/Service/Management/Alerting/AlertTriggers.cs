@@ -503,10 +503,10 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Alerting
         {
             get
             {
-                if (duration.TotalDays >= 1) return (int)duration.TotalDays;
-                if (duration.TotalHours >= 1) return (int)duration.TotalHours;
-                if (duration.TotalMinutes >= 1) return (int)duration.TotalMinutes;
-                if (duration.TotalSeconds >= 1) return (int)duration.TotalSeconds;
+                if (duration.TotalDays >= 1 && duration.Ticks % TimeSpan.TicksPerDay == 0) return (int)duration.TotalDays;
+                if (duration.TotalHours >= 1 && duration.Ticks % TimeSpan.TicksPerHour == 0) return (int)duration.TotalHours;
+                if (duration.TotalMinutes >= 1 && duration.Ticks % TimeSpan.TicksPerMinute == 0) return (int)duration.TotalMinutes;
+                if (duration.TotalSeconds >= 1 && duration.Ticks % TimeSpan.TicksPerSecond == 0) return (int)duration.TotalSeconds;
                 return (int)duration.TotalMilliseconds;
             }
         }
@@ -515,10 +515,10 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Alerting
         {
             get
             {
-                if (duration.TotalDays >= 1) return DateTimeUnit.Day;
-                if (duration.TotalHours >= 1) return DateTimeUnit.Hour;
-                if (duration.TotalMinutes >= 1) return DateTimeUnit.Minute;
-                if (duration.TotalSeconds >= 1) return DateTimeUnit.Second;
+                if (duration.TotalDays >= 1 && duration.Ticks % TimeSpan.TicksPerDay == 0) return DateTimeUnit.Day;
+                if (duration.TotalHours >= 1 && duration.Ticks % TimeSpan.TicksPerHour == 0) return DateTimeUnit.Hour;
+                if (duration.TotalMinutes >= 1 && duration.Ticks % TimeSpan.TicksPerMinute == 0) return DateTimeUnit.Minute;
+                if (duration.TotalSeconds >= 1 && duration.Ticks % TimeSpan.TicksPerSecond == 0) return DateTimeUnit.Second;
                 return DateTimeUnit.Millisecond;
             }
         }
