@@ -1,7 +1,9 @@
 namespace Melretro.Dorvetro.Shared.Service.Management
 {
+    using System;
     using Melretro.Dorvetro.Shared;
 
+    [Serializable]
     public class DatabaseVerifyRequestConfig : DatabaseRestoreRequestConfig
     {
         /// <summary>
