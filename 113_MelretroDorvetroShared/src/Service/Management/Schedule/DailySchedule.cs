@@ -19,7 +19,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Schedule
             do
             {
                 nextRunTime = this.Frequency.CalculateNextRunTime(nextRunTime);
-                if (nextRunTime != null) nextRunDate = DateTime.Parse(nextRunDate.ToShortDateString() + " " + nextRunTime);
+                if (nextRunTime != null) nextRunDate = nextRunDate.Date + nextRunTime.Value;
                 else
                 {
                     nextRunDate = nextRunDate.AddDays(this.Interval);
