@@ -38,13 +38,13 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Schedule
                 nextRunDate = nextRunDate.AddMonths(Interval);
             }
             nextRunDate = tempStartDate;
-            if (_DayOfMonth != null) nextRunDate = new DateTime(nextRunDate.Year, nextRunDate.Month, _DayOfMonth.Value);
+            if (_DayOfMonth != null) nextRunDate = new DateTime(nextRunDate.Year, nextRunDate.Month, Math.Min(_DayOfMonth.Value, DateTime.DaysInMonth(nextRunDate.Year, nextRunDate.Month)));
             do
             {
                 if (_MonthlyFrequency != null) nextRunDate = GetNextRunDate(nextRunDate);
 
                 nextRunTime = this.Frequency.CalculateNextRunTime(nextRunTime);
-                if (nextRunTime != null) nextRunDate = DateTime.Parse(nextRunDate.ToShortDateString() + " " + nextRunTime);
+                if (nextRunTime != null) nextRunDate = nextRunDate.Date + nextRunTime.Value;
                 else
                     nextRunDate = GetNextRunDate(nextRunDate.AddMonths(this.Interval));
 
@@ -59,7 +59,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Schedule
 
         private DateTime GetNextRunDate(DateTime fromDate)
         {
-            if (this._DayOfMonth != null) return fromDate;
+            if (this._DayOfMonth != null) return new DateTime(fromDate.Year, fromDate.Month, Math.Min(this._DayOfMonth.Value, DateTime.DaysInMonth(fromDate.Year, fromDate.Month))).Add(fromDate.TimeOfDay);
 
             int year = fromDate.Year;
 
