@@ -23,7 +23,7 @@ namespace Melretro.Dorvetro.Shared.Service
             }
             try
             {
-                return new Uri( serviceUrl );
+                return new Uri( serviceUrl, UriKind.RelativeOrAbsolute );
             }
             catch
             {
