@@ -35,9 +35,8 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
          string  className = string.Empty;
          string  name = string.Empty;
             Guid  id;
-            // Declared outside the service loop, so after a type with no instance rows it still
-            // holds the ParentId left by the previous type; it is Guid.Empty only until the first
-            // row is read.
+            // Declared outside the service loop but reset to Guid.Empty for each type, so a type
+            // with no instance rows does not reuse the ParentId left by the previous type.
             Guid parentId = Guid.Empty;
          string  instanceXml = string.Empty;
          string parentXml = string.Empty;
@@ -47,6 +46,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
             foreach (KeyValuePair<Guid, string> service in ApplicationServicesConstants.GetApplicationServices())
             {
                 ApplicationServiceComponent item = new ApplicationServiceComponent(service.Key, service.Value);
+                parentId = Guid.Empty;
                 // The type GUID is formatted into the ClassId filter, and each returned row is one
                 // instance joined to its parent object and its class.
                 string sql = string.Format(ApplicationServicesConstants.SelectApplicationInstances, service.Key);
@@ -150,7 +150,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
                         parentId = GetValue<Guid>(reader, "ClassId");
                         childName = GetValue<string>(reader, "Name");
                         xml = GetValue<string>(reader, "Properties");
-                        ApplicationServiceComponent cItem = new ApplicationServiceComponent(compId, childName, parentId.ToString(), databaseXml);
+                        ApplicationServiceComponent cItem = new ApplicationServiceComponent(compId, childName, parentId.ToString(), xml);
                         item.Dependencies.Add(cItem);
                     }
 
@@ -158,7 +158,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
             }
             // Only objects whose name contains the instance name and whose ClassId is one of three
             // fixed class ids are recorded as databases of this instance.
-            sql = "SELECT [Id], [ClassId], [Name], [Properties]   FROM [dbo].[Objects]  where  [dbo].[Objects].Name like '%' + @name + '%'  and ( [SharePoint_Config].[dbo].[Objects].ClassId = '1903996E-5F34-4B4E-8EC1-5002D7CC63A7' or [SharePoint_Config].[dbo].[Objects].ClassId = '1AAB936C-E65C-4829-9683-5CCF5BAB90B0'  or  [SharePoint_Config].[dbo].[Objects].ClassId ='05F62BE6-0050-4C9D-89A7-AE1A25AFA175') ";
+            sql = "SELECT [Id], [ClassId], [Name], [Properties]   FROM [dbo].[Objects]  where  [dbo].[Objects].Name like '%' + @name + '%'  and ( [dbo].[Objects].ClassId = '1903996E-5F34-4B4E-8EC1-5002D7CC63A7' or [dbo].[Objects].ClassId = '1AAB936C-E65C-4829-9683-5CCF5BAB90B0'  or  [dbo].[Objects].ClassId ='05F62BE6-0050-4C9D-89A7-AE1A25AFA175') ";
             using (SqlCommand command = new SqlCommand(sql, connection))
             {
                 // Spaces become underscores, and in SQL LIKE an underscore matches any single
