@@ -110,7 +110,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
             = "Microsoft SharePoint Foundation Subscription Settings Service";
 
         //first sql
-         public const string SelectApplicationInstances = "SELECT instance.[Id], instance.[ParentId], instance.[Name], instance.[Status], instance.[Properties] as InstanceProperties, parent.Properties as ParentProperties , class.FullName FROM [SharePoint_Config].[dbo].[Objects] instance,  [SharePoint_Config].[dbo].[Classes] class, [SharePoint_Config].[dbo].[Objects] parent   where parent.Id = instance.ParentId  and instance.ClassId = class.Id   and instance.ClassId= '{0}'";
+         public const string SelectApplicationInstances = "SELECT instance.[Id], instance.[ParentId], instance.[Name], instance.[Status], instance.[Properties] as InstanceProperties, parent.Properties as ParentProperties , class.FullName FROM [dbo].[Objects] instance,  [dbo].[Classes] class, [dbo].[Objects] parent   where parent.Id = instance.ParentId  and instance.ClassId = class.Id   and instance.ClassId= '{0}'";
 
          //child sql
         public const string SelectParentFullName = "SELECT FullName FROM [dbo].[Classes] class, [dbo].[Objects] obj where obj.Id = '{0}' and obj.ClassId = class.Id";
@@ -151,7 +151,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
         /// </summary>
         public const string SelectSearchServiceDependencies = "SELECT [Id] ,[ClassId], [ParentId], [Name] , [Properties]  FROM  [dbo].[Objects]  where  [dbo].[Objects].Name like '%{0}%'";
 
-        public const string SelectSearchInstanceDatabases = "SELECT [Id], [ClassId], [Name], [Properties]   FROM [dbo].[Objects]  where  [dbo].[Objects].Name like '%{0}%'  and ( [SharePoint_Config].[dbo].[Objects].ClassId = '1903996E-5F34-4B4E-8EC1-5002D7CC63A7' or [SharePoint_Config].[dbo].[Objects].ClassId = '1AAB936C-E65C-4829-9683-5CCF5BAB90B0'  or  [SharePoint_Config].[dbo].[Objects].ClassId ='05F62BE6-0050-4C9D-89A7-AE1A25AFA175') ";
+        public const string SelectSearchInstanceDatabases = "SELECT [Id], [ClassId], [Name], [Properties]   FROM [dbo].[Objects]  where  [dbo].[Objects].Name like '%{0}%'  and ( [dbo].[Objects].ClassId = '1903996E-5F34-4B4E-8EC1-5002D7CC63A7' or [dbo].[Objects].ClassId = '1AAB936C-E65C-4829-9683-5CCF5BAB90B0'  or  [dbo].[Objects].ClassId ='05F62BE6-0050-4C9D-89A7-AE1A25AFA175') ";
 
         /// <summary>
         /// Returns the cached map as soon as it has any entry; otherwise adds the sixteen types
