@@ -147,12 +147,12 @@ namespace Melretro.Dorvetro.Shared.VSS
                         return "IIS Metabase";
                     }
                 }
-                // Example: 5,242,880 bytes / 1000 = 5242.88, then / 1024 = 5.12, so the result is
-                // "Name(5.12 MB)" in the current culture's number format.
+                // Example: 5,242,880 bytes / 1024 = 5120, then / 1024 = 5, so the result is
+                // "Name(5 MB)" in the current culture's number format.
                 if (vssComponent.TotalFileUncompressedBytes > 0)
                 {
                     return String.Format("{0}({1} MB)", vssComponent.Name,
-                                         (float) ((vssComponent.TotalFileUncompressedBytes/1000.0)/1024.0));
+                                         (float) ((vssComponent.TotalFileUncompressedBytes/1024.0)/1024.0));
                 }
                 return vssComponent.Name;
             }
