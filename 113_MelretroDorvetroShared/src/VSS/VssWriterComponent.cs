@@ -96,9 +96,8 @@ namespace Melretro.Dorvetro.Shared.VSS
             var machineName = String.Format("_{0}", Environment.MachineName.ToUpper());
             if (componentName.EndsWith(machineName))
             {
-                // The name is cut at the first occurrence of the suffix, so "A_SRV1_SRV1" becomes
-                // "A", not "A_SRV1".
-                return componentName.Remove(componentName.IndexOf(machineName));
+                // Only the trailing suffix is cut, so "A_SRV1_SRV1" becomes "A_SRV1".
+                return componentName.Remove(componentName.Length - machineName.Length);
             }
             return componentName;
         }
