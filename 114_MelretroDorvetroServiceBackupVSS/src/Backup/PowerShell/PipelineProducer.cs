@@ -27,6 +27,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup.PowerShell
             ICollection<PSObject> serviceApplications = pwsh.AddCommand("Get-SPServiceApplication").Invoke();
             pwsh.Commands.Clear();
             ICollection<PSObject> serviceAppProxies = pwsh.AddCommand("Get-SPServiceApplicationProxy").Invoke();
+            pwsh.Dispose();
 
             //foreach web app
             if (webApps != null)
@@ -192,7 +193,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup.PowerShell
                 {
                     pwsh = PowerShellHelper.CreateNewSharePointPowerShell(runspacePool);
                     var id = member.Properties["Id"].Value;
-                    pwsh.AddCommand("Get-SPMetadataServiceApplicationProxy").AddParameter("-Id", id.ToString());
+                    pwsh.AddCommand("Get-SPWebAnalyticsServiceApplicationProxy").AddParameter("-Id", id.ToString());
                     var descriptor = new PipelineDescriptor(pwsh, $"Get-SPWebAnalyticsServiceApplicationProxy-{id}", null);
                     this.pipelineQueue.Enqueue(descriptor);
                 }
