@@ -46,7 +46,8 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Cache
 
         private void WorkerCache_DoWork(object sender, DoWorkEventArgs e)
         {
-            Thread.CurrentThread.Name = VssCacheManagerThreadName;
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = VssCacheManagerThreadName;
            
             if (_BackupWaitHandle.WaitOne(TimeSpan.FromMinutes(CachedObjectsAgeLimitInMins)))
             {
