@@ -73,8 +73,9 @@ namespace Melretro.IO
             return CopyFile(fileHeader, destinationFilePath, destinationFilename);
         }
 
-        public Guid CopyPartialFile(string sourceFilePath, string sourceFilename, string destinationFilePath, string destinationFilename)
+        public Guid CopyPartialFile(string sourceFilePath, string sourceFilename, string destinationFilePath, string destinationFilename, string fileRanges)
         {
+            Logger.Instance.Debug(string.Format("Partial file {0}, ranges {1}", sourceFilename, fileRanges));
             return CopyFile(sourceFilePath, sourceFilename, destinationFilePath, destinationFilename);
         }
 

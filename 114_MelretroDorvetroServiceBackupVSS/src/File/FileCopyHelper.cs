@@ -68,7 +68,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.File
                 }
                 else
                 {
-                    fileCopyGuid = copyEngine.CopyPartialFile(sourceFilePath, sourceFilename, destinationFilePath, destinationFilename);
+                    fileCopyGuid = copyEngine.CopyPartialFile(sourceFilePath, sourceFilename, destinationFilePath, destinationFilename, fileRanges);
                 }
             }
             catch (IO.EncryptionKeyException)
