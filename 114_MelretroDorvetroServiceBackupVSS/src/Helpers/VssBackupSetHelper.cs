@@ -299,7 +299,8 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
             using (var storageSession = StorageSessionFactory.InitializeStorageSession(storageOptions, false))
             {
                 // Read the metadata from the metadata file
-                return GetVssBackupSetMetadata(storageSession, backupSetInfo, serverName);
+                string metadataFilename = !string.IsNullOrEmpty(serverName) ? string.Format(CultureInfo.CurrentCulture, "{0}.{1}", serverName, "VssBackupMetadata.pb") : "VssBackupMetadata.pb";
+                return GetVssBackupSetMetadata(storageSession, backupSetInfo, metadataFilename);
             }
         }
 
@@ -493,7 +494,12 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                 using (Stream fileReader = storageSession.ConstructReadStream(filePath))
                 {
                     byte[] buffer = new byte[fileReader.Length];
-                    fileReader.Read(buffer, 0, buffer.Length);
+                    int offset = 0;
+                    int read;
+                    while (offset < buffer.Length && (read = fileReader.Read(buffer, offset, buffer.Length - offset)) > 0)
+                    {
+                        offset += read;
+                    }
                     if (uncompressed)
                     {
                         // SV15569 if its regular xml file, it is already uncompressed - skip it.
