@@ -63,6 +63,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
             List<ServiceApplicationDescriptor> serviceApplicationDescriptors = new List<ServiceApplicationDescriptor>();
             
             var manualResetEvent = new ManualResetEvent(false);
+            int releaseCount = 0;
             ThreadPool.QueueUserWorkItem(o =>
             {
                 try
@@ -75,13 +76,17 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
 
                 }
                 manualResetEvent.Set();
+                if (Interlocked.Increment(ref releaseCount) == 2)
+                    manualResetEvent.Close();
             });
 
+            List<LivePBServer> servers = new List<LivePBServer>();
+            try
+            {
             var liveServers = contentProtectionProvider.GetLiveServers();
 
             IDictionary<string, string> DbsByServer = contentProtectionProvider.GetDataBasesBySPServer();
             
-            List<LivePBServer> servers = new List<LivePBServer>();
             foreach (LivePBServer server in liveServers)
             {
                 if (server.Role != PBServerRole.WebFrontEnd)
@@ -209,6 +214,13 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                     {
                     }
                 }
+            }
+
+            }
+            finally
+            {
+                if (Interlocked.Increment(ref releaseCount) == 2)
+                    manualResetEvent.Close();
             }
 
             //Add "NonWriterComponents"
