@@ -122,6 +122,11 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                 {
                     nonWriterComponent.Files.Add(new FileDescription(tempPath, "*", true));
                 }
+                tempPath = Path.Combine(gacDirectory, "GAC_MSIL");
+                if (System.IO.Directory.Exists(tempPath))
+                {
+                    nonWriterComponent.Files.Add(new FileDescription(tempPath, "*", true));
+                }
             }
             else
             {
