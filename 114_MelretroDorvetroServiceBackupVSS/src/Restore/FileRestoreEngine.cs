@@ -126,11 +126,12 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
             catch (Exception ex)
             {
                 string message = string.Format(ErrorMessages._1210008, backupSetComponent.Name, backupSetComponent.Description, ex.Message);
-                InvalidEncryptionKey = ex is EncryptionKeyException;
+                bool isKeyError = ex is EncryptionKeyException;
+                InvalidEncryptionKey |= isKeyError;
 
-                OperationMessageLevel level = InvalidEncryptionKey ? OperationMessageLevel.Error : OperationMessageLevel.Warning;
+                OperationMessageLevel level = isKeyError ? OperationMessageLevel.Error : OperationMessageLevel.Warning;
                 OperationMessages.Add(new OperationMessage(1210008, message, level));
-                if (InvalidEncryptionKey)
+                if (isKeyError)
                     Logger.Instance.Error(message, ex);
                 else
                     Logger.Instance.Warn(message, ex);
