@@ -144,18 +144,18 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
                     Stopwatch timer = new Stopwatch();
                     timer.Start();
 
-                    using (IEnumerator<VssComponent> enumerator = LocalSelectedComponents.GetEnumerator())
+                    using (IEnumerator<VssWriterComponent> enumerator = LocalSelectedWriterComponents.GetEnumerator())
                     {
                         if (enumerator.MoveNext())
                         {
-                            CopyFilesFromBackupSet(vssRestore, enumerator.Current as VssWriterComponent);
+                            CopyFilesFromBackupSet(vssRestore, enumerator.Current);
                         }
 
                         if (!InvalidEncryptionKey) // do not process next compoenents if invalid encryption problem occured.
                         { 
                             while (enumerator.MoveNext())
                             {
-                                CopyFilesFromBackupSet(vssRestore, enumerator.Current as VssWriterComponent);
+                                CopyFilesFromBackupSet(vssRestore, enumerator.Current);
                             }
                         }
                     }
@@ -308,7 +308,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
             VssNonWriterComponent xpBackupSetComponent = vssComponent as VssNonWriterComponent;
             if (xpBackupSetComponent != null)
             {
-                if (backupSetComponent == null) return;
+                if (backupSetComponent != null) return;
 
                 if (VssComponentHelper.ComponentHasRemoteDependency(xpBackupSetComponent))
                 {
@@ -639,14 +639,15 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
 
                 string message = string.Format(ErrorMessages._1220125,vssComponent.ComponentName, backupSetComponent.Description, backupSetComponent.WriterId, e.Message);
 
-                InvalidEncryptionKey = e is EncryptionKeyException;
+                bool isKeyError = e is EncryptionKeyException;
+                InvalidEncryptionKey |= isKeyError;
 
-                OperationMessageLevel level = InvalidEncryptionKey ?
+                OperationMessageLevel level = isKeyError ?
                     OperationMessageLevel.Error : OperationMessageLevel.Warning;
 
                 OperationMessages.Add(new Shared.Service.Backup.OperationMessage(1220125, message, level));
 
-                if (InvalidEncryptionKey)
+                if (isKeyError)
                 {
                     Logger.Instance.Error(message, e);
                 }
@@ -701,14 +702,15 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
             {
                 var message = string.Format(ErrorMessages._1220126, backupSetComponent.Name, backupSetComponent.Description, e.Message);
 
-                InvalidEncryptionKey = e is EncryptionKeyException;
+                bool isKeyError = e is EncryptionKeyException;
+                InvalidEncryptionKey |= isKeyError;
 
-                OperationMessageLevel level = InvalidEncryptionKey ?
+                OperationMessageLevel level = isKeyError ?
                     OperationMessageLevel.Error : OperationMessageLevel.Warning;
 
                 OperationMessages.Add(new Shared.Service.Backup.OperationMessage(1220126, message, level));
 
-                if (InvalidEncryptionKey)
+                if (isKeyError)
                 {
                     Logger.Instance.Error(message, e);
                 }
@@ -941,6 +943,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
                         serviceNamePair.Key, serviceException.Message), serviceException);
                 }
             }
+            UserStoppedServices.Clear();
         }
     }
 }
