@@ -220,7 +220,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
         private void BuildOperationSuccessOutput()
         {
             // build success output
-            bool warningsExist = OperationMessages.Count > 0;
+            bool warningsExist = OperationMessage.WarningsExist(OperationMessages);
             StringBuilder output = new StringBuilder();
             string operationMessage = string.Empty;
 
