@@ -188,6 +188,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                                 {
                                     componentNumber++;
                                     componentsRemovedBuilder.Append(string.Format("{0}, ", vssNonWriterComponent.Name));
+                                    componentsAdded.Add(vssComponent.Name);
                                 }
                             }
                         }
@@ -360,7 +361,9 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
             if (components
                 .Where(c => c.Selected 
                             && (c.Category == VssComponentCategory.FarmContentDatabases || c.Category == VssComponentCategory.Service))
-                .All(d => d.LastFullBackupConfig.VssBackupTypeToDo == VssBackupType.Full))
+                .Select(d => d.LastFullBackupConfig.VssBackupTypeToDo == VssBackupType.Full)
+                .DefaultIfEmpty(false)
+                .All(isFull => isFull))
             {
                 // All of them need a full backup, change all selected components to Full.
                 components.Where(c => c.Selected).ToList().ForEach(cc => cc.LastFullBackupConfig.VssBackupTypeToDo = VssBackupType.Full);
@@ -474,6 +477,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
 
         private static void UpdateBackupSetConfOfComponent(StorageSession storageSession, string escalationDatabaseName, FullBackupSet backupSetEM, IEnumerable<string> metadataFiles, VssWriterComponent vssWriterComponent, Dictionary<string, VssBackupSetMetadata> backupSetMetadataCache)
         {
+            bool lsnMismatchFound = false;
             foreach (string file in metadataFiles)
             {
                 try
@@ -515,11 +519,12 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                             if (currentDifferentialBaseLsn != null && !currentDifferentialBaseLsn.Value.Equals(differentialLsnInfo.DifferentialBaseLsn))
                             {
                                 // DifferentialBaseLsn for the database didn't match
+                                lsnMismatchFound = true;
                                 backupSetEM.VssBackupTypeToDo = VssBackupType.Full;
                                 backupSetEM.BackupEscalationData = new BackupEscalationInfo(BackupEscalationReason.LsnValuesChanged, 
                                                                                             string.Format("Component {0} escalated from differential to full backup due to a LSN mismatch.", differentialLsnInfo.DatabaseName));
                             }
-                            else
+                            else if (!lsnMismatchFound)
                             {
                                 backupSetEM.VssBackupTypeToDo = VssBackupType.Differential;
                                 backupSetEM.LSNInfo = differentialLsnInfo.DifferentialBaseLsn;
