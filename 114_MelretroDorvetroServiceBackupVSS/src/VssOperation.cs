@@ -166,6 +166,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
             endOperationStatus.StatusCode = StatusCode;
             endOperationStatus.UncompressedBytes = operationConfig.UncompressedBytes;
             endOperationStatus.CompressedBytes = operationConfig.CompressedBytes;
+            endOperationStatus.EndTime = OperationEndTime;
             endOperationStatus.ResultText = Output;
             endOperationStatus.OperationMessages = this.OperationMessages;
 
