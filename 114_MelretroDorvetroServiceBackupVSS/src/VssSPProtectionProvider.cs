@@ -273,7 +273,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
 			{
 				using (var vssAccessControlKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\VSS\VssAccessControl", true))
 				{
-					using (var vssDiagKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\VSS\Diag"))
+					using (var vssDiagKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\VSS\Diag", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ReadKey | System.Security.AccessControl.RegistryRights.ChangePermissions))
 					{
 						if (vssAccessControlKey == null)
 						{
@@ -473,6 +473,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
 			System.Security.AccessControl.AccessControlType.Allow);
 
 			acl.AddAccessRule(ac);
+			vssKey.SetAccessControl(acl);
 		}
 
 		private static void SetComDefaultAccess(string username)
@@ -535,7 +536,12 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
 						var allowUsernameCom =
 							new System.Security.AccessControl.CommonAce(System.Security.AccessControl.AceFlags.None, System.Security.AccessControl.AceQualifier.AccessAllowed,
 								3, sid, false, null);
-						dacl.InsertAce(dacl.Count, allowUsernameCom);
+						var alreadyAllowed = dacl.OfType<System.Security.AccessControl.CommonAce>().Any(a =>
+							a.AceQualifier == System.Security.AccessControl.AceQualifier.AccessAllowed && a.SecurityIdentifier == sid && (a.AccessMask & 3) == 3);
+						if (!alreadyAllowed)
+						{
+							dacl.InsertAce(dacl.Count, allowUsernameCom);
+						}
 						rawSecurityDescriptor.DiscretionaryAcl = dacl;
 					}
 
