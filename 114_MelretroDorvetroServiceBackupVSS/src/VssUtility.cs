@@ -35,6 +35,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
                 {
                     Logger.Instance.Debug("Gathering writer metadata...");
                     WaitForVssAsync(async);
+                    vssBackup.EndGatherWriterMetadata(async);
                     Logger.Instance.Debug("Gathering writer metadata complete!");
                 }
             }
@@ -52,6 +53,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
                 {
                     Logger.Instance.Debug("Preparing for backup...");
                     WaitForVssAsync(async);
+                    vssBackup.EndPrepareForBackup(async);
                     Logger.Instance.Debug("Preparing for backup complete!");
                 }
             }
@@ -70,6 +72,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
                 {
                     Logger.Instance.Verbose("Gathering writer status...");
                     WaitForVssAsync(async);
+                    vssBackup.EndGatherWriterStatus(async);
                     Logger.Instance.Verbose("Gathering writer status complete!");
                 }
             }
@@ -115,6 +118,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
                 {
                     Logger.Instance.Debug("Doing snapshot set...");
                     WaitForVssAsync(async);
+                    vssBackup.EndDoSnapshotSet(async);
                     Logger.Instance.Debug("Snapshot set complete!");
                 }
             }
@@ -135,6 +139,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
                 {
                     Logger.Instance.Debug("Preparing writers for restore (PreRestore)...");
                     WaitForVssAsync(async);
+                    vssRestore.EndPreRestore(async);
                     Logger.Instance.Debug("PreRestore complete!");
                 }
             }
@@ -164,6 +169,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
             {
                 Logger.Instance.Debug("Notifying writers that restore is complete (PostRestore)...");
                 WaitForVssAsync(async);
+                vssRestore.EndPostRestore(async);
                 Logger.Instance.Debug("PostRestore complete!");
             }
 

@@ -25,6 +25,12 @@ namespace Alphaleonis.Win32.Vss
         IVssAsyncResult BeginDoSnapshotSet(AsyncCallback userCallback, object stateObject);
         IVssAsyncResult BeginPreRestore(AsyncCallback userCallback, object stateObject);
         IVssAsyncResult BeginPostRestore(AsyncCallback userCallback, object stateObject);
+        void EndGatherWriterMetadata(IAsyncResult asyncResult);
+        void EndPrepareForBackup(IAsyncResult asyncResult);
+        void EndGatherWriterStatus(IAsyncResult asyncResult);
+        void EndDoSnapshotSet(IAsyncResult asyncResult);
+        void EndPreRestore(IAsyncResult asyncResult);
+        void EndPostRestore(IAsyncResult asyncResult);
         IList<IVssExamineWriterMetadata> WriterMetadata { get; }
         IList<VssWriterStatusInfo> WriterStatus { get; }
         IList<IVssWriterComponents> WriterComponents { get; }

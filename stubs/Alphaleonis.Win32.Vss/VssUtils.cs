@@ -99,6 +99,14 @@ namespace Alphaleonis.Win32.Vss
             return Done(userCallback, stateObject);
         }
 
+        // The work ran (or threw) in its Begin call: an End call has nothing left to report.
+        public void EndGatherWriterMetadata(IAsyncResult asyncResult) { }
+        public void EndPrepareForBackup(IAsyncResult asyncResult) { }
+        public void EndGatherWriterStatus(IAsyncResult asyncResult) { }
+        public void EndDoSnapshotSet(IAsyncResult asyncResult) { }
+        public void EndPreRestore(IAsyncResult asyncResult) { }
+        public void EndPostRestore(IAsyncResult asyncResult) { }
+
         public IList<IVssExamineWriterMetadata> WriterMetadata { get { return metadata.Cast<IVssExamineWriterMetadata>().ToList(); } }
         public IList<VssWriterStatusInfo> WriterStatus { get { return status; } }
         public IList<IVssWriterComponents> WriterComponents { get { return metadata.Cast<IVssWriterComponents>().ToList(); } }
