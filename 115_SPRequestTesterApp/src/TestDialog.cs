@@ -132,6 +132,9 @@ namespace SPRequestTesterApp
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         static extern int DuplicateToken(IntPtr hToken, int impersonationLevel,   ref IntPtr hNewToken);
 
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        private static extern bool CloseHandle(IntPtr handle);
+
         /// <summary>
         /// These strings are both the chooser's items and the keys that bRunTest_Click, WrapUp and
         /// cbTestChoice_SelectedIndexChanged compare against cbTestChoice.Text, so editing one
@@ -212,8 +215,8 @@ namespace SPRequestTesterApp
       
         /// <summary>
         /// Sorts the web's lookup columns into three risk groups from each column's schema XML. It
-        /// neither impersonates nor resets result flags. It has no try block, so an exception from
-        /// OpenSite or OpenWeb leaves the method before any analysis.
+        /// neither impersonates nor resets result flags. An exception from OpenSite or OpenWeb is
+        /// written to the status box and ends the method before any analysis.
         /// </summary>
         public void RunSiteColumnTest()
         {
@@ -222,8 +225,16 @@ namespace SPRequestTesterApp
             {
                 this.tbURL.Text = "http://" + this.tbURL.Text;
             }
-            OpenSite();
-            OpenWeb();
+            try
+            {
+                OpenSite();
+                OpenWeb();
+            }
+            catch (Exception ex)
+            {
+                tbOperationStatus.Text += "Operation failed with error message: " + ex.Message + "\n";
+                return;
+            }
 
             List<string> hiddenLookUpColNames = new List<string>();
             List<string> hiddenWithBrokenListLookUp = new List<string>();
@@ -709,10 +720,10 @@ namespace SPRequestTesterApp
         public void WrapUp()
         {
             // Prints a summary keyed on the same chooser text as bRunTest_Click, disposing the
-            // site and web only when both are set. Only the initialization test branch reverts
-            // impersonation. The site column and content type branches print no results and
-            // dispose nothing, so a web opened by Retrieve site stays open for later content type
-            // runs.
+            // site and web only when both are set. The initialization, permission and user test
+            // branches revert impersonation. The site column branch prints no results, and the
+            // content type branch prints none and disposes nothing, so a web opened by Retrieve
+            // site stays open for later content type runs.
             this.tbOperationStatus.Text += "\n\nTest results: \n";
 
             if (cbTestChoice.Text == OMINITTEST)
@@ -764,10 +775,15 @@ namespace SPRequestTesterApp
                     this._spClass.m_spSite.Dispose();
                     this._spClass.m_spWeb.Dispose();
                 }
+                this.UndoImpersonation();
             }
             else if (cbTestChoice.Text == SITECOLUMNTEST)
             {
-
+                if (this._spClass.m_spSite != null && this._spClass.m_spWeb != null)
+                {
+                    this._spClass.m_spSite.Dispose();
+                    this._spClass.m_spWeb.Dispose();
+                }
             }
             else if (cbTestChoice.Text == CONTENTTYPETEST)
             {
@@ -796,6 +812,7 @@ namespace SPRequestTesterApp
                     this._spClass.m_spSite.Dispose();
                     this._spClass.m_spWeb.Dispose();
                 }
+                this.UndoImpersonation();
             }
         }
 
@@ -808,8 +825,14 @@ namespace SPRequestTesterApp
         {
             try
             {
-                _spClass.m_spSite = new SPSite(tbURL.Text);
-                _spClass.m_spWeb = _spClass.m_spSite.OpenWeb();
+                SPSite site = new SPSite(tbURL.Text);
+                SPWeb web = site.OpenWeb();
+                if (_spClass.m_spWeb != null)
+                    _spClass.m_spWeb.Dispose();
+                if (_spClass.m_spSite != null)
+                    _spClass.m_spSite.Dispose();
+                _spClass.m_spSite = site;
+                _spClass.m_spWeb = web;
 
                 GetLists();
             }
@@ -958,6 +981,13 @@ namespace SPRequestTesterApp
             catch (Exception ex)
             {
                 throw new Exception(ex.Message);
+            }
+            finally
+            {
+                if (tokenHandle != IntPtr.Zero)
+                    CloseHandle(tokenHandle);
+                if (dupeTokenHandle != IntPtr.Zero)
+                    CloseHandle(dupeTokenHandle);
             }
         }
 
