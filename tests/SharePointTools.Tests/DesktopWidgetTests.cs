@@ -71,11 +71,11 @@ namespace SharePointTools.Tests
                 TreeView tree = visualizer.Controls.Find("w_tvXmlTree", true).OfType<TreeView>().Single();
                 TreeNode kept = tree.Nodes[0].Nodes[1];
                 visualizer.XML = Xml("<steps><step id=\"b\" /><step id=\"c\" /></steps>");
-                Assert.Same(kept, tree.Nodes[0].Nodes[1]);
+                Assert.Same(kept, tree.Nodes[0].Nodes[0]);
                 visualizer.AttributeToUseAsNodeName = "id";
                 visualizer.UseAttributeAsNodeName = true;
                 visualizer.ShowNodeType = true;
-                Assert.Equal(new[] { "a (Element)", "b (Element)", "c (Element)" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { "b (Element)", "c (Element)" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
             }
         }
 

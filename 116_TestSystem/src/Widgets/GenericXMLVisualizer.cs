@@ -122,8 +122,8 @@ namespace TestSystem.Widgets
 
         /// <summary>
         /// Recursively merges an XML subtree into an existing TreeNode: each XML child is paired
-        /// with the first existing tree child whose Tag compares equal and is updated in place;
-        /// otherwise a new subtree is appended.
+        /// with the first not yet paired existing tree child whose Tag compares equal and is
+        /// updated in place; otherwise a new subtree is appended. Unpaired tree children are removed.
         /// </summary>
         private void UpdateXmlTreeViewNode( XmlNode node, TreeNode treeNode )
         {
@@ -157,8 +157,15 @@ namespace TestSystem.Widgets
                 if( matchingChildTreeNode == null )
                     treeNode.Nodes.Add( CreateTreeNode( childXmlNode ) );
                 else
+                {
+                    childTreeNodes.Remove( matchingChildTreeNode );
                     UpdateXmlTreeViewNode( childXmlNode, matchingChildTreeNode );
+                }
             }
+
+            // Tree children left unpaired have no XML counterpart any more.
+            foreach( TreeNode staleTreeNode in childTreeNodes )
+                staleTreeNode.Remove();
         }
 
         /// <summary>
