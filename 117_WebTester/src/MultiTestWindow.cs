@@ -56,6 +56,7 @@ namespace Web_Tester
             InitializeCredentialUI();
             // Discovery runs off the UI thread, so every control update it makes goes through the
             // Invoke-based helpers below.
+            IntPtr handle = this.Handle;
             ThreadStart start = new ThreadStart(InitializeTestBox);
             Thread thread = new Thread(start);
             thread.Start();
@@ -168,7 +169,7 @@ namespace Web_Tester
                 w_cbTest.Items.AddRange(tests.ToArray());
                 // Selecting the first item raises SelectedIndexChanged, which builds selectedTest,
                 // so Run and Configure become usable once the view is re-enabled.
-                w_cbTest.SelectedIndex = 0;
+                if (tests.Count > 0) w_cbTest.SelectedIndex = 0;
             }
         }
 
@@ -287,8 +288,7 @@ namespace Web_Tester
                     if(dr != DialogResult.OK) return;
     
                     string temp = "";
-                    StreamReader read = new StreamReader(ofd.FileName);
-                    if(read != null)
+                    using (StreamReader read = new StreamReader(ofd.FileName))
                     {
                         temp = read.ReadToEnd();
                     }
@@ -374,6 +374,9 @@ namespace Web_Tester
             ToggleViewEnabled(false);
             try{
                 SetStatusBar("Loading local tests...");
+                string address = null;
+                ICredentials credentials = null;
+                this.Invoke((MethodInvoker)delegate { address = w_tbAddress.Text; credentials = GetCredentials(); });
 
                 List<string>  localTests = new List<string>();
                 // Entry-assembly tests are registered first, so their names take precedence over
@@ -384,7 +387,7 @@ namespace Web_Tester
                     if(type.BaseType != null)
                     {
                         if (type.BaseType.FullName == typeof (Web_Tester.Test).FullName) {
-                            object t = Activator.CreateInstance(type, w_tbAddress.Text, GetCredentials());
+                            object t = Activator.CreateInstance(type, address, credentials);
                             localTests.Add(((Test) t).Name);
                             // Names here are not checked for duplicates; a repeated name makes
                             // Hashtable.Add throw, the outer catch takes it, and the scan stops
@@ -446,7 +449,7 @@ namespace Web_Tester
                                 {
                                     if (typeTemp.BaseType.FullName == typeof (Web_Tester.Test).FullName)
 												    {
-                                        object t = Activator.CreateInstance(typeTemp, w_tbAddress.Text, GetCredentials());
+                                        object t = Activator.CreateInstance(typeTemp, address, credentials);
                                         // A name already found locally or in an earlier DLL keeps
                                         // its first assembly; later duplicates are dropped.
                                         if (! localTests.Contains(((Test) t).Name)) {
