@@ -61,6 +61,7 @@ namespace Web_Tester
         {
             if (!testHasBeenRun)
             {
+                testHasBeenRun = true;
                 TestStuff tStuff = new TestStuff();
                 tStuff.credentials = m_credentials;
                 tStuff.sWebAddress = m_webAddress;
@@ -159,7 +160,7 @@ namespace Web_Tester
         protected string GetErrorMessage(Exception ex)
         {
             string message = ex.Message;
-            if (ex is System.Web.Services.Protocols.SoapException)
+            if (ex is System.Web.Services.Protocols.SoapException && ((System.Web.Services.Protocols.SoapException)ex).Detail != null)
             {
                 message = ex.Message + ": " + ((System.Web.Services.Protocols.SoapException)ex).Detail.OuterXml;
             }
