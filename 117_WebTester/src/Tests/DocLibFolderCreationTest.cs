@@ -127,7 +127,7 @@ namespace Web_Tester.Tests
                         //Deleting the folder that was created
                         FireStatus("Deleting Folder");
                         AddReportEntry("Deleting Folder with Document Workspace service", sListUrl + sFolderName);
-                        services.Dws.DeleteFolder(sListUrl + sFolderName);
+                        result = services.Dws.DeleteFolder(sListUrl + sFolderName);
                         if (result == null)
                         {
                             AddReportEntry("Delete Folder with Document Workspace result", "NULL");
