@@ -120,7 +120,7 @@ namespace Web_Tester.Tests {
 			this.m_sDefaultViewUrl = list_props.DefaultViewUrl;
 			this.m_bAllowDelete = list_props.AllowDelete;
 			this.m_iListType = (int)list_props.BaseType;
-			ServerTemplate st = list_props.ServerTemplate; //throw away value
+			this.m_serverTemplate = list_props.ServerTemplate;
 			this.m_iWriteSecurityType = (int)list_props.WriteSecurity;
 			this.m_iReadSecurityType = (int)list_props.ReadSecurity;
 			this.m_bRequireCheckOut = list_props.RequireCheckOut;
