@@ -360,7 +360,7 @@ namespace Web_Tester.Tests
 		private void TestGetContentTypes()
 		{
 			FireStatus("Fetching Content Types");
-			AddReportEntry("Fetching Content Types", metadata.Title);
+			AddReportEntry("Fetching Content Types", (metadata == null) ? "" : metadata.Title);
 			System.Xml.XmlNode result = services.Webs.GetContentTypes();
 			FireStatus("Content Types fetched successfully");
 			AddReportEntry("Content Type fetch succeeded", result.OuterXml);
