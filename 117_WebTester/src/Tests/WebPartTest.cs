@@ -205,7 +205,7 @@ namespace Web_Tester.Tests
             XmlNode items = services.Lists.GetListItems (libraryName, null, queryNode, viewFieldsNode, "100000", queryOptionNode, null);
             if (items == null) {
                 AddReportEntry ("Library data fetch resul", "null");
-                return null;
+                return new List<string> ();
             }
             AddReportEntry ("Libary data fetch result", items.OuterXml);
             XmlNamespaceManager nsmgr = new XmlNamespaceManager (items.OwnerDocument.NameTable);
@@ -324,7 +324,7 @@ namespace Web_Tester.Tests
                             document = services.WebPartPagesWebService.GetWebPartPageDocument (newPath);
                             AddReportEntry ("GetWebPartPageDocument for '" + newPath + "' page layout fetch", document == null ? "null" : document);
                         } catch (Exception err) {
-                            if (err.Message.Contains ("Microsoft.SharePoint.SoapServer.SoapServerException") && precheck != false) {
+                            if (err.Message.Contains ("Microsoft.SharePoint.SoapServer.SoapServerException") && !precheck) {
                                 document = services.WebPartPagesWebService.GetWebPartPage (newPath,
                                     WebPartPagesService.SPWebServiceBehavior.Version2);
                                 AddReportEntry ("GetWebPartPage for '" + newPath + "' page layout fetch", document == null ? "null" : document);
