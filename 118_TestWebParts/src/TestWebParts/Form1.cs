@@ -109,7 +109,7 @@ namespace TestWebParts
         {
             try
             {
-                string url = tb_address.Text;
+                string url = (string)this.Invoke(new Func<string>(() => tb_address.Text));
 
                 SetStatus("Finding Web Part Service");
 
@@ -209,14 +209,31 @@ namespace TestWebParts
         {
             XmlDocument doc = new XmlDocument();
 
-            doc.LoadXml(output.Text);
+            string text = output.Text;
+            string header = GetOutputHeader("", "");
+            header = header.Substring(header.IndexOf("*"));
+            int start = text.IndexOf(header);
+            if (start >= 0)
+            {
+                text = text.Substring(start + header.Length);
+            }
+
+            try
+            {
+                doc.LoadXml(text);
+            }
+            catch (XmlException ex)
+            {
+                SetStatus("Failed to read xml: " + ex.Message);
+                return;
+            }
 
 
             XmlNode node = doc.DocumentElement;
 
-            // The path starts at the document root, so the count is 1 only when the root element
-            // itself is named WebPart (in any namespace), and 0 otherwise.
-            XmlNodeList webParts = node.SelectNodes("/*[local-name() = 'WebPart']");
+            // The path counts the root element when it is named WebPart (in any namespace), and
+            // the root's children named WebPart.
+            XmlNodeList webParts = node.SelectNodes("/*[local-name() = 'WebPart'] | /*/*[local-name() = 'WebPart']");
 
 
             SetStatus(webParts.Count + " WebParts detected");
