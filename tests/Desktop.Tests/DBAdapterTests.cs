@@ -56,5 +56,27 @@ namespace Desktop.Tests
             var noPassword = new DBAdapter("127.0.0.1", "WSS_Content", new Credentials("sa", null, false) { IsDefault = false });
             Assert.Equal("A password is required", Assert.Throws<UnauthorizedAccessException>(() => noPassword.CheckConnection(false)).Message);
         }
+
+        // An adapter made from a connection string hands that string, with its SQL login, on to its clone.
+        [Fact]
+        public void CloneKeepsTheGivenConnectionString()
+        {
+            const string connection = "Data Source=127.0.0.1;Initial Catalog=WSS_Content;User ID=sa;Password=pw";
+            var adapter = new DBAdapter(connection, Guid.NewGuid(), Guid.NewGuid()) { SharePointVersion = new SharePointVersion("14.0.0.0") };
+            Assert.Equal(connection, ((DBAdapter)adapter.Clone()).ConnectionString);
+        }
+
+        // A list's or web's ACL blob: a 12-byte head ending in the entry count, then 8 bytes a user (user id, role id).
+        [Fact]
+        public void AclWithOneEntryGivesItsUser()
+        {
+            byte[] acl = new byte[20];
+            acl[8] = 1;  // one entry
+            acl[12] = 5; // user 5
+            acl[16] = 3; // role 3
+            var parse = typeof(DBAdapter).GetMethod("ParseACLBytes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var users = (Dictionary<int, int>)parse.Invoke(Adapter("14.0.0.0"), new object[] { acl });
+            Assert.Equal(3, Assert.Contains(5, users));
+        }
     }
 }
