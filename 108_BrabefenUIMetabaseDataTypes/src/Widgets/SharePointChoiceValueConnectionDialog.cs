@@ -415,6 +415,8 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 }
                 // OK needs a selected column.
                 w_bOk.Enabled = (w_cmbSpColumn.SelectedIndex >= 0);
+                w_bOk.Visible = true;
+                w_bCancel.Text = "Cancel";
             }
         }
 

@@ -415,6 +415,8 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 w_cmbSpColumn.Enabled = w_cmbSpColumn.Items.Count > 0;
                 w_cbMultiValue.Enabled = false;
                 w_bOk.Enabled = w_cmbSpColumn.SelectedIndex >= 0;
+                w_bOk.Visible = true;
+                w_bCancel.Text = "Cancel";
             }
         }
 

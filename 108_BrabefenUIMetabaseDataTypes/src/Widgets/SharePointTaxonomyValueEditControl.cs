@@ -97,6 +97,11 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             set
             {
                 m_value = value;
+                if (m_value != null)
+                {
+                    this.Enabled = true;
+                }
+
                 // When disabled, the value is stored but the box keeps its current selections.
                 if (!Enabled)
                 {
