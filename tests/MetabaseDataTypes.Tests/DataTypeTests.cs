@@ -109,6 +109,21 @@ namespace MetabaseDataTypes.Tests
             Assert.Equal("Red>Dark red;Blue;", copy.SerializeToUserFriendlyString(true));
         }
 
+        // A value read from XML and then given new terms holds only those, and a clone taken before keeps its own terms.
+        [Fact]
+        public void TaxonomyValueGivenNewTermsHoldsOnlyThemAndItsCloneKeepsItsOwn()
+        {
+            RecordPropertyDescriptor column = Column(typeof(SharePointTaxonomyValue), ConfigureTaxonomy(true));
+            SharePointTaxonomyValue value = new SharePointTaxonomyValue(column);
+            value.FromXml(TaxonomyValue(column, TestSiteAdapter.RedId).ToXml());
+            SharePointTaxonomyValue clone = (SharePointTaxonomyValue)value.Clone();
+
+            value.Value = new[] { value.TermSet.GetAllTerms()[TestSiteAdapter.BlueId] };
+
+            Assert.Equal(new[] { TestSiteAdapter.BlueId }, value.ValueIDs);
+            Assert.Equal(new[] { TestSiteAdapter.RedId }, clone.ValueIDs);
+        }
+
         [Fact]
         public void BcsDialogCascadesToTheDisplayFieldAndTheValueKeepsItsItemInXml()
         {
@@ -134,6 +149,27 @@ namespace MetabaseDataTypes.Tests
             copy.FromXml(value.ToXml());
             Assert.Equal(value, copy);
             Assert.Equal("Fabrikam", copy.ToString());
+        }
+
+        // A BCS column whose configuration names no external content type: the value has none and sorts as empty.
+        [Fact]
+        public void BcsValueOfAColumnWithoutAContentTypeSortsAsEmpty()
+        {
+            RecordPropertyDescriptor column = Column(typeof(SharePointBcsValue), new Dictionary<string, string>());
+            SharePointBcsValue value = new SharePointBcsValue(column);
+            Assert.Null(value.ExternalContentType);
+            Assert.Equal(0, value.CompareTo(new SharePointBcsValue(column)));
+        }
+
+        // The property dialog makes a configuration dialog read-only before it hands over the settings.
+        [Fact]
+        public void BcsDialogMadeReadOnlyLocksItsLists()
+        {
+            using (SharePointBcsValueConnectionDialog dialog = new SharePointBcsValueConnectionDialog { ReadOnly = true, ConfigurationValues = new Dictionary<string, string>() })
+            {
+                Assert.False(Get<ComboBox>(dialog, "w_cmbConnection").Enabled);
+                Assert.Equal("Close", Get<Button>(dialog, "w_bCancel").Text);
+            }
         }
 
         [Fact]
@@ -227,6 +263,21 @@ namespace MetabaseDataTypes.Tests
             Assert.Null(SPTermSetConnectionManager.Instance.GetConnection(value.TermSetID));
             Assert.Empty(TermCache());
             Assert.True(TestSiteAdapter.TermReads > reads);
+        }
+
+        // The action takes zero or more nodes: with none selected it only clears the edit control's cache, with several it
+        // clears the term sets of each one's taxonomy columns.
+        [Fact]
+        public void RefreshTaxonomyRunsOnNoNodeAndOnEverySelectedNode()
+        {
+            RefreshTaxonomyAction action = new RefreshTaxonomyAction();
+            action.Run(new XMLAbleList(), new XMLAbleList());
+
+            SharePointTaxonomyValue value;
+            Record record = RecordWithTerms(out value, TestSiteAdapter.RedId);
+            Record plain = new Workspace("Notes " + Guid.NewGuid()).AddRecord();
+            action.Run(new XMLAbleList(), new XMLAbleList { plain, record });
+            Assert.Null(SPTermSetConnectionManager.Instance.GetConnection(value.TermSetID));
         }
 
         [Theory]
