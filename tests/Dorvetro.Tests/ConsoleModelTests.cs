@@ -61,5 +61,29 @@ namespace Dorvetro.Tests
 
             Assert.Equal(25, model.PercentWebApplicationsBackedUp);
         }
+
+        private static int serviceChanges;
+
+        private static void CountServiceChange(object sender, EventArgs e)
+        {
+            serviceChanges++;
+        }
+
+        [Fact]
+        public void ManagementServiceChangeReachesAStaticSubscriber()
+        {
+            serviceChanges = 0;
+            ApplicationModel.Instance.ManagementServiceChanged += CountServiceChange;
+            try
+            {
+                ApplicationModel.Instance.NotifyManagementServiceChange();
+            }
+            finally
+            {
+                ApplicationModel.Instance.ManagementServiceChanged -= CountServiceChange;
+            }
+
+            Assert.Equal(1, serviceChanges);
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using Melretro.Dorvetro.Application.ManagementModels;
 using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.ContentDB;
 using Melretro.Dorvetro.Shared.Service;
 using Melretro.Dorvetro.Shared.Service.Backup.Partial;
 using Melretro.Dorvetro.Shared.Service.Management;
@@ -26,6 +27,7 @@ namespace Dorvetro.Tests
     {
         public static readonly List<string> Calls = new List<string>();
         public static readonly Guid FarmId = Guid.NewGuid();
+        public static readonly Guid UnknownId = new Guid("0badfa40-0000-4000-8000-000000000042");
 
         public static object Handle(string name, object[] args, Type returnType)
         {
@@ -41,6 +43,13 @@ namespace Dorvetro.Tests
                     var trees = new PBSerializedObjectList<LivePBWebApplication>();
                     trees.Add(new LivePBWebApplication(Guid.NewGuid(), Guid.NewGuid(), "http://a", "A"));
                     return new PartialBackupOperationConfig(new PartialBackupRequestConfig(trees, PartialBackupType.Full, new DiskStorageOptions(), @"D:\Sets", "admin", RequestSourceType.Console, FarmId), "127.0.0.1", 0);
+                case "GetNonRunningBackupServices":
+                    // Answers with the farm it was asked about; a farm this service doesn't know fails.
+                    if ((Guid)args[0] == UnknownId) throw new InvalidOperationException("Unknown farm.");
+                    return new BackupServicesStatus(args[0].ToString(), ServerStatus.None, new Dictionary<Guid, IDictionary<string, ServerStatus>>());
+                case "GetOperationChildren":
+                    if ((Guid)args[0] == UnknownId) throw new InvalidOperationException("Unknown operation.");
+                    return new Dictionary<Guid, OperationToDelete>();
             }
             return returnType.IsValueType ? Activator.CreateInstance(returnType) : null;
         }
@@ -131,6 +140,87 @@ namespace Dorvetro.Tests
             finally
             {
                 AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void ContentDatabaseRestoreReachesTheManagementServiceWithoutAnEarlierRestoreModel()
+        {
+            int port = BrokerTests.FreePort();
+            var domain = BrokerTests.NewDomain("management-service");
+            try
+            {
+                var host = (ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName);
+                host.Publish(port);
+                ApplicationModel.Instance.ActiveFarmConnection = new FarmConnection("farm", "127.0.0.1", (uint)port);
+
+                var metadata = new SpContentMetadata(Guid.NewGuid(), "SQL1", "WSS_Content", "corp\\admin", "pw");
+                var restore = new RestoreWizardModel
+                {
+                    BackupSetName = "weekly",
+                    BackupSetLocation = @"D:\Sets",
+                    SpContentMetadata = metadata,
+                    SpContentTrees = new List<SpContentTree> { new SpContentTree(new SpContentNode("hr", "HR", true, SpContentType.SharePointWeb), 16, metadata.Id) },
+                    TargetSpNode = new SpContentNode("team", "Team", false, SpContentType.SharePointSite),
+                };
+                Assert.Null(restore.SubmitPartialContentDatabaseRestore());
+
+                Assert.Contains("RestoreInformation", host.Calls());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void FailureToListAnOperationsChildrenReachesTheCaller()
+        {
+            int port = BrokerTests.FreePort();
+            var domain = BrokerTests.NewDomain("management-service");
+            try
+            {
+                ((ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName)).Publish(port);
+                ApplicationModel.Instance.ActiveFarmConnection = new FarmConnection("farm", "127.0.0.1", (uint)port);
+
+                Assert.Empty(ApplicationModel.Instance.GetOperationChildren(Guid.NewGuid()));
+                Assert.ThrowsAny<Exception>(() => ApplicationModel.Instance.GetOperationChildren(ManagementStandIn.UnknownId));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void HeartbeatAsksEachManagementServiceAboutItsOwnFarmAndKeepsTheActiveFarmConnected()
+        {
+            int port = BrokerTests.FreePort();
+            int otherPort = BrokerTests.FreePort();
+            var domain = BrokerTests.NewDomain("management-service");
+            var otherDomain = BrokerTests.NewDomain("other-management-service");
+            try
+            {
+                ((ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName)).Publish(port);
+                ((ManagementHost)otherDomain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName)).Publish(otherPort);
+
+                var active = new FarmConnection("active", "127.0.0.1", (uint)port) { ActiveFarm = Guid.NewGuid(), Status = FarmConnectionStatus.Connected };
+                var second = new FarmConnection("second", "127.0.0.1", (uint)port) { ActiveFarm = Guid.NewGuid() };
+                var failing = new FarmConnection("failing", "127.0.0.1", (uint)otherPort) { ActiveFarm = ManagementStandIn.UnknownId };
+                var failingToo = new FarmConnection("failing too", "127.0.0.1", (uint)otherPort) { ActiveFarm = ManagementStandIn.UnknownId };
+                ApplicationModel.Instance.FarmConnections = new[] { active, second, failing, failingToo }.ToDictionary(c => c.Id);
+                ApplicationModel.Instance.ActiveFarmConnection = active;
+
+                var statuses = ApplicationModel.Instance.UpdateServicesStatus();
+
+                Assert.Equal(new[] { active.ActiveFarm.ToString(), second.ActiveFarm.ToString() }, statuses.Select(s => s.PrimaryServerName));
+                Assert.Equal(FarmConnectionStatus.Connected, active.Status);
+            }
+            finally
+            {
+                ApplicationModel.Instance.FarmConnections = new Dictionary<Guid, FarmConnection>();
+                AppDomain.Unload(domain);
+                AppDomain.Unload(otherDomain);
             }
         }
     }
