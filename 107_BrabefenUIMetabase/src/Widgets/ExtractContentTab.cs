@@ -270,35 +270,36 @@ namespace Brabefen.UI.Metabase.Widgets
                     (RecordPropertyDescriptorList)
                     Workspace.GetProperties();
 
-                PropertyCreateDialog dialog = new PropertyCreateDialog(p);
-
-                dialog.PropertyName = string.Empty;
-                dialog.PropertyType = typeof(TextMoniker);
-                dialog.Category = "Extracted Content";
-
-                if (dialog.ShowDialog() != DialogResult.OK)
+                using (PropertyCreateDialog dialog = new PropertyCreateDialog(p))
                 {
-                    return;
+                    dialog.PropertyName = string.Empty;
+                    dialog.PropertyType = typeof(TextMoniker);
+                    dialog.Category = "Extracted Content";
+
+                    if (dialog.ShowDialog() != DialogResult.OK)
+                    {
+                        return;
+                    }
+
+                    PropertyDescriptor newProp =
+                        Workspace.AddProperty(
+                        dialog.PropertyName,
+                        dialog.PropertyType,
+                        dialog.Category,
+                        dialog.PropertyName,
+                        string.Empty,
+                        true,
+                        false,
+                        true);
+
+                    if (newProp == null)
+                    {
+                        return;
+                    }
+
+                    w_comboField.Properties.Items.Add(newProp);
+                    w_comboField.SelectedItem = newProp;
                 }
-
-                PropertyDescriptor newProp =
-                    Workspace.AddProperty(
-                    dialog.PropertyName,
-                    dialog.PropertyType,
-                    dialog.Category,
-                    dialog.PropertyName,
-                    string.Empty,
-                    true,
-                    false,
-                    true);
-
-                if (newProp == null)
-                {
-                    return;
-                }
-
-                w_comboField.Properties.Items.Add(newProp);
-                w_comboField.SelectedItem = newProp;
             }
             catch (Exception ex)
             {

@@ -417,20 +417,22 @@ namespace Brabefen.UI.Metabase.Widgets
         {
             try
             {
-                PropertyEditDialog ped = new PropertyEditDialog(this.Properties);
-                ped.Text = "Add Column";
-
-                if (ped.ShowDialog() != DialogResult.OK)
+                using (PropertyEditDialog ped = new PropertyEditDialog(this.Properties))
                 {
-                    return;
-                }
+                    ped.Text = "Add Column";
 
-                m_properties.Add(ped.Property);
-                // New columns start out shown. Dictionary.Add throws on a duplicate key, and the
-                // catch below turns that into a warning.
-                m_newProperties.Add(ped.Property, true);
-                UpdateList();
-                m_bDirty = true;
+                    if (ped.ShowDialog() != DialogResult.OK)
+                    {
+                        return;
+                    }
+
+                    m_properties.Add(ped.Property);
+                    // New columns start out shown. Dictionary.Add throws on a duplicate key, and the
+                    // catch below turns that into a warning.
+                    m_newProperties.Add(ped.Property, true);
+                    UpdateList();
+                    m_bDirty = true;
+                }
             }
             catch (Exception ex)
             {
@@ -452,34 +454,36 @@ namespace Brabefen.UI.Metabase.Widgets
                 // selected row is that property.
                 RecordPropertyDescriptor pd = (RecordPropertyDescriptor)w_listView.SelectedItems[0].Tag;
 
-                PropertyEditDialog ped = new PropertyEditDialog(m_properties);
-                ped.Text = "Edit Column";
-                ped.Property = pd;
-                DialogResult result = ped.ShowDialog();
-
-                if (result != DialogResult.OK)
+                using (PropertyEditDialog ped = new PropertyEditDialog(m_properties))
                 {
-                    return;
+                    ped.Text = "Edit Column";
+                    ped.Property = pd;
+                    DialogResult result = ped.ShowDialog();
+
+                    if (result != DialogResult.OK)
+                    {
+                        return;
+                    }
+
+                    // The edited values are copied onto the existing descriptor rather than replacing
+                    // it, so the instance held by the property list and the new-properties dictionary
+                    // stays the same.
+                    pd.SetDisplayName(ped.Property.DisplayName);
+                    pd.SetCategory(ped.Property.Category);
+                    pd.SetDescription(ped.Property.Description);
+
+                    RecordPropertyDescriptorConfiguration configuration = ped.Property.Configuration;
+
+                    // The loop adds or overwrites keys. Keys found only in the existing configuration
+                    // are left as they were.
+                    foreach (string cu in configuration.Keys)
+                    {
+                        pd.Configuration[cu] = configuration[cu];
+                    }
+
+                    UpdateList();
+                    m_bDirty = true;
                 }
-
-                // The edited values are copied onto the existing descriptor rather than replacing
-                // it, so the instance held by the property list and the new-properties dictionary
-                // stays the same.
-                pd.SetDisplayName(ped.Property.DisplayName);
-                pd.SetCategory(ped.Property.Category);
-                pd.SetDescription(ped.Property.Description);
-
-                RecordPropertyDescriptorConfiguration configuration = ped.Property.Configuration;
-
-                // The loop adds or overwrites keys. Keys found only in the existing configuration
-                // are left as they were.
-                foreach (string cu in configuration.Keys)
-                {
-                    pd.Configuration[cu] = configuration[cu];
-                }
-
-                UpdateList();
-                m_bDirty = true;
             }
             catch (Exception ex)
             {

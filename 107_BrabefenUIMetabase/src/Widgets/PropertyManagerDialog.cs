@@ -328,32 +328,34 @@ namespace Brabefen.UI.Metabase.Widgets
         {
             try
             {
-                PropertyEditDialog dlg = new PropertyEditDialog(Properties);
-                dlg.Text = "Add Column";
-                if (dlg.ShowDialog() != DialogResult.OK)
+                using (PropertyEditDialog dlg = new PropertyEditDialog(Properties))
                 {
-                    return;
+                    dlg.Text = "Add Column";
+                    if (dlg.ShowDialog() != DialogResult.OK)
+                    {
+                        return;
+                    }
+
+                    var newProperty = dlg.Property;
+                    // Find ignores case, so "owner" clashes with "Owner". Only a
+                    // NodePropertyDescriptor whose AppliesTo is Source is rejected; any other match
+                    // with the same name is allowed.
+                    var x = AdditionalProperties.Find(newProperty.Name, true);
+                    var y = x as Brabefen.Explorer.NodePropertyDescriptor;
+                    if (x != null && y != null && y.AppliesTo == Brabefen.Explorer.MetabasePDTarget.Source)
+                    {
+                        throw new Exception("A system column with this name already exists.");
+                    }
+
+                    this.Properties.Add(dlg.Property);
+                    // Marks the new column as displayed; PropertyIsDisplayed and SetPropertyDisplayed
+                    // consult this entry.
+                    this.NewProperties.Add(newProperty, true);
+                    PropertyDescriptorLVI pdlvi = new PropertyDescriptorLVI(w_listView, newProperty);
+                    w_listView.Items.Add(pdlvi);
+
+                    m_bDirty = true;
                 }
-
-                var newProperty = dlg.Property;
-                // Find ignores case, so "owner" clashes with "Owner". Only a
-                // NodePropertyDescriptor whose AppliesTo is Source is rejected; any other match
-                // with the same name is allowed.
-                var x = AdditionalProperties.Find(newProperty.Name, true);
-                var y = x as Brabefen.Explorer.NodePropertyDescriptor;
-                if (x != null && y != null && y.AppliesTo == Brabefen.Explorer.MetabasePDTarget.Source)
-                {
-                    throw new Exception("A system column with this name already exists.");
-                }
-
-                this.Properties.Add(dlg.Property);
-                // Marks the new column as displayed; PropertyIsDisplayed and SetPropertyDisplayed
-                // consult this entry.
-                this.NewProperties.Add(newProperty, true);
-                PropertyDescriptorLVI pdlvi = new PropertyDescriptorLVI(w_listView, newProperty);
-                w_listView.Items.Add(pdlvi);
-
-                m_bDirty = true;
             }
             catch (Exception ex)
             {
@@ -375,24 +377,26 @@ namespace Brabefen.UI.Metabase.Widgets
                 PropertyDescriptorLVI pdlvi = w_listView.SelectedItems[0] as PropertyDescriptorLVI;
                 RecordPropertyDescriptor rpd = pdlvi.Tag as RecordPropertyDescriptor;
 
-                PropertyEditDialog dialog = new PropertyEditDialog(m_properties);
-                dialog.Text = "Edit Column";
-                dialog.Property = rpd;
-                DialogResult result = dialog.ShowDialog();
-                if (result != DialogResult.OK)
+                using (PropertyEditDialog dialog = new PropertyEditDialog(m_properties))
                 {
-                    return;
+                    dialog.Text = "Edit Column";
+                    dialog.Property = rpd;
+                    DialogResult result = dialog.ShowDialog();
+                    if (result != DialogResult.OK)
+                    {
+                        return;
+                    }
+
+                    // Copies the edited values onto the existing descriptor instead of replacing it,
+                    // so Properties and the NewProperties keys still hold the same object. Refresh
+                    // then updates the row's text.
+                    rpd.SetDisplayName(dialog.Property.DisplayName);
+                    rpd.SetCategory(dialog.Property.Category);
+                    rpd.SetDescription(dialog.Property.Description);
+                    pdlvi.Refresh();
+
+                    m_bDirty = true;
                 }
-
-                // Copies the edited values onto the existing descriptor instead of replacing it,
-                // so Properties and the NewProperties keys still hold the same object. Refresh
-                // then updates the row's text.
-                rpd.SetDisplayName(dialog.Property.DisplayName);
-                rpd.SetCategory(dialog.Property.Category);
-                rpd.SetDescription(dialog.Property.Description);
-                pdlvi.Refresh();
-
-                m_bDirty = true;
             }
             catch (Exception ex)
             {
