@@ -215,5 +215,92 @@ namespace Metabase.Tests
             action.Run(new XMLAbleList(), new NodeCollection(workspace.Records));
             Assert.Equal(new object[] { "Alpha page", "Beta page", "Gamma page" }, workspace.Records.Cast<Record>().Select(r => r["Heading"]));
         }
+
+        // Job 1: a column the user widens in the items view is remembered at the width it was given, also after
+        // the view was refreshed while hidden.
+        [Fact]
+        public void ItemsView_RemembersResizedColumnWidth()
+        {
+            Workspace workspace = MakeWorkspace();
+            // Column states stay in a settings file between runs, so each run uses a workspace of its own.
+            workspace.ID = Guid.NewGuid().ToString();
+            using (var form = new Form { Width = 900, Height = 600 })
+            using (var view = new ItemsView { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                view.DataSource = workspace.Records;
+                var count = Field<ToolStripStatusLabel>(view, "w_tsslItemCount");
+                PumpUntil(() => !Loading(view) && count.Text.EndsWith("/3 Items Selected"));
+                view.Grid.Visible = false;
+                view.Grid.UpdateUI();
+                view.Grid.Visible = true;
+                DataGridViewColumn title = view.Grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == "Title");
+                title.Width = 173;
+                Assert.Equal(173, MetabaseItemCollectionView.ColumnDisplayHash[workspace.ID + ":" + title.Name].Width);
+            }
+        }
+
+        // Job 1: in Manage Columns a column added in the dialog can be hidden and shown again.
+        [Fact]
+        public void PropertyManagerDialog_HidesAndShowsNewColumn()
+        {
+            var workspace = new Workspace("Pages") { ID = Guid.NewGuid().ToString() };
+            workspace.AddProperty(new RecordPropertyDescriptor("Title", typeof(string), null));
+            var owner = new RecordPropertyDescriptor("Owner", typeof(string), null);
+            var properties = (RecordPropertyDescriptorList)workspace.GetProperties();
+            properties.Add(owner);
+            using (var dialog = new PropertyManagerDialog { Properties = properties })
+            {
+                dialog.NewProperties.Add(owner, true);
+                dialog.Show();
+                Field<ListView>(dialog, "w_listView").Items.Cast<ListViewItem>().Single(i => i.Text == "Owner").Selected = true;
+                Field<ToolStripButton>(dialog, "w_toolStripButtonHide").PerformClick();
+                Field<ToolStripButton>(dialog, "w_toolStripButtonShow").PerformClick();
+                Assert.True(dialog.NewProperties[owner]);
+                Assert.True(MetabaseItemCollectionView.ColumnDisplayHash[workspace.ID + ":Owner"].Visible);
+            }
+        }
+
+        // Job 1: after the view editor's list is sorted by a column, Move Up moves the selected column up in the view.
+        [Fact]
+        public void ViewEditorDialog_MoveUpAfterSortingMovesSelectedColumn()
+        {
+            var view = new Brabefen.Metabase.Data.View("Default");
+            foreach (var name in new[] { "Title", "Body", "Heading" })
+                view.ViewProperties.Add(new Brabefen.Metabase.Data.ViewProperty(name, true) { PropertyDescriptor = new RecordPropertyDescriptor(name, typeof(string), null) });
+            using (var dialog = new ViewEditorDialog { View = view })
+            {
+                dialog.Show();
+                typeof(ViewEditorDialog).GetMethod("On_ColumnHeaderClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(dialog, new object[] { null, new ColumnClickEventArgs(1) });
+                var list = Field<ListView>(dialog, "w_listView");
+                Assert.Equal(new[] { "Body", "Heading", "Title" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+                list.Items.Cast<ListViewItem>().Single(i => i.Text == "Heading").Selected = true;
+                Field<Button>(dialog, "w_btnMoveUp").PerformClick();
+                Assert.Equal(new[] { "Title", "Heading", "Body" }, view.ViewProperties.Select(p => p.Name));
+            }
+        }
+
+        // Job 1: the expression list shows the expressions last given to it, not those of an earlier assignment too.
+        [Fact]
+        public void EditExpressionList_ReplacesExpressions()
+        {
+            using (var editor = new EditExpressionList())
+            {
+                editor.Expressions = new ExpressionList { new Expression { Tokens = "alpha" }, new Expression { Tokens = "beta" } };
+                var gamma = new Expression { Tokens = "gamma" };
+                editor.Expressions = new ExpressionList { gamma };
+                Assert.Equal(new[] { gamma }, editor.Expressions);
+            }
+        }
+
+        // Job 1: the sorted properties tab lists an object's properties by name.
+        [Fact]
+        public void SortedPropertyTab_ListsPropertiesByName()
+        {
+            PropertyDescriptorCollection properties = new SortedPropertyTab().GetProperties(new { Zeta = 1, Alpha = 2, Mid = 3 });
+            Assert.Equal(new[] { "Alpha", "Mid", "Zeta" }, properties.Cast<PropertyDescriptor>().Select(p => p.Name));
+        }
     }
 }
