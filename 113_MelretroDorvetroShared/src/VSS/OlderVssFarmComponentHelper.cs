@@ -73,13 +73,13 @@ namespace Melretro.Dorvetro.Shared.VSS
                         return "IIS Metabase";
                     }
                 }
-                // Size suffix example: 2,048,000 bytes / 1000 = 2048, then / 1024 = 2, giving
+                // Size suffix example: 2,097,152 bytes / 1024 = 2048, then / 1024 = 2, giving
                 // "Name(2 MB)". The float is formatted with the current culture. A size of 0
                 // returns just the Name.
                 if (vssComponent.TotalFileUncompressedBytes > 0)
                 {
                     return String.Format("{0}({1} MB)", vssComponent.Name,
-                                         (float) ((vssComponent.TotalFileUncompressedBytes/1000.0)/1024.0));
+                                         (float) ((vssComponent.TotalFileUncompressedBytes/1024.0)/1024.0));
                 }
                 return vssComponent.Name;
             }

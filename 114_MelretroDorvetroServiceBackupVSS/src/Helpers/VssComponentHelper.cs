@@ -389,7 +389,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
             string remoteComponentName = localWriterComponent.Name;
             string machineNameSuffix = string.Format("_{0}", Environment.MachineName.ToUpper());
             if (localWriterComponent.Name.EndsWith(machineNameSuffix))
-                remoteComponentName = localWriterComponent.Name.Remove(localWriterComponent.Name.IndexOf(machineNameSuffix));
+                remoteComponentName = localWriterComponent.Name.Remove(localWriterComponent.Name.Length - machineNameSuffix.Length);
 
             VssWriterComponent remoteWriterComponent = new VssWriterComponent(localWriterComponent.LogicalPath, localWriterComponent.WriterId,
                                                           string.Format("{0}_{1}", remoteComponentName, serverName),

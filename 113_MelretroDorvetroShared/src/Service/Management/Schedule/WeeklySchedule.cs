@@ -29,7 +29,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Schedule
             do
             {
                 nextRunTime = this.Frequency.CalculateNextRunTime(nextRunTime);
-                if (nextRunTime != null) _NextRunDate = DateTime.Parse(_NextRunDate.Value.ToShortDateString() + " " + nextRunTime);
+                if (nextRunTime != null) _NextRunDate = _NextRunDate.Value.Date + nextRunTime.Value;
                 else _NextRunDate = GetNextRunDate(_NextRunDate.Value);
 
                 if (EndDate != null && _NextRunDate > EndDate.Value)
