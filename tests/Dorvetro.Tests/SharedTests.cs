@@ -1,0 +1,126 @@
+using System;
+using System.Data.SqlClient;
+using System.Threading;
+using Melretro.Dorvetro.Shared;
+using Melretro.Dorvetro.Shared.ContentDB;
+using Melretro.Dorvetro.Shared.Helpers;
+using Melretro.Dorvetro.Shared.Service;
+using Melretro.Dorvetro.Shared.Service.Management;
+using Melretro.Dorvetro.Shared.Service.Management.Alerting;
+using Melretro.Dorvetro.Shared.Service.Management.Schedule;
+using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
+using Melretro.Dorvetro.Shared.SPWrappers.Live;
+using Melretro.Dorvetro.Shared.VSS;
+using Melretro.IO;
+using Xunit;
+
+namespace Dorvetro.Tests
+{
+    /// <summary>Helpers, schedules and background work of the shared layer (PBShared).</summary>
+    public class SharedTests
+    {
+        [Fact]
+        public void TextHelpersHandleOverlappingPatternsAndLargeSizes()
+        {
+            Assert.Equal("ba", SharedHelper.Replace("aaa", "aa", "b", StringComparison.Ordinal));
+            Assert.Equal("1024TB", SharedHelper.FormatBytes(Math.Pow(1024, 5)));
+        }
+
+        [Fact]
+        public void ContentDatabasePasswordWithSemicolonStaysOnePassword()
+        {
+            var metadata = new SpContentMetadata(Guid.NewGuid(), "127.0.0.1", "WSS_Content", "backup", "pa;ss");
+
+            Assert.Equal("pa;ss", new SqlConnectionStringBuilder(metadata.ToConnectionString()).Password);
+        }
+
+        [Fact]
+        public void GranularBackupTextListsEveryWebApplication()
+        {
+            var trees = new PBSerializedObjectList<LivePBWebApplication>();
+            trees.Add(new LivePBWebApplication(Guid.NewGuid(), Guid.NewGuid(), "First", "First") { Selected = true });
+            trees.Add(new LivePBWebApplication(Guid.NewGuid(), Guid.NewGuid(), "Second", "Second") { Selected = true });
+            var request = new PartialBackupRequestConfig(trees, PartialBackupType.Full, new DiskStorageOptions(), "C:\\backup", "backup",
+                RequestSourceType.Management, Guid.NewGuid());
+
+            string text = ClientHelper.GetGranularBackupContentText(request);
+
+            Assert.Contains("Web Application: First", text);
+            Assert.Contains("Web Application: Second", text);
+        }
+
+        [Fact]
+        public void MonthlyScheduleOnThe31stRunsOnTheLastDayOfShorterMonths()
+        {
+            var schedule = new MonthlySchedule(1, 31, new OneTimeFrequency(TimeSpan.FromHours(22)), new DateTime(2026, 1, 31), null);
+
+            Assert.Equal(new DateTime(2026, 5, 31, 22, 0, 0), schedule.NextRunDate(new DateTime(2026, 5, 15)));
+        }
+
+        [Fact]
+        public void OperationDurationTriggerKeepsItsConfiguredHours()
+        {
+            var trigger = new OperationDurationTooLongAlertTrigger(true, false, 36, DateTimeUnit.Hour);
+
+            Assert.Equal(36, trigger.UIDurationInterval);
+            Assert.Equal(DateTimeUnit.Hour, trigger.UIDurationUnit);
+        }
+
+        [Fact]
+        public void OnlyTheTrailingMachineNameIsCutFromAComponentName()
+        {
+            string machine = "_" + Environment.MachineName.ToUpper();
+
+            Assert.Equal("WSS_Content" + machine, VssWriterComponent.RemoveMachineNameFromComponentName("WSS_Content" + machine + machine));
+        }
+
+        [Fact]
+        public void TimedOutRequestStaysFailed()
+        {
+            Logger.Instance.InitializeWithoutAppConfig("Dorvetro.Tests", System.IO.Path.GetTempPath(), false);
+            var request = new SlowRequest();
+
+            request.Execute();
+
+            Assert.Equal(AsyncRequestStatus.Failed, request.Status.SyncValue);
+            Assert.IsType<PBException>(request.Result);
+            Thread.Sleep(2500);
+            Assert.IsType<PBException>(request.Result);
+        }
+
+        [Fact]
+        public void DisposedTaskStopsWithoutRunning()
+        {
+            var task = new CountingTask();
+
+            task.Dispose();
+            task.Execute();
+
+            Assert.Equal(0, task.Runs);
+        }
+
+        private sealed class SlowRequest : AsyncRequest
+        {
+            public SlowRequest() : base(1) { }
+
+            public override string Name { get { return "slow"; } }
+
+            protected override object PerformRequest()
+            {
+                Thread.Sleep(2000);
+                return "late";
+            }
+        }
+
+        private sealed class CountingTask : AsyncTask
+        {
+            public int Runs;
+
+            public CountingTask() : base(60) { }
+
+            public override string GetName() { return "counting"; }
+
+            protected override void DoTask() { Runs++; }
+        }
+    }
+}
