@@ -92,6 +92,51 @@ namespace Backup.Tests
             Assert.Contains("WSS_Content_Restored", writer.RestoredComponents);
         }
 
+        /// <summary>
+        /// The restore a server runs for another server's restore (a dependent operation) with a file component (no writer)
+        /// among the remote dependencies goes on through VSS to the writer's components.
+        /// </summary>
+        [Fact]
+        public void VssDependentRestoreWithAFileComponentDependencyRestoresTheWriterComponent()
+        {
+            VssHostWriter writer = SharePointWriter.AddComponent("FARMSQL", "WSS_Content_Dependent");
+            InternalVssBackupOperationConfig backup = BackupConfig("WSS_Content_Dependent");
+            using (var engine = new VssBackupEngine(new VssBackupOperation(backup)))
+            {
+                engine.CurrentBackupType = VssBackupType.Full;
+                engine.Backup();
+                engine.WriteVssBackupSetMetadata();
+            }
+            string server = Environment.MachineName.ToUpper();
+            File.Copy(Path.Combine(backup.BackupSetDirectory, "VssBackupMetadata_Full.pb"), Path.Combine(backup.BackupSetDirectory, server + ".VssBackupMetadata_Full.pb"));
+
+            var request = new VssRestoreRequestConfig(VssBackupType.Full, VssRestoreType.InPlaceFull, new DiskStorageOptions(), backup.RequestBackupSetRoot,
+                backup.BackupSetDirectoryName, backup.OperationBackupSetGuid, "restore", RequestSourceType.Management, true, Guid.Empty);
+            foreach (VssComponent component in backup.Components)
+                request.Components.Add(component);
+            var dependent = new VssRestoreOperationConfig(request, "127.0.0.1", RunningService.ManagementPort) { IsDependentOperation = true, BackupServerName = server };
+            dependent.RemoteDependencies.Add(new VssNonWriterComponentDependency(server, "Certificate_Store_" + server));
+            var restore = new InternalVssRestoreOperationConfig(dependent);
+            using (var engine = new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreEngine(new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreOperation(restore)))
+                engine.Restore();
+
+            Assert.Contains("WSS_Content_Dependent", writer.RestoredComponents);
+        }
+
+        /// <summary>A differential backup of file components only (no content database or service selected) is not escalated to a full one.</summary>
+        [Fact]
+        public void EscalationWithNoContentDatabaseOrServiceSelectedForcesNoFullBackup()
+        {
+            var gac = new VssNonWriterComponent("Global_Assembly_Cache_FARMSQL", "Global Assembly Cache", false, false) { Selected = true, Category = VssComponentCategory.DataStore };
+            IList<VssComponent> components = new List<VssComponent> { gac };
+
+            bool escalated = new Melretro.Dorvetro.Service.Backup.VSS.Service.VssBackupService().DefineEscalationStatus(Guid.NewGuid(),
+                new Dictionary<string, FullBackupSet>(), ref components, new Dictionary<Guid, StorageOptions>());
+
+            Assert.False(escalated);
+            Assert.Equal(VssBackupType.NotNeeded, gac.LastFullBackupConfig.VssBackupTypeToDo);
+        }
+
         /// <summary>A selected component that no writer reports any more stops the backup before a snapshot is taken.</summary>
         [Fact]
         public void VssBackupOfAComponentNoWriterReportsFailsBeforeTheSnapshot()
