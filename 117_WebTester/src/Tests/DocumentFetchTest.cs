@@ -55,7 +55,7 @@ namespace Web_Tester.Tests
                     }
                     catch (SoapException se)
                     {
-                        FireStatus(se.Detail.InnerText + "\n" + se.Message);
+                        FireStatus((se.Detail != null ? se.Detail.InnerText + "\n" : "") + se.Message);
                         FireStatus("Consider entering the web address field differently, as web services are failing on retrieving data from the given URL.");
                     }
 

@@ -59,7 +59,7 @@ namespace Web_Tester.Utilities
                     return false;
                 }
             } catch (Exception err) {
-                if (err is SoapException) {
+                if (err is SoapException && ((SoapException)err).Detail != null) {
                     sErrors = ((SoapException)err).Detail.OuterXml;
                 } else {
                     sErrors = err.Message;
@@ -94,7 +94,7 @@ namespace Web_Tester.Utilities
                 }
                 return returnValues;
             } catch (Exception err) {
-                if (err is SoapException) {
+                if (err is SoapException && ((SoapException)err).Detail != null) {
                     sErrors = ((SoapException)err).Detail.OuterXml;
                 } else {
                     sErrors = err.Message;
@@ -118,7 +118,7 @@ namespace Web_Tester.Utilities
                 }
                 return values.ToArray ();
             } catch (Exception err) {
-                if (err is SoapException) {
+                if (err is SoapException && ((SoapException)err).Detail != null) {
                     sErrors = ((SoapException)err).Detail.OuterXml;
                 } else {
                     sErrors = err.Message;
