@@ -204,5 +204,61 @@ namespace Desktop.Tests
             Assert.Equal(2, action.Rows);
             Directory.Delete(dir, true);
         }
+
+        // A report's bar chart over a table that holds a column the chart doesn't show, with a category holding an ampersand.
+        [Fact]
+        public void ReportBarChartWritesItsCategoriesAndTheChosenSeries()
+        {
+            var data = new System.Data.DataTable();
+            data.Columns.Add("Owner");
+            data.Columns.Add("Note");
+            data.Columns.Add("Files", typeof(int));
+            data.Rows.Add("R&D", "shared", 2);
+            data.Rows.Add("Sales", "own", 1);
+            var chart = new Brabefen.Reporting.Office.MultiBarChart(null, "chart1", "Files per owner", data, data.Columns["Owner"], data.Columns["Files"]);
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "chart" + Guid.NewGuid().ToString("N") + ".docx");
+            var report = new Brabefen.Reporting.Office.OfficeDocPackage(null);
+            report.Document.AddDocComponent(chart);
+            report.Save(path);
+            using (var zip = ZipFile.OpenRead(path))
+            {
+                var doc = new XmlDocument();
+                using (var s = zip.GetEntry("word/charts/chart1.xml").Open()) doc.Load(s);
+                var ns = new XmlNamespaceManager(doc.NameTable);
+                ns.AddNamespace("c", "http://schemas.openxmlformats.org/drawingml/2006/chart");
+                Assert.Equal(new[] { "Files" }, doc.SelectNodes("//c:ser/c:tx//c:v", ns).Cast<XmlNode>().Select(n => n.InnerText));
+                Assert.Equal(new[] { "R&D", "Sales" }, doc.SelectNodes("//c:ser/c:cat//c:v", ns).Cast<XmlNode>().Select(n => n.InnerText));
+                Assert.Equal(new[] { "2", "1" }, doc.SelectNodes("//c:ser/c:val//c:v", ns).Cast<XmlNode>().Select(n => n.InnerText));
+            }
+            File.Delete(path);
+        }
+
+        // Deleting a report table deletes its rows, their cells and its properties with it.
+        [Fact]
+        public void DeletingAReportTableDeletesItsRowsCellsAndProperties()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "report" + Guid.NewGuid().ToString("N"));
+            using (var database = new Brabefen.Reporting.Data.DatabaseCe(System.IO.Path.Combine(dir, "Reports.sdf"), null, false))
+            {
+                var table = database.NewTable();
+                table.TableName = "Owners";
+                table.Commit();
+                var row = table.NewRowWithProperties(new { Owner = "ann" });
+                row.RowName = "one.txt";
+                row.Commit();
+                var property = table.NewProperty();
+                property.PropertyName = "Scope";
+                property.PropertyValue = "library";
+                property.Insert();
+                property.Commit();
+                Assert.NotEqual("0", database.PassthroughQuery("SELECT COUNT(*) FROM [Cells]", null).Rows[0][0].ToString());
+
+                table.Delete();
+                table.Commit();
+                foreach (string name in new[] { "Tables", "Rows", "Cells", "Properties" })
+                    Assert.Equal(name + " 0", name + " " + database.PassthroughQuery("SELECT COUNT(*) FROM [" + name + "]", null).Rows[0][0]);
+            }
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -196,6 +196,16 @@ namespace SharePointTools.Tests
         }
 
         [Fact]
+        public void RequestTesterReportsAnUnknownSiteInTheSiteColumnTest()
+        {
+            Farm(12);
+            using (var dialog = Dialog())
+            {
+                Assert.Contains("Operation failed with error message: ", RunTest(dialog, 3, "http://elsewhere"));
+            }
+        }
+
+        [Fact]
         public void RequestTesterShowsTheContentTypesOfTheChosenList()
         {
             SPSite site = Farm(12);
