@@ -347,17 +347,23 @@ namespace Brabefen.Website.Browser.XHtml
 		/// </summary>
 		private void LoadXmlURLHelper()
 		{
+			string strURL = URL;
 			try 
 			{
 				// Download it as text
-				string strXML = InternetExplorer.WebClient.DownloadURLAsText(URL);
+				string strXML = InternetExplorer.WebClient.DownloadURLAsText(strURL);
+
+				// A later LoadXmlURL changed the address meanwhile: its response wins.
+				if (strURL != URL)
+					return;
 
 				// Load it into xhtml contorl
 				LoadXmlContent(strXML);
 			}
 			catch (System.Exception e)
 			{
-				LoadXmlContent("<Error>Error loading content: " + e.Message + "</Error>");
+				if (strURL == URL)
+					LoadXmlContent("<Error>Error loading content: " + e.Message + "</Error>");
 			}
 		}
 
@@ -461,10 +467,19 @@ namespace Brabefen.Website.Browser.XHtml
 		/// </summary>
 		private void LoadDocument(XHtmlDocument xhtmlDoc)
 		{
+			if (IsDisposed)
+				return;
 			if (InvokeRequired)
 			{
 				LoadDocumentDelegate del = new LoadDocumentDelegate(LoadDocument);
-				BeginInvoke(del,new object[]{xhtmlDoc});
+				try
+				{
+					BeginInvoke(del,new object[]{xhtmlDoc});
+				}
+				catch (InvalidOperationException)
+				{
+					// The control was disposed before the call could be queued.
+				}
 			}
 			else
 			{
