@@ -15,6 +15,10 @@ namespace Brabefen.UI.Website.Widgets
             {
                 components.Dispose();
             }
+            if (disposing && m_workspace != null)
+            {
+                m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+            }
             base.Dispose(disposing);
         }
 

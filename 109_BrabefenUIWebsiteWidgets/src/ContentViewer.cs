@@ -107,6 +107,13 @@ namespace Brabefen.UI.Website.Widgets
                 {
                     components.Dispose();
                 }
+                if (m_workspace != null)
+                {
+                    m_workspace.SettingsChanged -= m_settingsChangedHandler;
+                    m_workspace.Records.ListView.ListChanged -= m_listChangedHandler;
+                    m_workspace.Records.ListView.SelectedIndicesChanged -= m_selectedIndicesChangedHandler;
+                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+                }
             }
             base.Dispose( disposing );
         }
