@@ -102,6 +102,59 @@ namespace Desktop.Tests
             }
         }
 
+        // Find next after the expression was changed steps through the new expression's matches.
+        [Fact]
+        public void XPathFindView_FindNextFollowsAChangedExpression()
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml("<html><body><p>a</p><p>b</p><div>c</div></body></html>");
+            var xdoc = new XHtmlDocument(xml);
+            using (var view = new XPathFindView())
+            {
+                view.Document = xdoc;
+                var next = view.XPathToolStrip.Items.OfType<ToolStripSplitButton>().First();
+                view.TextBoxValue = "//p";
+                next.PerformButtonClick();
+                Assert.Equal("a", xdoc.Selection.XmlNode.InnerText);
+                view.TextBoxValue = "//div";
+                next.PerformButtonClick();
+                Assert.Equal("c", xdoc.Selection.XmlNode.InnerText);
+            }
+        }
+
+        // Highlighting an XPath that matches nothing leaves no selection on a missing node.
+        [Fact]
+        public void HighlightNodes_WithoutMatches_LeavesTheSelectedRangeReadable()
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml("<html><body><p>a</p></body></html>");
+            var xdoc = new XHtmlDocument(xml);
+            xdoc.HighlightNodes("//div");
+            Assert.Equal(0, xdoc.MatchedNodes.Count);
+            Assert.Null(xdoc.SelectedNodeRange);
+        }
+
+        // The XPath made from selected text or an attribute value holding an apostrophe runs and finds its node.
+        [Fact]
+        public void GetSelectedPath_QuotesValuesWithApostrophes()
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml("<html><body><p>Don't stop</p><a title=\"it's\">x</a></body></html>");
+            string textPath = XmlNodeMethods.GetSelectedPath(xml.SelectSingleNode("//p/text()"), "", 0, 0).PathValue;
+            Assert.Equal("Don't stop", xml.SelectSingleNode(textPath).InnerText);
+            string attrPath = XmlNodeMethods.GetSelectedPath(xml.SelectSingleNode("//a/@title"), "it's", "title=\"".Length, 4).PathValue;
+            Assert.Equal("x", xml.SelectSingleNode(attrPath).InnerText);
+        }
+
+        // Vertical tab and form feed, raw or as character references, are replaced so that the text loads as XML.
+        [Fact]
+        public void StripAsciiControls_ReplacesVerticalTabAndFormFeed()
+        {
+            var xml = new XmlDocument();
+            xml.LoadXml(XHtmlUtilities.StripAsciiControls("<p>a\vb\fc&#11;d&#12;</p>"));
+            Assert.Equal("a-b-c-d-", xml.DocumentElement.InnerText);
+        }
+
         // Job 4: switching the visualizer's mode shows only that viewer and replays the loaded content into it.
         [Fact]
         public void ContentVisualizer_SwitchesModes()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Net;
@@ -149,6 +150,14 @@ namespace MetabaseDataTypes.Tests
                 Get<ToolStripButton>(viewer, "w_tsBtnViewSinglePane").PerformClick();
                 Assert.False(viewer.Frame2.Visible);
             }
+        }
+
+        // The filter dialog opens for a workspace that has no properties, with no property picked.
+        [Fact]
+        public void ItemsViewFilterDialogOpensWithoutProperties()
+        {
+            using (ItemsViewFilterDialog dialog = new ItemsViewFilterDialog(new List<PropertyDescriptor>(), "text", null, Brabefen.Metabase.Data.PropertyFilterOperand.Contains))
+                Assert.Null(Get<ComboBox>(dialog, "w_cmbProperty").SelectedItem);
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Brabefen.StorageCommon;
 using Brabefen.StorageCommon.Exceptions;
 using Xunit;
@@ -25,6 +27,21 @@ namespace Storage.Tests
             Assert.True(Helpers.GetBoolValue(d, "UseSsl"));
             Assert.Equal(0, Helpers.GetIntValue(d, "Proxy"));          // empty value: default
             Assert.False(Helpers.GetBoolValue(d, "Missing"));         // absent optional value: default
+        }
+
+        [Fact]
+        public void GetDoubleValue_reads_a_dotted_decimal_under_a_comma_culture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(0.5, Helpers.GetDoubleValue(Helpers.ParseConnectionData("Ratio=0.5"), "Ratio"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
