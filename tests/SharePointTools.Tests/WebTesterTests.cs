@@ -55,7 +55,7 @@ namespace SharePointTools.Tests
             var deadline = DateTime.Now.AddSeconds(30);
             while (!ended.WaitOne(100))
             {
-                Assert.True(DateTime.Now < deadline, "timed out: " + string.Join("\n", log));
+                lock (log) Assert.True(DateTime.Now < deadline, "timed out: " + string.Join("\n", log));
                 Form dialog;
                 try { dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !answered.Contains(f) && (f is Web_Tester.Utilities.ListPickerDialog || f.Text == "WARNING")); }
                 catch (InvalidOperationException) { continue; }
