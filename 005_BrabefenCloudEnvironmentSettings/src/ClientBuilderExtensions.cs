@@ -63,10 +63,7 @@ namespace Brabefen.Cloud.EnvironmentSettings
             if (authClient != null && authClient.SessionManager != null)
                 innerHandler = new ClientSessionAwareRequestHandler(innerHandler, authClient.SessionManager);
             
-            var requestConfig = new RequestConfig(serviceUrl) { AccessToken = "auto-fill", ThumbPrint = thumbPrint };
-            if (authClient != null)
-                requestConfig.SessionId = authClient.SessionId;
-            return new EnvironmentSettingsServiceClient(requestConfig, null, innerHandler, logger);
+            return new EnvironmentSettingsServiceClient(new RequestConfig(serviceUrl) { AccessToken = "auto-fill", SessionId = authClient?.SessionId ?? Guid.Empty, ThumbPrint = thumbPrint }, null, innerHandler, logger);
         }
 
         [Obsolete("Please use EnvironmentSettingsServiceClient(EnvironmentSettingsClientOptions options) constructor instead")]

@@ -802,7 +802,7 @@ namespace Brabefen.Cloud.Core.Server
             var results = new ConcurrentDictionary<string, int>();
             Parallel.ForEach(statusList, item =>
             {
-                var count = GetJobCountByStatus(queryOptions, item).GetAwaiter().GetResult();
+                var count = GetJobCountByStatus(queryOptions, item);
                 results.TryAdd(item, count);
             });
 
@@ -1171,7 +1171,7 @@ namespace Brabefen.Cloud.Core.Server
             return userJobsFilter;
         }
         
-        private async Task<int> GetJobCountByStatus(IQueryOptions filter, string status)
+        private int GetJobCountByStatus(IQueryOptions filter, string status)
         {
             var queryOptions = FilterBuilder.QueryOptions(filter);
             if (queryOptions.Where != null)

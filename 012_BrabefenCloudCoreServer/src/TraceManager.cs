@@ -126,22 +126,18 @@ namespace Brabefen.Cloud.Core.Server
                 // lock.
                 lock (traceProviderCacheLock)
                 {
-                if (traceProviderGuidToSourceMap.TryGetValue(key, out id))
-                {
-                    // in the absence of a Key-Tracking-overhead problem that will arise from using the untuitive Guid key, this access is completing our available information.
-                    traceProviderCache.TryGetValue(id, out provider);
-                }
-                else
-                {  // here begins the logic to register the key and to use the Guid as the cache key thereafter.
-                   // construct the provider
-                    id = System.Guid.NewGuid();
-
-                    // Under the lock the factory creates the provider and it is stored under a
-                    // freshly generated Guid; the key is mapped to that Guid only if no other
-                    // caller mapped it first, and either way this caller receives the provider it
-                    // just created.
-                    lock (traceProviderCacheLock)
+                    if (traceProviderGuidToSourceMap.TryGetValue(key, out id))
                     {
+                        // in the absence of a Key-Tracking-overhead problem that will arise from using the untuitive Guid key, this access is completing our available information.
+                        traceProviderCache.TryGetValue(id, out provider);
+                    }
+                    else
+                    {  // here begins the logic to register the key and to use the Guid as the cache key thereafter.
+                       // construct the provider
+                        id = System.Guid.NewGuid();
+
+                        // The provider is created under the lock held above and stored under a
+                        // freshly generated Guid, to which the key is then mapped.
                         // no exception was thrown, key not found.
                         // request it from the factory.
                         if (!traceProviderCache.TryGetValue(id, out provider))
@@ -154,11 +150,9 @@ namespace Brabefen.Cloud.Core.Server
                             traceProviderCache.Add(id, provider);
 
                             // register key-to-guid mapping in cache
-                            if (!traceProviderGuidToSourceMap.ContainsKey(key))
-                                traceProviderGuidToSourceMap.Add(key, id);
+                            traceProviderGuidToSourceMap.Add(key, id);
                         }
                     }
-                }
                 }
                 // Example: the first read of this["AuthMiddleware"] creates and caches a provider,
                 // and later reads return that same instance.

@@ -59,20 +59,7 @@ namespace Brabefen.Cloud.Audit
         public IAuditServiceClient CreateClient(Uri serviceUrl, Guid appId, IAuthenticationServiceClient authClient, string thumbPrint = null,
             ITraceEventProvider logger = null)
         {
-            IRequestHandler customHandler = new RequestHandler();
-            if (authClient != null && authClient.SessionManager != null)
-            {
-                customHandler = new ClientSessionAwareRequestHandler(customHandler, authClient.SessionManager);
-            }
-
-            var callContext = new RequestConfig(serviceUrl) { AccessToken = "auto-fill",
-                ThumbPrint = thumbPrint};
-            if (authClient != null)
-            {
-                callContext.SessionId = authClient.SessionId;
-            }
-
-            return new AuditServiceClient(callContext, appId, customHandler, logger);
+            return AuditServiceClient.CreateClient(serviceUrl, appId, authClient, thumbPrint, logger);
         }
 
         [Obsolete(

@@ -133,12 +133,9 @@ namespace Brabefen.Cloud.Audit
             var callContext = new RequestConfig(serviceUrl)
             {
                 AccessToken = "auto-fill",
+                SessionId = authClient?.SessionId ?? Guid.Empty,
                 ThumbPrint = thumbPrint
             };
-            if (authClient != null)
-            {
-                callContext.SessionId = authClient.SessionId;
-            }
 
             return new AuditServiceClient(callContext, appId, customHandler, logger);
         }

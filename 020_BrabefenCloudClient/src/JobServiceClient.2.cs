@@ -190,12 +190,7 @@ namespace Brabefen.Cloud.Client
         public static IJobServiceClient CreateClient(Uri serviceUrl, Guid appId, IAuthenticationServiceClient authClient, string thumbPrint = null, ITraceEventProvider logger = null)
         {
             IRequestHandler handler = new RequestHandler();
-            var callContext = new RequestConfig(serviceUrl) { ThumbPrint = thumbPrint };
-
-            if (authClient != null)
-            {
-                callContext.SessionId = authClient.SessionId;
-            }
+            var callContext = new RequestConfig(serviceUrl) { SessionId = authClient?.SessionId ?? Guid.Empty, ThumbPrint = thumbPrint };
 
             if (authClient != null && authClient.SessionManager != null)
             {

@@ -313,7 +313,6 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                 };
                 var isEndInvoke = false;
                 Exception parseError = null;
-                var mre = new System.Threading.ManualResetEvent(false);
                 var thread = new System.Threading.Thread(() =>
                 {
                     try
@@ -325,18 +324,11 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                     {
                         parseError = ex;
                     }
-                    finally
-                    {
-                        mre.Set();
-                    }
                 });
                 var timeout = (int)TimeSpan.FromMinutes(SettingHelper.GetSettingValue("FunctionExecutionTimeout").ConvertToInt32())
                                 .TotalMilliseconds;
                 thread.Start();
-                if (mre.WaitOne(timeout))
-                {
-                    mre.Dispose();
-                }
+                thread.Join(timeout);
                 if (parseError != null)
                 {
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(parseError).Throw();
@@ -345,7 +337,6 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                 {
                     thread.Abort();
                     thread.Join();
-                    mre.Dispose();
 
                     if (fileStream != null)
                     {

@@ -14,7 +14,6 @@ namespace Brabefen.Cloud.Core.Server.Compute
     {
         private Lazy<IEntityRepository<JournalEntryEntityDTO>> _jobJournalRepository;
         private Timer _timer;
-        private bool _flushing = false;
         private TimeSpan _autoFlushInterval = TimeSpan.FromSeconds(3);
         
         // This is a pager that will store entries queued up for future writes.
@@ -174,12 +173,10 @@ namespace Brabefen.Cloud.Core.Server.Compute
                 {
                     try
                     {
-                        _flushing = true;
                         Flush();
                     }
                     finally
                     {
-                        _flushing = false;
                         Monitor.Exit(_journalCache);
                     }
                 }

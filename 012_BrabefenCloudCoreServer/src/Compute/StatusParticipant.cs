@@ -509,21 +509,10 @@ namespace Brabefen.Cloud.Core.Server.Compute
                 if (value == _supplementals)
                     { return; }
 
-                if (value == null)
-                {
-                    this.OnMilestoneCompleted -= _supplementals.OnMilestoneCompleted;
-                    this.OnMilestoneStarted -= _supplementals.OnMilestoneStarted;
-                    _supplementals.Dispose();
-                    _supplementals = new SupplementalsDefault();
-                }
-                else
-                {
-
-                    this.OnMilestoneCompleted -= _supplementals.OnMilestoneCompleted;
-                    this.OnMilestoneStarted -= _supplementals.OnMilestoneStarted;
-                    _supplementals.Dispose();
-                    _supplementals = value;
-                }
+                this.OnMilestoneCompleted -= _supplementals.OnMilestoneCompleted;
+                this.OnMilestoneStarted -= _supplementals.OnMilestoneStarted;
+                _supplementals.Dispose();
+                _supplementals = value ?? new SupplementalsDefault();
 
                 this.OnMilestoneCompleted += _supplementals.OnMilestoneCompleted;
                 this.OnMilestoneStarted += _supplementals.OnMilestoneStarted;

@@ -43,15 +43,7 @@ namespace Brabefen.Cloud.Core.Server.Configuration
         public string GetConnectionString(string key)
         {
             Guard.ArgumentNotNull(key, "key");
-            object configSection = null;
-            try
-            {
-                configSection = ConfigurationManager.GetSection("connectionStrings");
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            object configSection = ConfigurationManager.GetSection("connectionStrings");
             return configSection == null || ConfigurationManager.ConnectionStrings[key] == null
                 ? null
                 : ConfigurationManager.ConnectionStrings[key].ConnectionString;

@@ -99,14 +99,7 @@ namespace Brabefen.Cloud.Core.Server.Configuration
             lock (_sqlLoadLock)
             {
                 Dictionary<string, string> entries = new Dictionary<string, string>(_sqlEnvSettings);
-                if (entries.ContainsKey(resp.Name))
-                {
-                    entries[resp.Name] = resp.Value;
-                }
-                else
-                {
-                    entries.Add(resp.Name, resp.Value);
-                }
+                entries[resp.Name] = resp.Value;
                 _sqlEnvSettings = entries;
             }
         }

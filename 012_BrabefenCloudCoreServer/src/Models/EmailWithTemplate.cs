@@ -147,16 +147,13 @@ namespace Brabefen.Cloud.Core.Server.Models
             IEmail ret = new Email();
             string envelopeFilePath = GetEnvelopeFilePath(_templateName, _language, _fileStorageProvider);
             string htmlTemplateFilePath = GetHtmlTemplateFilePath(_templateName, _language, _fileStorageProvider);
-            Envelope envelopeObj = Newtonsoft.Json.JsonConvert.DeserializeObject<Envelope>(GetTemplateContent(envelopeFilePath, _fileStorageProvider));
+            Envelope envelopeObj = Newtonsoft.Json.JsonConvert.DeserializeObject<Envelope>(GetTemplateContent(envelopeFilePath, _fileStorageProvider)) ?? new Envelope();
             
             string body = GetTemplateContent(htmlTemplateFilePath, _fileStorageProvider);
             body = ReplacePlaceHolders(_contentPlaceholders, body);
-            if (envelopeObj != null)
-            {
-                envelopeObj.Subject = ReplacePlaceHolders(_subjectPlaceholders, envelopeObj.Subject);
-            }
+            envelopeObj.Subject = ReplacePlaceHolders(_subjectPlaceholders, envelopeObj.Subject);
             
-            ret.Subject = envelopeObj != null ? envelopeObj.Subject : null;
+            ret.Subject = envelopeObj.Subject;
             ret.Body = body;
             ret.IsBodyHtml = true;
 
@@ -186,7 +183,7 @@ namespace Brabefen.Cloud.Core.Server.Models
 
             ret.From = String.IsNullOrEmpty(_from) ? DEFAULT_FROM_ADDRESS : _from;
             
-            if (envelopeObj != null && envelopeObj.Attachments != null && envelopeObj.Attachments.Any())
+            if (envelopeObj.Attachments != null && envelopeObj.Attachments.Any())
             {
                 foreach (string attachment in envelopeObj.Attachments)
                 {

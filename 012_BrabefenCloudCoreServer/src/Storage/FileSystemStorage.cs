@@ -562,8 +562,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         /// </summary>
         public void SaveStream(string path, Stream inputStream)
         {
-            var outputStream = CreateFile(path).OpenWrite();
-            try
+            using (var outputStream = CreateFile(path).OpenWrite())
             {
                 var buffer = new byte[8*1024];
             
@@ -575,11 +574,6 @@ namespace Brabefen.Cloud.Core.Server.Storage
                     outputStream.Write(buffer, 0, size);
                     outputStream.Flush();
                 }
-            }
-            finally
-            {
-                outputStream.Close();
-                outputStream.Dispose();
             }
         }
 

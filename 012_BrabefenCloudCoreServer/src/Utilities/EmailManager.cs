@@ -193,17 +193,12 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 						retry = false;
 						try
 						{
-							var smtp = new SmtpClient(server, port);
-							try
+							using (var smtp = new SmtpClient(server, port))
 							{
 								var credential = new System.Net.NetworkCredential(sUsername, sPwd);
 								smtp.Credentials = credential;
 								smtp.EnableSsl = useSSL;
 								smtp.Send(message);
-							}
-							finally
-							{
-								smtp.Dispose();
 							}
 						}
 						catch (Exception ex)

@@ -304,10 +304,10 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                                         if (this.ErrorPolicy != ErrorPolicy.Throw && this.ErrorPolicy != ErrorPolicy.AbandonAndThrowAndNotify)
                                         {
                                             _logger.TraceError(handledException);
-                                            disposition = MessageDisposition.Abandon;
                                         }
 
-                                        if (this.ErrorPolicy == ErrorPolicy.AbandonAndThrowAndNotify) disposition = MessageDisposition.Abandon;
+                                        // A faulted message is abandoned (under Throw the lambda throws before this is used).
+                                        disposition = MessageDisposition.Abandon;
 
                                         if (this.ErrorPolicy == ErrorPolicy.Throw || this.ErrorPolicy == ErrorPolicy.AbandonAndThrow)
                                         {
@@ -315,7 +315,6 @@ namespace Brabefen.Cloud.Core.Server.Utilities
                                             {
                                                 //N.b. Release any in-process delegations before these get unhandled.
                                                 handlers.Release();
-                                                owned = false;
                                             }
                                             throw handledException;
                                         }
