@@ -43,9 +43,10 @@ namespace Brabefen.Cloud.Interception.Unity
 		private void HandleSyncMethod(IInvocation invocation, bool hasReturnValue)
 		{
 			MethodInfo method = invocation.GetConcreteMethod();
+			object defaultValue = hasReturnValue ? GetDefaultValue(method.ReturnType) : null;
 
 			if (hasReturnValue)
-				invocation.ReturnValue = GetDefaultValue(method.ReturnType);
+				invocation.ReturnValue = defaultValue;
 
 			foreach (T instance in _instances)
 			{
@@ -53,7 +54,7 @@ namespace Brabefen.Cloud.Interception.Unity
 				{
 					var result = method.Invoke(instance, invocation.Arguments);
 
-					if (hasReturnValue && !Equals(result, GetDefaultValue(method.ReturnType)))
+					if (hasReturnValue && !Equals(result, defaultValue))
 					{
 						invocation.ReturnValue = result;
 

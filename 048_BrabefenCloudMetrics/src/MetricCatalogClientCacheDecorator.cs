@@ -23,12 +23,7 @@ namespace Brabefen.Cloud.Metrics
         {
             Guard.ArgumentNotNull(client, nameof(client));
 
-            _cache = _defaultCache;
-
-            if (cache != null)
-            {
-                _cache = cache;
-            }
+            _cache = cache ?? _defaultCache;
 
             _client = client;
             _cacheExpiration = cacheExpiration ?? DEFAULT_EXPIRATION;

@@ -1909,7 +1909,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                         hashTable.TryAdd(parentId, encodedId);
                     }
 
-                    parentId = hashTable[parentId];
+                    parentId = encodedId;
                     if (!string.IsNullOrEmpty(parentId))
                     {
                         x.ParentReference.Add(parentId);

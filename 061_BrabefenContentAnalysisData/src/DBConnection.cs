@@ -48,8 +48,8 @@ namespace Brabefen.ContentAnalysis.Data
         /// </summary>
         internal DBConnection(bool isTransactionEnabled, string connectionString = null)
         {
-            CreateDatabase(connectionString);
             _isTransactionEnabled = isTransactionEnabled;
+            CreateDatabase(connectionString);
 
             if (isTransactionEnabled)
             {
@@ -327,7 +327,7 @@ namespace Brabefen.ContentAnalysis.Data
                 _dbInstance = new SqlDatabase(connectionString);
             }
 
-            if (_isRetryPolicyEnable)
+            if (_isRetryPolicyEnable && !_isTransactionEnabled)
             {
                 _retryPolicy = GetRetryPolicy();
             }
@@ -354,7 +354,7 @@ namespace Brabefen.ContentAnalysis.Data
                 retryAttempts = 5;
             }
 
-            return Policy.Handle<SqlException>(ex => !_isTransactionEnabled && (ex.Number == 1205 || ex.Number == -2 || ex.Class >= 20))
+            return Policy.Handle<SqlException>(ex => ex.Number == 1205 || ex.Number == -2 || ex.Class >= 20)
                     .WaitAndRetry(retryAttempts, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)),
                         (exception, timeSpan, retryAttempt, context) =>
                         {

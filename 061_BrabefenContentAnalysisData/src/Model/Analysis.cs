@@ -799,29 +799,17 @@ namespace Brabefen.ContentAnalysis.Data.Model
             lock (_hmmModelLock)
             if (!TrainedModel.hmmStates.ContainsKey(modelInfo.ModelID))
             {
-                TrainedModel.hmmStates.Add(modelInfo.ModelID, new Dictionary<int, int>());
-                TrainedModel.hmmStateInitialProbabilities.Add(modelInfo.ModelID, new Dictionary<int, double>());
-                TrainedModel.hmmStateTransitions.Add(modelInfo.ModelID, new Dictionary<int, Dictionary<int, double>>());
-                TrainedModel.hmmStateSymbolDistributions.Add(modelInfo.ModelID, new Dictionary<string, Dictionary<int, double>>());
+                var states = new Dictionary<int, int>();
+                var initialProbabilities = new Dictionary<int, double>();
+                var transitions = new Dictionary<int, Dictionary<int, double>>();
+                var symbolDistributions = new Dictionary<string, Dictionary<int, double>>();
 
-                try
-                {
-                    RetriveHmmModel(
-                                modelInfo.ModelID,
-                                TrainedModel.hmmStates[modelInfo.ModelID],
-                                TrainedModel.hmmStateInitialProbabilities[modelInfo.ModelID],
-                                TrainedModel.hmmStateTransitions[modelInfo.ModelID],
-                                TrainedModel.hmmStateSymbolDistributions[modelInfo.ModelID]
-                            );
-                }
-                catch
-                {
-                    TrainedModel.hmmStates.Remove(modelInfo.ModelID);
-                    TrainedModel.hmmStateInitialProbabilities.Remove(modelInfo.ModelID);
-                    TrainedModel.hmmStateTransitions.Remove(modelInfo.ModelID);
-                    TrainedModel.hmmStateSymbolDistributions.Remove(modelInfo.ModelID);
-                    throw;
-                }
+                RetriveHmmModel(modelInfo.ModelID, states, initialProbabilities, transitions, symbolDistributions);
+
+                TrainedModel.hmmStates.Add(modelInfo.ModelID, states);
+                TrainedModel.hmmStateInitialProbabilities.Add(modelInfo.ModelID, initialProbabilities);
+                TrainedModel.hmmStateTransitions.Add(modelInfo.ModelID, transitions);
+                TrainedModel.hmmStateSymbolDistributions.Add(modelInfo.ModelID, symbolDistributions);
             }
 
             string[] paragraphWords = paragraphText.ToLowerInvariant()
