@@ -645,8 +645,8 @@ namespace Melretro.Dorvetro.Service.Backup
         }
 
         /// <summary>
-        /// Resources are released only when called from Dispose(), not from the finalizer. Any
-        /// later call does nothing.
+        /// The async tasks are disposed on both paths; the other resources are released only when
+        /// called from Dispose(), not from the finalizer. Any later call does nothing.
         /// </summary>
         private void Dispose(bool disposing)
         {
@@ -658,7 +658,6 @@ namespace Melretro.Dorvetro.Service.Backup
                     {
                         this.snapshotTaker.Dispose();
                     }
-                    m_ContentProviderTask.ForEach(t => t.Dispose());
                     if (contentProviderWaitHandle != null)
                     {
                         contentProviderWaitHandle.Close();
@@ -672,6 +671,7 @@ namespace Melretro.Dorvetro.Service.Backup
                         vssProviderWaitHandle.Close();
                     }
                 }
+                m_ContentProviderTask.ForEach(t => t.Dispose());
             }
             disposed = true;
         }
@@ -679,16 +679,15 @@ namespace Melretro.Dorvetro.Service.Backup
         #endregion
 
         /// <summary>
-        /// The async tasks are disposed here when Dispose() was not called first.
+        /// Disposes the async tasks, through Dispose(false), when Dispose() was not called first.
         /// </summary>
         ~BackupServer()
         {
             Dispose(false);
-            m_ContentProviderTask.ForEach(t => t.Dispose());
         }
 
         /// <summary>
-        /// Adds the task to the list that the finalizer disposes.
+        /// Adds the task to the list that Dispose() or the finalizer disposes.
         /// </summary>
         public void AddAsyncTask(AsyncTask task)
         {

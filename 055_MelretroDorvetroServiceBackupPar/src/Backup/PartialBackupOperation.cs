@@ -127,7 +127,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Backup
         /// </summary>
         private void BuildOperationSuccessOutput()
         {
-            bool IsOperationSuccessWithWarnings = OperationMessages.Count > 0 && OperationMessage.WarningsExist(OperationMessages);
+            bool IsOperationSuccessWithWarnings = StatusCode == OperationStatusCode.SuccessWithWarnings;
             StringBuilder output = new StringBuilder();
             if (IsOperationSuccessWithWarnings)
             {

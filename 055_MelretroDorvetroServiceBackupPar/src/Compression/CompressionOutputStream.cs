@@ -119,7 +119,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 
                 byte[] filled = new byte[bytes];
                 compressedStream.Write(filled, 0, bytes);
-                compressedStream.Seek(endPosition + bytes, SeekOrigin.Begin);
 
                 endPosition += bytes;
             }

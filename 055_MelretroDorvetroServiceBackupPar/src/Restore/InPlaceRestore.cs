@@ -323,7 +323,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 					}
 					GetTargetSPWeb(internalRootPBWeb);
 					ValidateSiteCollectionUnlocked();
-					RecurseListObjects(spBuilder, pbList, internalRootPBList, internalRootPBWeb, internalDiffPBWeb, internalDiffPBList);
+					RecurseListObjects(spBuilder, pbList, internalRootPBList, internalRootPBWeb, internalDiffPBList);
 				}
 				finally
 				{

@@ -188,7 +188,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 
         private void BuildOperationSuccessOutput()
         {
-            bool hadWarnings = OperationMessages.Count > 0 && OperationMessage.WarningsExist(OperationMessages);
+            bool hadWarnings = StatusCode == OperationStatusCode.Warning;
 
             StringBuilder outputBuilder = new StringBuilder();
 

@@ -291,11 +291,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 		/// containing these objects.</param>
 		/// <param name="internalPBWeb">The internal wrapper of the web site
 		/// containing these objects.</param>
-		/// <param name="diffInternalPBWeb">The internal wrapper for the diff web.</param>
 		/// <param name="diffInternalPBList">The internal wrapper for the diff list</param>
 		/// <exception cref="PBException" />
 		protected void RecurseListObjects(SPObjectBuilder spBuilder, BackupSetPBList pbList,
-					InternalPBList internalPBList, InternalPBWeb internalPBWeb, InternalPBWeb diffInternalPBWeb, InternalPBList diffInternalPBList)
+					InternalPBList internalPBList, InternalPBWeb internalPBWeb, InternalPBList diffInternalPBList)
 		{
 			// Recurse the folders within the web page.
 			SPList spList = GetTargetSPList(pbList);

@@ -207,13 +207,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                                 {
                                     using (Stream fileStream = attachedFile.GetFileBinaryStream(internalPBList.FileDataStream))
                                     {
-                                        var attachmentData = new byte[fileStream.Length];
-                                        int offset = 0, read;
-                                        while (offset < attachmentData.Length && (read = fileStream.Read(attachmentData, offset, attachmentData.Length - offset)) > 0)
-                                        {
-                                            offset += read;
-                                        }
-
+                                        var attachmentData = ReadAll(fileStream);
                                         spListItem.Attachments.Delete(attachmentInSPSite);
                                         spListItem.Attachments.Add(attachedFile.Name, attachmentData);
                                     }

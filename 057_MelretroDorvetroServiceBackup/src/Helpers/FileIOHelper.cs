@@ -180,5 +180,21 @@ namespace Melretro.Dorvetro.Service.Backup.Helpers
             // default to root drive not mapped to a share
             return false;
         }
+
+        /// <summary>
+        /// Reads until count bytes arrived or the stream ends; returns the bytes read.
+        /// </summary>
+        /// <param name="stream">Stream to read from</param>
+        /// <param name="buffer">Buffer to fill</param>
+        /// <param name="offset">Offset in the buffer of the first byte to fill</param>
+        /// <param name="count">Number of bytes wanted</param>
+        /// <returns>The number of bytes read, less than count only if the stream ended</returns>
+        internal static int ReadUpTo(Stream stream, byte[] buffer, int offset, int count)
+        {
+            int total = 0, read;
+            while (total < count && (read = stream.Read(buffer, offset + total, count - total)) > 0)
+                total += read;
+            return total;
+        }
     }
 }

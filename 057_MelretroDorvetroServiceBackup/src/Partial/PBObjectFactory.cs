@@ -145,17 +145,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         internal static PBSite ConstructPBSite(SPSite spSite, string username)
         {
             //OWS server will sometimes throw errors if we try to get the Owner and/or SecondaryContact.
-            string owner = null;
-            try
-            {
-                if (spSite.Owner != null)
-                {
-                    owner = spSite.Owner.LoginName;
-                }
-            }
-            catch
-            {
-            }
+            string owner = GetOwnerLoginName(spSite);
             string secondaryContact = null;
             try
             {
@@ -191,6 +181,25 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             {
                 secondaryContact = spSite.SecondaryContact.LoginName;
             }
+            string owner = GetOwnerLoginName(spSite);
+            PBSite pbSite = new PBSite(spSite.ID, spSite.WebApplication.Id, spSite.WebApplication.Name, spSite.Url, owner, secondaryContact);
+
+            using (SPWeb spWeb = spSite.RootWeb)
+            {
+                pbSite.RootWeb = ConstructPBWebAllLevels(spWeb, spSite);
+                pbSite.RootWebId = pbSite.RootWeb.Id;
+            }
+            //Add all webs to allWebs.
+            AddWebToAllWebs(pbSite, pbSite.RootWeb);
+            return pbSite;
+        }
+
+        /// <summary>
+        /// Returns the login name of the site collection owner, or null when there is none or
+        /// the server throws while reading it.
+        /// </summary>
+        private static string GetOwnerLoginName(SPSite spSite)
+        {
             string owner = null;
             try
             {
@@ -202,16 +211,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             catch
             {
             }
-            PBSite pbSite = new PBSite(spSite.ID, spSite.WebApplication.Id, spSite.WebApplication.Name, spSite.Url, owner, secondaryContact);
-
-            using (SPWeb spWeb = spSite.RootWeb)
-            {
-                pbSite.RootWeb = ConstructPBWebAllLevels(spWeb, spSite);
-                pbSite.RootWebId = pbSite.RootWeb.Id;
-            }
-            //Add all webs to allWebs.
-            AddWebToAllWebs(pbSite, pbSite.RootWeb);
-            return pbSite;
+            return owner;
         }
 
         private static void AddWebToAllWebs(PBSite pbSite, PBWeb parentWeb)

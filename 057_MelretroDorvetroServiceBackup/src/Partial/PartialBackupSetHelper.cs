@@ -199,12 +199,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       var bytes = new byte[fileLength];
       using (foo)
       {
-        var offset = 0;
-        int read;
-        while (offset < bytes.Length && (read = foo.Read(bytes, offset, bytes.Length - offset)) > 0)
-        {
-          offset += read;
-        }
+        FileIOHelper.ReadUpTo(foo, bytes, 0, bytes.Length);
       }
 
       // DO NOT STREAM AND RETURN THE RESULTS! File will get closed

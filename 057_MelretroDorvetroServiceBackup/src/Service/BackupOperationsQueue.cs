@@ -95,9 +95,6 @@ namespace Melretro.Dorvetro.Service.Backup.Service
                     Enqueue(operationConfig);
                 }
 
-                if (operationConfig.StatusCode != OperationStatusCode.InProgress)
-                    operationConfig.StatusCode = OperationStatusCode.Error;
-
                 Logger.Instance.Error(ex);
                 Logger.Instance.Verbose(ex.Message);
                 throw;

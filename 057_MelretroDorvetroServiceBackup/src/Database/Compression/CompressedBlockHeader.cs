@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Melretro.Dorvetro.Service.Backup.Helpers;
 using Melretro.Dorvetro.Shared;
 
 namespace Melretro.Dorvetro.Service.Backup.Database.Compression
@@ -84,15 +85,9 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 
         private static void ReadFully(Stream readStream, byte[] buffer, int count)
         {
-            var offset = 0;
-            while (offset < count)
+            if (FileIOHelper.ReadUpTo(readStream, buffer, 0, count) < count)
             {
-                var read = readStream.Read(buffer, offset, count - offset);
-                if (read <= 0)
-                {
-                    throw new PBException("Compressed block header is truncated; backup is corrupted");
-                }
-                offset += read;
+                throw new PBException("Compressed block header is truncated; backup is corrupted");
             }
         }
 

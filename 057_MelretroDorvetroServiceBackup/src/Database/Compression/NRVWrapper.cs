@@ -155,8 +155,6 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 			byte[] outputBuffer, int outputBufferOffset, out int outputBufferLength,
 			NRVCompressAlgorithm algorithm)
 		{
-			outputBufferLength = outputBuffer.Length;
-			
 			// NRV_*_compress requires pointers for the lengths
 			outputBufferLength = outputBuffer.Length - outputBufferOffset;
 			// The native routine expects a 64-bit length it can overwrite, so the int is widened

@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 
 using Melretro.Dorvetro.Service.Backup.Database;
+using Melretro.Dorvetro.Service.Backup.Helpers;
 using Melretro.Dorvetro.Shared;
 
 namespace Melretro.Dorvetro.Service.Backup.Database.VDI
@@ -289,9 +290,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.VDI
                     size = (int)command->size;
                     // Restore direction: size bytes of the managed buffer are copied into the
                     // server's buffer.
-                    int total = 0, read;
-                    while (total < size && (read = compressionStream.Read(buffer, total, size - total)) > 0)
-                        total += read;
+                    int total = FileIOHelper.ReadUpTo(compressionStream, buffer, 0, size);
 
                     Marshal.Copy(buffer, 0, command->buffer, total);
                     transferred = (uint)total;

@@ -106,7 +106,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                 compressedStream.Seek(endPosition, SeekOrigin.Begin);
                 byte[] trailingBlock = new byte[padding];
                 compressedStream.Write(trailingBlock, 0, padding);
-                compressedStream.Seek(endPosition + padding, SeekOrigin.Begin);
 
                 endPosition += padding;
             }

@@ -219,13 +219,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers
 						{
 							List<SPFieldLookupValue> multipleValCollec = (List<SPFieldLookupValue>)((SPFieldLookupValueCollection)temp);
 							Dictionary<Guid, string> saveableMultipleValCollec = new Dictionary<Guid, string>(multipleValCollec.Count);
+							SPList lookupList = null;
 							foreach (SPFieldLookupValue s in multipleValCollec)
 							{
 								SPListItem lookupItem = null;
 								try
 								{
-									SPFieldLookup lookupField = (SPFieldLookup)field;
-									lookupItem = item.ParentList.ParentWeb.Lists[new Guid(lookupField.LookupList)].GetItemById(s.LookupId);
+									if (lookupList == null)
+										lookupList = item.ParentList.ParentWeb.Lists[new Guid(((SPFieldLookup)field).LookupList)];
+									lookupItem = lookupList.GetItemById(s.LookupId);
 								}
 								catch
 								{

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime;
+using Melretro.Dorvetro.Service.Backup.Helpers;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.SPWrappers;
 using Melretro.Dorvetro.Shared.SPWrappers.BackupSet;
@@ -92,12 +93,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                             {
                                 RestoreConfig.FileBytes = new byte[fileInStream.Length];
                             }
-                            int totalRead = 0;
-                            int bytesRead;
-                            while (totalRead < RestoreConfig.FileBytes.Length && (bytesRead = fileInStream.Read(RestoreConfig.FileBytes, totalRead, RestoreConfig.FileBytes.Length - totalRead)) > 0)
-                            {
-                                totalRead += bytesRead;
-                            }
+                            FileIOHelper.ReadUpTo(fileInStream, RestoreConfig.FileBytes, 0, RestoreConfig.FileBytes.Length);
                             return;
                         }
                         catch (System.InsufficientMemoryException)

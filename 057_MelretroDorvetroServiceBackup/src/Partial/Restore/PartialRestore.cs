@@ -203,7 +203,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 				var internalPBList = (InternalPBList)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, pbList.Id);
 				var internalPBWeb = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, internalPBList.ParentWeb);
 
-				RecurseListObjects(spBuilder, pbList, internalPBList, internalPBWeb, null, null);
+				RecurseListObjects(spBuilder, pbList, internalPBList, internalPBWeb, null);
 			}
 		}
 

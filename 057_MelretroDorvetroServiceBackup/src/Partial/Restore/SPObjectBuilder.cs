@@ -857,13 +857,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                         {
                             Dictionary<Guid, string> objectDictionary = (Dictionary<Guid, string>) objectValue;
                             SPFieldLookupValueCollection newLookupValueCollection = new SPFieldLookupValueCollection();
+                            SPList lookupList = null;
                             foreach (KeyValuePair<Guid, string> keyValuePair in objectDictionary)
                             {
                                 // key: InternalPBListItem.id; value: InternalPBListItem.Name
                                 if (listItemTable.ContainsKey(keyValuePair.Key))
                                 {
-                                    SPFieldLookup spFieldLookup = (SPFieldLookup)spField;
-                                    SPListItem spMappedListItem = spListItem.ParentList.ParentWeb.Lists[new Guid(spFieldLookup.LookupList)].GetItemByUniqueId(listItemTable[keyValuePair.Key]);
+                                    if (lookupList == null)
+                                        lookupList = spListItem.ParentList.ParentWeb.Lists[new Guid(((SPFieldLookup)spField).LookupList)];
+                                    SPListItem spMappedListItem = lookupList.GetItemByUniqueId(listItemTable[keyValuePair.Key]);
                                     newLookupValueCollection.Add(new SPFieldLookupValue(string.Format(@"{0};#{1}", spMappedListItem.ID, keyValuePair.Value)));
                                 }
                             }
@@ -1886,7 +1888,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 if (pbSite.Quota.QuotaId != 0)
                 {
                     SPQuotaTemplate spQuotaTemplate = SPWebService.ContentService.QuotaTemplates[pbSite.Quota.QuotaTemplateName];
-                    if (spQuotaTemplate == null)
+                    bool isNewQuotaTemplate = spQuotaTemplate == null;
+                    if (isNewQuotaTemplate)
                     {
                         spQuotaTemplate = new SPQuotaTemplate();
                         spQuotaTemplate.Name = pbSite.Quota.QuotaTemplateName;
@@ -1894,7 +1897,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                     spQuotaTemplate.InvitedUserMaximumLevel = pbSite.Quota.InvitedUserMaximumLevel;
                     spQuotaTemplate.StorageMaximumLevel = pbSite.Quota.StorageMaximumLevel;
                     spQuotaTemplate.StorageWarningLevel = pbSite.Quota.StorageWarningLevel;
-                    if (SPWebService.ContentService.QuotaTemplates[spQuotaTemplate.Name] == null)
+                    if (isNewQuotaTemplate)
                     {
                         SPWebService.ContentService.QuotaTemplates.Add(spQuotaTemplate);
                     }

@@ -42,11 +42,12 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.InternalSPWrappers.IndexedCol
 
         public override void RemoveAt(Int32 index)
         {
-            if (base.List[index] != null)
+            InternalPBUser user = (InternalPBUser)base.List[index];
+            if (user != null)
             {
-                String sid = ((InternalPBUser)base.List[index]).Sid;
+                String sid = user.Sid;
                 if (!String.IsNullOrEmpty(sid)) { this.indexedBySid.Remove(sid); }
-                if (this.indexedByLoginName.ContainsKey(((InternalPBUser)base.List[index]).LoginName) && Object.ReferenceEquals(this.indexedByLoginName[((InternalPBUser)base.List[index]).LoginName], base.List[index])) { this.indexedByLoginName.Remove(((InternalPBUser)base.List[index]).LoginName); }
+                if (this.indexedByLoginName.ContainsKey(user.LoginName) && Object.ReferenceEquals(this.indexedByLoginName[user.LoginName], user)) { this.indexedByLoginName.Remove(user.LoginName); }
                 base.RemoveAt(index);
             }
         }
