@@ -463,21 +463,16 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
 
                     // Reseting server remarks
                     _iServer.Remarks = null;
-
-                    long currentRunningThreads = Interlocked.Decrement(ref _runningThreads);
-                    if (currentRunningThreads < 0)
-                    {
-                        currentRunningThreads = Interlocked.Exchange(ref _runningThreads, 0);
-                    }
-
-                    Logger.Instance.Debug($"JobId:{job.JobID}, _runningThreads from {nameof(ExecuteJob)} completed = {currentRunningThreads}");
                 }
-                else
+
+                long currentRunningThreads = Interlocked.Decrement(ref _runningThreads);
+                if (currentRunningThreads < 0)
                 {
-                    if (Interlocked.Decrement(ref _runningThreads) < 0)
-                    {
-                        Interlocked.Exchange(ref _runningThreads, 0);
-                    }
+                    currentRunningThreads = Interlocked.Exchange(ref _runningThreads, 0);
+                }
+                if (isJobActive)
+                {
+                    Logger.Instance.Debug($"JobId:{job.JobID}, _runningThreads from {nameof(ExecuteJob)} completed = {currentRunningThreads}");
                 }
 
                 job.ServerActivity.Dispose();

@@ -100,26 +100,13 @@ namespace Brabefen.Cloud.Platform.ExchangeOnline
             }
 
             var children = filter.Children.ToList();
-            int i = 0;
-
-            if (childrenCount % 2 != 0)
+            for (int i = 0; i < children.Count; i++)
             {
-                BuildGroupString(sb, children[i++]);
-                if (i < childrenCount)
+                if (i > 0)
                 {
                     sb.Append(string.Format(" {0} ", condition));
                 }
-            }
-
-            while (i < childrenCount)
-            {
-                BuildGroupString(sb, children[i++]);
-                sb.Append(string.Format(" {0} ", condition));
-                BuildGroupString(sb, children[i++]);
-                if (i < childrenCount)
-                {
-                    sb.Append(string.Format(" {0} ", condition));
-                }
+                BuildGroupString(sb, children[i]);
             }
             
         }

@@ -197,22 +197,12 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 
         private static AuthenticationServiceClient GetAuthServiceClient(CookieValidateIdentityContext context)
         {
-            try
-            {
-                var userContextProvider = new CookieUserContextProvider(context);
-                // The identity service address is looked up on each call from the request's
-                // service catalog; GetCoreServiceFactory builds the per-request container if it is
-                // not yet ready.
-                var uri = new Uri(context.OwinContext.GetCoreServiceFactory().GetServiceCatalogProvider().GetService("IdentityService").Url);
-                return new AuthenticationServiceClient(userContextProvider.ClientId, uri, userContextProvider, null, null);
-            }
-            catch (Exception e)
-            {
-                var errorMessage = e.Message;
-                throw;
-            }
-
-            return null;
+            var userContextProvider = new CookieUserContextProvider(context);
+            // The identity service address is looked up on each call from the request's
+            // service catalog; GetCoreServiceFactory builds the per-request container if it is
+            // not yet ready.
+            var uri = new Uri(context.OwinContext.GetCoreServiceFactory().GetServiceCatalogProvider().GetService("IdentityService").Url);
+            return new AuthenticationServiceClient(userContextProvider.ClientId, uri, userContextProvider, null, null);
         }
 
     }

@@ -262,11 +262,13 @@ namespace Brabefen.Cloud.Messaging.AzureServiceBus
             }
 
             // if zero left, delete the topic too
-            var topicExists = await _namespaceManager.TopicExistsAsync(topicPath).ConfigureAwait(false);
-            var numberOfSubscriptionsRemaining = topicExists ? await _namespaceManager.GetSubscriptionsAsync(topicPath).ConfigureAwait(false) : Enumerable.Empty<SubscriptionDescription>();
-            if (topicExists && (numberOfSubscriptionsRemaining.Count() == 0))
+            if (await _namespaceManager.TopicExistsAsync(topicPath).ConfigureAwait(false))
             {
-                await _namespaceManager.DeleteTopicAsync(topicPath).ConfigureAwait(false);
+                var numberOfSubscriptionsRemaining = await _namespaceManager.GetSubscriptionsAsync(topicPath).ConfigureAwait(false);
+                if (numberOfSubscriptionsRemaining.Count() == 0)
+                {
+                    await _namespaceManager.DeleteTopicAsync(topicPath).ConfigureAwait(false);
+                }
             }
         }
 

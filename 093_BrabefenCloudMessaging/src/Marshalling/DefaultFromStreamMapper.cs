@@ -15,6 +15,9 @@ namespace Brabefen.Cloud.Messaging.Marshalling
     {
         private IMarshallingPipelineFactory _marshallingFactory;
 
+        // One binder per closed T: the base binder caches resolved types, and the payload check still runs on each bind.
+        private static readonly PayloadTypeBinder Binder = new PayloadTypeBinder();
+
         /// <summary/>
 		public DefaultFromStreamMapper(IMarshallingPipelineFactory marshallingFactory)
         {
@@ -39,7 +42,7 @@ namespace Brabefen.Cloud.Messaging.Marshalling
                 input.Position = 0;
                 source = marshaller.ReadAsync(input, CancellationToken.None).ConfigureAwait(false).GetAwaiter().GetResult();
                 var reader = new StreamReader(source);
-                var model = JsonConvert.DeserializeObject<T>(reader.ReadToEnd(), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new PayloadTypeBinder() }); 
+                var model = JsonConvert.DeserializeObject<T>(reader.ReadToEnd(), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = Binder }); 
                 reader.Close();
                 return model;
             }

@@ -2615,22 +2615,15 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
             viewXml.Append("<View Scope='RecursiveAll'><Query>");
 
             var processingQuery = FilterBuilder.QueryOptions();
-            processingQuery.Where = query.Where;
 
             var endIdFilter = FilterBuilder.IsLessThan("ID", endId);
             var startIdFilter = FilterBuilder.IsGreaterThanOrEqual("ID", startId);
-            if (processingQuery.Where != null)
-            {
-                processingQuery.Where =
-                    FilterBuilder.And(startIdFilter,
-                    FilterBuilder.And(endIdFilter, processingQuery.Where));
-            }
-            else
-            {
-                processingQuery.Where = FilterBuilder.And(startIdFilter, endIdFilter);
-            }
+            // And() skips a null operand, so with no Where this is And(startIdFilter, endIdFilter).
+            processingQuery.Where =
+                FilterBuilder.And(startIdFilter,
+                FilterBuilder.And(endIdFilter, query.Where));
 
-            if (processingQuery.Where != null && visitor.ParseWhereString(processingQuery.Where))
+            if (visitor.ParseWhereString(processingQuery.Where))
             {
                 viewXml.Append(visitor.FilterWhereClause);
             }

@@ -497,7 +497,7 @@ namespace Melretro.WebHelp.CommandLine.ObjectModel {
                     argBuilder.Append(BACKSLASH, backslashcount);
                 }
                 //Make sure we only add the last arg if it's not empty or was quoted
-                if(argBuilder.Length > 0 || insideQuotes || hadQuotes) {
+                if(argBuilder.Length > 0 || hadQuotes) {
                     //Parse any remaining argBuilder, since we are at the end
                     args.Add(argBuilder.ToString());
                 }

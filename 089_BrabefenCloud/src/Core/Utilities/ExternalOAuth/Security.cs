@@ -72,10 +72,6 @@ namespace Brabefen.Cloud.Core.Utilities.ExternalOAuth
                     retVal = plainMessage;
                 }
             }
-            catch
-            {
-                throw;
-            }
             finally
             {
                 if (objCryptoStream != null)
@@ -147,10 +143,6 @@ namespace Brabefen.Cloud.Core.Utilities.ExternalOAuth
                         retVal = encryptedBase64;
                     }
                 }
-            }
-            catch
-            {
-                throw;
             }
             finally
             {
