@@ -153,11 +153,6 @@ namespace Brabefen.SharePoint.Adapters.DB
                     xmlWriter.WriteEndElement();
                 }
             }
-            catch (Exception oEx)
-            {
-                string sErr = oEx.Message;
-                throw;
-            }
             finally
             {
                 xmlWriter.WriteEndElement();

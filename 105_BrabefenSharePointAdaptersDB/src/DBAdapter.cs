@@ -506,14 +506,15 @@ namespace Brabefen.SharePoint.Adapters.DB
 							"(Select Title from Webs where d.WebId=Id) as WebTitle, " +
 							" (Select FullUrl from Webs where d.WebId=Id) as WebPath, d.ListId, d.WebId, d.SiteId";
 
+						string sFilters = sbDateModifiers.ToString() + (parameters.Recursive ? "" : " and d.WebId=@WebId");
+
 						string sQuery =
 							sDeclaration +
 							"Select " + m_sSelectClause + " from " + fromClause +
 							" where d.DirName LIKE @DirName and d.SiteId=@SiteId" +
-							inClause +
-							sbDateModifiers.ToString() + (parameters.Recursive ? "" : " and d.WebId=@WebId");
+							inClause + sFilters;
 
-						sQuery2 = sDeclaration + sQuery2 + sbDateModifiers.ToString() + (parameters.Recursive ? "" : " and d.WebId=@WebId");
+						sQuery2 = sDeclaration + sQuery2 + sFilters;
 
 						if (parameters.ListID != null)
 						{

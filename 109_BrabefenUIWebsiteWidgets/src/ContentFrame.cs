@@ -315,12 +315,12 @@ namespace Brabefen.UI.Website.Widgets
             }
 
             // The user can still edit the options here; the steps below run only after OK.
-            ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            DialogResult exdResult = EXD.ShowDialog();
-            EXD.Dispose();
-            if (exdResult != DialogResult.OK)
+            using (ExtractXPathDialog EXD = new ExtractXPathDialog(options))
             {
-                return;
+                if (EXD.ShowDialog() != DialogResult.OK)
+                {
+                    return;
+                }
             }
 
             // This runs after the options dialog, so cancelling the multi-item warning discards
@@ -368,70 +368,65 @@ namespace Brabefen.UI.Website.Widgets
             // The existing properties are handed to the creation dialog along with preset values:
             // an empty name, the TextMoniker type and the "Extracted Content" category.
             RecordPropertyDescriptorList properties = (RecordPropertyDescriptorList)this.Workspace.GetProperties();
-            PropertyCreateDialog create = new PropertyCreateDialog(properties);
-            create.PropertyName = string.Empty;
-            create.PropertyType = typeof (TextMoniker);
-            create.Category = "Extracted Content";
-
-            if (create.ShowDialog() != DialogResult.OK)
+            using (PropertyCreateDialog create = new PropertyCreateDialog(properties))
             {
-                create.Dispose();
-                return;
-            }
+                create.PropertyName = string.Empty;
+                create.PropertyType = typeof (TextMoniker);
+                create.Category = "Extracted Content";
 
-            ExtractContentFromUrlAction action = new ExtractContentFromUrlAction();
-            ActionOptionsProvider.SetOptionsToDefault(action);
+                if (create.ShowDialog() != DialogResult.OK)
+                {
+                    return;
+                }
 
-            ExtractContentOptions options = action.ActionOptions;
-            options.SourceProperty = w_contentFrameTarget.ViewingProperty.Name;
-            options.SearchHtml = true;
-            options.Logic = ExtractContentOptions.SearchLogic.Custom;
-            options.SearchExpression = control.XHtmlFindView.TextBoxValue;
+                ExtractContentFromUrlAction action = new ExtractContentFromUrlAction();
+                ActionOptionsProvider.SetOptionsToDefault(action);
 
-            if (control.Document.MatchedNodes.Count > 1)
-            {
-                options.Detail = ExtractContentOptions.ReturnDetail.ContentOnly;
-            }
+                ExtractContentOptions options = action.ActionOptions;
+                options.SourceProperty = w_contentFrameTarget.ViewingProperty.Name;
+                options.SearchHtml = true;
+                options.Logic = ExtractContentOptions.SearchLogic.Custom;
+                options.SearchExpression = control.XHtmlFindView.TextBoxValue;
 
-            ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            DialogResult exdResult = EXD.ShowDialog();
-            EXD.Dispose();
+                if (control.Document.MatchedNodes.Count > 1)
+                {
+                    options.Detail = ExtractContentOptions.ReturnDetail.ContentOnly;
+                }
 
-            if (exdResult != DialogResult.OK)
-            {
-                create.Dispose();
-                return;
-            }
+                using (ExtractXPathDialog EXD = new ExtractXPathDialog(options))
+                {
+                    if (EXD.ShowDialog() != DialogResult.OK)
+                    {
+                        return;
+                    }
+                }
 
-            if (!this.ShowMultiItemWarning())
-            {
-                create.Dispose();
-                return;
-            }
+                if (!this.ShowMultiItemWarning())
+                    return;
             
-            // The property is created only after every dialog is confirmed, so cancelling at any
-            // step leaves the workspace schema unchanged.
-            RecordPropertyDescriptor newProperty = this.Workspace.AddProperty(create.PropertyName, create.PropertyType, create.Category, create.PropertyName, "", false, false, false) as RecordPropertyDescriptor;
-            newProperty.SetDisplayName(create.DisplayName);
-            newProperty.SetDescription(create.Description);
-            create.Dispose();
-            // Changes are committed before the menu rebuild so GetProperties already includes the
-            // new property.
-            this.Workspace.CommitChanges();
+                // The property is created only after every dialog is confirmed, so cancelling at any
+                // step leaves the workspace schema unchanged.
+                RecordPropertyDescriptor newProperty = this.Workspace.AddProperty(create.PropertyName, create.PropertyType, create.Category, create.PropertyName, "", false, false, false) as RecordPropertyDescriptor;
+                newProperty.SetDisplayName(create.DisplayName);
+                newProperty.SetDescription(create.Description);
+                // Changes are committed before the menu rebuild so GetProperties already includes the
+                // new property.
+                this.Workspace.CommitChanges();
 
-            BuildExtractContentMenu(); //rebuild the menu to include the new property.
+                BuildExtractContentMenu(); //rebuild the menu to include the new property.
 
-            // The target can be set only now, because the new property's name is not known until
-            // it has been created.
-            options.TargetProperty = newProperty.Name;
+                // The target can be set only now, because the new property's name is not known until
+                // it has been created.
+                options.TargetProperty = newProperty.Name;
             
 
-            if (action.UseStickySettings)
-            {
-                ActionOptionsProvider.UpdateDefaultOptionsXml(action);
-            }
+                if (action.UseStickySettings)
+                {
+                    ActionOptionsProvider.UpdateDefaultOptionsXml(action);
+                }
 
-            this.ExtractContentToColumn(action);
+                this.ExtractContentToColumn(action);
+            }
         }
 
         /// <summary>
@@ -472,12 +467,12 @@ namespace Brabefen.UI.Website.Widgets
             // level keeps its default because a path is not checked for multiple matches.
             options.SearchExpression = control.XHtmlFindView.Document.Selection.Path;
 
-            ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            DialogResult exdResult = EXD.ShowDialog();
-            EXD.Dispose();
-            if (exdResult != DialogResult.OK)
+            using (ExtractXPathDialog EXD = new ExtractXPathDialog(options))
             {
-                return;
+                if (EXD.ShowDialog() != DialogResult.OK)
+                {
+                    return;
+                }
             }
 
             if (!this.ShowMultiItemWarning())
@@ -518,61 +513,57 @@ namespace Brabefen.UI.Website.Widgets
             }
 
             RecordPropertyDescriptorList properties = (RecordPropertyDescriptorList)this.Workspace.GetProperties();
-            PropertyCreateDialog create = new PropertyCreateDialog(properties);
-            create.PropertyName = string.Empty;
-            create.PropertyType = typeof(TextMoniker);
-            create.Category = "Extracted Content";
-
-            DialogResult result = create.ShowDialog();
-
-           if (result != DialogResult.OK)
-           {
-                create.Dispose();
-                return;
-           }
-
-            ExtractContentFromUrlAction action = new ExtractContentFromUrlAction();
-            ActionOptionsProvider.SetOptionsToDefault(action);
-
-            ExtractContentOptions options = action.ActionOptions;
-            options.SourceProperty = w_contentFrameTarget.ViewingProperty.Name;
-            options.SearchHtml = true;
-            options.Logic = ExtractContentOptions.SearchLogic.Custom;
-            options.SearchExpression = control.XHtmlFindView.Document.Selection.Path;
-
-            ExtractXPathDialog EXD = new ExtractXPathDialog(options);
-            DialogResult exdResult = EXD.ShowDialog();
-            EXD.Dispose();
-            if (exdResult != DialogResult.OK)
+            using (PropertyCreateDialog create = new PropertyCreateDialog(properties))
             {
-                create.Dispose();
-                return;
-            }
+                create.PropertyName = string.Empty;
+                create.PropertyType = typeof(TextMoniker);
+                create.Category = "Extracted Content";
 
-            if (!this.ShowMultiItemWarning())
-            {
-                create.Dispose();
-                return;
-            }
+                DialogResult result = create.ShowDialog();
 
-            // As in the highlighted variant, the schema changes only after every dialog has been
-            // accepted.
-            RecordPropertyDescriptor newProperty = this.Workspace.AddProperty(create.PropertyName, create.PropertyType, create.Category, create.PropertyName, "", false, false, false) as RecordPropertyDescriptor;
-            newProperty.SetDisplayName(create.DisplayName);
-            newProperty.SetDescription(create.Description);
-            create.Dispose();
-            this.Workspace.CommitChanges();
+               if (result != DialogResult.OK)
+               {
+                    return;
+               }
 
-            BuildExtractContentMenu(); //rebuild the menu to include the new property.
+                ExtractContentFromUrlAction action = new ExtractContentFromUrlAction();
+                ActionOptionsProvider.SetOptionsToDefault(action);
 
-            options.TargetProperty = newProperty.Name;
+                ExtractContentOptions options = action.ActionOptions;
+                options.SourceProperty = w_contentFrameTarget.ViewingProperty.Name;
+                options.SearchHtml = true;
+                options.Logic = ExtractContentOptions.SearchLogic.Custom;
+                options.SearchExpression = control.XHtmlFindView.Document.Selection.Path;
+
+                using (ExtractXPathDialog EXD = new ExtractXPathDialog(options))
+                {
+                    if (EXD.ShowDialog() != DialogResult.OK)
+                    {
+                        return;
+                    }
+                }
+
+                if (!this.ShowMultiItemWarning())
+                    return;
+
+                // As in the highlighted variant, the schema changes only after every dialog has been
+                // accepted.
+                RecordPropertyDescriptor newProperty = this.Workspace.AddProperty(create.PropertyName, create.PropertyType, create.Category, create.PropertyName, "", false, false, false) as RecordPropertyDescriptor;
+                newProperty.SetDisplayName(create.DisplayName);
+                newProperty.SetDescription(create.Description);
+                this.Workspace.CommitChanges();
+
+                BuildExtractContentMenu(); //rebuild the menu to include the new property.
+
+                options.TargetProperty = newProperty.Name;
          
-            if(action.UseStickySettings)
-            {
-                ActionOptionsProvider.UpdateDefaultOptionsXml(action);
-            }
+                if(action.UseStickySettings)
+                {
+                    ActionOptionsProvider.UpdateDefaultOptionsXml(action);
+                }
 
-            this.ExtractContentToColumn(action);
+                this.ExtractContentToColumn(action);
+            }
         }
 
         /// <summary>
@@ -854,18 +845,17 @@ namespace Brabefen.UI.Website.Widgets
                 string message = "This will extract content for all " + Workspace.Records.ListView.SelectedObjects.Length + " items " +
                     "currently selected in the workspace.";
 
-                ExtractContentMultipleItemsWarningDialog notify = new ExtractContentMultipleItemsWarningDialog("Multiple Items Selected", message);
-                DialogResult reslt = notify.ShowDialog();
-                bool hideWarning = notify.HideWarning;
-                notify.Dispose();
-                if (reslt != DialogResult.OK)
-                    return false;
-                // Hiding the warning writes false into the stored defaults, so later calls return
-                // true without asking.
-                if (hideWarning)
+                using (ExtractContentMultipleItemsWarningDialog notify = new ExtractContentMultipleItemsWarningDialog("Multiple Items Selected", message))
                 {
-                    action.ActionOptions.DisplayMultiItemWarning = false;
-                    ActionOptionsProvider.UpdateDefaultOptionsXml(action);
+                    if (notify.ShowDialog() != DialogResult.OK)
+                        return false;
+                    // Hiding the warning writes false into the stored defaults, so later calls
+                    // return true without asking.
+                    if (notify.HideWarning)
+                    {
+                        action.ActionOptions.DisplayMultiItemWarning = false;
+                        ActionOptionsProvider.UpdateDefaultOptionsXml(action);
+                    }
                 }
             }
             return true;

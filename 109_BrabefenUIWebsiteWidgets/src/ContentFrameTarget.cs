@@ -57,8 +57,8 @@ namespace Brabefen.UI.Website.Widgets
         /// </summary>
         private VisualizeMode m_iVisualizeMode = VisualizeMode.Rendered;
         /// <summary>
-        /// These delegate instances are stored so that -= in the Workspace setter removes exactly
-        /// what += added.
+        /// These delegate instances are stored so that -= in DetachWorkspace removes exactly what
+        /// += in the Workspace setter added.
         /// </summary>
         private Workspace.SettingsChangedHandler m_settingsChangedHandler;
         private Workspace.PropertiesChangedHandler m_propertiesChangedHandler;
@@ -87,12 +87,7 @@ namespace Brabefen.UI.Website.Widgets
         {
             if (disposing)
             {
-                if (m_workspace != null)
-                {
-                    m_workspace.SettingsChanged -= m_settingsChangedHandler;
-                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
-                    m_workspace.PropertiesChanged -= m_propertiesChangedHandler;
-                }
+                DetachWorkspace();
                 if (components != null)
                 {
                     components.Dispose();
@@ -242,15 +237,7 @@ namespace Brabefen.UI.Website.Widgets
 
                 // Unsubscribe from the old workspace first, so its events stop calling into this
                 // control after the switch.
-                if (m_workspace != null)
-                {
-                    m_workspace.SettingsChanged -= m_settingsChangedHandler;
-                    m_settingsChangedHandler = null;
-                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
-                    m_currentIndexChangedHandler = null;
-                    m_workspace.PropertiesChanged -= this.m_propertiesChangedHandler;
-                    this.m_propertiesChangedHandler = null;
-                }
+                DetachWorkspace();
 
                 m_workspace = value;
 
@@ -269,6 +256,23 @@ namespace Brabefen.UI.Website.Widgets
                 // and UpdateUI returns early.
                 UpdateProperties();
                 UpdateUI();
+            }
+        }
+
+        /// <summary>
+        /// Unsubscribes the handlers from the current workspace, if any, and clears them. The
+        /// workspace itself is left assigned; the Workspace setter replaces it afterwards.
+        /// </summary>
+        private void DetachWorkspace()
+        {
+            if (m_workspace != null)
+            {
+                m_workspace.SettingsChanged -= m_settingsChangedHandler;
+                m_settingsChangedHandler = null;
+                m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+                m_currentIndexChangedHandler = null;
+                m_workspace.PropertiesChanged -= this.m_propertiesChangedHandler;
+                this.m_propertiesChangedHandler = null;
             }
         }
 

@@ -145,18 +145,15 @@ namespace Brabefen.UI.Website.Widgets
             set
             {
                 // Assigning the current value raises no event; it only refreshes the buttons.
-                if (m_cmMode == value)
+                if (m_cmMode != value)
                 {
-                    UpdateUI();
-                    return;
+                    m_cmMode = value;
+
+                    // Subscribers run before UpdateUI, so during the event the property already
+                    // returns the new mode while the buttons may still show the old one.
+                    if (BrowserViewModeChanged != null)
+                        BrowserViewModeChanged(m_cmMode);
                 }
-
-                m_cmMode = value;
-
-                // Subscribers run before UpdateUI, so during the event the property already
-                // returns the new mode while the buttons may still show the old one.
-                if (BrowserViewModeChanged != null)
-                    BrowserViewModeChanged(m_cmMode);
 
                 UpdateUI();
             }

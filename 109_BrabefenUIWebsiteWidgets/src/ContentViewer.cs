@@ -107,13 +107,7 @@ namespace Brabefen.UI.Website.Widgets
                 {
                     components.Dispose();
                 }
-                if (m_workspace != null)
-                {
-                    m_workspace.SettingsChanged -= m_settingsChangedHandler;
-                    m_workspace.Records.ListView.ListChanged -= m_listChangedHandler;
-                    m_workspace.Records.ListView.SelectedIndicesChanged -= m_selectedIndicesChangedHandler;
-                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
-                }
+                DetachWorkspace();
             }
             base.Dispose( disposing );
         }
@@ -414,20 +408,7 @@ namespace Brabefen.UI.Website.Widgets
                     return;
                 }
 
-                if (m_workspace != null)
-                {
-                    m_workspace.SettingsChanged -= m_settingsChangedHandler;
-                    m_settingsChangedHandler = null;
-
-                    m_workspace.Records.ListView.ListChanged -= m_listChangedHandler;
-                    m_listChangedHandler = null;
-
-                    m_workspace.Records.ListView.SelectedIndicesChanged -= m_selectedIndicesChangedHandler;
-                    m_selectedIndicesChangedHandler = null;
-
-                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
-                    m_currentIndexChangedHandler = null;
-                }
+                DetachWorkspace();
 
                 m_workspace = value;
 
@@ -887,6 +868,28 @@ namespace Brabefen.UI.Website.Widgets
         #endregion
 
         #region Private Methods
+        /// <summary>
+        /// Unsubscribes the handlers from the current workspace, if any, and clears them. The
+        /// workspace itself is left assigned; the Workspace setter replaces it afterwards.
+        /// </summary>
+        private void DetachWorkspace()
+        {
+            if (m_workspace != null)
+            {
+                m_workspace.SettingsChanged -= m_settingsChangedHandler;
+                m_settingsChangedHandler = null;
+
+                m_workspace.Records.ListView.ListChanged -= m_listChangedHandler;
+                m_listChangedHandler = null;
+
+                m_workspace.Records.ListView.SelectedIndicesChanged -= m_selectedIndicesChangedHandler;
+                m_selectedIndicesChangedHandler = null;
+
+                m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+                m_currentIndexChangedHandler = null;
+            }
+        }
+
         /// <summary>
         /// Sets the current index first. If the target is already selected the selection stays as
         /// it is, so stepping through a multi-record selection keeps it intact. Otherwise the

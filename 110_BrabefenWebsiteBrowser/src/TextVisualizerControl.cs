@@ -31,16 +31,14 @@ namespace Brabefen.Website.Browser
 
         public void LoadURL(string sURL)
         {
+            int iRequest;
             lock (m_oLoadLock)
             {
                 m_sURL = sURL;
-                m_iRequest++;
+                iRequest = ++m_iRequest;
             }
 
-            // The worker reads the URL property when it runs, so it fetches whatever address was
-            // stored last, not necessarily this call's argument.
-            ThreadStart ts = new ThreadStart(LoadURLSynchronously);
-            Thread urlThread = new Thread(ts);
+            Thread urlThread = new Thread(() => LoadURLSynchronously(sURL, iRequest));
             urlThread.Start();
         }
 
@@ -76,15 +74,8 @@ namespace Brabefen.Website.Browser
         /// Runs on the background thread, and any exception from the download is shown as text
         /// prefixed with "Error loading content: " instead of escaping the thread.
         /// </summary>
-        private void LoadURLSynchronously()
+        private void LoadURLSynchronously(string sURL, int iRequest)
         {
-            string sURL;
-            int iRequest;
-            lock (m_oLoadLock)
-            {
-                sURL = m_sURL;
-                iRequest = m_iRequest;
-            }
             try
             {
                 string sResponse = WebClient.DownloadURLAsText(sURL);

@@ -602,7 +602,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                         farmConnection.ManagementServiceEndpoint, farmConnection.ActiveFarm,
                         NavigationMode == NavigationMode.FullFarm);
 
-                    if (backupServicesStatus != null && farmConnection == ActiveFarmConnection)
+                    if (backupServicesStatus != null)
                     {
                         backupServicesStatuses.Add(backupServicesStatus);
                     }
@@ -618,7 +618,6 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                         }
                         else
                         {
-                            backupServicesStatuses.Add(backupServicesStatus);
                             if (backupServicesStatus.PrimaryBackupServerStatus == ServerStatus.Failed)
                             {
                                 areAllBackupServicesRunning = false;

@@ -358,10 +358,6 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             CdbPartialRestoreRequestConfig content = null;
             try
             {
-                if (this.cdbRestoreModel != null)
-                {
-                    this.cdbRestoreModel.Overwrite = this.Overwrite;
-                }
                 if (this.SpContentTrees == null || this.SpContentTrees.Count <= 0)
                 {
                     exception = new Exception("The source tree is empty, please select an element for the restore.");
@@ -404,8 +400,8 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                     if (this.cdbRestoreModel == null)
                     {
                         this.cdbRestoreModel = new BasicRestoreModel(sourceParent.Id, sourceParent.Id, this.TargetSpNode.Id, this.TargetSpNode.Id, this.SpContentMetadata.ServerName, this.SpContentMetadata.Database, restoreType);
-                        this.cdbRestoreModel.Overwrite = this.Overwrite;
                     }
+                    this.cdbRestoreModel.Overwrite = this.Overwrite;
 
                     if (this.restoreType == PartialRestoreType.Overwrite)
                     {

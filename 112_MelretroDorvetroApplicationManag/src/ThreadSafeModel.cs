@@ -91,37 +91,19 @@ namespace Melretro.Dorvetro.Application.ManagementModels
         /// <param name="value">New value of the property</param>
         protected void SetProperty<T>(string propertyName, T value)
         {
-            object[] entry = GetEntry(propertyName);
-            if (entry == null)
+            object[] entry;
+            lock (properties)
             {
-                object[] toAdd = new object[] { value, new Object() };
-                object propertyLock = properties;
-                Monitor.Enter(propertyLock);
-                try
+                if (!properties.TryGetValue(propertyName, out entry))
                 {
-                    if (!properties.ContainsKey(propertyName))
-                        properties.Add(propertyName, toAdd);
-                    else
-                        properties[propertyName][valueIndex] = value;
-                }
-                finally
-                {
-                    Monitor.Exit(propertyLock);
+                    properties.Add(propertyName, new object[] { value, new Object() });
+                    return;
                 }
             }
-            else
+
+            lock (entry[lockIndex])
             {
-                object propertyLock = entry[lockIndex];
-                Monitor.Enter(propertyLock);
-                
-                try
-                {
-                    entry[valueIndex] = value;
-                }
-                finally
-                {
-                    Monitor.Exit(propertyLock);
-                }
+                entry[valueIndex] = value;
             }
         }
         #endregion

@@ -32,6 +32,25 @@ namespace Brabefen.Reporting.Office
         }
 
         /// <summary>
+        /// Fires Added for each part; on a DocRelationsException fires Removed for the parts already added, then rethrows.
+        /// </summary>
+        private void FirePartsAdded(IList<OfficeDocPart> parts)
+        {
+            int i = 0;
+            try
+            {
+                for (; i < parts.Count; i++)
+                    FirePartChanged(parts[i], ChangeType.Added);
+            }
+            catch (DocRelationsException)
+            {
+                for (i--; i >= 0; i--)
+                    FirePartChanged(parts[i], ChangeType.Removed);
+                throw;
+            }
+        }
+
+        /// <summary>
         /// Called when a part has changed.
         /// </summary>
         /// <param name="part">The office part that has changed.  If the change type is removed, the part must not have any changes listed.</param>
@@ -63,19 +82,14 @@ namespace Brabefen.Reporting.Office
             if(item != null)
             {
                 m_data.Insert(index, item);
-                IList<OfficeDocPart> parts = item.GetParts();
-                int i = 0;
                 try
                 {
-                    for (i = 0; i < parts.Count; i++)
-                        FirePartChanged(parts[i], ChangeType.Added);
+                    FirePartsAdded(item.GetParts());
                 }
-                catch (DocRelationsException ex)
+                catch (DocRelationsException)
                 {
-                    for (i--; i >= 0; i--)
-                        FirePartChanged(parts[i], ChangeType.Removed);
                     m_data.RemoveAt(index);
-                    throw ex;
+                    throw;
                 }
                 item.PartChanged += On_Part_Changed;
             }
@@ -113,21 +127,16 @@ namespace Brabefen.Reporting.Office
                 IList<OfficeDocPart> parts = oldValue.GetParts();
                 foreach (OfficeDocPart part in parts)
                     FirePartChanged(part, ChangeType.Removed);
-                int j = 0;
                 try
                 {
-                    parts = value.GetParts();
-                    for (j = 0; j < parts.Count; j++)
-                        FirePartChanged(parts[j], ChangeType.Added);
+                    FirePartsAdded(value.GetParts());
                 }
-                catch (DocRelationsException ex)
+                catch (DocRelationsException)
                 {
-                    for (j--; j >= 0; j--)
-                        FirePartChanged(parts[j], ChangeType.Removed);
                     parts = oldValue.GetParts();
                     foreach (OfficeDocPart part in parts)
                         FirePartChanged(part, ChangeType.Added);
-                    throw ex;
+                    throw;
                 }
                 if(oldValue != null)
                     oldValue.PartChanged -= On_Part_Changed;
@@ -149,21 +158,7 @@ namespace Brabefen.Reporting.Office
         {
             if (item != null)
             {
-                int i = 0;
-
-                IList<OfficeDocPart> parts = item.GetParts();
-                try
-                {
-                    for (i = 0; i < parts.Count; i++)
-                        FirePartChanged(parts[i], ChangeType.Added);
-                }
-                catch (DocRelationsException ex)
-                {
-                    i--;
-                    for (; i >= 0; i--)
-                        FirePartChanged(parts[i], ChangeType.Removed);
-                    throw ex;
-                }
+                FirePartsAdded(item.GetParts());
                 item.PartChanged += On_Part_Changed;
                 m_data.Add(item);
             }

@@ -763,8 +763,7 @@ namespace Brabefen.Website.Browser.InternetExplorer
                 if ( this.w_webBrowser != null )
                 {
                     this.w_toolStripButtonStop.Enabled = true;
-                    object nLevel = (int)RefreshConstants.REFRESH_COMPLETELY;
-                    this.w_webBrowser.Refresh2( ref nLevel );
+                    RefreshBrowser();
                 }
             }
             catch ( Exception )

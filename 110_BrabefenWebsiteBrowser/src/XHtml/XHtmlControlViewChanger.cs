@@ -49,22 +49,15 @@ namespace Brabefen.Website.Browser.XHtml
 
         protected override void Dispose(bool disposing)
         {
+            // Detach from the document so that it no longer holds or calls this control. This
+            // runs before the image list goes, since the setter refreshes the toolbar buttons.
+            if (disposing && (m_xhtmlDoc != null))
+                Document = null;
+
             // The components container owns the image list, so disposing it releases the toolbar
             // images.
             if (disposing && (components != null))
                 components.Dispose();
-
-            // Detach from the document so that it no longer holds or calls this control.
-            if (disposing && (m_xhtmlDoc != null))
-            {
-                m_xhtmlDoc.MatchedNodesChanged -= m_handlerMatchedNodesChanged;
-                m_handlerMatchedNodesChanged = null;
-
-                m_xhtmlDoc.SelectionChanged -= m_handlerSelectionChanged;
-                m_handlerSelectionChanged = null;
-
-                m_xhtmlDoc = null;
-            }
  
             base.Dispose(disposing);
         }

@@ -27,51 +27,23 @@ namespace Brabefen.Website.Browser.XHtml
             CharEnumerator charEnum = sText.GetEnumerator();
             for(int offset = 0; charEnum.MoveNext(); ++offset)
             {
-                switch( charEnum.Current )
-                {
-                    case '\x0':
-                    case '\x1':
-                    case '\x2':
-                    case '\x3':
-                    case '\x4':
-                    case '\x5':
-                    case '\x6':
-                    case '\x7':
-                    case '\x8':
-                    case '\xB':
-                    case '\xC':
-                    case '\xE':
-                    case '\xF':
-                    case '\x10':
-                    case '\x11':
-                    case '\x12':
-                    case '\x13':
-                    case '\x14':
-                    case '\x15':
-                    case '\x16':
-                    case '\x17':
-                    case '\x18':
-                    case '\x19':
-                    case '\x1A':
-                    case '\x1B':
-                    case '\x1C':
-                    case '\x1D':
-                    case '\x1E':
-                    case '\x1F':
-                            str[offset] = '-';
-                            break;
-
-                    default: break;
-                }
+                if (IsIllegalControl(charEnum.Current))
+                    str[offset] = '-';
             }
             for (int i = '\x0'; i <= '\x1F'; i++)
             {
-                if ((i >= 14) || (i <= 8) || (i == 11) || (i == 12))
+                if (IsIllegalControl(i))
                 {
                     str.Replace("&#" + i + ";", "&#45;");
                 }
             }
             return str.ToString();
+        }
+
+        // Every control character below 0x20 except tab (9), line feed (10) and carriage return (13).
+        private static bool IsIllegalControl(int c)
+        {
+            return c < 0x20 && c != 9 && c != 10 && c != 13;
         }
 
     }

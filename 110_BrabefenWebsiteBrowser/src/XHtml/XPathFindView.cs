@@ -603,7 +603,7 @@ namespace Brabefen.Website.Browser.XHtml
 			if(w_tsComboFindValue.Text != m_xhtmlDoc.HighlightedXPath  && !String.IsNullOrEmpty(m_xhtmlDoc.HighlightedXPath)) 
 				w_tsComboFindValue.Text = m_xhtmlDoc.HighlightedXPath;
 			//update the items list to add highlighted xpath
-            if (m_xhtmlDoc.HighlightedXPath != null && !string.IsNullOrEmpty(m_xhtmlDoc.HighlightedXPath.Trim()) && w_tsComboFindValue.Items.IndexOf(m_xhtmlDoc.HighlightedXPath) == -1)
+            if (!string.IsNullOrWhiteSpace(m_xhtmlDoc.HighlightedXPath) && w_tsComboFindValue.Items.IndexOf(m_xhtmlDoc.HighlightedXPath) == -1)
 				w_tsComboFindValue.Items.Insert(0, m_xhtmlDoc.HighlightedXPath);
 
 			// The caret is restored only while the user is editing, so typing is not disturbed

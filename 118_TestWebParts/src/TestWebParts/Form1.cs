@@ -195,8 +195,8 @@ namespace TestWebParts
         }
 
         /// <summary>
-        /// w_csSeparate_Click searches for the asterisk line to find where the XML starts, so
-        /// changing it stops both new and saved output from being split.
+        /// GetXmlStart searches for the asterisk line to find where the XML starts, so changing
+        /// it stops both new and saved output from being split or checked for Web Parts.
         /// </summary>
         private string GetOutputHeader(string serviceURL, string pageURL)
         {
@@ -205,17 +205,31 @@ namespace TestWebParts
                 "************************************************Web Part Xml************************************************\r\n";
         }
 
+        /// <summary>
+        /// Index just past GetOutputHeader's asterisk line in text, or -1 when it is absent.
+        /// </summary>
+        private int GetXmlStart(string text)
+        {
+            string header = GetOutputHeader("", "");
+
+            // Example: GetOutputHeader("", "") gives "Service Url: \r\nPageUrl: \r\n" followed
+            // by the asterisk line. Cutting at the first asterisk leaves only that line and
+            // its line break, which is the same whatever the URLs are.
+            header = header.Substring(header.IndexOf("*"));
+
+            int start = text.IndexOf(header);
+            return start < 0 ? -1 : start + header.Length;
+        }
+
         private void b_detectWebParts_Click(object sender, EventArgs e)
         {
             XmlDocument doc = new XmlDocument();
 
             string text = output.Text;
-            string header = GetOutputHeader("", "");
-            header = header.Substring(header.IndexOf("*"));
-            int start = text.IndexOf(header);
+            int start = GetXmlStart(text);
             if (start >= 0)
             {
-                text = text.Substring(start + header.Length);
+                text = text.Substring(start);
             }
 
             try
@@ -329,14 +343,7 @@ namespace TestWebParts
             {
                 string text = output.Text;
 
-                string header = GetOutputHeader("", "");
-
-                // Example: GetOutputHeader("", "") gives "Service Url: \r\nPageUrl: \r\n" followed
-                // by the asterisk line. Cutting at the first asterisk leaves only that line and
-                // its line break, which is the same whatever the URLs are.
-                header = header.Substring(header.IndexOf("*"));
-
-                int start = text.IndexOf(header);
+                int start = GetXmlStart(text);
 
                 // Text without the marker, such as output that has already been split, is left
                 // unchanged and no message is shown.
@@ -345,7 +352,7 @@ namespace TestWebParts
                     return;
                 }
 
-                text = text.Substring(start + header.Length);
+                text = text.Substring(start);
 
 
                 XmlDocument doc = new XmlDocument();
