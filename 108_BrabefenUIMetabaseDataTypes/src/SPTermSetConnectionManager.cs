@@ -108,15 +108,13 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// </summary>
         public SharePointResourceConnectionStatus GetTermSetStatus(Guid termSetId)
         {
-            lock (s_lock)
+            SPTermSetConnection connection = GetConnection(termSetId);
+            if (connection == null)
             {
-                if (!m_hashConnections.ContainsKey(termSetId))
-                {
-                    return SharePointResourceConnectionStatus.Unchecked;
-                }
-
-                return m_hashConnections[termSetId].ConnectionStatus;
+                return SharePointResourceConnectionStatus.Unchecked;
             }
+
+            return connection.ConnectionStatus;
         }
 
         public void AddConnection(SPTermSet spTermSet)

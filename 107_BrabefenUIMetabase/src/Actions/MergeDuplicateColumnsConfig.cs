@@ -17,7 +17,8 @@ namespace Brabefen.UI.Metabase.Actions
             Node item = context.ActionContext.Targets[0] as Node;
             Record record = item.GetRecord();
             context.ActionContext.Sources = new XMLAbleList();
-            MergeDuplicateColumnsDialog mergeDuplicateColumnsDialog = new MergeDuplicateColumnsDialog();
+            using (MergeDuplicateColumnsDialog mergeDuplicateColumnsDialog = new MergeDuplicateColumnsDialog())
+            {
             var options = context.GetActionOptions<MergeDuplicateColumnsOptions>();
             mergeDuplicateColumnsDialog.Options = options;
             PropertyDescriptorCollection properties = ((ICustomTypeDescriptor)item).GetProperties();
@@ -32,12 +33,11 @@ namespace Brabefen.UI.Metabase.Actions
             DialogResult dialogResult = mergeDuplicateColumnsDialog.ShowDialog();
             if (dialogResult != System.Windows.Forms.DialogResult.OK)
             {
-                mergeDuplicateColumnsDialog.Dispose();
                 return ConfigurationResult.Cancel;
             }
             context.ActionOptions = mergeDuplicateColumnsDialog.Options;
-            mergeDuplicateColumnsDialog.Dispose();
             return ConfigurationResult.OK;
+            }
         }
     }
 }

@@ -274,9 +274,6 @@ namespace Brabefen.UI.Metabase.Widgets
             {
                 m_newProperties[(RecordPropertyDescriptor)pd] = bDisplayed;
                 displayState = new MetabaseItemCollectionView.ColumnDisplayState(-1, bDisplayed, -1);
-                // The state is entered here, and because the key now exists, the block below
-                // assigns it again under that key.
-                MetabaseItemCollectionView.ColumnDisplayHash[key] = displayState;
             }
             else if (MetabaseItemCollectionView.ColumnDisplayHash.ContainsKey(key))
             {

@@ -31,25 +31,18 @@ namespace Brabefen.UI.Metabase.Widgets
 
         public void Sort(TreeNode node,  bool bRecursive, SortType sortType, SortDirection iDir)
         {
-            try
+            this.m_comparer = new TreeNodeComparer(sortType);
+            Interop.TVSORTCB oTVSort = new Interop.TVSORTCB();
+            oTVSort.hParent = node.Handle;
+            oTVSort.lpfnCompare = new Interop.CompareNodesDelegate(this.CompareNodes);
+            oTVSort.lParam = iDir == SortDirection.Descending ? new IntPtr(1) : IntPtr.Zero;
+            Interop.SendMessage(this.Handle, Interop.TVM_SORTCHILDRENCB, IntPtr.Zero, ref oTVSort);
+            if(bRecursive)
             {
-                this.m_comparer = new TreeNodeComparer(sortType);
-                Interop.TVSORTCB oTVSort = new Interop.TVSORTCB();
-                oTVSort.hParent = node.Handle;
-                oTVSort.lpfnCompare = new Interop.CompareNodesDelegate(this.CompareNodes);
-                oTVSort.lParam = iDir == SortDirection.Descending ? new IntPtr(1) : IntPtr.Zero;
-                Interop.SendMessage(this.Handle, Interop.TVM_SORTCHILDRENCB, IntPtr.Zero, ref oTVSort);
-                if(bRecursive)
+                foreach (TreeNode oNode in node.Nodes)
                 {
-                    foreach (TreeNode oNode in node.Nodes)
-                    {
-                        this.Sort(oNode, bRecursive, sortType, iDir);
-                    }
+                    this.Sort(oNode, bRecursive, sortType, iDir);
                 }
-            }
-            catch (Exception ex)
-            {
-                throw;
             }
         }
 
