@@ -468,7 +468,7 @@ namespace Melretro.Dorvetro.Shared.ContentDB
                 if (node.IsWeb)
                 {
                     node.PruneDifferentTypeNodes(type);
-                    if (node.SubNodes.Any() && !tempCollection.Contains(node))
+                    if (node.SpType != type && node.SubNodes.Any())
                     {
                         tempCollection.Add(node);
                     }

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Reflection;
@@ -11,7 +11,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
     /// </summary>
     class SPBackupSerializationBinder : SerializationBinder
     {
-        static readonly Dictionary<String, Type> typeCache = new Dictionary<string, Type>();
+        static readonly ConcurrentDictionary<String, Type> typeCache = new ConcurrentDictionary<string, Type>();
         const string oldBackupAssemblyName = "PBBackupService,";
         const string newBackupAssemblyName = "PBContentBackup,";
 
@@ -38,12 +38,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             //CHECK THE CACHE FIRST
 
-            lock (typeCache)
+            if (typeCache.TryGetValue(typeKey, out result))
             {
-                if (typeCache.TryGetValue(typeKey, out result))
-                {
-                    return result;
-                }
+                return result;
             }
 
             // support backward compatibility of serialized files path:
@@ -56,25 +53,19 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             String typeKey2 = string.Format("{0}, {1}", typeName, assemblyName);
             bool checkKeysEquals = !typeKey2.Equals(typeKey);
-            lock (typeCache)
+            if (checkKeysEquals && typeCache.TryGetValue(typeKey2, out result))
             {
-                if (checkKeysEquals && typeCache.TryGetValue(typeKey2, out result))
-                {
-                    typeCache[typeKey] = result;
-                    return result;
-                }
+                typeCache[typeKey] = result;
+                return result;
             }
 
             //BIND AND CACHE THE RESULT
 
             result = Type.GetType(typeKey2);
-            lock (typeCache)
+            typeCache[typeKey] = result;
+            if (checkKeysEquals)
             {
-                typeCache[typeKey] = result;
-                if (checkKeysEquals)
-                {
-                    typeCache[typeKey2] = result;
-                }
+                typeCache[typeKey2] = result;
             }
             return result;
         }

@@ -356,8 +356,7 @@ namespace Melretro.Dorvetro.Shared.Partial
             // has the actual pictures; need to check in this rootfolder if it is a document library.
             // same thing happens with site collections, but we were not showing those rootfolders, 
             // so we don't have to check or compare GUIDs from sitecollection rootfolders
-            Guid containingList = list.RootFolder != null ? list.RootFolder.ContainingDocumentLibrary : Guid.Empty;
-            if (list.RootFolder != null && containingList.Equals(list.Id))
+            if (list.RootFolder != null && list.RootFolder.ContainingDocumentLibrary.Equals(list.Id))
             {
                 if (SelectObjectInFolder(list.RootFolder, objectId))
                 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data.SqlClient;
 using System.Security;
 using Melretro.Dorvetro.Shared.Helpers;
-using System.Runtime.InteropServices;
 
 namespace Melretro.Dorvetro.Shared.SQL
 {
@@ -57,17 +56,7 @@ namespace Melretro.Dorvetro.Shared.SQL
         {
             get
             {
-                IntPtr unmanagedString = Marshal.SecureStringToGlobalAllocUnicode(_Password);
-                try
-                {
-                    SqlConnectionBuilder connection = new SqlConnectionBuilder(_SqlInstanceName, _UserName, Marshal.PtrToStringUni(unmanagedString));
-
-                    return (connection.EncryptedSqlConnection);
-                }
-                finally
-                {
-                    Marshal.ZeroFreeGlobalAllocUnicode(unmanagedString);
-                }
+                return new SqlConnectionBuilder(_SqlInstanceName, _UserName, SqlQuery.ConvertToString(_Password)).EncryptedSqlConnection;
             }
         }
 

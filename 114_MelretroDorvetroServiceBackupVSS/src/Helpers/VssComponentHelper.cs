@@ -19,7 +19,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 
 namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
 {
@@ -60,29 +59,21 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
             Logger.Instance.Debug("Retrieving SharePoint VSS components...");
             List<VssComponent> vssComponentTree = new List<VssComponent>();
             var contentProtectionProvider = SPProtectionProviderManager.GetProtectionProvider(SPProtectionProviderType.ContentProtectionProvider);
-            List<ServiceApplicationDescriptor> serviceApplicationDescriptors = new List<ServiceApplicationDescriptor>();
             
-            var manualResetEvent = new ManualResetEvent(false);
-            int releaseCount = 0;
-            ThreadPool.QueueUserWorkItem(o =>
+            var serviceApplicationDescriptorsTask = System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {
-                    serviceApplicationDescriptors = contentProtectionProvider.RetrieveServiceApplicationDescriptors();
+                    return contentProtectionProvider.RetrieveServiceApplicationDescriptors();
                 }
                 catch (Exception ex)
                 {
                     Logger.Instance.Warn("An error occurred while retrieving the Service Applications descriptors.", ex);
-
+                    return new List<ServiceApplicationDescriptor>();
                 }
-                manualResetEvent.Set();
-                if (Interlocked.Increment(ref releaseCount) == 2)
-                    manualResetEvent.Close();
             });
 
             List<LivePBServer> servers = new List<LivePBServer>();
-            try
-            {
             var liveServers = contentProtectionProvider.GetLiveServers();
 
             IDictionary<string, string> DbsByServer = contentProtectionProvider.GetDataBasesBySPServer();
@@ -183,8 +174,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                         Logger.Instance.Verbose(string.Format("Name: {0} | LogicalPath: {1} | Category {2}", vssWriterComponent.Name,vssWriterComponent.LogicalPath,VssFarmComponentHelper.GetComponentCategory(vssWriterComponent)));
 
                     }
-                    manualResetEvent.WaitOne();
-                    vssComponentTree.AddRange(ConstructServiceAppTree(localComponents,serviceApplicationDescriptors));
+                    vssComponentTree.AddRange(ConstructServiceAppTree(localComponents, serviceApplicationDescriptorsTask.Result));
 
 
                     //get the writer metadata and components for non SP writers and for remote servers
@@ -214,13 +204,6 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                     {
                     }
                 }
-            }
-
-            }
-            finally
-            {
-                if (Interlocked.Increment(ref releaseCount) == 2)
-                    manualResetEvent.Close();
             }
 
             //Add "NonWriterComponents"
@@ -386,10 +369,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
 
         internal static VssWriterComponent BuildRemoteVssWriterComponent(VssWriterComponent localWriterComponent, string serverName)
         {
-            string remoteComponentName = localWriterComponent.Name;
-            string machineNameSuffix = string.Format("_{0}", Environment.MachineName.ToUpper());
-            if (localWriterComponent.Name.EndsWith(machineNameSuffix))
-                remoteComponentName = localWriterComponent.Name.Remove(localWriterComponent.Name.Length - machineNameSuffix.Length);
+            string remoteComponentName = VssWriterComponent.RemoveMachineNameFromComponentName(localWriterComponent.Name);
 
             VssWriterComponent remoteWriterComponent = new VssWriterComponent(localWriterComponent.LogicalPath, localWriterComponent.WriterId,
                                                           string.Format("{0}_{1}", remoteComponentName, serverName),

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Melretro.IO;
 using Melretro.IO.File;
 using Melretro.Dorvetro.Service.Backup.VSS.Backup;
 using Melretro.Dorvetro.Service.Backup.VSS.File;
@@ -126,15 +125,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
             catch (Exception ex)
             {
                 string message = string.Format(ErrorMessages._1210008, backupSetComponent.Name, backupSetComponent.Description, ex.Message);
-                bool isKeyError = ex is EncryptionKeyException;
-                InvalidEncryptionKey |= isKeyError;
-
-                OperationMessageLevel level = isKeyError ? OperationMessageLevel.Error : OperationMessageLevel.Warning;
-                OperationMessages.Add(new OperationMessage(1210008, message, level));
-                if (isKeyError)
-                    Logger.Instance.Error(message, ex);
-                else
-                    Logger.Instance.Warn(message, ex);
+                ReportComponentCopyFailure(1210008, message, ex);
             }
 
             VssWriterComponent writerComponent = backupSetComponent as VssWriterComponent;

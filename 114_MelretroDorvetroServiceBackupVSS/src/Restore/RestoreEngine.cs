@@ -8,6 +8,7 @@ using Melretro.Dorvetro.Service.Backup.VSS.File;
 using Melretro.Dorvetro.Service.Backup.VSS.Helpers;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Helpers;
+using Melretro.Dorvetro.Shared.Service.Backup;
 using Melretro.Dorvetro.Shared.VSS;
 
 namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
@@ -24,6 +25,18 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
         }
 
         public bool InvalidEncryptionKey { get; protected set; }
+
+        /// <summary>An encryption-key failure is recorded as an error and marks the restore; any other failure is a warning.</summary>
+        protected void ReportComponentCopyFailure(int code, string message, Exception e)
+        {
+            bool isKeyError = e is EncryptionKeyException;
+            InvalidEncryptionKey |= isKeyError;
+            OperationMessages.Add(new OperationMessage(code, message, isKeyError ? OperationMessageLevel.Error : OperationMessageLevel.Warning));
+            if (isKeyError)
+                Logger.Instance.Error(message, e);
+            else
+                Logger.Instance.Warn(message, e);
+        }
 
         internal RestoreEngine(VssRestoreOperation operation)
             : base(operation)

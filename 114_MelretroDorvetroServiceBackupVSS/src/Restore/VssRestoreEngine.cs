@@ -8,7 +8,6 @@ using System.Threading;
 using Alphaleonis.Win32.Vss;
 using VssBackupType = Melretro.Dorvetro.Shared.VssBackupType;
 using VssRestoreType = Alphaleonis.Win32.Vss.VssRestoreType;
-using Melretro.IO;
 using Melretro.Dorvetro.Service.Backup.VSS.File;
 using Melretro.Dorvetro.Service.Backup.VSS.Helpers;
 using Melretro.Dorvetro.Shared;
@@ -308,8 +307,6 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
             VssNonWriterComponent xpBackupSetComponent = vssComponent as VssNonWriterComponent;
             if (xpBackupSetComponent != null)
             {
-                if (backupSetComponent != null) return;
-
                 if (VssComponentHelper.ComponentHasRemoteDependency(xpBackupSetComponent))
                 {
                     SelectRemoteVssComponent(xpBackupSetComponent);
@@ -639,22 +636,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
 
                 string message = string.Format(ErrorMessages._1220125,vssComponent.ComponentName, backupSetComponent.Description, backupSetComponent.WriterId, e.Message);
 
-                bool isKeyError = e is EncryptionKeyException;
-                InvalidEncryptionKey |= isKeyError;
-
-                OperationMessageLevel level = isKeyError ?
-                    OperationMessageLevel.Error : OperationMessageLevel.Warning;
-
-                OperationMessages.Add(new Shared.Service.Backup.OperationMessage(1220125, message, level));
-
-                if (isKeyError)
-                {
-                    Logger.Instance.Error(message, e);
-                }
-                else
-                {
-                    Logger.Instance.Warn(message, e);
-                }
+                ReportComponentCopyFailure(1220125, message, e);
             }
 
             foreach (VssWriterComponentDependency writerComponentDependency in backupSetComponent.Dependencies)
@@ -702,22 +684,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Restore
             {
                 var message = string.Format(ErrorMessages._1220126, backupSetComponent.Name, backupSetComponent.Description, e.Message);
 
-                bool isKeyError = e is EncryptionKeyException;
-                InvalidEncryptionKey |= isKeyError;
-
-                OperationMessageLevel level = isKeyError ?
-                    OperationMessageLevel.Error : OperationMessageLevel.Warning;
-
-                OperationMessages.Add(new Shared.Service.Backup.OperationMessage(1220126, message, level));
-
-                if (isKeyError)
-                {
-                    Logger.Instance.Error(message, e);
-                }
-                else
-                {
-                    Logger.Instance.Warn(message, e);
-                }
+                ReportComponentCopyFailure(1220126, message, e);
             }
         }
 

@@ -150,7 +150,6 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                         return new BackupEscalationInfo(BackupEscalationReason.None, result);
                     }
 
-                    int componentNumber = 0;
                     VssBackupSetMetadata vssBackupSetMetadata = VssBackupSetHelper.GetVssBackupSetMetadata(backupSetRequest.StorageOptions, backupSetRequest, metadataFile);
 
                     IList<VssWriterComponent> vssWriterComponents = vssBackupSetMetadata.GetVssWriterComponents();
@@ -163,7 +162,6 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                     {
                         if (!vssComponent.Selected && vssComponent.ScheduleStatus == ScheduleComponentStatus.Modified)
                         {
-                            componentNumber++;
                             componentsRemoved.Add(vssComponent.Name);
                             continue;
                         }
@@ -175,7 +173,6 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                             {
                                 if (!vssWriterComponents.Any(component => component.WriterId.Equals(vssWriterComponent.WriterId) && component.Name.Equals(vssWriterComponent.Name)))
                                 {
-                                    componentNumber++;
                                     componentsRemovedBuilder.Append(string.Format("{0}, ", vssWriterComponent.Name));
                                     componentsAdded.Add(vssComponent.Name);
                                 }
@@ -186,7 +183,6 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                             {
                                 if (!vssNonWriterComponents.Any(component => component.ServerName.Equals(vssNonWriterComponent.ServerName) && component.Name.Equals(vssNonWriterComponent.Name)))
                                 {
-                                    componentNumber++;
                                     componentsRemovedBuilder.Append(string.Format("{0}, ", vssNonWriterComponent.Name));
                                     componentsAdded.Add(vssComponent.Name);
                                 }
@@ -194,7 +190,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Service
                         }
                     }
 
-                    if (componentNumber > 0)
+                    if (componentsAdded.Count > 0 || componentsRemoved.Count > 0)
                     {
                         BackupEscalationInfo escalationInfo = new BackupEscalationInfo(BackupEscalationReason.ComponentMismatch, null);
 

@@ -9,7 +9,6 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
     public class VssBackupServiceBroker : IVssBackupService
     {
         private readonly Uri[] _uris;
-        IVssBackupService _service;
         public static IVssBackupService GetProxy(Uri[] uris)
         {
             return new VssBackupServiceBroker(uris);

@@ -35,9 +35,6 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
          string  className = string.Empty;
          string  name = string.Empty;
             Guid  id;
-            // Declared outside the service loop but reset to Guid.Empty for each type, so a type
-            // with no instance rows does not reuse the ParentId left by the previous type.
-            Guid parentId = Guid.Empty;
          string  instanceXml = string.Empty;
          string parentXml = string.Empty;
             List<ApplicationServiceComponent> result = new List<ApplicationServiceComponent>();
@@ -46,7 +43,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
             foreach (KeyValuePair<Guid, string> service in ApplicationServicesConstants.GetApplicationServices())
             {
                 ApplicationServiceComponent item = new ApplicationServiceComponent(service.Key, service.Value);
-                parentId = Guid.Empty;
+                Guid parentId = Guid.Empty;
                 // The type GUID is formatted into the ClassId filter, and each returned row is one
                 // instance joined to its parent object and its class.
                 string sql = string.Format(ApplicationServicesConstants.SelectApplicationInstances, service.Key);

@@ -38,7 +38,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Schedule
                 nextRunDate = nextRunDate.AddMonths(Interval);
             }
             nextRunDate = tempStartDate;
-            if (_DayOfMonth != null) nextRunDate = new DateTime(nextRunDate.Year, nextRunDate.Month, Math.Min(_DayOfMonth.Value, DateTime.DaysInMonth(nextRunDate.Year, nextRunDate.Month)));
+            if (_DayOfMonth != null) nextRunDate = GetNextRunDate(nextRunDate.Date);
             do
             {
                 if (_MonthlyFrequency != null) nextRunDate = GetNextRunDate(nextRunDate);
