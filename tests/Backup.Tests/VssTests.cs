@@ -55,12 +55,7 @@ namespace Backup.Tests
             InternalVssBackupOperationConfig config = BackupConfig("WSS_Content_Farm");
             int snapshots = VssHost.SnapshotSetCount;
 
-            using (var engine = new VssBackupEngine(new VssBackupOperation(config)))
-            {
-                engine.CurrentBackupType = VssBackupType.Full;
-                engine.Backup();
-                engine.WriteVssBackupSetMetadata();
-            }
+            FullBackup(config);
 
             Assert.Equal(snapshots + 1, VssHost.SnapshotSetCount);
             var request = new VssBackupSetRequest(config.OperationBackupSetGuid, new DiskStorageOptions(), config.RequestBackupSetRoot, config.BackupSetDirectoryName);
@@ -74,20 +69,9 @@ namespace Backup.Tests
         {
             VssHostWriter writer = SharePointWriter.AddComponent("FARMSQL", "WSS_Content_Restored");
             InternalVssBackupOperationConfig backup = BackupConfig("WSS_Content_Restored");
-            using (var engine = new VssBackupEngine(new VssBackupOperation(backup)))
-            {
-                engine.CurrentBackupType = VssBackupType.Full;
-                engine.Backup();
-                engine.WriteVssBackupSetMetadata();
-            }
+            FullBackup(backup);
 
-            var request = new VssRestoreRequestConfig(VssBackupType.Full, VssRestoreType.InPlaceFull, new DiskStorageOptions(), backup.RequestBackupSetRoot,
-                backup.BackupSetDirectoryName, backup.OperationBackupSetGuid, "restore", RequestSourceType.Management, true, Guid.Empty);
-            foreach (VssComponent component in backup.Components)
-                request.Components.Add(component);
-            var restore = new InternalVssRestoreOperationConfig(new VssRestoreOperationConfig(request, "127.0.0.1", RunningService.ManagementPort));
-            using (var engine = new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreEngine(new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreOperation(restore)))
-                engine.Restore();
+            Restore(InPlaceRestore(backup));
 
             Assert.Contains("WSS_Content_Restored", writer.RestoredComponents);
         }
@@ -101,24 +85,15 @@ namespace Backup.Tests
         {
             VssHostWriter writer = SharePointWriter.AddComponent("FARMSQL", "WSS_Content_Dependent");
             InternalVssBackupOperationConfig backup = BackupConfig("WSS_Content_Dependent");
-            using (var engine = new VssBackupEngine(new VssBackupOperation(backup)))
-            {
-                engine.CurrentBackupType = VssBackupType.Full;
-                engine.Backup();
-                engine.WriteVssBackupSetMetadata();
-            }
+            FullBackup(backup);
             string server = Environment.MachineName.ToUpper();
             File.Copy(Path.Combine(backup.BackupSetDirectory, "VssBackupMetadata_Full.pb"), Path.Combine(backup.BackupSetDirectory, server + ".VssBackupMetadata_Full.pb"));
 
-            var request = new VssRestoreRequestConfig(VssBackupType.Full, VssRestoreType.InPlaceFull, new DiskStorageOptions(), backup.RequestBackupSetRoot,
-                backup.BackupSetDirectoryName, backup.OperationBackupSetGuid, "restore", RequestSourceType.Management, true, Guid.Empty);
-            foreach (VssComponent component in backup.Components)
-                request.Components.Add(component);
-            var dependent = new VssRestoreOperationConfig(request, "127.0.0.1", RunningService.ManagementPort) { IsDependentOperation = true, BackupServerName = server };
+            VssRestoreOperationConfig dependent = InPlaceRestore(backup);
+            dependent.IsDependentOperation = true;
+            dependent.BackupServerName = server;
             dependent.RemoteDependencies.Add(new VssNonWriterComponentDependency(server, "Certificate_Store_" + server));
-            var restore = new InternalVssRestoreOperationConfig(dependent);
-            using (var engine = new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreEngine(new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreOperation(restore)))
-                engine.Restore();
+            Restore(dependent);
 
             Assert.Contains("WSS_Content_Dependent", writer.RestoredComponents);
         }
@@ -165,6 +140,35 @@ namespace Backup.Tests
             request.Components.Add(new VssWriterComponent("FARMSQL", SharedConstants.WriterIdSPVSSWriter, componentName, "Content database",
                 VssComponentType.ContentDB, true, true) { Selected = true });
             return new InternalVssBackupOperationConfig(new VssBackupOperationConfig(request, "127.0.0.1", RunningService.ManagementPort)) { BackupSetName = "farm" };
+        }
+
+        /// <summary>A full VSS backup of the config's components, with the backup set's metadata written.</summary>
+        private static void FullBackup(InternalVssBackupOperationConfig config)
+        {
+            using (var engine = new VssBackupEngine(new VssBackupOperation(config)))
+            {
+                engine.CurrentBackupType = VssBackupType.Full;
+                engine.Backup();
+                engine.WriteVssBackupSetMetadata();
+            }
+        }
+
+        /// <summary>An in-place full restore of every component of the backup.</summary>
+        private static VssRestoreOperationConfig InPlaceRestore(InternalVssBackupOperationConfig backup)
+        {
+            var request = new VssRestoreRequestConfig(VssBackupType.Full, VssRestoreType.InPlaceFull, new DiskStorageOptions(), backup.RequestBackupSetRoot,
+                backup.BackupSetDirectoryName, backup.OperationBackupSetGuid, "restore", RequestSourceType.Management, true, Guid.Empty);
+            foreach (VssComponent component in backup.Components)
+                request.Components.Add(component);
+            return new VssRestoreOperationConfig(request, "127.0.0.1", RunningService.ManagementPort);
+        }
+
+        /// <summary>Runs the restore operation through the restore engine.</summary>
+        private static void Restore(VssRestoreOperationConfig config)
+        {
+            var restore = new InternalVssRestoreOperationConfig(config);
+            using (var engine = new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreEngine(new Melretro.Dorvetro.Service.Backup.VSS.Restore.VssRestoreOperation(restore)))
+                engine.Restore();
         }
     }
 }

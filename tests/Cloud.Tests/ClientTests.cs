@@ -87,6 +87,7 @@ namespace Cloud.Tests
                     Assert.Equal(HttpStatusCode.Created, response.StatusCode);
                     Assert.Equal("yes", response.Headers["X-Reply"]);
                     Assert.Equal("POST /api/items?id=7 {\"a\":1}", response.ReadAsStringAsync().Result);
+                    Assert.Contains("\t\t yes" + Environment.NewLine, response.ToString());
                 }
                 var seen = server.Seen[0].Request;
                 Assert.Equal("t1", seen.Headers["X-Tenant"]);
@@ -107,16 +108,6 @@ namespace Cloud.Tests
                     Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 }
                 Assert.Equal("text/plain; charset=utf-8", server.Seen[0].Request.ContentType);
-            }
-        }
-
-        [Fact]
-        public void Response_text_shows_each_header_value_whole()
-        {
-            using (var server = new Server((200, "X-Reply", "yes")))
-            using (var response = new HttpRequestHandler().ExecuteAsync(new HttpRequest(server.Uri), Timeout()).Result)
-            {
-                Assert.Contains("\t\t yes" + Environment.NewLine, response.ToString());
             }
         }
 

@@ -222,15 +222,6 @@ namespace CloudWeb.Tests
                 var bad = await host.Client.PostAsync("api/usage", new StringContent("{}"));
                 Assert.Equal(HttpStatusCode.InternalServerError, bad.StatusCode);
                 Assert.Equal("next", await host.Client.GetStringAsync("api/usage"));
-            }
-        }
-
-        [Fact]
-        public async Task UsageLeavesAPostToAnotherRouteThatNamesItsPath()
-        {
-            var telemetry = new Fake<Brabefen.Cloud.Telemetry.ITelemetryServiceClient>();
-            using (var host = Host(app => app.UseBrabefenUsageData(new BrabefenUsageOptions(app, telemetry.Object, Guid.NewGuid())).Run(ctx => ctx.Response.WriteAsync("next"))))
-            {
                 var other = await host.Client.PostAsync("api/reports?from=/api/usage", new StringContent("{}"));
                 Assert.Equal("next", await other.Content.ReadAsStringAsync());
             }

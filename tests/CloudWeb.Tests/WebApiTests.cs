@@ -101,22 +101,15 @@ namespace CloudWeb.Tests
             });
         }
 
-        [Fact]
-        public async Task RoleFilterLetsMembersInAndAnswersOthers403()
+        [Theory]
+        [InlineData("filters/admin")]            // the role filter on the action
+        [InlineData("filters/admin-controller")] // the role filter on the controller class
+        public async Task RoleFilterLetsMembersInAndAnswersOthers403(string path)
         {
             using (var member = Host(Factory(new[] { new Guid(AdminRole) }).Object))
-                Assert.Equal(HttpStatusCode.OK, (await member.Client.GetAsync("filters/admin")).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await member.Client.GetAsync(path)).StatusCode);
             using (var other = Host(Factory(new[] { Guid.NewGuid() }).Object))
-                Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.GetAsync("filters/admin")).StatusCode);
-        }
-
-        [Fact]
-        public async Task RoleFilterOnTheControllerClassAnswersOthers403()
-        {
-            using (var member = Host(Factory(new[] { new Guid(AdminRole) }).Object))
-                Assert.Equal(HttpStatusCode.OK, (await member.Client.GetAsync("filters/admin-controller")).StatusCode);
-            using (var other = Host(Factory(new[] { Guid.NewGuid() }).Object))
-                Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.GetAsync("filters/admin-controller")).StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, (await other.Client.GetAsync(path)).StatusCode);
         }
 
         [Fact]

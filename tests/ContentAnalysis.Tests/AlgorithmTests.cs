@@ -24,23 +24,13 @@ namespace ContentAnalysis.Tests
             Assert.Contains("12345678", Find("FinancialAccountNumber", "bank account number 12345678 at the branch"));
             Assert.Contains("4111 1111 1111 1111", Find("luhn10", "card 4111 1111 1111 1111 ok"));
             Assert.Empty(Find("Luhn10", "card 4111 1111 1111 1112 ok"));
+            Assert.Contains("4111-1111-1111-1111", Find("Luhn10", "card 4111-1111-1111-1111 ok"));
             Assert.Contains("943 476 5919", Find("UKNhsNumber", "NHS 943 476 5919 and 943 476 5918"));
             Assert.DoesNotContain("943 476 5918", Find("UKNhsNumber", "NHS 943 476 5918"));
             Assert.Contains("AB 12 34 56 C", Find("UKNationalInsuranceNumber", "NI AB 12 34 56 C, not GB 12 34 56 C"));
             Assert.DoesNotContain("GB 12 34 56 C", Find("UKNationalInsuranceNumber", "NI GB 12 34 56 C"));
-            Assert.Null(AlgorithmHelper.GetAlgorithmObject("NoSuchDetector"));
-        }
-
-        [Fact]
-        public void CardNumbersWrittenWithDashesAreFound()
-        {
-            Assert.Contains("4111-1111-1111-1111", Find("Luhn10", "card 4111-1111-1111-1111 ok"));
-        }
-
-        [Fact]
-        public void FinnishIdIsFoundNextToAnyOfItsKeywords()
-        {
             Assert.Contains("131052-308t", Find("FinlandNationalId", "Hetu: 131052-308T"));
+            Assert.Null(AlgorithmHelper.GetAlgorithmObject("NoSuchDetector"));
         }
 
         [Fact]

@@ -81,7 +81,8 @@ namespace Desktop.Tests
             Assert.Contains("\n  <b>", pretty);
         }
 
-        // Job 4: the XPath find bar selects the first match and steps forward with wrap-around.
+        // Job 4: the XPath find bar selects the first match and steps forward with wrap-around;
+        // find next after the expression was changed steps through the new expression's matches.
         [Fact]
         public void XPathFindView_StepsThroughMatches()
         {
@@ -97,23 +98,6 @@ namespace Desktop.Tests
                 Assert.Equal("a", xdoc.Selection.XmlNode.InnerText);
                 next.PerformButtonClick();
                 Assert.Equal("b", xdoc.Selection.XmlNode.InnerText);
-                next.PerformButtonClick();
-                Assert.Equal("a", xdoc.Selection.XmlNode.InnerText);
-            }
-        }
-
-        // Find next after the expression was changed steps through the new expression's matches.
-        [Fact]
-        public void XPathFindView_FindNextFollowsAChangedExpression()
-        {
-            var xml = new XmlDocument();
-            xml.LoadXml("<html><body><p>a</p><p>b</p><div>c</div></body></html>");
-            var xdoc = new XHtmlDocument(xml);
-            using (var view = new XPathFindView())
-            {
-                view.Document = xdoc;
-                var next = view.XPathToolStrip.Items.OfType<ToolStripSplitButton>().First();
-                view.TextBoxValue = "//p";
                 next.PerformButtonClick();
                 Assert.Equal("a", xdoc.Selection.XmlNode.InnerText);
                 view.TextBoxValue = "//div";

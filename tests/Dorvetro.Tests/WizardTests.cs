@@ -89,6 +89,14 @@ namespace Dorvetro.Tests
 
     public class ManagementHost : MarshalByRefObject
     {
+        /// <summary>Starts the stand-in in the domain, listening on the port.</summary>
+        public static ManagementHost PublishIn(AppDomain domain, int port)
+        {
+            var host = (ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName);
+            host.Publish(port);
+            return host;
+        }
+
         public void Publish(int port)
         {
             typeof(Broker).GetMethod("RegisterService").MakeGenericMethod(ManagementStandIn.Emit(), typeof(IManagementServiceConsole))
@@ -112,8 +120,7 @@ namespace Dorvetro.Tests
             var domain = BrokerTests.NewDomain("management-service");
             try
             {
-                var host = (ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName);
-                host.Publish(port);
+                var host = ManagementHost.PublishIn(domain, port);
                 ApplicationModel.Instance.ActiveFarmConnection = new FarmConnection("farm", "127.0.0.1", (uint)port);
 
                 var discover = new ConfigurationWizardModel { CentralAdminServer = "SP1", UserName = "corp\\admin", Password = "pw" };
@@ -150,8 +157,7 @@ namespace Dorvetro.Tests
             var domain = BrokerTests.NewDomain("management-service");
             try
             {
-                var host = (ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName);
-                host.Publish(port);
+                var host = ManagementHost.PublishIn(domain, port);
                 ApplicationModel.Instance.ActiveFarmConnection = new FarmConnection("farm", "127.0.0.1", (uint)port);
 
                 var metadata = new SpContentMetadata(Guid.NewGuid(), "SQL1", "WSS_Content", "corp\\admin", "pw");
@@ -180,7 +186,7 @@ namespace Dorvetro.Tests
             var domain = BrokerTests.NewDomain("management-service");
             try
             {
-                ((ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName)).Publish(port);
+                ManagementHost.PublishIn(domain, port);
                 ApplicationModel.Instance.ActiveFarmConnection = new FarmConnection("farm", "127.0.0.1", (uint)port);
 
                 Assert.Empty(ApplicationModel.Instance.GetOperationChildren(Guid.NewGuid()));
@@ -201,8 +207,8 @@ namespace Dorvetro.Tests
             var otherDomain = BrokerTests.NewDomain("other-management-service");
             try
             {
-                ((ManagementHost)domain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName)).Publish(port);
-                ((ManagementHost)otherDomain.CreateInstanceAndUnwrap(typeof(ManagementHost).Assembly.FullName, typeof(ManagementHost).FullName)).Publish(otherPort);
+                ManagementHost.PublishIn(domain, port);
+                ManagementHost.PublishIn(otherDomain, otherPort);
 
                 var active = new FarmConnection("active", "127.0.0.1", (uint)port) { ActiveFarm = Guid.NewGuid(), Status = FarmConnectionStatus.Connected };
                 var second = new FarmConnection("second", "127.0.0.1", (uint)port) { ActiveFarm = Guid.NewGuid() };

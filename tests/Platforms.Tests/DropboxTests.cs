@@ -43,7 +43,10 @@ namespace Platforms.Tests
             Assert.Equal("text of a.txt", Encoding.UTF8.GetString(back.ToArray()));
 
             a.Name = "renamed.txt";
-            Assert.Equal("/Reports/renamed.txt", (await session.UpdateResourceAsync(a, folder)).Id);
+            var renamed = await session.UpdateResourceAsync(a, folder);
+            Assert.Equal("/Reports/renamed.txt", renamed.Id);
+            Assert.IsType<CloudFile>(renamed);
+            Assert.False(renamed.IsContainer);
             Assert.True(await session.CopyResourceAsync(new CloudFile { Id = "/Reports/b.txt" }, new CloudFile { Id = "/b-copy.txt" }));
             Assert.Equal(new[] { "/Reports/b.txt", "/b-copy.txt" }.OrderBy(x => x), (await session.SearchResourceAsync("b")).Select(l => l.Id).OrderBy(x => x));
 
@@ -65,18 +68,6 @@ namespace Platforms.Tests
             var folder = await session.CreateResourceAsync(new CloudFolder { Filename = "v1.2" }, new CloudFolder());
             await session.UploadResourceContentAsync(new CloudFile { Name = "README", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("read me")), null, null);
             Assert.Equal("", ((CloudFile)await session.RequestResourceAsync("/v1.2/README", PlatformResourceType.File)).Extension);
-        }
-
-        [Fact]
-        public async Task Dropbox_ARenamedFileComesBackAsAFile()
-        {
-            var platform = (DropBoxPlatform)_fx.GetPlatform(PlatformType.DropBox);
-            var session = await platform.CreateSessionAsync(await platform.ClaimAccessToken(_fx.AddIssuer(PlatformType.DropBox, "dropbox/oauth2/token"), "code4"));
-            var folder = await session.CreateResourceAsync(new CloudFolder { Filename = "Notes" }, new CloudFolder());
-            await session.UploadResourceContentAsync(new CloudFile { Name = "a.txt", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("a")), null, null);
-            var renamed = await session.UpdateResourceAsync(new CloudFile { Id = "/Notes/a.txt", Name = "moved.txt" }, folder);
-            Assert.IsType<CloudFile>(renamed);
-            Assert.False(renamed.IsContainer);
         }
 
         [Fact]
