@@ -242,7 +242,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                     }
                     else
                         cmd.Parameters.Add(new SqlParameter("Content", content));
-                    int result = (int)cmd.ExecuteNonQuery();
+                    int result = cmd.ExecuteNonQuery();
                     return (result == 2);
                 }
             }
@@ -285,7 +285,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                     cmd.Parameters.Add(new SqlParameter("DocFlags", iDocFlags));
                     cmd.Parameters.Add(new SqlParameter("FileSize", lFileSize));
                     cmd.Parameters.Add(new SqlParameter("RbsId", rbsId));
-                    int result = (int)cmd.ExecuteNonQuery();
+                    int result = cmd.ExecuteNonQuery();
                     return (result == 2);
                 }
             }
@@ -358,7 +358,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                     }
                     else
                         cmd.Parameters.Add(new SqlParameter("BlobRef", content));
-                    int result = (int)cmd.ExecuteNonQuery();
+                    int result = cmd.ExecuteNonQuery();
                     return (result == 3);
                 }
             }

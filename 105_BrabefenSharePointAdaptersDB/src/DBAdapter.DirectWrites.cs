@@ -666,7 +666,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 
                         //Finish our user If this was successfull, add to UserInformationlist
                         cmd2.Parameters.Add("tp_ID", System.Data.SqlDbType.Int);
-                        cmd2.Parameters["tp_ID"].Value = (int)newUserId;
+                        cmd2.Parameters["tp_ID"].Value = newUserId;
                         try
                         {
                             cmd2.ExecuteNonQuery();
@@ -679,7 +679,7 @@ namespace Brabefen.SharePoint.Adapters.DB
                                 cmd2.CommandText = "proc_UpdateListItem";
                                 cmd2.Parameters.Remove(cmd2.Parameters["tp_ID"]);
                                 cmd2.Parameters.Remove(cmd2.Parameters["@AddNameSpace"]);
-                                cmd2.Parameters["@ItemId"].Value = (int)newUserId;
+                                cmd2.Parameters["@ItemId"].Value = newUserId;
                                 cmd2.ExecuteNonQuery();
                             }
                             catch (System.Exception e)
