@@ -35,42 +35,36 @@ namespace Brabefen.SharePoint.Adapters.DB
 			{
 				if (this.m_userMap == null)
 				{
-					object mOLockUserMap = this.m_oLockUserMap;
-					Monitor.Enter(mOLockUserMap);
-					try
+					lock (this.m_oLockUserMap)
 					{
 						if (this.m_userMap == null)
 						{
-							Dictionary<string, string> strs = new Dictionary<string, string>();
+							Dictionary<string, string> userMap = new Dictionary<string, string>();
 							if (base.SharePointVersion.IsSharePoint2003)
 							{
-								DataTable dataTable = new DataTable("Users");
-								DataTable dataTable1 = new DataTable("Groups");
+								DataTable usersTable = new DataTable("Users");
+								DataTable groupsTable = new DataTable("Groups");
 								using (SqlConnection sqlConnection = new SqlConnection(this.ConnectionString))
 								{
 									SqlCommand sqlCommand = this.GetSqlCommand("Select tp_ID as ID, tp_Login as LoginName from userinfo where  tp_SiteID = @SiteID and tp_Deleted = 0", sqlConnection);
 									sqlCommand.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
-									SqlCommand sqlCommand1 = this.GetSqlCommand("Select ID, Title from SiteGroups Where SiteID=@SiteID", sqlConnection);
-									sqlCommand1.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
+									SqlCommand groupsCommand = this.GetSqlCommand("Select ID, Title from SiteGroups Where SiteID=@SiteID", sqlConnection);
+									groupsCommand.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
 									sqlConnection.Open();
-									(new SqlDataAdapter(sqlCommand)).Fill(dataTable);
-									(new SqlDataAdapter(sqlCommand1)).Fill(dataTable1);
+									(new SqlDataAdapter(sqlCommand)).Fill(usersTable);
+									(new SqlDataAdapter(groupsCommand)).Fill(groupsTable);
 								}
-								foreach (DataRow row in dataTable.Rows)
+								foreach (DataRow row in usersTable.Rows)
 								{
-									strs.Add(row["ID"].ToString(), row["LoginName"].ToString());
+									userMap.Add(row["ID"].ToString(), row["LoginName"].ToString());
 								}
-								foreach (DataRow dataRow in dataTable1.Rows)
+								foreach (DataRow dataRow in groupsTable.Rows)
 								{
-									strs.Add(dataRow["ID"].ToString(), dataRow["Title"].ToString());
+									userMap.Add(dataRow["ID"].ToString(), dataRow["Title"].ToString());
 								}
 							}
-							this.m_userMap = strs;
+							this.m_userMap = userMap;
 						}
-					}
-					finally
-					{
-						Monitor.Exit(mOLockUserMap);
 					}
 				}
 				return this.m_userMap;
@@ -109,13 +103,11 @@ namespace Brabefen.SharePoint.Adapters.DB
 		{
 			get
 			{
-				Nullable<int> locale = this._locale;
-				if (!locale.HasValue)
+				if (!this._locale.HasValue)
 				{
 					this.GetSiteAndWebIDsByUrl(this.ServerRelativeUrl);
 				}
-				locale = this._locale;
-				return locale.GetValueOrDefault();
+				return this._locale.GetValueOrDefault();
 			}
 		}
 
@@ -137,7 +129,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			{
 				if (!this.m_iTimeZoneID.HasValue)
 				{
-					this.m_iTimeZoneID = new Nullable<int>(this.GetTimeZoneID());
+					this.m_iTimeZoneID = this.GetTimeZoneID();
 				}
 				return this.m_iTimeZoneID.Value;
 			}
@@ -168,7 +160,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			{
 				if (!this.m_bIsPortal.HasValue)
 				{
-					this.m_bIsPortal = new Nullable<bool>(this.GetIsPortal());
+					this.m_bIsPortal = this.GetIsPortal();
 				}
 				return this.m_bIsPortal.Value;
 			}
@@ -181,14 +173,14 @@ namespace Brabefen.SharePoint.Adapters.DB
 			xmlDocument.LoadXml(webByUrl);
 			this.m_sSiteID = xmlDocument.FirstChild.Attributes["SiteID"].Value;
 			this.m_sWebID = xmlDocument.FirstChild.Attributes["WebID"].Value;
-			XmlAttribute item = xmlDocument.FirstChild.Attributes["Locale"];
-			if (item == null || string.IsNullOrEmpty(item.Value))
+			XmlAttribute localeAttribute = xmlDocument.FirstChild.Attributes["Locale"];
+			if (localeAttribute == null || string.IsNullOrEmpty(localeAttribute.Value))
 			{
-				this._locale = new Nullable<int>(CultureInfo.CurrentUICulture.LCID);
+				this._locale = CultureInfo.CurrentUICulture.LCID;
 			}
 			else
 			{
-				this._locale = new Nullable<int>(int.Parse(item.Value));
+				this._locale = int.Parse(localeAttribute.Value);
 			}
 		}
 
@@ -207,29 +199,28 @@ namespace Brabefen.SharePoint.Adapters.DB
 
 		public string GetSharePointVersion()
 		{
-			string str = null;
+			string sVersion = null;
 			DataTable dataTable = new DataTable("Version");
 			using (SqlConnection sqlConnection = new SqlConnection(this.ConnectionString))
 			{
 				try
 				{
 					sqlConnection.Open();
-					string str1 = "DECLARE @VersionsTable AS INTEGER SELECT @VersionsTable = col_length('Versions', 'Version') IF (@VersionsTable > 0) SELECT Version FROM Versions WHERE VersionId = '00000000-0000-0000-0000-000000000000' ORDER BY Id DESC ELSE SELECT Version FROM SystemVersion";
-					SqlCommand sqlCommand = this.GetSqlCommand(str1, sqlConnection);
+					string sSQL = "DECLARE @VersionsTable AS INTEGER SELECT @VersionsTable = col_length('Versions', 'Version') IF (@VersionsTable > 0) SELECT Version FROM Versions WHERE VersionId = '00000000-0000-0000-0000-000000000000' ORDER BY Id DESC ELSE SELECT Version FROM SystemVersion";
+					SqlCommand sqlCommand = this.GetSqlCommand(sSQL, sqlConnection);
 					(new SqlDataAdapter(sqlCommand)).Fill(dataTable);
 					if (dataTable.Rows.Count <= 0 || dataTable.Rows[0]["Version"] is DBNull)
 					{
 						throw new Exception("SharePoint version does not exist in database, this may indicate database corruption.");
 					}
-					str = dataTable.Rows[0]["Version"].ToString();
+					sVersion = dataTable.Rows[0]["Version"].ToString();
 				}
-				catch (Exception exception1)
+				catch (Exception exception)
 				{
-					Exception exception = exception1;
 					throw new Exception(string.Concat("Error trying to retrieve the SharePoint version from the database. Message: ", exception.Message), exception);
 				}
 			}
-			return str;
+			return sVersion;
 		}
 
 		public string GetSystemInfo()
@@ -250,8 +241,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 				}
 				else
 				{
-					SharePointAdapterCommands valueAsEnumValue = commandName.GetValueAsEnumValue<SharePointAdapterCommands>();
-					SharePointAdapterCommands sharePointAdapterCommand = valueAsEnumValue;
+					SharePointAdapterCommands sharePointAdapterCommand = commandName.GetValueAsEnumValue<SharePointAdapterCommands>();
 					if (sharePointAdapterCommand == SharePointAdapterCommands.Unknown)
 					{
 						operationReporting.LogError(string.Format(Resources.InvalidCommandName, commandName), string.Empty, string.Empty, 0, 0);
@@ -285,30 +275,30 @@ namespace Brabefen.SharePoint.Adapters.DB
 
 		public string GetWebPartPage(string sWebPartPageServerRelativeUrl)
 		{
-			string str = "";
-			string str1 = "";
-			Utils.ParseUrlForLeafName(sWebPartPageServerRelativeUrl, out str, out str1);
-			string str2 = "";
+			string sDirName = "";
+			string sLeafName = "";
+			Utils.ParseUrlForLeafName(sWebPartPageServerRelativeUrl, out sDirName, out sLeafName);
+			string sSQL = "";
 			if (base.SharePointVersion.IsSharePoint2013OrLater)
 			{
-				str2 = "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, S.Content AS Content FROM Docs D LEFT JOIN DocStreams S ON (D.Id = S.DocId) WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)";
+				sSQL = "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, S.Content AS Content FROM Docs D LEFT JOIN DocStreams S ON (D.Id = S.DocId) WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)";
 			}
 			else if (!base.SharePointVersion.IsSharePoint2010OrLater)
 			{
-				str2 = (!base.SharePointVersion.IsSharePoint2007OrLater ? "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, D.Content AS Content FROM Docs D WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)" : "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, S.Content AS Content FROM Docs D LEFT JOIN DocStreams S ON (D.Id = S.Id) AND (D.Level = S.Level) WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)");
+				sSQL = (!base.SharePointVersion.IsSharePoint2007OrLater ? "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, D.Content AS Content FROM Docs D WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)" : "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, S.Content AS Content FROM Docs D LEFT JOIN DocStreams S ON (D.Id = S.Id) AND (D.Level = S.Level) WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)");
 			}
 			else
 			{
-				str2 = "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, S.Content AS Content FROM Docs D LEFT JOIN AllDocStreams S ON (D.Id = S.Id) WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)";
+				sSQL = "SELECT D.Id AS UniqueId, D.DirName AS FileDirRef, D.LeafName AS FileLeafRef, D.MetaInfo AS MetaInfo, D.SetupPath AS TemplateFile, D.DocFlags AS DocFlags, S.Content AS Content FROM Docs D LEFT JOIN AllDocStreams S ON (D.Id = S.Id) WHERE (D.SiteID = @SITE_ID) AND (D.DirName = @DIR_NAME) AND (D.LeafName = @LEAF_NAME)";
 			}
 			DataTable dataTable = new DataTable("Web part page");
 			using (SqlConnection sqlConnection = new SqlConnection(this.ConnectionString))
 			{
-				using (SqlCommand sqlCommand = this.GetSqlCommand(str2, sqlConnection))
+				using (SqlCommand sqlCommand = this.GetSqlCommand(sSQL, sqlConnection))
 				{
 					sqlCommand.Parameters.Add(new SqlParameter("SITE_ID", this.SiteID));
-					sqlCommand.Parameters.Add(new SqlParameter("DIR_NAME", str));
-					sqlCommand.Parameters.Add(new SqlParameter("LEAF_NAME", str1));
+					sqlCommand.Parameters.Add(new SqlParameter("DIR_NAME", sDirName));
+					sqlCommand.Parameters.Add(new SqlParameter("LEAF_NAME", sLeafName));
 					using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand))
 					{
 						sqlDataAdapter.Fill(dataTable);
@@ -325,18 +315,18 @@ namespace Brabefen.SharePoint.Adapters.DB
 			this.WriteDataRowColumn(dataTable.Rows[0], dataTable.Columns["UniqueId"], xmlTextWriter);
 			this.WriteDataRowColumn(dataTable.Rows[0], dataTable.Columns["FileDirRef"], xmlTextWriter);
 			this.WriteDataRowColumn(dataTable.Rows[0], dataTable.Columns["FileLeafRef"], xmlTextWriter);
-			string str3 = dataTable.Rows[0]["TemplateFile"].ToString();
-			if (base.SharePointVersion.IsSharePoint2003 && str3.Contains("|"))
+			string sTemplateFile = dataTable.Rows[0]["TemplateFile"].ToString();
+			if (base.SharePointVersion.IsSharePoint2003 && sTemplateFile.Contains("|"))
 			{
-				str3 = str3.Substring(0, str3.IndexOf('|'));
+				sTemplateFile = sTemplateFile.Substring(0, sTemplateFile.IndexOf('|'));
 			}
 			if (this.CurrentWebTemplate.Equals("MPS", StringComparison.InvariantCultureIgnoreCase))
 			{
-				str3 = string.Empty;
+				sTemplateFile = string.Empty;
 			}
-			xmlTextWriter.WriteAttributeString("TemplateFile", str3);
-			int num = int.Parse(dataTable.Rows[0]["DocFlags"].ToString());
-			if ((num & 64) <= 0)
+			xmlTextWriter.WriteAttributeString("TemplateFile", sTemplateFile);
+			int docFlags = int.Parse(dataTable.Rows[0]["DocFlags"].ToString());
+			if ((docFlags & 64) <= 0)
 			{
 				xmlTextWriter.WriteAttributeString("Unghosted", "false");
 			}
@@ -344,7 +334,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 			{
 				xmlTextWriter.WriteAttributeString("Unghosted", "true");
 			}
-			if ((num & 128) <= 0)
+			if ((docFlags & 128) <= 0)
 			{
 				xmlTextWriter.WriteAttributeString("HasPersonalizedView", "false");
 			}
@@ -352,11 +342,11 @@ namespace Brabefen.SharePoint.Adapters.DB
 			{
 				xmlTextWriter.WriteAttributeString("HasPersonalizedView", "true");
 			}
-			string str4 = this.ConvertDatabaseHexToString(dataTable.Rows[0], dataTable.Columns["Content"]);
-			str4 = Utils.HexToText(str4);
-			if (!string.IsNullOrEmpty(str4))
+			string sContent = this.ConvertDatabaseHexToString(dataTable.Rows[0], dataTable.Columns["Content"]);
+			sContent = Utils.HexToText(sContent);
+			if (!string.IsNullOrEmpty(sContent))
 			{
-				WebPartUtils.ParseWebPartPageToXml(xmlTextWriter, str4);
+				WebPartUtils.ParseWebPartPageToXml(xmlTextWriter, sContent);
 			}
 			OperationReportingResult operationReportingResult = new OperationReportingResult(this.GetWebPartsOnPage(sWebPartPageServerRelativeUrl));
 			xmlTextWriter.WriteRaw(operationReportingResult.ObjectXml);
@@ -381,25 +371,24 @@ namespace Brabefen.SharePoint.Adapters.DB
 
 		private string ConvertDatabaseHexToString(DataRow dr, DataColumn c)
 		{
-			string str = null;
+			string sHex = null;
 			if (dr[c] is DBNull)
 			{
 				return null;
 			}
 			if (c.DataType == typeof(byte[]))
 			{
-				object obj = dr[c];
+				byte[] bytes = (byte[])dr[c];
 				StringBuilder stringBuilder = new StringBuilder(100);
 				stringBuilder.Append("0x");
-				byte[] objArray = (byte[])obj;
-				for (int i = 0; i < (int)objArray.Length; i++)
+				for (int i = 0; i < bytes.Length; i++)
 				{
-					byte num = objArray[i];
-					stringBuilder.Append(string.Format("{0:X2}", num));
+					byte b = bytes[i];
+					stringBuilder.Append(string.Format("{0:X2}", b));
 				}
-				str = stringBuilder.ToString();
+				sHex = stringBuilder.ToString();
 			}
-			return str;
+			return sHex;
 		}
 
 		public static byte[] ConvertStringToDatabaseHex(string hex)
@@ -409,27 +398,27 @@ namespace Brabefen.SharePoint.Adapters.DB
 				hex = hex.Substring(2, hex.Length - 2);
 			}
 			int length = hex.Length;
-			byte[] num = new byte[length / 2];
+			byte[] bytes = new byte[length / 2];
 			for (int i = 0; i < length; i += 2)
 			{
-				num[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+				bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
 			}
-			return num;
+			return bytes;
 		}
 
 		public string GetDocumentId(string sDocUrl)
 		{
-			string str = (sDocUrl.StartsWith("/") || sDocUrl.StartsWith("\\") ? sDocUrl.Substring(1) : sDocUrl);
-			int num = str.LastIndexOfAny(new char[] { '\\', '/' });
-			string str1 = str.Substring(0, num);
-			string str2 = str.Substring(num + 1);
+			string sDocPath = (sDocUrl.StartsWith("/") || sDocUrl.StartsWith("\\") ? sDocUrl.Substring(1) : sDocUrl);
+			int separatorIndex = sDocPath.LastIndexOfAny(new char[] { '\\', '/' });
+			string sDirName = sDocPath.Substring(0, separatorIndex);
+			string sLeafName = sDocPath.Substring(separatorIndex + 1);
 			using (SqlConnection sqlConnection = new SqlConnection(this.ConnectionString))
 			{
 				DataTable dataTable = new DataTable("Doc ID");
 				using (SqlCommand sqlCommand = this.GetSqlCommand("SELECT Id AS DocID FROM docs WHERE DirName = @DIRNAME AND LeafName = @FILENAME", sqlConnection))
 				{
-					sqlCommand.Parameters.Add(new SqlParameter("DIRNAME", str1));
-					sqlCommand.Parameters.Add(new SqlParameter("FILENAME", str2));
+					sqlCommand.Parameters.Add(new SqlParameter("DIRNAME", sDirName));
+					sqlCommand.Parameters.Add(new SqlParameter("FILENAME", sLeafName));
 					using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand))
 					{
 						sqlDataAdapter.Fill(dataTable);
@@ -445,7 +434,7 @@ namespace Brabefen.SharePoint.Adapters.DB
 
 		public string HasWebParts(string sWebPartPageServerRelativeUrl)
 		{
-			bool flag = false;
+			bool hasWebParts = false;
 			OperationReportingResult operationReportingResult = new OperationReportingResult(this.GetWebPartsOnPage(sWebPartPageServerRelativeUrl));
 			if (operationReportingResult.ErrorOccured)
 			{
@@ -454,13 +443,13 @@ namespace Brabefen.SharePoint.Adapters.DB
 			string objectXml = operationReportingResult.ObjectXml;
 			if (!string.IsNullOrEmpty(objectXml))
 			{
-				XmlNodeList xmlNodeLists = XmlUtility.StringToXmlNode(objectXml).SelectNodes(".//WebPart");
-				if (xmlNodeLists.Count > 0)
+				XmlNodeList webPartNodes = XmlUtility.StringToXmlNode(objectXml).SelectNodes(".//WebPart");
+				if (webPartNodes.Count > 0)
 				{
-					flag = true;
+					hasWebParts = true;
 				}
 			}
-			return Convert.ToString(flag);
+			return Convert.ToString(hasWebParts);
 		}
 
 		public byte[] GetWebPartPageTemplate(int iTemplateId)
@@ -475,29 +464,29 @@ namespace Brabefen.SharePoint.Adapters.DB
 
 		public string GetWebPartsOnPage(string sWebPartPageServerRelativeUrl)
 		{
-			string str = "";
-			string str1 = "";
-			Utils.ParseUrlForLeafName(sWebPartPageServerRelativeUrl, out str, out str1);
-			string str2 = "";
+			string sDirName = "";
+			string sLeafName = "";
+			Utils.ParseUrlForLeafName(sWebPartPageServerRelativeUrl, out sDirName, out sLeafName);
+			string sSQL = "";
 			if (base.SharePointVersion.IsSharePoint2013OrLater)
 			{
-				str2 = "Select *, (select tp_Title from Lists where tp_ID = w.tp_ListId) as ListTitle From AllWebParts as w Where (tp_PageVersion = 0) AND (tp_IsCurrentVersion = 1) And tp_PageUrlId = (select Id from docs where SiteID = @SiteID And DirName = @DirName And LeafName = @LeafName And Level=1) And tp_Level=1 Order by tp_PartOrder desc";
+				sSQL = "Select *, (select tp_Title from Lists where tp_ID = w.tp_ListId) as ListTitle From AllWebParts as w Where (tp_PageVersion = 0) AND (tp_IsCurrentVersion = 1) And tp_PageUrlId = (select Id from docs where SiteID = @SiteID And DirName = @DirName And LeafName = @LeafName And Level=1) And tp_Level=1 Order by tp_PartOrder desc";
 			}
 			else
 			{
-				str2 = string.Concat("Select *, (select tp_Title from Lists where tp_ID = webparts.tp_ListId) as ListTitle From WebParts Where tp_PageUrlId = (select Id from docs where SiteID = @SiteID And DirName = @DirName And LeafName = @LeafName ", (base.SharePointVersion.IsSharePoint2007OrLater ? " And Level=1" : ""), ")", (base.SharePointVersion.IsSharePoint2007OrLater ? " And tp_Level=1" : ""), " order by tp_PartOrder desc");
+				sSQL = string.Concat("Select *, (select tp_Title from Lists where tp_ID = webparts.tp_ListId) as ListTitle From WebParts Where tp_PageUrlId = (select Id from docs where SiteID = @SiteID And DirName = @DirName And LeafName = @LeafName ", (base.SharePointVersion.IsSharePoint2007OrLater ? " And Level=1" : ""), ")", (base.SharePointVersion.IsSharePoint2007OrLater ? " And tp_Level=1" : ""), " order by tp_PartOrder desc");
 			}
 			DataTable dataTable = new DataTable();
 			using (SqlConnection sqlConnection = new SqlConnection(this.ConnectionString))
 			{
 				sqlConnection.Open();
-				using (SqlCommand sqlCommand = this.GetSqlCommand(str2, sqlConnection))
+				using (SqlCommand sqlCommand = this.GetSqlCommand(sSQL, sqlConnection))
 				{
 					using (SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sqlCommand))
 					{
 						sqlCommand.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
-						sqlCommand.Parameters.Add(new SqlParameter("DirName", str));
-						sqlCommand.Parameters.Add(new SqlParameter("LeafName", str1));
+						sqlCommand.Parameters.Add(new SqlParameter("DirName", sDirName));
+						sqlCommand.Parameters.Add(new SqlParameter("LeafName", sLeafName));
 						sqlDataAdapter.Fill(dataTable);
 					}
 				}
@@ -511,15 +500,15 @@ namespace Brabefen.SharePoint.Adapters.DB
 			{
 				foreach (DataRow row in dataTable.Rows)
 				{
-					StringWriter stringWriter1 = new StringWriter(new StringBuilder(1024));
-					XmlTextWriter xmlTextWriter1 = new XmlTextWriter(stringWriter1);
+					StringWriter webPartStringWriter = new StringWriter(new StringBuilder(1024));
+					XmlTextWriter webPartXmlWriter = new XmlTextWriter(webPartStringWriter);
 					try
 					{
-						string str3 = (row["tp_ID"] is DBNull ? null : row["tp_ID"].ToString());
-						this.DeserializeWebPartDataRow(row, str3, xmlTextWriter1);
-						xmlTextWriter1.Flush();
-						xmlTextWriter1.Close();
-						xmlTextWriter.WriteRaw(stringWriter1.ToString());
+						string sWebPartId = (row["tp_ID"] is DBNull ? null : row["tp_ID"].ToString());
+						this.DeserializeWebPartDataRow(row, sWebPartId, webPartXmlWriter);
+						webPartXmlWriter.Flush();
+						webPartXmlWriter.Close();
+						xmlTextWriter.WriteRaw(webPartStringWriter.ToString());
 					}
 					catch (Exception exception)
 					{
