@@ -20,20 +20,20 @@ namespace Brabefen.SharePoint.Adapters.DB
 
         public string GetWebNavigationSettings()
         {
-            DataTable table3 = new DataTable("WebNavigation");
+            DataTable navigationTable = new DataTable("WebNavigation");
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
                 connection.Open();
                 SqlCommand command = this.GetSqlCommand("select FullUrl, MetaInfo, Flags from webs where ID = @WebID", connection);
                 command.Parameters.Add(new SqlParameter("WebID", this.WebID));
-                new SqlDataAdapter(command).Fill(table3);
+                new SqlDataAdapter(command).Fill(navigationTable);
             }
             StringBuilder output = new StringBuilder();
             XmlTextWriter xmlWriter = new XmlTextWriter(new StringWriter(output));
             xmlWriter.WriteStartElement("Web");
-            if (table3.Rows.Count > 0)
+            if (navigationTable.Rows.Count > 0)
             {
-                DataRow row = table3.Rows[0];
+                DataRow row = navigationTable.Rows[0];
                 string name = row["FullUrl"].Equals(DBNull.Value) ? "" : Utils.GetNameFromURL(row["FullUrl"].ToString());
                 xmlWriter.WriteAttributeString("Name", name);
                 string sMetaInfo = row["MetaInfo"].Equals(DBNull.Value) ? string.Empty : Encoding.UTF8.GetString((byte[])row["MetaInfo"]);
@@ -46,111 +46,111 @@ namespace Brabefen.SharePoint.Adapters.DB
 
         private void GetWebNavigationXML(XmlWriter xmlWriter, string sMetaInfo, int webFlags)
         {
-            string str = "True";
-            string str2 = "False";
+            string sTrue = "True";
+            string sFalse = "False";
             if (base.SharePointVersion.IsSharePoint2003)
             {
-                xmlWriter.WriteAttributeString("QuickLaunchEnabled", str);
+                xmlWriter.WriteAttributeString("QuickLaunchEnabled", sTrue);
             }
             else
             {
-                string str3 = ((webFlags & 0x20) > 0) ? str : str2;
-                xmlWriter.WriteAttributeString("QuickLaunchEnabled", str3);
+                string sQuickLaunchEnabled = ((webFlags & 0x20) > 0) ? sTrue : sFalse;
+                xmlWriter.WriteAttributeString("QuickLaunchEnabled", sQuickLaunchEnabled);
             }
-            string str4 = ((webFlags & 0x40) > 0) ? str : str2;
-            xmlWriter.WriteAttributeString("TreeViewEnabled", str4);
+            string sTreeViewEnabled = ((webFlags & 0x40) > 0) ? sTrue : sFalse;
+            xmlWriter.WriteAttributeString("TreeViewEnabled", sTreeViewEnabled);
             if (!string.IsNullOrEmpty(sMetaInfo))
             {
                 Dictionary<string, string> dictionary = this.ParseMetaInfoStringToDictionary(sMetaInfo);
-                string str6;
-                if (dictionary.TryGetValue("navigationorderingmethod", out str6))
+                string sValue;
+                if (dictionary.TryGetValue("navigationorderingmethod", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("NavigationOrderingMethod", str6);
+                    xmlWriter.WriteAttributeString("NavigationOrderingMethod", sValue);
                 }
-                if (dictionary.TryGetValue("navigationsortascending", out str6))
+                if (dictionary.TryGetValue("navigationsortascending", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("NavigationSortAscending", str6);
+                    xmlWriter.WriteAttributeString("NavigationSortAscending", sValue);
                 }
-                if (dictionary.TryGetValue("navigationautomaticsortingmethod", out str6))
+                if (dictionary.TryGetValue("navigationautomaticsortingmethod", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("NavigationAutomaticSortingMethod", str6);
+                    xmlWriter.WriteAttributeString("NavigationAutomaticSortingMethod", sValue);
                 }
-                if (dictionary.TryGetValue("inheritcurrentnavigation", out str6))
+                if (dictionary.TryGetValue("inheritcurrentnavigation", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("InheritCurrentNavigation", str6);
+                    xmlWriter.WriteAttributeString("InheritCurrentNavigation", sValue);
                 }
-                if (dictionary.TryGetValue("navigationshowsiblings", out str6))
+                if (dictionary.TryGetValue("navigationshowsiblings", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("NavigationShowSiblings", str6);
+                    xmlWriter.WriteAttributeString("NavigationShowSiblings", sValue);
                 }
-                if (dictionary.TryGetValue("displayshowhideribbonactionid", out str6))
+                if (dictionary.TryGetValue("displayshowhideribbonactionid", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("DisplayShowHideRibbonActionId", str6);
+                    xmlWriter.WriteAttributeString("DisplayShowHideRibbonActionId", sValue);
                 }
-                bool? nullable = null;
-                bool? nullable2 = null;
-                bool? nullable3 = null;
-                bool? nullable4 = null;
-                bool result = false;
-                if (dictionary.ContainsKey("includepagesinnavigation") && bool.TryParse(dictionary["includepagesinnavigation"].ToString(), out result))
+                bool? includePagesInCurrentNavigation = null;
+                bool? includeSubSitesInCurrentNavigation = null;
+                bool? includePagesInGlobalNavigation = null;
+                bool? includeSubSitesInGlobalNavigation = null;
+                bool includePages = false;
+                if (dictionary.ContainsKey("includepagesinnavigation") && bool.TryParse(dictionary["includepagesinnavigation"].ToString(), out includePages))
                 {
-                    nullable = new bool?(result);
-                    nullable3 = new bool?(result);
+                    includePagesInCurrentNavigation = includePages;
+                    includePagesInGlobalNavigation = includePages;
                 }
-                bool flag2 = false;
-                if (dictionary.ContainsKey("includesubsitesinnavigation") && bool.TryParse(dictionary["includesubsitesinnavigation"].ToString(), out flag2))
+                bool includeSubSites = false;
+                if (dictionary.ContainsKey("includesubsitesinnavigation") && bool.TryParse(dictionary["includesubsitesinnavigation"].ToString(), out includeSubSites))
                 {
-                    nullable2 = new bool?(flag2);
-                    nullable4 = new bool?(flag2);
+                    includeSubSitesInCurrentNavigation = includeSubSites;
+                    includeSubSitesInGlobalNavigation = includeSubSites;
                 }
-                int num = 0;
-                int num2 = 0;
+                int globalNavigationIncludeTypes = 0;
+                int currentNavigationIncludeTypes = 0;
                 if (base.SharePointVersion.IsSharePoint2010OrLater)
                 {
-                    if (dictionary.ContainsKey("currentnavigationincludetypes") && !int.TryParse(dictionary["currentnavigationincludetypes"].ToString(), out num2))
+                    if (dictionary.ContainsKey("currentnavigationincludetypes") && !int.TryParse(dictionary["currentnavigationincludetypes"].ToString(), out currentNavigationIncludeTypes))
                     {
-                        num2 = 0;
+                        currentNavigationIncludeTypes = 0;
                     }
-                    if (dictionary.ContainsKey("globalnavigationincludetypes") && !int.TryParse(dictionary["globalnavigationincludetypes"].ToString(), out num))
+                    if (dictionary.ContainsKey("globalnavigationincludetypes") && !int.TryParse(dictionary["globalnavigationincludetypes"].ToString(), out globalNavigationIncludeTypes))
                     {
-                        num = 0;
+                        globalNavigationIncludeTypes = 0;
                     }
-                    if (!nullable.HasValue)
+                    if (!includePagesInCurrentNavigation.HasValue)
                     {
-                        nullable = new bool?((num2 & 2) > 0);
+                        includePagesInCurrentNavigation = (currentNavigationIncludeTypes & 2) > 0;
                     }
-                    if (!nullable3.HasValue)
+                    if (!includePagesInGlobalNavigation.HasValue)
                     {
-                        nullable3 = new bool?((num & 2) > 0);
+                        includePagesInGlobalNavigation = (globalNavigationIncludeTypes & 2) > 0;
                     }
-                    if (!nullable2.HasValue)
+                    if (!includeSubSitesInCurrentNavigation.HasValue)
                     {
-                        nullable2 = new bool?((num2 & 1) > 0);
+                        includeSubSitesInCurrentNavigation = (currentNavigationIncludeTypes & 1) > 0;
                     }
-                    if (!nullable4.HasValue)
+                    if (!includeSubSitesInGlobalNavigation.HasValue)
                     {
-                        nullable4 = new bool?((num & 1) > 0);
+                        includeSubSitesInGlobalNavigation = (globalNavigationIncludeTypes & 1) > 0;
                     }
                 }
-                nullable = nullable.HasValue ? nullable : new bool?(false);
-                nullable3 = nullable3.HasValue ? nullable3 : new bool?(false);
-                nullable2 = nullable2.HasValue ? nullable2 : new bool?(false);
-                nullable4 = nullable4.HasValue ? nullable4 : new bool?(false);
-                xmlWriter.WriteAttributeString("IncludePagesInCurrentNavigation", nullable.Value.ToString());
-                xmlWriter.WriteAttributeString("IncludePagesInGlobalNavigation", nullable3.Value.ToString());
-                xmlWriter.WriteAttributeString("IncludeSubSitesInCurrentNavigation", nullable2.Value.ToString());
-                xmlWriter.WriteAttributeString("IncludeSubSitesInGlobalNavigation", nullable4.Value.ToString());
-                if (dictionary.TryGetValue("currentdynamicchildlimit", out str6))
+                includePagesInCurrentNavigation = includePagesInCurrentNavigation.HasValue ? includePagesInCurrentNavigation : false;
+                includePagesInGlobalNavigation = includePagesInGlobalNavigation.HasValue ? includePagesInGlobalNavigation : false;
+                includeSubSitesInCurrentNavigation = includeSubSitesInCurrentNavigation.HasValue ? includeSubSitesInCurrentNavigation : false;
+                includeSubSitesInGlobalNavigation = includeSubSitesInGlobalNavigation.HasValue ? includeSubSitesInGlobalNavigation : false;
+                xmlWriter.WriteAttributeString("IncludePagesInCurrentNavigation", includePagesInCurrentNavigation.Value.ToString());
+                xmlWriter.WriteAttributeString("IncludePagesInGlobalNavigation", includePagesInGlobalNavigation.Value.ToString());
+                xmlWriter.WriteAttributeString("IncludeSubSitesInCurrentNavigation", includeSubSitesInCurrentNavigation.Value.ToString());
+                xmlWriter.WriteAttributeString("IncludeSubSitesInGlobalNavigation", includeSubSitesInGlobalNavigation.Value.ToString());
+                if (dictionary.TryGetValue("currentdynamicchildlimit", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("CurrentDynamicChildLimit", str6);
+                    xmlWriter.WriteAttributeString("CurrentDynamicChildLimit", sValue);
                 }
                 else if (base.SharePointVersion.IsSharePoint2007)
                 {
                     xmlWriter.WriteAttributeString("CurrentDynamicChildLimit", "50");
                 }
-                if (dictionary.TryGetValue("globaldynamicchildlimit", out str6))
+                if (dictionary.TryGetValue("globaldynamicchildlimit", out sValue))
                 {
-                    xmlWriter.WriteAttributeString("GlobalDynamicChildLimit", str6);
+                    xmlWriter.WriteAttributeString("GlobalDynamicChildLimit", sValue);
                 }
                 else if (base.SharePointVersion.IsSharePoint2007)
                 {
@@ -219,126 +219,126 @@ namespace Brabefen.SharePoint.Adapters.DB
                 if (table.Rows.Count == 1)
                 {
                     DataRow row = table.Rows[0];
-                    string innerText = null;
+                    string sFields = null;
                     if (base.SharePointVersion.IsSharePoint2003)
                     {
-                        string str = row["tp_Fields"] is byte[] ? DecompressToXmlString((byte[])row["tp_Fields"]) : row["tp_Fields"].ToString();
-                        int index = str.IndexOf('<');
+                        string sListFields = row["tp_Fields"] is byte[] ? DecompressToXmlString((byte[])row["tp_Fields"]) : row["tp_Fields"].ToString();
+                        int index = sListFields.IndexOf('<');
                         if (index >= 0)
                         {
-                            str = str.Substring(index);
+                            sListFields = sListFields.Substring(index);
                         }
                         XmlDocument document = new XmlDocument();
-                        document.LoadXml("<Fields>" + str + "</Fields>");
+                        document.LoadXml("<Fields>" + sListFields + "</Fields>");
                         int nBaseTemplate = (int)row["tp_BaseType"];
                         this.AddBaseFields(document.FirstChild, 200, nBaseTemplate, null);
                         this.AddDisplayNamesToFieldRefs(document.FirstChild);
                         this.AddListNamesToLookups(document.FirstChild);
                         this.RemoveRootFieldRefs(document.FirstChild);
-                        innerText = document.OuterXml;
+                        sFields = document.OuterXml;
                     }
                     else if (base.SharePointVersion.IsSharePoint2007)
                     {
-                        innerText = s2007MeetingInstancesFields;
+                        sFields = s2007MeetingInstancesFields;
                     }
                     else
                     {
-                        innerText = s2010MeetingInstancesFields;
+                        sFields = s2010MeetingInstancesFields;
                     }
-                    XmlDocument document2 = new XmlDocument();
-                    document2.LoadXml(this.GetListItems(row["tp_ID"].ToString(), null, innerText, null, true, ListItemQueryType.ListItem, null, new GetListItemOptions()));
-                    XmlNodeList list = document2.DocumentElement.SelectNodes("./ListItem");
-                    List<XmlAttribute> list2 = new List<XmlAttribute>();
-                    List<string> list3 = new List<string>();
-                    foreach (XmlNode node2 in list)
+                    XmlDocument itemsDocument = new XmlDocument();
+                    itemsDocument.LoadXml(this.GetListItems(row["tp_ID"].ToString(), null, sFields, null, true, ListItemQueryType.ListItem, null, new GetListItemOptions()));
+                    XmlNodeList itemNodes = itemsDocument.DocumentElement.SelectNodes("./ListItem");
+                    List<XmlAttribute> listNameAttributes = new List<XmlAttribute>();
+                    List<string> listIds = new List<string>();
+                    foreach (XmlNode itemNode in itemNodes)
                     {
-                        XmlAttribute attribute = node2.Attributes["EventUID"];
-                        if (attribute != null)
+                        XmlAttribute eventUidAttribute = itemNode.Attributes["EventUID"];
+                        if (eventUidAttribute != null)
                         {
-                            string[] strArray = attribute.Value.Split(new char[] { ':' });
-                            if (strArray.Length >= 4)
+                            string[] eventUidParts = eventUidAttribute.Value.Split(new char[] { ':' });
+                            if (eventUidParts.Length >= 4)
                             {
-                                string s = strArray[strArray.Length - 1];
-                                string sGuid = strArray[strArray.Length - 3];
-                                int result = -1;
-                                Guid empty = Guid.Empty;
+                                string sItemId = eventUidParts[eventUidParts.Length - 1];
+                                string sListId = eventUidParts[eventUidParts.Length - 3];
+                                int itemId = -1;
+                                Guid listId = Guid.Empty;
                                 try
                                 {
-                                    empty = new Guid(sGuid);
+                                    listId = new Guid(sListId);
                                 }
                                 catch
                                 {
                                 }
-                                if (int.TryParse(s, out result) && (empty != Guid.Empty))
+                                if (int.TryParse(sItemId, out itemId) && (listId != Guid.Empty))
                                 {
-                                    string str6 = "";
-                                    for (int i = 0; i < (strArray.Length - 4); i++)
+                                    string sPrefix = "";
+                                    for (int i = 0; i < (eventUidParts.Length - 4); i++)
                                     {
-                                        if (!string.IsNullOrEmpty(str6))
+                                        if (!string.IsNullOrEmpty(sPrefix))
                                         {
-                                            str6 = str6 + ":";
+                                            sPrefix = sPrefix + ":";
                                         }
-                                        str6 = str6 + strArray[i];
+                                        sPrefix = sPrefix + eventUidParts[i];
                                     }
-                                    XmlAttribute newAttr = node2.OwnerDocument.CreateAttribute("EventUIDPrefix");
-                                    XmlAttribute attribute3 = node2.OwnerDocument.CreateAttribute("EventUIDItemID");
-                                    XmlAttribute attribute4 = node2.OwnerDocument.CreateAttribute("EventUIDListName");
-                                    newAttr.Value = str6;
-                                    attribute3.Value = result.ToString();
-                                    attribute4.Value = empty.ToString();
-                                    node2.Attributes.Remove(attribute);
-                                    node2.Attributes.Append(newAttr);
-                                    node2.Attributes.Append(attribute4);
-                                    node2.Attributes.Append(attribute3);
-                                    list2.Add(attribute4);
-                                    if (!list3.Contains(empty.ToString()))
+                                    XmlAttribute prefixAttribute = itemNode.OwnerDocument.CreateAttribute("EventUIDPrefix");
+                                    XmlAttribute itemIdAttribute = itemNode.OwnerDocument.CreateAttribute("EventUIDItemID");
+                                    XmlAttribute listNameAttribute = itemNode.OwnerDocument.CreateAttribute("EventUIDListName");
+                                    prefixAttribute.Value = sPrefix;
+                                    itemIdAttribute.Value = itemId.ToString();
+                                    listNameAttribute.Value = listId.ToString();
+                                    itemNode.Attributes.Remove(eventUidAttribute);
+                                    itemNode.Attributes.Append(prefixAttribute);
+                                    itemNode.Attributes.Append(listNameAttribute);
+                                    itemNode.Attributes.Append(itemIdAttribute);
+                                    listNameAttributes.Add(listNameAttribute);
+                                    if (!listIds.Contains(listId.ToString()))
                                     {
-                                        list3.Add(empty.ToString());
+                                        listIds.Add(listId.ToString());
                                     }
                                 }
                             }
                         }
                     }
-                    if (list2.Count > 0)
+                    if (listNameAttributes.Count > 0)
                     {
-                        string str3 = "";
-                        for (int j = 0; j < list3.Count; j++)
+                        string sListIdParameters = "";
+                        for (int j = 0; j < listIds.Count; j++)
                         {
-                            if (!string.IsNullOrEmpty(str3))
+                            if (!string.IsNullOrEmpty(sListIdParameters))
                             {
-                                str3 = str3 + ",";
+                                sListIdParameters = sListIdParameters + ",";
                             }
-                            str3 = str3 + "@ListID" + j;
+                            sListIdParameters = sListIdParameters + "@ListID" + j;
                         }
-                        string selectCommand = "select tp_Title, tp_Id from Lists where tp_Id in (" + str3 + ")";
-                        DataTable table2 = new DataTable();
-                        using (SqlConnection connection2 = new SqlConnection(this.ConnectionString))
+                        string sSQL = "select tp_Title, tp_Id from Lists where tp_Id in (" + sListIdParameters + ")";
+                        DataTable listsTable = new DataTable();
+                        using (SqlConnection listsConnection = new SqlConnection(this.ConnectionString))
                         {
-                            connection2.Open();
-                            SqlCommand command2 = this.GetSqlCommand(selectCommand, connection2);
-                            for (int j = 0; j < list3.Count; j++)
+                            listsConnection.Open();
+                            SqlCommand listsCommand = this.GetSqlCommand(sSQL, listsConnection);
+                            for (int j = 0; j < listIds.Count; j++)
                             {
-                                command2.Parameters.Add(new SqlParameter("ListID" + j, list3[j]));
+                                listsCommand.Parameters.Add(new SqlParameter("ListID" + j, listIds[j]));
                             }
-                            new SqlDataAdapter(command2).Fill(table2);
+                            new SqlDataAdapter(listsCommand).Fill(listsTable);
                         }
-                        foreach (XmlAttribute attribute5 in list2)
+                        foreach (XmlAttribute listAttribute in listNameAttributes)
                         {
-                            string str5 = attribute5.Value.ToLower();
-                            foreach (DataRow row4 in table2.Rows)
+                            string sAttributeListId = listAttribute.Value.ToLower();
+                            foreach (DataRow listRow in listsTable.Rows)
                             {
-                                string str6 = row4[row4.Table.Columns["tp_Id"]].ToString().ToLower();
-                                if (str5 == str6)
+                                string sRowListId = listRow[listRow.Table.Columns["tp_Id"]].ToString().ToLower();
+                                if (sAttributeListId == sRowListId)
                                 {
-                                    attribute5.Value = (string)row4[row4.Table.Columns["tp_Title"]];
+                                    listAttribute.Value = (string)listRow[listRow.Table.Columns["tp_Title"]];
                                 }
                             }
                         }
                     }
                     xmlWriter.WriteStartElement("MeetingInstances");
-                    foreach (XmlNode node4 in list)
+                    foreach (XmlNode meetingItemNode in itemNodes)
                     {
-                        xmlWriter.WriteRaw(node4.OuterXml.Replace("<ListItem ", "<MeetingInstance "));
+                        xmlWriter.WriteRaw(meetingItemNode.OuterXml.Replace("<ListItem ", "<MeetingInstance "));
                     }
                     xmlWriter.WriteEndElement();
                 }
@@ -420,24 +420,24 @@ namespace Brabefen.SharePoint.Adapters.DB
 
         public string GetSiteUsers()
         {
-            DataTable table3 = new DataTable("Users");
+            DataTable usersTable = new DataTable("Users");
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
                 using (SqlCommand command = this.GetSqlCommand("Select tp_ID as ID, tp_SystemID as SID, tp_SiteAdmin as IsSiteAdmin, tp_DomainGroup as IsDomainGroup, tp_Login as LoginName, tp_Title as Name, tp_Email as Email, tp_Notes as Notes from userinfo where  tp_SiteID = @SiteID and tp_Deleted = 0", connection))
                 {
                     command.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
-                    new SqlDataAdapter(command).Fill(table3);
+                    new SqlDataAdapter(command).Fill(usersTable);
                 }
             }
             StringWriter output = new StringWriter(new StringBuilder(0x400));
             using (XmlTextWriter writer = new XmlTextWriter(output))
             {
-                List<string> list = new List<string>(new string[] { "SID" });
+                List<string> sidFields = new List<string>(new string[] { "SID" });
                 writer.WriteStartElement("Users");
-                foreach (DataRow row in table3.Rows)
+                foreach (DataRow row in usersTable.Rows)
                 {
                     writer.WriteStartElement("User");
-                    this.WriteDataRowValues(row, writer, null, null, list, null);
+                    this.WriteDataRowValues(row, writer, null, null, sidFields, null);
                     writer.WriteEndElement();
                 }
                 writer.WriteEndElement();
@@ -453,43 +453,43 @@ namespace Brabefen.SharePoint.Adapters.DB
                 using (SqlConnection connection = new SqlConnection(this.ConnectionString))
                 {
                     connection.Open();
-                    string sqlCommand = "Select Scope, ContentTypeId, Definition, IsFromFeature from contenttypes ct where ct.SiteId=@SiteId and ct.class=0 and ";
-                    string str2 = null;
-                    List<string> list = new List<string>();
+                    string sSQL = "Select Scope, ContentTypeId, Definition, IsFromFeature from contenttypes ct where ct.SiteId=@SiteId and ct.class=0 and ";
+                    string sScopeFilter = null;
+                    List<string> parentPaths = new List<string>();
                     if (bGetAllAvailableFields)
                     {
-                        str2 = "ct.Scope in (";
-                        string str5 = "";
-                        string str3 = "";
-                        foreach (string str4 in sFullUrl.Split(new char[] { '/' }))
+                        sScopeFilter = "ct.Scope in (";
+                        string sParentPathParameters = "";
+                        string sParentPath = "";
+                        foreach (string sPathPart in sFullUrl.Split(new char[] { '/' }))
                         {
-                            if (str3.Length > 0)
+                            if (sParentPath.Length > 0)
                             {
-                                str3 = str3 + "/";
+                                sParentPath = sParentPath + "/";
                             }
-                            str3 = str3 + str4;
-                            if (str5.Length > 0)
+                            sParentPath = sParentPath + sPathPart;
+                            if (sParentPathParameters.Length > 0)
                             {
-                                str5 = str5 + ",";
+                                sParentPathParameters = sParentPathParameters + ",";
                             }
-                            str5 = str5 + "@ParentPath" + list.Count;
-                            list.Add(str3);
+                            sParentPathParameters = sParentPathParameters + "@ParentPath" + parentPaths.Count;
+                            parentPaths.Add(sParentPath);
                         }
-                        str2 = str2 + str5 + ")";
+                        sScopeFilter = sScopeFilter + sParentPathParameters + ")";
                     }
                     else
                     {
-                        str2 = "ct.Scope=@FullUrl";
+                        sScopeFilter = "ct.Scope=@FullUrl";
                     }
-                    SqlCommand command = this.GetSqlCommand(sqlCommand + str2, connection);
+                    SqlCommand command = this.GetSqlCommand(sSQL + sScopeFilter, connection);
                     command.Parameters.Add(new SqlParameter("SiteId", sSiteId));
                     if (bGetAllAvailableFields)
                     {
-                        int num = 0;
-                        foreach (string str4 in list)
+                        int parameterIndex = 0;
+                        foreach (string sParentPath in parentPaths)
                         {
-                            command.Parameters.AddWithValue("@ParentPath" + num, str4);
-                            num++;
+                            command.Parameters.AddWithValue("@ParentPath" + parameterIndex, sParentPath);
+                            parameterIndex++;
                         }
                     }
                     else
@@ -552,24 +552,24 @@ namespace Brabefen.SharePoint.Adapters.DB
                     cmdText = cmdText + "  select WebTemplate, ProvisionConfig as WebConfig from webs w join catdef c on c.WebUrl='*' + w.fullurl join catpath p on p.CatID=c.CatID where p.IDPath LIKE (Select IDPath from webs w join catdef c on c.WebUrl='*' + w.fullurl join catpath p on p.CatID=c.CatID where w.SiteId=@SiteId and w.ID=@WebId) + '%'\n";
                     cmdText = cmdText + "else\n";
                     cmdText = cmdText + "  Select WebTemplate, ProvisionConfig as WebConfig from webs where SiteId=@SiteId and FullUrl LIKE (Select FullUrl from Webs where Id=@WebId) + '%'";
-                    using (SqlCommand command2 = this.GetSqlCommand(cmdText, connection))
+                    using (SqlCommand portalCommand = this.GetSqlCommand(cmdText, connection))
                     {
-                        command2.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
-                        command2.Parameters.Add(new SqlParameter("WebID", this.WebID));
-                        new SqlDataAdapter(command2).Fill(table);
+                        portalCommand.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
+                        portalCommand.Parameters.Add(new SqlParameter("WebID", this.WebID));
+                        new SqlDataAdapter(portalCommand).Fill(table);
                     }
                 }
-                List<string> list = new List<string>();
+                List<string> templateKeys = new List<string>();
                 writer.WriteStartElement("WebTemplates");
                 foreach (DataRow row in table.Rows)
                 {
-                    string str2 = row["WebTemplate"].ToString();
-                    string str3 = row["WebConfig"].ToString();
-                    string item = str2 + "#" + str3;
-                    if (!list.Contains(item))
+                    string sWebTemplate = row["WebTemplate"].ToString();
+                    string sWebConfig = row["WebConfig"].ToString();
+                    string sTemplateKey = sWebTemplate + "#" + sWebConfig;
+                    if (!templateKeys.Contains(sTemplateKey))
                     {
-                        list.Add(item);
-                        string defaultWebTemplateXML = this.GetDefaultWebTemplateXML(str2, str3);
+                        templateKeys.Add(sTemplateKey);
+                        string defaultWebTemplateXML = this.GetDefaultWebTemplateXML(sWebTemplate, sWebConfig);
                         if (defaultWebTemplateXML != null)
                         {
                             writer.WriteRaw(defaultWebTemplateXML);
@@ -577,10 +577,10 @@ namespace Brabefen.SharePoint.Adapters.DB
                         else
                         {
                             writer.WriteStartElement("WebTemplate");
-                            writer.WriteAttributeString("Name", item);
-                            writer.WriteAttributeString("ID", str2);
-                            writer.WriteAttributeString("Config", str3);
-                            writer.WriteAttributeString("Title", item);
+                            writer.WriteAttributeString("Name", sTemplateKey);
+                            writer.WriteAttributeString("ID", sWebTemplate);
+                            writer.WriteAttributeString("Config", sWebConfig);
+                            writer.WriteAttributeString("Title", sTemplateKey);
                             writer.WriteAttributeString("ImageUrl", "");
                             writer.WriteAttributeString("Description", "");
                             writer.WriteAttributeString("IsHidden", false.ToString());
@@ -597,36 +597,36 @@ namespace Brabefen.SharePoint.Adapters.DB
 
         private bool HasPublishingFeatureActivated(string sWebId)
         {
-            int num = 0;
+            int featureCount = 0;
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
                 connection.Open();
-                string str = "22A9EF51-737B-4FF2-9346-694633FE4416";
+                string sPublishingFeatureId = "22A9EF51-737B-4FF2-9346-694633FE4416";
                 SqlCommand command = this.GetSqlCommand("SELECT COUNT(*) FROM Features WHERE SiteId=@SiteID AND WebId = @WebId AND FeatureId = @PubFeatureId", connection);
                 command.Parameters.Add(new SqlParameter("SiteID", this.SiteID));
                 command.Parameters.Add(new SqlParameter("WebID", sWebId));
-                command.Parameters.Add(new SqlParameter("PubFeatureId", str));
-                num = (int)command.ExecuteScalar();
+                command.Parameters.Add(new SqlParameter("PubFeatureId", sPublishingFeatureId));
+                featureCount = (int)command.ExecuteScalar();
             }
-            return (num > 0);
+            return (featureCount > 0);
         }
 
         private string GetWebWelcomePage(string sWebId)
         {
-            object obj2;
+            object welcomePageUrl;
             using (SqlConnection connection = new SqlConnection(this.ConnectionString))
             {
                 connection.Open();
                 string sSQL = "select WelcomePageUrl from Docs where WebId = @WebID and Type = 2";
                 SqlCommand command = this.GetSqlCommand(sSQL, connection);
                 command.Parameters.Add(new SqlParameter("WebID", sWebId));
-                obj2 = command.ExecuteScalar();
+                welcomePageUrl = command.ExecuteScalar();
             }
-            if ((obj2 == null) || (obj2 is DBNull))
+            if ((welcomePageUrl == null) || (welcomePageUrl is DBNull))
             {
                 return null;
             }
-            return (obj2 as string);
+            return (welcomePageUrl as string);
         }
 
         public int GetTimeZoneID()
