@@ -564,11 +564,11 @@ namespace Brabefen.SharePoint.Adapters.DB
 
         private string GetWebPartPersonalizations(string sWebPartPageDocumentId, string sWebPartId)
         {
-            string str = "tp_UserID as UserID, tp_PartOrder as PartOrder, tp_ZoneID as ZoneID, tp_IsIncluded as IsIncluded, tp_FrameState as FrameState, tp_PerUserProperties as UserProperties FROM Personalization WHERE (tp_PageUrlID = @PageId) and (tp_WebPartID = @WebPartId)";
+            string sQueryBody = "tp_UserID as UserID, tp_PartOrder as PartOrder, tp_ZoneID as ZoneID, tp_IsIncluded as IsIncluded, tp_FrameState as FrameState, tp_PerUserProperties as UserProperties FROM Personalization WHERE (tp_PageUrlID = @PageId) and (tp_WebPartID = @WebPartId)";
             DataTable dataTable = new DataTable("Personalized web parts");
             using (SqlConnection sqlConnection = new SqlConnection(ConnectionString))
             {
-                using (SqlCommand sqlCommand = GetSqlCommand((base.SharePointVersion.IsSharePoint2003 ? "SELECT " : "SELECT tp_Deleted AS Deleted, ") + str, sqlConnection))
+                using (SqlCommand sqlCommand = GetSqlCommand((base.SharePointVersion.IsSharePoint2003 ? "SELECT " : "SELECT tp_Deleted AS Deleted, ") + sQueryBody, sqlConnection))
                 {
                     sqlCommand.Parameters.Add(new SqlParameter("PageId", sWebPartPageDocumentId));
                     sqlCommand.Parameters.Add(new SqlParameter("WebPartId", sWebPartId));
