@@ -1,5 +1,5 @@
 /*
- * The DBAdapter members the other halves call that no half declares: the SQL server's database list, the
+ * DBAdapter queries that the other pieces call: the SQL server's database list, the
  * queries of GetListItemVersions, site-collection data, the SharePoint 2007+ and portal searches and the default
  * web-template lookup. Values go into the SQL as parameters.
  */
