@@ -23,12 +23,12 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// anywhere, including any Error.
         /// </summary>
         private void OnGetLanguagesAndWebTemplatesOperationCompleted(object arg) {
-            if ((this.ax != null)) {
+            if ((this.GetLanguagesAndWebTemplatesCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
                 // Results, Error, Cancelled and UserState pass through unchanged, so the typed
                 // arguments can expose the response array and the token the caller supplied when
                 // starting the call.
-                this.ax(this, new GetLanguagesAndWebTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.GetLanguagesAndWebTemplatesCompletedEvent(this, new GetLanguagesAndWebTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -77,9 +77,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// only when a handler is attached, so unobserved failures leave no trace.
         /// </summary>
         private void OnGetSiteQuotaTemplatesOperationCompleted(object arg) {
-            if ((this.ay != null)) {
+            if ((this.GetSiteQuotaTemplatesCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.ay(this, new GetSiteQuotaTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.GetSiteQuotaTemplatesCompletedEvent(this, new GetSiteQuotaTemplatesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -130,9 +130,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// the returned string or the Error from those arguments.
         /// </summary>
         private void OnAddSiteCollectionOperationCompleted(object arg) {
-            if ((this.az != null)) {
+            if ((this.AddSiteCollectionCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.az(this, new AddSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.AddSiteCollectionCompletedEvent(this, new AddSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -174,9 +174,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Cancelled reach the handler through the typed arguments.
         /// </summary>
         private void OnUpdateSiteCollectionSettingsOperationCompleted(object arg) {
-            if ((this.ba != null)) {
+            if ((this.UpdateSiteCollectionSettingsCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.ba(this, new UpdateSiteCollectionSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.UpdateSiteCollectionSettingsCompletedEvent(this, new UpdateSiteCollectionSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -218,9 +218,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// attached, the outcome is not surfaced.
         /// </summary>
         private void OnDeleteSiteCollectionOperationCompleted(object arg) {
-            if ((this.bb != null)) {
+            if ((this.DeleteSiteCollectionCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bb(this, new DeleteSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.DeleteSiteCollectionCompletedEvent(this, new DeleteSiteCollectionCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -268,9 +268,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// cancellation flag and token.
         /// </summary>
         private void OnAddDocumentTemplatetoContentTypeOperationCompleted(object arg) {
-            if ((this.bc != null)) {
+            if ((this.AddDocumentTemplatetoContentTypeCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bc(this, new AddDocumentTemplatetoContentTypeCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.AddDocumentTemplatetoContentTypeCompletedEvent(this, new AddDocumentTemplatetoContentTypeCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -305,9 +305,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Dispatches to UpdateWebNavigationStructureCompleted subscribers, if any.
         /// </summary>
         private void OnUpdateWebNavigationStructureOperationCompleted(object arg) {
-            if ((this.bd != null)) {
+            if ((this.UpdateWebNavigationStructureCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bd(this, new UpdateWebNavigationStructureCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.UpdateWebNavigationStructureCompletedEvent(this, new UpdateWebNavigationStructureCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -344,9 +344,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Raises SetDocumentParsingCompleted when a handler is attached.
         /// </summary>
         private void OnSetDocumentParsingOperationCompleted(object arg) {
-            if ((this.be != null)) {
+            if ((this.SetDocumentParsingCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.be(this, new SetDocumentParsingCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.SetDocumentParsingCompletedEvent(this, new SetDocumentParsingCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -385,9 +385,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Forwards the completion of ModifyWebNavigationSettings to its event subscribers.
         /// </summary>
         private void OnModifyWebNavigationSettingsOperationCompleted(object arg) {
-            if ((this.bf != null)) {
+            if ((this.ModifyWebNavigationSettingsCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bf(this, new ModifyWebNavigationSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.ModifyWebNavigationSettingsCompletedEvent(this, new ModifyWebNavigationSettingsCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -434,9 +434,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// both response values are available to the handler.
         /// </summary>
         private void OnGetUserProfilesOperationCompleted(object arg) {
-            if ((this.bg != null)) {
+            if ((this.GetUserProfilesCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bg(this, new GetUserProfilesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.GetUserProfilesCompletedEvent(this, new GetUserProfilesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -469,9 +469,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Dispatches to GetAudiencesCompleted when subscribed.
         /// </summary>
         private void OnGetAudiencesOperationCompleted(object arg) {
-            if ((this.bh != null)) {
+            if ((this.GetAudiencesCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bh(this, new GetAudiencesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.GetAudiencesCompletedEvent(this, new GetAudiencesCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -514,9 +514,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Raises SetUserProfileCompleted with the completion data.
         /// </summary>
         private void OnSetUserProfileOperationCompleted(object arg) {
-            if ((this.bi != null)) {
+            if ((this.SetUserProfileCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bi(this, new SetUserProfileCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.SetUserProfileCompletedEvent(this, new SetUserProfileCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
@@ -553,9 +553,9 @@ namespace Brabefen.SharePoint.Adapters.QUARALIA.MLSPExtensionsWebServiceRef {
         /// Forwards the completion to AddOrUpdateAudienceCompleted subscribers.
         /// </summary>
         private void OnAddOrUpdateAudienceOperationCompleted(object arg) {
-            if ((this.bj != null)) {
+            if ((this.AddOrUpdateAudienceCompletedEvent != null)) {
                 global::System.Web.Services.Protocols.InvokeCompletedEventArgs invokeArgs = ((global::System.Web.Services.Protocols.InvokeCompletedEventArgs)(arg));
-                this.bj(this, new AddOrUpdateAudienceCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
+                this.AddOrUpdateAudienceCompletedEvent(this, new AddOrUpdateAudienceCompletedEventArgs(invokeArgs.Results, invokeArgs.Error, invokeArgs.Cancelled, invokeArgs.UserState));
             }
         }
         
