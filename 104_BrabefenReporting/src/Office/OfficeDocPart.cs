@@ -66,7 +66,7 @@ namespace Brabefen.Reporting.Office
 
 		public string ToXML()
 		{
-			string str;
+			string xml;
 			using (MemoryStream memoryStream = new MemoryStream())
 			{
 				using (StreamReader streamReader = new StreamReader(memoryStream, Encoding.UTF8))
@@ -74,12 +74,12 @@ namespace Brabefen.Reporting.Office
 					using (OfficeXmlWriter officeXmlWriter = new OfficeXmlWriter(memoryStream))
 					{
 						this.ToXML(officeXmlWriter);
-						memoryStream.Position = (long)0;
-						str = streamReader.ReadToEnd();
+						memoryStream.Position = 0;
+						xml = streamReader.ReadToEnd();
 					}
 				}
 			}
-			return str;
+			return xml;
 		}
 
 		public virtual void ToXML(XmlWriter xmlWriter)
