@@ -42,7 +42,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 		}
 
 		public SqlTableStorage(string storageScope, string configSettingKey, IEntityToSqlParameters<T> mapper, ICoreServiceFactory factory)
-			: this(new FauxTenantProvider(storageScope), new FauxConnectionStringProvider(SqlTableStorage<T>.ConfigSettingKeyToConnectionString(factory.GetConfigurationManager(), configSettingKey)), mapper, factory.GetRetryPolicy("SqlTableStorage"), factory.GetTraceManager()["EntityStorageComponent"])
+			: this(new FauxTenantProvider(storageScope), new FauxConnectionStringProvider(ConfigSettingKeyToConnectionString(factory.GetConfigurationManager(), configSettingKey)), mapper, factory.GetRetryPolicy("SqlTableStorage"), factory.GetTraceManager()["EntityStorageComponent"])
 		{ }
 
 		public SqlTableStorage(ITenantProvider tenantProvider, IConnectionStringProvider connectionStringProvider, IEntityToSqlParameters<T> mapper, IRetryPolicy retryPolicy, ITraceEventProvider logger)
@@ -175,10 +175,10 @@ namespace Brabefen.Cloud.Core.Server.Storage
 			{
 				await _retry.ExecuteAsync(() => cn.OpenAsync(cancellationToken)).ConfigureAwait(false);
 
-				string format1 = "[{0}],";
-				string format2 = "Inserted.[{0}],";
-				string format3 = "{0},";
-				string format4 = "[{0}] {1},";
+				string columnFormat = "[{0}],";
+				string insertedColumnFormat = "Inserted.[{0}],";
+				string parameterFormat = "{0},";
+				string columnWithDataTypeFormat = "[{0}] {1},";
 				StringBuilder columns = new StringBuilder();
 				StringBuilder parameters = new StringBuilder();
 				StringBuilder columnsWithDataTypes = new StringBuilder();
@@ -189,10 +189,10 @@ namespace Brabefen.Cloud.Core.Server.Storage
 						BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 					if (prop != null && prop.GetCustomAttributes(typeof (SqlReadOnlyAttribute), true).Length == 0)
 					{
-						columns.AppendFormat(format1, p.ParameterName.Replace("@", ""));
-						parameters.AppendFormat(format3, p.ParameterName);
-						columnsWithDataTypes.AppendFormat(format4, p.ParameterName.Replace("@", ""), GetCTEColumnDataTypeFromParameter(p));
-						insertedParams.AppendFormat(format2, p.ParameterName.Replace("@", ""));
+						columns.AppendFormat(columnFormat, p.ParameterName.Replace("@", ""));
+						parameters.AppendFormat(parameterFormat, p.ParameterName);
+						columnsWithDataTypes.AppendFormat(columnWithDataTypeFormat, p.ParameterName.Replace("@", ""), GetCTEColumnDataTypeFromParameter(p));
+						insertedParams.AppendFormat(insertedColumnFormat, p.ParameterName.Replace("@", ""));
 					}
 				}
 				var colsString = columns.ToString().TrimEnd(',');
@@ -203,8 +203,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 				SqlCommand command = new SqlCommand(string.Format("DECLARE @MyTableVar table({0}); INSERT INTO [{1}] ({2}) OUTPUT {3} INTO @MyTableVar VALUES ({4}); SELECT * FROM @MyTableVar", ctesColumnsWithDataTypes, _tableName, colsString, insertedParamsString, paramsString), cn);
 				command.Parameters.AddRange(rowToSave.ToArray());
 
-				T retValue = await ReadEntityAsync(command, cancellationToken).ConfigureAwait(false);
-				return retValue;
+				return await ReadEntityAsync(command, cancellationToken).ConfigureAwait(false);
 			}
 
 		}
@@ -250,8 +249,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 				SqlCommand command = new SqlCommand(string.Format("SELECT * FROM [{0}] WHERE {1}", _tableName, whereClause), cn);
 				command.Parameters.AddRange(parameters.ToArray());
 
-				T retValue = await ReadEntityAsync(command, cancellationToken).ConfigureAwait(false);
-				return retValue;
+				return await ReadEntityAsync(command, cancellationToken).ConfigureAwait(false);
 			}
 		}
 
@@ -300,7 +298,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 						{
 							foreach (var expandClause in queryOptions.Expand)
 							{
-								var expandQueryOptions = SqlTableStorage<T>.Clone(expandClause);
+								var expandQueryOptions = Clone(expandClause);
 
 								var propertyNameNode = expandClause.NavigationProperty as PropertyNameNode;
 
@@ -357,8 +355,8 @@ namespace Brabefen.Cloud.Core.Server.Storage
 			using (var cn = new SqlConnection(_account))
 			{
 				await _retry.ExecuteAsync(() => cn.OpenAsync(cancellationToken)).ConfigureAwait(false);
-				string format = " [{0}]={1}, ";
-				string format2 = " [{0}]={1} AND ";
+				string setFormat = " [{0}]={1}, ";
+				string keyConditionFormat = " [{0}]={1} AND ";
 
 				StringBuilder restrictions = new StringBuilder();
 				StringBuilder setProps = new StringBuilder();
@@ -369,12 +367,12 @@ namespace Brabefen.Cloud.Core.Server.Storage
 					if (prop != null && prop.GetCustomAttributes(typeof(SqlKeyAttribute), true).Length > 0)
 					{
 						// key: restrict to this record
-						restrictions.AppendFormat(format2, p.ParameterName.Replace("@", ""), p.ParameterName);
+						restrictions.AppendFormat(keyConditionFormat, p.ParameterName.Replace("@", ""), p.ParameterName);
 						keyParameter = p;
 					}
 					if (prop != null && prop.GetCustomAttributes(typeof(SqlReadOnlyAttribute), true).Length == 0)
 					{// not readonly - is editable
-						setProps.AppendFormat(format, p.ParameterName.Replace("@", ""), p.ParameterName);
+						setProps.AppendFormat(setFormat, p.ParameterName.Replace("@", ""), p.ParameterName);
 					}
 				}
 				var conditions = restrictions.ToString();
@@ -420,8 +418,8 @@ namespace Brabefen.Cloud.Core.Server.Storage
 			using (var cn = new SqlConnection(_account))
 			{
 				await _retry.ExecuteAsync(() => cn.OpenAsync(cancellationToken)).ConfigureAwait(false);
-				string format = " [{0}]={1}, ";
-				string format2 = " [{0}]={1} AND ";
+				string setFormat = " [{0}]={1}, ";
+				string keyConditionFormat = " [{0}]={1} AND ";
 
 				StringBuilder restrictions = new StringBuilder();
 				StringBuilder setProps = new StringBuilder();
@@ -432,7 +430,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 					if (prop != null && prop.GetCustomAttributes(typeof(SqlKeyAttribute), true).Length > 0)
 					{
 						// key: restrict to this record
-						restrictions.AppendFormat(format2, p.ParameterName.Replace("@", ""), p.ParameterName);
+						restrictions.AppendFormat(keyConditionFormat, p.ParameterName.Replace("@", ""), p.ParameterName);
 						updatedParameters.Add(p);
 						keyParameter = p;
 					}
@@ -440,7 +438,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 					{// not readonly - is editable
 						if (properties.Contains(p.SourceColumn) || p.SourceColumn == "LastModified")
 						{
-							setProps.AppendFormat(format, p.ParameterName.Replace("@", ""), p.ParameterName);
+							setProps.AppendFormat(setFormat, p.ParameterName.Replace("@", ""), p.ParameterName);
 							if (!updatedParameters.Contains(p))
 							{
 								updatedParameters.Add(p);
@@ -528,9 +526,8 @@ namespace Brabefen.Cloud.Core.Server.Storage
 				SqlCommand command = new SqlCommand(string.Format("DELETE FROM [{0}] WHERE {1}; SELECT @@ROWCOUNT", _tableName, whereClause), cn);
 				command.Parameters.AddRange(parameters.ToArray());
 
-				var rowvount = await ReadCountAsync(command, cancellationToken).ConfigureAwait(false);
-				bool retValue = rowvount >= 1;
-				return retValue;
+				var rowCount = await ReadCountAsync(command, cancellationToken).ConfigureAwait(false);
+				return rowCount >= 1;
 			}
 		}
 
@@ -575,8 +572,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 
 				command.Parameters.AddRange(visitor.FilterParameters.ToArray());
 
-				var items = await ReadCountAsync(command, cancellationToken).ConfigureAwait(false);
-				return items;
+				return await ReadCountAsync(command, cancellationToken).ConfigureAwait(false);
 			}
 		}
 
@@ -595,8 +591,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 				SqlCommand command = new SqlCommand(string.Format("SELECT COUNT(*) FROM [{0}] {1}", _tableName, visitor.FilterWhereClause), cn);
 				command.Parameters.AddRange(visitor.FilterParameters.ToArray());
 
-				var items = await ReadCountAsync(command, cancellationToken).ConfigureAwait(false);
-				return items;
+				return await ReadCountAsync(command, cancellationToken).ConfigureAwait(false);
 			}
 		}
 		#endregion
@@ -610,8 +605,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 				// Assuming our caller expects the order of the command execution is the one row order in the result set, any remaining rows in the result set are bunk and should be ignored.
 				if (await rdr.ReadAsync(cancellationToken).ConfigureAwait(false))
 				{
-					var retValue = _outputMapper.MapFrom(rdr);
-					return retValue;
+					return _outputMapper.MapFrom(rdr);
 				}
 			}
 			return default(T);
@@ -623,15 +617,14 @@ namespace Brabefen.Cloud.Core.Server.Storage
 			object count = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
 			if (count != null)
 			{
-				var retValue = Convert.ToInt32(count);
-				return retValue;
+				return Convert.ToInt32(count);
 			}
 			return 0;
 		}
 
 		private string GetSingleEntityWhereClause(IEnumerable<SqlParameter> parameters)
 		{
-			string format2 = " [{0}]={1} AND ";
+			string keyConditionFormat = " [{0}]={1} AND ";
 
 			StringBuilder restrictions = new StringBuilder();
 			Type type = typeof(T);
@@ -645,7 +638,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
 					bool tenantRestricted = !string.IsNullOrEmpty(_storageScope) && _storageScope != "$$%%alltenants$$%%" && prop.Name == "Tenant";
 					if (isKey || tenantRestricted)
 					{
-						restrictions.AppendFormat(format2, p.ParameterName.Replace("@", ""), p.ParameterName);
+						restrictions.AppendFormat(keyConditionFormat, p.ParameterName.Replace("@", ""), p.ParameterName);
 					}
 				}
 			}
