@@ -355,8 +355,8 @@ namespace Brabefen.Cloud.Core.Server.Storage
             }
 
             return di.GetDirectories()
-                .Where(fi => !IsHidden(fi))
-                .Select(di1 => new FileSystemStorageFolder(Path.Combine(Fix(path), di1.Name), di1))
+                .Where(subfolder => !IsHidden(subfolder))
+                .Select(subfolder => new FileSystemStorageFolder(Path.Combine(Fix(path), subfolder.Name), subfolder))
                 .ToList();
         }
 
@@ -594,9 +594,9 @@ namespace Brabefen.Cloud.Core.Server.Storage
         /// <summary>
         /// Tests only the Hidden attribute bit; system or other attributes do not hide an entry.
         /// </summary>
-        private static bool IsHidden(FileSystemInfo di)
+        private static bool IsHidden(FileSystemInfo entry)
         {
-            return (di.Attributes & FileAttributes.Hidden) != 0;
+            return (entry.Attributes & FileAttributes.Hidden) != 0;
         }
     }
 }
