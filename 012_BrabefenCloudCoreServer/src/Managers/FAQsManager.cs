@@ -23,7 +23,7 @@ namespace Brabefen.Cloud.Core.Server.Managers
 
         public Task<IEnumerable<FAQ>> GetAsync(bool isViewAll, int numberofFAQs, bool includeDisabled = false)
         {
-            IEnumerable<FAQ> result = (IEnumerable<FAQ>)null;
+            IEnumerable<FAQ> result = null;
             IEntityRepository<FAQ> repository = ConfigureFAQRepository();
 
             var filterExpression = FilterBuilder.IsEqual("IsActive", true);
@@ -38,9 +38,9 @@ namespace Brabefen.Cloud.Core.Server.Managers
                 else
                     result = repository.FindWhere(filterExpression).OrderByDescending(a => a.LastModified);
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                this._logger.TraceError(exception1);
+                this._logger.TraceError(exception);
                 throw;
             }
             return Task.FromResult(result);
@@ -60,9 +60,9 @@ namespace Brabefen.Cloud.Core.Server.Managers
                 }
 
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                this._logger.TraceError(exception1);
+                this._logger.TraceError(exception);
                 throw;
             }
             return Task.FromResult(false);
@@ -79,9 +79,9 @@ namespace Brabefen.Cloud.Core.Server.Managers
                 IFilterExpression filterExpression = FilterBuilder.IsEqual("Id", id);
                 faq = repository.FindWhere(filterExpression).SingleOrDefault();
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                this._logger.TraceError(exception1);
+                this._logger.TraceError(exception);
                 throw;
             }
             return Task.FromResult(faq);
@@ -97,9 +97,9 @@ namespace Brabefen.Cloud.Core.Server.Managers
             {
                 result = ConfigureFAQRepository().Add(faq);
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                this._logger.TraceError(exception1);
+                this._logger.TraceError(exception);
                 throw;
             }
             return Task.FromResult(result);
@@ -114,9 +114,9 @@ namespace Brabefen.Cloud.Core.Server.Managers
             {
                 result = ConfigureFAQRepository().Update(faq);
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
-                this._logger.TraceError(exception1);
+                this._logger.TraceError(exception);
                 throw;
             }
             return Task.FromResult(result);
