@@ -68,9 +68,7 @@ namespace Brabefen.Cloud.Core.Server.Models
 
             _logger.TraceInfo(String.Format(@"JsonFileStorage.DefaultCreateImpl: Creating Entity"));
 
-            T returnEntity = _outputMapper.MapFrom(mapped);
-
-            return returnEntity;
+            return _outputMapper.MapFrom(mapped);
         }
 
         public T Fetch(T entityWithCriteria)
@@ -148,9 +146,7 @@ namespace Brabefen.Cloud.Core.Server.Models
 
             _logger.TraceInfo(String.Format(@"JsonFileStorage.DefaultUpdateImpl: Creating Entity"));
 
-            T returnEntity = _outputMapper.MapFrom(mapped);
-
-            return returnEntity;
+            return _outputMapper.MapFrom(mapped);
         }
 
         public bool Delete(T entity)

@@ -284,7 +284,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         public IQueue<T> CreateQueue<T>(string queueName) where T : class
         {
             Guard.ArgumentNotNullOrEmptyString(queueName, "queueName");
-            var perfSessionId = _logger.TraceIn((object)queueName);
+            var perfSessionId = _logger.TraceIn(queueName);
             IQueue<T> queue = null;
 
             try
@@ -312,7 +312,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         public IQueue<T> GetQueue<T>(string queueName) where T : class
         {
             Guard.ArgumentNotNullOrEmptyString(queueName, "queueName");
-            var perfSessionId = _logger.TraceIn((object)queueName);
+            var perfSessionId = _logger.TraceIn(queueName);
             IQueue<T> queue = null;
 
             try
@@ -344,7 +344,7 @@ namespace Brabefen.Cloud.Core.Server.Storage
         public void DeleteQueue(string queueName)
         {
             Guard.ArgumentNotNullOrEmptyString(queueName, "queueName");
-            var perfSessionId = _logger.TraceIn((object)queueName);
+            var perfSessionId = _logger.TraceIn(queueName);
 
             try
             {

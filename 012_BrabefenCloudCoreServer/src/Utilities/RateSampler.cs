@@ -60,7 +60,7 @@ namespace Brabefen.Cloud.Core.Server.Utilities
 			delegate
 			{
 				// With this sampler every sample is 0, so Rate stays 0.
-				return (long)0;
+				return 0;
 			}
 		);
 
