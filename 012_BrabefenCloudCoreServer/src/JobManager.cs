@@ -738,7 +738,7 @@ namespace Brabefen.Cloud.Core.Server
         {
             var timeOutTime = StalledJobThreshold;
 
-            var jobully = _jobUncommittedRepository.Value.FindWhere(
+            var stalledJobs = _jobUncommittedRepository.Value.FindWhere(
                                              FilterBuilder.And(
                                                                FilterBuilder.IsLessThan("HeartBeat", timeOutTime),
                                                                FilterBuilder.IsNotEqual("Status", WellKnownJobStates.Completed),
@@ -750,11 +750,11 @@ namespace Brabefen.Cloud.Core.Server
                                                               )
                                             ).Where(job => WellKnownJobStates.ShouldHaveHeartbeat(job.Status));
 
-            foreach (var staleJob in jobully)
+            foreach (var staleJob in stalledJobs)
             {
                 _logger.TraceWarning("Stalled Job Detection flagged job '{0}' as stalled.  Last Heartbeat:{1} versus StalledJobThreshhold of {2} (JobId: {3})", staleJob.Name, staleJob.HeartBeat, timeOutTime, staleJob.Id);
             }
-            return jobully;
+            return stalledJobs;
         }
 
         /// <summary>
