@@ -14,8 +14,8 @@ namespace Brabefen.Cloud.Metrics
 		private readonly ITenantProvider _tenantProvider;
 		private readonly ITraceEventProvider _logger;
 
-		internal IMetricServiceClientImpl _clientImplemenation;
-		private readonly TimeSpan _metricAggergationPeriod;
+		internal IMetricServiceClientImpl _clientImplementation;
+		private readonly TimeSpan _metricAggregationPeriod;
 		private IDictionary<string, TenantMetric> _metrics = new Dictionary<string, TenantMetric>();
 		private object _locker = new object();
 
@@ -27,23 +27,23 @@ namespace Brabefen.Cloud.Metrics
 
 			_tenantProvider = options.TenantProvider;
 			_logger = options.Logger;
-			_metricAggergationPeriod = options.MetricAggregationPeriod;
-			_clientImplemenation = new MetricServiceClientImpl(options);
+			_metricAggregationPeriod = options.MetricAggregationPeriod;
+			_clientImplementation = new MetricServiceClientImpl(options);
 		}
 
 		public Task<double> GetTotalMetrics( Guid metricId )
 		{
-			return _clientImplemenation.GetTotalMetricsAsync( metricId, CancellationToken.None );
+			return _clientImplementation.GetTotalMetricsAsync( metricId, CancellationToken.None );
 		}
 
 		public Task<double> GetTotalMetricsAsync( Guid metricId, System.Threading.CancellationToken cancellationToken, string tenant = null )
 		{
-			return _clientImplemenation.GetTotalMetricsAsync( metricId, cancellationToken, tenant );
+			return _clientImplementation.GetTotalMetricsAsync( metricId, cancellationToken, tenant );
 		}
 
 		public Task<double> GetTotalMetricsByTenant(Guid metricId, string tenant)
 		{
-			return _clientImplemenation.GetTotalMetricsAsync( metricId, CancellationToken.None, tenant);
+			return _clientImplementation.GetTotalMetricsAsync( metricId, CancellationToken.None, tenant);
 		}
 
 		public Task SendMetricAsync(Guid metricId, double metricValue)
@@ -79,8 +79,8 @@ namespace Brabefen.Cloud.Metrics
 
 				if (!_metrics.ContainsKey(metricIndex))
 				{
-					_metrics[metricIndex] = new TenantMetric(metricId, tenantName, _metricAggergationPeriod,
-						_clientImplemenation, _logger);
+					_metrics[metricIndex] = new TenantMetric(metricId, tenantName, _metricAggregationPeriod,
+						_clientImplementation, _logger);
 				}
 
 				return _metrics[metricIndex];
