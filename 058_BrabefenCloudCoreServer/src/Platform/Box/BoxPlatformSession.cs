@@ -1898,10 +1898,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
             TimeSpan retryAfter = TimeSpan.Zero;
 
             IEnumerable<string> retryAfterHeader;
-            int num;
-            if (exception.ResponseHeaders.TryGetValues("Retry-After", out retryAfterHeader) && Int32.TryParse(retryAfterHeader.First(), out num))
+            int retryAfterSeconds;
+            if (exception.ResponseHeaders.TryGetValues("Retry-After", out retryAfterHeader) && Int32.TryParse(retryAfterHeader.First(), out retryAfterSeconds))
             {
-                retryAfter = new TimeSpan(0, 0, num);
+                retryAfter = new TimeSpan(0, 0, retryAfterSeconds);
             }
             else
             {
@@ -2018,12 +2018,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
 
                 if (l.Created.HasValue)
                 {
-                    request.ContentCreatedAt = l.Created.Value.ToLocalTime() as DateTime?;
+                    request.ContentCreatedAt = l.Created.Value.ToLocalTime();
                 }
 
                 if (l.LastModified.HasValue)
                 {
-                    request.ContentModifiedAt = l.LastModified.Value.ToLocalTime() as DateTime?;
+                    request.ContentModifiedAt = l.LastModified.Value.ToLocalTime();
                 }
 
                 return request;
@@ -2041,12 +2041,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
 
                 if (l.Created.HasValue)
                 {
-                    request.ContentCreatedAt = l.Created.Value.ToLocalTime() as DateTime?;
+                    request.ContentCreatedAt = l.Created.Value.ToLocalTime();
                 }
 
                 if (l.LastModified.HasValue)
                 {
-                    request.ContentModifiedAt = l.LastModified.Value.ToLocalTime() as DateTime?;
+                    request.ContentModifiedAt = l.LastModified.Value.ToLocalTime();
                 }
 
                 return request;
