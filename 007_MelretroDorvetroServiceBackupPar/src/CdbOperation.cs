@@ -67,11 +67,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     }
                 }
             }
-            catch (Exception exception2)
+            catch (Exception handlerException)
             {
                 CdbSPProtectionProvider.Instance.OnOperationCompleted( this );
                 Logger.Instance.Debug("Exception caught in operation exception handler:");
-                Logger.Instance.Error(exception2);
+                Logger.Instance.Error(handlerException);
                 throw;
             }
         }
