@@ -116,8 +116,7 @@ namespace Melretro.Dorvetro.Service.Backup
                 try
                 {
                     string appPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "PBShared.dll");
-                    var assemblyToLoad = Assembly.LoadFrom(appPath);
-                    return assemblyToLoad;
+                    return Assembly.LoadFrom(appPath);
                 }
                 catch (Exception ex)
                 {

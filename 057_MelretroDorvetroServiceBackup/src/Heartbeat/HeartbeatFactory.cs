@@ -18,8 +18,7 @@ namespace Melretro.Dorvetro.Service.Backup.Heartbeat
 
         private HeartbeatSender GetInstance(ManagementServiceInfo info, ManualResetEvent stopHandle)
         {
-            HeartbeatSender senderTask = new HeartbeatSender(info, stopHandle);
-            return senderTask;
+            return new HeartbeatSender(info, stopHandle);
         }
 
         private string ThreadName(string serviceName)

@@ -140,8 +140,7 @@ namespace Melretro.Dorvetro.Service.Backup.Status
                 Directory.CreateDirectory(statusCacheDir);
             }
 
-            string fileName = Path.Combine(statusCacheDir, string.Format("DorvetroStatusCache-{0}.tmp", managementServiceName));
-            return fileName;
+            return Path.Combine(statusCacheDir, string.Format("DorvetroStatusCache-{0}.tmp", managementServiceName));
         }
 
         #region IDisposable implementation
