@@ -197,9 +197,7 @@ namespace Melretro.Dorvetro.Service.Backup
                 operationCompleteNotifications.RemoveAll(o => o.OperationGuid == waitForOperationGuid);
                 operationCompleteNotification.WaitHandle.Dispose();
             }
-            var successful = operationCompleteNotification.Successful;
-
-            return successful;
+            return operationCompleteNotification.Successful;
         }
 
         internal void SignalOperationCompletion(Guid operationGuid, bool successful)
@@ -208,15 +206,15 @@ namespace Melretro.Dorvetro.Service.Backup
 
             lock (operationCompleteNotificationLock)
             {
-                var onc = operationCompleteNotifications.FirstOrDefault(o => o.OperationGuid == operationGuid);
-                if (onc == null)
+                var operationCompleteNotification = operationCompleteNotifications.FirstOrDefault(o => o.OperationGuid == operationGuid);
+                if (operationCompleteNotification == null)
                 {
                     Logger.Instance.Debug(string.Format("Operation complete notification not found for operation {0}.  Ignoring notification.", operationGuid));
                 }
                 else
                 {
-                    onc.Successful = successful;
-                    onc.WaitHandle.Set();
+                    operationCompleteNotification.Successful = successful;
+                    operationCompleteNotification.WaitHandle.Set();
                 }
             }
         }
@@ -265,13 +263,13 @@ namespace Melretro.Dorvetro.Service.Backup
             {
                 Logger.Instance.Debug(string.Format("OperationManager: Waiting for {0} operations to complete...", executingOperations.Count));
 
-                Thread.Sleep(TimeSpan.FromSeconds(5));
+                Thread.Sleep(TimeSpan.FromSeconds(BackupServiceConstants.ShutdownWaitForAbortedOperationsTime));
 
                 iteration++;
                 
                 // time out on orphan operations - giving up after 20s might not work all the time (It took > 20s for a zero data
                 // - 100% compression multithreaded operation during testing)
-                if (iteration > 4)
+                if (iteration > BackupServiceConstants.ShutdownWaitForAbortedOperationsIterations)
                 {
                     return;
                 }
