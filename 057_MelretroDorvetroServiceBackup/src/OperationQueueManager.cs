@@ -297,11 +297,11 @@ namespace Melretro.Dorvetro.Service.Backup
             while (this.executingOperations.Count > 0)
             {
                 Logger.Instance.Debug(String.Format("QueueManager: Waiting for {0} operations to complete...", this.executingOperations.Count));
-                Thread.Sleep(TimeSpan.FromSeconds(5));
+                Thread.Sleep(TimeSpan.FromSeconds(BackupServiceConstants.ShutdownWaitForAbortedOperationsTime));
                 iterationCount++;
 
                 //To prevent this loop running infinitely
-                if (iterationCount > 4)
+                if (iterationCount > BackupServiceConstants.ShutdownWaitForAbortedOperationsIterations)
                     break;
             }
         }

@@ -68,8 +68,8 @@ namespace Melretro.Dorvetro.Service.Backup.Status
                         Logger.Instance.Debug(string.Format("Management service on {0} is not available because of: {1}", mgmtServiceInfo.Name, e.Message));
                     }
 
-                    Logger.Instance.Debug(string.Format("Management service on {0} poller sleeping for {1} seconds", mgmtServiceInfo.Name, 5));
-                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
+                    Logger.Instance.Debug(string.Format("Management service on {0} poller sleeping for {1} seconds", mgmtServiceInfo.Name, BackupServiceConstants.PollManagementServiceInterval));
+                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(BackupServiceConstants.PollManagementServiceInterval));
                 }
             }
             finally
