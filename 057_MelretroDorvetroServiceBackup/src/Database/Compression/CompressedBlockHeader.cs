@@ -20,11 +20,9 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 
         internal static int BlockHeaderBytesLength()
         {
-            var blockHeaderBytesLength = LastBlockIndicatorBytesLength + VirtualDeviceNumberBytesLength +
-                                         CompressionLevelBytesLength + EncryptionTypeBytesLength +
-                                         UncompressedDataLengthBytesLength + CompressedDataLengthBytesLength + EncryptedDataLengthBytesLength;
-
-            return blockHeaderBytesLength;
+            return LastBlockIndicatorBytesLength + VirtualDeviceNumberBytesLength +
+                   CompressionLevelBytesLength + EncryptionTypeBytesLength +
+                   UncompressedDataLengthBytesLength + CompressedDataLengthBytesLength + EncryptedDataLengthBytesLength;
         }
 
         internal static void WriteBlockHeader(Stream writeStream, bool lastBlock, int vdNumber, int uncompressedDataLength, int compressedDataLength, int encryptedDataLength)

@@ -108,10 +108,8 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
             int buffSize = vdiMaxTransferSize;
             int buffExpansionSize = NRVWrapper.CalculateExpansionSize(vdiMaxTransferSize);
 
-            int compressedBufferSize = blockHeaderBytesLength + buffSize + buffExpansionSize +
-                                       blockFooterBytesLength;
-
-            return compressedBufferSize;
+            return blockHeaderBytesLength + buffSize + buffExpansionSize +
+                   blockFooterBytesLength;
         }
 
         internal void CompressBuffer(byte[] inputBuffer, int inputBufferOffset, int inputBufferLength,
