@@ -55,19 +55,19 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 
 			if (algorithmSize == 13)
 			{
-				workMemSize = 32768; // work_memory size for nrv_*13
+				workMemSize = (uint)NRV_13_WorkMemSize; // work_memory size for nrv_*13
 			}
 			else if (algorithmSize == 14)
 			{
-				workMemSize = 65536; // work_memory size for nrv_*14
+				workMemSize = (uint)NRV_14_WorkMemSize; // work_memory size for nrv_*14
 			}
 			else if (algorithmSize == 15)
 			{
-				workMemSize = 131072; // work_memory size for nrv_*15
+				workMemSize = (uint)NRV_15_WorkMemSize; // work_memory size for nrv_*15
 			}
 			else if (algorithmSize == 16)
 			{
-				workMemSize = 262144; // work_memory size for nrv_*16
+				workMemSize = (uint)NRV_16_WorkMemSize; // work_memory size for nrv_*16
 			}
 
 			if (workMemSize == 0)
@@ -180,83 +180,83 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 						{
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a1_13:
 								returnCode = NativeMethods.nrv_lzo1x_1_a1_13_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a1_14:
 								returnCode = NativeMethods.nrv_lzo1x_1_a1_14_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a1_15:
 								returnCode = NativeMethods.nrv_lzo1x_1_a1_15_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a1_16:
 								returnCode = NativeMethods.nrv_lzo1x_1_a1_16_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a2_13:
 								returnCode = NativeMethods.nrv_lzo1x_1_a2_13_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a2_14:
 								returnCode = NativeMethods.nrv_lzo1x_1_a2_14_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a2_15:
 								returnCode = NativeMethods.nrv_lzo1x_1_a2_15_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_a2_16:
 								returnCode = NativeMethods.nrv_lzo1x_1_a2_16_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b1_13:
 								returnCode = NativeMethods.nrv_lzo1x_1_b1_13_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b1_14:
 								returnCode = NativeMethods.nrv_lzo1x_1_b1_14_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b1_15:
 								returnCode = NativeMethods.nrv_lzo1x_1_b1_15_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b1_16:
 								returnCode = NativeMethods.nrv_lzo1x_1_b1_16_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b2_13:
 								returnCode = NativeMethods.nrv_lzo1x_1_b2_13_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b2_14:
 								returnCode = NativeMethods.nrv_lzo1x_1_b2_14_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b2_15:
 								returnCode = NativeMethods.nrv_lzo1x_1_b2_15_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_b2_16:
 								returnCode = NativeMethods.nrv_lzo1x_1_b2_16_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_c1_13:
 								returnCode = NativeMethods.nrv_lzo1x_1_c1_13_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_c1_14:
 								returnCode = NativeMethods.nrv_lzo1x_1_c1_14_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_c1_15:
 								returnCode = NativeMethods.nrv_lzo1x_1_c1_15_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 							case NRVCompressAlgorithm.nrv_lzo1x_1_c1_16:
 								returnCode = NativeMethods.nrv_lzo1x_1_c1_16_compress(
-									ibuf, inputBufferLength, obuf, olptr, (byte*)(void*)workBuffer);
+									ibuf, inputBufferLength, obuf, olptr, (byte*)workBuffer);
 								break;
 						}
 					}
@@ -341,7 +341,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 						}
 						catch (Exception exception)
 						{
-							if (attemptNumber < 0)
+							if (attemptNumber < BackupServiceConstants.MaxDecompressionRetries)
 							{
 								// Wait one second, and attempt again.
 								Logger.Instance.Warn(BackupServiceResources.Warning_DecompressionRetry);
@@ -363,7 +363,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
 						}
 						else
 						{
-							if (attemptNumber < 0)
+							if (attemptNumber < BackupServiceConstants.MaxDecompressionRetries)
 							{
 								// Wait one second, and attempt again.
 								Logger.Instance.Warn(BackupServiceResources.Warning_DecompressionRetry);
