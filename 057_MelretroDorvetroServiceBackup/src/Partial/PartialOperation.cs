@@ -192,8 +192,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             SPWebApplication spWebApplication = null;
 
             SPFarm farm = SPFarm.Local;
-            SPWebServiceCollection wsc = new SPWebServiceCollection(farm);
-            foreach (SPWebService spWebService in wsc)
+            SPWebServiceCollection spWebServices = new SPWebServiceCollection(farm);
+            foreach (SPWebService spWebService in spWebServices)
             {
                 foreach (SPWebApplication spWebApp in spWebService.WebApplications)
                 {
@@ -693,9 +693,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                             spList.ForceCheckout = true;
                             spList.Update();
                         }
-                        catch (Exception e2)
+                        catch (Exception innerException)
                         {
-                            Logger.Instance.Debug(string.Format("Could not update list {0} because of {1}; this does not necessarily indicate a problem", spList.Title, e2.Message));
+                            Logger.Instance.Debug(string.Format("Could not update list {0} because of {1}; this does not necessarily indicate a problem", spList.Title, innerException.Message));
                         }
                     }
                 }

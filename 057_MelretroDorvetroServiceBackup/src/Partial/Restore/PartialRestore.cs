@@ -160,8 +160,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 		
 		internal override void RecurseWebSite(BackupSetPBWeb pbWeb) {
 			using(var spBuilder = new SPObjectBuilder(RestoreEngine)) {
-				var pbWeb2 = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, pbWeb.Id);
-				RecurseWebSiteObjects(spBuilder, pbWeb, pbWeb2, null);
+				var internalPBWeb = (InternalPBWeb)PartialBackupSetHelper.ReadFullCatalogFile(RestoreEngine, spBuilder, RestoreConfig.BackupSetDirectory, pbWeb.Id);
+				RecurseWebSiteObjects(spBuilder, pbWeb, internalPBWeb, null);
 			}
 		}
 
