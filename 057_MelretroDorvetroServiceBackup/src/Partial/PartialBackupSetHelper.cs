@@ -124,7 +124,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
       var targetPath = Path.Combine(backupSetDirectory, string.Concat(pbObject.Id, filename));
       var gzipOutputStreamToSerializeTo =
-        new GZipStream(new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.SequentialScan), CompressionMode.Compress, false);
+        new GZipStream(new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, BackupServiceConstants.FileStreamCacheSize, FileOptions.SequentialScan), CompressionMode.Compress, false);
       using (gzipOutputStreamToSerializeTo)
       {
 
@@ -149,9 +149,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       }
 
       // deserialize
-      var foo = new FileStream(catalogFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan);
+      var fileStream = new FileStream(catalogFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, BackupServiceConstants.FileStreamCacheSize, FileOptions.SequentialScan);
       var gzip =
-        new GZipStream(foo, CompressionMode.Decompress, false);
+        new GZipStream(fileStream, CompressionMode.Decompress, false);
       InternalPBSerializedObject obj;
       using (gzip)
       {
@@ -191,15 +191,15 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
       // What this call does is read the bytes of the file into memory
 
       // open file
-      var foo = new FileStream(catalogFilename, FileMode.Open, FileAccess.Read,
-                 FileShare.Read, 4096, FileOptions.SequentialScan);
-      var fileLength = foo.Length;
+      var fileStream = new FileStream(catalogFilename, FileMode.Open, FileAccess.Read,
+                 FileShare.Read, BackupServiceConstants.FileStreamCacheSize, FileOptions.SequentialScan);
+      var fileLength = fileStream.Length;
 
       // copy file contents to memory buffer
       var bytes = new byte[fileLength];
-      using (foo)
+      using (fileStream)
       {
-        FileIOHelper.ReadUpTo(foo, bytes, 0, bytes.Length);
+        FileIOHelper.ReadUpTo(fileStream, bytes, 0, bytes.Length);
       }
 
       // DO NOT STREAM AND RETURN THE RESULTS! File will get closed
@@ -212,7 +212,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
       // open file
       var fs = new FileStream(metadataFilename, FileMode.Open, FileAccess.Read,
-                 FileShare.Read, 4096, false);
+                 FileShare.Read, BackupServiceConstants.FileStreamCacheSize, false);
 
       // deserialize file data
       using (fs)

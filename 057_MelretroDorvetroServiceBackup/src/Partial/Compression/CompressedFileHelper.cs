@@ -155,7 +155,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                     try
                     {
                         //the String wrapper paths are too long to use 10MB or larger on a 32-bit system due to address space fragmentation issues
-                        if (archivableObject.Length > 10485760)
+                        if (archivableObject.Length > BackupServiceConstants.SpFileRestoreMemoryFailPointThreshhold)
                         {
                             long fileSize = (Int32)archivableObject.Length / 1048576;
                             using (System.Runtime.MemoryFailPoint failPoint = new System.Runtime.MemoryFailPoint((Int32)fileSize))
@@ -176,7 +176,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                     tempFileName = Path.Combine(
                         BackupServer.Instance.ServiceConfig.SpFileRestoreTempFileDirectory, "temp.pb");
                     Logger.Instance.Debug(String.Format("Temporary restore file for large files: {0}", tempFileName));
-                    objectStream = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
+                    objectStream = new FileStream(tempFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None, BackupServiceConstants.FileStreamCacheSize, FileOptions.DeleteOnClose);
                     objectStream.SetLength(archivableObject.Length);
                 }
 
