@@ -318,9 +318,8 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup
 
         internal IList<VssWriterComponent> GetVssComponentsForWriter( Guid writerId )
         {
-            IList<VssWriterComponent> vssWriterComponents = vssComponents.OfType<VssWriterComponent>()
-                                                                         .Where( vssWriterComponent => vssWriterComponent.WriterId.Equals( writerId ) ).ToList();
-            return vssWriterComponents;
+            return vssComponents.OfType<VssWriterComponent>()
+                                .Where( vssWriterComponent => vssWriterComponent.WriterId.Equals( writerId ) ).ToList();
         }
 
 
@@ -342,16 +341,12 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Backup
 
         internal IList<VssWriterComponent> GetVssWriterComponents()
         {
-            IList<VssWriterComponent> vssWriterComponents =
-                vssComponents.OfType<VssWriterComponent>().ToList();
-            return vssWriterComponents;
+            return vssComponents.OfType<VssWriterComponent>().ToList();
         }
 
         internal IList<VssNonWriterComponent> GetNonWriterVssComponents()
         {
-            IList<VssNonWriterComponent> vssNonWriterComponents =
-                vssComponents.OfType<VssNonWriterComponent>().ToList();
-            return vssNonWriterComponents;
+            return vssComponents.OfType<VssNonWriterComponent>().ToList();
         }
 
         [System.Runtime.Serialization.OnDeserializing]
