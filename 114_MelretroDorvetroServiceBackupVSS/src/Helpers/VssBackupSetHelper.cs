@@ -502,7 +502,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                     }
                     if (uncompressed)
                     {
-                        // SV15569 if its regular xml file, it is already uncompressed - skip it.
+                        // if its regular xml file, it is already uncompressed - skip it.
                         return buffer;
                     }
 
@@ -513,8 +513,7 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                             gZipStream.Write(buffer, 0, buffer.Length);
                             gZipStream.Flush();
                         }
-                        byte[] fileContent = memoryStream.ToArray();
-                        return fileContent;
+                        return memoryStream.ToArray();
                     }
                 }
             }
