@@ -151,25 +151,25 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                 var windowsDirectory = Environment.GetEnvironmentVariable("windir");
                 if (!String.IsNullOrEmpty(windowsDirectory))
                 {
-                    var temp = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework\v2.0.50727");
-                    var temp2 = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v2.0.50727");
-                    var temp3 = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework\v3.5");
-                    var temp4 = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v3.5");
-                    if (System.IO.Directory.Exists(temp))
+                    var frameworkV20Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework\v2.0.50727");
+                    var framework64V20Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v2.0.50727");
+                    var frameworkV35Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework\v3.5");
+                    var framework64V35Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v3.5");
+                    if (System.IO.Directory.Exists(frameworkV20Directory))
                     {
-                        nonWriterComponent.Files.Add(new FileDescription(temp, "*", true));
+                        nonWriterComponent.Files.Add(new FileDescription(frameworkV20Directory, "*", true));
                     }
-                    if (System.IO.Directory.Exists(temp2))
+                    if (System.IO.Directory.Exists(framework64V20Directory))
                     {
-                        nonWriterComponent.Files.Add(new FileDescription(temp2, "*", true));
+                        nonWriterComponent.Files.Add(new FileDescription(framework64V20Directory, "*", true));
                     }
-                    if (System.IO.Directory.Exists(temp3))
+                    if (System.IO.Directory.Exists(frameworkV35Directory))
                     {
-                        nonWriterComponent.Files.Add(new FileDescription(temp3, "*", true));
+                        nonWriterComponent.Files.Add(new FileDescription(frameworkV35Directory, "*", true));
                     }
-                    if (System.IO.Directory.Exists(temp4))
+                    if (System.IO.Directory.Exists(framework64V35Directory))
                     {
-                        nonWriterComponent.Files.Add(new FileDescription(temp4, "*", true));
+                        nonWriterComponent.Files.Add(new FileDescription(framework64V35Directory, "*", true));
                     }
                 }
             }
