@@ -410,26 +410,26 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
 
 			if (vssAccessControlValue == null)
 			{
-				vssAccessControlKey.SetValue(serviceUsername, 1);
-				Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, serviceUsername, 1, Constants.VssAccessControlValues.WriterOnly));
+				vssAccessControlKey.SetValue(serviceUsername, (int)Constants.VssAccessControlValues.WriterOnly);
+				Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, serviceUsername, (int)Constants.VssAccessControlValues.WriterOnly, Constants.VssAccessControlValues.WriterOnly));
 			}
 			else
 			{
 				var vssAccessControlValueInt = (int)vssAccessControlValue;
 
-				if (vssAccessControlValueInt == 1 || vssAccessControlValueInt == 3)
+				if (vssAccessControlValueInt == (int)Constants.VssAccessControlValues.WriterOnly || vssAccessControlValueInt == (int)Constants.VssAccessControlValues.WriterAndRequestor)
 				{
 					Logger.Instance.Verbose(String.Format(LocalizedStrings.Debug_VssAccessControlCorrect, serviceName, serviceUsername));
 				}
-				else if (vssAccessControlValueInt == 2)
+				else if (vssAccessControlValueInt == (int)Constants.VssAccessControlValues.RequestorOnly)
 				{
-					vssAccessControlKey.SetValue(serviceUsername, 3);
-					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, serviceUsername, 3, Constants.VssAccessControlValues.WriterAndRequestor));
+					vssAccessControlKey.SetValue(serviceUsername, (int)Constants.VssAccessControlValues.WriterAndRequestor);
+					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, serviceUsername, (int)Constants.VssAccessControlValues.WriterAndRequestor, Constants.VssAccessControlValues.WriterAndRequestor));
 				}
 				else
 				{
-					vssAccessControlKey.SetValue(serviceUsername, 1);
-					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, serviceUsername, 1, Constants.VssAccessControlValues.WriterOnly));
+					vssAccessControlKey.SetValue(serviceUsername, (int)Constants.VssAccessControlValues.WriterOnly);
+					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, serviceUsername, (int)Constants.VssAccessControlValues.WriterOnly, Constants.VssAccessControlValues.WriterOnly));
 				}
 			}
 		}
@@ -440,26 +440,26 @@ namespace Melretro.Dorvetro.Service.Backup.VSS
 
 			if (vssAccessControlValue == null)
 			{
-				vssAccessControlKey.SetValue(requestorServiceUsername, 2);
-				Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, requestorServiceUsername, 2, Constants.VssAccessControlValues.RequestorOnly));
+				vssAccessControlKey.SetValue(requestorServiceUsername, (int)Constants.VssAccessControlValues.RequestorOnly);
+				Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, requestorServiceUsername, (int)Constants.VssAccessControlValues.RequestorOnly, Constants.VssAccessControlValues.RequestorOnly));
 			}
 			else
 			{ 
 				var vssAccessControlValueInt = (int)vssAccessControlValue;
 
-				if (vssAccessControlValueInt == 2 || vssAccessControlValueInt == 3)
+				if (vssAccessControlValueInt == (int)Constants.VssAccessControlValues.RequestorOnly || vssAccessControlValueInt == (int)Constants.VssAccessControlValues.WriterAndRequestor)
 				{
 					Logger.Instance.Verbose(String.Format(LocalizedStrings.Debug_VssAccessControlCorrect, serviceName, requestorServiceUsername));
 				}
-				else if (vssAccessControlValueInt == 1)
+				else if (vssAccessControlValueInt == (int)Constants.VssAccessControlValues.WriterOnly)
 				{
-					vssAccessControlKey.SetValue(requestorServiceUsername, 3);
-					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, requestorServiceUsername, 3, Constants.VssAccessControlValues.WriterAndRequestor));
+					vssAccessControlKey.SetValue(requestorServiceUsername, (int)Constants.VssAccessControlValues.WriterAndRequestor);
+					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, requestorServiceUsername, (int)Constants.VssAccessControlValues.WriterAndRequestor, Constants.VssAccessControlValues.WriterAndRequestor));
 				}
 				else
 				{
-					vssAccessControlKey.SetValue(requestorServiceUsername, 2);
-					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, requestorServiceUsername, 2, Constants.VssAccessControlValues.RequestorOnly));
+					vssAccessControlKey.SetValue(requestorServiceUsername, (int)Constants.VssAccessControlValues.RequestorOnly);
+					Logger.Instance.Info(String.Format(LocalizedStrings.Info_SettingVssAccessControlInRegistry, requestorServiceUsername, (int)Constants.VssAccessControlValues.RequestorOnly, Constants.VssAccessControlValues.RequestorOnly));
 				}
 			}
 		}
