@@ -4,7 +4,7 @@ using Melretro.Dorvetro.Shared.Service.Backup;
 
 namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
 {
-    // The constructor, fields and disposal of SPObjectBuilder, whose method groups are in SPObjectBuilder.cs … .6.cs.
+    // The constructor, fields and disposal of SPObjectBuilder, whose method groups are in the other SPObjectBuilder.*.cs files.
     internal sealed partial class SPObjectBuilder : IDisposable
     {
         private readonly PartialRestoreEngine restoreEngine;
