@@ -251,7 +251,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 }
             }
             SPDisposableObjectWrapper.Instance.SPWeb = spParentWeb.Webs.Add(
-                        internalPBWeb.GetSubwebUrl(), // 6/9-2014 Bugfix PB-1
+                        internalPBWeb.GetSubwebUrl(),
                         internalPBWeb.Title,
                         internalPBWeb.Description,
                         lcid, // override to handle the difference there migth be between language pack included between installations
