@@ -427,9 +427,9 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                             serverName = GetServerNameFromSQLInstance(sqlConnection.ConnectionString);
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception dnsRetryException)
                     {
-                        Logger.Instance.Verbose("Could not retrieve the Netbios name using on the server" + ex2.StackTrace);
+                        Logger.Instance.Verbose("Could not retrieve the Netbios name using on the server" + dnsRetryException.StackTrace);
                         throw ex;
                     }
                 }

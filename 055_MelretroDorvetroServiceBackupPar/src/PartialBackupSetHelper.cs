@@ -89,11 +89,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
               if (!Directory.Exists(indexTempPath))
               {
-                Stopwatch stopWatch3 = new Stopwatch();
-                stopWatch3.Start();
+                Stopwatch indexCopyStopWatch = new Stopwatch();
+                indexCopyStopWatch.Start();
                 CopyIndexesFromTsm(storageSession, indexDirName);
-                stopWatch3.Stop();
-                Logger.Instance.Verbose(string.Format("Time to copy index files from TSM to temp path: {0} ms", stopWatch3.ElapsedMilliseconds));
+                indexCopyStopWatch.Stop();
+                Logger.Instance.Verbose(string.Format("Time to copy index files from TSM to temp path: {0} ms", indexCopyStopWatch.ElapsedMilliseconds));
               }
             }
             else
@@ -547,8 +547,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
           objectId = new PBCompressedObject(Guid.Empty, catalogBytes).UncompressObject(null).Id;
         }
 
-        PBCompressedObject catalogFileObject = new PBCompressedObject(objectId, catalogBytes);
-        return catalogFileObject;
+        return new PBCompressedObject(objectId, catalogBytes);
       }
     }
 

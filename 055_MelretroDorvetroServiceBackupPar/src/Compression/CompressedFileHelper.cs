@@ -40,9 +40,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
 
             Stream baseStream = storageSession.ConstructWriteStream(backupEngine.BackupConfig, parentObjectId + fileSuffix, BackupServer.Instance.ServiceConfig.FileOpenNoBuffering, true, 1000);
 
-            var outStream = new CompressionOutputStream(backupEngine, storageSession, baseStream);
-
-            return outStream;
+            return new CompressionOutputStream(backupEngine, storageSession, baseStream);
         }
 
         internal static DecompressionInputStream InitializeFileDataStream(PartialRestoreEngine restoreEngine, Guid parentObjectId, string backupSetDirectory)
@@ -68,9 +66,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             {
                 baseStream = restoreEngine.StorageSession.ConstructReadStream(fileName);
 
-                var inStream = new DecompressionInputStream(restoreEngine, null, baseStream, false);
-
-                return inStream;
+                return new DecompressionInputStream(restoreEngine, null, baseStream, false);
             }
             string tempParentFolder = Path.GetFileName(backupSetDirectory);
             string fileTempDirectory =Path.Combine(BackupServer.Instance.ServiceConfig.SpFileRestoreTempFileDirectory,tempParentFolder);
@@ -104,8 +100,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                 fileStream.Dispose();
                 throw;
             }
-            var inStream1 = new DecompressionInputStream(restoreEngine, null, fileStream, true);
-            return inStream1;
+            return new DecompressionInputStream(restoreEngine, null, fileStream, true);
 
         }
 

@@ -475,7 +475,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             spWorkflowAssociation.HistoryListTitle = pbWorkflowAssociation.HistoryListTitle;
             spWorkflowAssociation.LockItem = pbWorkflowAssociation.LockItem;
             spWorkflowAssociation.MarkedForDelete = pbWorkflowAssociation.MarkedForDelete;
-            spWorkflowAssociation.PermissionsManual = (SPBasePermissions)((Int64)pbWorkflowAssociation.PermissionsManual);
+            spWorkflowAssociation.PermissionsManual = (SPBasePermissions)pbWorkflowAssociation.PermissionsManual;
             spWorkflowAssociation.TaskListTitle = pbWorkflowAssociation.TaskListTitle;
             spWorkflowAssociation.Enabled = pbWorkflowAssociation.Enabled;
         }
