@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Melretro.Dorvetro.Shared;
-using System.Threading;
 using System.Reflection;
 
 namespace Melretro.Dorvetro.Application.ManagementModels
@@ -68,19 +67,10 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             if (entry == null)
                 return default(T);
 
-            object propertyLock = entry[lockIndex];
-            Monitor.Enter(propertyLock);
-            T result;
-            try
+            lock (entry[lockIndex])
             {
-                result = entry[valueIndex] == null ? default(T) : (T)entry[valueIndex];
+                return entry[valueIndex] == null ? default(T) : (T)entry[valueIndex];
             }
-            finally
-            {
-                Monitor.Exit(propertyLock);
-            }
-
-            return result;
         }
 
         /// <summary>
