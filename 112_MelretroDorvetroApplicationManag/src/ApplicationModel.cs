@@ -670,14 +670,12 @@ namespace Melretro.Dorvetro.Application.ManagementModels
         /// <returns>Proxy to the Management Service</returns>
         public IManagementServiceConsole GetManagementService(Uri managementServiceEndpoint)
         {
-            IManagementServiceConsole managementService = null;
             for (int i = 3; i > 0; i--)
             {
                 Logger.Instance.Debug("try to connect: " + (i - 2));
                 try
                 {
-                    managementService = ManagementServiceConsoleBroker.GetProxy(managementServiceEndpoint);
-                    return managementService;
+                    return ManagementServiceConsoleBroker.GetProxy(managementServiceEndpoint);
                 }
                 catch
                 {
@@ -716,14 +714,14 @@ namespace Melretro.Dorvetro.Application.ManagementModels
             {
                 return (uint)GetManagementServicePort(activeFarmConnection.ManagementServiceEndpoint);
             }
-            return 7484u;
+            return SharedConstants.ManagementServiceTcpPortDefault;
         }
 
         public int GetManagementServicePort(Uri managementServiceEndpoint)
         {
             if (managementServiceEndpoint == null || managementServiceEndpoint.Port <= 0)
             {
-                return 7484;
+                return SharedConstants.ManagementServiceTcpPortDefault;
             }
             return managementServiceEndpoint.Port;
         }
