@@ -33,7 +33,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     int testValue;
                     if (objValue == null || !Int32.TryParse(objValue.ToString(), out testValue))
                     {
-                        objValue = 1000;
+                        objValue = SelfServiceConstants.VALUE_DEFAULT_BROWSE_MAXIMUM_RESULT_COUNT_RETURNED;
                     }
                     _propBrowseMaximumResultCountReturned = Int32.Parse(objValue.ToString());
                 }
@@ -55,7 +55,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     int testValue;
                     if (objValue == null || !Int32.TryParse(objValue.ToString(), out testValue))
                     {
-                        objValue = 1000;
+                        objValue = SelfServiceConstants.VALUE_DEFAULT_DOMAIN_GROUP_MEMBERSHIP_QUERY_LIMIT;
                     }
                     _propDomainGroupMembershipQueryLimit = Int32.Parse(objValue.ToString());
                 }
@@ -150,7 +150,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     uint testValue;
                     if (objValue == null || !UInt32.TryParse(objValue.ToString(), out testValue))
                     {
-                        objValue = 7484;
+                        objValue = SelfServiceConstants.VALUE_DEFAULT_MANAGEMENT_SERVICE_PORT;
                     }
                     _propManagementServicePort = UInt32.Parse(objValue.ToString());
                 }
@@ -172,7 +172,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     uint testValue;
                     if (objValue == null || !UInt32.TryParse(objValue.ToString(), out testValue))
                     {
-                        objValue = 250;
+                        objValue = SelfServiceConstants.VALUE_DEFAULT_MAXIMUM_DOWNLOAD_SIZE;
                     }
                     _propMaximumDownloadSize = UInt32.Parse(objValue.ToString());
                 }
@@ -194,7 +194,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     int testValue;
                     if (objValue == null || !Int32.TryParse(objValue.ToString(), out testValue))
                     {
-                        objValue = 1000;
+                        objValue = SelfServiceConstants.VALUE_DEFAULT_SEARCH_MAXIMUM_RESULT_COUNT_RETURNED;
                     }
                     _propSearchMaximumResultCountReturned = Int32.Parse(objValue.ToString());
                 }
