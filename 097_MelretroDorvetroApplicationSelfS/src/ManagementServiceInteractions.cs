@@ -324,7 +324,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
 
                                         UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format(
                                                                             "Evaluating search result from backup set ({2}) in document library '{3}' ({4}) for user {0} on site collection {1}.",
-                                                                             ((SPPrincipal)_actAsUser).LoginName, LOG_SITE_URL, action.BackupSetGuid, ((PBSerializedObject)currentList).Name, ((PBSerializedObject)currentList).Id),
+                                                                             ((SPPrincipal)_actAsUser).LoginName, LOG_SITE_URL, action.BackupSetGuid, currentList.Name, currentList.Id),
                                                                             UlsLoggingSeverity.Informational);
 
                                         bool isLibraryExposed = SecurityOps.AreLibraryContentsExposed(currentList, ActAsUser, action.BackupSetGuid, _securityTrackingSummary);
@@ -360,7 +360,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                             workingRow[4] = action.BackupSetGuid;       // Full set GUID
                                             workingRow[5] = currentSerializedObject.Id; // The file GUID
                                             workingRow[6] = action.TopLevelObject.Id;   // Parent node or list GUID
-                                            workingRow[7] = ((PBFile)currentBackupSetPBFile).Length > maxEnabledClientSizeInBytes;
+                                            workingRow[7] = currentBackupSetPBFile.Length > maxEnabledClientSizeInBytes;
                                             workingDataTable.Rows.Add(workingRow);
                                             rowIndex++;
                                         }
@@ -709,7 +709,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                 for(int i = 0; i < backingObjects.Count; i++)
                 {
                     TreeNodeBackingObject obj = backingObjects[i];
-                    PartialBackupSet backupSet = ((BackupSetList<PartialBackupSet>)partialBackupSets)[obj.BackupSetGuid];
+                    PartialBackupSet backupSet = partialBackupSets[obj.BackupSetGuid];
                     PBSerializedObject serializedObject = AppModel.GetPartialBackupSetObject(backupSet.BackupSetGuid, backupSet.BackupSetRoot, obj.ContainerGuid);
                     if (serializedObject != null &&
                         serializedObject is BackupSetPBList)
@@ -783,7 +783,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                     workingRow[4] = backupSet.BackupSetGuid;
                                     workingRow[5] = currentBackupSetPBFile.Id;
                                     workingRow[6] = containerList.Id;
-                                    workingRow[7] = ((PBFile)currentBackupSetPBFile).Length > maxEnabledClientSizeInBytes;
+                                    workingRow[7] = currentBackupSetPBFile.Length > maxEnabledClientSizeInBytes;
 
                                     workingDataTable.Rows.Add(workingRow);
 
@@ -1012,7 +1012,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                 for (int i = 0; i < backingObjects.Count; i++)
 				{
                     TreeNodeBackingObject currentBackupObject = backingObjects[i];
-                    PartialBackupSet sourceBackupSet = ((BackupSetList<PartialBackupSet>)partialBackupSets)[currentBackupObject.BackupSetGuid];
+                    PartialBackupSet sourceBackupSet = partialBackupSets[currentBackupObject.BackupSetGuid];
                     PBSerializedObject backupSetObject = AppModel.GetPartialBackupSetObject(sourceBackupSet.BackupSetGuid, sourceBackupSet.BackupSetRoot, currentBackupObject.ContainerGuid);
                     if (backupSetObject != null)
                     {
@@ -1337,13 +1337,13 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                             {
                                 UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format(
                                                                     "Processing liveSite \"{0}\" for processing of site collection {1}.",
-                                                                    ((PBSerializedObject)siteCollection).Name, LOG_SITE_URL),
+                                                                    siteCollection.Name, LOG_SITE_URL),
                                                                     UlsLoggingSeverity.Informational);
 
-                                if (((PBSerializedObject)siteCollection).Selected != null && 
-                                    ((PBSerializedObject)siteCollection).Selected.HasValue)
+                                if (siteCollection.Selected != null && 
+                                    siteCollection.Selected.HasValue)
                                 {
-                                    if (((PBSerializedObject)siteCollection).Selected.Value)
+                                    if (siteCollection.Selected.Value)
                                     {
                                         // Test Title vs. URL forms of matching, as necessary, using the
                                         // IsUrlMemberOfContextSiteCollection call for creation of backing
@@ -1353,7 +1353,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                         {
                                             // Fall back to matching the site collection by its GUID.
 
-                                            Guid scArgh = ((PBSerializedObject)siteCollection).Id;
+                                            Guid scArgh = siteCollection.Id;
                                             if (!IsUrlMemberOfContextSiteCollection(scArgh.ToString(), currentSCComparisonList))
                                             {
                                                 continue;
@@ -1363,7 +1363,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                         // Walk the serialized site collection, if non-null and included
                                         // in the current context site collection
 
-                                        BackupSetPBSite lCurrentWorkingSite = AppModel.GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, ((PBSerializedObject)siteCollection).Id) as BackupSetPBSite;
+                                        BackupSetPBSite lCurrentWorkingSite = AppModel.GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, siteCollection.Id) as BackupSetPBSite;
                                         if (lCurrentWorkingSite != null)
                                         {
                                             BackupSetPBWeb rootWeb = AppModel.GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, lCurrentWorkingSite.RootWeb) as BackupSetPBWeb;
@@ -1375,22 +1375,22 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                                     returnSites.AddRange(childNodes);
                                                     UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format(
                                                         "{0} top-level nodes added for liveSite \"{1}\" in backup set folder \"{2}\" for processing of site collection {3}.",
-                                                        childNodes.Count, ((PBSerializedObject)siteCollection).Name, currentBackupSet.BackupSetDirectoryName, LOG_SITE_URL),
+                                                        childNodes.Count, siteCollection.Name, currentBackupSet.BackupSetDirectoryName, LOG_SITE_URL),
                                                         UlsLoggingSeverity.Informational);
                                                 }
                                                 else UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format(
                                                         "No top-level nodes added for liveSite \"{0}\" in backup set folder \"{1}\" for processing of site collection {2}.",
-                                                        ((PBSerializedObject)siteCollection).Name, currentBackupSet.BackupSetDirectoryName, LOG_SITE_URL),
+                                                        siteCollection.Name, currentBackupSet.BackupSetDirectoryName, LOG_SITE_URL),
                                                         UlsLoggingSeverity.Informational);
                                             }
                                             else UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format(
                                                         "rootWeb is null for liveSite \"{0}\" for processing of site collection {1}. rootWeb not processed to build nodes for return.",
-                                                        ((PBSerializedObject)siteCollection).Name, LOG_SITE_URL),
+                                                        siteCollection.Name, LOG_SITE_URL),
                                                         UlsLoggingSeverity.Warning);
                                         }
                                         else UlsOps.Log.WriteLog(LOG_CATEGORY, string.Format(
                                                         "workingSite is null for liveSite \"{0}\" for processing of site collection {1}. workingSite not processed to build nodes for return.",
-                                                        ((PBSerializedObject)siteCollection).Name, LOG_SITE_URL),
+                                                        siteCollection.Name, LOG_SITE_URL),
                                                         UlsLoggingSeverity.Warning);
                                     }
                                 }
