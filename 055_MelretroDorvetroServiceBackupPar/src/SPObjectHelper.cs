@@ -72,8 +72,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             }
 
             //The HTTP handler may have sent us to another web (SPWeb.ID) and that is OK.
-            //TFS Bug 28512 - added temporary fix for SPAdministration exception while performing site collection snapshot backups
-            //Additional fix for TFS 28780
+            //added temporary fix for SPAdministration exception while performing site collection snapshot backups
             if (SPDisposableObjectWrapper.Instance.SPSite != null)
             {
                 using (SPSiteAdministration spSiteAdministration = new SPSiteAdministration(SPDisposableObjectWrapper.Instance.SPSite.ID))
@@ -126,7 +125,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         {
             string serverRelativeListItemFolderUrl;
 
-            //TFS 48585: Site root in non-default web applications don't always appear to be "/", if the path is not "/", then the path is null
+            //Site root in non-default web applications don't always appear to be "/", if the path is not "/", then the path is null
             if (webServerRelativeUrl == null || webServerRelativeUrl.Equals("/"))
             {
                 serverRelativeListItemFolderUrl = webServerRelativeUrl + listItemWebRelativeFolderUrl;
@@ -148,7 +147,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
         {
             string serverRelativeListItemUrl;
 
-            //TFS 48585: Site root in non-default web applications don't always appear to be "/", if the path is not "/", then the path is null
+            //Site root in non-default web applications don't always appear to be "/", if the path is not "/", then the path is null
             if (webServerRelativeUrl == null || webServerRelativeUrl.Equals("/"))
             {
                 serverRelativeListItemUrl = webServerRelativeUrl + listItemWebRelativeUrl;
@@ -343,7 +342,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
                 spList.ForceCheckout = true;
 
-                //TFS 51364
                 //If the item is in checkedout state, the below statement will fail.
                 try
                 {
@@ -376,7 +374,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
                 spList.ForceCheckout = false;
 
-                //TFS 51364
                 //If the item is in checkedout state, the below statement will fail.
                 try
                 {
@@ -404,7 +401,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
                 spList.AllowMultiResponses = false;
 
-                //TFS 51364
                 //If the item is in checkedout state, the below statement will fail.
                 try
                 {
@@ -437,7 +433,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
                 spList.AllowMultiResponses = true;
 
-                //TFS 51364
                 //If the item is in checkedout state, the below statement will fail.
                 try
                 {
@@ -464,7 +459,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
                 spList.ContentTypesEnabled = false;
 
-                //TFS 51364
                 //If the item is in checkedout state, the below statement will fail.
                 try
                 {
@@ -502,7 +496,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     {
                         Logger.Instance.Verbose(string.Format("Re-declaring list item {0} as record", spListItem.Name));
 
-                        //Work Item 39347/Bug 27082
                         //Note: Record declarations can fail if the item is pending file conversion, but re-trying the operation will resolve it
                         Records.DeclareItemAsRecord(spListItem);
                     }
@@ -524,7 +517,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     {
                         Logger.Instance.Verbose(string.Format("Undeclaring list item {0} as record", spListItem.Name));
 
-                        //Work Item 39347/Bug 27082
                         //Note: Record undeclarations can fail if the item is pending file conversion, but re-trying the operation will resolve it
                         Records.UndeclareItemAsRecord(spListItem);
 
@@ -639,24 +631,24 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             lookupListTitle = null;
             lookupList = null;
 
-            //TFS Bug 27125/28902 - some of these can be site centric;
+            //some of these can be site centric;
             //site-centric ones wont be a guid, so test it before asking for an SPList
             try
             {
-                //TFS Bug 24282 - some lookup lists can be "0" on a multilookup
+                //some lookup lists can be "0" on a multilookup
                 if (string.IsNullOrEmpty(spFieldLookup.LookupList))
                 {
                     return;
                 }
 
-                //Bug 40390 - SPFieldMultiLookup may have "Lookup List" of [me]
+                //SPFieldMultiLookup may have "Lookup List" of [me]
                 char[] lookupChars = spFieldLookup.LookupList.ToCharArray();
                 bool valueIsGuid = false;
                 if (lookupChars.Length == 36 && lookupChars[8] == '-')
                 {
                     valueIsGuid = true;
                 }
-                else if (lookupChars.Length == 38 && lookupChars[0] == '{' && lookupChars[9] == '-') //TFS 33386
+                else if (lookupChars.Length == 38 && lookupChars[0] == '{' && lookupChars[9] == '-')
                 {
                     valueIsGuid = true;
                 }
@@ -666,8 +658,8 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                     try
                     {
                         lookupListId = new Guid(spFieldLookup.LookupList);
-                        //TFS 27125 - only do something with this if the list exists.
-                        //TFS 32906 - its alright to re-instantiate hidden lists here.    
+                        //only do something with this if the list exists.
+                        //its alright to re-instantiate hidden lists here.    
                         lookupList = SPObjectFinder.GetSPList(lookupListId);
                         lookupListTitle = lookupList.Title;
                     }
@@ -688,7 +680,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 //Fix 40201
                 if (spWebApplication.Properties != null && spWebApplication.Properties.Count > 0 && spWebApplication.Properties.ContainsKey("Microsoft.Office.Server.SharedResourceProvider") == true)
                 {
-                    //Work Item 40197 - resolve MOSS-centric dlls - we are dealing with
+                    //resolve MOSS-centric dlls - we are dealing with
                     //MS.O.S.SharedResourceProvider but don't have the ability to creare references.
                     object sharedResourceProvider = spWebApplication.Properties["Microsoft.Office.Server.SharedResourceProvider"];
                     if (sharedResourceProvider != null)
@@ -701,7 +693,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             }
             catch
             {
-                //TFS Bug 23171, 40201
                 return Guid.Empty;
             }
         }
@@ -764,7 +755,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
         internal static bool IsWebSiteSupportedFromSnapshot(string webTemplateName)
         {
-            //TFS Bug 60410 - blogs are converted into ListSiteTemplateDefinition items when creating a web from a snapshot
+            //blogs are converted into ListSiteTemplateDefinition items when creating a web from a snapshot
             if (!string.IsNullOrEmpty(webTemplateName) && webTemplateName.Equals("BLOG"))
             {
                 return false;
@@ -810,7 +801,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 }
                 string timerServiceTypeName = spTimerService.TypeName;
                 SPServer spServer = SPServer.Local;
-                //TFS Bug 24950
                 if (!spServer.ServiceInstances.Any(serviceInstance => serviceInstance.TypeName.Equals(timerServiceTypeName)))
                 {
                     spServer = SPFarm.Local.Servers.FirstOrDefault(server => server.ServiceInstances.Any(serviceInstance => serviceInstance.TypeName.Equals(timerServiceTypeName)));
