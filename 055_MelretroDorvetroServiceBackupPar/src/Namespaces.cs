@@ -1,4 +1,4 @@
-// Namespaces the content provider's files open with `using` that no file of the first commit declared.
+// Namespaces the content provider's files open with `using` and no other file declares.
 namespace Melretro.Dorvetro.Service.Agent { }
 namespace Melretro.Dorvetro.Service.Backup.Database.Streaming { }
 namespace Melretro.Dorvetro.Service.Backup.Metabase { }

@@ -1,4 +1,4 @@
-// The slice of ApplicationModel the other slices call and no file of the first commit held: operation and
+// The slice of ApplicationModel the other slices call: operation and
 // backup set look-ups through the management service.
 using System;
 using System.Collections.Generic;

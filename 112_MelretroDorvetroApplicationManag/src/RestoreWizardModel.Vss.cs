@@ -1,5 +1,4 @@
-// The slice of RestoreWizardModel that SubmitRestore calls in the farm (VSS) mode and no file of the first
-// commit held.
+// The slice of RestoreWizardModel that SubmitRestore calls in the farm (VSS) mode.
 using System;
 
 namespace Melretro.Dorvetro.Application.ManagementModels
