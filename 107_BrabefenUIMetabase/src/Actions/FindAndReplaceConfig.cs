@@ -29,18 +29,18 @@ namespace Brabefen.UI.Metabase.Actions
                     "No writable properties", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return ConfigurationResult.Cancel;
             }
-            using (FindAndReplaceDialog findAndReplaceOptions = new FindAndReplaceDialog())
+            using (FindAndReplaceDialog findAndReplaceDialog = new FindAndReplaceDialog())
             {
-                findAndReplaceOptions.Properties = descriptors;
-                if (findAndReplaceOptions.Properties == null || findAndReplaceOptions.Properties.Count <= 1)
+                findAndReplaceDialog.Properties = descriptors;
+                if (findAndReplaceDialog.Properties == null || findAndReplaceDialog.Properties.Count <= 1)
                 {
                     FlatXtraMessageBox.Show(
                         "There are no writable properties available.  Please create a new custom property before continuing.",
                         "No writable properties", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     return ConfigurationResult.Cancel;
                 }
-                findAndReplaceOptions.Options = context.GetActionOptions<FindAndReplaceOptions>();
-                if (findAndReplaceOptions.ShowDialog() != DialogResult.OK)
+                findAndReplaceDialog.Options = context.GetActionOptions<FindAndReplaceOptions>();
+                if (findAndReplaceDialog.ShowDialog() != DialogResult.OK)
                 {
                     return ConfigurationResult.Cancel;
                 }

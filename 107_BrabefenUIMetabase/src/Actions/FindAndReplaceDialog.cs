@@ -101,9 +101,9 @@ namespace Brabefen.UI.Metabase.Actions
 			this.InitializeComponent();
 			// Keys appear in the dictionary's own order, and "XPath" is always last, so Items[0]
 			// is the first legal operand whenever any exist.
-			string[] strArrays = new string[FindAndReplaceAction.LegalOperands.Count];
-			FindAndReplaceAction.LegalOperands.Keys.CopyTo(strArrays, 0);
-			this.w_cmbOperand.Items.AddRange(strArrays);
+			string[] operandKeys = new string[FindAndReplaceAction.LegalOperands.Count];
+			FindAndReplaceAction.LegalOperands.Keys.CopyTo(operandKeys, 0);
+			this.w_cmbOperand.Items.AddRange(operandKeys);
 			this.w_cmbOperand.Items.Add("XPath");
 		}
 
@@ -224,10 +224,10 @@ namespace Brabefen.UI.Metabase.Actions
 			this.w_cbMultiLine.Checked = this.m_options.MultiLine;
 			// The saved property must match a listed name exactly. If it doesn't, or the list is
 			// still empty, no field is selected.
-			int num = (this.m_options.Property != null ? this.w_comboField.Items.IndexOf(this.m_options.Property) : -1);
-			if (num != -1)
+			int fieldIndex = (this.m_options.Property != null ? this.w_comboField.Items.IndexOf(this.m_options.Property) : -1);
+			if (fieldIndex != -1)
 			{
-				this.w_comboField.SelectedIndex = num;
+				this.w_comboField.SelectedIndex = fieldIndex;
 			}
 			// XPath returns early, so the saved FilterOperand is not used here.
 			if (this.m_options.IsXPathQuery)
@@ -235,19 +235,19 @@ namespace Brabefen.UI.Metabase.Actions
 				this.w_cmbOperand.SelectedItem = "XPath";
 				return;
 			}
-			string str = null;
+			string operandKey = null;
 			foreach (KeyValuePair<string, PropertyFilterOperand> legalOperand in FindAndReplaceAction.LegalOperands)
 			{
 				if (legalOperand.Value != this.m_options.FilterOperand)
 				{
 					continue;
 				}
-				str = legalOperand.Key;
+				operandKey = legalOperand.Key;
 				break;
 			}
 			// An operand not found in LegalOperands falls back to the first item. Setting
 			// SelectedItem raises SelectedIndexChanged, which runs UpdateEnabling.
-			this.w_cmbOperand.SelectedItem = (str == null ? this.w_cmbOperand.Items[0] : str);
+			this.w_cmbOperand.SelectedItem = (operandKey == null ? this.w_cmbOperand.Items[0] : operandKey);
 		}
 
 		private void On_btnOK_Click(object sender, EventArgs e)
@@ -310,13 +310,12 @@ namespace Brabefen.UI.Metabase.Actions
 		{
 			// For XPath the value is null, and GetValueOrDefault turns it into false, so match
 			// case is disabled.
-			bool? nullable = (this.w_cmbOperand.SelectedItem.ToString() != "XPath" ? new bool?(true) : null);
-			this.w_cbMatchCase.Enabled = nullable.GetValueOrDefault();
-			string str = this.w_cmbOperand.SelectedItem.ToString();
+			bool? matchCaseEnabled = (this.w_cmbOperand.SelectedItem.ToString() != "XPath" ? new bool?(true) : null);
+			this.w_cbMatchCase.Enabled = matchCaseEnabled.GetValueOrDefault();
+			string operandKey = this.w_cmbOperand.SelectedItem.ToString();
 			// "XPath" is not a key, so multi-line is enabled only for the operand that maps to
 			// Contains.
-			bool flag = (FindAndReplaceAction.LegalOperands.ContainsKey(str) ? FindAndReplaceAction.LegalOperands[str] == PropertyFilterOperand.Contains : false);
-			this.w_cbMultiLine.Enabled = flag;
+			this.w_cbMultiLine.Enabled = (FindAndReplaceAction.LegalOperands.ContainsKey(operandKey) ? FindAndReplaceAction.LegalOperands[operandKey] == PropertyFilterOperand.Contains : false);
 		}
 	}
 }

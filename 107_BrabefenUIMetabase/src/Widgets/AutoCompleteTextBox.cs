@@ -490,39 +490,39 @@ namespace Brabefen.UI.Metabase.Widgets
         }
 
         //###### Events
-        private EventHandler h; //Value commited handler
+        private EventHandler m_valueCommited; //Value commited handler
 
         public event EventHandler ValueCommited
         {
             add
             {
-                EventHandler eh = h;
-                EventHandler eh2;
+                EventHandler current = m_valueCommited;
+                EventHandler expected;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3 = (EventHandler)System.Delegate.Combine(eh2, value);
-                    eh = System.Threading.Interlocked.CompareExchange<EventHandler>(ref h, eh3, eh2);
-                } while (eh != eh2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)System.Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_valueCommited, updated, expected);
+                } while (current != expected);
             }
             remove
             {
-                EventHandler eh = h;
-                EventHandler eh2;
+                EventHandler current = m_valueCommited;
+                EventHandler expected;
                 do
                 {
-                    eh2 = eh;
-                    EventHandler eh3 = (EventHandler)System.Delegate.Remove(eh2, value);
-                    eh = System.Threading.Interlocked.CompareExchange<EventHandler>(ref h, eh3, eh2);
-                } while (eh != eh2);
+                    expected = current;
+                    EventHandler updated = (EventHandler)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<EventHandler>(ref m_valueCommited, updated, expected);
+                } while (current != expected);
             }
         }
 
         private void FireValueCommited()
         {
-            if (h != null)
+            if (m_valueCommited != null)
             {
-                h(this, new EventArgs());
+                m_valueCommited(this, new EventArgs());
             }
         }
 
@@ -684,8 +684,7 @@ namespace Brabefen.UI.Metabase.Widgets
 
         private Font BuildUnderlineFont()
         {
-            Font font = new Font(this.Font, FontStyle.Underline);
-            return font;
+            return new Font(this.Font, FontStyle.Underline);
         }
 
         private void UpdateSuggestionListLocation()

@@ -56,10 +56,10 @@ using System.Windows.Forms;
 			DialogResult dialogResult = DialogResult.Cancel;
 			ConfigurationVariables.InitializeConfigurationVariable<string>(ResourceScope.Application, variableName, string.Empty);
 			string configurationValue = ConfigurationVariables.GetConfigurationValue<string>(variableName);
-			bool flag;
+			bool storedResultUsed;
 			if (string.IsNullOrEmpty(configurationValue))
 			{
-				flag = false;
+				storedResultUsed = false;
 			}
 			else if (hiddenAction == HideableMessageBoxHiddenResult.DefaultButton && configurationValue == "DEFAULT")
 			{
@@ -153,25 +153,25 @@ using System.Windows.Forms;
 						break;
 					}
 				}
-				flag = false;
+				storedResultUsed = false;
 			}
 			else if (hiddenAction == HideableMessageBoxHiddenResult.LastPressedButton)
 			{
 				try
 				{
 					dialogResult = (DialogResult)Enum.Parse(typeof(DialogResult), configurationValue);
-					flag = true;
+					storedResultUsed = true;
 				}
 				catch (Exception)
 				{
-					flag = false;
+					storedResultUsed = false;
 				}
 			}
 			else
 			{
-				flag = false;
+				storedResultUsed = false;
 			}
-			if (!flag)
+			if (!storedResultUsed)
 			{
 				HideableMessageBoxForm messageBoxForm = new HideableMessageBoxForm();
 				messageBoxForm.SetButtons(buttons, defaultButton);

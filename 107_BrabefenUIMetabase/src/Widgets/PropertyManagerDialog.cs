@@ -337,9 +337,9 @@ namespace Brabefen.UI.Metabase.Widgets
                     // Find ignores case, so "owner" clashes with "Owner". Only a
                     // NodePropertyDescriptor whose AppliesTo is Source is rejected; any other match
                     // with the same name is allowed.
-                    var x = AdditionalProperties.Find(newProperty.Name, true);
-                    var y = x as Brabefen.Explorer.NodePropertyDescriptor;
-                    if (x != null && y != null && y.AppliesTo == Brabefen.Explorer.MetabasePDTarget.Source)
+                    var existingProperty = AdditionalProperties.Find(newProperty.Name, true);
+                    var existingNodeProperty = existingProperty as Brabefen.Explorer.NodePropertyDescriptor;
+                    if (existingProperty != null && existingNodeProperty != null && existingNodeProperty.AppliesTo == Brabefen.Explorer.MetabasePDTarget.Source)
                     {
                         throw new Exception("A system column with this name already exists.");
                     }
