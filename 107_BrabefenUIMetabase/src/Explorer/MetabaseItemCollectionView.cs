@@ -1347,7 +1347,7 @@ namespace Brabefen.UI.Metabase.Explorer
                        int.TryParse(oColumn.Attributes[XmlNames.ORDINAL].Value, out iOrdinal))
                     {
                         ColumnDisplayState oDisplayState = new ColumnDisplayState(iLength, bVisible, iOrdinal);
-                        string WorkspaceIDColumn = (string)oKeyAttribute.Value;
+                        string WorkspaceIDColumn = oKeyAttribute.Value;
                         if (ColumnDisplayHash.ContainsKey(WorkspaceIDColumn))
                         {
                             ColumnDisplayHash[WorkspaceIDColumn] = oDisplayState;

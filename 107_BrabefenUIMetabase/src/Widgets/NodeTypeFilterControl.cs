@@ -84,9 +84,7 @@ namespace Brabefen.UI.Metabase.Widgets
             if (oSettings == null)
                 return null;
 
-            TypeFilterExpression oFilter = new TypeFilterExpression(oSettings.Operand, oSettings.FilteredType);
-
-            return oFilter;
+            return new TypeFilterExpression(oSettings.Operand, oSettings.FilteredType);
         }
 
         /// <summary>
@@ -110,8 +108,7 @@ namespace Brabefen.UI.Metabase.Widgets
                         operand = TypeFilterOperand.IsNot;
                         break;
                 }
-                NodeTypeFilterSettings oSettings = new NodeTypeFilterSettings(operand, selectedType);
-                return oSettings;
+                return new NodeTypeFilterSettings(operand, selectedType);
             }
             set {
                 NodeTypeFilterSettings oSettings = value as NodeTypeFilterSettings;

@@ -129,8 +129,7 @@ namespace Brabefen.UI.Metabase.Widgets
                 }
                 bool sensitive = w_cbCaseSensitive.Checked;
 
-                PropertyFilterSettings settings = new PropertyFilterSettings(term, property, pfo, sensitive);
-                return settings;
+                return new PropertyFilterSettings(term, property, pfo, sensitive);
             }
             set
             {
