@@ -95,12 +95,12 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
         {
             base.Paint(graphics, clipBounds, cellBounds, rowIndex, cellState, value, formattedValue, errorText, cellStyle, advancedBorderStyle, paintParts);
 
-            if (!(GetValue(rowIndex) is SharePointLookupValue value2))
+            if (!(GetValue(rowIndex) is SharePointLookupValue lookupValue))
             {
                 return;
             }
             
-            string str;
+            string text;
             Color foreColor;
             if ((cellState & DataGridViewElementStates.Selected) != DataGridViewElementStates.None)
             {
@@ -111,7 +111,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 foreColor = cellStyle.ForeColor;
             }
            
-            SharePointResourceConnectionStatus status = SPFieldConnectionManager.Instance.GetSPFieldStatus(value2.FieldId);
+            SharePointResourceConnectionStatus status = SPFieldConnectionManager.Instance.GetSPFieldStatus(lookupValue.FieldId);
 
             switch (status)
             {
@@ -120,29 +120,29 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                     {
                         foreColor = Color.Gray;
                     }
-                    str = "Loading...";
-                    value2.FinishedLoading -= On_SPLookupFieldValue_FinishedLoading;
-                    value2.FinishedLoading += On_SPLookupFieldValue_FinishedLoading;
+                    text = "Loading...";
+                    lookupValue.FinishedLoading -= On_SPLookupFieldValue_FinishedLoading;
+                    lookupValue.FinishedLoading += On_SPLookupFieldValue_FinishedLoading;
                     break;
                 case SharePointResourceConnectionStatus.Checking:
                     if ((cellState & DataGridViewElementStates.Selected) == DataGridViewElementStates.None)
                     {
                         foreColor = Color.Gray;
                     }
-                    str = "Loading...";
-                    value2.FinishedLoading -= new EventHandler(On_SPLookupFieldValue_FinishedLoading);
-                    value2.FinishedLoading += new EventHandler(On_SPLookupFieldValue_FinishedLoading);
+                    text = "Loading...";
+                    lookupValue.FinishedLoading -= new EventHandler(On_SPLookupFieldValue_FinishedLoading);
+                    lookupValue.FinishedLoading += new EventHandler(On_SPLookupFieldValue_FinishedLoading);
                     break;
                 case SharePointResourceConnectionStatus.Invalid:
                     if ((cellState & DataGridViewElementStates.Selected) == DataGridViewElementStates.None)
                     {
                         foreColor = Color.Red;
                     }
-                    str = "Connection invalid";
+                    text = "Connection invalid";
                     break;
                 case SharePointResourceConnectionStatus.Valid:
                 default:
-                    str = value2.ToString();
+                    text = lookupValue.ToString();
                     break;
             }
 
@@ -152,7 +152,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 format.Alignment = StringAlignment.Near;
                 format.LineAlignment = StringAlignment.Center;
                 format.Trimming = StringTrimming.EllipsisCharacter;
-                graphics.DrawString(str, cellStyle.Font, brush, new RectangleF((float)cellBounds.Left, (float)cellBounds.Top, (float)cellBounds.Width, (float)cellBounds.Height), format);
+                graphics.DrawString(text, cellStyle.Font, brush, new RectangleF(cellBounds.Left, cellBounds.Top, cellBounds.Width, cellBounds.Height), format);
             }
         }
 
