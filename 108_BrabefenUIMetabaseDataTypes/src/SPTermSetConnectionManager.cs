@@ -56,8 +56,7 @@ namespace Brabefen.UI.Metabase.DataTypes
             {
                 if (m_hashConnections.ContainsKey(guidTermSet))
                 {
-                    SPTermSetConnection connection = m_hashConnections[guidTermSet];
-                    return connection;
+                    return m_hashConnections[guidTermSet];
                 }
                 else
                 {

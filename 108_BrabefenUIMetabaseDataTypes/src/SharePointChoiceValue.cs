@@ -102,8 +102,7 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             get
             {
-                string defaultValue = GetStringPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_DEFAULT);
-                return defaultValue;
+                return GetStringPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_DEFAULT);
             }
         }
 
@@ -111,8 +110,7 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             get
             {
-                bool required = GetBoolPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_REQUIRED);
-                return required;
+                return GetBoolPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_REQUIRED);
             }
         }
 
@@ -120,8 +118,7 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             get
             {
-                bool bMultiValue = GetBoolPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_MULTIVALUE);
-                return bMultiValue;
+                return GetBoolPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_MULTIVALUE);
             }
         }
 
@@ -132,8 +129,7 @@ namespace Brabefen.UI.Metabase.DataTypes
         {
             get
             {
-                bool fillIn = GetBoolPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_FILLIN);
-                return fillIn;
+                return GetBoolPropertyValueFromPropertyDescriptor(m_parentProperty, CONFIG_FILLIN);
             }
         }
 
@@ -344,8 +340,7 @@ namespace Brabefen.UI.Metabase.DataTypes
             XmlDocument xDoc = new XmlDocument();
             xDoc.LoadXml(this.SpField.FieldXML.OuterXml);
             XmlNodeList nodeList = xDoc.SelectNodes("//CHOICES/CHOICE");
-            List<string> choices = nodeList.Cast<XmlNode>().Select(choice => choice.InnerText).ToList();
-            return choices;
+            return nodeList.Cast<XmlNode>().Select(choice => choice.InnerText).ToList();
         }
 
         /// <summary>

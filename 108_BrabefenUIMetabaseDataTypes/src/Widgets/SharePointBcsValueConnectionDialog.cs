@@ -129,9 +129,9 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
                 }
                 else
                 {
-                    if (w_cmbDisplayProperty.Items.Contains((Object)value))
+                    if (w_cmbDisplayProperty.Items.Contains(value))
                     {
-                        w_cmbDisplayProperty.SelectedItem = (Object)value;
+                        w_cmbDisplayProperty.SelectedItem = value;
                     }
                 }
             }

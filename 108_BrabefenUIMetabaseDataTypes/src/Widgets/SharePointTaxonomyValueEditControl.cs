@@ -220,8 +220,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             DataGridViewRow row = m_dataGridView.Rows[m_iRowIndex];
 
 
-            Record record = row.DataBoundItem as Record;
-            return record;
+            return row.DataBoundItem as Record;
         }
 
         private void w_tbValue_Enter(object sender, EventArgs e)

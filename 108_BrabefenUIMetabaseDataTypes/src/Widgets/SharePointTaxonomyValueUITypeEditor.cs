@@ -21,8 +21,7 @@ namespace Brabefen.UI.Metabase.DataTypes.Widgets
             IWindowsFormsEditorService service = GetWindowsFormsEditorService(context, provider);
             value = GetValue(context, value);
             SharePointTaxonomyValue sharePointTaxonomyValue = null;
-            object obj = value;
-            if (obj is SharePointTaxonomyValue)
+            if (value is SharePointTaxonomyValue)
             {
                 sharePointTaxonomyValue = (SharePointTaxonomyValue)((SharePointTaxonomyValue)value).Clone();
             }
