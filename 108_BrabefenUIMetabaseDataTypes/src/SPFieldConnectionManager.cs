@@ -58,8 +58,7 @@ namespace Brabefen.UI.Metabase.DataTypes
             {
                 if (_hashConnections.ContainsKey(guidField))
                 {
-                    SPFieldConnection conn = _hashConnections[guidField];
-                    return conn;
+                    return _hashConnections[guidField];
                 }
 
                 return null;
