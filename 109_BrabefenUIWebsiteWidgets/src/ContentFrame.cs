@@ -759,9 +759,9 @@ namespace Brabefen.UI.Website.Widgets
                     columnEntry.Tag = descriptor;
                     ClipMenu.DropDownItems.Add(columnEntry);
 
-                    ToolStripMenuItem ColumnEnttry2 = new ToolStripMenuItem(descriptor.DisplayName + "...", null, new EventHandler(On_ExtractSelected_Clicked));
-                    ColumnEnttry2.Tag = descriptor;
-                    SelectedClipMenu.DropDownItems.Add(ColumnEnttry2);
+                    ToolStripMenuItem selectedEntry = new ToolStripMenuItem(descriptor.DisplayName + "...", null, new EventHandler(On_ExtractSelected_Clicked));
+                    selectedEntry.Tag = descriptor;
+                    SelectedClipMenu.DropDownItems.Add(selectedEntry);
 
                     ToolStripMenuItem xmlEntry = new ToolStripMenuItem(descriptor.DisplayName + "...", null, new EventHandler(On_ExtractHighlighted_Clicked));
                     xmlEntry.Tag = descriptor;

@@ -608,7 +608,7 @@ namespace Brabefen.UI.Website.Widgets
                     if (w_contentFrame1.Height >= w_panelContentFrames.Height)
                     {
                        // The division is integer division, so a 301 pixel panel gives 150.
-                       w_contentFrame1.Height = ((int)Math.Round((double)(w_panelContentFrames.Height / 2)));
+                       w_contentFrame1.Height = w_panelContentFrames.Height / 2;
                     }
 
                     break;
@@ -622,7 +622,7 @@ namespace Brabefen.UI.Website.Widgets
                     // Same rule as the horizontal case, applied to width.
                     if (w_contentFrame1.Width >= w_panelContentFrames.Width)
                     {
-                       w_contentFrame1.Width = ((int)Math.Round((double)(w_panelContentFrames.Width / 2)));
+                       w_contentFrame1.Width = w_panelContentFrames.Width / 2;
                     }
 
                     break;
@@ -851,12 +851,12 @@ namespace Brabefen.UI.Website.Widgets
 
             if (ViewMode == ViewMode.SplitHorizontal && w_panelContentFrames.Height != m_iOldPanelHeight)
             {
-                w_contentFrame1.Height = ((int)Math.Round((double)(w_panelContentFrames.Height / 2)));
+                w_contentFrame1.Height = w_panelContentFrames.Height / 2;
             }
 
             if (ViewMode == ViewMode.SplitVertical && w_panelContentFrames.Width != m_iOldPanelWidth)
             {
-                w_contentFrame1.Width = ((int)Math.Round((double)(w_panelContentFrames.Width / 2)));
+                w_contentFrame1.Width = w_panelContentFrames.Width / 2;
             }
 
             // The size is stored even when nothing was resized, so switching modes later compares
