@@ -605,11 +605,11 @@ namespace Brabefen.Website.Browser.XHtml
 				else
 				{
 					// "Selected node" item
-					ToolStripMenuItem mnuFindPath2 = new ToolStripMenuItem();
-					mnuFindPath2.Text = "Selected node";
-					mnuFindPath2.Click += new EventHandler(On_mnuFindPath_Click);
-					mnuFindPath2.Tag = sXPath;
-					mnuFindPath.DropDownItems.Add(mnuFindPath2);
+					ToolStripMenuItem mnuFindPathSelectedNode = new ToolStripMenuItem();
+					mnuFindPathSelectedNode.Text = "Selected node";
+					mnuFindPathSelectedNode.Click += new EventHandler(On_mnuFindPath_Click);
+					mnuFindPathSelectedNode.Tag = sXPath;
+					mnuFindPath.DropDownItems.Add(mnuFindPathSelectedNode);
 
 					// "Following siblings" item
 					ToolStripMenuItem mnuFindPathFollowingSiblings = new ToolStripMenuItem();
@@ -633,11 +633,11 @@ namespace Brabefen.Website.Browser.XHtml
 					int iSelectedNodeStartPt = w_xHtmlView.SelectionStart - rngSelectedNode.Start;
 					int iSelectLen = w_xHtmlView.SelectionLength;
 					XmlNodeMethods.XPathPair xpathPair = XmlNodeMethods.GetSelectedPath(m_xhtmlDocument.Selection.XmlNode, w_xHtmlView.SelectedText, iSelectedNodeStartPt, iSelectLen);
-					ToolStripMenuItem mnuFindPath4 = new ToolStripMenuItem();
-					mnuFindPath4.Text = "All " + xpathPair.PathName;
-					mnuFindPath4.Click += new EventHandler(On_mnuFindPath_Click);
-					mnuFindPath4.Tag = xpathPair.PathValue;
-					mnuFindPath.DropDownItems.Add(mnuFindPath4);
+					ToolStripMenuItem mnuFindPathAll = new ToolStripMenuItem();
+					mnuFindPathAll.Text = "All " + xpathPair.PathName;
+					mnuFindPathAll.Click += new EventHandler(On_mnuFindPath_Click);
+					mnuFindPathAll.Tag = xpathPair.PathValue;
+					mnuFindPath.DropDownItems.Add(mnuFindPathAll);
 
 					
 				}
