@@ -612,8 +612,8 @@ namespace SPRequestTesterApp
                 // request object.
                 FieldInfo fi = webType.GetField("m_Request", BindingFlags.Instance | BindingFlags.NonPublic);
                 this.tbOperationStatus.Text += "Field information retrieved successfully. \n";
-                object storedProcedure = fi.GetValue(this._spClass.m_spWeb);
-                if (storedProcedure == null)
+                object spRequest = fi.GetValue(this._spClass.m_spWeb);
+                if (spRequest == null)
                 {
                     this.tbOperationStatus.Text += "SPRequest object has NOT been initialized successfully, returned null value. \n";
 
@@ -645,9 +645,9 @@ namespace SPRequestTesterApp
                         }
                     }
                     this.tbOperationStatus.Text += "Rechecking SPRequest object... \n";
-                    storedProcedure = fi.GetValue(this._spClass.m_spWeb);
+                    spRequest = fi.GetValue(this._spClass.m_spWeb);
 
-                    if (storedProcedure == null)
+                    if (spRequest == null)
                     {
                         this.tbOperationStatus.Text += "SPRequest object is still null, this indicates a problem in the underlying SharePoint server.\n";
                     }
