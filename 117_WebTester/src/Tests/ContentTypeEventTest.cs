@@ -80,12 +80,12 @@ namespace Web_Tester.Tests
             names.AddNamespace("sp", "http://schemas.microsoft.com/sharepoint/soap/");
             names.AddNamespace("spe", "http://schemas.microsoft.com/sharepoint/events");
             //Top level content types
-            XmlNodeList nodes = contentTypes.SelectNodes(".//sp:ContentType/sp:XmlDocuments/sp:XmlDocument/spe:Receivers/sp:Receiver", names);
+            XmlNodeList topLevelNodes = contentTypes.SelectNodes(".//sp:ContentType/sp:XmlDocuments/sp:XmlDocument/spe:Receivers/sp:Receiver", names);
             //List level content types
-            XmlNodeList nodes2 = contentTypes.SelectNodes(".//sp:ContentType/sp:XmlDocuments/sp:XmlDocument/sp:Receivers/sp:Receiver", names);
-            FireStatus("Number of Event Receivers Found: " + (nodes.Count + nodes2.Count).ToString());
-            PrintEvents(nodes, names);
-            PrintEvents(nodes2, names);
+            XmlNodeList listLevelNodes = contentTypes.SelectNodes(".//sp:ContentType/sp:XmlDocuments/sp:XmlDocument/sp:Receivers/sp:Receiver", names);
+            FireStatus("Number of Event Receivers Found: " + (topLevelNodes.Count + listLevelNodes.Count).ToString());
+            PrintEvents(topLevelNodes, names);
+            PrintEvents(listLevelNodes, names);
             #endregion
         }
 
@@ -93,15 +93,15 @@ namespace Web_Tester.Tests
         {
             foreach (XmlNode node in nodes)
             {
-                XmlNode tempNode = node.SelectSingleNode( "./sp:Name", nameSpaces );
-                XmlNode tempNode2 = node.SelectSingleNode( "./sp:Synchronization", nameSpaces );
-                XmlNode tempNode4 = node.SelectSingleNode("./sp:Assembly", nameSpaces);
-                XmlNode tempNode5 = node.SelectSingleNode("./sp:Class", nameSpaces);
+                XmlNode nameNode = node.SelectSingleNode( "./sp:Name", nameSpaces );
+                XmlNode syncNode = node.SelectSingleNode( "./sp:Synchronization", nameSpaces );
+                XmlNode assemblyNode = node.SelectSingleNode("./sp:Assembly", nameSpaces);
+                XmlNode classNode = node.SelectSingleNode("./sp:Class", nameSpaces);
 
-                string eventName = (tempNode == null) ? "<NO NAME>" : tempNode.InnerText;
-                string eventSync = (tempNode2 == null) ? "<NO SYNC TYPE>" : tempNode2.InnerText;
-                string eventAssembly = (tempNode4 == null) ? "<NO ASSEMBLY>" : tempNode4.InnerText;
-                string eventClass = (tempNode5 == null) ? "<NO CLASS>" : tempNode5.InnerText;
+                string eventName = (nameNode == null) ? "<NO NAME>" : nameNode.InnerText;
+                string eventSync = (syncNode == null) ? "<NO SYNC TYPE>" : syncNode.InnerText;
+                string eventAssembly = (assemblyNode == null) ? "<NO ASSEMBLY>" : assemblyNode.InnerText;
+                string eventClass = (classNode == null) ? "<NO CLASS>" : classNode.InnerText;
 
                 FireStatus("\r\n" +
                     "Name: " + eventName + "\r\n" +

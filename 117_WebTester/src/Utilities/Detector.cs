@@ -20,11 +20,11 @@ namespace Web_Tester.Utilities
                 string prop = "vti_extenderversion";
                 int idx = response.IndexOf (prop);
                 if (idx >= 0) {
-                    int i2 = response.IndexOf ("|", idx + prop.Length);
-                    if (i2 >= 0) {
-                        int i3 = response.IndexOf ("\n", i2);
-                        if (i3 >= 0) {
-                            string ver = response.Substring (i2 + 1, i3 - i2 - 1);
+                    int barIndex = response.IndexOf ("|", idx + prop.Length);
+                    if (barIndex >= 0) {
+                        int lineEndIndex = response.IndexOf ("\n", barIndex);
+                        if (lineEndIndex >= 0) {
+                            string ver = response.Substring (barIndex + 1, lineEndIndex - barIndex - 1);
                             return ver.StartsWith ("12.");
                         }
                     }
@@ -85,10 +85,10 @@ namespace Web_Tester.Utilities
                 for (int i = 0; i < pairs.Length; i++) {
                     string pair = pairs[i];
                     if ((pair.StartsWith ("<li>vti_")) & (i < pairs.Length - 1)) {
-                        string x = pair.Substring (8);
-                        string y = pairs[i + 1];
-                        string z = y.Substring (7);
-                        returnValues.Add (x, z);
+                        string name = pair.Substring (8);
+                        string valueLine = pairs[i + 1];
+                        string value = valueLine.Substring (7);
+                        returnValues.Add (name, value);
                         i++;
                     }
                 }
