@@ -428,7 +428,7 @@ namespace Web_Tester
                                 numSteps++;
                                 // Progress runs up to 50%: with 4 types, after 2 steps perc =
                                 // 2/4*100/2 = 25.
-                                perc = (int)((double)(numSteps / typesTemp.Length) * 100.0 / 2.0);
+                                perc = (int)(numSteps / typesTemp.Length * 100.0 / 2.0);
                             
                                 SetStatusBar("Checking for tests in " + file.Name + " (" + perc + "%)");
                             }
@@ -461,7 +461,7 @@ namespace Web_Tester
                                 numSteps++;
                                 // With 4 types, after 2 steps perc = 2/4*100/2 + 50 = 75; the last
                                 // step gives 100.
-                                perc = (int)((double)((double)(numSteps / typesTemp.Length) * 100.0 / 2.0) + 50.0);
+                                perc = (int)(numSteps / typesTemp.Length * 100.0 / 2.0 + 50.0);
                                 SetStatusBar("Checking for tests in " + file.Name + " (" + perc + "%)");
                             }
                         }catch{}
