@@ -93,10 +93,10 @@ namespace Melretro.WebHelp
                         string webexe = loAssembly.Location;
                         string loArgs = string.Format("-topic \"{0}\"", EscapeArgument(topic));
 
-                        using (Process loc = Process.Start(webexe, loArgs))
+                        using (Process loProcess = Process.Start(webexe, loArgs))
                         {
-                            loc.WaitForInputIdle();
-                            helpWindowHandle = loc.MainWindowHandle;
+                            loProcess.WaitForInputIdle();
+                            helpWindowHandle = loProcess.MainWindowHandle;
                             return true;
                         }
                     }
@@ -176,10 +176,10 @@ namespace Melretro.WebHelp
                     string webexe = loAssembly.Location;
                     string loArgs = string.Format("{0} \"{1}\" {2} \"{3}\"", ARG_CONFIGFILE.Name, EscapeArgument(iniFile), ARG_TOPIC.Name, EscapeArgument(topic));
 
-                    using (Process loc = Process.Start(webexe, loArgs))
+                    using (Process loProcess = Process.Start(webexe, loArgs))
                     {
-                        loc.WaitForInputIdle();
-                        helpWindowHandle = loc.MainWindowHandle;
+                        loProcess.WaitForInputIdle();
+                        helpWindowHandle = loProcess.MainWindowHandle;
                         return true;
                     }
                 }
