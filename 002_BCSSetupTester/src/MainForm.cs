@@ -160,8 +160,7 @@ namespace BCSSetupTester
         private SPSite GetSelectedSite()
         {
             string sSiteUrl = comboBoxSiteCollection.Text;
-            var site = GetSiteObject(sSiteUrl);
-            return site;
+            return GetSiteObject(sSiteUrl);
         }
 
         /// <summary>
@@ -175,8 +174,7 @@ namespace BCSSetupTester
                 throw new ArgumentException("Argument cannot be empty", "sSiteUrl");
             }
 
-            SPSite site = new SPSite(sSiteUrl);
-            return site;
+            return new SPSite(sSiteUrl);
         }
 
         /// <summary>
@@ -233,8 +231,7 @@ namespace BCSSetupTester
 
         private static SPServiceContext GetServiceContext(SPSite site)
         {
-            var context = SPServiceContext.GetContext(site);
-            return context;
+            return SPServiceContext.GetContext(site);
         }
 
         /// <summary>
@@ -246,8 +243,7 @@ namespace BCSSetupTester
         {
             var serviceContext = GetServiceContext(site);
             var service = SPFarm.Local.Services.GetValue<BdcService>(string.Empty);
-            var metaDataCatalog = service.GetDatabaseBackedMetadataCatalog(serviceContext);
-            return metaDataCatalog;
+            return service.GetDatabaseBackedMetadataCatalog(serviceContext);
         }
 
         /// <summary>
@@ -457,12 +453,12 @@ namespace BCSSetupTester
                 {
                     try
                     {
-                        // The as-casts leave sRaw null when the BdcIdentity value is not a string,
+                        // The as-cast leaves sRaw null when the BdcIdentity value is not a string,
                         // which skips both the sample print and the match below. A missing column
                         // throws from the indexer, is reported by the catch below, and the scan
                         // moves on to the next item.
                         var specificDataRow = curInstance.EntityAsFormattedDataTable.Rows[0];
-                        var oRaw = specificDataRow["BdcIdentity"] as object;
+                        var oRaw = specificDataRow["BdcIdentity"];
                         var sRaw = oRaw as string;
                         if (iCount % 1000 == 0 && sRaw != null)
                         {
