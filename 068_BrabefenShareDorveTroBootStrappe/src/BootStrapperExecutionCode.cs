@@ -204,9 +204,7 @@ namespace Brabefen.ShareDorveTro.BootStrapper
             // ReadToEnd blocks until the child closes its standard output, normally when it exits,
             // so the worker completes only after the installer ends. The trimmed text becomes
             // e.Result.
-            var result = showWindow ? proc.StandardOutput.ReadToEnd().Trim() : "";
-
-            e.Result = result;
+            e.Result = showWindow ? proc.StandardOutput.ReadToEnd().Trim() : "";
 
 
         }
