@@ -27,7 +27,7 @@ namespace Backup.Tests
             this.running = running;
         }
 
-        /// <summary>Job 3: the service loaded PBCdbBackup.dll by file name and started it, which serves IContentDatabaseService.</summary>
+        /// <summary>The service loaded PBCdbBackup.dll by file name and started it, which serves IContentDatabaseService.</summary>
         [Fact]
         public void CdbProviderLoadedByFileNameServesIContentDatabaseService()
         {
@@ -39,7 +39,7 @@ namespace Backup.Tests
         }
 
         /// <summary>
-        /// Job 4: a partial restore from a mounted content database goes from the provider through the restore engine and the
+        /// A partial restore from a mounted content database goes from the provider through the restore engine and the
         /// database adapter to the SQL server holding the mounted database (SQL Server is a host not rebuilt: none listens on
         /// 127.0.0.1), and the operation's result tells what could not be restored.
         /// </summary>

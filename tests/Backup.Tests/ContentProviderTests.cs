@@ -21,7 +21,7 @@ namespace Backup.Tests
             this.running = running;
         }
 
-        /// <summary>Issue 7 job 3: the service loaded PBContentBackup.dll by file name and started it on the farm beside it, which serves IContentBackupService.</summary>
+        /// <summary>The service loaded PBContentBackup.dll by file name and started it on the farm beside it, which serves IContentBackupService.</summary>
         [Fact]
         public void ContentProviderLoadedByFileNameServesTheLocalFarm()
         {
@@ -42,7 +42,7 @@ namespace Backup.Tests
                 60, "the farm's servers did not reach the management service");
         }
 
-        /// <summary>Issue 31: the self-service recovery solution (its .wsp beside the provider) through the service on the farm from the
+        /// <summary>The self-service recovery solution (its .wsp beside the provider) through the service on the farm from the
         /// farm file, which has its central administration service: installed on both site collections (activation makes the users
         /// list, which the feature's receiver needs), repaired and uninstalled.</summary>
         [Fact]

@@ -105,7 +105,7 @@ namespace Backup.Tests
             return Execute(new PartialRestoreOperationConfig(request, "127.0.0.1", 0));
         }
 
-        /// <summary>Issue 7 job 2: a full backup of a site collection, then an in-place restore that brings back the list and the file deleted since.</summary>
+        /// <summary>A full backup of a site collection, then an in-place restore that brings back the list and the file deleted since.</summary>
         [Fact]
         public void SiteBackupThenInPlaceRestoreBringsBackTheDeletedListAndFile()
         {

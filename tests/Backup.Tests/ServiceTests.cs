@@ -74,7 +74,7 @@ namespace Backup.Tests
             this.running = running;
         }
 
-        /// <summary>Job 1.</summary>
+        /// <summary>In console mode the service serves IBackupService through the broker and sends heartbeats to the management service.</summary>
         [Fact]
         public void ConsoleModeServesIBackupServiceThroughTheBrokerAndHeartbeats()
         {
@@ -82,7 +82,7 @@ namespace Backup.Tests
             ServiceHost.WaitFor(() => ManagementServiceAgent.Heartbeats.Any(h => h.TcpPort == running.Host.Port), 60, "no heartbeat reached the management service");
         }
 
-        /// <summary>Job 1: the verbs, each in a process of its own.</summary>
+        /// <summary>The verbs, each in a process of its own.</summary>
         [Fact]
         public void VerbsConfigureTheServiceAndSuspendItAtTheManagementService()
         {
@@ -102,7 +102,7 @@ namespace Backup.Tests
             }
         }
 
-        /// <summary>Job 1: install tooling creates each [RunInstaller(true)] installer of the exe through its public constructor.</summary>
+        /// <summary>Install tooling creates each [RunInstaller(true)] installer of the exe through its public constructor.</summary>
         [Fact]
         public void InstallToolingCreatesTheServiceInstaller()
         {
@@ -111,7 +111,7 @@ namespace Backup.Tests
             Assert.NotNull(Activator.CreateInstance(type));
         }
 
-        /// <summary>Job 2: IBackupService's operations, through the broker.</summary>
+        /// <summary>IBackupService's operations, through the broker.</summary>
         [Fact]
         public void BackupServiceOperationsAnswerThroughTheBroker()
         {
@@ -140,7 +140,7 @@ namespace Backup.Tests
             service.DeleteMountedDatabase(EncryptionHelper.QuickEncrypt("Data Source=127.0.0.1," + ServiceHost.FreePort() + ";User ID=sa;Password=x;Connect Timeout=2"), EncryptionHelper.QuickEncrypt("MountedCdb"));
         }
 
-        /// <summary>Job 2: unlicensed (the management service holds no licence), the service takes no work.</summary>
+        /// <summary>Unlicensed (the management service holds no licence), the service takes no work.</summary>
         [Fact]
         public void SubmitOperationAndImportBackupSetsAnswerWithTheLicenceError()
         {
@@ -152,7 +152,7 @@ namespace Backup.Tests
             Assert.Throws<LicensingException>(() => running.Service.ImportBackupSets(new DiskStorageOptions(), running.Host.Folder, "127.0.0.1", RunningService.ManagementPort));
         }
 
-        /// <summary>Job 2: an operation still waiting in the queue is aborted by taking it out of the queue.</summary>
+        /// <summary>An operation still waiting in the queue is aborted by taking it out of the queue.</summary>
         [Fact]
         public void AbortingAQueuedOperationTakesItOutOfTheQueue()
         {
@@ -171,7 +171,7 @@ namespace Backup.Tests
             internal OtherOperationConfig(RequestConfigBase request) : base(request, "127.0.0.1", RunningService.ManagementPort) { }
         }
 
-        /// <summary>Job 2: an operation that fails the first time it is processed is queued again for a retry.</summary>
+        /// <summary>An operation that fails the first time it is processed is queued again for a retry.</summary>
         [Fact]
         public void AnOperationThatFailsTheFirstTimeIsQueuedAgain()
         {
@@ -186,7 +186,7 @@ namespace Backup.Tests
             Assert.True(queue.Remove(operation.OperationGuid));
         }
 
-        /// <summary>Job 2: a flush of cached statuses reads on past a pass of records delivered earlier and sends the ones after it.</summary>
+        /// <summary>A flush of cached statuses reads on past a pass of records delivered earlier and sends the ones after it.</summary>
         [Fact]
         public void CachedStatusesAfterAPassOfDeliveredOnesAreSent()
         {

@@ -80,7 +80,7 @@ namespace Backup.Tests
             };
         }
 
-        /// <summary>Issue 4 job 5: a site, web, list, item and file as an older version saved them become today's catalog objects and archives.</summary>
+        /// <summary>A site, web, list, item and file as an older version saved them become today's catalog objects and archives.</summary>
         [Fact]
         public void OlderObjectsBecomeTodaysObjectsWithTheirValuesAndFileBytes()
         {
@@ -168,7 +168,7 @@ namespace Backup.Tests
             }
         }
 
-        /// <summary>Issue 4 job 5: a group as an older version saved it keeps its membership settings.</summary>
+        /// <summary>A group as an older version saved it keeps its membership settings.</summary>
         [Fact]
         public void OlderGroupKeepsItsMembershipSettings()
         {

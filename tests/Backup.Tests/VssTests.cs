@@ -39,7 +39,7 @@ namespace Backup.Tests
                 Directory.Delete(root, true);
         }
 
-        /// <summary>Job 3: the service loaded PBVSSBackup.dll by file name and started it, which serves IVssBackupService.</summary>
+        /// <summary>The service loaded PBVSSBackup.dll by file name and started it, which serves IVssBackupService.</summary>
         [Fact]
         public void VssProviderLoadedByFileNameServesIVssBackupService()
         {
@@ -47,7 +47,7 @@ namespace Backup.Tests
             Assert.Empty(vss.GetVssBackupSets(new List<VssBackupSetRequest>()));
         }
 
-        /// <summary>Job 4: a VSS backup of a writer's component snapshots it through VSS and the service lists the set.</summary>
+        /// <summary>A VSS backup of a writer's component snapshots it through VSS and the service lists the set.</summary>
         [Fact]
         public void VssBackupSnapshotsTheComponentAndTheServiceListsTheBackupSet()
         {
@@ -63,7 +63,7 @@ namespace Backup.Tests
             Assert.Equal("WSS_Content_Farm", set.VssComponents.Single().Name);
         }
 
-        /// <summary>Job 4: an in-place VSS restore of a backed-up component goes through VSS to the component's writer.</summary>
+        /// <summary>An in-place VSS restore of a backed-up component goes through VSS to the component's writer.</summary>
         [Fact]
         public void VssRestoreBringsTheComponentBackThroughItsWriter()
         {

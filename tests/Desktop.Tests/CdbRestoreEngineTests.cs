@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Desktop.Tests
 {
-    // Job 6 (issue 4): the restore engine from a mounted content database, up to the SQL server that holds it.
+    // The restore engine from a mounted content database, up to the SQL server that holds it.
     public class CdbRestoreEngineTests
     {
         private static BasicRestoreModel Model(CdbRestoreType type)

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Desktop.Tests
 {
-    // Job 4: the content-database adapter builds its SQL from the given text and parameters. SQL Server itself is
+    // The content-database adapter builds its SQL from the given text and parameters. SQL Server itself is
     // not on this machine, so the tests stop where the SQL has been built.
     public class DBAdapterTests
     {

@@ -27,7 +27,7 @@ namespace Desktop.Tests
         static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         static void Call(object o, string name, params object[] args) => o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
 
-        // Job 1: a SharePoint connection made by the connect dialog; Run Adapter Test invokes the chosen reader method on it and shows its XML.
+        // A SharePoint connection made by the connect dialog; Run Adapter Test invokes the chosen reader method on it and shows its XML.
         [Fact]
         public void AdapterTesterRunsReaderMethod()
         {
@@ -47,7 +47,7 @@ namespace Desktop.Tests
             }
         }
 
-        // Job 2: the field tester connects both sites, copies the item field by field and lists the field the target lacks.
+        // The field tester connects both sites, copies the item field by field and lists the field the target lacks.
         [Fact]
         public void FieldTesterReportsFailingField()
         {
@@ -88,7 +88,7 @@ namespace Desktop.Tests
                 PasteFile(Doc, (Brabefen.SharePoint.SPFolder)target[0], false, false, false, false, this, AddDocumentMode.Comprehensive);
         }
 
-        // Job 5 (103): a paste waits while the target server's health score is high, then writes the document.
+        // A paste waits while the target server's health score is high, then writes the document.
         [Fact]
         public void PasteDocumentWaitsForHealthScore()
         {
@@ -162,7 +162,7 @@ namespace Desktop.Tests
             }
         }
 
-        // Job 5 (104): a report over a node tree extracts each node into the report database and writes a .docx.
+        // A report over a node tree extracts each node into the report database and writes a .docx.
         [Fact]
         public void ReportActionWritesDocx()
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Desktop.Tests
 {
-    // Job 6 (issue 4): a restore job (paste action built from the restore model) rerun by the Runner copies through the adapters.
+    // A restore job (paste action built from the restore model) rerun by the Runner copies through the adapters.
     public class RestoreTests
     {
         [Fact]

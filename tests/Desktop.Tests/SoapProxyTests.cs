@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Desktop.Tests
 {
-    // Job 3: the extensions web-service proxy against a stand-in SOAP endpoint on 127.0.0.1.
+    // The extensions web-service proxy against a stand-in SOAP endpoint on 127.0.0.1.
     public class SoapProxyTests
     {
         static string Serve(Func<string, string> answer, Action<MLSPExtensionsWebService> call)

@@ -18,7 +18,7 @@ namespace Desktop.Tests
     {
         static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
-        // Job 4: Load fetches a page from an HTTP server through the MLHtml web client and hands back its XHTML with absolute links.
+        // Load fetches a page from an HTTP server through the MLHtml web client and hands back its XHTML with absolute links.
         [Fact]
         public void Load_FetchesPageAsXhtmlWithAbsoluteLinks()
         {
@@ -62,7 +62,7 @@ namespace Desktop.Tests
             Assert.ThrowsAny<Exception>(() => XHtmlFunctions.Load("http://127.0.0.1:" + port + "/"));
         }
 
-        // Job 4: Html2XHtml makes well-formed markup of a snippet; StripNodes drops the wrappers and keeps their children in place; PrettyPrint indents.
+        // Html2XHtml makes well-formed markup of a snippet; StripNodes drops the wrappers and keeps their children in place; PrettyPrint indents.
         [Fact]
         public void Html2XHtml_StripNodes_PrettyPrint()
         {
@@ -81,7 +81,7 @@ namespace Desktop.Tests
             Assert.Contains("\n  <b>", pretty);
         }
 
-        // Job 4: the XPath find bar selects the first match and steps forward with wrap-around;
+        // The XPath find bar selects the first match and steps forward with wrap-around;
         // find next after the expression was changed steps through the new expression's matches.
         [Fact]
         public void XPathFindView_StepsThroughMatches()
@@ -139,7 +139,7 @@ namespace Desktop.Tests
             Assert.Equal("a-b-c-d-", xml.DocumentElement.InnerText);
         }
 
-        // Job 4: switching the visualizer's mode shows only that viewer and replays the loaded content into it.
+        // Switching the visualizer's mode shows only that viewer and replays the loaded content into it.
         [Fact]
         public void ContentVisualizer_SwitchesModes()
         {
@@ -161,7 +161,7 @@ namespace Desktop.Tests
             }
         }
 
-        // Job 4: Restore Defaults checks every option but Silent, and SaveToSettings copies them.
+        // Restore Defaults checks every option but Silent, and SaveToSettings copies them.
         [Fact]
         public void WebBrowserSettingsDialog_RestoresDefaults()
         {

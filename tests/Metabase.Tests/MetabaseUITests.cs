@@ -89,7 +89,7 @@ namespace Metabase.Tests
             public MetabaseItemCollectionView Grid => MetabaseItemsView;
         }
 
-        // Job 1: choosing a workspace in the explorer tree brings up its Items View tab holding the workspace's records.
+        // Choosing a workspace in the explorer tree brings up its Items View tab holding the workspace's records.
         [Fact]
         public void MetabaseApplication_ShowsWorkspaceRecordsInItemsView()
         {
@@ -110,7 +110,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: the items view shows the workspace's columns, filters its rows and finds a record.
+        // The items view shows the workspace's columns, filters its rows and finds a record.
         [Fact]
         public void ItemsView_ColumnsFilterAndFind()
         {
@@ -140,7 +140,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: New Column in the items view toolbar adds the column typed in the property dialog to the workspace and the grid.
+        // New Column in the items view toolbar adds the column typed in the property dialog to the workspace and the grid.
         [Fact]
         public void ItemsView_NewColumnAddsWorkspaceProperty()
         {
@@ -167,7 +167,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: the find-and-replace dialog fills the action's options, which then replace the text in each record.
+        // The find-and-replace dialog fills the action's options, which then replace the text in each record.
         [Fact]
         public void FindAndReplaceDialog_ConfiguresAction()
         {
@@ -189,7 +189,7 @@ namespace Metabase.Tests
             Assert.Equal(new object[] { "Bepha", "Beta", "Gamma" }, workspace.Records.Cast<Record>().Select(r => r["Title"]));
         }
 
-        // Job 1: the extract-content dialog sets the source, XPath and target column; the action then fills the column.
+        // The extract-content dialog sets the source, XPath and target column; the action then fills the column.
         [Fact]
         public void ExtractContentDialog_ConfiguresAction()
         {
@@ -216,7 +216,7 @@ namespace Metabase.Tests
             Assert.Equal(new object[] { "Alpha page", "Beta page", "Gamma page" }, workspace.Records.Cast<Record>().Select(r => r["Heading"]));
         }
 
-        // Job 1: a column the user widens in the items view is remembered at the width it was given, also after
+        // A column the user widens in the items view is remembered at the width it was given, also after
         // the view was refreshed while hidden.
         [Fact]
         public void ItemsView_RemembersResizedColumnWidth()
@@ -241,7 +241,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: in Manage Columns a column added in the dialog can be hidden and shown again.
+        // In Manage Columns a column added in the dialog can be hidden and shown again.
         [Fact]
         public void PropertyManagerDialog_HidesAndShowsNewColumn()
         {
@@ -262,7 +262,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: after the view editor's list is sorted by a column, Move Up moves the selected column up in the view.
+        // After the view editor's list is sorted by a column, Move Up moves the selected column up in the view.
         [Fact]
         public void ViewEditorDialog_MoveUpAfterSortingMovesSelectedColumn()
         {
@@ -282,7 +282,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: the expression list shows the expressions last given to it, not those of an earlier assignment too.
+        // The expression list shows the expressions last given to it, not those of an earlier assignment too.
         [Fact]
         public void EditExpressionList_ReplacesExpressions()
         {
@@ -295,7 +295,7 @@ namespace Metabase.Tests
             }
         }
 
-        // Job 1: the sorted properties tab lists an object's properties by name.
+        // The sorted properties tab lists an object's properties by name.
         [Fact]
         public void SortedPropertyTab_ListsPropertiesByName()
         {
