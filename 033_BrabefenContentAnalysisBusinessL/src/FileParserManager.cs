@@ -116,15 +116,15 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                 {
                     List<Tuple<string, Stream>> subFileCollection = parser.GetSubFileCollection(fileStream);
 
-                    for (int subFileCotn = 0; subFileCotn < subFileCollection.Count; subFileCotn++)
+                    for (int subFileIndex = 0; subFileIndex < subFileCollection.Count; subFileIndex++)
                     {
                         this.UploadFiles(
-                            subFileCollection[subFileCotn].Item1,
-                            subFileCollection[subFileCotn].Item2,
+                            subFileCollection[subFileIndex].Item1,
+                            subFileCollection[subFileIndex].Item2,
                             uploadType,
                             false,
                             false,
-                            subFileCollection[subFileCotn].Item1);
+                            subFileCollection[subFileIndex].Item1);
                     }
                 }
             }

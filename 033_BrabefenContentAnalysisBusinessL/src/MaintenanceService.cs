@@ -178,8 +178,8 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
 
         public void AssignJobToServer(ServerInfo server)
         {
-           ServerData server1 = new ServerData();
-            server1.AssignJobToServer(server);
+           ServerData serverData = new ServerData();
+            serverData.AssignJobToServer(server);
         }
         
         public List<JobsInfo> GetJobsForLeaseExtend()

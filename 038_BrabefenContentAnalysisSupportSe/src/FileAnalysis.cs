@@ -117,8 +117,8 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
                         return;
                     }
 
-                    var fileId1 = customFieldsList[CustomFields.FileLocation.ToString()].ToString();
-                    using (Stream stream = cloudCoreHelper.GetStreamFromStorageLocation(fileInfo.TenantID, fileId1))
+                    var fileLocation = customFieldsList[CustomFields.FileLocation.ToString()].ToString();
+                    using (Stream stream = cloudCoreHelper.GetStreamFromStorageLocation(fileInfo.TenantID, fileLocation))
                     {
                         MemoryUsageHelper.LogUsage(string.Format("JobId:{0}, File Id: {1}, Loaded file in memory either from storage or database", this.JobID, fileId));
 

@@ -588,8 +588,8 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
             if (SettingHelper.IsCloudMode())
             {
                 var fileCount = _maintenanceService.GetFileCountForMetricService();
-                var ccoreService = new CloudCoreHelper();
-                ccoreService.SendMetricReport(fileCount).GetAwaiter().GetResult();
+                var cloudHelper = new CloudCoreHelper();
+                cloudHelper.SendMetricReport(fileCount).GetAwaiter().GetResult();
             }
         }
 

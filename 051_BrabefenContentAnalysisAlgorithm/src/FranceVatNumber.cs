@@ -95,9 +95,9 @@ namespace Brabefen.ContentAnalysis.Algorithms
 
         private int CheckCharacter(char character)
         {
-            int sR;
-            _characterDictionary.TryGetValue(character, out sR);
-            return sR;
+            int value;
+            _characterDictionary.TryGetValue(character, out value);
+            return value;
         }
 
         #endregion

@@ -472,14 +472,14 @@ namespace Brabefen.ContentAnalysis.Data
             IDataReader dsModels = null;
             try
             {
-                DataTable dt1 = GetFAWellKnownWords(modelId);
+                DataTable wellKnownWords = GetFAWellKnownWords(modelId);
 
-                if (dt1 != null && dt1.Rows.Count > 0)
+                if (wellKnownWords != null && wellKnownWords.Rows.Count > 0)
                 {
                     DBConnection connection = new DBConnection(ConfigurationManager.ConnectionStrings["ConnectionString_Vectors"].ConnectionString);
 
-                    dsModels = connection.GetDataReaderUsingDataTable("proc_NN_GetAllWord2Vectors", dt1,
-                      dt1.TableName, null);
+                    dsModels = connection.GetDataReaderUsingDataTable("proc_NN_GetAllWord2Vectors", wellKnownWords,
+                      wellKnownWords.TableName, null);
                 }
             }
             catch (Exception ex)

@@ -53,7 +53,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
         
         public ICoreServiceFactory GetCoreFactory(UserContext userContext)
         {
-            var newChildContributon = _container.CreateChildContainer();
+            var childContainer = _container.CreateChildContainer();
             var faux = new Cloud.Core.Server.Utilities.FauxUserContextProvider
             {
                 AccessToken = userContext.AccessToken,
@@ -67,19 +67,19 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                 UserName = userContext.UserName,
                 UserRoles = userContext.UserRoles
             };
-            newChildContributon.RegisterInstance<IUserContextProvider>(faux);
-            var faux1 = new Cloud.Core.Server.Utilities.FauxTenantProvider(userContext.CurrentTenant);
-            newChildContributon.RegisterInstance<ITenantProvider>(faux1);
-            ConfigureChildContainer(newChildContributon);
-            return newChildContributon.Resolve<ICoreServiceFactory>();
+            childContainer.RegisterInstance<IUserContextProvider>(faux);
+            var fauxTenant = new Cloud.Core.Server.Utilities.FauxTenantProvider(userContext.CurrentTenant);
+            childContainer.RegisterInstance<ITenantProvider>(fauxTenant);
+            ConfigureChildContainer(childContainer);
+            return childContainer.Resolve<ICoreServiceFactory>();
         }
         private void ConfigureChildContainer(IUnityContainer containerUserContext)
         {
             try
             {
 
-                var coreFactory1 = new CoreServiceFactory(containerUserContext);
-                containerUserContext.RegisterInstance<ICoreServiceFactory>(coreFactory1);
+                var coreServiceFactory = new CoreServiceFactory(containerUserContext);
+                containerUserContext.RegisterInstance<ICoreServiceFactory>(coreServiceFactory);
                 containerUserContext
                 .RegisterType(typeof(IEntityRepository<>), typeof(SimpleEntityRepository<>));
                 containerUserContext.RegisterType(typeof(IRequestHandler), typeof(TokenAwareRequestHandler),
