@@ -88,7 +88,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
                             {
                                 var vectorInfo = new VectorInfo();
                                 vectorInfo.Vector = wordToVector.Vector;
-                                vectorInfo.VectorID = (int)wordToVector.Sequence;
+                                vectorInfo.VectorID = wordToVector.Sequence;
                                 vectorList.Add(vectorInfo);
                             });
 

@@ -35,7 +35,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
 
     static Logger()
     {
-      log4net.GlobalContext.Properties["LogFileName"] = (object) Utility.JoinPath(Constants.BrabefenPath, "Installer.log");
+      log4net.GlobalContext.Properties["LogFileName"] = Utility.JoinPath(Constants.BrabefenPath, "Installer.log");
       XmlConfigurator.Configure();
       if (_instance != null)
         return;
@@ -51,7 +51,7 @@ namespace Brabefen.ContentAnalysis.CustomActions
 
     internal void Info(string message)
     {
-      this.log.Info((object) Utility.RemoveNewLine(message));
+      this.log.Info(Utility.RemoveNewLine(message));
     }
 
     internal void Error(string message, Exception ex)
@@ -62,14 +62,14 @@ namespace Brabefen.ContentAnalysis.CustomActions
 
     internal void Error(string message)
     {
-      this.log.Error((object) Utility.RemoveNewLine(message));
+      this.log.Error(Utility.RemoveNewLine(message));
     }
 
     public static void DisposeInstance()
     {
       if (_instance == null)
         return;
-      _instance = (Logger) null;
+      _instance = null;
     }
 
     private void InitializeLogger()

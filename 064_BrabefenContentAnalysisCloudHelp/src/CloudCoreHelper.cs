@@ -359,7 +359,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                 var filesInDirectory = GetAllFiles(directoryPath, defaultTenant);
                 foreach (var fileObject in filesInDirectory)
                 {
-                    zipFile.AddEntry((string)fileObject.GetName(), fileObject.OpenReadAsync(CancellationToken.None).GetAwaiter().GetResult());
+                    zipFile.AddEntry(fileObject.GetName(), fileObject.OpenReadAsync(CancellationToken.None).GetAwaiter().GetResult());
                 }
                 using (var outputFile = GetStorageStream(archiveFilePath, defaultTenant))
                 {

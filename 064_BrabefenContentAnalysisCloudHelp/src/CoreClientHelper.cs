@@ -32,7 +32,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                 }
             }
             batch.SendFileBatch(url, Guid.Empty.ToString()).GetAwaiter().GetResult();
-            return ((object)batch.CorrelationID).ConvertToString();
+            return batch.CorrelationID.ConvertToString();
         }
 
         public SendFile PrepareFileObject(string fileLocation, string profileId, string tenantJobId, string userContext, Guid caJobId)
