@@ -11,7 +11,7 @@ namespace Brabefen.ContentAnalysis.Common.ViewModels
         public ServiceCatalogDto(ServiceInfo service)
         {
             Name = service.ServiceName;
-            DisplayName = service.ServiceName; ;
+            DisplayName = service.ServiceName;
             Url = service.ServiceEndPoint;
             TargetEnvironment = string.Empty;
             IsActive = true;

@@ -57,7 +57,7 @@ namespace Brabefen.ContentAnalysis.Data.Export
             
             Utility.XmlUtility.AddChildNodes(dataElement, lstModelIDChildElement.ToArray());
             Logger.Instance.Info(String.Format("Export All Data ended for NN Model with Version Number {0}", ModelVersionNumber));
-            return dataElement; ;
+            return dataElement;
         }
 
         /// <summary>
