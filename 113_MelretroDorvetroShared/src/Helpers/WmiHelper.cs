@@ -108,7 +108,7 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				string query = string.Format("select Name from CIM_Directory where Name = '{0}'", path);
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
 				{
-					foreach (ManagementObject objWin32OperatingSystem in searcher.Get())
+					foreach (ManagementObject objCimDirectory in searcher.Get())
 					{
 						return true;
 					}
@@ -153,11 +153,11 @@ namespace Melretro.Dorvetro.Shared.Helpers
 					ObjectQuery query = new ObjectQuery("select VariableValue from Win32_Environment WHERE Name = 'TEMP' AND UserName = '<SYSTEM>'");
 					using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
 					{
-						foreach (ManagementObject objWin32UserAccount in searcher.Get())
+						foreach (ManagementObject objWin32Environment in searcher.Get())
 						{
 							// The path temp path may contain "%SYSTEMROOT%" which is the real sub-string in the path string
 							// rather than environment variable, so replace it manually.
-							return Regex.Replace(objWin32UserAccount["VariableValue"].ToString(), "%SYSTEMROOT%", windowsDir, RegexOptions.IgnoreCase);
+							return Regex.Replace(objWin32Environment["VariableValue"].ToString(), "%SYSTEMROOT%", windowsDir, RegexOptions.IgnoreCase);
 						}
 					}
 				}
@@ -288,9 +288,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				string query = string.Format("select Version from CIM_DataFile where Name = '{0}'", path);
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
 				{
-					foreach (ManagementObject objWin32Directory in searcher.Get())
+					foreach (ManagementObject objCimDataFile in searcher.Get())
 					{
-						string version = Convert.ToString(objWin32Directory["Version"]);
+						string version = Convert.ToString(objCimDataFile["Version"]);
 						version = version.Replace(", ", ".");
 						if (!string.IsNullOrEmpty(version))
 						{
@@ -334,9 +334,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				string query = string.Format("select * from CIM_DataFile where Name = '{0}'", source);
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
 				{
-					foreach (ManagementObject objWin32Directory in searcher.Get())
+					foreach (ManagementObject objCimDataFile in searcher.Get())
 					{
-						return (uint)objWin32Directory.InvokeMethod("Copy", new object[] { destination });
+						return (uint)objCimDataFile.InvokeMethod("Copy", new object[] { destination });
 					}
 				}
 				return 9;	// Invalid object: source file not found
@@ -368,9 +368,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				string query = string.Format("select * from CIM_DataFile where Name = '{0}'", path);
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
 				{
-					foreach (ManagementObject objWin32Directory in searcher.Get())
+					foreach (ManagementObject objCimDataFile in searcher.Get())
 					{
-						return (uint)objWin32Directory.InvokeMethod("Delete", new object[0]);
+						return (uint)objCimDataFile.InvokeMethod("Delete", new object[0]);
 					}
 				}
 				return 0;
@@ -396,9 +396,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
 				ObjectQuery query = new ObjectQuery("select VariableValue from Win32_Environment WHERE Name = 'PROCESSOR_ARCHITECTURE' AND UserName = '<SYSTEM>'");
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
 				{
-					foreach (ManagementObject objWin32OperatingSystem in searcher.Get())
+					foreach (ManagementObject objWin32Environment in searcher.Get())
 					{
-						object val = objWin32OperatingSystem["VariableValue"];
+						object val = objWin32Environment["VariableValue"];
 						string architecture = val != null ? val.ToString() : String.Empty;
 						if (String.Compare(architecture, "x86", true) == 0)
 							return CpuFamily.x86;
