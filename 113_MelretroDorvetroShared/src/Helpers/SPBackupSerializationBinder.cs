@@ -51,9 +51,9 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             //CHECK THE UPDATED ASSEMBLY NAME AND TYPE NAME IN THE CACHE
 
-            String typeKey2 = string.Format("{0}, {1}", typeName, assemblyName);
-            bool checkKeysEquals = !typeKey2.Equals(typeKey);
-            if (checkKeysEquals && typeCache.TryGetValue(typeKey2, out result))
+            String updatedTypeKey = string.Format("{0}, {1}", typeName, assemblyName);
+            bool checkKeysEquals = !updatedTypeKey.Equals(typeKey);
+            if (checkKeysEquals && typeCache.TryGetValue(updatedTypeKey, out result))
             {
                 typeCache[typeKey] = result;
                 return result;
@@ -61,11 +61,11 @@ namespace Melretro.Dorvetro.Shared.Helpers
 
             //BIND AND CACHE THE RESULT
 
-            result = Type.GetType(typeKey2);
+            result = Type.GetType(updatedTypeKey);
             typeCache[typeKey] = result;
             if (checkKeysEquals)
             {
-                typeCache[typeKey2] = result;
+                typeCache[updatedTypeKey] = result;
             }
             return result;
         }

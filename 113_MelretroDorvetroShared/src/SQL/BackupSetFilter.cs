@@ -32,28 +32,28 @@ namespace Melretro.Dorvetro.Shared.SQL
         {
             var sb = new StringBuilder(" WHERE msdb.dbo.backupmediafamily.device_type = 2 AND ");
 
-            const string trailing1 = " AND ";
+            const string trailing = " AND ";
             //msdb.dbo.backupset.name like
             if (!string.IsNullOrEmpty(this.Name))
-                sb.AppendFormat(@"msdb.dbo.backupset.name like '%{0}%'" + trailing1, this.Name.Replace("'", "''"));
+                sb.AppendFormat(@"msdb.dbo.backupset.name like '%{0}%'" + trailing, this.Name.Replace("'", "''"));
 
             //msdb.dbo.backupset.database_name
             if (!string.IsNullOrEmpty(this.DatabaseName))
-                sb.AppendFormat(@"msdb.dbo.backupset.database_name = '{0}'" + trailing1,
+                sb.AppendFormat(@"msdb.dbo.backupset.database_name = '{0}'" + trailing,
                     this.DatabaseName.Replace("'", "''"));
 
 
             //msdb.dbo.backupset.backup_finish_date
             if (!string.IsNullOrEmpty(this.StartDate))
             {              
-                sb.AppendFormat(@"CONVERT(datetime, msdb.dbo.backupset.backup_finish_date, 102) >= CONVERT(datetime, '{0}', 102)" + trailing1,
+                sb.AppendFormat(@"CONVERT(datetime, msdb.dbo.backupset.backup_finish_date, 102) >= CONVERT(datetime, '{0}', 102)" + trailing,
                     ParseDateTimeCulture.Instance.convertCultureDefault(this.StartDate));
             }
 
             //msdb.dbo.backupset.backup_finish_date
             if (!string.IsNullOrEmpty(this.EndDate))
             {
-                sb.AppendFormat(@"CONVERT(datetime, msdb.dbo.backupset.backup_finish_date, 102) <= (CONVERT(datetime, '{0}', 102))" + trailing1,
+                sb.AppendFormat(@"CONVERT(datetime, msdb.dbo.backupset.backup_finish_date, 102) <= (CONVERT(datetime, '{0}', 102))" + trailing,
                     ParseDateTimeCulture.Instance.convertCultureDefault(this.EndDate));
             }
 
@@ -69,7 +69,7 @@ namespace Melretro.Dorvetro.Shared.SQL
                 bsTypeBuilder.Append(string.Format(@"msdb..backupset.type = 'L' OR "));
 
             if (bsTypeBuilder.Length > 2)
-                sb.Append(string.Format(@"({0})" + trailing1, bsTypeBuilder.Remove(bsTypeBuilder.Length - 3, 3)));
+                sb.Append(string.Format(@"({0})" + trailing, bsTypeBuilder.Remove(bsTypeBuilder.Length - 3, 3)));
 
           
             var dbStringbuilder = new StringBuilder();
@@ -83,11 +83,11 @@ namespace Melretro.Dorvetro.Shared.SQL
             if (dbStringbuilder.Length > 0)
             {
                 dbStringbuilder = dbStringbuilder.Remove(dbStringbuilder.Length - 1, 1);
-                sb.AppendFormat(@"msdb.dbo.backupset.database_name in ({0})" + trailing1, dbStringbuilder.ToString());
+                sb.AppendFormat(@"msdb.dbo.backupset.database_name in ({0})" + trailing, dbStringbuilder.ToString());
             }
 
 
-            sb = sb.Remove(sb.Length - trailing1.Length, trailing1.Length);
+            sb = sb.Remove(sb.Length - trailing.Length, trailing.Length);
 
 
             return sb.ToString();

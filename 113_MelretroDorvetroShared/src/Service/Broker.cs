@@ -30,14 +30,14 @@ namespace Melretro.Dorvetro.Shared.Service
         {
             allSoaProviders = new Dictionary<SoaProviderType, ISoaProvider>();
             var soaProviderType = SoaProviderType.WCF;
-            var settingSoaSoaProviderValue = ConfigurationManager.AppSettings["soaProvider"];
-            if (! string.IsNullOrEmpty(settingSoaSoaProviderValue))
+            var soaProviderSetting = ConfigurationManager.AppSettings["soaProvider"];
+            if (! string.IsNullOrEmpty(soaProviderSetting))
             {
                 try
                 {
                     // The parse ignores case, so "wcf" and "Remoting" both work. Text that fails
                     // to parse is swallowed and WCF stays.
-                    soaProviderType = (SoaProviderType)Enum.Parse(typeof(SoaProviderType), settingSoaSoaProviderValue, true);
+                    soaProviderType = (SoaProviderType)Enum.Parse(typeof(SoaProviderType), soaProviderSetting, true);
                 }
                 catch { }
             }

@@ -132,11 +132,11 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
             Guid parentId;
 
 
-            Guid parentId1 = item.Id;
+            Guid instanceId = item.Id;
             // Matches every object whose name contains the instance id in Guid.ToString() form
             // (lowercase, hyphenated), whatever its class.
             sql =  "SELECT [Id] ,[ClassId], [ParentId], [Name] , [Properties]  FROM  [dbo].[Objects]  where  [dbo].[Objects].Name like '%{0}%'";
-            sql = string.Format(sql, parentId1.ToString());
+            sql = string.Format(sql, instanceId.ToString());
             using (SqlCommand command = new SqlCommand(sql, connection))
             {
                 using (SqlDataReader reader = command.ExecuteReader())
@@ -242,8 +242,8 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
         {
          string  name;
          string  xml;
-            string sql1 = string.Format(sql, item.Id);
-            using (SqlCommand databaseCommand = new SqlCommand(sql1, connection))
+            string formattedSql = string.Format(sql, item.Id);
+            using (SqlCommand databaseCommand = new SqlCommand(formattedSql, connection))
             {
                 using (SqlDataReader dbReader = databaseCommand.ExecuteReader())
                 {
@@ -273,7 +273,7 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
                 }
             }
 
-            return sql1;
+            return formattedSql;
         }
 
         /// <summary>
