@@ -258,12 +258,12 @@ namespace Melretro.Dorvetro.Shared.SQL
         {
             get
             {
-                return (this.IsMediaPasswordProtected ? (2) : 0) | (this.IsPasswordProtected ? (1) : 0);
+                return (this.IsMediaPasswordProtected ? SQLBackupPreferences.MediaPassword : SQLBackupPreferences.NoPassword) | (this.IsPasswordProtected ? SQLBackupPreferences.Password : SQLBackupPreferences.NoPassword);
             }
             internal set
             {
-                this.IsMediaPasswordProtected = (value & 2) == 2;
-                this.IsPasswordProtected = (value & 1) == 1;
+                this.IsMediaPasswordProtected = (value & SQLBackupPreferences.MediaPassword) == SQLBackupPreferences.MediaPassword;
+                this.IsPasswordProtected = (value & SQLBackupPreferences.Password) == SQLBackupPreferences.Password;
             }
         }
 

@@ -85,11 +85,11 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                 IDictionary<string, int> passwordTypesByFile = backupSetPasswordsByFile.ToDictionary(t => t.Key, t =>
                 {
                     if (t.Value == null)
-                        return -1;
+                        return SQLBackupPreferences.UnknownPasswordType;
 
-                    int flagType1 = 0;
-                    foreach (var flagType in t.Value.Values) flagType1 |= flagType;
-                    return flagType1;
+                    int flags = 0;
+                    foreach (var flagType in t.Value.Values) flags |= flagType;
+                    return flags;
                 });
 
                 // find the correct password value for media families
@@ -146,7 +146,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                             var checkPointLsn = (decimal)sqlDataReader["CheckpointLSN"];
                             var backupSize = Convert.ToDecimal(sqlDataReader["BackupSize"]);
                             var position = (short)sqlDataReader["Position"];
-                            int backupPwType = -1;
+                            int backupPwType = SQLBackupPreferences.UnknownPasswordType;
 
                             var lsnData = new LSNData(databaseBackupLsn, firstLsn, lastLsn, checkPointLsn);
 
@@ -158,7 +158,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                             // if the uses is restoring using "*** PASSWORD PROTECTED ***" 
                             // the password type info is missing from the HEADERONLY ans LABELONLY queries.
                             // For these cases we build the backupset properties using the pass type reading the file.
-                            backupPwType = backupSetPasswordsByFile[path] == null ? -1 : backupSetPasswordsByFile[path][position];
+                            backupPwType = backupSetPasswordsByFile[path] == null ? SQLBackupPreferences.UnknownPasswordType : backupSetPasswordsByFile[path][position];
                             sqlDbBackupSet.PasswordType = backupPwType;
 
                             if (sqlDbBackupSet != SQLBackupSet.DefaultValue)
@@ -227,7 +227,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                                     {
                                         thrownPasswordException = new PBException(string.Format(ErrorMessages._ErrorReadingBackupSetHeader, backupFile));
                                         if (!backupSetEntryResult.ContainsKey(backupSetPosition))
-                                            backupSetEntryResult[backupSetPosition] = -1;
+                                            backupSetEntryResult[backupSetPosition] = SQLBackupPreferences.UnknownPasswordType;
                                     }
                                     else
                                     {
@@ -236,7 +236,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                                 }
 
                                 // try the next combination unless all values in media mapping are good
-                                if (backupSetEntryResult.Any(k => k.Value == -1))
+                                if (backupSetEntryResult.Any(k => k.Value == SQLBackupPreferences.UnknownPasswordType))
                                     continue;
 
                                 // add whole result to parent collection
@@ -302,7 +302,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                 // get the database security
                 if (backupsetSecurity != null)
                 {
-                    string restoreSecParams = backupsetSecurity.BuildBackupSetSecurityParams(passwordTypesByFile[backupFile] & 2);
+                    string restoreSecParams = backupsetSecurity.BuildBackupSetSecurityParams(passwordTypesByFile[backupFile] & SQLBackupPreferences.MediaPassword);
                     if (!string.IsNullOrEmpty(restoreSecParams))
                         query += " WITH " + restoreSecParams;
                 }
@@ -495,8 +495,8 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
                 // We'll try a RESTORE HEADER query
                 try
                 {
-                    var query2 = string.Format(SqlHeaderQuery, EscapeSqlLiteral(bakFilePath));
-                    using (var sqlQuery = new SqlQuery(sqlCredentials, query2))
+                    var headerQuery = string.Format(SqlHeaderQuery, EscapeSqlLiteral(bakFilePath));
+                    using (var sqlQuery = new SqlQuery(sqlCredentials, headerQuery))
                     {
                         sqlQuery.Read();
                     }
