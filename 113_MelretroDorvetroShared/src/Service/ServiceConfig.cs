@@ -69,8 +69,8 @@ namespace Melretro.Dorvetro.Shared.Service
         protected ServiceConfig()
         {
             prevalenceFlushAfterCommand = false;
-            backupServiceTcpPort = 7485;
-            managementServiceTcpPort = 7484;
+            backupServiceTcpPort = SharedConstants.BackupServiceTcpPortDefault;
+            managementServiceTcpPort = SharedConstants.ManagementServiceTcpPortDefault;
         }
 
         public virtual void ReadValues(Configuration config)
@@ -96,7 +96,7 @@ namespace Melretro.Dorvetro.Shared.Service
                 if (!string.IsNullOrEmpty(sqlQueryTimeoutSetting))
                     sqlQueryTimeout = int.Parse(sqlQueryTimeoutSetting); 
                 else
-                    sqlQueryTimeout = 60; // default value
+                    sqlQueryTimeout = SharedConstants.SqlQueryTimeoutDefault; // default value
 
                 var managementServicePortSetting = configurationElement["managementServiceTcpPort"].GetValueOrNull();
                 if (!string.IsNullOrEmpty(managementServicePortSetting))

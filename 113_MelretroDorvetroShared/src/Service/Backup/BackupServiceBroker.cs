@@ -215,7 +215,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IBackupService>(uris, SharedConstants.ImportBackupSetTimeoutSeconds);
                 return service.ImportBackupSets( storageOptions, backupSetRoot, managementServiceName, managementServiceTcpPort);
             }
             finally

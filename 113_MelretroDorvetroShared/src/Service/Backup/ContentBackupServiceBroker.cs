@@ -449,7 +449,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
                 return this.service.DetectSharePointSolution(solution);
             }
             finally
@@ -462,7 +462,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
                 this.service.DeploySharePointSolution(solution, siteCollectionUrls);
             }
             finally
@@ -475,7 +475,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
                 this.service.RepairSharePointSolution(solution);
             }
             finally
@@ -488,7 +488,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup
         {
             try
             {
-                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, 600);
+                this.service = Shared.Service.Broker.GetServiceInstance<IContentBackupService>(uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
                 this.service.RemoveSharePointSolution(solution);
             }
             finally

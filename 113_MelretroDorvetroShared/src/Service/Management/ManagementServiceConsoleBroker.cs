@@ -1136,7 +1136,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management
 		{
 			try
 			{
-				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(uris, 600);
+				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(uris, SharedConstants.ImportBackupSetTimeoutSeconds);
 				return this.service.ImportBackupSets(storageOptions, backupSetRoot, farmId);
 			}
 			finally
@@ -1792,7 +1792,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management
 		{
 			try
 			{
-				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, 600);
+				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
 				return this.service.DetectSharePointSolution(solution, farmId);
 			}
 			finally
@@ -1805,7 +1805,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management
 		{
 			try
 			{
-				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, 600);
+				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
 				this.service.DeploySharePointSolution(solution, siteCollectionUrls, farmId);
 			}
 			finally
@@ -1818,7 +1818,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management
 		{
 			try
 			{
-				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, 600);
+				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
 				this.service.RepairSharePointSolution(solution, farmId);
 			}
 			finally
@@ -1831,7 +1831,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management
 		{
 			try
 			{
-				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, 600);
+				this.service = Broker.GetServiceInstance<IManagementServiceConsole>(this.uris, SharedConstants.SharePointSolutionsTimeoutSeconds);
 				this.service.RemoveSharePointSolution(solution, farmId);
 			}
 			finally

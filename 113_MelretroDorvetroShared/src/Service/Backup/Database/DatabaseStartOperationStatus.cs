@@ -19,7 +19,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup.Database
         {
             get 
             {
-                return SharedHelper.TruncateToMaxLength( backupFilename, 1024 );
+                return SharedHelper.TruncateToMaxLength( backupFilename, SharedConstants.Repository_BackupFilenameMaxLength );
             }
             set
             {
@@ -49,7 +49,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup.Database
         {
             get 
             {
-                return SharedHelper.TruncateToMaxLength( instanceName, 255 );
+                return SharedHelper.TruncateToMaxLength( instanceName, SharedConstants.Repository_InstanceNameMaxLength );
             } 
             set  
             {
@@ -76,7 +76,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup.Database
         { 
             get 
             {
-                return SharedHelper.TruncateToMaxLength( databaseName, 128 );
+                return SharedHelper.TruncateToMaxLength( databaseName, SharedConstants.Repository_DatabaseNameMaxLength );
             }
             set
             {
@@ -95,7 +95,7 @@ namespace Melretro.Dorvetro.Shared.Service.Backup.Database
         {
             get
             {
-                return SharedHelper.TruncateToMaxLength( databaseOwner, 128 );
+                return SharedHelper.TruncateToMaxLength( databaseOwner, SharedConstants.Repository_UsernameMaxLength );
             }
             set
             {
