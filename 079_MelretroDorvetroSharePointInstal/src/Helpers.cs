@@ -38,9 +38,7 @@ namespace Melretro.Dorvetro.SharePoint.Installer
         internal static SPSolution GetSolution(string solutionId)
         {
             var farm = GetLocalFarm();
-            var solution = farm.Solutions[new Guid(solutionId)];
-
-            return solution;
+            return farm.Solutions[new Guid(solutionId)];
         }
 
         internal static string GetSolutionFilePath(string solutionFolder, string solutionFileName)
@@ -271,10 +269,8 @@ namespace Melretro.Dorvetro.SharePoint.Installer
 
         private static SPJobDefinition GetSolutionJob(SPSolution solution)
         {
-            var job = GetLocalFarm().TimerService.JobDefinitions.FirstOrDefault(
+            return GetLocalFarm().TimerService.JobDefinitions.FirstOrDefault(
                 definition => !string.IsNullOrEmpty(definition.Title) && definition.Title.Contains(solution.Name));
-
-            return job;
         }
 
         private static DateTime GetImmediateJobTime()

@@ -98,7 +98,7 @@ namespace Melretro.Dorvetro.Framework.Restore
                     Log.Instance.Error(message, exception);
                     operationMessages.Add(new OperationMessage(1, message, OperationMessageLevel.Error));
                 }
-                var fProgress = ((double)cont / (double)total) * 100;
+                var fProgress = ((double)cont / total) * 100;
                 var progress = 0;
                 if (!fProgress.Equals(100))
                     progress = (int)fProgress;
@@ -335,10 +335,8 @@ namespace Melretro.Dorvetro.Framework.Restore
             var preserveSourceData = model.Source.Count > 1 || (model.IsInPlaceRestore && string.IsNullOrEmpty(model.Path));
             UpdateAction(action, source, preserveSourceData);
 
-            var sourceNodes = new NodeCollection { source };
-            IXMLAbleList nodesToCopy = sourceNodes;
-            var targetNodes = new NodeCollection { target };
-            IXMLAbleList targetNodeList = targetNodes;
+            IXMLAbleList nodesToCopy = new NodeCollection { source };
+            IXMLAbleList targetNodeList = new NodeCollection { target };
             UpdateWebApplicationData(action, target);
             UpdateTargetWebApplication(source, model.TargetNode.Id);
             OMMethodsPatcher.SetUpSourceTargetRestoreList(nodesToCopy, targetNodeList);

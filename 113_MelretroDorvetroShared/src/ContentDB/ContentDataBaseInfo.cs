@@ -51,9 +51,8 @@ namespace Melretro.Dorvetro.Shared.ContentDB
         {
             try
             {
-                var result = from aam in XElement.Parse(xmlInfo).Elements("AlternateDomain")
-                             select aam.Element("IncomingUrl").Value.ToString();
-                return result;
+                return from aam in XElement.Parse(xmlInfo).Elements("AlternateDomain")
+                       select aam.Element("IncomingUrl").Value.ToString();
             }
             catch (Exception ex)
             {

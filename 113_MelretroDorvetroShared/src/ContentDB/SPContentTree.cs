@@ -290,10 +290,8 @@ namespace Melretro.Dorvetro.Shared.ContentDB
         /// <returns>a clone of this node</returns>
         public SpContentNode Clone()
         {
-            var clonedNode = new SpContentNode(_id, _displayName, _contentFromDb, _spType, createdBy: "", modifiedBy: "", createDate: new DateTime(),
-                                               modifiedDate: new DateTime(), urlLink: "");
-
-            return clonedNode;
+            return new SpContentNode(_id, _displayName, _contentFromDb, _spType, createdBy: "", modifiedBy: "", createDate: new DateTime(),
+                                     modifiedDate: new DateTime(), urlLink: "");
         }
 
         /// <summary>

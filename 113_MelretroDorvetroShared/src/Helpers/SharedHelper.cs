@@ -950,12 +950,11 @@ namespace Melretro.Dorvetro.Shared.Helpers
                 foreach (var fileName in arrFileNames)
                 {
                     //The file itself
-                    var strNameWithPath = fileName;
-                    if (File.Exists(strNameWithPath))
+                    if (File.Exists(fileName))
                     {
                         try
                         {
-                            File.Delete(strNameWithPath);
+                            File.Delete(fileName);
                         }
                         catch (Exception)
                         {

@@ -89,9 +89,9 @@ namespace Melretro.Dorvetro.Shared.Partial
             for (int i = 0; i < backupSets.Count; i++)
             {
                 PartialBackupSet backupSetVersion = backupSets[i];
-                // The Index property is cast to a Lucene Directory, so each backup set must expose
-                // its index that way; a directory reader only reads.
-                innerSearchers[i] = DirectoryReader.Open((Lucene.Net.Store.Directory)backupSetVersion.Index);
+                // Each backup set exposes its index as an in-memory Lucene directory; a directory
+                // reader only reads.
+                innerSearchers[i] = DirectoryReader.Open(backupSetVersion.Index);
             }
             searcher = new IndexSearcher(new MultiReader(innerSearchers));
 
@@ -621,9 +621,8 @@ namespace Melretro.Dorvetro.Shared.Partial
                     firstParentObject = GetBackupSetObject(backupSet, ((BackupSetPBWeb)firstParentObject).SiteId);
                     if (firstParentObject.SelectedAllowed)
                     {
-                        searchResult = new SearchResult(backupSet.BackupSetGuid, firstParentObject, firstParentObject.Id,
-                                                        string.Format("{0}:{1}", firstParentObject.GetType().Name, firstParentObject.Id));
-                        return searchResult;
+                        return new SearchResult(backupSet.BackupSetGuid, firstParentObject, firstParentObject.Id,
+                                                string.Format("{0}:{1}", firstParentObject.GetType().Name, firstParentObject.Id));
                     }
                     return null;
 

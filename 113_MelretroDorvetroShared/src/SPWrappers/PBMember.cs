@@ -79,15 +79,13 @@ namespace Melretro.Dorvetro.Shared.SPWrappers
 		protected static IEnumerable<Type> GetServiceModelKnownTypes()
 		{
 			// Each concrete subclass sent through a data contract must appear here to be resolved.
-			Type[] types = new Type[]
+			return new Type[]
 			{          
 				typeof(BackupSet.BackupSetPBGroup),
 				typeof(BackupSet.BackupSetPBUser),
 				typeof(Live.LivePBGroup),
 				typeof(Live.LivePBUser)
 			};
-
-			return types;
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Schedule
 
         private DateTime GetNextRunDate(DateTime fromDate)
         {
-            DayOfWeek _DayOfWeek = (DayOfWeek)((_StartDateDayOfWeek == DayOfWeek.Sunday) ? DayOfWeek.Saturday : _StartDateDayOfWeek - 1);
+            DayOfWeek _DayOfWeek = (_StartDateDayOfWeek == DayOfWeek.Sunday) ? DayOfWeek.Saturday : _StartDateDayOfWeek - 1;
             return fromDate.AddDays(((fromDate.DayOfWeek == _DayOfWeek) ? ((Interval - 1) * 7) + 1 : 1));
         }
     }
