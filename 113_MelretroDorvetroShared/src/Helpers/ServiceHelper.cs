@@ -179,7 +179,6 @@ namespace Melretro.Dorvetro.Shared.Helpers
         /// <param name="service">Service instance</param>
         /// <remarks>
         /// This method was added because of the issues when retrieving the Status of the service.
-        /// SPBKP-576; SPBKP-581; SPBKP-633
         /// </remarks>
         /// <param name="timeoutSeconds">Timeout for the operation</param>
         /// <returns>
