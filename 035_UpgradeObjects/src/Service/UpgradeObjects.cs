@@ -177,7 +177,7 @@ namespace UpgradeObjects.Service
                     bindingType.FullName));
             }
 
-            Uri[] failed;
+            Uri[] workingUris;
             lock (_FailedUris)
             {
                 // if all of the passed in uris are in the failed list, then clear it
@@ -186,9 +186,9 @@ namespace UpgradeObjects.Service
                     _FailedUris.Clear();
                 }
                 // find the required uris that are not in the failed list
-                failed = Array.FindAll(uris, delegate(Uri _RequiredUri) { return !_FailedUris.ContainsKey(_RequiredUri); });
+                workingUris = Array.FindAll(uris, delegate(Uri _RequiredUri) { return !_FailedUris.ContainsKey(_RequiredUri); });
             }
-            foreach (Uri uri in failed)
+            foreach (Uri uri in workingUris)
             {
                 try
                 {
