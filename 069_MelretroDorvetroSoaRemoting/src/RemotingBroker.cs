@@ -43,7 +43,7 @@ namespace Melretro.Dorvetro.Soa.Remoting
             }
             RegisterClientChannels();
             BuildNat();
-            _FailedTimer = new Timer(TimerCallback, null, _TimerInterval, -1);
+            _FailedTimer = new Timer(TimerCallback, null, _TimerInterval, Timeout.Infinite);
         }
 
         #region ISoaProvider Members
@@ -93,7 +93,7 @@ namespace Melretro.Dorvetro.Soa.Remoting
                 try
                 {
                     // if creation succeeds, break out of the foreach
-                    instance = (IServiceBase)GetServiceInstance<T>(uri, connectTimeout);
+                    instance = GetServiceInstance<T>(uri, connectTimeout);
                     exceptionThrown = null;
                 }
                 catch (BrokerInstanceCreateException exception)
@@ -233,7 +233,7 @@ namespace Melretro.Dorvetro.Soa.Remoting
 
                 if(!_Handle.WaitOne(TimeSpan.FromSeconds(connectTimeout), false))
                 {
-                    throw new SocketException(10060);
+                    throw new SocketException((int)SocketError.TimedOut);
                 }
 
                 if(_Exception != null)
@@ -341,7 +341,7 @@ namespace Melretro.Dorvetro.Soa.Remoting
             }
             finally
             {
-                _FailedTimer.Change(_TimerInterval, -1);
+                _FailedTimer.Change(_TimerInterval, Timeout.Infinite);
             }
         }
 
