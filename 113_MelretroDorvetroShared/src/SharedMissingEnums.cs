@@ -1,4 +1,4 @@
-// Enumerations the shared layer and its callers use that no file of the first commit declared;
+// Enumerations the shared layer and its callers use;
 // the members are the ones the callers name.
 using System;
 

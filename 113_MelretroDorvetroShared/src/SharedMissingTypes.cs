@@ -1,4 +1,4 @@
-// Shared types the services, the console and the shared layer use that no file of the first commit declared;
+// Shared types the services, the console and the shared layer use;
 // written from their callers, with only the members they call.
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// Namespaces the shared layer's files open with `using` that no file of the first commit declared.
+// Namespaces the shared layer's files open with `using` and no other file declares.
 namespace Melretro.Dorvetro.Shared.SharePoint { }
 namespace Melretro.Dorvetro.Shared.Service.Security { }
 namespace Melretro.Dorvetro.Shared.Operations { }

@@ -1,5 +1,5 @@
-// Encryption of stored secrets (connection strings, database names, credentials): declared nowhere in the
-// first commit, written from its callers. Text is protected for the current user through the platform's
+// Encryption of stored secrets (connection strings, database names, credentials), written from its callers.
+// Text is protected for the current user through the platform's
 // data protection (DPAPI on Windows, Mono's per-user key store elsewhere) and carried as Base64.
 using System;
 using System.Security.Cryptography;

@@ -1,4 +1,4 @@
-// Account helpers the service and shared helpers call; declared nowhere in the first commit.
+// Account helpers the service and shared helpers call.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-// Melretro.IO's copy engine (declared nowhere in the first commit), from its callers: copies files into a
+// Melretro.IO's copy engine, from its callers: copies files into a
 // backup set (compressing) or out of one (decompressing) and keeps per-file statistics. Files in the backup
 // set are named relative to the engine's root. Only unencrypted copies are made here.
 using System;

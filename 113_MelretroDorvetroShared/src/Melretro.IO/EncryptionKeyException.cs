@@ -1,4 +1,4 @@
-// Melretro.IO's error for a backup set that cannot be read with the key given (declared nowhere in the first commit).
+// Melretro.IO's error for a backup set that cannot be read with the key given.
 using System;
 using System.Runtime.Serialization;
 

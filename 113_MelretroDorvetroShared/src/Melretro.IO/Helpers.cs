@@ -1,4 +1,4 @@
-// Melretro.IO's storage helpers (declared nowhere in the first commit): listings through a storage session.
+// Melretro.IO's storage helpers: listings through a storage session.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Melretro.IO's bounded producer/consumer queue (declared nowhere in the first commit), from its callers.
+// Melretro.IO's bounded producer/consumer queue, from its callers.
 using System;
 using System.Collections.Generic;
 using System.Threading;

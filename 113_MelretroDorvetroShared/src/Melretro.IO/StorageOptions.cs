@@ -1,4 +1,4 @@
-// Storage settings of a backup location (Melretro.IO, declared nowhere in the first commit); from the callers.
+// Storage settings of a backup location (Melretro.IO); from the callers.
 using System;
 using Melretro.Dorvetro.Shared;
 

@@ -1,4 +1,4 @@
-// More of Melretro.IO's StorageSession (declared nowhere in the first commit): what the backup service calls.
+// More of Melretro.IO's StorageSession: what the backup service calls.
 // Sessions here open a file system; other storage kinds are refused.
 using System;
 using System.Collections.Generic;

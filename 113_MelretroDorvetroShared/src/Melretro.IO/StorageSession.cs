@@ -1,4 +1,4 @@
-// Access to a backup location (Melretro.IO, declared nowhere in the first commit); from the callers.
+// Access to a backup location (Melretro.IO); from the callers.
 using System;
 using Melretro.Dorvetro.Shared;
 

@@ -1,5 +1,5 @@
 // Marks a WCF operation whose messages carry .NET types (NetDataContractSerializer instead of the
-// DataContractSerializer); declared nowhere in the first commit.
+// DataContractSerializer).
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;

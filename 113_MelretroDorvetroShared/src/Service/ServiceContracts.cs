@@ -1,4 +1,4 @@
-// Service plumbing the broker and its providers name and no file of the first commit declared.
+// Service plumbing the broker and its providers name.
 using System;
 
 namespace Melretro.Dorvetro.Shared.Service

@@ -1,4 +1,4 @@
-// More of Melretro.IO's file helpers (declared nowhere in the first commit): what the backup service calls.
+// More of Melretro.IO's file helpers: what the backup service calls.
 using System;
 using System.IO;
 

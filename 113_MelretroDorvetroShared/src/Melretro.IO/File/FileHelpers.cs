@@ -1,4 +1,4 @@
-// File helpers of Melretro.IO (declared nowhere in the first commit); from the callers.
+// File helpers of Melretro.IO; from the callers.
 namespace Melretro.IO.File
 {
     public static partial class Helpers

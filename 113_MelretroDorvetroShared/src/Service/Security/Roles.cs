@@ -1,5 +1,5 @@
-// The roles the management service's contract names (aliased in IManagementServiceConsole); declared nowhere
-// in the first commit. No caller reads a member yet.
+// The roles the management service's contract names (aliased in IManagementServiceConsole).
+// No caller reads a member yet.
 namespace Melretro.Dorvetro.Shared.Service.Security
 {
     public static class Roles
