@@ -222,7 +222,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
 
             var expireDate = new DateTime(2099,1,1,0,0,0);
 
-            var connection = new CloudConnection()
+            return new CloudConnection()
             {
                 AccessToken = accessToken["token"].ToString(),
                 RefreshToken = String.Empty,
@@ -231,8 +231,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
                 Id = Guid.NewGuid(),
                 Platform = issuer.Platform
             };
-
-            return connection;
         }
 
     }

@@ -330,10 +330,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Yammer
         {
             var queryOptions = _factory.CreateQueryOptions();
             queryOptions.SearchExpression = searchText;
-            var results = await SearchResourceAsync(queryOptions, container, limit);
-
-
-            return results;
+            return await SearchResourceAsync(queryOptions, container, limit);
         }
 
         public Task<IList<ILocation>> SearchResourceAsync(IQueryOptions query, ILocation container = null, int limit = -1)

@@ -52,12 +52,10 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service
         {
             get
             {
-                List<Guid> roleIds = new List<Guid>
+                return new List<Guid>
                 {
                     SystemRoles.TenantAdmins,
                 };
-
-                return roleIds;
             }
         }
 

@@ -191,7 +191,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Salesforce
             }
             DateTime expiry = new DateTime(2099, 1, 1, 0, 0, 0);
             //Never changes so assume it is greater than 20 years away
-            CloudConnection newCloudConnection = new CloudConnection()
+            return new CloudConnection()
             {
                 AccessToken = result["access_token"].ToString(),
                 RefreshToken = (result.ContainsKey("refresh_token")) ? result["refresh_token"].ToString() : string.Empty,
@@ -201,8 +201,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.Salesforce
                 Id = Guid.NewGuid(),
                 Platform = issuer.Platform
             };
-
-            return newCloudConnection;
         }
     }
 }

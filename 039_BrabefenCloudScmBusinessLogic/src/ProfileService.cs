@@ -17,9 +17,7 @@ namespace Brabefen.Cloud.Scm.BusinessLogic
         public List<ProfileInfo> GetProfiles(string tenantId)
         {
             ProfileData profileData = new ProfileData();
-            List<ProfileInfo> profileList = profileData.GetProfiles(tenantId);
-
-            return profileList;
+            return profileData.GetProfiles(tenantId);
         }
 
         /// <summary>
@@ -47,9 +45,7 @@ namespace Brabefen.Cloud.Scm.BusinessLogic
         public List<ProfileInfo> GetProfilesHistory(int profileId)
         {
             ProfileData profileData = new ProfileData();
-            List<ProfileInfo> profileHistoryList = profileData.GetProfilesHistory(profileId);
-
-            return profileHistoryList;
+            return profileData.GetProfilesHistory(profileId);
         }
 
         /// <summary>

@@ -142,7 +142,7 @@ namespace Brabefen.Cloud.Notification
       _callContext.RefreshToken = accessToken.RefreshToken;
       _callContext.ClientId = accessToken.ClientId;
 
-      var request = new Request(uri)
+      return new Request(uri)
       {
         Method = method,
         Content = content,
@@ -151,7 +151,6 @@ namespace Brabefen.Cloud.Notification
         SessionId = _callContext.SessionId,
         ContentType = contentType,
       };
-      return request;
     }
     #endregion
 

@@ -53,8 +53,7 @@ namespace Brabefen.Cloud.Authorization.Client
       formUrlParams[Constants.PASSWORD] = password;
       formUrlParams[Constants.GRANT_TYPE] = Constants.GRANT_TYPE_PASSWORD;
 
-      var accessToken = await this.RequestTokenAsync(formUrlParams, cancellationToken).ConfigureAwait(false);
-      return accessToken;
+      return await this.RequestTokenAsync(formUrlParams, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -72,8 +71,7 @@ namespace Brabefen.Cloud.Authorization.Client
       formUrlParams[Constants.REFRESH_TOKEN] = refreshToken;
       formUrlParams[Constants.GRANT_TYPE] = Constants.GRANT_TYPE_REFRESH;
 
-      var accessToken = await this.RequestTokenAsync(formUrlParams, cancellationToken).ConfigureAwait(false);
-      return accessToken;
+      return await this.RequestTokenAsync(formUrlParams, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

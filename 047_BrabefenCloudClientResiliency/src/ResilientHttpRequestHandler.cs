@@ -31,15 +31,13 @@ namespace Brabefen.Cloud.Client.Resiliency
             contextData["request"] = request;
             contextData["cancellationToken"] = cancellationToken;
 
-            IHttpResponse response = await _policyWrap
+            return await _policyWrap
                 .ExecuteAsync(
                     (c, token) => _requestHandler.ExecuteAsync(request, token),
                     contextData,
                     cancellationToken,
                     false)
                 .ConfigureAwait(false);
-
-            return response;
         }
 
         private IAsyncPolicy<IHttpResponse> GetCompositePolicy(IEnumerable<IAsyncPolicy<IHttpResponse>> policies)

@@ -653,13 +653,11 @@ namespace Brabefen.Cloud.Scm.Portal
 
          // NOTE: Compiler cannot derrive the type, so we specify it.  This gets around a recent change to
          // the Interception.Unity library.
-         var configuration = new CompositeBuilder<IConfigurationManager>()
+         return new CompositeBuilder<IConfigurationManager>()
                  .For(new[] { localConfigurationManager, serviceConfigurationManager })
                 .WithErrorStrategy(ErrorStrategy.ContinueWithOtherConfigurationManagers)
                 .HandleReturnValues(ReturnValueOption.GetNonNullFirst)
                 .Build();
-
-         return configuration;
       }
 
       private static async Task<IAuthenticationServiceClient> GetSystemAuthenticationServiceClientAsync(

@@ -33,8 +33,7 @@ namespace Brabefen.Cloud.Client
             var reader = new StreamReader(response.ContentStream);
             var content = await reader.ReadToEndAsync().ConfigureAwait(false);
             response.ContentStream.Position = 0;
-            var deserialized = JsonConvert.DeserializeObject<T>(content);
-            return deserialized;
+            return JsonConvert.DeserializeObject<T>(content);
         }
 
         #region Request Parameters
@@ -68,8 +67,7 @@ namespace Brabefen.Cloud.Client
         {
             if (throwOnError) ThrowOnError(response);
             StreamReader reader = new StreamReader(response.ContentStream);
-            var content = await reader.ReadToEndAsync().ConfigureAwait(false);
-            return content;
+            return await reader.ReadToEndAsync().ConfigureAwait(false);
         }
 
         #endregion

@@ -46,8 +46,7 @@ namespace Brabefen.Cloud.Client
 
                     HttpCompletionOption completionOption = (request.CompletionOption == ResponseCompletionOption.ResponseContentRead) ? HttpCompletionOption.ResponseContentRead : HttpCompletionOption.ResponseHeadersRead;
                     HttpResponseMessage responseMessage = await _httpClient.SendAsync(requestMessage, completionOption, cancellationToken).ConfigureAwait(false);
-                    IHttpResponse response = await _responseFactory.CreateFromHttpResponseMessageAsync(responseMessage).ConfigureAwait(false);
-                    return response;
+                    return await _responseFactory.CreateFromHttpResponseMessageAsync(responseMessage).ConfigureAwait(false);
                 }
             }
             catch (HttpRequestException ex)

@@ -103,14 +103,13 @@ namespace Brabefen.Cloud.HierarchicalStorage.Client {
                 _callContext.RefreshToken = token.RefreshToken;
                 _callContext.ClientId = token.ClientId;
             }
-            var request = new Request(uri) {
+            return new Request(uri) {
                 Method = method,
                 Content = content,
                 Authorization = _callContext.AccessToken,
                 Timeout = timeout ?? _requestTimeout ?? TimeSpan.FromMinutes(1),
                 SessionId = _callContext.SessionId
             };
-            return request;
         }
 
         private void RetryPolicy_OnIsTransient(object sender, OnIsTransientEventArgs e) {

@@ -130,13 +130,11 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Infrastructure
 
         public static ServiceCatalogCacheOptions GetServiceCatalogOptions(IConfigurationManager cfg)
         {
-            var serviceCatalogOptions = new ServiceCatalogCacheOptions
+            return new ServiceCatalogCacheOptions
             {
                 ConfigMgr = cfg,
                 InnerHandler = AppSettings.IsOnPremMode() ? new RequestHandler(true) : new RequestHandler()
             };
-
-            return serviceCatalogOptions;
         }
 
         private static async Task<IValetClient> ConfigureValetClientWithAppIdentityAsync(
@@ -168,9 +166,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Infrastructure
                 var authClient = await GetSystemAuthenticationServiceClientAsync(
                                      configurationManager, serviceCatalogProvider, retryFactory).ConfigureAwait(false);
 
-                var tenancyStorageResolver = new TenancyStorageResolver(serviceCatalogProvider, authClient, retryFactory);
-
-                return tenancyStorageResolver;
+                return new TenancyStorageResolver(serviceCatalogProvider, authClient, retryFactory);
             }
             catch (Exception ex)
             {
@@ -198,14 +194,11 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Infrastructure
 
             var compositeBuilder = new CompositeBuilder<IConfigurationManager>();
 
-            var compositeConfigManager = 
-                compositeBuilder
+            return compositeBuilder
                 .For(localConfigurationManager, remoteConfigurationManager)
                 .WithErrorStrategy(ErrorStrategy.ReportImmediately)
                 .HandleReturnValues(ReturnValueOption.NonNull)
                 .Build();
-
-            return compositeConfigManager;
         }
 
         private static async Task<IAuthenticationServiceClient> GetSystemAuthenticationServiceClientAsync(
@@ -284,15 +277,13 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Infrastructure
 
         private static IAccessToken GetAccessToken(IUserContextProvider userContext)
         {
-            var token = new AccessToken()
+            return new AccessToken()
             {
                 ClientId = userContext.ClientId,
                 Expiry = userContext.AccessTokenExpiryUtc,
                 RefreshToken = userContext.RefreshToken,
                 Token = userContext.AccessToken
             };
-
-            return token;
         }
     }
 }

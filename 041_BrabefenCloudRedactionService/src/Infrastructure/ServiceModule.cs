@@ -111,13 +111,11 @@ namespace Brabefen.Cloud.RedactionService.Infrastructure
 
         public static ServiceCatalogCacheOptions GetServiceCatalogOptions(IConfigurationManager cfg)
         {
-            var options = new ServiceCatalogCacheOptions
+            return new ServiceCatalogCacheOptions
             {
                 ConfigMgr = cfg,
                 InnerHandler = AppSettings.IsOnPremMode() ? new RequestHandler(true) : new RequestHandler()
             };
-
-            return options;
         }
 
         private static IHierarchicalStorageServiceClient GetHierarchicalStorageServiceClient(IServiceCatalogProvider serviceCatalog, IConfigurationManager cfg, IRetryFactory retryFactory, IUserContextProvider userContext)
@@ -209,15 +207,13 @@ namespace Brabefen.Cloud.RedactionService.Infrastructure
 
         private static IAccessToken GetAccessToken(IUserContextProvider userContext)
         {
-            IAccessToken accessToken = new AccessToken
+            return new AccessToken
             {
                 ClientId = userContext.ClientId,
                 Expiry = userContext.AccessTokenExpiryUtc,
                 RefreshToken = userContext.RefreshToken,
                 Token = userContext.AccessToken
             };
-
-            return accessToken;
         }
     }
 

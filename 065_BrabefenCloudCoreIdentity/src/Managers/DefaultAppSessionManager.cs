@@ -27,8 +27,7 @@ namespace Brabefen.Cloud.Core.Identity.Managers
 
         public ApplicationSession CreateNewSession(Guid sessionId, string accessToken, string refreshToken, string appName, DateTime? expiry)
         {
-            var appSession = new DefaultAppSession() { Id  = sessionId, AccessToken = accessToken, RefreshToken = refreshToken, AppName = appName, AccessTokenExpiry = expiry };
-            return appSession;
+            return new DefaultAppSession() { Id  = sessionId, AccessToken = accessToken, RefreshToken = refreshToken, AppName = appName, AccessTokenExpiry = expiry };
         }
 
 

@@ -27,8 +27,7 @@ namespace Brabefen.Cloud.Scm.Portal.App_Start
         private static Lazy<IUnityContainer> container =
           new Lazy<IUnityContainer>(() =>
           {
-              var container = new UnityContainer();
-              return container;
+              return new UnityContainer();
           });
 
         #endregion

@@ -81,7 +81,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
         private Job ConvertJobInfoToDTO(FileAnalysisJobInfo jobInfo)
         {
-            Job jobDto = new Job()
+            return new Job()
             {
                 JobId = jobInfo.JobId,
                 TenantJobId = jobInfo.TenantJobId,
@@ -101,7 +101,6 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 UserName = jobInfo.UserName,
                 JobStatus = jobInfo.JobStatus
             };
-            return jobDto;
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
 		private ProfileHistory ConvertProfileHistoryInfoToDTO(ProfileInfo profileInfo)
 		{
-			ProfileHistory profileDTO = new ProfileHistory()
+			return new ProfileHistory()
 			{
 				ProfileId = profileInfo.ProfileId.ConvertToInt32(),
 				ProfileHistoryId = profileInfo.ProfileHistoryId.ConvertToInt32(),
@@ -49,7 +49,6 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 				Profile = profileInfo.Title,
 				UserName = profileInfo.UserName
 			};
-			return profileDTO;
 		}
 	}
 }

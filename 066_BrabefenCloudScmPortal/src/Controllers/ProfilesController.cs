@@ -124,7 +124,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
 		private Profile ConvertProfileInfoToDTO(ProfileInfo profileInfo)
 		{
-			Profile profileDto = new Profile()
+			return new Profile()
 			{
 				ProfileId = profileInfo.ProfileId,
 				Title = profileInfo.Title,
@@ -132,8 +132,6 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 				QuestionCount = profileInfo.SearchTermCount.ConvertToInt32(),
 				Thresholds = profileInfo.Thresholds
 			};
-
-			return profileDto;
 		}
 	}
 }

@@ -78,8 +78,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
         public List<RegexMatchInfo> GetSearchTermsRegexDetail(int fileId)
         {
             SearchTermsService searchTermsService = new SearchTermsService();
-            List<RegexMatchInfo> regex = searchTermsService.GetSearchTermsRegexDetail(fileId);
-            return regex;
+            return searchTermsService.GetSearchTermsRegexDetail(fileId);
         }
 
         /// <summary>

@@ -27,8 +27,7 @@ namespace Brabefen.Cloud.Client.Streams
             }
 
             if (snapshot.CanSeek && snapshot.Position != 0) { snapshot.Seek(0, SeekOrigin.Begin); }
-            NonClosingStreamWrapper wrapped = new NonClosingStreamWrapper(snapshot);
-            return wrapped;
+            return new NonClosingStreamWrapper(snapshot);
         }
 
         private static void CopyStream(Stream src, Stream trg)

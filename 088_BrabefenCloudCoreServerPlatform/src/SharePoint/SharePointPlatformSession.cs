@@ -332,13 +332,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint
                 results.Add(child);
             }
 
-            var container = new CloudResources<ILocation>
+            return new CloudResources<ILocation>
             {
                 Resources = results,
                 ContinuationToken = null
             };
-
-            return container;
         }
 
         private Microsoft.SharePoint.Client.WebCollection GetSitesFromWeb(Microsoft.SharePoint.Client.Web web)

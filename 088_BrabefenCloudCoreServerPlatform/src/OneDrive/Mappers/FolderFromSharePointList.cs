@@ -16,7 +16,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers
         }
         public override CloudFolder MapFrom(List input, Func<CloudFolder> creator)
         {
-            var folder = new CloudFolder
+            return new CloudFolder
             {
                 Name = input.Title,
                 Filename = input.Title,
@@ -27,7 +27,6 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers
                 Platform = PlatformType.SharePoint,
                 ResourceType = PlatformResourceType.FolderFromSharePointList
             };
-            return folder;
         }
     }
 }

@@ -51,8 +51,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 			}
 			serverRelativeUrl = RemoveTrailingSlashFromUrl(serverRelativeUrl);
 			String[] rootFolder = Id.Substring(serverRelativeUrl.Length).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-			var parentFolderIds = rootFolder.Take(rootFolder.Length - 1).Select(x => serverRelativeUrl += "/" + x).ToList();
-			return parentFolderIds;
+			return rootFolder.Take(rootFolder.Length - 1).Select(x => serverRelativeUrl += "/" + x).ToList();
 
 		}
 
