@@ -97,7 +97,7 @@ namespace Brabefen.Cloud.Core.Server.WebApi
 
                 //If the code reaches this point, then we have determined the caller
                 //is not authorized to invoke the execution of the controller's method,
-                //thus we return an HttpReponseMessage with the request status code
+                //thus we return an HttpResponseMessage with the request status code
                 //requesting forbidden.
                 return Task.FromResult<HttpResponseMessage>(
                 new HttpResponseMessage(HttpStatusCode.Forbidden));
@@ -165,7 +165,7 @@ namespace Brabefen.Cloud.Core.Server.WebApi
 
             //If the code reaches this point, then we have determined the user
             //is not authorized to invoke the execution of the controller's method,
-            //thus we return an HttpReponseMessage with the request status code
+            //thus we return an HttpResponseMessage with the request status code
             //requesting forbidden.
             return Task.FromResult<HttpResponseMessage>(
                 new HttpResponseMessage(HttpStatusCode.Forbidden));

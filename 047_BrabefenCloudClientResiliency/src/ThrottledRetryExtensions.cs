@@ -20,7 +20,7 @@ namespace Brabefen.Cloud.Client.Resiliency
             var policy = Policy
                 .HandleResult<IHttpResponse>(retryPredicate)
                 .WaitAndRetryAsync(retryCount,
-                    (retryAttempt, response, conext) => ParseRetryAfterValue(retryAttempt, response, sleepDuration),
+                    (retryAttempt, response, context) => ParseRetryAfterValue(retryAttempt, response, sleepDuration),
                     (r, ts, a, c) => Task.FromResult(0));
 
             builder.UsePolicy(policy);

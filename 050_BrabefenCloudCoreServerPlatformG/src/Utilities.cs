@@ -13,17 +13,17 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
        
         internal static string GetModifiedBy(Dictionary<string, object> input)
         {
-            string modifedBy = null;
+            string modifiedBy = null;
             if (input.ContainsKey(LASTMODIFYING_USER))
             {
                 Dictionary<string, object> user = input[LASTMODIFYING_USER] as Dictionary<string, object>;
 
                 if (user != null && user.ContainsKey(EMAIL_ADDRESS))
                 {
-                    modifedBy = Convert.ToString(user[EMAIL_ADDRESS]);
+                    modifiedBy = Convert.ToString(user[EMAIL_ADDRESS]);
                 }
             }
-            return modifedBy;
+            return modifiedBy;
         }
 
         internal static string GetCreatedBy(Dictionary<string, object> input)

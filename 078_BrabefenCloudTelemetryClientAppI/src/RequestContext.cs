@@ -53,27 +53,27 @@ namespace Brabefen.Cloud.Telemetry.Client.AppInsights
 		{
 			get
 			{
-				string correleationId = null;
+				string correlationId = null;
 
 				// In parallel workers we'd need to not touch HttpContext because it's not thread-safe
 				if (HttpContext.Current != null && HttpContext.Current.Request != null)
 				{
-					correleationId = HttpContext.Current.Request.Headers.Get(WellKnownCorrelationScopeKey);
+					correlationId = HttpContext.Current.Request.Headers.Get(WellKnownCorrelationScopeKey);
 				}
 
 				// assumes that if nothing is set on request context, we're insider a worker and we're using
 				// CallContext to store a GUID on the thread so that we can set it to the relevant tracking logs
-				if (string.IsNullOrEmpty(correleationId))
+				if (string.IsNullOrEmpty(correlationId))
 				{
-					correleationId = (string)CallContext.LogicalGetData(WellKnownCorrelationScopeKey);
+					correlationId = (string)CallContext.LogicalGetData(WellKnownCorrelationScopeKey);
 				}
 
-				if (string.IsNullOrEmpty(correleationId))
+				if (string.IsNullOrEmpty(correlationId))
 				{
-					correleationId = "internal";
+					correlationId = "internal";
 				}
 
-				return correleationId;
+				return correlationId;
 			}
 		}
 

@@ -143,10 +143,10 @@ namespace Brabefen.Cloud.Core.Identity.Middleware
 						"Application",
 						claimsIdentity.NameClaimType,
 						claimsIdentity.RoleClaimType);
-					var singinResponseDictionary = new Dictionary<string, string>{ { "access_token", protectedText } };
+					var signinResponseDictionary = new Dictionary<string, string>{ { "access_token", protectedText } };
 					_logger.TraceInfo("Attempt to sign in");
 					context.Authentication.SignIn(
-						new AuthenticationProperties(singinResponseDictionary)
+						new AuthenticationProperties(signinResponseDictionary)
 						{
 							IsPersistent = false
 						},

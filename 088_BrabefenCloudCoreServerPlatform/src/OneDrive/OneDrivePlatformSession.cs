@@ -761,7 +761,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive
             }
             return await GetQuotaInfoAsync(graphUserDetails, personProperties.PersonalUrl).ConfigureAwait(false);
         }
-        internal override OperationScope GetSiteOperationScopeByResourceUrl(string resouceUrl)
+        internal override OperationScope GetSiteOperationScopeByResourceUrl(string resourceUrl)
         {
             return new OperationScope(_retryFactory, _cn, _retry, this._targetUrl);
         }
