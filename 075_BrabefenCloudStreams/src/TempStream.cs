@@ -78,7 +78,7 @@ namespace Brabefen.Cloud.Streams
             if (_stream.Length >= this._maxMem &&
                 Storage == BackingStore.Memory)
             {
-                Int32 BufferSize = (int)(8 * 1024);
+                Int32 BufferSize = 8 * 1024;
                 Byte[] memBuffer = new Byte[BufferSize];
                 Int32 memBufferedCount = 0;
 
@@ -112,7 +112,7 @@ namespace Brabefen.Cloud.Streams
             if (_stream.Length >= this._maxMem &&
                 Storage == BackingStore.Memory)
             {
-                Int32 BufferSize = (int)(8 * 1024);
+                Int32 BufferSize = 8 * 1024;
                 Byte[] memBuffer = new Byte[BufferSize];
                 Int32 memBufferedCount = 0;
 

@@ -49,7 +49,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox.Mappers
 
                     name = names.ContainsKey(_fields[5])
                         ? string.Format("{0} {1}", names[_fields[5]].ToString(),
-                            names.ContainsKey(_fields[6]) ? names[_fields[6]].ToString() : (string)null)
+                            names.ContainsKey(_fields[6]) ? names[_fields[6]].ToString() : null)
                         : null;
                 }
                 if (profile.ContainsKey(_fields[8]))
