@@ -24,7 +24,7 @@ namespace Brabefen.Cloud.Redaction.Commands
             Guard.ArgumentNotNull(outStream, nameof(outStream));
             try
             {
-                FindReplaceOptions options = new FindReplaceOptions();;
+                FindReplaceOptions options = new FindReplaceOptions();
                 options.ApplyFont.Color = RedactionOptions.Color;
                 Document doc = new Document(inStream);
                 Regex regex = new Regex(RegexPattern, RegexOptions.None, new TimeSpan(0, 5, 0));

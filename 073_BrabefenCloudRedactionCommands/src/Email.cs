@@ -116,7 +116,7 @@ namespace Brabefen.Cloud.Redaction.Commands
                     using (var actualStream = new TempStream(4194304))//Create tempstream to dump original file byte array
                     {
                         var content = emailAttachment.BinaryData ?? emailAttachment.ObjectData.Data;
-                        await actualStream.WriteAsync(content, 0, content.Length, _ct).ConfigureAwait(false); ;
+                        await actualStream.WriteAsync(content, 0, content.Length, _ct).ConfigureAwait(false);
                         actualStream.Seek(0, SeekOrigin.Begin);//Move stream position to 0 
 
                         using (var redactedStream = new TempStream(4194304))//Create temporary stream for redacted file
@@ -126,7 +126,7 @@ namespace Brabefen.Cloud.Redaction.Commands
                             redactedStream.Seek(0, SeekOrigin.Begin);//Move stream position to 0 
 
                             byte[] updatedFile = new byte[redactedStream.Length];///Allocate byte array the size of redacted file
-                            await redactedStream.ReadAsync(updatedFile, 0, (int)redactedStream.Length, _ct).ConfigureAwait(false); ;
+                            await redactedStream.ReadAsync(updatedFile, 0, (int)redactedStream.Length, _ct).ConfigureAwait(false);
                             string attachmentFileName = emailAttachment.MimeTag.Equals(_msgMimeType, StringComparison.OrdinalIgnoreCase) ? emailAttachment.LongFileName + ".msg" : emailAttachment.LongFileName;
                             mapiMessage.Attachments.Add(attachmentFileName, updatedFile);//Add updated file to attachments.
                             mapiMessage.Attachments.Remove(emailAttachment);//Remove original attachment

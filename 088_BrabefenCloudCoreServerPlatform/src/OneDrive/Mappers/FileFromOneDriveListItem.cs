@@ -65,7 +65,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.OneDrive.Mappers
                         file.CreatedBy = property.Value != null ? ((FieldUserValue)property.Value).Email : string.Empty; 
                         break;
                     case "Editor":
-                        file.ModifiedBy = property.Value != null ? ((FieldUserValue)property.Value).Email : string.Empty; ;
+                        file.ModifiedBy = property.Value != null ? ((FieldUserValue)property.Value).Email : string.Empty;
                         break;
                     default:
                         file.AddProperty(property.Key, property.Value);
