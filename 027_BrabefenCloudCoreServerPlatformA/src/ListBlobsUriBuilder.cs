@@ -16,7 +16,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         private const int AZURE_MAX_RESULT = 5000;
         private Uri _storageAccountEndpoint;
         private string _containerName;
-        private int _limit = 5000;
+        private int _limit = AZURE_MAX_RESULT;
         private string _delimiter = "/";
 
         private IDictionary<string, bool> _includeList = new Dictionary<string, bool> {
