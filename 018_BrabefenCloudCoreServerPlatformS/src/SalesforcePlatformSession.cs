@@ -21,20 +21,9 @@ using System.Threading;
 using Brabefen.Cloud.Metrics;
 using System.Net.Http;
 using System.Text;
-using Brabefen.Cloud.Core.Server.Interfaces;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System;
-using Brabefen.Cloud.Core.Interfaces;
-using Brabefen.Cloud.Core.Server.Constants;
-using Brabefen.Cloud.Platform.Contracts;
-using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
-using Brabefen.Cloud.Core.Web;
-using Brabefen.Cloud.Core.Web.Extensions;
-using Brabefen.Cloud.Metrics;
-using System;
-using System.Collections.Generic;
-using System.Text;
 
 namespace Brabefen.Cloud.Core.Server.Platform.Salesforce
 {
