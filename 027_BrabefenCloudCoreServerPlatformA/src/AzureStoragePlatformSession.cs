@@ -574,7 +574,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             var isNewVersionUpload = !string.IsNullOrEmpty(fileSystemEntry.Id);
             if (isNewVersionUpload)
             {
-                await CreateSnaphotAsync(fileSystemEntry).ConfigureAwait(false);
+                await CreateSnapshotAsync(fileSystemEntry).ConfigureAwait(false);
             }
 
             try
@@ -619,13 +619,12 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             return result;
         }
 
-        private async Task<ILocation> CreateSnaphotAsync(CloudFile fileSystemEntry)
+        private async Task<ILocation> CreateSnapshotAsync(CloudFile fileSystemEntry)
         {
             var id = fileSystemEntry.ParentId.TrimEnd('/') + "/" + fileSystemEntry.Name;
             var blobUri = CreateResourceUri(id);
             var takenAt = await _azureStorageServiceClient.CreateSnapshotAsync(blobUri, _cloudConnection.AccessToken).ConfigureAwait(false);
-            var result = await RequestResourceAsync(id, PlatformResourceType.SimpleFile).ConfigureAwait(false);
-            return result;
+            return await RequestResourceAsync(id, PlatformResourceType.SimpleFile).ConfigureAwait(false);
         }
 
         private Uri CreateResourceUri(string id)

@@ -680,8 +680,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             {
                 if (container is CloudFolder)
                 {
-                    var result = await EnumerateFoldersWithContinuationAsync(container, pageSize, continuationToken).ConfigureAwait(false);
-                    return result;
+                    return await EnumerateFoldersWithContinuationAsync(container, pageSize, continuationToken).ConfigureAwait(false);
                 }
                 else
                 {
@@ -848,8 +847,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             if (responseException.Response.Headers.TryGetValues("Retry-After", out headerValues))
             {
                 var retryAfterHeader = headerValues.First();
-                var retryAfter = new TimeSpan(0, 0, Convert.ToInt32(retryAfterHeader));
-                return retryAfter;
+                return new TimeSpan(0, 0, Convert.ToInt32(retryAfterHeader));
             }
             else
             {
@@ -1059,7 +1057,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
 
         private async Task<List<ILocation>> SearchFoldersAsync(ILocation folder, int limit, string searchText)
         {
-            List<ILocation> results = new List<ILocation>(); ;
+            List<ILocation> results = new List<ILocation>();
             Uri uri = _requestApiConfig.GetUri("Search");
             string folderPath = "";
             if (!string.IsNullOrWhiteSpace(folder.Id))
@@ -1197,9 +1195,9 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
             else // fetch identified user along with his or her quota.
             {
                 // INFO: https://www.dropbox.com/developers/documentation/http/documentation#team-members-get_info
-                Uri uri1 = _requestApiConfig.GetUri("MemberInfo");
-                string content = "{ \"members\": [{ \".tag\": \"email\", \"email\": \"" + (string)id.ToString() + "\" }] }";
-                IRequest request = new Request(uri1)
+                Uri uri = _requestApiConfig.GetUri("MemberInfo");
+                string content = "{ \"members\": [{ \".tag\": \"email\", \"email\": \"" + id.ToString() + "\" }] }";
+                IRequest request = new Request(uri)
                                 .Authorization(_cloudConnection.AccessToken)
                                 .Method(HttpMethod.Post);
                 request.Content = new StringContent(content, System.Text.Encoding.UTF8, "application/json");
@@ -1521,21 +1519,21 @@ namespace Brabefen.Cloud.Core.Server.Platform.DropBox
         // INFO: https://www.dropbox.com/developers/documentation/http/documentation#files-upload_session-finish
         private async Task<ILocation> CommitLargeUpload(CloudFile fileSystemEntry, string sessionId, long offset)
         {
-            Uri uri2 = new Uri(string.Format(_requestContentConfig.GetUri("CommitChunkedUpload").ToString()));
+            Uri uri = new Uri(string.Format(_requestContentConfig.GetUri("CommitChunkedUpload").ToString()));
             string mode = string.IsNullOrEmpty(fileSystemEntry.Id) ? "add" : "overwrite";
             var postContent = new { cursor = new { session_id = sessionId, offset = offset }, commit = new { path = String.Format("{0}/{1}", fileSystemEntry.ParentId, fileSystemEntry.Name), mode = mode, autorename = false, mute = false } };
             string contentHeader = EncodeNonAsciiCharacters(JsonConvert.SerializeObject(postContent));
 
-            IRequest request3 = new Request(uri2)
+            IRequest request = new Request(uri)
                                 .Authorization(_cloudConnection.AccessToken)
                                 .Method(HttpMethod.Post);
-            request3.Content = new StringContent("");
-            request3.ContentType = "application/octet-stream";
-            request3.HttpHeaders.Add("Dropbox-API-Arg", contentHeader);
-            CheckAndAddHeader(request3);
+            request.Content = new StringContent("");
+            request.ContentType = "application/octet-stream";
+            request.HttpHeaders.Add("Dropbox-API-Arg", contentHeader);
+            CheckAndAddHeader(request);
 
-            request3.Timeout = _requestTimeOut;
-            IResponse<ILocation> response = await _handler.ExecuteAsync<ILocation>(request3, _retry).ConfigureAwait(false);
+            request.Timeout = _requestTimeOut;
+            IResponse<ILocation> response = await _handler.ExecuteAsync<ILocation>(request, _retry).ConfigureAwait(false);
             response.ThrowOnError();
             response.ResponseObject = _locationMapper.MapFrom(new JsonString(response.ContentString));
             return response.ResponseObject;

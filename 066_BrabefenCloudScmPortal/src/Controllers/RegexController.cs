@@ -241,8 +241,8 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
                 destRegex.RegexId = key;
 
-                ProfileService profileSevice = new ProfileService();
-                List<ProfileRegexInfo> regexList = profileSevice.GetTenantRegex(userContext.CurrentTenant);
+                ProfileService profileService = new ProfileService();
+                List<ProfileRegexInfo> regexList = profileService.GetTenantRegex(userContext.CurrentTenant);
 
                 if (!regexList.Exists((x => x.RegexId == key)))
                 {
@@ -263,7 +263,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 regexService.UpdateRegex(toUpdate);
                 if (regexService.IsProfileRegex(key))
                 {
-                    profileSevice.UpdateProfileByRegex(key);
+                    profileService.UpdateProfileByRegex(key);
                 }
             }
             catch (HttpResponseException ex)
@@ -284,12 +284,12 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 
         private ProfileRegexInfo ConvertRegexDtoToInfo(RegexDto regexInfo, string userName)
         {
-            return new ProfileRegexInfo() { RegexId = regexInfo.RegexId, Name = regexInfo.Name, RegularExpression = regexInfo.RegularExpression, Visibility = regexInfo.Visibility, CreatedBy = userName }; ;
+            return new ProfileRegexInfo() { RegexId = regexInfo.RegexId, Name = regexInfo.Name, RegularExpression = regexInfo.RegularExpression, Visibility = regexInfo.Visibility, CreatedBy = userName };
         }
 
         private RegexDto ConvertRegexInfoToDto(ProfileRegexInfo regexInfo)
         {
-            return new RegexDto() { RegexId = regexInfo.RegexId, Name = regexInfo.Name, RegularExpression = regexInfo.RegularExpression, Visibility = regexInfo.Visibility }; ;
+            return new RegexDto() { RegexId = regexInfo.RegexId, Name = regexInfo.Name, RegularExpression = regexInfo.RegularExpression, Visibility = regexInfo.Visibility };
         }
 
         private List<RegexDto> GetTenantRegex(IUserContextProvider userContext)

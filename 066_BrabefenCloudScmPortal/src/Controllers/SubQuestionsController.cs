@@ -76,7 +76,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 if (!(userContext.IsUserInRole(SystemRoles.TenantAdmins) || userContext.IsUserInRole(AppRoles.ScmAdmin)))
                 {
                     errorMessage = "Permission not granted.";
-                    throw WebErrorHandling.AsODataException(errorMessage, new Exception(errorMessage), HttpStatusCode.Forbidden); ;
+                    throw WebErrorHandling.AsODataException(errorMessage, new Exception(errorMessage), HttpStatusCode.Forbidden);
                 }
 
                 SubQuestion searchTerm = GetSearchTerm(userContext, key);
@@ -283,14 +283,14 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
         private SubQuestion GetSearchTerm(IUserContextProvider userContext, int searchTermId)
         {
             List<SubQuestion> foundSearchTerms = GetTenantSearchTerms(userContext);
-            string privateNameSejaration = " (Private)";
+            string privateNameSeparation = " (Private)";
             SubQuestion foundSearchTerm = foundSearchTerms.FirstOrDefault((x) => x.SubQuestionId.Equals(searchTermId));
             //Check for If subQuestionTerm is Private so remove private string
-            if (foundSearchTerm != null && foundSearchTerm.Title.EndsWith(privateNameSejaration, StringComparison.OrdinalIgnoreCase))
+            if (foundSearchTerm != null && foundSearchTerm.Title.EndsWith(privateNameSeparation, StringComparison.OrdinalIgnoreCase))
             {
                 if (foundSearchTerm.Visibility == PrivateVisibility)
                 {
-                    foundSearchTerm.Title = foundSearchTerm.Title.Substring(0, foundSearchTerm.Title.Length - privateNameSejaration.Length);
+                    foundSearchTerm.Title = foundSearchTerm.Title.Substring(0, foundSearchTerm.Title.Length - privateNameSeparation.Length);
                 }
             }
             return foundSearchTerm;

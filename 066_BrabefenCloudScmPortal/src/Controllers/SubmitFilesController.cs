@@ -248,9 +248,9 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 if (!scanJob.schedule.Schedule.Equals("schedule", StringComparison.CurrentCultureIgnoreCase) ||
                     GetScheduleRunDateTime(scanJob.schedule) > DateTime.UtcNow)
                 {
-                    var scheduleDefintiion = ParseSchedule(scanJob);
+                    var scheduleDefinition = ParseSchedule(scanJob);
                     var jDef = await _jobServiceClient.GetJobDefinitionAsync(scanJob.job.definitionId.Value).ConfigureAwait(false);
-                    var schedule = scheduleDefintiion != null ? ParseJobSchedule(scheduleDefintiion) : new JobSubmissionScheduleDTO();
+                    var schedule = scheduleDefinition != null ? ParseJobSchedule(scheduleDefinition) : new JobSubmissionScheduleDTO();
                     var nwId = await SubmitConnectorJob(jDef, schedule).ConfigureAwait(false);
                     tc.TraceInfo($"Job with Id '{nwId}' has been submitted.");
                 }
@@ -593,7 +593,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             var SchType = (int) schedule.ScheduleType;
             var State = (int) schedule.State;
 
-            var jobSubscription = new JobSubmissionScheduleDTO()
+            return new JobSubmissionScheduleDTO()
             {
                 beginDate = schedule.BeginDate,
                 beginHour = schedule.BeginHour,
@@ -606,7 +606,6 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 scheduleType = (ScheduleType)SchType,
                 state = (ScheduleState)State
             };
-            return jobSubscription;
         }
 
         private async Task<Guid> SubmitConnectorJob(IJobDefinitionDTO def, JobSubmissionScheduleDTO schedule)
@@ -620,8 +619,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                 viewModel = def.viewModel,
                 schedule = schedule
             };
-            var result = await _jobServiceClient.SubmitJobAsync(ctx).ConfigureAwait(false);
-            return result;
+            return await _jobServiceClient.SubmitJobAsync(ctx).ConfigureAwait(false);
         }
         #endregion
         #endregion

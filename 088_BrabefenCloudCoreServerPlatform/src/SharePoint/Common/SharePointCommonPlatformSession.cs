@@ -1596,7 +1596,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                         {
                             _retry.Execute(() =>
                             {
-                                var roleDefColl2 = new RoleDefinitionBindingCollection((ClientRuntimeContext)OperationScope.Current.ClientContext);
+                                var roleDefColl2 = new RoleDefinitionBindingCollection(OperationScope.Current.ClientContext);
                                 roleDefColl2.Add(roleDefinition);
                                 assignmentToUpdate =
                                     item.RoleAssignments.Add(spPrincipal, roleDefColl2);
@@ -1956,7 +1956,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 
         protected Tuple<string, string> GetSanitizedFileName(string oldFileName)
         {
-            const int maxLenght = 400;
+            const int maxLength = 400;
             const string fileNameRegEx = @"[\|/|:|*|?|""|<|>|||#|%]";
             const string startSanitizeRegEx = @".";
             const string endSanitizeRegEx = @".";
@@ -2007,19 +2007,19 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
 
             string safeFileExtension = GetSafeFileExtension(safeFileName);
             
-            if (safeFileName.Length + safeDirectoryName.Length > maxLenght)
+            if (safeFileName.Length + safeDirectoryName.Length > maxLength)
             {
                 const int resultMaxLength = 400;
-                const int uidLenght = 36;
-                int availableLenth = Math.Min(safeFileName.Length, uidLenght);
-                if (safeDirectoryName.Length > resultMaxLength - availableLenth)
+                const int uidLength = 36;
+                int availableLength = Math.Min(safeFileName.Length, uidLength);
+                if (safeDirectoryName.Length > resultMaxLength - availableLength)
                 {
                     string[] safeDirectories = safeDirectoryName.Split('/');
                     // Appends directory names from left to right until resulting path length reaches maximum available length.
                     // Remaining space is reserved for guid and file extension.
                     string directoryPath = string.Empty;
                     for (int i = 0; i < safeDirectories.Length 
-                        && directoryPath.Length + safeDirectories[i].Length + 1 < resultMaxLength - availableLenth; i++)
+                        && directoryPath.Length + safeDirectories[i].Length + 1 < resultMaxLength - availableLength; i++)
                     {
                         if (!string.IsNullOrEmpty(safeDirectories[i]))
                         {
@@ -2035,15 +2035,14 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
                 {
                     safeFileName = Guid.NewGuid().ToString();
                     // Try to preserve original extension
-                    if (safeDirectoryName.Length + safeFileName.Length + safeFileExtension.Length <= maxLenght)
+                    if (safeDirectoryName.Length + safeFileName.Length + safeFileExtension.Length <= maxLength)
                     {
                         safeFileName += safeFileExtension;
                     }
                 }
             }
 
-            Tuple<string, string> newName = new Tuple<string, string>(safeFileName, safeDirectoryName);
-            return newName;
+            return new Tuple<string, string>(safeFileName, safeDirectoryName);
         }
 
         private string GetSafeFileName(string fullPath)
