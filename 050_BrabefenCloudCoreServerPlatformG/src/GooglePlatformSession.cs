@@ -808,7 +808,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             {
                 var body = new JavaScriptSerializer().Serialize(new { title = toRename.Name.Trim() });
 
-                var request = RequestExtensions.Content(RequestExtensions.Method(RequestExtensions.Authorization(new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files"), toRename.Id))), this._connection.AccessToken), new HttpMethod("PATCH")), new StringContent(body, Encoding.UTF8, "application/json"));
+                var request = new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files"), toRename.Id))).Authorization(this._connection.AccessToken).Method(new HttpMethod("PATCH")).Content(new StringContent(body, Encoding.UTF8, "application/json"));
 
                 var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
                 if (response.Status == ResponseStatus.Success)
@@ -886,7 +886,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
             foreach (var entry in entries)
             {
-                var r = RequestExtensions.Method(RequestExtensions.Authorization(new Request<ILocation>(new Uri(string.Format("{0}/{1}/trash", this._requestApiConfig.GetUri("Files"), entry.Id))), this._requestApiConfig.AccessToken), HttpMethod.Post);
+                var r = new Request<ILocation>(new Uri(string.Format("{0}/{1}/trash", this._requestApiConfig.GetUri("Files"), entry.Id))).Authorization(this._requestApiConfig.AccessToken).Method(HttpMethod.Post);
 
                 r.OnResponse += (req, args) =>
                 {
@@ -1033,7 +1033,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 requestUri = new Uri(string.Format(this._requestApiConfig.GetUri("File").ToString(), fileSystemEntry.Id));
             }
 
-            var request = RequestExtensions.Method(RequestExtensions.Authorization(new Request(requestUri), this._connection.AccessToken), HttpMethod.Get);
+            var request = new Request(requestUri).Authorization(this._connection.AccessToken).Method(HttpMethod.Get);
             request.Timeout = TimeSpan.FromMinutes(60);
             IResponse<Stream> response = null;
 
@@ -1113,7 +1113,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         /// <returns></returns>
         public async Task<ILocation> RequestQuotaInfoAsync(string id)
         {
-            var request = RequestExtensions.Method(RequestExtensions.Authorization(new Request(this._requestApiConfig.GetUri("Account")), this._requestApiConfig.AccessToken), HttpMethod.Get);
+            var request = new Request(this._requestApiConfig.GetUri("Account")).Authorization(this._requestApiConfig.AccessToken).Method(HttpMethod.Get);
             var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
             response.ThrowOnError();
             return response.ParseResults(this._locationMapper).ResponseObject;
@@ -1399,7 +1399,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 id = "root";
             }
 
-            var request = RequestExtensions.Method(RequestExtensions.Authorization(new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files").ToString(), id))), this._requestApiConfig.AccessToken), HttpMethod.Get);
+            var request = new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files").ToString(), id))).Authorization(this._requestApiConfig.AccessToken).Method(HttpMethod.Get);
             var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
             response.ThrowOnError();
             return response.ParseResults(this._locationMapper).ResponseObject;
@@ -1438,16 +1438,16 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             string maxResults = limit.ToString();
             var listingUri = new Uri(this._requestApiConfig.GetUri("Files").ToString());
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Method(new Request(listingUri), HttpMethod.Get), "q", string.Format("'{0}' in parents and trashed = {1}", parentId, retrieveOnlyTrashedItems.ToString())), this._requestApiConfig.AccessToken);
+            var request = new Request(listingUri).Method(HttpMethod.Get).Param("q", string.Format("'{0}' in parents and trashed = {1}", parentId, retrieveOnlyTrashedItems.ToString())).Authorization(this._requestApiConfig.AccessToken);
 
             if (limit >= 0)
             {
-                RequestExtensions.Param(request, "maxResults", maxResults);
+                request.Param("maxResults", maxResults);
             }
 
             if (!string.IsNullOrEmpty(continuationToken))
             {
-                RequestExtensions.Param(request, "pageToken", continuationToken);
+                request.Param("pageToken", continuationToken);
             }
 
             IResponse<List<ILocation>> response = null;
@@ -1565,7 +1565,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
             var body = new JavaScriptSerializer().Serialize(new { title = cloudFolder.Name.Trim(), parents = new[] { new { id = parent.Id } }, mimeType = "application/vnd.google-apps.folder" });
 
-            var request = RequestExtensions.Content(RequestExtensions.Method(RequestExtensions.Authorization(new Request(this._requestApiConfig.GetUri("Files")), this._connection.AccessToken), HttpMethod.Post), new StringContent(body, Encoding.UTF8, "application/json"));
+            var request = new Request(this._requestApiConfig.GetUri("Files")).Authorization(this._connection.AccessToken).Method(HttpMethod.Post).Content(new StringContent(body, Encoding.UTF8, "application/json"));
 
             var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
             if (response.Status == ResponseStatus.Success)
@@ -1602,7 +1602,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             ILocation result;
             try
             {
-                var request = RequestExtensions.Content(RequestExtensions.Authorization(RequestExtensions.Method(RequestExtensions.Param(new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Upload").ToString(), fileSystemEntry.Id))), "pinned", "true"), HttpMethod.Put), this._connection.AccessToken), new StreamContent(sourceDataStream));
+                var request = new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Upload").ToString(), fileSystemEntry.Id))).Param("pinned", "true").Method(HttpMethod.Put).Authorization(this._connection.AccessToken).Content(new StreamContent(sourceDataStream));
 
                 var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
                 this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
@@ -1685,7 +1685,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                     throw new Exception("UploadLargeResource: No X-GUploader-UploadID header found on response.");
                 }
 
-                var uploadRequest = RequestExtensions.Content(RequestExtensions.Header(RequestExtensions.Method(new Request(new Uri(this._requestApiConfig.GetUri("Upload").ToString() + "?uploadType=resumable&upload_id=" + uploadID)), HttpMethod.Put), "Content-Length", targetDataStream.Length.ToString()), new StreamContent(targetDataStream));
+                var uploadRequest = new Request(new Uri(this._requestApiConfig.GetUri("Upload").ToString() + "?uploadType=resumable&upload_id=" + uploadID)).Method(HttpMethod.Put).Header("Content-Length", targetDataStream.Length.ToString()).Content(new StreamContent(targetDataStream));
                 uploadRequest.Timeout = TimeSpan.FromMinutes(60);
                 var uploadResponse = await this._handler.ExecuteAsync<ILocation>(uploadRequest, this._retry).ConfigureAwait(false);
                 this.ThrowOnDailyLimitExceeded(uploadResponse.StatusCode, uploadResponse.ContentString);
@@ -1810,7 +1810,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
             string escapedFilename = targetFilename == null ? null : targetFilename.Replace("\\", "\\\\").Replace("'", "\\'");
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(this._requestApiConfig.GetUri("Files")), HttpMethod.Get), "q", string.Format("'{0}' in parents and title = '{1}' and trashed = false", parentId, escapedFilename)), "fields", "items"), this._requestApiConfig.AccessToken);
+            var request = new Request(this._requestApiConfig.GetUri("Files")).Method(HttpMethod.Get).Param("q", string.Format("'{0}' in parents and title = '{1}' and trashed = false", parentId, escapedFilename)).Param("fields", "items").Authorization(this._requestApiConfig.AccessToken);
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
 
             this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
@@ -1832,11 +1832,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             var results = new List<ILocation>();
             do
             {
-                var request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(this._requestApiConfig.GetUri("Files")), HttpMethod.Get), "q", searchQuery), "maxResults", maxResults), this._requestApiConfig.AccessToken);
+                var request = new Request(this._requestApiConfig.GetUri("Files")).Method(HttpMethod.Get).Param("q", searchQuery).Param("maxResults", maxResults).Authorization(this._requestApiConfig.AccessToken);
 
                 if (!string.IsNullOrEmpty(queryPageToken))
                 {
-                    RequestExtensions.Param(request, "pageToken", queryPageToken);
+                    request.Param("pageToken", queryPageToken);
                 }
 
                 var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
@@ -1872,9 +1872,9 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 domain = this.GetDomain(this._connection.Properties["AdminUser"]);
             }
 
-            var request = RequestExtensions.Param(RequestExtensions.Method(new Request(new Uri(this._requestApiConfig.GetUri("Users").ToString())), HttpMethod.Get), "domain", domain);
-            request = RequestExtensions.Param(request, "query", "name:" + searchText);
-                RequestExtensions.Authorization(request, this._requestApiConfig.AccessToken);
+            var request = new Request(new Uri(this._requestApiConfig.GetUri("Users").ToString())).Method(HttpMethod.Get).Param("domain", domain);
+            request = request.Param("query", "name:" + searchText);
+                request.Authorization(this._requestApiConfig.AccessToken);
 
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
             this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
@@ -1941,7 +1941,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         private async Task<List<ILocation>> GetParentReferences(string id)
         {
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Method(new Request(new Uri(string.Format(this._requestApiConfig.GetUri("ParentList").ToString(), id))), HttpMethod.Get), this._requestApiConfig.AccessToken);
+            var request = new Request(new Uri(string.Format(this._requestApiConfig.GetUri("ParentList").ToString(), id))).Method(HttpMethod.Get).Authorization(this._requestApiConfig.AccessToken);
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
             this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
 
@@ -1953,7 +1953,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         private async Task<IList<ILocation>> EnumerateCommentsAsync(CloudComment comment, int limit)
         {
             var results = new List<ILocation>();
-            var request = RequestExtensions.Authorization(RequestExtensions.Method(new Request(new Uri(string.Format("{0}/{1}/comments", this._requestApiConfig.GetUri("Files"), comment.ParentId))), HttpMethod.Get), this._requestApiConfig.AccessToken);
+            var request = new Request(new Uri(string.Format("{0}/{1}/comments", this._requestApiConfig.GetUri("Files"), comment.ParentId))).Method(HttpMethod.Get).Authorization(this._requestApiConfig.AccessToken);
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
             response = response.ParseResults(this._locationsMapper);
 
@@ -1974,7 +1974,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         private async Task<ILocation> CreateCommentAsync(CloudComment comment, ILocation parent)
         {
             var commentBody = this._factory.GetJsonSerializer().ToJson(new { content = comment.Message });
-            var request = RequestExtensions.Content(RequestExtensions.Method(RequestExtensions.Authorization(new Request(new Uri(string.Format("{0}/{1}/comments", this._requestApiConfig.GetUri("Files"), parent.Id))), this._connection.AccessToken), HttpMethod.Post), new StringContent(commentBody, Encoding.UTF8, "application/json"));
+            var request = new Request(new Uri(string.Format("{0}/{1}/comments", this._requestApiConfig.GetUri("Files"), parent.Id))).Authorization(this._connection.AccessToken).Method(HttpMethod.Post).Content(new StringContent(commentBody, Encoding.UTF8, "application/json"));
             var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
             this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
             response = response.ParseResults(this._locationMapper);
@@ -1990,7 +1990,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         private async Task<IList<ILocation>> EnumerateFileVersionsAsync(CloudFileVersion revision, int limit)
         {
             var results = new List<ILocation>();
-            var request = RequestExtensions.Authorization(RequestExtensions.Method(new Request(new Uri(string.Format("{0}/{1}/revisions", this._requestApiConfig.GetUri("Files"), revision.ParentId))), HttpMethod.Get), this._requestApiConfig.AccessToken);
+            var request = new Request(new Uri(string.Format("{0}/{1}/revisions", this._requestApiConfig.GetUri("Files"), revision.ParentId))).Method(HttpMethod.Get).Authorization(this._requestApiConfig.AccessToken);
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
             response.ThrowOnError();
 
@@ -2027,13 +2027,13 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 domain = this.GetDomain(this._connection.Properties["AdminUser"]);
             }
 
-            var request = RequestExtensions.Param(RequestExtensions.Method(new Request(new Uri(this._requestApiConfig.GetUri("Users").ToString())), HttpMethod.Get), "domain", domain.ToLower());
+            var request = new Request(new Uri(this._requestApiConfig.GetUri("Users").ToString())).Method(HttpMethod.Get).Param("domain", domain.ToLower());
 
-            request = RequestExtensions.Authorization(request, this._requestApiConfig.AccessToken);
+            request = request.Authorization(this._requestApiConfig.AccessToken);
 
             if (showDeleted)
             {
-                request = RequestExtensions.Param(request, "showDeleted", showDeleted.ToString());
+                request = request.Param("showDeleted", showDeleted.ToString());
             }
 
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
@@ -2097,11 +2097,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 domain = this.GetDomain(this._connection.Properties["AdminUser"]);
             }
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(listingUri), HttpMethod.Get), "domain", domain), "maxResults", limit.ToString()), this._requestApiConfig.AccessToken);
+            var request = new Request(listingUri).Method(HttpMethod.Get).Param("domain", domain).Param("maxResults", limit.ToString()).Authorization(this._requestApiConfig.AccessToken);
 
             if (!string.IsNullOrEmpty(continuationToken))
             {
-                RequestExtensions.Param(request, "pageToken", continuationToken);
+                request.Param("pageToken", continuationToken);
             }
 
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
@@ -2156,7 +2156,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             var results = new List<ILocation>();
             var parentMailbox = (CloudMailbox)parent;
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Method(new Request(new Uri(string.Format(this._requestApiConfig.GetUri("Labels").ToString(), parentMailbox.Email))), HttpMethod.Get), this._requestApiConfig.AccessToken);
+            var request = new Request(new Uri(string.Format(this._requestApiConfig.GetUri("Labels").ToString(), parentMailbox.Email))).Method(HttpMethod.Get).Authorization(this._requestApiConfig.AccessToken);
             var response = await this._handler.ExecuteAsync<List<ILocation>>(request, this._retry).ConfigureAwait(false);
             response.ThrowOnError();
 
@@ -2226,7 +2226,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
             foreach (Dictionary<string, object> message in messageList)
             {
-                var r = RequestExtensions.Authorization(RequestExtensions.Method(new Request<List<ILocation>>(new Uri(string.Format(this._requestApiConfig.GetUri("Message").ToString(), parentFolder.ParentUsername, message["id"].ToString()))), HttpMethod.Get), this._requestApiConfig.AccessToken);
+                var r = new Request<List<ILocation>>(new Uri(string.Format(this._requestApiConfig.GetUri("Message").ToString(), parentFolder.ParentUsername, message["id"].ToString()))).Method(HttpMethod.Get).Authorization(this._requestApiConfig.AccessToken);
 
                 r.OnResponse += (req, args) =>
                 {
@@ -2280,11 +2280,11 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             IRequest request;
             if (string.IsNullOrEmpty(continuationToken))
             {
-                request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(uri), HttpMethod.Get), "maxResults", maxResults.ToString()), "includeSpamTrash", "true"), this._requestApiConfig.AccessToken);
+                request = new Request(uri).Method(HttpMethod.Get).Param("maxResults", maxResults.ToString()).Param("includeSpamTrash", "true").Authorization(this._requestApiConfig.AccessToken);
             }
             else
             {
-                request = RequestExtensions.Authorization(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Param(RequestExtensions.Method(new Request(uri), HttpMethod.Get), "maxResults", maxResults.ToString()), "pageToken", continuationToken), "includeSpamTrash", "true"), this._requestApiConfig.AccessToken);
+                request = new Request(uri).Method(HttpMethod.Get).Param("maxResults", maxResults.ToString()).Param("pageToken", continuationToken).Param("includeSpamTrash", "true").Authorization(this._requestApiConfig.AccessToken);
             }
 
             var response = await this._handler.ExecuteAsync<Dictionary<string, object>>(request, this._retry).ConfigureAwait(false);
@@ -2410,7 +2410,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
                 domain = this.GetDomain(this._connection.Properties["AdminUser"]);
             }
 
-            var request = RequestExtensions.Authorization(RequestExtensions.Method(new Request(new Uri(string.Format(this._requestApiConfig.GetUri("User").ToString(), userEmail))), HttpMethod.Get), this._requestApiConfig.AccessToken);
+            var request = new Request(new Uri(string.Format(this._requestApiConfig.GetUri("User").ToString(), userEmail))).Method(HttpMethod.Get).Authorization(this._requestApiConfig.AccessToken);
             var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
             response.ThrowOnError();
 
@@ -2421,7 +2421,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
 
         private async Task<ILocation> RequestUserAsync()
         {
-            var request = RequestExtensions.Method(RequestExtensions.Authorization(new Request(this._requestApiConfig.GetUri("Account")), this._requestApiConfig.AccessToken), HttpMethod.Get);
+            var request = new Request(this._requestApiConfig.GetUri("Account")).Authorization(this._requestApiConfig.AccessToken).Method(HttpMethod.Get);
             var response = await this._handler.ExecuteAsync<ILocation>(request, this._retry).ConfigureAwait(false);
             response.ThrowOnError();
             return response.ParseResults(this._locationMapper).ResponseObject;
@@ -2442,7 +2442,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         {
             try
             {
-                var request = RequestExtensions.Method(RequestExtensions.Authorization(new Request(new Uri(string.Format("{0}/{1}/trash", this._requestApiConfig.GetUri("Files"), entry.Id))), this._requestApiConfig.AccessToken), HttpMethod.Post);
+                var request = new Request(new Uri(string.Format("{0}/{1}/trash", this._requestApiConfig.GetUri("Files"), entry.Id))).Authorization(this._requestApiConfig.AccessToken).Method(HttpMethod.Post);
                 var response = await this._handler.ExecuteAsync<HttpResponseMessage>(request).ConfigureAwait(false);
                 this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
 
@@ -2475,7 +2475,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         {
             try
             {
-                var request = RequestExtensions.Method(RequestExtensions.Authorization(new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files"), entry.Id))), this._requestApiConfig.AccessToken), HttpMethod.Delete);
+                var request = new Request(new Uri(string.Format("{0}/{1}", this._requestApiConfig.GetUri("Files"), entry.Id))).Authorization(this._requestApiConfig.AccessToken).Method(HttpMethod.Delete);
                 var response = await this._handler.ExecuteAsync<HttpResponseMessage>(request).ConfigureAwait(false);
                 this.ThrowOnDailyLimitExceeded(response.StatusCode, response.ContentString);
 
