@@ -100,16 +100,16 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
                     throw new NotSupportedException("Request Content is invalid.");
                 }
 
-                HttpContent file1 = provider.Contents[0];
-                Stream stream1 = new MemoryStream(await file1.ReadAsByteArrayAsync());
+                HttpContent file = provider.Contents[0];
+                Stream stream = new MemoryStream(await file.ReadAsByteArrayAsync());
 
-                if (stream1 == null || stream1.Length == 0)
+                if (stream == null || stream.Length == 0)
                 {
                     throw new NotSupportedException("Request Content is invalid.");
                 }
 
                 var excel = new ExcelParser(false);
-                DataTable dtResult = excel.ParseFile(stream1);
+                DataTable dtResult = excel.ParseFile(stream);
 
                 ValidateContent(dtResult);
 
