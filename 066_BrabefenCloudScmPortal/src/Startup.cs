@@ -359,7 +359,7 @@ namespace Brabefen.Cloud.Scm.Portal
          var config = coreFactory.GetConfigurationManager();
 
          // NOTE: There is a bug in GetSettingAsync internal impl that causes an async deadlock.
-         // Added to workitem 4673.  Calling GetAwaiter().GetResult() is a temporary workaround.
+         // Calling GetAwaiter().GetResult() is a temporary workaround.
          Task<string> settingTask = config.GetSettingAsync("unity.config");
          settingTask.GetAwaiter().GetResult();
          config.SettingChanged += new EventHandler<SettingChangedEventArgs>(coreFactory.ConfigurationChanged);
@@ -399,7 +399,7 @@ namespace Brabefen.Cloud.Scm.Portal
          var configurationManager = container.Resolve<IConfigurationManager>();
 
          // NOTE: There is a bug in GetSettingAsync internal impl that causes an async deadlock.
-         // Added to workitem 4673.  Calling GetAwaiter().GetResult() is a temporary workaround.
+         // Calling GetAwaiter().GetResult() is a temporary workaround.
          Task<string> farmTask = configurationManager.GetSettingAsync("FarmId");
          var farmIdStr = farmTask.GetAwaiter().GetResult();
          var partitionKeyId = string.IsNullOrWhiteSpace(farmIdStr) ? Guid.Empty : new Guid(farmIdStr);
@@ -603,7 +603,7 @@ namespace Brabefen.Cloud.Scm.Portal
          var config = _container.Resolve<IConfigurationManager>();
 
          // NOTE: There is a bug in GetSettingAsync internal impl that causes an async deadlock.
-         // Added to workitem 4673.  Calling GetAwaiter().GetResult() is a temporary workaround.
+         // Calling GetAwaiter().GetResult() is a temporary workaround.
          Task<string> settingTask = config.GetSettingAsync("unity.config");
          settingTask.GetAwaiter().GetResult();
          config.SettingChanged += new EventHandler<SettingChangedEventArgs>(coreFactory.ConfigurationChanged);
@@ -644,7 +644,7 @@ namespace Brabefen.Cloud.Scm.Portal
          var requestConfig = new RequestConfig(new Uri(serviceCatalogProvider.GetService(Brabefen.Cloud.EnvironmentSettings.EnvironmentSettingsServiceClient.ServiceName).Url));
 
          // NOTE: There is a bug in GetSettingAsync internal impl that causes an async deadlock.
-         // Added to workitem 4673.  Calling GetAwaiter().GetResult() is a temporary workaround.
+         // Calling GetAwaiter().GetResult() is a temporary workaround.
          var authTask = GetSystemAuthenticationServiceClientAsync(localConfigurationManager, serviceCatalogProvider, retryFactory);
          var requestTokenHandler = new TokenAwareRequestHandler(authTask.GetAwaiter().GetResult());
 
