@@ -702,7 +702,7 @@ _retry.OnIsTransient += IsTransient;
             return value == null ? value : value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
-        //SF-60 Attempt to generate DeveloperName for Salesforce.
+        //Attempt to generate DeveloperName for Salesforce.
         private string GetDeveloperName(string input)
         {
             //Remove all Invalid Characters
@@ -789,7 +789,7 @@ _retry.OnIsTransient += IsTransient;
             }
 
             IRequest request = new Web.Request(requestUri).Method(HttpMethod.Get).Authorization(_requestApiConfig.AccessToken);
-            //SF-85 - TEMP FIX to keep downloads alive.  Changed the timeout to 60 minutes.
+            //TEMP FIX to keep downloads alive.  Changed the timeout to 60 minutes.
             request.Timeout = TimeSpan.FromMinutes(60);
             IResponse<Stream> result = null;
 
@@ -826,7 +826,7 @@ _retry.OnIsTransient += IsTransient;
                     extension = fileSystemEntry.Extension.TrimStart(new Char[] { '.' });
                 }
 
-                // SF-65 MultipartFormDataContent Item not fully converting to HttpContent with this POST request.
+                // MultipartFormDataContent Item not fully converting to HttpContent with this POST request.
                 var formData = new MultipartFormDataContent(boundary);
 
                 StreamContent fileContent = new StreamContent(targetDataStream);
@@ -852,7 +852,7 @@ _retry.OnIsTransient += IsTransient;
                 IRequest request = new Web.Request(new Uri(postRequestUri)).Authorization(_requestApiConfig.AccessToken).Method(HttpMethod.Post);
                 request.Content = formData;
 
-                //SF-85 - TEMP FIX to keep uploads alive.  Changed the timeout to 60 minutes.
+                //TEMP FIX to keep uploads alive.  Changed the timeout to 60 minutes.
                 request.Timeout = TimeSpan.FromMinutes(60);
                 //File upload requires a boundary, which cannot be attached automatically.  
                 //We set the boundary here so we can know it and terminate it later.
@@ -864,7 +864,7 @@ _retry.OnIsTransient += IsTransient;
             
                 result = postResponse.ResponseObject;
 
-                //SF-46 Need to Log Metrics Write for Content Uploads
+                //Need to Log Metrics Write for Content Uploads
                 await PlatformHelper.LogMetricsDetailsAsync(_metricRetry, _metricClient, WellKnownMetricIds.BytesWritten, "BytesWritten", fileSystemEntry.Size).ConfigureAwait(false);
                 await PlatformHelper.LogMetricsDetailsAsync(_metricRetry, _metricClient, WellKnownMetricIds.FilesWritten, "FilesWritten", 1).ConfigureAwait(false);
                 ((CloudFile)result).Size = fileSize;
@@ -882,7 +882,7 @@ _retry.OnIsTransient += IsTransient;
                     throw new DailyLimitExceedException();
                 }
                 _logger.TraceError(eException.Message);
-                //SF-85 - Will provide a notification that source retried.
+                //Will provide a notification that source retried.
                 var retryCount = eException.Response.CurrentRetryNumber;
                 if (retryCount > 0)
                 {

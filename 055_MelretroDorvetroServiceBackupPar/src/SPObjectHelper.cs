@@ -305,7 +305,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
         internal static bool IsSiteCollectionValid(SPSite spSite)
         {
-            // Fix for 47797
             try
             {
                 if (spSite != null)
@@ -320,7 +319,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
 
         internal static bool IsWebSiteValid(SPWeb spWeb)
         {
-            // Fix for 47797
             try
             {
                 if (spWeb != null && spWeb.Exists)
@@ -794,7 +792,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             try
             {
                 SPTimerService spTimerService = SPFarm.Local.TimerService;
-                // Fix for 47826
                 if (IsConfirmPermissionsTimerJobInstalled())
                 {
                     return;

@@ -320,7 +320,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
                 spContentType.XmlDocuments.Add(doc);
             }
 
-            //case 62181 -- call update after setting EventReceivers (in PopulateSPEventReceiverDefinition) else the content type is not restored with them removed 
+            //call update after setting EventReceivers (in PopulateSPEventReceiverDefinition) else the content type is not restored with them removed 
             //https://support.microsoft.com/en-us/kb/2737744
             //https://support.microsoft.com/en-us/kb/2567231
             spContentType.Update(false, false);

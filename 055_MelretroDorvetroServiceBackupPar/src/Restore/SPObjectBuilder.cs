@@ -35,7 +35,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 // For any lookup fields, validate that the SPField's ReferenceList value is still valid.
                 // We need to figure out a way to map lookup columns' ReferenceList linkages if we are doing a restore
                 // to a whole new server because PB cannot support this in its current architecture; doing an SPWeb
-                // restore as the first thing you do will restore the lookup lists and the UUID changes become apparent (PBD-567).
+                // restore as the first thing you do will restore the lookup lists and the UUID changes become apparent.
                 //
                 // This recreates a Lookup column's mapping to their parent column if the restore is done in stages (like overwriting/recreating a site).
                 // The field mapping trap doesn't occur in connection with this ticket.
@@ -287,7 +287,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             // std:: Now, for every InternalPBListItem do a minimal get on it (folders and items)
             Logger.Instance.Verbose(string.Format("Adding items to list {0} in web site {1}", internalPBList.Name, spList.ParentWeb.Name));
 
-#region Begin UUID/ID Mapping for List Items in clean server case PBD-337
+#region Begin UUID/ID Mapping for List Items in clean server case
 
             // Pre-Process ordinal ID matching stuff (some stuff ignored if in overwrite mode)
             int maximumOrdinalIdFound = internalPBList.HighestListItemOrdinalId;
@@ -575,7 +575,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
             // Move folders that were previously renamed the proper place:
             foreach (KeyValuePair<string, InternalPBListItemLocator> preservedItem in preseveredItemsList)
             {
-                // PBD-381, PBD-629:
                 // When an item is moved or copied, its expected folder location in the source backup data might fall into an
                 // item's pre-moved position.
                 // We will only attempt this rename if there's no existing match:
@@ -654,7 +653,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
         {
             SPListItem addedListItem;
             // Populate Minimal Object:
-            // NOTE: We could create a folder object here and move legacy restores into a folder, but that would bloat the URL: PBD-291
+            // NOTE: We could create a folder object here and move legacy restores into a folder, but that would bloat the URL
             string combinedListItemUrl = SPObjectHelper.GenerateServerRelativeListItemFolderUrl(internalPBListItem);
             string strLeafname;
             if (!string.IsNullOrEmpty(internalPBListItem.Name))

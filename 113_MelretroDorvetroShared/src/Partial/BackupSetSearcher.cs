@@ -715,7 +715,7 @@ namespace Melretro.Dorvetro.Shared.Partial
                         return null;
                     }
 
-                    // Case E113789: When backup Filter set to root folders and sub folders Only, search on document libraries 
+                    // When backup Filter set to root folders and sub folders Only, search on document libraries 
                     // not based on their root folder belonging to a selection in the backup set in folders causing null exception.
                     // Fix - Based on the ObjectFilterType search only on selections
                     // If ObjectFilterType is document library then ignore all list except for document library or else search will 

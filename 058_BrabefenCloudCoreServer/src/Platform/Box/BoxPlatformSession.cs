@@ -761,7 +761,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.Box
                         {
                             //Fetching user details without email id
                             //When we create a box app with 'manage user' to be false.
-                            //PL-26119, Very first Batch assignment with 'Box' will fail.
+                            //Very first Batch assignment with 'Box' will fail.
                             var boxUsers = await this._restUserClient.EnumerateUsersAsync(id, 1,
                                  CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
 
