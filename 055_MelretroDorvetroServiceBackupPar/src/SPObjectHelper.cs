@@ -675,7 +675,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
             try
             {
                 Guid guid = Guid.Empty;
-                //Fix 40201
                 if (spWebApplication.Properties != null && spWebApplication.Properties.Count > 0 && spWebApplication.Properties.ContainsKey("Microsoft.Office.Server.SharedResourceProvider") == true)
                 {
                     //resolve MOSS-centric dlls - we are dealing with
