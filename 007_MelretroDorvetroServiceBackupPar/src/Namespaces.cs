@@ -1,4 +1,4 @@
-// Namespaces the content-database provider's files open with `using` and no other file declares.
+// Namespaces the content-database provider's files open with `using`.
 namespace Melretro.Dorvetro.Framework.Clr { }
 namespace Melretro.Dorvetro.Framework.Utilities { }
 namespace Melretro.Dorvetro.Service.Backup.Partial.Providers { }

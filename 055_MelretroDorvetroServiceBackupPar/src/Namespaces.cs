@@ -1,4 +1,4 @@
-// Namespaces the content provider's files open with `using` and no other file declares.
+// Namespaces the content provider's files open with `using`.
 namespace Melretro.Dorvetro.Service.Agent { }
 namespace Melretro.Dorvetro.Service.Backup.Database.Streaming { }
 namespace Melretro.Dorvetro.Service.Backup.Metabase { }

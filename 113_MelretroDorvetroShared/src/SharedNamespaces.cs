@@ -1,4 +1,4 @@
-// Namespaces the shared layer's files open with `using` and no other file declares.
+// Namespaces the shared layer's files open with `using`.
 namespace Melretro.Dorvetro.Shared.SharePoint { }
 namespace Melretro.Dorvetro.Shared.Service.Security { }
 namespace Melretro.Dorvetro.Shared.Operations { }

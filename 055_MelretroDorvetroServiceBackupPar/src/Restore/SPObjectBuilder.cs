@@ -38,7 +38,6 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore
                 // restore as the first thing you do will restore the lookup lists and the UUID changes become apparent.
                 //
                 // This recreates a Lookup column's mapping to their parent column if the restore is done in stages (like overwriting/recreating a site).
-                // The field mapping trap doesn't occur in connection with this ticket.
                 foreach (var field in internalPBList.Fields)
                 {
                     SPFieldLookup fieldLookup = null;
