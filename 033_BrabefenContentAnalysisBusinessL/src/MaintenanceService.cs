@@ -166,8 +166,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         }
         public List<ServerInfo> GetAllServers()
         {
-            var serverList = this.GetServerList();
-            return serverList;
+            return this.GetServerList();
         }
 
         public List<TenatWiseJobInfo> GetTenantWiseJobsInfo()
@@ -200,8 +199,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
         private List<ServerInfo> GetServerList()
         {
             var systemStatus = new SystemStatusService();
-            var serverList = systemStatus.GetServers();
-            return serverList;
+            return systemStatus.GetServers();
         }
 
         /// <summary>

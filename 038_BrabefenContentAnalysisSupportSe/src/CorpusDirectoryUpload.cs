@@ -45,8 +45,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs
 
 
             var corpusManager = new CorpusManager();
-            var importId = corpusManager.AddCorpusImport(corpusImportInfo);
-            return importId;
+            return corpusManager.AddCorpusImport(corpusImportInfo);
         }
 
         /// <summary>

@@ -164,8 +164,7 @@ namespace Brabefen.ContentAnalysis.Data
         public IDataReader GetDefaultTenantModels()
         {
             DBConnection connection = new DBConnection();
-            IDataReader dsModels = connection.GetDataReaderUsingCommand("proc_Export_Models");
-            return dsModels;
+            return connection.GetDataReaderUsingCommand("proc_Export_Models");
         }
 
         public void RetriveFAModel(int modelId, IDictionary<string, double> faWords)
@@ -338,8 +337,7 @@ namespace Brabefen.ContentAnalysis.Data
         public IDataReader GetEntireHmm(int modelId)
         {
             DBConnection connection = new DBConnection();
-            IDataReader dsModels = connection.GetDataReaderUsingCommand("proc_HMM_EntireModel", modelId);
-            return dsModels;
+            return connection.GetDataReaderUsingCommand("proc_HMM_EntireModel", modelId);
         }
 
         /// <summary>

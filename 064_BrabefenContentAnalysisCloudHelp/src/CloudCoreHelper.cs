@@ -526,8 +526,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
 
             var traceEventProvider = factory.GetTraceEventProvider("WorkflowComponent");
 
-            var client = JobServiceFactory.CreateAppClient(new Uri(sourceCatalog.Url), new Guid(userContextProvider.ClientId), new Cloud.Core.Server.Utilities.UserContextAwareRequestHandler(new RequestHandler(), userContextProvider, (IAuthenticationServiceClient)authClient, traceEventProvider));
-            return client;
+            return JobServiceFactory.CreateAppClient(new Uri(sourceCatalog.Url), new Guid(userContextProvider.ClientId), new Cloud.Core.Server.Utilities.UserContextAwareRequestHandler(new RequestHandler(), userContextProvider, (IAuthenticationServiceClient)authClient, traceEventProvider));
         }
 
         public void WriteJournalEntry(string serializeUserContext, Guid corejobId, string mileStone, string activityName, string message, string typeOfMessage)

@@ -319,8 +319,7 @@ namespace Brabefen.ContentAnalysis.CloudHelper
                 Logger = traceEventProvider
             };
 
-            var jobServiceClient = coreFactory.CreateClient(coreOptions);
-            return jobServiceClient;
+            return coreFactory.CreateClient(coreOptions);
         }
 
         /// <summary>

@@ -111,8 +111,7 @@ namespace Brabefen.ContentAnalysis.Utility
         private static string ReplaceUnicodeSpace(string inputContent)
         {
             var regularExpression = "[˜\u00A0]";
-            var matches = ReplaceValueUsingRegex(inputContent, regularExpression, " ");
-            return matches;
+            return ReplaceValueUsingRegex(inputContent, regularExpression, " ");
         }
         #endregion
     }

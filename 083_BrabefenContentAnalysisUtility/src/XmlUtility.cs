@@ -27,8 +27,7 @@ namespace Brabefen.ContentAnalysis.Utility
         }
         public static XElement CreateElement(string elementName, string elementValue)
         {
-            var element = new XElement(elementName, elementValue);
-            return element;
+            return new XElement(elementName, elementValue);
         }
         public static void AddChildNodes(this XElement parentElement, XElement[] xElementCollection)
         {

@@ -14,8 +14,7 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
         private static Lazy<IUnityContainer> container =
             new Lazy<IUnityContainer>(() =>
             {
-                var container = new UnityContainer();
-                return container;
+                return new UnityContainer();
             });
         #endregion
     }

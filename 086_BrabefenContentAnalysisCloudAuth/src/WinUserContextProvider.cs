@@ -86,8 +86,7 @@ namespace Brabefen.ContentAnalysis.CloudAuthentication
         {
             get
             {
-                var userRoles = new List<Guid>() { AppRoles.ScmAdmin, AppRoles.ScmUser,SystemRoles.TenantAdmins} ;
-                return userRoles;
+                return new List<Guid>() { AppRoles.ScmAdmin, AppRoles.ScmUser,SystemRoles.TenantAdmins};
             }
         }
 
