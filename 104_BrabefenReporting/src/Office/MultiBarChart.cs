@@ -13,7 +13,6 @@ namespace Brabefen.Reporting.Office
     /// </summary>
     public class MultiBarChart : Chart
     {
-        private int m_iVertAxes;
         private DataTable m_data;
         private DataColumn[] m_vertAxes;
         private Dictionary<string, int[]> m_dictionary = new Dictionary<string, int[]>();
@@ -30,7 +29,6 @@ namespace Brabefen.Reporting.Office
         public MultiBarChart(string sRootDir, string sName, string sTitle, DataTable data, DataColumn horizAxis, params DataColumn[] vertAxes) : base(sName, sTitle)
         {
             m_sHorizTitle = horizAxis.ColumnName;
-            m_iVertAxes = vertAxes.Length;
             m_vertAxes = vertAxes;
             m_data = data;
 
@@ -45,7 +43,7 @@ namespace Brabefen.Reporting.Office
                     try
                     {
                         sCat = row[horizAxis].ToString();
-                        iaSeries = new int[m_iVertAxes];
+                        iaSeries = new int[m_vertAxes.Length];
                         for (j = 0; j < iaSeries.Length; j++)
                             iaSeries[j] = int.Parse(row[vertAxes[j]].ToString());
                         m_dictionary.Add(sCat, iaSeries);
@@ -184,7 +182,7 @@ namespace Brabefen.Reporting.Office
 
             if (BarChart != null && Last != null && m_dictionary != null)
             {
-                for (int i = 1; i <= m_iVertAxes; i++)
+                for (int i = 1; i <= m_vertAxes.Length; i++)
                 {
                     string sXml = Series(i);
                     XmlTextReader reader = new XmlTextReader(new StringReader(sXml));
