@@ -309,8 +309,8 @@ namespace Brabefen.Reporting.Office
         public static XmlNode GetChartInsertionXml()
         {
             XmlDocument xdoc = new XmlDocument();
-            Stream oDocStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(CHART_RUN_TEPMLATE);
-            xdoc.Load(oDocStream);
+            using (Stream oDocStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(CHART_RUN_TEPMLATE))
+                xdoc.Load(oDocStream);
             XmlNamespaceManager nsDoc = new XmlNamespaceManager(xdoc.NameTable);
             nsDoc.AddNamespace("w", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
             return xdoc.SelectSingleNode("//w:r", nsDoc);
