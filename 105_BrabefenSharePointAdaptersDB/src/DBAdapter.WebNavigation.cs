@@ -132,14 +132,10 @@ namespace Brabefen.SharePoint.Adapters.DB
                         includeSubSitesInGlobalNavigation = (globalNavigationIncludeTypes & 1) > 0;
                     }
                 }
-                includePagesInCurrentNavigation = includePagesInCurrentNavigation.HasValue ? includePagesInCurrentNavigation : false;
-                includePagesInGlobalNavigation = includePagesInGlobalNavigation.HasValue ? includePagesInGlobalNavigation : false;
-                includeSubSitesInCurrentNavigation = includeSubSitesInCurrentNavigation.HasValue ? includeSubSitesInCurrentNavigation : false;
-                includeSubSitesInGlobalNavigation = includeSubSitesInGlobalNavigation.HasValue ? includeSubSitesInGlobalNavigation : false;
-                xmlWriter.WriteAttributeString("IncludePagesInCurrentNavigation", includePagesInCurrentNavigation.Value.ToString());
-                xmlWriter.WriteAttributeString("IncludePagesInGlobalNavigation", includePagesInGlobalNavigation.Value.ToString());
-                xmlWriter.WriteAttributeString("IncludeSubSitesInCurrentNavigation", includeSubSitesInCurrentNavigation.Value.ToString());
-                xmlWriter.WriteAttributeString("IncludeSubSitesInGlobalNavigation", includeSubSitesInGlobalNavigation.Value.ToString());
+                xmlWriter.WriteAttributeString("IncludePagesInCurrentNavigation", includePagesInCurrentNavigation.GetValueOrDefault().ToString());
+                xmlWriter.WriteAttributeString("IncludePagesInGlobalNavigation", includePagesInGlobalNavigation.GetValueOrDefault().ToString());
+                xmlWriter.WriteAttributeString("IncludeSubSitesInCurrentNavigation", includeSubSitesInCurrentNavigation.GetValueOrDefault().ToString());
+                xmlWriter.WriteAttributeString("IncludeSubSitesInGlobalNavigation", includeSubSitesInGlobalNavigation.GetValueOrDefault().ToString());
                 if (dictionary.TryGetValue("currentdynamicchildlimit", out sValue))
                 {
                     xmlWriter.WriteAttributeString("CurrentDynamicChildLimit", sValue);
