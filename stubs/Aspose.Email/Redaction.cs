@@ -121,7 +121,7 @@ namespace Aspose.Email.Mapi
         {
             if (options.SaveType != MailMessageSaveType.EmlFormat) throw new NotSupportedException("This stand-in writes no Outlook .msg files.");
             var builder = new BodyBuilder();
-            if (BodyType == BodyContentType.Html) builder.HtmlBody = BodyHtml;
+            builder.HtmlBody = BodyHtml;
             builder.TextBody = Body;
             foreach (var attachment in Attachments)
             {
