@@ -168,15 +168,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.SharePoint.Common
         {
             if (m_requestSent)
             {
-                HttpWebRequest newWebRequest = (HttpWebRequest)System.Net.WebRequest.Create(m_webRequest.RequestUri);
-                newWebRequest.Timeout = m_webRequest.Timeout;
-                newWebRequest.Method = m_webRequest.Method;
-                newWebRequest.ContentType = m_webRequest.ContentType;
-                newWebRequest.KeepAlive = m_webRequest.KeepAlive;
-                newWebRequest.Accept = m_webRequest.Accept;
-                newWebRequest.UserAgent = m_webRequest.UserAgent;
-                newWebRequest.CookieContainer = m_webRequest.CookieContainer;
-                CopyHttpWebRequestHeaders(m_webRequest, newWebRequest);
+                HttpWebRequest newWebRequest = CloneHttpWebRequest(m_webRequest, m_webRequest.RequestUri);
                 ClientRuntimeContext.SetupRequestCredential(m_context, newWebRequest);
                 m_webRequest = newWebRequest;
             }
