@@ -104,8 +104,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
 				if (!userContext.IsUserInRole(Core.Server.Constants.SystemRoles.TenantAdmins)
 					&& !userContext.IsUserInRole(AppRoles.ScmAdmin))
 				{
-					List<ProfileInfo> ownProfiles = ProfileHelper.FilterProfileData(profileService.GetProfiles(userContext.CurrentTenant), userContext.UserName);
-					if (ownProfiles == null || !ownProfiles.Any(p => p.ProfileId == key))
+					if (!Generic.IsProfileAccessible(_factory, key))
 					{
 						return NotFound();
 					}
