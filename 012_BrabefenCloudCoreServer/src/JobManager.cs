@@ -1174,14 +1174,7 @@ namespace Brabefen.Cloud.Core.Server
         private int GetJobCountByStatus(IQueryOptions filter, string status)
         {
             var queryOptions = FilterBuilder.QueryOptions(filter);
-            if (queryOptions.Where != null)
-            {
-                queryOptions.Where = FilterBuilder.And(queryOptions.Where, FilterBuilder.IsEqual("Status", status));
-            }
-            else
-            {
-                queryOptions.Where = FilterBuilder.IsEqual("Status", status);
-            }
+            queryOptions.Where = FilterBuilder.And(queryOptions.Where, FilterBuilder.IsEqual("Status", status));
 
             return _jobRepository.Value.Count(queryOptions);
         }
