@@ -576,7 +576,8 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                         //Open the parent web of the library.
                         using (SPWeb liveSPWeb = liveSPSite.OpenWeb(parentLibrary.ParentWeb))
                         {
-                            SPDocumentLibrary doclibraryToCheck = liveSPWeb.Lists.Cast<SPList>().FirstOrDefault(l => l.ID == parentLibrary.Id) as SPDocumentLibrary;
+                            SPDocumentLibrary doclibraryToCheck = null;
+                            try { doclibraryToCheck = liveSPWeb.Lists[parentLibrary.Id] as SPDocumentLibrary; } catch (SPException) { }
 
                             if (null != doclibraryToCheck)
                             {
@@ -659,7 +660,8 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                         //Open the parent web of the library.
                         using (SPWeb liveSPWeb = liveSPSite.OpenWeb(backupSetList.ParentWeb))
                         {
-                            SPDocumentLibrary doclibraryToCheck = liveSPWeb.Lists.Cast<SPList>().FirstOrDefault(l => l.ID == backupSetList.Id) as SPDocumentLibrary;
+                            SPDocumentLibrary doclibraryToCheck = null;
+                            try { doclibraryToCheck = liveSPWeb.Lists[backupSetList.Id] as SPDocumentLibrary; } catch (SPException) { }
 
                             //...test the lists permissions and return true or false upon pass/fail.
                             if (null != doclibraryToCheck)
