@@ -503,11 +503,14 @@ namespace Melretro.Dorvetro.Shared.Service.Management.Alerting
         {
             get
             {
-                if (duration.TotalDays >= 1 && duration.Ticks % TimeSpan.TicksPerDay == 0) return (int)duration.TotalDays;
-                if (duration.TotalHours >= 1 && duration.Ticks % TimeSpan.TicksPerHour == 0) return (int)duration.TotalHours;
-                if (duration.TotalMinutes >= 1 && duration.Ticks % TimeSpan.TicksPerMinute == 0) return (int)duration.TotalMinutes;
-                if (duration.TotalSeconds >= 1 && duration.Ticks % TimeSpan.TicksPerSecond == 0) return (int)duration.TotalSeconds;
-                return (int)duration.TotalMilliseconds;
+                switch (UIDurationUnit)
+                {
+                    case DateTimeUnit.Day: return (int)duration.TotalDays;
+                    case DateTimeUnit.Hour: return (int)duration.TotalHours;
+                    case DateTimeUnit.Minute: return (int)duration.TotalMinutes;
+                    case DateTimeUnit.Second: return (int)duration.TotalSeconds;
+                    default: return (int)duration.TotalMilliseconds;
+                }
             }
         }
 
