@@ -77,13 +77,17 @@ namespace SupportService.Tests
             System.Text.Encoding.UTF8.GetBytes(string.Join(" ", Enumerable.Range(0, count).Select(i => i % 10 == 0 ? text : "word" + i)));
 
         /// <summary>Hands the job out once and runs the dispatch loop until the job has ended; returns the states the job went through.</summary>
-        internal static string Run(JobCode code, string tenantJob, params (CustomFields Field, object Value)[] fields)
+        internal static string Run(JobCode code, string tenantJob, params (CustomFields Field, object Value)[] fields) =>
+            Run(new[] { Guid.NewGuid() }, code, tenantJob, fields);
+
+        /// <summary>As above with a job for each id, handed out once each in order; waits for the last one to end and returns its states.</summary>
+        internal static string Run(Guid[] ids, JobCode code, string tenantJob, params (CustomFields Field, object Value)[] fields)
         {
-            var jobId = Guid.NewGuid();
+            var jobId = ids.Last();
             var customFields = CustomFieldsHelper.AssignCustomFieldsValue(fields.ToDictionary(f => f.Field.ToString(), f => Convert.ToString(f.Value)));
-            int handedOut = 0;
-            Db.Answers["proc_SS_GetJob"] = _ => Interlocked.Exchange(ref handedOut, 1) == 1 ? null : Db.Table("JobID,Code,CustomFields,IsDeleted,TenantJob,CoreJobId,LeaseExpiryDate",
-                new object[] { jobId, (int)code, customFields, false, tenantJob, Guid.NewGuid(), DateTime.UtcNow.AddMinutes(5) });
+            int handedOut = -1;
+            Db.Answers["proc_SS_GetJob"] = _ => { int n = Interlocked.Increment(ref handedOut); return n >= ids.Length ? null : Db.Table("JobID,Code,CustomFields,IsDeleted,TenantJob,CoreJobId,LeaseExpiryDate",
+                new object[] { ids[n], (int)code, customFields, false, tenantJob, Guid.NewGuid(), DateTime.UtcNow.AddMinutes(5) }); };
             Db.Answers["proc_GetDefaultSearchTerms"] = _ => Db.Table("SubQuestionID,SubQuestionDesc,Title", new object[] { 1, "Person names", "Name" });
             using (var manager = new ServiceManager())
             {
@@ -450,19 +454,9 @@ namespace SupportService.Tests
         public void AJobWhoseServerActivityIsNotRecordedGivesItsSlotBack()
         {
             var ids = new[] { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
-            int handedOut = -1;
-            Db.Answers["proc_SS_GetJob"] = _ => { int n = Interlocked.Increment(ref handedOut); return n >= ids.Length ? null : Db.Table("JobID,Code,CustomFields,IsDeleted,TenantJob,CoreJobId,LeaseExpiryDate",
-                new object[] { ids[n], (int)JobCode.TrainFAComplete, CustomFieldsHelper.AssignCustomFieldsValue(new Dictionary<string, string> { ["ModelID"] = "5" }), false, "Training", Guid.NewGuid(), DateTime.UtcNow.AddMinutes(5) }); };
             Db.Answers["proc_SS_InsertServersActivity"] = v => ids[2].Equals(v[1]);
             Db.Answers["proc_Model_GetTrainingItem"] = TrainingItems;
-            using (var manager = new ServiceManager())
-            {
-                manager.InitiateJobsThread();
-                Task.Run(() => manager.Execute());
-                var until = DateTime.UtcNow.AddSeconds(30);
-                while (!Db.Of("proc_SS_UpdateJobDate").Any(v => ids[2].Equals(v[0]) && false.Equals(v[2])) && DateTime.UtcNow < until) Thread.Sleep(50);
-            }
-            Assert.Contains(Db.Of("proc_SS_UpdateJobState"), v => ids[2].Equals(v[0]) && Convert.ToInt32(v[1]) == (int)JobState.Success);
+            Assert.Contains("Success", Run(ids, JobCode.TrainFAComplete, "Training", (CustomFields.ModelID, 5)));
         }
 
         [Fact]
