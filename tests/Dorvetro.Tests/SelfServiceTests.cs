@@ -421,22 +421,9 @@ namespace Dorvetro.Tests
                 new[] { file, library, Guid.NewGuid(), user, Activator.CreateInstance(summary, user, site) });
             Assert.True(exposed(ann));
             Assert.False(exposed(bob));
-        }
-
-        [Fact]
-        public void SecurityTrimmingFallsBackToTheBackupWhenTheLiveLibraryIsGone()
-        {
-            SPFeatureReceiverProperties properties;
-            SPSite site = Farm(14, out properties);
-            SPUser ann = SharePointHost.AddUser(site, "corp\\ann", Read);
-            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
-            BackupSetPBFile file;
-            BackupSetPBList library = Library(site, out file, "corp\\ann");
+            // With the live library gone, the check falls back to the backup.
             site.RootWeb.Lists.Delete(library.Id);
-            Type securityOps = typeof(Globals).Assembly.GetType("Melretro.Dorvetro.Application.SelfServiceCommon.SecurityOps");
-            Type summary = typeof(Globals).Assembly.GetType("Melretro.Dorvetro.Application.SelfServiceCommon.SecurityCheckTrackingSummary");
-            Assert.True((bool)securityOps.GetMethod("AreFileContentsExposed").Invoke(null,
-                new[] { file, library, Guid.NewGuid(), ann, Activator.CreateInstance(summary, ann, site) }));
+            Assert.True(exposed(ann));
         }
 
         [Fact]
