@@ -88,15 +88,8 @@ namespace Installer.Tests
             Assert.Equal("Please provide valid Hierarchical Storage path.", Validate(ValidationAction.ValidateOtherServiceInputs, other(), "HSS_STORAGE_LOCATION_PATH", "hss"));
             Assert.Equal("Redaction service port number must be numeric", Validate(ValidationAction.ValidateOtherServiceInputs, other(), "REDACTION_SERVICE_PORT_NUMBER", "x"));
             Assert.Equal("valid", Validate(ValidationAction.ValidateOtherServiceInputs, other(), "INSTALL_REDACTION_SERVICE", "false", "REDACTION_SERVICE_PORT_NUMBER", "x"));
-        }
-
-        [Fact]
-        public void ValidateOtherServiceInputsNeedsNoSqlCredentialsWithIntegratedSecurity()
-        {
-            var session = NewSession("SQL_SERVER_NAME", "db01", "SCM_WINDOW_ACCOUNT_PASSWORD", "pw", "SCM_WINDOW_ACCOUNT_USERNAME", "LAB\\scm",
-                "SQL_INTEGRATED_AUTH_REDACTION_HSS", "true", "PROTOCOL_REDACTION_HSS", "http", "INSTALL_HIERARCHICAL_STORAGE_SERVICE", "true",
-                "HSS_SERVICE_MACHINE_NAME", "hss.lab", "HSS_SERVICE_PORT_NUMBER", "8090", "HSS_STORAGE_LOCATION_PATH", "/srv/hss");
-            Assert.Equal("valid", Validate(ValidationAction.ValidateOtherServiceInputs, session));
+            // With integrated security no SQL credentials are needed.
+            Assert.Equal("valid", Validate(ValidationAction.ValidateOtherServiceInputs, other(), "SCM_SQL_USER_PASSWORD", "", "SQL_SERVER_ADMIN_USER", ""));
         }
 
         [Fact]
