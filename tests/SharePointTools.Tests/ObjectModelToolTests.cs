@@ -192,15 +192,6 @@ namespace SharePointTools.Tests
                 Assert.Contains("(medium potential failure cases):\nBroken\n", text);
                 Assert.Contains("(high potential failure cases):\nHiddenBroken\n\n", text);
                 Assert.DoesNotContain("\nOther\n", text);
-            }
-        }
-
-        [Fact]
-        public void RequestTesterReportsAnUnknownSiteInTheSiteColumnTest()
-        {
-            Farm(12);
-            using (var dialog = Dialog())
-            {
                 Assert.Contains("Operation failed with error message: ", RunTest(dialog, 3, "http://elsewhere"));
             }
         }
