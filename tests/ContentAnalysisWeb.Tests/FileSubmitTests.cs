@@ -58,18 +58,10 @@ namespace ContentAnalysisWeb.Tests
             Assert.Contains("12", (string)job.Value("@CustomFields"));
             Assert.Contains("File doesn't exists on storage location", Body(missing));
             Assert.Empty(RecordingFactory.Executed);
-        }
 
-        [Fact]
-        public void FileSubmit_AnswersAnError_WhenTheFileCannotBeQueuedForAnalysis()
-        {
-            Directory.CreateDirectory(Path.Combine(Root, "Brabefen", "in"));
-            File.WriteAllText(Path.Combine(Root, "Brabefen", "in", "c.txt"), "Salary of cy is 3000.");
+            // The stored file again, with the database failing: it cannot be queued for analysis.
             RecordingFactory.Reset(new Exception("the database is unavailable"));
-
-            var response = Post("api/v1.0/filesubmit", Json("{\"CorrelationId\":\"" + Guid.NewGuid() + "@1\",\"ExtendedProperties\":{\"FileName\":\"c.txt\",\"JobID\":\"J6\",\"Profile\":\"2\",\"FileID\":\"F6\",\"FileLocation\":\"in/c.txt\"}}"));
-
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("api/v1.0/filesubmit", Json(message)).StatusCode);
         }
 
         [Fact]
