@@ -74,6 +74,10 @@ namespace Backup.Tests
             this.running = running;
         }
 
+        /// <summary>A new full backup request into the service's folder, with a fresh id.</summary>
+        private PartialBackupRequestConfig BackupRequest() => new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(),
+            PartialBackupType.Full, new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+
         /// <summary>In console mode the service serves IBackupService through the broker and sends heartbeats to the management service.</summary>
         [Fact]
         public void ConsoleModeServesIBackupServiceThroughTheBrokerAndHeartbeats()
@@ -144,8 +148,7 @@ namespace Backup.Tests
         [Fact]
         public void SubmitOperationAndImportBackupSetsAnswerWithTheLicenceError()
         {
-            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full,
-                new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+            var request = BackupRequest();
             var operation = new PartialBackupOperationConfig(request, "127.0.0.1", RunningService.ManagementPort);
 
             Assert.Throws<LicensingException>(() => running.Service.SubmitOperation(operation));
@@ -157,8 +160,7 @@ namespace Backup.Tests
         public void AbortingAQueuedOperationTakesItOutOfTheQueue()
         {
             InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
-            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full,
-                new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+            var request = BackupRequest();
             var operation = new PartialBackupOperationConfig(request, "127.0.0.1", RunningService.ManagementPort);
             BackupServer.Instance.BackupOperationsQueue.Enqueue(operation);
 
@@ -176,8 +178,7 @@ namespace Backup.Tests
         public void AnOperationThatFailsTheFirstTimeIsQueuedAgain()
         {
             InProcessService.UseProvider(SPProtectionProviderType.Main, ContentSPProtectionProvider.Instance);
-            var request = new PartialBackupRequestConfig(new PBSerializedObjectList<LivePBWebApplication>(), PartialBackupType.Full,
-                new DiskStorageOptions(), running.Host.Folder, "backup", RequestSourceType.Management, Guid.NewGuid());
+            var request = BackupRequest();
             var operation = new OtherOperationConfig(request);
             var queue = new BackupOperationsQueue();
 
