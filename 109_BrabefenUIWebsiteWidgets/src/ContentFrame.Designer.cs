@@ -15,9 +15,9 @@ namespace Brabefen.UI.Website.Widgets
             {
                 components.Dispose();
             }
-            if (disposing && m_workspace != null)
+            if (disposing)
             {
-                m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+                DetachWorkspace();
             }
             base.Dispose(disposing);
         }

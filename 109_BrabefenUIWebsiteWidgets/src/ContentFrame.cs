@@ -154,11 +154,7 @@ namespace Brabefen.UI.Website.Widgets
             {
                 // Detach from the old workspace before replacing it, so record changes in a
                 // workspace no longer shown do not refresh this panel.
-                if (m_workspace != null)
-                {
-                    m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
-                    m_currentIndexChangedHandler = null;
-                }
+                DetachWorkspace();
 
                 this.m_workspace = value;
                 // The target control gets the same workspace so its property choices match the
@@ -174,6 +170,19 @@ namespace Brabefen.UI.Website.Widgets
                 // Refresh at once so the panel reflects the new workspace, or clears when it is
                 // set to null.
                 this.UpdateUI();
+            }
+        }
+
+        /// <summary>
+        /// Unsubscribes the record handler from the current workspace, if any, and clears it. The
+        /// workspace itself is left assigned; the Workspace setter replaces it afterwards.
+        /// </summary>
+        private void DetachWorkspace()
+        {
+            if (m_workspace != null)
+            {
+                m_workspace.Records.ListView.CurrentIndexChanged -= m_currentIndexChangedHandler;
+                m_currentIndexChangedHandler = null;
             }
         }
 
@@ -655,6 +664,7 @@ namespace Brabefen.UI.Website.Widgets
                 this.w_tsddbExtractXHtml = new ToolStripDropDownButton("Extract", Resources.ExtractContent);
                 this.w_tsddbExtractXHtml.Enabled = false;
                 this.w_contentVisualizerControl.XHtmlControl.XHtmlFindView.XPathToolStrip.Items.Add(this.w_tsddbExtractXHtml);
+                this.w_contentVisualizerControl.XHtmlControl.RightClickMenu.Opening += new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
             }
 
             if (this.w_tsddbExtractXml == null)
@@ -662,6 +672,7 @@ namespace Brabefen.UI.Website.Widgets
                 this.w_tsddbExtractXml = new ToolStripDropDownButton("Extract", Resources.ExtractContent);
                 this.w_tsddbExtractXml.Enabled = false;
                 this.w_contentVisualizerControl.XmlControl.XHtmlFindView.XPathToolStrip.Items.Add(this.w_tsddbExtractXml);
+                this.w_contentVisualizerControl.XmlControl.RightClickMenu.Opening += new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
             }
 
             if (this.w_tsmiExtractHighlighted == null)
@@ -673,12 +684,6 @@ namespace Brabefen.UI.Website.Widgets
             {
                 this.w_tsmiExtractSelected = new ToolStripMenuItem("Extract Selected Node");
             }
-            
-            //add the right click menu options
-            this.w_contentVisualizerControl.XHtmlControl.RightClickMenu.Opening -= new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
-            this.w_contentVisualizerControl.XHtmlControl.RightClickMenu.Opening += new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
-            this.w_contentVisualizerControl.XmlControl.RightClickMenu.Opening -= new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
-            this.w_contentVisualizerControl.XmlControl.RightClickMenu.Opening += new CancelEventHandler(this.On_XHtmlControlRightClickMenu_Opening);
 
 
             // Each rebuild clears the old entries and begins with a "New Property..." entry and a
