@@ -57,8 +57,9 @@ namespace Web_Tester
             // Discovery runs off the UI thread, so every control update it makes goes through the
             // Invoke-based helpers below.
             IntPtr handle = this.Handle;
-            ThreadStart start = new ThreadStart(InitializeTestBox);
-            Thread thread = new Thread(start);
+            string address = w_tbAddress.Text;
+            ICredentials credentials = GetCredentials();
+            Thread thread = new Thread(() => InitializeTestBox(address, credentials));
             thread.Start();
         }
 
@@ -366,7 +367,7 @@ namespace Web_Tester
             return null;
         }
 
-        private void InitializeTestBox()
+        private void InitializeTestBox(string address, ICredentials credentials)
         {
 
             // Keeps the controls locked until discovery finishes; the finally block always unlocks
@@ -374,9 +375,6 @@ namespace Web_Tester
             ToggleViewEnabled(false);
             try{
                 SetStatusBar("Loading local tests...");
-                string address = null;
-                ICredentials credentials = null;
-                this.Invoke((MethodInvoker)delegate { address = w_tbAddress.Text; credentials = GetCredentials(); });
 
                 List<string>  localTests = new List<string>();
                 // Entry-assembly tests are registered first, so their names take precedence over

@@ -98,19 +98,18 @@ namespace TestWebParts
         {
             // The fetch runs on its own thread so the form keeps responding during the network
             // calls.
-            Thread t = new Thread(FetchXml);
+            string url = tb_address.Text;
+            Thread t = new Thread(() => FetchXml(url));
 
             t.Start();
         }
 
 
 
-        private void FetchXml()
+        private void FetchXml(string url)
         {
             try
             {
-                string url = (string)this.Invoke(new Func<string>(() => tb_address.Text));
-
                 SetStatus("Finding Web Part Service");
 
 
