@@ -745,11 +745,7 @@ namespace SPRequestTesterApp
                     this.tbOperationStatus.Text += " - SPRequest test FAILED.\n";
                 }
 
-                if (this._spClass.m_spSite != null && this._spClass.m_spWeb != null)
-                {
-                    this._spClass.m_spSite.Dispose();
-                    this._spClass.m_spWeb.Dispose();
-                }
+                this.DisposeSiteAndWeb();
                 this.UndoImpersonation();
             }
             else if (cbTestChoice.Text == OMWSPERMTEST)
@@ -770,20 +766,12 @@ namespace SPRequestTesterApp
                 {
                     this.tbOperationStatus.Text += " - Permissions Object Model test FAILED.\n";
                 }
-                if (this._spClass.m_spSite != null && this._spClass.m_spWeb != null)
-                {
-                    this._spClass.m_spSite.Dispose();
-                    this._spClass.m_spWeb.Dispose();
-                }
+                this.DisposeSiteAndWeb();
                 this.UndoImpersonation();
             }
             else if (cbTestChoice.Text == SITECOLUMNTEST)
             {
-                if (this._spClass.m_spSite != null && this._spClass.m_spWeb != null)
-                {
-                    this._spClass.m_spSite.Dispose();
-                    this._spClass.m_spWeb.Dispose();
-                }
+                this.DisposeSiteAndWeb();
             }
             else if (cbTestChoice.Text == CONTENTTYPETEST)
             {
@@ -807,12 +795,20 @@ namespace SPRequestTesterApp
                 {
                     this.tbOperationStatus.Text += " - Object model user retrieval test FAILED.\n";
                 }
-                if (this._spClass.m_spSite != null && this._spClass.m_spWeb != null)
-                {
-                    this._spClass.m_spSite.Dispose();
-                    this._spClass.m_spWeb.Dispose();
-                }
+                this.DisposeSiteAndWeb();
                 this.UndoImpersonation();
+            }
+        }
+
+        /// <summary>
+        /// Disposes the site and the web held in _spClass, only when both are set.
+        /// </summary>
+        private void DisposeSiteAndWeb()
+        {
+            if (this._spClass.m_spSite != null && this._spClass.m_spWeb != null)
+            {
+                this._spClass.m_spSite.Dispose();
+                this._spClass.m_spWeb.Dispose();
             }
         }
 
