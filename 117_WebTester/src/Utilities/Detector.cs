@@ -59,11 +59,7 @@ namespace Web_Tester.Utilities
                     return false;
                 }
             } catch (Exception err) {
-                if (err is SoapException && ((SoapException)err).Detail != null) {
-                    sErrors = ((SoapException)err).Detail.OuterXml;
-                } else {
-                    sErrors = err.Message;
-                }
+                sErrors = ErrorText (err);
                 return false;
             }
         }
@@ -94,11 +90,7 @@ namespace Web_Tester.Utilities
                 }
                 return returnValues;
             } catch (Exception err) {
-                if (err is SoapException && ((SoapException)err).Detail != null) {
-                    sErrors = ((SoapException)err).Detail.OuterXml;
-                } else {
-                    sErrors = err.Message;
-                }
+                sErrors = ErrorText (err);
                 return null;
             }
         }
@@ -118,13 +110,18 @@ namespace Web_Tester.Utilities
                 }
                 return values.ToArray ();
             } catch (Exception err) {
-                if (err is SoapException && ((SoapException)err).Detail != null) {
-                    sErrors = ((SoapException)err).Detail.OuterXml;
-                } else {
-                    sErrors = err.Message;
-                }
+                sErrors = ErrorText (err);
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The detail XML of a SOAP fault that carries one, and the message of any other error.
+        /// </summary>
+        private static string ErrorText (Exception err)
+        {
+            SoapException se = err as SoapException;
+            return se != null && se.Detail != null ? se.Detail.OuterXml : err.Message;
         }
     }
 }
