@@ -472,9 +472,9 @@ namespace Brabefen.UI.Metabase.Explorer
 		private void On_btnManageProperties_Click(object sender, EventArgs e)
 		{
 			PropertyManagerDialog propertyManager = new PropertyManagerDialog();
-			if (this.m_metabaseItemsView.Nodes != null && this.m_metabaseItemsView.Nodes.Count != 0 && this.m_metabaseItemsView.Nodes[0] is ExplorerNode && ((ExplorerNode)this.m_metabaseItemsView.Nodes[0]).Record != null)
+			ExplorerNode item = (this.m_metabaseItemsView.Nodes != null && this.m_metabaseItemsView.Nodes.Count != 0) ? this.m_metabaseItemsView.Nodes[0] as ExplorerNode : null;
+			if (item != null && item.Record != null)
 			{
-				ExplorerNode item = this.m_metabaseItemsView.Nodes[0] as ExplorerNode;
 				Workspace workspace = item.Record.ParentWorkspace;
 				propertyManager.ViewFields = this.ViewFields;
 				propertyManager.Properties = (RecordPropertyDescriptorList)workspace.GetProperties();
