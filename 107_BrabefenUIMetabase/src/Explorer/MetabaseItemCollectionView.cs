@@ -1052,14 +1052,12 @@ namespace Brabefen.UI.Metabase.Explorer
                     }
 
                     m_iColumnHeader = e.ColumnIndex;
-                    ContextMenuStrip oMenuStrip = w_dataGridView.Columns[e.ColumnIndex].HeaderCell.ContextMenuStrip;
                     if (m_columnHeaderMenu == null)
                     {
                         m_columnHeaderMenu = new ContextMenuStrip();
                         m_columnHeaderMenu.Items.Add("Hide Column", null, On_ColumnHeaderHide_Clicked);
                     }
-                    oMenuStrip = m_columnHeaderMenu;
-                    oMenuStrip.Show((Control)sender, iWidth, e.Y);
+                    m_columnHeaderMenu.Show((Control)sender, iWidth, e.Y);
                     break;
 
                 case MouseButtons.Left:
