@@ -308,14 +308,12 @@ namespace Brabefen.UI.Metabase.Actions
 
 		private void UpdateEnabling()
 		{
-			// For XPath the value is null, and GetValueOrDefault turns it into false, so match
-			// case is disabled.
-			bool? matchCaseEnabled = (this.w_cmbOperand.SelectedItem.ToString() != "XPath" ? new bool?(true) : null);
-			this.w_cbMatchCase.Enabled = matchCaseEnabled.GetValueOrDefault();
 			string operandKey = this.w_cmbOperand.SelectedItem.ToString();
+			this.w_cbMatchCase.Enabled = operandKey != "XPath";
 			// "XPath" is not a key, so multi-line is enabled only for the operand that maps to
 			// Contains.
-			this.w_cbMultiLine.Enabled = (FindAndReplaceAction.LegalOperands.ContainsKey(operandKey) ? FindAndReplaceAction.LegalOperands[operandKey] == PropertyFilterOperand.Contains : false);
+			PropertyFilterOperand operand;
+			this.w_cbMultiLine.Enabled = FindAndReplaceAction.LegalOperands.TryGetValue(operandKey, out operand) && operand == PropertyFilterOperand.Contains;
 		}
 	}
 }
