@@ -267,7 +267,7 @@ namespace Brabefen.UI.Metabase.DataTypes
 
         #region Private Data Members
 
-        private static string s_lock = "";
+        private static readonly object s_lock = new object();
 
         /// <summary>
         /// Dictionary containing the ECT connections. Identifiers

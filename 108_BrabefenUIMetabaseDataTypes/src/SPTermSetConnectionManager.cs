@@ -23,7 +23,7 @@ namespace Brabefen.UI.Metabase.DataTypes
         /// <summary>
         /// Used as the monitor for every read and write of m_hashConnections.
         /// </summary>
-        private static string s_lock = "";
+        private static readonly object s_lock = new object();
         private static SPTermSetConnectionManager s_instance = null;
         #region Properties
         /// <summary>
