@@ -23,6 +23,18 @@ namespace Brabefen.UI.Metabase.Widgets
                 components.Dispose();
             }
             base.Dispose(disposing);
+            // After the form's own controls, so the filter control shown in the panel has
+            // already been disposed with it; the others are kept only as combo box items.
+            if (disposing)
+            {
+                foreach (FilterControl control in w_cmbFilterType.Items)
+                {
+                    if (control != null && !control.IsDisposed)
+                    {
+                        control.Dispose();
+                    }
+                }
+            }
         }
 
         #region Windows Form Designer generated code

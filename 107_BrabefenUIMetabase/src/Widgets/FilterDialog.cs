@@ -27,18 +27,6 @@ namespace Brabefen.UI.Metabase.Widgets
         {
             InitializeComponent();
             InitializeFilterControls();
-            Disposed += new EventHandler(FilterDialog_Disposed);
-        }
-
-        private void FilterDialog_Disposed(object sender, EventArgs e)
-        {
-            foreach (FilterControl control in w_cmbFilterType.Items)
-            {
-                if (control != null && !control.IsDisposed)
-                {
-                    control.Dispose();
-                }
-            }
         }
 
         private void InitializeFilterControls()
