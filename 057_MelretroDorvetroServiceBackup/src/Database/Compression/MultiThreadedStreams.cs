@@ -606,7 +606,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database.Compression
                 while (true)
                 {
                     //make sure there is room in the write cache for the next block
-                    if (this.writeCacheStream.Position + this.BlockHeaderBytesLength > this.OperationConfig.BackupCacheSize)
+                    if (this.writeCacheStream.Position > this.OperationConfig.BackupCacheSize)
                     {
                         this.PrepareToFlushCache();
                         continue;
