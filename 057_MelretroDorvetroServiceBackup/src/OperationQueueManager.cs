@@ -123,9 +123,9 @@ namespace Melretro.Dorvetro.Service.Backup
                     
                 if (this.waitingOperations.Count > 0)
                 {
-                    bool canContinue = true;
                     foreach (Operation waitingOperation in this.waitingOperations)
                     {
+                        bool canContinue = true;
                         foreach (Operation executingOperation in this.executingOperations)
                         {
                             if (ShouldQueueOperation(waitingOperation, executingOperation))
@@ -355,6 +355,8 @@ namespace Melretro.Dorvetro.Service.Backup
                 EndOperationStatus abortStatus = OperationStatusFactory.Create(OperationStatusType.EndOperationStatus, operation.OperationConfig) as EndOperationStatus;
                 abortStatus.StatusCode = OperationStatusCode.Abort;
                 abortStatus.ResultText = abortStatus.ResultText + BackupServiceResources.Info_OperationAborted;
+                BackupServer.Instance.StatusQueue.Enqueue(startStatus, operation.OperationConfig.ManagementServiceName);
+                BackupServer.Instance.StatusQueue.Enqueue(abortStatus, operation.OperationConfig.ManagementServiceName);
             }
             this.waitingOperations.Remove(operation);
         }
