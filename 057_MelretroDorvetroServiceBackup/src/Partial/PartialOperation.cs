@@ -106,6 +106,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 endStatus.CompressedBytes = CompressedBytes;
                 endStatus.EndTime = OperationEndTime;
                 endStatus.ResultText = Output;
+                if (BackupServer.Instance.ServiceConfig.SendStatus)
+                {
+                    BackupServer.Instance.StatusQueue.Enqueue(endStatus, operationConfig.ManagementServiceName);
+                }
 
                 if (operationConfig.OperationType == OperationType.Copy)
                 {
@@ -131,6 +135,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 PartialStartOperationStatus startStatus =
                     (PartialStartOperationStatus)
                     PartialOperationStatusFactory.Create(OperationStatusType.StartOperation, operationConfig);
+                BackupServer.Instance.StatusQueue.Enqueue(startStatus, operationConfig.ManagementServiceName);
 
                 Logger.Instance.Debug("Start status sent");
                 SentStartStatus = true;
@@ -162,6 +167,10 @@ namespace Melretro.Dorvetro.Service.Backup.Partial
                 {
                     endStatus.ResultText += Environment.NewLine + message;
                 }
+            }
+            if (BackupServer.Instance.ServiceConfig.SendStatus)
+            {
+                BackupServer.Instance.StatusQueue.Enqueue(endStatus, operationConfig.ManagementServiceName);
             }
         }
 
