@@ -207,5 +207,24 @@ namespace Backup.Tests
             Assert.True(restore.StatusCode == OperationStatusCode.Success, restore.Output);
             Assert.Equal("ann", web.Lists["Work"].Items.Cast<SPListItem>().Single()["Owner"]);
         }
+
+        /// <summary>An out-of-place restore of a list into the second of two subwebs, selected in the target tree: the list comes back there.</summary>
+        [Fact]
+        public void ListIsRestoredOutOfPlaceIntoTheSecondSubweb()
+        {
+            SPWeb web = Site();
+            web.Webs.Add("one", "One", "", 1033, "STS#0", false, false);
+            web.Webs.Add("two", "Two", "", 1033, "STS#0", false, false);
+            PartialBackupSetRequest backupSet = Backup(web);
+            PBSerializedObject catalog = Catalog(backupSet, web.Lists["Tasks"].ID);
+            catalog.Selected = true;
+            LivePBWebApplication target = ContentBackupService.Instance.GetLiveWebApplication(web.Site.WebApplication.WebService.Id, web.Site.WebApplication.Id, User);
+            target.Sites[0].RootWeb.Webs.Single(w => w.Name == "two").Selected = true;
+            var request = new PartialRestoreRequestConfig(PartialRestoreType.OutOfPlace, PartialBackupType.Full, true, new PBSerializedObjectList<PBSerializedObject> { catalog }, target,
+                backupSet.BackupSetGuid, new DiskStorageOptions(), root, backupSet.BackupSetDirectoryName, User, RequestSourceType.Wizard, SPFarm.Local.Id);
+            Operation restore = Execute(new PartialRestoreOperationConfig(request, "127.0.0.1", 0));
+            Assert.True(restore.StatusCode == OperationStatusCode.Success, restore.Output);
+            Assert.Equal("ann", web.Site.OpenWeb("two").Lists["Tasks"].Items.Cast<SPListItem>().Single()["Owner"]);
+        }
     }
 }

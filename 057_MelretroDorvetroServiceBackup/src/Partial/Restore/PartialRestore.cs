@@ -276,8 +276,11 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Restore {
 				if(list.Selected == true || list.RootFolder != null)
 					return web;
 			}
-			foreach(LivePBWeb subWeb in web.Webs)
-				return FindTargetWebWithSelectedObject(subWeb);
+			foreach(LivePBWeb subWeb in web.Webs) {
+				LivePBWeb found = FindTargetWebWithSelectedObject(subWeb);
+				if(found != null)
+					return found;
+			}
 			return null;
 		}
 		static LivePBList FindTargetListWithSelectedObject(LivePBWeb web) {
