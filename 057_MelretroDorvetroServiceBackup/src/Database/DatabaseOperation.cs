@@ -268,6 +268,7 @@ namespace Melretro.Dorvetro.Service.Backup.Database
 			if (BackupServer.Instance.ServiceConfig.SendStatus)
 			{
 				StartOperationStatus startStatus = (StartOperationStatus) DatabaseOperationStatusFactory.Create(OperationStatusType.Start, operationConfig);
+				BackupServer.Instance.StatusQueue.Enqueue(startStatus, operationConfig.ManagementServiceName);
 				Logger.Instance.Debug("Start status sent");
 				SentStartStatus = true;
 			}
