@@ -94,7 +94,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
 
             var query = request.HttpHeaders.Where(kvp => !kvp.Key.ToLower().StartsWith("x-ms-") && requiredHeaders.Keys.Contains(kvp.Key))
                                            .Concat(requiredHeaders)
-                                           .OrderBy(x => x.Key)
+                                           .OrderBy(x => requiredHeaders.Keys.ToList().IndexOf(x.Key))
                                            .ToLookup(kvp => kvp.Key, kvp => kvp.Value)
                                            .SelectMany(value => value);
             return String.Join("", query);

@@ -13,6 +13,7 @@ using Brabefen.Cloud.Core.Interfaces.Constants;
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Server.Platform.AzureStorage;
+using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Platform.Kernel;
 using Xunit;
 
@@ -101,6 +102,37 @@ namespace Platforms.Tests
                 var back = new MemoryStream();
                 await session.DownloadResourceContentAsync(plan, back, null, null);
                 Assert.Equal("second draft", Encoding.UTF8.GetString(back.ToArray()));
+            }
+            finally { await session.DeleteResourceAsync(folder); }
+        }
+
+        [Fact]
+        public async Task AzureStorage_AVersionOfAFileCarriesTheFileExtension()
+        {
+            var session = await OpenAsync((AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "versions" }, new CloudFolder());
+            try
+            {
+                var plan = (CloudFile)await session.UploadResourceContentAsync(new CloudFile { Name = "plan.txt", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("first draft")), null, null);
+                await session.UploadResourceContentAsync(plan, new MemoryStream(Encoding.UTF8.GetBytes("second draft")), null, null);
+                var version = (CloudFileVersion)Assert.Single(await session.EnumerateResourceAsync(new CloudFileVersion { ParentId = plan.Id }));
+                Assert.Equal(".txt", version.Extension);
+            }
+            finally { await session.DeleteResourceAsync(folder); }
+        }
+
+        [Fact]
+        public async Task AzureStorage_SignsARequestThatCarriesIfMatch()
+        {
+            var session = await OpenAsync((AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage));
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "conditional" }, new CloudFolder());
+            try
+            {
+                await session.UploadResourceContentAsync(new CloudFile { Name = "a.txt", ParentId = folder.Id }, new MemoryStream(Encoding.UTF8.GetBytes("text")), null, null);
+                var request = new Request(new Uri(_azurite.ResourceUri + "conditional/a.txt"))
+                    .Header("If-Match", "*").Header("x-ms-date", DateTime.UtcNow.ToString("r")).Header("x-ms-version", "2015-12-11");
+                request.Header("Authorization", AzureTokenHelper.AuthHeader(request, Key, "devstoreaccount1"));
+                Assert.Equal(HttpStatusCode.OK, (await new RequestHandler().ExecuteAsync<string>(request)).StatusCode);
             }
             finally { await session.DeleteResourceAsync(folder); }
         }
