@@ -20,7 +20,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
             fileVerion.LastModified = snapshot.LastModified;
             fileVerion.Version = snapshot.SnapshotId;
             fileVerion.Size = snapshot.ContentLength;
-            fileVerion.Extension = snapshot.ContentType;
+            fileVerion.Extension = System.IO.Path.GetExtension(snapshot.Name);
             fileVerion.Created = snapshot.Created;
             fileVerion.ParentReference = GetParentReference(snapshot);
             foreach (var prop in snapshot.Metadata)
