@@ -99,6 +99,18 @@ namespace WebServices.Tests
         }
 
         [Fact]
+        public async Task Upload_WithoutDefaultFolderName_IsStoredUnderTheDateFolders()
+        {
+            var id = Guid.NewGuid();
+            var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2, 3 }), "File", "a.bin" }, { new StringContent(id.ToString()), "StorageId" } };
+
+            var saved = await _client.PostAsync("api/v1.0/HierarchicalStorage", form);
+
+            Assert.True(saved.StatusCode == HttpStatusCode.OK, await saved.Content.ReadAsStringAsync());
+            Assert.Equal($"{DateTime.UtcNow.Year}/{DateTime.UtcNow.Month}/{DateTime.UtcNow.Day}/{id}", (string)JObject.Parse(await saved.Content.ReadAsStringAsync())["LocationId"]);
+        }
+
+        [Fact]
         public async Task Client_SavesFileAndGetsItBack()
         {
             var client = new HierarchicalStorageServiceClient(new HierarchicalStorageServiceClientOptions(_client.BaseAddress, new HierarchicalStorageTests.StaticToken()) { DefaultFolderName = "Jobs" });

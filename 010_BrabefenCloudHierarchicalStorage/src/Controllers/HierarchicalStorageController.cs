@@ -99,7 +99,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service.Controllers
                     return BadRequest("Multipart content is not in correct format.");
                 }
 
-                var defaultFolderName = provider.FormData.Get("DefaultFolderName");
+                var defaultFolderName = provider.FormData.Get("DefaultFolderName") ?? string.Empty;
                 if (!IsRelativeFolderName(defaultFolderName))
                 {
                     return BadRequest("DefaultFolderName must be a relative folder name.");
