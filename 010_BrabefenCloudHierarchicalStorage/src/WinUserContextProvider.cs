@@ -61,7 +61,7 @@ namespace Brabefen.Cloud.HierarchicalStorage.Service
 
         public string CorrelationId => InstrumentationUtility.GetCorrelationId();
 
-        public bool IsUserInRole(Guid roleId) => true;
+        public bool IsUserInRole(Guid roleId) => UserRoles.Contains(roleId);
 
         public string ClientId { get { return "YOUR_CLIENT_ID"; } }
 

@@ -71,7 +71,7 @@ namespace Brabefen.ContentAnalysis.Admin.Portal
 
         public bool IsUserInRole(Guid roleId)
         {
-            return true;
+            return UserRoles.Contains(roleId);
         }
 
         public string ClientId => string.Empty;

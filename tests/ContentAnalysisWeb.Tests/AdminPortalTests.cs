@@ -122,6 +122,15 @@ namespace ContentAnalysisWeb.Tests
         }
 
         [Fact]
+        public void WindowsUser_IsInTheRolesOfItsContextOnly()
+        {
+            var user = new WinUserContextProvider();
+
+            Assert.True(user.IsUserInRole(Brabefen.Cloud.Core.Server.Constants.SystemRoles.TenantAdmins));
+            Assert.False(user.IsUserInRole(Brabefen.Cloud.Core.Server.Constants.SystemRoles.Operators));
+        }
+
+        [Fact]
         public async Task ServiceVersion_IsThePortalAssemblyVersion()
         {
             var response = await _host.Client.GetAsync("api/service-version");

@@ -72,6 +72,16 @@ namespace WebServices.Tests
             (await service.GetFileAsync(path, CancellationToken.None)).CopyTo(read);
             Assert.Equal(content, read.ToArray());
         }
+
+        [Fact]
+        public void WindowsUser_IsInTheRolesOfItsContextOnly()
+        {
+            var user = new Brabefen.Cloud.HierarchicalStorage.Service.WinUserContextProvider();
+
+            Assert.True(user.IsUserInRole(Brabefen.Cloud.Core.Server.Constants.SystemRoles.TenantAdmins));
+            Assert.False(user.IsUserInRole(Brabefen.Cloud.Core.Server.Constants.SystemRoles.Operators));
+        }
+
         internal static int FreePort()
         {
             var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
