@@ -2,7 +2,9 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Linq;
+using System.Data;
 using System.Security.Principal;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
@@ -56,12 +58,20 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
                                 UlsOps.Log.WriteLog(LOG_CATEGORY, String.Format(@"Download request query string processing beginning for user {0} on site collection {1}. Raw URL: {2}", LOG_SITE_USER, LOG_SITE_URL, Request.RawUrl), UlsLoggingSeverity.Trace);
 
                                 // An ItemGuid query string param signals self-service (present) / recovery (absent)
+                                // Self-service reads the repository in which the search of this site's content database backups
+                                // finds the node, never one the query string names.
 
                                 if (Request.QueryString[ResultsDataColumns.ItemGuid.ToString()] != null)
                                 {
-                                    string connectionString = SPHttpUtility.UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.ItemGuid.ToString()]);
                                     string fileName =  SPHttpUtility.UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.ItemName.ToString()]);
                                     string fileUrl =  SPHttpUtility.UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.NodeUrl.ToString()]);
+                                    DataTable found = _mgmtService.ExecuteBackupSetSearchForCdb("^" + Regex.Escape(fileName) + "$",
+                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["StartDate"])),
+                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["EndDate"])),
+                                        SPContext.Current.Web.Site.WebApplication.GetResponseUri(SPUrlZone.Default).AbsoluteUri);
+                                    DataRow node = (found == null) ? null : found.Rows.Cast<DataRow>()
+                                        .FirstOrDefault(row => row[ResultsDataColumns.SpNodeUrl.ToString()].ToString() == fileUrl);
+                                    string connectionString = (node == null) ? null : node[ResultsDataColumns.Metadata.ToString()].ToString();
 
                                     DownloadFileForSSR(fileUrl, fileName, connectionString);
                                 }
@@ -271,7 +281,8 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
 
         private void DownloadFileForSSR(string nodeUrl, string fileName, string connectionString)
         {
-            byte[] fileArray = _mgmtService.GetNodeBinaryContent(nodeUrl, connectionString);
+            // A null connection string: the node was not found in this site's backups
+            byte[] fileArray = (connectionString == null) ? null : _mgmtService.GetNodeBinaryContent(nodeUrl, connectionString);
             uint maxFileSize = SelfServiceSettings.MaximumDownloadSize * 1024 * 1024;
 
             if (fileArray == null)
