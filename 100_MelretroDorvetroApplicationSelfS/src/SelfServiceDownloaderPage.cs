@@ -1,6 +1,8 @@
 using System;
+using System.Data;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
@@ -8,6 +10,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Melretro.Dorvetro.Application.SelfServiceCommon;
@@ -74,16 +77,21 @@ namespace Melretro.Dorvetro.Application.SelfService
                                                         LOG_SITE_USER, LOG_SITE_URL, Request.RawUrl), UlsLoggingSeverity.DEBUG);
 
                                 // if connStr is present then we are downloading directly from the repository, otherwise
-                                // the file is retrieved from a backup set
+                                // the file is retrieved from a backup set. The repository is the one in which the search of
+                                // this site's content database backups finds the node, never one the query string names.
                                 if (Request.QueryString[ResultsDataColumns.RepositoryConnectionString.ToString()] != null)
                                 {
-                                    var connStr = SPHttpUtility
-                                        .UrlKeyValueDecode(
-                                            Request.QueryString[ResultsDataColumns.RepositoryConnectionString.ToString()]);
                                     var nodeUrl = SPHttpUtility
                                         .UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.BackupNode.ToString()]);
                                     var fileName = SPHttpUtility
                                         .UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.Name.ToString()]);
+                                    DataTable found = _mgmtService.ExecuteBackupSetSearchForCdb("^" + Regex.Escape(fileName) + "$",
+                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["StartDate"])),
+                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["EndDate"])),
+                                        SPContext.Current.Web.Site.WebApplication.GetResponseUri(SPUrlZone.Default).AbsoluteUri);
+                                    DataRow node = found == null ? null : found.Rows.Cast<DataRow>()
+                                        .FirstOrDefault(row => row[ResultsDataColumns.SpNodeUrl.ToString()].ToString() == nodeUrl);
+                                    var connStr = node == null ? null : node[ResultsDataColumns.Metadata.ToString()].ToString();
                                     DownloadFileForSSR(nodeUrl, fileName, connStr);
                                 }
                                 else
@@ -296,14 +304,14 @@ namespace Melretro.Dorvetro.Application.SelfService
 
         /// <summary>
         /// Retrieve the file specified directly from the repository and send it to the page response pipeline.
-        /// Missing or oversized files are reported on the page instead.
+        /// Missing or oversized files, and a null repository (the node was not found), are reported on the page instead.
         /// </summary>
         /// <param name="nodeUrl">Url to the binary content.</param>
         /// <param name="fileName">Name to serve to the downloader.</param>
         /// <param name="connectionString">Repository containing the binary content.</param>
         private void DownloadFileForSSR(String nodeUrl, String fileName, String connectionString)
         {
-            byte[] content = _mgmtService.GetNodeBinaryContent(nodeUrl, connectionString);
+            byte[] content = connectionString == null ? null : _mgmtService.GetNodeBinaryContent(nodeUrl, connectionString);
             uint maxDownloadSize = SelfServiceSettings.MaximumDownloadSize * 1024 * 1024;
             if (content == null)
             {
