@@ -55,6 +55,14 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
         private ApplicationModel _appModel;
 
         /// <summary>
+        /// This instance's farm connection, made out for its user. The application model is one for
+        /// all requests, so its active farm connection is set from this one only under FarmConnectionLock.
+        /// </summary>
+        private FarmConnection _farmConnection;
+
+        private static readonly object FarmConnectionLock = new object();
+
+        /// <summary>
         /// Private State View object handle of calling page to serializes
         /// substantial session "bag" data
         /// </summary>
@@ -256,7 +264,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                         document.GetBackupSetObjectHandler +=
                             ((Guid backupSetGuid, string backupSetRoot, Guid objectGuid) =>
                             {
-                                return AppModel.GetPartialBackupSetObject(backupSetGuid, backupSetRoot, objectGuid);
+                                return GetPartialBackupSetObject(backupSetGuid, backupSetRoot, objectGuid);
                             });
 
                         checkPointTime = DateTime.Now;
@@ -710,7 +718,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                 {
                     TreeNodeBackingObject obj = backingObjects[i];
                     PartialBackupSet backupSet = partialBackupSets[obj.BackupSetGuid];
-                    PBSerializedObject serializedObject = AppModel.GetPartialBackupSetObject(backupSet.BackupSetGuid, backupSet.BackupSetRoot, obj.ContainerGuid);
+                    PBSerializedObject serializedObject = GetPartialBackupSetObject(backupSet.BackupSetGuid, backupSet.BackupSetRoot, obj.ContainerGuid);
                     if (serializedObject != null &&
                         serializedObject is BackupSetPBList)
                     {
@@ -1013,7 +1021,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
 				{
                     TreeNodeBackingObject currentBackupObject = backingObjects[i];
                     PartialBackupSet sourceBackupSet = partialBackupSets[currentBackupObject.BackupSetGuid];
-                    PBSerializedObject backupSetObject = AppModel.GetPartialBackupSetObject(sourceBackupSet.BackupSetGuid, sourceBackupSet.BackupSetRoot, currentBackupObject.ContainerGuid);
+                    PBSerializedObject backupSetObject = GetPartialBackupSetObject(sourceBackupSet.BackupSetGuid, sourceBackupSet.BackupSetRoot, currentBackupObject.ContainerGuid);
                     if (backupSetObject != null)
                     {
                         List<BackupTreeNodeInfo> childNodes = GetPBObjectChildren(backupSetObject, currentBackupObject.ItemPath, sourceBackupSet);
@@ -1155,7 +1163,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                 desiredSetGuids.Add(nodeInfo.BackupSetGuid);
                 PartialBackupSet correspondentBackupSet = ((BackupSetList<PartialBackupSet>)AppModel.GetManagementService().GetPartialBackupSets(desiredSetGuids))[0];
 
-                PBSerializedObject serializedObject = AppModel.GetPartialBackupSetObject(correspondentBackupSet.BackupSetGuid, correspondentBackupSet.BackupSetRoot, nodeInfo.ContainerGuid);
+                PBSerializedObject serializedObject = GetPartialBackupSetObject(correspondentBackupSet.BackupSetGuid, correspondentBackupSet.BackupSetRoot, nodeInfo.ContainerGuid);
                 if (serializedObject is BackupSetPBWeb)
                 {
                     returnValue = ((BackupSetPBWeb)serializedObject).AbsoluteUrl;
@@ -1180,7 +1188,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                         }
                     }
 
-                    string baseAbsoluteUrl = ((BackupSetPBWeb)AppModel.GetPartialBackupSetObject(correspondentBackupSet.BackupSetGuid, correspondentBackupSet.BackupSetRoot, containerList.ParentWeb)).AbsoluteUrl;
+                    string baseAbsoluteUrl = ((BackupSetPBWeb)GetPartialBackupSetObject(correspondentBackupSet.BackupSetGuid, correspondentBackupSet.BackupSetRoot, containerList.ParentWeb)).AbsoluteUrl;
                     if (consumedLevelFolder.WebRelativeUrl.StartsWith("/"))
                         returnValue = baseAbsoluteUrl + consumedLevelFolder.WebRelativeUrl;
                     else
@@ -1363,10 +1371,10 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                         // Walk the serialized site collection, if non-null and included
                                         // in the current context site collection
 
-                                        BackupSetPBSite lCurrentWorkingSite = AppModel.GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, siteCollection.Id) as BackupSetPBSite;
+                                        BackupSetPBSite lCurrentWorkingSite = GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, siteCollection.Id) as BackupSetPBSite;
                                         if (lCurrentWorkingSite != null)
                                         {
-                                            BackupSetPBWeb rootWeb = AppModel.GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, lCurrentWorkingSite.RootWeb) as BackupSetPBWeb;
+                                            BackupSetPBWeb rootWeb = GetPartialBackupSetObject(currentBackupSet.BackupSetGuid, currentBackupSet.BackupSetRoot, lCurrentWorkingSite.RootWeb) as BackupSetPBWeb;
                                             if (rootWeb != null)
                                             {
                                                 List<BackupTreeNodeInfo> childNodes = GetPBObjectChildren(rootWeb, null, currentBackupSet);
@@ -1796,7 +1804,8 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
 
                 // Set the Farm connection to act as in order to submit operations on behalf of said user
 
-                AppModel.ActiveFarmConnection.Username = ((SPPrincipal)_actAsUser).LoginName;
+                EnsureAppModel();
+                _farmConnection.Username = ((SPPrincipal)_actAsUser).LoginName;
             }
         }
 
@@ -2022,7 +2031,11 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                                                                    SelfServiceSettings.ManagementServiceHost,
                                                                    SelfServiceSettings.ManagementServicePort);
                 farmConnection.Username = ((SPPrincipal)_actAsUser).LoginName;
-                _appModel.ActiveFarmConnection = farmConnection;
+                _farmConnection = farmConnection;
+                lock (FarmConnectionLock)
+                {
+                    _appModel.ActiveFarmConnection = farmConnection;
+                }
 
                 string logFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melretro\\ShareDorvetro");
                 Shared.Logger.Instance.InitializeWithoutAppConfig("MelretroSelfServiceRecovery", logFolder, false);
@@ -2069,7 +2082,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     {
                         foreach (Guid item in currentFact.Webs)
                         {
-                            BackupSetPBWeb fact = AppModel.GetPartialBackupSetObject(associatedBackupSet.BackupSetGuid, associatedBackupSet.BackupSetRoot, item) as BackupSetPBWeb;
+                            BackupSetPBWeb fact = GetPartialBackupSetObject(associatedBackupSet.BackupSetGuid, associatedBackupSet.BackupSetRoot, item) as BackupSetPBWeb;
                             if (fact != null && SecurityOps.IsAccessAllowedToWeb(fact, ActAsUser, associatedBackupSet.BackupSetGuid, _securityTrackingSummary))
                             {
                                 // Web creates the child nodes above
@@ -2091,7 +2104,7 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
                     {
                         foreach (Guid item in currentFact.Lists)
                         {
-                            BackupSetPBList fact = AppModel.GetPartialBackupSetObject(associatedBackupSet.BackupSetGuid, associatedBackupSet.BackupSetRoot, item) as BackupSetPBList;
+                            BackupSetPBList fact = GetPartialBackupSetObject(associatedBackupSet.BackupSetGuid, associatedBackupSet.BackupSetRoot, item) as BackupSetPBList;
                             if (fact != null && !fact.Hidden)
                             {
                                 if (AppModel.IsDocumentLibrary(fact) && SecurityOps.IsAccessAllowedToLibrary(fact, ActAsUser, associatedBackupSet.BackupSetGuid, _securityTrackingSummary))
@@ -2252,6 +2265,20 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
             }
 
             return returnItem;
+        }
+
+        /// <summary>
+        /// Gets an object of a partial backup set as this instance's user sees it: the application model
+        /// uncompresses it for the user of its active farm connection, so that is set to this instance's
+        /// connection and read under one lock.
+        /// </summary>
+        private PBSerializedObject GetPartialBackupSetObject(Guid backupSetGuid, string backupSetRoot, Guid objectGuid)
+        {
+            lock (FarmConnectionLock)
+            {
+                AppModel.ActiveFarmConnection = _farmConnection;
+                return AppModel.GetPartialBackupSetObject(backupSetGuid, backupSetRoot, objectGuid);
+            }
         }
 
         private void ResetPersistedTreeNodeBackingDictionary()

@@ -468,5 +468,28 @@ namespace Dorvetro.Tests
             Assert.True(results.Visible, ((TextBox)page.FindControl("ExceptionDetailTextbox")).Text);
             Assert.Equal(new[] { "plan.txt" }, results.Rows.Cast<GridViewRow>().Select(r => r.Cells[1].Text));
         }
+
+        [Fact]
+        public void ManagementCallsOfOnePageRunUnderItsOwnUserWhileAnotherUsersPageIsOpen()
+        {
+            SPFeatureReceiverProperties properties;
+            SPSite site = Farm(14, out properties);
+            SharePointHost.AddUser(site, "corp\\ann", Read);
+            SharePointHost.AddUser(site, "corp\\bob", Read);
+            BackupSetPBFile file;
+            m_management.Backup(3, site, Library(site, out file, "corp\\ann"), new Dictionary<Guid, byte[]>());
+            Exception failure;
+
+            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            var annsPage = new ManagementServiceInteractions(new StateBag());
+            Assert.True(annsPage.TestManagementServiceConnection(out failure));
+            SharePointHost.Request(site, "corp\\bob", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            Assert.True(new ManagementServiceInteractions(new StateBag()).TestManagementServiceConnection(out failure));
+
+            SharePointHost.Request(site, "corp\\ann", "dorvetro/dorvetrorecoveryselfservice.aspx", null, new StringWriter());
+            annsPage.ExecuteBackupSetSearch("plan", DateTime.Today.AddDays(-7), DateTime.Today.AddDays(1), HttpContext.Current.Request.Url.Authority);
+            // the backup set's objects were read for ann, not for the user of the page opened last
+            Assert.Equal("corp\\ann", Melretro.Dorvetro.Application.ManagementModels.ApplicationModel.Instance.ActiveFarmConnection.Username);
+        }
 }
 }
