@@ -469,5 +469,13 @@ namespace SupportService.Tests
             using (var suspending = new Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency.JobExitStrategy(Guid.NewGuid()))
                 Assert.Equal(JobState.Suspended, Assert.Throws<AbortSuspendException>(() => suspending.ThrowOnAbortOrSuspend()).State);
         }
+
+        [Fact]
+        public void JobExitStrategyStopsAJobThatIsBeingAborted()
+        {
+            Db.Answers["proc_SS_GetJobStatus"] = _ => (int)JobState.Aborting;
+            using (var aborting = new Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency.JobExitStrategy(Guid.NewGuid()))
+                Assert.Equal(JobState.Aborted, Assert.Throws<AbortSuspendException>(() => aborting.ThrowOnAbortOrSuspend()).State);
+        }
     }
 }

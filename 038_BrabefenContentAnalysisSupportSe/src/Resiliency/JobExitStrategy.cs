@@ -18,12 +18,18 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency
         /// </summary>
         private const int SuspendStatus = 6;
 
+        /// <summary>
+        /// Job status value which denotes an abort request.
+        /// </summary>
+        private const int AbortStatus = 8;
+
         private readonly CancellationToken _cancellationToken;
         private readonly CancellationTokenSource _cancellationTokenSource;
         private readonly CancellationToken _suspendToken;
         private readonly CancellationTokenSource _suspendTokenSource;
         private readonly Guid _jobId;
         private bool disposedValue;
+        private JobState _exitState = JobState.Suspended;
         private readonly TimeSpan _checkInterval = TimeSpan.FromMinutes(2);
 
         /// <summary>
@@ -38,7 +44,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency
 
             _suspendTokenSource = new CancellationTokenSource();
             _suspendToken = _suspendTokenSource.Token;
-            //Check if the job monitor status is suspend.
+            //Check if the job monitor status is suspend or abort.
             CheckJobExit();
         }
 
@@ -50,7 +56,7 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency
         {
             if (_suspendToken.IsCancellationRequested)
             {
-                throw new AbortSuspendException("Job Suspended", $"Job '{_jobId}' is suspended", JobState.Suspended);
+                throw new AbortSuspendException($"Job {_exitState}", $"Job '{_jobId}' is {_exitState.ToString().ToLower()}", _exitState);
             }
         }
 
@@ -99,8 +105,9 @@ namespace Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency
             {
                 var status = new JobsData().GetJobStatus(_jobId);
  
-                if (status == SuspendStatus && !_suspendTokenSource.IsCancellationRequested)
+                if ((status == SuspendStatus || status == AbortStatus) && !_suspendTokenSource.IsCancellationRequested)
                 {
+                    _exitState = status == AbortStatus ? JobState.Aborted : JobState.Suspended;
                     _suspendTokenSource?.CancelToken();
                 }
             }
