@@ -173,6 +173,7 @@ namespace ResultsService.Controllers
         /// <param name="parameters"></param>
         /// <returns></returns>
         [ODataRoute("TenantJobs/CAService.JobSubmit")]
+        [BrabefenAuthorizationAttribute("1BCBFB38-0DD4-4A13-A4EF-A2C10885BC58")]
         [HttpPost]
         [ODataErrorFilter("Error while submitting job.")]
         public async Task<IHttpActionResult> Post(ODataActionParameters parameters)

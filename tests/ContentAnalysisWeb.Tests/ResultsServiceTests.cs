@@ -563,6 +563,30 @@ namespace ContentAnalysisWeb.Tests
             Assert.Equal(job.ToString(), (string)JObject.Parse(Body(response))["value"]);
             Assert.Equal(new object[] { "Brabefen", 3, "Scan 1" }, new[] { "@TenantID", "@JobType", "@TenantJobID" }.Select(Call("proc_WS_InsertJob").Value));
         }
+
+        /// <summary>The Windows user without any role.</summary>
+        private sealed class WithoutRoles : WinUserContextProvider, IUserContextProvider
+        {
+            bool IUserContextProvider.IsUserInRole(Guid roleId) => false;
+        }
+
+        [Fact]
+        public void TenantJobs_JobSubmit_IsRefusedWithoutTheJobsRole()
+        {
+            RecordingFactory.Reset(Guid.NewGuid());
+            UnityConfig.GetConfiguredContainer().RegisterInstance<IUserContextProvider>(new WithoutRoles());
+            try
+            {
+                var response = Send(HttpMethod.Post, "api/v1.1/TenantJobs/CAService.JobSubmit", "{\"tenantJobId\":\"Scan 1\"}");
+
+                Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+                Assert.DoesNotContain(RecordingFactory.Executed, c => c.CommandText == "proc_WS_InsertJob");
+            }
+            finally
+            {
+                UnityConfig.GetConfiguredContainer().RegisterInstance<IUserContextProvider>(new WinUserContextProvider());
+            }
+        }
     }
 }
 
