@@ -26,22 +26,24 @@ namespace Brabefen.Cloud.Scm.BusinessLogic
         /// This function returns the set of matching regexes details for a file, which containing the respective search term.
         /// </summary>
         /// <param name="fileId">file id</param>
+        /// <param name="tenantId">tenant id</param>
         /// <returns></returns>
-        public List<RegexMatchInfo> GetSearchTermsRegexDetail(int fileId)
+        public List<RegexMatchInfo> GetSearchTermsRegexDetail(int fileId, string tenantId)
         {
             SearchTermsData searchTermsData = new SearchTermsData();
-            return searchTermsData.GetSearchTermsRegexDetail(fileId);
+            return searchTermsData.GetSearchTermsRegexDetail(fileId, tenantId);
         }
 
         /// <summary>
         /// Returns the content type details for the passed fileId.
         /// </summary>
         /// <param name="fileId">file id</param>
+        /// <param name="tenantId">tenant id</param>
         /// <returns>List of content type</returns>
-        public List<string> GetFileContentTypes(int fileId)
+        public List<string> GetFileContentTypes(int fileId, string tenantId)
         {
             SearchTermsData searchTermsData = new SearchTermsData();
-            return searchTermsData.GetFileContentTypes(fileId);
+            return searchTermsData.GetFileContentTypes(fileId, tenantId);
         }
 
         /// <summary>

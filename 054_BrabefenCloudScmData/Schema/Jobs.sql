@@ -118,9 +118,9 @@ AS
         CASE WHEN j.[EndDate] IS NULL THEN 'In Progress' ELSE 'Completed' END AS [JobStatus]
     FROM [FileAnalysisJobs] j WHERE j.[JobID] = @JobID;
 GO
-CREATE PROCEDURE [dbo].[proc_WS_GetFileDetails] @FileID int
+CREATE PROCEDURE [dbo].[proc_WS_GetFileDetails] @FileID int, @TenantID nvarchar(256)
 AS
-    SELECT [TenantFileID], [Score] FROM [Files] WHERE [FileID] = @FileID;
+    SELECT [TenantFileID], [Score] FROM [Files] WHERE [FileID] = @FileID AND [TenantID] = @TenantID;
 GO
 CREATE PROCEDURE [dbo].[proc_WS_GetGlobalQueueLength]
 AS
@@ -150,13 +150,15 @@ AS
     SELECT COUNT(*) FROM [Files] f JOIN [FileSearchTermResults] r ON r.[FileID] = f.[FileID] AND r.[SubQuestionID] = @SearchTerm
         WHERE f.[TenantID] = @TenantID;
 GO
-CREATE PROCEDURE [dbo].[proc_WS_GetSearchTermsRegexDetail] @FileID int
+CREATE PROCEDURE [dbo].[proc_WS_GetSearchTermsRegexDetail] @FileID int, @TenantID nvarchar(256)
 AS
-    SELECT [Regex], [MatchCount] FROM [FileRegexMatches] WHERE [FileID] = @FileID ORDER BY [Regex];
+    SELECT m.[Regex], m.[MatchCount] FROM [FileRegexMatches] m JOIN [Files] f ON f.[FileID] = m.[FileID]
+        WHERE m.[FileID] = @FileID AND f.[TenantID] = @TenantID ORDER BY m.[Regex];
 GO
-CREATE PROCEDURE [dbo].[proc_WS_GetFileContentTypes] @FileID int
+CREATE PROCEDURE [dbo].[proc_WS_GetFileContentTypes] @FileID int, @TenantID nvarchar(256)
 AS
-    SELECT [ContentType] FROM [FileContentTypes] WHERE [FileID] = @FileID;
+    SELECT c.[ContentType] FROM [FileContentTypes] c JOIN [Files] f ON f.[FileID] = c.[FileID]
+        WHERE c.[FileID] = @FileID AND f.[TenantID] = @TenantID;
 GO
 CREATE PROCEDURE [dbo].[proc_SS_SubmitJob] @JobCode int, @CustomFields nvarchar(max), @ScheduleDate datetime, @LeaseExpiryDate datetime,
     @ControllingJobID nvarchar(256), @TenantJob nvarchar(256), @Tenant nvarchar(256), @CoreJobID nvarchar(256)

@@ -121,15 +121,16 @@ namespace Brabefen.Cloud.Scm.Data
         /// get file details
         /// </summary>
         /// <param name="fileId"></param>
+        /// <param name="tenantId">tenant the file must belong to</param>
         /// <returns></returns>
-        public FileInfo GetFileDetails(int fileId)
+        public FileInfo GetFileDetails(int fileId, string tenantId)
         {
             DBConnection dbConnection = new DBConnection();
             FileInfo fileInfo = new FileInfo();
             fileInfo.FileId = fileId;
             try
             {
-                using (IDataReader dataReader = dbConnection.GetDataReader("proc_WS_GetFileDetails", fileId))
+                using (IDataReader dataReader = dbConnection.GetDataReader("proc_WS_GetFileDetails", fileId, tenantId))
                 {
                     if (dataReader != null && dataReader.Read())
                     {

@@ -54,13 +54,13 @@ namespace Brabefen.Cloud.Scm.Data
             return searchTermsInfo;
         }
 
-        public List<RegexMatchInfo> GetSearchTermsRegexDetail(int fileId)
+        public List<RegexMatchInfo> GetSearchTermsRegexDetail(int fileId, string tenantId)
         {
             DBConnection dataBase = new DBConnection();
             List<RegexMatchInfo> matches = new List<RegexMatchInfo>();
             try
             {
-                using (var dataReader = dataBase.GetDataReader("proc_WS_GetSearchTermsRegexDetail", fileId))
+                using (var dataReader = dataBase.GetDataReader("proc_WS_GetSearchTermsRegexDetail", fileId, tenantId))
                 {
                     if (dataReader != null)
                     {
@@ -82,13 +82,13 @@ namespace Brabefen.Cloud.Scm.Data
             return matches;
         }
 
-        public List<string> GetFileContentTypes(int fileId)
+        public List<string> GetFileContentTypes(int fileId, string tenantId)
         {
             DBConnection dataBase = new DBConnection();
             List<string> contentTypes = new List<string>();
             try
             {
-                using (var dataReader = dataBase.GetDataReader("proc_WS_GetFileContentTypes", fileId))
+                using (var dataReader = dataBase.GetDataReader("proc_WS_GetFileContentTypes", fileId, tenantId))
                 {
                     if (dataReader != null)
                     {

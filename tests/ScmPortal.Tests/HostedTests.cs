@@ -24,8 +24,9 @@ namespace ScmPortal.Tests
         private const string Seed = @"INSERT INTO [SubQuestions] ([TenantID], [Title], [SubQuestionDesc], [Visibility], [CreatedBy]) VALUES ('Brabefen', 'Cards', 'Card numbers', 0, 'admin');
 INSERT INTO [Regex] ([TenantID], [Name], [RegularExpression], [Visibility], [CreatedBy]) VALUES ('Brabefen', 'Visa', '4[0-9]{15}', 0, 'admin');
 INSERT INTO [FileAnalysisJobs] ([JobID], [TenantJobID], [TenantID], [CreatedDate], [EndDate], [ParentFilesCount], [RiskScore]) VALUES ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Job 1', 'Brabefen', '2026-12-01 10:00:00', '2026-12-01 10:05:00', 2, 42.5);
-INSERT INTO [Files] ([JobID], [TenantID], [TenantFileID], [AnalysisStatus], [Score], [ScoreLevel]) VALUES ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Brabefen', 'f-1', 3, 80, 'Severe'), ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Brabefen', 'f-2', 3, 0, 'None');
-INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
+INSERT INTO [Files] ([JobID], [TenantID], [TenantFileID], [AnalysisStatus], [Score], [ScoreLevel]) VALUES ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Brabefen', 'f-1', 3, 80, 'Severe'), ('6f1c2a4e-0d7b-4c1e-9a55-3e2b8f0c1d77', 'Brabefen', 'f-2', 3, 0, 'None'), (NULL, 'Contoso', 'f-3', 3, 50, 'Moderate');
+INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3), (3, 'Visa', 5);
+INSERT INTO [FileContentTypes] VALUES (3, 'Invoice');";
 
         private readonly string _site = Path.Combine(Path.GetTempPath(), "scm-site-" + Guid.NewGuid().ToString("N"));
         private readonly int _port = TestHost.FreePort();
@@ -105,6 +106,15 @@ INSERT INTO [FileRegexMatches] VALUES (1, 'Visa', 3);";
             Assert.Equal("[{\"RegexName\":\"Visa\",\"MatchCount\":3}]", Get("api/v1.0/SearchTerms/Regex/1"));
             Assert.Contains("\"Title\":\"Visa\",\"Description\":\"4[0-9]{15}\",\"SearchTermRegexType\":\"Regex\"", Get("api/v1.0/SearchTermRegex"));
             Assert.Equal("{\"Health\":\"Error\",\"Message\":\"No analysis server is running.\"}", Get("api/v1.0/SystemHealthStatus"));
+        }
+
+        [Fact]
+        public void FileDetailsRegexAndContentTypesAreReadForAFileOfTheTenantOnly()
+        {
+            Assert.Contains("\"TenantFileId\":\"f-1\"", Get("api/v1.0/Files(1)"));
+            Assert.DoesNotContain("f-3", Get("api/v1.0/Files(3)"));
+            Assert.Equal("[]", Get("api/v1.0/SearchTerms/Regex/3"));
+            Assert.Equal("[]", Get("api/v1.0/SearchTerms/ContentType/3"));
         }
 
         [Fact]

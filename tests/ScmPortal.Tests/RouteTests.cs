@@ -24,9 +24,9 @@ namespace ScmPortal.Tests
                 "proc_WS_GetFileAnalysisThresholdCount:@TenantID", "proc_GetProfiles:@TenantID", "proc_InsertProfile:@TenantID",
                 "proc_DeleteProfile:@ProfileID,@TenantID", "proc_RevertProfile:@ProfileHistoryID,@ModificationType,@UserName,@TenantID",
                 "proc_GetProfileList:@TenantID", "proc_GetProfilesHistory:@ProfileID", "proc_GetProfileDetails:@ProfileID", "proc_GetTenantSubQuestions:@TenantID",
-                "proc_WS_GetSearchTermsReport:@TenantID,@SubQuestionID,@UserName", "proc_WS_GetSearchTermsRegexDetail:@FileID",
-                "proc_WS_GetFileContentTypes:@FileID", "proc_GetTenantRegex:@TenantID", "proc_WS_GetRegexModelsBySearchTerm:@SubQuestionID",
-                "proc_WS_GetFileDetails:@FileID", "proc_GetSettingDetail:@SettingID", "proc_InsertTenantSearchTerm:@Title,@SubQuestionDesc,@TenantID,@Visibility,@CreatedBy,@RegexID",
+                "proc_WS_GetSearchTermsReport:@TenantID,@SubQuestionID,@UserName", "proc_WS_GetSearchTermsRegexDetail:@FileID,@TenantID",
+                "proc_WS_GetFileContentTypes:@FileID,@TenantID", "proc_GetTenantRegex:@TenantID", "proc_WS_GetRegexModelsBySearchTerm:@SubQuestionID",
+                "proc_WS_GetFileDetails:@FileID,@TenantID", "proc_GetSettingDetail:@SettingID", "proc_InsertTenantSearchTerm:@Title,@SubQuestionDesc,@TenantID,@Visibility,@CreatedBy,@RegexID",
                 "proc_GetProfileHistoryDetail:@ProfileHistoryID,@TenantID",
             })
                 RecordingFactory.Procedures[procedure.Split(':')[0]] = procedure.Split(':')[1].Split(',');

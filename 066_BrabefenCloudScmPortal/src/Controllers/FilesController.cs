@@ -31,7 +31,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             try
             {
                 var fileData = new FileAnalysisJobData();
-                var fileInfo = fileData.GetFileDetails(key);
+                var fileInfo = fileData.GetFileDetails(key, _factory.GetUserContextProvider().CurrentTenant);
                 var fileDto = new FileDto();
                 if(fileInfo!=null)
                     fileDto =ConvertFileInfoToDto(fileInfo);

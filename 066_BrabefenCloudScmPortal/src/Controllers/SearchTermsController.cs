@@ -78,7 +78,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
         public List<RegexMatchInfo> GetSearchTermsRegexDetail(int fileId)
         {
             SearchTermsService searchTermsService = new SearchTermsService();
-            return searchTermsService.GetSearchTermsRegexDetail(fileId);
+            return searchTermsService.GetSearchTermsRegexDetail(fileId, _factory.GetUserContextProvider().CurrentTenant);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Brabefen.Cloud.Scm.Portal.Controllers
             try
             {
                 SearchTermsService searchTermsService = new SearchTermsService();
-                List<string> contentTypes = searchTermsService.GetFileContentTypes(fileId);
+                List<string> contentTypes = searchTermsService.GetFileContentTypes(fileId, _factory.GetUserContextProvider().CurrentTenant);
                 return Ok(contentTypes);
             }
             catch (Exception ex)
