@@ -107,6 +107,31 @@ namespace CloudCore.Tests
         }
 
         [Fact]
+        public void FromDataRecord_ReadsTheTypedJsonItStoresAndRefusesOtherTypes()
+        {
+            var job = new JobDefinition { FlowArgs = new Dictionary<string, object> { { "Route", "r1" }, { "Ids", new List<Guid> { Guid.NewGuid() } } } };
+            job.UserContext.UserRoles = new List<Guid> { Guid.NewGuid() };
+            var stored = new ToSqlParameters<JobDefinition>().MapFrom(job).ToDictionary(p => p.SourceColumn, p => p.Value);
+            var table = new System.Data.DataTable();
+            table.Columns.Add("FlowArgs");
+            table.Columns.Add("UserContext");
+            table.Rows.Add(stored["FlowArgs"], stored["UserContext"]);
+            table.Rows.Add("{\"$type\":\"System.Collections.Generic.Dictionary`2[[System.String, mscorlib],[System.Object, mscorlib]], mscorlib\",\"Text\":{\"$type\":\"System.Text.StringBuilder, mscorlib\"}}", stored["UserContext"]);
+            var mapper = new FromDataRecord<JobDefinition>(() => new JobDefinition(), Log);
+
+            using (var reader = table.CreateDataReader())
+            {
+                reader.Read();
+                var read = mapper.MapFrom(reader);
+                Assert.Equal("r1", read.FlowArgs["Route"]);
+                Assert.Equal(job.FlowArgs["Ids"], read.FlowArgs["Ids"]);
+                Assert.Equal(job.UserContext.UserRoles, read.UserContext.UserRoles);
+                reader.Read();
+                Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => mapper.MapFrom(reader));
+            }
+        }
+
+        [Fact]
         public void SqlTableStorage_PassesTheChecksOfItsRepositories()
         {
             var store = new SqlTableStorage<JobMessage>("core", "SqlStorage", new ToSqlParameters<JobMessage>(), _core.Factory);

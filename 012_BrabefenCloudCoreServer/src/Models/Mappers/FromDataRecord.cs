@@ -21,6 +21,8 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
     {
         private ITraceEventProvider _logger;
         private System.Func<T> _creator;
+        // The stored JSON names its types (TypeNameHandling.All, written by SqlUtilities.GetSqlParameter); only stored entity types are bound.
+        private static readonly StoredTypeBinder Binder = new StoredTypeBinder();
         public FromDataRecord(Func<T> creator, ITraceEventProvider logger)
         {
             Guard.ArgumentNotNull(creator, "creator");
@@ -102,7 +104,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
 				}
 				else
 				{
-					fieldValue = JsonConvert.DeserializeObject<Dictionary<string, object>>(fieldValue as string, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All, TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple });
+					fieldValue = JsonConvert.DeserializeObject<Dictionary<string, object>>(fieldValue as string, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All, TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple, SerializationBinder = Binder });
 				}
 			}
 			else if (typeof(TimeSpan).IsAssignableFrom(prop.PropertyType))
@@ -130,7 +132,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
 					}
 					else
 					{
-						fieldValue = JsonConvert.DeserializeObject(fieldValue as string, prop.PropertyType, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All, TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple });
+						fieldValue = JsonConvert.DeserializeObject(fieldValue as string, prop.PropertyType, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.All, TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple, SerializationBinder = Binder });
 					}
 				}
 				
@@ -145,5 +147,42 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Binds the type names that SqlUtilities.GetSqlParameter writes to stored types only: types of the entity's
+		/// assembly or of a Brabefen assembly, System value types, strings and objects, and arrays and generic
+		/// collections of those.
+		/// </summary>
+		private class StoredTypeBinder : DefaultSerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				var type = base.BindToType(assemblyName, typeName);
+				if (!IsStoredType(type))
+				{
+					throw new JsonSerializationException(string.Format("Type {0} is not a stored entity type.", type.FullName));
+				}
+				return type;
+			}
+
+			private static bool IsStoredType(Type type)
+			{
+				if (type.IsArray)
+				{
+					return IsStoredType(type.GetElementType());
+				}
+				if (type.IsGenericType && !type.IsGenericTypeDefinition)
+				{
+					var definition = type.GetGenericTypeDefinition();
+					return (definition.Namespace == "System.Collections.Generic" || definition.Namespace == "System.Collections.ObjectModel"
+							|| definition == typeof(Nullable<>) || IsStoredType(definition))
+						&& type.GetGenericArguments().All(IsStoredType);
+				}
+				return type == typeof(string) || type == typeof(object)
+					|| (type.IsValueType && type.Namespace == "System")
+					|| type.Assembly == typeof(T).Assembly
+					|| type.Assembly.GetName().Name.StartsWith("Brabefen", StringComparison.OrdinalIgnoreCase);
+			}
+		}
 	}
 }
