@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.IO;
+using System.Runtime.Serialization;
+using System.ServiceModel.Description;
 using System.Threading;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.ContentDB;
 using Melretro.Dorvetro.Shared.Helpers;
+using Melretro.Dorvetro.Shared.Partial;
 using Melretro.Dorvetro.Shared.Service;
+using Melretro.Dorvetro.Shared.Service.Backup;
 using Melretro.Dorvetro.Shared.Service.Management;
 using Melretro.Dorvetro.Shared.Service.Management.Alerting;
 using Melretro.Dorvetro.Shared.Service.Management.Schedule;
@@ -47,6 +53,30 @@ namespace Dorvetro.Tests
 
             Assert.Contains("Web Application: First", text);
             Assert.Contains("Web Application: Second", text);
+        }
+
+        [Fact]
+        public void PartialBackupSetsOperationReadsTheSetsItWritesAndRefusesOtherTypes()
+        {
+            var operation = new OperationDescription("GetPartialBackupSets", new ContractDescription(typeof(IContentBackupService).Name));
+            operation.Behaviors.Add(new DataContractSerializerOperationBehavior(operation));
+            new NetDataContractFormatAttribute().ApplyDispatchBehavior(operation, null);
+            var serializer = operation.Behaviors.Find<DataContractSerializerOperationBehavior>().CreateSerializer(typeof(PartialBackupSetList), "sets", "urn:test", new List<Type>());
+            var set = new PartialBackupSet(Guid.NewGuid(), new DiskStorageOptions(), "C:\\backup", "set") { BackupSetVersion = new Version(6, 0) };
+            set.CompressedBackupSetObjects.Add(Guid.NewGuid(), new PBCompressedObject(Guid.NewGuid(), new byte[] { 1, 2 }));
+            set.OperationData.Add(new LivePBWebApplication(Guid.NewGuid(), Guid.NewGuid(), "First", "First") { Selected = true });
+
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, new PartialBackupSetList { set });
+            stream.Position = 0;
+            var sets = (PartialBackupSetList)serializer.ReadObject(stream);
+            Assert.Equal(set.BackupSetGuid, sets[0].BackupSetGuid);
+            Assert.Equal("First", sets[0].OperationData[0].Name);
+
+            stream = new MemoryStream();
+            new NetDataContractSerializer("sets", "urn:test").WriteObject(stream, new System.Text.StringBuilder("text"));
+            stream.Position = 0;
+            Assert.Throws<SerializationException>(() => serializer.ReadObject(stream));
         }
 
         [Fact]

@@ -37,12 +37,49 @@ namespace Melretro.Dorvetro.Shared.Service
 
             public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
             {
-                return new NetDataContractSerializer(name, ns);
+                return new NetDataContractSerializer(name, ns) { Binder = ContractTypeBinder.Instance };
             }
 
             public override XmlObjectSerializer CreateSerializer(Type type, XmlDictionaryString name, XmlDictionaryString ns, IList<Type> knownTypes)
             {
-                return new NetDataContractSerializer(name, ns);
+                return new NetDataContractSerializer(name, ns) { Binder = ContractTypeBinder.Instance };
+            }
+        }
+
+        /// <summary>
+        /// Binds the .NET types that a message names to the types these operations exchange: types of this assembly
+        /// and types derived from them, System value types, strings and versions, and arrays and generic collections
+        /// of those.
+        /// </summary>
+        class ContractTypeBinder : SerializationBinder
+        {
+            internal static readonly ContractTypeBinder Instance = new ContractTypeBinder();
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                // The serializer names mscorlib "0".
+                var type = assemblyName == "0" ? typeof(object).Assembly.GetType(typeName) : Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsContractType(type))
+                    throw new SerializationException(string.Format("Type {0}, {1} is not a message type of this service.", typeName, assemblyName));
+                return type;
+            }
+
+            static bool IsContractType(Type type)
+            {
+                if (type.IsArray)
+                    return IsContractType(type.GetElementType());
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                {
+                    var definition = type.GetGenericTypeDefinition();
+                    return (definition.Namespace == "System.Collections.Generic" || definition == typeof(Nullable<>) || IsContractType(definition))
+                        && Array.TrueForAll(type.GetGenericArguments(), IsContractType);
+                }
+                if (type == typeof(string) || type == typeof(Version) || (type.IsValueType && type.Namespace == "System"))
+                    return true;
+                for (var baseType = type; baseType != null; baseType = baseType.BaseType)
+                    if (baseType.Assembly == typeof(NetDataContractFormatAttribute).Assembly)
+                        return true;
+                return false;
             }
         }
     }
