@@ -448,7 +448,7 @@ namespace Brabefen.ContentAnalysis.SupportService.BusinessLogic
             {
                 if (isJobActive)
                 {
-                    if (job.State != JobState.Failed && job.State != JobState.InvalidGrant)
+                    if (job.State != JobState.Failed && job.State != JobState.InvalidGrant && job.State != JobState.Suspended && job.State != JobState.Aborted)
                     {
                         job.State = JobState.Success;
                     }

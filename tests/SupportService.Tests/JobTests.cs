@@ -477,5 +477,20 @@ namespace SupportService.Tests
             using (var aborting = new Brabefen.ContentAnalysis.SupportService.Jobs.Resiliency.JobExitStrategy(Guid.NewGuid()))
                 Assert.Equal(JobState.Aborted, Assert.Throws<AbortSuspendException>(() => aborting.ThrowOnAbortOrSuspend()).State);
         }
+
+        /// <summary>The NN training finds its job being suspended after its first item (a one-layer network, the words' vectors from
+        /// the vectors database) and stops; the service keeps the state the job ended in.</summary>
+        [Fact]
+        public void ASuspendedJobStaysSuspendedOnceTheServiceHasRunIt()
+        {
+            Db.Answers["proc_SS_GetJobStatus"] = _ => (int)JobState.Suspending;
+            Db.Answers["proc_Model_GetTrainingItem"] = TrainingItems;
+            Db.Answers["proc_NN_GetModel"] = _ => Db.Table("NeuronLayer,NeuronID,Bias", new object[] { 0, 1, 0.1 }, new object[] { 0, 2, 0.1 });
+            WithSqlServer(query =>
+            {
+                query("CREATE PROCEDURE [dbo].[proc_NN_GetWord2Vectors] @NumberOfVectors int, @WordList nvarchar(max) AS SELECT [Word], [Vector] FROM [NN-WordToVector]");
+                Assert.Equal("Starting Running Suspended", Run(JobCode.TrainNNComplete, "Training", (CustomFields.ModelID, 7)));
+            }, "JobsBookmark", "Vectors");
+        }
     }
 }
