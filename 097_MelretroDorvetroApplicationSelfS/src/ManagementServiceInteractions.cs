@@ -400,6 +400,19 @@ namespace Melretro.Dorvetro.Application.SelfServiceCommon
             return workingDataTable;
         }
 
+        /// <summary>
+        /// The repository connection string of a node that the search of this site's content database backups finds
+        /// under the given name within the date range, as the server holds it; null when the search finds no such node.
+        /// </summary>
+        public string GetCdbNodeConnectionString(string itemName, string nodeUrl, DateTime startDate, DateTime endDate)
+        {
+            DataTable found = ExecuteBackupSetSearchForCdb("^" + Regex.Escape(itemName) + "$", startDate, endDate,
+                SPContext.Current.Web.Site.WebApplication.GetResponseUri(SPUrlZone.Default).AbsoluteUri);
+            DataRow node = (found == null) ? null : found.Rows.Cast<DataRow>()
+                .FirstOrDefault(row => row[ResultsDataColumns.SpNodeUrl.ToString()].ToString() == nodeUrl);
+            return (node == null) ? null : node[ResultsDataColumns.Metadata.ToString()].ToString();
+        }
+
         public DataTable ExecuteBackupSetSearchForCdb(string regex, DateTime startDate, DateTime endDate, string baseUrl)
         {
             DataTable workingDataTable = BuildSpContentDataTable();

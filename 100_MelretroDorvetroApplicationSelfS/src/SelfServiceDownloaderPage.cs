@@ -1,8 +1,6 @@
 using System;
-using System.Data;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;
@@ -10,7 +8,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Melretro.Dorvetro.Application.SelfServiceCommon;
@@ -85,13 +82,9 @@ namespace Melretro.Dorvetro.Application.SelfService
                                         .UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.BackupNode.ToString()]);
                                     var fileName = SPHttpUtility
                                         .UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.Name.ToString()]);
-                                    DataTable found = _mgmtService.ExecuteBackupSetSearchForCdb("^" + Regex.Escape(fileName) + "$",
+                                    var connStr = _mgmtService.GetCdbNodeConnectionString(fileName, nodeUrl,
                                         DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["StartDate"])),
-                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["EndDate"])),
-                                        SPContext.Current.Web.Site.WebApplication.GetResponseUri(SPUrlZone.Default).AbsoluteUri);
-                                    DataRow node = found == null ? null : found.Rows.Cast<DataRow>()
-                                        .FirstOrDefault(row => row[ResultsDataColumns.SpNodeUrl.ToString()].ToString() == nodeUrl);
-                                    var connStr = node == null ? null : node[ResultsDataColumns.Metadata.ToString()].ToString();
+                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["EndDate"])));
                                     DownloadFileForSSR(nodeUrl, fileName, connStr);
                                 }
                                 else

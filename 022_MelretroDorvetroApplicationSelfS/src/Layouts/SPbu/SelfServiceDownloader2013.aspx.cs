@@ -2,9 +2,7 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Linq;
-using System.Data;
 using System.Security.Principal;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
@@ -65,13 +63,9 @@ namespace Melretro.Dorvetro.Application.SelfService2013.Layouts.SPbu
                                 {
                                     string fileName =  SPHttpUtility.UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.ItemName.ToString()]);
                                     string fileUrl =  SPHttpUtility.UrlKeyValueDecode(Request.QueryString[ResultsDataColumns.NodeUrl.ToString()]);
-                                    DataTable found = _mgmtService.ExecuteBackupSetSearchForCdb("^" + Regex.Escape(fileName) + "$",
+                                    string connectionString = _mgmtService.GetCdbNodeConnectionString(fileName, fileUrl,
                                         DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["StartDate"])),
-                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["EndDate"])),
-                                        SPContext.Current.Web.Site.WebApplication.GetResponseUri(SPUrlZone.Default).AbsoluteUri);
-                                    DataRow node = (found == null) ? null : found.Rows.Cast<DataRow>()
-                                        .FirstOrDefault(row => row[ResultsDataColumns.SpNodeUrl.ToString()].ToString() == fileUrl);
-                                    string connectionString = (node == null) ? null : node[ResultsDataColumns.Metadata.ToString()].ToString();
+                                        DateTime.Parse(SPHttpUtility.UrlKeyValueDecode(Request.QueryString["EndDate"])));
 
                                     DownloadFileForSSR(fileUrl, fileName, connectionString);
                                 }
