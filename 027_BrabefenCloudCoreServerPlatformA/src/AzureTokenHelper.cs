@@ -92,9 +92,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
                 { "Range", "\n" }
             };
 
+            var order = requiredHeaders.Keys.ToList();
             var query = request.HttpHeaders.Where(kvp => !kvp.Key.ToLower().StartsWith("x-ms-") && requiredHeaders.Keys.Contains(kvp.Key))
                                            .Concat(requiredHeaders)
-                                           .OrderBy(x => requiredHeaders.Keys.ToList().IndexOf(x.Key))
+                                           .OrderBy(x => order.IndexOf(x.Key))
                                            .ToLookup(kvp => kvp.Key, kvp => kvp.Value)
                                            .SelectMany(value => value);
             return String.Join("", query);
