@@ -132,6 +132,21 @@ namespace CloudCore.Tests
         }
 
         [Fact]
+        public void MigrationOptions_ComeBackFromTheConfigOptionsTheyAreSavedAs()
+        {
+            var options = new MigrationOptions { MigrateVersions = true, IncludeXMostRecentVersions = 3, BackupLocationId = Guid.NewGuid(), UserMapId = Guid.NewGuid() };
+            var read = new IConfigOptionListToMigrationOptions(null).MapFrom(new MigrationOptionsToIConfigOptionList(null).MapFrom(options, null), null);
+            Assert.True(read.MigrateVersions);
+            Assert.Equal(3, read.IncludeXMostRecentVersions);
+            Assert.Equal(options.BackupLocationId, read.BackupLocationId);
+            Assert.Equal(options.UserMapId, read.UserMapId);
+
+            read = new IConfigOptionListToMigrationOptions(null).MapFrom(new MigrationOptionsToIConfigOptionList(null).MapFrom(new MigrationOptions(), null), null);
+            Assert.Null(read.BackupLocationId);
+            Assert.Null(read.UserMapId);
+        }
+
+        [Fact]
         public void SqlTableStorage_PassesTheChecksOfItsRepositories()
         {
             var store = new SqlTableStorage<JobMessage>("core", "SqlStorage", new ToSqlParameters<JobMessage>(), _core.Factory);

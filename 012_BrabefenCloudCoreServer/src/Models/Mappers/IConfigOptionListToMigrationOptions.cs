@@ -51,6 +51,14 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
                     case nameof(MigrationOptions.MigratePermissions):
                         returnVal.MigratePermissions = bool.Parse(configOption.Value);
                         break;
+
+                    case nameof(MigrationOptions.BackupLocationId):
+                        returnVal.BackupLocationId = string.IsNullOrEmpty(configOption.Value) ? (Guid?)null : Guid.Parse(configOption.Value);
+                        break;
+
+                    case nameof(MigrationOptions.UserMapId):
+                        returnVal.UserMapId = string.IsNullOrEmpty(configOption.Value) ? (Guid?)null : Guid.Parse(configOption.Value);
+                        break;
                 }
             }
 
