@@ -117,14 +117,14 @@ namespace ResultsService.Controllers
                 {
                     // Start the service if the current status is stopped.
                     sc.Start();
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                 }
                 else
                 {
                     sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                     sc.Start();
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                 }
 
                 _auditService.WriteAuditEntry(null, "Service", "Service", "Started", WellKnownAuditId.ServiceStartId);
