@@ -62,6 +62,56 @@ namespace Desktop.Tests
             Assert.ThrowsAny<Exception>(() => XHtmlFunctions.Load("http://127.0.0.1:" + port + "/"));
         }
 
+        // The downloads that also send a cookie sign in with the account they are given, not with the process's own.
+        [Fact]
+        public void DownloadsWithCookieSignInAsTheGivenAccount()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var server = new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var ctx = listener.GetContext();
+                        string authorization = ctx.Request.Headers["Authorization"];
+                        if (authorization == null)
+                        {
+                            ctx.Response.StatusCode = 401;
+                            ctx.Response.AddHeader("WWW-Authenticate", "Basic realm=\"lab\"");
+                        }
+                        else
+                        {
+                            byte[] body = Encoding.UTF8.GetBytes(authorization + "|" + ctx.Request.Headers["Cookie"]);
+                            ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        }
+                        ctx.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true };
+            server.Start();
+            try
+            {
+                string url = "http://127.0.0.1:" + port + "/file.txt";
+                var account = new NetworkCredential("reader", "secret");
+                string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("reader:secret")) + "|session=42";
+                byte[] content = Brabefen.Website.Browser.InternetExplorer.WebClient.DownloadURLToByteArray(account, url, new Cookie("session", "42", "/", "127.0.0.1"));
+                Assert.Equal(expected, Encoding.UTF8.GetString(content));
+                Assert.Equal(expected, Brabefen.Website.Browser.InternetExplorer.WebClient.DownloadURLToString(account, url, new Cookie("session", "42", "/", "127.0.0.1"), null));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
         // Html2XHtml makes well-formed markup of a snippet; StripNodes drops the wrappers and keeps their children in place; PrettyPrint indents.
         [Fact]
         public void Html2XHtml_StripNodes_PrettyPrint()

@@ -327,7 +327,6 @@ namespace Brabefen.Website.Browser.InternetExplorer
                 {
                     CookieContainer container = new CookieContainer();
                     container.Add( cookie );
-                    web.UseDefaultCredentials = true;
                     web.CookieContainer = container;
                 }
                 if ( certificates != null && certificates.Length > 0 )
@@ -356,7 +355,6 @@ namespace Brabefen.Website.Browser.InternetExplorer
             {
                 CookieContainer container = new CookieContainer();
                 container.Add( cookie );
-                web.UseDefaultCredentials = true;
                 web.CookieContainer = container;
             }
             if ( certificates != null && certificates.Length > 0 )
