@@ -66,12 +66,13 @@ namespace Brabefen.Website.Browser.XHtml
         {
             WebClient webClient = new WebClientClass();
 
-            // Make sure the dom tree is initialized...
-            webClient.Load(strURL);
             if (silent)
                 webClient.Flags |= (WebClientOptions.WebClientSilentMode);
             else
                 webClient.Flags &= ~(WebClientOptions.WebClientSilentMode);
+
+            // Make sure the dom tree is initialized...
+            webClient.Load(strURL);
 
             String sError = webClient.Error.ToString();
 
