@@ -13,7 +13,7 @@ namespace Brabefen.Cloud.Core.Server.Platform.AzureStorage
         #region Public Properties
         public string PartitionKey { get; set; }
         public string RowKey { get; set; }
-        public int Capacity { get; set; }
+        public long Capacity { get; set; }
         public int ContainerCount { get; set; }
         public int ObjectCount { get; set; }
         #endregion

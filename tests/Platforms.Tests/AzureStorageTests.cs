@@ -154,6 +154,34 @@ namespace Platforms.Tests
         }
 
         [Fact]
+        public async Task AzureStorage_ReadsAUsedCapacityOverTwoGigabytes()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start(); var port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            var tables = new HttpListener();
+            tables.Prefixes.Add($"http://127.0.0.1:{port}/");
+            tables.Start();
+            try
+            {
+                // the capacity metrics table answers its 64-bit values as strings
+                var answer = Task.Run(async () =>
+                {
+                    var ctx = await tables.GetContextAsync();
+                    var body = Encoding.UTF8.GetBytes("{\"PartitionKey\":\"20260101T0000\",\"RowKey\":\"data\",\"Capacity\":\"3000000000\",\"ContainerCount\":\"2\",\"ObjectCount\":\"5\"}");
+                    ctx.Response.ContentType = "application/json;odata=nometadata";
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
+                });
+                var cn = new CloudConnection { Platform = PlatformType.AzureStorage, ResourceUri = $"http://127.0.0.1:{port}/devstoreaccount1/", AccessToken = Key };
+                var session = await _fx.GetPlatform(PlatformType.AzureStorage).CreateSessionAsync(cn);
+                var quota = (CloudUser)await session.RequestQuotaInfoAsync(null);
+                Assert.Equal(3000000000L, quota.UsedAllocation);
+                await answer;
+            }
+            finally { tables.Close(); }
+        }
+
+        [Fact]
         public async Task AzureStorage_AnswersCapabilitiesAndRefusesAKeyThatIsNoKey()
         {
             var platform = (AzureStoragePlatform)_fx.GetPlatform(PlatformType.AzureStorage);
