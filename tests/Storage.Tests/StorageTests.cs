@@ -98,6 +98,28 @@ namespace Storage.Tests
         }
 
         [Fact]
+        public void A_name_that_begins_another_objects_name_is_not_that_file_or_folder()
+        {
+            var storage = Connect("prefixes");
+            storage.Save("docs", "a.txt.bak", Encoding.UTF8.GetBytes("old alpha"));
+            storage.Save("docs", "c.txt", Encoding.UTF8.GetBytes("gamma"));
+            storage.Save("docs/sub", "d.txt", Encoding.UTF8.GetBytes("delta"));
+            storage.Save("docs2", "b.txt", Encoding.UTF8.GetBytes("beta"));
+
+            Assert.False(storage.Exists("docs", "a.txt"));
+            Assert.True(storage.Exists("docs", "a.txt.bak"));
+            Assert.False(storage.DirectoryExists("doc"));
+            Assert.True(storage.DirectoryExists("docs/"));
+            Assert.Equal(new[] { "a.txt.bak", "c.txt" }, storage.GetFilesInDirectory("docs"));
+            Assert.Equal(new[] { "sub" }, storage.GetSubdirectories("docs"));
+
+            storage.DeleteDirectory("docs");
+            Assert.False(storage.DirectoryExists("docs"));
+            Assert.Equal("beta", Encoding.UTF8.GetString(storage.Get("docs2", "b.txt")));
+            storage.Close();
+        }
+
+        [Fact]
         public void Storage_refuses_file_calls_until_connected()
         {
             var storage = ConnectionDataTests.Factory.CreateInstance();

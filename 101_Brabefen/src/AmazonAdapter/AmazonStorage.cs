@@ -246,7 +246,7 @@ namespace Brabefen.AmazonAdapter
             ValidateConnection();
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
-            request.Prefix = directoryFullPath;
+            request.Prefix = directoryFullPath.TrimEnd('/') + "/";
 
             foreach (S3Object s3Object in _AmazonClient.ListObjects(request).S3Objects)
             {
@@ -294,8 +294,9 @@ namespace Brabefen.AmazonAdapter
 
             foreach (S3Object s3Object in response.S3Objects)
             {
-                // There's an object that REALLY exists
-                return true;
+                // There's an object that REALLY exists: this one, or one inside it as a folder
+                if (s3Object.Key == prefix || s3Object.Key.StartsWith(prefix.TrimEnd('/') + "/", StringComparison.Ordinal))
+                    return true;
             }
 
             // No matches
@@ -362,7 +363,7 @@ namespace Brabefen.AmazonAdapter
 
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
-            request.Prefix = directoryPath;
+            request.Prefix = directoryPath.TrimEnd('/') + "/";
             ListObjectsResponse response = _AmazonClient.ListObjects(request);
 
 
@@ -370,7 +371,7 @@ namespace Brabefen.AmazonAdapter
             foreach (S3Object s3Object in response.S3Objects)
             {
                 String[] split = s3Object.Key.Split(new Char[] {'/'});
-                if (split.Length >= 2)
+                if (split.Length >= 3)
                 {
                     String subdir = s3Object.Key.Split(new Char[] { '/' })[1];
                     if (!subDirectories.Contains(subdir))
@@ -388,7 +389,7 @@ namespace Brabefen.AmazonAdapter
 
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
-            request.Prefix = directoryPath;
+            request.Prefix = directoryPath.TrimEnd('/') + "/";
             ListObjectsResponse response = _AmazonClient.ListObjects(request);
 
             foreach (S3Object s3Object in response.S3Objects)
