@@ -128,6 +128,23 @@ namespace Backup.Tests
             Assert.Equal(Bytes, web.GetFile("Documents/plan.txt").OpenBinary());
         }
 
+        /// <summary>The library's data archive in the backup set is damaged: the deleted file is not restored as an empty file under a plain success.</summary>
+        [Fact]
+        public void FileWhoseArchivedDataCannotBeReadIsNotRestoredEmpty()
+        {
+            SPWeb web = Site();
+            PartialBackupSetRequest backupSet = Backup(web);
+            string data = Path.Combine(backupSet.BackupSetDirectory, web.Lists["Documents"].ID + ".pba");
+            File.WriteAllBytes(data, new byte[new FileInfo(data).Length]);
+
+            web.Lists["Documents"].RootFolder.Files.Delete("plan.txt");
+            PBSerializedObject site = Catalog(backupSet, web.Site.ID);
+            site.Selected = true;
+            Operation restore = Restore(backupSet, site);
+            Assert.NotEqual(OperationStatusCode.Success, restore.StatusCode);
+            Assert.False(web.GetFile("Documents/plan.txt").Exists);
+        }
+
         /// <summary>A subweb that inherits its permission levels and role assignments, as most do, is backed up and, deleted, restored in place.</summary>
         [Fact]
         public void InheritingSubwebIsBackedUpAndRestoredInPlace()

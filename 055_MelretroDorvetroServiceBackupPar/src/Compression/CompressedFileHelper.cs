@@ -196,7 +196,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
                 {
                     stream.Dispose();
                 }
-                return new MemoryStream(0);
+                throw;
             }
             finally
             {

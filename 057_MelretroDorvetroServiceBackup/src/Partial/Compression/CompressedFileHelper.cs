@@ -204,7 +204,7 @@ namespace Melretro.Dorvetro.Service.Backup.Partial.Compression
             {
                 Logger.Instance.Debug(String.Format("Could not read compressed data for archivable object {0} because of: {1}", archivableObject.Name, ex.Message), ex);
                 if (objectStream != null) objectStream.Dispose();
-                return new MemoryStream(0);
+                throw;
             }
             finally
             {
