@@ -322,11 +322,16 @@ namespace Melretro.Dorvetro.Soa.Remoting
                     {
                         try
                         {
+                            Type failedType;
                             lock (_FailedUris)
                             {
-                                if (_FailedUris.ContainsKey(failedUri))
+                                _FailedUris.TryGetValue(failedUri, out failedType);
+                            }
+                            if (failedType != null)
+                            {
+                                GetServiceInstance(failedUri, failedType, _DefaultConnectTimeout);
+                                lock (_FailedUris)
                                 {
-                                    GetServiceInstance(failedUri, _FailedUris[failedUri], _DefaultConnectTimeout);
                                     _FailedUris.Remove(failedUri);
                                 }
                             }

@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using Melretro.Dorvetro.Shared;
 using Melretro.Dorvetro.Shared.Service;
 using Melretro.Dorvetro.Shared.Service.Backup;
 using Melretro.Dorvetro.Shared.VSS;
+using Melretro.Dorvetro.Soa.Remoting;
 using Melretro.IO;
 using Xunit;
 
@@ -37,6 +41,29 @@ namespace Dorvetro.Tests
         public void Publish(int port)
         {
             Broker.RegisterService<FolderVssService, IVssBackupService>(new Uri(string.Format("tcp://127.0.0.1:{0}/", port)));
+        }
+    }
+
+    /// <summary>Runs in its own AppDomain, where a remoting broker of its own registers its client channel.</summary>
+    public class RecheckHost : MarshalByRefObject
+    {
+        /// <summary>Seconds a lookup of the running service takes while the broker re-checks a failed address that does not answer.</summary>
+        public double LookupSecondsDuringRecheck(int silentPort, int servicePort)
+        {
+            var broker = new RemotingBroker();
+            try
+            {
+                broker.GetServiceInstance<IVssBackupService>(new[] { new Uri(string.Format("tcp://127.0.0.1:{0}/", silentPort)) }, 1);
+            }
+            catch (BrokerInstanceCreateException)
+            {
+            }
+            MethodInfo recheck = typeof(RemotingBroker).GetMethod("TimerCallback", BindingFlags.Instance | BindingFlags.NonPublic);
+            new Thread(() => recheck.Invoke(broker, new object[] { null })) { IsBackground = true }.Start();
+            Thread.Sleep(1000);
+            Stopwatch watch = Stopwatch.StartNew();
+            broker.GetServiceInstance<IVssBackupService>(new[] { new Uri(string.Format("tcp://127.0.0.1:{0}/", servicePort)) });
+            return watch.Elapsed.TotalSeconds;
         }
     }
 
@@ -84,6 +111,29 @@ namespace Dorvetro.Tests
             finally
             {
                 AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>An address that accepts but does not answer has failed: while the broker re-checks it, a lookup of a running service still answers at once.</summary>
+        [Fact]
+        public void LookupIsNotHeldUpWhileAFailedAddressIsRechecked()
+        {
+            int port = FreePort();
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var server = NewDomain("vss-server");
+            var client = NewDomain("recheck-client");
+            try
+            {
+                ((ServerHost)server.CreateInstanceAndUnwrap(typeof(ServerHost).Assembly.FullName, typeof(ServerHost).FullName)).Publish(port);
+                var host = (RecheckHost)client.CreateInstanceAndUnwrap(typeof(RecheckHost).Assembly.FullName, typeof(RecheckHost).FullName);
+                Assert.InRange(host.LookupSecondsDuringRecheck(((IPEndPoint)silent.LocalEndpoint).Port, port), 0, 5);
+            }
+            finally
+            {
+                silent.Stop();
+                AppDomain.Unload(client);
+                AppDomain.Unload(server);
             }
         }
     }
