@@ -55,9 +55,6 @@ namespace Melretro.Dorvetro.Shared.Service
             lock (stopLock)
             {
                 stopped = false;
-                // Also clears a stop request made before the loop started, so an earlier Stop has
-                // no effect after this call.
-                stopping = false;
             }
         }
 
