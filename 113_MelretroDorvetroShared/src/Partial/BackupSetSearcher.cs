@@ -51,9 +51,8 @@ namespace Melretro.Dorvetro.Shared.Partial
         /// </summary>
         private SearchObjectFilter m_ObjectFilter;
         /// <summary>
-        /// Set by BuildCompleteSearchResult when a document has no stored allParentIds; nothing in
-        /// this class clears it, so it stays set for every later document this instance handles,
-        /// and the walkers then also build ParentPath.
+        /// Set by BuildCompleteSearchResult for each document, true when it has no stored
+        /// allParentIds; the walkers then also build ParentPath.
         /// </summary>
         private bool buildAllParentIds;
 
@@ -593,9 +592,9 @@ namespace Melretro.Dorvetro.Shared.Partial
 
             // Without a stored allParentIds, the chain is rebuilt from parentIds, and the path
             // starts empty so that the walkers and BuildAllParentIds can fill it.
-            if (string.IsNullOrEmpty(allParentIds))
+            buildAllParentIds = string.IsNullOrEmpty(allParentIds);
+            if (buildAllParentIds)
             {
-                buildAllParentIds = true;
                 allParentIds = parentIds;
                 parentPath = string.Empty;
             }
