@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 
 namespace Melretro.Dorvetro.Shared.Service.SearchConditions
 {
@@ -17,6 +18,24 @@ namespace Melretro.Dorvetro.Shared.Service.SearchConditions
             Operator = conditionOperator;
             Value = requestTypes;
             ValueParameterName = "@RequestTypes";
+        }
+
+        public override void EvaluateToParameters(Dictionary<string, IDataParameter> parameters)
+        {
+            var requestTypes = (IList<RequestType>)Value;
+            var valueString = "";
+
+            // NotIn is passed on as the list of every other request type.
+            foreach (RequestType requestType in Enum.GetValues(typeof(RequestType)))
+            {
+                if (requestTypes.Contains(requestType) == (Operator == ConditionOperator.In))
+                    valueString += ((int)requestType) + ",";
+            }
+
+            if (valueString.Length == 0)
+                return;
+
+            parameters[ValueParameterName].Value = valueString.Substring(0, valueString.Length - 1);
         }
     }
 }
