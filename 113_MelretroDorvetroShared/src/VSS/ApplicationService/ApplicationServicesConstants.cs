@@ -154,9 +154,9 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
         public const string SelectSearchInstanceDatabases = "SELECT [Id], [ClassId], [Name], [Properties]   FROM [dbo].[Objects]  where  [dbo].[Objects].Name like '%{0}%'  and ( [dbo].[Objects].ClassId = '1903996E-5F34-4B4E-8EC1-5002D7CC63A7' or [dbo].[Objects].ClassId = '1AAB936C-E65C-4829-9683-5CCF5BAB90B0'  or  [dbo].[Objects].ClassId ='05F62BE6-0050-4C9D-89A7-AE1A25AFA175') ";
 
         /// <summary>
-        /// Returns the cached map as soon as it has any entry; otherwise adds the sixteen types
+        /// Returns the cached map as soon as it has any entry; otherwise adds the seventeen types
         /// below and returns it. Dictionary.Add throws on a repeated GUID, so every id here must be
-        /// distinct. The Access entry is named with AccessServiceStr, not Access2010Service.
+        /// distinct.
         /// </summary>
         public static Dictionary<Guid, string> GetApplicationServices()
         {
@@ -171,7 +171,8 @@ namespace Melretro.Dorvetro.Shared.VSS.ApplicationService
             ApplicationServices.Add(new Guid(BIMonitoringServiceAppId), PerformancePointServiceStr);
             ApplicationServices.Add(new Guid(PowerPointConversionServiceAppId), PowerPointServiceStr);
             ApplicationServices.Add(new Guid(WordAutomationServiceId), WordAutomationServiceStr);
-            ApplicationServices.Add(new Guid(AccessServerWebServiceAppId), AccessServiceStr);
+            ApplicationServices.Add(new Guid(AccessServerWebServiceAppId), Access2010Service);
+            ApplicationServices.Add(new Guid(AccessServicesWebServiceApplicationId), AccessServiceStr);
             ApplicationServices.Add(new Guid(VisioGraphicsServiceAppId), VisioGraphicsServiceStr);
             ApplicationServices.Add(new Guid(MetadataWebServiceAppId01), ManagedMetadataServiceStr);
             ApplicationServices.Add(new Guid(WorkManagementServiceAppId), WorkManagmentServiceStr);
