@@ -17,6 +17,7 @@ using Melretro.Dorvetro.Shared.Service.Management.Schedule;
 using Melretro.Dorvetro.Shared.SPWrappers.IndexedCollections;
 using Melretro.Dorvetro.Shared.SPWrappers.Live;
 using Melretro.Dorvetro.Shared.VSS;
+using Melretro.Dorvetro.Shared.VSS.ApplicationService;
 using Melretro.IO;
 using Xunit;
 
@@ -127,6 +128,47 @@ namespace Dorvetro.Tests
             task.Execute();
 
             Assert.Equal(0, task.Runs);
+        }
+
+        [Fact]
+        public void StopMadeBeforeTheLoopStartsIsKept()
+        {
+            var control = new LoopControl();
+
+            control.Stop();
+            control.Run();
+
+            Assert.True(control.Stopping);
+        }
+
+        [Fact]
+        public void EachAccessServiceTypeIsScannedUnderItsOwnName()
+        {
+            var services = ApplicationServicesConstants.GetApplicationServices();
+
+            Assert.Equal(ApplicationServicesConstants.Access2010Service, services[new Guid(ApplicationServicesConstants.AccessServerWebServiceAppId)]);
+            Assert.Equal(ApplicationServicesConstants.AccessServiceStr, services[new Guid(ApplicationServicesConstants.AccessServicesWebServiceApplicationId)]);
+        }
+
+        [Fact]
+        public void TypedPruneKeepsOnlySelectedNodesOfThatType()
+        {
+            var root = new SpContentNode("farm", "Farm", true, SpContentType.Farm);
+            var web = new SpContentNode("web", "Team", true, SpContentType.Web) { Selected = true };
+            var site = new SpContentNode("site", "Site", true, SpContentType.SiteCollection);
+            var list = new SpContentNode("list", "Docs", true, SpContentType.List) { Selected = true };
+            site.AddNode(list);
+            root.AddNode(web);
+            root.AddNode(site);
+
+            var trees = new SpContentTree(root, 15, Guid.NewGuid()).PruneTree(SpContentType.List);
+
+            Assert.Equal(new[] { "list" }, trees.ConvertAll(tree => tree.Root.Id));
+        }
+
+        private sealed class LoopControl : ThreadControl
+        {
+            public void Run() { SetRunning(); }
         }
 
         private sealed class SlowRequest : AsyncRequest

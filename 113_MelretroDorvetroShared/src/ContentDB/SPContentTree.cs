@@ -726,7 +726,7 @@ namespace Melretro.Dorvetro.Shared.ContentDB
 
             var selectedNodes = new List<SpContentNode>();
 
-            Root.CollectSelectedNodes(selectedNodes);
+            Root.GetSelectedNodes(type, selectedNodes);
 
             foreach (var node in selectedNodes)
             {
