@@ -414,7 +414,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                     requestTypes.Add(RequestType.GranularRestoreSite);
                 }
 
-                searchConditions.Add(new RequestTypeSearchCondition(ConditionOperator.EqualTo, requestTypes));
+                searchConditions.Add(new RequestTypeSearchCondition(ConditionOperator.In, requestTypes));
                 searchConditions.Add(new RequestFarmIdSearchCondition(ActiveFarmConnection.ActiveFarm));
 
                 GetManagementService().GetLastXDaysActivityReport(7,
@@ -487,7 +487,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                     requestTypes.Add(RequestType.GranularRestoreSite);
                 }
 
-                searchConditions.Add(new RequestTypeSearchCondition(ConditionOperator.EqualTo, requestTypes));
+                searchConditions.Add(new RequestTypeSearchCondition(ConditionOperator.In, requestTypes));
                 searchConditions.Add(new RequestFarmIdSearchCondition(ActiveFarmConnection.ActiveFarm));
 
                 DateTime? newDateTime = null;

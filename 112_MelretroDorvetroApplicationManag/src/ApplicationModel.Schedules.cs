@@ -113,7 +113,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
 
                     requestTypes.Add(RequestType.Granular);
                 }
-                conditions.Add(new RequestTypeSearchCondition(ConditionOperator.EqualTo, requestTypes));
+                conditions.Add(new RequestTypeSearchCondition(ConditionOperator.In, requestTypes));
 
                 IList<RequestConfigBase> requests = GetManagementService().SearchRequests(conditions);
 
@@ -152,7 +152,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
 
                 IList<RequestType> requestTypes = new List<RequestType>();
                 requestTypes.Add(RequestType.Granular);
-                conditions.Add(new RequestTypeSearchCondition(ConditionOperator.EqualTo, requestTypes));
+                conditions.Add(new RequestTypeSearchCondition(ConditionOperator.In, requestTypes));
 
                 IList<RequestConfigBase> requests = GetManagementService().SearchRequests(conditions);
 
@@ -195,7 +195,7 @@ namespace Melretro.Dorvetro.Application.ManagementModels
                     requestTypes.Add(RequestType.Granular);
                 }
 
-                conditions.Add(new RequestTypeSearchCondition(ConditionOperator.EqualTo, requestTypes));
+                conditions.Add(new RequestTypeSearchCondition(ConditionOperator.In, requestTypes));
 
                 List<RequestConfigBase> requests = GetManagementService(managementServiceEndpoint).SearchRequests(conditions);
 
