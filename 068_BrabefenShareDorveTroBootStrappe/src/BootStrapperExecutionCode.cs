@@ -1,6 +1,6 @@
 /*
  * Launches an installer file on a background worker and reports progress until the launched
- * program shows its main window. SetupBackgroundWorker stores the file details on a worker held in
+ * program shows its main window or exits. SetupBackgroundWorker stores the file details on a worker held in
  * a static field and starts it. bw_DoWork resolves the path, picks how to start the file from its
  * extension, starts it, polls for its window, then reads its standard output as the result. The
  * progress and completion handlers update a progress window, hide or show the bootstrapper window
@@ -173,7 +173,7 @@ namespace Brabefen.ShareDorveTro.BootStrapper
             if (showWindow)
             {
                 // Polls every 100 ms until a running process with this id has a non-zero main
-                // window handle.
+                // window handle, or the process has exited.
                 int procId = proc.Id;
                 var try_again = true;
                 do
@@ -195,7 +195,7 @@ namespace Brabefen.ShareDorveTro.BootStrapper
                         _bw.ReportProgress(progressCount);
                     }
 
-                } while (try_again);
+                } while (try_again && !proc.HasExited);
             }
 
             //setting progress complete

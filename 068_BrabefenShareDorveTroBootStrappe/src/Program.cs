@@ -3,7 +3,7 @@
  * the bootstrapper window and which shows MainWindowViewModel.Content. Once the window is shown the
  * prerequisite checks run in a SystemCheckForm; Next launches the setup file named on the command
  * line through BootStrapperExecutionCode, whose progress window stays up until the setup shows its
- * window, while the bootstrapper window is hidden until the setup ends.
+ * window or ends, while the bootstrapper window is hidden until the setup ends.
  */
 using System;
 using System.IO;
