@@ -184,6 +184,18 @@ namespace Desktop.Tests
             Directory.Delete(dir, true);
         }
 
+        // A bold run that starts on a new line writes its break in the run, before its text, and only formatting in its properties.
+        [Fact]
+        public void ReportTextRunOnANewLineWritesItsBreakInTheRun()
+        {
+            var xml = new System.Text.StringBuilder();
+            using (var writer = XmlWriter.Create(xml, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                new Brabefen.Reporting.Office.TextRun("ann", true, false, false, true).ToXML(null, writer);
+            var run = System.Xml.Linq.XElement.Parse(xml.ToString());
+            Assert.Equal(new[] { "rPr", "br", "t" }, run.Elements().Select(e => e.Name.LocalName));
+            Assert.Equal(new[] { "b" }, run.Elements().First().Elements().Select(e => e.Name.LocalName));
+        }
+
         class PlainFolder : Folder
         {
             [ReportProperty] public string Kind => "folder";

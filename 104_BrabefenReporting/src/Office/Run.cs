@@ -171,7 +171,7 @@ namespace Brabefen.Reporting.Office
 
             writer.WriteStartElement("w", "r", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 
-            if ( IsBold || IsUnderline || IsItalic || OnNewLine || !string.IsNullOrEmpty(Style) || Size > 0 )
+            if ( IsBold || IsUnderline || IsItalic || !string.IsNullOrEmpty(Style) || Size > 0 )
             {
                 writer.WriteStartElement("w", "rPr", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
 
@@ -189,12 +189,6 @@ namespace Brabefen.Reporting.Office
                     writer.WriteStartElement("w", "sz", "http://schemas.openxmlformats.org/wordprocessingml/2006/main");
                     writer.WriteAttributeString("w", "val", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", Size.ToString());
                     writer.WriteEndElement();
-                }
-
-                if (OnNewLine)
-                {
-                    // Start on a new line 
-                    writer.WriteElementString("w", "br", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", string.Empty);
                 }
 
                 if (IsBold)
@@ -217,6 +211,12 @@ namespace Brabefen.Reporting.Office
                 }
 
                 writer.WriteEndElement();
+            }
+
+            if (OnNewLine)
+            {
+                // Start on a new line 
+                writer.WriteElementString("w", "br", "http://schemas.openxmlformats.org/wordprocessingml/2006/main", string.Empty);
             }
 
             // Text
