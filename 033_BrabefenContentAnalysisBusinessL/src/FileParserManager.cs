@@ -199,6 +199,7 @@ namespace Brabefen.ContentAnalysis.BusinessLogic
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex);
+                parseFileResult = FileUploadStatus.Exception;
                 corpusItemSource.FileUploadStatus = (int)FileUploadStatus.Exception;
                 objCorpus.UpdateCorpusItemSource(corpusItemSource);
             }

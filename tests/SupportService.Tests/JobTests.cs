@@ -303,6 +303,15 @@ namespace SupportService.Tests
         }
 
         [Fact]
+        public void AFileUploadWhoseRecordCannotBeWrittenIsReportedAsAnException()
+        {
+            Db.Answers["proc_InsertCorpusItemSource"] = _ => throw new InvalidOperationException("The database is unavailable.");
+            using (var stream = new MemoryStream(Words("corpus")))
+                Assert.Equal(Brabefen.ContentAnalysis.Common.FileUploadStatus.Exception, new Brabefen.ContentAnalysis.BusinessLogic.FileParserManager()
+                    .UploadFiles("a.txt", stream, Brabefen.ContentAnalysis.Common.FileUploadedType.File, false, false, "docs"));
+        }
+
+        [Fact]
         public void CorpusDirectoryUploadParsesEachFileOfTheFolderIntoTheCorpus()
         {
             var folder = Path.Combine(Path.GetDirectoryName(StorageRoot), "corpus" + Guid.NewGuid().ToString("N"));
