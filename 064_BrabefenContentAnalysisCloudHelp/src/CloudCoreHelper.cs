@@ -277,11 +277,11 @@ namespace Brabefen.ContentAnalysis.CloudHelper
             var fileStorage = GetCoreServiceFactory().GetFileStorageProvider(tenancyOfAdminUser);
             if (fileStorage.FolderExistsAsync(folderPath, CancellationToken.None).GetAwaiter().GetResult() && deleteIfExist)
             {
-                fileStorage.DeleteFolderAsync(folderPath, CancellationToken.None);
+                fileStorage.DeleteFolderAsync(folderPath, CancellationToken.None).GetAwaiter().GetResult();
             }
             if (!fileStorage.FolderExistsAsync(folderPath, CancellationToken.None).GetAwaiter().GetResult())
             {
-                fileStorage.CreateFolderAsync(folderPath, CancellationToken.None);
+                fileStorage.CreateFolderAsync(folderPath, CancellationToken.None).GetAwaiter().GetResult();
             }
         }
 

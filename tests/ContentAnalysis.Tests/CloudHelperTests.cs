@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Brabefen.Cloud.Core.Server;
 using Brabefen.Cloud.Core.Server.Configuration;
 using Brabefen.Cloud.Core.Server.Interfaces;
@@ -48,6 +50,36 @@ namespace ContentAnalysis.Tests
             Assert.ThrowsAny<Exception>(() => helper.ExtractArchiveFile(archive, tenant, "wrong"));
         }
     
+        /// <summary>File system storage whose folder deletion and creation end a moment after the call, as a remote store's do.</summary>
+        public class DeferredFolderStorage : FileSystemStorage, IFileStorageProvider
+        {
+            public static readonly System.Collections.Concurrent.ConcurrentQueue<Task> Pending = new System.Collections.Concurrent.ConcurrentQueue<Task>();
+            public DeferredFolderStorage(string storageScope, IConfigurationManager config, ITraceEventProvider logger) : base(storageScope, config, logger) { }
+            Task IFileStorageProvider.DeleteFolderAsync(string path, CancellationToken cancellationToken) => Defer(() => DeleteFolder(path));
+            Task IFileStorageProvider.CreateFolderAsync(string path, CancellationToken cancellationToken) => Defer(() => CreateFolder(path));
+            private static Task Defer(Action action)
+            {
+                var task = Task.Delay(200).ContinueWith(_ => action());
+                Pending.Enqueue(task);
+                return task;
+            }
+        }
+
+        [Fact]
+        public void EnsureStorageFolderEmptiesAnExistingFolderAndKeepsIt()
+        {
+            container.RegisterType<IFileStorageProvider, DeferredFolderStorage>();
+            var tenant = "t" + Guid.NewGuid().ToString("N");
+            var helper = new CloudCoreHelper();
+            helper.WriteFileOnStorageLocation(Encoding.UTF8.GetBytes("old words"), Path.Combine("Corpus", "a.txt"), tenant);
+
+            helper.EnsureStorageFolder("Corpus", tenant, true);
+            Task.WaitAll(DeferredFolderStorage.Pending.ToArray());
+
+            Assert.True(CoreFactory.Instance.GetCoreFactory().GetFileStorageProvider(tenant).FolderExists("Corpus"));
+            Assert.Empty(helper.GetAllFiles("Corpus", tenant));
+        }
+
         [Fact]
         public void MailNotificationIsRaisedThroughTheNotificationClient()
         {
