@@ -193,8 +193,8 @@ namespace Brabefen.Cloud.Scm.Data
                         return dataReader["Message"].ConvertToString();
                     case FileAnalysisStatus.UploadInProgress:
                     case FileAnalysisStatus.UploadCompletedAndAnalysisPending:
-                        return "In Progress";
                     case FileAnalysisStatus.AnalysisInitiated:
+                        return "In Progress";
                     case FileAnalysisStatus.AnalysisCompleted:
                         return "Completed";
                 }

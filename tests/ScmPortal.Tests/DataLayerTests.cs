@@ -80,6 +80,15 @@ namespace ScmPortal.Tests
             Assert.Equal(new[] { "Password protected", "In Progress", "Completed", "In Valid" }, files.Select(f => f.Status));
             Assert.Equal("Severe", files[2].Results.Single().Result);
         }
+
+        [Fact]
+        public void SearchTermReportShowsAFileWhoseAnalysisHasStartedAsInProgress()
+        {
+            RecordingFactory.Reset(Tables.Of("FileID,TenantFileID,FileName,AnalysisStatus,Message,ScoreLevel",
+                new object[] { 5, "f5", "e.docx", 2, "", "None" }));
+
+            Assert.Equal("In Progress", new SearchTermsService().GetSearchTerms("tenant-1", 9, "ann", 0, 10).Single().Status);
+        }
     }
 
     [Collection("Database")]
