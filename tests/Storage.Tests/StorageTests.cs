@@ -95,6 +95,7 @@ namespace Storage.Tests
             Assert.False(storage.DirectoryExists("docs"));
             storage.Close();
             Assert.False(storage.IsConnected);
+            Assert.True(Connect("files").IsConnected);
         }
 
         [Fact]

@@ -108,9 +108,12 @@ namespace Brabefen.AmazonAdapter
             }
 
             _AmazonClient = new AmazonS3Client(accessKey, secretKey, config);
-            PutBucketRequest request = new PutBucketRequest();
-            request.BucketName = _Bucket;
-            _AmazonClient.PutBucket(request);
+            if (!_AmazonClient.ListBuckets().Buckets.Any(bucket => bucket.BucketName == _Bucket))
+            {
+                PutBucketRequest request = new PutBucketRequest();
+                request.BucketName = _Bucket;
+                _AmazonClient.PutBucket(request);
+            }
 
             _ConnectionStatus = ConnectionStatus.Connected;
         }
