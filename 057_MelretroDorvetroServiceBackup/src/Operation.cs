@@ -206,7 +206,7 @@ namespace Melretro.Dorvetro.Service.Backup
         
         protected void StopProgressStatusMonitor()
         {
-            if (!this.ProgressStatusMonitor.Stopped && !this.ProgressStatusMonitor.Stopping)
+            if (!this.ProgressStatusMonitor.Stopping)
             {
                 this.ProgressStatusMonitor.Stop();
 
