@@ -249,7 +249,7 @@ namespace Brabefen.AmazonAdapter
             ValidateConnection();
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
-            request.Prefix = directoryFullPath.TrimEnd('/') + "/";
+            request.Prefix = FolderPrefix(directoryFullPath);
 
             foreach (S3Object s3Object in _AmazonClient.ListObjects(request).S3Objects)
             {
@@ -298,7 +298,7 @@ namespace Brabefen.AmazonAdapter
             foreach (S3Object s3Object in response.S3Objects)
             {
                 // There's an object that REALLY exists: this one, or one inside it as a folder
-                if (s3Object.Key == prefix || s3Object.Key.StartsWith(prefix.TrimEnd('/') + "/", StringComparison.Ordinal))
+                if (s3Object.Key == prefix || s3Object.Key.StartsWith(FolderPrefix(prefix), StringComparison.Ordinal))
                     return true;
             }
 
@@ -366,7 +366,7 @@ namespace Brabefen.AmazonAdapter
 
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
-            request.Prefix = directoryPath.TrimEnd('/') + "/";
+            request.Prefix = FolderPrefix(directoryPath);
             ListObjectsResponse response = _AmazonClient.ListObjects(request);
 
 
@@ -392,7 +392,7 @@ namespace Brabefen.AmazonAdapter
 
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
-            request.Prefix = directoryPath.TrimEnd('/') + "/";
+            request.Prefix = FolderPrefix(directoryPath);
             ListObjectsResponse response = _AmazonClient.ListObjects(request);
 
             foreach (S3Object s3Object in response.S3Objects)
@@ -406,6 +406,15 @@ namespace Brabefen.AmazonAdapter
             return files;
         }
 
+
+        /// <summary>
+        /// The key prefix of what lies under a folder: its path with one trailing "/", so that a
+        /// sibling whose name begins the same is not taken in.
+        /// </summary>
+        private static string FolderPrefix(string folderPath)
+        {
+            return folderPath.TrimEnd('/') + "/";
+        }
 
         private void ValidateConnection()
         {
