@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -22,10 +21,7 @@ namespace Desktop.Tests
         [Fact]
         public void Load_FetchesPageAsXhtmlWithAbsoluteLinks()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = SoapProxyTests.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -55,10 +51,7 @@ namespace Desktop.Tests
         [Fact]
         public void Load_ReportsClientErrorForUnreachableServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = SoapProxyTests.FreePort();
             Assert.ThrowsAny<Exception>(() => XHtmlFunctions.Load("http://127.0.0.1:" + port + "/"));
         }
 
@@ -66,10 +59,7 @@ namespace Desktop.Tests
         [Fact]
         public void DownloadsWithCookieSignInAsTheGivenAccount()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = SoapProxyTests.FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
