@@ -42,6 +42,8 @@ namespace SharePointTools.Tests
         }
 
         /// <summary>Waits until the output says DONE!, then presses OK on the worker's closing "Done!" box.</summary>
+        /// <remarks>The worker needs nothing from this thread, and this thread pumps no messages meanwhile: Mono's drawing
+        /// is not safe on two threads at once, and the box is drawn on the worker's.</remarks>
         internal static void WaitForDone()
         {
             var deadline = DateTime.Now.AddSeconds(30);
@@ -49,7 +51,6 @@ namespace SharePointTools.Tests
             while (box == null)
             {
                 Assert.True(DateTime.Now < deadline, "timed out: " + BCSSetupTester.OutputWriter.Instance.Content);
-                Application.DoEvents();
                 Thread.Sleep(50);
                 if (!BCSSetupTester.OutputWriter.Instance.Content.Contains("DONE!")) continue;
                 try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !(f is BCSSetupTester.MainForm)); }
