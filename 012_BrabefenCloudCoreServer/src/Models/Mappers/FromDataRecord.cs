@@ -1,6 +1,7 @@
 using Brabefen.Cloud.Core.Server.Interfaces;
 using Brabefen.Cloud.Core.Server.Interfaces.Utilities;
 using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Core.Web.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +23,7 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
         private ITraceEventProvider _logger;
         private System.Func<T> _creator;
         // The stored JSON names its types (TypeNameHandling.All, written by SqlUtilities.GetSqlParameter); only stored entity types are bound.
-        private static readonly StoredTypeBinder Binder = new StoredTypeBinder();
+        private static readonly KnownTypeBinder Binder = new KnownTypeBinder(typeof(T).Assembly, true, "stored entity");
         public FromDataRecord(Func<T> creator, ITraceEventProvider logger)
         {
             Guard.ArgumentNotNull(creator, "creator");
@@ -147,42 +148,5 @@ namespace Brabefen.Cloud.Core.Server.Models.Mappers
 		}
 
 		#endregion
-
-		/// <summary>
-		/// Binds the type names that SqlUtilities.GetSqlParameter writes to stored types only: types of the entity's
-		/// assembly or of a Brabefen assembly, System value types, strings and objects, and arrays and generic
-		/// collections of those.
-		/// </summary>
-		private class StoredTypeBinder : DefaultSerializationBinder
-		{
-			public override Type BindToType(string assemblyName, string typeName)
-			{
-				var type = base.BindToType(assemblyName, typeName);
-				if (!IsStoredType(type))
-				{
-					throw new JsonSerializationException(string.Format("Type {0} is not a stored entity type.", type.FullName));
-				}
-				return type;
-			}
-
-			private static bool IsStoredType(Type type)
-			{
-				if (type.IsArray)
-				{
-					return IsStoredType(type.GetElementType());
-				}
-				if (type.IsGenericType && !type.IsGenericTypeDefinition)
-				{
-					var definition = type.GetGenericTypeDefinition();
-					return (definition.Namespace == "System.Collections.Generic" || definition.Namespace == "System.Collections.ObjectModel"
-							|| definition == typeof(Nullable<>) || IsStoredType(definition))
-						&& type.GetGenericArguments().All(IsStoredType);
-				}
-				return type == typeof(string) || type == typeof(object)
-					|| (type.IsValueType && type.Namespace == "System")
-					|| type.Assembly == typeof(T).Assembly
-					|| type.Assembly.GetName().Name.StartsWith("Brabefen", StringComparison.OrdinalIgnoreCase);
-			}
-		}
 	}
 }
