@@ -245,6 +245,23 @@ namespace Desktop.Tests
             File.Delete(path);
         }
 
+        // A bar chart of sizes keeps the rows whose values are not whole numbers or exceed an int.
+        [Fact]
+        public void ReportBarChartKeepsDecimalAndLargeValues()
+        {
+            var data = new System.Data.DataTable();
+            data.Columns.Add("Owner");
+            data.Columns.Add("Size", typeof(double));
+            data.Rows.Add("ann", 1.5);
+            data.Rows.Add("bob", 3e9);
+            var doc = new XmlDocument();
+            doc.LoadXml(new Brabefen.Reporting.Office.MultiBarChart(null, "chart1", "Size per owner", data, data.Columns["Owner"], data.Columns["Size"]).ToXML());
+            var ns = new XmlNamespaceManager(doc.NameTable);
+            ns.AddNamespace("c", "http://schemas.openxmlformats.org/drawingml/2006/chart");
+            Assert.Equal(new[] { "ann", "bob" }, doc.SelectNodes("//c:ser/c:cat//c:v", ns).Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal(new[] { "1.5", "3000000000" }, doc.SelectNodes("//c:ser/c:val//c:v", ns).Cast<XmlNode>().Select(n => n.InnerText));
+        }
+
         // Deleting a report table deletes its rows, their cells and its properties with it.
         [Fact]
         public void DeletingAReportTableDeletesItsRowsCellsAndProperties()

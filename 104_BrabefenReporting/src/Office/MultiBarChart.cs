@@ -15,7 +15,7 @@ namespace Brabefen.Reporting.Office
     {
         private DataTable m_data;
         private DataColumn[] m_vertAxes;
-        private Dictionary<string, int[]> m_dictionary = new Dictionary<string, int[]>();
+        private Dictionary<string, double[]> m_dictionary = new Dictionary<string, double[]>();
 
         /// <summary>
         /// Calls Initialize Chart
@@ -35,7 +35,7 @@ namespace Brabefen.Reporting.Office
             if (data.Rows != null)
             {
                 string sCat;
-                int[] iaSeries;
+                double[] iaSeries;
                 int j;
 
                 foreach (DataRow row in data.Rows)
@@ -43,9 +43,9 @@ namespace Brabefen.Reporting.Office
                     try
                     {
                         sCat = row[horizAxis].ToString();
-                        iaSeries = new int[m_vertAxes.Length];
+                        iaSeries = new double[m_vertAxes.Length];
                         for (j = 0; j < iaSeries.Length; j++)
-                            iaSeries[j] = int.Parse(row[vertAxes[j]].ToString());
+                            iaSeries[j] = Convert.ToDouble(row[vertAxes[j]]);
                         m_dictionary.Add(sCat, iaSeries);
                     }
                     catch (Exception) //If certain types of data exist, using this program to create the multibarchart may not be an option (at least not with the old algorithm).
@@ -133,7 +133,7 @@ namespace Brabefen.Reporting.Office
             sResult = @"<c:val><c:numLit><c:formatCode>General</c:formatCode><c:ptCount val=""" + saKeys.Length + @""" />";
 
             for (int i = 0; i < saKeys.Length; i++)
-                sResult += @"<c:pt idx=""" + i + @"""><c:v>" + m_dictionary[saKeys[i]][iColumn-1] + @"</c:v></c:pt>";
+                sResult += @"<c:pt idx=""" + i + @"""><c:v>" + XmlConvert.ToString(m_dictionary[saKeys[i]][iColumn-1]) + @"</c:v></c:pt>";
 
             sResult += "</c:numLit></c:val>";
             return sResult;
