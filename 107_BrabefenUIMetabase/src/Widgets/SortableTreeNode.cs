@@ -68,7 +68,7 @@ namespace Brabefen.UI.Metabase.Widgets
 		/// <summary>
 		/// Uses interop to store the node's handle in the native tree item's lParam.
 		/// </summary>
-		private void SetHandle()
+		internal void SetHandle()
 		{
 			if(TreeView != null && m_bHandleSet == false)
 			{

@@ -32,6 +32,9 @@ namespace Brabefen.UI.Metabase.Widgets
         public void Sort(TreeNode node,  bool bRecursive, SortType sortType, SortDirection iDir)
         {
             this.m_comparer = new TreeNodeComparer(sortType);
+            //The callback is given each item's lParam: a node whose sort values were set before it joined the tree has none yet.
+            foreach (TreeNode oChild in node.Nodes)
+                if (oChild is SortableTreeNode) ((SortableTreeNode)oChild).SetHandle();
             Interop.TVSORTCB oTVSort = new Interop.TVSORTCB();
             oTVSort.hParent = node.Handle;
             oTVSort.lpfnCompare = new Interop.CompareNodesDelegate(this.CompareNodes);
