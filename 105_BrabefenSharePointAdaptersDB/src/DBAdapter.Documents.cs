@@ -929,9 +929,8 @@ namespace Brabefen.SharePoint.Adapters.DB
 												if (TimeZone != null)
 												{
 													//dateValue is supposed to be in local time. The DateTime.Parse inherits the 
-													//Sql server's time zone, which has to be manually changed to the local time zone
-													//and back to server niche.
-													dateValue = TimeZone.LocalTimeToUtc(dateValue);
+													//Sql server's time zone, which has to be manually changed from the local time zone
+													//to UTC, once, as the other version dates are.
 													dateValue = TimeZone.LocalTimeToUtc(dateValue);
 												}
 												results[col.ColumnName] = dateValue;

@@ -78,5 +78,25 @@ namespace Desktop.Tests
             var users = (Dictionary<int, int>)parse.Invoke(Adapter("14.0.0.0"), new object[] { acl });
             Assert.Equal(3, Assert.Contains(5, users));
         }
+
+        // A 2003 version's date comes from its metainfo in the site's time zone; the versions XML writes dates as UTC.
+        [Fact]
+        public void VersionDateFromMetaInfoIsTurnedToUtcOnce()
+        {
+            var adapter = Adapter("11.0.0.0");
+            typeof(DBAdapter).GetField("m_timeZone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(adapter, TimeZoneInformation.GetTimeZone(13)); // Pacific, UTC-8 in January
+            var table = new System.Data.DataTable();
+            table.Columns.Add("_VersionNumber", typeof(int));
+            table.Columns.Add("_VersionMetaInfo", typeof(byte[]));
+            table.Columns.Add("Due", typeof(DateTime));
+            foreach (string column in new[] { "_VersionModified", "_VersionModifiedBy", "Modified", "Created", "Modified_x0020_By", "Editor" })
+                table.Columns.Add(column);
+            var older = table.Rows.Add(1, System.Text.Encoding.ASCII.GetBytes("Due:SW|2005-01-10T10:00:00\r\n"));
+            table.Rows.Add(2, DBNull.Value); // the current version
+            typeof(DBAdapter).GetMethod("Process2003VersionMetaInfo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(adapter, new object[] { "<Fields><Field Name='Due' Type='DateTime' /></Fields>", new Dictionary<string, string>(), new SortedRowCollection(table.Rows, "_VersionNumber") });
+            Assert.Equal(new DateTime(2005, 1, 10, 18, 0, 0), (DateTime)older["Due"]);
+        }
     }
 }
