@@ -745,10 +745,10 @@ namespace Melretro.Dorvetro.Shared.Helpers
 		/// <param name="keyPath">The registry key path that the value to be read is in.</param>
 		/// <param name="valueName">The value name that will be read.</param>
 		/// <param name="scopeAuthToken">General settings for authentication when connecting to WMI.</param>
-		/// <returns>The value of type uint</returns>
-		public static uint GetRegistryDWordValue(string hostname, RegistryHive hive, string keyPath, string valueName, AuthToken scopeAuthToken)
+		/// <returns>The value of type uint, null if no such value</returns>
+		public static uint? GetRegistryDWordValue(string hostname, RegistryHive hive, string keyPath, string valueName, AuthToken scopeAuthToken)
 		{
-			return GetRegistryValue<uint>(hostname, hive, keyPath, valueName, "GetDWORDValue", scopeAuthToken);
+			return GetRegistryValue<uint?>(hostname, hive, keyPath, valueName, "GetDWORDValue", scopeAuthToken);
 		}
 		
 		/// <summary>
@@ -759,10 +759,10 @@ namespace Melretro.Dorvetro.Shared.Helpers
 		/// <param name="keyPath">The registry key path that the value to be read is in.</param>
 		/// <param name="valueName">The value name that will be read.</param>
 		/// <param name="scopeAuthToken">General settings for authentication when connecting to WMI.</param>
-		/// <returns>The value of type ulong</returns>
-		public static ulong GetRegistryQWordValue(string hostname, RegistryHive hive, string keyPath, string valueName, AuthToken scopeAuthToken)
+		/// <returns>The value of type ulong, null if no such value</returns>
+		public static ulong? GetRegistryQWordValue(string hostname, RegistryHive hive, string keyPath, string valueName, AuthToken scopeAuthToken)
 		{
-			return GetRegistryValue<ulong>(hostname, hive, keyPath, valueName, "GetQWORDValue", scopeAuthToken);
+			return GetRegistryValue<ulong?>(hostname, hive, keyPath, valueName, "GetQWORDValue", scopeAuthToken);
 		}
 		
 		/// <summary>
