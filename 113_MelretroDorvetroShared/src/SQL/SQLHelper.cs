@@ -241,6 +241,7 @@ ORDER BY msdb.dbo.backupset.database_name, msdb.dbo.backupset.backup_finish_date
 
                                 // add whole result to parent collection
                                 backupSetPasswordType[backupFile] = backupSetEntryResult;
+                                break;
                             }
                         }
                         catch (SqlException sqle) when (!IsMediaPasswordException(sqle))
