@@ -284,7 +284,7 @@ namespace Melretro.Dorvetro.Shared.VSS
             {
                 return new VssFarmConfigurationOrganizerEntry(filename, "Web application information", CategoryCommonConfig);
             }
-            throw new NotImplementedException();
+            return new VssFarmConfigurationOrganizerEntry(filename, Path.GetFileNameWithoutExtension(filename), CategoryCommonConfig);
         }
     }
 }
