@@ -120,6 +120,30 @@ namespace Dorvetro.Tests
         }
 
         [Fact]
+        public void CancelledRequestStopsItsWork()
+        {
+            Logger.Instance.InitializeWithoutAppConfig("Dorvetro.Tests", System.IO.Path.GetTempPath(), false);
+            var request = new SlowRequest();
+            var caller = new Thread(request.Execute);
+            caller.Start();
+            Thread.Sleep(300);
+
+            request.CancelRequest();
+            Thread.Sleep(2500);
+
+            Assert.Equal(AsyncRequestStatus.Failed, request.Status.SyncValue);
+            Assert.False(request.Finished);
+        }
+
+        [Fact]
+        public void UnknownFarmConfigurationFileIsStillListed()
+        {
+            var organizer = new VssFarmConfigurationOrganizer(new[] { "Get-SPFarm.xml", "Get-SPNewSetting.xml" });
+
+            Assert.Equal("Get-SPNewSetting.xml", organizer.Entries[1].FileName);
+        }
+
+        [Fact]
         public void DisposedTaskStopsWithoutRunning()
         {
             var task = new CountingTask();
@@ -177,9 +201,12 @@ namespace Dorvetro.Tests
 
             public override string Name { get { return "slow"; } }
 
+            public volatile bool Finished;
+
             protected override object PerformRequest()
             {
                 Thread.Sleep(2000);
+                Finished = true;
                 return "late";
             }
         }

@@ -4,7 +4,7 @@
  * PerformRequest on a delegate thread. It waits up to the timeout and stores either the returned
  * value or an exception in Result. It then sleeps for the expiration period and raises OnDiscard
  * so the owner can drop the request. CancelRequest fails a request that is still running with no
- * result and aborts its thread.
+ * result and aborts the thread running PerformRequest.
  */
 using System;
 using System.Threading;
@@ -56,10 +56,9 @@ namespace Melretro.Dorvetro.Shared.Service
         {
             try
             {
-                // The executing thread is kept so CancelRequest can abort it. The thread is also
-                // renamed after the request.
-                _RequestThread = Thread.CurrentThread;
-                _RequestThread.Name = Name;
+                // The calling thread is renamed after the request. The thread that runs
+                // PerformRequest is kept so CancelRequest can abort it.
+                Thread.CurrentThread.Name = Name;
 
                 Status = AsyncRequestStatus.InProgress;
                 StartDate = DateTime.UtcNow;
@@ -68,7 +67,7 @@ namespace Melretro.Dorvetro.Shared.Service
                 // time out. EndInvoke rethrows any exception from PerformRequest, and the catch
                 // turns it into a failed status.
                 Object value = null;
-                Action action = () => value = PerformRequest();
+                Action action = () => { _RequestThread = Thread.CurrentThread; value = PerformRequest(); };
                 var asyncAction = action.BeginInvoke(null, null);
                 // With the default 600 seconds, a PerformRequest that takes 601 seconds reaches
                 // the else branch while the delegate keeps running in the background.
