@@ -125,6 +125,31 @@ namespace Backup.Tests
             Assert.Equal(snapshots, VssHost.SnapshotSetCount);
         }
 
+        /// <summary>This server's .NET Framework configuration component takes the v4 framework folder that SharePoint 2013 and later run on.</summary>
+        [Fact]
+        public void NetFrameworkConfigurationComponentTakesTheV4FrameworkFolder()
+        {
+            InProcessService.UseProvider(SPProtectionProviderType.Vss, VssSPProtectionProvider.Instance);
+            string windows = Path.Combine(Path.GetTempPath(), "windir-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(windows, "Microsoft.NET", "Framework", "v4.0.30319"));
+            backupRoots.Add(windows);
+            string windir = Environment.GetEnvironmentVariable("windir");
+            Environment.SetEnvironmentVariable("windir", windows);
+            const string server = "FARMWEB";
+            Melretro.Dorvetro.Service.Backup.Service.ServerIdentifierManager.Instance.AddServerIdentifier(server);
+            try
+            {
+                VssComponent component = Melretro.Dorvetro.Service.Backup.VSS.Helpers.VssNonWriterComponentFactory.BuildNonWriterComponent("NET_Framework_Configuration_" + server, server);
+
+                Assert.Equal(Path.Combine(windows, @"Microsoft.NET\Framework\v4.0.30319"), component.Files.Single().Path);
+            }
+            finally
+            {
+                Melretro.Dorvetro.Service.Backup.Service.ServerIdentifierManager.Instance.RemoveServerIdentifier(server);
+                Environment.SetEnvironmentVariable("windir", windir);
+            }
+        }
+
         /// <summary>The SharePoint VSS writer registered on this machine.</summary>
         private static readonly VssHostWriter SharePointWriter = VssHost.AddWriter(SharedConstants.WriterIdSPVSSWriter, "SharePoint Services Writer");
 

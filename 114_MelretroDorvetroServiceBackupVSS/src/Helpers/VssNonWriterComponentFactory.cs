@@ -155,6 +155,8 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                     var framework64V20Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v2.0.50727");
                     var frameworkV35Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework\v3.5");
                     var framework64V35Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v3.5");
+                    var frameworkV40Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework\v4.0.30319");
+                    var framework64V40Directory = Path.Combine(windowsDirectory, @"Microsoft.NET\Framework64\v4.0.30319");
                     if (System.IO.Directory.Exists(frameworkV20Directory))
                     {
                         nonWriterComponent.Files.Add(new FileDescription(frameworkV20Directory, "*", true));
@@ -170,6 +172,14 @@ namespace Melretro.Dorvetro.Service.Backup.VSS.Helpers
                     if (System.IO.Directory.Exists(framework64V35Directory))
                     {
                         nonWriterComponent.Files.Add(new FileDescription(framework64V35Directory, "*", true));
+                    }
+                    if (System.IO.Directory.Exists(frameworkV40Directory))
+                    {
+                        nonWriterComponent.Files.Add(new FileDescription(frameworkV40Directory, "*", true));
+                    }
+                    if (System.IO.Directory.Exists(framework64V40Directory))
+                    {
+                        nonWriterComponent.Files.Add(new FileDescription(framework64V40Directory, "*", true));
                     }
                 }
             }
