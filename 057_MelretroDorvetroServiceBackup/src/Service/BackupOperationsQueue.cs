@@ -72,27 +72,30 @@ namespace Melretro.Dorvetro.Service.Backup.Service
             }
             catch (Exception ex)
             {
-                if (OperationReQueueList.ContainsKey(operationConfig.OperationGuid))
+                lock (OperationReQueueList)
                 {
-                    if (OperationReQueueList[operationConfig.OperationGuid] < 3)
+                    if (OperationReQueueList.ContainsKey(operationConfig.OperationGuid))
                     {
-                        Logger.Instance.Verbose("ReQueue Operation");
-                        operationConfig.StatusCode = OperationStatusCode.InProgress;
-                        OperationReQueueList[operationConfig.OperationGuid] += 1;
-                        Enqueue(operationConfig);
+                        if (OperationReQueueList[operationConfig.OperationGuid] < 3)
+                        {
+                            Logger.Instance.Verbose("ReQueue Operation");
+                            operationConfig.StatusCode = OperationStatusCode.InProgress;
+                            OperationReQueueList[operationConfig.OperationGuid] += 1;
+                            Enqueue(operationConfig);
+                        }
+                        else
+                        {
+                            Logger.Instance.Verbose("Error operation, Remove from Queue");
+                            operationConfig.StatusCode = OperationStatusCode.Error;
+                            OperationReQueueList.Remove(operationConfig.OperationGuid);
+                        }
                     }
                     else
                     {
-                        Logger.Instance.Verbose("Error operation, Remove from Queue");
-                        operationConfig.StatusCode = OperationStatusCode.Error;
-                        OperationReQueueList.Remove(operationConfig.OperationGuid);
+                        operationConfig.StatusCode = OperationStatusCode.InProgress;
+                        OperationReQueueList.Add(operationConfig.OperationGuid, 1);
+                        Enqueue(operationConfig);
                     }
-                }
-                else
-                {
-                    operationConfig.StatusCode = OperationStatusCode.InProgress;
-                    OperationReQueueList.Add(operationConfig.OperationGuid, 1);
-                    Enqueue(operationConfig);
                 }
 
                 Logger.Instance.Error(ex);
