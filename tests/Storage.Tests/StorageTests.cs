@@ -121,6 +121,31 @@ namespace Storage.Tests
         }
 
         [Fact]
+        public void A_nested_folder_lists_its_own_files_and_subfolders()
+        {
+            var storage = Connect("nested");
+            storage.Save("docs/sub", "d.txt", Encoding.UTF8.GetBytes("delta"));
+            storage.Save("docs/sub/deeper", "e.txt", Encoding.UTF8.GetBytes("epsilon"));
+
+            Assert.Equal(new[] { "d.txt" }, storage.GetFilesInDirectory("docs/sub"));
+            Assert.Equal(new[] { "deeper" }, storage.GetSubdirectories("docs/sub"));
+            storage.Close();
+        }
+
+        [Fact]
+        public void DeleteDirectory_deletes_past_the_first_listing_page()
+        {
+            var storage = Connect("pages");
+            for (int i = 0; i < 1001; i++)
+                storage.Save("docs", i.ToString("D4") + ".txt", new byte[] { 1 });
+
+            Assert.Equal(1001, storage.GetFilesInDirectory("docs").Count);
+            storage.DeleteDirectory("docs");
+            Assert.False(storage.DirectoryExists("docs"));
+            storage.Close();
+        }
+
+        [Fact]
         public void Storage_refuses_file_calls_until_connected()
         {
             var storage = ConnectionDataTests.Factory.CreateInstance();

@@ -251,10 +251,17 @@ namespace Brabefen.AmazonAdapter
             request.BucketName = _Bucket;
             request.Prefix = FolderPrefix(directoryFullPath);
 
-            foreach (S3Object s3Object in _AmazonClient.ListObjects(request).S3Objects)
+            ListObjectsResponse response;
+            do
             {
-                DeleteObject(s3Object.Key);
+                response = _AmazonClient.ListObjects(request);
+                foreach (S3Object s3Object in response.S3Objects)
+                {
+                    DeleteObject(s3Object.Key);
+                }
+                request.Marker = response.NextMarker;
             }
+            while (response.IsTruncated);
 
 
         }
@@ -367,22 +374,26 @@ namespace Brabefen.AmazonAdapter
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
             request.Prefix = FolderPrefix(directoryPath);
-            ListObjectsResponse response = _AmazonClient.ListObjects(request);
-
-
-
-            foreach (S3Object s3Object in response.S3Objects)
+            ListObjectsResponse response;
+            do
             {
-                String[] split = s3Object.Key.Split(new Char[] {'/'});
-                if (split.Length >= 3)
+                response = _AmazonClient.ListObjects(request);
+
+                foreach (S3Object s3Object in response.S3Objects)
                 {
-                    String subdir = s3Object.Key.Split(new Char[] { '/' })[1];
-                    if (!subDirectories.Contains(subdir))
+                    String[] split = s3Object.Key.Substring(request.Prefix.Length).Split(new Char[] {'/'});
+                    if (split.Length >= 2)
                     {
-                        subDirectories.Add(subdir);
+                        String subdir = split[0];
+                        if (!subDirectories.Contains(subdir))
+                        {
+                            subDirectories.Add(subdir);
+                        }
                     }
                 }
+                request.Marker = response.NextMarker;
             }
+            while (response.IsTruncated);
             return subDirectories;
         }
 
@@ -393,15 +404,21 @@ namespace Brabefen.AmazonAdapter
             ListObjectsRequest request = new ListObjectsRequest();
             request.BucketName = _Bucket;
             request.Prefix = FolderPrefix(directoryPath);
-            ListObjectsResponse response = _AmazonClient.ListObjects(request);
-
-            foreach (S3Object s3Object in response.S3Objects)
+            ListObjectsResponse response;
+            do
             {
-                if (s3Object.Key.Split(new Char[] {'/'}).Length <= 2)
+                response = _AmazonClient.ListObjects(request);
+
+                foreach (S3Object s3Object in response.S3Objects)
                 {
-                    files.Add(Path.GetFileName(s3Object.Key));
+                    if (s3Object.Key.Substring(request.Prefix.Length).Split(new Char[] {'/'}).Length <= 1)
+                    {
+                        files.Add(Path.GetFileName(s3Object.Key));
+                    }
                 }
+                request.Marker = response.NextMarker;
             }
+            while (response.IsTruncated);
 
             return files;
         }
