@@ -186,6 +186,14 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
             : base(factory, "PlatformComponent")
         {
             this._handler = requestHandler;
+            this._handler.OnAuthorize += this.Handler_OnAuthorize;
+            this._platform = (GooglePlatform)factory.Resolve<Brabefen.Cloud.Platform.Contracts.IPlatformFactory>().GetPlatform(PlatformType.GooglePlatform);
+            this._locationsMapper = new ILocationsFromGoogleDriveJson(factory);
+            this._googleApiJsonToLocationsMapper = new ILocationsFromGoogleApiJson(factory);
+            this._googleApiJsonToLocationMapper = new ILocationFromGoogleApiJson(factory);
+            this._googleApiJsonToDictionaryMapper = new DictionaryFromGoogleApiJson(factory);
+            this._googleApiJsonToMessageAndAttachmentMapper = new MessageAndAttachmentFromGoogleApiJson(factory);
+            this._locationMapper = new ILocationFromGoogleDriveJson(factory);
             this._retry = factory.GetRetryPolicy("GooglePlatformSession", 5, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(30));
             this._metricRetry = factory.GetRetryPolicy("MetricServiceSession", 5, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(30));
             this._retry.OnBeforeRetry += this.BeforeRetry;

@@ -14,6 +14,7 @@ using Brabefen.Cloud.Core.Server.Interfaces.Models;
 using Brabefen.Cloud.Core.Server.Models;
 using Brabefen.Cloud.Core.Server.Platform.Google;
 using Brabefen.Cloud.Core.Server.Utilities;
+using Brabefen.Cloud.Core.Web;
 using Brabefen.Cloud.Platform.Contracts;
 using Microsoft.Practices.Unity;
 using Newtonsoft.Json.Linq;
@@ -172,6 +173,20 @@ namespace Platforms.Tests
             Assert.Equal(PlatformCapabilityStatus.Unsupported, await session.HasCapabilityAsync(null, PlatformCapabilities.SupportsGroups));
             Assert.True(platform.HasCapability(PlatformCapabilities.CanImpersonate));
             Assert.False(platform.HasCapability(PlatformCapabilities.CanSetSecurity));
+        }
+
+        [Fact]
+        public async Task Google_SessionOnASuppliedHandlerRenewsItsTokenUploadsAndReadsResults()
+        {
+            var platform = (GooglePlatform)_fx.GetPlatform(PlatformType.GooglePlatform);
+            var cn = await platform.ClaimAccessToken(_fx.AddIssuer(PlatformType.GooglePlatform, "google/oauth2/v4/token"), "code6");
+            _fx.Factory.GetConnectionManager().AddConnection(cn);
+            var session = new GooglePlatformSession(_fx.Factory, _fx.Container.Resolve<IMetricServiceClient>(), new RequestHandler());
+            await session.OpenImpersonatedAsync(cn, "user@example.test");
+
+            var folder = await session.CreateResourceAsync(new CloudFolder { Name = "Handed" }, null);
+            await Upload(session, "h.txt", folder.Id, "h");
+            Assert.Equal(new[] { "h.txt" }, (await session.EnumerateResourceAsync(new CloudFolder { Id = folder.Id })).Select(l => l.Name));
         }
 
         [Fact]
