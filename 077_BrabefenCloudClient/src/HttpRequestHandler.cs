@@ -35,11 +35,12 @@ namespace Brabefen.Cloud.Client
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
             HttpRequestMessage requestMessage = _messageFactory.CreateFromRequest(request);
+            TimeSpan timeout = (request as HttpRequest)?.Timeout ?? DefaultTimeout;
             try
             {
-                using (CancellationTokenSource cts = new CancellationTokenSource(DefaultTimeout))
+                using (CancellationTokenSource cts = new CancellationTokenSource(timeout))
                 {
-                    if (cancellationToken == CancellationToken.None && DefaultTimeout != Timeout.InfiniteTimeSpan)
+                    if (cancellationToken == CancellationToken.None && timeout != Timeout.InfiniteTimeSpan)
                     {
                         cancellationToken = cts.Token;
                     }

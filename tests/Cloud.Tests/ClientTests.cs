@@ -121,6 +121,21 @@ namespace Cloud.Tests
         }
 
         [Fact]
+        public void ExecuteAsync_gives_up_after_the_request_own_timeout()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var request = new HttpRequest(new Uri($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/")) { Timeout = TimeSpan.FromSeconds(1) };
+                var task = new HttpRequestHandler().ExecuteAsync(request, CancellationToken.None);
+                Assert.True(((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
+                Assert.True(task.IsCanceled);
+            }
+            finally { silent.Stop(); }
+        }
+
+        [Fact]
         public void Resilient_handler_retries_408_and_5xx_honours_Retry_After_and_refreshes_the_token_on_401()
         {
             using (var server = new Server((408, null, null), (503, null, null), (429, "Retry-After", "1"), (401, null, null), (200, null, null)))
