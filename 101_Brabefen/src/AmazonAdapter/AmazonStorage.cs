@@ -247,21 +247,10 @@ namespace Brabefen.AmazonAdapter
         public void DeleteDirectory(string directoryFullPath)
         {
             ValidateConnection();
-            ListObjectsRequest request = new ListObjectsRequest();
-            request.BucketName = _Bucket;
-            request.Prefix = FolderPrefix(directoryFullPath);
-
-            ListObjectsResponse response;
-            do
+            foreach (S3Object s3Object in ListFolder(FolderPrefix(directoryFullPath)))
             {
-                response = _AmazonClient.ListObjects(request);
-                foreach (S3Object s3Object in response.S3Objects)
-                {
-                    DeleteObject(s3Object.Key);
-                }
-                request.Marker = response.NextMarker;
+                DeleteObject(s3Object.Key);
             }
-            while (response.IsTruncated);
 
 
         }
@@ -371,29 +360,19 @@ namespace Brabefen.AmazonAdapter
 
             List<string> subDirectories = new List<String>();
 
-            ListObjectsRequest request = new ListObjectsRequest();
-            request.BucketName = _Bucket;
-            request.Prefix = FolderPrefix(directoryPath);
-            ListObjectsResponse response;
-            do
+            string prefix = FolderPrefix(directoryPath);
+            foreach (S3Object s3Object in ListFolder(prefix))
             {
-                response = _AmazonClient.ListObjects(request);
-
-                foreach (S3Object s3Object in response.S3Objects)
+                String[] split = s3Object.Key.Substring(prefix.Length).Split(new Char[] {'/'});
+                if (split.Length >= 2)
                 {
-                    String[] split = s3Object.Key.Substring(request.Prefix.Length).Split(new Char[] {'/'});
-                    if (split.Length >= 2)
+                    String subdir = split[0];
+                    if (!subDirectories.Contains(subdir))
                     {
-                        String subdir = split[0];
-                        if (!subDirectories.Contains(subdir))
-                        {
-                            subDirectories.Add(subdir);
-                        }
+                        subDirectories.Add(subdir);
                     }
                 }
-                request.Marker = response.NextMarker;
             }
-            while (response.IsTruncated);
             return subDirectories;
         }
 
@@ -401,24 +380,14 @@ namespace Brabefen.AmazonAdapter
         {
             List<string> files = new List<String>();
 
-            ListObjectsRequest request = new ListObjectsRequest();
-            request.BucketName = _Bucket;
-            request.Prefix = FolderPrefix(directoryPath);
-            ListObjectsResponse response;
-            do
+            string prefix = FolderPrefix(directoryPath);
+            foreach (S3Object s3Object in ListFolder(prefix))
             {
-                response = _AmazonClient.ListObjects(request);
-
-                foreach (S3Object s3Object in response.S3Objects)
+                if (s3Object.Key.Substring(prefix.Length).Split(new Char[] {'/'}).Length <= 1)
                 {
-                    if (s3Object.Key.Substring(request.Prefix.Length).Split(new Char[] {'/'}).Length <= 1)
-                    {
-                        files.Add(Path.GetFileName(s3Object.Key));
-                    }
+                    files.Add(Path.GetFileName(s3Object.Key));
                 }
-                request.Marker = response.NextMarker;
             }
-            while (response.IsTruncated);
 
             return files;
         }
@@ -431,6 +400,27 @@ namespace Brabefen.AmazonAdapter
         private static string FolderPrefix(string folderPath)
         {
             return folderPath.TrimEnd('/') + "/";
+        }
+
+        /// <summary>
+        /// Every object whose key begins with the prefix, read page after page, as one listing returns at most one page of keys.
+        /// </summary>
+        private IEnumerable<S3Object> ListFolder(string prefix)
+        {
+            ListObjectsRequest request = new ListObjectsRequest();
+            request.BucketName = _Bucket;
+            request.Prefix = prefix;
+            ListObjectsResponse response;
+            do
+            {
+                response = _AmazonClient.ListObjects(request);
+                foreach (S3Object s3Object in response.S3Objects)
+                {
+                    yield return s3Object;
+                }
+                request.Marker = response.NextMarker;
+            }
+            while (response.IsTruncated);
         }
 
         private void ValidateConnection()
