@@ -183,24 +183,10 @@ namespace Brabefen.Cloud.Core.Server.Platform.Google
         }
 
         public GooglePlatformSession(ICoreServiceFactory factory, IMetricServiceClient metricClient, IRequestHandler requestHandler)
-            : base(factory, "PlatformComponent")
+            : this(factory, metricClient, factory.Resolve<Brabefen.Cloud.Platform.Contracts.IPlatformFactory>())
         {
             this._handler = requestHandler;
             this._handler.OnAuthorize += this.Handler_OnAuthorize;
-            this._platform = (GooglePlatform)factory.Resolve<Brabefen.Cloud.Platform.Contracts.IPlatformFactory>().GetPlatform(PlatformType.GooglePlatform);
-            this._locationsMapper = new ILocationsFromGoogleDriveJson(factory);
-            this._googleApiJsonToLocationsMapper = new ILocationsFromGoogleApiJson(factory);
-            this._googleApiJsonToLocationMapper = new ILocationFromGoogleApiJson(factory);
-            this._googleApiJsonToDictionaryMapper = new DictionaryFromGoogleApiJson(factory);
-            this._googleApiJsonToMessageAndAttachmentMapper = new MessageAndAttachmentFromGoogleApiJson(factory);
-            this._locationMapper = new ILocationFromGoogleDriveJson(factory);
-            this._retry = factory.GetRetryPolicy("GooglePlatformSession", 5, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(30));
-            this._metricRetry = factory.GetRetryPolicy("MetricServiceSession", 5, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(30));
-            this._retry.OnBeforeRetry += this.BeforeRetry;
-            this._retry.OnIsThrottled += this.OnIsThrottled;
-            this._retry.OnOverrideDelay += this.OnOverrideDelay;
-            this._retry.OnIsTransient += this.OnIsTransient;
-            this._metricClient = metricClient;
         }
 
         /// <summary>
